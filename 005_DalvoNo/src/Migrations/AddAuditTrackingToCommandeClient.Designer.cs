@@ -1,0 +1,9 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace DalvoNo.Migrations
+{
+    /// <inheritdoc />
+    public partial class AddAuditTrackingToCommandeClient : Migration
+    {
+    }
+}

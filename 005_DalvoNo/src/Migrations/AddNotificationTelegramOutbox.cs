@@ -1,0 +1,16 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+
+
+namespace DalvoNo.Migrations
+
+{
+    /// <inheritdoc />
+
+    public partial class AddNotificationTelegramOutbox : Migration
+
+    {
+
+    }
+
+}

@@ -1,0 +1,18 @@
+#pragma warning disable CA1814 // Prefer jagged arrays over multidimensional
+
+#nullable disable
+
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using DalvoNo.Models;
+
+#pragma warning disable CA1861 // Avoid constant arrays as arguments
+
+namespace DalvoNo.Migrations;
+
+/// <inheritdoc />
+[DbContext(typeof(AppDbContext))]
+[Migration("20260807185621_AjoutRoleParDefaut")]
+public partial class AjoutRoleParDefaut : Migration
+{
+}

@@ -1,0 +1,12 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using DalvoNo.Models;
+
+#nullable disable
+
+namespace DalvoNo.Migrations
+{
+    public partial class AjouterMargesMinimumsProduits : Migration
+    {
+    }
+}

@@ -1,0 +1,18 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using DalvoNo.Models;
+
+namespace DalvoNo.Migrations;
+
+[DbContext(typeof(AppDbContext))]
+[Migration("20260829183000_ReparerQteVracVenteUnite")]
+public partial class ReparerQteVracVenteUnite : Migration
+{
+    /// <summary>
+    /// EF Core creates migrations through a parameterless constructor, so this must stay
+    /// argument-free.
+    /// </summary>
+    public ReparerQteVracVenteUnite()
+    {
+    }
+}

@@ -1,0 +1,28 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace DalvoNo.Models;
+
+public class SuiviChroniqueSet {
+
+	/// <summary>
+	/// Must match the MaxLength on Note below. Change both together.
+	/// </summary>
+	public const int NoteMax = 500;
+
+	public int Id { get; set; }
+	[MaxLength(12)]
+	public string NumAssure { get; set; } = string.Empty;
+	[MaxLength(2)]
+	public string RangAd { get; set; } = string.Empty;
+	/// <summary>
+	/// End date of the chronic treatment that this follow-up note tracks.
+	/// </summary>
+	public DateTime FinTraitement { get; set; }
+	[MaxLength(500)]
+	public string Note { get; set; }
+	public DateTime CreeLe { get; set; }
+	[MaxLength(100)]
+	public string Auteur { get; set; }
+	[MaxLength(30)]
+	public string Issue { get; set; } = string.Empty;
+}

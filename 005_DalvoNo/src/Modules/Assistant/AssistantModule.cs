@@ -1,0 +1,14 @@
+using Prism.Ioc;
+using Prism.Modularity;
+
+namespace DalvoNo.Modules.Assistant;
+
+/// <summary>
+/// Prism module for the assistant tab; its initialization registers nothing.
+/// </summary>
+public class AssistantModule : IModule
+{
+    public void OnInitialized(IContainerProvider containerProvider)
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace DalvoNo.Modules.CHIFA.Models;
+
+public partial class ListeNoire
+{
+    /// <summary>
+    /// The serial number is the only field.
+    /// </summary>
+    public string NumSerie { get; set; } = null!;
+}

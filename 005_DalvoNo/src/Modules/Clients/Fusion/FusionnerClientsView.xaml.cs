@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace DalvoNo.Modules.Clients.Fusion;
+
+public partial class FusionnerClientsView : UserControl
+{
+    /// <summary>
+    /// The view has no logic of its own.
+    /// </summary>
+    public FusionnerClientsView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,37 @@
+using Prism.Events;
+using Prism.Ioc;
+using Prism.Modularity;
+using DalvoNo.AI.Services;
+using DalvoNo.Core;
+using DalvoNo.Modules.Configurations.Securite;
+
+namespace DalvoNo.Modules.Configurations.Parametres;
+
+public class ParametresModule : IModule
+{
+    public void OnInitialized(IContainerProvider containerProvider)
+    {
+        // Bilans d'intrusion : démarrage de l'uploader. Sans effet s'il n'est pas enregistré.
+        try
+        {
+            // The empty catch also covers a failed resolve, so a missing registration never stops
+            // the module from starting.
+            containerProvider.Resolve<BilanSecuriteUploader>().Start();
+        }
+        catch { /* best-effort */ }
+
+        // Jeton machine : synchronisé pour CE PC à chaque démarrage, en arrière-plan.
+        try
+        {
+            var config = containerProvider.Resolve<SecureConfigService>();
+            // Discarded task: the sync runs in the background, and its exceptions are not caught
+            // here; the catch covers only the config resolve.
+            _ = Task.Run(() => Modules.Support.PosteJetonMachine.Synchroniser(config));
+        }
+        catch { /* best-effort */ }
+    }
+}
+
+internal class MultiUserModeChangedEvent : PubSubEvent<bool>
+{
+}

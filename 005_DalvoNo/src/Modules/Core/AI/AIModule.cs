@@ -1,0 +1,23 @@
+using Prism.Ioc;
+using Prism.Modularity;
+using DalvoNo.AI.Services;
+
+namespace DalvoNo.Modules.Core.AI;
+
+/// <summary>
+/// Registers the AI services as singletons so configuration and first-run state are shared
+/// app-wide.
+/// </summary>
+public class AIModule : IModule
+{
+    public void OnInitialized(IContainerProvider containerProvider)
+    {
+    }
+
+    public void RegisterTypes(IContainerRegistry containerRegistry)
+    {
+        containerRegistry.RegisterSingleton<SecureConfigService>();
+        containerRegistry.RegisterSingleton<FirstRunService>();
+        containerRegistry.RegisterSingleton<GeminiProxyService>();
+    }
+}

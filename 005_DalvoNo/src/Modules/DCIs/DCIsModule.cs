@@ -1,0 +1,15 @@
+using Prism.Ioc;
+using Prism.Modularity;
+
+namespace DalvoNo.Modules.DCIs
+{
+    /// <summary>
+    /// Empty initialization; this module registers nothing here.
+    /// </summary>
+    public class DCIsModule : IModule
+    {
+        public void OnInitialized(IContainerProvider containerProvider)
+        {
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using Prism.Ioc;
+using Prism.Modularity;
+
+namespace DalvoNo.Modules.Fournisseurs.Pharmacies
+{
+    /// <summary>
+    /// Module entry point; nothing is initialised here.
+    /// </summary>
+    public class PharmaciesPartenairesModule : IModule
+    {
+        public void OnInitialized(IContainerProvider containerProvider)
+        {
+        }
+    }
+}

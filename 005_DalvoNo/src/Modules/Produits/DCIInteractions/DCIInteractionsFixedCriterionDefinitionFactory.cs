@@ -1,0 +1,28 @@
+using DalvoNo.Core.Searching;
+using DalvoNo.Models.SyncMirror;
+
+namespace DalvoNo.Modules.Produits.DCIInteractions;
+
+public class DCIInteractionsFixedCriterionDefinitionFactory : FixedCriterionDefinitionsFactory<DCIInteraction>
+{
+    /// <summary>
+    /// Default search criteria of the interactions list. The DCI names use ContainsInvariant, while
+    /// the free-text fields use ContainsInsensitive.
+    /// </summary>
+    public override List<FixedCriterionDefinition> GetFixedCriterionDefinitions()
+    {
+        return new()
+        {
+            new("DCIA.Nom"){
+                InitialOperator = SearchOperator.ContainsInvariant},
+            new("DCIB.Nom"){
+                InitialOperator = SearchOperator.ContainsInvariant},
+            new("Description"){
+                InitialOperator = SearchOperator.ContainsInsensitive},
+            new("Mecanisme"){
+                InitialOperator = SearchOperator.ContainsInsensitive},
+            new("ConsequenceClinique"){
+                InitialOperator = SearchOperator.ContainsInsensitive},
+        };
+    }
+}

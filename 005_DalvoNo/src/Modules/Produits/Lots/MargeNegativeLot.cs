@@ -1,0 +1,51 @@
+using System.Linq.Expressions;
+using DalvoNo.Models;
+
+namespace DalvoNo.Modules.Produits.Lots;
+
+/// <summary>
+/// Décide du signalement d'un lot dont le prix de vente est en-dessous de son prix de revient.
+/// </summary>
+public static class MargeNegativeLot
+{
+    /// <summary>Prédicat côté SQL : marge négative à la boîte ou en vrac.</summary>
+    public static readonly Expression<Func<StockSet, bool>> Predicat =
+        s => s.LigneEntreeSet != null
+             && ((s.LigneEntreeSet.PrixVente < s.LigneEntreeSet.PrixRevient)
+                 || (s.LigneEntreeSet.IsVrac == true
+                     && s.LigneEntreeSet.PrixVrac > 0m
+                     && s.LigneEntreeSet.NbrUnitesParConditionnement > 0
+                     && s.LigneEntreeSet.PrixVrac * s.LigneEntreeSet.NbrUnitesParConditionnement
+                         < s.LigneEntreeSet.PrixRevient));
+
+    /// <summary>Idem <see cref="Predicat"/> sans branche vrac.</summary>
+    public static readonly Expression<Func<StockSet, bool>> PredicatBoite =
+        s => s.LigneEntreeSet != null
+             && s.LigneEntreeSet.PrixVente < s.LigneEntreeSet.PrixRevient;
+
+    /// <summary>Idem <see cref="Predicat"/>, restreint à la part vrac.</summary>
+    public static readonly Expression<Func<StockSet, bool>> PredicatVracSeul =
+        s => s.LigneEntreeSet != null
+             && s.LigneEntreeSet.IsVrac == true
+             && s.LigneEntreeSet.PrixVrac > 0m
+             && s.LigneEntreeSet.NbrUnitesParConditionnement > 0
+             && s.LigneEntreeSet.PrixVrac * s.LigneEntreeSet.NbrUnitesParConditionnement
+                 < s.LigneEntreeSet.PrixRevient;
+
+    /// <summary>À la boîte : <c>PrixVente &lt; PrixRevient</c>.</summary>
+    public static bool BoiteAPerte(decimal prixVente, decimal prixRevient)
+        => prixVente < prixRevient;
+
+    /// <summary>
+    /// Vrac : prix passé au conditionnement (<c>PrixVrac * NbrUnitesParConditionnement</c>)
+    /// strictement inférieur au prix de revient — sous condition que la ligne soit bien
+    /// achetée en vrac, que <c>PrixVrac</c> ait bien été saisi (= 0 signifie aucun prix
+    /// saisi, jamais signalé) et qu'il existe au moins une unité dans le conditionnement.
+    /// </summary>
+    public static bool VracAPerte(bool isVrac, decimal prixVrac, int nbrUnitesParConditionnement,
+                                  decimal prixRevient)
+        => isVrac
+          && prixVrac > 0
+          && nbrUnitesParConditionnement > 0
+          && prixVrac * nbrUnitesParConditionnement < prixRevient;
+}

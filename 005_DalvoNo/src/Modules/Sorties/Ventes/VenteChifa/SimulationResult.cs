@@ -1,0 +1,5 @@
+using DalvoNo.Modules.Sorties.Ventes.VenteChifa;
+
+namespace DalvoNo.Modules.Sorties.Ventes.VenteChifa
+{
+}

@@ -1,0 +1,184 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.EntityFrameworkCore;
+using DalvoNo.Models;
+
+namespace DalvoNo.Modules.Statistiques.Controles;
+
+/// <summary>
+/// Lectures des contrôles : anomalies détectées dans les données et complétude des statistiques.
+/// </summary>
+public class ControlesRepository
+{
+    /// <summary>
+    /// The factory is called once per query method, so each read gets its own context and the two
+    /// reads in the view model can run in parallel without sharing one.
+    /// </summary>
+    private readonly Func<AppDbContext> _factory;
+    public ControlesRepository(Func<AppDbContext> dbContextFactory)
+        => _factory = dbContextFactory ?? throw new ArgumentNullException(nameof(dbContextFactory));
+
+    /// <summary>Détecte les anomalies des données de caisse, de stock et de vente.</summary>
+    public async Task<List<Anomalie>> GetAnomaliesAsync(CancellationToken ct = default)
+    {
+        using var db = _factory();
+        // Five-minute timeout: the scans below read every sale line and every closed session.
+        db.Database.SetCommandTimeout(5 * 60);
+
+        // Falls back to 500 when the setting row is absent; the threshold is compared to the
+        // absolute gap, so a shortage and a surplus of the same size both count.
+        var seuilCaisse = await db.Set<ParametreOfficine>().AsNoTracking()
+            .Where(p => p.Cle == "seuil_ecart_caisse")
+            .Select(p => (decimal?)p.Valeur).FirstOrDefaultAsync(ct) ?? 500m;
+        var today = DateTime.Today;
+
+        var liste = new List<Anomalie>();
+
+        // 1) Écarts de caisse importants sur les sessions clôturées : un écart manquant compte pour zéro.
+        var ecartsAll = await db.Set<ClotureCaisse>().AsNoTracking()
+            .Where(c => c.DateHeureCloture != null)
+            .Select(c => c.EcartCaisse)
+            .ToListAsync(ct);
+        // A closed session with no recorded gap counts as zero and so never reaches the threshold.
+        var ecarts = ecartsAll.Select(v => v ?? 0m);
+        var nbSess = 0; var mSomme = 0m;
+        foreach (var e in ecarts)
+        {
+            var abs = Math.Abs(e);
+            // A gap equal to the threshold counts: 500 with a threshold of 500 is reported.
+            if (abs < seuilCaisse) continue;
+            // Signed sum: shortages and surpluses offset, e.g. -700 and +600 give -100, which the
+            // summary reads as the net direction.
+            nbSess++; mSomme += e;
+        }
+        if (nbSess > 0)
+            liste.Add(new Anomalie(
+                ControlesSynthese.TypeEcartCaisse, "Haute", nbSess, mSomme));
+
+        // 2) Stock encore présent sur lots périmés
+        int nbLots = 0; decimal mLots = 0m;
+        // Lots are loaded whole and summed in memory; a missing quantity or purchase price adds
+        // zero value but the lot still counts.
+        foreach (var l in await db.Set<Lot>().AsNoTracking()
+            .Where(l => l.DatePeremption < today && l.QuantiteRestante > 0)
+            .ToListAsync(ct))
+        { nbLots++; mLots += (l.QuantiteRestante ?? 0) * (l.PrixAchatHT ?? 0); }
+        if (nbLots > 0)
+            liste.Add(new Anomalie("Lots périmés en stock", "Haute", nbLots, mLots));
+
+        // 3) Ventes à perte
+        var margeNeg = 0; var mp = 0m;
+        // Lines with a purchase price of zero are excluded. The amount is negative, e.g. 3 × (80 −
+        // 100) = −60.
+        foreach (var lc in await db.Set<LigneCommande>().AsNoTracking()
+            .Where(l => !l.IsAnnulled && l.PrixAchat != 0 && l.PrixUnit < l.PrixAchat)
+            .Select(l => new { Q = l.Quantite, Pv = l.PrixUnit, Pa = l.PrixAchat ?? 0m })
+            .ToListAsync(ct))
+        { margeNeg++; mp += (lc.Q ?? 0) * (lc.Pv - lc.Pa); }
+        if (margeNeg > 0)
+            liste.Add(new Anomalie(
+                ControlesSynthese.TypeMargeNegative, "Haute", margeNeg, mp));
+
+        // 4) Produits vendus non classés
+        var nbNc = await db.Set<Produit>().AsNoTracking()
+            .Where(p => (p.IsMedicament ?? false) == false &&
+                        (p.IsParaPharmacie ?? false) == false &&
+                        db.Set<LigneCommande>().Any(l =>
+                            !l.IsAnnulled && l.CodeBarreProduit == p.CodeBarre)).CountAsync(ct);
+        if (nbNc > 0)
+            liste.Add(new Anomalie(
+                ControlesSynthese.TypeNonClasse, "Moyenne", nbNc, 0m));
+
+        // 5) Jours à CA aberrant : > 5 × médiane
+        var joursTous = await db.Set<LigneCommande>().AsNoTracking()
+            .Where(l => !l.IsAnnulled && l.Date != null)
+            .GroupBy(l => l.Date!.Value)
+            .Select(g => g.Sum(r => (r.Quantite ?? 0) * r.PrixUnit))
+            .ToListAsync(ct);
+        // Fewer than five selling days gives too small a base for a median, so the check is
+        // skipped.
+        if (joursTous.Count >= 5)
+        {
+            var sorted = joursTous.OrderBy(v => v).ToList();
+            // Even count: mean of the two middle days, e.g. 100, 200, 300, 400, 500, 600 gives
+            // 350, and only days above 1750 are flagged.
+            var mediane = sorted.Count % 2 == 1
+                ? sorted[sorted.Count / 2]
+                : (sorted[sorted.Count / 2 - 1] + sorted[sorted.Count / 2]) / 2m;
+            var nb = 0; var m = 0m;
+            foreach (var v in joursTous.Where(v => v > mediane * 5m))
+            { nb++; m += v; }
+            if (nb > 0)
+                liste.Add(new Anomalie(
+                    "Jour à CA aberrant", "Basse", nb, m));
+        }
+
+        return liste;
+    }
+
+    /// <summary>
+    /// Indique sur quoi reposent les analyses : étendue couverte, ventes sans vendeur,
+    /// sessions non clôturées et couverture du classement des produits.
+    /// </summary>
+    public async Task<Completude> GetCompletudeAsync(CancellationToken ct = default)
+    {
+        using var db = _factory();
+        db.Database.SetCommandTimeout(5 * 60);
+
+        var c = new Completude();
+
+        // Étendue des ventes : jours distincts + première / dernière date
+        var distinctJours = await db.Set<LigneCommande>().AsNoTracking()
+            .Where(l => !l.IsAnnulled && l.Date != null)
+            .Select(l => l.Date!.Value.Date)
+            .Distinct()
+            .ToListAsync(ct);
+
+        // With no sales, PremiereVente and DerniereVente stay unset and the summary shows a dash.
+        c.NbJoursAvecVentes = distinctJours.Count;
+        if (c.NbJoursAvecVentes > 0)
+        {
+            var min = distinctJours.Min();
+            var max = distinctJours.Max();
+            // This dd/MM/yyyy format is parsed back in ControlesSynthese; both must change
+            // together.
+            c.PremiereVente    = min.ToString("dd/MM/yyyy");
+            c.DerniereVente    = max.ToString("dd/MM/yyyy");
+        }
+
+        // Produits vendus sans classification
+        var nbNc = await db.Set<Produit>().AsNoTracking()
+            .Where(p => (p.IsMedicament ?? false) == false &&
+                        (p.IsParaPharmacie ?? false) == false &&
+                        db.Set<LigneCommande>().Any(l =>
+                            !l.IsAnnulled && l.CodeBarreProduit == p.CodeBarre)).CountAsync(ct);
+        c.NbProduitsNonClasses = nbNc;
+
+        // Ventes sans vendeur : toutes les statistiques par employé les ignorent
+        c.NbVentesSansEmploye = await db.Set<LigneCommande>().AsNoTracking()
+            .CountAsync(l => !l.IsAnnulled && l.IdUser == null, ct);
+
+        // Sessions de caisse : une session non clôturée d'un jour passé fausse la trésorerie
+        var aujourdHui = DateTime.Today;
+        // A session with no opening date becomes MaxValue and is never counted.
+        c.NbSessionsNonCloturees = await db.Set<ClotureCaisse>().AsNoTracking()
+            .CountAsync(s => s.DateHeureCloture == null
+                          && (s.DateHeureOuverture ?? DateTime.MaxValue) < aujourdHui, ct);
+
+        return c;
+    }
+
+    /// <summary>
+    /// Splits a yyyyMMdd integer, e.g. 20240315 gives 15/03/2024.
+    /// </summary>
+    private static string FormatDateKey(int key)
+    {
+        var d = key % 100;
+        var m = (key / 100) % 100;
+        var y = key / 10000;
+        return $"{d:00}/{m:00}/{y:0000}";
+    }
+}

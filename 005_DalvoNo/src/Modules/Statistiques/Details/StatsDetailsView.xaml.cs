@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace DalvoNo.Modules.Statistiques.Details;
+
+public partial class StatsDetailsView : TabItem
+{
+    /// <summary>
+    /// The tab only loads its XAML content.
+    /// </summary>
+    public StatsDetailsView() => InitializeComponent();
+}

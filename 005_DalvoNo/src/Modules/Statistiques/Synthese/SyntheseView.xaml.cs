@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace DalvoNo.Modules.Statistiques.Synthese;
+
+public partial class SyntheseView : UserControl
+{
+    public SyntheseView()
+    {
+        InitializeComponent();
+    }
+}

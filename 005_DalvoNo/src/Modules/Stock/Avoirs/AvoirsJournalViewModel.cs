@@ -1,0 +1,66 @@
+using Prism.Events;
+using DalvoNo.Core.Base;
+using DalvoNo.Core.DataAccess;
+using DalvoNo.Modules.Principal;
+using DalvoNo.Modules.Stock.Entreed;
+using DalvoNo.Modules.Stock.Fiche;
+using DalvoNo.Modules.Core;
+using DalvoNo.Ressources.UserControls;
+using Prism.Commands;
+using Prism.Ioc;
+using Prism.Services.Dialogs;
+using DalvoNo.Core.Events;
+using DalvoNo.Core.Security;
+using DalvoNo.Core.Security.Attributes;
+using DalvoNo.Core.Searching;
+using DalvoNo.Models;
+using DalvoNo.Modules.Stock.Avoirss;
+using System.Collections.ObjectModel;
+using System.Linq.Expressions;
+
+namespace DalvoNo.Modules.Stock.Avoirs
+{
+    /// <summary>
+    /// Journal of credit notes with a totals bar summed over the current search filter.
+    /// </summary>
+    public class AvoirsJournalViewModel : EntityJournal<EntreeAvoirSet>, IJournalTotaux
+    {
+        // --- La barre de totaux (comme Recherche de Stock) ---
+        private readonly AvoirRepository _avoirRepository;
+        private readonly Func<AppDbContext> _dbFactory;
+        private readonly SearchViewModel<EntreeAvoirSet> _searchVm;
+        public ObservableCollection<JournalTotal> JournalTotaux { get; }
+
+        private async Task RafraichirTotauxAsync()
+        {
+            // Confidentialité des totaux (rôle) : masqués → on ne grève pas la base.
+            if (!DalvoNo.Modules.Employes.Roles.TotauxMasques.Visibles("TotauxEntrees")) return;
+            // Sums run in the database on the same predicate as the search, so the bar matches the
+            // filtered rows; a null predicate sums everything.
+            var totaux = await JournalTotauxCalculateur.SommesAsync<EntreeAvoirSet>(_dbFactory, _searchVm?.GeneratedLinqPredicate,
+                ("Total net", a => a.TotalNet),
+                ("Total TTC", a => a.TotalTtc));
+            // _dbFactory est un repo de base indépendant → le tick peut tomber hors thread UI
+            // (ObservableCollection n'accepte modif/énumération que sur le thread créateur).
+            System.Windows.Application.Current.Dispatcher.Invoke(() =>
+            {
+                // Cleared and refilled as a whole, so a refresh never leaves totals from two
+                // searches mixed.
+                JournalTotaux.Clear();
+                foreach (var t in totaux) JournalTotaux.Add(t);
+            });
+        }
+
+        public DelegateCommand<EntreeAvoirSet> DisplayEntity { get; }
+
+        // L'avoir du journal est chargé sans ses lignes : on recharge la fiche complète
+        // avant de l'afficher.
+        private async Task ConsultEntityActionAsync(EntreeAvoirSet entity)
+        {
+            // A null selection is ignored.
+            if (entity == null) return;
+            var fiche = await new FicheEntreeRepository().ChargerAsync(entity.Id);
+            DisplayedEntity = fiche;
+        }
+    }
+}

@@ -1,0 +1,50 @@
+using Prism.Ioc;
+using Prism.Modularity;
+using DalvoNo.Models;
+using DalvoNo.Core.Searching;
+using DalvoNo.Modules.Stock.Inventaires;
+using static DalvoNo.Print.PrintService;
+
+namespace DalvoNo.Modules.Stock.LigneEntrees;
+
+public class LigneEntreesModule : IModule
+{
+    public void OnInitialized(IContainerProvider containerProvider)
+    {
+
+    }
+}
+
+public class LigneEntreesFixedCriterionDefinitionsFactory : FixedCriterionDefinitionsFactory<LigneEntreeSet>
+{
+    /// <summary>
+    /// Expiration appears twice, with &gt;= and &lt;=, so the two criteria together give a date
+    /// range.
+    /// </summary>
+    public override List<FixedCriterionDefinition> GetFixedCriterionDefinitions()
+    {
+        var operators = new List<FixedCriterionDefinition> {
+            new("Produit.NomCommercial")
+            {
+                InitialOperator = SearchOperator.StartsWith
+            },
+            new("CodeBarre")
+            {
+                InitialOperator = SearchOperator.Equals
+            },
+            new("Lot")
+            {
+                InitialOperator = SearchOperator.StartsWith
+            },
+            new("Expiration")
+            {
+                InitialOperator = SearchOperator.GreaterThanOrEqual
+            },
+            new("Expiration")
+            {
+                InitialOperator = SearchOperator.LessThanOrEqual
+            }
+        };
+        return operators;
+    }
+}

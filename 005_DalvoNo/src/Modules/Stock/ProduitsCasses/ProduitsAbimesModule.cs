@@ -1,0 +1,15 @@
+using Prism.Ioc;
+using Prism.Modularity;
+
+namespace DalvoNo.Modules.Stock.ProduitsCasses
+{
+    /// <summary>
+    /// Registers nothing; the module only has to be loaded.
+    /// </summary>
+    public class ProduitsAbimesModule : IModule
+    {
+        public void OnInitialized(IContainerProvider containerProvider)
+        {
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace DalvoNo.Portal.Contracts;
+
+/// <summary>Corps de POST /api/auth/login.</summary>
+public record LoginRequest(string Email, string Password);

@@ -1,0 +1,11 @@
+using System;
+
+namespace DalvoNo.Portal.Contracts.Mobile.Admin;
+
+/// <summary>
+/// Un candidat retourné par la recherche dans le catalogue.
+/// </summary>
+public record AdminProduitCatalogueDto(
+    Guid                  Id,
+    string                Libelle,
+    AdminTypeProduitOffre Type);

@@ -1,0 +1,12 @@
+namespace DalvoNo.Portal.Contracts.Mobile;
+
+/// <summary>
+/// Same paging and filter defaults as the rejects request.
+/// </summary>
+public record EntreesListRequest(
+    DateOnly? Du         = null,
+    DateOnly? Au         = null,
+    string? Recherche    = null,
+    int Page             = 1,
+    int TaillePage       = 50,
+    string? CriteresJson = null);

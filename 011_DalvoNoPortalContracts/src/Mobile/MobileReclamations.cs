@@ -1,0 +1,24 @@
+namespace DalvoNo.Portal.Contracts.Mobile;
+
+/// <summary>
+/// Portée d'une réclamation : la FACTURE entière ou UN produit du bordereau.
+/// </summary>
+public enum PorteeReclamation
+{
+    /// <summary>
+    /// Ligne targets a single product of the delivery note rather than the whole invoice.
+    /// </summary>
+    Facture,
+    Ligne
+}
+
+/// <summary>Filtre de la liste des réclamations.</summary>
+public enum FiltreReclamations
+{
+    /// <summary>
+    /// Toutes is the default value of an unset filter.
+    /// </summary>
+    Toutes,
+    EnAttente,
+    Reglees
+}

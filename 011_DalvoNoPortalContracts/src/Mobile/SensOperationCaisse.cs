@@ -1,0 +1,11 @@
+namespace DalvoNo.Portal.Contracts.Mobile;
+
+/// <summary>Sens d'une opération de caisse.</summary>
+public enum SensOperationCaisse
+{
+    /// <summary>
+    /// Alimentation is the default value, so an unset direction is read as a deposit.
+    /// </summary>
+    Alimentation,
+    Retrait
+}

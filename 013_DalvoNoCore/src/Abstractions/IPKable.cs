@@ -1,0 +1,10 @@
+namespace DalvoNo.Core.Abstractions;
+
+/// <summary>
+/// The key type is covariant, so an IPKable of a derived key type can be used as one of a base key
+/// type.
+/// </summary>
+public interface IPKable<out TKey>
+{
+    TKey Id { get; }
+}
