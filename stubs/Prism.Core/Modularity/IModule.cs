@@ -30,18 +30,18 @@ namespace Prism.Modularity
             if (!_modules.Contains(moduleType)) _modules.Add(moduleType);
             return this;
         }
-
-        /// <summary>Builds each module through the container, calls every RegisterTypes, then every OnInitialized.</summary>
-        public void Initialize(IContainerExtension container)
-        {
-            var modules = _modules.Select(t => (IModule)container.Resolve(t)).ToList();
-            foreach (var m in modules) m.RegisterTypes(container);
-            foreach (var m in modules) m.OnInitialized(container);
-        }
     }
 
     public static class ModuleCatalogExtensions
     {
         public static IModuleCatalog AddModule<T>(this IModuleCatalog catalog) where T : IModule => catalog.AddModule(typeof(T));
+
+        /// <summary>Builds each module through the container, calls every RegisterTypes, then every OnInitialized.</summary>
+        public static void Initialize(this IModuleCatalog catalog, IContainerExtension container)
+        {
+            var modules = catalog.Modules.Select(t => (IModule)container.Resolve(t)).ToList();
+            foreach (var m in modules) m.RegisterTypes(container);
+            foreach (var m in modules) m.OnInitialized(container);
+        }
     }
 }

@@ -165,3 +165,28 @@ namespace Prism.Regions
         }
     }
 }
+
+namespace Prism.Regions
+{
+    /// <summary>The regions of a region manager, by name.</summary>
+    public class RegionCollection : IRegionCollection
+    {
+        readonly List<IRegion> _regions = new();
+
+        public IRegion this[string regionName] => _regions.FirstOrDefault(r => r.Name == regionName)
+            ?? throw new KeyNotFoundException($"No region named '{regionName}'.");
+
+        public bool ContainsRegionWithName(string regionName) => _regions.Any(r => r.Name == regionName);
+
+        public void Add(IRegion region)
+        {
+            if (ContainsRegionWithName(region.Name)) throw new ArgumentException($"A region named '{region.Name}' exists already.");
+            _regions.Add(region);
+        }
+
+        public bool Remove(string regionName) => _regions.RemoveAll(r => r.Name == regionName) > 0;
+
+        public IEnumerator<IRegion> GetEnumerator() => _regions.ToList().GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}
