@@ -45,7 +45,7 @@ namespace Prism.Commands
             // The links that hold a captured variable (closure fields) are read once; the rest are observed.
             object? owner = root.Value;
             while (members.Count > 1 && members.Peek() is FieldInfo f && f.DeclaringType!.IsDefined(typeof(System.Runtime.CompilerServices.CompilerGeneratedAttribute), false))
-                owner = f.GetValue(owner);
+            { owner = f.GetValue(owner); members.Pop(); }
             _observers.Add(new PropertyObserver(owner, members.ToList(), RaiseCanExecuteChanged));
         }
 
