@@ -41,7 +41,8 @@ namespace Prism.Unity
 
         protected virtual void RegisterRequiredTypes(IContainerRegistry containerRegistry)
         {
-            containerRegistry.RegisterSingleton<IEventAggregator, EventAggregator>();
+            // Made here, on the UI thread, so ThreadOption.UIThread subscribers are called on it.
+            containerRegistry.RegisterInstance<IEventAggregator>(new EventAggregator());
             containerRegistry.RegisterSingleton<IRegionBehaviorFactory, RegionBehaviorFactory>();
             containerRegistry.RegisterSingleton<IRegionManager, RegionManager>();
             containerRegistry.RegisterSingleton<IDialogService, DialogService>();
