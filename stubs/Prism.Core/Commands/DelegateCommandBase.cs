@@ -12,7 +12,7 @@ namespace Prism.Commands
         readonly SynchronizationContext? _context = SynchronizationContext.Current;
         readonly List<PropertyObserver> _observers = new();
 
-        public virtual event EventHandler? CanExecuteChanged;
+        public event EventHandler? CanExecuteChanged;
 
         void ICommand.Execute(object? parameter) => Execute(parameter);
         bool ICommand.CanExecute(object? parameter) => CanExecute(parameter);
