@@ -377,7 +377,7 @@ namespace DalvoNo.Core.UI.Grid
 
             foreach (GridColumn column in columns)
             {
-                if (column.SizeMode == GridColumnSizeMode.Fixed)
+                if (column.SizeMode == GridSizeMode.Fixed)
                 {
                     fixedWidth += Clamp(column.Width, column.MinimumWidth, column.MaximumWidth);
                 }
@@ -397,7 +397,7 @@ namespace DalvoNo.Core.UI.Grid
             double offset = 0;
             foreach (GridColumn column in columns)
             {
-                double width = column.SizeMode == GridColumnSizeMode.Fixed
+                double width = column.SizeMode == GridSizeMode.Fixed
                     ? Clamp(column.Width, column.MinimumWidth, column.MaximumWidth)
                     : Clamp(star, column.MinimumWidth, column.MaximumWidth);
                 column.ActualWidth = width;
