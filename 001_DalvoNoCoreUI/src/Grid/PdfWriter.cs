@@ -161,7 +161,7 @@ namespace DalvoNo.Core.UI.Grid
         /// Anything wider than the box is truncated with an ellipsis rather than overflowing.
         /// </summary>
         public void Text(string text, double boxX, double boxWidth, double baselineTop,
-                         double size, bool bold, PdfColor color, PdfAlign align)
+                         double size, bool bold, PdfColor color, PdfAlign align = PdfAlign.Left)
         {
             if (string.IsNullOrEmpty(text)) return;
             string fit = Fit(text, boxWidth, size, bold);
