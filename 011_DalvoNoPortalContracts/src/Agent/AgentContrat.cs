@@ -1,8 +1,4 @@
 using System.Text.Json;
-using DalvoNo.Portal.Contracts.Devis;
-using DalvoNo.Portal.Contracts.Factures;
-using DalvoNo.Portal.Contracts.Flux;
-using DalvoNo.Portal.Contracts.Produits;
 
 namespace DalvoNo.Portal.Contracts.Agent;
 

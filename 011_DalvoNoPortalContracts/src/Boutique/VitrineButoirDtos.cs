@@ -1,5 +1,7 @@
 namespace DalvoNo.Portal.Contracts.Boutique;
 
+// Repeats DisponibiliteVitrine of Boutique/BoutiqueInfos.cs, which is kept (EnStock/DernieresPieces/Epuise, as 005 DisponibiliteVitrineLocale).
+#if DOUBLON_HORS_BUILD
 /// <summary>
 /// Explicit values keep each member's integer fixed even if members are reordered.
 /// </summary>
@@ -11,6 +13,7 @@ public enum DisponibiliteVitrine
     IV = 3,
     Hors = 4,
 }
+#endif
 
 /// <summary>Displayed price and availability of a shop article.</summary>
 public record VitrineArticleDto(Guid ProduitId, decimal PrixAffiche, DisponibiliteVitrine Disponibilite);

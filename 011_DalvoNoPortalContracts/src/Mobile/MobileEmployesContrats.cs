@@ -1,5 +1,3 @@
-using DalvoNo.Portal.Contracts.Rh;
-
 namespace DalvoNo.Portal.Contracts.Mobile;
 
 public record EmployeDetailRequest(int EmployeId);

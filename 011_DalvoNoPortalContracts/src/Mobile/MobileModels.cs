@@ -1,5 +1,3 @@
-using DalvoNo.Portal.Contracts.Enums;
-
 namespace DalvoNo.Portal.Contracts.Mobile;
 
 /// <summary>Login mobile par PIN 6 chiffres (Story 5.6). Pas de TOTP.</summary>

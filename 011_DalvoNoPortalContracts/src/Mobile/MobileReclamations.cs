@@ -1,5 +1,7 @@
 namespace DalvoNo.Portal.Contracts.Mobile;
 
+// Repeats PorteeReclamation of Mobile/ReclamationsContracts.cs, which is kept (Entree/Ligne, used by the agent).
+#if DOUBLON_HORS_BUILD
 /// <summary>
 /// Portée d'une réclamation : la FACTURE entière ou UN produit du bordereau.
 /// </summary>
@@ -11,6 +13,7 @@ public enum PorteeReclamation
     Facture,
     Ligne
 }
+#endif
 
 /// <summary>Filtre de la liste des réclamations.</summary>
 public enum FiltreReclamations

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DalvoNo.Portal.Contracts.Enums;
 
 namespace DalvoNo.Portal.Contracts.Mobile;
 

@@ -1,7 +1,10 @@
 namespace DalvoNo.Portal.Contracts.Mobile;
 
+// Repeats PermissionActionDto of Mobile/MobileEmployesContrats.cs, which is kept (3 arguments, used by the agent).
+#if DOUBLON_HORS_BUILD
 /// <summary>Une action de permission (ex: "creer", "modifier") avec son libellé.</summary>
 public record PermissionActionDto(string Action, string Libelle);
+#endif
 
 /// <summary>Un groupe de permissions par ressource (ex: "Employes" avec créer/modifier/...).</summary>
 public record PermissionGroupeDto(
