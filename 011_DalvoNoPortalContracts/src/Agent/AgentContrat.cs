@@ -46,7 +46,7 @@ namespace DalvoNo.Portal.Contracts.Agent;
 /// <param name="OperationId">
 /// Cle d'idempotence pour les methodes mutatrices. Null pour les lectures.
 /// </param>
-public record AgentRequest(
+public partial record AgentRequest(
     Guid CorrelationId,
     string Method,
     int SchemaVersion,

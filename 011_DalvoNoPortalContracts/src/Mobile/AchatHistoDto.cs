@@ -6,7 +6,7 @@ public record AchatHistoDto(
     string Fournisseur,
     decimal Qte,
     decimal PrixAchat,
-    TypeBonusMobile? TypeBonus,
-    decimal ValeurBonus,
-    bool EstDernier,
+    TypeBonusMobile? Bonus,
+    decimal BonusValeur,
+    bool IsLatest,
     int EntreeId = 0);

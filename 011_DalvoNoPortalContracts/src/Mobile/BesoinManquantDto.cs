@@ -11,8 +11,8 @@ public record BesoinManquantDto(
     int       NombreInstances,
     decimal   QteSuggere,
     decimal   PrixAchat,
-    Guid?     FournisseurId,
-    string    NomFournisseur,
+    Guid?     DernierFournisseurId,
+    string    DernierFournisseurNom,
     bool      EstCommande = false,
     DateTime? DateCommande = null,
     int       PremiereInstanceId = 0);

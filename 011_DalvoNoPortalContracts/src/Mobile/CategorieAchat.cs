@@ -8,5 +8,8 @@ public enum CategorieAchat
     /// </summary>
     Entree,
     Avoir,
-    RemiseFinanciere
+    RemiseFinanciere,
+
+    // Other names of the members above, as the agent spells them; written on the wire under the first name.
+    Remise = RemiseFinanciere,
 }

@@ -5,4 +5,11 @@ namespace DalvoNo.Portal.Contracts.Mobile;
 /// </summary>
 public record ChifaFactureDetailDto(
     ChifaFactureJournalDto Entete,
-    IReadOnlyList<ChifaLigneFactureDto> Lignes);
+    IReadOnlyList<ChifaLigneFactureDto> Lignes)
+{
+    /// <summary>Téléphone mémorisé du bénéficiaire (null s'il n'est pas connu).</summary>
+    public string? Telephone { get; init; }
+
+    /// <summary>Vrai quand ce numéro est celui d'un membre de la famille.</summary>
+    public bool? TelephoneFamille { get; init; }
+}

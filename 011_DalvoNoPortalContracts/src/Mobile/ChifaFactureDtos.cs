@@ -26,4 +26,11 @@ public record ChifaFactureJournalDto(
     bool TelephoneFamille = false);
 
 /// <summary>Demande de détail d'une facture CHIFA.</summary>
-public record ChifaFactureDetailRequest(string NumFact);
+public record ChifaFactureDetailRequest(string NumFact, TypeTableChifa? TypeTable = null, bool AvecLignes = true);
+
+/// <summary>Table source des factures dans la base CHIFA : Factures, sinon FacturesOld.</summary>
+public enum TypeTableChifa
+{
+    Factures,
+    FacturesOld
+}

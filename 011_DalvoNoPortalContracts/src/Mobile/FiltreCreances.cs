@@ -8,5 +8,8 @@ public enum FiltreCreances
     /// </summary>
     Toutes,
     Echues,
-    AVenir
+    AVenir,
+
+    // Other names of the members above, as the agent spells them; written on the wire under the first name.
+    Tous = Toutes,
 }

@@ -11,7 +11,7 @@ namespace DalvoNo.Portal.Contracts.Mobile;
 /// Prix actuel de l'article au moment du rejet.
 /// Null si non renseigné.
 /// </param>
-/// <param name="QteDisponible">
+/// <param name="QteSortie">
 /// Stock disponible au moment du rejet.
 /// </param>
 public record LigneRejeteeDto(
@@ -19,4 +19,4 @@ public record LigneRejeteeDto(
     string? NomCommercial,
     string Motif,
     decimal? PrixActuel = null,
-    decimal? QteDisponible = null);
+    decimal? QteSortie = null);

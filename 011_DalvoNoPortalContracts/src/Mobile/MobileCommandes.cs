@@ -9,7 +9,12 @@ public enum StatutCommandeMobile
     Brouillon,
     Envoyee,
     Recue,
-    Annulee
+    Annulee,
+
+    // Appended (numbers of the members above unchanged): names the agent uses.
+    Commandee,
+    Transmise,
+    Validee,
 }
 
 /// <summary>
@@ -21,5 +26,13 @@ public enum StatutCommandeClientMobile
     EnAttente,
     Commande,
     Livre,
-    Annule
+    Annule,
+
+    // Appended (numbers of the members above unchanged): names the agent uses.
+    Disponible,
+    RecupereeClient,
+
+    // Other names of the members above, as the agent spells them; written on the wire under the first name.
+    Demandee = EnAttente,
+    Abandonnee = Annule,
 }

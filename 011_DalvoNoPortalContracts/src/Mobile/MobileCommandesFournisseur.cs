@@ -8,7 +8,11 @@ public enum TypeProduitCommande
     /// </summary>
     Tous = 0,
     Medicaments = 1,
-    Parapharmacie = 2
+    Parapharmacie = 2,
+
+    // Other names of the members above, as the agent spells them; written on the wire under the first name.
+    OfficinalOnly = Medicaments,
+    ComptoirOnly = Parapharmacie,
 }
 
 /// <summary>Disponibilité d'un produit chez le fournisseur.</summary>
@@ -16,7 +20,10 @@ public enum DisponibiliteMobile
 {
     Disponible,
     Rupture,
-    Quota
+    Quota,
+
+    // Appended (numbers of the members above unchanged): names the agent uses.
+    NonConnu,
 }
 
 /// <summary>Écart relevé au rapprochement d'une commande avec ses entrées.</summary>
@@ -32,7 +39,18 @@ public enum EcartRapprochementMobile
     PrixPlusEleve,
     PrixPlusBas,
     UgManquante,
-    RemiseManquante
+    RemiseManquante,
+
+    // Appended (numbers of the members above unchanged): names the agent uses.
+    Aucun,
+    Remplacement,
+    PrixAbsent,
+    PrixDifferent,
+
+    // Other names of the members above, as the agent spells them; written on the wire under the first name.
+    Surplus = Excedent,
+    FactureSansCommande = HorsCommande,
+    RestantEnAttente = NonLivre,
 }
 
 public enum TypeBonusMobile
@@ -42,5 +60,10 @@ public enum TypeBonusMobile
     /// </summary>
     Ristourne,
     UG_Pourcent,
-    UG_Qte
+    UG_Qte,
+
+    // Appended (numbers of the members above unchanged): names the agent uses.
+    Aucun,
+    Euro,
+    Pourcent,
 }

@@ -39,19 +39,20 @@ public record QuotaIaMobileDto(int Quota, int Utilise)
 /// <summary>
 /// Verdict d'identification d'une capture photo. <c>approved</c> : le
 /// serveur a créé la fiche (produit actif avec image). <c>duplicate</c> :
-/// le produit existe déjà (<see cref="ProduitId"/> / <see cref="NomCommercial"/>).
+/// le produit existe déjà (<see cref="CatalogueProductId"/> / <see cref="NomCommercial"/>).
 /// <c>rejected</c> : la photo n'est pas exploitable (recadrer) — rien créé.
 /// </summary>
 /// <param name="Synchronise">Mission 8 axe 3 : la fiche vient d'un catalogue partenaire exact (barre GS1 lue / libellé fournisseur reconnu)</param>
 public record ProduitIdentifieDto(
     string Verdict,
-    Guid? ProduitId,
+    Guid? CatalogueProductId,
     string? NomCommercial,
     string? Fabricant,
-    string? Categorie,
-    string? Forme,
-    string? Motif,
-    bool Synchronise)
+    string? CategorieNom,
+    string? FormeNom,
+    string? VerdictReason,
+    bool Synchronise = false,
+    bool PrixHtRecu = false)
 {
     /// <summary>
     /// Exact, case-sensitive match on the wire value; "Approved" or any other spelling is neither
@@ -59,7 +60,7 @@ public record ProduitIdentifieDto(
     /// </summary>
     public bool EstApprouve => Verdict == "approved";
     /// <summary>
-    /// A duplicate carries the existing ProduitId and NomCommercial instead of a newly created
+    /// A duplicate carries the existing CatalogueProductId and NomCommercial instead of a newly created
     /// product, so both flags are never true at once.
     /// </summary>
     public bool EstDoublon => Verdict == "duplicate";

@@ -10,7 +10,13 @@ public enum TypeCongeMobile
     Maternite,
     AbsenceNonRemuneree,
     Recuperation,
-    SansSolde
+    SansSolde,
+
+    // Other names of the members above, as the agent spells them; written on the wire under the first name.
+    CongeAnnuel = Annuel,
+    CongeMaladie = Maladie,
+    CongeMaternite = Maternite,
+    AbsenceNonJustifiee = AbsenceNonRemuneree,
 }
 
 public enum SexeMobile

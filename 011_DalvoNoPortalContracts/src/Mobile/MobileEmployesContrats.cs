@@ -17,9 +17,9 @@ public record EnregistrerEmployeRequest(
 
 public record SupprimerEmployeRequest(int EmployeId);
 /// <summary>
-/// Desactive reports a deactivation in place of removal, with Motif giving the reason.
+/// Desactive reports a deactivation in place of removal, with Message giving the reason.
 /// </summary>
-public record EmployeSupprimeDto(int EmployeId, bool Desactive, string? Motif = null);
+public record EmployeSupprimeDto(int EmployeId, bool Desactive, string? Message = null);
 
 /// <summary>
 /// A null RoleId leaves the employee with no role.

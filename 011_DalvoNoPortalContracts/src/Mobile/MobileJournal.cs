@@ -30,7 +30,11 @@ public enum PeriodeCle
     Semaine,
     Mois,
     Annee,
-    Personnalise
+    Personnalise,
+
+    // Other names of the members above, as the agent spells them; written on the wire under the first name.
+    AujourdHui = Jour,
+    Personnalisee = Personnalise,
 }
 
 public enum GranulariteMobile
@@ -39,7 +43,10 @@ public enum GranulariteMobile
     Semaine,
     Mois,
     Trimestre,
-    Annee
+    Annee,
+
+    // Appended (numbers of the members above unchanged): names the agent uses.
+    Heure,
 }
 
 /// <summary>Permissions de lecture des totaux.</summary>

@@ -17,7 +17,17 @@ public enum TypeRegleNotificationMobile
     OperationCaisse,
     BordereauRegle,
     AvisControleMedical,
-    FactureChifaNonImportee
+    FactureChifaNonImportee,
+
+    // Other names of the members above, as the agent spells them; written on the wire under the first name.
+    InstanceChifa = InstanceCreee,
+    Rupture = StockSeuil,
+    MouvementProduitSuivi = MouvementProduit,
+    LectureCarteAssuré = CarteChifaAssure,
+    ArticleSaisiManuellement = SortieSaisieManuelle,
+    Rapport = RapportPeriodique,
+    AvisMedicalRepondu = AvisControleMedical,
+    OrdonnanceNonImportee = FactureChifaNonImportee,
 }
 
 /// <summary>Nature de la cible d'une règle de notification.</summary>
@@ -28,7 +38,13 @@ public enum TypeCibleNotificationMobile
     /// </summary>
     Produit,
     Assure,
-    MotifCaisse
+    MotifCaisse,
+
+    // Appended (numbers of the members above unchanged): names the agent uses.
+    Autre,
+
+    // Other names of the members above, as the agent spells them; written on the wire under the first name.
+    AssureChifa = Assure,
 }
 
 public enum PeriodiciteRapportMobile
@@ -39,5 +55,8 @@ public enum PeriodiciteRapportMobile
     Journalier,
     Hebdomadaire,
     Mensuel,
-    Annuel
+    Annuel,
+
+    // Other names of the members above, as the agent spells them; written on the wire under the first name.
+    Quotidien = Journalier,
 }

@@ -23,5 +23,8 @@ public enum FiltreReclamations
     /// </summary>
     Toutes,
     EnAttente,
-    Reglees
+    Reglees,
+
+    // Other names of the members above, as the agent spells them; written on the wire under the first name.
+    NonReglees = EnAttente,
 }

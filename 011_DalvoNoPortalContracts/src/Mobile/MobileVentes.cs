@@ -6,7 +6,10 @@ public enum CanalVente
     /// Only two channels exist; Libre is the default value of an unset field.
     /// </summary>
     Libre,
-    Chifa
+    Chifa,
+
+    // Other names of the members above, as the agent spells them; written on the wire under the first name.
+    Comptoir = Libre,
 }
 
 /// <summary>Motifs de rejet d'une ligne de vente ou de retour.</summary>

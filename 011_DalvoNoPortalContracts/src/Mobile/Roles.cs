@@ -16,8 +16,8 @@ public record CataloguePermissionsDto(IReadOnlyList<PermissionGroupeDto> Groupes
 
 /// <summary>Un rôle avec son nom et ses permissions (ids).</summary>
 public record RoleDto(
-    int Id, string Nom, int NbEmployes,
-    IReadOnlyList<int> PermissionIds,
+    int Id, string Nom, int Effectif,
+    IReadOnlyList<int> PermissionIdsAccordes,
     bool EstParDefaut = false);
 
 /// <summary>L'utilisateur enregistre un rôle : créer (Id null) ou modifier (Id renseigné).</summary>

@@ -7,5 +7,8 @@ public enum SensOperationCaisse
     /// Alimentation is the default value, so an unset direction is read as a deposit.
     /// </summary>
     Alimentation,
-    Retrait
+    Retrait,
+
+    // Other names of the members above, as the agent spells them; written on the wire under the first name.
+    Paiement = Alimentation,
 }

@@ -8,7 +8,7 @@ namespace DalvoNo.Portal.Contracts.Mobile;
 /// absence. The threshold in days is sent with the figures so the client can tell what counts as
 /// near-expiry.
 /// </summary>
-public record StockPeremptionStatsDto(decimal ValeurCout, decimal ValeurVente, int NbReferences, decimal ValeurPerimes, decimal ValeurProchePeremption, int NbRuptures, int SeuilPeremptionJours, IReadOnlyList<StockLotPeremptionDto> Peremption, int NbLotsPerimes, int NbLotsProches, IReadOnlyList<RuptureStockDto> Ruptures, IReadOnlyList<DormantStockDto> Dormants, SyntheseStatDto? Synthese = null);
+public record StockPeremptionStatsDto(decimal ValeurCout, decimal ValeurVente, int NbReferences, decimal ValeurPerimes, decimal ValeurProchePeremption, int NbRuptures, int SeuilJours, IReadOnlyList<StockLotPeremptionDto> DetailPeremption, int NbPerimes, int NbProches, IReadOnlyList<RuptureStockDto> Ruptures, IReadOnlyList<DormantStockDto> Dormants, SyntheseStatDto? Synthese = null);
 public record ConstatStatDto(string Niveau, string Texte);
 public record RecommandationStatDto(bool Prioritaire, string Texte);
 public record SyntheseStatDto(IReadOnlyList<ConstatStatDto> Constats, IReadOnlyList<RecommandationStatDto> Recommandations);

@@ -10,7 +10,9 @@ public record PeriodeJournalRequest(
     int Page = 1,
     int TaillePage = 50,
     string? CriteresJson = null,
-    bool AvecLignes = false);
+    bool AvecLignes = false,
+    TypeTableChifa? TypeTable = null,
+    string? Beneficiaire = null);
 
 /// <summary>
 /// Liste simple de l'encours des ventes. Pas de dates : l'encours n'est pas

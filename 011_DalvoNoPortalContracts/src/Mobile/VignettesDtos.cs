@@ -29,23 +29,23 @@ public record VignettesAnalyseDto(
     QuotaIaMobileDto Quota);
 
 /// <summary>
-/// Photo identifies the source image. When ProduitId is null, Candidats lists the possible products
+/// Numero identifies the source image. When ProduitId is null, Candidats lists the possible products
 /// instead.
 /// </summary>
 public record LigneVignetteDto(
-    int Photo,
-    string? Lu,
+    int Numero,
+    string? Designation,
     string Statut,
     Guid? ProduitId,
-    string? ProduitNom,
+    string? NomProduit,
     IReadOnlyList<ProduitCandidatDto> Candidats,
-    decimal Qte,
+    decimal Quantite,
     string? Lot,
     string? Expiration,
     decimal Ppa,
     decimal Shp,
     decimal PrixVente,
     bool Incertaine,
-    string? MotifIncertitude);
+    string? RaisonIncertitude);
 
 public record ProduitCandidatDto(Guid Id, string Nom);
