@@ -1,8 +1,4 @@
 using System.Text.Json;
-using DalvoNo.Portal.Contracts.Devis;
-using DalvoNo.Portal.Contracts.Factures;
-using DalvoNo.Portal.Contracts.Flux;
-using DalvoNo.Portal.Contracts.Produits;
 
 namespace DalvoNo.Portal.Contracts.Agent;
 
@@ -50,7 +46,7 @@ namespace DalvoNo.Portal.Contracts.Agent;
 /// <param name="OperationId">
 /// Cle d'idempotence pour les methodes mutatrices. Null pour les lectures.
 /// </param>
-public record AgentRequest(
+public partial record AgentRequest(
     Guid CorrelationId,
     string Method,
     int SchemaVersion,

@@ -1,5 +1,7 @@
 namespace DalvoNo.Portal.Contracts.Mobile;
 
+// Repeats PorteeReclamation of Mobile/ReclamationsContracts.cs, which is kept (Entree/Ligne, used by the agent).
+#if DOUBLON_HORS_BUILD
 /// <summary>
 /// Portée d'une réclamation : la FACTURE entière ou UN produit du bordereau.
 /// </summary>
@@ -11,6 +13,7 @@ public enum PorteeReclamation
     Facture,
     Ligne
 }
+#endif
 
 /// <summary>Filtre de la liste des réclamations.</summary>
 public enum FiltreReclamations
@@ -20,5 +23,8 @@ public enum FiltreReclamations
     /// </summary>
     Toutes,
     EnAttente,
-    Reglees
+    Reglees,
+
+    // Other names of the members above, as the agent spells them; written on the wire under the first name.
+    NonReglees = EnAttente,
 }
