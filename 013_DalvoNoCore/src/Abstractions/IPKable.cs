@@ -8,3 +8,10 @@ public interface IPKable<out TKey>
 {
     TKey Id { get; }
 }
+
+/// <summary>
+/// Integer-key form: the key type of most entities.
+/// </summary>
+public interface IPKable : IPKable<int>
+{
+}

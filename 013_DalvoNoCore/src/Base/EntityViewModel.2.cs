@@ -6,11 +6,7 @@ using Prism.Mvvm;
 using Prism.Services.Dialogs;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.DataAccess;
-using DalvoNo.Core.Extensions;
-using DalvoNo.Core.Logging;
 using DalvoNo.Core.Searching;
-using DalvoNo.Core.Services;
-using DalvoNo.Core.Validation;
 
 namespace DalvoNo.Core.Base;
 /// <summary>

@@ -1,6 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using DalvoNo.Core.Services;
-using static DalvoNo.Core.Constants.DALConstants;
 
 namespace DalvoNo.Core.Base;
 

@@ -154,7 +154,7 @@ namespace DalvoNo.Core.DataAccess
         }
 
         public async Task UpdateRangeAsync(
-            Expression<Func<SetPropertyCalls<T>, SetPropertyCalls<T>>> setters,
+            Action<Microsoft.EntityFrameworkCore.Query.UpdateSettersBuilder<T>> setters,
             Expression<Func<T, bool>>? predicate = null)
         {
             // A null filter means the update applies to every row of the table.

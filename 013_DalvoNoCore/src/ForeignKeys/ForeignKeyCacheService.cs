@@ -373,9 +373,9 @@ public class ForeignKeyCacheService : IForeignKeyCacheService
     /// <summary>
     /// Возвращает сущность по первичному ключу в формате ForeignKeyEntity
     /// </summary>
-    public async Task<ForeignKeyEntity?> GetByIdAsync<TSourceEntity>(
-        int pk, 
-        Expression<Func<TSourceEntity, string>> valuePropertySelector)
+    public async Task<ForeignKeyEntity?> GetLookupItemAsync<TSourceEntity>(
+        Expression<Func<TSourceEntity, string>> valuePropertySelector,
+        int pk)
         where TSourceEntity : class, IPKable
     {
         // Lookups by id are not cached. Each call opens its own context and queries the database
@@ -389,9 +389,9 @@ public class ForeignKeyCacheService : IForeignKeyCacheService
     /// <summary>
     /// Возвращает сущность по первичному ключу заданного типа в формате ForeignKeyEntity
     /// </summary>
-    public async Task<ForeignKeyEntity<TKey>?> GetByIdAsync<TSourceEntity, TKey>(
-        TKey pk,
-        Expression<Func<TSourceEntity, string>> valuePropertySelector)
+    public async Task<ForeignKeyEntity<TKey>?> GetLookupItemAsync<TSourceEntity, TKey>(
+        Expression<Func<TSourceEntity, string>> valuePropertySelector,
+        TKey pk)
         where TSourceEntity : class, IPKable<TKey>
     {
         using var _dbContext = _dbContextFactory();
@@ -409,13 +409,13 @@ public class ForeignKeyCacheService : IForeignKeyCacheService
     /// <param name="queryCustomizer">Настройки запроса с целью его расширения либо фильтрации</param>
     ///  <param name="cacheOptions">Настройки кэширования</param>
     /// <returns>Список сущностей</returns>
-    public async Task<IReadOnlyList<TForeignKeyEntity>> GetByIdsAsync<TForeignKeyEntity>(
+    public async Task<IReadOnlyList<TForeignKeyEntity>> GetLookupListAsync<TForeignKeyEntity>(
         Func<IQueryable<TForeignKeyEntity>, IQueryable<TForeignKeyEntity>>? queryCustomizer = null, 
         MemoryCacheEntryOptions? cacheOptions = null) 
         where TForeignKeyEntity : ForeignKeyEntity
     {
         // Параметризованный кэш
-        string cacheKey = nameof(GetByIdsAsync) + typeof(TForeignKeyEntity).FullName;
+        string cacheKey = "GetByIdsAsync" + typeof(TForeignKeyEntity).FullName;
         // Ключ (для провеки выборки/ключей по переданному типу TForeignKeyEntity)
         string valueCacheKey = GetCacheKey(typeof(TForeignKeyEntity));
         // Используем кеш или добавляем значение с истечением срока действия

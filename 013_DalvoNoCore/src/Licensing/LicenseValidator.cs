@@ -11,7 +11,7 @@ namespace DalvoNo.Core.Licensing;
 internal sealed record RaisonActivation(string Titre, string Message, TonAlerte Ton,
     string? LienLibelle = null, string? LienUrl = null);
 
-internal static class LicenseValidator
+public static class LicenseValidator
 {
     /// <summary>
     /// Public half only, used to check the licence signature. Replacing it rejects every licence
@@ -219,14 +219,14 @@ internal static class LicenseValidator
     private static RaisonActivation DecrireInvalidite(ValidationStatus status, string licensePath)
         => status switch
         {
-            ValidationStatus.MissingActivation => new RaisonActivation(
+            ValidationStatus.FileNotFound => new RaisonActivation(
                 "Ce poste n'est pas encore activé",
                 "Connectez-vous avec votre compte DalvoNo pour activer ce poste. S'il s'agit de votre première installation, l'essai gratuit de 30 jours démarre automatiquement.",
                 TonAlerte.Info),
 
             ValidationStatus.Expired => DecrireExpiration(licensePath),
 
-            ValidationStatus.WrongMachine => new RaisonActivation(
+            ValidationStatus.MachineMismatch => new RaisonActivation(
                 "Licence émise pour un autre poste",
                 "Le fichier de licence présent ici appartient à une autre machine — c'est ce qui " +
                 "arrive après un changement de matériel ou une copie du dossier d'installation. " +
@@ -239,7 +239,7 @@ internal static class LicenseValidator
                 "pour régénérer une licence saine pour ce poste.",
                 TonAlerte.Erreur),
 
-            ValidationStatus.NoFiableTime => new RaisonActivation(
+            ValidationStatus.TimeCheckFailed => new RaisonActivation(
                 "Impossible de vérifier la date",
                 "Ni le serveur de temps ni l'horloge de ce poste n'ont pu être confirmés. " +
                 "Vérifiez la connexion internet et la date du système, puis réactivez ce poste.",
