@@ -23,7 +23,7 @@ using System.Windows.Input;
 namespace DalvoNo.Core.Base
 {
     // Le filtrage de la grille passe par le repository (EF Core) : le prédicat est traduit en SQL.
-    public class EntityViewModel<T, TKey> : BindableBase, IDisposable, IInputRequester where T : BindableBase, IPKable<TKey>, new() where TKey : IEquatable<TKey>
+    public partial class EntityViewModel<T, TKey> : BindableBase, IDisposable, IInputRequester where T : BindableBase, IPKable<TKey>, new() where TKey : IEquatable<TKey>
     {
         #region properties
         public event EventHandler BeforeNouveau, AfterNouveau, AfterUpdate;

@@ -364,7 +364,7 @@ public class ForeignKeyCacheService : IForeignKeyCacheService
     {
         // The parameter is named "x" only for readability of the expression text.
         var parameter = Expression.Parameter(typeof(TSourceEntity), "x");
-        var memberExpression = Expression.Property(parameter, nameof(IActivable.IsActive)); // Получаем свойство IsActive
+        var memberExpression = Expression.Property(parameter, nameof(IActivable.Actif)); // Получаем свойство IsActive
         
         // IsActive is a bool, so the property access itself serves as the predicate body. This
         // translates to a plain filter on that column with no comparison to true.

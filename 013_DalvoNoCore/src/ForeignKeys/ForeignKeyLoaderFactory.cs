@@ -66,7 +66,7 @@ namespace DalvoNo.Core.ForeignKeys
 			// Clearing the cache before the forced load makes the reload query fresh data;
 			// reversing the order would reload the stale cached list.
 			cacheService.Invalidate(cacheType);
-			await collectionLoader.LoadAsync(force: true);
+			await collectionLoader.LoadAsync(forceReload: true);
 		}
 
 	}

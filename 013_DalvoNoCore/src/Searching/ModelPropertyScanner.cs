@@ -42,6 +42,7 @@ namespace DalvoNo.Core.Searching
         /// </summary>
         public static string DerivedTypePathSeparatorStart = " is ";
         public static string DerivedTypePathSeparatorEnd = "<";
+        public static string DerivedTypeCastFunctionName = "As";
 
         /// <summary>
         /// Scans a model type to produce a graph of searchable/displayable properties.

@@ -472,7 +472,7 @@ namespace DalvoNo.Core.Searching
                 {
                     // criterion is joined by AND to the preceding criterion
                     // that is prev criterion uses AND (&&) to next criterion)
-                    if (SearchCriteria[i - 1].LogicalOperatorToNext == LogicalOperator.AND)
+                    if (SearchCriteria[i - 1].LogicalOperatorToNext == LogicalOperator.And)
                     {
                         currentGroupPredicate = PredicateBuilder.AndAlso(currentGroupPredicate, expression);
                     }
