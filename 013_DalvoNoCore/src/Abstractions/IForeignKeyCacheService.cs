@@ -42,7 +42,7 @@ namespace DalvoNo.Core.Abstractions
             Expression<Func<TSourceEntity, string>> valuePropertySelector,
             Func<IQueryable<TSourceEntity>, IQueryable<TSourceEntity>>? queryCustomizer = null,
             MemoryCacheEntryOptions? cacheOptions = null)
-            where TSourceEntity : class, IPKable;
+            where TSourceEntity : class, IPKable<int>;
 
         /// <summary>
         /// Integer-key version of the active-only list.
@@ -51,7 +51,7 @@ namespace DalvoNo.Core.Abstractions
             Expression<Func<TSourceEntity, string>> valuePropertySelector,
             Func<IQueryable<TSourceEntity>, IQueryable<TSourceEntity>>? queryCustomizer = null,
             MemoryCacheEntryOptions? cacheOptions = null)
-            where TSourceEntity : class, IPKable, IActivable;
+            where TSourceEntity : class, IPKable<int>, IActivable;
 
         /// <summary>
         /// Integer-key version of the single lookup, taking an int id.
@@ -59,7 +59,7 @@ namespace DalvoNo.Core.Abstractions
         Task<ForeignKeyEntity> GetLookupItemAsync<TSourceEntity>(
             Expression<Func<TSourceEntity, string>> valuePropertySelector,
             int id)
-            where TSourceEntity : class, IPKable;
+            where TSourceEntity : class, IPKable<int>;
 
         /// <summary>
         /// Queries a ForeignKeyEntity-derived type directly, with no value selector.

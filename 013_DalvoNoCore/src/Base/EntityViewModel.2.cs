@@ -19,4 +19,4 @@ public class EntityViewModel<T>(Repository<T> repository, Expression<Func<T, int
     IForeignKeyCacheService? foreignKeyCacheService = null, SearchViewModel<T>? searchViewModel = null)
     : EntityViewModel<T, int>(repository, idSelector, validator, keepEntityForModification,
 	    foreignKeyCacheService, searchViewModel)
-    where T : BindableBase, IPKable, new();
+    where T : BindableBase, IPKable<int>, new();

@@ -11,7 +11,7 @@ namespace DalvoNo.Core.DataAccess
     /// <typeparam name="T">Entity type (reference type) implementing IPKable with int PK.</typeparam>
     public class Repository<T>
         : Repository<T, int>
-        where T : class, IPKable, new()
+        where T : class, IPKable<int>, new()
     {
         /// <summary>
         /// Pins the key type to int; all storage and context handling come from the base

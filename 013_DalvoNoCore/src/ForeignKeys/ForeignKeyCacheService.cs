@@ -103,7 +103,7 @@ public class ForeignKeyCacheService : IForeignKeyCacheService
         Expression<Func<TSourceEntity, string>> valuePropertySelector,
         Func<IQueryable<TSourceEntity>, IQueryable<TSourceEntity>>? queryCustomizer = null,
         MemoryCacheEntryOptions? cacheOptions = null)
-        where TSourceEntity : class, IPKable
+        where TSourceEntity : class, IPKable<int>
     {
         // The "_All" suffix keeps the unfiltered list in its own entry, separate from the
         // "_Active" one. Both lists still register the same type signal key, so one Invalidate
@@ -122,7 +122,7 @@ public class ForeignKeyCacheService : IForeignKeyCacheService
         Expression<Func<TSourceEntity, string>> valuePropertySelector,
         Func<IQueryable<TSourceEntity>, IQueryable<TSourceEntity>>? queryCustomizer = null,
         MemoryCacheEntryOptions? cacheOptions = null)
-        where TSourceEntity : class, IPKable, IActivable
+        where TSourceEntity : class, IPKable<int>, IActivable
     {
         var activeEntitiesPredicateExpression = CreateActivePredicateExpression<TSourceEntity>();
         // The predicate is rebuilt on every call but is not part of the cache key. Only the
@@ -145,7 +145,7 @@ public class ForeignKeyCacheService : IForeignKeyCacheService
         Expression<Func<TSourceEntity, bool>>? predicateExpression, 
         string cacheKeySuffix,
         MemoryCacheEntryOptions? cacheOptions)
-        where TSourceEntity : class, IPKable
+        where TSourceEntity : class, IPKable<int>
     {
         // Формируем ключ на основе типа, выражения и суффикса
         string cacheKey = $"GetLookupList_{typeof(TSourceEntity).FullName}_{valuePropertySelector}{cacheKeySuffix}";
@@ -184,7 +184,7 @@ public class ForeignKeyCacheService : IForeignKeyCacheService
     /// <returns></returns>
     private Expression<Func<TSourceEntity, ForeignKeyEntity>> CreateLookupEntityExpressionProjection<TSourceEntity>(
         Expression<Func<TSourceEntity, string>> valuePropertySelector)
-        where TSourceEntity : class, IPKable
+        where TSourceEntity : class, IPKable<int>
     {
         // One shared parameter is used for both bindings. The Id access and the value body must
         // refer to the same parameter for the lambda to be valid and translatable.
@@ -376,7 +376,7 @@ public class ForeignKeyCacheService : IForeignKeyCacheService
     public async Task<ForeignKeyEntity?> GetLookupItemAsync<TSourceEntity>(
         Expression<Func<TSourceEntity, string>> valuePropertySelector,
         int pk)
-        where TSourceEntity : class, IPKable
+        where TSourceEntity : class, IPKable<int>
     {
         // Lookups by id are not cached. Each call opens its own context and queries the database
         // directly.

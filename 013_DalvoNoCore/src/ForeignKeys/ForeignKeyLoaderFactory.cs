@@ -22,7 +22,7 @@ namespace DalvoNo.Core.ForeignKeys
 			Expression<Func<TSourceEntity, string>> valueExpression,
 			Func<IQueryable<TSourceEntity>, IQueryable<TSourceEntity>> shape,
 			MemoryCacheEntryOptions? options)
-			where TSourceEntity : class, IPKable =>
+			where TSourceEntity : class, IPKable<int> =>
 			await cacheService.GetLookupListAsync(valueExpression, shape, options);
 
 		/// <summary>
@@ -34,7 +34,7 @@ namespace DalvoNo.Core.ForeignKeys
 			Expression<Func<TSourceEntity, string>> valueExpression,
 			Func<IQueryable<TSourceEntity>, IQueryable<TSourceEntity>> shape,
 			MemoryCacheEntryOptions? options)
-			where TSourceEntity : class, IPKable, IActivable =>
+			where TSourceEntity : class, IPKable<int>, IActivable =>
 			await cacheService.GetActiveLookupListAsync(valueExpression, shape, options);
 
 		/// <summary>
