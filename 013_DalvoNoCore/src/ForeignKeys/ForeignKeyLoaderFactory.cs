@@ -5,7 +5,7 @@ using System.Linq.Expressions;
 
 namespace DalvoNo.Core.ForeignKeys
 {
-	public static class ForeignKeyLoaderFactory
+	public static partial class ForeignKeyLoaderFactory
 	{
 		private static async Task<IEnumerable<TItem>> LoadCachedAsync<TItem>(
 			IForeignKeyCacheService cacheService,
