@@ -26,14 +26,6 @@ internal static class ExpressionBuilder
         return Expression.Lambda<Func<TEntity, bool>>(BuildPropertyExpression(pe, propertyName, searchOperator, value, typeof(TEntity).Name), pe);
     }
 
-    /// <summary>Same as <see cref="BuildPredicate{TEntity}"/>, under the name the query extensions use.</summary>
-    public static Expression<Func<TEntity, bool>> BuildPredicateExpression<TEntity>(string propertyPath, SearchOperator searchOperator, object? value)
-        => BuildPredicate<TEntity>(propertyPath, searchOperator, value!);
-
-    /// <summary>Same as <see cref="BuildPredicate{TEntity}"/>, under the name the search view model uses.</summary>
-    public static Expression<Func<TEntity, bool>> BuildSearchExpression<TEntity>(string propertyPath, SearchOperator searchOperator, object? value)
-        => BuildPredicate<TEntity>(propertyPath, searchOperator, value!);
-
     /// <summary>
     /// Builds an <see cref="Expression"/> for <paramref name="propertyPath"/> 
     /// </summary>
@@ -468,11 +460,5 @@ internal static class ExpressionBuilder
         typeof(short),
         typeof(ushort)
     };
-
-    /// <summary>Types offered as search fields: <see cref="SimpleTypes"/>.</summary>
-    public static HashSet<Type> AllowedPropertyTypes => SimpleTypes;
-
-    /// <summary>Element types a collection can be matched on directly: <see cref="SimpleTypes"/>.</summary>
-    public static HashSet<Type> UncustomizedFilterTypes => SimpleTypes;
     #endregion
 }

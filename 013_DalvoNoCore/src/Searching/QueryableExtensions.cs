@@ -39,7 +39,7 @@ namespace DalvoNo.Core.Searching
             // The whole path, including any collection steps that become Any() calls, is turned
             // into one predicate. The query provider can then translate it to SQL instead of
             // filtering in memory.
-            var expression = ExpressionBuilder.BuildPredicateExpression<TEntity>(propertyPath, searchOperator,
+            var expression = ExpressionBuilder.BuildPredicate<TEntity>(propertyPath, searchOperator,
                 value);
 
             // Where is only composed onto the query, so nothing runs until the caller enumerates

@@ -416,7 +416,7 @@ namespace DalvoNo.Core.Searching
                 // are excluded.
                 bool supportsAnyComparison =
                     SelectedProperty.IsCollection && SelectedProperty.CollectionElementType != null &&
-                    (ExpressionBuilder.UncustomizedFilterTypes.Contains(Nullable.GetUnderlyingType(SelectedProperty.CollectionElementType) ?? SelectedProperty.CollectionElementType) ||
+                    (ExpressionBuilder.SimpleTypes.Contains(Nullable.GetUnderlyingType(SelectedProperty.CollectionElementType) ?? SelectedProperty.CollectionElementType) ||
                      (Nullable.GetUnderlyingType(SelectedProperty.CollectionElementType) ?? SelectedProperty.CollectionElementType).IsEnum) &&
                     !SelectedProperty.Children.Any(); // property of project selection of collection type like Movies.Actor which is no longer collection
                 var suggested = SearchOperatorHelper.GetApplicableOperators(SelectedProperty.PropertyType, supportsAnyComparison);

@@ -264,7 +264,7 @@ namespace DalvoNo.Core.Searching
 
             Type underlyingType = Nullable.GetUnderlyingType(type) ?? type;
 
-            return underlyingType.IsEnum || ExpressionBuilder.AllowedPropertyTypes.Contains(underlyingType);
+            return underlyingType.IsEnum || ExpressionBuilder.SimpleTypes.Contains(underlyingType);
         }
 
         /// <summary>
@@ -551,7 +551,7 @@ namespace DalvoNo.Core.Searching
             {
                 // Use the fully qualified property path for deep search
                 Expression<Func<TModel, bool>>? finalExpression
-                    = ExpressionBuilder.BuildSearchExpression<TModel>(criterion.SelectedProperty.FullPath,
+                    = ExpressionBuilder.BuildPredicate<TModel>(criterion.SelectedProperty.FullPath,
                         criterion.SelectedOperator, valueToFilter);
 
                 // Extra property paths get the same operator and value and are ORed with the main
@@ -566,7 +566,7 @@ namespace DalvoNo.Core.Searching
                         }
 
                         Expression<Func<TModel, bool>>? compatibleOrPropertyExpression
-                            = ExpressionBuilder.BuildSearchExpression<TModel>(orAlsoPath,
+                            = ExpressionBuilder.BuildPredicate<TModel>(orAlsoPath,
                                 criterion.SelectedOperator, valueToFilter);
 
                         finalExpression
