@@ -103,7 +103,7 @@ public class ForeignKeyCacheService : IForeignKeyCacheService
         Expression<Func<TSourceEntity, string>> valuePropertySelector,
         Func<IQueryable<TSourceEntity>, IQueryable<TSourceEntity>>? queryCustomizer = null,
         MemoryCacheEntryOptions? cacheOptions = null)
-        where TSourceEntity : class, IPKable
+        where TSourceEntity : class, IPKable<int>
     {
         // The "_All" suffix keeps the unfiltered list in its own entry, separate from the
         // "_Active" one. Both lists still register the same type signal key, so one Invalidate
@@ -122,7 +122,7 @@ public class ForeignKeyCacheService : IForeignKeyCacheService
         Expression<Func<TSourceEntity, string>> valuePropertySelector,
         Func<IQueryable<TSourceEntity>, IQueryable<TSourceEntity>>? queryCustomizer = null,
         MemoryCacheEntryOptions? cacheOptions = null)
-        where TSourceEntity : class, IPKable, IActivable
+        where TSourceEntity : class, IPKable<int>, IActivable
     {
         var activeEntitiesPredicateExpression = CreateActivePredicateExpression<TSourceEntity>();
         // The predicate is rebuilt on every call but is not part of the cache key. Only the
@@ -145,7 +145,7 @@ public class ForeignKeyCacheService : IForeignKeyCacheService
         Expression<Func<TSourceEntity, bool>>? predicateExpression, 
         string cacheKeySuffix,
         MemoryCacheEntryOptions? cacheOptions)
-        where TSourceEntity : class, IPKable
+        where TSourceEntity : class, IPKable<int>
     {
         // Формируем ключ на основе типа, выражения и суффикса
         string cacheKey = $"GetLookupList_{typeof(TSourceEntity).FullName}_{valuePropertySelector}{cacheKeySuffix}";
@@ -184,7 +184,7 @@ public class ForeignKeyCacheService : IForeignKeyCacheService
     /// <returns></returns>
     private Expression<Func<TSourceEntity, ForeignKeyEntity>> CreateLookupEntityExpressionProjection<TSourceEntity>(
         Expression<Func<TSourceEntity, string>> valuePropertySelector)
-        where TSourceEntity : class, IPKable
+        where TSourceEntity : class, IPKable<int>
     {
         // One shared parameter is used for both bindings. The Id access and the value body must
         // refer to the same parameter for the lambda to be valid and translatable.
@@ -364,7 +364,7 @@ public class ForeignKeyCacheService : IForeignKeyCacheService
     {
         // The parameter is named "x" only for readability of the expression text.
         var parameter = Expression.Parameter(typeof(TSourceEntity), "x");
-        var memberExpression = Expression.Property(parameter, nameof(IActivable.IsActive)); // Получаем свойство IsActive
+        var memberExpression = Expression.Property(parameter, nameof(IActivable.Actif)); // Получаем свойство IsActive
         
         // IsActive is a bool, so the property access itself serves as the predicate body. This
         // translates to a plain filter on that column with no comparison to true.
@@ -373,10 +373,10 @@ public class ForeignKeyCacheService : IForeignKeyCacheService
     /// <summary>
     /// Возвращает сущность по первичному ключу в формате ForeignKeyEntity
     /// </summary>
-    public async Task<ForeignKeyEntity?> GetByIdAsync<TSourceEntity>(
-        int pk, 
-        Expression<Func<TSourceEntity, string>> valuePropertySelector)
-        where TSourceEntity : class, IPKable
+    public async Task<ForeignKeyEntity?> GetLookupItemAsync<TSourceEntity>(
+        Expression<Func<TSourceEntity, string>> valuePropertySelector,
+        int pk)
+        where TSourceEntity : class, IPKable<int>
     {
         // Lookups by id are not cached. Each call opens its own context and queries the database
         // directly.
@@ -389,9 +389,9 @@ public class ForeignKeyCacheService : IForeignKeyCacheService
     /// <summary>
     /// Возвращает сущность по первичному ключу заданного типа в формате ForeignKeyEntity
     /// </summary>
-    public async Task<ForeignKeyEntity<TKey>?> GetByIdAsync<TSourceEntity, TKey>(
-        TKey pk,
-        Expression<Func<TSourceEntity, string>> valuePropertySelector)
+    public async Task<ForeignKeyEntity<TKey>?> GetLookupItemAsync<TSourceEntity, TKey>(
+        Expression<Func<TSourceEntity, string>> valuePropertySelector,
+        TKey pk)
         where TSourceEntity : class, IPKable<TKey>
     {
         using var _dbContext = _dbContextFactory();
@@ -409,13 +409,13 @@ public class ForeignKeyCacheService : IForeignKeyCacheService
     /// <param name="queryCustomizer">Настройки запроса с целью его расширения либо фильтрации</param>
     ///  <param name="cacheOptions">Настройки кэширования</param>
     /// <returns>Список сущностей</returns>
-    public async Task<IReadOnlyList<TForeignKeyEntity>> GetByIdsAsync<TForeignKeyEntity>(
+    public async Task<IReadOnlyList<TForeignKeyEntity>> GetLookupListAsync<TForeignKeyEntity>(
         Func<IQueryable<TForeignKeyEntity>, IQueryable<TForeignKeyEntity>>? queryCustomizer = null, 
         MemoryCacheEntryOptions? cacheOptions = null) 
         where TForeignKeyEntity : ForeignKeyEntity
     {
         // Параметризованный кэш
-        string cacheKey = nameof(GetByIdsAsync) + typeof(TForeignKeyEntity).FullName;
+        string cacheKey = "GetByIdsAsync" + typeof(TForeignKeyEntity).FullName;
         // Ключ (для провеки выборки/ключей по переданному типу TForeignKeyEntity)
         string valueCacheKey = GetCacheKey(typeof(TForeignKeyEntity));
         // Используем кеш или добавляем значение с истечением срока действия
