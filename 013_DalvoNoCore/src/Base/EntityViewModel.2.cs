@@ -6,11 +6,7 @@ using Prism.Mvvm;
 using Prism.Services.Dialogs;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.DataAccess;
-using DalvoNo.Core.Extensions;
-using DalvoNo.Core.Logging;
 using DalvoNo.Core.Searching;
-using DalvoNo.Core.Services;
-using DalvoNo.Core.Validation;
 
 namespace DalvoNo.Core.Base;
 /// <summary>
@@ -23,4 +19,4 @@ public class EntityViewModel<T>(Repository<T> repository, Expression<Func<T, int
     IForeignKeyCacheService? foreignKeyCacheService = null, SearchViewModel<T>? searchViewModel = null)
     : EntityViewModel<T, int>(repository, idSelector, validator, keepEntityForModification,
 	    foreignKeyCacheService, searchViewModel)
-    where T : BindableBase, IPKable, new();
+    where T : BindableBase, IPKable<int>, new();
