@@ -9,5 +9,12 @@ namespace DalvoNo.Migrations
     [Migration("20260716212739_AddMobileOperationLog")]
     public partial class AddMobileOperationLog : Migration
     {
+        /// <summary>
+        /// The body of this migration is missing from the sources: what it added is part of the
+        /// schema that InitialPostgres.Up creates, so applying it changes nothing.
+        /// </summary>
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
     }
 }

@@ -15,4 +15,11 @@ namespace DalvoNo.Migrations;
 [Migration("20260807185621_AjoutRoleParDefaut")]
 public partial class AjoutRoleParDefaut : Migration
 {
+    /// <summary>
+    /// The body of this migration is missing from the sources: what it added is part of the
+    /// schema that InitialPostgres.Up creates, so applying it changes nothing.
+    /// </summary>
+    protected override void Up(MigrationBuilder migrationBuilder)
+    {
+    }
 }

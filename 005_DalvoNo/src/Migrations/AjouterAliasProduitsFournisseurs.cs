@@ -11,5 +11,12 @@ namespace DalvoNo.Migrations
     [Migration("20261006055704_AjouterAliasProduitsFournisseurs")]
     public partial class AjouterAliasProduitsFournisseurs : Microsoft.EntityFrameworkCore.Migrations.Migration
     {
+        /// <summary>
+        /// The body of this migration is missing from the sources: what it added is part of the
+        /// schema that InitialPostgres.Up creates, so applying it changes nothing.
+        /// </summary>
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
     }
 }

@@ -8,6 +8,14 @@ namespace DalvoNo.Migrations
 	[Migration("20261114164917_CentralePrixOffre")]
 	public partial class CentralePrixOffre : Migration
 	{
+	    /// <summary>
+	    /// The body of this migration is missing from the sources: what it added is part of the
+	    /// schema that InitialPostgres.Up creates, so applying it changes nothing.
+	    /// </summary>
+	    protected override void Up(MigrationBuilder migrationBuilder)
+	    {
+	    }
+
 		/// <summary>
 		/// Empty constructor; EF Core finds this migration via the DbContext and Migration
 		/// attributes.

@@ -8,4 +8,11 @@ namespace DalvoNo.Migrations;
 [Migration("20261113225848_CentralePromotionsReglagesProduit")]
 public partial class CentralePromotionsReglagesProduit : Migration
 {
+    /// <summary>
+    /// The body of this migration is missing from the sources: what it added is part of the
+    /// schema that InitialPostgres.Up creates, so applying it changes nothing.
+    /// </summary>
+    protected override void Up(MigrationBuilder migrationBuilder)
+    {
+    }
 }

@@ -200,7 +200,7 @@ namespace DalvoNo.Models
 
 
             // SuiviChroniqueSet
-            modelBuilder.Entity<SuiviChroniqueSet>(ojd);
+            modelBuilder.Entity<SuiviChroniqueSet>(ConfigureSuiviChronique);
 
 
 
@@ -454,14 +454,6 @@ namespace DalvoNo.Models
                     .HasFilter("\"CodeBarre\" <> ''");
             });
 
-            modelBuilder.Entity<StockSet>(entity =>
-            {
-                entity.HasOne(e => e.Produit)
-                      .WithMany(p => p.StockBalances)
-                      .HasForeignKey(l => l.ProduitId)
-                      .OnDelete(DeleteBehavior.NoAction);
-            });
-
             modelBuilder.Entity<SortieBase>(entity =>
             {
                 entity.ToTable(tb => tb.UseSqlOutputClause(false));
@@ -564,29 +556,19 @@ namespace DalvoNo.Models
             // transaction fails until the transactions are removed.
             modelBuilder.Entity<StockTransaction>(entity =>
             {
-                entity.HasOne(t => t.Produit)
-                      .WithMany(p => p.StockTransactions)
-                      .HasForeignKey(t => t.ProduitId)
-                      .OnDelete(DeleteBehavior.NoAction);
-
-                entity.HasOne(t => t.LigneEntree)
+                entity.HasOne(t => t.LigneEntreeSet)
                       .WithMany(le => le.StockTransactions)
                       .HasForeignKey(t => t.LigneEntreeId)
                       .OnDelete(DeleteBehavior.NoAction);
 
-                entity.HasOne(t => t.LigneSortie)
+                entity.HasOne(t => t.LigneSortieSet)
                       .WithMany(ls => ls.StockTransactions)
                       .HasForeignKey(t => t.LigneSortieId)
                       .OnDelete(DeleteBehavior.NoAction);
 
-                entity.HasOne(t => t.LigneAvoir)
+                entity.HasOne(t => t.LigneAvoirSet)
                       .WithMany()
                       .HasForeignKey(t => t.LigneAvoirId)
-                      .OnDelete(DeleteBehavior.NoAction);
-
-                entity.HasOne(t => t.Employe)
-                      .WithMany()
-                      .HasForeignKey(t => t.EmployeId)
                       .OnDelete(DeleteBehavior.NoAction);
             });
 
@@ -705,9 +687,8 @@ namespace DalvoNo.Models
                 // HasIndex on the same property returns the index defined just above. SQL Server
                 // therefore adds the included columns to that index, and PostgreSQL keeps the
                 // plain index.
-                modelBuilder.Entity<OperationCaisseSet>()
-                    .HasIndex(o => o.ClientSetId)
-                    .IncludeProperties(o => new { o.Montant, o.TypeOperationCaisse });
+                SqlServerIndexBuilderExtensions.IncludeProperties(modelBuilder.Entity<OperationCaisseSet>()
+                    .HasIndex(o => o.ClientSetId), o => new { o.Montant, o.TypeOperationCaisse });
             }
 
             modelBuilder.Entity<ClientSet>()
@@ -718,9 +699,8 @@ namespace DalvoNo.Models
             {
                 // The same pattern applies: Solde is included only on SQL Server. The index name
                 // set above is kept.
-                modelBuilder.Entity<ClientSet>()
-                    .HasIndex(c => c.NSS)
-                    .IncludeProperties(c => new { c.Solde });
+                SqlServerIndexBuilderExtensions.IncludeProperties(modelBuilder.Entity<ClientSet>()
+                    .HasIndex(c => c.NSS), c => new { c.Solde });
             }
 
             modelBuilder.Entity<ClientSet>()

@@ -503,7 +503,6 @@ namespace DalvoNo.Models
             {
                 entity.ToTable("EcheancesReglementaires");
                 entity.HasKey(e => e.Id);
-                entity.Property(e => e.Id).ValueGeneratedNever();
                 entity.Property(e => e.NumeroFacture).HasMaxLength(40);
                 entity.Property(e => e.Notes).HasMaxLength(500);
             });

@@ -1,12 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
-using DalvoNo.Models.QuickOrder;
 using DalvoNo.Models.Statistiques;
 using DalvoNo.Models.SyncMirror;
-using DalvoNo.Models.PublicPortal;
-using DalvoNo.Models.RelationsCommerciales;
-using DalvoNo.Services.ProductCatalog;
-using DalvoNo.Services.Suggestions;
 
 namespace DalvoNo.Models
 {

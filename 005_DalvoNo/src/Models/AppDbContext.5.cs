@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
-using DalvoNo.Core.Datas;
 using DalvoNo.Models.SyncMirror;
-using Sync.Shared;
-using Sync.Shared.Services;
 using DalvoNo.Models.Statistiques;
 
 
@@ -13,16 +10,16 @@ namespace DalvoNo.Models
 {
     public partial class AppDbContext : DbContext
     {
-        public DbSet<EcheanceReglementaireSet> EcheancesReglementaires => Set<EcheanceReglementaireSet>();
-
-        protected override void OnModelCreating(ModelBuilder modelBuilder)
+        /// <summary>
+        /// Called from OnModelCreating (AppDbContext.2.cs): the stock trigger, the date dimension,
+        /// the regulatory deadlines and the mirrored catalogue tables.
+        /// </summary>
+        private void ConfigureSyncMirrorEntities(ModelBuilder modelBuilder)
         {
-            base.OnModelCreating(modelBuilder);
-
             // Declaring the trigger makes EF Core avoid the OUTPUT/RETURNING form of SaveChanges
             // that database triggers can conflict with; keep it in step with the trigger name in
             // the database.
-            modelBuilder.Entity<StockTransaction>(t => t.HasTrigger("trg_SyncStockFromTransactions"));
+            modelBuilder.Entity<StockTransaction>(t => t.ToTable(tb => tb.HasTrigger("trg_SyncStockFromTransactions")));
 
             modelBuilder.Entity<DimDate>(entity =>
             {

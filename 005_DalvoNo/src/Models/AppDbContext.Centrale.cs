@@ -11,18 +11,6 @@ namespace DalvoNo.Models;
 /// </summary>
 public partial class AppDbContext
 {
-    public DbSet<ProduitStats> ProduitStats { get; set; } = null!;
-    public DbSet<DCIStats> DCIStats { get; set; } = null!;
-    public DbSet<StatsRecomputeQueue> StatsRecomputeQueue { get; set; } = null!;
-    public DbSet<CommandeSet> Commandes { get; set; } = null!;
-    public DbSet<LigneCommandeSet> LignesCommande { get; set; } = null!;
-    public DbSet<CommandeEntreeSet> CommandeEntrees { get; set; } = null!;
-    public DbSet<CommandeClientSet> CommandesClients { get; set; } = null!;
-    public DbSet<ConditionGrossisteSet> ConditionsGrossistes { get; set; } = null!;
-    public DbSet<ColisageProduitSet> ColisagesProduits { get; set; } = null!;
-    public DbSet<PromotionGrossisteSet> PromotionsGrossistes { get; set; } = null!;
-    public DbSet<AnnonceGrossisteSet> AnnoncesGrossistes { get; set; } = null!;
-
     /// <summary>
     /// Called with the flag that selects the provider; only the default timestamp SQL depends on
     /// it, so every other mapping here must stay valid on both SQL Server and PostgreSQL.

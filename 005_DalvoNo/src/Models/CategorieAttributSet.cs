@@ -1,5 +1,4 @@
 using DalvoNo.Core.Abstractions;
-using DalvoNo.Core.Utilities;
 using System.ComponentModel.DataAnnotations.Schema;
 using Prism.Mvvm;
 

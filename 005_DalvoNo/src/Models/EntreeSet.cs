@@ -5,7 +5,6 @@ using System.ComponentModel.DataAnnotations.Schema;
 using Prism.Mvvm;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Searching;
-using DalvoNo.Modules.Stock.LigneAvoirs;
 using DalvoNo.Modules.Stock.LigneEntrees;
 using LigneAvoirSet = DalvoNo.Models.LigneAvoirSet;
 using LigneEntreeSet = DalvoNo.Models.LigneEntreeSet;

@@ -26,6 +26,10 @@ public class DimDate
     public bool EstFerie { get; set; }
     public bool EstRamadan { get; set; }
     public string SaisonPharma { get; set; }
+    /// <summary>Label of the day, e.g. "Lundi 1 janvier 2024".</summary>
+    public string? Libelle { get; set; }
+    /// <summary>Name of the public holiday, when EstFerie.</summary>
+    public string? JourFeerie { get; set; }
 }
 
 /// <summary>

@@ -1,0 +1,11 @@
+namespace DalvoNo.Models;
+
+/// <summary>
+/// How a category attribute is shown.
+/// </summary>
+public enum DisplayMode
+{
+    Texte,
+    Liste,
+    Case,
+}

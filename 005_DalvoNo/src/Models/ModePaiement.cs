@@ -1,0 +1,12 @@
+namespace DalvoNo.Models;
+
+/// <summary>
+/// How a supplier is paid.
+/// </summary>
+public enum ModePaiement
+{
+    Cash,
+    Cheque,
+    VirementCompteACompte,
+    VirementParTraite,
+}

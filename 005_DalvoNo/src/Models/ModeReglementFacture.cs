@@ -1,0 +1,11 @@
+namespace DalvoNo.Models;
+
+/// <summary>
+/// How a sales invoice is settled (stored by name).
+/// </summary>
+public enum ModeReglementFacture
+{
+    Especes,
+    Cheque,
+    Virement,
+}

@@ -1,0 +1,10 @@
+namespace DalvoNo.Models;
+
+/// <summary>
+/// Sex of a client.
+/// </summary>
+public enum SexType
+{
+    Homme,
+    Femme,
+}

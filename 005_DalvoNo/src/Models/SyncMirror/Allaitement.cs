@@ -1,0 +1,13 @@
+namespace DalvoNo.Models.SyncMirror;
+
+/// <summary>
+/// Breastfeeding guidance of a DCI (stored by name).
+/// </summary>
+public enum Allaitement
+{
+    Aucune,
+    InfoInconnue,
+    PreCautionNonSpecifiee,
+    Deconseille,
+    Contreindique,
+}

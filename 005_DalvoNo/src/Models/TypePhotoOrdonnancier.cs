@@ -1,0 +1,12 @@
+namespace DalvoNo.Models;
+
+/// <summary>
+/// What a register photo shows.
+/// </summary>
+public enum TypePhotoOrdonnancier
+{
+    Ordonnance,
+    CNI,
+    Patient,
+    Pharmacien,
+}
