@@ -83,6 +83,19 @@ public partial class PrincipalViewModel : BindableBase
         set => SetProperty(ref _accueilVisible, value);
     }
 
+    private object? _ongletActif;
+    /// <summary>L'onglet sélectionné ; un onglet qui s'ouvre ou qu'on choisit fait passer la page d'accueil derrière.</summary>
+    public object? OngletActif
+    {
+        get => _ongletActif;
+        set
+        {
+            if (SetProperty(ref _ongletActif, value) && value is not null) AccueilVisible = false;
+        }
+    }
+
+    public string Version { get; } = typeof(PrincipalViewModel).Assembly.GetName().Version?.ToString(3) ?? string.Empty;
+
     public string EtatCaisse => SessionCaisse is null ? "Caisse fermée" : "Caisse ouverte";
 
     private string _recherche = string.Empty;

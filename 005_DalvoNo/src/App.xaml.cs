@@ -1,0 +1,148 @@
+using System.Diagnostics;
+using System.Reflection;
+using System.Windows;
+using Microsoft.EntityFrameworkCore;
+using Prism.Events;
+using Prism.Ioc;
+using Prism.Modularity;
+using Prism.Unity;
+using DalvoNo.Core.Licensing;
+using DalvoNo.Infrastructure;
+using DalvoNo.Infrastructure.Licensing;
+using DalvoNo.Models;
+using DalvoNo.Modules.Configurations.Postes;
+using DalvoNo.Modules.Core.Exceptions;
+using DalvoNo.Modules.Core.MessageBoxViews;
+using DalvoNo.Modules.Core.Printing;
+using DalvoNo.Modules.Core.Services;
+using DalvoNo.Modules.Employes;
+using DalvoNo.Modules.Principal;
+using DalvoNo.Modules.Support;
+
+namespace DalvoNo;
+
+/// <summary>
+/// Démarrage du programme : instance unique, capture des erreurs non traitées, licence, puis
+/// conteneur, modules et fenêtre principale (PrismApplication), enfin les travaux différés.
+/// </summary>
+public partial class App : PrismApplication
+{
+    /// <summary>Employé connecté (PIN), ou null en session titulaire.</summary>
+    public static EmployeSet? CurrentUser { get; private set; }
+
+    /// <summary>Poste de travail de ce PC.</summary>
+    public static PosteSet? CurrentStation => PosteContext.Poste;
+
+    /// <summary>Adresse pack d'une icône de Ressources/Icons.</summary>
+    public static string IconeUri(string nomFichier) => "pack://application:,,,/Ressources/Icons/" + nomFichier;
+
+    /// <summary>Version affichée (barre d'état, rapports) : la version du produit sans le suffixe de build.</summary>
+    public static string GetDisplayVersion()
+    {
+        var assembly = typeof(App).Assembly;
+        var version = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
+                      ?? assembly.GetName().Version?.ToString() ?? "0";
+        var plus = version.IndexOf('+');
+        return plus < 0 ? version : version[..plus];
+    }
+
+    /// <summary>
+    /// Relance le programme en administrateur (invite UAC) avec <c>--provision</c>, qui installe le
+    /// worker de sauvegarde et les services protégés puis se ferme. Faux si l'utilisateur refuse.
+    /// </summary>
+    public static bool TryElevatedProvision() => RelancerEleve(ArgumentProvision);
+
+    internal const string ArgumentProvision = "--provision";
+
+    private static bool RelancerEleve(string arguments)
+    {
+        var exe = Environment.ProcessPath;
+        if (string.IsNullOrEmpty(exe)) return false;
+        try
+        {
+            using var processus = Process.Start(new ProcessStartInfo(exe, arguments) { UseShellExecute = true, Verb = "runas" });
+            processus?.WaitForExit();
+            return processus is { ExitCode: 0 };
+        }
+        catch (System.ComponentModel.Win32Exception)
+        {
+            // Invite d'élévation refusée.
+            return false;
+        }
+    }
+
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        StartupTrace.Mark("OnStartup");
+        DispatcherUnhandledException += (_, a) => { CrashReporter.Report(a.Exception, "UI"); a.Handled = true; };
+        AppDomain.CurrentDomain.UnhandledException += (_, a) => { if (a.ExceptionObject is Exception ex) CrashReporter.Report(ex, "AppDomain"); };
+        TaskScheduler.UnobservedTaskException += (_, a) => { CrashReporter.Report(a.Exception, "Task"); a.SetObserved(); };
+
+        if (e.Args.Contains(ArgumentProvision))
+        {
+            Provisionner();
+            return;
+        }
+
+        if (!InstanceUnique.Acquerir())
+        {
+            InstanceUnique.SignalerInstanceExistante();
+            Shutdown();
+            return;
+        }
+
+        // Licence : renouvellement éventuel auprès du portail, puis validation (fenêtre
+        // d'activation tant qu'elle n'est pas valide ; fermée sans licence, le programme s'arrête).
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
+        Task.Run(LicenceRefreshService.RenouvelerAvantDemarrageAsync).GetAwaiter().GetResult();
+        LicenseValidator.ValidateLicense().GetAwaiter().GetResult();
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
+        StartupTrace.Mark("licence");
+
+        base.OnStartup(e);
+    }
+
+    /// <summary>Provisionnement élevé (voir <see cref="TryElevatedProvision"/>) ; défini dans App.Provision.cs.</summary>
+    partial void ProvisionnerServices(ref int codeSortie);
+
+    private void Provisionner()
+    {
+        var codeSortie = 1;
+        ProvisionnerServices(ref codeSortie);
+        Shutdown(codeSortie);
+    }
+
+    protected override void RegisterTypes(IContainerRegistry containerRegistry)
+    {
+        containerRegistry.Register<Func<AppDbContext>>(() => () => new AppDbContext());
+        containerRegistry.Register<Func<DbContext>>(() => () => new AppDbContext());
+        containerRegistry.RegisterDialogWindow<MessageBoxView>("MessageBoxView");
+        containerRegistry.RegisterDialog<SimpleMessageBoxView, SimpleMessageBoxViewModel>("SimpleMessageBoxView");
+        containerRegistry.RegisterSingleton<IErrorHandler, ErrorHandler>();
+        containerRegistry.RegisterSingleton<IPrintPreviewService, PrintPreviewService>();
+        containerRegistry.RegisterSingleton<PrincipalViewModel>();
+    }
+
+    /// <summary>Chaque module (IModule) du programme, dans l'ordre de déclaration ; la vue principale en premier.</summary>
+    protected override void ConfigureModuleCatalog(IModuleCatalog moduleCatalog)
+    {
+        moduleCatalog.AddModule(typeof(PrincipalModule));
+        foreach (var type in typeof(App).Assembly.GetTypes())
+            if (typeof(IModule).IsAssignableFrom(type) && type is { IsClass: true, IsAbstract: false } && type != typeof(PrincipalModule))
+                moduleCatalog.AddModule(type);
+    }
+
+    protected override Window CreateShell() => Container.Resolve<ShellWindow>();
+
+    protected override void OnInitialized()
+    {
+        Container.Resolve<IEventAggregator>().GetEvent<EmployeChangedPubSubEvent>()
+            .Subscribe(args => CurrentUser = args.Employe);
+        InstanceUnique.EcouterActivation(this);
+        base.OnInitialized();
+        StartupTrace.Mark("fenêtre principale");
+
+        LicenceRefreshService.Demarrer();
+        _ = DeferredStartup.Demarrer();
+    }
+}
