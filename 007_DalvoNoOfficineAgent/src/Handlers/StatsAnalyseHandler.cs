@@ -10,6 +10,7 @@ using DalvoNo.Services.Utilitaires;
 using DalvoNo.Modules.Statistiques.Comptabilite;
 using DalvoNo.Modules.Statistiques.Controles;
 using DalvoNo.Modules.Statistiques.GrandLivre;
+using de = DalvoNo.Officine.Agent.Handlers.StatsAgentCommun;
 
 namespace DalvoNo.Officine.Agent.Handlers;
 

@@ -8,6 +8,7 @@ using DalvoNo.Models;
 using DalvoNo.Modules.Statistiques.Assortiment;
 using DalvoNo.Portal.Contracts.Agent;
 using DalvoNo.Portal.Contracts.Mobile;
+using df = DalvoNo.Officine.Agent.Handlers.StatsHandlerOutils;
 
 namespace DalvoNo.Officine.Agent.Handlers;
 

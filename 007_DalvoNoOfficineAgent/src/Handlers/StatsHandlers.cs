@@ -10,6 +10,7 @@ using DalvoNo.Modules.Statistiques.StockNonPaye;
 using DalvoNo.Portal.Contracts;
 using DalvoNo.Portal.Contracts.Agent;
 using DalvoNo.Portal.Contracts.Mobile;
+using StatsAgentHandlers = DalvoNo.Officine.Agent.Handlers.StatsHandlerOutils;
 
 namespace DalvoNo.Officine.Agent.Handlers;
 

@@ -24,6 +24,7 @@ using DalvoNo.Portal.Contracts.Agent;
 using DalvoNo.Portal.Contracts.Mobile;
 using DalvoNo.Services;
 using System.Text.Json;
+using df = DalvoNo.Officine.Agent.Handlers.StatsHandlerOutils;
 
 namespace DalvoNo.Officine.Agent.Handlers;
 

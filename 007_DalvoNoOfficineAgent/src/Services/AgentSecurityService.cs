@@ -27,6 +27,9 @@ public class AgentSecurityService : ISecurityService
         set { }
     }
 
+    /// <summary>An employee (or the admin, -1) set by the ambiance for the request in progress.</summary>
+    public bool IsAuthenticated => CurrentUserId is not null;
+
     public bool IsAdminSession
     {
         // Always false and not settable, so no caller can elevate this service to an admin

@@ -79,17 +79,17 @@ public class MethodRouter
             // Arrêt du service en cours de requête — pas une panne officine.
             return Reponse(requete, "Error", "agent_arret");
         }
-        catch (Exception ex) when (RefusServeur.EstEntreeCloturee(ex, ref motif))
+        catch (Exception ex) when (RefusServeur.EstEntreeCloturee(ex, out motif))
         {
             logger.LogInformation("Méthode {Method} refusée : entrée clôturée.", requete.Method);
             return Reponse(requete, "Error", "entree_cloturee");
         }
-        catch (Exception ex) when (RefusServeur.EstVenteBloquee(ex, ref motif))
+        catch (Exception ex) when (RefusServeur.EstVenteBloquee(ex, out motif))
         {
             logger.LogInformation("Méthode {Method} refusée : vente bloquée.", requete.Method);
             return Reponse(requete, "Error", "vente_bloquee");
         }
-        catch (Exception ex) when (RefusServeur.EstFactureEnDouble(ex, ref motif))
+        catch (Exception ex) when (RefusServeur.EstFactureEnDouble(ex, out motif))
         {
             logger.LogInformation("Méthode {Method} refusée : facture en double.", requete.Method);
             return Reponse(requete, "Error", "facture_en_double");
