@@ -35,7 +35,7 @@ public static class TelegramAiguillage
         EtatPremierMorceau.EnAttente => DecisionQuotaTelegram.Attendre,
         EtatPremierMorceau.Echoue => DecisionQuotaTelegram.Abandonner,
         EtatPremierMorceau.Livre => DecisionQuotaTelegram.EnvoyerSansDecompte,
-        _ => estTest ? DecisionQuotaTelegram.EnvoyerSansDecompte : DecisionQuotaTelegram.Envoyer,
+        _ => estTest ? DecisionQuotaTelegram.EnvoyerSansDecompte : DecisionQuotaTelegram.Decompter,
     };
 
     /// <summary>Etat du premier morceau d'un message decoupe, d'apres sa ligne en sortie.</summary>
