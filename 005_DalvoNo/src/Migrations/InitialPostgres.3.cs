@@ -12,6 +12,8 @@ namespace DalvoNo.Migrations
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
         {
+            CreerSchemaInitial(migrationBuilder);
+
             // A role holds each Resource and Action pair at most once.
             migrationBuilder.AddPrimaryKey(
                 name: "PK_SecurityPermissions",

@@ -1,8 +1,8 @@
-using System.Windows.Media;
-
 namespace DalvoNo.Modules.Sorties.LignesSorties;
 
 /// <summary>
-/// One medical warning shown on a sale line: its icon, its text and its colour.
+/// One medical warning shown on a sale line: its icon (an ImageSource), its text and its colour
+/// (a Brush). The two WPF values are typed object so that the sale line entity, which carries the
+/// list, can be mapped by EF without loading the WPF assemblies (agent, worker, tests).
 /// </summary>
-public sealed record DciWarning(ImageSource Icone, string Texte, Brush Couleur);
+public sealed record DciWarning(object Icone, string Texte, object Couleur);
