@@ -79,7 +79,7 @@ public sealed class DetectionChiffrementService : IDisposable
                 // The fingerprint is computed from the expected content, so any decoy whose file
                 // differs is read as altered before Poser rewrites it and hides the change.
                 var empreinte = AppatsDetection.EmpreinteDe(AppatsDetection.Contenu(chemin));
-                if (AppatsDetection.Verifier(chemin, empreinte) == EtatAppat.Altere) appatsAltereEnLigne.Add(chemin);
+                if (AppatsDetection.Verifier(chemin, empreinte) == EtatAppat.Modifie) appatsAltereEnLigne.Add(chemin);
             }
 
             _appats.AddRange(AppatsDetection.Poser(dossier, maintenant, DossierDetection.Journaliser));

@@ -1,4 +1,3 @@
-using Core.Text;
 
 namespace DalvoNo.Core.VoiceCapture;
 

@@ -4,7 +4,6 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Media.Imaging;
-using Core.Text;
 
 namespace DalvoNo.Core.VoiceCapture;
 
