@@ -1,7 +1,3 @@
-using Prism.Services.Dialogs;
-using DalvoNo.Modules.Core.MessageBoxViews;
-using DalvoNo.Modules.Support;
-
 namespace DalvoNo.Modules.Core.Exceptions;
 
 /// <summary>Traitement d'une erreur survenue pendant une action de l'utilisatrice.</summary>
@@ -10,25 +6,4 @@ public interface IErrorHandler
     /// <param name="ex">L'erreur.</param>
     /// <param name="contexte">L'action en cours, en titre du message.</param>
     void Handle(Exception ex, string contexte);
-}
-
-/// <summary>
-/// Montre l'erreur traduite (<see cref="DbExceptionTranslator"/>) et la transmet au rapport
-/// d'incident, qui écarte lui-même les règles métier et les pannes passagères.
-/// </summary>
-public class ErrorHandler(IDialogService dialogService) : IErrorHandler
-{
-    public void Handle(Exception ex, string contexte)
-    {
-        if (ex is null) return;
-        var (titre, message) = DbExceptionTranslator.Translate(ex);
-        var entete = string.IsNullOrWhiteSpace(contexte) ? titre : $"{contexte} — {titre}";
-        if (DbExceptionTranslator.IsBusinessRule(ex) || DbExceptionTranslator.EstPanneTransitoire(ex))
-            dialogService.ShowWarning(message, entete);
-        else
-        {
-            dialogService.ShowError(message, entete);
-            CrashReporter.Report(ex, contexte);
-        }
-    }
 }
