@@ -13,6 +13,11 @@ namespace DalvoNo.Models
         Finalisee = 3,
         Annulee = 4,
         Archivee = 5,
+        // Appended: the statuses the shop screen (CommandesEnLigneViewModel) moves a request through.
+        Confirmee = 6,
+        Preparee = 7,
+        Expediee = 8,
+        Injoignable = 9,
     }
 
     public enum TypeOperationBoutique
