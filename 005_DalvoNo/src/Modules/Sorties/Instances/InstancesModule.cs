@@ -32,6 +32,11 @@ namespace DalvoNo.Modules.Sorties.Instances
                 EntreeJournalViewName        = "InstancesJournalView",
                 EntreeViewName               = "InstancesView",
             });
+            containerRegistry.RegisterForNavigation<InstancesJournalView, InstancesJournalViewModel>();
+            containerRegistry.RegisterForNavigation<InstancesView, InstancesViewModel>();
+            containerRegistry.RegisterDialog<Solde.SolderInstanceDialogView, Solde.SolderInstanceDialogViewModel>();
+            containerRegistry.RegisterDialog<Transfert.TransfertLigneInstanceDialogView, Transfert.TransfertLigneInstanceDialogViewModel>();
+            containerRegistry.RegisterDialog<VoiceNotes.VoiceNoteDialogView, VoiceNotes.VoiceNoteDialogViewModel>();
         }
     }
 

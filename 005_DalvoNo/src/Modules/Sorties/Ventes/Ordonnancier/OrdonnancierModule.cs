@@ -4,7 +4,7 @@ using DalvoNo.Core;
 
 namespace DalvoNo.Modules.Sorties.Ventes.Ordonnancier;
 
-public class OrdonnancierModule : IModule
+public partial class OrdonnancierModule : IModule
 {
     /// <summary>
     /// Nothing needs setting up once the module has loaded.
