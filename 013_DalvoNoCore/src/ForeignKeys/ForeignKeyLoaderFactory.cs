@@ -5,7 +5,7 @@ using System.Linq.Expressions;
 
 namespace DalvoNo.Core.ForeignKeys
 {
-	public static class ForeignKeyLoaderFactory
+	public static partial class ForeignKeyLoaderFactory
 	{
 		private static async Task<IEnumerable<TItem>> LoadCachedAsync<TItem>(
 			IForeignKeyCacheService cacheService,
@@ -22,7 +22,7 @@ namespace DalvoNo.Core.ForeignKeys
 			Expression<Func<TSourceEntity, string>> valueExpression,
 			Func<IQueryable<TSourceEntity>, IQueryable<TSourceEntity>> shape,
 			MemoryCacheEntryOptions? options)
-			where TSourceEntity : class, IPKable =>
+			where TSourceEntity : class, IPKable<int> =>
 			await cacheService.GetLookupListAsync(valueExpression, shape, options);
 
 		/// <summary>
@@ -34,7 +34,7 @@ namespace DalvoNo.Core.ForeignKeys
 			Expression<Func<TSourceEntity, string>> valueExpression,
 			Func<IQueryable<TSourceEntity>, IQueryable<TSourceEntity>> shape,
 			MemoryCacheEntryOptions? options)
-			where TSourceEntity : class, IPKable, IActivable =>
+			where TSourceEntity : class, IPKable<int>, IActivable =>
 			await cacheService.GetActiveLookupListAsync(valueExpression, shape, options);
 
 		/// <summary>
