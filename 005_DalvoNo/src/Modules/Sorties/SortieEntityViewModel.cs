@@ -31,6 +31,17 @@ public class SortieEntityViewModel<T, R> : EntityViewModel<T>, INavigationAware,
 
     public LigneSortieViewModel<R> LigneSortieViewModel { get; }
 
+    public SortieEntityViewModel(Repository<T> repository, Repository<R> ligneSortieRepository,
+        LigneSortieViewModel<R> ligneSortieViewModel, IForeignKeyCacheService foreignKeyCacheService)
+        : base(repository, s => s.Id, foreignKeyCacheService: foreignKeyCacheService)
+    {
+        _ligneSortieRepository = ligneSortieRepository;
+        LigneSortieViewModel = ligneSortieViewModel;
+        LigneSortieViewModel.TotalsUpdateRequested += TotalsUpdateRequestedHandler;
+        BeforeValider += BeforeValiderHandler;
+        AfterValiderNouveau += AfterValiderNouveauHandler;
+    }
+
     public bool IsDetailEnabled
     {
         get

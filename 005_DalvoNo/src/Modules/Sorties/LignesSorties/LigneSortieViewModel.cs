@@ -201,6 +201,54 @@ namespace DalvoNo.Modules.Sorties.LignesSorties
         }
 
 
+        public LigneSortieViewModel(Repository<T> repository,
+            LigneStockMultiLevelSearchViewModel multiLevelSearchViewModel,
+            LigneEntreeRetourMultiLevelSearchViewModel retourMultiLevelSearchViewModel,
+            Prism.Events.IEventAggregator eventAggregator,
+            Prism.Services.Dialogs.IDialogService dialogService)
+            : base(repository, l => l.Id)
+        {
+            _dialogService = dialogService;
+            MultiLevelSearchViewModel = multiLevelSearchViewModel;
+            RetourMultiLevelSearchViewModel = retourMultiLevelSearchViewModel;
+            if (MultiLevelSearchViewModel is not null)
+                MultiLevelSearchViewModel.TL2SelectedItemEvent += (s, e) => _ = OnTL2SelectedItemEventHandler(s, e);
+            if (RetourMultiLevelSearchViewModel is not null)
+                RetourMultiLevelSearchViewModel.TL2SelectedItemEvent += OnTL2RetourSelectedItemEventHandler;
+            eventAggregator?.GetEvent<Configurations.Parametres.ParametresSavedEvent>().Subscribe(OnParametresSaved);
+
+            RemoveLigneSortieCommand = new AppCommand<T>(async l => await RemoveLigneSortieActionAsync(l));
+            ToggleVracCommand = new AppCommand<T>(ToggleVrac);
+            RemoveAllCommand = new AppCommand(RemoveAllAction);
+            ProjectedEntities.CollectionChanged += EntitiesCollectionChangedHandler;
+
+            LigneSortieRembourseViewSource = new CollectionViewSource { Source = ProjectedEntities };
+            LigneSortieRembourseViewSource.Filter += (_, e) => e.Accepted = RembourseFilter(e.Item);
+            LigneSortieNonRembourseViewSource = new CollectionViewSource { Source = ProjectedEntities };
+            LigneSortieNonRembourseViewSource.Filter += (_, e) => e.Accepted = !RembourseFilter(e.Item);
+
+            CurrentProjector = ligneSortie => new T
+            {
+                Id = ligneSortie.Id,
+                Qte = ligneSortie.Qte,
+                PrixVente = ligneSortie.PrixVente,
+                PrixAchat = ligneSortie.PrixAchat,
+                TotalVente = ligneSortie.TotalVente,
+                Marge = ligneSortie.Marge,
+                SortieId = ligneSortie.SortieId,
+                LigneEntreesId = ligneSortie.LigneEntreesId,
+                IsVrac = ligneSortie.IsVrac,
+                QteUnites = ligneSortie.QteUnites,
+                PrixVrac = ligneSortie.PrixVrac,
+                NbrUnitesParConditionnement = ligneSortie.NbrUnitesParConditionnement,
+                ProduitId = ligneSortie.LigneEntreesSet.ProduitId,
+                Produit = ligneSortie.LigneEntreesSet.Produit.NomCommercial,
+                Lot = ligneSortie.LigneEntreesSet.Lot,
+                Expiration = ligneSortie.LigneEntreesSet.Expiration,
+                CodeBarre = ligneSortie.LigneEntreesSet.CodeBarre,
+            };
+        }
+
         public bool HasRetour { get => hasRetour; set => SetProperty(ref hasRetour, value); }
         public bool HasManualAdd { get => hasManualAdd; set => SetProperty(ref hasManualAdd, value); }
 
