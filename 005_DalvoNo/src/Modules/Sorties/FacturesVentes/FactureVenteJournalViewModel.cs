@@ -66,6 +66,49 @@ public class FactureVenteJournalViewModel : EntityViewModel<FactureVenteSet>, IV
     /// <summary>Ouvre la facture de vente sélectionnée.</summary>
     public ICommand OuvrirCommand { get; }
 
+    public FactureVenteJournalViewModel(FactureVenteRepository factureRepo, Func<AppDbContext> dbFactory)
+        : this(factureRepo, dbFactory,
+            new SearchViewModel<FactureVenteSet>(dbFactory, new FactureVenteFixedCriterionDefinitionsFactory()))
+    {
+    }
+
+    private FactureVenteJournalViewModel(FactureVenteRepository factureRepo, Func<AppDbContext> dbFactory,
+        SearchViewModel<FactureVenteSet> searchVm)
+        : base(factureRepo, f => f.Id, searchViewModel: searchVm)
+    {
+        _factureRepo = factureRepo;
+        _dbFactory = dbFactory;
+        _searchVm = searchVm;
+        _searchVm.LinqPredicateGenerated += OnSearchChanged;
+        OuvrirCommand = new DelegateCommand<FactureVenteJournalEntity>(OuvrirFacture);
+        DisplayEntity = new DelegateCommand<FactureVenteJournalEntity>(SelectEntity);
+        RefreshOrder = "DateFacture desc";
+        CurrentProjector = f => new FactureVenteJournalEntity
+        {
+            Id = f.Id,
+            NumeroFacture = f.NumeroFacture,
+            DateFacture = f.DateFacture,
+            NomClient = f.NomClient,
+            Employe = f.Employe != null ? f.Employe.Nom + " " + f.Employe.Prenom : null,
+            NIFClient = f.NIFClient,
+            NISClient = f.NISClient,
+            MontantExonere = f.MontantExonere,
+            MontantHT = f.MontantHT,
+            MontantTVA = f.MontantTVA,
+            MontantTTC = f.MontantTTC,
+            MontantTimbre = f.MontantTimbre,
+            TotalAPayer = f.MontantTTC + f.MontantTimbre,
+            ModeReglement = f.ModeReglement,
+            NumeroCheque = f.NumeroCheque,
+            BanqueCheque = f.BanqueCheque,
+            IsImprimee = f.IsImprimee,
+            DateImpression = f.DateImpression,
+            SortieVenteLibreId = f.SortieVenteLibreId,
+        };
+        RefreshCommand.Execute();
+        _ = RafraichirTotauxAsync();
+    }
+
     private async Task SelectEntityAsync(FactureVenteJournalEntity entity)
     {
         if (entity == null) return;

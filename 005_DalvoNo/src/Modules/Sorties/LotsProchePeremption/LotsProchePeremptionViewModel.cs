@@ -2,17 +2,15 @@ namespace DalvoNo.Modules.Sorties.LotsProchePeremption;
 
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Base;
-using DalvoNo.Core.Extensions;
+using DalvoNo.Core.DataAccess;
 using DalvoNo.Core.Searching;
-using DalvoNo.Core.Searching.Criteria;
 using DalvoNo.Core.Security.Attributes;
-using DalvoNo.Core.Security.Enums;
-using DalvoNo.Core.SqlQueryable;
 using DalvoNo.Models;
-using DalvoNo.Ressources.Dialogs;
-using DalvoNo.Ressources.TabReordering;
 using DalvoNo.Ressources.UserControls;
-using DalvoNo.Ressources.UserControls.Erp26;
+using DalvoNo.Modules.Configurations.Parametres.Services;
+using DalvoNo.Modules.Sorties.LignesSorties;
+using System.Windows;
+using System.Windows.Input;
 
 /// <summary>
 /// Access is checked against the LotsProchePeremption resource name, which must match the rights
@@ -34,6 +32,29 @@ public class LotsProchePeremptionViewModel : EntityViewModel<StockSet>, IViewMod
         Icon1Path = "pack://application:,,,/Ressources/Icons/ProduitsPermesSidebar1.png",
         Icon2Path = "pack://application:,,,/Ressources/Icons/ProduitsPermesSidebar2.png"
     };
+
+    public LotsProchePeremptionViewModel(Repository<StockSet> repository)
+        : base(repository, s => s.Id)
+    {
+        // Lots still in stock whose expiry is past or within the alert threshold of the settings.
+        var limite = DateTime.Today.AddDays(ParametresCache.Current?.SeuilProchePeremptionJours ?? PeremptionHelper.SeuilParDefautJours);
+        RefreshPredicate = s => s.Qte > 0 && s.LigneEntreeSet.Expiration != null && s.LigneEntreeSet.Expiration <= limite;
+        RefreshOrder = "LigneEntreeSet.Expiration";
+        CurrentProjector = s => new LotProchePeremptionEntity
+        {
+            Id = s.Id,
+            Produit = s.LigneEntreeSet.Produit.NomCommercial,
+            CodeBarre = s.LigneEntreeSet.CodeBarre,
+            Lot = s.LigneEntreeSet.Lot,
+            Expiration = s.LigneEntreeSet.Expiration,
+            Depot = s.DepotSet.Designation,
+            Qte = s.Qte,
+            PrixVente = s.LigneEntreeSet.PrixVente,
+            Net = s.LigneEntreeSet.Net,
+            Valeur = s.Qte * s.LigneEntreeSet.Net,
+        };
+        RefreshCommand.Execute();
+    }
 
     private IEnumerable<ICommand> _secondaryCommands;
 

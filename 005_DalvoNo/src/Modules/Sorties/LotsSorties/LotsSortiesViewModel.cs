@@ -2,14 +2,13 @@ namespace DalvoNo.Modules.Sorties.LotsSorties;
 
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Base;
+using DalvoNo.Core.DataAccess;
 using DalvoNo.Core.Searching;
-using DalvoNo.Core.Searching.Criteria;
 using DalvoNo.Core.Security.Attributes;
-using DalvoNo.Core.Security.Enums;
 using DalvoNo.Models;
-using DalvoNo.Ressources.Dialogs;
-using DalvoNo.Ressources.TabReordering;
 using DalvoNo.Ressources.UserControls;
+using System.Windows;
+using System.Windows.Input;
 
 /// <summary>
 /// Journal en lecture seule des lignes de sortie, tous canaux confondus.
@@ -52,6 +51,43 @@ public class LotsSortiesViewModel : EntityViewModel<LigneSortieSet>, IViewModelH
         Icon1Path = "pack://application:,,,/Ressources/Icons/LotsSidebar1.png",
         Icon2Path = "pack://application:,,,/Ressources/Icons/LotsSidebar2.png"
     };
+
+    public LotsSortiesViewModel(Repository<LigneSortieSet> repository, Func<Microsoft.EntityFrameworkCore.DbContext> dbFactory)
+        : base(repository, l => l.Id,
+            searchViewModel: new SearchViewModel<LigneSortieSet>(dbFactory, new LotsSortiesFixedCriterionDefinitionsFactory()))
+    {
+        RefreshOrder = "Id desc";
+        CurrentProjector = l => new LotSortieJournalEntity
+        {
+            Id = l.Id,
+            SortieId = l.SortieId,
+            Date = l.Sortie.Date,
+            Canal = l.Sortie is SortieVenteChifaSet ? "CHIFA"
+                : l.Sortie is Preparation ? "Préparation"
+                : l.Sortie is SortieVenteLibreSet ? "Vente libre" : "Autre",
+            Client = l.Sortie is SortieVenteSetBase && ((SortieVenteSetBase)l.Sortie).ClientSet != null
+                ? ((SortieVenteSetBase)l.Sortie).ClientSet.Nom + " " + ((SortieVenteSetBase)l.Sortie).ClientSet.Prenom : null,
+            Employe = l.Sortie.EmployeSet != null ? l.Sortie.EmployeSet.Nom + " " + l.Sortie.EmployeSet.Prenom : "Admin",
+            ProduitId = l.LigneEntreesSet.ProduitId,
+            Produit = l.LigneEntreesSet.Produit.NomCommercial,
+            CodeBarre = l.LigneEntreesSet.CodeBarre,
+            Lot = l.LigneEntreesSet.Lot,
+            Expiration = l.LigneEntreesSet.Expiration,
+            Qte = l.Qte,
+            IsVrac = l.IsVrac,
+            QteUnites = l.QteUnites,
+            PrixAchat = l.PrixAchat,
+            PrixVente = l.PrixVente,
+            TotalVente = l.TotalVente,
+            Marge = l.Marge,
+            IsChifa = l.Sortie is SortieVenteChifaSet,
+            IsInstance = l.Sortie is SortieVenteChifaSet && ((SortieVenteChifaSet)l.Sortie).IsInstance,
+            IsInstanceReglee = l.Sortie is SortieVenteChifaSet && ((SortieVenteChifaSet)l.Sortie).IsInstanceReglee,
+            Majoration = l.TotalMajoration,
+            NumeroOrdreOrdonnancier = l.NumeroOrdreOrdonnancier,
+        };
+        RefreshCommand.Execute();
+    }
 
     // == Méthodes ==
 

@@ -36,6 +36,41 @@ public class JournalPreparationViewModel : EntityViewModel<Preparation>, IViewMo
     private IEnumerable<ICommand>? _secondaryCommands;
 
 
+    public JournalPreparationViewModel(Repository<Preparation> repository,
+        LigneSortieViewModel<LigneSortieSet> ligneSortieViewModel,
+        Repository<LigneServicePreparationSet> ligneServiceRepository,
+        IPreparationLabelService labelService,
+        Repository<OfficineSet> officineRepository)
+        : base(repository, p => p.Id)
+    {
+        _ligneSortieViewModel = ligneSortieViewModel;
+        _ligneServiceRepository = ligneServiceRepository;
+        _labelService = labelService;
+        _officineRepository = officineRepository;
+        DisplayEntity = new DelegateCommand<PreparationJournalEntity>(ConsultEntity);
+        UpdateCommand = new AppCommand<IPKable<int>>(EditNavigate);
+        DeleteCommand = new AppCommand<IPKable<int>>(DeletePreparation);
+        RefreshOrder = "Date desc";
+        CurrentProjector = p => new PreparationJournalEntity
+        {
+            Id = p.Id,
+            ClientSetId = p.ClientSetId,
+            Patient = p.ClientSet != null ? p.ClientSet.Nom + " " + p.ClientSet.Prenom : null,
+            Employe = p.EmployeSet != null ? p.EmployeSet.Nom + " " + p.EmployeSet.Prenom : "Admin",
+            Date = p.Date,
+            CreatedAt = p.CreatedAt,
+            Expiration = p.Expiration,
+            FormeGaleniqueFinale = p.FormeGaleniqueFinale,
+            TotalSortie = p.TotalSortie,
+            TotalNet = p.TotalNet,
+            TotalMarge = p.TotalMarge,
+            CodeBarre = p.CodeBarre,
+            Posologie = p.Posologie,
+            EstEncaissee = p.EstEncaissee,
+        };
+        RefreshCommand.Execute();
+    }
+
     public string IconParentCommand => "pack://application:,,,/Ressources/Icons/PreparationSidebar1.png";
     public string Title => "Journal préparations";
     public ICommand PrimaryCommand => new AppCommand(NouvellePreparationCommand)

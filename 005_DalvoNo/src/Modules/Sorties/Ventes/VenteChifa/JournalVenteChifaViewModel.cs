@@ -1,6 +1,7 @@
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.Security.Attributes;
+using Prism.Commands;
 using DalvoNo.Models;
 using DalvoNo.Modules.CHIFA.Importation;
 using DalvoNo.Modules.Employes.Services;
@@ -49,6 +50,50 @@ namespace DalvoNo.Modules.Sorties.Ventes.VenteChifa
             Icon1Path = @"pack://application:,,,/Ressources/Icons/ConventionsSidebar1.png",
             Icon2Path = @"pack://application:,,,/Ressources/Icons/ConventionsSidebar2.png"
         };
+
+        public AppCommand<IPKable<int>> SupprimerVenteCommand { get; }
+        public AppCommand<IPKable<int>> RemettreEnInstanceCommand { get; }
+
+        public JournalVenteChifaViewModel(SortieVenteChifaRepository chifaRepository,
+            LigneSortieChifaImportationViewModel ligneSortieViewModel, ICriticalActionGate criticalActionGate)
+            : base(chifaRepository, s => s.Id)
+        {
+            _chifaRepository = chifaRepository;
+            _ligneSortieViewModel = ligneSortieViewModel;
+            _gate = criticalActionGate;
+            SupprimerVenteCommand = new AppCommand<IPKable<int>>(async p => await SupprimerVenteAction(p))
+            { Caption = "Supprimer" };
+            RemettreEnInstanceCommand = new AppCommand<IPKable<int>>(async p => await RemettreEnInstanceAction(p))
+            { Caption = "Remettre en instance" };
+            DisplayEntity = new DelegateCommand<SortieVenteChifaSetJournalEntity>(ConsultEntityAction);
+            // Pending instances have their own journal; settled ones are sales like the others.
+            RefreshPredicate = s => !s.IsInstance || s.IsInstanceReglee;
+            RefreshOrder = "Date desc";
+            CurrentProjector = s => new SortieVenteChifaSetJournalEntity
+            {
+                Id = s.Id,
+                ClientSetId = s.ClientSetId,
+                Client = s.ClientSet != null ? s.ClientSet.Nom + " " + s.ClientSet.Prenom : null,
+                Employe = s.EmployeSet != null ? s.EmployeSet.Nom + " " + s.EmployeSet.Prenom : "Admin",
+                Date = s.Date,
+                TotalRemise = s.TotalRemise,
+                TotalTrAssure = s.TotalTrAssure,
+                TotalNet = s.TotalNet,
+                Caisse = s.SessionSet != null && s.SessionSet.PosteSet != null ? s.SessionSet.PosteSet.NomCaisse : null,
+                Session = s.SessionSet != null ? s.SessionSet.Id.ToString() : null,
+                NSS = s.ClientSet != null ? s.ClientSet.NSS : null,
+                Rang = s.ClientSet != null ? s.ClientSet.Rang : null,
+                CreeParAffichage = s.CreatedByEmploye != null ? s.CreatedByEmploye.Nom + " " + s.CreatedByEmploye.Prenom : null,
+                CreatedAt = s.CreatedAt,
+                ModifieParAffichage = s.LastModifiedByEmploye != null ? s.LastModifiedByEmploye.Nom + " " + s.LastModifiedByEmploye.Prenom : null,
+                LastModifiedAt = s.LastModifiedAt,
+                NumeroFacture = s.NumeroFacture,
+                DateSignature = s.DateSignature,
+                EtaitInstance = s.IsInstance,
+                ReliquatDeSortieId = s.ReliquatDeSortieId,
+            };
+            RefreshCommand.Execute();
+        }
 
         private async Task SupprimerVenteAction(IPKable<int> projectedEntity)
         {
