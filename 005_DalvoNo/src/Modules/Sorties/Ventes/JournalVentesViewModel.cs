@@ -4,19 +4,12 @@ using Prism.Mvvm;
 using Prism.Regions;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.DataAccess;
-using DalvoNo.Core.Naming;
 using DalvoNo.Core.Security.Attributes;
-using DalvoNo.Core.Security.EntityExportPipeline;
 using DalvoNo.Models;
 using DalvoNo.Modules.Core.Printing;
 using DalvoNo.Modules.Principal;
-using DalvoNo.Modules.Produits.MVs.Produits.LotsProduits.Dialogs;
-using DalvoNo.Modules.Produits.MVs.Produits.LotsProduits.Forms;
-using DalvoNo.Modules.Sorties.Ventes.VenteLibreCreate.Services;
 using DalvoNo.Modules.Sorties.Ventes.VentesAVerifier;
 using DalvoNo.Modules.Sorties.FacturesVentes;
-using DalvoNo.Modules.Tresorie.EncaissementsDecaissements.DialogsDecaissements.MVs;
-using DalvoNo.Modules.Tresorie.EncaissementsDecaissements.DialogsEncaissements.MVs;
 using DalvoNo.Modules.Tresorie.JournalCaisses.Sessions;
 using DalvoNo.Ressources.UserControls;
 using System;
@@ -28,7 +21,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using DalvoNo.Modules.Sorties.LignesSorties;
 using DalvoNo.Core.Abstractions;
-using DalvoNo.Core.UI.Dialogs;
 
 namespace DalvoNo.Modules.Sorties.Ventes;
 
@@ -84,11 +76,9 @@ public class JournalVentesViewModel : EntityViewModel<SortieVenteLibreSet>,
     Repository<LignePreparationVenteSet> lignePreparationRepository,
     FactureVenteRepository factureRepo,
     TicketCaisseService ticketCaisseService,
-    IRecentTransactionNameService recentTransactionNameService,
-    VenteLibreCreationService venteLibreService,
-    DalvoNo.Core.Encryption.Services.IEncryptedFormDataService encryptedFormDataService,
+    Repository<SortieVenteLibreSet> repository,
     Func<DalvoNo.Models.AppDbContext> dbFactory,
-    DalvoNo.Core.Security.Services.ISecurityService security) : base(recentTransactionNameService, venteLibreService, encryptedFormDataService)
+    DalvoNo.Core.Security.Services.ISecurityService security) : base(repository, s => s.Id)
     {
         JournalTotaux = new ObservableCollection<JournalTotal>();
         _dbFactory = dbFactory;
@@ -100,7 +90,27 @@ public class JournalVentesViewModel : EntityViewModel<SortieVenteLibreSet>,
         _searchVm = CreateSearchViewModel();
         // Any change to a search parameter recomputes the totals; the task is discarded, so
         // failures there are not observed here.
-        _searchVm.SearchParameters.PropertyChanged += (_, _) => _ = RafraichirTotauxAsync();
+        _searchVm.LinqPredicateGenerated += (_, _) => _ = RafraichirTotauxAsync();
+        DisplayEntity = new DelegateCommand<SortieVenteLibreJournalEntity>(async e => await ConsultEntityAction(e));
+        RefreshOrder = "Date desc";
+        CurrentProjector = s => new SortieVenteLibreJournalEntity
+        {
+            Id = s.Id,
+            ClientSetId = s.ClientSetId,
+            Client = s.ClientSet != null ? s.ClientSet.Nom + " " + s.ClientSet.Prenom : null,
+            Employe = s.EmployeSet != null ? s.EmployeSet.Nom + " " + s.EmployeSet.Prenom : "Admin",
+            Date = s.Date,
+            TotalRemise = s.TotalRemise,
+            TotalSortie = s.TotalSortie,
+            TotalMarge = s.TotalMarge,
+            TotalNet = s.TotalNet,
+            Caisse = s.SessionSet != null && s.SessionSet.PosteSet != null ? s.SessionSet.PosteSet.NomCaisse : null,
+            Session = s.SessionSet != null ? s.SessionSet.Id.ToString() : null,
+            CreeParAffichage = s.CreatedByEmploye != null ? s.CreatedByEmploye.Nom + " " + s.CreatedByEmploye.Prenom : null,
+            CreatedAt = s.CreatedAt,
+            ModifieParAffichage = s.LastModifiedByEmploye != null ? s.LastModifiedByEmploye.Nom + " " + s.LastModifiedByEmploye.Prenom : null,
+            LastModifiedAt = s.LastModifiedAt,
+        };
         base.RefreshCommand = new DelegateCommand(RefreshCommandAction);
         // Loads the journal immediately so the view is populated on first display.
         base.RefreshCommand.Execute(null);
@@ -117,6 +127,25 @@ public class JournalVentesViewModel : EntityViewModel<SortieVenteLibreSet>,
         });
     }
     public ICommand FacturerCommand { get; }
+
+    private DalvoNo.Core.Searching.SearchViewModel<SortieVenteLibreSet> CreateSearchViewModel()
+    {
+        var search = new DalvoNo.Core.Searching.SearchViewModel<SortieVenteLibreSet>(_dbFactory, new VenteLibreFixedCriterionDefinitionsFactory());
+        // The journal keeps its own projection, so a search reloads the page with it.
+        search.LinqPredicateGenerated += (_, _) =>
+        {
+            Projector = CurrentProjector;
+            Predicate = search.GeneratedLinqPredicate ?? RefreshPredicate;
+        };
+        return search;
+    }
+
+    private void RefreshCommandAction()
+    {
+        Projector = CurrentProjector;
+        Predicate = _searchVm?.GeneratedLinqPredicate ?? RefreshPredicate;
+        _ = RafraichirTotauxAsync();
+    }
     public string IconParentCommand => "pack://application:,,,/Ressources/Icons/SortiesSidebar1.png";
     public string Title => "Ventes libres";
     public ICommand PrimaryCommand { get; }
@@ -154,10 +183,10 @@ public class JournalVentesViewModel : EntityViewModel<SortieVenteLibreSet>,
             includeProperties:
             [
                 nameof(LignePreparationVenteSet.Preparation),
-                $"{nameof(LignePreparationVenteSet.Preparation)}.{nameof(PreparationSet.LigneSortieSets)}",
-                $"{nameof(LignePreparationVenteSet.Preparation)}.{nameof(PreparationSet.LigneSortieSets)}.{nameof(LigneSortieSet.LigneEntreesSet)}",
-                $"{nameof(LignePreparationVenteSet.Preparation)}.{nameof(PreparationSet.LigneSortieSets)}.{nameof(LigneSortieSet.LigneEntreesSet)}.{nameof(LigneEntreeSet.Produit)}",
-                $"{nameof(LignePreparationVenteSet.Preparation)}.{nameof(PreparationSet.LigneServices)}"
+                $"{nameof(LignePreparationVenteSet.Preparation)}.{nameof(Preparation.LigneSortieSets)}",
+                $"{nameof(LignePreparationVenteSet.Preparation)}.{nameof(Preparation.LigneSortieSets)}.{nameof(LigneSortieSet.LigneEntreesSet)}",
+                $"{nameof(LignePreparationVenteSet.Preparation)}.{nameof(Preparation.LigneSortieSets)}.{nameof(LigneSortieSet.LigneEntreesSet)}.{nameof(LigneEntreeSet.Produit)}",
+                $"{nameof(LignePreparationVenteSet.Preparation)}.{nameof(Preparation.LigneServices)}"
             ]);
         // Only one preparation line is requested (page size 1), so TotalPreparations reflects at
         // most that one line.

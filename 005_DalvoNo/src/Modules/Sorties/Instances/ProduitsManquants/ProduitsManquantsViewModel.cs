@@ -10,6 +10,7 @@ using Prism.Mvvm;
 using Prism.Services.Dialogs;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Base;
+using DalvoNo.Core.DataAccess;
 using DalvoNo.Core.ForeignKeys;
 using DalvoNo.Core.Messaging;
 using DalvoNo.Modules.Core.Notifications;
@@ -64,17 +65,28 @@ namespace DalvoNo.Modules.Sorties.Instances.ProduitsManquants
             get;
         }
 
+        /// <summary>Ajoute (ou remplace) le produit manquant saisi.</summary>
+        public AppCommand ValidateCommand { get; }
+
         public ProduitsManquantsViewModel(
-            IRepositoryProvider<ProduitsManquantsSet, int> repository,
-            IRepositoryProvider<SortieVenteChifaSet, int> sortieVenteRepository,
-            IEntityMessenger<ProduitSet, Guid> produitMessenger,
-            PharmacistNotifier pharmacistNotifier) : base(repository, sortieVenteRepository, produitMessenger)
+            Repository<ProduitsManquantsSet> repository,
+            IForeignKeyCacheService foreignKeyCacheService,
+            PharmacistNotifier pharmacistNotifier) : base(repository, p => p.Id, foreignKeyCacheService: foreignKeyCacheService)
         {
             _pharmacistNotifier = pharmacistNotifier;
-            _produitsLoader = GetCollection<ProduitSet, ForeignKeyEntity<Guid>, Guid>(
-                ProduitRepository.GetProduitsManquantCollections,
-                p => new ForeignKeyEntity<Guid>(p.Id, p.NomCommercial),
+            _produitsLoader = ForeignKeyLoaderFactory.CreateFromSource<ProduitSet, Guid>(
+                foreignKeyCacheService,
+                p => p.NomCommercial,
                 iQueriable => iQueriable.OrderBy(p => p.NomCommercial));
+            CurrentProjector = p => new ProduitsManquantsEntitiesProjection
+            {
+                Id = p.Id,
+                ProduitId = p.ProduitId,
+                NomCommercial = p.Produit.NomCommercial,
+                Qte = p.Qte,
+                EstCommande = p.EstCommande,
+                DateCommande = p.DateCommande,
+            };
             _produitsLoader.PropertyChanged += OnLoaderPropertyChanged;
 
             ValidateCommand = new AppCommand(async () => await ValiderCommandAction());
