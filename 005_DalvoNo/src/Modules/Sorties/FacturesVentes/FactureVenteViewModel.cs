@@ -6,7 +6,6 @@ using DalvoNo.Core.Base;
 using DalvoNo.Core.Searching;
 using DalvoNo.Core.UI;
 using DalvoNo.Models;
-using DalvoNo.Modules.Configurations.Officines.Services;
 using DalvoNo.Modules.Configurations.Parametres.Services;
 using DalvoNo.Modules.Core.MessageBoxViews;
 using DalvoNo.Modules.Principal;

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Base;
+using DalvoNo.Core.DataAccess;
 using DalvoNo.Core.Utils;
 using DalvoNo.Models;
 using DalvoNo.Models.SyncMirror;
@@ -21,7 +22,6 @@ using DalvoNo.Modules.Core;
 using DalvoNo.Modules.Core.DependenciesUpdater;
 using DalvoNo.Modules.Core.MessageBoxViews;
 using DalvoNo.Modules.Core.Services;
-using DalvoNo.Modules.Core.Utils;
 using DalvoNo.Modules.Configurations.Parametres.Services;
 using DalvoNo.Modules.Lots;
 using DalvoNo.Modules.Produits.Blocages;

@@ -2,6 +2,7 @@ namespace DalvoNo.Modules.Sorties.LotsProchePeremption;
 
 using System.ComponentModel.DataAnnotations.Schema;
 using DalvoNo.Core.Abstractions;
+using Prism.Mvvm;
 using DalvoNo.Modules.Sorties.LignesSorties;
 using DalvoNo.Models;
 

@@ -1,4 +1,5 @@
 namespace DalvoNo.Modules.Sorties.LotsProchePeremption;
+using System.Windows.Controls;
 
 public partial class LotsProchePeremptionView : TabItem
 {

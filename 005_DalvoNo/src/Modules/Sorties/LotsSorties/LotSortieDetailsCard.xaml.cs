@@ -1,6 +1,8 @@
 namespace DalvoNo.Modules.Sorties.LotsSorties;
 
 using DalvoNo.Modules.Core.Preferences;
+using System.Windows;
+using System.Windows.Controls;
 
 public partial class LotSortieDetailsCard : UserControl
 {

@@ -1,6 +1,7 @@
 namespace DalvoNo.Modules.Sorties.LotsSorties;
 
 using DalvoNo.Core.Abstractions;
+using Prism.Mvvm;
 
 /// <summary>
 /// Ligne de la relation "Lots sorties" : lot vendu (et rendu) + contexte du canal

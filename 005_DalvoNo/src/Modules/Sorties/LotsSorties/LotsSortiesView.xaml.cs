@@ -2,6 +2,9 @@ namespace DalvoNo.Modules.Sorties.LotsSorties;
 
 using DalvoNo.Core.Security.Services;
 using DalvoNo.Core.UI.Grid;
+using System.Windows;
+using System.Windows.Controls;
+using Prism.Ioc;
 
 public partial class LotsSortiesView : TabItem
 {

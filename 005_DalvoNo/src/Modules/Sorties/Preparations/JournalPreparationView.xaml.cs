@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using Prism.Ioc;
-using DalvoNo.Core.Payments.Interfaces;
 using DalvoNo.Core.Security.Services;
 using DalvoNo.Core.UI.Grid;
 

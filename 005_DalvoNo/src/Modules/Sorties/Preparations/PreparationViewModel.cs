@@ -1,13 +1,10 @@
 using Prism.Commands;
 using Prism.Regions;
 using DalvoNo.Core.Abstractions;
-using DalvoNo.Core.Constants;
 using DalvoNo.Core.DataAccess;
 using DalvoNo.Core.ForeignKeys;
-using DalvoNo.Core.Helpers;
 using DalvoNo.Models;
 using DalvoNo.Models.Enums;
-using DalvoNo.Models.Mission;
 using DalvoNo.Modules.Employes.Services;
 using DalvoNo.Modules.Principal;
 using DalvoNo.Modules.Sorties.LignesSorties;

@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using Npgsql;
 using DalvoNo.Infrastructure.Media;
 using DalvoNo.Models;
-using DalvoNo.Models.Comptabilite;
 
 namespace DalvoNo.Modules.Sorties.Ventes.Ordonnancier.Services;
 
