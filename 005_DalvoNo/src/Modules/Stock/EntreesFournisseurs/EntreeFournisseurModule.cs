@@ -4,7 +4,7 @@ using DalvoNo.Models;
 
 namespace DalvoNo.Modules.Stock.EntreesFournisseurs;
 
-public class EntreeFournisseurModule : IModule
+public partial class EntreeFournisseurModule : IModule
 {
     public void OnInitialized(IContainerProvider containerProvider)
     {

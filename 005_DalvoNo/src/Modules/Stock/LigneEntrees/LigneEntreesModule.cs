@@ -7,7 +7,7 @@ using static DalvoNo.Print.PrintService;
 
 namespace DalvoNo.Modules.Stock.LigneEntrees;
 
-public class LigneEntreesModule : IModule
+public partial class LigneEntreesModule : IModule
 {
     public void OnInitialized(IContainerProvider containerProvider)
     {
