@@ -1,6 +1,7 @@
 using DalvoNo.Modules.Lots;
 using DalvoNo.Modules.Produits.Lots.AjustementLot;
 using DalvoNo.Modules.Produits.Lots.ModifierLigne;
+using DalvoNo.Modules.Stock.TransfertsInterdepots;
 using DalvoNo.Core.Searching;
 using DalvoNo.Models;
 using Prism.Ioc;
@@ -10,7 +11,8 @@ namespace DalvoNo.Modules.Produits.Lots;
 public partial class StockModule
 {
     /// <summary>
-    /// The lots tab, and the two dialogs it opens on a lot (adjust the quantity, edit the entry line).
+    /// The lots tab, and the two dialogs it opens on a lot (adjust the quantity, edit the entry line);
+    /// also the transfer between depots, which has no module of its own.
     /// </summary>
     public void RegisterTypes(IContainerRegistry containerRegistry)
     {
@@ -18,5 +20,6 @@ public partial class StockModule
         containerRegistry.RegisterForNavigation<StockView, StockViewModel>();
         containerRegistry.RegisterDialog<AjusterQteLotView, AjusterQteLotViewModel>();
         containerRegistry.RegisterDialog<ModifierLigneEntreeView, ModifierLigneEntreeViewModel>();
+        containerRegistry.RegisterForNavigation<TransfertInterdepotView, TransfertInterdepotViewModel>();
     }
 }

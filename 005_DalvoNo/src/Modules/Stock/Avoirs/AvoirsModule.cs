@@ -16,7 +16,7 @@ namespace DalvoNo.Modules.Stock.Avoirs
     /// <summary>
     /// Module hook with nothing to do once initialised; registrations are not made here.
     /// </summary>
-    public class AvoirsModule : IModule
+    public partial class AvoirsModule : IModule
     {
         public void OnInitialized(IContainerProvider containerProvider)
         {

@@ -6,7 +6,7 @@ namespace DalvoNo.Modules.Stock.ProduitsCasses
     /// <summary>
     /// Registers nothing; the module only has to be loaded.
     /// </summary>
-    public class ProduitsAbimesModule : IModule
+    public partial class ProduitsAbimesModule : IModule
     {
         public void OnInitialized(IContainerProvider containerProvider)
         {

@@ -7,7 +7,7 @@ namespace DalvoNo.Modules.Stock.ProduitsPerimes
     /// <summary>
     /// Registers nothing; the module only has to be loaded.
     /// </summary>
-    public class ProduitsPerimesModule : IModule
+    public partial class ProduitsPerimesModule : IModule
     {
         public void OnInitialized(IContainerProvider containerProvider)
         {

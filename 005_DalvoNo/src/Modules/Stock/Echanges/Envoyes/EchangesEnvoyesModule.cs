@@ -5,7 +5,7 @@ using DalvoNo.Models;
 
 namespace DalvoNo.Modules.Stock.Echanges.Envoyes;
 
-public class EchangesEnvoyesModule : IModule
+public partial class EchangesEnvoyesModule : IModule
 {
     /// <summary>
     /// The body is empty, so loading this module sets nothing up when it starts.
