@@ -2,7 +2,6 @@ using Prism.Events;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.DataAccess;
 using DalvoNo.Modules.Principal;
-using DalvoNo.Modules.Stock.Entreed;
 using DalvoNo.Modules.Stock.Fiche;
 using DalvoNo.Modules.Core;
 using DalvoNo.Ressources.UserControls;
@@ -14,7 +13,7 @@ using DalvoNo.Core.Security;
 using DalvoNo.Core.Security.Attributes;
 using DalvoNo.Core.Searching;
 using DalvoNo.Models;
-using DalvoNo.Modules.Stock.Avoirss;
+using DalvoNo.Modules.Stock.Cloture;
 using System.Collections.ObjectModel;
 using System.Linq.Expressions;
 
@@ -52,6 +51,22 @@ namespace DalvoNo.Modules.Stock.Avoirs
         }
 
         public DelegateCommand<EntreeAvoirSet> DisplayEntity { get; }
+
+        public AvoirsJournalViewModel(AvoirRepository repository,
+            Func<AppDbContext> dbFactory,
+            SearchViewModel<EntreeAvoirSet> searchViewModel)
+            : base(repository, e => e.Id, null, searchViewModel: searchViewModel)
+        {
+            _avoirRepository = repository;
+            _dbFactory = dbFactory;
+            _searchVm = searchViewModel;
+            JournalTotaux = new ObservableCollection<JournalTotal>();
+            DisplayEntity = new DelegateCommand<EntreeAvoirSet>(async e => await ConsultEntityActionAsync(e));
+            SecondaryCommands = SecondaryCommands
+                .Concat(ActionsClotureEntree.Creer(() => { RefreshCommand.Execute(); return Task.CompletedTask; }, "l'avoir")).ToList();
+            if (_searchVm != null)
+                _searchVm.LinqPredicateGenerated += async (_, _) => await RafraichirTotauxAsync();
+        }
 
         // L'avoir du journal est chargé sans ses lignes : on recharge la fiche complète
         // avant de l'afficher.

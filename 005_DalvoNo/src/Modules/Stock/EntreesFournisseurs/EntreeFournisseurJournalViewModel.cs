@@ -92,6 +92,45 @@ public partial class EntreeFournisseurJournalViewModel : EntityJournal<EntreeFou
         _dialogService = dialogService;
         _errorHandler = errorHandler;
         _printPreviewService = printPreviewService;
+
+        DisplayEntity = new DelegateCommand<EntreeFournisseurSet>(ConsultEntity);
+        SaveLigneReclamationCommand = new DelegateCommand<LigneEntreeSet?>(SaveLigneReclamation);
+        PreviewBarecodeCommand = new AppCommand<LigneEntreeSet?>(PreviewBarcodeAction) { Caption = "Aperçu code-barres" };
+        PrintBarecodeCommand = new AppCommand<LigneEntreeSet?>(PrintBarcodeAction) { Caption = "Imprimer code-barres" };
+        PreviewVracBarecodeCommand = new AppCommand<LigneEntreeSet?>(PreviewVracBarcodeAction) { Caption = "Aperçu étiquette vrac" };
+        PrintVracBarecodeCommand = new AppCommand<LigneEntreeSet?>(PrintVracBarcodeAction) { Caption = "Imprimer étiquette vrac" };
+        LotBarcodeActionsCommands = new ICommand[]
+        {
+            PreviewBarecodeCommand, PrintBarecodeCommand, PreviewVracBarecodeCommand, PrintVracBarecodeCommand,
+            new AppCommand<LigneEntreeSet?>(TransfererVersEntree) { Caption = "Déplacer vers une autre entrée" },
+        };
+        // La suppression passe par la garde (entrée clôturée, lots déjà vendus, confirmation).
+        SuppressionCommand = new AppCommand<IPKable<int>>(SupprimerAvecGarde)
+        {
+            Caption = "Supprimer",
+            Icon1Path = "pack://application:,,,/Ressources/Icons/Delete.png",
+            Resource = "EntreeFournisseurJournal",
+            Action = "Delete",
+        };
+        SecondaryCommands = SecondaryCommands.Where(EstAutreQueSuppression)
+            .Where(c => c is not AppCommand<IPKable<int>> { Caption: "Supprimer" })
+            .Concat(new ICommand[]
+            {
+                SuppressionCommand,
+                new AppCommand<IPKable>(ImprimerEtiquettes) { Caption = "Étiquettes" },
+                new AppCommand(ModifierEcheance) { Caption = "Modifier l'échéance" },
+                new AppCommand(ImporterFacture) { Caption = "Importer une facture" },
+            })
+            .Concat(ActionsClotureEntree.Creer(() => { RefreshCommand.Execute(); return Task.CompletedTask; }))
+            .ToList();
+
+        if (SearchViewModel != null)
+        {
+            EntreeFournisseurJournalViewModel_EntityModelCreated(this, EventArgs.Empty);
+            SearchViewModel.LinqPredicateGenerated += EntreeFournisseurJournalViewModel_EntityModelCreated;
+        }
+        PropertyChanged += OnEntityViewModelStateChanged;
+        TacheDetachee.Lancer(RefreshReclamationFlagsAsync, "pastilles réclamation (chargement)");
     }
 
     private async void SaveLigneReclamation(LigneEntreeSet? le)

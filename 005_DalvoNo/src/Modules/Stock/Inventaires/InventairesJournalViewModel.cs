@@ -17,13 +17,33 @@ using System.Threading.Tasks;
 using System;
 using Microsoft.EntityFrameworkCore;
 
-public class InventairesJournalViewModel(
-    InventaireRepository repository,
-    StockRepository stockRepository
-) : EntityJournal<InventairesSet>, IViewModelHeader, IDisposable
+public class InventairesJournalViewModel : EntityJournal<InventairesSet>, IViewModelHeader, IDisposable
 {
+    public InventairesJournalViewModel(InventaireRepository repository, StockRepository stockRepository)
+        : base(repository, i => i.Id, null)
+    {
+        _stockRepository = stockRepository;
+        // Un nouvel inventaire s'ouvre dans sa vue de saisie ; refusé tant qu'un autre est ouvert.
+        PrimaryCommand = new AppCommand(reinserer) { Caption = "Nouvel inventaire" };
+        OpenInventaireCommand = new DelegateCommand<IPKable>(async e => await UpdateEntreeActionAsync(e));
+        // La suppression restitue le stock compté puis recale les lots « comptés ».
+        SuppressionCommand = new AppCommand<IPKable<int>>(async e =>
+        {
+            if (e is not InventairesSet inventaire) return;
+            SelectedEntity = inventaire;
+            await AfterDeleteHandlerAsync(this, EventArgs.Empty);
+            ProjectedEntities.Remove(inventaire);
+        })
+        {
+            Caption = "Supprimer",
+            WithConfirmation = true,
+            ConfirmationMsg = "Supprimer cet inventaire et rendre au stock les quantités comptées ?",
+        };
+        SecondaryCommands = new ICommand[] { OpenInventaireCommand, SuppressionCommand, RefreshCommand };
+    }
+
     public ICommand OpenInventaireCommand { get; private set; }
-    private readonly StockRepository _stockRepository = stockRepository;
+    private readonly StockRepository _stockRepository;
 
     private async Task AfterDeleteHandlerAsync(object? sender, EventArgs e)
     {
@@ -31,14 +51,14 @@ public class InventairesJournalViewModel(
         //    du module : l'archivage DOIT restituer ces quantités en stock et annuler l'historique.
         //    Sans stockRepository, retour au comportement antérieur (suppression sèche).
         if (_stockRepository != null)
-            await _repository.DeleteAvecRestitutionAsync(s => s.Id == SelectedEntity.Id);
+            await ((InventaireRepository)_repository).DeleteAvecRestitutionAsync(s => s.Id == SelectedEntity.Id);
         else
             await _repository.DeleteAsync(s => s.Id == SelectedEntity.Id);
 
         // 2. "Comptes" = INITIALES - BOITES + UNITES. Si un inventaire est attaché à chaque
         //    entrée, IsInventoried reste vrai une fois l'inventaire supprimé et le stock
         //    passé dans "Comptés" ne peut jamais en sortir.
-        await _repository.ResynchroniserIsInventoriedAsync();
+        await ((InventaireRepository)_repository).ResynchroniserIsInventoriedAsync();
     }
 
     private async Task<IPKable?> NouveauInventaireActionAsync()

@@ -62,6 +62,44 @@ public class JournalAchatsViewModel : EntityJournal<EntreeSet>, INavigationAware
     private decimal _avoirsHt, _avoirsTtc, _avoirsNet;
     private decimal _remisesHt, _remisesTtc, _remisesNet;
 
+    public JournalAchatsViewModel(Repository<EntreeSet> repository,
+        JournalAchatsRepository journalRepository,
+        Func<DbContext> dbContextFactory,
+        ISecurityService security,
+        SearchViewModel<EntreeSet> searchViewModel)
+        : base(repository, e => e.Id, null, isEditable: false, searchViewModel: searchViewModel)
+    {
+        _journalRepository = journalRepository;
+        _dbContextFactory = dbContextFactory;
+        _security = security;
+        CurrentProjector = e => new JournalAchatRow
+        {
+            Id = e.Id,
+            Category = e is EntreeAvoirSet ? "Avoir" : ((EntreeFournisseurSet)e).IsRemiseFinanciere ? "RemiseFinanciere" : "Entree",
+            TypeDocument = e is EntreeAvoirSet ? "Avoir" : ((EntreeFournisseurSet)e).IsRemiseFinanciere ? "Remise financière" : "Entrée",
+            DateEntree = e.DateEntree,
+            Numero = e is EntreeAvoirSet ? ((EntreeAvoirSet)e).Numero : ((EntreeFournisseurSet)e).Numero,
+            NomFournisseur = e is EntreeAvoirSet ? ((EntreeAvoirSet)e).Fournisseur.Nom : ((EntreeFournisseurSet)e).Fournisseur.Nom,
+            Employe = e.CreatedByEmploye == null ? "Admin" : (e.CreatedByEmploye.Nom + " " + e.CreatedByEmploye.Prenom).Trim(),
+            CreatedAt = e.CreatedAt,
+            ModifieParAffichage = e.LastModifiedByEmploye == null ? "Admin" : (e.LastModifiedByEmploye.Nom + " " + e.LastModifiedByEmploye.Prenom).Trim(),
+            LastModifiedAt = e.LastModifiedAt,
+            TotalHt = e.TotalHt,
+            TotalTtc = e.TotalTtc,
+            TotalRemise = e.TotalRemise,
+            TotalNet = e.TotalNet,
+            DateCloture = e.DateCloture,
+        };
+        DisplayEntity = new DelegateCommand<JournalAchatRow>(ConsulterLigne);
+        OuvrirPieceCommand = new DelegateCommand<JournalAchatRow>(OuvrirPiece);
+        OuvrirEnTeteDiscordantCommand = new DelegateCommand<EnTeteDiscordant>(OuvrirEnTeteDiscordant);
+        if (SearchViewModel != null)
+        {
+            AssurerPredicatAchats(this, EventArgs.Empty);
+            SearchViewModel.LinqPredicateGenerated += AssurerPredicatAchats;
+        }
+    }
+
     private async Task ConsultRowAsync(JournalAchatRow row)
     {
         // A null row leaves the displayed entity unchanged.

@@ -43,6 +43,25 @@ namespace DalvoNo.Modules.Stock.ProduitsCasses
 
         public IEnumerable<System.Windows.Input.ICommand> SecondaryCommands => _secondaryCommands ??= [RefreshCommand];
 
+        public JournalProduitsAbimesViewModel(DalvoNo.Core.DataAccess.Repository<Models.SortieProduitsAbimesSet> repository,
+            LigneSortieViewModel<Models.LigneSortieSet> ligneSortieViewModel,
+            DalvoNo.Core.Searching.SearchViewModel<Models.SortieProduitsAbimesSet> searchViewModel)
+            : base(repository, e => e.Id, searchViewModel: searchViewModel)
+        {
+            _ligneSortieViewModel = ligneSortieViewModel;
+            CurrentProjector = s => new SortieProduitsAbimesJournalEntity
+            {
+                Id = s.Id,
+                Date = s.Date,
+                CreatedAt = s.CreatedAt,
+                TotalSortie = s.TotalSortie,
+                Observation = s.Observation,
+                Employe = s.CreatedByEmploye == null ? "Admin" : (s.CreatedByEmploye.Nom + " " + s.CreatedByEmploye.Prenom).Trim(),
+            };
+            DisplayEntity = new Prism.Commands.DelegateCommand<SortieProduitsAbimesJournalEntity>(ConsultEntity);
+            UpdateCommand = new AppCommand<IPKable<int>>(e => ModifierAction(e as SortieProduitsAbimesJournalEntity)) { Caption = "Modifier" };
+        }
+
         /// <summary>
         /// Shows a row: one shared lines view model is re-pointed to this removal's lines, then the
         /// full entity is loaded.

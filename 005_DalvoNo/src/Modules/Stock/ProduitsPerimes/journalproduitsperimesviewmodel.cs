@@ -106,5 +106,17 @@ public class JournalProduitsPerimesViewModel : EntityViewModel<SortieProduitsPer
     {
         _ligneSortieViewModel = ligneSortieViewModel;
         _dialogService = dialogService;
+        CurrentProjector = s => new SortieProduitsPerimesJournalEntity
+        {
+            Id = s.Id,
+            Date = s.Date,
+            CreatedAt = s.CreatedAt,
+            TotalSortie = s.TotalSortie,
+            Observation = s.Observation,
+            Employe = s.CreatedByEmploye == null ? "Admin" : (s.CreatedByEmploye.Nom + " " + s.CreatedByEmploye.Prenom).Trim(),
+        };
+        DisplayEntity = new DelegateCommand<SortieProduitsPerimesJournalEntity>(async e => await ConsultEntityAction(e));
+        UpdateCommand = new AppCommand<IPKable<int>>(e => ModifierAction(e as SortieProduitsPerimesJournalEntity)) { Caption = "Modifier" };
+        PrintDetailCommand = new DelegateCommand<SortieProduitsPerimesJournalEntity>(PrintAction);
     }
 }

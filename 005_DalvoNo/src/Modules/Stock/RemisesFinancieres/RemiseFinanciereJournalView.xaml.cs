@@ -49,6 +49,32 @@ public class RemiseFinanciereJournalViewModel : EntityViewModel<EntreeFournisseu
     private static readonly Expression<Func<EntreeFournisseurSet, bool>> _onlyRemisesFinancieres =
         ef => ef.IsRemiseFinanciere;
 
+    public RemiseFinanciereJournalViewModel(RemiseFinanciereRepository repository,
+        SearchViewModel<EntreeFournisseurSet> searchViewModel)
+        : base(repository, e => e.Id, searchViewModel: searchViewModel)
+    {
+        DisplayEntity = new DelegateCommand<EntreeFournisseurSet>(DisplayEntityAsync);
+        Includs = new[] { nameof(EntreeFournisseurSet.Fournisseur) };
+        PrimaryCommand = new AppCommand(async () =>
+            await Application.Current.Dispatcher.InvokeAsync(() =>
+                PrincipalViewModel.RegionManager!.RequestNavigate("TabRegion", nameof(RemiseFinanciereView))))
+        {
+            Caption = "Nouvelle remise",
+        };
+        UpdateCommand = new AppCommand<IPKable<int>>(async e => await ModifierActionAsync(e)) { Caption = "Modifier" };
+        SecondaryCommands = new ICommand[]
+        {
+            UpdateCommand,
+            new AppCommand<IPKable<int>>(SuprrimerAsync) { Caption = "Supprimer" },
+            RefreshCommand,
+        };
+        if (SearchViewModel != null)
+        {
+            OnSearchInitialCompleted(this, EventArgs.Empty);
+            SearchViewModel.LinqPredicateGenerated += OnSearchInitialCompleted;
+        }
+    }
+
     public static AppCommand AppCommand { get; } =
         new(
         async () =>

@@ -42,6 +42,27 @@ namespace DalvoNo.Modules.Stock.RetourProduits
         /// </summary>
         private static readonly Expression<Func<LigneSortieSet, bool>> RetourPredicate =
     l => l.QuantiteRetournee > 0;
+
+        public RetourProduitsJournalViewModel(Repository<LigneSortieSet> repository,
+            SearchViewModel<LigneSortieSet> searchViewModel)
+            : base(repository, l => l.Id, searchViewModel: searchViewModel)
+        {
+            CurrentProjector = l => new RetourProduitJournalEntity
+            {
+                Id = l.Id,
+                Produit = l.LigneEntreeSet.Produit.NomCommercial,
+                PrixVente = l.PrixVente,
+                Qte = l.QuantiteRetournee,
+                CodeBarre = l.LigneEntreeSet.CodeBarre,
+                Expiration = l.LigneEntreeSet.Expiration,
+                Lot = l.LigneEntreeSet.Lot,
+                CreatedAt = l.CreatedAt,
+                CreeParAffichage = l.CreatedByEmploye == null ? "Admin" : (l.CreatedByEmploye.Nom + " " + l.CreatedByEmploye.Prenom).Trim(),
+            };
+            SecondaryCommands = new ICommand[] { RefreshCommand };
+            if (SearchViewModel != null)
+                SearchViewModel.InjectedAndPredicate = RetourPredicate;
+        }
         /// <summary>
         /// Navigation goes through the UI dispatcher, so the sidebar command can be raised from any
         /// thread. PrincipalViewModel.RegionManager must already be set when the command runs.

@@ -17,6 +17,25 @@ public class EchangesEnvoyesJournalViewModel : EntityJournal<SortieEchangeEnvoye
 
     public DelegateCommand<SortieEchangeEnvoyeSet> DisplayEntity { get; }
 
+    public EchangesEnvoyesJournalViewModel(Repository<SortieEchangeEnvoyeSet> repository,
+        EchangeEnLigneRepository enLigneRepository,
+        IDialogService dialogService)
+        : base(repository, e => e.Id, null)
+    {
+        _enLigneRepository = enLigneRepository;
+        _dialogService = dialogService;
+        Includs = new[] { nameof(SortieEchangeEnvoyeSet.PharmaciePartenaireSet) };
+        DisplayEntity = new DelegateCommand<SortieEchangeEnvoyeSet>(ConsultEntityAction);
+        SuppressionCommand = new AppCommand<IPKable<int>>(async e => await SupprimerAvecGardeAsync(e)) { Caption = "Supprimer" };
+        SecondaryCommands = new System.Windows.Input.ICommand[]
+        {
+            UpdateEntreeCommand!,
+            SuppressionCommand,
+            new AppCommand<SortieEchangeEnvoyeSet>(async e => await TransmettreEnLigneAsync(e)) { Caption = "Transmettre en ligne" },
+            new AppCommand<SortieEchangeEnvoyeSet>(async e => await AnnulerEnvoiAsync(e)) { Caption = "Annuler l'envoi" },
+        };
+    }
+
     /// <summary>
     /// Envoi au portail : dépose une opération de transmission et marque la sortie
     /// <c>EnAttenteEnvoi</c> pour l'indicateur du journal.

@@ -1,3 +1,4 @@
+using System.Windows.Input;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
 using Prism.Commands;
@@ -25,6 +26,40 @@ public class EchangesRecusJournalViewModel : EntityJournal<EntreesEchangeRecuSet
     private readonly IDialogService _dialogService;
     private readonly Repository<LigneEntreeSet> _ligneEntreeRepository;
     private readonly IPrintPreviewService _printPreviewService;
+
+    public EchangesRecusJournalViewModel(Repository<EntreesEchangeRecuSet> repository,
+        EchangeEnLigneRepository enLigneRepository,
+        IDialogService dialogService,
+        Repository<LigneEntreeSet> ligneEntreeRepository,
+        IPrintPreviewService printPreviewService,
+        SearchViewModel<EntreesEchangeRecuSet> searchViewModel)
+        : base(repository, e => e.Id, null, searchViewModel: searchViewModel)
+    {
+        _enLigneRepository = enLigneRepository;
+        _dialogService = dialogService;
+        _ligneEntreeRepository = ligneEntreeRepository;
+        _printPreviewService = printPreviewService;
+        CurrentProjector = e => new EchangeRecuJournalEntry
+        {
+            Id = e.Id,
+            DateEntree = e.DateEntree,
+            Employe = e.CreatedByEmploye == null ? "Admin" : (e.CreatedByEmploye.Nom + " " + e.CreatedByEmploye.Prenom).Trim(),
+            CreatedAt = e.CreatedAt,
+            ModifieParAffichage = e.LastModifiedByEmploye == null ? "Admin" : (e.LastModifiedByEmploye.Nom + " " + e.LastModifiedByEmploye.Prenom).Trim(),
+            LastModifiedAt = e.LastModifiedAt,
+            NomPharmaciePartenaire = e.PharmaciePartenaireSet.Nom,
+            TotalNet = e.TotalNet,
+        };
+        DisplayEntity = new DelegateCommand<EchangeRecuJournalEntry>(ConsulterEntite);
+        // Modifier et supprimer passent par les gardes (clôture, transfert en ligne).
+        SuppressionCommand = new AppCommand<IPKable<int>>(SupprimerAvecGarde) { Caption = "Supprimer" };
+        SecondaryCommands = new ICommand[]
+        {
+            new AppCommand<IPKable>(ModifierAvecGarde) { Caption = "Modifier" },
+            SuppressionCommand,
+            new AppCommand<IPKable>(ImprimerEtiquettes) { Caption = "Étiquettes" },
+        }.Concat(ActionsClotureEntree.Creer(() => { RefreshCommand.Execute(); return Task.CompletedTask; }, "l'échange reçu")).ToList();
+    }
 
     /// <summary>
     /// Imprime les étiquettes des lots de l'échange reçu : les lignes de l'entrée
