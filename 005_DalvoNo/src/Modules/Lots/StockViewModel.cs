@@ -1,4 +1,5 @@
 using FluentValidation;
+using DataAccess = DalvoNo.Core.DataAccess;
 using Microsoft.EntityFrameworkCore;
 using Prism.Common;
 using Prism.Commands;
@@ -43,7 +44,34 @@ namespace DalvoNo.Modules.Lots
         private int _nbLotsMargeNegative;
         private bool _blSansFactureSeulement;
         private int _nbLotsBlNonJustifies;
-        public static readonly System.Linq.Expressions.Expression<Func<StockSet, IPKable<int>>> ProjecteurGrille;
+        public static readonly System.Linq.Expressions.Expression<Func<StockSet, IPKable<int>>> ProjecteurGrille = s => new LigneStockDto
+        {
+            Id = s.Id,
+            LigneEntreeId = s.LigneEntreeSetId,
+            ProduitId = s.LigneEntreeSet.ProduitId,
+            DepotSetId = s.DepotSetId,
+            EntreeId = s.LigneEntreeSet.EntreeId,
+            DateEntree = s.LigneEntreeSet.Entree.DateEntree,
+            CodeBarre = s.LigneEntreeSet.CodeBarre,
+            EntreeType = s.LigneEntreeSet.Entree is EntreeFournisseurSet ? "Fournisseur" :
+                         s.LigneEntreeSet.Entree is EntreeInventaireSet ? "Inventaire" :
+                         s.LigneEntreeSet.Entree is EntreeRegularisationSet ? "Regularisation" :
+                         s.LigneEntreeSet.Entree is BrinoVan.DomainModels.Models.EntreesAchatClientSet ? "Achat Client" :
+                         s.LigneEntreeSet.Entree is EntreesEchangeRecuSet ? "Echange Recu" : "Unknown",
+            Lot = s.LigneEntreeSet.Lot,
+            Expiration = s.LigneEntreeSet.Expiration,
+            NomCommercial = s.LigneEntreeSet.Produit.NomCommercial,
+            Qte = s.Qte,
+            QteInitiale = s.LigneEntreeSet.Qte,
+            IsInventoried = s.IsInventoried,
+            PrixVente = s.LigneEntreeSet.PrixVente,
+            PrixAchat = s.LigneEntreeSet.PrixAchatTtc,
+            PrixRevient = s.LigneEntreeSet.Net,
+            IsVrac = s.LigneEntreeSet.IsVrac,
+            PrixVrac = s.LigneEntreeSet.PrixVrac,
+            NumeroEntree = (s.LigneEntreeSet.Entree as EntreeFournisseurSet).Numero,
+            Fournisseur = (s.LigneEntreeSet.Entree as EntreeFournisseurSet).Fournisseur.Nom,
+        };
         private IEnumerable<ICommand>? _secondaryCommands;
         public IPrintPreviewService PrintPreviewService { get; }
 
@@ -119,7 +147,7 @@ namespace DalvoNo.Modules.Lots
             if (situation == null) return;
 
             _dialogService.ShowDialog(
-                nameof(DalvoNo.Modules.Stock.LigneEntrees.BlocageVenteView),
+                nameof(BlocageVenteView),
                 new DialogParameters { { "Situation", situation } },
                 async r =>
                 {
