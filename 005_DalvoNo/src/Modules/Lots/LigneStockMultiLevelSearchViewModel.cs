@@ -1,7 +1,6 @@
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.ForeignKeys;
 using DalvoNo.Core.Searching;
-using DalvoNo.Core.Services.Pricing;
 using DalvoNo.Core.Utils;
 using DalvoNo.Models;
 using DalvoNo.Models.SyncMirror;

@@ -1,7 +1,6 @@
 using DalvoNo.Core.ForeignKeys;
 using DalvoNo.Core.Searching;
 using DalvoNo.Models;
-using DalvoNo.Modules.Tarification.Services;
 using System.Windows;
 using System.Windows.Threading;
 

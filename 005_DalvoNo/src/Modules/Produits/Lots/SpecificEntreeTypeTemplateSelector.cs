@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using DalvoNo.Modules.Factures.Modeles;
 using System.Collections.Generic;
 using DalvoNo.Modules.Stock.LigneEntrees;
 

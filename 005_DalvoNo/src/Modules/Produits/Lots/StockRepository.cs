@@ -66,7 +66,7 @@ public class StockRepository : Repository<StockSet>
     }
 
     internal async Task<IEnumerable<LigneStockDto>> GetLigneEntreeDtoByProduitAsync(
-        Core.ForeignKeys.ForeignKeyEntity<Guid> produit, int depotSetId)
+        DalvoNo.Core.ForeignKeys.ForeignKeyEntity<Guid> produit, int depotSetId)
     {
         using DbContext context = _dbContextFactory();
 

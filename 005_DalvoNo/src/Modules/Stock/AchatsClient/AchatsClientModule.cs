@@ -1,6 +1,5 @@
 using Prism.Ioc;
 using Prism.Modularity;
-using DalvoNo.Modules.Stock.Base;
 
 namespace DalvoNo.Modules.Stock.AchatsClient
 {

@@ -8,7 +8,6 @@ using DalvoNo.Ressources.UserControls;
 using Prism.Commands;
 using Prism.Ioc;
 using Prism.Services.Dialogs;
-using DalvoNo.Core.Events;
 using DalvoNo.Core.Security;
 using DalvoNo.Core.Security.Attributes;
 using DalvoNo.Core.Searching;

@@ -2,13 +2,9 @@ using Prism.Commands;
 using Prism.Ioc;
 using Prism.Modularity;
 using Prism.Regions;
-using DalvoNo.Core.Auto;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.DataAccess;
 using DalvoNo.Core.Searching;
-using DalvoNo.Modules.Main;
-using DalvoNo.Modules.Stock.Pdt.Forfait;
-using DalvoNo.Modules.Stock.Entreed;
 using DalvoNo.Models;
 
 namespace DalvoNo.Modules.Stock.Avoirs

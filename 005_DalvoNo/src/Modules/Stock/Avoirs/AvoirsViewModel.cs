@@ -5,8 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Security.Attributes;
-using DalvoNo.Core.Utilities;
-using DalvoNo.Modules.Main;
 using DalvoNo.Modules.Principal;
 using DalvoNo.Models;
 

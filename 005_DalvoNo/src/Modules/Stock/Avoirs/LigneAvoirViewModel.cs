@@ -3,7 +3,6 @@ using DalvoNo.Core.Base;
 using DalvoNo.Core.ForeignKeys;
 using DalvoNo.Core.DataAccess;
 using DalvoNo.Modules.Stock.LigneEntrees;
-using DalvoNo.Modules.Stock.Avoirs.EntreeAvoir;
 using DalvoNo.Models;
 using System;
 using System.Collections.Generic;

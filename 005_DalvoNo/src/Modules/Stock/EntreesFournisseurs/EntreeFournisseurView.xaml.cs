@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using DalvoNo.Core.Util;
 
 namespace DalvoNo.Modules.Stock.EntreesFournisseurs
 {

@@ -1,11 +1,7 @@
 using System.Globalization;
 using DalvoNo.Core.Abstractions;
-using DalvoNo.Data;
 using DalvoNo.Modules.Produits.Trace;
 using DalvoNo.Models;
-using DalvoNo.Modules.Stock.Attaches;
-using DalvoNo.Modules.Stock.Reclamation;
-using DalvoNo.Core.Resources;
 namespace DalvoNo.Modules.Stock.Fiche;
 
 /// Un indicateur affichable (total général ou total d'une ligne d'entrée) : libellé + valeur, avec, pour

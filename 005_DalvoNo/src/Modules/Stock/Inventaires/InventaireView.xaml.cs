@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using DalvoNo.Core.UI.Input;
 using DalvoNo.Modules.Stock.LigneEntrees;
-using DalvoNo.Modules.Voix;
 
 namespace DalvoNo.Modules.Stock.Inventaires;
 

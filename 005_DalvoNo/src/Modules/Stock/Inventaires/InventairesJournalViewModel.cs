@@ -8,10 +8,10 @@ using DalvoNo.Modules.Produits.Lots;
 
 namespace DalvoNo.Modules.Stock.Inventaires;
 
-using Core.Base;
+using DalvoNo.Core.Base;
 using Lots;
 using Models;
-using Core.Abstractions;
+using DalvoNo.Core.Abstractions;
 using Prism.Ioc;
 using System.Threading.Tasks;
 using System;

@@ -2,7 +2,6 @@ using Prism.Ioc;
 using Prism.Modularity;
 using DalvoNo.Core.Base;
 using DalvoNo.Models;
-using DalvoNo.Modules.Report.Inventaires;
 
 namespace DalvoNo.Modules.Stock.Inventaires
 {

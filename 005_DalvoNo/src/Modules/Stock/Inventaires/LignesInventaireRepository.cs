@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using DalvoNo.Core.DataAccess;
 using DalvoNo.Models;
-using DalvoNo.Modules.Achats.EntreeStock;
 using DalvoNo.Modules.Stock.LigneEntrees;
 
 namespace DalvoNo.Modules.Stock.Inventaires;

@@ -14,7 +14,6 @@ using DalvoNo.Core.Security.Services;
 using DalvoNo.Models;
 using DalvoNo.Modules.Principal;
 using DalvoNo.Modules.Stock.Fiche;
-using DalvoNo.Modules.Stock.Remises;
 
 namespace DalvoNo.Modules.Stock.JournalAchats;
 

@@ -3,7 +3,6 @@ using Prism.Modularity;
 using DalvoNo.Models;
 using DalvoNo.Core.Searching;
 using DalvoNo.Modules.Stock.Inventaires;
-using static DalvoNo.Print.PrintService;
 
 namespace DalvoNo.Modules.Stock.LigneEntrees;
 

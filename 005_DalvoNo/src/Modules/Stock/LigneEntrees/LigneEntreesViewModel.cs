@@ -3,7 +3,6 @@ using Prism.Commands;
 using Prism.Services.Dialogs;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.DataAccess;
-using DalvoNo.Core.Extensions;
 using DalvoNo.Core.ForeignKeys;
 using DalvoNo.Models;
 using DalvoNo.Modules.Core.MessageBoxViews;

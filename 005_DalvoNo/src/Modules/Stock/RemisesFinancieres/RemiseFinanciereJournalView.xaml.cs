@@ -8,7 +8,6 @@ using DalvoNo.Core.Base;
 using DalvoNo.Core.DataAccess;
 using DalvoNo.Core.Security.Attributes;
 using DalvoNo.Core.Searching;
-using DalvoNo.Core.UI.Database;
 using DalvoNo.Models;
 using DalvoNo.Modules.Principal;
 using DalvoNo.Modules.Stock.Cloture;

@@ -18,7 +18,6 @@ using DalvoNo.Models;
 using DalvoNo.Modules.Principal;
 using DalvoNo.Modules.Stock.Fiche;
 using System.Linq.Expressions;
-using DalvoNo.Core.UI.Database;
 
 namespace DalvoNo.Modules.Stock.RetourProduits
 {

@@ -12,7 +12,6 @@ using DalvoNo.Modules.Stock.Echanges.EnLigne;
 using DalvoNo.Modules.Core.MessageBoxViews;
 using DalvoNo.Modules.Core;
 using DalvoNo.Modules.Stock.LigneEntrees;
-using DalvoNo.Modules.Stock.RelationsEntities;
 using DalvoNo.Models;
 
 namespace DalvoNo.Modules.Stock.Echanges.Recus;

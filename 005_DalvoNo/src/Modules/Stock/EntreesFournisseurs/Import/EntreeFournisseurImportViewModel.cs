@@ -2,7 +2,6 @@ using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Win32;
 using Prism.Commands;
 using Prism.Services.Dialogs;
-using DalvoNo.Common;
 using DalvoNo.Core;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Base;

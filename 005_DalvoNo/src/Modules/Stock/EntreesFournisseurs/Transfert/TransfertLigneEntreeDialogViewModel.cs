@@ -4,7 +4,6 @@ using Prism.Commands;
 using Prism.Ioc;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
-using DalvoNo.Core.IO;
 using DalvoNo.Modules.Core.Exceptions;
 
 namespace DalvoNo.Modules.Stock.EntreesFournisseurs.Transfert

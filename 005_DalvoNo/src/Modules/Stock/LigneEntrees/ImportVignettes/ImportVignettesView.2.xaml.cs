@@ -12,7 +12,6 @@ using DalvoNo.Modules.Core.Capture;
 using Velopack.Sources;
 using FluentValidation.Results;
 using Microsoft.Win32;
-using DalvoNo.Modules.Stock.EntreesFournisseurs.Models;
 using System.Collections.ObjectModel;
 using DalvoNo.Modules.Stock.EntreesFournisseurs.Import;
 using System.IO;
