@@ -33,7 +33,7 @@ namespace DalvoNo.Modules.Employes.Services
             if (!_settings.IsMultiUserMode)
             {
                 // Publishing null switches back to the administrator session.
-                _ea.GetEvent<EmployeChangedPubSubEvent>().Publish(new EmployeChangedArgs(null, authentificationRecquise: true));
+                _ea.GetEvent<EmployeChangedPubSubEvent>().Publish(new EmployeChangedArgs(null, true));
             }
             else
             {
