@@ -1,7 +1,5 @@
-using DalvoNo.Revisions;
 using Prism.Ioc;
 using Prism.Modularity;
-using DalvoNo.Modules.Achats;
 using DalvoNo.Modules.Core.MessageBoxViews;
 
 namespace DalvoNo.Modules.Clients

@@ -16,7 +16,6 @@ using DalvoNo.Core.ForeignKeys;
 using DalvoNo.Core.Security.Attributes;
 using DalvoNo.Models;
 using DalvoNo.Modules.Clients.Relations;
-using DalvoNo.Modules.Clients.Views;
 using DalvoNo.Modules.Core.MessageBoxViews;
 using DalvoNo.Modules.Employes.Services;
 using DalvoNo.Modules.Principal;
@@ -35,7 +34,7 @@ namespace DalvoNo.Modules.Clients;
 /// délégué à <see cref="OperationsCaisseViewModel.AjusterSoldeClientAsync"/>).
 /// </remarks>
 [SecureResource("Clients")]
-public class ClientsViewModel : EntityViewModel<ClientSet>, INavigationAware, IViewModelHeader, IDisposable
+public partial class ClientsViewModel : EntityViewModel<ClientSet>, INavigationAware, IViewModelHeader, IDisposable
 {
     private readonly IDialogService _dialogService;
     private readonly Repository<OperationCaisseSet> _operationsRepository;

@@ -3,7 +3,7 @@ using Prism.Modularity;
 
 namespace DalvoNo.Modules.Employes;
 
-public class EmployesModule : IModule
+public partial class EmployesModule : IModule
 {
     /// <summary>
     /// Nothing runs after module initialization; services are added through the registry extension.

@@ -42,7 +42,7 @@ namespace DalvoNo.Modules.Clients.ClientsCredit;
 /// passes to the authorization gate.
 /// </summary>
 [SecureResource(nameof(ClientsCredit))]
-public class ClientsCreditViewModel : EntityViewModel<ClientSet>, IViewModelHeader
+public partial class ClientsCreditViewModel : EntityViewModel<ClientSet>, IViewModelHeader
 {
     public static AppCommand AppCommand { get; set; } = new AppCommand(async () => await AppCommandAction())
     {

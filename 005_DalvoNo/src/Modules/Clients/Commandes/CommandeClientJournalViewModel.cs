@@ -14,7 +14,7 @@ namespace DalvoNo.Modules.Clients.Commandes;
 /// Journal des commandes clients. Vue + AppCommand : ouverture dans la région des onglets.
 /// </summary>
 [SecureResource("CommandesClientsJournal")]
-public class CommandeClientJournalViewModel : EntityViewModel<CommandeClientSet>, IViewModelHeader
+public partial class CommandeClientJournalViewModel : EntityViewModel<CommandeClientSet>, IViewModelHeader
 {
     private const string SidebarIcon = "pack://application:,,,/Ressources/Icons/ListClientsSidebar1.png";
 

@@ -20,7 +20,7 @@ using System.Windows.Input;
 namespace DalvoNo.Modules.Employes.Conges
 {
     [SecureResource("Conges")]
-    public class CongesViewModel : EntityViewModel<CongeSet>, Prism.Regions.INavigationAware, IViewModelHeader, IDisposable
+    public partial class CongesViewModel : EntityViewModel<CongeSet>, Prism.Regions.INavigationAware, IViewModelHeader, IDisposable
     {
         private readonly Repository<EmployeSet> _employeRepository;
 

@@ -19,7 +19,7 @@ using System.Windows.Input;
 namespace DalvoNo.Modules.Employes.EmploiDuTemps
 {
     [SecureResource("EmploiDuTemps")]
-    public class EmploiDuTempsViewModel : EntityViewModel<JourTravailSet>, Prism.Regions.INavigationAware, IViewModelHeader, IDisposable
+    public partial class EmploiDuTempsViewModel : EntityViewModel<JourTravailSet>, Prism.Regions.INavigationAware, IViewModelHeader, IDisposable
     {
         /// <summary>
         /// Reads the sidebar icon from the static AppCommand, so the header and the sidebar entry

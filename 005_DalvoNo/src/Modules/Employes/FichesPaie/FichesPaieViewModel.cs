@@ -22,7 +22,7 @@ using System.Windows.Input;
 namespace DalvoNo.Modules.Employes.FichesPaie;
 
 [SecureResource(nameof(FichesPaie))]
-public class FichesPaieViewModel : EntityViewModel<FichePaieSet>, Prism.Regions.INavigationAware, IViewModelHeader, IDisposable
+public partial class FichesPaieViewModel : EntityViewModel<FichePaieSet>, Prism.Regions.INavigationAware, IViewModelHeader, IDisposable
 {
     public string IconParentCommand => ((AppCommand)AppCommand).Icon1Path;
     public string Title => "Fiches de Paie";

@@ -36,7 +36,7 @@ namespace DalvoNo.Modules.Employes.Roles;
 /// et l'enregistre; les employés héritent alors du rôle qui leur est attribué.
 /// </summary>
 [SecureResource("RolePermission")]
-public class RolePermissionViewModel : ManyToManyEntityViewModel<RoleSet, PermissionCatalogSet, RolePermissionSet>,
+public partial class RolePermissionViewModel : ManyToManyEntityViewModel<RoleSet, PermissionCatalogSet, RolePermissionSet>,
     IViewModelHeader
 {
     private readonly Repository<PermissionCatalogSet> _catalogRepo;

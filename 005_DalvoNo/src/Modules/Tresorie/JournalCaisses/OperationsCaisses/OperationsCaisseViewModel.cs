@@ -20,7 +20,7 @@ using System.Linq.Expressions;
 
 namespace DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses
 {
-    public class OperationsCaisseViewModel : EntityViewModel<OperationCaisseSet>, IJournalTotaux
+    public partial class OperationsCaisseViewModel : EntityViewModel<OperationCaisseSet>, IJournalTotaux
     {
 
         private readonly DalvoNo.Core.DataAccess.Repository<ClientSet> _clientRepository;

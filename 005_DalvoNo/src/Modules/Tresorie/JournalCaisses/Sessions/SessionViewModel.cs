@@ -27,7 +27,7 @@ namespace DalvoNo.Modules.Tresorie.JournalCaisses.Sessions
     /// Exposes the till session of this station and drives its opening and closing; the static
     /// Current lets EnsureOpen reach the live instance.
     /// </summary>
-    public class SessionViewModel : EntityViewModel<SessionSet>
+    public partial class SessionViewModel : EntityViewModel<SessionSet>
     {
         public static SessionViewModel Current { get; private set; }
 
