@@ -1,7 +1,6 @@
 using System.Windows.Controls;
 using DalvoNo.Infrastructure;
 using DalvoNo.Modules.Core.MessageBoxViews;
-using DalvoNo.Modules.GestionStocks.DetailsProduits;
 using DalvoNo.Modules.Principal;
 
 
