@@ -1,0 +1,86 @@
+using Prism.Events;
+using DalvoNo.Models;
+using DalvoNo.Modules.Configurations.Parametres.Services;
+using DalvoNo.Modules.Employes.Roles;
+using DalvoNo.Modules.Employes.Services;
+
+namespace People.Tests;
+
+/// <summary>
+/// Job 50 (PIN, horaires, verrouillage) et jobs 51-52 (droits de l'employé et matrice des rôles).
+/// </summary>
+public class EmployesTests : IClassFixture<PgDatabase>
+{
+    private readonly PgDatabase _db;
+    public EmployesTests(PgDatabase db) => _db = db;
+
+    private async Task<EmployeSet> EmployeAsync(bool bloquerHorsHoraires, params JourTravailSet[] semaine)
+    {
+        await using var ctx = _db.Contexte();
+        var employe = new EmployeSet { Nom = "HADDAD", Prenom = "Amine", Actif = true, BloquerPinHorsHoraires = bloquerHorsHoraires };
+        ctx.Add(employe);
+        await ctx.SaveChangesAsync();
+        foreach (var j in semaine) { j.EmployeSetId = employe.Id; ctx.Add(j); }
+        await ctx.SaveChangesAsync();
+        return employe;
+    }
+
+    [Fact]
+    public async Task Out_of_hours_employee_is_refused_and_the_session_locks()
+    {
+        var lundi = new DateTime(2026, 12, 14); // un lundi
+        var employe = await EmployeAsync(true, new JourTravailSet { Jour = DayOfWeek.Monday, Shift1Debut = new(8, 0, 0), Shift1Fin = new(12, 0, 0) });
+        var sansHoraires = await EmployeAsync(false);
+        var service = new EmploiDuTempsService(_db.Fabrique);
+
+        Assert.True(await service.EstDansSesHorairesAsync(employe.Id, lundi.AddHours(10)));
+        Assert.False(await service.EstDansSesHorairesAsync(employe.Id, lundi.AddHours(13)));
+        Assert.True(await service.EstDansSesHorairesAsync(sansHoraires.Id, lundi.AddHours(23)));
+
+        ParametresCache.Set(new ParametreSet { VerrouillageInactiviteMinutes = 0 });
+        var surveillance = new VerrouillageSessionSurveillance(new EventAggregator(), service);
+        await surveillance.ActualiserAsync(employe);
+        Assert.False(surveillance.DoitVerrouiller(lundi.AddHours(11)));
+        Assert.True(surveillance.DoitVerrouiller(lundi.AddHours(13)));
+    }
+
+    [Fact]
+    public async Task Inactivity_locks_after_the_configured_delay_and_an_admin_session_has_no_hours()
+    {
+        ParametresCache.Set(new ParametreSet { VerrouillageInactiviteMinutes = 5 });
+        var surveillance = new VerrouillageSessionSurveillance(new EventAggregator(), new EmploiDuTempsService(_db.Fabrique));
+        await surveillance.ActualiserAsync(null);
+        var maintenant = DateTime.Now;
+        surveillance.SignalerActivite(maintenant);
+
+        Assert.False(surveillance.Etat.SessionEmploye);
+        Assert.False(surveillance.DoitVerrouiller(maintenant.AddMinutes(4)));
+        Assert.True(surveillance.DoitVerrouiller(maintenant.AddMinutes(5)));
+    }
+
+    [Fact]
+    public async Task Role_matrix_and_employee_exceptions_are_stored_as_given()
+    {
+        var roles = new RolesService(_db.Fabrique);
+        int roleId;
+        int[] droits;
+        await using (var ctx = _db.Contexte())
+        {
+            var role = new RoleSet { Nom = "Préparateur " + Guid.NewGuid().ToString("N")[..6] };
+            ctx.Add(role);
+            var catalogue = Enumerable.Range(0, 3).Select(i => new PermissionCatalogSet { Resource = "Clients", Action = "A" + i + Guid.NewGuid().ToString("N")[..4] }).ToList();
+            ctx.AddRange(catalogue);
+            await ctx.SaveChangesAsync();
+            roleId = role.Id;
+            droits = catalogue.Select(c => c.Id).ToArray();
+        }
+
+        await roles.AppliquerMatriceAsync(roleId, [droits[0], droits[1]]);
+        Assert.Equal(new HashSet<int> { droits[0], droits[1] }, await roles.PermissionsAccordeesAsync(roleId));
+        Assert.True(roles.NomDejaPris((await _db.Contexte().Set<RoleSet>().FindAsync(roleId))!.Nom, 0));
+
+        var employe = await EmployeAsync(false);
+        await roles.AppliquerExceptionsAsync(employe.Id, new Dictionary<int, bool> { [droits[1]] = false, [droits[2]] = true });
+        Assert.Equal(new Dictionary<int, bool> { [droits[1]] = false, [droits[2]] = true }, await roles.ExceptionsAsync(employe.Id));
+    }
+}
