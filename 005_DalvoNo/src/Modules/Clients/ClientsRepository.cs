@@ -8,7 +8,7 @@ using DalvoNo.Modules.Core;
 
 namespace DalvoNo.Modules.Clients;
 
-public class ClientsRepository(Func<DbContext> dbContextFactory) : Repository<ClientSet>(dbContextFactory), IDisposable
+public partial class ClientsRepository(Func<DbContext> dbContextFactory) : Repository<ClientSet>(dbContextFactory), IDisposable
 {
     // Tri keyset : nom, prénom, puis id pour départager.
     private static readonly KeysetPaginationDefinition<ClientSet> _clientSort =
