@@ -10,13 +10,13 @@ public class TresorieRulesTests
     public void Label_follows_motive_then_sign_and_marks_cancellations()
     {
         Assert.Equal(LibelleOperationCaisse.AlimentationCaisse,
-            LibelleOperationCaisse.Pour(TypeOperationCaisse.Entree, MotifOperationCaisse.AlimentationDeCaisse, 500m, false, false));
+            LibelleOperationCaisse.Pour(TypeOperationCaisse.Entree, MotifOperationCaisse.AlimentationCaisse, 500m, false, false));
         Assert.Equal(LibelleOperationCaisse.CreditAccorde,
             LibelleOperationCaisse.Pour(TypeOperationCaisse.Sortie, MotifOperationCaisse.VenteLibre, 300m, avecClient: true, porteeParVente: true));
         Assert.Equal(LibelleOperationCaisse.RetourClient,
             LibelleOperationCaisse.Pour(TypeOperationCaisse.Entree, MotifOperationCaisse.VenteLibre, 300m, avecClient: true, porteeParVente: true));
         Assert.Equal(LibelleOperationCaisse.Annulation,
-            LibelleOperationCaisse.Pour(TypeOperationCaisse.Sortie, MotifOperationCaisse.RetraitDeCaisse, 50m, false, false, estAnnulation: true));
+            LibelleOperationCaisse.Pour(TypeOperationCaisse.Sortie, MotifOperationCaisse.RetraitCaisse, 50m, false, false, estAnnulation: true));
         Assert.Equal(LibelleOperationCaisse.Encaissement + LibelleOperationCaisse.SuffixeAnnulee,
             LibelleOperationCaisse.Pour(TypeOperationCaisse.Entree, MotifOperationCaisse.VenteLibre, 80m, false, false, estAnnulee: true));
     }

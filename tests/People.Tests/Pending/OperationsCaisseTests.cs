@@ -20,7 +20,7 @@ public class OperationsCaisseTests : IClassFixture<PgDatabase>
         var op = new OperationCaisseSet
         {
             SessionSetId = sessionId, Date = DateTime.Now, Montant = montant,
-            TypeOperationCaisse = TypeOperationCaisse.Sortie, MotifOperationCaisse = MotifOperationCaisse.RetraitDeCaisse,
+            TypeOperationCaisse = TypeOperationCaisse.Sortie, MotifOperationCaisse = MotifOperationCaisse.RetraitCaisse,
         };
         ctx.Add(op);
         await ctx.SaveChangesAsync();

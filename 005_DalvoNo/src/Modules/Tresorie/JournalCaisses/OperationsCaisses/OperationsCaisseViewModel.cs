@@ -94,7 +94,7 @@ namespace DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses
             && op.SortieId is null
             && op.EntreesAchatClientSetId is null
             && op.OperationAnnuleeId is null
-            && op.MotifOperationCaisse is default(MotifOperationCaisse) or MotifOperationCaisse.AlimentationDeCaisse or MotifOperationCaisse.RetraitDeCaisse;
+            && op.MotifOperationCaisse is default(MotifOperationCaisse) or MotifOperationCaisse.AlimentationCaisse or MotifOperationCaisse.RetraitCaisse;
 
         private void AfterValiderHandler(object sender, EventArgs e)
         {
@@ -568,8 +568,8 @@ namespace DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses
             // only true drawer entries get one.
             if (Entity.ClientSetId is not null || Entity.SortieId is not null || Entity.EntreesAchatClientSetId is not null) return;
             Entity.MotifOperationCaisse = Entity.TypeOperationCaisse == TypeOperationCaisse.Entree
-                ? MotifOperationCaisse.AlimentationDeCaisse
-                : MotifOperationCaisse.RetraitDeCaisse;
+                ? MotifOperationCaisse.AlimentationCaisse
+                : MotifOperationCaisse.RetraitCaisse;
         }
     }
 }
