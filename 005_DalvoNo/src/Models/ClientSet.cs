@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace DalvoNo.Models
 {
-    public class ClientSet : BindableBase, IActivable
+    public class ClientSet : BindableBase, IActivable, IPKable
     {
         private int id;
         private string nom = string.Empty;
