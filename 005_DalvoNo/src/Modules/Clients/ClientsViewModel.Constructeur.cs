@@ -3,6 +3,7 @@ using Prism.Commands;
 using Prism.Services.Dialogs;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.DataAccess;
+using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.ForeignKeys;
 using DalvoNo.Models;
 using DalvoNo.Modules.Clients.Relations;

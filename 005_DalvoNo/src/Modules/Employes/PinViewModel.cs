@@ -6,7 +6,6 @@ using Prism.Services.Dialogs;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.DataAccess;
-using DalvoNo.Core.Resources.Services;
 using DalvoNo.Core.Security.Services;
 using DalvoNo.Models;
 using DalvoNo.Modules.Core.Services;

@@ -13,25 +13,15 @@ using Prism.Mvvm;
 using Prism.Services.Dialogs;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Base;
-using DalvoNo.Core.Contracts.Server;
-using DalvoNo.Core.Mapping;
-using DalvoNo.Core.Printing;
 using DalvoNo.Core.Security.Attributes;
 using DalvoNo.Core.Services;
-using DalvoNo.Core.Validation;
 using DalvoNo.Infrastructure;
-using DalvoNo.Infrastructure.Sync;
 using DalvoNo.Models;
-using DalvoNo.Modules.Achats.BonCommandes.PrintPreview;
 using DalvoNo.Modules.Clients.Relations;
 using DalvoNo.Modules.Core.MessageBoxViews;
-using DalvoNo.Modules.Core.MessageBoxViews.ConfirmationView;
 using DalvoNo.Modules.Employes.Services;
-using DalvoNo.Modules.Entrees.Relis.RecusPatients.PrintPreview;
-using DalvoNo.Modules.GestionStocks.DetailsProduits;
 using DalvoNo.Modules.Principal;
 using DalvoNo.Modules.Sorties.Ventes.VenteLibre;
-using DalvoNo.Modules.Sorties.Ventes.VenteOrdonnances;
 using DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses;
 
 

@@ -9,7 +9,6 @@ using Prism.Mvvm;
 using Prism.Services.Dialogs;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.Services;
-using DalvoNo.Core.Validation;
 using DalvoNo.Models;
 using DalvoNo.Modules.Core.MessageBoxViews;
 using DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses;

@@ -1,4 +1,5 @@
 using DalvoNo.Core.DataAccess;
+using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.ForeignKeys;
 using DalvoNo.Models;
 

@@ -1,16 +1,10 @@
 using Microsoft.EntityFrameworkCore;
 using DalvoNo.Core.Abstractions;
-using DalvoNo.Core.ApplicationState;
 using DalvoNo.Core.Base;
-using DalvoNo.Core.Business;
 using DalvoNo.Core.DataAccess;
 using DalvoNo.Core.ForeignKeys;
-using DalvoNo.Core.Helpers;
-using DalvoNo.Core.Logging;
 using DalvoNo.Core.Security.Attributes;
-using DalvoNo.Core.Validation.Annotations;
 using DalvoNo.Modules.Principal;
-using DalvoNo.Services.Contrats;
 using DalvoNo.Models;
 using System.Collections.ObjectModel;
 using System.Windows;

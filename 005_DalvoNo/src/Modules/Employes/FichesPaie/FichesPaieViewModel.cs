@@ -1,15 +1,12 @@
 using FluentValidation.Results;
 using Microsoft.EntityFrameworkCore;
-using DalvoNo.Contracts.Sales;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.DataAccess;
 using DalvoNo.Core.ForeignKeys;
-using DalvoNo.Core.Models;
 using DalvoNo.Core.PhoneCapture;
 using DalvoNo.Core.Security;
 using DalvoNo.Core.Security.Attributes;
-using DalvoNo.Core.Security.Helpers;
 using DalvoNo.Models;
 using DalvoNo.Modules.Employes.Updaters;
 using DalvoNo.Modules.Principal;

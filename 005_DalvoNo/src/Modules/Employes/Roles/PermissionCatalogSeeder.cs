@@ -1,7 +1,6 @@
 using System.Reflection;
 using Microsoft.EntityFrameworkCore;
 using DalvoNo.Core.Security.Attributes;
-using DalvoNo.Core.Security.Catalog;
 using DalvoNo.Models;
 using DbContextFactory = System.Func<Microsoft.EntityFrameworkCore.DbContext>;
 

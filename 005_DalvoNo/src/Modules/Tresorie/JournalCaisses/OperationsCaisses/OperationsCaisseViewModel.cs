@@ -7,7 +7,6 @@ using DalvoNo.Core.DataAccess;
 using DalvoNo.Core.Searching;
 using DalvoNo.Infrastructure;
 using DalvoNo.Models;
-using DalvoNo.Models.Services;
 using DalvoNo.Modules.Configurations.Postes;
 using DalvoNo.Modules.Core.Notifications;
 using DalvoNo.Modules.Employes.Services;

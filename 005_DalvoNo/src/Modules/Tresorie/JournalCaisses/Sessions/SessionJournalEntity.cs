@@ -5,7 +5,6 @@ using DalvoNo.Core.Base;
 using DalvoNo.Core.Searching;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Models;
-using DalvoNo.Modules.NomenclatureArticles.ReceptionMarchandises.SommairesBonsLivraisonsFournisseurs;
 using DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses;
 
 namespace DalvoNo.Modules.Tresorie.JournalCaisses.Sessions;
