@@ -14,7 +14,6 @@ using Prism.Services.Dialogs;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.Security.Attributes;
-using DalvoNo.Core.Services;
 using DalvoNo.Infrastructure;
 using DalvoNo.Models;
 using DalvoNo.Modules.Clients.Relations;

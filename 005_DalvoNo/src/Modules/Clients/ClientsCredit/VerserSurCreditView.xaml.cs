@@ -8,7 +8,6 @@ using Prism.Common;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
 using DalvoNo.Core.Base;
-using DalvoNo.Core.Services;
 using DalvoNo.Models;
 using DalvoNo.Modules.Core.MessageBoxViews;
 using DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses;
