@@ -7,7 +7,6 @@ using DalvoNo.Core.DataAccess;
 using DalvoNo.Core.Searching;
 using DalvoNo.Infrastructure;
 using DalvoNo.Models;
-using DalvoNo.Models.Services;
 using DalvoNo.Modules.Configurations.Postes;
 using DalvoNo.Modules.Core.Notifications;
 using DalvoNo.Modules.Employes.Services;
@@ -20,7 +19,7 @@ using System.Linq.Expressions;
 
 namespace DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses
 {
-    public class OperationsCaisseViewModel : EntityViewModel<OperationCaisseSet>, IJournalTotaux
+    public partial class OperationsCaisseViewModel : EntityViewModel<OperationCaisseSet>, IJournalTotaux
     {
 
         private readonly DalvoNo.Core.DataAccess.Repository<ClientSet> _clientRepository;
@@ -94,7 +93,7 @@ namespace DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses
             && op.SortieId is null
             && op.EntreesAchatClientSetId is null
             && op.OperationAnnuleeId is null
-            && op.MotifOperationCaisse is default(MotifOperationCaisse) or MotifOperationCaisse.AlimentationDeCaisse or MotifOperationCaisse.RetraitDeCaisse;
+            && op.MotifOperationCaisse is default(MotifOperationCaisse) or MotifOperationCaisse.AlimentationCaisse or MotifOperationCaisse.RetraitCaisse;
 
         private void AfterValiderHandler(object sender, EventArgs e)
         {
@@ -568,8 +567,8 @@ namespace DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses
             // only true drawer entries get one.
             if (Entity.ClientSetId is not null || Entity.SortieId is not null || Entity.EntreesAchatClientSetId is not null) return;
             Entity.MotifOperationCaisse = Entity.TypeOperationCaisse == TypeOperationCaisse.Entree
-                ? MotifOperationCaisse.AlimentationDeCaisse
-                : MotifOperationCaisse.RetraitDeCaisse;
+                ? MotifOperationCaisse.AlimentationCaisse
+                : MotifOperationCaisse.RetraitCaisse;
         }
     }
 }
