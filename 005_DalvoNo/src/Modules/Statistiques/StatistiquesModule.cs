@@ -96,6 +96,9 @@ public class StatistiquesModule : IModule
     /// </summary>
     public void RegisterTypes(IContainerRegistry containerRegistry)
     {
+        // One reporter for the worker host, the status banner and the on-demand refresh.
+        containerRegistry.RegisterSingleton<IAnalyticsProgressReporter, AnalyticsProgressReporter>();
+        containerRegistry.RegisterSingleton<IAnalyticsOnDemandRefresher, AnalyticsOnDemandRefresher>();
         containerRegistry.RegisterForNavigation<AnalyseView, AnalyseViewModel>();
         containerRegistry.RegisterForNavigation<AnalyseAchatsView, AnalyseAchatsViewModel>();
         containerRegistry.RegisterForNavigation<StatistiquesDashboardView, StatistiquesDashboardViewModel>();

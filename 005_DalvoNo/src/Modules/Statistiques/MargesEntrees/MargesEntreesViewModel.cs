@@ -18,14 +18,6 @@ using DalvoNo.Modules.Statistiques.Synthese;
 
 namespace DalvoNo.Modules.Statistiques.MargesEntrees;
 
-/// <summary>Une option d'un filtre.</summary>
-public class OptionMarge<T>
-{
-    public T Valeur { get; set; } = default!;
-    public string Libelle { get; set; } = "";
-    public override string ToString() => Libelle;
-}
-
 /// <summary>
 /// Contrôle des marges des entrées : lots vendus à perte, sans marge, sous le
 /// minimum fixé ou sous la marge habituelle, par lot, par entrée et par fournisseur.
