@@ -16,3 +16,18 @@ public enum ModeComparaison
     PeriodePrecedente,
     AnneePrecedente
 }
+
+/// <summary>Champ sur lequel porte la recherche de produits du suivi des boîtes.</summary>
+public enum ModeRecherche
+{
+    NomOuDci,
+    Nom,
+    Dci
+}
+
+/// <summary>Montants encaissés au comptoir (espèces et TPE) d'une ligne du suivi.</summary>
+public interface IEncaissement
+{
+    decimal Especes { get; set; }
+    decimal Tpe { get; set; }
+}

@@ -5,7 +5,6 @@ using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;
 using DalvoNo.Core.Security.Attributes;
-using DalvoNo.Modules.Statistiques.Helpers;
 using DalvoNo.Modules.Statistiques.Services;
 using DalvoNo.Modules.Statistiques.Synthese;
 

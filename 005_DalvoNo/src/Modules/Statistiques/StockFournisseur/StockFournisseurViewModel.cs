@@ -67,28 +67,3 @@ public class StockFournisseurRow
     public string NbFMedStr => $"{NbFMed:N0}";
     public string NbFParaStr => $"{NbFPara:N0}";
 }
-
-public class PieSlice
-{
-    public Geometry Geometry { get; set; }
-    public Brush Fill { get; set; }
-    public string Label { get; set; }
-    public decimal Valeur { get; set; }
-    /// <summary>
-    /// Percentage of the chart total, displayed with at most one decimal, e.g. 12.34 shows as "12.3
-    /// %".
-    /// </summary>
-    public double Pourcent { get; set; }
-    public string ValeurStr => $"{Valeur:N2}";
-    public string PourcentStr => $"{Pourcent:0.#} %";
-}
-
-public class PieChartData
-{
-    public string Titre { get; set; }
-    public List<PieSlice> Slices { get; set; } = new();
-    /// <summary>
-    /// False for a null or empty slice list, so the view can hide an empty chart.
-    /// </summary>
-    public bool HasData => Slices != null && Slices.Count > 0;
-}
