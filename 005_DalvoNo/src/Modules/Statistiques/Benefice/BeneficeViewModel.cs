@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.Security.Attributes;
-using DalvoNo.Core.UI.ViewModels;
 using DalvoNo.Modules.Core.Services;
 using DalvoNo.Modules.Principal;
 using DalvoNo.Modules.Statistiques.Services;
