@@ -57,6 +57,21 @@ namespace DalvoNo.Modules.DCIs
 
         #endregion
 
+        public DCIViewModel(DalvoNo.Core.DataAccess.Repository<DCI> repository,
+            DalvoNo.Core.Searching.SearchViewModel<DCI> searchViewModel, Func<DbContext> dbContextFactory)
+            : base(repository, d => d.Id, searchViewModel: searchViewModel)
+        {
+            _dbContextFactory = dbContextFactory;
+            CurrentProjector = d => new DCIDto
+            {
+                Id = d.Id, Code = d.Code, Nom = d.Nom, ModeAdministration = d.ModeAdministration,
+                EstStupefiant = d.EstStupefiant, EstPsychotrope = d.EstPsychotrope,
+                NecessiteOrdonnance = d.NecessiteOrdonnance, ValidePharmacien = d.ValidePharmacien
+            };
+            DisplayEntity = new Prism.Commands.DelegateCommand<DCIDto>(OnConsultEntity);
+            RefreshCommand.Execute();
+        }
+
         #region IViewModelHeader
         /// <summary>
         /// The null-forgiving operator relies on Icon1Path being set in the initializer above.

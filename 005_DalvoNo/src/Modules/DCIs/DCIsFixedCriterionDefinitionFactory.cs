@@ -11,8 +11,8 @@ namespace DalvoNo.Modules.DCIs
         /// </summary>
         public override List<FixedCriterionDefinition> GetFixedCriterionDefinitions() =>
         [
-            new("Code") { InitialOperator = SearchOperator.BeginsWith },
-            new("Nom") { InitialOperator = SearchOperator.BeginsWith },
+            new("Code") { InitialOperator = SearchOperator.StartsWith },
+            new("Nom") { InitialOperator = SearchOperator.StartsWith },
             new("ValidePharmacien") { InitialOperator = SearchOperator.Equals }
         ];
     }

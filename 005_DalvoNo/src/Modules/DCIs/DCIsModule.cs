@@ -6,7 +6,7 @@ namespace DalvoNo.Modules.DCIs
     /// <summary>
     /// Empty initialization; this module registers nothing here.
     /// </summary>
-    public class DCIsModule : IModule
+    public partial class DCIsModule : IModule
     {
         public void OnInitialized(IContainerProvider containerProvider)
         {

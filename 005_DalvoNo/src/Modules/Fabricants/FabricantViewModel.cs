@@ -31,6 +31,15 @@ namespace DalvoNo.Modules.Fabricants
             ToolTip = "Ouvre la liste des fabricants de produits"
         };
 
+        public FabricantViewModel(DalvoNo.Core.DataAccess.Repository<Fabricant> repository,
+            DalvoNo.Core.Searching.SearchViewModel<Fabricant> searchViewModel)
+            : base(repository, f => f.Id, searchViewModel: searchViewModel)
+        {
+            CurrentProjector = f => new FabricantDto { Id = f.Id, Nom = f.Nom, Pays = f.Pays };
+            DisplayEntity = new Prism.Commands.DelegateCommand<FabricantDto>(async dto => await ConsultEntityAction(dto));
+            RefreshCommand.Execute();
+        }
+
         /// <summary>
         /// Loads the full manufacturer for the detail view; a null selection changes nothing, and
         /// an Id with no match shows no entity.

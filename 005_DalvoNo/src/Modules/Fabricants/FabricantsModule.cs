@@ -7,7 +7,7 @@ namespace DalvoNo.Modules.Fabricants;
 /// <summary>
 /// Module hook with no startup work.
 /// </summary>
-public class FabricantsModule : IModule
+public partial class FabricantsModule : IModule
 {
     public void OnInitialized(IContainerProvider containerProvider)
     {

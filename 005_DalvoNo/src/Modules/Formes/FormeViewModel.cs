@@ -4,7 +4,6 @@ using DalvoNo.Core.Base;
 using DalvoNo.Core.Security.Attributes;
 using DalvoNo.Models.SyncMirror;
 using DalvoNo.Modules.Principal;
-using DalvoNo.Core.Extensions;
 using System.Windows;
 using System.Windows.Input;
 using System.Threading.Tasks;
@@ -29,6 +28,15 @@ namespace DalvoNo.Modules.Formes
             Icon2Path = "pack://application:,,,/Ressources/Icons/FormesSidebar2.png",
             ToolTip = "Ouvre la liste des formes pharmaceutiques (comprimé, sirop, etc.)"
         };
+
+        public FormeViewModel(DalvoNo.Core.DataAccess.Repository<Forme> repository,
+            DalvoNo.Core.Searching.SearchViewModel<Forme> searchViewModel)
+            : base(repository, f => f.Id, searchViewModel: searchViewModel)
+        {
+            CurrentProjector = f => new FormeDto { Id = f.Id, Nom = f.Nom, NomNormalise = f.NomNormalise };
+            DisplayEntity = new Prism.Commands.DelegateCommand<FormeDto>(async dto => await ConsultEntityAction(dto));
+            RefreshCommand.Execute();
+        }
 
         /// <summary>
         /// Loads the full dosage form for the detail view; a null selection changes nothing, and an

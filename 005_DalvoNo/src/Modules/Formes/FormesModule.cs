@@ -6,7 +6,7 @@ namespace DalvoNo.Modules.Formes;
 /// <summary>
 /// Module hook with no startup work.
 /// </summary>
-public class FormesModule : IModule
+public partial class FormesModule : IModule
 {
     public void OnInitialized(IContainerProvider containerProvider)
     {

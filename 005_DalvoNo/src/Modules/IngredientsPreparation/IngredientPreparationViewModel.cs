@@ -49,6 +49,27 @@ namespace DalvoNo.Modules.IngredientsPreparation
         private readonly Repository<Models.SyncMirror.Fabricant> _fabricantRepository;
         private readonly Produits.ProduitsRepository _produitsRepository;
 
+        public IngredientPreparationViewModel(Repository<IngredientPreparationSet, Guid> repository,
+            DalvoNo.Core.Searching.SearchViewModel<IngredientPreparationSet> searchViewModel,
+            Repository<Models.SyncMirror.Fabricant> fabricantRepository, Produits.ProduitsRepository produitsRepository)
+            : base(repository, i => i.Id, searchViewModel: searchViewModel)
+        {
+            _fabricantRepository = fabricantRepository;
+            _produitsRepository = produitsRepository;
+            CurrentProjector = i => new IngredientPreparationDto
+            {
+                Id = i.Id, Actif = i.Actif, NomCommercial = i.NomCommercial, CodeBarre = i.CodeBarre,
+                FormuleChimique = i.FormuleChimique, FabricantId = i.FabricantId,
+                FabricantNom = i.FabricantNav != null ? i.FabricantNav.Nom : null,
+                FormePhysique = i.FormePhysique, UniteMesure = i.UniteMesure
+            };
+            DisplayEntity = new Prism.Commands.DelegateCommand<IngredientPreparationDto>(async dto => await ConsultEntityAction(dto));
+            BeforeValiderNouveau += IngredientPreparationViewModel_BeforeValiderNouveau;
+            ProjectedEntities.CollectionChanged += (_, _) => OnProjectedChanged();
+            _ = LoadFabricantsAsync();
+            RefreshCommand.Execute();
+        }
+
         private readonly List<IngredientPreparationDto> _trackedRows = [];
         /// <summary>
         /// Rewires row listeners after the projected list changes. Old rows are unsubscribed first;

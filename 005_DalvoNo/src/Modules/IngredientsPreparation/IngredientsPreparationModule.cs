@@ -11,7 +11,7 @@ namespace DalvoNo.Modules.IngredientsPreparation;
 /// <summary>
 /// Module hook with no startup work.
 /// </summary>
-public class IngredientsPreparationModule : IModule
+public partial class IngredientsPreparationModule : IModule
 {
     public void OnInitialized(IContainerProvider containerProvider)
     {

@@ -15,6 +15,21 @@ public class NomMarqueViewModel : EntityViewModel<NomMarque>, INavigationAware, 
 {
     private readonly DalvoNo.Core.DataAccess.Repository<Fabricant> _fabricantRepository;
 
+    public NomMarqueViewModel(DalvoNo.Core.DataAccess.Repository<NomMarque> repository,
+        DalvoNo.Core.Searching.SearchViewModel<NomMarque> searchViewModel,
+        DalvoNo.Core.DataAccess.Repository<Fabricant> fabricantRepository)
+        : base(repository, n => n.Id, searchViewModel: searchViewModel)
+    {
+        _fabricantRepository = fabricantRepository;
+        CurrentProjector = n => new NomMarqueDto
+        {
+            Id = n.Id, Nom = n.Nom, FabricantId = n.FabricantId, EstPrinceps = n.EstPrinceps, Description = n.Description
+        };
+        DisplayEntity = new Prism.Commands.DelegateCommand<NomMarqueDto>(OnConsultEntity);
+        _ = LoadFabricantsAsync();
+        RefreshCommand.Execute();
+    }
+
     public string IconParentCommand => AppCommand.Icon1Path;
 
     public string Title => "Noms de marque";

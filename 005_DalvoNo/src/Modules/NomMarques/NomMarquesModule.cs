@@ -2,12 +2,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Prism.Ioc;
 using Prism.Modularity;
 using DalvoNo.Core.Searching;
-using DalvoNo.Modules.Notes;
-using DalvoNo.Modules.NomMarques.Repository;
 using DalvoNo.Models.SyncMirror;
 using DalvoNo.Modules.Principal;
-using DalvoNo.Modules.UserModule;
-using DalvoNo.Modules.WindowsManagement;
 
 namespace DalvoNo.Modules.NomMarques
 {
@@ -23,12 +19,12 @@ namespace DalvoNo.Modules.NomMarques
             {
                 new FixedCriterionDefinition(nameof(NomMarque.Nom)) { InitialOperator = SearchOperator.Contains },
                 new FixedCriterionDefinition(nameof(NomMarque.Description)) { InitialOperator = SearchOperator.Contains },
-                new FixedCriterionDefinition(nameof(NomMarque.EstPrinceps)) { InitialOperator = SearchOperator.Equal }
+                new FixedCriterionDefinition(nameof(NomMarque.EstPrinceps)) { InitialOperator = SearchOperator.Equals }
             };
         }
     }
     /// <summary>
     /// Registers no services and does nothing on initialisation.
     /// </summary>
-    public class NomMarquesModule : IModule { public void OnInitialized(IContainerProvider containerProvider) { } }
+    public partial class NomMarquesModule : IModule { public void OnInitialized(IContainerProvider containerProvider) { } }
 }

@@ -300,6 +300,7 @@ namespace DalvoNo.Modules.Produits
         };
 
         public PrincipleProduitsViewModel(ProduitsRepository produitsRepo, Func<Microsoft.EntityFrameworkCore.DbContext> dbContextFactory, Prism.Services.Dialogs.IDialogService dialogService, ICriticalActionGate gate)
+            : base(produitsRepo, p => p.Id)
         {
             _produitsRepo = produitsRepo;
             _dbContextFactory = dbContextFactory;
@@ -344,6 +345,16 @@ namespace DalvoNo.Modules.Produits
             LoadMoreCommand = new DelegateCommand(
                 async () => await LoadMoreMouvementsAsync(),
                 () => HasMoreHistory && !IsHistoryLoading && !IsLoadingMore);
+
+            // Unified list: one row per product, typed after its TPT table (médicament,
+            // parapharmacie or ingrédient) as OnDisplayEntityAsync expects.
+            CurrentProjector = p => new ProduitDto
+            {
+                Id = p.Id, NomCommercial = p.NomCommercial, CodeBarre = p.CodeBarre, QteStock = p.QteStock,
+                Type = p is SPMedicament ? "Médicament" : p is ParapharmacieSet ? "Parapharmacie" : "Ingrédient"
+            };
+            RefreshPredicate = p => !p.IsDeleted;
+            RefreshCommand.Execute();
         }
 
         /// <summary>

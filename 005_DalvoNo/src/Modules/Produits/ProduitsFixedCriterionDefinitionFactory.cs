@@ -20,9 +20,9 @@ public class ProduitsFixedCriterionDefinitionFactory : FixedCriterionDefinitions
             new FixedCriterionDefinition(nameof(ProduitSet.CodeBarre))
                 { InitialOperator = SearchOperator.Equals },
 
-            new FixedCriterionDefinition($"(SPMedicament).{nameof(SPMedicamentSet.DCI)}.Nom")
+            new FixedCriterionDefinition($"(SPMedicament).{nameof(SPMedicament.DCI)}.Nom")
                 { InitialOperator = SearchOperator.Contains },
-            new FixedCriterionDefinition($"(SPMedicament).{nameof(SPMedicamentSet.Fabricant)}.Nom")
+            new FixedCriterionDefinition($"(SPMedicament).{nameof(SPMedicament.Fabricant)}.Nom")
             {
                 InitialOperator = SearchOperator.Contains,
                 OrAlsoPropertyPaths =

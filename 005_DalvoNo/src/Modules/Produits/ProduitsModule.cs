@@ -1,7 +1,7 @@
 using Prism.Modularity;
 using DalvoNo.Modules.Produits.Trace;
 namespace DalvoNo.Modules.Produits;
-public class ProduitsModule : IModule
+public partial class ProduitsModule : IModule
 {
     public void OnInitialized(Prism.Ioc.IContainerProvider containerProvider)
     {

@@ -1,11 +1,9 @@
-using GongSolutions.Wpf.DragDrop.Utilities;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Conventions;
 using Microsoft.Win32;
 using DalvoNo.Core.DataAccess;
 using DalvoNo.Core.ForeignKeys;
 using DalvoNo.Models;
-using DalvoNo.Models.CP;
 using DalvoNo.Models.SyncMirror;
 using System.Text;
 using System.Windows.Controls;
@@ -13,7 +11,7 @@ using System.Windows.Documents;
 
 namespace DalvoNo.Modules.Produits
 {
-    public class ProduitsRepository : Repository<ProduitSet, Guid>
+    public partial class ProduitsRepository : Repository<ProduitSet, Guid>
     {
         public async Task SetActifAsync(Guid id, bool actif)
         {

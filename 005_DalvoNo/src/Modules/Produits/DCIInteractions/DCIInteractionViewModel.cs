@@ -1,7 +1,6 @@
 using Prism.Regions;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.DataAccess;
-using DalvoNo.Core.Messaging;
 using DalvoNo.Core.Security.Attributes;
 using DalvoNo.Modules.Principal;
 using DalvoNo.Models.SyncMirror;
@@ -21,6 +20,27 @@ public class DCIInteractionViewModel : EntityViewModel<DCIInteraction>, INavigat
     public ObservableCollection<DCI> DCIs { get; }
     public System.Collections.Generic.IEnumerable<InteractionSeverity> SeverityValues { get; }
     public System.Collections.Generic.IEnumerable<ContexteInteraction> ContexteValues { get; }
+
+    public DCIInteractionViewModel(Repository<DCIInteraction> repository,
+        DalvoNo.Core.Searching.SearchViewModel<DCIInteraction> searchViewModel, Repository<DCI> dciRepository)
+        : base(repository, i => i.Id, searchViewModel: searchViewModel)
+    {
+        _dciRepository = dciRepository;
+        DCIs = [];
+        SeverityValues = Enum.GetValues<InteractionSeverity>();
+        ContexteValues = Enum.GetValues<ContexteInteraction>();
+        CurrentProjector = i => new DCIInteractionDto
+        {
+            Id = i.Id, DCIAId = i.DCIAId, DCIBId = i.DCIBId, Severity = i.Severity, Description = i.Description,
+            Mecanisme = i.Mecanisme, ConsequenceClinique = i.ConsequenceClinique, ConduiteATenir = i.ConduiteATenir,
+            Alternative = i.Alternative, Contexte = i.Contexte, DelaiRespectMin = i.DelaiRespectMin,
+            SourceEnrichissement = i.SourceEnrichissement
+        };
+        DisplayEntity = new Prism.Commands.DelegateCommand<DCIInteractionDto>(ConsultEntity);
+        ProjectedEntities.CollectionChanged += OnProjectedEntitiesChanged;
+        _ = LoadDCIsAsync();
+        RefreshCommand.Execute();
+    }
 
     public static AppCommand AppCommand { get; set; } = new(async () => await AppCommandAction())
     {

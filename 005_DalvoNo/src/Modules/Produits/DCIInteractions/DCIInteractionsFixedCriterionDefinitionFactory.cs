@@ -14,15 +14,15 @@ public class DCIInteractionsFixedCriterionDefinitionFactory : FixedCriterionDefi
         return new()
         {
             new("DCIA.Nom"){
-                InitialOperator = SearchOperator.ContainsInvariant},
+                InitialOperator = SearchOperator.Contains},
             new("DCIB.Nom"){
-                InitialOperator = SearchOperator.ContainsInvariant},
+                InitialOperator = SearchOperator.Contains},
             new("Description"){
-                InitialOperator = SearchOperator.ContainsInsensitive},
+                InitialOperator = SearchOperator.Contains},
             new("Mecanisme"){
-                InitialOperator = SearchOperator.ContainsInsensitive},
+                InitialOperator = SearchOperator.Contains},
             new("ConsequenceClinique"){
-                InitialOperator = SearchOperator.ContainsInsensitive},
+                InitialOperator = SearchOperator.Contains},
         };
     }
 }

@@ -322,7 +322,7 @@ public class FusionnerProduitsViewModel : BindableBase, IDialogAware
             { "winnerName", _principal.NomCommercial },
             { "loserIds", loserIds }
         };
-        RequestClose?.Invoke(new DialogResult(ButtonResult.OK, parameters));
+        RequestClose?.Invoke(new DialogResult(ButtonResult.Yes, parameters));
     }
 
     // ───────── IDialogAware ─────────

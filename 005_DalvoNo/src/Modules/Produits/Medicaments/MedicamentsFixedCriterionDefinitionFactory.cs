@@ -11,7 +11,7 @@ public class MedicamentsFixedCriterionDefinitionFactory : FixedCriterionDefiniti
         // sale. The parenthesised segment narrows Sortie to SortieVenteSetBase, so only sales
         // reach a client.
         const string adherent = nameof(SPMedicament.LigneEntrees) + "."
-                              + nameof(LigneEntree.LigneSortieSets) + "."
+                              + nameof(LigneEntreeSet.LigneSortieSets) + "."
                               + "Sortie(SortieVenteSetBase)" + "."
                               + nameof(SortieVenteSetBase.ClientSet);
 
@@ -19,19 +19,19 @@ public class MedicamentsFixedCriterionDefinitionFactory : FixedCriterionDefiniti
         // boolean flags start with no operator.
         return
         [
-            new(nameof(SPMedicament.NomCommercial))     { InitialOperator = SearchOperator.CONTAINS },
-            new(nameof(SPMedicament.CodeBarre))         { InitialOperator = SearchOperator.EQUAL },
-            new(nameof(SPMedicament.Dosage))            { InitialOperator = SearchOperator.CONTAINS },
-            new($"{nameof(SPMedicament.DCI)}.{nameof(SPMedicament.DCI.Nom)}")   { InitialOperator = SearchOperator.CONTAINS },
-            new($"{nameof(SPMedicament.Fabricant)}.{nameof(SPMedicament.Fabricant.Nom)}")   { InitialOperator = SearchOperator.CONTAINS },
-            new(nameof(SPMedicament.CodeCNAS))          { InitialOperator = SearchOperator.EQUAL },
-            new(nameof(SPMedicament.Description))       { InitialOperator = SearchOperator.CONTAINS },
-            new(nameof(SPMedicament.Pays))              { InitialOperator = SearchOperator.CONTAINS },
-            new(nameof(SPMedicament.Remboursable))      { InitialOperator = SearchOperator.NONE },
-            new(nameof(SPMedicament.EstGenerique))      { InitialOperator = SearchOperator.NONE },
-            new($"{adherent}.{nameof(Client.Nom)}")     { InitialOperator = SearchOperator.CONTAINS },
-            new($"{adherent}.{nameof(Client.Prenom)}")  { InitialOperator = SearchOperator.CONTAINS },
-            new($"{adherent}.{nameof(Client.NSS)}")     { InitialOperator = SearchOperator.CONTAINS }
+            new(nameof(SPMedicament.NomCommercial))     { InitialOperator = SearchOperator.Contains },
+            new(nameof(SPMedicament.CodeBarre))         { InitialOperator = SearchOperator.Equals },
+            new(nameof(SPMedicament.Dosage))            { InitialOperator = SearchOperator.Contains },
+            new($"{nameof(SPMedicament.DCI)}.{nameof(SPMedicament.DCI.Nom)}")   { InitialOperator = SearchOperator.Contains },
+            new($"{nameof(SPMedicament.Fabricant)}.{nameof(SPMedicament.Fabricant.Nom)}")   { InitialOperator = SearchOperator.Contains },
+            new(nameof(SPMedicament.CodeCNAS))          { InitialOperator = SearchOperator.Equals },
+            new(nameof(SPMedicament.Description))       { InitialOperator = SearchOperator.Contains },
+            new(nameof(SPMedicament.Pays))              { InitialOperator = SearchOperator.Contains },
+            new(nameof(SPMedicament.Remboursable)),
+            new(nameof(SPMedicament.EstGenerique)),
+            new($"{adherent}.{nameof(ClientSet.Nom)}")     { InitialOperator = SearchOperator.Contains },
+            new($"{adherent}.{nameof(ClientSet.Prenom)}")  { InitialOperator = SearchOperator.Contains },
+            new($"{adherent}.{nameof(ClientSet.NSS)}")     { InitialOperator = SearchOperator.Contains }
         ];
     }
 }

@@ -2,14 +2,13 @@ using Prism.Ioc;
 using Prism.Modularity;
 using Prism.Regions;
 using Prism.Unity;
-using DalvoNo.Core.Utilities;
 
 namespace DalvoNo.Modules.Produits.Medicaments;
 
 /// <summary>
 /// Module with no registrations. Initialization does nothing.
 /// </summary>
-public class MedicamentsModule : IModule
+public partial class MedicamentsModule : IModule
 {
     public void OnInitialized(IContainerProvider containerProvider) { }
 }

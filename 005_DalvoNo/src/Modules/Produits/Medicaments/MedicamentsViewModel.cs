@@ -6,7 +6,6 @@ using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.DataAccess;
 using DalvoNo.Core.Security.Attributes;
-using DalvoNo.Core.Services.Utilities;
 using DalvoNo.Models;
 using DalvoNo.Models.SyncMirror;
 using DalvoNo.Modules.Principal;
@@ -25,14 +24,45 @@ public class MedicamentsViewModel : EntityViewModel<SPMedicament, Guid>, INaviga
     private readonly Repository<NomMarque> _nomMarqueRepository;
     private readonly ProduitsRepository _produitsRepository;
 
-    public MedicamentsViewModel()
+    public MedicamentsViewModel(Repository<SPMedicament, Guid> repository,
+        DalvoNo.Core.Searching.SearchViewModel<SPMedicament> searchViewModel,
+        Repository<DCI> dciRepository, Repository<Forme> formeRepository, Repository<Fabricant> fabricantRepository,
+        Repository<NomMarque> nomMarqueRepository, ProduitsRepository produitsRepository)
+        : base(repository, m => m.Id, searchViewModel: searchViewModel)
     {
-        ConsultEntityCommand = new RelayCommand<MedicamentDto>(async dto => await ConsultEntityAction(dto));
+        _dciRepository = dciRepository;
+        _formeRepository = formeRepository;
+        _fabricantRepository = fabricantRepository;
+        _nomMarqueRepository = nomMarqueRepository;
+        _produitsRepository = produitsRepository;
+        ConsultEntityCommand = new Prism.Commands.DelegateCommand<MedicamentDto>(async dto => await ConsultEntityAction(dto));
         Initialize();
         // Rows handed over by the base class are only reachable through this event, so
         // subscriptions and name resolution must run here after Initialize has set up the
         // collection.
         ProjectedEntities.CollectionChanged += (_, _) => OnProjectedChanged();
+    }
+
+    public ICommand ConsultEntityCommand { get; }
+
+    /// <summary>
+    /// Rows are projected to MedicamentDto; the lookups load in the background and name the rows
+    /// once they arrive.
+    /// </summary>
+    private void Initialize()
+    {
+        CurrentProjector = m => new MedicamentDto
+        {
+            Id = m.Id, Actif = m.Actif, QteStock = m.QteStock, NomCommercial = m.NomCommercial,
+            Description = m.Description, CodeBarre = m.CodeBarre, Dosage = m.Dosage, DCIId = m.DCIId,
+            FormeId = m.FormeId, FabricantId = m.FabricantId, FabricantNom = m.Fabricant != null ? m.Fabricant.Nom : string.Empty,
+            NomMarqueId = m.NomMarqueId, CodeCNAS = m.CodeCNAS, NumeroEnregistrement = m.NumeroEnregistrement,
+            Conditionnement = m.Conditionnement, NbrUnitesParConditionnement = m.NbrUnitesParConditionnement,
+            TarifRef = m.TarifRef, TauxRemboursement = m.TauxRemboursement, Remboursable = m.Remboursable,
+            EstGenerique = m.EstGenerique, Pays = m.Pays, IsLocal = m.IsLocal, Generic = m.Generic
+        };
+        _ = LoadLookupsAsync();
+        RefreshCommand.Execute();
     }
 
     public string IconParentCommand => AppCommand.Icon1Path;

@@ -1,4 +1,3 @@
-using DalvoNo.Core.Searching.Interfaces;
 using Prism.Ioc;
 using Prism.Modularity;
 

@@ -38,6 +38,15 @@ public class ServicesViewModel : EntityViewModel<ServicePharmacieSet>, INavigati
         );
     #endregion
 
+    public ServicesViewModel(DalvoNo.Core.DataAccess.Repository<ServicePharmacieSet> repository,
+        DalvoNo.Core.Searching.SearchViewModel<ServicePharmacieSet> searchViewModel)
+        : base(repository, s => s.Id, searchViewModel: searchViewModel)
+    {
+        CurrentProjector = s => new ServicePharmacieDto { Id = s.Id, Nom = s.Nom, Description = s.Description, Prix = s.Prix };
+        DisplayEntity = new Prism.Commands.DelegateCommand<ServicePharmacieDto>(ConsultEntity);
+        RefreshCommand.Execute();
+    }
+
     #region Implémentation IViewModelHeader
     public string? IconParentCommand => AppCommand.Icon1Path;
     public string Title => "Catalogue des services";

@@ -1,7 +1,6 @@
 using System.Windows.Controls;
 using DalvoNo.Core.UI;
 using DalvoNo.Models;
-using DalvoNo.Modules.Trace.Cloud;
 
 namespace DalvoNo.Modules.Produits.Trace;
 

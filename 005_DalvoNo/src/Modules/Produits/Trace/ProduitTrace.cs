@@ -1,5 +1,4 @@
 using System.Globalization;
-using DalvoNo.Core.Data.Entities;
 
 namespace DalvoNo.Modules.Produits.Trace;
 

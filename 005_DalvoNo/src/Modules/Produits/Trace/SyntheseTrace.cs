@@ -1,5 +1,3 @@
-using DalvoNo.Core.Domain.Operations;
-using DalvoNo.Modules.Produits.Views;
 
 namespace DalvoNo.Modules.Produits.Trace;
 

@@ -1,11 +1,7 @@
 using GarreDex.Core.Encodage.Models;
 using GarreDex.Core.Encodage.Services;
-using DalvoNo.Core.Configuration;
-using DalvoNo.Core.Data;
-using DalvoNo.Core.Models;
 using DalvoNo.Core.Services;
 using Microsoft.EntityFrameworkCore;
-using DalvoNo.Core.UI.Controls;
 
 namespace DalvoNo.Modules.Produits.Trace;
 

@@ -4,14 +4,9 @@ using Prism.Regions;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.DataAccess;
-using DalvoNo.Core.DB;
 using DalvoNo.Core.Searching;
 using DalvoNo.Models;
 using DalvoNo.Models.SyncMirror;
-using DalvoNo.Core.UI.SearchForm;
-using DalvoNo.Core.UI.UserControls;
-using DalvoNo.Core.UI.Validation;
-using DalvoNo.Core.Utilities;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
@@ -26,8 +21,8 @@ class AttributeSetFixedCriterionDefinitionFactory : FixedCriterionDefinitionsFac
 {
     public override List<FixedCriterionDefinition> GetFixedCriterionDefinitions() =>
     [
-        new("Nom")          { InitialOperator = SearchOperator.EQUAL },
-        new("Description")  { InitialOperator = SearchOperator.EQUAL }
+        new("Nom")          { InitialOperator = SearchOperator.Equals },
+        new("Description")  { InitialOperator = SearchOperator.Equals }
     ];
 }
 

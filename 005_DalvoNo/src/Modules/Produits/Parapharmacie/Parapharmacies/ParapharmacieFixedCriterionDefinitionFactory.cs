@@ -19,7 +19,7 @@ public class ParapharmacieFixedCriterionDefinitionFactory : FixedCriterionDefini
             },
             new FixedCriterionDefinition("CodeBarre")
             {
-                InitialOperator = SearchOperator.BeginsWith
+                InitialOperator = SearchOperator.StartsWith
             },
             new FixedCriterionDefinition("Fabricant.Nom")
             {

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using DalvoNo.Core.Proxy;
 using DalvoNo.Core.Searching;
 using DalvoNo.Modules.Produits.Parapharmacie.PhotoSubmission;
 using DalvoNo.Models;
