@@ -4,6 +4,8 @@
 //   POST /api/sync/{entity}/changes            SyncRequest -> SyncResponse (watermark + keyset pages)
 //   GET  /api/sync/{entity}/{id}               one row, 404 when unknown
 //   GET  /api/sync/{entity}/{id}/dependencies  the dependencies stored with the row
+//   POST /api/v1/taxonomy/provision-batch     photos (product_0, product_1…) -> one verdict list per product
+//   POST /api/v1/taxonomy/provision-signals   {signals} -> one verdict per signal (TaxonomyStandIn.cs)
 // and, to drive it (no auth): PUT /admin/{entity}/{id} (JSON fields, optional "dependencies")
 // creates or changes a row; DELETE /admin/{entity}/{id} marks it deleted (a tombstone).
 // Every write stamps LastModified and bumps Version. Credentials: SyncServer:Username / SyncServer:Password
@@ -35,14 +37,16 @@ public static class SyncServerApp
             return Results.Ok(new { token, tokenType = "Bearer", expiresIn = 3600 });
         });
 
-        var sync = app.MapGroup("/api/sync").AddEndpointFilter(async (ctx, next) =>
+        async ValueTask<object?> Bearer(EndpointFilterInvocationContext ctx, EndpointFilterDelegate next)
         {
             var header = ctx.HttpContext.Request.Headers.Authorization.ToString();
             var token = header.StartsWith("Bearer ") ? header[7..] : "";
             return tokens.TryGetValue(token, out var expiry) && expiry > DateTime.UtcNow
                 ? await next(ctx)
                 : Results.Unauthorized();
-        });
+        }
+        var sync = app.MapGroup("/api/sync").AddEndpointFilter(Bearer);
+        TaxonomyStandIn.Map(app.MapGroup("/api/v1/taxonomy").AddEndpointFilter(Bearer));
         sync.MapPost("/{entity}/changes", (string entity, JsonObject request, SyncStore store) =>
             Results.Json(store.Changes(entity, request)));
         sync.MapGet("/{entity}/{id}", (string entity, string id, SyncStore store) =>
