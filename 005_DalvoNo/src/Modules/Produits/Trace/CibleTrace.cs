@@ -15,7 +15,7 @@ namespace DalvoNo.Modules.Produits.Trace;
 public readonly record struct CibleTrace(
     int LotId,
     Guid ProduitId,
-    string? CodeCnas,
+    string? CodeCnas = null,
     bool VueProduit = false,
     string? CodeLot = null,
     string? NomProduit = null)
