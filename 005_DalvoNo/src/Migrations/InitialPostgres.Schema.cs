@@ -22,6 +22,9 @@ namespace DalvoNo.Migrations
         /// </summary>
         private static void CreerSchemaInitial(MigrationBuilder migrationBuilder)
         {
+            migrationBuilder.EnsureSchema(
+                name: "system");
+
             migrationBuilder.CreateTable(
                 name: "AchatsRecomputeQueue",
                 columns: table => new
@@ -126,6 +129,36 @@ namespace DalvoNo.Migrations
                 constraints: table =>
                 {
                     table.PrimaryKey("PK_AggVentesJour", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "AlertesAvisControleMedical",
+                columns: table => new
+                {
+                    Id = table.Column<int>(type: "integer", nullable: false),
+                    Actif = table.Column<bool>(type: "boolean", nullable: false),
+                    ParTelegram = table.Column<bool>(type: "boolean", nullable: false),
+                    ModifieLe = table.Column<DateTime>(type: "timestamp without time zone", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_AlertesAvisControleMedical", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "AlertesFacturesNonImportees",
+                columns: table => new
+                {
+                    Id = table.Column<int>(type: "integer", nullable: false),
+                    Actif = table.Column<bool>(type: "boolean", nullable: false),
+                    ParTelegram = table.Column<bool>(type: "boolean", nullable: false),
+                    ParPush = table.Column<bool>(type: "boolean", nullable: false),
+                    PeriodeJours = table.Column<int>(type: "integer", nullable: false),
+                    ModifieLe = table.Column<DateTime>(type: "timestamp without time zone", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_AlertesFacturesNonImportees", x => x.Id);
                 });
 
             migrationBuilder.CreateTable(
@@ -870,6 +903,8 @@ namespace DalvoNo.Migrations
                     SuggererMajorationMaximaleChifa = table.Column<bool>(type: "boolean", nullable: false),
                     SeuilProchePeremptionJours = table.Column<int>(type: "integer", nullable: false),
                     DemanderPinActionsCritiques = table.Column<bool>(type: "boolean", nullable: false),
+                    OuvrirTiroirCaisseSansPin = table.Column<bool>(type: "boolean", nullable: false),
+                    ExigerMotifOuvertureTiroir = table.Column<bool>(type: "boolean", nullable: false),
                     ChampsEtiquette = table.Column<int>(type: "integer", nullable: false)
                 },
                 constraints: table =>
@@ -1115,6 +1150,25 @@ namespace DalvoNo.Migrations
                 constraints: table =>
                 {
                     table.PrimaryKey("PK_StatsRecomputeQueue", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "SuivisChroniques",
+                columns: table => new
+                {
+                    Id = table.Column<int>(type: "integer", nullable: false)
+                        .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
+                    NumAssure = table.Column<string>(type: "character varying(12)", maxLength: 12, nullable: false),
+                    RangAd = table.Column<string>(type: "character varying(2)", maxLength: 2, nullable: false),
+                    FinTraitement = table.Column<DateTime>(type: "timestamp", nullable: false),
+                    Note = table.Column<string>(type: "character varying(500)", maxLength: 500, nullable: false),
+                    CreeLe = table.Column<DateTime>(type: "timestamp", nullable: false),
+                    Auteur = table.Column<string>(type: "character varying(100)", maxLength: 100, nullable: false),
+                    Issue = table.Column<string>(type: "character varying(30)", maxLength: 30, nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_SuivisChroniques", x => x.Id);
                 });
 
             migrationBuilder.CreateTable(
@@ -1772,6 +1826,25 @@ namespace DalvoNo.Migrations
                 });
 
             migrationBuilder.CreateTable(
+                name: "OuverturesTiroirCaisse",
+                columns: table => new
+                {
+                    Id = table.Column<int>(type: "integer", nullable: false)
+                        .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
+                    SessionSetId = table.Column<int>(type: "integer", nullable: false),
+                    Motif = table.Column<string>(type: "text", nullable: false),
+                    EmployeSetId = table.Column<int>(type: "integer", nullable: true),
+                    CreatedAt = table.Column<DateTime>(type: "timestamp without time zone", nullable: false),
+                    CreatedBy = table.Column<int>(type: "integer", nullable: true),
+                    LastModifiedAt = table.Column<DateTime>(type: "timestamp without time zone", nullable: true),
+                    LastModifiedBy = table.Column<int>(type: "integer", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_OuverturesTiroirCaisse", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
                 name: "Sorties",
                 columns: table => new
                 {
@@ -1839,6 +1912,20 @@ namespace DalvoNo.Migrations
                 constraints: table =>
                 {
                     table.PrimaryKey("PK_Sorties", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "CommandeEntrees",
+                columns: table => new
+                {
+                    CommandeId = table.Column<Guid>(type: "uuid", nullable: false),
+                    EntreeId = table.Column<int>(type: "integer", nullable: false),
+                    DateLiaison = table.Column<DateTime>(type: "timestamp without time zone", nullable: false),
+                    EmployeSetId = table.Column<int>(type: "integer", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_CommandeEntrees", x => new { x.CommandeId, x.EntreeId });
                 });
 
             migrationBuilder.CreateTable(
@@ -2233,7 +2320,7 @@ namespace DalvoNo.Migrations
                 columns: table => new
                 {
                     Id = table.Column<Guid>(type: "uuid", nullable: false),
-                    FournisseurId = table.Column<string>(type: "character varying(300)", maxLength: 300, nullable: false),
+                    FournisseurId = table.Column<Guid>(type: "uuid", nullable: false),
                     DesignationNormalisee = table.Column<string>(type: "character varying(200)", maxLength: 200, nullable: false),
                     ProduitId = table.Column<Guid>(type: "uuid", nullable: false),
                     Confirme = table.Column<bool>(type: "boolean", nullable: false),
@@ -2723,6 +2810,38 @@ namespace DalvoNo.Migrations
                 onDelete: ReferentialAction.Restrict);
 
             migrationBuilder.AddForeignKey(
+                name: "FK_OuverturesTiroirCaisse_Clients_CreatedBy",
+                table: "OuverturesTiroirCaisse",
+                column: "CreatedBy",
+                principalTable: "Clients",
+                principalColumn: "Id",
+                onDelete: ReferentialAction.Restrict);
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_OuverturesTiroirCaisse_Clients_EmployeSetId",
+                table: "OuverturesTiroirCaisse",
+                column: "EmployeSetId",
+                principalTable: "Clients",
+                principalColumn: "Id",
+                onDelete: ReferentialAction.Restrict);
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_OuverturesTiroirCaisse_Clients_LastModifiedBy",
+                table: "OuverturesTiroirCaisse",
+                column: "LastModifiedBy",
+                principalTable: "Clients",
+                principalColumn: "Id",
+                onDelete: ReferentialAction.Restrict);
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_OuverturesTiroirCaisse_SessionSet_SessionSetId",
+                table: "OuverturesTiroirCaisse",
+                column: "SessionSetId",
+                principalTable: "SessionSet",
+                principalColumn: "Id",
+                onDelete: ReferentialAction.Restrict);
+
+            migrationBuilder.AddForeignKey(
                 name: "FK_Sorties_Clients_ClientSetId",
                 table: "Sorties",
                 column: "ClientSetId",
@@ -2782,6 +2901,22 @@ namespace DalvoNo.Migrations
                 table: "Sorties",
                 column: "SessionSetId",
                 principalTable: "SessionSet",
+                principalColumn: "Id",
+                onDelete: ReferentialAction.Cascade);
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_CommandeEntrees_Commandes_CommandeId",
+                table: "CommandeEntrees",
+                column: "CommandeId",
+                principalTable: "Commandes",
+                principalColumn: "Id",
+                onDelete: ReferentialAction.Cascade);
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_CommandeEntrees_EntreeSet_EntreeId",
+                table: "CommandeEntrees",
+                column: "EntreeId",
+                principalTable: "EntreeSet",
                 principalColumn: "Id",
                 onDelete: ReferentialAction.Cascade);
 
@@ -3263,6 +3398,11 @@ namespace DalvoNo.Migrations
                 filter: "\"NinHash\" IS NOT NULL");
 
             migrationBuilder.CreateIndex(
+                name: "IX_CommandeEntrees_EntreeId",
+                table: "CommandeEntrees",
+                column: "EntreeId");
+
+            migrationBuilder.CreateIndex(
                 name: "IX_Commandes_FournisseurId",
                 table: "Commandes",
                 column: "FournisseurId");
@@ -3703,6 +3843,26 @@ namespace DalvoNo.Migrations
                 column: "SortieId");
 
             migrationBuilder.CreateIndex(
+                name: "IX_OuverturesTiroirCaisse_CreatedBy",
+                table: "OuverturesTiroirCaisse",
+                column: "CreatedBy");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_OuverturesTiroirCaisse_EmployeSetId",
+                table: "OuverturesTiroirCaisse",
+                column: "EmployeSetId");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_OuverturesTiroirCaisse_LastModifiedBy",
+                table: "OuverturesTiroirCaisse",
+                column: "LastModifiedBy");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_OuverturesTiroirCaisse_SessionSetId",
+                table: "OuverturesTiroirCaisse",
+                column: "SessionSetId");
+
+            migrationBuilder.CreateIndex(
                 name: "IX_PaiementFournisseurSets_CompteId",
                 table: "PaiementFournisseurSets",
                 column: "CompteId");
@@ -3892,6 +4052,11 @@ namespace DalvoNo.Migrations
                 column: "LigneSortieId");
 
             migrationBuilder.CreateIndex(
+                name: "IX_SuivisChroniques_Patient",
+                table: "SuivisChroniques",
+                columns: new[] { "NumAssure", "RangAd" });
+
+            migrationBuilder.CreateIndex(
                 name: "IX_SyncMetadata_EntityType_ClientId",
                 table: "SyncMetadata",
                 columns: new[] { "EntityType", "ClientId" },
@@ -3916,13 +4081,6 @@ namespace DalvoNo.Migrations
                 name: "IX_TransfertsInterdepots_EmployeSetId",
                 table: "TransfertsInterdepots",
                 column: "EmployeSetId");
-
-            migrationBuilder.CreateIndex(
-                name: "IX_F_CA_Annonce_Hash",
-                table: "F_CA_Annonce",
-                column: "Hash",
-                unique: true,
-                filter: "\"Hash\" IS NOT NULL");
 
             migrationBuilder.CreateIndex(
                 name: "IX_AliasProduitsFournisseurs_FournisseurId_DesignationNormalis~",

@@ -43,7 +43,7 @@ ON CONFLICT (""Nature"", ""FournisseurId"", ""Cle"", ""Valeur"") DO NOTHING;");
                 columns: table => new
                 {
                     Id = table.Column<Guid>(type: "uuid", nullable: false),
-                    FournisseurId = table.Column<string>(type: "character varying(300)", maxLength: 300, nullable: false),
+                    FournisseurId = table.Column<Guid>(type: "uuid", nullable: false),
                     DesignationNormalisee = table.Column<string>(type: "character varying(200)", maxLength: 200, nullable: false),
                     ProduitId = table.Column<Guid>(type: "uuid", nullable: false),
                     Confirme = table.Column<bool>(type: "boolean", nullable: false),
