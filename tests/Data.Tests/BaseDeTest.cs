@@ -46,3 +46,8 @@ public sealed class BaseDeTest : IDisposable
         Executer(_admin, $"DROP DATABASE IF EXISTS \"{NomMedia}\" WITH (FORCE)");
     }
 }
+
+/// <summary>One database for all the tests, which run one after the other (the connection
+/// variables are process-wide).</summary>
+[CollectionDefinition("base")]
+public sealed class CollectionBase : ICollectionFixture<BaseDeTest> { }

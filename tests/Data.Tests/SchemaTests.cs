@@ -3,7 +3,8 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Data.Tests;
 
-public class SchemaTests : IClassFixture<BaseDeTest>
+[Collection("base")]
+public class SchemaTests
 {
     public SchemaTests(BaseDeTest _) { }
 
