@@ -1,3 +1,4 @@
+using System.IO;
 using DalvoNo.Core.Licensing;
 
 namespace DalvoNo.Infrastructure.Licensing

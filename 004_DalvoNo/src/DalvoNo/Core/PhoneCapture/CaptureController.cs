@@ -1,3 +1,4 @@
+using DalvoNo.Core.VoiceCapture;
 using System.Diagnostics.CodeAnalysis;
 
 namespace DalvoNo.Core.PhoneCapture;
