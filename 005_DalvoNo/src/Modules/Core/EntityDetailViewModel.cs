@@ -4,7 +4,9 @@ using Prism.Navigation;
 using Prism.Regions;
 using Prism.Services.Dialogs;
 using DalvoNo.Core.Base;
-using DalvoNo.Data.Repository;
+using DalvoNo.Core.Searching;
+using DalvoNo.Core.DataAccess;
+using DalvoNo.Core.Abstractions;
 using DalvoNo.Models;
 using DalvoNo.Modules.Employes.Services;
 using DalvoNo.Modules.Stock.LigneEntrees;
@@ -22,6 +24,19 @@ namespace DalvoNo.Modules.Core
         private readonly EnregistrementAutomatique _enregistrementAuto;
 
         public LigneEntreesViewModel LigneEntreesViewModel { get; set; }
+
+        /// <summary>Saisie d'une entrée et de ses lignes : les lignes suivent l'entête et en recalculent les totaux.</summary>
+        public EntityDetailViewModel(Repository<T> repository, LigneEntreesViewModel ligneEntreesViewModel)
+            : base(repository, e => e.Id)
+        {
+            _pin = new EntreePinSession();
+            _enregistrementAuto = new EnregistrementAutomatique(EchecEnregistrement.Avertir);
+            LigneEntreesViewModel = ligneEntreesViewModel;
+            AfterValiderNouveau += AfterValiderNouveauHandler;
+            LigneEntreesViewModel.BeforeValiderNouveau += BeforeValiderNouveauHandler;
+            LigneEntreesViewModel.TotalsUpdated += OnTotalsUpdated;
+            PropertyChanged += OnViewModelPropertyChanged;
+        }
 
         public bool IsDetailEnabled
         {
@@ -132,6 +147,19 @@ namespace DalvoNo.Modules.Core
         private readonly EnregistrementAutomatique _enregistrementAuto;
 
         public LigneEntreesViewModel LigneEntreesViewModel { get; set; }
+
+        /// <summary>Saisie d'une entrée et de ses lignes, enregistrée au fil de l'eau une fois l'entête créé.</summary>
+        public EntreeMasterDetailViewModel(Repository<T> repository, LigneEntreesViewModel ligneEntreesViewModel,
+            IForeignKeyCacheService foreignKeyCacheService = null, SearchViewModel<T> searchViewModel = null)
+            : base(repository, e => e.Id, foreignKeyCacheService: foreignKeyCacheService, searchViewModel: searchViewModel)
+        {
+            _pin = new EntreePinSession();
+            _enregistrementAuto = new EnregistrementAutomatique(EchecEnregistrement.Avertir);
+            LigneEntreesViewModel = ligneEntreesViewModel;
+            AfterValiderNouveau += AfterValiderNouveauHandler;
+            LigneEntreesViewModel.BeforeValiderNouveau += BeforeValiderNouveauHandler;
+            LigneEntreesViewModel.TotalsUpdated += OnTotalsUpdated;
+        }
 
         public bool IsDetailEnabled
         {
