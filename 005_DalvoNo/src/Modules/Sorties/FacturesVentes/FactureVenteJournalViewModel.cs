@@ -10,7 +10,6 @@ using Prism.Commands;
 using Prism.Events;
 using Prism.Regions;
 using DalvoNo.Core.Abstractions;
-using DalvoNo.Core.Attributes;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.Messaging;
 using DalvoNo.Core.Searching;

@@ -18,7 +18,6 @@ using DalvoNo.Modules.Core.Printing;
 using DalvoNo.Modules.Employes;
 using DalvoNo.Modules.Employes.Services;
 using DalvoNo.Modules.Principal;
-using DalvoNo.Modules.Sorties.Base;
 using DalvoNo.Modules.Sorties.Instances.ProduitsManquants;
 using DalvoNo.Modules.Sorties.Instances.VoiceNotes;
 using DalvoNo.Modules.Sorties.Ventes;

@@ -7,7 +7,6 @@ using Prism.Services.Dialogs;
 using DalvoNo.Core.VoiceCapture;
 using DalvoNo.Infrastructure.Media;
 using DalvoNo.Modules.Core.MessageBoxViews;
-using DalvoNo.Modules.Stock.Fiche.VoiceNote;
 
 namespace DalvoNo.Modules.Sorties.Instances.VoiceNotes;
 
