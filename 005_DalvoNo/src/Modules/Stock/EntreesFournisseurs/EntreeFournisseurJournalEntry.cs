@@ -1,3 +1,4 @@
+using DalvoNo.Models;
 using DalvoNo.Core.Abstractions;
 
 namespace DalvoNo.Modules.Stock.EntreesFournisseurs;

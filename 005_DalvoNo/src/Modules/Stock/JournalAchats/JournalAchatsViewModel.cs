@@ -14,6 +14,7 @@ using DalvoNo.Core.Security.Services;
 using DalvoNo.Models;
 using DalvoNo.Modules.Principal;
 using DalvoNo.Modules.Stock.Fiche;
+using DalvoNo.Core.Searching;
 
 namespace DalvoNo.Modules.Stock.JournalAchats;
 

@@ -1,3 +1,4 @@
+using Prism.Mvvm;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Models;
 using DalvoNo.Models.SyncMirror;

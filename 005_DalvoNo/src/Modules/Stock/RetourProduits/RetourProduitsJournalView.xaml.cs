@@ -12,6 +12,8 @@ using Microsoft.EntityFrameworkCore;
 using DalvoNo.Core;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Base;
+using DalvoNo.Core.DataAccess;
+using DalvoNo.Core.Searching;
 using DalvoNo.Core.Security;
 using DalvoNo.Core.Security.Attributes;
 using DalvoNo.Models;
