@@ -11,11 +11,13 @@ public partial class EmployesModule
 {
     /// <summary>
     /// Écrans RH et sécurité (navigation), dialogues PIN et confirmation de sortie, services
-    /// des rôles et des horaires. Les services d'authentification s'inscrivent par
-    /// <see cref="IContainerRegisteryExtentions.AddUserAuthenticationServices"/>.
+    /// d'authentification (<see cref="IContainerRegisteryExtentions.AddUserAuthenticationServices"/>),
+    /// des rôles et des horaires.
     /// </summary>
     public void RegisterTypes(IContainerRegistry containerRegistry)
     {
+        containerRegistry.AddUserAuthenticationServices();
+        containerRegistry.RegisterSingleton<DalvoNo.Core.Security.Services.ISecurityRoleProvider, EmployeRoleProvider>();
         containerRegistry.RegisterForNavigation<EmployeView, EmployeViewModel>();
         containerRegistry.RegisterForNavigation<RolePermissionView, RolePermissionViewModel>();
         containerRegistry.RegisterForNavigation<CongesView, CongesViewModel>();

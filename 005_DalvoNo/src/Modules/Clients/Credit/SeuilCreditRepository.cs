@@ -50,7 +50,7 @@ public sealed class SeuilCreditRepository
 			// A sale id is looked up as over-the-counter first, then as an insurance-card sale;
 			// both filter on the client so another client's sale adds nothing.
 			if (libre != null)
-				contribution = SeuilCreditClient.ContributionAuSolde(libre.TotalNet, libre.Versement, isInstance: false);
+				contribution = SeuilCreditClient.ContributionAuSolde(libre.TotalNet, libre.Versement, instanceEnAttente: false);
 			else
 			{
 				// Vente Chifa (instance non réglée comprise)

@@ -52,7 +52,7 @@ namespace DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses
             if (!Confirmer(AnnulationOperationCaisse.Avertissement(operation, sessionOuverte)))
                 return false;
 
-            if (!await _gate.RequireAsync(OperationsCaisseViewModel.RessourceAnnulation, OperationsCaisseViewModel.ActionAnnulation))
+            if (!await _gate.RequireAsync("JournalOperationsCaisse", "Annuler"))
                 return false;
 
             var contrepassation = AnnulationOperationCaisse.Contrepassation(operation!, raison);
