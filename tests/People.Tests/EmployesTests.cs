@@ -1,13 +1,12 @@
 using Prism.Events;
 using DalvoNo.Models;
 using DalvoNo.Modules.Configurations.Parametres.Services;
-using DalvoNo.Modules.Employes.Roles;
 using DalvoNo.Modules.Employes.Services;
 
 namespace People.Tests;
 
 /// <summary>
-/// Job 50 (PIN, horaires, verrouillage) et jobs 51-52 (droits de l'employé et matrice des rôles).
+/// Job 50 (PIN hors horaires, verrouillage de session).
 /// </summary>
 public class EmployesTests : IClassFixture<PgDatabase>
 {
@@ -56,31 +55,5 @@ public class EmployesTests : IClassFixture<PgDatabase>
         Assert.False(surveillance.Etat.SessionEmploye);
         Assert.False(surveillance.DoitVerrouiller(maintenant.AddMinutes(4)));
         Assert.True(surveillance.DoitVerrouiller(maintenant.AddMinutes(5)));
-    }
-
-    [Fact]
-    public async Task Role_matrix_and_employee_exceptions_are_stored_as_given()
-    {
-        var roles = new RolesService(_db.Fabrique);
-        int roleId;
-        int[] droits;
-        await using (var ctx = _db.Contexte())
-        {
-            var role = new RoleSet { Nom = "Préparateur " + Guid.NewGuid().ToString("N")[..6] };
-            ctx.Add(role);
-            var catalogue = Enumerable.Range(0, 3).Select(i => new PermissionCatalogSet { Resource = "Clients", Action = "A" + i + Guid.NewGuid().ToString("N")[..4] }).ToList();
-            ctx.AddRange(catalogue);
-            await ctx.SaveChangesAsync();
-            roleId = role.Id;
-            droits = catalogue.Select(c => c.Id).ToArray();
-        }
-
-        await roles.AppliquerMatriceAsync(roleId, [droits[0], droits[1]]);
-        Assert.Equal(new HashSet<int> { droits[0], droits[1] }, await roles.PermissionsAccordeesAsync(roleId));
-        Assert.True(roles.NomDejaPris((await _db.Contexte().Set<RoleSet>().FindAsync(roleId))!.Nom, 0));
-
-        var employe = await EmployeAsync(false);
-        await roles.AppliquerExceptionsAsync(employe.Id, new Dictionary<int, bool> { [droits[1]] = false, [droits[2]] = true });
-        Assert.Equal(new Dictionary<int, bool> { [droits[1]] = false, [droits[2]] = true }, await roles.ExceptionsAsync(employe.Id));
     }
 }

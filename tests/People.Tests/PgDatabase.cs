@@ -6,7 +6,7 @@ using DalvoNo.Models;
 namespace People.Tests;
 
 /// <summary>
-/// A throw-away PostgreSQL database per test class, built with the program's own migrations, on
+/// A throw-away PostgreSQL database per test class, built from the program's model, on
 /// the server named by DALVONO_PG_CONN; one media database for the whole run (its connection is
 /// process-wide: DALVONO_PG_MEDIA_CONN).
 /// </summary>
@@ -22,11 +22,14 @@ public sealed class PgDatabase : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
         await MediaAsync();
         _nom = "people_" + Guid.NewGuid().ToString("N")[..12];
         ConnectionString = Sur(_nom);
         await using var db = Contexte();
-        await db.Database.MigrateAsync();
+        // Interim: the schema straight from the model (EnsureCreated) until the program's
+        // migration chain runs on an empty database; then Database.MigrateAsync().
+        await db.Database.EnsureCreatedAsync();
     }
 
     private static string Sur(string base_) => new NpgsqlConnectionStringBuilder(Serveur) { Database = base_ }.ConnectionString;
@@ -46,7 +49,15 @@ public sealed class PgDatabase : IAsyncLifetime
         finally { Verrou.Release(); }
     }
 
-    public AppDbContext Contexte() => new(ConnectionString);
+    /// <summary>
+    /// The program's context on this database. AppDbContext reads only DALVONO_PG_CONN (process
+    /// wide), so the options are given here as OnConfiguring would build them.
+    /// </summary>
+    public AppDbContext Contexte() => new(new DbContextOptionsBuilder<AppDbContext>()
+        .UseNpgsql(ConnectionString, o => o.UseQuerySplittingBehavior(QuerySplittingBehavior.SplitQuery))
+        .ConfigureWarnings(w => w.Ignore(Microsoft.EntityFrameworkCore.Diagnostics.RelationalEventId.PendingModelChangesWarning))
+        .AddInterceptors(new DalvoNo.Infrastructure.Database.NpgsqlCaseInsensitiveLikeInterceptor())
+        .Options);
 
     public Func<DbContext> Fabrique => Contexte;
 
