@@ -35,10 +35,15 @@ public class AgregationTests : IAsyncLifetime
     private async Task<(int sortie, int entree)> EnregistrerAchatEtVenteAsync()
     {
         using var ctx = _db.Factory();
-        var employe = new EmployeSet { Nom = "Caissier", Prenom = "Test" };
-        var fournisseur = new FournisseurSet { Id = Guid.NewGuid(), Nom = "Grossiste" };
-        var produit = new ParapharmacieSet { Id = Guid.NewGuid(), NomCommercial = "Crème", CodeBarre = "123" };
-        var depot = new DepotSet { Nom = "Officine" };
+        var employe = new EmployeSet { Nom = "Caissier", Prenom = "Test", Rang = "" };
+        var fournisseur = new FournisseurSet
+        {
+            Id = Guid.NewGuid(), Nom = "Grossiste", Adresse = "", Email = "", Telephone = "", Fax = "", RegistreDeCommerce = "",
+            ArticleImposition = "", NumeroIdentificationFiscal = "", NumeroCompteBancaire = "", OrdreQte = '1', OrdreShpOrTva = '2',
+            OrdreLot = '3', OrdrePpa = '4', OrdreExp = '5', OrdrePrixHt = '6', OrdreUg = '7', FormatDate = ""
+        };
+        var produit = new ParapharmacieSet { Id = Guid.NewGuid(), NomCommercial = "Crème", Description = "", CodeBarre = "123" };
+        var depot = new DepotSet { Designation = "Officine", Actif = true };
         var entree = new EntreeFournisseurSet
         {
             Fournisseur = fournisseur, DateEntree = new DateTime(2026, 3, 2), TypeEntree = TypeEntree.Facture,
@@ -46,15 +51,15 @@ public class AgregationTests : IAsyncLifetime
         };
         var lot = new LigneEntreeSet
         {
-            Entree = entree, Produit = produit, DepotSet = depot, Qte = 10, PrixHt = 84.03m, Tva = 0.19m,
+            Entree = entree, Produit = produit, DepotSet = depot, CodeBarre = "123", Lot = "L1", Observation = "", Reclamation = "", Qte = 10, PrixHt = 84.03m, Tva = 0.19m,
             Net = 100m, PrixVente = 150m, TotalHt = 840.30m, TotalTva = 159.70m, TotalTtc = 1000m, TotalNet = 1000m
         };
         ctx.AddRange(entree, lot);
         await ctx.SaveChangesAsync();
 
-        var session = new SessionSet { PosteSet = new PosteSet { Nom = "Poste 1" }, EmployeSetIdOuverture = employe.Id, DateOuverture = new DateTime(2026, 3, 5, 8, 0, 0) };
+        var session = new SessionSet { PosteSet = new PosteSet { NomPC = "POSTE1", NumeroSerie = "1", NomCaisse = "Caisse 1", DescriptionCaisse = "" }, EmployeSetIdOuverture = employe.Id, DateOuverture = new DateTime(2026, 3, 5, 8, 0, 0) };
         var vente = new SortieVenteLibreSet { Date = new DateTime(2026, 3, 5, 10, 30, 0), SessionSet = session, EmployeSetId = employe.Id, TotalSortie = 300m, TotalNet = 300m };
-        vente.LigneSortieSets.Add(new LigneSortieSet { LigneEntreesId = lot.Id, Qte = 2, PrixVente = 150m, TotalVente = 300m, PrixAchat = 100m, Marge = 100m });
+        vente.LigneSortieSets.Add(new LigneSortieSet { LigneEntreesId = lot.Id, Lot = "L1", Origine = "", Qte = 2, PrixVente = 150m, TotalVente = 300m, PrixAchat = 100m, Marge = 100m });
         ctx.Add(vente);
         await ctx.SaveChangesAsync();
 

@@ -5,8 +5,8 @@ using DalvoNo.Models;
 namespace Stats.Tests;
 
 /// <summary>
-/// Une base PostgreSQL jetable (nom unique) sur le serveur de DALVONO_PG_CONN, au schéma du modèle
-/// du programme.
+/// Une base PostgreSQL jetable (nom unique) sur le serveur de DALVONO_PG_CONN, au schéma du
+/// modèle du programme (les migrations, une fois la chaîne complète).
 /// </summary>
 public sealed class StatsDb : IAsyncLifetime
 {
@@ -31,7 +31,7 @@ public sealed class StatsDb : IAsyncLifetime
         }
         Connexion = new NpgsqlConnectionStringBuilder(_admin) { Database = _nom, Pooling = false }.ConnectionString;
         using var ctx = Factory();
-        await ctx.Database.EnsureCreatedAsync();
+        await ctx.Database.EnsureCreatedAsync(); // interim: the migration chain does not run through yet (schema "system")
     }
 
     public async Task DisposeAsync()
