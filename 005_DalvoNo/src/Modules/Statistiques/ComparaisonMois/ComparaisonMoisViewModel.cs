@@ -12,7 +12,6 @@ using DalvoNo.Modules.Statistiques.Shared;
 using DalvoNo.Modules.Statistiques.Synthese;
 using DalvoNo.Modules.Core.Services;
 using DalvoNo.Modules.Statistiques.Services;
-using DalvoNo.Core.Models;
 using Prism.Mvvm;
 using Prism.Regions;
 
