@@ -3,10 +3,8 @@ using System.Windows;
 using System.Windows.Input;
 using Microsoft.Win32;
 using DalvoNo.Core.Base;
-using DalvoNo.Core.Commands;
 using DalvoNo.Core.Security.Attributes;
 using DalvoNo.Models;
-using DalvoNo.Modules.Localization;
 using DalvoNo.Modules.Core;
 using DalvoNo.Modules.Core.MessageBoxViews;
 using DalvoNo.Modules.Principal;
@@ -19,8 +17,6 @@ using Prism.Events;
 using Prism.Navigation.Regions;
 using Prism.Services.Dialogs;
 using System.Dynamic;
-using DalvoNo.Core.Events;
-using DalvoNo.Core.Extensions;
 using DalvoNo.Core.Security;
 using System;
 using System.Collections.Generic;
@@ -36,7 +32,7 @@ namespace DalvoNo.Modules.Employes.Roles;
 /// et l'enregistre; les employés héritent alors du rôle qui leur est attribué.
 /// </summary>
 [SecureResource("RolePermission")]
-public class RolePermissionViewModel : ManyToManyEntityViewModel<RoleSet, PermissionCatalogSet, RolePermissionSet>,
+public partial class RolePermissionViewModel : ManyToManyEntityViewModel<RoleSet, PermissionCatalogSet, RolePermissionSet>,
     IViewModelHeader
 {
     private readonly Repository<PermissionCatalogSet> _catalogRepo;

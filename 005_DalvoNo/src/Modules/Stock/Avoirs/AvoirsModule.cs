@@ -2,13 +2,9 @@ using Prism.Commands;
 using Prism.Ioc;
 using Prism.Modularity;
 using Prism.Regions;
-using DalvoNo.Core.Auto;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.DataAccess;
 using DalvoNo.Core.Searching;
-using DalvoNo.Modules.Main;
-using DalvoNo.Modules.Stock.Pdt.Forfait;
-using DalvoNo.Modules.Stock.Entreed;
 using DalvoNo.Models;
 
 namespace DalvoNo.Modules.Stock.Avoirs
@@ -16,7 +12,7 @@ namespace DalvoNo.Modules.Stock.Avoirs
     /// <summary>
     /// Module hook with nothing to do once initialised; registrations are not made here.
     /// </summary>
-    public class AvoirsModule : IModule
+    public partial class AvoirsModule : IModule
     {
         public void OnInitialized(IContainerProvider containerProvider)
         {

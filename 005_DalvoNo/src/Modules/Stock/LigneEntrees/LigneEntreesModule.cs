@@ -3,11 +3,10 @@ using Prism.Modularity;
 using DalvoNo.Models;
 using DalvoNo.Core.Searching;
 using DalvoNo.Modules.Stock.Inventaires;
-using static DalvoNo.Print.PrintService;
 
 namespace DalvoNo.Modules.Stock.LigneEntrees;
 
-public class LigneEntreesModule : IModule
+public partial class LigneEntreesModule : IModule
 {
     public void OnInitialized(IContainerProvider containerProvider)
     {
