@@ -15,7 +15,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using GarreDex.Core.Models;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.DataAccess;
