@@ -8,7 +8,6 @@ using DalvoNo.Core.Base;
 using DalvoNo.Infrastructure.Text;
 using DalvoNo.Modules.CHIFA.Services;
 using DalvoNo.Modules.CHIFA.Models;
-using DalvoNo.Core.Services;
 using System.Threading;
 
 namespace DalvoNo.Modules.CHIFA.Historique;

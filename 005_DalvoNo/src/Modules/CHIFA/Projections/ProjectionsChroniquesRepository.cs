@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
-using DalvoNo.Modules.CHIFA.Common;
 using DalvoNo.Modules.CHIFA.Models;
 
 namespace DalvoNo.Modules.CHIFA.Projections

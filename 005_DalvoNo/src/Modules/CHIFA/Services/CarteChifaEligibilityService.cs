@@ -1,5 +1,4 @@
 using System.Globalization;
-using DalvoNo.Modules.CHIFA.ViewModels;
 
 namespace DalvoNo.Modules.CHIFA.Services;
 

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using DalvoNo.Modules.CHIFA.ViewModels;
 
 namespace DalvoNo.Modules.CHIFA.Services;
 
