@@ -19,7 +19,6 @@ using DalvoNo.Modules.Core.MessageBoxViews;
 using DalvoNo.Models;
 using DalvoNo.Models.SyncMirror;
 using DalvoNo.Modules.Employes.Services;
-using DalvoNo.Modules.Fournisseurs;
 using DalvoNo.Modules.Principal;
 
 namespace DalvoNo.Modules.Produits
