@@ -29,6 +29,15 @@ public class BeneficiairesJournalViewModel : EntityViewModel<Beneficiaire, strin
         ToolTip = "Consulte les assurés CHIFA et leurs factures/attestations"
     };
 
+    public BeneficiairesJournalViewModel(BeneficiaireRepository beneficiaireRepository, Func<ChifaOfficineContext> dbContextFactory)
+        : base(beneficiaireRepository, b => b.NumAssure,
+            searchViewModel: new BeneficiaireSearchViewModel(dbContextFactory, new BeneficiaireFixedCriterionDefinitionFactory()))
+    {
+        _beneficiaireRepository = beneficiaireRepository;
+        DisplayEntity = new DelegateCommand<BeneficiaireJournalEntry>(OnDisplayEntity);
+        SecondaryCommands = [];
+    }
+
     public string IconParentCommand => SidebarIcon;
     public string Title => "Bénéficiaires / Assurés";
     public ICommand PrimaryCommand => null;

@@ -28,6 +28,17 @@ namespace DalvoNo.Modules.CHIFA.Exploration
 
         public DelegateCommand<BordereauJournalEntry> AnalyserRejetsCommand { get; }
 
+        public BordereauxJournalViewModel(BordereauRepository bordereauRepository, ChifaBordereauSuiviService suiviService, Func<Models.ChifaOfficineContext> dbContextFactory)
+            : base(bordereauRepository, b => b.IdBord,
+                searchViewModel: new BordereauSearchViewModel(dbContextFactory, new BordereauFixedCriterionDefinitionFactory()))
+        {
+            _bordereauRepository = bordereauRepository;
+            _suiviService = suiviService;
+            DisplayEntity = new DelegateCommand<BordereauJournalEntry>(async row => await ConsultAsync(row));
+            AnalyserRejetsCommand = new DelegateCommand<BordereauJournalEntry>(async row => await AnalyserRejetsAsync(row));
+            SecondaryCommands = [];
+        }
+
         public string IconParentCommand => SidebarIcon;
 
         public string Title => "Bordereaux CHIFA";
