@@ -1,6 +1,5 @@
 using System;
 using System.Text.Json;
-using DalvoNo.Core.Configuration;
 
 namespace DalvoNo.Modules.CHIFA.Importation.NonImportees
 {

@@ -13,9 +13,6 @@ using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Services.Dialogs;
-using DalvoNo.Core.Services;
-using DalvoNo.Core.UI.DialogServices;
-using DalvoNo.Core.Validation;
 using DalvoNo.Modules.Configurations.Postes;
 
 // CHIFA — projection « Chroniques non revenus ».

@@ -1,0 +1,23 @@
+using Prism.Ioc;
+using DalvoNo.Modules.CHIFA.Importation;
+using DalvoNo.Modules.CHIFA.Models;
+using DalvoNo.Modules.CHIFA.Reconciliation;
+
+namespace DalvoNo.Modules.CHIFA
+{
+    public partial class ChifaModule
+    {
+        public void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            // Base CHIFA Officine : un contexte neuf à chaque résolution (connexion de ChifaConnection).
+            containerRegistry.Register<ChifaOfficineContext>(_ => new ChifaOfficineContext());
+            containerRegistry.RegisterInstance<Func<ChifaOfficineContext>>(() => new ChifaOfficineContext());
+
+            // Importation (job 15) : versement du client.
+            containerRegistry.RegisterDialog<VersementImportDialogView, VersementImportDialogViewModel>();
+
+            // Rapprochement CNAS (job 19).
+            containerRegistry.RegisterForNavigation<ChifaReconciliationView, ChifaReconciliationViewModel>();
+        }
+    }
+}
