@@ -1,0 +1,30 @@
+using DalvoNo.Modules.CHIFA.Exploration;
+using DalvoNo.Modules.CHIFA.Models;
+
+namespace ChifaModule.Tests;
+
+/// <summary>Job 16 (exploration de la base CHIFA) : le dépôt des bénéficiaires sur PostgreSQL.</summary>
+public class ExplorationTests
+{
+    [Fact]
+    public async Task Les_factures_d_un_beneficiaire_sont_celles_de_son_rang_les_plus_recentes_d_abord()
+    {
+        await using var b = await ChifaBase.CreerAsync();
+        await using (var ctx = b.Contexte())
+        {
+            ctx.Centres.Add(new Centre { CodeCentre = "16001", Nom = "Alger" });
+            ctx.Beneficiaires.AddRange(
+                new Beneficiaire { NumAssure = "800315001234", RangAd = "00", Nom = "BENALI" },
+                new Beneficiaire { NumAssure = "800315001234", RangAd = "01", Nom = "BENALI" });
+            ctx.Factures.AddRange(
+                new Facture { NumFact = "F0001", NumAssure = "800315001234", RangAd = "00", CodeCentre = "16001", DateFact = new DateTime(2024, 1, 5), MontFact = 1000m },
+                new Facture { NumFact = "F0002", NumAssure = "800315001234", RangAd = "00", CodeCentre = "16001", DateFact = new DateTime(2024, 3, 9), MontFact = 500m },
+                new Facture { NumFact = "F0003", NumAssure = "800315001234", RangAd = "01", CodeCentre = "16001", DateFact = new DateTime(2024, 2, 1), MontFact = 200m });
+            await ctx.SaveChangesAsync();
+        }
+
+        var factures = await new BeneficiaireRepository(b.Contexte).GetFacturesAsync("800315001234", "00");
+
+        Assert.Equal(new[] { "F0002", "F0001" }, factures.Select(f => f.NumFact));
+    }
+}
