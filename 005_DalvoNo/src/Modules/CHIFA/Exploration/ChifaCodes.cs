@@ -117,14 +117,14 @@ internal static class ChifaCodes
         // the label agree. Here "Parent" is the badge wording for the 9X rank.
         var rang = (rangAd ?? string.Empty).Trim();
         if (string.IsNullOrEmpty(rang.TrimStart('0')))
-            return new BadgeModel(BadgeVariant.Blue, "Assuré", Emoji: "👤");
+            return new BadgeModel(BadgeVariant.Blue, "Assuré", icon: "👤");
         // The trimmed rank is appended to the label, so "03" shows as "Enfant 03".
         return rang[0] switch
         {
-            '0' => new BadgeModel(BadgeVariant.Green, "Enfant " + rang, Emoji: "🧒"),
-            '8' => new BadgeModel(BadgeVariant.Orange, "Conjoint " + rang, Emoji: "💍"),
-            '9' => new BadgeModel(BadgeVariant.Yellow, "Parent " + rang, Emoji: "🧓"),
-            _ => new BadgeModel(BadgeVariant.Gray, "Ayant droit " + rang, Emoji: "👥"),
+            '0' => new BadgeModel(BadgeVariant.Green, "Enfant " + rang, icon: "🧒"),
+            '8' => new BadgeModel(BadgeVariant.Orange, "Conjoint " + rang, icon: "💍"),
+            '9' => new BadgeModel(BadgeVariant.Yellow, "Parent " + rang, icon: "🧓"),
+            _ => new BadgeModel(BadgeVariant.Gray, "Ayant droit " + rang, icon: "👥"),
         };
     }
 }
