@@ -33,6 +33,15 @@ public sealed class ChifaBase : IAsyncDisposable
     public ChifaOfficineContext Contexte() =>
         new(new DbContextOptionsBuilder<ChifaOfficineContext>().UseNpgsql(Connexion).Options);
 
+    /// <summary>Colonnes texte obligatoires de la table non renseignées par le test : chaîne vide.</summary>
+    public static T Complet<T>(T entite)
+    {
+        foreach (var p in typeof(T).GetProperties())
+            if (p.PropertyType == typeof(string) && p.CanWrite && p.GetValue(entite) == null)
+                p.SetValue(entite, "");
+        return entite;
+    }
+
     public async ValueTask DisposeAsync()
     {
         NpgsqlConnection.ClearAllPools();

@@ -1,5 +1,6 @@
 using DalvoNo.Modules.CHIFA.Exploration;
 using DalvoNo.Modules.CHIFA.Models;
+using System.Linq;
 
 namespace ChifaModule.Tests;
 
@@ -16,10 +17,11 @@ public class ExplorationTests
             ctx.Beneficiaires.AddRange(
                 new Beneficiaire { NumAssure = "800315001234", RangAd = "00", Nom = "BENALI" },
                 new Beneficiaire { NumAssure = "800315001234", RangAd = "01", Nom = "BENALI" });
-            ctx.Factures.AddRange(
-                new Facture { NumFact = "F0001", NumAssure = "800315001234", RangAd = "00", CodeCentre = "16001", DateFact = new DateTime(2024, 1, 5), MontFact = 1000m },
-                new Facture { NumFact = "F0002", NumAssure = "800315001234", RangAd = "00", CodeCentre = "16001", DateFact = new DateTime(2024, 3, 9), MontFact = 500m },
-                new Facture { NumFact = "F0003", NumAssure = "800315001234", RangAd = "01", CodeCentre = "16001", DateFact = new DateTime(2024, 2, 1), MontFact = 200m });
+            ctx.Bordereaus.Add(ChifaBase.Complet(new Bordereau { IdBord = 1, NumBord = "B1", CodeCentre = "16001" }));
+            ctx.Factures.AddRange(new[] {
+                new Facture { NumFact = "F0001", NumAssure = "800315001234", RangAd = "00", NumBord = "B1", CodeCentre = "16001", DateFact = new DateTime(2024, 1, 5), MontFact = 1000m },
+                new Facture { NumFact = "F0002", NumAssure = "800315001234", RangAd = "00", NumBord = "B1", CodeCentre = "16001", DateFact = new DateTime(2024, 3, 9), MontFact = 500m },
+                new Facture { NumFact = "F0003", NumAssure = "800315001234", RangAd = "01", NumBord = "B1", CodeCentre = "16001", DateFact = new DateTime(2024, 2, 1), MontFact = 200m } }.Select(ChifaBase.Complet));
             await ctx.SaveChangesAsync();
         }
 

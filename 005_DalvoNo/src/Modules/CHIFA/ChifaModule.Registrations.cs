@@ -1,4 +1,5 @@
 using Prism.Ioc;
+using DalvoNo.Modules.CHIFA.Exploration;
 using DalvoNo.Modules.CHIFA.Importation;
 using DalvoNo.Modules.CHIFA.Models;
 using DalvoNo.Modules.CHIFA.Reconciliation;
@@ -12,6 +13,9 @@ namespace DalvoNo.Modules.CHIFA
             // Base CHIFA Officine : un contexte neuf à chaque résolution (connexion de ChifaConnection).
             containerRegistry.Register<ChifaOfficineContext>(_ => new ChifaOfficineContext());
             containerRegistry.RegisterInstance<Func<ChifaOfficineContext>>(() => new ChifaOfficineContext());
+
+            // Exploration (job 16).
+            containerRegistry.RegisterForNavigation<BeneficiairesJournalView, BeneficiairesJournalViewModel>();
 
             // Importation (job 15) : versement du client.
             containerRegistry.RegisterDialog<VersementImportDialogView, VersementImportDialogViewModel>();

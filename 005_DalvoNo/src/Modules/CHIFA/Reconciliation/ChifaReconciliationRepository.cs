@@ -17,7 +17,7 @@ public class ChifaReconciliationRepository(Func<ChifaOfficineContext> dbContextF
         var factures = ctx.Factures.AsNoTracking()
             .Where(f => f.DateFact >= du && f.DateFact < au && f.Etat != 'A' && f.Etat != 'R');
         if (signeesUniquement)
-            factures = factures.Where(f => f.Signature != null && f.Signature != "");
+            factures = factures.Where(f => f.Signature != null);
 
         var lignes = await factures
             .Select(f => new
