@@ -41,7 +41,7 @@ public class AjustementStockRepository : Repository<AjustementStockSet>
         // No stock row for this lot and depot reads as 0, so a first correction starts from zero.
         var qteActuelle = await context.Set<StockSet>()
             .Where(s => s.LigneEntreeSetId == ligneEntreeSetId && s.DepotSetId == depotSetId)
-            .Select(s => s.Qte)
+            .Select(s => (decimal?)s.Qte)
             .FirstOrDefaultAsync() ?? 0m;
 
         // For a write-off the value is a quantity to remove; for a correction it is the target
