@@ -350,7 +350,7 @@ namespace DalvoNo.Modules.Stock.EntreesFournisseurs
                 .Take(maximum_candidats + 1)
                 .Select(e => new EntreeCibleDto
                 {
-                    EntreeId = e.Id,
+                    Id = e.Id,
                     Numero = e.Numero,
                     TypeEntree = e.TypeEntree,
                     DateEntree = e.DateEntree,
