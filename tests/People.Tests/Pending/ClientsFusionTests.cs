@@ -6,11 +6,11 @@ using DalvoNo.Modules.Clients.Services;
 
 namespace People.Tests;
 
-/// <summary>Jobs 46 (fiche client : fusion, téléphone) et 49 (notes du client).</summary>
-public class ClientsTests : IClassFixture<PgDatabase>
+/// <summary>Job 46 (fiche client) : fusion des doublons.</summary>
+public class ClientsFusionTests : IClassFixture<PgDatabase>
 {
     private readonly PgDatabase _db;
-    public ClientsTests(PgDatabase db) => _db = db;
+    public ClientsFusionTests(PgDatabase db) => _db = db;
 
     [Fact]
     public async Task Merging_moves_the_duplicate_cash_history_to_the_principal_and_deletes_it()
@@ -45,21 +45,5 @@ public class ClientsTests : IClassFixture<PgDatabase>
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => repo.MergeClientsAsync(principal.Id, [principal.Id]));
         await Assert.ThrowsAsync<InvalidOperationException>(() => repo.MergeClientsAsync(principal.Id, [int.MaxValue]));
-    }
-
-    [Fact]
-    public async Task Phone_and_notes_are_kept_on_the_client()
-    {
-        var client = await Donnees.ClientAsync(_db);
-        var telephone = new ClientPhoneService(_db.Fabrique);
-        await telephone.SavePhoneAsync(client.Id, "0555 12 34 56");
-        Assert.Equal("0555 12 34 56", await telephone.GetPhoneAsync(client.Id));
-        Assert.Null(await telephone.GetPhoneAsync(0));
-
-        var notes = new ClientNotesRepository(_db.Fabrique);
-        var note = await notes.AjouterNoteAsync(client.Id, "Allergique à la pénicilline", "Amine");
-        Assert.Equal((1, 0), await notes.CompterAsync(client.Id));
-        await notes.SupprimerNoteAsync(note.Id);
-        Assert.Empty(await notes.GetNotesAsync(client.Id));
     }
 }
