@@ -143,6 +143,7 @@ public partial class App : PrismApplication
         StartupTrace.Mark("fenêtre principale");
 
         LicenceRefreshService.Demarrer();
+        DeferredStartup.Echec += (nom, ex) => CrashReporter.Report(ex, "Démarrage différé : " + nom);
         _ = DeferredStartup.Demarrer();
     }
 }

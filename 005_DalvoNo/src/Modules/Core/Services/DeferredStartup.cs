@@ -1,5 +1,3 @@
-using DalvoNo.Modules.Support;
-
 namespace DalvoNo.Modules.Core.Services;
 
 /// <summary>
@@ -7,7 +5,8 @@ namespace DalvoNo.Modules.Core.Services;
 /// hôtes d'agrégation...). Les modules les déposent pendant leur initialisation ;
 /// l'application appelle <see cref="Demarrer"/> une fois le shell affiché, et ils s'exécutent
 /// alors l'un après l'autre, hors du thread de l'interface. Un travail déposé après le
-/// démarrage part aussitôt. L'échec d'un travail n'empêche pas les suivants.
+/// démarrage part aussitôt. L'échec d'un travail n'empêche pas les suivants ; il est signalé
+/// par <see cref="Echec"/> (l'application le transmet au rapport d'incident).
 /// </summary>
 public static class DeferredStartup
 {
@@ -15,6 +14,9 @@ public static class DeferredStartup
     private static readonly List<(string Nom, Action Travail)> _enAttente = new();
     private static Task _chaine = Task.CompletedTask;
     private static bool _demarre;
+
+    /// <summary>Un travail différé a levé une exception : son nom et l'exception.</summary>
+    public static event Action<string, Exception>? Echec;
 
     public static void Enqueue(string nom, Action travail)
     {
@@ -58,7 +60,8 @@ public static class DeferredStartup
         }
         catch (Exception ex)
         {
-            CrashReporter.Report(ex, "Démarrage différé : " + nom);
+            StartupTrace.Mark($"différé : {nom} en échec ({ex.GetType().Name})");
+            Echec?.Invoke(nom, ex);
         }
     }
 }
