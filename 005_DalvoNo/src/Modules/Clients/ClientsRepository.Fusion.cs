@@ -1,5 +1,7 @@
 using Microsoft.EntityFrameworkCore;
+using BrinoVan.DomainModels.Models;
 using DalvoNo.Models;
+using DalvoNo.Models.Statistiques;
 
 namespace DalvoNo.Modules.Clients;
 

@@ -81,7 +81,7 @@ public partial class ClientsRepository(Func<DbContext> dbContextFactory) : Repos
                     .Select(p => new ForeignKeyEntity()
                     {
                         Id = p.Id,
-                        Value = string.Format("{0} : [{1}] - {2}, {3}", p.NSS, p.Rang, p.Nom, p.Prenom)
+                        Value = string.Format("{0} : [{1}] - {2}, {3}", new object[] { p.NSS, p.Rang, p.Nom, p.Prenom })
                     })
                     .ToList();
             }
