@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using DalvoNo.Models;
 using DalvoNo.Models.Statistiques;
 using DalvoNo.Modules.Statistiques.Services;
+using DalvoNo.Modules.Statistiques.Shared;
 
 namespace Stats.Tests;
 
@@ -135,6 +136,31 @@ public class AgregationTests : IAsyncLifetime
         using var verif = _db.Factory();
         Assert.False(await verif.AnalyticsRecomputeQueue.AnyAsync());
         Assert.Single(await verif.FaitVentes.ToListAsync());
+    }
+
+    [Fact]
+    public async Task UneInstanceChifaEnAttenteResteHorsDesFaitsEtEstCompteeAPart()
+    {
+        int instanceId;
+        using (var ctx = _db.Factory())
+        {
+            var lot = await ctx.LigneEntrees.FirstAsync();
+            var session = await ctx.Set<SessionSet>().FirstAsync();
+            var instance = new SortieVenteChifaSet { Date = new DateTime(2026, 3, 6, 9, 0, 0), SessionSetId = session.Id, IsInstance = true };
+            instance.LigneSortieSets.Add(new LigneSortieChifaSet { LigneEntreesId = lot.Id, Lot = "L1", Origine = "", Qte = 1, PrixVente = 150m, TotalVente = 150m, PrixAchat = 100m });
+            ctx.Add(instance);
+            await ctx.SaveChangesAsync();
+            instanceId = instance.Id;
+            await MarqueursAnalytiques.EnfilerSortiesAsync(ctx, new[] { instanceId });
+        }
+
+        await Ventes().DrainOnceAsync(default);
+
+        using var verif = _db.Factory();
+        Assert.False(await verif.FaitVentes.AnyAsync(f => f.SortieId == instanceId));
+        Assert.True(await verif.FaitVentes.AnyAsync(f => f.SortieId == _sortieId));
+        var enAttente = await InstancesEnAttenteCa.LireAsync(_db.Factory, 20260301, 20260331);
+        Assert.Equal((1, 150m), (enAttente.Nb, enAttente.Montant));
     }
 
     private async Task<string> LireAsync()

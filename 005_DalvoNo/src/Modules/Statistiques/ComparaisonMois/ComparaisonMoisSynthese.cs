@@ -139,7 +139,7 @@ public static class ComparaisonMoisSynthese
                 if (vVentes is not null && vv <= -CroissanceNette && pp > vv)
                 {
                     b.Attention($"La baisse vient surtout de la fréquentation : {Pluriel(derniere.NbVentes, "vente")} " +
-                                $"contre {N(precedente.NbVentes)} ({Evolution(vv)}).")
+                                $"contre {Fmt.N(precedente.NbVentes)} ({Evolution(vv)}).")
                      .Recommander("Vérifier la disponibilité des produits les plus demandés et relancer les clients réguliers (crédits soldés, ordonnances renouvelables) : un client qui ne trouve pas son produit va ailleurs.");
                 }
                 else if (vPanier is not null && pp <= -CroissanceNette)
@@ -155,7 +155,7 @@ public static class ComparaisonMoisSynthese
             if (!enCours && Math.Abs(derniere.NbJoursActifs - precedente.NbJoursActifs) >= EcartJoursActifs)
             {
                 b.Info($"{derniere.Libelle} compte {Pluriel(derniere.NbJoursActifs, "jour")} d'activité contre " +
-                       $"{N(precedente.NbJoursActifs)} en {precedente.Libelle} : " +
+                       $"{Fmt.N(precedente.NbJoursActifs)} en {precedente.Libelle} : " +
                        $"à jour égal, le CA varie de {Evolution(Variation(precedente.CaParJour, derniere.CaParJour) ?? 0)}.");
             }
 

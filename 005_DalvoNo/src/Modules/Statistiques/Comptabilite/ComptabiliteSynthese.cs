@@ -86,7 +86,7 @@ public static class ComptabiliteSynthese
         if (au.Date >= aujourdhui.Date)
         {
             s.Info($"La période s'arrête au {aujourdhui:dd/MM/yyyy} : les montants sont partiels tant que le mois n'est pas clos.")
-             .Recommander("Attendre la fin du mois (et la saisie de toutes les factures reçues) avant de reporter ces montants.", supposition: false);
+             .Recommander("Attendre la fin du mois (et la saisie de toutes les factures reçues) avant de reporter ces montants.", prioritaire: false);
         }
 
         // ── Solde de TVA
@@ -101,14 +101,14 @@ public static class ComptabiliteSynthese
             else
             {
                 s.Info($"TVA déductible ({Fmt.Da(tva.Deductible)}) supérieure à la TVA collectée ({Fmt.Da(tva.Collectee)}) : crédit de {Fmt.Da(-tva.Nette)}.")
-                 .Recommander("Relire dans le journal des achats les pièces à forte TVA pour écarter une erreur de saisie avant de transmettre ces chiffres au comptable.", supposition: false);
+                 .Recommander("Relire dans le journal des achats les pièces à forte TVA pour écarter une erreur de saisie avant de transmettre ces chiffres au comptable.", prioritaire: false);
             }
         }
         // This runs separately from the balance block, so a negative deductible VAT can also show
         // up alongside a credit.
         if (tva.Deductible < 0)
             s.Attention($"TVA déductible négative ({Fmt.Da(tva.Deductible)}) : les avoirs de la période dépassent les achats taxés.")
-             .Recommander("Vérifier la date et le montant des avoirs de la période dans le journal des achats.", supposition: false);
+             .Recommander("Vérifier la date et le montant des avoirs de la période dans le journal des achats.", prioritaire: false);
 
         // ── TVA incohérente avec le taux affiché sur le bandeau
         var incoherentes = bandes.Where(x => x.BaseHt >= BaseMinimaleControle)
@@ -119,7 +119,7 @@ public static class ComptabiliteSynthese
         // displayed rate is 19 %, the gap is 1 point and is still accepted.
         if (incoherentes.Count > 0)
             s.Attention("TVA incohérente avec le taux affiché sur " + Fmt.Liste(incoherentes.Select(x => $"{x.Libelle} ({x.TauxStr} affiché, {Fmt.Pct(Fmt.Part(x.Tva, x.BaseHt))} calculé)"), 3) + ".")
-             .Recommander("Contrôler le taux de TVA sur la fiche des produits concernés, puis faire vérifier les ventes de la période par le comptable.", supposition: false);
+             .Recommander("Contrôler le taux de TVA sur la fiche des produits concernés, puis faire vérifier les ventes de la période par le comptable.", prioritaire: false);
 
         // ── Parapharmacie vendue sans TVA
         var paraSansTva = bandes.Where(x => x.Taux == 0 && x.BaseHt >= BaseMinimaleControle
@@ -128,7 +128,7 @@ public static class ComptabiliteSynthese
         // label counts as empty and never matches.
         if (paraSansTva.Count > 0)
             s.Attention($"{Fmt.Da(paraSansTva.Sum(x => x.BaseHt))} de ventes de parapharmacie sans TVA sur la période.")
-             .Recommander("Vérifier le taux de TVA des produits de parapharmacie vendus sans TVA : un taux manquant sur la fiche produit se répercute sur la TVA collectée.", supposition: false);
+             .Recommander("Vérifier le taux de TVA des produits de parapharmacie vendus sans TVA : un taux manquant sur la fiche produit se répercute sur la TVA collectée.", prioritaire: false);
 
         // ── Catégorie inconnue / ventes non rattachées
         var inconnues = bandes.Where(x => (x.Libelle ?? "").StartsWith("Inconnu", StringComparison.OrdinalIgnoreCase)
@@ -136,7 +136,7 @@ public static class ComptabiliteSynthese
         // Any positive base counts here, with no minimum threshold.
         if (inconnues.Count > 0)
             s.Attention($"{Fmt.Da(inconnues.Sum(x => x.BaseHt))} de ventes rattachées à une catégorie de produit inconnue.")
-             .Recommander("Identifier ces ventes dans « Contrôles & alertes » avant d'utiliser le bloc TVA.", supposition: false);
+             .Recommander("Identifier ces ventes dans « Contrôles & alertes » avant d'utiliser le bloc TVA.", prioritaire: false);
 
         // ── Journal des achats applicables à la synthèse
         if (journal.Count == 0 && baseHtVentes > 0
@@ -145,7 +145,7 @@ public static class ComptabiliteSynthese
             // This alert needs sales and a period of at least seven days; shorter periods with no
             // purchases are not reported.
             s.Attention("Aucune pièce d'achat enregistrée sur la période alors que des ventes existent.")
-             .Recommander("Vérifier que les factures fournisseurs de la période ont bien été saisies en entrées de stock.", supposition: false);
+             .Recommander("Vérifier que les factures fournisseurs de la période ont bien été saisies en entrées de stock.", prioritaire: false);
         }
         else if (journal.Count > 0)
         {
@@ -159,7 +159,7 @@ public static class ComptabiliteSynthese
         {
             var frsSansNif = sansNif.Select(l => l.Fournisseur ?? "—").Distinct().ToList();
             s.Attention($"{Fmt.Pluriel(sansNif.Count, "pièce")} du journal sans NIF fournisseur ({Fmt.Liste(frsSansNif, 4)}).")
-             .Recommander("Compléter le NIF sur la fiche de ces fournisseurs : le journal des achats le reprend à chaque pièce.", supposition: false);
+             .Recommander("Compléter le NIF sur la fiche de ces fournisseurs : le journal des achats le reprend à chaque pièce.", prioritaire: false);
         }
         // A supplier shown as "—" counts as missing, just like one that is empty or blank.
         var sansFrs = journal.Count(l => string.IsNullOrWhiteSpace(l.Fournisseur) || l.Fournisseur == "—");
@@ -171,14 +171,14 @@ public static class ComptabiliteSynthese
         // Credit notes are left out here because their amounts can be negative by nature.
         if (montantsNuls.Count > 0)
             s.Attention($"{Fmt.Pluriel(montantsNuls.Count, "pièce")} d'achat à montant nul ou négatif ({Fmt.Liste(montantsNuls.Select(l => l.Fournisseur + " du " + l.Date), 3)}).")
-             .Recommander("Reprendre ces entrées : prix d'achat manquants ou quantités à zéro faussent le journal et la TVA déductible.", supposition: false);
+             .Recommander("Reprendre ces entrées : prix d'achat manquants ou quantités à zéro faussent le journal et la TVA déductible.", prioritaire: false);
         // This runs over the whole journal, credit notes included, but only for lines whose HT is
         // positive, so the ratio never divides by zero. Example: HT 1 000 and VAT 250 give 25 %,
         // which is above 20 %.
         var tvaForte = journal.Where(l => l.Ht > 0 && Fmt.Part(l.Tva, l.Ht) > TauxAchatMaximal).ToList();
         if (tvaForte.Count > 0)
             s.Attention($"{Fmt.Pluriel(tvaForte.Count, "pièce")} dont la TVA dépasse {Fmt.Pct(TauxAchatMaximal)} du HT ({Fmt.Liste(tvaForte.Select(l => l.Fournisseur + " du " + l.Date), 3)}).")
-             .Recommander("Comparer ces pièces à la facture papier : une TVA supérieure au taux normal vient d'une erreur de saisie.", supposition: false);
+             .Recommander("Comparer ces pièces à la facture papier : une TVA supérieure au taux normal vient d'une erreur de saisie.", prioritaire: false);
 
         // ── Droits de timbre
         if (timbres.NbFactures > 0 && timbres.MontantTtcEspeces > 0)
@@ -194,12 +194,12 @@ public static class ComptabiliteSynthese
             if (timbres.MontantTimbres == 0 && moyEspece > SeuilExonerationTimbre)
             {
                 s.Attention($"{Fmt.Pluriel(timbres.NbFactures, "facture")} espèces pour {Fmt.Da(timbres.MontantTtcEspeces)} (moyenne {Fmt.Da(moyEspece)}) sans aucun droit de timbre calculé.")
-                 .Recommander("Ouvrir quelques factures espèces de la période pour vérifier que le timbre y figure.", supposition: false);
+                 .Recommander("Ouvrir quelques factures espèces de la période pour vérifier que le timbre y figure.", prioritaire: false);
             }
             else if (txTimbre > TauxTimbreMaximal)
             {
                 s.Attention($"Droit de timbre de {Fmt.Da(timbres.MontantTimbres)}, soit {Fmt.Pct(txTimbre)} du TTC espèces : plus que le barème affiché ne le permet.")
-                 .Recommander("Vérifier le montant du timbre sur les factures espèces de la période.", supposition: false);
+                 .Recommander("Vérifier le montant du timbre sur les factures espèces de la période.", prioritaire: false);
             }
             else
             {

@@ -109,7 +109,7 @@ public static class ControlesSynthese
              .Recommander("Reprendre ces sessions dans « Trésorerie & caisse » : vérifier les "
                           + "opérations de caisse, les retours et les paiements TPE saisis en "
                           + "espèces avant d'accepter l'écart.",
-                          grave: true);
+                          prioritaire: true);
         }
 
         var perimes = Ano(TypePerimes);
@@ -121,7 +121,7 @@ public static class ControlesSynthese
              .Recommander("Retirer ces lots du rayon aujourd'hui (liste dans « Stock & Péremption »), "
                           + "demander un retour ou un avoir au fournisseur, puis les sortir du stock "
                           + "comme périmés.",
-                          grave: true);
+                          prioritaire: true);
         }
 
         var marges = Ano(TypeMargeNegative);
@@ -134,7 +134,7 @@ public static class ControlesSynthese
                      + $"d'achat, pour {Fmt.Da(perte)} de marge perdue.")
              .Recommander("Chercher ces ventes dans « CA détaillé » et corriger le prix d'achat saisi "
                           + "sur l'entrée du lot (remise ou unités gratuites oubliées) ou le prix de vente.",
-                          grave: perte >= PerteMargeSignificative);
+                          prioritaire: perte >= PerteMargeSignificative);
         }
 
         // Takes the larger of the two counts, so the advice still appears when only one source has

@@ -74,7 +74,7 @@ namespace DalvoNo.Modules.Statistiques.DettesFournisseurs
             {
                 b.Attention($"{premier.Fournisseur} concentre {Synthese.Fmt.Pct(partPremier)} des dettes ({Synthese.Fmt.Da(premier.Dette)}).")
                  .Recommander($"Convenir avec {premier.Fournisseur} d'un échéancier de paiement écrit (montant et dates) pour éviter un blocage des livraisons.",
-                    criticite: false);
+                    prioritaire: false);
             }
             else if (lignes.Count > 5 && partTop5 >= ConcentrationTop5Forte)
             {
@@ -94,7 +94,7 @@ namespace DalvoNo.Modules.Statistiques.DettesFournisseurs
                            Synthese.Fmt.Liste(soldeAnormal.Select(r => $"{r.Fournisseur} ({Synthese.Fmt.Da(r.Dette)} dus pour {Synthese.Fmt.Da(r.TotalAchats)} d'achats)"), 3) +
                            ".")
                  .Recommander("Vérifier le solde initial et les paiements de ces fournisseurs dans leur fiche : un paiement non saisi ou un solde de reprise erroné gonfle la dette affichée.",
-                    criticite: false);
+                    prioritaire: false);
             }
 
             // Gros créanciers peu payés : c'est eux qui mettent l'officine en difficulté
@@ -114,7 +114,7 @@ namespace DalvoNo.Modules.Statistiques.DettesFournisseurs
                 if (grave) b.Alerte(detail);
                 else b.Attention(detail);
                 b.Recommander("Programmer des versements réguliers à ces fournisseurs avant de leur passer de nouvelles commandes, et consulter « Stock non payé » pour voir quelle part de cette dette est encore en rayon.",
-                    criticite: grave);
+                    prioritaire: grave);
             }
             else if (lignes.All(r => r.TotalAchats <= 0 || r.PctPaye >= TauxReglementFaible))
             {

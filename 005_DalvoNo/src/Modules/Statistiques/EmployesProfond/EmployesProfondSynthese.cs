@@ -79,7 +79,7 @@ public static class EmployesProfondSynthese
         if (partNA >= PartNonAttribueeAttention)
         {
             s.Attention($"{Fmt.Pct(partNA)} du CA ({Fmt.Da(nonAttribue!.CaTotal)}) n'est rattaché à aucun employé : la répartition ci-dessous est incomplète.")
-             .Recommander("Demander à chaque vendeur de s'identifier avec son code avant d'encaisser, pour que ses ventes lui soient attribuées.", bloquante: false);
+             .Recommander("Demander à chaque vendeur de s'identifier avec son code avant d'encaisser, pour que ses ventes lui soient attribuées.", prioritaire: false);
         }
         else if (partNA > 0)
         {
@@ -99,7 +99,7 @@ public static class EmployesProfondSynthese
             if (individus.Count >= 3 && topPart >= PartConcentrationForte)
             {
                 s.Info($"{top.Employe} porte {Fmt.Pct(topPart)} du CA attribué : l'activité du comptoir repose largement sur une seule personne.")
-                 .Recommander("Prévoir un binôme formé pour les absences et les heures de pointe, afin que le comptoir ne dépende pas d'une seule personne.", bloquante: false);
+                 .Recommander("Prévoir un binôme formé pour les absences et les heures de pointe, afin que le comptoir ne dépende pas d'une seule personne.", prioritaire: false);
             }
             else
             {
@@ -125,7 +125,7 @@ public static class EmployesProfondSynthese
             if (crossSellEquipe < CrossSellFaible)
             {
                 s.Attention($"Seulement {Fmt.Pct(crossSellEquipe)} des ventes associent un médicament et un produit de parapharmacie ({Fmt.N(nbMixtes)} sur {Fmt.N(nbVentes)}).")
-                 .Recommander("Organiser un point d'équipe sur le conseil associé à l'ordonnance (hydratation, probiotiques après antibiotique, vitamines) et placer ces produits près du comptoir.", bloquante: false);
+                 .Recommander("Organiser un point d'équipe sur le conseil associé à l'ordonnance (hydratation, probiotiques après antibiotique, vitamines) et placer ces produits près du comptoir.", prioritaire: false);
             }
             else if (crossSellEquipe >= CrossSellBon)
             {
@@ -146,7 +146,7 @@ public static class EmployesProfondSynthese
                 if (meilleur.TauxCrossSell - plusFaible.TauxCrossSell >= 5)
                 {
                     s.Info($"Le taux de ventes mixtes va de {Fmt.Pct(plusFaible.TauxCrossSell)} à {Fmt.Pct(meilleur.TauxCrossSell)} selon l'employé ({meilleur.Employe} en tête).")
-                     .Recommander("Faire partager à l'équipe les pratiques de conseil de " + meilleur.Employe + " (produits proposés, moment où ils sont proposés).", bloquante: false);
+                     .Recommander("Faire partager à l'équipe les pratiques de conseil de " + meilleur.Employe + " (produits proposés, moment où ils sont proposés).", prioritaire: false);
                 }
             }
         }
@@ -161,7 +161,7 @@ public static class EmployesProfondSynthese
             var topH = heuresActives.OrderByDescending(h => h.CA).Take(3).OrderBy(h => h.Heure).ToList();
             var partPointe = Fmt.Part(topH.Sum(h => h.CA), caTotalH);
             s.Info($"Heures de pointe : {Fmt.Liste(topH.Select(h => h.HeureStr), 5)} concentrent {Fmt.Pct(partPointe)} du CA.")
-             .Recommander("Prévoir le plus de personnel au comptoir à " + Fmt.Liste(topH.Select(h => h.HeureStr), 5) + " et placer réception des commandes et rangement en dehors de ces créneaux.", bloquante: false);
+             .Recommander("Prévoir le plus de personnel au comptoir à " + Fmt.Liste(topH.Select(h => h.HeureStr), 5) + " et placer réception des commandes et rangement en dehors de ces créneaux.", prioritaire: false);
             foreach (var h in heuresActives)
             {
                 s.Donnee("Tranche " + h.HeureStr, "CA " + Fmt.Da(h.CA) + ", " + Fmt.Pluriel(h.NbVentes, "vente"));
@@ -177,7 +177,7 @@ public static class EmployesProfondSynthese
             if (negatifs.Count > 0)
             {
                 s.Alerte("Bénéfice négatif sur les ventes de " + Fmt.Liste(negatifs.Select(e => e.Employe + " (" + Fmt.Da(e.Valeur) + ")"), 5) + ".")
-                 .Recommander("Contrôler les remises accordées en caisse et les prix modifiés sur ces ventes, ainsi que les prix d'achat saisis sur les lots vendus.", bloquante: true);
+                 .Recommander("Contrôler les remises accordées en caisse et les prix modifiés sur ces ventes, ainsi que les prix d'achat saisis sur les lots vendus.", prioritaire: true);
             }
 
             var sommeValeur = benefice.Sum(e => e.Valeur);
@@ -199,7 +199,7 @@ public static class EmployesProfondSynthese
                 if (tauxFaibles.Count > 0)
                 {
                     s.Info($"Taux de marge nettement sous la moyenne de l'équipe ({Fmt.Pct(tauxEquipe)}) sur les ventes de {Fmt.Liste(tauxFaibles.Select(e => e.Employe + " (" + Fmt.Pct(e.Taux) + ")"), 5)} — souvent lié aux remises accordées ou à la part d'ordonnances CHIFA.")
-                     .Recommander("Rappeler à l'équipe la politique de remises en caisse (qui peut en accorder, jusqu'à combien).", bloquante: false);
+                     .Recommander("Rappeler à l'équipe la politique de remises en caisse (qui peut en accorder, jusqu'à combien).", prioritaire: false);
                 }
             }
         }
@@ -215,7 +215,7 @@ public static class EmployesProfondSynthese
             if (perimes.Count > 0)
             {
                 s.Alerte(Fmt.Pluriel(perimes.Count, "ligne vendue", "lignes vendues") + " alors que le lot était déjà périmé : " + Fmt.Liste(perimes.Select(p => p.Produit).Distinct(), 4) + ".")
-                 .Recommander("Retirer des rayons les lots périmés et contrôler les dates dans « Stock & Péremption » avant chaque mise en rayon.", bloquante: true);
+                 .Recommander("Retirer des rayons les lots périmés et contrôler les dates dans « Stock & Péremption » avant chaque mise en rayon.", prioritaire: true);
                 // Stored as a separate data point so the count stays available after the list of
                 // names is truncated to four.
                 s.Donnee("Lignes vendues périmées", Fmt.N(perimes.Count));

@@ -58,7 +58,7 @@ public static class GrandLivreSynthese
 
         // ---- Balance : détail des comptes et totaux ----
         var b = new SyntheseBuilder()
-            .Donnee("Période", $"{du:dd/MM/yyyy} – {au:dd/MM/yyyy} ({jours.Pluriel("jour")})");
+            .Donnee("Période", $"{du:dd/MM/yyyy} – {au:dd/MM/yyyy} ({Fmt.Pluriel(jours, "jour")})");
         foreach (var l in lignes)
             b.Donnee($"{l.Compte} {l.Libelle}",
                      $"débit {Fmt.Da(l.Debit)}, crédit {Fmt.Da(l.Credit)}");
@@ -73,7 +73,7 @@ public static class GrandLivreSynthese
         }
         else if (ventesHT > 0 && achatsHT <= 0 && jours >= JoursMinimumComparaison)
         {
-            b.Attention($"{Fmt.Da(ventesHT)} de ventes HT sans aucun achat au 600 sur {jours.Pluriel("jour")}.")
+            b.Attention($"{Fmt.Da(ventesHT)} de ventes HT sans aucun achat au 600 sur {Fmt.Pluriel(jours, "jour")}.")
              .Recommander("Vérifier que les factures fournisseurs de la période ont bien été saisies en entrées de stock.");
         }
         else if (ventesHT > 0 && achatsHT > 0)

@@ -62,7 +62,7 @@ public static class MargesEntreesSynthese
                 b.Recommander(
                     $"Corriger le prix de vente des {Fmt.N(bradesEncoreEnStock.Count)} lot(s) à perte encore en stock " +
                     $"(écran Lots ▸ « Modifier la ligne d'entrée ») : {Fmt.Liste(bradesEncoreEnStock.Select(l => l.Produit).Distinct(), 5)}.",
-                    urgent: true);
+                    prioritaire: true);
         }
 
         if (sansMarge > 0)

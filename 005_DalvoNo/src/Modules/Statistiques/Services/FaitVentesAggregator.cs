@@ -169,6 +169,10 @@ public sealed class FaitVentesAggregator
         var sources = await ctx.LigneSorties.AsNoTracking()
             .Where(l => sortieIds.Contains(l.SortieId))
             .Where(l => l.Sortie is SortieVenteLibreSet || l.Sortie is SortieVenteChifaSet || l.Sortie is Preparation)
+            // Instances CHIFA en attente : hors chiffre d'affaires jusqu'à leur règlement.
+            .Where(l => !(l.Sortie is SortieVenteChifaSet
+                          && ((SortieVenteChifaSet)l.Sortie).IsInstance
+                          && !((SortieVenteChifaSet)l.Sortie).IsInstanceReglee))
             .Select(l => new Source
             {
                 LigneId = l.Id,

@@ -122,7 +122,7 @@ public static class StockSynthese
                 ? $" : {Fmt.Pluriel(perimes.Count, "lot")} ({Fmt.Liste(noms, 3)})"
                 : "";
             b.Alerte($"{Fmt.Da(valeurPerimee)} de produits périmés sont encore en stock{preuve}{part}.")
-                .Recommander("Retirer aujourd'hui les lots périmés du rayon, demander un retour ou un avoir au fournisseur, puis les sortir du stock comme périmés pour qu'ils ne puissent plus être vendus.", urgent: true);
+                .Recommander("Retirer aujourd'hui les lots périmés du rayon, demander un retour ou un avoir au fournisseur, puis les sortir du stock comme périmés pour qu'ils ne puissent plus être vendus.", prioritaire: true);
         }
         else
         {
@@ -133,7 +133,7 @@ public static class StockSynthese
         {
             var noms = imminents.GroupBy(l => l.Produit).OrderByDescending(g => g.Sum(l => l.Valeur)).Select(g => g.Key);
             b.Alerte($"{Fmt.Pluriel(imminents.Count, "lot")} {(imminents.Count > 1 ? "périment" : "périme")} dans les {PeremptionImminenteJours} prochains jours ({Fmt.Da(valeurImminente)}) : {Fmt.Liste(noms, 3)}.")
-                .Recommander($"Écouler en priorité les lots qui périment sous {PeremptionImminenteJours} jours : les servir en premier, les mettre en avant au comptoir et proposer au fournisseur un échange ou un retour avant l'échéance.", urgent: true);
+                .Recommander($"Écouler en priorité les lots qui périment sous {PeremptionImminenteJours} jours : les servir en premier, les mettre en avant au comptoir et proposer au fournisseur un échange ou un retour avant l'échéance.", prioritaire: true);
         }
 
         if (valeurProche > 0m)
@@ -155,7 +155,7 @@ public static class StockSynthese
         if (kpis.ValeurCout > 0m && kpis.ValeurVente > 0m && kpis.ValeurVente < kpis.ValeurCout)
         {
             b.Alerte($"Le stock vaut moins au prix de vente ({Fmt.Da(kpis.ValeurVente)}) qu'au prix d'achat ({Fmt.Da(kpis.ValeurCout)}).")
-                .Recommander("Contrôler les prix de vente et les prix d'achat nets saisis sur les dernières entrées : des lots sont valorisés au-dessus de leur prix de vente.", urgent: true);
+                .Recommander("Contrôler les prix de vente et les prix d'achat nets saisis sur les dernières entrées : des lots sont valorisés au-dessus de leur prix de vente.", prioritaire: true);
         }
     }
 
