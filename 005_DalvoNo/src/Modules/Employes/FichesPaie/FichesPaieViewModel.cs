@@ -1,15 +1,12 @@
 using FluentValidation.Results;
 using Microsoft.EntityFrameworkCore;
-using DalvoNo.Contracts.Sales;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.DataAccess;
 using DalvoNo.Core.ForeignKeys;
-using DalvoNo.Core.Models;
 using DalvoNo.Core.PhoneCapture;
 using DalvoNo.Core.Security;
 using DalvoNo.Core.Security.Attributes;
-using DalvoNo.Core.Security.Helpers;
 using DalvoNo.Models;
 using DalvoNo.Modules.Employes.Updaters;
 using DalvoNo.Modules.Principal;
@@ -22,7 +19,7 @@ using System.Windows.Input;
 namespace DalvoNo.Modules.Employes.FichesPaie;
 
 [SecureResource(nameof(FichesPaie))]
-public class FichesPaieViewModel : EntityViewModel<FichePaieSet>, Prism.Regions.INavigationAware, IViewModelHeader, IDisposable
+public partial class FichesPaieViewModel : EntityViewModel<FichePaieSet>, Prism.Regions.INavigationAware, IViewModelHeader, IDisposable
 {
     public string IconParentCommand => ((AppCommand)AppCommand).Icon1Path;
     public string Title => "Fiches de Paie";

@@ -1,28 +1,43 @@
--- Dimension des dates (DimDate) : un jour par ligne, du 1er janvier 2010 au 31 décembre 2040.
--- Exécuté par StatistiquesSchemaDeployer quand DimDate est vide. Week-end : vendredi et samedi.
--- Fériés : les fêtes civiles à date fixe (les fêtes religieuses, lunaires, ne sont pas calculées ici).
+-- Date dimension seed (PostgreSQL), run by StatistiquesSchemaDeployer when "DimDate" is empty.
+-- One row per day from 2015-01-01 to 2040-12-31. DateKey is yyyymmdd; JourSemaine is the ISO day
+-- (1 = lundi ... 7 = dimanche); the weekend is vendredi and samedi; EstFerie marks the fixed-date
+-- public holidays (the lunar ones and Ramadan move every year and are not computed here, so
+-- EstRamadan stays false). SaisonPharma: Hiver (déc.-févr.), Printemps (mars-mai), Ete
+-- (juin-août), Automne (sept.-nov.). Rows already present are left as they are.
 INSERT INTO "DimDate" ("DateKey", "Date", "Annee", "Trimestre", "Mois", "NomMois", "SemaineISO",
                        "JourSemaine", "NomJourSemaine", "JourDuMois", "RangJourSemaineDansMois",
-                       "JourDeLAnnee", "EstWeekend", "EstFerie", "EstRamadan", "SaisonPharma")
-SELECT to_char(d, 'YYYYMMDD')::int,
-       d::timestamp,
-       extract(year FROM d)::int,
-       extract(quarter FROM d)::int,
-       extract(month FROM d)::int,
-       (ARRAY['Janvier','Février','Mars','Avril','Mai','Juin','Juillet','Août','Septembre','Octobre','Novembre','Décembre'])[extract(month FROM d)::int],
-       extract(week FROM d)::int,
-       extract(isodow FROM d)::int,
-       (ARRAY['Lundi','Mardi','Mercredi','Jeudi','Vendredi','Samedi','Dimanche'])[extract(isodow FROM d)::int],
-       extract(day FROM d)::int,
-       ((extract(day FROM d)::int - 1) / 7) + 1,
-       extract(doy FROM d)::int,
-       extract(isodow FROM d)::int IN (5, 6),
-       to_char(d, 'MM-DD') IN ('01-01', '01-12', '05-01', '07-05', '11-01'),
+                       "JourDeLAnnee", "EstWeekend", "EstFerie", "EstRamadan", "SaisonPharma",
+                       "Libelle", "JourFeerie")
+SELECT CAST(to_char(d, 'YYYYMMDD') AS integer),
+       d,
+       EXTRACT(YEAR FROM d)::int,
+       EXTRACT(QUARTER FROM d)::int,
+       EXTRACT(MONTH FROM d)::int,
+       (ARRAY['Janvier','Février','Mars','Avril','Mai','Juin','Juillet','Août','Septembre','Octobre','Novembre','Décembre'])[EXTRACT(MONTH FROM d)::int],
+       EXTRACT(WEEK FROM d)::int,
+       EXTRACT(ISODOW FROM d)::int,
+       (ARRAY['Lundi','Mardi','Mercredi','Jeudi','Vendredi','Samedi','Dimanche'])[EXTRACT(ISODOW FROM d)::int],
+       EXTRACT(DAY FROM d)::int,
+       (EXTRACT(DAY FROM d)::int - 1) / 7 + 1,
+       EXTRACT(DOY FROM d)::int,
+       EXTRACT(ISODOW FROM d)::int IN (5, 6),
+       f.nom IS NOT NULL,
        false,
-       CASE WHEN extract(month FROM d) IN (12, 1, 2) THEN 'Hiver'
-            WHEN extract(month FROM d) IN (3, 4, 5) THEN 'Printemps'
-            WHEN extract(month FROM d) IN (6, 7, 8) THEN 'Ete'
-            ELSE 'Automne' END
-  FROM generate_series(date '2010-01-01', date '2040-12-31', interval '1 day') AS g(d0)
- CROSS JOIN LATERAL (SELECT g.d0::date AS d) x
+       CASE WHEN EXTRACT(MONTH FROM d)::int IN (12, 1, 2) THEN 'Hiver'
+            WHEN EXTRACT(MONTH FROM d)::int IN (3, 4, 5) THEN 'Printemps'
+            WHEN EXTRACT(MONTH FROM d)::int IN (6, 7, 8) THEN 'Ete'
+            ELSE 'Automne' END,
+       (ARRAY['Lundi','Mardi','Mercredi','Jeudi','Vendredi','Samedi','Dimanche'])[EXTRACT(ISODOW FROM d)::int]
+           || ' ' || EXTRACT(DAY FROM d)::int || ' '
+           || lower((ARRAY['Janvier','Février','Mars','Avril','Mai','Juin','Juillet','Août','Septembre','Octobre','Novembre','Décembre'])[EXTRACT(MONTH FROM d)::int])
+           || ' ' || EXTRACT(YEAR FROM d)::int,
+       f.nom
+FROM generate_series(DATE '2015-01-01', DATE '2040-12-31', INTERVAL '1 day') AS g(jour)
+CROSS JOIN LATERAL (SELECT g.jour::timestamp AS d) x
+LEFT JOIN (VALUES ('01-01', 'Nouvel An'),
+                  ('01-12', 'Yennayer'),
+                  ('05-01', 'Fête du Travail'),
+                  ('07-05', 'Fête de l''Indépendance'),
+                  ('11-01', 'Fête de la Révolution')) AS f(jour_mois, nom)
+       ON f.jour_mois = to_char(d, 'MM-DD')
 ON CONFLICT ("DateKey") DO NOTHING;
