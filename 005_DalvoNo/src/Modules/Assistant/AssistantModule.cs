@@ -6,7 +6,7 @@ namespace DalvoNo.Modules.Assistant;
 /// <summary>
 /// Prism module for the assistant tab; its initialization registers nothing.
 /// </summary>
-public class AssistantModule : IModule
+public partial class AssistantModule : IModule
 {
     public void OnInitialized(IContainerProvider containerProvider)
     {

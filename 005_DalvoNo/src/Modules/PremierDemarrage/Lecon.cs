@@ -33,6 +33,16 @@ public sealed record Lecon(
     string? Capture = null,
     IReadOnlyList<AnnotationCapture>? Annotations = null)
 {
+    /// <summary>La forme sous laquelle <see cref="FormationRapide"/> écrit ses leçons.</summary>
+    public Lecon(int numero, string titre, string accroche, string[] clics,
+        string? settingsTabKey = null, string libelleEcran = "", string? vue = null, string ressource = "",
+        string[]? helpCodes = null, string? illustrationPath = null,
+        IReadOnlyList<AnnotationCapture>? annotations = null)
+        : this(numero, titre, accroche, clics, settingsTabKey, libelleEcran, vue, ressource,
+            helpCodes ?? Array.Empty<string>(), illustrationPath, annotations)
+    {
+    }
+
     /// <summary>
     /// <c>true</c> quand la leçon vise une vue : le tableau de bord en fait alors un bouton,
     /// sinon il n'affiche rien.

@@ -6,7 +6,7 @@ namespace DalvoNo.Modules.PremierDemarrage;
 /// <summary>
 /// Module Premier démarrage.
 /// </summary>
-public class PremierDemarrageModule : IModule
+public partial class PremierDemarrageModule : IModule
 {
     /// <summary>
     /// Registers nothing and does nothing on initialization.

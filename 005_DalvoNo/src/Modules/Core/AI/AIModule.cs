@@ -19,5 +19,10 @@ public class AIModule : IModule
         containerRegistry.RegisterSingleton<SecureConfigService>();
         containerRegistry.RegisterSingleton<FirstRunService>();
         containerRegistry.RegisterSingleton<GeminiProxyService>();
+        // Proxy IA configuré (FirstRunService) : le proxy ; sinon le service qui explique qu'il manque.
+        containerRegistry.RegisterSingleton<IAIService>(c =>
+            c.Resolve<FirstRunService>().IsConfigured()
+                ? new DalvoNo.AI.GeminiProxyAIService(c.Resolve<SecureConfigService>())
+                : new AiIndisponibleService());
     }
 }
