@@ -22,7 +22,7 @@ using FluentValidation.Results;
 namespace DalvoNo.Modules.Configurations.Depots
 {
     [SecureResource("Depots")]
-    public class DepotsViewModel : EntityViewModel<DepotSet>, IViewModelHeader
+    public partial class DepotsViewModel : EntityViewModel<DepotSet>, IViewModelHeader
     {
         private readonly Repository<DepotSet> _depotRepository;
         private readonly IDialogService _dialogService;

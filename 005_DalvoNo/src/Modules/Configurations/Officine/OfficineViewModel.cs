@@ -16,7 +16,7 @@ namespace DalvoNo.Modules.Configurations.Officine
     /// name.
     /// </summary>
     [SecureResource("Officine")]
-    public class OfficineViewModel : BindableBase, IViewModelHeader
+    public partial class OfficineViewModel : BindableBase, IViewModelHeader
     {
         private readonly Repository<OfficineSet> _repository;
         private readonly Func<ChifaOfficineContext> _chifaContextFactory;
