@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
-using DalvoNo.Context;
 using DalvoNo.Models;
 
 namespace DalvoNo.Modules.Configurations.Depots;

@@ -8,8 +8,6 @@ using FluentValidation;
 using Microsoft.EntityFrameworkCore;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Base;
-using DalvoNo.Core.Data;
-using DalvoNo.Core.Data.Filtering;
 using DalvoNo.Core.DataAccess;
 using DalvoNo.Core.Searching;
 using DalvoNo.Core.Security.Attributes;

@@ -81,7 +81,7 @@ public static class PosteContext
         try
         {
             // Reads every workstation record synchronously on the caller's thread.
-            Set(repository.GetAll(), Core.Utils.Helpers.NumeroSerieDisque);
+            Set(repository.GetAll(), global::DalvoNo.Core.Utils.Helpers.NumeroSerieDisque);
         }
         catch { /* DB indispo / table absente : on tolère, les VMs restent utilisables */ }
     }
