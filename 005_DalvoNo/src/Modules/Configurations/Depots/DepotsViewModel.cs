@@ -8,8 +8,6 @@ using FluentValidation;
 using Microsoft.EntityFrameworkCore;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Base;
-using DalvoNo.Core.Data;
-using DalvoNo.Core.Data.Filtering;
 using DalvoNo.Core.DataAccess;
 using DalvoNo.Core.Searching;
 using DalvoNo.Core.Security.Attributes;
@@ -22,7 +20,7 @@ using FluentValidation.Results;
 namespace DalvoNo.Modules.Configurations.Depots
 {
     [SecureResource("Depots")]
-    public class DepotsViewModel : EntityViewModel<DepotSet>, IViewModelHeader
+    public partial class DepotsViewModel : EntityViewModel<DepotSet>, IViewModelHeader
     {
         private readonly Repository<DepotSet> _depotRepository;
         private readonly IDialogService _dialogService;
