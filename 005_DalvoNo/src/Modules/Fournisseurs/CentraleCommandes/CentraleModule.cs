@@ -8,7 +8,7 @@ using DalvoNo.Modules.Fournisseurs.CentraleCommandes.Services;
 
 namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes;
 
-public class CentraleModule : IModule
+public partial class CentraleModule : IModule
 {
     public void OnInitialized(IContainerProvider containerProvider)
     {

@@ -4,7 +4,7 @@ using DalvoNo.Models;
 
 namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes;
 
-public class CommandeRepository : Repository<CommandeSet, Guid>
+public partial class CommandeRepository : Repository<CommandeSet, Guid>
 {
     /// <summary>
     /// Historique des achats (entrées produit) pour un produit, toutes centrales et fournisseurs confondus.

@@ -7,7 +7,7 @@ using System.Windows.Controls;
 namespace DalvoNo.Modules.Fournisseurs.Financials;
 
 
-public class FournisseurFinancialsModule : IModule
+public partial class FournisseurFinancialsModule : IModule
 {
 	/// <summary>
 	/// Nothing is registered here at initialization.

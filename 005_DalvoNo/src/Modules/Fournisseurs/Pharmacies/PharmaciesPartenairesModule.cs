@@ -6,7 +6,7 @@ namespace DalvoNo.Modules.Fournisseurs.Pharmacies
     /// <summary>
     /// Module entry point; nothing is initialised here.
     /// </summary>
-    public class PharmaciesPartenairesModule : IModule
+    public partial class PharmaciesPartenairesModule : IModule
     {
         public void OnInitialized(IContainerProvider containerProvider)
         {

@@ -3,7 +3,6 @@ using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Services.Dialogs;
 using DalvoNo.Core.Abstractions;
-using DalvoNo.Core.Attributes;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.Searching;
 using DalvoNo.Core.Security.Attributes;

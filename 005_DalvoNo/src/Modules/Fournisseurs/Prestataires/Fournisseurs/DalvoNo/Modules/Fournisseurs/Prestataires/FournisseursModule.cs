@@ -6,7 +6,7 @@ namespace DalvoNo.Modules.Fournisseurs.Prestataires.Fournisseurs.DalvoNo.Modules
     /// <summary>
     /// Module entry point; initialisation registers nothing here.
     /// </summary>
-    public class FournisseursModule : IModule
+    public partial class FournisseursModule : IModule
     {
         public void OnInitialized(IContainerProvider containerProvider)
         {
