@@ -8,6 +8,7 @@ using Prism.Modularity;
 using Prism.Unity;
 using DalvoNo.Core.Licensing;
 using DalvoNo.Infrastructure;
+using DalvoNo.Infrastructure.Assistance;
 using DalvoNo.Infrastructure.Licensing;
 using DalvoNo.Models;
 using DalvoNo.Modules.Configurations.Postes;
@@ -54,6 +55,14 @@ public partial class App : PrismApplication
 
     internal const string ArgumentProvision = "--provision";
 
+    /// <summary>
+    /// Relance le programme en administrateur avec <c>--assistance</c>, qui approuve l'installation de
+    /// l'assistance à distance sur ce poste puis se ferme. Faux si l'utilisateur refuse.
+    /// </summary>
+    public static bool TryElevatedAssistance() => RelancerEleve(ArgumentAssistance);
+
+    internal const string ArgumentAssistance = "--assistance";
+
     private static bool RelancerEleve(string arguments)
     {
         var exe = Environment.ProcessPath;
@@ -81,6 +90,12 @@ public partial class App : PrismApplication
         if (e.Args.Contains(ArgumentProvision))
         {
             Provisionner();
+            return;
+        }
+
+        if (e.Args.Contains(ArgumentAssistance))
+        {
+            Shutdown(AssistanceDistance.Approuver() ? 0 : 1);
             return;
         }
 
@@ -114,12 +129,11 @@ public partial class App : PrismApplication
 
     protected override void RegisterTypes(IContainerRegistry containerRegistry)
     {
-        containerRegistry.Register<Func<AppDbContext>>(() => () => new AppDbContext());
-        containerRegistry.Register<Func<DbContext>>(() => () => new AppDbContext());
+        containerRegistry.RegisterInstance<Func<AppDbContext>>(() => new AppDbContext());
+        containerRegistry.RegisterInstance<Func<DbContext>>(() => new AppDbContext());
         containerRegistry.RegisterDialogWindow<MessageBoxView>("MessageBoxView");
         containerRegistry.RegisterDialog<SimpleMessageBoxView, SimpleMessageBoxViewModel>("SimpleMessageBoxView");
         containerRegistry.RegisterSingleton<IErrorHandler, ErrorHandler>();
-        containerRegistry.RegisterSingleton<IPrintPreviewService, PrintPreviewService>();
         containerRegistry.RegisterSingleton<PrincipalViewModel>();
     }
 

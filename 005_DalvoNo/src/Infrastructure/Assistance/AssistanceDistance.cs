@@ -35,6 +35,21 @@ public static class AssistanceDistance
     /// <summary>Vrai sur un poste installé en mode client (config.json).</summary>
     public static bool EstPosteClient() => new SetupManager().GetInstallationMode() == InstallationMode.Client;
 
+    /// <summary>Processus élevé (App --assistance) : marque l'installation approuvée. Faux en cas d'échec.</summary>
+    internal static bool Approuver()
+    {
+        try
+        {
+            Directory.CreateDirectory(Dossier);
+            File.WriteAllText(FichierApprobation, DateTime.Now.ToString("O"));
+            return true;
+        }
+        catch (Exception)
+        {
+            return false;
+        }
+    }
+
     public static EtatPastille LirePastille()
     {
         if (!Directory.Exists(Dossier)) return EtatPastille.Absente;

@@ -47,7 +47,7 @@ public sealed class CaptureController : IDisposable
     private void OnPhoto(object? sender, CapturedPhoto photo)
     {
         // Each photo is forwarded on its own as a batch of one image with its quantity.
-        StatusChanged?.Invoke(this, App.StringPool.GetString0());
+        StatusChanged?.Invoke(this, global::App.StringPool.GetString0());
         var handler = ImagesReceived;
         handler?.Invoke(this, new CaptureEventArgs([photo.Image], [photo.Quantite]));
     }
