@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using DalvoNo.Ressources.UserControls.Converters;
 
 namespace DalvoNo.Modules.Sorties.FacturesVentes
 {

@@ -224,7 +224,6 @@ namespace DalvoNo.Modules.Sorties.Instances
         }
 
         public InstancesJournalViewModel(
-            IRepository<SortieVenteChifaSet, int> instanceJournalRepository,
             SortieVenteChifaRepository sortieVenteChifaRepository,
             Repository<LigneSortieChifaSet> ligneSortieRepository,
             LigneSortieChifaInstanceViewModel ligneSortieViewModel,
@@ -233,10 +232,8 @@ namespace DalvoNo.Modules.Sorties.Instances
             VoiceNoteRepository voiceNoteRepository,
             VoiceNotePlaybackController playback,
             ICriticalActionGate gate,
-            IDialogService dialogService,
-            DalvoNo.Infrastructure.Authorization.IPermissionCheckService permissionCheckService)
-            : base(instanceJournalRepository, sortieVenteChifaRepository, permissionCheckService:
-                permissionCheckService.IsGranted("DalvoNo.Instances.Read") ? "DalvoNo.Instances.Read" : null)
+            IDialogService dialogService)
+            : base(sortieVenteChifaRepository, e => e.Id, null)
         {
             _ligneSortieRepository = ligneSortieRepository;
             _produitsManquantsRepository = produitsManquantsRepository;

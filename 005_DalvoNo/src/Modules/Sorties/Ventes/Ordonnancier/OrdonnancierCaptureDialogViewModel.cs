@@ -8,6 +8,7 @@ using Prism.Mvvm;
 using Prism.Services.Dialogs;
 using DalvoNo.Core.PhoneCapture;
 using DalvoNo.Infrastructure.Media;
+using DalvoNo.Models;
 using DalvoNo.Modules.Core.Capture;
 
 namespace DalvoNo.Modules.Sorties.Ventes.Ordonnancier {

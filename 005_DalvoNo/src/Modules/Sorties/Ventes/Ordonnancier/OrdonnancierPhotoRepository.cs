@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
 using Microsoft.EntityFrameworkCore;
 using DalvoNo.Infrastructure.Media;
+using DalvoNo.Models;
 
 namespace DalvoNo.Modules.Sorties.Ventes.Ordonnancier;
 

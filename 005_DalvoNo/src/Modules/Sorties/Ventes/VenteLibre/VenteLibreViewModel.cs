@@ -18,7 +18,6 @@ using DalvoNo.Core.DataAccess;
 using DalvoNo.Infrastructure;
 using DalvoNo.Infrastructure.Media;
 using DalvoNo.Models;
-using DalvoNo.Modules.Background;
 using DalvoNo.Modules.Core.MessageBoxViews;
 using DalvoNo.Modules.Configurations.Parametres.Services;
 using DalvoNo.Modules.Configurations.Postes;
