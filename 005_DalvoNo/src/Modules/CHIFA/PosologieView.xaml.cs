@@ -123,7 +123,7 @@ namespace DalvoNo.Modules.CHIFA
             Close();
         }
 
-        private static bool ChampValide(Core.UI.Input.SpMaskedTextBox champ, decimal min, decimal max, string message)
+        private static bool ChampValide(global::DalvoNo.Core.UI.Input.SpMaskedTextBox champ, decimal min, decimal max, string message)
         {
             // A null value fails the check, so an empty field shows the error instead of reaching
             // the result.

@@ -90,7 +90,7 @@ public static class TelephonesBeneficiaires
                 if (exact is not null)
                 {
                     resultat[Cle(nss, rang)] = new TelephoneBeneficiaire(
-                        exact.Telephone!.Trim(), EstCategorie: false);
+                        exact.Telephone!.Trim(), DeLaFamille: false);
                     continue;
                 }
 
@@ -100,7 +100,7 @@ public static class TelephonesBeneficiaires
                 var porteur = fiches.FirstOrDefault(c => (c.Rang ?? "").Trim() == "00")
                             ?? fiches[0];
                 resultat[Cle(nss, rang)] = new TelephoneBeneficiaire(
-                    porteur.Telephone!.Trim(), EstCategorie: true);
+                    porteur.Telephone!.Trim(), DeLaFamille: true);
             }
         }
         catch (OperationCanceledException)

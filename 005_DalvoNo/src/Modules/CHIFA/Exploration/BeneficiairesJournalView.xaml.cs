@@ -6,7 +6,7 @@ namespace DalvoNo.Modules.CHIFA.Exploration;
 public partial class BeneficiairesJournalView : TabItem
 {
     /// <summary>
-    /// The XAML declares no content, so the tab body comes from elsewhere.
+    /// The XAML holds the list and the unfolded detail rows.
     /// </summary>
     public BeneficiairesJournalView()
     {

@@ -34,6 +34,11 @@ public class BeneficiairesJournalViewModel : EntityViewModel<Beneficiaire, strin
             searchViewModel: new BeneficiaireSearchViewModel(dbContextFactory, new BeneficiaireFixedCriterionDefinitionFactory()))
     {
         _beneficiaireRepository = beneficiaireRepository;
+        CurrentProjector = b => new BeneficiaireJournalEntry
+        {
+            Id = b.NumAssure + "-" + b.RangAd, NumAssure = b.NumAssure, RangAd = b.RangAd, Nom = b.Nom, Prenom = b.Prenom,
+            NbFactures = b.Factures.Count
+        };
         DisplayEntity = new DelegateCommand<BeneficiaireJournalEntry>(OnDisplayEntity);
         SecondaryCommands = [];
     }

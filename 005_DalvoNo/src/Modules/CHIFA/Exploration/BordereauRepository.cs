@@ -23,84 +23,40 @@ namespace DalvoNo.Modules.CHIFA.Exploration
         }
 
         /// <summary>
-        /// Récupère les prestations d'un bordereau depuis la BD, puis injecte la table RAPPROCHEMENT pour les lignes disponibles
+        /// Factures CHIFA d'un bordereau (les plus récentes d'abord) avec le bénéficiaire et les
+        /// médicaments joints, pour le rapprochement avec le journal de paiement CNAS.
         /// </summary>
         public async Task<List<FactureReconEntry>> GetFacturesForReconciliationAsync(string numBord, CancellationToken ct = default)
         {
             // The context is disposed at the end of the method; returned entries are plain
             // objects, not tracked.
-            using var context = CreateDbContext();
+            using var context = _dbContextFactory();
 
-            // Récupère les prestations depuis la BD
-            var prestations = await context.ChifaPrestations
-                .Where(p => p.NumBordereau == numBord)
-                .OrderByDescending(p => p.DateSoins)
-                .ThenByDescending(p => p.NumFactu)
-                .ToListAsync(ct);
-
-            // Convertir en FactureReconEntry avec les données de CENTRE
-            var facturesRecon = new List<FactureReconEntry>();
-            // The CENTRE query depends only on numBord, so every invoice gets the same first
-            // CENTRE row; it is re-run once per prestation.
-            foreach (var prest in prestations)
-            {
-                // Joindre CENTRE pour récupérer les données supplémentaires (NomBenef, Sexe, DateRef)
-                var centre = await context.ChifaCentres
-                    .Where(c => c.NumBordereau == numBord)
-                    .FirstOrDefaultAsync(ct);
-
-                // DateSoins null becomes DateOnly.MinValue; a non-numeric NumAssure becomes null
-                // rather than failing.
-                facturesRecon.Add(new FactureReconEntry
+            return await context.Set<Facture>().AsNoTracking()
+                .Where(f => f.NumBord == numBord)
+                .OrderByDescending(f => f.DateFact)
+                .ThenByDescending(f => f.NumFact)
+                .Select(f => new FactureReconEntry
                 {
-                    // Données de PRESTATIONS1
-                    NumFact = prest.NumFactu?.ToString(),
-                    NumAssure = long.TryParse(prest.NumAssure, out var numAssure) ? numAssure : null,
-                    BeneficiaireNom = centre?.NomBenef ?? prest.NumAssure,
-                    DateFact = prest.DateSoins ?? DateOnly.MinValue,
-                    MontOff = prest.MontOff,
-                    MontMaj = prest.MontMaj,
-                    MontMajFae = prest.MontMajFae,
-                    IsMutuellement = prest.IsMutuellement,
-
-                    // Données de CENTRE (qualité de service)
-                    Sexe = centre?.Sexe,
-                    DateNaissance = centre?.DateNaissance,
-
-                    // Fallbacks depuis CENTRE si PRESTATIONS1 est NULL
-                    FallbackBeneficiaireNom = centre?.NomBenef,
-                    FallbackAssure = centre?.Assure,
-                    FallbackMontOff = centre?.MontOff,
-                });
-            }
-
-            // Ajoute les données RAPPROCHEMENT si disponibles
-            var rapproche = await context.ChifaBordereauRapprochement
-                .Where(r => r.NumBord == numBord)
-                .OrderBy(r => r.NumFacture)
+                    NumFact = f.NumFact,
+                    DateFact = f.DateFact,
+                    NumAssure = f.NumAssure,
+                    BeneficiaireNom = f.Beneficiaire != null ? (f.Beneficiaire.Nom + " " + f.Beneficiaire.Prenom).Trim() : f.NumAssure,
+                    MontFact = f.MontFact,
+                    MontAs = f.MontAs,
+                    MontOff = f.MontOff,
+                    MontMaj = f.MontMaj,
+                    MontMajFae = f.MontMajFae,
+                    Medicaments = f.DetailFacts.Select(d => new MedRejetLine
+                    {
+                        NumEnr = d.NumEnr,
+                        Medicament = d.MedicamentNavigation.NomCom,
+                        Qte = d.Qte,
+                        Mont = d.Mont,
+                        MontAs = d.MontAs,
+                    }).ToList(),
+                })
                 .ToListAsync(ct);
-
-            // ToDictionary throws on duplicate invoice numbers, and on a null key if any
-            // NumFacture is null.
-            var rapprocheLookup = rapproche.ToDictionary(
-                r => r.NumFacture?.ToString(),
-                r => r
-            );
-
-            // Merge les données de rapprochement (date_REF, date_EFF)
-            foreach (var facture in facturesRecon)
-            {
-                // Invoices with no reconciliation row keep DateRef and DateEff unset.
-                if (facture.NumFact != null && rapprocheLookup.TryGetValue(facture.NumFact, out var recon))
-                {
-                    facture.DateRef = recon.DateRef;
-                    facture.DateEff = recon.DateEff;
-                }
-            }
-
-            // Ordered by care date then invoice number, both descending; empty if the batch has no
-            // prestations.
-            return facturesRecon;
         }
     }
 }

@@ -6,7 +6,7 @@ namespace DalvoNo.Modules.CHIFA.Exploration
     public partial class BordereauxJournalView : TabItem
     {
         /// <summary>
-        /// The view has no content of its own beyond the tab.
+        /// The XAML holds the list, the unfolded invoices and the CNAS reconciliation.
         /// </summary>
         public BordereauxJournalView()
         {

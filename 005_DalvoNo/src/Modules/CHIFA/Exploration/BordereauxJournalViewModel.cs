@@ -34,6 +34,12 @@ namespace DalvoNo.Modules.CHIFA.Exploration
         {
             _bordereauRepository = bordereauRepository;
             _suiviService = suiviService;
+            CurrentProjector = b => new BordereauJournalEntry
+            {
+                Id = b.IdBord, IdBord = b.IdBord, NumBord = b.NumBord, CodeCentre = b.CodeCentre, Etat = b.Etat,
+                MontVir = b.MontVir, Duplicata = b.Duplicata, NbFactures = b.Factures.Count, NbFacturesCm = b.FactureCms.Count,
+                DateOuverture = b.DateOuverture, DateCloture = b.DateCloture
+            };
             DisplayEntity = new DelegateCommand<BordereauJournalEntry>(async row => await ConsultAsync(row));
             AnalyserRejetsCommand = new DelegateCommand<BordereauJournalEntry>(async row => await AnalyserRejetsAsync(row));
             SecondaryCommands = [];

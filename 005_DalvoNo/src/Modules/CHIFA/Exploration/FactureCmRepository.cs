@@ -16,22 +16,19 @@ public class FactureCmRepository(Func<ChifaOfficineContext> dbContextFactory)
         using var ctx = dbContextFactory();
         // This is a read-only query with no tracking. The left join keeps lines whose product is
         // missing, and for those the product name stays null.
-        var rows = await ctx.FactureCmLignes.AsNoTracking()
+        var rows = await ctx.DetailFactCms.AsNoTracking()
             .Where(l => l.NumFact == numFact)
-            .LeftJoin(ctx.Produits.AsNoTracking(),
-                l => l.NumProd, p => p.NumProd,
-                (l, p) => new { Line = l, Prod = p })
-            .OrderBy(x => x.Line.NumFact).ThenBy(x => x.Line.NumBord).ThenBy(x => x.Line.CodeCentre)
-            .Select(x => new LigneFactureCmEntry
+            .OrderBy(l => l.NumEnr).ThenBy(l => l.NumLot)
+            .Select(l => new LigneFactureCmEntry
             {
-                NumEnr = x.Line.NumEnr,
-                ProduitNom = x.Prod != null ? (x.Prod.DesiProd ?? x.Prod.NomProd ?? x.Prod.NomPriv) : null,
-                Qte = x.Line.QteConso,
-                QteAccord = x.Line.QteAccord,
-                QteRej = x.Line.QteRej,
-                Ppa = x.Line.Ppa,
-                Mont = x.Line.Mont,
-                DecisionCm = x.Line.DecisionCm,
+                NumEnr = l.NumEnr,
+                ProduitNom = ctx.Medicaments.Where(m => m.NumEnr == l.NumEnr).Select(m => m.NomCom).FirstOrDefault(),
+                Qte = l.Qte,
+                QteAccord = l.QteAccord,
+                QteRej = l.QteRej,
+                Ppa = l.Ppa,
+                Mont = l.Mont,
+                DecisionCm = l.DecisionCm,
             })
             .ToListAsync(ct);
         return rows;

@@ -195,9 +195,13 @@ public class FactureExplorationRepository : Repository<FactureEntity, string>
             .Select(d => new LigneFactureEntry
             {
                 NumEnr = d.NumEnr,
-                DateSoin = d.DateSoin,
-                DureeTrait = d.DureeTrait,
-                NumFact = d.NumFact,
+                ProduitNom = d.MedicamentNavigation.NomCom,
+                NumLot = d.NumLot,
+                Qte = d.Qte,
+                Ppa = d.Ppa,
+                Mont = d.Mont,
+                MontAs = d.MontAs,
+                Remboursable = d.Remboursable,
             })
             .ToListAsync(ct);
     }

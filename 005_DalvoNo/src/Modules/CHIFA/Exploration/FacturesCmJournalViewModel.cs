@@ -19,9 +19,17 @@ public class FacturesCmJournalViewModel : EntityViewModel<FactureCm, string>, IV
         ChifaOfficineContext context,
         FactureCmRepository factureCmRepository,
         EntityEditorFactory<FactureCm, string, FactureCmEditorView, FactureCmEditorViewModel>? editorFactory = null)
-        : base(context.FacturesCm, editorFactory: editorFactory, searchViewModel: new FactureCmSearchViewModel(() => context))
+        : base(factureCmRepository, f => f.NumFact, searchViewModel: new FactureCmSearchViewModel(() => context))
     {
         _factureCmRepository = factureCmRepository;
+        CurrentProjector = f => new FactureCmJournalEntry
+        {
+            Id = f.NumFact, NumFact = f.NumFact, DateFact = f.DateFact, DateCm = f.DateCm, NumAssure = f.NumAssure,
+            RangAd = f.RangAd, CodeCentre = f.CodeCentre, NumBord = f.NumBord, RefCm = f.RefCm, DecisionCm = f.DecisionCm,
+            MotifCm = f.MotifCm, MontFact = f.MontFact, MontAs = f.MontAs, Etat = f.Etat
+        };
+        DisplayEntity = new Prism.Commands.DelegateCommand<FactureCmJournalEntry>(OnDisplayEntity);
+        SecondaryCommands = [];
     }
 
     private const string SidebarIcon = "pack://application:,,,/Ressources/Icons/FacturesCmSidebar1.png";

@@ -19,9 +19,18 @@ public class FacturesJournalViewModel : EntityViewModel<Facture, string>, IViewM
         ChifaOfficineContext context,
         FactureExplorationRepository factureRepository,
         EntityEditorFactory<Facture, string, FactureEditorView, FactureEditorViewModel>? editorFactory = null)
-        : base(context.Factures, editorFactory: editorFactory, searchViewModel: new FactureSearchViewModel(() => context))
+        : base(factureRepository, f => f.NumFact, searchViewModel: new Importation.FactureChifaSearchViewModel(() => context))
     {
         _factureRepository = factureRepository;
+        CurrentProjector = f => new FactureJournalEntry
+        {
+            Id = f.NumFact, NumFact = f.NumFact, DateFact = f.DateFact, NumAssure = f.NumAssure, RangAd = f.RangAd,
+            BeneficiaireNom = f.Beneficiaire.Nom, BeneficiairePrenom = f.Beneficiaire.Prenom, NumBord = f.NumBord,
+            CodeCentre = f.CodeCentre, Etat = f.Etat, Prescripteur = f.Prescripteur, DateSoin = f.DateSoin,
+            MontFact = f.MontFact, MontAs = f.MontAs, MontOff = f.MontOff, NbLignes = f.DetailFacts.Count
+        };
+        DisplayEntity = new Prism.Commands.DelegateCommand<FactureJournalEntry>(OnDisplayEntity);
+        SecondaryCommands = [];
     }
     private const string SidebarIcon = "pack://application:,,,/Ressources/Icons/ChifaFacturesSidebar1.png";
 

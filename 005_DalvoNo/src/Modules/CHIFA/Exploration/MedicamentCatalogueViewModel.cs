@@ -19,9 +19,18 @@ public class MedicamentCatalogueViewModel : EntityViewModel<Medicament>, IViewMo
         ChifaOfficineContext context,
         MedicamentCatalogueRepository medicamentRepository,
         EntityEditorFactory<Medicament, MedicamentEditorView, MedicamentEditorViewModel>? editorFactory = null)
-        : base(context.Medicaments, editorFactory: editorFactory, searchViewModel: new MedicamentCatalogueSearchViewModel(() => context))
+        : base(medicamentRepository, m => m.Id, searchViewModel: new MedicamentCatalogueSearchViewModel(() => context))
     {
         _medicamentRepository = medicamentRepository;
+        CurrentProjector = m => new MedicamentCatalogueEntry
+        {
+            NumEnr = m.NumEnr, NomCom = m.NomCom, NomDci = m.NomDci, Dosage = m.Dosage, FormeLibelle = m.Forme.Libelle,
+            Conditionnement = m.Conditionnement, TarifRef = m.TarifRef, Taux = m.Taux, Remboursable = m.Remboursable,
+            Laboratoire = m.Laboratoire, Pays = m.Pays, CodeMedic = m.CodeMedic, Generic = m.Generic, Medic = m.Medic,
+            Tableau = m.Tableau, Observation = m.Observation
+        };
+        DisplayEntity = new Prism.Commands.DelegateCommand<MedicamentCatalogueEntry>(OnDisplayEntity);
+        SecondaryCommands = [];
     }
     private const string SidebarIcon = "pack://application:,,,/Ressources/Icons/MedicamentCatalogueSidebar1.png";
 

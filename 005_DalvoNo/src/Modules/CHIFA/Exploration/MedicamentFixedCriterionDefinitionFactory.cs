@@ -7,16 +7,16 @@ namespace DalvoNo.Modules.CHIFA.Exploration;
 public class MedicamentFixedCriterionDefinitionFactory : FixedCriterionDefinitionsFactory<Medicament>
 {
     /// <summary>
-    /// The three name fields start with EqualsOrStartsWith so that typing a prefix finds matches;
+    /// The three name fields start with StartsWith so that typing a prefix finds matches;
     /// CodeMedic keeps the default operator.
     /// </summary>
     public override List<FixedCriterionDefinition> GetFixedCriterionDefinitions()
     {
         return new List<FixedCriterionDefinition>
         {
-            new FixedCriterionDefinition("NomCom") { InitialOperator = SearchOperator.EqualsOrStartsWith },
-            new FixedCriterionDefinition("NomDci") { InitialOperator = SearchOperator.EqualsOrStartsWith },
-            new FixedCriterionDefinition("Laboratoire") { InitialOperator = SearchOperator.EqualsOrStartsWith },
+            new FixedCriterionDefinition("NomCom") { InitialOperator = SearchOperator.StartsWith },
+            new FixedCriterionDefinition("NomDci") { InitialOperator = SearchOperator.StartsWith },
+            new FixedCriterionDefinition("Laboratoire") { InitialOperator = SearchOperator.StartsWith },
             new FixedCriterionDefinition("CodeMedic")
         };
     }

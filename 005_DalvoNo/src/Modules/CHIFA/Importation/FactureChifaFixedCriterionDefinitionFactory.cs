@@ -24,8 +24,8 @@ public class FactureChifaFixedCriterionDefinitionFactory : FixedCriterionDefinit
             new FixedCriterionDefinition("DateFact") { InitialOperator = SearchOperator.LessThanOrEqual },
             new FixedCriterionDefinition("NumFact"),
             // Bénéficiaire
-            new FixedCriterionDefinition("Beneficiaire.Nom") { InitialOperator = SearchOperator.ContainsIgnoreCaseAndDiacritics },
-            new FixedCriterionDefinition("Beneficiaire.Prenom") { InitialOperator = SearchOperator.ContainsIgnoreCaseAndDiacritics },
+            new FixedCriterionDefinition("Beneficiaire.Nom") { InitialOperator = SearchOperator.Contains },
+            new FixedCriterionDefinition("Beneficiaire.Prenom") { InitialOperator = SearchOperator.Contains },
             // Produit
             new FixedCriterionDefinition("DetailFacts.MedicamentNavigation.NomCom") { InitialOperator = SearchOperator.StartsWith }
         };

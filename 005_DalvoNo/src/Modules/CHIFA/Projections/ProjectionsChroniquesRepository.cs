@@ -27,7 +27,7 @@ namespace DalvoNo.Modules.CHIFA.Projections
                                                                  int? seuilJours = null)
         {
             using var ctx = _factory();
-            // Base ACTES : la durée d'un acte est exprimée en jours ; la fin prédite = date + durée.
+            // Lignes de factures CHIFA : la durée de traitement est en jours ; la fin prédite = date + durée.
             int seuil = seuilJours ?? SeuilChroniqueJours;
             // The threshold in days is multiplied by 7, so with the default of 84 the search looks
             // back 84*7+60 = 648 days; any act whose predicted end could still reach the current
@@ -38,9 +38,10 @@ namespace DalvoNo.Modules.CHIFA.Projections
             var finMoisProchain = debutMoisProchain.AddMonths(1);
 
             // ── Actes chroniques (durée ≥ seuil) ; le plus récent par bénéficiaire + produit
-            var rows = await ctx.ActesPaiements.AsNoTracking()
-                .Where(a => a.Duree >= seuil && a.Date >= floor)
-                .Select(a => new { a.NumAssure, a.RangAd, a.NumEnr, Qte = a.QuantDelivre ?? 0m, a.Duree, a.Date })
+            var rows = await ctx.DetailFacts.AsNoTracking()
+                .Where(a => a.DureeTrait >= seuil && a.NumFactNavigation.DateFact >= floor)
+                .Select(a => new { a.NumFactNavigation.NumAssure, a.NumFactNavigation.RangAd, a.NumEnr, a.Qte,
+                    Duree = a.DureeTrait, Date = a.NumFactNavigation.DateFact })
                 .ToListAsync(ct);
 
             // Only the latest act per beneficiary and product is kept, so a renewal replaces the
@@ -81,8 +82,8 @@ namespace DalvoNo.Modules.CHIFA.Projections
                     enrsParPatient[cle] = enrsPatient = new List<string>();
                 enrsPatient.Add(r.NumEnr);
 
-                p.NbProduitsTotal++;
                 if (moisCourant) p.NbProduitsMoisCourant++;
+                if (moisProchain) p.NbProduitsMoisProchain++;
                 // ProchaineEcheance keeps the earliest end date across all of the patient's
                 // products.
                 if (!p.ProchaineEcheance.HasValue || fin < p.ProchaineEcheance.Value)
@@ -90,9 +91,8 @@ namespace DalvoNo.Modules.CHIFA.Projections
 
                 if (!produits.TryGetValue(r.NumEnr, out var pr))
                     produits[r.NumEnr] = pr = new ProjectionProduit { NumEnr = r.NumEnr };
-                pr.QteTotale += r.Qte;
-                if (moisCourant) pr.QteMoisCourant += r.Qte;
-                if (moisProchain) pr.QteMoisProchain += r.Qte;
+                if (moisCourant) { pr.QteMoisCourant += r.Qte; pr.NbPatientsMoisCourant++; }
+                if (moisProchain) { pr.QteMoisProchain += r.Qte; pr.NbPatientsMoisProchain++; }
             }
 
             var listeProduits = produits.Values.OrderByDescending(p => p.QteTotale).ToList();
@@ -101,7 +101,7 @@ namespace DalvoNo.Modules.CHIFA.Projections
             var enrs = produits.Keys.ToList();
             var medicaments = await ctx.Medicaments.AsNoTracking()
                 .Where(m => enrs.Contains(m.NumEnr))
-                .Select(m => new { m.NumEnr, m.NomCom, m.Dosage, m.Forme, m.Conditionnement })
+                .Select(m => new { m.NumEnr, m.NomCom, m.Dosage, Forme = m.Forme.Libelle, m.Conditionnement })
                 .ToListAsync(ct);
             var nomByEnr = new Dictionary<string, string>();
             // If the catalogue holds several rows for one number, only the first one returned
@@ -115,11 +115,14 @@ namespace DalvoNo.Modules.CHIFA.Projections
 
             foreach (var pr in listeProduits) pr.Nom = nomDe(pr.NumEnr);
             foreach (var (cle, liste) in enrsParPatient)
-                patients[cle].Produits = liste.Select(nomDe).ToList();
+            {
+                patients[cle].ProduitsListe = liste.Select(nomDe).ToList();
+                patients[cle].Produits = string.Join(", ", patients[cle].ProduitsListe);
+            }
 
             // ── Patients (nom/prénom des cartes CHIFA via NumAssure)
             var nums = patients.Values.Select(p => p.NumAssure).Where(n => n != null).Distinct().ToList();
-            var cartes = await ctx.PatientsCartesView.AsNoTracking()
+            var cartes = await ctx.Beneficiaires.AsNoTracking()
                 .Where(c => nums.Contains(c.NumAssure))
                 .Select(c => new { c.NumAssure, c.RangAd, c.Nom, c.Prenom })
                 .ToListAsync(ct);
@@ -145,7 +148,10 @@ namespace DalvoNo.Modules.CHIFA.Projections
 
             return new ProjectionsResult
             {
-                CalculeeLe = asOf,
+                MoisCourantLabel = MoisLabel(debutMois),
+                MoisProchainLabel = MoisLabel(debutMoisProchain),
+                TotalCourant = listeProduits.Sum(p => p.QteMoisCourant),
+                TotalProchain = listeProduits.Sum(p => p.QteMoisProchain),
                 NbPatients = listePatients.Count,
                 NbProduits = listeProduits.Count,
                 Patients = listePatients,
@@ -190,9 +196,10 @@ namespace DalvoNo.Modules.CHIFA.Projections
             // end of the period are excluded.
             var floor = du.Date.AddDays(-(seuilJours * 7 + 60));   // fenêtre de recherche + marge
 
-            var rows = await ctx.ActesPaiements.AsNoTracking()
-                .Where(a => a.Duree >= seuilJours && a.Date >= floor && a.Date <= au.Date)
-                .Select(a => new { a.NumAssure, a.RangAd, a.NumEnr, a.Duree, a.Date })
+            var rows = await ctx.DetailFacts.AsNoTracking()
+                .Where(a => a.DureeTrait >= seuilJours && a.NumFactNavigation.DateFact >= floor && a.NumFactNavigation.DateFact <= au.Date)
+                .Select(a => new { a.NumFactNavigation.NumAssure, a.NumFactNavigation.RangAd, a.NumEnr,
+                    Duree = a.DureeTrait, Date = a.NumFactNavigation.DateFact })
                 .ToListAsync(ct);
 
             // RangAd is trimmed here and in the card key below, so rank values that differ only by
@@ -211,14 +218,14 @@ namespace DalvoNo.Modules.CHIFA.Projections
             var enrs = fins.Select(f => f.NumEnr).Distinct().ToList();
             var medicaments = await ctx.Medicaments.AsNoTracking()
                 .Where(m => enrs.Contains(m.NumEnr))
-                .Select(m => new { m.NumEnr, m.NomCom, m.Dosage, m.Forme, m.Conditionnement })
+                .Select(m => new { m.NumEnr, m.NomCom, m.Dosage, Forme = m.Forme.Libelle, m.Conditionnement })
                 .ToListAsync(ct);
             var noms = medicaments
                 .GroupBy(m => m.NumEnr)
                 .ToDictionary(g => g.Key, g => NomComplet(g.First().NomCom, g.First().Dosage, g.First().Forme, g.First().Conditionnement));
 
             var assures = fins.Select(f => f.NumAssure).Distinct().ToList();
-            var cartes = await ctx.PatientsCartesView.AsNoTracking()
+            var cartes = await ctx.Beneficiaires.AsNoTracking()
                 .Where(p => assures.Contains(p.NumAssure))
                 .Select(p => new { p.NumAssure, p.RangAd, p.Nom, p.Prenom })
                 .ToListAsync(ct);

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using DalvoNo.Core.Data;
 using DalvoNo.Modules.CHIFA.Models;
 
 namespace DalvoNo.Modules.CHIFA.Services;

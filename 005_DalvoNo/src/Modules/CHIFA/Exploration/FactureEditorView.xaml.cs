@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace DalvoNo.Modules.CHIFA.Exploration;
+
+public partial class FactureEditorView : UserControl
+{
+    public FactureEditorView()
+    {
+        InitializeComponent();
+    }
+}
