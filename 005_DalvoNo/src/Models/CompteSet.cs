@@ -9,7 +9,7 @@ namespace DalvoNo.Models
     /// <summary>
     /// Bank account. Actif has no initializer, so a new instance starts inactive, unlike ClientSet.
     /// </summary>
-    public class CompteSet: BindableBase, IActivable
+    public class CompteSet: BindableBase, IActivable, IPKable<int>
     {
         private int id;
         private string designation;
