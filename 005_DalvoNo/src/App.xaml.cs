@@ -2,11 +2,20 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Windows;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Sync.Library.Extensions;
+using DalvoNo.Core.Security.Services;
+using DalvoNo.Modules.Core.Behaviors;
+using DalvoNo.Modules.Employes.Services;
+using DalvoNo.Modules.Sync;
+using DalvoNo.Setup;
 using Prism.Events;
 using Prism.Ioc;
 using Prism.Modularity;
 using Prism.Unity;
 using DalvoNo.Core.Licensing;
+using DalvoNo.Messaging.Prism;
 using DalvoNo.Infrastructure;
 using DalvoNo.Infrastructure.Assistance;
 using DalvoNo.Infrastructure.Licensing;
@@ -80,6 +89,8 @@ public partial class App : PrismApplication
         }
     }
 
+    private ApplicationSettings _reglages = new();
+
     protected override void OnStartup(StartupEventArgs e)
     {
         StartupTrace.Mark("OnStartup");
@@ -106,13 +117,23 @@ public partial class App : PrismApplication
             return;
         }
 
+        // Connexion (config.json du poste), puis base à jour et amorcée avant toute fenêtre.
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
+        Demarrage.ResoudreConnexion(new SetupManager());
+        Task.Run(() => Demarrage.PreparerBaseAsync(() => new AppDbContext())).GetAwaiter().GetResult();
+        StartupTrace.Mark("base");
+
         // Licence : renouvellement éventuel auprès du portail, puis validation (fenêtre
         // d'activation tant qu'elle n'est pas valide ; fermée sans licence, le programme s'arrête).
-        ShutdownMode = ShutdownMode.OnExplicitShutdown;
         Task.Run(LicenceRefreshService.RenouvelerAvantDemarrageAsync).GetAwaiter().GetResult();
         LicenseValidator.ValidateLicense().GetAwaiter().GetResult();
         ShutdownMode = ShutdownMode.OnMainWindowClose;
         StartupTrace.Mark("licence");
+
+        // Réglages du poste : thème, accent et zoom appliqués avant la première fenêtre.
+        _reglages = SettingsService.Load();
+        ThemeManager.Apply(Enum.TryParse<AppTheme>(_reglages.Theme, out var theme) ? theme : AppTheme.Light, _reglages.ThemeAccent);
+        UiScale.SetUserZoom(_reglages.UiZoom);
 
         base.OnStartup(e);
     }
@@ -129,8 +150,7 @@ public partial class App : PrismApplication
 
     protected override void RegisterTypes(IContainerRegistry containerRegistry)
     {
-        containerRegistry.RegisterInstance<Func<AppDbContext>>(() => new AppDbContext());
-        containerRegistry.RegisterInstance<Func<DbContext>>(() => new AppDbContext());
+        InscriptionsDemarrage.Enregistrer(containerRegistry, _reglages);
         containerRegistry.RegisterDialogWindow<MessageBoxView>("MessageBoxView");
         containerRegistry.RegisterDialog<SimpleMessageBoxView, SimpleMessageBoxViewModel>("SimpleMessageBoxView");
         containerRegistry.RegisterSingleton<IErrorHandler, ErrorHandler>();
@@ -144,6 +164,7 @@ public partial class App : PrismApplication
         foreach (var type in typeof(App).Assembly.GetTypes())
             if (typeof(IModule).IsAssignableFrom(type) && type is { IsClass: true, IsAbstract: false } && type != typeof(PrincipalModule))
                 moduleCatalog.AddModule(type);
+        moduleCatalog.AddModule(typeof(MessagingModule));
     }
 
     protected override Window CreateShell() => Container.Resolve<ShellWindow>();
@@ -153,8 +174,32 @@ public partial class App : PrismApplication
         Container.Resolve<IEventAggregator>().GetEvent<EmployeChangedPubSubEvent>()
             .Subscribe(args => CurrentUser = args.Employe);
         InstanceUnique.EcouterActivation(this);
+        var reglages = _reglages;
         base.OnInitialized();
         StartupTrace.Mark("fenêtre principale");
+
+        // Identification (PIN en mode multi-utilisateur ; l'annuler ferme le programme).
+        var securite = Container.Resolve<ISecurityService>();
+        _ = Container.Resolve<IIdentityVerificationService>().SetAuthorizedUserIdAsync(securite, exitIfNotAuthenticated: true);
+
+        // Synchronisation du catalogue : hôte générique (bibliothèque Sync) rattaché au coordinateur.
+        DeferredStartup.Enqueue("Synchronisation", () =>
+        {
+            var host = Host.CreateDefaultBuilder()
+                .ConfigureServices(services =>
+                {
+                    services.AddSyncLibrary(o =>
+                    {
+                        o.ApiUrl = reglages.SyncApiUrl;
+                        o.Username = reglages.SyncApiUsername ?? "";
+                        o.Password = reglages.SyncApiPassword ?? "";
+                    });
+                    services.AddScoped<DbContext>(_ => new AppDbContext());
+                })
+                .Build();
+            Container.Resolve<SyncCoordinator>().Attach(host.Services);
+            host.RunAsync();
+        });
 
         LicenceRefreshService.Demarrer();
         DeferredStartup.Echec += (nom, ex) => CrashReporter.Report(ex, "Démarrage différé : " + nom);

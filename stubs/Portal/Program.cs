@@ -7,6 +7,7 @@
 //   POST /api/agent/v1/reponses/{id}    Bearer agent token, text/plain body: a large reply, joined to its Repondre
 //   POST /api/agent/v1/events           Bearer agent token, EvenementPush: printed
 //   hub  /hubs/officine                 Bearer agent token; sends Executer(AgentRequest), prints each Repondre(AgentResponse)
+//   and the routes of the agent's background services (exchanges, online shop, snapshots): see ServicesAgent.cs
 // Errors are ApiErreur bodies. Tokens are random, live one hour and are checked on every call.
 // No licence route is served (the agent calls none). The AI proxy (/api/agent/v1/ia/*) and the Telegram
 // relay (/api/agent/v1/telegram/envoyer) are not served: they answer 404, which the agent treats as
@@ -91,6 +92,8 @@ agentV1.MapPost("/events", (EvenementPush evenement) =>
     Console.WriteLine($"Événement {evenement.Type} ({evenement.CleUnicite}, {evenement.SurvenuLeUtc:O}) : {evenement.DonneesJson}");
     return Results.NoContent();
 });
+
+agentV1.MapServicesAgent(app, etat);
 
 // The hub's negotiate and connect requests carry the agent token (header, or access_token for WebSockets).
 app.UseWhen(http => http.Request.Path.StartsWithSegments("/hubs/officine"), branche => branche.Use(async (http, next) =>

@@ -29,4 +29,18 @@ public class ExplorationTests
 
         Assert.Equal(new[] { "F0002", "F0001" }, factures.Select(f => f.NumFact));
     }
+
+    [Fact]
+    public async Task Le_detail_d_un_bordereau_liste_ses_factures_avec_beneficiaire_et_medicaments()
+    {
+        await using var b = await ChifaBase.CreerAsync();
+        await HistoriqueTests.RemplirAsync(b, new DateTime(2024, 3, 10));
+
+        var factures = await new BordereauRepository(b.Contexte).GetFacturesForReconciliationAsync("B1");
+
+        var f = Assert.Single(factures);
+        var m = Assert.Single(f.Medicaments);
+        Assert.Equal(("F0001", "BENALI KARIM", 400m), (f.NumFact, f.BeneficiaireNom, f.MontOff));
+        Assert.Equal(("N0001", "GLUCOPHAGE", 500m), (m.NumEnr, m.Medicament, m.Mont));
+    }
 }

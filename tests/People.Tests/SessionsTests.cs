@@ -58,4 +58,28 @@ public class SessionsTests : IClassFixture<PgDatabase>
         var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => repo.ReouvrirSession(ancienne, "correction"));
         Assert.Contains("déjà une session ouverte", ex.Message);
     }
+
+    [Fact]
+    public async Task Journal_totals_count_this_sessions_entries_exits_and_card_share_only()
+    {
+        var session = await OuvrirAsync(1000m, DateTime.Now.AddHours(-2));
+        await using (var ctx = _db.Contexte())
+        {
+            var autre = new SessionSet { PosteSetId = session.PosteSetId, DateOuverture = DateTime.Now.AddDays(-1), FondCaisse = 0m };
+            ctx.Add(autre);
+            await ctx.SaveChangesAsync();
+            OperationCaisseSet Op(int sessionId, TypeOperationCaisse type, decimal montant, decimal tpe = 0m) => new()
+            {
+                SessionSetId = sessionId, Date = DateTime.Now, Montant = montant, MontantTPE = tpe,
+                TypeOperationCaisse = type, MotifOperationCaisse = MotifOperationCaisse.RetraitCaisse,
+            };
+            ctx.AddRange(Op(session.Id, TypeOperationCaisse.Entree, 3000m, 1200m), Op(session.Id, TypeOperationCaisse.Entree, 500m),
+                Op(session.Id, TypeOperationCaisse.Sortie, 800m), Op(autre.Id, TypeOperationCaisse.Entree, 9999m, 9999m));
+            await ctx.SaveChangesAsync();
+        }
+
+        var (entrees, sorties, tpe) = await new SessionRepository(_db.Fabrique).GetTotaux(session.Id);
+
+        Assert.Equal((3500m, 800m, 1200m), (entrees, sorties, tpe));
+    }
 }

@@ -3,7 +3,7 @@ namespace DalvoNo.Models;
 /// <summary>
 /// An exchange operation waiting to be pushed to the portal (retried until TraiteLe is set).
 /// </summary>
-public class EchangeOutboxSet
+public class EchangeOutboxSet : DalvoNo.Core.Abstractions.IPKable<int>
 {
     public int Id { get; set; }
     /// <summary>Idempotency key of the operation; one row per key.</summary>

@@ -37,7 +37,9 @@ public class AgentKeyStore
             byte[] cache = File.ReadAllBytes(options.CheminCle);
             // LocalMachine scope: any account on this machine can unprotect it, but not another
             // machine.
-            byte[] texte = ProtectedData.Unprotect(cache, Entropie, DataProtectionScope.LocalMachine);
+            byte[] texte = OperatingSystem.IsWindows()
+                ? ProtectedData.Unprotect(cache, Entropie, DataProtectionScope.LocalMachine)
+                : CoffreMachine.Ouvrir(cache, options.MachineId);
             return Encoding.UTF8.GetString(texte);
         }
         catch (Exception ex)
@@ -53,8 +55,44 @@ public class AgentKeyStore
         // is overwritten.
         Directory.CreateDirectory(Path.GetDirectoryName(options.CheminCle)!);
         byte[] clair = Encoding.UTF8.GetBytes(agentKey);
-        byte[] cache = ProtectedData.Protect(clair, Entropie, DataProtectionScope.LocalMachine);
+        byte[] cache = OperatingSystem.IsWindows()
+            ? ProtectedData.Protect(clair, Entropie, DataProtectionScope.LocalMachine)
+            : CoffreMachine.Fermer(clair, options.MachineId);
         File.WriteAllBytes(options.CheminCle, cache);
+        if (!OperatingSystem.IsWindows())
+            File.SetUnixFileMode(options.CheminCle, UnixFileMode.UserRead | UnixFileMode.UserWrite);
         _logger.LogInformation("AgentKey enregistrée ({Chemin}).", options.CheminCle);
+    }
+
+    /// <summary>
+    /// Hors Windows, DPAPI n'existe pas : la portée « LocalMachine » (tout compte de ce poste, aucun autre poste)
+    /// est rendue par AES-GCM sous une clé tirée de l'identifiant de machine de l'agent (<see cref="AgentOptions.MachineId"/>)
+    /// mêlé à la même entropie ; le fichier n'est lisible que par son propriétaire.
+    /// </summary>
+    private static class CoffreMachine
+    {
+        private static byte[] Cle(string machineId) =>
+            SHA256.HashData(Encoding.UTF8.GetBytes(machineId).Concat(Entropie).ToArray());
+
+        public static byte[] Fermer(byte[] clair, string machineId)
+        {
+            var nonce = RandomNumberGenerator.GetBytes(AesGcm.NonceByteSizes.MaxSize);
+            var tag = new byte[AesGcm.TagByteSizes.MaxSize];
+            var chiffre = new byte[clair.Length];
+            using (var aes = new AesGcm(Cle(machineId), tag.Length))
+                aes.Encrypt(nonce, clair, chiffre, tag, Entropie);
+            return [.. nonce, .. tag, .. chiffre];
+        }
+
+        public static byte[] Ouvrir(byte[] cache, string machineId)
+        {
+            var nonce = cache.AsSpan(0, AesGcm.NonceByteSizes.MaxSize);
+            var tag = cache.AsSpan(nonce.Length, AesGcm.TagByteSizes.MaxSize);
+            var chiffre = cache.AsSpan(nonce.Length + tag.Length);
+            var clair = new byte[chiffre.Length];
+            using var aes = new AesGcm(Cle(machineId), tag.Length);
+            aes.Decrypt(nonce, chiffre, tag, clair, Entropie);
+            return clair;
+        }
     }
 }

@@ -4,6 +4,7 @@ using DalvoNo.Core.Security.Models;
 using DalvoNo.Core.Security.Services;
 using DalvoNo.Models;
 using DalvoNo.Modules.Employes.Roles;
+using DalvoNo.Modules.Employes.Services;
 
 namespace DalvoNo.Officine.Agent.Services;
 
@@ -54,7 +55,7 @@ public class AgentSecurityService : ISecurityService
         using AppDbContext db = dbFactory();
         // Opens a fresh context per call; each check hits the database, so rights changes apply
         // immediately with no cache.
-        IEnumerable<int> roleIds = await new AppSecurityRoleProvider().GetRoleIdsForUserAsync(db, employeId);
+        IEnumerable<int> roleIds = await new EmployeRoleProvider().GetRoleIdsForUserAsync(db, employeId);
         return (await PermissionQueries.FlattenAsync<PermissionCatalogSet, RolePermissionSet, EmployeePermission, int, int>(
                 db, roleIds, employeId))
             .ToList();

@@ -71,8 +71,8 @@ public static class PeriodesRapport
         return periodicite switch
         {
             PeriodiciteRapport.Hebdomadaire => d.AddDays(-(((int)d.DayOfWeek + 6) % 7)), // lundi
-            PeriodiciteRapport.Mensuelle => new DateTime(d.Year, d.Month, 1),
-            PeriodiciteRapport.Annuelle => new DateTime(d.Year, 1, 1),
+            PeriodiciteRapport.Mensuel => new DateTime(d.Year, d.Month, 1),
+            PeriodiciteRapport.Annuel => new DateTime(d.Year, 1, 1),
             _ => d
         };
     }
@@ -84,8 +84,8 @@ public static class PeriodesRapport
     private static string Libelle(PeriodiciteRapport periodicite, DateTime debut, DateTime fin) => periodicite switch
     {
         PeriodiciteRapport.Hebdomadaire => $"semaine du {debut:dd/MM} au {fin.AddDays(-1):dd/MM/yyyy}",
-        PeriodiciteRapport.Mensuelle => debut.ToString("MMMM yyyy"),
-        PeriodiciteRapport.Annuelle => debut.Year.ToString(),
+        PeriodiciteRapport.Mensuel => debut.ToString("MMMM yyyy"),
+        PeriodiciteRapport.Annuel => debut.Year.ToString(),
         _ => debut.ToString("dd/MM/yyyy")
     };
 }

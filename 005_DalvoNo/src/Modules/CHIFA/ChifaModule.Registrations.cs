@@ -2,6 +2,7 @@ using Prism.Ioc;
 using DalvoNo.Modules.CHIFA.Exploration;
 using DalvoNo.Modules.CHIFA.Importation;
 using DalvoNo.Modules.CHIFA.Models;
+using DalvoNo.Modules.CHIFA.Projections;
 using DalvoNo.Modules.CHIFA.Reconciliation;
 using DalvoNo.Modules.CHIFA.Services;
 
@@ -26,8 +27,17 @@ namespace DalvoNo.Modules.CHIFA
             containerRegistry.RegisterForNavigation<FacturesCmJournalView, FacturesCmJournalViewModel>();
             containerRegistry.RegisterForNavigation<MedicamentCatalogueView, MedicamentCatalogueViewModel>();
 
+            // Patients chroniques (job 18).
+            containerRegistry.RegisterForNavigation<ClientsChroniquesView, ClientsChroniquesViewModel>();
+            containerRegistry.RegisterForNavigation<ProjectionsChroniquesView, ProjectionsChroniquesViewModel>();
+
             // Importation (job 15) : versement du client.
             containerRegistry.RegisterDialog<VersementImportDialogView, VersementImportDialogViewModel>();
+            // Surveillance des factures signées non importées : une instance partagée (pastille, écran d'import).
+            containerRegistry.RegisterSingleton<Importation.NonImportees.FacturesNonImporteesService>();
+
+            // Vente intégrée (job 13) : détail de la suggestion de marge.
+            containerRegistry.RegisterDialog<SuggestionDetails.SuggestionChifaDialogView, SuggestionDetails.SuggestionChifaDialogViewModel>();
 
             // Rapprochement CNAS (job 19).
             containerRegistry.RegisterForNavigation<ChifaReconciliationView, ChifaReconciliationViewModel>();

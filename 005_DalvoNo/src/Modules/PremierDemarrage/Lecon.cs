@@ -38,7 +38,7 @@ public sealed record Lecon(
         string? settingsTabKey = null, string libelleEcran = "", string? vue = null, string ressource = "",
         string[]? helpCodes = null, string? illustrationPath = null,
         IReadOnlyList<AnnotationCapture>? annotations = null)
-        : this(numero, titre, accroche, clics, settingsTabKey, libelleEcran, vue, ressource,
+        : this(numero, titre, accroche, (IReadOnlyList<string>)clics, settingsTabKey, libelleEcran, vue, ressource,
             helpCodes ?? Array.Empty<string>(), illustrationPath, annotations)
     {
     }

@@ -5,6 +5,9 @@ using Prism.Mvvm;
 using Prism.Regions;
 using DalvoNo.Models;
 
+using DalvoNo.Modules.Fournisseurs.CentraleCommandes;
+using DalvoNo.Modules.Statistiques;
+
 namespace DalvoNo.Modules.Principal;
 
 /// <summary>
@@ -54,10 +57,12 @@ public partial class PrincipalViewModel : BindableBase
     /// <summary>Levé chaque fois que la page d'accueil est montrée.</summary>
     public static event EventHandler? AccueilAffiche;
 
-    public PrincipalViewModel(IRegionManager regionManager)
+    public PrincipalViewModel(IRegionManager regionManager, AnalyticsStatusViewModel analyticsStatus, CentraleStatusViewModel centraleStatus)
     {
         RegionManager = regionManager;
         Current = this;
+        AnalyticsStatus = analyticsStatus;
+        CentraleStatus = centraleStatus;
 
         Sections = new ObservableCollection<IGrouping<string?, CommandSearchItem>>(
             CommandCatalog.GroupBy(c => c.Group));
@@ -95,6 +100,12 @@ public partial class PrincipalViewModel : BindableBase
     }
 
     public string Version { get; } = typeof(PrincipalViewModel).Assembly.GetName().Version?.ToString(3) ?? string.Empty;
+
+    /// <summary>Pastille de la barre d'état : recalcul des statistiques (agrégateur).</summary>
+    public AnalyticsStatusViewModel AnalyticsStatus { get; }
+
+    /// <summary>Pastille de la barre d'état : statistiques de réapprovisionnement (centrale).</summary>
+    public CentraleStatusViewModel CentraleStatus { get; }
 
     public string EtatCaisse => SessionCaisse is null ? "Caisse fermée" : "Caisse ouverte";
 

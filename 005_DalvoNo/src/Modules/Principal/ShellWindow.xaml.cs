@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Windows;
+using DalvoNo.Modules.Core.Behaviors;
 
 namespace DalvoNo.Modules.Principal;
 
@@ -12,6 +13,8 @@ public partial class ShellWindow : Window
     public ShellWindow()
     {
         InitializeComponent();
+        // Zoom de l'interface (UiScale) : la fenêtre donne la taille, son contenu est mis à l'échelle.
+        UiScale.AttachDriver(this, Contenu);
     }
 
     /// <summary>La fermeture demande confirmation, sauf arrêt voulu (<see cref="PrincipalViewModel.BypassCloseConfirmation"/>).</summary>

@@ -290,14 +290,14 @@ namespace DalvoNo.Modules.Produits
             return produits.Select(p =>
             {
                 // When the product is not a medicament, med stays null, which leaves the
-                // registration number, dosage and packaging null and makes IsMedicament false.
+                // registration number, dosage and packaging null and makes EstMedicament false.
                 medicaments.TryGetValue(p.Id, out var med);
                 return new DalvoNo.Modules.Stock.EntreesFournisseurs.Import.ProduitLite(
                     p.Id, p.NomCommercial,
                     med?.NumeroEnregistrement, p.CodeBarre,
                     med?.Dosage, med?.Conditionnement,
-                    IsMedicament: med is not null,
-                    IsParapharmacie: parapharmacies.Contains(p.Id));
+                    EstMedicament: med is not null,
+                    EstParapharmacie: parapharmacies.Contains(p.Id));
             }).ToList();
         }
 
@@ -440,26 +440,32 @@ namespace DalvoNo.Modules.Produits
             Guid productId, int take, CancellationToken ct = default)
         {
             using var context = _dbContextFactory();
-            // Returns the most recent take sale lines for the product, newest first. Returns with
-            // negative Qte are included and produce negative Revenu.
+            // The take clients who bought the product (sales to a named client), the most recent
+            // buyer first. Returns with a negative Qte lower the client's totals.
             return await context.Set<LigneSortieSet>()
                 .AsNoTracking()
-                .Where(ls => ls.LigneEntreesSet.ProduitId == productId)
-                .Select(ls => new ClientAchatDto
+                .Where(ls => ls.LigneEntreesSet.ProduitId == productId
+                          && ls.Sortie is SortieVenteSetBase
+                          && ((SortieVenteSetBase)ls.Sortie).ClientSetId != null)
+                .GroupBy(ls => new
                 {
-                    Date             = ls.Sortie.Date,
-                    NumeroFacture    = ls.Sortie.IdFacture.ToString(),
-                    ClientNom        = ls.Sortie.isNonCNAS
-                                        ? "Client comptant"
-                                            : ls.Sortie.Ticket == null && ls.Sortie.Piste == null
-                                               ? "Assuré CNAS"
-                                               : "Pharmacy de garde",
-                    Qte              = ls.Qte,
-                    PartAssureMontant = (ls.Qte > 0 && ls.Ht > 0)
-                                       ? (decimal?)(ls.PrixVente * (ls.Pu / ls.Ht * 100 + ls.Pu / ls.Ht * 100 * ls.Nap / 100)) : null,
-                    Revenu           = ls.Qte * ls.PrixVente
+                    ClientId  = ((SortieVenteSetBase)ls.Sortie).ClientSetId!.Value,
+                    ((SortieVenteSetBase)ls.Sortie).ClientSet.Nom,
+                    ((SortieVenteSetBase)ls.Sortie).ClientSet.Prenom,
+                    ((SortieVenteSetBase)ls.Sortie).ClientSet.Telephone,
                 })
-                .OrderByDescending(c => c.Date)
+                .Select(g => new ClientAchatDto
+                {
+                    ClientId     = g.Key.ClientId,
+                    Nom          = g.Key.Nom,
+                    Prenom       = g.Key.Prenom,
+                    Telephone    = g.Key.Telephone,
+                    TotalQte     = g.Sum(ls => ls.Qte),
+                    TotalMontant = g.Sum(ls => ls.Qte * ls.PrixVente),
+                    NbVentes     = g.Select(ls => ls.SortieId).Distinct().Count(),
+                    DernierAchat = g.Max(ls => ls.Sortie.Date)
+                })
+                .OrderByDescending(c => c.DernierAchat)
                 .Take(take)
                 .ToListAsync(ct);
         }

@@ -664,26 +664,3 @@ public partial class MoteurTaches
         rapport.CompteRenduEnvoye = true;
     }
 }
-
-/// <summary>Le bilan d'une passe.</summary>
-public sealed class RapportPasseTaches
-{
-    public bool Executee { get; set; }
-    public string? RaisonSaut { get; set; }
-
-    /// <summary>Moteur coupé : on n'a rien créé, mais le reste a tourné.</summary>
-    public bool CreationCoupee { get; set; }
-
-    public int Creations { get; set; }
-    public int Occurrences { get; set; }
-    public int Cloturees { get; set; }
-    public int Affectees { get; set; }
-    public int Rappels { get; set; }
-    public int Escalades { get; set; }
-
-    public bool CompteRenduEnvoye { get; set; }
-    public bool EscaladeEnvoyee { get; set; }
-
-    /// <summary>Chaque panne d'une unité d'œuvre.</summary>
-    public List<string> Erreurs { get; } = [];
-}

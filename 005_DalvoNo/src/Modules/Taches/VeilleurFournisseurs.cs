@@ -1,3 +1,4 @@
+using DalvoNo.Models;
 namespace DalvoNo.Modules.Taches;
 
 /// <summary>Facture fournisseur <b>en retard de paiement</b>, par lot cohérent : une

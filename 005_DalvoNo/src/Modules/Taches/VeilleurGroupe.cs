@@ -1,3 +1,4 @@
+using DalvoNo.Models;
 namespace DalvoNo.Modules.Taches;
 
 /// <summary>Base des veilleurs <b>par état</b> (rejets CNAS, ruptures, manquants) : toutes les alertes du même

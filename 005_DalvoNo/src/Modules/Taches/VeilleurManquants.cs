@@ -1,3 +1,4 @@
+using DalvoNo.Models;
 namespace DalvoNo.Modules.Taches;
 
 /// <summary>Produits <b>manquants pour des clients</b> (instances) non encore commandés, fusionnés en une tâche

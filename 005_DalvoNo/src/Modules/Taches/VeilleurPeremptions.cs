@@ -76,7 +76,7 @@ public class VeilleurPeremptions : VeilleurGroupe
         return $"{nom} — lot {lot}, exp. {expiration:MM/yyyy} ({q} {unite})";
     }
 
-    protected override async Task<(int Compte, List<string> Sections)> CompterAsync(AppDbContext db,
+    protected override async Task<(int, List<string>)> CompterAsync(AppDbContext db,
         TacheRoutageSet routage, DateTime maintenant, CancellationToken ct)
     {
         var latelle = await LireLotsAsync(db, routage, maintenant, ct);

@@ -1,3 +1,4 @@
+using DalvoNo.Models;
 namespace DalvoNo.Modules.Taches;
 
 /// <summary>CHIFA ▸ Rejets : les factures <b>bloquées</b> (non corrigées) par un rejet CNAS, fusionnées en une

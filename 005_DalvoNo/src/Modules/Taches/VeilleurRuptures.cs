@@ -1,3 +1,4 @@
+using DalvoNo.Models;
 namespace DalvoNo.Modules.Taches;
 
 /// <summary>Produits en <b>rupture demandés ces 30 derniers jours</b>, fusionnés en une tâche unique

@@ -1,4 +1,3 @@
-using DalvoNo.Helpers;
 using DalvoNo.Infrastructure;
 using DalvoNo.Models;
 using DalvoNo.Modules.CHIFA.Models;
@@ -151,8 +150,8 @@ public sealed class VentesChifaSignatureEchoueeService : IVentesChifaSignatureEc
             // The left join keeps invoices without a beneficiary row; their rank is null and
             // therefore matches any sale rank.
             var lignes = await (
-                    from f in chifa.Ly1
-                    join a in chifa.Lc1 on f.NumBe equals a.NumBe into ayantsDroit
+                    from f in chifa.Factures
+                    join a in chifa.Beneficiaires on new { f.NumAssure, f.RangAd } equals new { a.NumAssure, a.RangAd } into ayantsDroit
                     from a in ayantsDroit.DefaultIfEmpty()
                     where f.DateFact >= debut && f.DateFact < fin && f.NumFact != null
                     select new { f.NumFact, f.DateFact, f.NumAssure, RangAd = a == null ? null : a.RangAd.ToString() })

@@ -5,7 +5,7 @@ namespace DalvoNo.Modules.CHIFA.SuggestionDetails;
 public partial class SuggestionChifaDialogView : UserControl
 {
     /// <summary>
-    /// Markup-only view with no code-behind logic.
+    /// The markup binds the suggestion, its changes and the two commands; no code-behind logic.
     /// </summary>
     public SuggestionChifaDialogView()
     {

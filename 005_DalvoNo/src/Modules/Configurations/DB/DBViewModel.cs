@@ -1,6 +1,4 @@
 using DalvoNo.Core.Base;
-using DalvoNo.Core.Data;
-using DalvoNo.Core.Data.Filtering;
 using DalvoNo.Core.Security.Attributes;
 using DalvoNo.Models;
 

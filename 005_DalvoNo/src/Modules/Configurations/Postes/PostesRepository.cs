@@ -45,7 +45,7 @@ public class PostesRepository : Repository<PosteSet>
     public async Task<List<PosteMergeRow>> GetMergeCandidatesAsync()
     {
         // The context is never disposed in this method.
-        var ctx = _createContext();
+        var ctx = _dbContextFactory();
 
         // Counts and the open-session flag are computed by the database, so sessions are never
         // loaded into memory.
@@ -54,7 +54,7 @@ public class PostesRepository : Repository<PosteSet>
             {
                 p.Id, p.NomPC, p.NomCaisse, p.NumeroSerie, p.IsCaisse, p.PosteCaisseId,
                 Sessions = p.Sessions!.Count,
-                SessionOuverte = p.Sessions!.Any(s => s.DateFin == null),
+                SessionOuverte = p.Sessions!.Any(s => s.DateCloture == null),
             })
             .ToListAsync();
 
@@ -88,7 +88,7 @@ public class PostesRepository : Repository<PosteSet>
         if (copies.Length == 0)
             throw new InvalidOperationException("Rien à fusionner — seul le poste à conserver est sélectionné.");
 
-        var ctx = _createContext();
+        var ctx = _dbContextFactory();
 
         var principal = await ctx.Set<PosteSet>().AsNoTracking()
             .Where(p => p.Id == principalId)
@@ -100,7 +100,7 @@ public class PostesRepository : Repository<PosteSet>
         // is not seen.
         var doublons = await ctx.Set<PosteSet>().AsNoTracking()
             .Where(p => copies.Contains(p.Id))
-            .Select(p => new { p.Id, p.NomPC, SessionOuverte = p.Sessions!.Any(s => s.DateFin == null) })
+            .Select(p => new { p.Id, p.NomPC, SessionOuverte = p.Sessions!.Any(s => s.DateCloture == null) })
             .ToListAsync();
 
         // A copy deleted or mistyped since the list was loaded makes the counts differ, and the
@@ -127,9 +127,9 @@ public class PostesRepository : Repository<PosteSet>
         {
             // Sessions must be moved before the delete, otherwise the delete would hit their
             // references to the duplicates.
-            var sessions = await ctx.Set<SessionLogiciellePoste>()
-                .Where(s => s.PosteId != null && copies.Contains(s.PosteId.Value))
-                .ExecuteUpdateAsync(s => s.SetProperty(x => x.PosteId, principalId));
+            var sessions = await ctx.Set<SessionSet>()
+                .Where(s => copies.Contains(s.PosteSetId))
+                .ExecuteUpdateAsync(s => s.SetProperty(x => x.PosteSetId, principalId));
 
             // Excluding the kept workstation stops it from being linked to itself when it pointed
             // to one of the duplicates.

@@ -17,7 +17,6 @@ using DalvoNo.Models;
 using DalvoNo.Modules.Core.Services;
 using DalvoNo.Modules.Fournisseurs.CentraleCommandes.Services;
 using DalvoNo.Modules.Principal;
-using DalvoNo.ViewModels;
 
 namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
 {

@@ -6,15 +6,10 @@ using System.Windows.Media.Animation;
 using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;
-using Sync.Projection.Proxy;
-using DalvoNo.Core.Reporting;
 using DalvoNo.Core.Security.Attributes;
 using DalvoNo.Core.Security.Services;
 using DalvoNo.Models;
-using DalvoNo.Models.Errors;
-using DalvoNo.Modules.Core.ErrorHandling;
 using DalvoNo.Modules.Core.Services;
-using DalvoNo.Modules.Counting.Services;
 using DalvoNo.Modules.Fournisseurs.CentraleCommandes.Services;
 
 namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes;

@@ -2,11 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;
-using DalvoNo.Core.Services;
-using DalvoNo.Core.Services.Commandes;
-using DalvoNo.Core.Wholesalers;
 using DalvoNo.Models;
-using DalvoNo.Modules.Database.Services.Dal.Commandes;
 
 namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes;
 

@@ -5,25 +5,11 @@ using Microsoft.Win32;
 using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;
-using DalvoNo.Core.Behaviors;
-using DalvoNo.Core.Data;
-using DalvoNo.Modules.Fournisseurs.CentraleCommandes.Validation;
 using DalvoNo.Core.ForeignKeys;
-using DalvoNo.Core.Numbering;
-using DalvoNo.Core.RepartitionRules;
 using DalvoNo.Core.Security.Attributes;
 using DalvoNo.Models;
-using DalvoNo.Modules.Fournisseurs.Commandes;
-using DalvoNo.Modules.Dashboard;
 using DalvoNo.Modules.Fournisseurs.CentraleCommandes.Services;
-using DalvoNo.Modules.Fournisseurs.ReceptionFacture;
-using DalvoNo.Modules.Onglets.LibellesLignes;
-using DalvoNo.Modules.Stocks.Inventaire;
 using DalvoNo.Setup;
-using DalvoNo.Shared.Database;
-using DalvoNo.Shared.Dialogs;
-using DalvoNo.Shared.Navigation;
-using DalvoNo.Shared.PdfViewer;
 
 namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes;
 

@@ -7,13 +7,9 @@ using Microsoft.EntityFrameworkCore;
 using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;
-using DalvoNo.Core.Data;
-using DalvoNo.Core.Repositories;
 using DalvoNo.Core.Security.Attributes;
 using DalvoNo.Core.Security.Services;
-using DalvoNo.Core.Services;
 using DalvoNo.Models;
-using DalvoNo.Services;
 using DalvoNo.Setup;
 
 namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes;

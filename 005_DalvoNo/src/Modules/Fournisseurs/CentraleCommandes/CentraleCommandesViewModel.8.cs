@@ -13,7 +13,6 @@ using System.Windows;
 using DalvoNo.Core.Security.Attributes;
 using DalvoNo.Models;
 using DalvoNo.Modules.Principal;
-using DalvoNo.Modules.Produits.Infrastructure.Dependencies;
 
 namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
 {

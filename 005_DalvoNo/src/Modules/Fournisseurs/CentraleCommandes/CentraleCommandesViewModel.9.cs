@@ -5,11 +5,7 @@ using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;
 using DalvoNo.Core.Security.Attributes;
-using DalvoNo.Core.WhatsApp;
-using DalvoNo.Core.WhatsApp.Services;
 using DalvoNo.Models;
-using DalvoNo.Repositories;
-using DalvoNo.Services;
 
 namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows;
 using Prism.Commands;
 using Prism.Regions;
-using DalvoNo.Core.Domain.ForManageSupplier;
 using DalvoNo.Core.ForeignKeys;
 using DalvoNo.Models;
 

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using DalvoNo.Core.DataAccess;
 using DalvoNo.Models;
-using DalvoNo.Modules.Fournisseurs.CentraleCommandes.Models;
 
 namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes;
 

@@ -5,8 +5,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes;
 
-public partial class CommandeRepository(IDbContextFactory<LocalDbContext> factory) 
-    : Repository<CommandeSet, Guid>(factory)
+public partial class CommandeRepository : Repository<CommandeSet, Guid>
 {
     /// <summary>
     /// Record struct compares all five fields by value, so two visits differing only in quantity

@@ -1,8 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using DalvoNo.Core.DataAccess;
 using DalvoNo.Models;
-using DalvoNo.Modules.Fournisseurs.Achats;
-using DalvoNo.Modules.Fournisseurs.Documents;
 
 namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes;
 

@@ -4,7 +4,6 @@ using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.Security.Attributes;
 using DalvoNo.Core.Searching;
-using DalvoNo.Core.Services;
 using DalvoNo.Modules.Fournisseurs.CentraleCommandes.Rapprochement;
 using DalvoNo.Modules.Core.Services;
 using DalvoNo.Modules.Principal;

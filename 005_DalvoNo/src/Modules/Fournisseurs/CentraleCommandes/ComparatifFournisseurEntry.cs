@@ -46,7 +46,7 @@ public class ComparatifFournisseurEntry
             if (!string.IsNullOrEmpty(OffreLibelle))
                 return $"Offre : {OffreLibelle}";
             if (DerniereValeurBonus <= 0) return "—";
-            var prefixe = DernierTypeBonus == TypeBonus.RemisePct ? "Remise " : "UG ";
+            var prefixe = DernierTypeBonus == TypeBonus.Remise_Pourcent ? "Remise " : "UG ";
             return prefixe + BonusUnite.Afficher(DernierTypeBonus, DerniereValeurBonus);
         }
     }

@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Media;
+using DalvoNo.Models;
 
 namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
 {

@@ -16,18 +16,18 @@ public class CreancesFixedCriterionDefinitionFactory : FixedCriterionDefinitions
     /// </summary>
     public override List<FixedCriterionDefinition> GetFixedCriterionDefinitions()
         => [
-            new FixedCriterionDefinition(nameof(EntreeFournisseurSet.Fournisseur) + "." + nameof(Fournisseur.Nom))
+            new FixedCriterionDefinition(nameof(EntreeFournisseurSet.Fournisseur) + "." + nameof(FournisseurSet.Nom))
             {
                 // Defaults to a partial match on the supplier name, not an exact match.
-                InitialOperator = SearchOperator.Contient,
+                InitialOperator = SearchOperator.Contains,
             },
             new FixedCriterionDefinition("Echeance")
             {
-                InitialOperator = SearchOperator.PlusTard,
+                InitialOperator = SearchOperator.GreaterThan,
             },
             new FixedCriterionDefinition("Echeance")
             {
-                InitialOperator = SearchOperator.PlusTardEgal,
+                InitialOperator = SearchOperator.GreaterThanOrEqual,
             },
         ];
 }

@@ -22,7 +22,7 @@ namespace DalvoNo.Modules.Fournisseurs.Creances;
 [SecureResource("Creances")]
 public class CreancesViewModel : BindableBase, IViewModelHeader
 {
-    public EntityViewModelState EntityViewModelState => EntityViewModelState.ListOnly;
+    public EntityViewModelState EntityViewModelState => EntityViewModelState.Display;
 
     /// <summary>Recherche sur les factures fournisseurs.</summary>
     public SearchViewModel<EntreeFournisseurSet> SearchViewModel { get; }

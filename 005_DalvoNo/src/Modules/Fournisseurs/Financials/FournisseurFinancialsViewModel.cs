@@ -23,7 +23,7 @@ public class FournisseurFinancialsViewModel : BindableBase, IViewModelHeader, IN
 
     #region Properties
 
-    public EntityViewModelState EntityViewModelState => EntityViewModelState.Initial;
+    public EntityViewModelState EntityViewModelState => EntityViewModelState.None;
     /// <summary>
     /// The command wraps an async action, so the navigation it triggers is awaited on the
     /// dispatcher.

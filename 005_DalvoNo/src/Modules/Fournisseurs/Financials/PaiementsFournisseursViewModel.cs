@@ -8,9 +8,7 @@ using DalvoNo.Core.Base;
 using DalvoNo.Core.DataAccess;
 using DalvoNo.Core.ForeignKeys;
 using DalvoNo.Models;
-using DalvoNo.Models.Services;
 using DalvoNo.Ressources.UserControls;
-using DalvoNo.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -126,11 +124,11 @@ namespace DalvoNo.Modules.Fournisseurs.Financials
 
         public PaiementsFournisseursViewModel(
             PaiementsFournisseursRepository paiementsRepo,
-            CommunicationService communicationService,
+            IForeignKeyCacheService foreignKeyCacheService,
             IDialogService dialogService,
             PaiementFournisseurPhotoRepository photoRepository,
             Func<AppDbContext> dbFactory)
-            : base(communicationService, dialogService)
+            : base(paiementsRepo, p => p.Id, foreignKeyCacheService: foreignKeyCacheService)
         {
             _paiementsRepo = paiementsRepo;
             _dialogService = dialogService;
@@ -138,25 +136,27 @@ namespace DalvoNo.Modules.Fournisseurs.Financials
             _dbFactory = dbFactory;
             JournalTotaux = [];
 
-            // ForeignKeysToNotify holds the property names raised when the supplier list changes.
+            // The supplier list, sorted by name, is loaded on first read.
             _fournisseursLoader = new CollectionLazyLoader<
                     ObservableCollection<ForeignKeyEntity<Guid>>,
-                    ForeignKeyEntity<Guid>>(_foreignKeyCacheService, [], ForeignKeysToNotify)
-                .BindConfiguration(config =>
-                    config.AddConfig<FournisseurSet>(p => p.Nom, iQueriable => iQueriable.OrderBy(p => p.Nom))
-                );
+                    ForeignKeyEntity<Guid>>([], async () =>
+                        await _foreignKeyCacheService.GetLookupListAsync<FournisseurSet, Guid>(p => p.Nom, iQueriable => iQueriable.OrderBy(p => p.Nom)));
 
             _fournisseursLoader.PropertyChanged += OnLoaderIsLoadedChanged;
 
             _compteLoader = new CollectionLazyLoader<
                     ObservableCollection<ForeignKeyEntity>,
-                    ForeignKeyEntity>(_foreignKeyCacheService, [], ["PaiementSources"])
-                .BindConfiguration(config =>
-                    config.AddCollectionConfig<CompteSet>(iQueriable => iQueriable.OrderBy(p => p.Designation))
-                );
+                    ForeignKeyEntity>([], async () =>
+                        await _foreignKeyCacheService.GetLookupListAsync<CompteSet>(p => p.Designation, iQueriable => iQueriable.OrderBy(p => p.Designation)));
             // Any loader property change re-raises PaiementSources, not only IsLoaded.
             _compteLoader.PropertyChanged += (_, __) =>
     RaisePropertyChanged(nameof(PaiementSources));
+
+            PendingPhotos.CollectionChanged += OnPendingPhotosChanged;
+            DisplayedEntityPhotos.CollectionChanged += OnDisplayedEntityPhotosChanged;
+            PropertyChanged += OnEntityPropertyChanged;
+            AfterValider += OnSaved;
+            AfterValider += OnPaySaved;
         }
 
         public string IconParentCommand => FournisseurFinancialsViewModel.AppCommand.Icon1Path;

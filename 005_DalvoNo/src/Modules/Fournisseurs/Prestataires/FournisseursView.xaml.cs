@@ -19,7 +19,7 @@ public class PrestatairesViewModel
     {
     }
 
-    public static Core.Base.AppCommand AppCommand { get; set; } = new(AppCommandAction)
+    public static global::DalvoNo.Core.Base.AppCommand AppCommand { get; set; } = new(AppCommandAction)
     {
         Caption = "Prestataires",
         Icon1Path = "pack://application:,,,/Ressources/Icons/PrestatairesSidebar1.png",

@@ -23,7 +23,7 @@ public class ReclamationsViewModel : BindableBase, IViewModelHeader
     private readonly EntreeFournisseurRepository _repo;
     private readonly IDialogService _dialogService;
 
-    public EntityViewModelState EntityViewModelState => EntityViewModelState.ReadWrite;
+    public EntityViewModelState EntityViewModelState => EntityViewModelState.Update;
 
     public SearchViewModel<EntreeFournisseurSet> SearchViewModel { get; }
 

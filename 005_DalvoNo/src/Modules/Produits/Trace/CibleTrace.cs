@@ -12,7 +12,7 @@ namespace DalvoNo.Modules.Produits.Trace;
 /// peut réellement agir.
 /// </para>
 /// </summary>
-public readonly record struct CibleTrace(
+public record struct CibleTrace(
     int LotId,
     Guid ProduitId,
     string? CodeCnas = null,

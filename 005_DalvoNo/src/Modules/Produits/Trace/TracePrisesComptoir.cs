@@ -1,6 +1,3 @@
-using GarreDex.Core.Encodage.Models;
-using GarreDex.Core.Encodage.Services;
-using DalvoNo.Core.Services;
 using Microsoft.EntityFrameworkCore;
 
 namespace DalvoNo.Modules.Produits.Trace;

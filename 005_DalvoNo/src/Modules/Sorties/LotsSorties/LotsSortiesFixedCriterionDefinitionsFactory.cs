@@ -49,7 +49,7 @@ public class LotsSortiesFixedCriterionDefinitionsFactory
             },
             new FixedCriterionDefinition("NumeroOrdreOrdonnancier")
             {
-                InitialOperator = SearchOperator.Equal
+                InitialOperator = SearchOperator.Equals
             }
         ];
     }

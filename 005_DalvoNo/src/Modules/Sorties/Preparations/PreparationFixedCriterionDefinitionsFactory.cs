@@ -15,19 +15,19 @@ public class PreparationFixedCriterionDefinitionsFactory : FixedCriterionDefinit
         [
             new FixedCriterionDefinition(nameof(Preparation.Date))
             {
-                InitialOperator = SearchOperator.GreaterOrEqual
+                InitialOperator = SearchOperator.GreaterThanOrEqual
             },
             new FixedCriterionDefinition(nameof(Preparation.Date))
             {
-                InitialOperator = SearchOperator.LessOrEqual
+                InitialOperator = SearchOperator.LessThanOrEqual
             },
             new FixedCriterionDefinition(nameof(Preparation.Expiration))
             {
-                InitialOperator = SearchOperator.GreaterOrEqual
+                InitialOperator = SearchOperator.GreaterThanOrEqual
             },
             new FixedCriterionDefinition(nameof(Preparation.Expiration))
             {
-                InitialOperator = SearchOperator.LessOrEqual
+                InitialOperator = SearchOperator.LessThanOrEqual
             },
             new FixedCriterionDefinition($"{nameof(Preparation.ClientSet)}.{nameof(ClientSet.Nom)}")
             {
@@ -39,13 +39,13 @@ public class PreparationFixedCriterionDefinitionsFactory : FixedCriterionDefinit
             },
             new FixedCriterionDefinition($"{nameof(Preparation.LigneSortieSets)}" +
                 $".{nameof(LigneSortieSet.LigneEntreesSet)}" +
-                $".{nameof(LigneEntreesSet.Produit)}.{nameof(ProduitSet.NomCommercial)}")
+                $".{nameof(LigneEntreeSet.Produit)}.{nameof(ProduitSet.NomCommercial)}")
             {
                 InitialOperator = SearchOperator.Contains
             },
             new FixedCriterionDefinition($"{nameof(Preparation.LigneSortieSets)}" +
                 $".{nameof(LigneSortieSet.LigneEntreesSet)}" +
-                $".{nameof(LigneEntreesSet.CodeBarre)}")
+                $".{nameof(LigneEntreeSet.CodeBarre)}")
             {
                 InitialOperator = SearchOperator.Contains
             }

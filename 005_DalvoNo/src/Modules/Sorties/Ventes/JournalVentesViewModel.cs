@@ -319,11 +319,11 @@ public class VenteLibreFixedCriterionDefinitionsFactory : DalvoNo.Core.Searching
             },
             new DalvoNo.Core.Searching.FixedCriterionDefinition("Date")
             {
-                InitialOperator = DalvoNo.Core.Searching.SearchOperator.GreaterOrEquals
+                InitialOperator = DalvoNo.Core.Searching.SearchOperator.GreaterThanOrEqual
             },
             new DalvoNo.Core.Searching.FixedCriterionDefinition("Date")
             {
-                InitialOperator = DalvoNo.Core.Searching.SearchOperator.LessOrEquals
+                InitialOperator = DalvoNo.Core.Searching.SearchOperator.LessThanOrEqual
             },
             new DalvoNo.Core.Searching.FixedCriterionDefinition("LigneSortieSets.LigneEntreesSet.CodeBarre")
             {

@@ -7,7 +7,7 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
-using FilEvt = DalvoNo.Modules.Taches.Ecran.FilActivite;
+using FilEvt = DalvoNo.Modules.Taches.FilActivite;
 
 namespace DalvoNo.Modules.Taches.Ecran;
 

@@ -1,3 +1,5 @@
+using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Data;
 
 namespace DalvoNo.Modules.Taches.Poste;

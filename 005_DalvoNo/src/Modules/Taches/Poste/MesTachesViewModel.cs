@@ -10,7 +10,6 @@ using Prism.Commands;
 using Prism.Mvvm;
 using DalvoNo.Core.Security.Services;
 using DalvoNo.Modules.Core.Exceptions;
-using DalvoNo.Modules.Taches.Domain;
 
 namespace DalvoNo.Modules.Taches.Poste
 {

@@ -19,7 +19,7 @@ public sealed class VeilleurDatesARenseigner : VeilleurGroupe
     /// </summary>
     protected override string CleGroupe => "regl:a-renseigner";
 
-    protected override async Task<(int N, List<string> ExemplesBruts)> CompterAsync(AppDbContext db,
+    protected override async Task<(int, List<string>)> CompterAsync(AppDbContext db,
         TacheRoutageSet routage, DateTime maintenant, CancellationToken ct)
     {
         var échéances = await db.EcheancesReglementaires.AsNoTracking()

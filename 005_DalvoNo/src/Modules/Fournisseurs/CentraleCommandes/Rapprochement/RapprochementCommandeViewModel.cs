@@ -97,7 +97,7 @@ public class RapprochementCommandeViewModel : BindableBase
 
             // Collections bound to the window must change on the UI thread, and this callback may
             // resume elsewhere after the awaits.
-            App.Current.Dispatcher.Invoke(() =>
+            System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
                 ReceptionsLiees.Clear();
                 foreach (EntreeRapprochable entree in rapport.EntreesLiees)

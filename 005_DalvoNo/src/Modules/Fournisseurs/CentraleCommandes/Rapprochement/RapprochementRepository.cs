@@ -39,7 +39,7 @@ public class RapprochementRepository
             .Select(e => new
             {
                 e.Id, e.Numero, e.DateEntree, e.TotalNet,
-                NbLignes = db.LignesEntree.Count(l => l.EntreeId == e.Id),
+                NbLignes = db.LigneEntrees.Count(l => l.EntreeId == e.Id),
                 // Autres commandes auxquelles cette réception est déjà liée.
                 Autres = db.CommandeEntrees.Count(l => l.EntreeId == e.Id && l.CommandeId != commandeId)
             })
@@ -137,12 +137,15 @@ public class RapprochementRepository
             .Where(l => l.CommandeId == commandeId)
             .ToListAsync(ct);
 
-        var resultat = new ResultatRapprochement(
+        var resultat = RapprochementCommande.Calculer(
             lignes.Select(LigneCommandeRapprochee.DepuisLigneCommande),
-            liaisons.Select(l => l.Entree).Distinct(),
+            liaisons.Select(l => l.Entree).Distinct().SelectMany(e => e!.LigneEntrees),
             tolerances ?? TolerancesRapprochement.DepuisParametres());
 
-        return new RapportRapprochement(resultat, liaisons);
+        return new RapportRapprochement(commande.Id, commande.FournisseurId, commande.Statut,
+            [.. liaisons.Select(l => new EntreeRapprochable(l.EntreeId, (l.Entree as EntreeFournisseurSet)?.Numero,
+                l.Entree.DateEntree, l.Entree.TotalNet, l.Entree.LigneEntrees.Count, true, 0))],
+            resultat);
     }
 
     /// <summary>

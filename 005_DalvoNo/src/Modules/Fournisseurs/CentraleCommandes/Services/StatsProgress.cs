@@ -35,8 +35,15 @@ public class StatsProgressReporter : IStatsProgressReporter
 /// <summary>Calcul de la vitesse d'écoulement injecté dans l'agrégateur.</summary>
 public interface IVelocityCalculator
 {
+    /// <summary>Vitesse d'écoulement retenue (unités/jour) à partir des moyennes sur 7 et 30 jours.</summary>
+    decimal Calculer(decimal moyenne7J, decimal moyenne30J);
 }
 
+/// <summary>
+/// La plus forte des deux moyennes : une hausse récente n'est pas diluée par le mois, et une
+/// semaine creuse n'efface pas la vente du mois.
+/// </summary>
 public class DefaultVelocityCalculator : IVelocityCalculator
 {
+    public decimal Calculer(decimal moyenne7J, decimal moyenne30J) => Math.Max(moyenne7J, moyenne30J);
 }

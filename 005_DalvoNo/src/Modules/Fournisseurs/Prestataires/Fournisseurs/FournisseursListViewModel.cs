@@ -1,7 +1,6 @@
 using GongSolutions.Wpf.DragDrop;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Base;
-using DalvoNo.Core.Services;
 using DalvoNo.Models;
 using System;
 using System.Collections.Generic;
@@ -14,26 +13,17 @@ using System.Windows.Input;
 using DalvoNo.Core.Security.Attributes;
 using DalvoNo.Modules.Employes.Services;
 using DalvoNo.Modules.Core.MessageBoxViews;
+using DalvoNo.Modules.Fournisseurs.Prestataires.Fournisseurs.DalvoNo.Modules.Fournisseurs.Prestataires;
 
 namespace DalvoNo.Modules.Fournisseurs.Prestataires.Fournisseurs;
 
 [SecureResource("Fournisseurs")]
-public class FournisseursListViewModel(IUnitOfWorkFactory factory,
-                                       IMediator mediator,
-                                       FournisseurMapper mapper,
+public class FournisseursListViewModel(FournisseursRepository fournisseursRepository,
                                        Prism.Services.Dialogs.IDialogService dialogService,
-                                       ISessionService sessionService,
-                                       IUnitOfWorkFactory pharmaFactory,
                                        ICriticalActionGate gate)
-                                       : EntityViewModel<FournisseurSet, Guid>(factory,
-                                                sessionService,
-                                                mediator,
-                                                mapper,
-                                                savingExceptionMessage: "Une erreur s'est produite lors de l'enregistrement du fournisseur",
-                                                loadingEntitiesExceptionMessage: "Une erreur s'est produite lors du chargement des fournisseurs",
-                                                nameof(FournisseurSet.Nom)), IViewModelHeader
+                                       : EntityViewModel<FournisseurSet, Guid>(fournisseursRepository, f => f.Id), IViewModelHeader
 {
-    private readonly FournisseursRepository _fournisseursRepository = new(pharmaFactory.Create());
+    private readonly FournisseursRepository _fournisseursRepository = fournisseursRepository;
     private readonly Prism.Services.Dialogs.IDialogService _dialogService = dialogService;
     private readonly ICriticalActionGate _gate = gate;
     private string _title = null!;
@@ -140,9 +130,9 @@ public class FournisseursListViewModel(IUnitOfWorkFactory factory,
         await ConsultEntityAction(record);
     }
 
-    protected override void OnNewEntityCommandExecute()
+    protected override void NouveauAction()
     {
-        base.OnNewEntityCommandExecute();
+        base.NouveauAction();
         // The handler is attached on every "new" command and never detached here, so repeated use
         // adds it again; it assigns a fresh Guid before validation because the base key type is
         // Guid.
@@ -176,6 +166,22 @@ public class FournisseursListViewModel(IUnitOfWorkFactory factory,
     public ICommand? PrimaryCommand { get; set; }
     public IEnumerable<ICommand>? SecondaryCommands { get; set; }
     Expression<Func<FournisseurSet, bool>>? _statutPredicate;
+
+    /// <summary>
+    /// Fixe l'onglet (Actifs, Anciens, Tous) : son titre et le filtre de statut ajouté à chaque
+    /// recherche, avant le premier chargement.
+    /// </summary>
+    public void ConfigureFilter(FournisseurStatut statut)
+    {
+        Title = statut.ToString();
+        _statutPredicate = statut switch
+        {
+            FournisseurStatut.Actifs => f => f.Actif,
+            FournisseurStatut.Anciens => f => !f.Actif,
+            _ => null
+        };
+        BaseFilter = _statutPredicate!;
+    }
     void OnLoaded(object? sender, EventArgs e)
     {
         // An already injected filter is kept; the status predicate is applied only when none is

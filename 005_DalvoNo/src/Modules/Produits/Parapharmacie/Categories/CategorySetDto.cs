@@ -64,9 +64,10 @@ public class CategoryViewModel : BindableBase, IViewModelHeader
         // no further round trips.
         var all = await _repo.GetOffsetPaginatedResultsAsync(
             c => !c.IsDeleted,
-            orderByProperty: "OrdreCategorieNom",
-            limit: 500,
-            includeProperties: new[] { "CategorieAttributs", "CategorieAttributs.AttributDefinition" });
+            "OrdreCategorieNom",
+            500,
+            1,
+            "CategorieAttributs", "CategorieAttributs.AttributDefinition");
 
         // The server order is applied again here, with the name breaking ties between equal
         // OrdreCategorieNom values.

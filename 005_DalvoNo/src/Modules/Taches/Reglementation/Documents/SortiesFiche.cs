@@ -8,7 +8,6 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Windows.Storage;
-using DalvoNo.Core.UI.Services;
 
 namespace DalvoNo.Modules.Taches.Reglementation.Documents;
 

@@ -25,7 +25,7 @@ public class JournalOperationsCaisseViewModel : BindableBase, IViewModelHeader
 		});
 	}
 
-	public static AppCommand AppCommand { get; set; } = new AppCommand(async delegate
+	public static AppCommand AppCommand { get; set; } = new AppCommand(async () =>
 	{
 		await AppCommandAction();
 	})

@@ -12,7 +12,7 @@ public class OperationCaisseFixedCriterionDefinitionsFactory : FixedCriterionDef
     public override List<FixedCriterionDefinition> GetFixedCriterionDefinitions()
         => new()
         {
-            new(nameof(OperationCaisseSet.Date))             { InitialOperator = SearchOperator.GreaterThanOrEqualTo },
+            new(nameof(OperationCaisseSet.Date))             { InitialOperator = SearchOperator.GreaterThanOrEqual },
             new(nameof(OperationCaisseSet.Date))             { InitialOperator = SearchOperator.LessThan },
             new("ClientSet.Nom")                  { InitialOperator = SearchOperator.Contains },
             new("ClientSet.Prenom")               { InitialOperator = SearchOperator.Contains },

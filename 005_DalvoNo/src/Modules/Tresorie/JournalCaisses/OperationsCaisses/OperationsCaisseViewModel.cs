@@ -497,7 +497,7 @@ namespace DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses
                 await using var ctx = _dbFactory();
                 var lignes = await ctx.Set<OperationCaisseSet>().AsNoTracking()
                     .Where(o => o.SessionSetId == session.Id
-                        && o.OperationInverseeId == null && o.OperationAnnuleeId == null)
+                        && !o.Annulations.Any() && o.OperationAnnuleeId == null)
                     .Select(o => new
                     {
                         o.Id, o.Date, o.Montant, o.MontantTPE,

@@ -9,41 +9,27 @@ namespace DalvoNo.Modules.Tresorie.JournalCaisses.Sessions;
 
 public partial class SessionRepository
 {
-    public async Task<(decimal CompteEspece, decimal CompteBanque, decimal AutresReglements)> GetTotaux(int sessionId)
+    /// <summary>
+    /// Totaux d'une session pour le journal : entrées, sorties, et part TPE des entrées
+    /// (SessionJournalEntity.TotalEntrees / TotalSorties / TotalTpe).
+    /// </summary>
+    public async Task<(decimal TotalEntrees, decimal TotalSorties, decimal TotalTpe)> GetTotaux(int sessionId)
     {
-        var context = _dbContextFactory();
-        // The totals cover every session of the same station, not only the given one, because the
-        // query goes through PosteSet.SessionsSet.
-        var operations = await context.Set<SessionSet>()
-            .Where(s => s.Id == sessionId)
-            .SelectMany(s => s.PosteSet.SessionsSet)
-            .SelectMany(s => s.OperationCaisseSet)
+        await using var context = _dbContextFactory();
+        var operations = await context.Set<OperationCaisseSet>()
+            .Where(o => o.SessionSetId == sessionId)
             .Select(o => new
             {
-                o.Type,
-                o.ReglementSet.TypeReglement,
+                Type = o.TypeOperationCaisse,
                 o.Montant,
-                o.CommissionMontant,
-                Nature = (NatureMouvementCaisse?)o.NatureMouvement
+                o.MontantTPE,
             })
             .ToListAsync();
 
-        // Cash is all entries minus all exits, whatever the payment type. This includes transfers,
-        // which are also counted in the bank total.
-        var compteEspece = operations.Where(o => o.Type == TypeOperationCaisse.Entree).Sum(o => o.Montant)
-                         - operations.Where(o => o.Type == TypeOperationCaisse.Sortie).Sum(o => o.Montant);
+        var totalEntrees = operations.Where(o => o.Type == TypeOperationCaisse.Entree).Sum(o => o.Montant);
+        var totalSorties = operations.Where(o => o.Type == TypeOperationCaisse.Sortie).Sum(o => o.Montant);
+        var totalTpe = operations.Where(o => o.Type == TypeOperationCaisse.Entree).Sum(o => o.MontantTPE);
 
-        var compteBanque = operations.Where(o => o.TypeReglement == TypeReglement.Virement && o.Type == TypeOperationCaisse.Entree).Sum(o => o.Montant)
-                         - operations.Where(o => o.TypeReglement == TypeReglement.Virement && o.Type == TypeOperationCaisse.Sortie).Sum(o => o.Montant);
-
-        // Only the commission amount of bank deposits and safe or other-bank transfers is summed
-        // here.
-        var autresReglements = operations
-            .Where(o => o.Nature == NatureMouvementCaisse.DepotBanque
-                     || o.Nature == NatureMouvementCaisse.TransfertCoffre
-                     || o.Nature == NatureMouvementCaisse.TransfertAutreBanque)
-            .Sum(o => o.CommissionMontant);
-
-        return (compteEspece, compteBanque, autresReglements);
+        return (totalEntrees, totalSorties, totalTpe);
     }
 }

@@ -1,0 +1,25 @@
+using System.Linq.Expressions;
+using DalvoNo.Core.Abstractions;
+using DalvoNo.Models;
+
+namespace DalvoNo.Modules.Tresorie.JournalCaisses.Sessions;
+
+public partial class SessionJournalViewModel
+{
+    /// <summary>Une ligne du journal par session : caisse, employé d'ouverture et montants stockés.</summary>
+    private static readonly Expression<Func<SessionSet, IPKable<int>>> Projecteur = s => new SessionJournalEntity
+    {
+        Id = s.Id,
+        PosteSetId = s.PosteSetId,
+        Poste = s.PosteSet.NomCaisse ?? s.PosteSet.NomPC,
+        Employe = s.EmployeSet != null ? s.EmployeSet.Nom + " " + s.EmployeSet.Prenom : "Admin",
+        DateOuverture = s.DateOuverture,
+        DateCloture = s.DateCloture,
+        FondCaisse = s.FondCaisse,
+        MontantTheorique = s.MontantTheorique,
+        MontantCloture = s.MontantCloture,
+        MontantDifference = s.MontantDifference,
+        Observations = s.Observations,
+        IsReouvrable = s.DateCloture != null,
+    };
+}

@@ -1,0 +1,107 @@
+using Microsoft.EntityFrameworkCore;
+using Npgsql;
+using Prism.Unity;
+using DalvoNo.Core.Abstractions;
+using DalvoNo.Core.ForeignKeys;
+using DalvoNo.Core.Searching;
+using DalvoNo.Core.Security.Services;
+using DalvoNo.Models;
+using DalvoNo.Modules.Configurations.Depots;
+using DalvoNo.Modules.Fabricants;
+using DalvoNo.Modules.Sync;
+using DalvoNo.Setup;
+
+namespace App.Tests;
+
+/// <summary>The start's steps that touch no window, through the code App.OnStartup/RegisterTypes calls.
+/// The connection variables are process-wide, so these run alone.</summary>
+[CollectionDefinition("demarrage", DisableParallelization = true)]
+public sealed class CollectionDemarrage { }
+
+[Collection("demarrage")]
+public class DemarrageTests
+{
+    private static readonly string Serveur = Environment.GetEnvironmentVariable("DALVONO_PG_CONN")
+        ?? "Host=localhost;Port=5432;Database=dalvono;Username=dalvono;Password=dalvono";
+
+    [Fact]
+    public void Un_poste_client_vise_son_serveur_et_une_connexion_deja_posee_l_emporte()
+    {
+        var (serveur, media) = (Serveur, Environment.GetEnvironmentVariable("DALVONO_PG_MEDIA_CONN"));
+        try
+        {
+            File.WriteAllText(SetupManager.ConfigPath, "{ \"Mode\": \"Client\", \"ServerHost\": \"serveur-officine\" }");
+            Environment.SetEnvironmentVariable("DALVONO_PG_CONN", null);
+            Environment.SetEnvironmentVariable("DALVONO_PG_MEDIA_CONN", null);
+            Demarrage.ResoudreConnexion(new SetupManager());
+            var principale = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("DALVONO_PG_CONN"));
+            var medias = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("DALVONO_PG_MEDIA_CONN"));
+            Assert.Equal(("serveur-officine", "DalvoNoDB"), (principale.Host, principale.Database));
+            Assert.Equal(("serveur-officine", "DalvoNoMediaDB"), (medias.Host, medias.Database));
+
+            Environment.SetEnvironmentVariable("DALVONO_PG_CONN", serveur);
+            Environment.SetEnvironmentVariable("DALVONO_PG_MEDIA_CONN", null);
+            Demarrage.ResoudreConnexion(new SetupManager());
+            Assert.Equal(serveur, Environment.GetEnvironmentVariable("DALVONO_PG_CONN"));
+            Assert.Equal("DalvoNoMediaDB", new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("DALVONO_PG_MEDIA_CONN")).Database);
+        }
+        finally
+        {
+            File.Delete(SetupManager.ConfigPath);
+            Environment.SetEnvironmentVariable("DALVONO_PG_CONN", serveur);
+            Environment.SetEnvironmentVariable("DALVONO_PG_MEDIA_CONN", media);
+        }
+    }
+
+    [Fact]
+    public async Task Une_base_vide_est_migree_et_amorcee_une_seule_fois()
+    {
+        var nom = "app_demarrage_" + Guid.NewGuid().ToString("N")[..10];
+        string Sur(string b) => new NpgsqlConnectionStringBuilder(Serveur) { Database = b, Pooling = false }.ConnectionString;
+        var media = Environment.GetEnvironmentVariable("DALVONO_PG_MEDIA_CONN");
+        Executer($"CREATE DATABASE \"{nom}\"");
+        Executer($"CREATE DATABASE \"{nom}_media\"");
+        try
+        {
+            Environment.SetEnvironmentVariable("DALVONO_PG_CONN", Sur(nom));
+            Environment.SetEnvironmentVariable("DALVONO_PG_MEDIA_CONN", Sur(nom + "_media"));
+            await Demarrage.PreparerBaseAsync(() => new AppDbContext());
+            await Demarrage.PreparerBaseAsync(() => new AppDbContext());
+
+            using var db = new AppDbContext();
+            Assert.Empty(await db.Database.GetPendingMigrationsAsync());
+            var depot = Assert.Single(await db.Set<DepotSet>().ToListAsync());
+            Assert.Equal((DepotInitialSeeder.DepotParDefaut, true), (depot.Designation, depot.IsPrincipale));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("DALVONO_PG_CONN", Serveur);
+            Environment.SetEnvironmentVariable("DALVONO_PG_MEDIA_CONN", media);
+            NpgsqlConnection.ClearAllPools();
+            Executer($"DROP DATABASE IF EXISTS \"{nom}\" WITH (FORCE)");
+            Executer($"DROP DATABASE IF EXISTS \"{nom}_media\" WITH (FORCE)");
+        }
+    }
+
+    [Fact]
+    public void Les_services_inscrits_au_demarrage_se_resolvent()
+    {
+        var conteneur = new UnityContainerExtension();
+        var reglages = new ApplicationSettings();
+        InscriptionsDemarrage.Enregistrer(conteneur, reglages);
+
+        Assert.Same(reglages, conteneur.Resolve(typeof(IApplicationSettings)));
+        Assert.IsType<ForeignKeyCacheService>(conteneur.Resolve(typeof(IForeignKeyCacheService)));
+        Assert.Same(conteneur.Resolve(typeof(SyncCoordinator)), conteneur.Resolve(typeof(ISyncCoordinator)));
+        Assert.IsType<FabricantsFixedCriterionDefinitionFactory>(
+            conteneur.Resolve(typeof(FixedCriterionDefinitionsFactory<DalvoNo.Models.SyncMirror.Fabricant>)));
+    }
+
+    private static void Executer(string sql)
+    {
+        using var c = new NpgsqlConnection(Serveur);
+        c.Open();
+        using var cmd = new NpgsqlCommand(sql, c);
+        cmd.ExecuteNonQuery();
+    }
+}

@@ -1,0 +1,45 @@
+using DalvoNo.Modules.CHIFA.Importation.NonImportees;
+using DalvoNo.Modules.CHIFA.Models;
+using DalvoNo.Modules.CHIFA.Projections;
+
+namespace ChifaModule.Tests;
+
+/// <summary>Job 18 (patients chroniques) et job 15 (factures signées non importées).</summary>
+public class ProjectionsTests
+{
+    [Fact]
+    public async Task Un_traitement_long_qui_finit_ce_mois_fait_du_beneficiaire_un_client_chronique_du_mois()
+    {
+        await using var b = await ChifaBase.CreerAsync();
+        // 90 jours délivrés le 1er janvier : fin le 31 mars.
+        await HistoriqueTests.RemplirAsync(b, new DateTime(2024, 1, 1), dureeTrait: 90m);
+
+        var r = await new ProjectionsChroniquesRepository(b.Contexte).GetClientsChroniquesDuMoisAsync(new DateTime(2024, 3, 5));
+
+        var p = Assert.Single(r.Patients);
+        var produit = Assert.Single(r.Produits);
+        Assert.Equal(("BENALI KARIM", new DateTime(2024, 3, 31), "GLUCOPHAGE 850 Comprimé B/30"), (p.Nom, p.ProchaineEcheance, p.Produits));
+        Assert.Equal((2m, "Mars 2024"), (produit.QteMoisCourant, r.MoisCourantLabel));
+    }
+
+    [Fact]
+    public async Task Un_traitement_court_n_est_pas_chronique()
+    {
+        await using var b = await ChifaBase.CreerAsync();
+        await HistoriqueTests.RemplirAsync(b, new DateTime(2024, 3, 1), dureeTrait: 30m);
+
+        var r = await new ProjectionsChroniquesRepository(b.Contexte).GetClientsChroniquesDuMoisAsync(new DateTime(2024, 3, 5));
+
+        Assert.Empty(r.Patients);
+    }
+
+    [Fact]
+    public async Task Base_chifa_injoignable_le_bilan_des_non_importees_le_dit_sans_liste()
+    {
+        var repo = new FacturesNonImporteesRepository(() => null!, () => throw new InvalidOperationException("hors ligne"));
+
+        var bilan = await repo.LireAsync(30, new DateTime(2024, 3, 10));
+
+        Assert.Equal((EtatBilanNonImportees.BaseChifaInjoignable, 0), (bilan.Etat, bilan.Nombre));
+    }
+}

@@ -1,0 +1,53 @@
+using DalvoNo.Models;
+using DalvoNo.Modules.Boutique.Services;
+using DalvoNo.Modules.Configurations.Depots;
+using Microsoft.EntityFrameworkCore;
+
+namespace Sales.Tests;
+
+/// <summary>Job 12: cashing an online-shop request serves the principal depot's lots.</summary>
+[Collection(CollectionVentes.Nom)]
+public class EncaissementBoutiqueTests(BaseDeVentes b)
+{
+    private static async Task EnregistrerAsync(DbContext db)
+    {
+        // Required text columns the test does not care about get an empty text.
+        foreach (var e in db.ChangeTracker.Entries().Where(e => e.State == EntityState.Added))
+            foreach (var p in e.Properties.Where(p => p.Metadata.ClrType == typeof(string) && !p.Metadata.IsNullable && p.CurrentValue == null))
+                p.CurrentValue = "";
+        await db.SaveChangesAsync();
+    }
+
+    [Fact]
+    public async Task Les_lots_les_moins_chers_sortent_d_abord_et_le_manque_comme_le_prix_change_sont_signales()
+    {
+        Guid produitId = Guid.NewGuid(), commandeId = Guid.NewGuid();
+        using (var db = b.Fabrique())
+        {
+            var depot = new DepotSet { Designation = "Officine", Actif = true, IsPrincipale = true };
+            var produit = new ParapharmacieSet { Id = produitId, NomCommercial = "Crème", Description = "", CodeBarre = "CR-" + Random.Shared.Next(100000), Actif = true };
+            var entree = new EntreeRegularisationSet { DateEntree = DateTime.Today, Motif = "Reprise de stock" };
+            db.AddRange(depot, produit, entree);
+            await EnregistrerAsync(db);
+            DepotsCache.Set([depot]);
+            db.AddRange(
+                new LigneEntreeSet { EntreeId = entree.Id, ProduitId = produitId, DepotSetId = depot.Id, Lot = "CHER", Expiration = DateTime.Today.AddYears(1), Qte = 1, PrixVente = 150m, Net = 90m, CodeBarre = produit.CodeBarre + "-1", Observation = "" },
+                new LigneEntreeSet { EntreeId = entree.Id, ProduitId = produitId, DepotSetId = depot.Id, Lot = "BON", Expiration = DateTime.Today.AddYears(2), Qte = 2, PrixVente = 120m, Net = 90m, CodeBarre = produit.CodeBarre + "-2", Observation = "" },
+                new CommandeBoutiqueEntranteSet
+                {
+                    Id = commandeId, Numero = "BC-" + Random.Shared.Next(100000), NomClient = "Client web", Telephone = "0550000000", MontantIndicatif = 600m,
+                    LignesJson = "[{\"produitId\":\"" + produitId + "\",\"libelleSnapshot\":\"Crème\",\"prixSnapshot\":150,\"qte\":4}]",
+                });
+            await EnregistrerAsync(db);
+        }
+
+        var prep = await new BoutiqueEncaissementService(b.Fabrique).PreparerAsync(commandeId);
+
+        Assert.Equal(["BON", "CHER"], prep.Lignes.Select(l => l.Lot));
+        Assert.Equal([2m, 1m], prep.Lignes.Select(l => l.Qte));
+        Assert.Equal(600m, prep.MontantDemande);
+        Assert.Equal(390m, prep.MontantPrepare);
+        Assert.Contains(prep.Problemes, p => p.Raison.StartsWith("Stock insuffisant : 3"));
+        Assert.Contains(prep.Problemes, p => p.Raison.Contains("prix du lot 120"));
+    }
+}
