@@ -29,7 +29,7 @@ public class LotsTests(PgDatabase db) : IClassFixture<PgDatabase>
         var audit = await ctx.Set<AjustementStockSet>().SingleAsync(a => a.LigneEntreeSetId == lot);
         Assert.Equal((10m, 7m, -3m, -750m), (audit.QteAvant, audit.QteApres, audit.QteDiff, audit.TotalDiff));
         Assert.Contains(await ctx.Set<StockTransaction>().Where(t => t.LigneEntreeId == lot).ToListAsync(),
-            t => t.Qte == -3m && t.StockTransactionType == StockTransactionType.Ajustement);
+            t => t.Qte == -3m && t.StockTransactionType == StockTransactionType.ADJUSTMENT_STOCK);
     }
 
     [Theory]

@@ -102,8 +102,8 @@ public class AjustementStockRepository : Repository<AjustementStockSet>
             Qte = delta,
             LastModified = DateTime.Now,
             StockTransactionType = type == TypeAjustementStock.FauxStock
-                ? StockTransactionType.Vente
-                : StockTransactionType.Ajustement,
+                ? StockTransactionType.FAUX_STOCK
+                : StockTransactionType.ADJUSTMENT_STOCK,
         });
 
         // Both rows go in one save, inside the transaction that holds the advisory lock.

@@ -40,27 +40,27 @@ public class StockFixedCriterionDefinitionsFactory
                                     +'.'+nameof(StockSet.LigneEntreeSet.Expiration))
       {
         IsValueFixed = false,
-        InitialOperator = SearchOperator.After,
+        InitialOperator = SearchOperator.GreaterThan,
       },
       new FixedCriterionDefinition(nameof(StockSet.LigneEntreeSet)
                                     +'.'+nameof(StockSet.LigneEntreeSet.Expiration))
       {
         IsValueFixed = false,
-        InitialOperator = SearchOperator.Before,
+        InitialOperator = SearchOperator.LessThan,
       },
       new FixedCriterionDefinition(nameof(StockSet.LigneEntreeSet)
                                     +'.'+nameof(StockSet.LigneEntreeSet.Entree)
                                     + '.' + nameof(StockSet.LigneEntreeSet.Entree.DateEntree))
       {
         IsValueFixed = false,
-        InitialOperator = SearchOperator.After,
+        InitialOperator = SearchOperator.GreaterThan,
       },
       new FixedCriterionDefinition(nameof(StockSet.LigneEntreeSet)
                                     +'.'+nameof(StockSet.LigneEntreeSet.Entree)
                                     + '.' + nameof(StockSet.LigneEntreeSet.Entree.DateEntree))
       {
         IsValueFixed = false,
-        InitialOperator = SearchOperator.Before,
+        InitialOperator = SearchOperator.LessThan,
       },
       new FixedCriterionDefinition(nameof(StockSet.LigneEntreeSet)
                                     +'.'+nameof(StockSet.LigneEntreeSet.Entree)

@@ -28,11 +28,11 @@ namespace DalvoNo.Modules.Stock.AchatsClient
                 },
                 new FixedCriterionDefinition(nameof(EntreesAchatClientSet.DateEntree))
                 {
-                    InitialOperator = SearchOperator.GreaterEqualThan
+                    InitialOperator = SearchOperator.GreaterThanOrEqual
                 },
                 new FixedCriterionDefinition(nameof(EntreesAchatClientSet.DateEntree))
                 {
-                    InitialOperator = SearchOperator.LessEqualThan
+                    InitialOperator = SearchOperator.LessThanOrEqual
                 },
                 new FixedCriterionDefinition($"{nameof(EntreesAchatClientSet.LigneEntrees)}.CodeBarre")
                 {

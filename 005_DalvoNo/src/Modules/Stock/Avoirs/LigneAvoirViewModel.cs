@@ -34,7 +34,7 @@ namespace DalvoNo.Modules.Stock.Avoirs
         /// </summary>
         public event EventHandler TotalsUpdated;
 
-        public EntreeAvoirSet EntreeAvoirSet => entreeAvoirSet;
+        public EntreeAvoirSet EntreeAvoirSet { get => entreeAvoirSet; set => entreeAvoirSet = value; }
 
         public IEnumerable<ForeignKeyEntity> LigneEntreeSets
         {
@@ -45,14 +45,10 @@ namespace DalvoNo.Modules.Stock.Avoirs
         public ICommand RemoveLigneCommand { get; }
 
         public LigneAvoirViewModel(
-            Repository<LigneAvoirSet, int> repository,
-            IFkSource<EntreeAvoirSet> entreeAvoirSetSource,
+            Repository<LigneAvoirSet> repository,
             IForeignKeyCacheService foreignKeyCacheService)
             : base(repository, null)
         {
-            ResoudreChampEntreeParent<LigneAvoirSet, EntreeAvoirSet>(
-                entreeAvoirSetSource,
-                l => this.entreeAvoirSet = (EntreeAvoirSet)l.EntreeAvoirSet);
             BeforeValiderNouveau += BeforeValiderNouveauHandler;
             AfterValider += AfterValiderHandler;
 

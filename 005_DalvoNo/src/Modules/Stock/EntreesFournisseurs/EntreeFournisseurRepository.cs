@@ -33,7 +33,7 @@ namespace DalvoNo.Modules.Stock.EntreesFournisseurs
             var query = context.Set<EntreeFournisseurSet>()
                                .AsNoTracking()
                                .Include(ef => ef.Fournisseur)
-                               .Include(ef => ef.Lignes)
+                               .Include(ef => ef.LigneEntrees)
                                .Where(ef => ef.IsReclamationRegle != true);
 
             if (predicate != null)
@@ -110,15 +110,7 @@ namespace DalvoNo.Modules.Stock.EntreesFournisseurs
             var lots = await context.Set<LigneEntreeSet>()
                 .Where(le => le.EntreeId == entreeId
                           && le.Lot != null && le.Lot != ""
-                          && context.Set<LigneVenteSet>().Any(lv =>
-                                lv.LigneEntree != null
-                                && lv.Produit != null && lv.Produit.Id == le.ProduitId
-                                && lv.Lot != null && lv.Lot == le.Lot
-                                && lv.Active == true
-                                && lv.LigneVenteStatut != null && lv.LigneVenteStatut.Code == "IL_ST_VN"
-                                && lv.LigneVenteSousAvoir == false
-                                && lv.VenteEntete != null
-                                && lv.VenteEntete.SourceType != DalvoNo.Models.VenteSourceType.RemiseFinanciere))
+                          && context.Set<LigneSortieSet>().Any(lv => lv.LigneEntreesId == le.Id && lv.Qte > 0 && lv.Sortie is SortieVenteSetBase))
                 .Select(le => new { le.Lot, le.ProduitId })
                 .Distinct()
                 .ToListAsync();
@@ -385,11 +377,11 @@ namespace DalvoNo.Modules.Stock.EntreesFournisseurs
 
             var entreesImpactees = await context.Set<EntreeFournisseurSet>()
                 .Where(e => sourceIds.Contains(e.Id) || e.Id == destinationEntreeId)
-                .Select(e => new { e.Id, e.IsInventaire, e.IsCorrectionInventaire })
+                .Select(e => new { e.Id, Inventaire = e.DateCloture != null })
                 .ToListAsync();
 
             var impactesInventaires = entreesImpactees
-                .Where(e => e.IsInventaire || e.IsCorrectionInventaire)
+                .Where(e => e.Inventaire)
                 .Select(e => e.Id)
                 .ToList();
             // The whole transfer is refused if any receipt involved, as source or as destination,
@@ -399,22 +391,11 @@ namespace DalvoNo.Modules.Stock.EntreesFournisseurs
                 throw new InvalidOperationException(
                     $"L'opération porte sur l'entrée {impactesInventaires[0]}, clôturée par inventaire.");
 
-            var avoirs = await context.Set<LigneAvoirSet>()
-                .Where(a => ids.Contains(a.LigneEntreeSetId))
-                .ToListAsync();
-
             // Ids that match no line are ignored, so an empty or stale selection still recomputes
             // the destination totals without moving anything.
             foreach (var ligne in lignes)
             {
                 ligne.EntreeId = destinationEntreeId;
-            }
-
-            // The credit notes attached to a moved line follow it to the destination receipt, so
-            // they stay on the same receipt as their line.
-            foreach (var avoir in avoirs)
-            {
-                avoir.EntreeFournisseurId = destinationEntreeId;
             }
 
             await context.SaveChangesAsync();

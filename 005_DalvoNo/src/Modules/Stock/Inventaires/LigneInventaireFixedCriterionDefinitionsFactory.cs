@@ -15,14 +15,14 @@ public class LigneInventaireFixedCriterionDefinitionsFactory : FixedCriterionDef
     /// </summary>
     public override List<FixedCriterionDefinition> GetFixedCriterionDefinitions() =>
     [
-        new FixedCriterionDefinition(nameof(LigneInventaireSet.InventairesSetId)) { InitialOperator = SearchOperator.Equal },
+        new FixedCriterionDefinition(nameof(LigneInventaireSet.InventairesSetId)) { InitialOperator = SearchOperator.Equals },
         new FixedCriterionDefinition($"{nameof(LigneInventaireSet.DepotSet)}.{nameof(DepotSet.Designation)}") { InitialOperator = SearchOperator.Contains },
         new FixedCriterionDefinition($"{nameof(LigneInventaireSet.LigneEntreeSet)}.{nameof(LigneEntreeSet.Produit)}.{nameof(ProduitSet.NomCommercial)}") { InitialOperator = SearchOperator.Contains },
-        new FixedCriterionDefinition($"{nameof(LigneInventaireSet.LigneEntreeSet)}.{nameof(LigneEntreeSet.CodeBarre)}") { InitialOperator = SearchOperator.Equal },
+        new FixedCriterionDefinition($"{nameof(LigneInventaireSet.LigneEntreeSet)}.{nameof(LigneEntreeSet.CodeBarre)}") { InitialOperator = SearchOperator.Equals },
         new FixedCriterionDefinition($"{nameof(LigneInventaireSet.LigneEntreeSet)}.{nameof(LigneEntreeSet.Lot)}") { InitialOperator = SearchOperator.Contains },
         // Bornes sur l'expiration du lot.
         new FixedCriterionDefinition($"{nameof(LigneInventaireSet.LigneEntreeSet)}.{nameof(LigneEntreeSet.Expiration)}") { InitialOperator = SearchOperator.GreaterThanOrEqual },
         new FixedCriterionDefinition($"{nameof(LigneInventaireSet.LigneEntreeSet)}.{nameof(LigneEntreeSet.Expiration)}") { InitialOperator = SearchOperator.LessThanOrEqual },
-        new FixedCriterionDefinition(nameof(LigneInventaireSet.QteDiff)) { InitialOperator = SearchOperator.Equal },
+        new FixedCriterionDefinition(nameof(LigneInventaireSet.QteDiff)) { InitialOperator = SearchOperator.Equals },
     ];
 }

@@ -20,6 +20,25 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
         /// </summary>
         private const char SeparateurLot = 'L';
 
+        private static readonly System.Linq.Expressions.Expression<Func<LigneEntreeSet, LigneStockDto>> LotVersDto = s => new LigneStockDto
+        {
+            Id = s.Id,
+            LigneEntreeId = s.Id,
+            ProduitId = s.ProduitId,
+            CodeBarre = s.CodeBarre,
+            NomCommercial = s.Produit.NomCommercial,
+            PrixVente = s.PrixVente,
+            PrixAchat = s.Net,
+            Qte = s.QteStock,
+            QteInitiale = s.Qte,
+            Lot = s.Lot,
+            Expiration = s.Expiration,
+            DepotSetId = s.DepotSetId,
+            CodeCNAS = s.Produit is SPMedicament ? (s.Produit as SPMedicament).CodeCNAS : string.Empty,
+            IsVrac = s.IsVrac,
+            PrixVrac = s.PrixVrac
+        };
+
         public LigneEntreeRepository(Func<DbContext> dbContextFactory) : base(dbContextFactory)
         {
         }
@@ -366,23 +385,7 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
             // bloc/petit (= IsVrac) ne sert qu'au stock detail et à la sortie quantite-only.
             var result = await context.Set<StockSet>()
                 .Where(s => s.DepotSetId == depotSetId && s.Qte > 0 && s.LigneEntreeSet.CodeBarre == codebarre)
-                .Select(s => new LigneStockDto
-                {
-                    LigneEntreeSetId = s.LigneEntreeSetId,
-                    CodeBarre = s.LigneEntreeSet.CodeBarre,
-                    MedicamentNom = s.LigneEntreeSet.Produit.NomCommercial,
-                    MedicamentId = s.LigneEntreeSet.Produit.Id,
-                    MedicamentDosage = s.LigneEntreeSet.Produit.Dosage,
-                    MedicamentForme = s.LigneEntreeSet.Produit.Forme,
-                    Prix = s.LigneEntreeSet.PrixVente,
-                    PrixHT = s.LigneEntreeSet.PrixHT,
-                    Quantite = s.Qte,
-                    Lot = s.LigneEntreeSet.Lot,
-                    Expiration = s.LigneEntreeSet.Expiration,
-                    NouveauPrix = GetPrixPara(s.LigneEntreeSet),
-                    CodeCNAS = (s.LigneEntreeSet.Produit as SPMedicament).CodeCNAS,
-                    IsVrac = s.LigneEntreeSet.IsVrac
-                })
+                .Select(Produits.Lots.StockRepository.StockSetToLigneStockDtoSelector)
                 .ToListAsync();
 
             return result;
@@ -397,23 +400,7 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
 
             var result = await context.Set<StockSet>()
                 .Where(s => s.DepotSetId == depotSetId && s.Qte > 0 && s.LigneEntreeSet.PrixVente == prix)
-                .Select(s => new LigneStockDto
-                {
-                    LigneEntreeSetId = s.LigneEntreeSetId,
-                    CodeBarre = s.LigneEntreeSet.CodeBarre,
-                    MedicamentNom = s.LigneEntreeSet.Produit.NomCommercial,
-                    MedicamentId = s.LigneEntreeSet.Produit.Id,
-                    MedicamentDosage = s.LigneEntreeSet.Produit.Dosage,
-                    MedicamentForme = s.LigneEntreeSet.Produit.Forme,
-                    Prix = s.LigneEntreeSet.PrixVente,
-                    PrixHT = s.LigneEntreeSet.PrixHT,
-                    Quantite = s.Qte,
-                    Lot = s.LigneEntreeSet.Lot,
-                    Expiration = s.LigneEntreeSet.Expiration,
-                    NouveauPrix = GetPrixPara(s.LigneEntreeSet),
-                    CodeCNAS = (s.LigneEntreeSet.Produit as SPMedicament).CodeCNAS,
-                    IsVrac = s.LigneEntreeSet.IsVrac
-                })
+                .Select(Produits.Lots.StockRepository.StockSetToLigneStockDtoSelector)
                 .ToListAsync();
 
             return result;
@@ -427,61 +414,10 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
         public async Task<IEnumerable<LigneStockDto>> GetLigneEntreeDtoByProduitAsync(ForeignKeyEntity<Guid> produit, int depotSetId = 1, bool inclureLotsSansStock = false)
         {
             using var context = _dbContextFactory();
-
-            var query = context.Set<LigneEntreeSet>().Where(s => s.ProduitId == produit.Id);
-            if (inclureLotsSansStock)
-            {
-                query = query.GroupJoin(
-                        context.Set<StockSet>().Where(s => s.DepotSetId == depotSetId),
-                        l => l.Id,
-                        s => s.LigneEntreeSetId,
-                        (l, stocks) => new { l, stocks })
-                    .SelectMany(
-                        x => x.stocks.DefaultIfEmpty(),
-                        (x, s) => s != null ? s.LigneEntreeSet : new LigneEntreeSet
-                        {
-                            Id = x.l.Id,
-                            CodeBarre = x.l.CodeBarre,
-                            Produit = x.l.Produit,
-                            PrixVente = x.l.PrixVente,
-                            PrixHT = x.l.PrixHT,
-                            TVA = x.l.TVA,
-                            Lot = x.l.Lot,
-                            Expiration = x.l.Expiration,
-                            QteStock = x.l.QteStock,
-                            IsFullPrice = x.l.IsFullPrice,
-                        });
-            }
-            else
-            {
-                // Sale view: only lots with positive stock in this depot.
-                query = query.Where(s => s.Stocks.Any(st => st.DepotSetId == depotSetId && st.Qte > 0));
-            }
-
-            var result = await query
-                .Select(s => new LigneStockDto
-                {
-                    LigneEntreeSetId = s.Id,
-                    CodeBarre = s.CodeBarre,
-                    MedicamentNom = s.Produit.NomCommercial,
-                    MedicamentId = s.Produit.Id,
-                    MedicamentDosage = s.Produit.Dosage,
-                    MedicamentForme = s.Produit.Forme,
-                    Prix = s.PrixVente,
-                    PrixHT = s.PrixHT,
-                    Lot = s.Lot,
-                    // Lecture = un seul chemin : on expose le STOCK, comme GetLigneEntreeDtoByCodeBarreAsync
-                    // et celle d'après. Le retour prend un chemin séparé (les lots physiquement rentrés du
-                    // client), si bien que ce que la caisse VEND n'est jamais l'admin retour.
-                    Quantite = s.Stocks.Where(st => st.DepotSetId == depotSetId).Select(st => (decimal?)st.Qte).FirstOrDefault() ?? 0,
-                    Expiration = s.Expiration,
-                    NouveauPrix = GetPrixPara(s),
-                    CodeCNAS = (s.Produit as SPMedicament).CodeCNAS,
-                    IsVrac = s.IsVrac
-                })
+            return await context.Set<StockSet>()
+                .Where(s => s.LigneEntreeSet.ProduitId == produit.Id && s.DepotSetId == depotSetId && (inclureLotsSansStock || s.Qte > 0))
+                .Select(Produits.Lots.StockRepository.StockSetToLigneStockDtoSelector)
                 .ToListAsync();
-
-            return result;
         }
 
         /// <summary>
@@ -500,29 +436,9 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
             // mais le filtre principal reste sur les bloques (PetitsCount = 0).
             var result = await context.Set<LigneEntreeSet>()
                 .Where(s => s.CodeBarre == codebarre
-                         && s.IsVracParent != true
-                         && !s.TrashedAt.HasValue
-                         && s.Lot != null && s.Lot != ""
-                         && s.PetitsCount == 0
-                         && (s.IsFullPrice ?? false))
+                         && s.Lot != null && s.Lot != "")
                 .OrderByDescending(s => s.Id)
-                .Select(s => new LigneStockDto
-                {
-                    LigneEntreeSetId = s.Id,
-                    CodeBarre = s.CodeBarre,
-                    MedicamentNom = s.Produit.NomCommercial,
-                    MedicamentId = s.Produit.Id,
-                    MedicamentDosage = s.Produit.Dosage,
-                    MedicamentForme = s.Produit.Forme,
-                    Prix = s.PrixVente,
-                    PrixHT = s.PrixHT,
-                    Quantite = s.QteStock,
-                    Lot = s.Lot,
-                    Expiration = s.Expiration,
-                    NouveauPrix = s.Prix,
-                    CodeCNAS = (s.Produit as SPMedicament).CodeCNAS,
-                    IsVrac = s.IsVrac,
-                })
+                .Select(LotVersDto)
                 .ToListAsync();
 
             return result;
@@ -538,29 +454,9 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
 
             var result = await context.Set<LigneEntreeSet>()
                 .Where(s => s.PrixVente == prix
-                         && s.IsVracParent != true
-                         && !s.TrashedAt.HasValue
-                         && s.Lot != null && s.Lot != ""
-                         && s.PetitsCount == 0
-                         && (s.IsFullPrice ?? false))
+                         && s.Lot != null && s.Lot != "")
                 .OrderByDescending(s => s.Id)
-                .Select(s => new LigneStockDto
-                {
-                    LigneEntreeSetId = s.Id,
-                    CodeBarre = s.CodeBarre,
-                    MedicamentNom = s.Produit.NomCommercial,
-                    MedicamentId = s.Produit.Id,
-                    MedicamentDosage = s.Produit.Dosage,
-                    MedicamentForme = s.Produit.Forme,
-                    Prix = s.PrixVente,
-                    PrixHT = s.PrixHT,
-                    Quantite = s.QteStock,
-                    Lot = s.Lot,
-                    Expiration = s.Expiration,
-                    NouveauPrix = s.Prix,
-                    CodeCNAS = (s.Produit as SPMedicament).CodeCNAS,
-                    IsVrac = s.IsVrac,
-                })
+                .Select(LotVersDto)
                 .ToListAsync();
 
             return result;
@@ -575,31 +471,10 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
             // une boîte. La gamme fiche Produits (Sorties) inclut aussi les
             // entrées sans stock, on aligne ici.
             var result = await context.Set<LigneEntreeSet>()
-                .Include(s => s.Stocks)
                 .Where(s => s.ProduitId == produit.Id
-                         && s.IsVracParent != true
-                         && !s.TrashedAt.HasValue
-                         && s.Lot != null && s.Lot != ""
-                         && s.PetitsCount == 0
-                         && (s.IsFullPrice ?? false))
+                         && s.Lot != null && s.Lot != "")
                 .OrderByDescending(s => s.Id)
-                .Select(s => new LigneStockDto
-                {
-                    LigneEntreeSetId = s.Id,
-                    CodeBarre = s.CodeBarre,
-                    MedicamentNom = s.Produit.NomCommercial,
-                    MedicamentId = s.Produit.Id,
-                    MedicamentDosage = s.Produit.Dosage,
-                    MedicamentForme = s.Produit.Forme,
-                    Prix = s.PrixVente,
-                    PrixHT = s.PrixHT,
-                    Quantite = s.QteStock,
-                    Lot = s.Lot,
-                    Expiration = s.Expiration,
-                    NouveauPrix = s.Prix,
-                    CodeCNAS = (s.Produit as SPMedicament).CodeCNAS,
-                    IsVrac = s.IsVrac,
-                })
+                .Select(LotVersDto)
                 .ToListAsync();
 
             return result;
@@ -622,23 +497,7 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
             var result = await context.Set<LigneEntreeSet>()
                 .Where(s => s.Expiration != null && s.Expiration < today)
                 .OrderBy(s => s.Expiration)
-                .Select(s => new LigneStockDto
-                {
-                    LigneEntreeSetId = s.Id,
-                    CodeBarre = s.CodeBarre,
-                    MedicamentNom = s.Produit.NomCommercial,
-                    MedicamentId = s.Produit.Id,
-                    MedicamentDosage = s.Produit.Dosage,
-                    MedicamentForme = s.Produit.Forme,
-                    Prix = s.PrixVente,
-                    PrixHT = s.PrixHT,
-                    Quantite = s.QteStock,
-                    Lot = s.Lot,
-                    Expiration = s.Expiration,
-                    NouveauPrix = GetPrixPara(s),
-                    CodeCNAS = (s.Produit as SPMedicament).CodeCNAS,
-                    IsVrac = s.IsVrac
-                })
+                .Select(LotVersDto)
                 .ToListAsync();
 
             return result;
@@ -651,21 +510,20 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
             // Ties on DocDate fall back to the newest Id, so Take always cuts at a stable point.
             var result = await context.Set<LigneEntreeSet>()
                 .Where(l => l.ProduitId == produitId)
-                .OrderByDescending(l => l.Entree.DocDate)
+                .OrderByDescending(l => l.Entree.DateEntree)
                 .ThenByDescending(l => l.Id)
                 .Take(take)
                 .Select(l => new AchatHistoriqueDto
                 {
-                    LigneEntreeId = l.Id,
-                    FournisseurId = (l.Entree as EntreeFournisseurSet).FournisseurId,
-                    FournisseurNom = (l.Entree as EntreeFournisseurSet).Fournisseur.Nom,
-                    DocDate = l.Entree.DocDate,
-                    DocType = l.Entree.DocType,   // LEFT JOIN NULL pour Entree stub (LigneEntreeConversions)
-                    Lot = l.Lot,
-                    Expiration = l.Expiration,
+                    Date = l.Entree.DateEntree,
+                    Fournisseur = (l.Entree as EntreeFournisseurSet).Fournisseur.Nom,
+                    EstFournisseur = l.Entree is EntreeFournisseurSet,
                     Qte = l.Qte,
-                    PrixHt = l.PrixHT,
+                    PrixAchat = l.Net,
                     PrixVente = l.PrixVente,
+                    MargePourcent = l.MargeReellePourcent,
+                    Observation = l.Observation,
+                    EntreeObservation = l.Entree.Observation,
                 })
                 .ToListAsync(ct);
 
@@ -703,156 +561,23 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
         /// </summary>
         public async Task<LotsPourSuggestionChifa> GetLotsPourSuggestionChifaAsync(IReadOnlyCollection<int> ligneEntreeIds, int depotSetId, System.Threading.CancellationToken ct = default, IReadOnlyDictionary<string, IReadOnlyList<string>> equivalentsParCodeCnas = null)
         {
-            // Claims are not restricted to the depot or to active products; only the stock lots
-            // are. Every product, matched or not, still yields a candidate, with null CNAS fields
-            // when no match was found.
             using var context = _dbContextFactory();
-
-            // 1. Reclamations fournisseurs : gamme LigneEntreeSets WhereReclamationOuvert + EntreeFournisseur,
-            //    enrichie du NomCommercial pour l'affichage de la popup. CodeCNAS remonte de la table des
-            //    medicaments CHIFA via une seule requete groupee produitId -> codeCNAS -> matcher.
-            var reclamations = await context.Set<LigneEntreeSet>()
-                .AsNoTracking()
-                .Where(l =>
-                    !string.IsNullOrWhiteSpace(l.Reclamation) &&
-                    !l.IsReclamationRegle &&
-                    l.Entree is EntreeFournisseurSet)
-                .Select(l => new { l.Id, ProduitId = l.ProduitId, NomCommercial = l.Produit.NomCommercial })
+            var produitParLigne = await context.Set<LigneEntreeSet>().AsNoTracking()
+                .Where(l => ligneEntreeIds.Contains(l.Id))
+                .ToDictionaryAsync(l => l.Id, l => l.ProduitId, ct);
+            var produitIds = produitParLigne.Values.Distinct().ToList();
+            var codes = await context.Set<SPMedicament>().AsNoTracking()
+                .Where(m => produitIds.Contains(m.Id) && m.CodeCNAS != null).Select(m => m.CodeCNAS).ToListAsync(ct);
+            // Lots of equivalent generics are offered alongside the basket's own products.
+            var equivalents = codes.SelectMany(c => equivalentsParCodeCnas != null && equivalentsParCodeCnas.TryGetValue(c, out var eq) ? eq : []).ToList();
+            var stocks = await context.Set<StockSet>().AsNoTracking()
+                .Include(s => s.LigneEntreeSet).ThenInclude(l => l.Produit)
+                .Where(s => s.DepotSetId == depotSetId && s.Qte > 0 && s.LigneEntreeSet.Produit.Actif
+                            && (produitIds.Contains(s.LigneEntreeSet.ProduitId) || equivalents.Contains((s.LigneEntreeSet.Produit as SPMedicament).CodeCNAS)))
                 .ToListAsync(ct);
-
-            // 2. Lots courants tenus en stock dans depotSetId, prix de vente > 0.
-            var lotsStock = await context.Set<StockSet>()
-                .AsNoTracking()
-                .Where(s =>
-                    s.DepotSetId == depotSetId &&
-                    s.Qte > 0 &&
-                    s.LigneEntreeSet.Produit.Actif && // produit MAÎTRE seulement : un lot rattaché à un produit désactivé ne s'applique à rien
-                    (s.LigneEntreeSet.Produit as SPMedicament).CodeCNAS != null &&
-                    (s.LigneEntreeSet.Produit as SPMedicament).CodeCNAS != "")
-                .Select(s => new
-                {
-                    s.LigneEntreeSet.Id,
-                    s.LigneEntreeSet.ProduitId,
-                    s.LigneEntreeSet.Produit.NomCommercial,
-                    CodeCNAS = (s.LigneEntreeSet.Produit as SPMedicament).CodeCNAS,
-                    s.LigneEntreeSet.Lot,
-                    s.LigneEntreeSet.PrixVente,
-                    s.Qte,
-                    s.LigneEntreeSet.Expiration,
-                })
-                .ToListAsync(ct);
-
-            // 3. Resolution produitId -> codeCNAS via fuzzy match sur NomCommercial
-            //    contre la table des medicaments CHIFA (scoped by depotSetId).
-            //    On execute la requete pour TOUS les produitIds concernes (reclamations + stock).
-
-            // Collecter tous les produitIds (reclamations + stock)
-            var reclamationProduitIds = reclamations.Select(r => r.ProduitId);
-            var stockProduitIds = lotsStock.Select(l => l.ProduitId);
-            var allProduitIds = reclamationProduitIds
-                .Concat(stockProduitIds)
-                .Distinct()
-                .ToList();
-
-            // Une seule requete groupee pour tous les produitIds (elimine le N+1)
-            var sql = @"
-                SELECT
-                    lin.""ProduitId"",
-                    cm.""CodeCNAS"",
-                    cm.""DesignationCNAS""
-                FROM (
-                    SELECT
-                        lin2.""ProduitId"",
-                        similarity(unaccent(mp.""NomCommercial""), unaccent(p.*::text)) AS score,
-                        ROW_NUMBER() OVER(PARTITION BY lin2.""ProduitId"" ORDER BY score DESC) AS rn
-                    FROM ""PPlist"" p
-                    CROSS JOIN unnest(string_to_array(p.""MedicamentsList"", ';')) AS raw_name
-                    CROSS JOIN LATERAL (SELECT NULLIF(trim(raw_name), '') AS p(p)) x
-                    JOIN ""Produits"" lin2 ON lin2.""ProduitId"" = ANY(@p0)
-                    JOIN ""Produits"" mp ON mp.""Id"" = lin2.""ProduitId""
-                    WHERE p.""DepotSetId"" = @p1
-                      AND mp.""IsDeleted"" = false
-                      AND raw_name IS NOT NULL
-                      AND raw_name != ''
-                      AND (similarity(unaccent(mp.""NomCommercial""), unaccent(p.*::text))
-                           + similarity(norm_main_product_name(mp.""NomCommercial""), norm_main_product_name(p.*::text)) * 2) / 3 > 0.6
-                ) lin
-                JOIN ""PPlist"" cm ON cm.""ProduitId"" = lin.""ProduitId""
-                WHERE lin.rn = 1";
-
-            // The array binds to @p0 and depotSetId to @p1. A product is kept only if (similarity
-            // + 2 × normalised similarity) / 3 > 0.6. For example, 0.5 and 0.7 give 0.633 and
-            // pass. rn = 1 keeps the best score per product.
-            var cnasResults = await context.Database
-                .SqlQueryRaw<PPlistMatchResult>(sql, allProduitIds.ToArray(), depotSetId)
-                .ToListAsync(ct);
-
-            // Construire le dictionnaire pour lookup O(1)
-            var cnasDict = cnasResults.ToDictionary(
-                r => r.ProduitId,
-                r => new { r.CodeCNAS, r.DesignationCNAS });
-
-            // 4. Assembler les DTOs finaux
-            var lotsReclamation = reclamations
-                .Select(r =>
-                {
-                    if (cnasDict.TryGetValue(r.ProduitId, out var match))
-                    {
-                        return new LotReclamationCandidat
-                        {
-                            LigneEntreeId = r.Id,
-                            CodeCnasEffectif = match.CodeCNAS,
-                            DesignationCnasEffective = match.DesignationCNAS,
-                            NomCommercial = r.NomCommercial,
-                        };
-                    }
-                    return new LotReclamationCandidat
-                    {
-                        LigneEntreeId = r.Id,
-                        CodeCnasEffectif = null,
-                        DesignationCnasEffective = null,
-                        NomCommercial = r.NomCommercial,
-                    };
-                })
-                .ToList();
-
-            var lotsStockCourant = lotsStock
-                .Select(l =>
-                {
-                    if (cnasDict.TryGetValue(l.ProduitId, out var match))
-                    {
-                        return new LotStockCandidat
-                        {
-                            LigneEntreeId = l.Id,
-                            CodeCnasEffectif = match.CodeCNAS,
-                            DesignationCnasEffective = match.DesignationCNAS,
-                            NomCommercial = l.NomCommercial,
-                            Lot = l.Lot,
-                            PrixVente = l.PrixVente,
-                            QteStock = l.Qte,
-                            Expiration = l.Expiration,
-                        };
-                    }
-                    return new LotStockCandidat
-                    {
-                        LigneEntreeId = l.Id,
-                        CodeCnasEffectif = null,
-                        DesignationCnasEffective = null,
-                        NomCommercial = l.NomCommercial,
-                        Lot = l.Lot,
-                        PrixVente = l.PrixVente,
-                        QteStock = l.Qte,
-                        Expiration = l.Expiration,
-                    };
-                })
-                .ToList();
-
-            return new LotsPourSuggestionChifa
-            {
-                Reclamations = lotsReclamation,
-                StockCourant = lotsStockCourant,
-                Equivalents = equivalentsParCodeCnas,
-            };
+            foreach (var s in stocks) s.LigneEntreeSet.QteStock = s.Qte;
+            return new LotsPourSuggestionChifa(produitParLigne,
+                stocks.Select(s => s.LigneEntreeSet).GroupBy(l => l.ProduitId).ToDictionary(g => g.Key, g => g.ToList()));
         }
 
         /// <summary>
@@ -949,29 +674,12 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
                 .AsNoTracking()
                 .Where(l => l.Entree is EntreeFournisseurSet
                             && ((EntreeFournisseurSet)l.Entree).FournisseurId == fournisseurId
-                            && ((EntreeFournisseurSet)l.Entree).DocType == EntreeFournisseurSet.DocTypeFacture
-                            && l.Qte > 0
-                            && (l.Qte - l.InverseLigneEntrees
-                                                .Where(a => a.Entree is EntreeFournisseurSet
-                                                            && ((EntreeFournisseurSet)a.Entree).DocType == EntreeFournisseurSet.DocTypeAvoir
-                                                            && a.Qte > 0)
-                                                .Sum(a => (decimal?)a.Qte)
-                                                ?? 0) > 0)
-                .Select(l => new ForeignKeyEntity
-                {
-                    Id = l.Id,
-                    // Date + lot + qte disponible : une facture peut couvrir plusieurs lots du meme
-                    // produit, sans le lot le choix etait un pari.
-                    Value = $"{((EntreeFournisseurSet)l.Entree).DocDate:dd/MM/yyyy} · Lot {l.Lot} · {l.Produit.NomCommercial} — Qte {l.Qte - l.InverseLigneEntrees
-                                        .Where(a => a.Entree is EntreeFournisseurSet
-                                                    && ((EntreeFournisseurSet)a.Entree).DocType == EntreeFournisseurSet.DocTypeAvoir
-                                                    && a.Qte > 0)
-                                        .Sum(a => (decimal?)a.Qte)
-                                        ?? 0}",
-                })
+                            && l.Entree.TypeEntree == TypeEntree.Facture
+                            && l.Qte > 0)
+                .Select(l => new { l.Id, l.Entree.DateEntree, l.Lot, l.Produit.NomCommercial, Reste = l.Qte - (context.Set<LigneAvoirSet>().Where(a => a.LigneEntreeSetId == l.Id && a.Qte > 0).Sum(a => (decimal?)a.Qte) ?? 0) })
+                .Where(x => x.Reste > 0)
                 .ToListAsync();
-
-            return result;
+            return result.Select(x => new ForeignKeyEntity { Id = x.Id, Value = $"{x.DateEntree:dd/MM/yyyy} · Lot {x.Lot} · {x.NomCommercial} — Qte {x.Reste}" }).ToList();
         }
 
         /// <summary>

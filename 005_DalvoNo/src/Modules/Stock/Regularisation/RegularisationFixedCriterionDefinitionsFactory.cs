@@ -31,15 +31,15 @@ public class RegularisationFixedCriterionDefinitionsFactory : FixedCriterionDefi
                 },
                 new FixedCriterionDefinition(nameof(EntreeRegularisationSet.DateEntree))
                 {
-                    InitialOperator = SearchOperator.Gte
+                    InitialOperator = SearchOperator.GreaterThanOrEqual
                 },
                 new FixedCriterionDefinition(nameof(EntreeRegularisationSet.DateEntree))
                 {
-                    InitialOperator = SearchOperator.Lte
+                    InitialOperator = SearchOperator.LessThanOrEqual
                 },
                 new FixedCriterionDefinition(nameof(EntreeRegularisationSet.TotalNet))
                 {
-                    InitialOperator = SearchOperator.Gte
+                    InitialOperator = SearchOperator.GreaterThanOrEqual
                 }
             };
     }

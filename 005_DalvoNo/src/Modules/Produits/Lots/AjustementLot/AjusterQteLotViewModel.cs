@@ -37,7 +37,7 @@ public class AjusterQteLotViewModel : BindableBase, IDialogAware
         private set => SetProperty(ref lotChoisi, value);
     }
 
-    private void OnLotChoisi(object? sender, Core.Utils.SelectedItemEventArgs<LigneStockDto> e)
+    private void OnLotChoisi(object? sender, DalvoNo.Core.Utils.SelectedItemEventArgs<LigneStockDto> e)
     {
         var v = e.SelectedItem;
         if (v == null) return;

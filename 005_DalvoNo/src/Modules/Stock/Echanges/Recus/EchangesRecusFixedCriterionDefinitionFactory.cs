@@ -16,17 +16,17 @@ public class EchangesRecusFixedCriterionDefinitionFactory : FixedCriterionDefini
         // second an upper bound (<=).
         return new List<FixedCriterionDefinition>
         {
-            new FixedCriterionDefinition("PharmaciePartenaireSet.Nom") { InitialOperator = SearchOperator.EqualTo },
+            new FixedCriterionDefinition("PharmaciePartenaireSet.Nom") { InitialOperator = SearchOperator.Equals },
 
             new FixedCriterionDefinition("DateEntree") { InitialOperator = SearchOperator.GreaterThanOrEqual },
 
             new FixedCriterionDefinition("DateEntree") { InitialOperator = SearchOperator.LessThanOrEqual },
 
-            new FixedCriterionDefinition("LigneEntrees.CodeBarre") { InitialOperator = SearchOperator.EqualTo },
+            new FixedCriterionDefinition("LigneEntrees.CodeBarre") { InitialOperator = SearchOperator.Equals },
 
-            new FixedCriterionDefinition("LigneEntrees.Produit.NomCommercial") { InitialOperator = SearchOperator.EqualTo },
+            new FixedCriterionDefinition("LigneEntrees.Produit.NomCommercial") { InitialOperator = SearchOperator.Equals },
 
-            new FixedCriterionDefinition("LigneEntrees.Lot") { InitialOperator = SearchOperator.EqualTo }
+            new FixedCriterionDefinition("LigneEntrees.Lot") { InitialOperator = SearchOperator.Equals }
         };
     }
 }
