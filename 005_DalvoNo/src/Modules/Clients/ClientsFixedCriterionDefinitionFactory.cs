@@ -26,11 +26,11 @@ public class ClientsFixedCriterionDefinitionFactory : FixedCriterionDefinitionsF
             {
                 InitialOperator = SearchOperator.StartsWith
             },
-            new FixedCriterionDefinition($"{nameof(ClientSet.SortieBases)}.{nameof(SortieBaseSet.LigneSortieSets)}.{nameof(LigneSortieSet.LigneEntreesSet)}.{nameof(LigneEntreesSet.Produit)}.{nameof(CatalogueProduitSet.NomCommercial)}")
+            new FixedCriterionDefinition($"{nameof(ClientSet.SortieBases)}.{nameof(SortieVenteSetBase.LigneSortieSets)}.{nameof(LigneSortieSet.LigneEntreesSet)}.{nameof(LigneEntreeSet.Produit)}.{nameof(ProduitSet.NomCommercial)}")
             {
                 InitialOperator = SearchOperator.StartsWith
             },
-            new FixedCriterionDefinition($"{nameof(ClientSet.SortieBases)}.{nameof(SortieBaseSet.LigneSortieSets)}.{nameof(LigneSortieSet.LigneEntreesSet)}.{nameof(LigneEntreesSet.CodeBarre)}")
+            new FixedCriterionDefinition($"{nameof(ClientSet.SortieBases)}.{nameof(SortieVenteSetBase.LigneSortieSets)}.{nameof(LigneSortieSet.LigneEntreesSet)}.{nameof(LigneEntreeSet.CodeBarre)}")
             {
                 InitialOperator = SearchOperator.StartsWith
             }

@@ -572,16 +572,16 @@ public partial class ClientsViewModel : EntityViewModel<ClientSet>, INavigationA
         // Lecture directe sur un contexte dédié.
         using var context = _dbContextFactory();
         var operations = await context.Set<OperationCaisseSet>()
-            .Where(o => o.OId == clientId && o.SId != 0)
+            .Where(o => o.ClientSetId == clientId)
             .Select(o => new
             {
                 o.Id,
-                o.OrgaOperationCaisseSets.FirstOrDefault()!.DateOperation,
+                DateOperation = o.Date,
                 o.Montant,
-                o.Observations,
-                o.Motif,
-                o.EntreeAchatClientId,
-                o.OrgaOperationCaisseSets.FirstOrDefault()!.Type
+                o.Observation,
+                Motif = o.MotifOperationCaisse,
+                EntreeAchatClientId = o.EntreesAchatClientSetId,
+                Type = o.TypeOperationCaisse
             })
             .ToListAsync();
 
@@ -596,8 +596,8 @@ public partial class ClientsViewModel : EntityViewModel<ClientSet>, INavigationA
                 Date = o.DateOperation,
                 Montant = o.Montant,
                 Libelle = GetMouvementLibelle(o.Motif, o.EntreeAchatClientId),
-                Motif = GetMotifLibelle(o.Motif),
-                MotifId = (int)o.Motif
+                Observation = o.Observation,
+                Motif = o.Motif
             }).ToList();
 
         var exits = operations
@@ -609,8 +609,8 @@ public partial class ClientsViewModel : EntityViewModel<ClientSet>, INavigationA
                 Date = o.DateOperation,
                 Montant = o.Montant,
                 Libelle = GetMouvementLibelle(o.Motif, o.EntreeAchatClientId),
-                Motif = GetMotifLibelle(o.Motif),
-                MotifId = (int)o.Motif
+                Observation = o.Observation,
+                Motif = o.Motif
             }).ToList();
 
         ClientEntrees = new ObservableCollection<ClientMouvementEntity>(entries);

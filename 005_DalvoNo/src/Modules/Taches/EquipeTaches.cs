@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using DalvoNo.Core.Security.Entities;
 using DalvoNo.Models;
 using DalvoNo.Modules.Employes.Roles;
+using DalvoNo.Modules.Employes.Services;
 
 namespace DalvoNo.Modules.Taches;
 
@@ -21,8 +22,8 @@ public static class EquipeTaches
     public static async Task<List<MembreEquipe>> ChargerAsync(
         AppDbContext db, DateTime maintenant, bool avecDroits = true, CancellationToken ct = default)
     {
-        var employes = await db.EmployeSet
-            .Where(e => e.EnActivite && e.RoleId != null)
+        var employes = await db.Set<EmployeSet>()
+            .Where(e => e.Actif && e.RoleId != null)
             .Select(e => new { e.Id, e.Nom, e.Prenom, e.RoleId })
             .ToListAsync(ct);
         var ids = employes.Select(e => e.Id).ToList();
@@ -31,23 +32,25 @@ public static class EquipeTaches
         // while one at 9:55:00 still does.
         var seuilPresence = maintenant - FraicheurPresence;
 
-        // Only rows without a destination count as a desk presence. ToDictionaryAsync throws if an
-        // employee has two such fresh rows.
-        var postes = await db.PresenceEmployeSet
-            .Where(p => ids.Contains(p.EmployeSetId) && p.DestinationSetId == null && p.DateModif >= seuilPresence)
+        var postes = await db.PresencesEmployes
+            .Where(p => ids.Contains(p.EmployeSetId) && p.DernierSigne >= seuilPresence)
             .ToDictionaryAsync(p => p.EmployeSetId, p => p.Poste, ct);
 
         var jour = maintenant.Date;
-        // Comparing dates only keeps any period that covers today, even one that ends early this
-        // morning. The hours themselves are checked later by DansLesHoraires.
-        var jours = await db.JourTravailSet
-            .Where(j => ids.Contains(j.EmployeSetId) && j.DateDebut.Date <= jour && jour <= j.DateFin.Date)
+        // The whole week is read: the hours are checked by EstDansSesHoraires, which also needs yesterday's night shift.
+        var jours = await db.JoursTravail
+            .Where(j => ids.Contains(j.EmployeSetId))
             .ToListAsync(ct);
         var horairesAujourdhui = jours.GroupBy(j => j.EmployeSetId)
             .ToDictionary(g => g.Key, g => (IReadOnlyCollection<JourTravailSet>)g.ToList());
-        var enAbsence = (await EmployeAbsenceQueries.AbsencesActivesAsync(db, ids, maintenant, ct)).ToHashSet();
+        var enAbsence = (await db.Conges
+            .Where(c => ids.Contains(c.EmployeSetId) && c.DateDebut.Date <= jour && jour <= c.DateFin.Date)
+            .Select(c => c.EmployeSetId).ToListAsync(ct)).ToHashSet();
 
-        var charge = await TacheCapacites.ChargeParEmployeAsync(db, ct);
+        var charge = await db.Taches
+            .Where(t => t.EmployeSetId != null && StatutsTache.Ouverts.Contains(t.Statut))
+            .GroupBy(t => t.EmployeSetId!.Value)
+            .ToDictionaryAsync(g => g.Key, g => g.Count(), ct);
 
         var membres = new List<MembreEquipe>();
         foreach (var e in employes)
@@ -60,7 +63,7 @@ public static class EquipeTaches
                 Present = postes.ContainsKey(e.Id),
                 Poste   = postes.TryGetValue(e.Id, out var poste) ? poste : null,
                 DansSesHoraires = horairesAujourdhui.TryGetValue(e.Id, out var horaires)
-                                    && ExceptionDeplanning.DansLesHoraires(horaires, maintenant) == true,
+                                    && EmploiDuTempsEvaluateur.EstDansSesHoraires(horaires, maintenant),
                 EnConge = enAbsence.Contains(e.Id),
                 Charge  = charge.TryGetValue(e.Id, out var c) ? c : 0,
                 Droits  = avecDroits ? await DroitsAsync(db, e.Id) : new HashSet<string>(),
@@ -76,7 +79,7 @@ public static class EquipeTaches
     {
         try
         {
-            var roles = await new AppSecurityRoleProvider().GetRoleIdsForUserAsync(db, employeId);
+            var roles = await new EmployeRoleProvider().GetRoleIdsForUserAsync(db, employeId);
             var entrees = await PermissionQueries.FlattenAsync<PermissionCatalogSet, RolePermissionSet, EmployeePermission, int, int>(
                 db, roles, employeId, null);
             // Rights are kept as lower-cased "resource:action" pairs, so lookups must use the same
@@ -96,7 +99,7 @@ public static class EquipeTaches
         var liste = ids.Distinct().ToList();
         if (liste.Count == 0) return new Dictionary<int, string>();
 
-        return await db.EmployeSet.AsNoTracking()
+        return await db.Set<EmployeSet>().AsNoTracking()
             .Where(e => liste.Contains(e.Id))
             .Select(e => new { e.Id, e.Nom, e.Prenom })
             .ToDictionaryAsync(e => e.Id, e => (e.Prenom + " " + e.Nom).Trim(), ct);

@@ -438,7 +438,7 @@ public partial class MoteurTaches
             .ToListAsync(ct);
         if (taches.Count == 0) return;
 
-        var equipe = await EquipeTaches.ChargerAsync(db, maintenant, toutes: true, ct);
+        var equipe = await EquipeTaches.ChargerAsync(db, maintenant, avecDroits: true, ct: ct);
         Dictionary<int, CandidatTache> candidats = equipe
             .ToDictionary(m => m.Id, m => m.EnCandidat());
         // Loads are kept apart from the candidates and updated in the loop, so each assignment in

@@ -234,7 +234,7 @@ public class TachesService
         // bouton disent la même chose.
         var raison = AvancementTache.RaisonRefusCloture(t, t.Etapes.Count,
             t.Etapes.Count(e => e.CocheeLe != null), travaille,
-            types.Contains(TypesPieces.Photo), types.Contains(TypesPieces.NoteVocale));
+            types.Contains(PreuvesTache.Photo), types.Contains(PreuvesTache.NoteVocale));
         // The refusal text comes from AvancementTache, so the screen and this check always agree.
         if (raison != null) throw new TacheRefuseeException(raison);
 
@@ -440,6 +440,20 @@ public class TachesService
         Signaler(id);
     }
 
+    /// <summary>Trace « Vue » pour l'employé sur chaque tâche qu'il n'a pas encore vue depuis sa dernière affectation.</summary>
+    public async Task MarquerVuesAsync(IReadOnlyCollection<Guid> ids, int employeId)
+    {
+        if (ids.Count == 0) return;
+        using var db = _db();
+        var evenements = await db.TacheEvenements.AsNoTracking()
+            .Where(e => ids.Contains(e.TacheId)).ToListAsync();
+        var nonVues = ids.Where(id => !SuiviTaches.EstVue(
+            evenements.Where(e => e.TacheId == id).OrderBy(e => e.Le).ToList(), employeId)).ToList();
+        if (nonVues.Count == 0) return;
+        foreach (var id in nonVues) Tracer(db, id, "Vue", ActeurTache.Employe(employeId), null);
+        await db.SaveChangesAsync();
+    }
+
     public async Task RelancerAsync(Guid id, ActeurTache par)
     {
         using var db = _db();
@@ -463,7 +477,7 @@ public class TachesService
             throw new TacheRefuseeException("Fichier vide.");
         if (contenu.Length > TaillePieceMax)
             throw new TacheRefuseeException("Fichier trop volumineux (8 Mo au plus).");
-        if (type is not (TypesPieces.Photo or TypesPieces.NoteVocale))
+        if (type is not (PreuvesTache.Photo or PreuvesTache.NoteVocale))
             throw new TacheRefuseeException("Type de pièce inconnu.");
         // The holder check uses its own context, which is closed before the media write. The
         // piece, in the media database, and its log entry are saved separately, so the piece stays
@@ -482,7 +496,7 @@ public class TachesService
         await db.SaveChangesAsync();
         using (var edit = _db())
         {
-            Tracer(edit, id, "PieceJointe", par, type == TypesPieces.Photo ? "Photo" : $"Note vocale ({dureeSecondes} s)");
+            Tracer(edit, id, "PieceJointe", par, type == PreuvesTache.Photo ? "Photo" : $"Note vocale ({dureeSecondes} s)");
             await edit.SaveChangesAsync();
         }
         Signaler(id);

@@ -51,12 +51,10 @@ public sealed class VeilleurFournisseurs : IVeilleurTaches
                 Consigne = "Ces factures fournisseur sont en retard de paiement. L'Échéancier fournisseur (lot de "
                     + "règlement) montre chaque facture en retard et leur reste dû. Cocher la facture "
                     + "TRAVERSE le lot saisi le prochain jour de règlement : date d'échéance repoussée"
-                    + " de sa durée, la facture quitte le compte à rebours.",
+                    + " de sa durée, la facture quitte le compte à rebours.\n" + string.Join("\n", exemples),
                 ObjetType = "Ecran", ObjetId = "EcheancierFournisseursView",
-                Compteur = DecimalExt.Arrondir(du), Unite = "DA", Depuis = maintenant,
+                Compteur = LigneCommandeSet.Arrondi(du), Unite = "DA", Depuis = maintenant,
                 Priorite = plusVieux > 0 ? 1 : 2,
-                Routage = TacheRoutageSet.Translater(1, plusVieux),
-                Apercu = string.Join("\n", exemples),
             });
         }
         return d;

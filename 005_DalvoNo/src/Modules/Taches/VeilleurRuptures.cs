@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using DalvoNo.Models;
 namespace DalvoNo.Modules.Taches;
 

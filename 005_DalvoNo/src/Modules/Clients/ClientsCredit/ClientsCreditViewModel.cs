@@ -116,7 +116,7 @@ public partial class ClientsCreditViewModel : EntityViewModel<ClientSet>, IViewM
             return;
         }
 
-        await OperationsCaisseViewModel.SolderCarteAsync(client.NSS, motif: "", montantTpe.Value);
+        await OperationsCaisseViewModel.SolderCarteAsync(client.NSS, observation: "", montantTpe.Value);
         OuvrirTiroirSiEspeces(especes);
         _dialogService.ShowMessage($"✓ Le compte ({client.NSS}) a été soldé avec succès!", "Information");
         // Every row sharing the card number is removed, since they were all settled together.
@@ -163,7 +163,7 @@ public partial class ClientsCreditViewModel : EntityViewModel<ClientSet>, IViewM
             return;
         }
 
-        await OperationsCaisseViewModel.SolderFamilleAsync(membreIds, motif: "", montantTpe.Value);
+        await OperationsCaisseViewModel.SolderFamilleAsync(membreIds, observation: "", montantTpe.Value);
         OuvrirTiroirSiEspeces(especes);
         _dialogService.ShowMessage($"✓ Le crédit de la famille de {client.NomPrenom} ({membreIds.Count} membres) a été soldé avec succès!", "Information");
         // Rows are dropped only for members actually settled; other rows stay on screen until
@@ -233,7 +233,7 @@ public partial class ClientsCreditViewModel : EntityViewModel<ClientSet>, IViewM
             return;
         }
 
-        await OperationsCaisseViewModel.SolderClientAsync(client.Id, motif: "", montantTpe.Value);
+        await OperationsCaisseViewModel.SolderClientAsync(client.Id, observation: "", montantTpe.Value);
         OuvrirTiroirSiEspeces(especes);
         // A negative balance means the client paid in advance, so settling it is a refund. For
         // example, -1500 is shown as a 1 500,00 DA refund.
@@ -302,11 +302,11 @@ public partial class ClientsCreditViewModel : EntityViewModel<ClientSet>, IViewM
                     if (remboursement)
                     {
                         // A refund is recorded as a negative amount with no card part.
-                        await OperationsCaisseViewModel.VerserAsync(-montant, client.Id, motif: MotifOperationCaisse.VersementSurCreditClient, "", 0m, isRefund: true);
+                        await OperationsCaisseViewModel.VerserAsync(-montant, client.Id, motifOperationCaisse: MotifOperationCaisse.VersementSurCreditClient, "", 0m, autoriserRemboursement: true);
                     }
                     else
                     {
-                        await OperationsCaisseViewModel.VerserAsync(montant, client.Id, motif: MotifOperationCaisse.VersementSurCreditClient, "", montantTpe);
+                        await OperationsCaisseViewModel.VerserAsync(montant, client.Id, motifOperationCaisse: MotifOperationCaisse.VersementSurCreditClient, "", montantTpe);
                     }
                     OuvrirTiroirSiEspeces(especes);
                     // The row is refreshed rather than removed, because a deposit can leave a

@@ -151,8 +151,8 @@ namespace DalvoNo.Modules.Clients.CniScan
         {
             var cameraService = new PhoneCameraService(
                 port: 8094,
-                title: "Pièce d'identité",
-                subtitle: "Vérifiez vos photos, puis envoyez-les au PC."
+                pageTitle: "Pièce d'identité",
+                pageInstructions: "Vérifiez vos photos, puis envoyez-les au PC."
             );
             _controller = new CaptureController(cameraService);
             _captureViewModel = new CaptureViewModel(_controller);

@@ -55,7 +55,7 @@ public partial class TachesOfficineViewModel
         var employes = await AssistantTaches.EmployesActifsAsync(() => new AppDbContext());
         var roles = await _reglages.RolesAsync();
         _nomsEmployes = employes.ToDictionary(e => e.Id, e => e.NomComplet);
-        _nomsRoles = roles.ToDictionary(r => r.Id, r => r.Libelle);
+        _nomsRoles = roles.ToDictionary(r => r.Id, r => r.Nom);
 
         // L'équipe et le titulaire d'abord, puis chaque employé et chaque rôle, chacun avec son émoji.
         var options = new List<OptionTache<string>>
@@ -64,7 +64,7 @@ public partial class TachesOfficineViewModel
             new() { Valeur = DestinataireTache.Titulaire.ToString(), Libelle = "⚕ Le titulaire" },
         };
         options.AddRange(employes.Select(e => new OptionTache<string> { Valeur = DestinataireTache.Employe(e.Id).ToString(), Libelle = "👤 " + e.NomComplet }));
-        options.AddRange(roles.Select(r => new OptionTache<string> { Valeur = DestinataireTache.Role(r.Id).ToString(), Libelle = "🏷 Rôle : " + r.Libelle }));
+        options.AddRange(roles.Select(r => new OptionTache<string> { Valeur = DestinataireTache.Role(r.Id).ToString(), Libelle = "🏷 Rôle : " + r.Nom }));
 
         // The creation form's chosen recipient survives a reload when it still exists, else it
         // falls back to the team.
@@ -305,14 +305,14 @@ public partial class TachesOfficineViewModel
             if (contenu is not { } c) return;
             if (p.Type == "Photo")
             {
-                ApercuPhoto.Afficher(c.Octets, $"{Detail?.Tache.Titre} — photo de {p.Auteur}, {p.CreeLe:dd/MM HH:mm}");
+                ApercuPhoto.Afficher(c.Contenu, $"{Detail?.Tache.Titre} — photo de {p.Auteur}, {p.CreeLe:dd/MM HH:mm}");
                 return;
             }
-            string ext = c.TypeMime switch { "image/png" => ".png", "image/jpeg" => ".jpg", "audio/wav" => ".wav", _ => ".bin" };
+            string ext = c.ContentType switch { "image/png" => ".png", "image/jpeg" => ".jpg", "audio/wav" => ".wav", _ => ".bin" };
             // The file name is fixed per piece, so opening it again overwrites the same temporary
             // file.
             string chemin = Path.Combine(Path.GetTempPath(), $"tache-piece-{p.Id}{ext}");
-            await File.WriteAllBytesAsync(chemin, c.Octets);
+            await File.WriteAllBytesAsync(chemin, c.Contenu);
             Process.Start(new ProcessStartInfo(chemin) { UseShellExecute = true });
         }
         catch (Exception ex) { Signaler(MessageErreur(ex, "Pièce illisible"), erreur: true); }

@@ -304,7 +304,7 @@ public partial class TachesOfficineViewModel
                     // The image is only set while the same detail is displayed; a late photo for
                     // another task is dropped.
                     if (contenu is { } c && Detail == d)
-                        apercu.Image = DalvoNo.Modules.Taches.Poste.TacheCarteViewModel.Decoder(c.Octets, 240);
+                        apercu.Image = DalvoNo.Modules.Taches.Poste.TacheCarteViewModel.Decoder(c.Contenu, 240);
                 }
                 catch { /* une photo illisible ne doit pas bloquer le reste du détail */ }
         }

@@ -93,7 +93,7 @@ namespace DalvoNo.Modules.Taches.Poste
                 // task while hiding an urgent one.
                 if (nommee is null || Taches.Any(t => t.Urgente && t != nommee))
                     return Titre;
-                return (nommee.Rappel == "Nouveau" ? "Nouvelle tâche : " : "Relance : ") + nommee.Titre;
+                return (nommee.Rappel == "Nouveau" ? "Nouvelle tâche : " : "Relance : ") + nommee.Ligne.Titre;
             }
         }
 

@@ -180,6 +180,15 @@ namespace DalvoNo.Modules.Taches.Reglementation
             return echeance.ProchaineEcheance;
         }
 
+        /// <summary>Enregistre une obligation modifiée à l'écran.</summary>
+        public async Task SauverAsync(EcheanceReglementaireSet echeance)
+        {
+            await using var db = _db();
+            echeance.ModifieLe = DateTime.Now;
+            db.EcheancesReglementaires.Update(echeance);
+            await db.SaveChangesAsync();
+        }
+
         /// <summary>
         /// Ajoute une obligation libre à l'échéancier (mode échéance).
         /// Une entrée (code, employé) déjà présente est refusée.

@@ -44,7 +44,7 @@ public sealed class ModeleReglementaire
     public bool ValidationAdmin { get; init; } = true;
 
     /// <summary>Pré-remplissage de la preuve exigée : "<c>Aucune</c>" | "<c>Note</c>" | "<c>NoteObligatoire</c>" | "<c>Document</c>".</summary>
-    public string PreuveExigee { get; init; } = TachesMapping.PreuveAucune;
+    public string PreuveExigee { get; init; } = PreuvesTache.Aucune;
 
     /// <summary>Échéance par employé : une tâche par employé.</summary>
     public bool ParEmploye { get; init; }
@@ -62,7 +62,7 @@ public sealed class ModeleReglementaire
     public bool ActifParDefaut { get; init; } = true;
 
     // Recette récurrente (routines).
-    public string Frequence { get; init; } = TachesMapping.FrequenceQuotidienne;
+    public string Frequence { get; init; } = RecurrencesTaches.Quotidienne;
     /// <summary>
     /// Only read when building a routine, copied unchanged into the recurring task.
     /// </summary>

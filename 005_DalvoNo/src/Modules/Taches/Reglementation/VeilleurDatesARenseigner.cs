@@ -64,7 +64,7 @@ public sealed class VeilleurDatesARenseigner : VeilleurGroupe
             + "l'officine ▸ Réglementation) : sans date, DalvoNo ne peut pas la rappeler. Une obligation "
             + "qui ne concerne pas l'officine se décoche." + exemples,
         ObjetType = "Reglementation",
-        Priorite = TachesMapping.PrioriteNormale,
+        Priorite = PrioriteTache.Normale,
         Compteur = n,
         Unite = n == 1 ? "date" : "dates",
         Depuis = maintenant

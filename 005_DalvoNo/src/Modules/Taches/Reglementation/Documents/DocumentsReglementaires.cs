@@ -370,8 +370,8 @@ public static class DocumentsReglementaires
 				var premier = g.First();
 				var liste = premier.ListePsychotrope switch
 				{
-					ListePsychotrope.Liste1 => "I",
-					ListePsychotrope.Liste2 => "II",
+					ListePsychotrope.ListeI => "I",
+					ListePsychotrope.ListeII => "II",
 					_ => premier.EstStupefiant ? "Stup." : null,
 				};
 				// A null trade name becomes an empty string, since the record requires a product

@@ -65,10 +65,10 @@ public sealed class BlocTableau : BlocFiche
     public List<string[]> Lignes { get; } = new();
     public int LignesVides { get; init; }
     public double HauteurLigne { get; init; } = 18;
-    public string? Pied { get; init; }
+    public string? Pied { get; set; }
     /// <summary>Message tracé quand <see cref="Lignes"/> est vide, par ex. « Pas de contrôles
     /// réalisés au cours de cette période. ».</summary>
-    public string? SiVide { get; init; }
+    public string? SiVide { get; set; }
 }
 
 public sealed class BlocControle : BlocFiche

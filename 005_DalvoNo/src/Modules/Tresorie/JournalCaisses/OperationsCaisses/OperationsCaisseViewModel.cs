@@ -261,6 +261,23 @@ namespace DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses
             }
         }
 
+        /// <summary>Solde le compte de chaque membre d'une famille.</summary>
+        public async Task SolderFamilleAsync(IEnumerable<int> membreIds, string observation = "",
+            decimal montantTpe = 0)
+        {
+            decimal tpeRestant = montantTpe;
+            foreach (var id in membreIds)
+            {
+                var membre = _clientRepository.GetById(id);
+                if (membre is null || membre.Solde == 0) continue;
+                var tpePart = membre.Solde > 0 ? Math.Min(tpeRestant, membre.Solde) : 0;
+                await VerserAsync(membre.Solde, membre.Id,
+                    MotifOperationCaisse.SolderCreditFamille, observation, tpePart,
+                    autoriserRemboursement: membre.Solde < 0);
+                tpeRestant -= tpePart;
+            }
+        }
+
         /// <summary>
         /// Encaisse le versement d'une carte (N° SS) : règle d'abord le porteur principal,
         /// puis les crédits des autres membres jusqu'à apurement du montant versé.
