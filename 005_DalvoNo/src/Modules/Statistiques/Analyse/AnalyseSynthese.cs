@@ -283,4 +283,8 @@ public static partial class AnalyseSynthese
     }
 
     private sealed record Poste(string Nom, decimal Valeur);
+
+    private static List<Poste> Totaux(List<string> axe, List<CelluleCube> cellules, Func<CelluleCube, string> cle)
+        => axe.Select(n => new Poste(n, cellules.Where(c => cle(c) == n).Sum(c => c.Valeur)))
+              .OrderByDescending(p => Math.Abs(p.Valeur)).ToList();
 }

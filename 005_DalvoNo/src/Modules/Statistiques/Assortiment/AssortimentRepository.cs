@@ -22,13 +22,13 @@ public class AssortimentRepository
 
     private static async Task<List<ProduitAgg>> ParProduitAsync(AppDbContext ctx, int du, int au, CancellationToken ct)
     {
-        var rows = await ctx.FactVenteDetails
-            .Where(d => d.DateKey >= du && d.DateKey <= au && d.ProduitId != null)
-            .GroupBy(d => d.ProduitId!.Value)
+        var rows = await ctx.FaitVentes
+            .Where(d => d.DateKey >= du && d.DateKey <= au)
+            .GroupBy(d => d.ProduitId)
             .Select(g => new ProduitAgg {
                 ProduitId = g.Key,
-                CA = g.Sum(x => x.TotalVenteSortie),
-                Marge = g.Sum(x => x.MargeBenefice),
+                CA = g.Sum(x => x.MontantNet),
+                Marge = g.Sum(x => x.Marge),
                 Unites = g.Sum(x => x.Quantite),
             })
             .ToListAsync(ct);

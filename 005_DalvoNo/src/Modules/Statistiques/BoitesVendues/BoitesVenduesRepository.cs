@@ -159,18 +159,18 @@ namespace DalvoNo.Modules.Statistiques.BoitesVendues
             var lignes = await Perimetre(ctx, f)
                 .Select(x => new LigneFait
                 {
-                    SortieId = x.VenteSortieId,
+                    SortieId = x.SortieId,
                     DateKey = x.DateKey,
                     ClientId = x.ClientId,
                     FournisseurId = x.FournisseurId,
                     ProduitId = x.ProduitId,
-                    DciId = x.DciId,
+                    DciId = x.DCIId,
                     Categorie = x.CategorieProduit,
-                    Quantite = x.QuantiteVendue,
-                    CA = x.MontantTTC,
-                    Cout = x.CoutAchat ?? 0,
-                    Marge = x.MargeNette ?? 0,
-                    PartCaisse = x.PartCaisseArticle,
+                    Quantite = x.Quantite,
+                    CA = x.MontantNet,
+                    Cout = x.CoutAchat,
+                    Marge = x.Marge,
+                    PartCaisse = x.PartCaisse,
                 }).ToListAsync(ct);
             // Must run after the lines are read, because the SortieId range comes from them.
             var entetes = await LireEntetesAsync(ctx, lignes, ct);
@@ -235,12 +235,12 @@ namespace DalvoNo.Modules.Statistiques.BoitesVendues
                 .GroupBy(_ => 1)
                 .Select(g => new
                 {
-                    Boites = g.Sum(x => x.QuantiteVendue),
-                    CA = g.Sum(x => x.MontantTTC),
-                    Cout = g.Sum(x => x.CoutAchat ?? 0),
-                    Marge = g.Sum(x => x.MargeNette ?? 0),
+                    Boites = g.Sum(x => x.Quantite),
+                    CA = g.Sum(x => x.MontantNet),
+                    Cout = g.Sum(x => x.CoutAchat),
+                    Marge = g.Sum(x => x.Marge),
                     NbLignes = g.Count(),
-                    NbVentes = g.Select(x => x.VenteSortieId).Distinct().Count(),
+                    NbVentes = g.Select(x => x.SortieId).Distinct().Count(),
                 }).FirstOrDefaultAsync(ct);
 
             // No matching row means an empty scope; all totals stay at zero.

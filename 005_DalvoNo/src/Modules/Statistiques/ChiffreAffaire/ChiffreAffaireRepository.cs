@@ -21,6 +21,32 @@ public class ChiffreAffaireRepository
     /// </summary>
     public static int DateKey(DateTime d) => d.Year * 10000 + d.Month * 100 + d.Day;
 
+    private sealed class LigneVente
+    {
+        public int DateKey { get; set; }
+        public Guid ProduitId { get; set; }
+        public decimal MontantVente { get; set; }
+        public decimal Quantite { get; set; }
+        public int Annee { get; set; }
+        public int Mois { get; set; }
+        public int JourSemaine { get; set; }
+        public string NomJourSemaine { get; set; }
+        public string Canal { get; set; }
+        public string Org { get; set; }
+        public string Origine { get; set; }
+        public int Heure { get; set; }
+    }
+
+    private static IQueryable<LigneVente> Ventes(AppDbContext ctx) =>
+        from f in ctx.FaitVentes
+        join d in ctx.DimDates on f.DateKey equals d.DateKey
+        select new LigneVente
+        {
+            DateKey = f.DateKey, ProduitId = f.ProduitId, MontantVente = f.MontantNet, Quantite = f.Quantite,
+            Annee = d.Annee, Mois = d.Mois, JourSemaine = d.JourSemaine, NomJourSemaine = d.NomJourSemaine,
+            Canal = f.Canal, Org = f.Organisme, Origine = f.OrigineDocument, Heure = f.HeureLocale,
+        };
+
     // CA et quantités par produit sur la période.
     // Le CA est calculé depuis la requête filtrée à la période (les CA par produit
     // doivent sommer exactement le CA d'ensemble affiché, pas l'historique complet).
@@ -28,7 +54,7 @@ public class ChiffreAffaireRepository
         (int du, int au, int top = 200, CancellationToken ct = default)
     {
         using var ctx = _factory();
-        var q = ctx.DbSetFaitVentes.AsNoTracking().Where(f => f.DateKey >= du && f.DateKey <= au);
+        var q = Ventes(ctx).AsNoTracking().Where(f => f.DateKey >= du && f.DateKey <= au);
 
         // CA exactement comme le CA d'ensemble (mêmes lignes exclues) : groupé par produit
         var parProd = await q.GroupBy(f => f.ProduitId)
@@ -41,7 +67,7 @@ public class ChiffreAffaireRepository
         var caTotal = await q.SumAsync(f => f.MontantVente, ct);
 
         var ids = parProd.Select(r => r.ProduitId).ToList();
-        var noms = await ctx.DbSetProduit.AsNoTracking().Where(p => ids.Contains(p.Id))
+        var noms = await ctx.Produits.AsNoTracking().Where(p => ids.Contains(p.Id))
             .Select(p => new { ProduitId = p.Id, p.NomCommercial }).ToListAsync(ct);
         var nameMap = noms.ToDictionary(x => x.ProduitId, x => x.NomCommercial);
 
@@ -67,7 +93,7 @@ public class ChiffreAffaireRepository
         (int du, int au, CancellationToken ct = default)
     {
         using var ctx = _factory();
-        var groups = await ctx.DbSetFaitVentes.AsNoTracking()
+        var groups = await Ventes(ctx).AsNoTracking()
             .Where(f => f.DateKey >= du && f.DateKey <= au)
             .GroupBy(f => new { f.Annee, f.Mois })
             .Select(g => new { g.Key.Annee, g.Key.Mois, CA = g.Sum(f => f.MontantVente) })
@@ -87,17 +113,17 @@ public class ChiffreAffaireRepository
         (int du, int au, CancellationToken ct = default)
     {
         using var ctx = _factory();
-        var q = ctx.DbSetFaitVentes.AsNoTracking().Where(f => f.DateKey >= du && f.DateKey <= au);
+        var q = Ventes(ctx).AsNoTracking().Where(f => f.DateKey >= du && f.DateKey <= au);
 
         var raw = await q
             .Select(f => new { f.JourSemaine, f.NomJourSemaine, f.Canal, f.Org, Montant = f.MontantVente })
             .ToListAsync(ct);
 
         // Montant facturé par jour, pour distinguer le facturé des BL pas encore facturés.
-        var factureMap = (await ctx.Set<DalvoNo.Models.Statistiques.FaitVentesFactures>().AsNoTracking()
-            .Where(f => f.DateKey >= du && f.DateKey <= au)
+        var factureMap = (await Ventes(ctx).AsNoTracking()
+            .Where(f => f.DateKey >= du && f.DateKey <= au && f.Origine == "Facture")
             .GroupBy(f => f.JourSemaine)
-            .Select(g => new { Jour = g.Key, Montant = g.Sum(f => f.MontantFacture) })
+            .Select(g => new { Jour = g.Key, Montant = g.Sum(f => f.MontantVente) })
             .ToListAsync(ct))
             .ToDictionary(x => x.Jour, x => x.Montant);
 
@@ -137,9 +163,9 @@ public class ChiffreAffaireRepository
     {
         using var ctx = _factory();
 
-        var raw = await ctx.DbSetFaitVentes.AsNoTracking()
+        var raw = await Ventes(ctx).AsNoTracking()
             .Where(f => f.DateKey >= du && f.DateKey <= au)
-            .GroupBy(f => f.DateVente.Value.Hour)
+            .GroupBy(f => f.Heure)
             .Select(g => new { Heure = g.Key, CA = g.Sum(f => f.MontantVente) })
             .ToListAsync(ct);
 
@@ -168,28 +194,21 @@ public class ChiffreAffaireRepository
         (int du, int au, CancellationToken ct = default)
     {
         using var ctx = _factory();
-        var fq = ctx.DbSetFaitAchats.AsNoTracking().Where(f => f.DateKey >= du && f.DateKey <= au);
+        var fq = ctx.FaitAchats.AsNoTracking().Where(f => f.DateKey >= du && f.DateKey <= au);
 
         // Entrées : lots achetés sur la période
-        var achats = await fq.GroupBy(f => new { f.FournisseurId, f.Annee, f.Mois })
-            .Select(g => new { g.Key.FournisseurId, g.Key.Annee, g.Key.Mois, Total = g.Sum(f => f.Montant) })
+        var achats = await fq.GroupBy(f => new { f.FournisseurId, Annee = f.DateKey / 10000, Mois = f.DateKey / 100 % 100 })
+            .Select(g => new { g.Key.FournisseurId, g.Key.Annee, g.Key.Mois, Total = g.Sum(f => f.TotalNet) })
             .ToListAsync(ct);
         // Supplier names are fetched only for suppliers with purchases in the period. A supplier
         // seen only in sales falls back to its id.
         var fids = achats.Select(a => a.FournisseurId).Distinct().ToList();
 
         // Sorties : ventes par produit×fournisseur×mois sur la période.
-        var ventes = await ctx.Database.SqlQuery<VenteFournisseurMoisRow>(
-                $@"SELECT v.produit_id AS ProduitId, l.fournisseur_id AS FournisseurId, v.mois_num AS MmAAAAJ,
-                          SUM(v.montant_regle) AS MontantVente, SUM(v.quantite) AS Quantite
-                   FROM dbo.v_Ventes v
-                   JOIN dbo.lots l ON l.id = v.lot_id
-                   WHERE v.date_vente >= CONVERT(date, TRY_CONVERT(char(8), {du})) AND v.date_vente <= CONVERT(date, TRY_CONVERT(char(8), {au}))
-                   GROUP BY v.produit_id, l.fournisseur_id, v.mois_num")
-            .ToListAsync(ct);
+        var ventes = await VentesParFournisseur.LireParMoisAsync(_factory, du, au, ct);
 
         // Noms des fournisseurs en une requête bornée (pas un Include mémoire)
-        var map = await ctx.Set<DalvoNo.Models.Laboratoires.Fournisseur>().AsNoTracking()
+        var map = await ctx.Fournisseurs.AsNoTracking()
             .Where(x => fids.Contains(x.Id)).Select(x => new { x.Id, x.Nom })
             .ToDictionaryAsync(x => x.Id, x => x.Nom, ct);
 
@@ -222,10 +241,7 @@ public class ChiffreAffaireRepository
         foreach (var v in ventes)
         {
             var nom = map.TryGetValue(v.FournisseurId, out var n) ? n : v.FournisseurId.ToString();
-            // Each sales row is keyed by its mois_num column, read here as year*100+month: 202403
-            // gives year 2024 and month 3, so it lands on the same row key as the purchases of
-            // that supplier and month.
-            GetLigne(v.FournisseurId, v.MmAAAAJ / 100, v.MmAAAAJ % 100, nom).Vendu += v.MontantVente;
+            GetLigne(v.FournisseurId, v.Annee, v.Mois, nom).Vendu += v.CA;
         }
 
         // The global total counts purchases only; the sales amounts in Vendu are not included.

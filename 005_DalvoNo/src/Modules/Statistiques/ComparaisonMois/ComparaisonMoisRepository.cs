@@ -60,9 +60,7 @@ public class ComparaisonMoisRepository
             .ToListAsync(ct);
 
         // Compteurs détaillés hors-agrégat. Nbre de jours actifs = nombre de
-        // jours distincts saisis ; nbre de ventes = nombre de tickets distincts
-        // (le produit vente × utilisateur × fiche × heure) — l'agrégat ne porte
-        // pas le détail horaire, on le calcule donc à part.
+        // jours distincts saisis ; nbre de ventes = nombre de ventes distinctes.
         var joursParAnnee = (await ctx.AggVentesJours.AsNoTracking()
             .Where(r => r.DateKey >= borneBasse && r.DateKey <= borneHaute)
             .Where(r => (r.DateKey / 100) % 100 == mois)
@@ -73,17 +71,10 @@ public class ComparaisonMoisRepository
             .ToListAsync(ct))
             .ToDictionary(x => x.Annee, x => x.Jours);
 
-        // Year and month come from DateReception rather than a DateKey, so this count only lines
-        // up with the aggregate when both sources date the same sales identically.
-        var ticketsParAnnee = (await ctx.VValidations.AsNoTracking()
-            .Where(v => v.Resultat == true)
-            .Where(v => ((int?)v.DateReception!.Value.Year) >= anneeMin && ((int?)v.DateReception!.Value.Year) <= anneeMax)
-            .Where(v => ((int?)v.DateReception!.Value.Month) == mois)
-            .Select(v => new
-            {
-                Annee = v.DateReception!.Value.Year,
-                Ticket = v.HmvvuId.ToString() + "|" + (v.VenduPar ?? "") + "|" + v.FicheId.ToString() + "|" + v.HeureReception!.Value.Hours
-            })
+        var ticketsParAnnee = (await ctx.FaitVentes.AsNoTracking()
+            .Where(r => r.DateKey >= borneBasse && r.DateKey <= borneHaute)
+            .Where(r => (r.DateKey / 100) % 100 == mois)
+            .Select(r => new { Annee = r.DateKey / 10000, r.SortieId })
             .Distinct()
             .GroupBy(x => x.Annee)
             .Select(g => new { Annee = g.Key, Nb = g.Count() })

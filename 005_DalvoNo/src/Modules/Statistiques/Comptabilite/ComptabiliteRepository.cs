@@ -26,45 +26,19 @@ public class ComptabiliteRepository
         using var ctx = _factory();
 
         // ── Agrégation par (Catégorie, Taux) → TVA collectée ──────────────
-        var collecte = await (
-            from e in ctx.EntreesDetailMonopsone.AsNoTracking()
-            where e.DateKey >= duKey && e.DateKey <= auKey
-            join p in ctx.DimProduits.AsNoTracking() on e.ProduitId equals p.ProduitId into pg
-            from pr in pg.DefaultIfEmpty()
-            join m in ctx.DimMonopsone.AsNoTracking() on e.ProduitId equals m.ProduitId into mg
-            from mp in mg.DefaultIfEmpty()
-            join l in ctx.DimLabo.AsNoTracking() on e.LaboId equals l.LaboId into lg
-            from la in lg.DefaultIfEmpty()
-            select new
-            {
-                // Entries with no matching lab fall into "Autres". The key is (category, rate), so
-                // one category sold at two rates gives two separate bands.
-                Cat = la != null ? la.FamillePrincipale : "Autres",
-                TauxTva = mp != null && mp.TvaPct > 0 ? mp.TvaPct / 100m
-                          : (pr != null ? pr.TauxTVA : 0),
-                BaseHt = e.QteEntree * e.PrixAchatHT,
-                Tva = e.QteEntree * e.PrixAchatHT * (mp != null ? mp.TvaPct : 0) / 100m
-            } into x
-            group x by new { x.Cat, x.TauxTva } into g
-            select new
-            {
-                // A rate of zero later becomes an "exonéré" band label.
-                CategorieProduit = g.Key.Cat,
-                TauxTva = g.Key.TauxTva,
-                BaseHt = g.Sum(x => x.BaseHt),
-                Tva = g.Sum(x => x.Tva)
-            }
-        ).ToListAsync(ct);
+        var collecte = await ctx.FaitVentes.AsNoTracking()
+            .Where(f => f.DateKey >= duKey && f.DateKey <= auKey)
+            // The key is (category, rate), so one category sold at two rates gives two bands; a
+            // rate of zero later becomes an "exonéré" band label.
+            .GroupBy(f => new { f.CategorieProduit, f.TauxTva })
+            .Select(g => new { g.Key.CategorieProduit, g.Key.TauxTva, BaseHt = g.Sum(f => f.MontantHt), Tva = g.Sum(f => f.MontantTva) })
+            .ToListAsync(ct);
 
         // ── Entrées et avoirs → TVA déductible ────────────────────────────
-        var achats = await ctx.EntreesDetailMonopsone
+        var achats = await ctx.FaitAchats
             .AsNoTracking()
             .Where(e => e.DateKey >= duKey && e.DateKey <= auKey)
-            .Select(e => new
-            {
-                EstAvoir = e.QteEntree < 0,
-                TotalTva = Math.Abs(e.QteEntree * e.PrixAchatHT * e.TvaPct / 100m)
-            })
+            .Select(e => new { e.EstAvoir, TotalTva = Math.Abs(e.TotalTva) })
             .ToListAsync(ct);
 
         // ── Bandes triées par catégorie puis par taux ─────────────────────
@@ -87,27 +61,7 @@ public class ComptabiliteRepository
         // ── Avoirs en déduction ───────────────────────────────────────────
         var totalTvaDeductible = achats.Sum(a => a.EstAvoir ? -a.TotalTva : a.TotalTva);
 
-        // ── Net à payer = TVA collectée − TVA déductible ──────────────────
-        var totalTvaEffective = totalTvaCollecte - totalTvaDeductible;
-
-        // ── KPIs ──────────────────────────────────────────────────────────
-        var ventesBrutes = 0m;
-        foreach (var b in bandes)
-            ventesBrutes += b.BaseHt;
-        // VentesNettesTtc holds the pre-tax base, and VentesBrutesTtc adds collected VAT to it.
-        // For example, a base of 1000 with 190 collected gives 1190 gross and an effective rate of
-        // 19%. An empty period gives a rate of 0 rather than dividing by zero.
-        var kpis = new DeclarationTva
-        {
-            VentesBrutesTtc = ventesBrutes + totalTvaCollecte,
-            TvaCollectee    = totalTvaCollecte,
-            TvaDeductible   = totalTvaDeductible,
-            NetAPayer       = totalTvaEffective,
-            VentesNettesTtc = ventesBrutes,
-            TauxEffectifPct = ventesBrutes > 0
-                ? totalTvaCollecte / ventesBrutes * 100m
-                : 0
-        };
+        var kpis = new DeclarationTva { Collectee = totalTvaCollecte, Deductible = totalTvaDeductible };
 
         return (kpis, bandes);
     }
@@ -120,28 +74,28 @@ public class ComptabiliteRepository
         int duKey, int auKey, CancellationToken ct = default)
     {
         using var ctx = _factory();
-        // A negative QteEntree marks a credit note. Ht, Tva and Ttc keep their sign here, so
-        // credit-note lines come out negative in the journal.
-        var detailEntrees = await ctx.EntreesDetailMonopsone
+        // Credit-note lines come out negative in the journal, one line per entry.
+        var detailEntrees = await ctx.FaitAchats
             .AsNoTracking()
             .Where(e => e.DateKey >= duKey && e.DateKey <= auKey)
-            .Select(e => new
+            .GroupBy(e => new { e.DateKey, e.FournisseurId, e.EntreeId, e.EstAvoir })
+            .Select(g => new
             {
-                e.DateKey,
-                e.FournisseurId,
-                e.EntreeId,
-                EstAvoir = e.QteEntree < 0,
-                Ht = e.QteEntree * e.PrixAchatHT,
-                Tva = e.QteEntree * e.PrixAchatHT * e.TvaPct / 100m,
-                Ttc = e.QteEntree * e.PrixAchatHT * (1 + e.TvaPct / 100m)
+                g.Key.DateKey,
+                g.Key.FournisseurId,
+                g.Key.EntreeId,
+                g.Key.EstAvoir,
+                Ht = g.Sum(e => e.EstAvoir ? -Math.Abs(e.TotalHt) : e.TotalHt),
+                Tva = g.Sum(e => e.EstAvoir ? -Math.Abs(e.TotalTva) : e.TotalTva),
+                Ttc = g.Sum(e => e.EstAvoir ? -Math.Abs(e.TotalTtc) : e.TotalTtc)
             })
             .ToListAsync(ct);
         // Supplier ids are deduplicated so each supplier is read once through a single IN query
         // instead of once per line.
         var fIds = detailEntrees.Select(e => e.FournisseurId).Distinct().ToList();
-        var fournisseurs = await ctx.DimFournisseur.AsNoTracking()
-            .Where(f => fIds.Contains(f.FournisseurId))
-            .ToDictionaryAsync(f => f.FournisseurId, ct);
+        var fournisseurs = await ctx.Fournisseurs.AsNoTracking()
+            .Where(f => fIds.Contains(f.Id))
+            .ToDictionaryAsync(f => f.Id, ct);
         // Sorting happens in memory after the load. Lines from the same entry stay grouped under
         // their date.
         return detailEntrees

@@ -3,6 +3,9 @@ namespace DalvoNo.Modules.Statistiques.Controles;
 /// <summary>Une anomalie de contrôle.</summary>
 public class Anomalie
 {
+    public Anomalie(string type, string gravite, int compte, decimal montant)
+        => (Type, Gravite, Compte, Montant) = (type, gravite, compte, montant);
+
     public string Type { get; set; }
     public string Description { get; set; }
     public int Compte { get; set; }

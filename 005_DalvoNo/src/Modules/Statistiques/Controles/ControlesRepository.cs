@@ -30,20 +30,17 @@ public class ControlesRepository
 
         // Falls back to 500 when the setting row is absent; the threshold is compared to the
         // absolute gap, so a shortage and a surplus of the same size both count.
-        var seuilCaisse = await db.Set<ParametreOfficine>().AsNoTracking()
-            .Where(p => p.Cle == "seuil_ecart_caisse")
-            .Select(p => (decimal?)p.Valeur).FirstOrDefaultAsync(ct) ?? 500m;
+        var seuilCaisse = await db.Parametres.AsNoTracking()
+            .Select(p => (decimal?)p.ToleranceEcartCaisse).FirstOrDefaultAsync(ct) ?? 500m;
         var today = DateTime.Today;
 
         var liste = new List<Anomalie>();
 
-        // 1) Écarts de caisse importants sur les sessions clôturées : un écart manquant compte pour zéro.
-        var ecartsAll = await db.Set<ClotureCaisse>().AsNoTracking()
-            .Where(c => c.DateHeureCloture != null)
-            .Select(c => c.EcartCaisse)
+        // 1) Écarts de caisse importants sur les sessions clôturées.
+        var ecarts = await db.Set<SessionSet>().AsNoTracking()
+            .Where(c => c.DateCloture != null)
+            .Select(c => c.MontantDifference)
             .ToListAsync(ct);
-        // A closed session with no recorded gap counts as zero and so never reaches the threshold.
-        var ecarts = ecartsAll.Select(v => v ?? 0m);
         var nbSess = 0; var mSomme = 0m;
         foreach (var e in ecarts)
         {
@@ -60,12 +57,11 @@ public class ControlesRepository
 
         // 2) Stock encore présent sur lots périmés
         int nbLots = 0; decimal mLots = 0m;
-        // Lots are loaded whole and summed in memory; a missing quantity or purchase price adds
-        // zero value but the lot still counts.
-        foreach (var l in await db.Set<Lot>().AsNoTracking()
-            .Where(l => l.DatePeremption < today && l.QuantiteRestante > 0)
+        foreach (var l in await db.Stock.AsNoTracking()
+            .Where(l => l.LigneEntreeSet!.Expiration < today && l.Qte > 0)
+            .Select(l => new { l.Qte, l.LigneEntreeSet!.Net })
             .ToListAsync(ct))
-        { nbLots++; mLots += (l.QuantiteRestante ?? 0) * (l.PrixAchatHT ?? 0); }
+        { nbLots++; mLots += l.Qte * l.Net; }
         if (nbLots > 0)
             liste.Add(new Anomalie("Lots périmés en stock", "Haute", nbLots, mLots));
 
@@ -73,30 +69,26 @@ public class ControlesRepository
         var margeNeg = 0; var mp = 0m;
         // Lines with a purchase price of zero are excluded. The amount is negative, e.g. 3 × (80 −
         // 100) = −60.
-        foreach (var lc in await db.Set<LigneCommande>().AsNoTracking()
-            .Where(l => !l.IsAnnulled && l.PrixAchat != 0 && l.PrixUnit < l.PrixAchat)
-            .Select(l => new { Q = l.Quantite, Pv = l.PrixUnit, Pa = l.PrixAchat ?? 0m })
+        foreach (var lc in await db.LigneSorties.AsNoTracking()
+            .Where(l => l.PrixAchat != 0 && l.PrixVente < l.PrixAchat)
+            .Select(l => new { Q = l.Qte, Pv = l.PrixVente, Pa = l.PrixAchat })
             .ToListAsync(ct))
-        { margeNeg++; mp += (lc.Q ?? 0) * (lc.Pv - lc.Pa); }
+        { margeNeg++; mp += lc.Q * (lc.Pv - lc.Pa); }
         if (margeNeg > 0)
             liste.Add(new Anomalie(
                 ControlesSynthese.TypeMargeNegative, "Haute", margeNeg, mp));
 
         // 4) Produits vendus non classés
-        var nbNc = await db.Set<Produit>().AsNoTracking()
-            .Where(p => (p.IsMedicament ?? false) == false &&
-                        (p.IsParaPharmacie ?? false) == false &&
-                        db.Set<LigneCommande>().Any(l =>
-                            !l.IsAnnulled && l.CodeBarreProduit == p.CodeBarre)).CountAsync(ct);
+        var nbNc = await db.FaitVentes.AsNoTracking()
+            .Where(f => f.CategorieProduit == "Inconnu").Select(f => f.ProduitId).Distinct().CountAsync(ct);
         if (nbNc > 0)
             liste.Add(new Anomalie(
                 ControlesSynthese.TypeNonClasse, "Moyenne", nbNc, 0m));
 
         // 5) Jours à CA aberrant : > 5 × médiane
-        var joursTous = await db.Set<LigneCommande>().AsNoTracking()
-            .Where(l => !l.IsAnnulled && l.Date != null)
-            .GroupBy(l => l.Date!.Value)
-            .Select(g => g.Sum(r => (r.Quantite ?? 0) * r.PrixUnit))
+        var joursTous = await db.AggVentesJours.AsNoTracking()
+            .GroupBy(l => l.DateKey)
+            .Select(g => g.Sum(r => r.CA))
             .ToListAsync(ct);
         // Fewer than five selling days gives too small a base for a median, so the check is
         // skipped.
@@ -131,11 +123,10 @@ public class ControlesRepository
         var c = new Completude();
 
         // Étendue des ventes : jours distincts + première / dernière date
-        var distinctJours = await db.Set<LigneCommande>().AsNoTracking()
-            .Where(l => !l.IsAnnulled && l.Date != null)
-            .Select(l => l.Date!.Value.Date)
+        var distinctJours = (await db.AggVentesJours.AsNoTracking()
+            .Select(l => l.DateKey)
             .Distinct()
-            .ToListAsync(ct);
+            .ToListAsync(ct)).ConvertAll(k => new DateTime(k / 10000, k / 100 % 100, k % 100));
 
         // With no sales, PremiereVente and DerniereVente stay unset and the summary shows a dash.
         c.NbJoursAvecVentes = distinctJours.Count;
@@ -150,23 +141,18 @@ public class ControlesRepository
         }
 
         // Produits vendus sans classification
-        var nbNc = await db.Set<Produit>().AsNoTracking()
-            .Where(p => (p.IsMedicament ?? false) == false &&
-                        (p.IsParaPharmacie ?? false) == false &&
-                        db.Set<LigneCommande>().Any(l =>
-                            !l.IsAnnulled && l.CodeBarreProduit == p.CodeBarre)).CountAsync(ct);
+        var nbNc = await db.FaitVentes.AsNoTracking()
+            .Where(f => f.CategorieProduit == "Inconnu").Select(f => f.ProduitId).Distinct().CountAsync(ct);
         c.NbProduitsNonClasses = nbNc;
 
         // Ventes sans vendeur : toutes les statistiques par employé les ignorent
-        c.NbVentesSansEmploye = await db.Set<LigneCommande>().AsNoTracking()
-            .CountAsync(l => !l.IsAnnulled && l.IdUser == null, ct);
+        c.NbVentesSansEmploye = await db.FaitVentes.AsNoTracking()
+            .Where(l => l.EmployeId == null).Select(l => l.SortieId).Distinct().CountAsync(ct);
 
         // Sessions de caisse : une session non clôturée d'un jour passé fausse la trésorerie
         var aujourdHui = DateTime.Today;
-        // A session with no opening date becomes MaxValue and is never counted.
-        c.NbSessionsNonCloturees = await db.Set<ClotureCaisse>().AsNoTracking()
-            .CountAsync(s => s.DateHeureCloture == null
-                          && (s.DateHeureOuverture ?? DateTime.MaxValue) < aujourdHui, ct);
+        c.NbSessionsNonCloturees = await db.Set<SessionSet>().AsNoTracking()
+            .CountAsync(s => s.DateCloture == null && s.DateOuverture < aujourdHui, ct);
 
         return c;
     }

@@ -55,6 +55,8 @@ public class RepartitionCategorie
     public decimal CA { get; set; }
     public decimal Marge { get; set; }
     public int NbVentes { get; set; }
+    public decimal Unites { get; set; }
+    public string? Classe { get; set; }
     public double Pct { get; set; }
     public double BarWidth { get; set; }
 

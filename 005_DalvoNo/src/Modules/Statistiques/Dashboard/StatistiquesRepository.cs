@@ -39,28 +39,21 @@ public class StatistiquesRepository
             .GroupBy(x => 1)
             .Select(g => new
             {
-                CA = g.Sum(x => (decimal)x.CA10),
-                Cout = g.Sum(x => (decimal)x.Cout10),
-                Marge = g.Sum(x => (decimal)x.Marge10),
-                Remise = g.Sum(x => (decimal)x.Remise10),
-                Unites = g.Sum(x => x.QteUg),
+                CA = g.Sum(x => x.MontantNet),
+                Cout = g.Sum(x => x.CoutAchat),
+                Marge = g.Sum(x => x.Marge),
+                Unites = g.Sum(x => x.Unites),
                 NbLignes = g.Count(),
             })
             .FirstOrDefaultAsync(ct);
-        decimal ca = totaux?.CA ?? 0m;
-        decimal marge = totaux?.Marge ?? 0m;
-        decimal remiseBrut = totaux?.Remise ?? 0m;
-
-        // The discount is a share of the pre-discount amount (CA + discount). For example, CA 900
-        // with a discount of 100 gives 10.0. A zero denominator yields 0 instead of dividing.
-        decimal remisePct = ca + remiseBrut == 0 ? 0 : Math.Round(remiseBrut / (ca + remiseBrut) * 100, 1);
         return new DashboardKpis
         {
-            ChiffreAffaires = Math.Round(ca, 2),
-            Marge = Math.Round(marge, 2),
+            CA = Math.Round(totaux?.CA ?? 0m, 2),
+            Marge = Math.Round(totaux?.Marge ?? 0m, 2),
+            CoutAchat = Math.Round(totaux?.Cout ?? 0m, 2),
             Unites = totaux?.Unites ?? 0,
             NbVentes = await NbVentesDistinctesAsync(ctx, du, au, null, ct),
-            Remise = Math.Round(remisePct, 1),
+            NbLignes = totaux?.NbLignes ?? 0,
         };
     }
 
@@ -86,19 +79,20 @@ public class StatistiquesRepository
     public async Task<List<RepartitionCanal>> GetRepartitionCanalAsync(int du, int au, CancellationToken ct = default)
     {
         using var ctx = _factory();
-        var list = await ctx.AgregatCanalDuree.AsNoTracking()
+        var list = await ctx.AggVentesJours.AsNoTracking()
             .Where(a => a.DateKey >= du && a.DateKey <= au)
             .GroupBy(a => a.Canal)
             .Select(g => new RepartitionCanal
             {
                 Canal = g.Key,
-                CA = Math.Round(g.Sum(x => (decimal)x.CA10), 2),
+                CA = Math.Round(g.Sum(x => x.CA), 2),
+                Marge = Math.Round(g.Sum(x => x.Marge), 2),
             })
             .ToListAsync(ct);
 
         // The distinct sale count runs as a second grouped query. Channels are matched back by
         // key, and a channel absent from it gets 0.
-        var nbParCanal = await ctx.AgregatCanalDuree.AsNoTracking()
+        var nbParCanal = await ctx.FaitVentes.AsNoTracking()
             .Where(a => a.DateKey >= du && a.DateKey <= au)
             .GroupBy(a => a.Canal)
             .Select(g => new { Canal = g.Key, Nb = g.Select(x => x.SortieId).Distinct().Count() })
@@ -118,22 +112,18 @@ public class StatistiquesRepository
     public async Task<List<RepartitionCategorie>> GetRepartitionCategorieAsync(int du, int au, CancellationToken ct = default)
     {
         using var ctx = _factory();
-        // A left join keeps sales whose class is missing or unknown. They are grouped under the
-        // single label "Non classé".
         var ventes = from f in ctx.FaitVentes.AsNoTracking()
                      where f.DateKey >= du && f.DateKey <= au
-                     join c in ctx.DimClasseTherapeutique.AsNoTracking() on f.ClasseId equals (int?)c.ClasseId into cl
-                     from c in cl.DefaultIfEmpty()
-                     select new { Vente = f, Categorie = c != null ? c.Libelle : "Non classé" };
+                     select new { Vente = f, Categorie = f.CategorieProduit };
 
         var list = await ventes
             .GroupBy(v => v.Categorie)
             .Select(g => new RepartitionCategorie
             {
                 Categorie = g.Key,
-                CA = Math.Round(g.Sum(x => (decimal)x.Vente.CA10), 2),
-                Marge = Math.Round(g.Sum(x => (decimal)x.Vente.Marge10), 2),
-                Unites = g.Sum(x => x.Vente.QteUg),
+                CA = Math.Round(g.Sum(x => x.Vente.MontantNet), 2),
+                Marge = Math.Round(g.Sum(x => x.Vente.Marge), 2),
+                Unites = g.Sum(x => x.Vente.Unites),
             })
             .ToListAsync(ct);
 
@@ -177,7 +167,7 @@ public class StatistiquesRepository
         var list = VentesParFournisseur.Plafonner(rows, top);
         // The 160 px width matches the default bar width of FillBarAndPct, so supplier bars line
         // up with the other breakdowns.
-        VentesParFournisseur.Barres(list, 160);
+        FillBarAndPct(list, r => (double)r.CA, (r, w) => r.BarWidth = w, (r, p) => r.Pct = p);
         return list;
     }
 
@@ -192,26 +182,21 @@ public class StatistiquesRepository
             .GroupBy(x => 1)
             .Select(g => new
             {
-                CA = g.Sum(x => (decimal)x.CA10),
-                Cout = g.Sum(x => (decimal)x.Cout10),
-                Marge = g.Sum(x => (decimal)x.Marge10),
-                Remise = g.Sum(x => (decimal)x.Remise10),
-                Unites = g.Sum(x => x.QteUg),
+                CA = g.Sum(x => x.MontantNet),
+                Cout = g.Sum(x => x.CoutAchat),
+                Marge = g.Sum(x => x.Marge),
+                Unites = g.Sum(x => x.Unites),
                 NbLignes = g.Count(),
             })
             .FirstOrDefaultAsync(ct);
-        decimal ca = totaux?.CA ?? 0m;
-        decimal marge = totaux?.Marge ?? 0m;
-        decimal remiseBrut = totaux?.Remise ?? 0m;
-        decimal remisePct = ca + remiseBrut == 0 ? 0 : Math.Round(remiseBrut / (ca + remiseBrut) * 100, 1);
         return new DashboardKpis
         {
-            ChiffreAffaires = Math.Round(ca, 2),
-            Marge = Math.Round(marge, 2),
+            CA = Math.Round(totaux?.CA ?? 0m, 2),
+            Marge = Math.Round(totaux?.Marge ?? 0m, 2),
+            CoutAchat = Math.Round(totaux?.Cout ?? 0m, 2),
             Unites = totaux?.Unites ?? 0,
             NbVentes = await NbVentesDistinctesAsync(ctx, du, au, employeId, ct),
-            EcartCaisse = 0,
-            Remise = Math.Round(remisePct, 1),
+            NbLignes = totaux?.NbLignes ?? 0,
         };
     }
 
@@ -226,18 +211,16 @@ public class StatistiquesRepository
         using var ctx = _factory();
         var ventes = from f in ctx.FaitVentes.AsNoTracking()
                      where f.DateKey >= du && f.DateKey <= au && (f.EmployeId ?? 0) == employeId
-                     join c in ctx.DimClasseTherapeutique.AsNoTracking() on f.ClasseId equals (int?)c.ClasseId into cl
-                     from c in cl.DefaultIfEmpty()
-                     select new { Vente = f, Categorie = c != null ? c.Libelle : "Non classé" };
+                     select new { Vente = f, Categorie = f.CategorieProduit };
 
         var list = await ventes
             .GroupBy(v => v.Categorie)
             .Select(g => new RepartitionCategorie
             {
                 Categorie = g.Key,
-                CA = Math.Round(g.Sum(x => (decimal)x.Vente.CA10), 2),
-                Marge = Math.Round(g.Sum(x => (decimal)x.Vente.Marge10), 2),
-                Unites = g.Sum(x => x.Vente.QteUg),
+                CA = Math.Round(g.Sum(x => x.Vente.MontantNet), 2),
+                Marge = Math.Round(g.Sum(x => x.Vente.Marge), 2),
+                Unites = g.Sum(x => x.Vente.Unites),
             })
             .ToListAsync(ct);
 
@@ -279,21 +262,19 @@ public class StatistiquesRepository
             .Select(g => new
             {
                 EmployeId = g.Key,
-                CA = g.Sum(x => (decimal)x.CA10),
-                Marge = g.Sum(x => (decimal)x.Marge10),
-                Unites = g.Sum(x => (decimal)x.QteUg),
+                CA = g.Sum(x => x.MontantNet),
+                Marge = g.Sum(x => x.Marge),
+                Unites = g.Sum(x => x.Unites),
                 NbLignes = g.Count(),
             })
             .ToListAsync(ct);
         // An empty period returns an empty list and skips the ticket and name queries.
         if (rows.Count == 0) return new();
 
-        // Only lines with a front ticket count here, one per distinct ticket. NbVentes can
-        // therefore be lower than the number of sales, and it is 0 when no line has a ticket.
         var ticketsParEmploye = await ctx.FaitVentes.AsNoTracking()
-            .Where(f => f.DateKey >= du && f.DateKey <= au && f.TicketFrontId != null)
+            .Where(f => f.DateKey >= du && f.DateKey <= au)
             .GroupBy(f => f.EmployeId ?? 0)
-            .Select(g => new { EmployeId = g.Key, Nb = g.Select(x => x.TicketFrontId).Distinct().Count() })
+            .Select(g => new { EmployeId = g.Key, Nb = g.Select(x => x.SortieId).Distinct().Count() })
             .ToDictionaryAsync(x => x.EmployeId, x => x.Nb, ct);
 
         // Key 0 is not an employee, so it is excluded from the name lookup.
@@ -301,8 +282,8 @@ public class StatistiquesRepository
         var nameMap = new Dictionary<int, string>();
         if (ids.Count > 0)
         {
-            var noms = await ctx.Employes.AsNoTracking().Where(e => ids.Contains(e.EmployeId))
-                .Select(e => new EmployeItem { Id = e.EmployeId, Nom = ((e.Nom ?? "") + " " + (e.Prenom ?? "")).Trim() }).ToListAsync(ct);
+            var noms = await ctx.Set<EmployeSet>().AsNoTracking().Where(e => ids.Contains(e.Id))
+                .Select(e => new EmployeItem { Id = e.Id, Nom = ((e.Nom ?? "") + " " + (e.Prenom ?? "")).Trim() }).ToListAsync(ct);
             nameMap = noms.ToDictionary(n => n.Id, n => n.Nom);
         }
         var lignes = rows.Select(r => new LeaderboardLigne
@@ -318,13 +299,8 @@ public class StatistiquesRepository
             NbLignes = r.NbLignes,
         }).ToList();
 
-        // Each metric gets its own scale. Bars are relative to that metric's maximum and shares
-        // are relative to its total.
-        FillBarAndPct(lignes, l => (double)l.Marge, (l, w) => l.BarWidthMarge = w, (l, p) => l.PctMarge = p);
-        FillBarAndPct(lignes, l => (double)l.Unites, (l, w) => l.BarWidthUnites = w, (l, p) => l.PctUnites = p);
-        FillBarAndPct(lignes, l => l.NbVentes, (l, w) => l.BarWidthNbVentes = w, (l, p) => l.PctNbVentes = p);
-        FillBarAndPct(lignes, l => l.NbLignes, (l, w) => l.BarWidthNbLignes = w, (l, p) => l.PctNbLignes = p);
-        FillBarAndPct(lignes, l => (double)l.CA, (l, w) => l.BarWidthCA = w, (l, p) => l.PctCA = p);
+        // Bars are relative to the maximum of the chosen metric.
+        FillBarAndPct(lignes, l => (double)(mesure == Mesure.Marge ? l.Marge : l.CA), (l, w) => l.BarWidth = w, (l, p) => { });
         return lignes;
     }
 

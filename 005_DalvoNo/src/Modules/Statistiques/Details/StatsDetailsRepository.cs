@@ -85,14 +85,14 @@ public class StatsDetailsRepository
 
         var tous = await ventes
             .GroupBy(v => v.CategorieProduit)
-            .Select(g => new { Cat = g.Key, Ca = g.Sum(v => v.CA), Achat = g.Sum(v => v.CoutAchat) })
+            .Select(g => new { Cat = g.Key, Ca = g.Sum(v => v.MontantNet), Achat = g.Sum(v => v.CoutAchat) })
             .ToListAsync(ct);
         // Same filtered base query as above, so invoiced amounts are always a subset of the totals
         // and the derived BL line stays consistent.
         var facturees = await ventes
-            .Where(v => v.TypeEntree == TypeEntree.Facture)
+            .Where(v => v.OrigineDocument == "Facture")
             .GroupBy(v => v.CategorieProduit)
-            .Select(g => new { Cat = g.Key, Ca = g.Sum(v => v.CA), Achat = g.Sum(v => v.CoutAchat) })
+            .Select(g => new { Cat = g.Key, Ca = g.Sum(v => v.MontantNet), Achat = g.Sum(v => v.CoutAchat) })
             .ToListAsync(ct);
 
         // ToDictionary throws on duplicate keys; GroupBy guarantees one row per category, and a
@@ -142,9 +142,9 @@ public class StatsDetailsRepository
         await using var ctx = _factory();
         // Only layers with remaining quantity are valued; each row is worth remaining quantity
         // times sale price (CA) and times purchase price (Achat), e.g. 4 units at 250 give 1000.
-        var rows = await ctx.StockCouches.AsNoTracking()
-            .Where(c => c.QuantiteRestante > 0)
-            .Select(c => new { c.Produit.CategorieProduit, c.TypeEntree, PV = c.QuantiteRestante * c.PrixVente, PA = c.QuantiteRestante * c.PrixAchat })
+        var rows = await ctx.LigneEntrees.AsNoTracking()
+            .Where(c => c.QteStock > 0)
+            .Select(c => new { CategorieProduit = c.Produit is SPMedicament ? "Medicament" : c.Produit is ParapharmacieSet ? "Parapharmacie" : c.Produit is IngredientPreparationSet ? "Ingredient" : "Inconnu", c.Entree.TypeEntree, PV = c.QteStock * c.PrixVente, PA = c.QteStock * c.Net })
             .ToListAsync(ct);
 
         // Filtering runs in memory over the loaded rows, once per category and flag, which keeps

@@ -57,7 +57,7 @@ public class EmployesProfondRepository
         var max = grouped.Count > 0 ? (double)grouped.Max(h => h.CA) : 0;
         // The busiest group gets a height of 80. The others are scaled linearly, and every group
         // gets 0 when the maximum is not positive.
-        foreach (var h in grouped) h.BarHeight = max > 0 ? (double)h.CA / max * 80 : 0;
+        foreach (var h in grouped) h.BarWidth = max > 0 ? (double)h.CA / max * 80 : 0;
         return grouped;
     }
 

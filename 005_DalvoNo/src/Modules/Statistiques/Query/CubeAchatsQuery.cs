@@ -31,30 +31,39 @@ public class CubeAchatsQuery
 
         // Both bounds are inclusive. Keys in yyyymmdd form compare in calendar order, so the range
         // filter works on integers.
-        int debut = DateKey(filtre.DateDebut);
-        int fin = DateKey(filtre.DateFin);
+        int debut = filtre.DuDateKey;
+        int fin = filtre.AuDateKey;
         List<LigneAchatCube> lignes;
         Dictionary<Guid, string> fournisseurs;
         IReadOnlyDictionary<int, string> fabricants;
         await using var context = _dbContextFactory();
-        // The sort on date, then AriaId, then line number fixes the input order, so results are
-        // reproducible.
-        lignes = await context.LignesAchatCube.AsNoTracking()
-            .Where(l => l.DateKey >= debut && l.DateKey <= fin)
-            .OrderBy(l => l.DateKey).ThenBy(l => l.AriaId).ThenBy(l => l.RERLLigneAchat)
+        // The sort on date, supplier, category and manufacturer fixes the input order, so results
+        // are reproducible.
+        lignes = await (from f in context.FaitAchats.AsNoTracking()
+                        where f.DateKey >= debut && f.DateKey <= fin
+                        join e in context.Set<EntreeSet>() on f.EntreeId equals e.Id
+                        group f by new { f.DateKey, f.FournisseurId, f.CategorieProduit, f.FabricantId, f.EstAvoir, e.TypeEntree } into g
+                        orderby g.Key.DateKey, g.Key.FournisseurId, g.Key.CategorieProduit, g.Key.FabricantId
+                        select new LigneAchatCube
+                        {
+                            DateKey = g.Key.DateKey, FournisseurId = g.Key.FournisseurId, CategorieProduit = g.Key.CategorieProduit,
+                            FabricantId = g.Key.FabricantId, EstAvoir = g.Key.EstAvoir, TypeEntree = g.Key.TypeEntree,
+                            Qte = g.Sum(x => x.Qte), TotalHt = g.Sum(x => x.TotalHt), TotalTtc = g.Sum(x => x.TotalTtc),
+                            TotalTva = g.Sum(x => x.TotalTva), TotalRemise = g.Sum(x => x.TotalRemise), TotalNet = g.Sum(x => x.TotalNet),
+                            NbLignes = g.Count(),
+                        })
             .ToListAsync(ct)
             .ConfigureAwait(false);
 
-        // Les noms selon la carte des types : le référentiel fournisseurs, la nomenclature
-        // produit Aria (LAB_ID).
         var fids = lignes.Select(l => l.FournisseurId).Where(i => i != Guid.Empty).Distinct().ToList();
-        fournisseurs = await context.CacheFournisseur.AsNoTracking()
+        fournisseurs = await context.Fournisseurs.AsNoTracking()
             .Where(fo => fids.Contains(fo.Id))
             .Select(fo => new { fo.Id, fo.Nom })
             .ToDictionaryAsync(fo => fo.Id, fo => fo.Nom, ct).ConfigureAwait(false);
-        fabricants = await CubeQuery.NomsAriaAsync(context, "LAB", AriaType.Aria17, "LAB_ID",
-            "LAB_LIBELLE", lignes.Where(l => l.FabricantId.HasValue).Select(l => l.FabricantId!.Value),
-            "fabricant", ct).ConfigureAwait(false);
+        var labs = lignes.Where(l => l.FabricantId.HasValue).Select(l => l.FabricantId!.Value).Distinct().ToList();
+        fabricants = await context.Fabricants.AsNoTracking()
+            .Where(fa => labs.Contains(fa.Id))
+            .ToDictionaryAsync(fa => fa.Id, fa => fa.Nom, ct).ConfigureAwait(false);
 
         return Assembler(filtre, lignes, fournisseurs, fabricants);
     }

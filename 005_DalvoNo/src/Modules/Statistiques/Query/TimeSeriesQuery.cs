@@ -122,19 +122,47 @@ public class TimeSeriesQuery
     public TimeSeriesQuery(Func<AppDbContext> dbContextFactory) =>
         _factory = dbContextFactory ?? throw new ArgumentNullException(nameof(dbContextFactory));
 
+    private sealed class LigneSerie
+    {
+        public string Canal { get; set; }
+        public string CategorieProduit { get; set; }
+        public int? EmployeId { get; set; }
+        public int DateKey { get; set; }
+        public int Annee { get; set; }
+        public int AnneeISO { get; set; }
+        public int Trimestre { get; set; }
+        public int Mois { get; set; }
+        public int SemaineISO { get; set; }
+        public int JourSemaine { get; set; }
+        public int RangJourSemaineDansMois { get; set; }
+        public decimal Ca { get; set; }
+        public decimal Marge { get; set; }
+        public decimal Quantite { get; set; }
+    }
+
+    private static IQueryable<LigneSerie> Lignes(AppDbContext db) =>
+        from f in db.FaitVentes.AsNoTracking()
+        join d in db.DimDates.AsNoTracking() on f.DateKey equals d.DateKey
+        select new LigneSerie
+        {
+            Canal = f.Canal, CategorieProduit = f.CategorieProduit, EmployeId = f.EmployeId, DateKey = f.DateKey,
+            Annee = d.Annee, Trimestre = d.Trimestre, Mois = d.Mois, SemaineISO = d.SemaineISO,
+            AnneeISO = d.Mois == 1 && d.SemaineISO >= 52 ? d.Annee - 1 : d.Mois == 12 && d.SemaineISO == 1 ? d.Annee + 1 : d.Annee,
+            JourSemaine = d.JourSemaine, RangJourSemaineDansMois = d.RangJourSemaineDansMois,
+            Ca = f.MontantNet, Marge = f.Marge, Quantite = f.Quantite,
+        };
+
     /// <summary>
-    /// Margin measures keep only rows flagged Marge. Quantity sums QteVmp, and every other measure
-    /// sums Cout. A null filter means no filter, while an empty string still filters on an empty
-    /// value.
+    /// Quantity sums the quantities, margin measures the margin, and CA the net amount. A null
+    /// filter means no filter, while an empty string still filters on an empty value.
     /// </summary>
     public async Task<SerieResultat> ExecuteAsync(Mesure mesure, Granularite gran, int duDateKey, int auDateKey,
         string nom, string? canalFiltre = null, string? categorieFiltre = null, CancellationToken ct = default)
     {
         await using var db = _factory();
-        var src = db.VenteLigneResolver.AsQueryable();
-        if (mesure is Mesure.Marge or Mesure.TauxMarge) src = src.Where(x => x.Marge);
+        var src = Lignes(db);
         if (canalFiltre != null) src = src.Where(x => x.Canal == canalFiltre);
-        if (categorieFiltre != null) src = src.Where(x => x.CategorieReglement == categorieFiltre);
+        if (categorieFiltre != null) src = src.Where(x => x.CategorieProduit == categorieFiltre);
 
         // Both bounds are inclusive and are compared as integers, so they must use the same
         // date-key layout as DateKey.
@@ -145,7 +173,7 @@ public class TimeSeriesQuery
                 Annee = x.Annee, AnneeISO = x.AnneeISO, Trimestre = x.Trimestre, Mois = x.Mois,
                 SemaineISO = x.SemaineISO, JourSemaine = x.JourSemaine, RangJourSemaineDansMois = x.RangJourSemaineDansMois,
                 DateKey = x.DateKey,
-                Valeur = mesure == Mesure.Quantite ? x.QteVmp : x.Cout,
+                Valeur = mesure == Mesure.Quantite ? x.Quantite : mesure == Mesure.CA ? x.Ca : x.Marge,
             });
 
         var groups = await AggregateAsync(rows, gran, ct);
@@ -154,14 +182,13 @@ public class TimeSeriesQuery
     }
 
     /// <summary>
-    /// Ca sums CaTtc, and every other measure sums MargeReelle. Unlike ExecuteAsync, no Marge row
-    /// filter is applied here.
+    /// Ca sums the net amount, and every other measure sums the margin.
     /// </summary>
     public async Task<SerieResultat> ExecuteEmployeAsync(Mesure mesure, Granularite gran, int duDateKey, int auDateKey,
         int employeId, string nom, CancellationToken ct = default)
     {
         await using AppDbContext db = _factory();
-        var src = db.VenteLigneResolver
+        var src = Lignes(db)
             .Where(x => x.EmployeId == employeId);
 
         var rows = src
@@ -171,7 +198,7 @@ public class TimeSeriesQuery
                 Annee = x.Annee, AnneeISO = x.AnneeISO, Trimestre = x.Trimestre, Mois = x.Mois,
                 SemaineISO = x.SemaineISO, JourSemaine = x.JourSemaine, RangJourSemaineDansMois = x.RangJourSemaineDansMois,
                 DateKey = x.DateKey,
-                Valeur = mesure == Mesure.Ca ? x.CaTtc : x.MargeReelle,
+                Valeur = mesure == Mesure.Ca ? x.Ca : x.Marge,
             });
 
         var groups = await AggregateAsync(rows, gran, ct);

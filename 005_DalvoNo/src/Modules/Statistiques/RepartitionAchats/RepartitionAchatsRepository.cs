@@ -77,17 +77,16 @@ namespace DalvoNo.Modules.Statistiques.RepartitionAchats
         {
             using var db = _factory();
 
-            // Categorie sur ProduitSet ; HT/TVA/net/qte portes par la ligne d'entree.
-            var lignes = await db.Set<EntreeLigneFournisseurSet>().AsNoTracking()
-                .Where(l => l.DateKeyEntree >= du && l.DateKeyEntree <= au)
-                .GroupBy(l => l.Produit!.Categorie)
+            // Categorie, HT/TVA/net/qte portes par les faits d'achat.
+            var lignes = await db.FaitAchats.AsNoTracking()
+                .Where(l => l.DateKey >= du && l.DateKey <= au)
+                .GroupBy(l => l.CategorieProduit)
                 .Select(g => new
                 {
                     Categorie = g.Key,
-                    Net = g.Sum(x => x.MontantHtNetRemise),
-                    // TVA = part de TVA des lignes (HT-après-remise + TVA − net).
-                    Tva = g.Sum(x => x.MontantHtNetRemise + x.MontantTVA - x.MontantNetHtTVA),
-                    Qte = g.Sum(x => x.Quantite),
+                    Net = g.Sum(x => x.TotalNet - x.TotalTva),
+                    Tva = g.Sum(x => x.TotalTva),
+                    Qte = g.Sum(x => x.Qte),
                 })
                 .ToListAsync(ct);
 
@@ -112,15 +111,14 @@ namespace DalvoNo.Modules.Statistiques.RepartitionAchats
         {
             using var db = _factory();
 
-            // TotalNet / TotalRFTVA sur EntreeFournisseurSet (FournisseurSet.Nom non nullable).
-            var raw = await db.Set<EntreeFournisseurSet>().AsNoTracking()
-                .Where(e => e.DateKeyEntree >= du && e.DateKeyEntree <= au)
+            var raw = await db.FaitAchats.AsNoTracking()
+                .Where(e => e.DateKey >= du && e.DateKey <= au)
                 .GroupBy(e => e.FournisseurId)
                 .Select(g => new
                 {
                     FournisseurId = g.Key,
                     Net = g.Sum(e => e.TotalNet),
-                    Qte = g.Sum(e => e.TotalRFTVA),
+                    Qte = g.Sum(e => e.Qte),
                 })
                 .ToListAsync(ct);
 
@@ -156,9 +154,9 @@ namespace DalvoNo.Modules.Statistiques.RepartitionAchats
             using var db = _factory();
 
             // Regroupement sur Annee/Mois natifs (int) ; libelle « MOIS / ANNEE » en memoire.
-            var raw = await db.Set<EntreeFournisseurSet>().AsNoTracking()
-                .Where(e => e.DateKeyEntree >= du && e.DateKeyEntree <= au)
-                .GroupBy(e => new { e.Annee, e.Mois })
+            var raw = await db.FaitAchats.AsNoTracking()
+                .Where(e => e.DateKey >= du && e.DateKey <= au)
+                .GroupBy(e => new { Annee = e.DateKey / 10000, Mois = e.DateKey / 100 % 100 })
                 .Select(g => new
                 {
                     g.Key.Annee,

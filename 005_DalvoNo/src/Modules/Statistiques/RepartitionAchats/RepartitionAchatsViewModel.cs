@@ -202,7 +202,7 @@ namespace DalvoNo.Modules.Statistiques.RepartitionAchats
         };
         private static async Task AppCommandAction()
             => await Application.Current.Dispatcher.InvokeAsync(()
-                => DalvoNo.Modules.Principal.PrincipalViewModel.RegionManager.RequestNavigate("TabRegion", nameof(DalvoNo.Modules.StatistiquesModuleInfo.RepartitionAchatsView)));
+                => DalvoNo.Modules.Principal.PrincipalViewModel.RegionManager.RequestNavigate("TabRegion", nameof(RepartitionAchatsView)));
 
         /// <summary>
         /// Data is loaded only on first display or when no product type came back; later visits

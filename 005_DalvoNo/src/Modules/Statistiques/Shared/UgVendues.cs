@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.EntityFrameworkCore;
 
 namespace DalvoNo.Modules.Statistiques.Shared;
 
@@ -59,7 +60,7 @@ public sealed class UgVendues
         int du, int au, CancellationToken ct = default)
     {
         await using var db = factory();
-        var rows = await DalvoNoStatsSql.VentesParOrigineAsync(db, du, au, ct);
+        var rows = await VentesParOrigineAsync(db, du, au, ct);
         return Assembler(rows);
     }
 
@@ -74,12 +75,18 @@ public sealed class UgVendues
         {
             // Each year opens and disposes its own context, and the queries run one after another.
             await using var db = factory();
-            var rows = await DalvoNoStatsSql.VentesParOrigineAsync(db,
-                QuantiteRows.Jeton(annee, mois), QuantiteRows.Jeton(annee, mois), ct);
+            var rows = await VentesParOrigineAsync(db,
+                annee * 10000 + mois * 100 + 1, annee * 10000 + mois * 100 + 31, ct);
             toutes.AddRange(rows);
         }
         return Assembler(toutes);
     }
+
+    private static Task<List<ParOrigine>> VentesParOrigineAsync(DalvoNo.Models.AppDbContext db, int du, int au, CancellationToken ct)
+        => db.AggVentesAnalyses.AsNoTracking().Where(a => a.DateKey >= du && a.DateKey <= au)
+            .GroupBy(a => a.OrigineDocument)
+            .Select(g => new ParOrigine { Origine = g.Key, Ca = g.Sum(a => a.CA), CaUg = g.Sum(a => a.CaUg), BoitesUg = g.Sum(a => a.QuantiteUg) })
+            .ToListAsync(ct);
 
     public static UgVendues Assembler(IEnumerable<ParOrigine> lignes)
     {

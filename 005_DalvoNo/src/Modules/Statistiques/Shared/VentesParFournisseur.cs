@@ -73,6 +73,27 @@ public static class VentesParFournisseur
         foreach (var r in rows) r.BarWidth = max > 0 ? (double)(r.CA / max) * maxPx : 0;
     }
 
+    private static Task<List<VenteFournisseurRow>> VentesParFournisseurSousPharmaAsync(this AppDbContext ctx, int du, int au, string? categorie, CancellationToken ct)
+        => ctx.AggVentesFournisseurs.AsNoTracking()
+            .Where(a => a.DateKey >= du && a.DateKey <= au && (categorie == null || a.CategorieProduit == categorie))
+            .GroupBy(a => a.FournisseurId)
+            .Select(g => new VenteFournisseurRow { FournisseurId = g.Key, CA = g.Sum(a => a.CA), CoutAchat = g.Sum(a => a.CoutAchat), Marge = g.Sum(a => a.Marge), Unites = g.Sum(a => a.Unites) })
+            .OrderByDescending(r => r.CA).ToListAsync(ct);
+
+    private static Task<Dictionary<Guid, int>> NbTicketsParFournisseurSousPharmaAsync(this AppDbContext ctx, int du, int au, string? categorie, CancellationToken ct)
+        => ctx.FaitVentes.AsNoTracking()
+            .Where(f => f.DateKey >= du && f.DateKey <= au && (categorie == null || f.CategorieProduit == categorie))
+            .GroupBy(f => f.FournisseurId ?? Guid.Empty)
+            .Select(g => new { g.Key, Nb = g.Select(f => f.SortieId).Distinct().Count() })
+            .ToDictionaryAsync(x => x.Key, x => x.Nb, ct);
+
+    private static Task<List<VenteFournisseurMoisRow>> VentesParFournisseurParMoisSousPharmaAsync(this AppDbContext ctx, int du, int au, int? mois, CancellationToken ct)
+        => ctx.AggVentesFournisseurs.AsNoTracking()
+            .Where(a => a.DateKey >= du && a.DateKey <= au && (mois == null || a.DateKey / 100 % 100 == mois))
+            .GroupBy(a => new { a.FournisseurId, Annee = a.DateKey / 10000, Mois = a.DateKey / 100 % 100 })
+            .Select(g => new VenteFournisseurMoisRow { FournisseurId = g.Key.FournisseurId, Annee = g.Key.Annee, Mois = g.Key.Mois, CA = g.Sum(a => a.CA), CoutAchat = g.Sum(a => a.CoutAchat) })
+            .ToListAsync(ct);
+
     private static async Task<Dictionary<Guid, string>> NomsAsync(AppDbContext ctx, IEnumerable<Guid> ids, CancellationToken ct)
     {
         // Guid.Empty is skipped because it is not a real supplier id; it is also what the grouped

@@ -31,38 +31,39 @@ public partial class StockRepository
 
         // Stock vivant : seules comptent les lignes de stock dont la Qte est > 0.
         var vivant = await StockVivantAsync(ctx, ct);
-        decimal valeur = 0m;
+        decimal valeur = 0m, valeurVente = 0m;
         var nbProduits = 0;
-        foreach (var (qte, remise, remise2, tva, prixAchat) in await ctx.Stock.AsNoTracking()
+        foreach (var (qte, net, prixVente) in await ctx.Stock.AsNoTracking()
             .Where(s => s.Qte > 0)
-            .Select(s => new ValueTuple<decimal, decimal, decimal, decimal, decimal>(
-                s.Qte, s.LigneEntreeSet!.Remise, s.LigneEntreeSet!.Remise2,
-                s.LigneEntreeSet!.Tva, s.LigneEntreeSet!.PrixAchat))
+            .Select(s => new ValueTuple<decimal, decimal, decimal>(s.Qte, s.LigneEntreeSet!.Net, s.LigneEntreeSet!.PrixVente))
             .ToListAsync(ct))
         {
-            // Worked example: PrixAchat 10, Remise 10, Remise2 5, Tva 20 gives 10 × 0.90 × 0.95 ×
-            // 1.20 = 10.26 per unit. The two discounts compound rather than add, and VAT is
-            // applied last.
-            var net = prixAchat * ((100 - remise) / 100m)
-                                 * ((100 - remise2) / 100m) * ((100 + tva) / 100m);
             valeur += qte * net;
+            valeurVente += qte * prixVente;
             // This counts stock rows with Qte > 0, not distinct products, so a product held in two
             // lots adds 2.
             nbProduits++;
         }
 
-        // Pérempté = Expiration strictement antérieure à demain.
-        var demain = DateTime.Today.AddDays(1);
-        // This counts every entry line with an Expiration before tomorrow, whatever stock it has
-        // left, so it can differ from the Qte > 0 lots listed by GetPeremptionAsync.
-        var lotsPerimes = await ctx.LigneEntrees.AsNoTracking()
-            .CountAsync(l => l.Expiration != null && l.Expiration < demain, ct);
         var ruptures = 0;
         await foreach (var p in ctx.ProduitStats.AsNoTracking()
             .Where(p => p.UnitesVendues30J > 0).Select(p => p.ProduitId).AsAsyncEnumerable())
             if (!vivant.TryGetValue(p, out var v) || v.Qte <= 0) ruptures++;
-        return new StockKpis(valeur, nbProduits, lotsPerimes, ruptures);
+        var lots = await LoadPeremptionLotsAsync(ctx, ct);
+        return new StockKpis
+        {
+            ValeurCout = valeur, ValeurVente = valeurVente, NbReferences = nbProduits, NbRuptures = ruptures,
+            ValeurPerimes = lots.Where(l => l.EstPerime).Sum(l => l.Valeur),
+            ValeurProchePeremption = lots.Where(l => !l.EstPerime).Sum(l => l.Valeur),
+        };
     }
+
+    private static async Task<Dictionary<Guid, (decimal Qte, decimal Valeur)>> StockVivantAsync(AppDbContext ctx, CancellationToken ct)
+        => (await ctx.Stock.AsNoTracking()
+                .GroupBy(s => s.LigneEntreeSet!.ProduitId)
+                .Select(g => new { g.Key, Qte = g.Sum(s => s.Qte), Valeur = g.Sum(s => s.Qte > 0 ? s.Qte * s.LigneEntreeSet!.Net : 0m) })
+                .ToListAsync(ct))
+            .ToDictionary(x => x.Key, x => (x.Qte, x.Valeur));
 
     /// <summary>Lots en stock dont la péremption est échue ou prochaine (seuil paramétreur,
     /// défaut 90 j). Tri : date de péremption ascendante.</summary>

@@ -31,9 +31,14 @@ namespace DalvoNo.Modules.Statistiques.StockFournisseur
             using var db = _factory();
             // Rows with zero quantity or zero price are dropped here, so every row carries a
             // positive value; the value is price times quantity, e.g. 3 boxes at 250 give 750.
-            var brut = await db.InventoryStocks.AsNoTracking()
-                .Where(s => s.QuantityOnHand > 0 && s.SellingPrice > 0)
-                .Select(s => new { FId = s.FournisseurId, s.TypeEntree, EstPara = s.EstParapharmacie, PV = s.SellingPrice * s.QuantityOnHand, Qte = s.QuantityOnHand })
+            var brut = await db.Stock.AsNoTracking()
+                .Where(s => s.Qte > 0 && s.LigneEntreeSet!.PrixVente > 0)
+                .Select(s => new
+                {
+                    FId = s.LigneEntreeSet!.Entree is EntreeFournisseurSet ? (Guid?)((EntreeFournisseurSet)s.LigneEntreeSet.Entree).FournisseurId : null,
+                    s.LigneEntreeSet.Entree.TypeEntree, EstPara = s.LigneEntreeSet.Produit is ParapharmacieSet,
+                    PV = s.LigneEntreeSet.PrixVente * s.Qte, s.Qte
+                })
                 .ToListAsync(ct);
             // Only the supplier ids actually present are looked up, so the name query stays
             // limited to stock in hand.

@@ -25,9 +25,9 @@ public class StockNonPayeRepository
         // Purchase value is quantity times net price plus VAT; a missing price or rate counts as
         // zero, e.g. 10 × 5.00 at 20 % gives 60.00. Lots without a supplier or with no positive
         // quantity are left out.
-        var stocks = await ctx.StockParLots
-            .Where(s => s.FournisseurId != null && s.QteStock > 0)
-            .Select(s => new { FournisseurId = s.FournisseurId!.Value, ValeurAchat = s.QteStock * ((s.PrixAchatHt ?? 0m) * (1m + (s.Tvapct ?? 0m) / 100m)), Qte = s.QteStock })
+        var stocks = await ctx.Stock
+            .Where(s => s.LigneEntreeSet!.Entree is EntreeFournisseurSet && s.Qte > 0)
+            .Select(s => new { ((EntreeFournisseurSet)s.LigneEntreeSet!.Entree).FournisseurId, ValeurAchat = s.Qte * s.LigneEntreeSet.PrixHt * (1m + s.LigneEntreeSet.Tva), s.Qte })
             .GroupBy(x => x.FournisseurId)
             .Select(g => new { FournisseurId = g.Key, ValeurAchat = g.Sum(x => x.ValeurAchat), Qte = g.Sum(x => x.Qte) })
             .ToListAsync(ct);
@@ -37,13 +37,13 @@ public class StockNonPayeRepository
 
         // Only suppliers with both stock and a positive balance are returned; the others never
         // produce a row.
-        var rows = await ctx.Fournisseurses
+        var rows = await ctx.Fournisseurs
             .Where(f => idsAvecStock.Contains(f.Id) && f.Solde > 0)
             .Select(f => new
             {
                 f.Id,
-                Nom = f.Raison ?? f.RefFou ?? "(sans nom)",
-                Solde = f.Solde ?? 0m
+                f.Nom,
+                f.Solde
             })
             .ToListAsync(ct);
 

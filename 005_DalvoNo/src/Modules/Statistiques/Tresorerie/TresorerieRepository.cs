@@ -19,21 +19,11 @@ public class TresorerieRepository
         // Each call creates its own context, which is disposed when the method returns.
         using var ctx = _factory();
 
-        // 1) Opérations de caisse de la période : type, sortie anonyme, total et part réglée par TPE.
+        // 1) Opérations de caisse de la période : type, total et part réglée par TPE.
         var ops = await ctx.Set<OperationCaisseSet>()
             .AsNoTracking()
-            .Where(o => o.DateOperation >= duUtc && o.DateOperation < auUtcExclusive)
-            .Select(
-                o => new
-                {
-                    o.TypeOperationCaisse,
-                    Anonyme = o.Entree!.Remise != null,
-                    o.Total,
-                    Tpe = o.Ecommerce == null
-                          && o.ModePaiementEcommerce!.ModeEncaissement!.Type == TypeModeEncaissement.Carte
-                        ? o.Total
-                        : 0m
-                })
+            .Where(o => o.Date >= duUtc && o.Date < auUtcExclusive)
+            .Select(o => new { o.TypeOperationCaisse, Total = o.Montant, Tpe = o.MontantTPE })
             .ToListAsync(ct);
 
         // Totals are computed in memory from the single query above, so each filter runs over the
@@ -44,11 +34,8 @@ public class TresorerieRepository
         var encTpe = ops
             .Where(o => o.TypeOperationCaisse == TypeOperationCaisse.Entree)
             .Sum(o => o.Tpe);
-        var encSorties = ops
-            .Where(o => o.TypeOperationCaisse == TypeOperationCaisse.Sortie && o.Anonyme)
-            .Sum(o => o.Total);
-        var encDepenses = ops
-            .Where(o => o.TypeOperationCaisse == TypeOperationCaisse.Sortie && !o.Anonyme)
+        var sorties = ops
+            .Where(o => o.TypeOperationCaisse == TypeOperationCaisse.Sortie)
             .Sum(o => o.Total);
 
         // 2) Écarts de caisse : une différence par session clôturée sur la période
@@ -69,15 +56,12 @@ public class TresorerieRepository
         return new TresorerieKpis
         {
             NbSessions = ecarts.Count,
-            EncaisseTotal = encEntrees,
-            EncaissePhysique = encEntrees - encTpe,
-            EncaisseTpe = encTpe,
-            SortiesTotal = encSorties + encDepenses,
-            SortiesRemises = encSorties,
-            SortiesDepenses = encDepenses,
-            EcartManquants = manquants,
-            EcartExcedents = excedents,
-            EcartNet = ecartNet
+            Encaissements = encEntrees,
+            EncaissementsTpe = encTpe,
+            Decaissements = sorties,
+            Manquants = manquants,
+            Excedents = excedents,
+            EcartTotal = ecartNet
         };
     }
 
