@@ -21,7 +21,7 @@ public class AgregationTests : IAsyncLifetime
     {
         await _db.InitializeAsync();
         _reporter.ProgressChanged += (_, e) => _rapports.Add(e);
-        (_sortieId, _entreeId) = await EnregistrerAchatEtVenteAsync();
+        (_sortieId, _entreeId) = await EnregistrerAchatEtVenteAsync(_db);
     }
 
     public Task DisposeAsync() => _db.DisposeAsync();
@@ -33,9 +33,9 @@ public class AgregationTests : IAsyncLifetime
     /// Une entrée fournisseur de 10 boîtes à 100 DA (net), puis une vente libre de 2 boîtes à
     /// 150 DA ; chaque document est mis en file de recalcul comme le font les enregistrements.
     /// </summary>
-    private async Task<(int sortie, int entree)> EnregistrerAchatEtVenteAsync()
+    internal static async Task<(int sortie, int entree)> EnregistrerAchatEtVenteAsync(StatsDb db)
     {
-        using var ctx = _db.Factory();
+        using var ctx = db.Factory();
         var employe = new EmployeSet { Nom = "Caissier", Prenom = "Test", Rang = "" };
         var fournisseur = new FournisseurSet
         {

@@ -45,7 +45,7 @@ public class EmployesProfondRepository
     {
         using var ctx = _factory();
         var ventes = await ctx.FaitVentes.AsNoTracking().Where(f => f.DateKey >= du && f.DateKey <= au)
-            .Select(f => new { Heure = f.DateKey / 100 % 100, f.MontantNet, f.SortieId })
+            .Select(f => new { Heure = f.HeureLocale, f.MontantNet, f.SortieId })
             .ToListAsync(ct);
         var grouped = ventes.GroupBy(r => r.Heure)
             .Select(g => new HeureStat
