@@ -198,6 +198,8 @@ public partial class App : PrismApplication
                 })
                 .Build();
             Container.Resolve<SyncCoordinator>().Attach(host.Services);
+            DalvoNo.Modules.Sorties.LignesSorties.DciInteractionsCache.AbonnerRechargementApresSync(
+                host.Services.GetRequiredService<Sync.Library.Interfaces.ISyncProgressReporter>());
             host.RunAsync();
         });
 

@@ -29,8 +29,8 @@ public class ManyToManyEntityViewModel<T1, TKey, T2, TJoin> : EntityViewModel<T1
 
     public ManyToManyEntityViewModel(IEnumerable<IManagementAction<T1>> actions,
         IEnumerable<IEventSubscription> subscriptions, Repository<T1, TKey> repository,
-        string[] includes, string[] includesJointure)
-        : base(repository, e => e.Id)
+        string[] includes, string[] includesJointure, Searching.SearchViewModel<T1>? searchViewModel = null)
+        : base(repository, e => e.Id, searchViewModel: searchViewModel)
     {
         _actions = actions?.ToList() ?? new List<IManagementAction<T1>>();
         _subscriptions = subscriptions?.ToList() ?? new List<IEventSubscription>();

@@ -46,6 +46,24 @@ public static class ClotureEntrees
             .FirstOrDefaultAsync(ct);
     }
 
+    /// <summary>Clôture les entrées encore ouvertes ; renvoie le nombre d'entrées changées.</summary>
+    public static async Task<int> CloturerAsync(Func<DbContext> dbFactory, IReadOnlyList<int> ids,
+        CancellationToken ct = default)
+    {
+        await using var db = dbFactory();
+        return await db.Set<EntreeSet>().Where(e => ids.Contains(e.Id) && e.DateCloture == null)
+            .ExecuteUpdateAsync(s => s.SetProperty(e => e.DateCloture, DateTime.Now), ct);
+    }
+
+    /// <summary>Réouvre les entrées clôturées ; renvoie le nombre d'entrées changées.</summary>
+    public static async Task<int> ReouvrirAsync(Func<DbContext> dbFactory, IReadOnlyList<int> ids,
+        CancellationToken ct = default)
+    {
+        await using var db = dbFactory();
+        return await db.Set<EntreeSet>().Where(e => ids.Contains(e.Id) && e.DateCloture != null)
+            .ExecuteUpdateAsync(s => s.SetProperty(e => e.DateCloture, (DateTime?)null), ct);
+    }
+
     /// <summary>
     /// La désignation de l'entrée clôturée à laquelle appartient le lot.
     /// </summary>
