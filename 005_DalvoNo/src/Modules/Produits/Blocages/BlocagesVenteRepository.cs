@@ -66,7 +66,7 @@ public class BlocagesVenteRepository
         // Le stock du lot est lu à part, sur ses propres lignes de stock.
         var qteLot = (await db.Set<StockSet>().AsNoTracking()
             .Where(s => s.LigneEntreeSetId == ligneEntreeId)
-            .SumAsync(s => s.Qte, ct)) ?? 0m;
+            .SumAsync(s => (decimal?)s.Qte, ct)) ?? 0m;
 
         // Lots du même produit, visés par le blocage générique.
         IReadOnlyCollection<int> lotsDuProduit;
@@ -128,7 +128,7 @@ public class BlocagesVenteRepository
         // to 0 so the caller always gets a number.
         var qteLot = (await db.Set<StockSet>().AsNoTracking()
             .Where(s => s.LigneEntreeSetId == ligneEntreeId)
-            .SumAsync(s => s.Qte, ct)) ?? 0m;
+            .SumAsync(s => (decimal?)s.Qte, ct)) ?? 0m;
 
         // Unlike LireLotAsync, the list of lots of the same product is always empty here, even
         // when a product-wide rule exists.
@@ -162,11 +162,11 @@ public class BlocagesVenteRepository
                                  .Select(b => b.LigneEntreeId!.Value).Distinct().ToArray();
 
         var produits = await db.Set<ProduitSet>().AsNoTracking()
-            .Where(p => produitIds.Contains(p.ProduitId))
-            .ToDictionaryAsync(p => p.ProduitId, ct);
+            .Where(p => produitIds.Contains(p.Id))
+            .ToDictionaryAsync(p => p.Id, ct);
         var lots = await db.Set<LigneEntreeSet>().AsNoTracking()
             .Where(l => ligneIds.Contains(l.Id))
-            .Select(l => new { l.Id, l.Lot, l.ProduitId })
+            .Select(l => new { l.Id, l.Lot, l.ProduitId, l.CodeBarre, l.QteStock, Nom = l.Produit.NomCommercial })
             .ToDictionaryAsync(l => l.Id, ct);
 
         return blocages.Select(b =>
@@ -176,8 +176,7 @@ public class BlocagesVenteRepository
             // to "—".
             if (b.LigneEntreeId is int lotId && lots.TryGetValue(lotId, out var lot))
             {
-                var nom = b.ProduitId is Guid pid && produits.TryGetValue(pid, out var p)
-                    ? p.NomCommercial : null;
+                var nom = lot.Nom;
                 // Without a product name the label is just the lot code. Otherwise it reads e.g.
                 // "Name — lot L12".
                 libelle = string.IsNullOrWhiteSpace(nom) ? lot.Lot : $"{nom} — lot {lot.Lot}";
@@ -193,17 +192,19 @@ public class BlocagesVenteRepository
             }
 
             bool surLot = b.LigneEntreeId.HasValue;
-            // The sort key is "lot {id}" for lot rules and the product Guid text otherwise. Lot
-            // rules are therefore grouped by that string, not under their product name. ThenBy
-            // puts product rules (false) before lot rules.
+            var lotVise = surLot && lots.TryGetValue(b.LigneEntreeId!.Value, out var lv) ? lv : null;
+            // Sorted by label, product rules (false) before lot rules.
             return new BlocageVenteLigne(
                 b.Id,
-                surLot ? $"lot {b.LigneEntreeId}" : (b.ProduitId?.ToString() ?? "—"),
-                surLot ? (int?)b.LigneEntreeId : null,
-                b.ProduitId,
-                libelle,
                 surLot,
+                lotVise?.ProduitId ?? b.ProduitId ?? Guid.Empty,
+                libelle,
+                b.LigneEntreeId,
+                lotVise?.CodeBarre,
+                lotVise?.Lot,
                 b.Seuil,
+                surLot ? lotVise?.QteStock ?? 0m
+                       : b.ProduitId is Guid pp && produits.TryGetValue(pp, out var pr) ? pr.QteStock : 0m,
                 b.Motif,
                 b.CreeLe,
                 b.ModifieLe);

@@ -118,16 +118,24 @@ public class MargesRepository
             .Where(l => l.Entree is EntreeFournisseurSet)
             .Select(l => new LigneMargeEntree
             {
-                Id = l.Id,
-                ProduitId = l.ProduitId,
-                ProduitLibelle = l.Produit.Libelle,
-                MagasinId = l.Entree.MagasinId,
+                LigneId = l.Id,
+                EntreeId = l.EntreeId,
+                NumeroEntree = ((EntreeFournisseurSet)l.Entree).Numero,
                 DateEntree = l.Entree.DateEntree,
-                Quantite = l.Quantite,
+                EstFacture = l.Entree.TypeEntree == TypeEntree.Facture,
+                FournisseurId = ((EntreeFournisseurSet)l.Entree).FournisseurId,
+                Fournisseur = ((EntreeFournisseurSet)l.Entree).Fournisseur.Nom ?? string.Empty,
+                ProduitId = l.ProduitId,
+                Produit = l.Produit.NomCommercial,
+                EstParapharmacie = l.Produit is ParapharmacieSet,
+                Lot = l.Lot,
+                Qte = l.Qte,
                 PrixHt = l.PrixHt,
                 Ppa = l.Ppa,
-                FournisseurLibelle = l.Entree.FournisseurNom ?? string.Empty,
-                NFactureEntree = l.Entree.NumeroFacture ?? string.Empty
+                Shp = l.Shp,
+                PrixVente = l.PrixVente,
+                Net = l.Net,
+                QteStock = l.Produit.QteStock
             })
             .ToListAsync(ct);
     }

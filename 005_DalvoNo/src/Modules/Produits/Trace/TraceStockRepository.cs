@@ -129,6 +129,100 @@ public class TraceStockRepository
         return p;
     }
 
+    /// <summary>Données brutes de la trace d'un produit ; null si le produit n'existe pas.</summary>
+    public async Task<DonneesTrace?> ChargerAsync(Guid produitId, CancellationToken ct = default)
+    {
+        await using var ctx = _contextFactory();
+        var produit = await ctx.Set<ProduitSet>().AsNoTracking().Where(x => x.Id == produitId)
+            .Select(x => new ProduitTraceInfo
+            {
+                Id = x.Id, Nom = x.NomCommercial ?? "", CodeBarre = x.CodeBarre, CodeCourt = x.CodeCourt,
+                Type = x is SPMedicament ? "Médicament" : x is ParapharmacieSet ? "Parapharmacie"
+                     : x is IngredientPreparationSet ? "Ingrédient" : "Produit",
+                Dci = x is SPMedicament ? ((SPMedicament)x).DCI.Nom : null,
+                Dosage = x is SPMedicament ? ((SPMedicament)x).Dosage : null,
+                Conditionnement = x is SPMedicament ? ((SPMedicament)x).Conditionnement : null,
+                CodeCnas = x is SPMedicament ? ((SPMedicament)x).CodeCNAS : null,
+                Fabricant = x is SPMedicament ? ((SPMedicament)x).Fabricant.Nom
+                          : x is ParapharmacieSet ? ((ParapharmacieSet)x).Fabricant.Nom : null,
+                TarifRef = x is SPMedicament ? ((SPMedicament)x).TarifRef : null,
+                Remboursable = x is SPMedicament && ((SPMedicament)x).Remboursable,
+                Actif = x.Actif, Supprime = x.IsDeleted, QteStockCache = x.QteStock, NbUnites = x.NbrUnitesParConditionnement
+            })
+            .FirstOrDefaultAsync(ct);
+        if (produit is null) return null;
+
+        var lots = await ctx.Set<LigneEntreeSet>().AsNoTracking().Where(l => l.ProduitId == produitId)
+            .Select(l => new LotSource
+            {
+                Id = l.Id, ProduitId = l.ProduitId, Produit = produit.Nom, CodeBarre = l.CodeBarre ?? "",
+                NumeroLot = l.Lot ?? "", Expiration = l.Expiration, QteRecue = l.Qte, DepotId = l.DepotSetId,
+                EntreeId = l.EntreeId,
+                NatureEntree = l.Entree is EntreeInventaireSet ? NatureEntree.Inventaire
+                             : l.Entree is EntreeRegularisationSet ? NatureEntree.Regularisation
+                             : l.Entree is EntreesEchangeRecuSet ? NatureEntree.EchangeRecu : NatureEntree.Fournisseur,
+                DateEntree = l.Entree.DateEntree, DateSaisie = l.Entree.DateSaisie,
+                NumeroPiece = (l.Entree is EntreeFournisseurSet ? ((EntreeFournisseurSet)l.Entree).Numero : null) ?? "",
+                Tiers = (l.Entree is EntreeFournisseurSet ? ((EntreeFournisseurSet)l.Entree).Fournisseur.Nom : null) ?? "",
+                TypeDocument = l.Entree.TypeEntree, DateCloture = l.Entree.DateCloture,
+                PrixAchatTtc = l.PrixAchatTtc, Net = l.Net, PrixVente = l.PrixVente, Ppa = l.Ppa, Shp = l.Shp,
+                IsVrac = l.IsVrac, Observation = l.Observation ?? "", ObservationEntree = l.Entree.Observation ?? "",
+                StockActuel = l.QteStock
+            })
+            .ToListAsync(ct);
+        var lotIds = lots.Select(l => l.Id).ToList();
+
+        var transactions = await ctx.Set<StockTransaction>().AsNoTracking()
+            .Where(t => lotIds.Contains(t.LigneEntreeId))
+            .Select(t => new TransactionSource(t.Id, t.LigneEntreeId, t.DepotSetId, t.Qte, t.LastModified,
+                t.StockTransactionType, t.LigneSortieId, t.LigneAvoirId))
+            .ToListAsync(ct);
+        var ligneSortieIds = transactions.Where(t => t.LigneSortieId != null).Select(t => t.LigneSortieId!.Value).Distinct().ToList();
+        var ligneAvoirIds = transactions.Where(t => t.LigneAvoirId != null).Select(t => t.LigneAvoirId!.Value).Distinct().ToList();
+
+        var sorties = await ctx.Set<LigneSortieSet>().AsNoTracking().Where(l => ligneSortieIds.Contains(l.Id))
+            .Join(ctx.Set<SortieBase>(), l => l.SortieId, s => s.Id, (l, s) => new SortieSource
+            {
+                LigneSortieId = l.Id, SortieId = s.Id, Date = s.Date,
+                Nature = s is SortieVenteChifaSet ? NatureSortie.VenteChifa : s is Preparation ? NatureSortie.Preparation
+                       : s is SortieEchangeEnvoyeSet ? NatureSortie.EchangeEnvoye : s is SortieProduitsPerimesSet ? NatureSortie.Perimes
+                       : s is SortieProduitsAbimesSet ? NatureSortie.Abimes : s is SortieInventaireSet ? NatureSortie.Inventaire
+                       : NatureSortie.VenteLibre,
+                InventaireId = s is SortieInventaireSet ? s.Id : null,
+                Employe = s.EmployeSet != null ? s.EmployeSet.Nom + " " + s.EmployeSet.Prenom : null,
+                Qte = l.Qte, PrixVente = l.PrixVente, PrixAchat = l.PrixAchat, IsVrac = l.IsVrac,
+                QteUnites = l.QteUnites, Observation = s.Observation
+            })
+            .ToListAsync(ct);
+
+        var avoirs = await ctx.Set<LigneAvoirSet>().AsNoTracking().Where(a => ligneAvoirIds.Contains(a.Id))
+            .Select(a => new AvoirSource(a.Id, a.EntreeAvoirSetId, a.EntreeAvoirSet.DateEntree, a.EntreeAvoirSet.Numero,
+                a.EntreeAvoirSet.Fournisseur.Nom, a.EntreeAvoirSet.Observation))
+            .ToListAsync(ct);
+
+        var ajustements = (await ctx.Set<AjustementStockSet>().AsNoTracking().Where(a => lotIds.Contains(a.LigneEntreeSetId))
+            .Select(a => new { a.Id, a.LigneEntreeSetId, a.DepotSetId, a.Date, a.QteDiff, a.Type, a.Motif,
+                Nom = a.EmployeSet != null ? a.EmployeSet.Nom : null, Prenom = a.EmployeSet != null ? a.EmployeSet.Prenom : null })
+            .ToListAsync(ct))
+            .Select(a => new AjustementSource(a.Id, a.LigneEntreeSetId, a.DepotSetId, a.Date, a.QteDiff, a.Type, a.Motif, Nom(a.Nom, a.Prenom)))
+            .ToList();
+
+        var depots = await ctx.Set<DepotSet>().AsNoTracking().ToDictionaryAsync(d => d.Id, d => d.Designation, ct);
+        var codes = lots.ToDictionary(l => l.Id, l => l.CodeBarre);
+        var blocages = (await ctx.Set<BlocageVenteSet>().AsNoTracking()
+            .Where(b => b.ProduitId == produitId || (b.LigneEntreeId != null && lotIds.Contains(b.LigneEntreeId.Value)))
+            .ToListAsync(ct))
+            .Select(b => new BlocageTrace(b.LigneEntreeId,
+                b.LigneEntreeId is int id ? "Lot " + codes.GetValueOrDefault(id) : "Produit", b.Seuil, b.Motif, b.CreeLe))
+            .ToList();
+
+        return new DonneesTrace
+        {
+            Produit = produit, Lots = lots, Transactions = transactions, Sorties = sorties, Avoirs = avoirs,
+            Ajustements = ajustements, Depots = depots, Blocages = blocages
+        };
+    }
+
     // ============================================================
     // --- MAPPING HELPERS -----------------------------------------------------
     // ============================================================

@@ -28,6 +28,41 @@ namespace DalvoNo.Modules.Produits.Parapharmacie.Parapharmacies
         private readonly ProduitsRepository _produitsRepository;
         private readonly IVitrinePublicationService _vitrine;
 
+        public ParapharmacieViewModel(IEnumerable<IManagementAction<ParapharmacieSet>> actions,
+            IEnumerable<Prism.Events.IEventSubscription> subscriptions, Repository<ParapharmacieSet, Guid> repository,
+            SearchViewModel<ParapharmacieSet> searchViewModel, Repository<CategorieSet> categorieRepository,
+            Repository<Fabricant> fabricantRepository, IDialogService dialogService, Func<DbContext> dbContextFactory,
+            ProduitsRepository produitsRepository, IVitrinePublicationService vitrine)
+            : base(actions, subscriptions, repository, [], [], searchViewModel)
+        {
+            _categorieRepository = categorieRepository;
+            _fabricantRepository = fabricantRepository;
+            _dialogService = dialogService;
+            _dbContextFactory = dbContextFactory;
+            _produitsRepository = produitsRepository;
+            _vitrine = vitrine;
+            Fabricants = new();
+            CategoriesFKs = new();
+            AttributsForCategory = new();
+            OpenPhotoSubmissionCommand = new AppCommand(OpenPhotoSubmission) { Caption = "Soumettre des photos" };
+            PublierSelectionCommand = new AppCommand(PublierSelection) { Caption = "Publier la sélection" };
+            RetirerSelectionCommand = new AppCommand(RetirerSelection) { Caption = "Retirer la sélection" };
+            PrimaryCommand = NouveauCommand;
+            SecondaryCommands = [OpenPhotoSubmissionCommand, PublierSelectionCommand, RetirerSelectionCommand];
+            CurrentProjector = p => new ParapharmacieSetDto
+            {
+                Id = p.Id, NomCommercial = p.NomCommercial, Fabricant = p.Fabricant != null ? p.Fabricant.Nom : null,
+                CodeBarre = p.CodeBarre, Categorie = p.Categorie != null ? p.Categorie.Nom : null,
+                Description = p.Description, QteStock = p.QteStock, Expirable = p.Expirable, GereLot = p.GereLot,
+                Actif = p.Actif, NbUnites = p.NbrUnitesParConditionnement
+            };
+            ProjectedEntities.CollectionChanged += OnProjectedEntitiesChanged;
+            AfterNouveau += (_, _) => ResetCategorie();
+            AfterCancel += (_, _) => ResetCategorie();
+            _ = LoadFabricantsAsync();
+            _ = LoadCategoriesFKsAsync();
+        }
+
         public AppCommand OpenPhotoSubmissionCommand { get; }
         public AppCommand PublierSelectionCommand { get; }
         public AppCommand RetirerSelectionCommand { get; }
@@ -47,7 +82,7 @@ namespace DalvoNo.Modules.Produits.Parapharmacie.Parapharmacies
         }
 
         private static readonly Expression<Func<ParapharmacieSet, bool>> VracEnStockPredicate =
-            p => p.Quantite > 0;
+            p => p.QteStock > 0;
 
         private Expression<Func<ParapharmacieSet, bool>>? _idsPubliesPredicate;
 

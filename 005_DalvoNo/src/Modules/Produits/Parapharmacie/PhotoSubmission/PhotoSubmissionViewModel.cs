@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -177,7 +178,7 @@ namespace DalvoNo.Modules.Produits.Parapharmacie.PhotoSubmission
             var settings = DalvoNo.Setup.SettingsService.Load();
             _apiBase = settings.SyncApiUrl;
 
-            var (username, password) = SyncCredentialStore.Load();
+            var (username, password) = (settings.SyncApiUsername, settings.SyncApiPassword);
             _username = username;
             _password = password;
 
