@@ -6,13 +6,11 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes;
 public partial class CentraleModule
 {
     /// <summary>
-    /// The ordering centre and the order journal; the progress reporter is one instance shared by
-    /// the aggregation host and the status indicator.
+    /// The progress reporter is one instance shared by the aggregation host and the status
+    /// indicator (the ordering centre and order journal views stay out while their view models are pending).
     /// </summary>
     public void RegisterTypes(IContainerRegistry containerRegistry)
     {
         containerRegistry.RegisterSingleton<IStatsProgressReporter, StatsProgressReporter>();
-        containerRegistry.RegisterForNavigation<CentraleCommandesView, CentraleCommandesViewModel>();
-        containerRegistry.RegisterForNavigation<CommandesJournalView, CommandesJournalViewModel>();
     }
 }

@@ -12,7 +12,6 @@ public partial class FournisseurFinancialsModule
     public void RegisterTypes(IContainerRegistry containerRegistry)
     {
         containerRegistry.RegisterForNavigation<FournisseurFinancialsView, FournisseurFinancialsViewModel>();
-        containerRegistry.RegisterForNavigation<PaiementsFournisseursView, PaiementsFournisseursViewModel>();
         containerRegistry.RegisterForNavigation<SoldesFournisseursView, SoldesFournisseursViewModel>();
         containerRegistry.RegisterForNavigation<CreancesView, CreancesViewModel>();
         containerRegistry.RegisterDialog<PaiementFournisseurCaptureDialogView, PaiementFournisseurCaptureDialogViewModel>();

@@ -42,7 +42,7 @@ public class PaiementFournisseurCaptureDialogViewModel : BindableBase, IDialogAw
     public DelegateCommand<byte[]> ZoomImageCommand => new(image =>
     {
         if (image is null) return;
-        _dialogService.ShowDialog(nameof(ZoomImageView), new DialogParameters { { "Image", image } }, _ => { }, "MessageBoxView");
+        _dialogService.ShowDialog("ZoomImageView", new DialogParameters { { "Image", image } }, _ => { }, "MessageBoxView");
     });
     public DelegateCommand<byte[]> SaveImageCommand => new(image =>
     {
@@ -83,8 +83,8 @@ public class PaiementFournisseurCaptureDialogViewModel : BindableBase, IDialogAw
         // The phone service listens on fixed port 8092, so only one such dialog can run at a time.
         var cameraService = new PhoneCameraService(
             port: 8092,
-            title: "Justificatif règlement",
-            subtitle: "Vérifiez vos photos, puis envoyez-les au PC.");
+            pageTitle: "Justificatif règlement",
+            pageInstructions: "Vérifiez vos photos, puis envoyez-les au PC.");
 
         _controller = new CaptureController(cameraService);
         _captureViewModel = new CaptureViewModel(_controller);

@@ -37,6 +37,23 @@ public class PharmaciesPartenairesViewModel : EntityViewModel<PharmaciePartenair
 
 	public IEnumerable<ICommand>? SecondaryCommands { set; get; }
 
+	public PharmaciesPartenairesViewModel(PharmaciesPartenairesRepository pharmaciesRepository,
+		EchangeEnLigneRepository enLigneRepository, IDialogService dialogService, ICriticalActionGate gate)
+		: base(pharmaciesRepository, p => p.Id)
+	{
+		_pharmaciesRepository = pharmaciesRepository;
+		_enLigneRepository = enLigneRepository;
+		_dialogService = dialogService;
+		_gate = gate;
+		CreerEtLierCommand = new DelegateCommand<PartenariatPortailInfo>(async i => await CreerEtLierAsync(i));
+		LierSelectionCommand = new DelegateCommand<PartenariatPortailInfo>(async i => await LierSelectionAsync(i));
+		DisplayEntity = new DelegateCommand<object>(async o => { if (o is PharmaciePartenaireSet p) await ConsultEntityAction(p); });
+		PrimaryCommand = NouveauCommand;
+		SecondaryCommands = [new AppCommand(async () => await FusionnerPharmaciesAction())
+			{ Caption = "Fusionner des doublons…", Resource = "PharmaciesPartenaires", Action = "Fusionner" }];
+		_ = ChargerPartenariatsEnLigneAsync();
+	}
+
 	/// <summary>Partenariats du portail pour le mode « en ligne ».</summary>
 	public ObservableCollection<PartenariatPortailInfo> PartenariatsEnLigne { get; }
 		= new();

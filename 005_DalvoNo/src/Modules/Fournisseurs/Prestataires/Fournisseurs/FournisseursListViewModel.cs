@@ -181,6 +181,7 @@ public class FournisseursListViewModel(FournisseursRepository fournisseursReposi
             _ => null
         };
         BaseFilter = _statutPredicate!;
+        SecondaryCommands = [new AppCommand(OnFusionnerFournisseurs) { Caption = "Fusionner des doublons…", Resource = "Fournisseurs", Action = "Fusionner" }];
     }
     void OnLoaded(object? sender, EventArgs e)
     {

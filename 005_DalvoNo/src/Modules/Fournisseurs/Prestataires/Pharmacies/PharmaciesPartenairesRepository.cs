@@ -47,4 +47,46 @@ public class PharmaciesPartenairesRepository : Repository<PharmaciePartenaireSet
                 p.SoldeGlobal, p.PortalPharmacieId))
             .ToListAsync();
     }
+    /// <summary>
+    /// Fusionne les pharmacies <paramref name="copyIds"/> dans <paramref name="principalId"/> en une
+    /// transaction : échanges reçus et envoyés rattachés, soldes et totaux cumulés, lien portail repris
+    /// si la principale n'en a pas, copies supprimées.
+    /// </summary>
+    public async Task<PharmacieMergeResult> MergePharmaciesPartenairesAsync(int principalId, IReadOnlyCollection<int>? copyIds)
+    {
+        copyIds = (copyIds ?? []).Where(id => id != principalId).Distinct().ToArray();
+        if (copyIds.Count == 0)
+            throw new InvalidOperationException("Aucune pharmacie à fusionner.");
+
+        await using var context = _dbContextFactory();
+        await using var transaction = await context.Database.BeginTransactionAsync();
+        var principal = await context.Set<PharmaciePartenaireSet>().SingleOrDefaultAsync(p => p.Id == principalId)
+            ?? throw new InvalidOperationException("Pharmacie principale introuvable.");
+        var copies = await context.Set<PharmaciePartenaireSet>().Where(p => copyIds.Contains(p.Id)).ToListAsync();
+        if (copies.Count != copyIds.Count)
+            throw new InvalidOperationException("Une pharmacie à fusionner est introuvable.");
+
+        int recus = await context.Set<EntreesEchangeRecuSet>().Where(e => copyIds.Contains(e.PharmaciePartenaireId))
+            .ExecuteUpdateAsync(s => s.SetProperty(x => x.PharmaciePartenaireId, principalId));
+        int envoyes = await context.Set<SortieEchangeEnvoyeSet>().Where(e => copyIds.Contains(e.PharmaciePartenaireSetId))
+            .ExecuteUpdateAsync(s => s.SetProperty(x => x.PharmaciePartenaireSetId, principalId));
+
+        decimal soldeInitial = copies.Sum(c => c.SoldeInitial);
+        principal.SoldeInitial += soldeInitial;
+        principal.TotalEchangeRecus += copies.Sum(c => c.TotalEchangeRecus);
+        principal.TotalEchangeEnvoyes += copies.Sum(c => c.TotalEchangeEnvoyes);
+        principal.SoldeGlobal += copies.Sum(c => c.SoldeGlobal);
+        Guid? lien = principal.PortalPharmacieId is null ? copies.Select(c => c.PortalPharmacieId).FirstOrDefault(l => l is not null) : null;
+        context.RemoveRange(copies);
+        // Copies supprimées avant la reprise du lien : l'index unique du portail ne voit jamais deux porteurs.
+        await context.SaveChangesAsync();
+        if (lien is not null)
+        {
+            principal.PortalPharmacieId = lien;
+            await context.SaveChangesAsync();
+        }
+        await transaction.CommitAsync();
+        Pharmacies = null;
+        return new PharmacieMergeResult(copies.Count, recus, envoyes, soldeInitial, lien is not null);
+    }
 }
