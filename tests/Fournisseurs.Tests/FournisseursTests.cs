@@ -1,0 +1,96 @@
+using Microsoft.EntityFrameworkCore;
+using DalvoNo.Models;
+using DalvoNo.Modules.Fournisseurs.CentraleCommandes.Services;
+using DalvoNo.Modules.Fournisseurs.Prestataires.Fournisseurs;
+using DalvoNo.Modules.Fournisseurs.Prestataires.Pharmacies;
+
+namespace Fournisseurs.Tests;
+
+public class FournisseursTests(PgDatabase db) : IClassFixture<PgDatabase>
+{
+    /// <summary>Job 32 : fusion des fournisseurs en double.</summary>
+    [Fact]
+    public async Task Fusion_rattache_achats_et_paiements_au_principal_et_recalcule_son_solde()
+    {
+        var principal = await Donnees.FournisseurAsync(db, "SOPHAL", 100m);
+        var copie = await Donnees.FournisseurAsync(db, "SOPHAL SPA", 50m);
+        var (entree, _) = await Donnees.AchatAsync(db, copie.Id, 1000m);
+        await using (var ctx = db.Contexte())
+        {
+            ctx.Add(new PaiementFournisseurSet { FournisseurId = copie.Id, DatePaiement = DateTime.Today, DateEncaissement = DateTime.Today, Montant = 300m });
+            await ctx.EnregistrerAsync();
+        }
+
+        var r = await new FournisseursRepository(db.Fabrique).MergeFournisseursAsync(principal.Id, [copie.Id, principal.Id]);
+
+        Assert.Equal((1, 1, 1, 50m), (r.CopiesDeleted, r.EntreesRepointed, r.PaiementsRepointed, r.SoldeInitialAbsorbed));
+        await using var verif = db.Contexte();
+        Assert.False(await verif.Set<FournisseurSet>().AnyAsync(f => f.Id == copie.Id));
+        Assert.Equal(principal.Id, (await verif.Set<EntreeFournisseurSet>().SingleAsync(e => e.Id == entree.Id)).FournisseurId);
+        var p = await verif.Set<FournisseurSet>().SingleAsync(f => f.Id == principal.Id);
+        Assert.Equal((150m, 1000m, 300m, 850m), (p.SoldeInitial, p.TotalAchats, p.TotalPayements, p.Solde));
+    }
+
+    [Fact]
+    public async Task Fusion_sans_copie_ou_avec_un_compte_inconnu_est_refusee_sans_rien_changer()
+    {
+        var principal = await Donnees.FournisseurAsync(db, "BIOPHARM");
+        var copie = await Donnees.FournisseurAsync(db, "BIOPHARM 2");
+        var repo = new FournisseursRepository(db.Fabrique);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => repo.MergeFournisseursAsync(principal.Id, [principal.Id]));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => repo.MergeFournisseursAsync(principal.Id, [copie.Id, Guid.NewGuid()]));
+        await using var verif = db.Contexte();
+        Assert.True(await verif.Set<FournisseurSet>().AnyAsync(f => f.Id == copie.Id));
+    }
+
+    /// <summary>Job 37 : fusion des pharmacies partenaires, le lien portail passe au principal.</summary>
+    [Fact]
+    public async Task Fusion_de_pharmacies_rattache_les_echanges_et_reprend_le_lien_portail()
+    {
+        var lien = Guid.NewGuid();
+        var principal = new PharmaciePartenaireSet { Nom = "Pharmacie du Centre", Actif = true, SoldeInitial = 10m, SoldeGlobal = 10m };
+        var copie = new PharmaciePartenaireSet { Nom = "Pharm. du Centre", Actif = true, SoldeInitial = 5m, SoldeGlobal = 45m, TotalEchangeRecus = 40m, PortalPharmacieId = lien };
+        await using (var ctx = db.Contexte())
+        {
+            ctx.AddRange(principal, copie);
+            await ctx.EnregistrerAsync();
+            ctx.Add(new EntreesEchangeRecuSet { PharmaciePartenaireId = copie.Id, DateEntree = DateTime.Today });
+            await ctx.EnregistrerAsync();
+        }
+
+        var r = await new PharmaciesPartenairesRepository(db.Fabrique).MergePharmaciesPartenairesAsync(principal.Id, [copie.Id]);
+
+        Assert.Equal((1, 1, 0, 5m, true), (r.CopiesSupprimees, r.EchangesRecusRepointes, r.EchangesEnvoyesRepointes, r.SoldeInitialAbsorbe, r.LienPortailRepris));
+        await using var verif = db.Contexte();
+        var p = await verif.Set<PharmaciePartenaireSet>().SingleAsync(x => x.Id == principal.Id);
+        Assert.Equal((lien, 15m, 40m, 55m), (p.PortalPharmacieId!.Value, p.SoldeInitial, p.TotalEchangeRecus, p.SoldeGlobal));
+        Assert.False(await verif.Set<PharmaciePartenaireSet>().AnyAsync(x => x.Id == copie.Id));
+    }
+
+    /// <summary>Job 35 : l'agrégation de fond de la centrale (hôte du CentraleModule) recalcule un produit en file.</summary>
+    [Fact]
+    public async Task L_agregation_de_la_centrale_recalcule_les_produits_en_file_et_vide_la_file()
+    {
+        var fournisseur = await Donnees.FournisseurAsync(db, "HYDRAPHARM");
+        var (_, lot) = await Donnees.AchatAsync(db, fournisseur.Id, 1800m);
+        await using (var ctx = db.Contexte())
+        {
+            ctx.Add(new StockTransaction { LigneEntreeId = lot.Id, DepotSetId = lot.DepotSetId, Qte = -3m, StockTransactionType = StockTransactionType.VENTE_LIBRE, LastModified = DateTime.Now });
+            ctx.Add(new StatsRecomputeQueue { ProduitId = lot.ProduitId, EnqueuedAt = DateTime.Now });
+            await ctx.EnregistrerAsync();
+        }
+        var reporter = new StatsProgressReporter();
+        var phases = new List<StatsPhase>();
+        reporter.ProgressChanged += (_, e) => phases.Add(e.Phase);
+
+        await new CentraleAggregator(() => db.Contexte(), new CentraleOptions(), new DefaultVelocityCalculator(), reporter).DrainOnceAsync(default);
+
+        await using var verif = db.Contexte();
+        var stats = await verif.ProduitStats.SingleAsync(s => s.ProduitId == lot.ProduitId);
+        Assert.Equal((3m, 3m, fournisseur.Id, 180m), (stats.UnitesVendues7J, stats.UnitesVendues30J, stats.DernierFournisseurId!.Value, stats.DernierPrixAchat));
+        Assert.Equal(Math.Round(3m / 7m, 4), stats.Velocite);
+        Assert.False(await verif.StatsRecomputeQueue.AnyAsync());
+        Assert.Equal([StatsPhase.Draining, StatsPhase.Idle], phases);
+    }
+}
