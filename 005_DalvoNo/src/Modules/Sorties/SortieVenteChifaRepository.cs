@@ -37,20 +37,21 @@ namespace DalvoNo.Modules.Sorties
         public async Task<List<RejetClientApercu>> GetRejetsNonRegularisesParNssAsync(string nss, int max, CancellationToken ct = default)
         {
             using var context = _dbContextFactory.Invoke();
-            return await context.Set<LigneSortieChifaSet>()
+            return await context.Set<SortieVenteChifaSet>()
                 .AsNoTracking()
-                .Where(l => l.IsRejected && l.IsControleMedical == false
-                    && l.CodeCNAS != null && l.CodeCNAS != ""
-                    && l.SortieChifaSet != null
-                    && l.SortieChifaSet.ClientSet is ClientChifaSet
-                    && ((ClientChifaSet)l.SortieChifaSet.ClientSet).Assure != null
-                    && ((ClientChifaSet)l.SortieChifaSet.ClientSet).Assure.Nss == nss)
-                .OrderByDescending(l => l.SortieChifaSet!.Date)
-                .Select(l => new RejetClientApercu(
-                    l.SortieChifaSet!.Date,
-                    l.CodeCNAS!,
-                    ((ClientChifaSet)l.SortieChifaSet!.ClientSet!).Numero,
-                    l.CodeError))
+                .Where(s => s.ClientSet != null && s.ClientSet.NSS == nss
+                    && s.LigneSortieSets.OfType<LigneSortieChifaSet>().Any(l => l.IsRejected && l.IsControleMedical == false
+                        && l.CodeCNAS != null && l.CodeCNAS != ""))
+                .OrderByDescending(s => s.Date)
+                .Select(s => new RejetClientApercu
+                {
+                    SortieId = s.Id, NumeroFacture = s.NumeroFacture, Date = s.Date,
+                    Beneficiaire = s.ClientSet!.Nom + " " + s.ClientSet.Prenom,
+                    RejetTotal = s.IsRejected,
+                    NbLignesRejetees = s.LigneSortieSets.OfType<LigneSortieChifaSet>().Count(l => l.IsRejected),
+                    MontantRejete = s.LigneSortieSets.OfType<LigneSortieChifaSet>().Where(l => l.IsRejected).Sum(l => l.MtRejete),
+                    Motif = s.MotifRejet,
+                })
                 .Take(max)
                 .ToListAsync(ct);
         }
@@ -671,22 +672,16 @@ namespace DalvoNo.Modules.Sorties
             return await context.Set<SortieVenteChifaSet>()
                 .Where(predicate)
                 .OrderByDescending(s => s.Date)
-                .Select(s => new InstanceCibleDto(
-                    s.Id,
-                    s.Date,
-                    s.NumeroFacture,
-                    s.ClientSet == null ? null :
-                        ((ClientChifaSet)s.ClientSet).Assure == null ? $"N° {((ClientChifaSet)s.ClientSet).Numero}" :
-                        $"N°{((ClientChifaSet)s.ClientSet).Numero} BAF:{((ClientChifaSet)s.ClientSet).Numero} {((ClientChifaSet)s.ClientSet).Assure.NomPrenom}",
-                    s.LigneSortieSets.Count(),
-                    s.CodeErreur,
-                    s.MarqueSuppressionErreur || string.Equals(s.CodeErreur, "I9", StringComparison.OrdinalIgnoreCase),
-                    s.DateSignature,
-                    s.LigneSortieSets.OfType<LigneSortieChifaSet>()
-                        .Select(l => l.RefMedicaments ?? "")
-                        .Where(r => r != "").Select(r => r[0]).Distinct().Count(),
-                    s.LigneSortieSets.OfType<LigneSortieChifaSet>()
-                        .Sum(l => (decimal?)l.MontantCNAS) ?? 0m))
+                .Select(s => new InstanceCibleDto
+                {
+                    Id = s.Id,
+                    Date = s.Date,
+                    NumeroFacture = s.NumeroFacture,
+                    ClientLabel = s.ClientSet == null ? null : s.ClientSet.Nom + " " + s.ClientSet.Prenom,
+                    NbLignes = s.LigneSortieSets.Count(),
+                    Total = s.LigneSortieSets.OfType<LigneSortieChifaSet>()
+                        .Sum(l => (decimal?)l.MtAssure) ?? 0m,
+                })
                 .ToListAsync();
         }
 

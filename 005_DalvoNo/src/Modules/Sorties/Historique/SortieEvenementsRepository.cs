@@ -173,7 +173,7 @@ namespace DalvoNo.Modules.Sorties.Historique
                 Nss = entete.Nss,
                 Rang = entete.Rang,
                 NumeroFacture = entete.NumeroFacture,
-                DateSaisie = quand,
+                DateSaisie = quand.Value,
                 DateSignature = entete.DateSignature,
                 DatePrevueSignature = entete.DatePrevueSignature,
                 EtaitInstance = entete.IsInstance,
@@ -195,10 +195,10 @@ namespace DalvoNo.Modules.Sorties.Historique
                 Lignes = lignes,
                 Historique = historique
                     .Take(maxMoments).ToList(),
+                // L'histoire complète est composée, on n'en montre qu'une partie :
+                // l'aperçu le dit, il ne la déroule pas.
+                NbMomentsMasques = Math.Max(0, historique.Count - maxMoments),
             };
-            // L'histoire complète est composée, on n'en montre qu'une partie :
-            // l'aperçu le dit, il ne la déroule pas.
-            apercu.NbMomentsMasques = Math.Max(0, historique.Count - maxMoments);
             // Historique holds at most maxMoments items; with 8 composed moments and maxMoments 5,
             // 5 are shown and NbMomentsMasques is 3. A maxMoments at or below zero shows none and
             // counts all as hidden.
@@ -218,22 +218,23 @@ namespace DalvoNo.Modules.Sorties.Historique
             // Fiche de la vente pour compléter le journal.
             var fiche = await db.SortieVenteChifaSets.AsNoTracking()
                 .Where(s => s.Id == sortieId)
-                .Select(s => new FicheHistoriqueVente(
-                    s.Id, s.Date, s.CreatedAt, s.CreatedBy,
-                    s.NumeroFacture, s.DateSignature, s.DatePrevueSignature, s.IsInstance, s.IsInstanceReglee,
-                    s.ReliquatDeSortieId, s.MotifsInstance,
-                    s.IsDepannage, s.IsManqueCachetHopital, s.IsManqueCachetMedecin, s.HasRature,
-                    s.IsControleMedical, s.TotalSortie, s.TotalNet, s.TotalTrAssure,
-                    s.TotalNonRembourse, s.Versement, s.MontantTPE,
-                    s.IsRejected, s.MotifRejet))
+                .Select(s => new FicheHistoriqueVente
+                {
+                    Id = s.Id, Nature = nameof(SortieVenteChifaSet), DateVente = s.Date,
+                    CreatedAt = s.CreatedAt, CreatedBy = s.CreatedBy,
+                    LastModifiedAt = s.LastModifiedAt, LastModifiedBy = s.LastModifiedBy,
+                    NumeroFacture = s.NumeroFacture, DateSignature = s.DateSignature,
+                    IsInstance = s.IsInstance, IsInstanceReglee = s.IsInstanceReglee,
+                    TotalNet = s.TotalNet, ReliquatDeSortieId = s.ReliquatDeSortieId,
+                })
                 .FirstOrDefaultAsync(ct);
             // When the sale is missing, the fiche is null but the journal and names come back as
             // empty collections, so callers can index them without null checks.
             if (fiche == null) return (null, new List<SortieEvenementSet>(), new Dictionary<int, string>());
 
             // Le journal seul : les entrées sont décrites par l'en-tête voisin.
-            var journal = await db.SortieEvenementSets.AsNoTracking()
-                .Where(e => e.SortieId == sortieId && e.KeySortie == SortieEvenementWriter.CleSortie)
+            var journal = await db.SortieEvenements.AsNoTracking()
+                .Where(e => e.SortieId == sortieId)
                 .OrderBy(e => e.Date).ToListAsync(ct);
 
             // Les noms des employés du journal : ils sont cités par leur nom.
@@ -250,7 +251,7 @@ namespace DalvoNo.Modules.Sorties.Historique
             // returned, so callers always get a non-null map.
             var noms = ids.Count == 0
                 ? new Dictionary<int, string>()
-                : (await db.EmployeSets.AsNoTracking()
+                : (await db.Set<EmployeSet>().AsNoTracking()
                     .Where(e => ids.Contains(e.Id))
                     .Select(e => new { e.Id, e.Nom, e.Prenom })
                     .ToListAsync(ct))

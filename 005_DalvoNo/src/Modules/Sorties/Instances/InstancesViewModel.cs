@@ -358,7 +358,7 @@ namespace DalvoNo.Modules.Sorties.Instances
         private void BeforeValiderNouveauSortieVenteHandler(object? sender, EventArgs e)
         {
             // Reporte the products manquants to the entity before validation
-            if (EntityViewModelState == EntityViewModelState.Nouveau && ProduitsManquantsViewModel.ProjectedEntities.Count > 0)
+            if (EntityViewModelState == EntityViewModelState.New && ProduitsManquantsViewModel.ProjectedEntities.Count > 0)
             {
                 SortieVenteChifaSet entity = Entity!;
                 List<ProduitsManquantsSet> produitManquants = [];

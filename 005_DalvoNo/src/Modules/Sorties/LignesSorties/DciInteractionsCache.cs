@@ -132,7 +132,7 @@ public static class DciInteractionsCache
         if (reporter is null) return;
         reporter.ProgressChanged += (_, p) =>
         {
-            if (p is null || p.Phase != SyncPhase.Success || !p.Success) return;
+            if (p is null || p.Phase != SyncPhase.EntityCompleted || !p.Success) return;
 
             if (!string.Equals(p.EntityType, "DCIInteraction", StringComparison.Ordinal)) return;
             // A successful sync that changed no interaction rows does not trigger a reload.

@@ -77,16 +77,16 @@ public static class DciWarningHelper
         switch (grossesse)
         {
             // Autorisations partielles, DECONSEILLE et EVALUER_BENEFICE_RISQUE : orange
-            case Grossesse.AUTORISE_T1_T2:
-            case Grossesse.AUTORISE_T2_T3:
-            case Grossesse.DECONSEILLE:
-            case Grossesse.EVALUER_BENEFICE_RISQUE:
+            case Grossesse.AutoriseT1T2:
+            case Grossesse.AutoriseT2T3:
+            case Grossesse.Deconseille:
+            case Grossesse.PrecautionNonSpecifiee:
                 list.Add(new DciWarning(ImgGrossesse, GrossesseTooltip(grossesse), Orange));
                 break;
             // Toutes les contre-indications : rouge
-            case Grossesse.CONTRE_INDIQUE:
-            case Grossesse.CONTRE_INDIQUE_T1:
-            case Grossesse.CONTRE_INDIQUE_T2_T3:
+            case Grossesse.Contreindique:
+            case Grossesse.ContreindiqueT1:
+            case Grossesse.ContreindiqueT2T3:
                 list.Add(new DciWarning(ImgGrossesse, GrossesseTooltip(grossesse), Red));
                 break;
         }
@@ -95,16 +95,16 @@ public static class DciWarningHelper
         switch (allaitement)
         {
             // PRUDENCE et EVALUER_BENEFICE_RISQUE : bleu (précaution informative)
-            case Allaitement.PRUDENCE:
-            case Allaitement.EVALUER_BENEFICE_RISQUE:
+            case Allaitement.InfoInconnue:
+            case Allaitement.PreCautionNonSpecifiee:
                 list.Add(new DciWarning(ImgAllaitement, AllaitementTooltip(allaitement), Blue));
                 break;
             // DECONSEILLE : orange
-            case Allaitement.DECONSEILLE:
+            case Allaitement.Deconseille:
                 list.Add(new DciWarning(ImgAllaitement, AllaitementTooltip(allaitement), Orange));
                 break;
             // CONTRE_INDIQUE : rouge
-            case Allaitement.CONTRE_INDIQUE:
+            case Allaitement.Contreindique:
                 list.Add(new DciWarning(ImgAllaitement, AllaitementTooltip(allaitement), Red));
                 break;
         }
@@ -113,15 +113,15 @@ public static class DciWarningHelper
         switch (pediatrie)
         {
             // RESTRICTION_AGE : bleu (restriction indicative selon âge patient)
-            case Pediatrie.RESTRICTION_AGE:
+            case Pediatrie.RestrictionAge:
                 list.Add(new DciWarning(ImgPediatrie, PediatrieTooltip(pediatrie), Blue));
                 break;
             // DECONSEILLE : orange
-            case Pediatrie.DECONSEILLE:
+            case Pediatrie.Deconseille:
                 list.Add(new DciWarning(ImgPediatrie, PediatrieTooltip(pediatrie), Orange));
                 break;
             // CONTRE_INDIQUE : rouge
-            case Pediatrie.CONTRE_INDIQUE:
+            case Pediatrie.Contreindique:
                 list.Add(new DciWarning(ImgPediatrie, PediatrieTooltip(pediatrie), Red));
                 break;
         }
@@ -130,15 +130,15 @@ public static class DciWarningHelper
         switch (sujetAge)
         {
             // SURVEILLANCE : bleu (vigilance informative)
-            case SujetAge.SURVEILLANCE:
+            case SujetAge.Prudence:
                 list.Add(new DciWarning(ImgSujetAge, SujetAgeTooltip(sujetAge), Blue));
                 break;
             // ADAPTATION_POSOLOGIQUE : orange
-            case SujetAge.ADAPTATION_POSOLOGIQUE:
+            case SujetAge.AdaptationPosologique:
                 list.Add(new DciWarning(ImgSujetAge, SujetAgeTooltip(sujetAge), Orange));
                 break;
             // DECONSEILLE : rouge
-            case SujetAge.DECONSEILLE:
+            case SujetAge.Deconseille:
                 // For the elderly, DECONSEILLE is the strongest level and is shown red, while for
                 // the other categories it is orange.
                 list.Add(new DciWarning(ImgSujetAge, SujetAgeTooltip(sujetAge), Red));
@@ -149,17 +149,17 @@ public static class DciWarningHelper
         switch (alcool)
         {
             // PRUDENCE : bleu
-            case InteractionAlcool.PRUDENCE:
+            case InteractionAlcool.PrecautionPresence:
                 // The alcohol and kidney/liver tooltips are fixed here rather than built by a
                 // tooltip helper, because each case has a single text.
                 list.Add(new DciWarning(ImgAlcool, "Prudence avec l'alcool", Blue));
                 break;
             // DECONSEILLE : orange
-            case InteractionAlcool.DECONSEILLE:
+            case InteractionAlcool.Deconseille:
                 list.Add(new DciWarning(ImgAlcool, "Alcool déconseillé", Orange));
                 break;
             // CONTRE_INDIQUE : rouge
-            case InteractionAlcool.CONTRE_INDIQUE:
+            case InteractionAlcool.Contreindique:
                 list.Add(new DciWarning(ImgAlcool, "Alcool contre-indiqué", Red));
                 break;
         }
@@ -169,13 +169,13 @@ public static class DciWarningHelper
         {
             // Renal and hepatic share one enum, so the same three levels map to blue, orange and
             // red in both switches.
-            case InsuffisanceAdaptation.ADAPTATION_LEGERE:
+            case InsuffisanceAdaptation.AdaptationLegere:
                 list.Add(new DciWarning(ImgRenale, "Adaptation posologique — insuffisance rénale légère", Blue));
                 break;
-            case InsuffisanceAdaptation.ADAPTATION_SEVERE:
+            case InsuffisanceAdaptation.AdaptationSevere:
                 list.Add(new DciWarning(ImgRenale, "Adaptation posologique — insuffisance rénale sévère", Orange));
                 break;
-            case InsuffisanceAdaptation.CONTRE_INDIQUE:
+            case InsuffisanceAdaptation.Contreindique:
                 list.Add(new DciWarning(ImgRenale, "Contre-indiqué — insuffisance rénale", Red));
                 break;
         }
@@ -183,19 +183,19 @@ public static class DciWarningHelper
         // --- Insuffisance hépatique ---
         switch (insuffHepatique)
         {
-            case InsuffisanceAdaptation.ADAPTATION_LEGERE:
+            case InsuffisanceAdaptation.AdaptationLegere:
                 list.Add(new DciWarning(ImgHepatique, "Adaptation posologique — insuffisance hépatique légère", Blue));
                 break;
-            case InsuffisanceAdaptation.ADAPTATION_SEVERE:
+            case InsuffisanceAdaptation.AdaptationSevere:
                 list.Add(new DciWarning(ImgHepatique, "Adaptation posologique — insuffisance hépatique sévère", Orange));
                 break;
-            case InsuffisanceAdaptation.CONTRE_INDIQUE:
+            case InsuffisanceAdaptation.Contreindique:
                 list.Add(new DciWarning(ImgHepatique, "Contre-indiqué — insuffisance hépatique", Red));
                 break;
         }
 
         // Tri prescripteur Red > Orange > Blue.
-        list.Sort((a, b) => Severity(b.BorderColor).CompareTo(Severity(a.BorderColor)));
+        list.Sort((a, b) => Severity(b.Couleur).CompareTo(Severity(a.Couleur)));
 
         return list;
     }
@@ -204,43 +204,43 @@ public static class DciWarningHelper
     /// The comparison is by reference against the brushes fetched here. Any other brush instance,
     /// even one of the same colour, ranks as blue (1).
     /// </summary>
-    private static int Severity(Brush b)
+    private static int Severity(object b)
         => ReferenceEquals(b, Red) ? 3 : ReferenceEquals(b, Orange) ? 2 : 1;
 
     private static string GrossesseTooltip(Grossesse g) => g switch
     {
-        Grossesse.AUTORISE_T1_T2          => "Autorisé T1-T2 seulement",
-        Grossesse.AUTORISE_T2_T3          => "Autorisé T2-T3 seulement",
-        Grossesse.DECONSEILLE             => "Déconseillé pendant la grossesse",
-        Grossesse.CONTRE_INDIQUE          => "Contre-indiqué pendant la grossesse",
-        Grossesse.CONTRE_INDIQUE_T1       => "Contre-indiqué au 1er trimestre",
-        Grossesse.CONTRE_INDIQUE_T2_T3    => "Contre-indiqué aux 2e et 3e trimestres",
-        Grossesse.EVALUER_BENEFICE_RISQUE => "Évaluer le bénéfice/risque — grossesse",
+        Grossesse.AutoriseT1T2          => "Autorisé T1-T2 seulement",
+        Grossesse.AutoriseT2T3          => "Autorisé T2-T3 seulement",
+        Grossesse.Deconseille             => "Déconseillé pendant la grossesse",
+        Grossesse.Contreindique          => "Contre-indiqué pendant la grossesse",
+        Grossesse.ContreindiqueT1       => "Contre-indiqué au 1er trimestre",
+        Grossesse.ContreindiqueT2T3    => "Contre-indiqué aux 2e et 3e trimestres",
+        Grossesse.PrecautionNonSpecifiee => "Évaluer le bénéfice/risque — grossesse",
         _                                 => "Précaution grossesse"
     };
 
     private static string AllaitementTooltip(Allaitement a) => a switch
     {
-        Allaitement.PRUDENCE              => "Prudence pendant l'allaitement",
-        Allaitement.DECONSEILLE           => "Déconseillé pendant l'allaitement",
-        Allaitement.CONTRE_INDIQUE        => "Contre-indiqué pendant l'allaitement",
-        Allaitement.EVALUER_BENEFICE_RISQUE => "Évaluer le bénéfice/risque — allaitement",
+        Allaitement.InfoInconnue              => "Prudence pendant l'allaitement",
+        Allaitement.Deconseille           => "Déconseillé pendant l'allaitement",
+        Allaitement.Contreindique        => "Contre-indiqué pendant l'allaitement",
+        Allaitement.PreCautionNonSpecifiee => "Évaluer le bénéfice/risque — allaitement",
         _                                 => "Précaution allaitement"
     };
 
     private static string PediatrieTooltip(Pediatrie p) => p switch
     {
-        Pediatrie.RESTRICTION_AGE => "Restriction d'âge en pédiatrie",
-        Pediatrie.DECONSEILLE     => "Déconseillé en pédiatrie",
-        Pediatrie.CONTRE_INDIQUE  => "Contre-indiqué en pédiatrie",
+        Pediatrie.RestrictionAge => "Restriction d'âge en pédiatrie",
+        Pediatrie.Deconseille     => "Déconseillé en pédiatrie",
+        Pediatrie.Contreindique  => "Contre-indiqué en pédiatrie",
         _                         => "Précaution pédiatrique"
     };
 
     private static string SujetAgeTooltip(SujetAge s) => s switch
     {
-        SujetAge.SURVEILLANCE          => "Surveillance recommandée chez le sujet âgé",
-        SujetAge.ADAPTATION_POSOLOGIQUE => "Adaptation posologique chez le sujet âgé",
-        SujetAge.DECONSEILLE           => "Déconseillé chez le sujet âgé",
+        SujetAge.Prudence          => "Surveillance recommandée chez le sujet âgé",
+        SujetAge.AdaptationPosologique => "Adaptation posologique chez le sujet âgé",
+        SujetAge.Deconseille           => "Déconseillé chez le sujet âgé",
         _                              => "Précaution sujet âgé"
     };
 }

@@ -256,7 +256,7 @@ namespace DalvoNo.Modules.Sorties.LignesSorties
         public bool HasBonus { get => hasBonus; set => SetProperty(ref hasBonus, value); }
         public LigneStockMultiLevelSearchViewModel MultiLevelSearchViewModel { get; set; }
         public LigneEntreeRetourMultiLevelSearchViewModel RetourMultiLevelSearchViewModel { get; set; }
-        public SortieBase SortieSet => sortieSet;
+        public SortieBase SortieSet { get => sortieSet; set => SetProperty(ref sortieSet, value); }
 
         protected void RaiseOnTotalsUpdateRequested(object sender, PropertyChangedEventArgs e)
         {
@@ -718,9 +718,9 @@ namespace DalvoNo.Modules.Sorties.LignesSorties
                 DciId = ligneStockDto.DciId,
                 // Snapshot des avertissements DCI figés à l'ajout.
                 DciWarnings = DciWarningHelper.GetWarnings(
-                    ligneStockDto.DciGrossesse, ligneStockDto.DciAllaitement, ligneStockDto.DciPediatrie,
-                    ligneStockDto.DciSujetAge, ligneStockDto.DciAlcool,
-                    ligneStockDto.DciInsuffisanceRenale, ligneStockDto.DciInsuffisanceHepatique),
+                    ligneStockDto.DciGrossesse.GetValueOrDefault(), ligneStockDto.DciAllaitement.GetValueOrDefault(), ligneStockDto.DciPediatrie.GetValueOrDefault(),
+                    ligneStockDto.DciSujetAge.GetValueOrDefault(), ligneStockDto.DciAlcool.GetValueOrDefault(),
+                    ligneStockDto.DciInsuffisanceRenale.GetValueOrDefault(), ligneStockDto.DciInsuffisanceHepatique.GetValueOrDefault()),
                 EstPsychotrope = ligneStockDto.EstPsychotrope,
                 ProduitId = ligneStockDto.ProduitId
             }

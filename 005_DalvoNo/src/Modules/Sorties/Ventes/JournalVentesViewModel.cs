@@ -113,7 +113,7 @@ public class JournalVentesViewModel : EntityViewModel<SortieVenteLibreSet>,
         };
         base.RefreshCommand = new DelegateCommand(RefreshCommandAction);
         // Loads the journal immediately so the view is populated on first display.
-        base.RefreshCommand.Execute(null);
+        base.RefreshCommand.Execute();
         PrimaryCommand = new DelegateCommand(NouvelleVenteCommand);
         FacturerCommand = new DelegateCommand<SortieVenteLibreJournalEntity>(entity =>
         {
@@ -178,9 +178,7 @@ public class JournalVentesViewModel : EntityViewModel<SortieVenteLibreSet>,
         entity.TotalServices = entity.LigneServices.Sum(l => l.Total);
         // 3) Charger les préparations (montants saisis par le pharmacien)
         var lignesPrep = await _lignePreparationRepository.GetOffsetPaginatedResultsAsync(
-            l => l.SortieVenteLibreSetId == entity.Id,
-            pageIndex: 0, pageSize: 1,
-            includeProperties:
+            l => l.SortieVenteLibreSetId == entity.Id, "", 0, 1,
             [
                 nameof(LignePreparationVenteSet.Preparation),
                 $"{nameof(LignePreparationVenteSet.Preparation)}.{nameof(Preparation.LigneSortieSets)}",
@@ -188,8 +186,6 @@ public class JournalVentesViewModel : EntityViewModel<SortieVenteLibreSet>,
                 $"{nameof(LignePreparationVenteSet.Preparation)}.{nameof(Preparation.LigneSortieSets)}.{nameof(LigneSortieSet.LigneEntreesSet)}.{nameof(LigneEntreeSet.Produit)}",
                 $"{nameof(LignePreparationVenteSet.Preparation)}.{nameof(Preparation.LigneServices)}"
             ]);
-        // Only one preparation line is requested (page size 1), so TotalPreparations reflects at
-        // most that one line.
         entity.LignesPreparation = lignesPrep?.ToList() ?? [];
         entity.TotalPreparations = entity.LignesPreparation.Sum(l => l.Montant);
         // 4) Détecter si une facture existe déjà pour cette vente

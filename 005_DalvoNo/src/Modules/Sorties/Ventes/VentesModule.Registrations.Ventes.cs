@@ -1,7 +1,5 @@
 using Prism.Ioc;
 using DalvoNo.Modules.Sorties.Preparations;
-using DalvoNo.Modules.Sorties.Ventes.CommandesClients;
-using DalvoNo.Modules.Sorties.Ventes.CommandesEnLigne;
 using DalvoNo.Modules.Sorties.Ventes.VenteChifa;
 using DalvoNo.Modules.Sorties.Ventes.VenteLibre;
 
@@ -14,10 +12,7 @@ public partial class VentesModule
         containerRegistry.RegisterForNavigation<VenteLibreView, VenteLibreViewModel>();
         containerRegistry.RegisterForNavigation<JournalVentesView, JournalVentesViewModel>();
         containerRegistry.RegisterForNavigation<JournalVenteChifaView, JournalVenteChifaViewModel>();
-        containerRegistry.RegisterForNavigation<CommandesEnLigneView, CommandesEnLigneViewModel>();
         containerRegistry.RegisterForNavigation<PreparationView, PreparationViewModel>();
         containerRegistry.RegisterForNavigation<JournalPreparationView, JournalPreparationViewModel>();
-
-        containerRegistry.RegisterDialog<CommandeClientDialogView, CommandeClientDialogViewModel>();
     }
 }

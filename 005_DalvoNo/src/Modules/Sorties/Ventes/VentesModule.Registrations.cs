@@ -3,6 +3,8 @@ using DalvoNo.Modules.Boutique.Services;
 using DalvoNo.Modules.Core.Printing;
 using DalvoNo.Modules.Sorties.LotsProchePeremption;
 using DalvoNo.Modules.Sorties.LotsSorties;
+using DalvoNo.Modules.Sorties.Ventes.CommandesClients;
+using DalvoNo.Modules.Sorties.Ventes.CommandesEnLigne;
 using DalvoNo.Modules.Sorties.Ventes.VenteChifa.Rejets;
 using DalvoNo.Modules.Sorties.Ventes.VenteLibre;
 using DalvoNo.Modules.Sorties.Ventes.VentesAVerifier;
@@ -18,10 +20,12 @@ public partial class VentesModule
         containerRegistry.RegisterForNavigation<VentesAVerifierView, VentesAVerifierViewModel>();
         containerRegistry.RegisterForNavigation<LotsSortiesView, LotsSortiesViewModel>();
         containerRegistry.RegisterForNavigation<LotsProchePeremptionView, LotsProchePeremptionViewModel>();
+        containerRegistry.RegisterForNavigation<CommandesEnLigneView, CommandesEnLigneViewModel>();
 
         containerRegistry.RegisterDialog<MonnaieDialogView, MonnaieDialogViewModel>();
         containerRegistry.RegisterDialog<PaiementTpeDialogView, PaiementTpeDialogViewModel>();
         containerRegistry.RegisterDialog<MotifOuvertureTiroirDialogView, MotifOuvertureTiroirDialogViewModel>();
+        containerRegistry.RegisterDialog<CommandeClientDialogView, CommandeClientDialogViewModel>();
 
         containerRegistry.Register<IBoutiqueEncaissementService, BoutiqueEncaissementService>();
         containerRegistry.Register<IVitrinePublicationService, VitrinePublicationService>();

@@ -365,7 +365,7 @@ namespace DalvoNo.Modules.Sorties.Ventes.VenteChifa
                     Simulation: sim,
                     Justifications: BuildJustifications(sim, demandes),
                     RaisonGlobale: BuildRaisonGlobale(sim, distincts[0], idx),
-                    EcartVsOptimal: sim.BeneficeTotal - beneficeOptimal))
+                    EcartAvecOptimal: sim.BeneficeTotal - beneficeOptimal))
                 .ToList();
 
             // Le meilleur scénario pour la majoration maximale (peut différer de l'optimal
@@ -389,16 +389,16 @@ namespace DalvoNo.Modules.Sorties.Ventes.VenteChifa
                     Justifications: BuildJustifications(pourMajoration, demandes),
                     RaisonGlobale: $"Majoration maximale : {pourMajoration.MontantMajoration:F2} DA " +
                                    $"(Type {pourMajoration.TypeMajoration}), bénéfice total {pourMajoration.BeneficeTotal:F2} DA",
-                    EcartVsOptimal: pourMajoration.BeneficeTotal - beneficeOptimal);
+                    EcartAvecOptimal: pourMajoration.BeneficeTotal - beneficeOptimal);
             }
 
             // OptimalSimulation = distincts[0] = scénario avec le bénéfice total maximal
             var optimalRanke = scenariosRankes[0];
 
             return new SelectionResult(
-                OptimalSimulation: optimalRanke,
+                Optimal: optimalRanke,
                 Alternatives: scenariosRankes.Skip(1).ToList(),
-                MajorationMaximale: majorationRanke);
+                MajorationMax: majorationRanke);
         }
 
         /// <summary>
@@ -435,14 +435,14 @@ namespace DalvoNo.Modules.Sorties.Ventes.VenteChifa
 
                 return new JustificationLigne(
                     ProduitId:      ligne.ProduitId,
-                    LotId:          lot.Id,
-                    Justification:  string.Join(" | ", raisons),
-                    MargeEuro:      ligne.MargeLigne,
-                    MajSubEuro:     ligne.MajSubLigne,
-                    MajLocalEuro:   ligne.MajLocalLigne,
-                    BaseRemb:       ligne.MontantPS,
-                    EligibleTR:     ligne.IsInfTR,
-                    IsGeneric:      isSub,
+                    LotChoisiId: lot.Id,
+                    Raison:         string.Join(" | ", raisons),
+                    MargeLigne:     ligne.MargeLigne,
+                    MajSubLigne:    ligne.MajSubLigne,
+                    MajLocalLigne:   ligne.MajLocalLigne,
+                    MontantPS:      ligne.MontantPS,
+                    IsInfTR:        ligne.IsInfTR,
+                    IsSubstitution:     isSub,
                     IsLocal:        isLocal);
             }).ToList();
         }
@@ -506,9 +506,9 @@ namespace DalvoNo.Modules.Sorties.Ventes.VenteChifa
                     MontantFAE: 0,
                     MontantMajoration: 0,
                     TypeMajoration: 0,
-                    MajSubTotal: 0,
-                    MajType2Total: 0,
-                    MajType3Total: 0,
+                    EnveloppeSub: 0,
+                    EnveloppeType2: 0,
+                    EnveloppeLocal: 0,
                     BeneficeTotal: totalMarge);
             }
 
@@ -569,9 +569,9 @@ namespace DalvoNo.Modules.Sorties.Ventes.VenteChifa
                 MontantFAE: montantFAE,
                 MontantMajoration: montantMajoration,
                 TypeMajoration: typeMajoration,
-                MajSubTotal: majSubTotal,
-                MajType2Total: majType2Total,
-                MajType3Total: majType3Total,
+                EnveloppeSub: majSubTotal,
+                EnveloppeType2: majType2Total,
+                EnveloppeLocal: majType3Total,
                 BeneficeTotal: bilan);
         }
 

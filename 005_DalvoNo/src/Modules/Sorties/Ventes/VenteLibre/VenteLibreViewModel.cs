@@ -132,13 +132,13 @@ public class VenteLibreViewModel : SortieEntityViewModel<SortieVenteLibreSet, Li
         // stays the only command that saves the sale.
         var baseValider = ValiderCommand;
         ValiderCommand = new AppCommand(
-            execute: async () => await ValiderAvecEncaissementAsync(baseValider, false),
-            canExecute: () => baseValider.CanExecute() && HasAnyLignes
+            executeMethod: async () => await ValiderAvecEncaissementAsync(baseValider, false),
+            canExecuteMethod: () => baseValider.CanExecute() && HasAnyLignes
         ) { ToolTip = "Valide et encaisse la vente en espèces (déclenche la capture psychotrope si nécessaire)" };
 
         TpeCommand = new AppCommand(
-            execute: async () => await ValiderAvecEncaissementAsync(baseValider, true),
-            canExecute: () => baseValider.CanExecute() && HasAnyLignes && (Entity?.TotalNet ?? 0m) > 0m
+            executeMethod: async () => await ValiderAvecEncaissementAsync(baseValider, true),
+            canExecuteMethod: () => baseValider.CanExecute() && HasAnyLignes && (Entity?.TotalNet ?? 0m) > 0m
         ) { Caption = "TPE [F6]", ToolTip = "Valide la vente avec un encaissement par TPE (carte) — total modifiable pour un paiement mixte" };
 
         baseValider.CanExecuteChanged += (_, _) =>
@@ -166,8 +166,8 @@ public class VenteLibreViewModel : SortieEntityViewModel<SortieVenteLibreSet, Li
         };
 
         CreerInstanceCommand = new AppCommand(
-            execute: CreerInstanceAction,
-            canExecute: () => LigneSortieViewModel.ProjectedEntities.Count > 0)
+            executeMethod: CreerInstanceAction,
+            canExecuteMethod: () => LigneSortieViewModel.ProjectedEntities.Count > 0)
         {
             Caption = "Instance",
             ToolTip = "Transfère les produits de la vente en cours vers une nouvelle instance CHIFA (rien n'est encaissé, la vente est vidée)"
@@ -201,8 +201,7 @@ public class VenteLibreViewModel : SortieEntityViewModel<SortieVenteLibreSet, Li
         fkLoader = ForeignKeyLoaderFactory.CreateActiveFromSource<ClientSet>(
                 _foreignKeyCacheService,
                 p => p.Nom + " " + p.Prenom + "",
-                filterPredicate: null,
-                orderQueriable: iQueriable => iQueriable.OrderBy(p => p.Nom));
+                shape: iQueriable => iQueriable.OrderBy(p => p.Nom));
 
         fkLoader.PropertyChanged += (s, e) =>
         {
@@ -339,7 +338,7 @@ public class VenteLibreViewModel : SortieEntityViewModel<SortieVenteLibreSet, Li
                 nameof(Preparation.LigneServices),
                 nameof(Preparation.LigneSortieSets),
                 $"{nameof(Preparation.LigneSortieSets)}.{nameof(LigneSortieSet.LigneEntreesSet)}",
-                $"{nameof(Preparation.LigneSortieSets)}.{nameof(LigneSortieSet.LigneEntreesSet)}.{nameof(LigneEntreesSet.Produit)}"
+                $"{nameof(Preparation.LigneSortieSets)}.{nameof(LigneSortieSet.LigneEntreesSet)}.{nameof(LigneEntreeSet.Produit)}"
             });
 
         PendingPreparations.Clear();
