@@ -1,3 +1,4 @@
+using System.IO;
 using System.Diagnostics;
 
 namespace DalvoNo.Infrastructure.Detection;

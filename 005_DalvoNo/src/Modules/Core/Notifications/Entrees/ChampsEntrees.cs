@@ -160,10 +160,10 @@ namespace DalvoNo.Modules.Core.Notifications.Entrees
         /// <summary>Champs des lignes d'un avoir : le lot SORTI et le montant du retour.</summary>
         public static readonly IReadOnlyList<Champ> LigneAvoir =
         [
-            new(nameof(LigneAvoirEntreeSet.LigneEntreeSetId), "Lot",          FormatChamp.LotEntree, Identite: true),
-            new(nameof(LigneAvoirEntreeSet.Qte),              "Qté",          FormatChamp.Quantite),
-            new(nameof(LigneAvoirEntreeSet.TotalTtc),         "Total TTC",    FormatChamp.Montant),
-            new(nameof(LigneAvoirEntreeSet.TotalNet),         "Total net",    FormatChamp.Montant),
+            new(nameof(LigneAvoirSet.LigneEntreeSetId), "Lot",          FormatChamp.LotEntree, Identite: true),
+            new(nameof(LigneAvoirSet.Qte),              "Qté",          FormatChamp.Quantite),
+            new(nameof(LigneAvoirSet.TotalTtc),         "Total TTC",    FormatChamp.Montant),
+            new(nameof(LigneAvoirSet.TotalNet),         "Total net",    FormatChamp.Montant),
         ];
 
         /// <summary>Propriétés CLR des natures d'entrée, mises en cache par couple (type, propriété).</summary>

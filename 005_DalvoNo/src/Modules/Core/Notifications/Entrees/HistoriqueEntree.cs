@@ -1,3 +1,5 @@
+using DalvoNo.Modules.Core.Dtos.Entrees;
+
 namespace DalvoNo.Modules.Core.Notifications.Entrees
 {
     /// <summary>
