@@ -61,7 +61,7 @@ public class LigneStockMultiLevelSearchViewModel : LotSearchViewModelBase
         fkLoaderGuid = ForeignKeyLoaderFactory
         .CreateActiveFromSource<ProduitSet, Guid>(
             foreignKeyCacheService,
-            displaySelector: p => p.NomCommercial);
+            valueExpression: p => p.NomCommercial);
 
         // Loading is not awaited; level one is filled only when IsLoaded changes, so the list
         // stays empty until then.

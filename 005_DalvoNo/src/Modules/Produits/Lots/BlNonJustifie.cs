@@ -18,8 +18,7 @@ public static class BlNonJustifie
     /// </summary>
     public static readonly Expression<Func<LigneEntreeSet, bool>> LigneDeFacture =
         l => l.Entree is EntreeFournisseurSet
-             && ((EntreeFournisseurSet)l.Entree).TypeEntree == TypeEntree.Facture
-             && l.Entree.Numero == l.EntreeFournisseurSet!.Numero;
+             && ((EntreeFournisseurSet)l.Entree).TypeEntree == TypeEntree.Facture;
 
 
     /// <summary>
@@ -36,10 +35,8 @@ public static class BlNonJustifie
              && !(((EntreeFournisseurSet)s.LigneEntreeSet.Entree).TypeEntree == TypeEntree.BL
                   && ((EntreeFournisseurSet)s.LigneEntreeSet.Entree).Observation != null
                   && ((EntreeFournisseurSet)s.LigneEntreeSet.Entree).Observation.Contains("TypeBl=BERRY")) 
-             && s.QteEntree > 0m
-             && !BddHelper.GetDbContext().Set<LigneEntreeSet>()
-                    .Where(lf=>lf.EntreeId == s.LigneEntreeSet.Entree.Id)
-                    .Any(LigneDeFacture);
+             && s.Qte > 0m
+             && !s.LigneEntreeSet.Produit.LigneEntrees.AsQueryable().Any(LigneDeFacture);
 
     /// <summary>
     /// "Afficher les BL sans facture" : valeur forcée par <see cref="ActifForce"/> si elle

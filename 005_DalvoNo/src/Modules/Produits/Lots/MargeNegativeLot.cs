@@ -11,26 +11,26 @@ public static class MargeNegativeLot
     /// <summary>Prédicat côté SQL : marge négative à la boîte ou en vrac.</summary>
     public static readonly Expression<Func<StockSet, bool>> Predicat =
         s => s.LigneEntreeSet != null
-             && ((s.LigneEntreeSet.PrixVente < s.LigneEntreeSet.PrixRevient)
+             && ((s.LigneEntreeSet.PrixVente < s.LigneEntreeSet.Net)
                  || (s.LigneEntreeSet.IsVrac == true
                      && s.LigneEntreeSet.PrixVrac > 0m
-                     && s.LigneEntreeSet.NbrUnitesParConditionnement > 0
-                     && s.LigneEntreeSet.PrixVrac * s.LigneEntreeSet.NbrUnitesParConditionnement
-                         < s.LigneEntreeSet.PrixRevient));
+                     && s.LigneEntreeSet.Produit.NbrUnitesParConditionnement > 0
+                     && s.LigneEntreeSet.PrixVrac * s.LigneEntreeSet.Produit.NbrUnitesParConditionnement
+                         < s.LigneEntreeSet.Net));
 
     /// <summary>Idem <see cref="Predicat"/> sans branche vrac.</summary>
     public static readonly Expression<Func<StockSet, bool>> PredicatBoite =
         s => s.LigneEntreeSet != null
-             && s.LigneEntreeSet.PrixVente < s.LigneEntreeSet.PrixRevient;
+             && s.LigneEntreeSet.PrixVente < s.LigneEntreeSet.Net;
 
     /// <summary>Idem <see cref="Predicat"/>, restreint à la part vrac.</summary>
     public static readonly Expression<Func<StockSet, bool>> PredicatVracSeul =
         s => s.LigneEntreeSet != null
              && s.LigneEntreeSet.IsVrac == true
              && s.LigneEntreeSet.PrixVrac > 0m
-             && s.LigneEntreeSet.NbrUnitesParConditionnement > 0
-             && s.LigneEntreeSet.PrixVrac * s.LigneEntreeSet.NbrUnitesParConditionnement
-                 < s.LigneEntreeSet.PrixRevient;
+             && s.LigneEntreeSet.Produit.NbrUnitesParConditionnement > 0
+             && s.LigneEntreeSet.PrixVrac * s.LigneEntreeSet.Produit.NbrUnitesParConditionnement
+                 < s.LigneEntreeSet.Net;
 
     /// <summary>À la boîte : <c>PrixVente &lt; PrixRevient</c>.</summary>
     public static bool BoiteAPerte(decimal prixVente, decimal prixRevient)

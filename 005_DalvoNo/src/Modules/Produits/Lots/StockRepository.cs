@@ -91,11 +91,11 @@ public class StockRepository : Repository<StockSet>
         using DbContext context = _dbContextFactory();
 
         // Only active products with a positive quantity in the given depot are counted, split on
-        // whether Stupefiant is null. At most two groups come back.
+        // whether the lot is counted. At most two groups come back.
         var rows = await context.Set<StockSet>()
             .AsNoTracking()
             .Where(s => s.DepotSetId == depotSetId && s.Qte > 0 && s.LigneEntreeSet.Produit.Actif)
-            .GroupBy(s => s.LigneEntreeSet.Produit.Stupefiant == null)
+            .GroupBy(s => s.IsInventoried)
             .Select(g => new { Compte = g.Key, Nb = g.Count() })
             .ToListAsync();
 

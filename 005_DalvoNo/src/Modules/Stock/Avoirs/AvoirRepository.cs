@@ -26,9 +26,6 @@ namespace DalvoNo.Modules.Stock.Avoirs
             // On charge l'entrée complète avec ses lignes
             var entree = await context.Set<EntreeAvoirSet>()
                 .Include(a => a.Fournisseur)
-                .Include(a => a.LigneAvoirSets)
-                .ThenInclude(l => l.LigneEntreeSet)
-                .ThenInclude(le => le.Produit)
                 .AsNoTracking()
                 .FirstOrDefaultAsync(a => a.Id == id);
 
@@ -48,7 +45,7 @@ namespace DalvoNo.Modules.Stock.Avoirs
                 TotalRemise = entree.TotalRemise,
                 TotalNet = entree.TotalNet,
                 // On reprend les lignes de l'avoir
-                LigneAvoirSets = entree.LigneAvoirSets?.ToList() ?? new List<LigneAvoirSet>()
+                LigneAvoirSets = await context.Set<LigneAvoirSet>().Include(l => l.LigneEntreeSet).ThenInclude(le => le.Produit).AsNoTracking().Where(l => l.EntreeAvoirSetId == id).ToListAsync()
             };
 
             return detail;

@@ -47,7 +47,7 @@ namespace DalvoNo.Modules.Stock.EntreesFournisseurs
             // ou si elle-même a une réclamation
             var filtered = result.Where(ef =>
                 (!string.IsNullOrEmpty(ef.Reclamation)) ||
-                ef.Lignes.Any(l => !string.IsNullOrEmpty(l.Reclamation))
+                ef.LigneEntrees.Any(l => !string.IsNullOrEmpty(l.Reclamation))
             ).ToList();
 
             return filtered;

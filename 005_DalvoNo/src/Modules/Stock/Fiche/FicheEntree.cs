@@ -474,7 +474,7 @@ public sealed class FicheEntree : IPKable, IPKable<int>
             return "";
         var total = BonusUnite.Afficher(type, valeur);
         // Any type other than the percentage discount is labelled as free units (UG).
-        return type == TypeBonus.RemisePourcentage ? "Remise " + total : "UG " + total;
+        return type == TypeBonus.Remise_Pourcent ? "Remise " + total : "UG " + total;
     }
 
     /// <summary>Marge sur le coût (net) pour un prix de vente donné.</summary>

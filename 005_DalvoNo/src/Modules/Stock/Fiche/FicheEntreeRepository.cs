@@ -507,9 +507,9 @@ public sealed class FicheEntreeRepository
                     .StartsWith("14B", StringComparison.OrdinalIgnoreCase),
                 Psychotrope: x.EstStupefiant
                     ? "Stupéfiant"
-                    : x.ListePsychotrope == ListePsychotrope.Liste2
+                    : x.ListePsychotrope == ListePsychotrope.ListeII
                         ? "Psychotrope liste II"
-                        : x.ListePsychotrope == ListePsychotrope.Liste1
+                        : x.ListePsychotrope == ListePsychotrope.ListeI
                             ? "Psychotrope liste I"
                             : null,
                 MargeEtroite: CentraleCommandesViewModel.MargeTherapeutiqueEtroite(

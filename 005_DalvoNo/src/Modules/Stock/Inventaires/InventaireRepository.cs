@@ -37,8 +37,10 @@ public class InventaireRepository(Func<DbContext> dbContextFactory) : Repository
         await using var db = dbContextFactory();
         await using var transaction = await db.Database.BeginTransactionAsync();
         var ids = await db.Set<InventairesSet>().Where(predicate).Select(i => i.Id).ToListAsync();
-        var mouvements = await db.Set<LigneInventaireSet>().Where(l => ids.Contains(l.InventairesSetId))
-            .Select(l => l.StransactionId).ToListAsync();
+        var mouvements = await db.Set<StockTransaction>()
+            .Where(t => (t.StockTransactionType == StockTransactionType.AJUSTEMENT_INVENTAIRE || t.StockTransactionType == StockTransactionType.AJUSTEMENT_INVENTAIRE_FAUX_STOCK)
+                        && db.Set<LigneInventaireSet>().Any(l => ids.Contains(l.InventairesSetId) && l.LigneEntreeSetId == t.LigneEntreeId && l.DepotSetId == t.DepotSetId))
+            .Select(t => t.Id).ToListAsync();
         await db.Set<LigneInventaireSet>().Where(l => ids.Contains(l.InventairesSetId)).ExecuteDeleteAsync();
         await db.Set<StockTransaction>().Where(t => mouvements.Contains(t.Id)).ExecuteDeleteAsync();
         await db.Set<InventairesSet>().Where(i => ids.Contains(i.Id)).ExecuteDeleteAsync();

@@ -371,14 +371,14 @@ namespace DalvoNo.Modules.Stock.EntreesFournisseurs.Transfert
                 var precedente = SelectedEntree?.Id;
 
                 Entrees.Clear();
-                foreach (var entree in entrees.items)
+                foreach (var entree in entrees.Retenues)
                 {
                     // D'un coup d'œil, sans ouvrir les deux entrées pour vérifier.
                     entree.EstAutreFournisseur = entree.FournisseurId != Origine.FournisseurId;
                     Entrees.Add(entree);
                 }
 
-                ResultatsTronques = entrees.tronque;
+                ResultatsTronques = entrees.Tronque;
 
                 // La sélection précédente est conservée si elle figure encore dans la liste.
                 SelectedEntree = precedente.HasValue
