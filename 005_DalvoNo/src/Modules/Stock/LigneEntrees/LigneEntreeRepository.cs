@@ -679,7 +679,7 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
                 .Select(l => new { l.Id, l.Entree.DateEntree, l.Lot, l.Produit.NomCommercial, Reste = l.Qte - (context.Set<LigneAvoirSet>().Where(a => a.LigneEntreeSetId == l.Id && a.Qte > 0).Sum(a => (decimal?)a.Qte) ?? 0) })
                 .Where(x => x.Reste > 0)
                 .ToListAsync();
-            return result.Select(x => new ForeignKeyEntity { Id = x.Id, Value = $"{x.DateEntree:dd/MM/yyyy} · Lot {x.Lot} · {x.NomCommercial} — Qte {x.Reste}" }).ToList();
+            return result.Select(x => new ForeignKeyEntity { Id = x.Id, Value = $"{x.DateEntree:dd/MM/yyyy} · Lot {x.Lot} · {x.NomCommercial} — Qte {x.Reste:0.##}" }).ToList();
         }
 
         /// <summary>

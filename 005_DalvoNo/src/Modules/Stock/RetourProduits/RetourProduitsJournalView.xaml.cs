@@ -42,7 +42,7 @@ namespace DalvoNo.Modules.Stock.RetourProduits
         /// quantity is zero or negative are left out of the journal.
         /// </summary>
         private static readonly Expression<Func<LigneSortieSet, bool>> RetourPredicate =
-    l => l.QuantiteRetournee > 0;
+    l => l.Qte < 0;
 
         public RetourProduitsJournalViewModel(Repository<LigneSortieSet> repository,
             SearchViewModel<LigneSortieSet> searchViewModel)
@@ -51,14 +51,14 @@ namespace DalvoNo.Modules.Stock.RetourProduits
             CurrentProjector = l => new RetourProduitJournalEntity
             {
                 Id = l.Id,
-                Produit = l.LigneEntreeSet.Produit.NomCommercial,
+                Produit = l.LigneEntreesSet.Produit.NomCommercial,
                 PrixVente = l.PrixVente,
-                Qte = l.QuantiteRetournee,
-                CodeBarre = l.LigneEntreeSet.CodeBarre,
-                Expiration = l.LigneEntreeSet.Expiration,
-                Lot = l.LigneEntreeSet.Lot,
-                CreatedAt = l.CreatedAt,
-                CreeParAffichage = l.CreatedByEmploye == null ? "Admin" : (l.CreatedByEmploye.Nom + " " + l.CreatedByEmploye.Prenom).Trim(),
+                Qte = -l.Qte,
+                CodeBarre = l.LigneEntreesSet.CodeBarre,
+                Expiration = l.LigneEntreesSet.Expiration,
+                Lot = l.LigneEntreesSet.Lot,
+                CreatedAt = l.Sortie.CreatedAt,
+                CreeParAffichage = l.Sortie.CreatedByEmploye == null ? "Admin" : (l.Sortie.CreatedByEmploye.Nom + " " + l.Sortie.CreatedByEmploye.Prenom).Trim(),
             };
             SecondaryCommands = new ICommand[] { RefreshCommand };
             if (SearchViewModel != null)
