@@ -14,6 +14,23 @@ namespace DalvoNo.Modules.Stock.Cloture;
 /// </summary>
 public static class ClotureEntrees
 {
+    /// <summary>Clôture les entrées encore ouvertes ; rend le nombre d'entrées changées.</summary>
+    public static Task<int> CloturerAsync(Func<DbContext> dbFactory, IEnumerable<int> ids, CancellationToken ct = default)
+        => ChangerAsync(dbFactory, ids, DateTime.Now, ct);
+
+    /// <summary>Réouvre les entrées clôturées ; rend le nombre d'entrées changées.</summary>
+    public static Task<int> ReouvrirAsync(Func<DbContext> dbFactory, IEnumerable<int> ids, CancellationToken ct = default)
+        => ChangerAsync(dbFactory, ids, null, ct);
+
+    private static async Task<int> ChangerAsync(Func<DbContext> dbFactory, IEnumerable<int> ids, DateTime? cloture, CancellationToken ct)
+    {
+        await using var db = dbFactory();
+        var entrees = await db.Set<EntreeSet>().Where(e => ids.Contains(e.Id) && (e.DateCloture == null) == (cloture != null)).ToListAsync(ct);
+        foreach (var e in entrees) e.DateCloture = cloture;
+        await db.SaveChangesAsync(ct);
+        return entrees.Count;
+    }
+
     /// <summary>
     /// Les entrées rattachées à un inventaire.
     /// </summary>
@@ -44,24 +61,6 @@ public static class ClotureEntrees
             .Where(e => e.Id == entreeId)
             .Select(e => e.DateCloture)
             .FirstOrDefaultAsync(ct);
-    }
-
-    /// <summary>Clôture les entrées encore ouvertes ; renvoie le nombre d'entrées changées.</summary>
-    public static async Task<int> CloturerAsync(Func<DbContext> dbFactory, IReadOnlyList<int> ids,
-        CancellationToken ct = default)
-    {
-        await using var db = dbFactory();
-        return await db.Set<EntreeSet>().Where(e => ids.Contains(e.Id) && e.DateCloture == null)
-            .ExecuteUpdateAsync(s => s.SetProperty(e => e.DateCloture, DateTime.Now), ct);
-    }
-
-    /// <summary>Réouvre les entrées clôturées ; renvoie le nombre d'entrées changées.</summary>
-    public static async Task<int> ReouvrirAsync(Func<DbContext> dbFactory, IReadOnlyList<int> ids,
-        CancellationToken ct = default)
-    {
-        await using var db = dbFactory();
-        return await db.Set<EntreeSet>().Where(e => ids.Contains(e.Id) && e.DateCloture != null)
-            .ExecuteUpdateAsync(s => s.SetProperty(e => e.DateCloture, (DateTime?)null), ct);
     }
 
     /// <summary>
