@@ -332,7 +332,7 @@ public class VenteLibreViewModel : SortieEntityViewModel<SortieVenteLibreSet, Li
     {
         var preps = await _preparationRepository.GetOffsetPaginatedResultsAsync(
             p => !p.EstEncaissee, "", 0, 1,
-            includes: new[]
+            includs: new[]
             {
                 nameof(Preparation.ClientSet),
                 nameof(Preparation.LigneServices),

@@ -1,0 +1,114 @@
+using DalvoNo.Models;
+using DalvoNo.Modules.Sorties;
+using DalvoNo.Modules.Sorties.Historique;
+using Microsoft.EntityFrameworkCore;
+
+namespace Sales.Tests;
+
+/// <summary>Jobs 3 and 4: CHIFA sales with their CNAS rejections, instances settled in part, and a sale's history.</summary>
+[Collection(CollectionVentes.Nom)]
+public class VentesChifaTests(BaseDeVentes b)
+{
+    private readonly SortieVenteChifaRepository _repo = new(b.Fabrique);
+
+    private async Task<(SortieVenteChifaSet Vente, List<LigneSortieChifaSet> Lignes)> VenteAsync(string nss, bool instance, params decimal[] qtes)
+    {
+        using var db = b.Fabrique();
+        var produit = new ParapharmacieSet { Id = Guid.NewGuid(), NomCommercial = "Amoxicilline", Description = "", CodeBarre = "AM-" + Random.Shared.Next(1000000), Actif = true };
+        var entree = new EntreeRegularisationSet { DateEntree = DateTime.Today, Motif = "Reprise" };
+        var lot = new LigneEntreeSet { Entree = entree, DepotSet = new DepotSet { Designation = "Officine", Actif = true }, ProduitId = produit.Id, Lot = "L1", Expiration = DateTime.Today.AddYears(1), Qte = 10, PrixVente = 100m, Net = 60m, CodeBarre = produit.CodeBarre, Observation = "" };
+        var session = new SessionSet { PosteSet = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC", NomCaisse = "C1", DescriptionCaisse = "", IsCaisse = true }, DateOuverture = DateTime.Now };
+        var vente = new SortieVenteChifaSet
+        {
+            SessionSet = session, Date = DateTime.Now, IsInstance = instance, NumeroFacture = instance ? "" : "F-" + Random.Shared.Next(100000),
+            ClientSet = new ClientSet { Nom = "Benali", Prenom = "Amine", NSS = nss, Rang = "00" },
+        };
+        var lignes = qtes.Select(q => new LigneSortieChifaSet { LigneEntreesSet = lot, Qte = q, PrixVente = 100m, TotalVente = 100m * q, CodeCNAS = "C" + q, Origine = "" }).ToList();
+        foreach (var l in lignes) vente.LigneSortieSets.Add(l);
+        db.AddRange(produit, vente);
+        await EnregistrerAsync(db);
+        return (vente, lignes);
+    }
+
+    private static async Task EnregistrerAsync(DbContext db)
+    {
+        // Required text columns the test does not care about get an empty text.
+        foreach (var e in db.ChangeTracker.Entries().Where(e => e.State == EntityState.Added))
+            foreach (var p in e.Properties.Where(p => p.Metadata.ClrType == typeof(string) && !p.Metadata.IsNullable && p.CurrentValue == null))
+                p.CurrentValue = "";
+        await db.SaveChangesAsync();
+    }
+
+    [Fact]
+    public async Task Solder_une_partie_d_une_instance_laisse_le_reste_sur_un_reliquat()
+    {
+        var (instance, l) = await VenteAsync("1111", true, 3m, 2m);
+
+        var reliquatId = await _repo.SolderPartiellementAsync(instance.Id, [new(l[0].Id, 1m)], instance.SessionSetId);
+
+        using var db = b.Fabrique();
+        var origine = await db.Set<SortieVenteChifaSet>().Include(s => s.LigneSortieSets).SingleAsync(s => s.Id == instance.Id);
+        var reliquat = await db.Set<SortieVenteChifaSet>().Include(s => s.LigneSortieSets).SingleAsync(s => s.Id == reliquatId);
+        Assert.True(origine.IsInstanceReglee);
+        Assert.Equal([1m], origine.LigneSortieSets.Select(x => x.Qte));
+        Assert.Equal([2m, 2m], reliquat.LigneSortieSets.Select(x => x.Qte).Order());
+        Assert.Equal(instance.Id, reliquat.ReliquatDeSortieId);
+        Assert.False(reliquat.IsInstanceReglee);
+    }
+
+    [Fact]
+    public async Task Sans_selection_rien_n_est_solde()
+    {
+        var (instance, _) = await VenteAsync("2222", true, 1m);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _repo.SolderPartiellementAsync(instance.Id, [], instance.SessionSetId));
+
+        using var db = b.Fabrique();
+        Assert.False((await db.Set<SortieVenteChifaSet>().SingleAsync(s => s.Id == instance.Id)).IsInstanceReglee);
+        Assert.False(await db.Set<SortieVenteChifaSet>().AnyAsync(s => s.ReliquatDeSortieId == instance.Id));
+    }
+
+    [Fact]
+    public async Task Les_rejets_CNAS_d_un_assure_sont_listes_par_facture()
+    {
+        var (rejetee, l) = await VenteAsync("3333", false, 1m, 2m);
+        await VenteAsync("3333", false, 1m);
+        using (var db = b.Fabrique())
+        {
+            var ligne = await db.Set<LigneSortieChifaSet>().SingleAsync(x => x.Id == l[1].Id);
+            ligne.IsRejected = true;
+            ligne.MtRejete = 80m;
+            await db.SaveChangesAsync();
+        }
+
+        var rejets = await _repo.GetRejetsNonRegularisesParNssAsync("3333", 20);
+
+        var r = Assert.Single(rejets);
+        Assert.Equal(rejetee.Id, r.SortieId);
+        Assert.Equal(1, r.NbLignesRejetees);
+        Assert.Equal(80m, r.MontantRejete);
+        Assert.Equal("Benali Amine", r.Beneficiaire);
+    }
+
+    [Fact]
+    public async Task L_apercu_d_une_vente_compte_les_moments_qu_il_ne_montre_pas()
+    {
+        var (vente, _) = await VenteAsync("4444", false, 1m);
+        using (var db = b.Fabrique())
+        {
+            db.AddRange(
+                new SortieEvenementSet { SortieId = vente.Id, Date = DateTime.Now.AddHours(1), Type = "Facture", Avant = "A-1", Apres = "A-2", Nature = nameof(SortieVenteChifaSet) },
+                new SortieEvenementSet { SortieId = vente.Id, Date = DateTime.Now.AddHours(3), Type = "Suppression", Nature = nameof(SortieVenteChifaSet) });
+            await EnregistrerAsync(db);
+        }
+        var depot = new SortieEvenementsRepository();
+
+        var tout = await depot.HistoriqueAsync(vente.Id);
+        var apercu = await depot.ApercuVenteChifaAsync(vente.Id, 1);
+
+        Assert.True(tout!.Count > 1);
+        Assert.Single(apercu!.Historique);
+        Assert.Equal(tout.Count - 1, apercu.NbMomentsMasques);
+        Assert.Equal("Benali Amine", apercu.Client);
+    }
+}
