@@ -69,6 +69,21 @@ public class VentesChifaTests(BaseDeVentes b)
     }
 
     [Fact]
+    public async Task Une_ligne_transferee_change_d_instance_et_les_deux_totaux_suivent()
+    {
+        var (source, l) = await VenteAsync("5555", true, 3m, 2m);
+        var (cible, _) = await VenteAsync("5555", true, 1m);
+
+        await _repo.TransfererLigneVersInstanceAsync(l[1].Id, cible.Id);
+
+        using var db = b.Fabrique();
+        var totaux = await db.Set<SortieVenteChifaSet>().Where(s => s.Id == source.Id || s.Id == cible.Id).ToDictionaryAsync(s => s.Id, s => s.TotalSortie);
+        Assert.Equal(cible.Id, (await db.Set<LigneSortieChifaSet>().SingleAsync(x => x.Id == l[1].Id)).SortieId);
+        Assert.Equal(300m, totaux[source.Id]);
+        Assert.Equal(300m, totaux[cible.Id]);
+    }
+
+    [Fact]
     public async Task Les_rejets_CNAS_d_un_assure_sont_listes_par_facture()
     {
         var (rejetee, l) = await VenteAsync("3333", false, 1m, 2m);
