@@ -18,9 +18,7 @@ using System.Windows.Threading;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.DataAccess;
-using DalvoNo.Core.Events;
 using DalvoNo.Core.Licensing;
-using DalvoNo.Core.UI.Services;
 using DalvoNo.Models;
 using DalvoNo.Modules.CHIFA.Models;
 using DalvoNo.Modules.CHIFA.Services;
@@ -36,13 +34,11 @@ using DalvoNo.Modules.Stock.LigneEntrees;
 using DalvoNo.Modules.Produits.Lots;
 using DalvoNo.Modules.Sorties;
 using DalvoNo.Modules.Sorties.Instances;
-using DalvoNo.Modules.Sorties.Kms;
 using DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses;
 using System.Windows.Input;
 using DalvoNo.Setup;
 using DalvoNo.Core.Security.Services;
 using DalvoNo.Core.Security.Models;
-using DalvoNo.Models.EcommerceOrders;
 using DalvoNo.Modules.Clients.Credit;
 using DalvoNo.Modules.Core.MessageBoxViews;
 using DalvoNo.Modules.Core.Notifications;
@@ -1667,8 +1663,8 @@ namespace DalvoNo.Modules.CHIFA
 
         #endregion
         
-        public ChifaIntegreViewModel(AppSession session, IChifaDBRepository repository, ClientsRepository clientsRepository, IEventAggregator events, IDialogService dialogService, SortieVenteChifaRepository sortieVenteChifaRepository, Repository<OperationCaisseSet> operationCaisseRepository, OperationsCaisseViewModel operationsCaisseViewModel)
-            : base(session, repository, events, dialogService)
+        public ChifaIntegreViewModel(SortieVenteChifaRepository sortieVenteChifaRepository, LigneSortieChifaSetRepository ligneSortieRepository, LigneSortieChifaViewModel ligneSortieViewModel, IForeignKeyCacheService foreignKeyCacheService, ClientsRepository clientsRepository, IDialogService dialogService, Repository<OperationCaisseSet> operationCaisseRepository, OperationsCaisseViewModel operationsCaisseViewModel)
+            : base(sortieVenteChifaRepository, ligneSortieRepository, ligneSortieViewModel, foreignKeyCacheService)
         {
             _dialogService = dialogService;
             _clientsRepository = clientsRepository;

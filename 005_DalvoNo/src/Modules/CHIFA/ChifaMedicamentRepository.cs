@@ -211,6 +211,22 @@ namespace DalvoNo.Modules.CHIFA
         /// indexées par NumEnr : c'est lui qui identifie le prix à appliquer à une
         /// facture FDTA (type d'acte 11, réf. = NumEnr).
         /// </summary>
+        /// <summary>Lignes des factures CHIFA depuis une date, et la DCI de chaque code délivré (graphe de co-prescription).</summary>
+        public async Task<(List<Majoration.LigneFactureChifa> Lignes, Dictionary<string, string> Dci)> GetLignesFacturesPourGrapheAsync(DateTime depuis)
+        {
+            using var context = _dbContextFactory();
+            var lignes = await context.Set<DetailFact>().AsNoTracking()
+                .Where(d => d.NumFactNavigation.DateFact >= depuis)
+                .Select(d => new Majoration.LigneFactureChifa(d.NumFact, d.NumFactNavigation.NumAssure, d.NumFactNavigation.RangAd,
+                    d.NumFactNavigation.DateFact!.Value, d.NumEnr))
+                .ToListAsync();
+            var codes = lignes.Select(l => l.CodeCnas).Distinct().ToList();
+            var dci = await context.Set<Medicament>().AsNoTracking().Where(m => codes.Contains(m.NumEnr))
+                .Select(m => new { m.NumEnr, m.NomDci }).ToListAsync();
+            return (lignes, dci.GroupBy(m => m.NumEnr.Trim(), StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.First().NomDci, StringComparer.OrdinalIgnoreCase));
+        }
+
         public async Task<Dictionary<string, FicheChifaTarifaire>> GetFichesTarifairesAsync(
             IEnumerable<string> codesCnas,
             System.Threading.CancellationToken ct = default)

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
@@ -83,5 +84,67 @@ namespace DalvoNo.Modules.CHIFA
 
         private static string Sinon(string valeur)
             => string.IsNullOrWhiteSpace(valeur) ? Vide : valeur.Trim();
+    }
+
+    /// <summary>
+    /// Demande du PIN vendeur d'une facture CHIFA (mode multi-utilisateur) : une seule fenêtre à la
+    /// fois ; le PIN d'un employé actif, ou celui du titulaire (sans employé), désigne le vendeur.
+    /// </summary>
+    public partial class ChifaPinVendeurView : Window
+    {
+        private static ChifaPinVendeurView _courante;
+        private readonly Action<int?> _vendeur;
+
+        public static bool EstAffiche => _courante != null;
+
+        private ChifaPinVendeurView(ChifaPinVendeurInfos infos, Action<int?> vendeur)
+        {
+            InitializeComponent();
+            DataContext = infos;
+            _vendeur = vendeur;
+            Closed += (_, _) => { if (_courante == this) _courante = null; };
+        }
+
+        public static bool Demander(ChifaPinVendeurInfos infos, Action<int?> vendeur)
+            => Application.Current.Dispatcher.Invoke(() =>
+            {
+                _courante = new ChifaPinVendeurView(infos, vendeur);
+                _courante.Show();
+                _courante.Pin.Focus();
+                return true;
+            });
+
+        public static void Actualiser(ChifaPinVendeurInfos infos)
+            => Application.Current.Dispatcher.Invoke(() => { if (_courante != null) _courante.DataContext = infos; });
+
+        public static void Fermer()
+            => Application.Current.Dispatcher.Invoke(() => _courante?.Close());
+
+        private void PinKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+        {
+            if (e.Key == System.Windows.Input.Key.Enter) Valider(sender, e);
+        }
+
+        private void Valider(object sender, RoutedEventArgs e)
+        {
+            string pin = Pin.Password;
+            using var db = new DalvoNo.Models.AppDbContext();
+            var officine = db.Set<DalvoNo.Models.OfficineSet>().FirstOrDefault();
+            if (!string.IsNullOrEmpty(officine?.AdminPin) && officine.AdminPin == pin)
+            {
+                _vendeur(null);
+                Close();
+                return;
+            }
+            var employe = db.Set<DalvoNo.Models.EmployeSet>().FirstOrDefault(x => x.CodePIN == pin && x.Actif);
+            if (employe == null)
+            {
+                Pin.Clear();
+                Erreur.Text = "Code PIN incorrect. Veuillez réessayer.";
+                return;
+            }
+            _vendeur(employe.Id);
+            Close();
+        }
     }
 }

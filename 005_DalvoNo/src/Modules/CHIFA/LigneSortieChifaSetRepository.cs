@@ -165,7 +165,7 @@ namespace DalvoNo.Modules.CHIFA
         /// entry line. CodeCNAS is empty for products that are not SPMedicament; Origine is the
         /// supplier name, the partner pharmacy name for exchanges received, or empty otherwise.
         /// </summary>
-        public static Expression<Func<LigneSortieChifaSet, IPKable>> LigneSortieChifaSetProjector { get; } = ligneSortie => new LigneSortieChifaSet()
+        public static Expression<Func<LigneSortieChifaSet, IPKable<int>>> LigneSortieChifaSetProjector { get; } = ligneSortie => new LigneSortieChifaSet()
         {
             Id = ligneSortie.Id,
             Qte = ligneSortie.Qte,

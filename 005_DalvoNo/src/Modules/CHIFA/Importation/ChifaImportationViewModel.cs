@@ -4,11 +4,9 @@ using Prism.Regions;
 using Prism.Services.Dialogs;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Base;
-using DalvoNo.Core.Contracts;
 using DalvoNo.Core.DataAccess;
 using DalvoNo.Core.Utils;
 using DalvoNo.Models;
-using DalvoNo.Modules.CHIFA.Common.DataAccess;
 using DalvoNo.Modules.CHIFA.Importation.Analyse;
 using DalvoNo.Modules.CHIFA.Importation.NonImportees;
 using DalvoNo.Modules.CHIFA.Models;
@@ -111,6 +109,37 @@ public class ChifaImportationViewModel : SortieEntityViewModel<SortieVenteChifaS
         }
     }
 
+
+    public ChifaImportationViewModel(SortieVenteChifaRepository repository, LigneSortieChifaSetRepository ligneSortieRepository,
+        LigneSortieChifaImportationViewModel ligneSortieViewModel, IForeignKeyCacheService foreignKeyCacheService,
+        IDialogService dialogService, ClientsRepository clientsRepository, ICriticalActionGate gate,
+        AnalyseImportRepository analyseRepo, FactureChifaViewModel factureChifaViewModel, FacturesNonImporteesService nonImportees)
+        : base(repository, ligneSortieRepository, ligneSortieViewModel, foreignKeyCacheService)
+    {
+        _dialogService = dialogService;
+        _clientsRepository = clientsRepository;
+        _gate = gate;
+        _sortieVenteChifaRepository = repository;
+        _analyseRepo = analyseRepo;
+        FactureChifaViewModel = factureChifaViewModel;
+        NonImportees = nonImportees;
+        InstancesView = CollectionViewFactory.Create(ProjectedEntities, InstancesFilter);
+        RefreshPredicate = l => false;
+
+        RafraichirNonImporteesCommand = new DelegateCommand(RafraichirNonImportees);
+        BeginImportationCommand = new DelegateCommand<FactureImportation>(ExecuterBeginImportation);
+        AnnulerImportationCommand = new DelegateCommand(AnnulerImportationAction);
+        OuvrirMedicamentsCommand = new DelegateCommand<LigneEditeurImport>(OuvrirMedicaments);
+        ImporterCommand = new AppCommand(ExecuterImporter);
+        PrepareInstanceCommand = new AppCommand<SortieVenteChifaSet>(PrepareInstanceAction);
+        AnnulerInstanceCommand = new AppCommand(ExecuterAnnulerInstance);
+
+        AfterValider += ChifaImportationViewModel_AfterValider;
+        BeforeValiderNouveau += ChifaImportationViewModel_BeforeValiderNouveau;
+        NonImportees.PropertyChanged += NonImportees_PropertyChanged;
+        LigneSortieViewModel.PropertyChanged += LigneSortieViewModel_PropertyChanged;
+        FactureChifaViewModel.ProjectedEntities.CollectionChanged += FacturesAffichees_CollectionChanged;
+    }
 
     private async Task ImporterAction()
     {

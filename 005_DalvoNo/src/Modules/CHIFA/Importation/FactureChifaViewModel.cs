@@ -2,7 +2,9 @@ using DalvoNo.Core.Base;
 using DalvoNo.Core.Security.Attributes;
 using DalvoNo.Modules.CHIFA.Models;
 using DalvoNo.Modules.Principal;
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 
@@ -11,6 +13,24 @@ namespace DalvoNo.Modules.CHIFA.Importation;
 [SecureResource("FactureChifa")]
 public class FactureChifaViewModel : EntityViewModel<Facture, string>
 {
+    public FactureChifaViewModel(FactureChifaRepository repository, Func<ChifaOfficineContext> context)
+        : base(repository, f => f.NumFact, searchViewModel: new FactureChifaSearchViewModel(context))
+    {
+        CurrentProjector = f => new FactureImportation
+        {
+            Id = f.NumFact, NumFact = f.NumFact, DateFact = f.DateFact, Etat = f.Etat, NumBord = f.NumBord,
+            MontOff = f.MontOff, MontAs = f.MontAs, MontFact = f.MontFact, NumAssure = f.NumAssure, RangAd = f.RangAd,
+            CodeCentre = f.CodeCentre, Taux = f.Taux, CodeCentreAs = f.CodeCentreAs, DateFinDroitBenef = f.DateFinDroitBenef,
+            Signature = f.Signature, Beneficiaire = f.Beneficiaire,
+            DetailFacts = f.DetailFacts.Select(d => new LigneSortieChifaImportation
+            {
+                NumFact = d.NumFact, NumLot = d.NumLot, NumEnr = d.NumEnr, Qte = d.Qte, Ppa = d.Ppa, Mont = d.Mont,
+                MontAs = d.MontAs, MontPharm = d.MontPharm, TarifRef = d.TarifRef, Remboursable = d.Remboursable, ApplicTr = d.ApplicTr,
+                MedicamentDisplay = d.MedicamentNavigation.NomCom + " " + d.MedicamentNavigation.Dosage,
+            }).ToList(),
+        };
+    }
+
     public string IconParentCommand => "pack://application:,,,/Ressources/Icons/CarteChifa.png";
     public string Title => "Importation CHIFA";
 

@@ -10,29 +10,21 @@ using System.Linq.Expressions;
 using Expression = System.Linq.Expressions.Expression;
 using DalvoNo.Core.DataAccess;
 using DalvoNo.Core.Abstractions;
-using DalvoNo.Core.Linq.Expressions;
-using DalvoNo.Core.Tiers;
 using DalvoNo.Models;
 using DalvoNo.Core;
 using DalvoNo.Modules.Core;
 using DalvoNo.Modules.Core.MessageBoxViews;
 
-using DalvoNo.Modules.Ventes.Lignes_Sorties.Update;
 using DalvoNo.Modules.Stock.LigneEntrees;
 using System.Windows;
 using System.Drawing.Drawing2D;
 using System.Windows.Controls;
 using DalvoNo.Modules.Lots;
-using DalvoNo.Core.UI.Filtering;
 using DalvoNo.Core.UI;
 
 using DalvoNo.Modules.Sorties.LignesSorties;
 using DalvoNo.Modules.Sorties;
 using System.ComponentModel;
-using DalvoNo.Models.Core.ViewModels;
-using DalvoNo.Modules.Stock.LigneEntrees.Update;
-using DalvoNo.Core.DataAccess.Exceptions;
-using DalvoNo.Modules.Utilisateurs.CaissePlusieursMoyensPaiement;
 #endregion
 namespace DalvoNo.Modules.CHIFA.Importation;
 

@@ -43,11 +43,10 @@ namespace DalvoNo.Modules.CHIFA.Importation
       ligneSortieRepository, // GetPagedDescAsync != LigneSortieChifa
       ligneSortieViewModel // Recherche multi-critères, Hérité mais pas dans le constructeur
       ,
-      null,  
       null
     )
     {
-      // The two null base arguments leave those dependencies unset for this view model.
+      // The null base argument leaves the foreign-key cache unset for this view model.
       this.FactureChifaViewModel = factureChifaViewModel;
       this._clientsRepository = clientsRepository;
 

@@ -17,7 +17,7 @@ public class ProduitsTueursMajorationService
     }
 
     /// <summary>Stock + référentiel chargés séparément : <see cref="ProduitsTueursMajoration"/> rapproche, il ne lit rien.</summary>
-    public async Task<ChargementTueurs> ChargerAsync(IEnumerable<string> codesAuPanier, CancellationToken ct = default)
+    public async Task<ChargementTueurs> ChargerAsync(IEnumerable<string>? codesAuPanier = null, CancellationToken ct = default)
     {
         List<LotStockTarifaire> lots;
         try

@@ -128,7 +128,7 @@ public static class AnalyseImport
     private static AnalyseFactureImport Resultat(EtatFactureImport etat, string texte, TonFiche ton,
         string raison, string? aFaire, IReadOnlyList<LigneImportAnalysee> lignes, int? venteId = null)
     {
-        var analyse = new AnalyseFactureImport
+        return new AnalyseFactureImport
         {
             Etat = etat,
             VenteId = venteId,
@@ -136,14 +136,13 @@ public static class AnalyseImport
             Raison = raison,
             AFaire = aFaire,
             LignesJugees = lignes,
+            // Only imported, to-import and too-recent invoices keep each line's blocking status. For
+            // the others, lines not already imported are shown as ready, and the reason is read from
+            // Raison.
+            Lignes = etat is EtatFactureImport.Importee or EtatFactureImport.AImporter or EtatFactureImport.TropRecente
+                ? lignes
+                : lignes.Select(l => l.Statut == StatutLigneImport.Importee ? l : SansJugement(l)).ToList(),
         };
-        // Only imported, to-import and too-recent invoices keep each line's blocking status. For
-        // the others, lines not already imported are shown as ready, and the reason is read from
-        // Raison.
-        analyse.Lignes = etat is EtatFactureImport.Importee or EtatFactureImport.AImporter or EtatFactureImport.TropRecente
-            ? lignes
-            : lignes.Select(l => l.Statut == StatutLigneImport.Importee ? l : SansJugement(l)).ToList();
-        return analyse;
     }
 
     /// <summary>La ligne d'une facture qui ne s'importe pas : son jugement se lit côté <c>Raison</c>, pas ligne par ligne.</summary>
@@ -151,7 +150,7 @@ public static class AnalyseImport
     {
         CodeCnas = l.CodeCnas, Designation = l.Designation, Qte = l.Qte, Ppa = l.Ppa, TarifRef = l.TarifRef,
         PartCnas = l.PartCnas, PartPatient = l.PartPatient, Remboursable = l.Remboursable,
-        ProduitLocal = l.ProduitLocal, Statut = StatutLigneImport.Prete,
+        ProduitLocal = l.ProduitLocal, Statut = StatutLigneImport.Prete, StockAuPrix = l.StockAuPrix,
     };
 
     /// <summary>

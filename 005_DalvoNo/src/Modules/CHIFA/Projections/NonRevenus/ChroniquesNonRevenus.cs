@@ -113,13 +113,13 @@ public static class ChroniquesNonRevenus
         var date = lignes.Where(d => d.Date.Date.AddDays(d.Duree) == fin).Max(d => d.Date.Date);
         var aLaPrise = lignes.Where(d => d.Date.Date == date).ToList();
         return new TraitementChronique(
-            molecule: molecule,
-            produit: string.Join(" + ", aLaPrise.Select(d => d.Produit).Distinct()),
-            derniereDelivrance: date,
-            duree: (int)(fin - date).TotalDays,
-            fin: fin,
-            quantite: aLaPrise.Sum(d => d.Qte),
-            montant: aLaPrise.Sum(d => d.Montant),
-            nbDelivrances: lignes.Select(d => d.Date.Date).Distinct().Count());
+            molecule,
+            string.Join(" + ", aLaPrise.Select(d => d.Produit).Distinct()),
+            date,
+            (int)(fin - date).TotalDays,
+            fin,
+            aLaPrise.Sum(d => d.Qte),
+            aLaPrise.Sum(d => d.Montant),
+            lignes.Select(d => d.Date.Date).Distinct().Count());
     }
 }
