@@ -1673,15 +1673,14 @@ namespace DalvoNo.Modules.CHIFA
             OperationsCaisseViewModel = operationsCaisseViewModel;
             _vendeursFactures = new VendeurFactureChifa();
 
-            _suggestionService = new ChifaSuggestionService(
-                () => new ChifaOfficineContext(),
-                () => new AppDbContext());
+            _suggestionService = ContainerLocator.Container.Resolve<ChifaSuggestionService>();
             _stockRepository = ContainerLocator.Container.Resolve<DalvoNo.Modules.Produits.Lots.StockRepository>();
             HistoriqueConsommation = new ChifaHistoriqueConsommationViewModel(
-                () => new ChifaOfficineContext(),
-                () => SettingsService.Load()?.ChifaApiCnasUrl,
-                () => SettingsService.Load()?.ChifaHistoriqueSoapUrl);
-            FacturesChifa = new FacturesChifaPanelViewModel(() => new ChifaOfficineContext());
+                new HistoriqueConsommationRepository(() => new ChifaOfficineContext()),
+                new ChifaHistoriqueCnasService(() => new ChifaOfficineContext(),
+                    () => SettingsService.Load()?.ChifaApiCnasUrl,
+                    () => SettingsService.Load()?.ChifaHistoriqueSoapUrl));
+            FacturesChifa = new FacturesChifaPanelViewModel();
             _factureHistoriqueRepository = ContainerLocator.Container.Resolve<FactureExplorationRepository>();
 
             IgnorerSuggestionCommand = new AppCommand(() => { SuggestionIgnoree = true; SuggestionCourante = null; });
@@ -1721,10 +1720,10 @@ namespace DalvoNo.Modules.CHIFA
             AfterNouveau += AfterNouveauHandler;
 
             sortieVenteChifaRepository.ApresValidationPrelevements += ApresValidationPrelevementsHandler;
-            DalvoNoClient_Official.Helpers.ChifaObserver.OnCarteChifaChanged += OnCarteChifaChanged;
-            DalvoNoClient_Official.Helpers.ChifaObserver.OnLectureCarteCommencee += OnLectureCarteCommencee;
-            ChifaHistoriqueCarteService.OnHistoriquePuceRecu += OnHistoriquePuceRecu;
-            ApplicationDefinitionService.BasculeDetailsFactureChangee += OnDetailsFactureEnabledChangedHandler;
+            CarteChifaState.CarteChanged += OnCarteChifaChanged;
+            CarteChifaState.LectureCommencee += OnLectureCarteCommencee;
+            CarteChifaState.HistoriquePuceRecu += OnHistoriquePuceRecu;
+            ChifaContext.DetailsFactureEnabledChanged += OnDetailsFactureEnabledChangedHandler;
 
             // Surveiller la disponibilité de la base CHIFA.
             PrincipalViewModel.ChifaDbHealthChanged += OnChifaDbHealthChanged;

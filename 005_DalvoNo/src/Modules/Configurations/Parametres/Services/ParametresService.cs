@@ -40,5 +40,6 @@ public sealed class ParametresService : IParametresService
         // The cache is refreshed only after the write returns, so a save that throws leaves it
         // untouched.
         ParametresCache.Set(parametres);
+        DalvoNo.Modules.CHIFA.Majoration.ParametresTueursActivityChanger.Signaler();
     }
 }
