@@ -13,7 +13,7 @@ namespace DalvoNo.Officine.Agent.Handlers;
 /// <summary>
 /// Handler <c>caisse.operationAjouter</c> — crée un paiement ou un décaissement MAN sur une session de caisse dans
 /// le <see cref="AppDbContext"/> local. MAN = espèces pures : <c>MontantTPE = 0</c>. Réutilise l'enum
-/// <see cref="TypeOperationCaisse"/> existante (Paiement=0 / Decaissement=1). Vérifie que le montant est
+/// <see cref="TypeOperationCaisse"/> existante (Entree=0 / Sortie=1). Vérifie que le montant est
 /// strictement positif et lève une <see cref="ErreurMetierException"/> si la session est clôturée.
 /// </summary>
 public class CaisseOperationAjouterHandler : IAgentHandler
@@ -62,8 +62,8 @@ public class CaisseOperationAjouterHandler : IAgentHandler
         {
             SessionSetId = payload.SessionSetId,
             TypeOperationCaisse = isPaiement
-                ? TypeOperationCaisse.Paiement
-                : TypeOperationCaisse.Decaissement,
+                ? TypeOperationCaisse.Entree
+                : TypeOperationCaisse.Sortie,
             MotifOperationCaisse = isPaiement
                 ? MotifOperationCaisse.PaiementDuCarnet
                 : MotifOperationCaisse.Depenses,

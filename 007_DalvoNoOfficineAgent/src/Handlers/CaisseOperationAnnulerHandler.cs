@@ -32,7 +32,7 @@ public class CaisseOperationAnnulerHandler : IAgentHandler
 
         // Contrôle des droits avant tout traitement.
         await GardePermission.ExigerAsync(
-            _dbFactory, requete.EmployeId, module: "JournalOperationsCaisse", action: "Annuler", ct);
+            _dbFactory, requete.EmployeId, resource: "JournalOperationsCaisse", action: "Annuler", ct);
 
         // The ambient employee is set before both contexts are opened, so it covers the read and
         // the insert of the reversing entry.

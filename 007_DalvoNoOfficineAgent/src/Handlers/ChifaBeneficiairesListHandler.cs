@@ -3,8 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using DalvoNo.Core;
-using DalvoNo.Core.Events;
-using DalvoNo.Core.Services;
 using DalvoNo.Officine.Agent;
 using DalvoNo.Officine.Agent.Recherche;
 using DalvoNo.Modules.CHIFA;

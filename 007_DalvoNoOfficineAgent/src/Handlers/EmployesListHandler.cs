@@ -38,7 +38,7 @@ public class EmployesListHandler : IAgentHandler
 
         // Permission is checked before opening the query context, so a refused caller never
         // reaches the employee table.
-        await GardePermission.ExigerAsync(_dbFactory, requete.EmployeId, "Employes", "Read", connexionTiers: false, ct: ct);
+        await GardePermission.ExigerAsync(_dbFactory, requete.EmployeId, "Employes", "Read", ct: ct);
 
         using var db = _dbFactory();
 

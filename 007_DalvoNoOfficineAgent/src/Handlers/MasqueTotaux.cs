@@ -153,9 +153,10 @@ public static class MasqueTotaux
         // flag is raised.
         decimal? fact = e.TotalNetFacture is { } a && a != 0m ? a : null;
         // Strictly above the tolerance: a gap of exactly 1 is not flagged, and 1.01 is.
-        masque.AEcartFacture =
-            (fact is { } f && Math.Abs(f - (e.TotalNet ?? 0m)) > ToleranceEcartFacture);
-        return masque;
+        return masque with
+        {
+            AEcartFacture = fact is { } f && Math.Abs(f - (e.TotalNet ?? 0m)) > ToleranceEcartFacture
+        };
     }
 
     /// <summary>

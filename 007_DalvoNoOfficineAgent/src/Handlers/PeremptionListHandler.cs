@@ -40,7 +40,7 @@ public class PeremptionListHandler : IAgentHandler
 
         // Seuil de proximite de l'officine, 90 jours par defaut.
         int limiteProximite = await db.Set<ParametreSet>().AsNoTracking()
-            .Select(p => p.SeuilProchePeremptionJours).FirstOrDefaultAsync(ct) ?? 0;
+            .Select(p => p.SeuilProchePeremptionJours).FirstOrDefaultAsync(ct);
         // A missing parametre row, a null seuil, zero or a negative value all fall back to the
         // 90-day window.
         if (limiteProximite <= 0) limiteProximite = 90;

@@ -1,10 +1,6 @@
 using Microsoft.EntityFrameworkCore;
-using DalvoNo.Modules.Employes.Access;
-using DalvoNo.Modules.Employes.Security;
-using DalvoNo.Core.Audit;
 using DalvoNo.Models;
 using DalvoNo.Modules.Employes.Roles;
-using DalvoNo.Modules.Taxes.AccesDonnees;
 using DalvoNo.Portal.Contracts;
 using DalvoNo.Portal.Contracts.Agent;
 using DalvoNo.Portal.Contracts.Mobile;

@@ -18,7 +18,7 @@ internal static class PersonnelRh
     /// </summary>
     internal static TypeCongeMobile VersType(TypeConge t) => t switch
     {
-        TypeConge.CongeAnnuel => TypeCongeMobile.CongeAnnuel,
+        TypeConge.Annuel => TypeCongeMobile.CongeAnnuel,
         TypeConge.CongeMaladie => TypeCongeMobile.CongeMaladie,
         TypeConge.CongeMaternite => TypeCongeMobile.CongeMaternite,
         TypeConge.AbsenceNonJustifiee => TypeCongeMobile.AbsenceNonJustifiee,
@@ -31,7 +31,7 @@ internal static class PersonnelRh
     /// </summary>
     internal static TypeConge VersTypeConge(TypeCongeMobile t) => t switch
     {
-        TypeCongeMobile.CongeAnnuel => TypeConge.CongeAnnuel,
+        TypeCongeMobile.CongeAnnuel => TypeConge.Annuel,
         TypeCongeMobile.CongeMaladie => TypeConge.CongeMaladie,
         TypeCongeMobile.CongeMaternite => TypeConge.CongeMaternite,
         TypeCongeMobile.AbsenceNonJustifiee => TypeConge.AbsenceNonJustifiee,
@@ -44,7 +44,7 @@ internal static class PersonnelRh
     /// </summary>
     internal static string LibelleType(TypeConge t) => t switch
     {
-        TypeConge.CongeAnnuel => "Congé annuel",
+        TypeConge.Annuel => "Congé annuel",
         TypeConge.CongeMaladie => "Congé de maladie",
         TypeConge.CongeMaternite => "Congé maternité",
         TypeConge.AbsenceNonJustifiee => "Absence injustifiée",
@@ -90,7 +90,7 @@ internal static class PersonnelRh
     /// <summary>Nombre de jours pris imputés sur <c>Conges_Pris</c> pour un congé (seuls les congés annuels).</summary>
     internal static decimal ImputationAnnuelle(TypeConge type, DateTime debut, DateTime fin)
     {
-        if (type != TypeConge.CongeAnnuel)
+        if (type != TypeConge.Annuel)
         {
             return 0m;
         }

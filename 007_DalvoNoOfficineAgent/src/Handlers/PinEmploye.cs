@@ -15,7 +15,7 @@ public static class PinEmploye
     {
         using AppDbContext db = dbFactory();
         // Only the first settings row is read; with no row the option counts as disabled.
-        bool option = (await db.Set<ParametreSet>().AsNoTracking().Select(p => p.DemanderPinActionsCritiques).FirstOrDefaultAsync(ct)).GetValueOrDefault();
+        bool option = await db.Set<ParametreSet>().AsNoTracking().Select(p => p.DemanderPinActionsCritiques).FirstOrDefaultAsync(ct);
         if (!option) return false;
         // Take stops counting at the threshold, since only "at least two" matters.
         int actifs = await db.Set<EmployeSet>().AsNoTracking().Where(e => e.Actif).Take(SeuilMultiUtilisateur).CountAsync(ct);

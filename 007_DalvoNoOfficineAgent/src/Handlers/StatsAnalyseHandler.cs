@@ -6,7 +6,6 @@ using DalvoNo.Portal.Contracts.Mobile;
 using DalvoNo.Modules.Statistiques.Analyse;
 using DalvoNo.Modules.Statistiques.Query;
 using DalvoNo.Modules.Statistiques.Synthese;
-using DalvoNo.Services.Utilitaires;
 using DalvoNo.Modules.Statistiques.Comptabilite;
 using DalvoNo.Modules.Statistiques.Controles;
 using DalvoNo.Modules.Statistiques.GrandLivre;

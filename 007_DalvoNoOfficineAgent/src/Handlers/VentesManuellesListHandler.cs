@@ -64,8 +64,8 @@ public class VentesManuellesListHandler : IAgentHandler
                       : l.Sortie is SortieVenteLibreSet ? "Vente libre"
                       : l.Sortie is Preparation ? "Préparation"
                       : "Autre",
-                Client = l.Sortie is SortieVenteSetBase v && v.ClientSet != null
-                      ? v.ClientSet.Nom + " " + v.ClientSet.Prenom : null,
+                Client = l.Sortie is SortieVenteSetBase && ((SortieVenteSetBase)l.Sortie).ClientSet != null
+                      ? ((SortieVenteSetBase)l.Sortie).ClientSet.Nom + " " + ((SortieVenteSetBase)l.Sortie).ClientSet.Prenom : null,
                 Employe = l.Sortie.EmployeSet != null
                       ? l.Sortie.EmployeSet.Nom + " " + l.Sortie.EmployeSet.Prenom : "Admin",
                 Produit = l.LigneEntreesSet != null

@@ -121,6 +121,41 @@ public sealed class DetectionChiffrementService : IDisposable
         EcrireEtat(maintenant);
     }
 
+    /// <summary>
+    /// Passe périodique : contrôle les appâts (modifié → signe d'attaque, puis reposé ; absent ou
+    /// illisible → reposé), redépose une alerte non déposée, clôt l'incident resté sans signe
+    /// <see cref="DossierDetection.ClotureAutomatique"/>, puis publie l'état. Retourne le bilan (vide si rien).
+    /// </summary>
+    public async Task<string> PasserAsync(DateTime maintenant, CancellationToken ct = default)
+    {
+        var faits = new List<string>();
+        var enPlace = 0;
+        // Only an incident open before this pass has its alert redeposited: a new one is alerting.
+        var incident = Incident;
+        foreach (var appat in _appats.ToList())
+        {
+            ct.ThrowIfCancellationRequested();
+            var etat = AppatsDetection.Verifier(appat.Chemin, appat.Empreinte);
+            if (etat == EtatAppat.Intact) { enPlace++; continue; }
+            if (etat == EtatAppat.Modifie) _surveillance?.Signaler(EvenementFichier.Modifie(maintenant, appat.Chemin));
+            if (Reposer(appat, maintenant)) enPlace++;
+            faits.Add($"appât {etat} reposé : {appat.Chemin}");
+        }
+        if (incident is { AlerteEnvoyeeLe: null })
+        {
+            await AlerterAsync(incident, maintenant).ConfigureAwait(false);
+            faits.Add("alerte de l'incident " + incident.Id + " redéposée");
+        }
+        else if (incident != null && maintenant - incident.DernierSigneLe > DossierDetection.ClotureAutomatique)
+        {
+            lock (_verrou) _incident = null;
+            DossierDetection.CloreIncident(incident, maintenant, "aucun signe nouveau");
+            faits.Add("incident " + incident.Id + " clos");
+        }
+        EcrireEtat(maintenant, enPlace);
+        return string.Join(" ; ", faits);
+    }
+
     /// <summary>Re-pose un appât : annonce l'écriture à la surveillance, puis écrit l'appât. <c>true</c> si posé.</summary>
     private bool Reposer(Appat appat, DateTime maintenant)
     {
