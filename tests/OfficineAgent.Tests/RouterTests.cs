@@ -1,0 +1,69 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging.Abstractions;
+using DalvoNo.Models;
+using DalvoNo.Officine.Agent.Handlers;
+using DalvoNo.Officine.Agent.Services;
+using DalvoNo.Portal.Contracts.Agent;
+
+namespace OfficineAgent.Tests;
+
+public class RouterTests : IClassFixture<PgDatabase>
+{
+    private readonly PgDatabase _db;
+    private readonly MethodRouter _router;
+
+    public RouterTests(PgDatabase db)
+    {
+        _db = db;
+        _router = new MethodRouter(
+            [new PingHandler(db.Contexte), new CaisseOperationAnnulerHandler(db.Contexte)],
+            NullLogger<MethodRouter>.Instance);
+    }
+
+    private Task<AgentResponse> Envoyer(string methode, string payload, long? employe = -1, int schema = 1) =>
+        _router.RouterAsync(new AgentRequest(Guid.NewGuid(), methode, schema, payload, employe), CancellationToken.None);
+
+    [Fact]
+    public async Task Le_routeur_repond_au_ping_et_refuse_ce_qu_il_ne_sait_pas_traiter()
+    {
+        var ping = await Envoyer("PING", "{}");
+        Assert.Equal("Ok", ping.Status);
+        Assert.Contains("agent_", ping.PayloadJson);
+
+        var inconnue = await Envoyer("inconnue.list", "{}");
+        Assert.Equal(("Unsupported", "methode_inconnue"), (inconnue.Status, inconnue.ErrorCode));
+        var recent = await Envoyer("ping", "{}", schema: 2);
+        Assert.Equal(("Unsupported", "schema_trop_recent"), (recent.Status, recent.ErrorCode));
+    }
+
+    [Fact]
+    public async Task L_annulation_d_une_operation_de_caisse_contrepasse_une_fois_et_exige_le_droit()
+    {
+        int operationId;
+        await using (var ctx = _db.Contexte())
+        {
+            var poste = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC", NomCaisse = "Caisse", DescriptionCaisse = "", IsCaisse = true };
+            ctx.Add(poste);
+            await ctx.SaveChangesAsync();
+            var session = new SessionSet { PosteSetId = poste.Id, DateOuverture = DateTime.Now.AddHours(-1) };
+            ctx.Add(session);
+            await ctx.SaveChangesAsync();
+            var op = new OperationCaisseSet { SessionSetId = session.Id, MotifOperationCaisse = MotifOperationCaisse.Depenses, TypeOperationCaisse = TypeOperationCaisse.Sortie, Montant = 30m, Date = DateTime.Now };
+            ctx.Add(op);
+            await ctx.SaveChangesAsync();
+            operationId = op.Id;
+        }
+        var payload = "{\"operationId\":" + operationId + ",\"raison\":\"erreur de saisie\"}";
+
+        var refus = await Envoyer("caisse.operationAnnuler", payload, employe: 424242);
+        Assert.Equal(("Denied", "permission_refusee"), (refus.Status, refus.ErrorCode));
+
+        Assert.Equal("Ok", (await Envoyer("caisse.operationAnnuler", payload)).Status);
+        var encore = await Envoyer("caisse.operationAnnuler", payload);
+        Assert.Equal(("Error", "operation_non_annulable"), (encore.Status, encore.ErrorCode));
+
+        await using var verif = _db.Contexte();
+        var contrepassation = await verif.Set<OperationCaisseSet>().AsNoTracking().SingleAsync(o => o.OperationAnnuleeId == operationId);
+        Assert.Equal((-30m, TypeOperationCaisse.Sortie), (contrepassation.Montant, contrepassation.TypeOperationCaisse));
+    }
+}
