@@ -16,7 +16,7 @@ public class VeilleurRejets : VeilleurGroupe
     {
         // Only rejected, uncorrected invoices count; checking Corrigee is what removes a line from
         // the group.
-        var q = db.SortieVenteChifaSets.AsNoTracking().Where(s => s.MotifRejet != null && !s.Corrigee);
+        var q = db.SortieVenteChifaSets.AsNoTracking().Where(s => s.MotifRejet != null && !s.IsRejectionFixed);
         // The total comes from the full query, while at most 15 examples are listed; Liste reports
         // the rest as "autres".
         int n = await q.CountAsync(ct);

@@ -513,7 +513,7 @@ public partial class RolePermissionViewModel : ManyToManyEntityViewModel<RoleSet
         Icon2Path = "pack://application:,,,/Ressources/Icons/RolePermissionSidebar2.png",
         ToolTip = "Ouvre la configuration des permissions par rôle",
         Resource = "Employes",
-        Action = nameof(ICrudService.View)
+        Action = "View"
     };
 
     public string IconParentCommand => ((AppCommand)AppCommand).Icon1Path;

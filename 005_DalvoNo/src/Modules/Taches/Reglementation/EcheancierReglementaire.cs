@@ -156,6 +156,29 @@ namespace DalvoNo.Modules.Taches.Reglementation
         }
 
         /// <summary>
+        /// Reporte les échéances dont la tâche du moment est faite : réalisée à sa date de fin,
+        /// l'échéance passe à la suivante (comme <see cref="MarquerFaitAsync"/>).
+        /// </summary>
+        public static async Task ReporterAsync(AppDbContext db, DateTime maintenant, CancellationToken ct = default)
+        {
+            var faites = await db.Taches.AsNoTracking()
+                .Where(t => t.Cle != null && t.Cle.StartsWith(EcheancesReglementaires.PrefixeCle)
+                            && t.Statut == StatutsTache.Faite && t.TermineeLe != null)
+                .Select(t => new { t.Cle, t.TermineeLe }).ToListAsync(ct);
+            var ids = faites.Select(f => EcheancesReglementaires.IdDepuisCle(f.Cle)).OfType<int>().ToList();
+            if (ids.Count == 0) return;
+            foreach (var e in await db.EcheancesReglementaires.Where(e => ids.Contains(e.Id)).ToListAsync(ct))
+            {
+                var faite = faites.FirstOrDefault(f => f.Cle == EcheancesReglementaires.Cle(e));
+                if (faite is null || !EcheancesReglementaires.EstEcheance(e)) continue;
+                e.DerniereRealisation = faite.TermineeLe;
+                e.ProchaineEcheance = EcheancesReglementaires.Suivante(e, faite.TermineeLe!.Value);
+                e.ModifieLe = maintenant;
+            }
+            await db.SaveChangesAsync(ct);
+        }
+
+        /// <summary>
         /// Marque une échéance comme réalisée : la prochaine échéance part
         /// de la date réelle, pas de la date théorique.
         /// </summary>
