@@ -5663,7 +5663,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("uuid");
 
                     b.Property<string>("Texte")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("Type")
@@ -5791,7 +5790,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("boolean");
 
                     b.Property<string>("Cle")
-                        .IsRequired()
                         .HasMaxLength(200)
                         .HasColumnType("character varying(200)");
 
@@ -5804,7 +5802,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("numeric(18,2)");
 
                     b.Property<string>("Consigne")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<DateTime>("CreeLe")
@@ -5814,7 +5811,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("DernierMotifRefus")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<DateTime?>("DerniereRelance")
@@ -5841,7 +5837,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("MotifBlocage")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<int>("NbRefus")
@@ -5851,12 +5846,10 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("ObjetId")
-                        .IsRequired()
                         .HasMaxLength(60)
                         .HasColumnType("character varying(60)");
 
                     b.Property<string>("ObjetType")
-                        .IsRequired()
                         .HasMaxLength(30)
                         .HasColumnType("character varying(30)");
 
@@ -5907,7 +5900,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("character varying(50)");
 
                     b.Property<string>("UniteCompteur")
-                        .IsRequired()
                         .HasMaxLength(30)
                         .HasColumnType("character varying(30)");
 

@@ -20,12 +20,12 @@ namespace DalvoNo.Migrations
                 columns: table => new
                 {
                     Id = table.Column<Guid>(type: "uuid", nullable: false),
-                    Cle = table.Column<string>(type: "character varying(200)", maxLength: 200, nullable: false),
+                    Cle = table.Column<string>(type: "character varying(200)", maxLength: 200, nullable: true),
                     Type = table.Column<string>(type: "character varying(50)", maxLength: 50, nullable: false),
                     Titre = table.Column<string>(type: "character varying(300)", maxLength: 300, nullable: false),
-                    Consigne = table.Column<string>(type: "text", nullable: false),
-                    ObjetType = table.Column<string>(type: "character varying(30)", maxLength: 30, nullable: false),
-                    ObjetId = table.Column<string>(type: "character varying(60)", maxLength: 60, nullable: false),
+                    Consigne = table.Column<string>(type: "text", nullable: true),
+                    ObjetType = table.Column<string>(type: "character varying(30)", maxLength: 30, nullable: true),
+                    ObjetId = table.Column<string>(type: "character varying(60)", maxLength: 60, nullable: true),
                     Priorite = table.Column<int>(type: "integer", nullable: false),
                     Echeance = table.Column<DateTime>(type: "timestamp without time zone", nullable: true),
                     EmployeSetId = table.Column<int>(type: "integer", nullable: true),
@@ -43,14 +43,14 @@ namespace DalvoNo.Migrations
                     Destinataire = table.Column<string>(type: "character varying(40)", maxLength: 40, nullable: false),
                     TermineeParEmployeId = table.Column<int>(type: "integer", nullable: true),
                     FermeeParLaBase = table.Column<bool>(type: "boolean", nullable: false),
-                    MotifBlocage = table.Column<string>(type: "text", nullable: false),
+                    MotifBlocage = table.Column<string>(type: "text", nullable: true),
                     NbRefus = table.Column<int>(type: "integer", nullable: false),
-                    DernierMotifRefus = table.Column<string>(type: "text", nullable: false),
+                    DernierMotifRefus = table.Column<string>(type: "text", nullable: true),
                     NiveauRelance = table.Column<int>(type: "integer", nullable: false),
                     DerniereRelance = table.Column<DateTime>(type: "timestamp without time zone", nullable: true),
                     CompteurInitial = table.Column<decimal>(type: "numeric(18,2)", precision: 18, scale: 2, nullable: true),
                     CompteurRestant = table.Column<decimal>(type: "numeric(18,2)", precision: 18, scale: 2, nullable: true),
-                    UniteCompteur = table.Column<string>(type: "character varying(30)", maxLength: 30, nullable: false),
+                    UniteCompteur = table.Column<string>(type: "character varying(30)", maxLength: 30, nullable: true),
                     PreuveExigee = table.Column<string>(type: "character varying(20)", maxLength: 20, nullable: false),
                     ModifieLe = table.Column<DateTime>(type: "timestamp without time zone", nullable: false),
                     RecurrenteId = table.Column<int>(type: "integer", nullable: true)
@@ -133,7 +133,7 @@ namespace DalvoNo.Migrations
                     Type = table.Column<string>(type: "character varying(30)", maxLength: 30, nullable: false),
                     Auteur = table.Column<string>(type: "character varying(20)", maxLength: 20, nullable: false),
                     EmployeSetId = table.Column<int>(type: "integer", nullable: true),
-                    Texte = table.Column<string>(type: "text", nullable: false)
+                    Texte = table.Column<string>(type: "text", nullable: true)
                 },
                 constraints: table =>
                 {

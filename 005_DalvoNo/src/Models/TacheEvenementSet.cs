@@ -13,5 +13,5 @@ public class TacheEvenementSet
     public string Type { get; set; }
     public string Auteur { get; set; }
     public int? EmployeSetId { get; set; }
-    public string Texte { get; set; }
+    public string? Texte { get; set; }
 }

@@ -8,13 +8,13 @@ public class TacheSet
 {
     public Guid Id { get; set; }
 
-    public string Cle { get; set; }
+    public string? Cle { get; set; }
 
     public string Type { get; set; }
     public string Titre { get; set; }
-    public string Consigne { get; set; }
-    public string ObjetType { get; set; }
-    public string ObjetId { get; set; }
+    public string? Consigne { get; set; }
+    public string? ObjetType { get; set; }
+    public string? ObjetId { get; set; }
 
     public int Priorite { get; set; }
     public DateTime? Echeance { get; set; }
@@ -38,9 +38,9 @@ public class TacheSet
     public string Destinataire { get; set; } = "equipe";
     public int? TermineeParEmployeId { get; set; } = default;
     public bool FermeeParLaBase { get; set; }
-    public string MotifBlocage { get; set; }
+    public string? MotifBlocage { get; set; }
     public int NbRefus { get; set; }
-    public string DernierMotifRefus { get; set; }
+    public string? DernierMotifRefus { get; set; }
     public int NiveauRelance { get; set; }
     public DateTime? DerniereRelance { get; set; }
 
@@ -49,7 +49,7 @@ public class TacheSet
     /// </summary>
     public decimal? CompteurInitial { get; set; }
     public decimal? CompteurRestant { get; set; }
-    public string UniteCompteur { get; set; }
+    public string? UniteCompteur { get; set; }
     public string PreuveExigee { get; set; } = "Aucune";
     public DateTime ModifieLe { get; set; } = DateTime.Now;
     public int? RecurrenteId { get; set; }
