@@ -436,11 +436,9 @@ namespace DalvoNo.Modules.Core.Notifications
         private static async Task<bool> AuMoinsUneCibleAsync(TypeRegleNotification type)
         {
             await using var db = new AppDbContext();
-            // A target of type None matches every rule type. Only active targets on a secondary
-            // post or on all posts count.
-            return await db.NotificationsOfficine.AsNoTracking().AnyAsync(c =>
-                c.Actif && (c.Type == type || c.Type == TypeRegleNotification.None)
-                && (c.PosteType == PosteType.Secondaire || c.PosteType == PosteType.Tous));
+            // A rule of type None matches every rule type. Only targets of active rules count.
+            return await db.NotificationRegleCibles.AsNoTracking().AnyAsync(c =>
+                c.NotificationRegleSet.Actif && (c.NotificationRegleSet.Type == type || c.NotificationRegleSet.Type == TypeRegleNotification.None));
         }
     }
 }
