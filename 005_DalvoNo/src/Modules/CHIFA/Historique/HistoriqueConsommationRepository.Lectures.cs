@@ -5,6 +5,16 @@ namespace DalvoNo.Modules.CHIFA.Historique;
 
 public partial class HistoriqueConsommationRepository
 {
+    /// <summary>Factures de l'assuré (NSS), restreintes au rang s'il est fourni (vide = tous les bénéficiaires).</summary>
+    private static IQueryable<Facture> FacturesAssure(ChifaOfficineContext ctx, string nss, string? rang)
+    {
+        var factures = ctx.Set<Facture>().AsNoTracking()
+            .Where(f => f.NumAssure == nss || f.NumAssure!.Trim() == nss);
+        if (!string.IsNullOrEmpty(rang))
+            factures = factures.Where(f => f.RangAd == rang || f.RangAd!.Trim() == rang);
+        return factures;
+    }
+
     /// <summary>
     /// Factures CHIFA de l'assuré (les <paramref name="max"/> plus récentes), filtrées sur le rang
     /// s'il est fourni, avec leurs lignes, du plus récent au plus ancien.
@@ -18,10 +28,7 @@ public partial class HistoriqueConsommationRepository
         rang = rang?.Trim();
 
         using var ctx = _dbContextFactory();
-        var factures = ctx.Set<Facture>().AsNoTracking()
-            .Where(f => f.NumAssure == nss || f.NumAssure!.Trim() == nss);
-        if (!string.IsNullOrEmpty(rang))
-            factures = factures.Where(f => f.RangAd == rang || f.RangAd!.Trim() == rang);
+        var factures = FacturesAssure(ctx, nss, rang);
 
         var brutes = await factures
             .OrderByDescending(f => f.DateFact)
@@ -95,10 +102,7 @@ public partial class HistoriqueConsommationRepository
         rang = rang?.Trim();
 
         using var ctx = _dbContextFactory();
-        var factures = ctx.Set<Facture>().AsNoTracking()
-            .Where(f => f.DateFact != null && (f.NumAssure == nss || f.NumAssure!.Trim() == nss));
-        if (!string.IsNullOrEmpty(rang))
-            factures = factures.Where(f => f.RangAd == rang || f.RangAd!.Trim() == rang);
+        var factures = FacturesAssure(ctx, nss, rang).Where(f => f.DateFact != null);
 
         var lignes = await factures
             .SelectMany(f => f.DetailFacts.Select(d => new
@@ -138,10 +142,7 @@ public partial class HistoriqueConsommationRepository
         try
         {
             using var ctx = _dbContextFactory();
-            var factures = ctx.Set<Facture>().AsNoTracking()
-                .Where(f => f.NumAssure == nss || f.NumAssure!.Trim() == nss);
-            if (!string.IsNullOrEmpty(rang))
-                factures = factures.Where(f => f.RangAd == rang || f.RangAd!.Trim() == rang);
+            var factures = FacturesAssure(ctx, nss, rang);
 
             var lignes = await factures
                 .SelectMany(f => f.DetailFacts

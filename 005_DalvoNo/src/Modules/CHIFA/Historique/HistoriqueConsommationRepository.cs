@@ -248,13 +248,7 @@ public partial class HistoriqueConsommationRepository
         try
         {
             using var ctx = _dbContextFactory();
-            var factures = ctx.Set<Facture>().AsNoTracking()
-                .Where(f => f.NumAssure == nss || f.NumAssure!.Trim() == nss);
-            // An empty or missing rang means all beneficiaries under the NSS are included.
-            if (!string.IsNullOrEmpty(rang))
-            {
-                factures = factures.Where(f => f.RangAd == rang || f.RangAd!.Trim() == rang);
-            }
+            var factures = FacturesAssure(ctx, nss, rang);
 
             var brutes = await factures
                 .Join(ctx.Set<DetailFact>().AsNoTracking(),
