@@ -170,15 +170,7 @@ public class RapprochementRepository
     }
 
     private static IEnumerable<LigneCommandeRapprochee> LignesCommande(CommandeSet commande)
-        => commande.Lignes.Select(l => new LigneCommandeRapprochee(
-            l.ProduitId,
-            l.Produit?.NomCommercial ?? "Produit",
-            l.QteCommandee,
-            l.PrixAchat,
-            l.TypeBonus,
-            l.ValeurBonus,
-            l.Disponibilite == DisponibiliteFournisseur.NON_DISPONIBLE,
-            l.PrixEstime));
+        => commande.Lignes.Select(LigneCommandeRapprochee.DepuisLigneCommande);
 
     // ── Reports de bonus ───────────────────────────────────────────────
 
