@@ -87,7 +87,8 @@ public class SyncCycleTests
                 return db.Set<SyncMetadata>().SingleOrDefault(m => m.EntityType == typeof(T).FullName && m.ClientId == "poste-1")?.LastSyncTime;
             }
 
-            var avant = DateTime.UtcNow.AddSeconds(-1);
+            // the server clock is the HTTP Date header: whole seconds, refreshed by Kestrel once a second
+            var avant = DateTime.UtcNow.AddSeconds(-2);
             var premier = await Cycle();
             Assert.All(premier.Values, r => Assert.True(r.Success, r.ErrorMessage));
             await using (var db = new CatalogueContext(conn))
