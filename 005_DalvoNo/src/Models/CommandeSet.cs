@@ -74,5 +74,8 @@ namespace DalvoNo.Models
         private string nomFournisseur;
         [NotMapped]
         public string NomFournisseur { get => nomFournisseur; set => SetProperty(ref nomFournisseur, value); }
+
+        [NotMapped]
+        public string LibelleDocument => $"Bon du {Date:dd/MM/yyyy HH:mm}";
     }
 }

@@ -1621,6 +1621,15 @@ namespace DalvoNo.Models
         [NotMapped]
         public bool HasMasques => NbEquivalentsMasques > 0;
 
+        [NotMapped]
+        public Guid? SuggestionId { get; set; }
+        [NotMapped]
+        public bool RuptureRecenteAvantBon { get; set; }
+        [NotMapped]
+        public int VenteRol { get; set; }
+        [NotMapped]
+        public string Methode { get; set; }
+
         #endregion Aperçu du calcul
 
         /// <summary>

@@ -48,6 +48,10 @@ public class ProduitSet : BindableBase, IPKable<Guid>, ISyncEntity<Guid>, IActiv
     public int NbrUnitesParConditionnement { get => nbrUnitesParConditionnement; set => SetProperty(ref nbrUnitesParConditionnement, value); }
     public int CodeCourt { get => codeCourt; set => SetProperty(ref codeCourt, value); }
     public int DernierSequenceLot { get => dernierSequenceLot; set => SetProperty(ref dernierSequenceLot, value); }
+    [NotMapped]
+    public decimal QteEnCommande { get; set; }
+    [NotMapped]
+    public int CouvertureJours { get; set; }
 
     #region sync
     /// <summary>
