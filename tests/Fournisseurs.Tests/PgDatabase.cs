@@ -23,9 +23,7 @@ public sealed class PgDatabase : IAsyncLifetime
         _nom = "fourn_" + Guid.NewGuid().ToString("N")[..12];
         ConnectionString = new NpgsqlConnectionStringBuilder(Serveur) { Database = _nom }.ConnectionString;
         await using var db = Contexte();
-        // Interim: the migration chain does not run through yet (schema "system" missing), so the
-        // database is built from the model.
-        await db.Database.EnsureCreatedAsync();
+        await db.Database.MigrateAsync();
     }
 
     // As AppDbContext.OnConfiguring does for the program's own database.

@@ -141,7 +141,7 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
 
             var numeros = string.Join("\n", commandes.Select(c =>
             {
-                var grossiste = Fournisseurs.FirstOrDefault(f => f.Id == c.FournisseurId)?.Text;
+                var grossiste = Fournisseurs.FirstOrDefault(f => f.Id == c.FournisseurId)?.Value;
                 // A line whose Methode is "auto" adds the wording about an exhausted quota and the
                 // cheapest wholesaler to that order's entry.
                 var depuis = c.Lignes.Any(l => l.Methode == "auto")

@@ -61,7 +61,7 @@ public partial class CentraleCommandesViewModel : BindableBase, INavigationAware
     /// Edited lines are captured before the list is cleared so they can be carried over after
     /// reload.
     /// </summary>
-    private async Task LoadSuggestionsAsync(bool besoinsSeulement)
+    private async Task PopulateLignesAsync(bool besoinsSeulement)
     {
         // Lignes retouchées par l'utilisateur, reportées après rechargement.
         var prepare = Lignes

@@ -200,7 +200,7 @@ public partial class CentraleCommandesViewModel : BindableBase, INavigationAware
                     var pics = await _repository.GetPicsAnDernierAsync(tous, lignes[0].CouvertureViseeJours);
                     // A product missing from the result is cached as zero and zero days, so it is
                     // not requested again.
-                    foreach (var id in tous) { _anDernier[id] = pics.TryGetValue(id, out var p) ? p.Velocite : 0m; _picDans[id] = pics.TryGetValue(id, out var p2) ? p2.JoursAvant : 0; }
+                    foreach (var id in tous) { _anDernier[id] = pics.TryGetValue(id, out var p) ? p.Pic : 0m; _picDans[id] = pics.TryGetValue(id, out var p2) ? p2.DebutJours : 0; }
                 }
             }
             var prixVente = await _repository.GetPrixVenteActuelsAsync(ids);

@@ -133,7 +133,7 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
         public string? ReportInfo
             => _dernierReport.Count == 0
                 ? null
-                : $"Reporté à demain : {string.Join(", ", _dernierReport.Select(r => $"{r.Nom} ({r.Qte.ToString("0.##", CultureInfo.CurrentCulture)})"))}";
+                : $"Reporté à demain : {string.Join(", ", _dernierReport.Select(r => $"{r.Nom} ({r.Restant.ToString("0.##", CultureInfo.CurrentCulture)})"))}";
 
         public bool PeutAnnulerReport => _dernierReport.Count > 0;
 

@@ -167,7 +167,7 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
         private string _aPayerInfo;
         private bool _aPayerEchu;
         private string _aPayerDetail;
-        private List<(int EcheanceJours, decimal Montant, decimal Frais, int NbBons)> _echeancier;
+        private List<(int jours, decimal montant, decimal echu, int nbGrossistes)> _echeancier;
         private CancellationTokenSource? _saisonCts;
         private string? _historiqueProduitNom;
         public ObservableCollection<AchatFournisseurHistoEntry> HistoriqueFournisseur { get; } = new();
@@ -207,7 +207,7 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
             FiltreTypeProduit.Parapharmacie
         };
 
-        private Dictionary<Guid, List<ValueTuple<Guid, string, ConditionsAchat>>> _conditionsTous = new();
+        private Dictionary<Guid, List<(Guid fid, string nom, ConditionsAchat cond)>> _conditionsTous = new();
         private readonly HashSet<Guid> _nonSubstituables = new();
         private Dictionary<Guid, List<PromotionGrossisteSet>> _promosTous = new();
         public ObservableCollection<PromotionGrossisteSet> OffresGrossiste { get; } = new();

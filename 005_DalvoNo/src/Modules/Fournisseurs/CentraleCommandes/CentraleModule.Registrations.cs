@@ -7,10 +7,12 @@ public partial class CentraleModule
 {
     /// <summary>
     /// The progress reporter is one instance shared by the aggregation host and the status
-    /// indicator (the ordering centre and order journal views stay out while their view models are pending).
+    /// indicator.
     /// </summary>
     public void RegisterTypes(IContainerRegistry containerRegistry)
     {
         containerRegistry.RegisterSingleton<IStatsProgressReporter, StatsProgressReporter>();
+        containerRegistry.RegisterForNavigation<CentraleCommandesView, CentraleCommandesViewModel>();
+        containerRegistry.RegisterForNavigation<CommandesJournalView, CommandesJournalViewModel>();
     }
 }

@@ -12,7 +12,7 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes;
 /// <inheritdoc cref="IRepository{T, TKey}"/>
 public partial class CommandeRepository : Repository<CommandeSet, Guid>
 {
-    private async Task<Dictionary<Guid, ConditionsAchat>> GetDernieresConditionsAsync(
+    public async Task<Dictionary<Guid, ConditionsAchat>> GetConditionsChezAsync(
         Guid fournisseurId, CancellationToken ct)
     {
         // An empty supplier id returns an empty map without opening a context.

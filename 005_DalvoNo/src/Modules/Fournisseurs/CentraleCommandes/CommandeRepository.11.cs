@@ -11,7 +11,7 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
     /// augmenté des bons à facturer arrivant à échéance. Un horizon négatif donne
     /// la part du solde hors des échéances à venir.
     /// </summary>
-    public async Task<List<(int, decimal, decimal, int)>> GetDuParHorizonAsync(
+    public async Task<List<(int, decimal, decimal, int)>> GetEcheancierAsync(
         IReadOnlyList<int> horizons, CancellationToken ct = default)
     {
         using var db = _dbContextFactory();
@@ -101,7 +101,7 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
     /// Ligne de commande pour un seul produit (nom, stock et équivalents),
     /// ou null si le produit n'existe pas.
     /// </summary>
-    public async Task<LigneCommandeSet?> ChargerLigneProduitAsync(
+    public async Task<LigneCommandeSet?> GetEquivalentsProduitAsync(
         Guid produitId, CancellationToken ct = default)
     {
         using var db = _dbContextFactory();

@@ -10,7 +10,7 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
     /// Retourne les minimums de commande par fournisseur, en un seul appel.
     /// Les fournisseurs sans condition grossiste ou avec un minimum à 0 sont omis.
     /// </summary>
-    public async Task<Dictionary<Guid, decimal>> GetMinimumsCommandeParFournisseurAsync(CancellationToken ct = default)
+    public async Task<Dictionary<Guid, decimal>> GetFrancosAsync(CancellationToken ct = default)
     {
         await using var db = _dbContextFactory();
         // A supplier with more than one condition above zero makes ToDictionaryAsync throw on the
@@ -25,7 +25,7 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
     /// Retourne les instances manquantes non réglées d'un produit, une entrée par
     /// sortie de vente, avec le nom du client et l'état de commande.
     /// </summary>
-    public async Task<List<InstanceManquanteEntry>> GetInstancesManquantesAsync(Guid produitId, CancellationToken ct = default)
+    public async Task<List<InstanceManquanteEntry>> GetInstancesProduitAsync(Guid produitId, CancellationToken ct = default)
     {
         using var db = _dbContextFactory();
 
@@ -56,7 +56,7 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
                 .Where(c => clientIds.Contains(c.Id))
                 .Select(c => new { c.Id, c.Nom, c.Prenom })
                 .ToListAsync(ct))
-              .ToDictionary(c => c.Id, c => NomClient(c.Nom, c.Prenom));
+              .ToDictionary(c => c.Id, c => Statistiques.BoitesVendues.BoitesVenduesRepository.NomClient(c.Nom, c.Prenom));
 
         return rows
             .GroupBy(x => x.SortieVenteId)
@@ -67,12 +67,14 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
                 var premier = g.First();
                 // Quantities add up, any ordered line marks the instance ordered, and the name is
                 // null when the client is absent or not found.
-                return new InstanceManquanteEntry(
-                    g.Key,
-                    g.Sum(x => x.Qte),
-                    premier.Date,
-                    premier.ClientSetId.HasValue && clients.TryGetValue(premier.ClientSetId.Value, out var nom) ? nom : null,
-                    g.Any(x => x.EstCommande));
+                return new InstanceManquanteEntry
+                {
+                    InstanceId = g.Key,
+                    Qte = g.Sum(x => x.Qte),
+                    Date = premier.Date,
+                    Client = premier.ClientSetId.HasValue && clients.TryGetValue(premier.ClientSetId.Value, out var nom) ? nom : null,
+                    EstCommande = g.Any(x => x.EstCommande)
+                };
             })
             .OrderBy(i => i.InstanceId)
             .ToList();

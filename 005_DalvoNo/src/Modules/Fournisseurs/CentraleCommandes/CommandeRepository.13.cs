@@ -7,7 +7,7 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes;
 public partial class CommandeRepository : Repository<CommandeSet, Guid>
 {
     // Map produitId → FabricantId + FabricantNom (SPMedicament ∪ ParapharmacieSet) en bulk.
-    public async Task<Dictionary<Guid, (int FabId, string Nom)>> GetProduitFabricantMapAsync(
+    public async Task<Dictionary<Guid, (int LaboratoireId, string Nom)>> GetLaboratoiresAsync(
         IReadOnlyCollection<Guid> produitIds, CancellationToken ct = default)
     {
         var result = new Dictionary<Guid, (int, string)>();
@@ -46,7 +46,7 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
 
         return result;
     }
-    public async Task<Dictionary<Guid, decimal>> GetMargeMinimumMapAsync(
+    public async Task<Dictionary<Guid, decimal>> GetMargesMinimumsAsync(
         CancellationToken ct = default)
     {
         using var db = _dbContextFactory();

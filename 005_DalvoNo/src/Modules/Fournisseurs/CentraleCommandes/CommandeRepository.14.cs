@@ -11,7 +11,7 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
         /// give 10 × 100 × 0.9 × 0.95 = 855. Lines without a positive list price use the purchase
         /// price with no discounts.
         /// </summary>
-        public async Task<decimal> ChiffreAffairesAsync(CancellationToken ct = default)
+        public async Task<decimal> GetMontantBonsDuJourAsync(CancellationToken ct = default)
         {
             using var db = _dbContextFactory();
 
@@ -27,8 +27,8 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
                       c => c.Id,
                       (l, c) => new { l, c })
                 .Where(x => x.c.Date >= debut
-                         && x.c.Statut != 3
-                         && x.l.Disponibilite != 1)
+                         && x.c.Statut != CommandeStatut.Annulee
+                         && x.l.Disponibilite != DisponibiliteFournisseur.NON_DISPONIBLE)
                 .Select(x => (decimal?)
                     (x.l.PrixTarif > 0
                         ? x.l.QteCommandee * x.l.PrixTarif
@@ -41,7 +41,7 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
             return await query.SumAsync(ct) ?? 0m;
         }
 
-        public async Task<Dictionary<Guid, int>> NbSortiesVenteChifaAttenteServeursAsync(
+        public async Task<Dictionary<Guid, int>> GetNbInstancesParProduitAsync(
             IReadOnlyCollection<Guid> produitIds,
             CancellationToken ct = default)
         {

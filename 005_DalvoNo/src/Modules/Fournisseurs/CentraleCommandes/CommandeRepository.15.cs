@@ -47,13 +47,13 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
         return resultat;
     }
 
-    public async Task<(Guid? FournisseurId, string FournisseurNom, decimal PrixMoyenAchat)> GetLastSupplierPriceForProductAsync(
+    public async Task<(Guid? FournisseurId, string NomFournisseur, decimal PrixAchat)> GetProduitSupplierInfoAsync(
         Guid produitId)
     {
         using var dbContext = _dbContextFactory();
         var lastEntry = await dbContext.Set<LigneEntreeSet>()
             .AsNoTracking()
-            .Include(le => le.BonLivraison).ThenInclude(bl => bl.Fournisseur)
+            .Include(le => le.Entree).ThenInclude(bl => (bl as EntreeFournisseurSet)!.Fournisseur)
             .Where(le => le.ProduitId == produitId)
             .OrderByDescending(le => le.Id)
             .FirstOrDefaultAsync();
@@ -63,10 +63,11 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
         if (lastEntry == null)
             return (null, string.Empty, 0);
 
+        var bonLivraison = lastEntry.Entree as EntreeFournisseurSet;
         return (
-            lastEntry.BonLivraison?.FournisseurId,
-            lastEntry.BonLivraison?.Fournisseur?.Nom ?? string.Empty,
-            Math.Round(lastEntry.PrixVente, 2)
+            bonLivraison?.FournisseurId,
+            bonLivraison?.Fournisseur?.Nom ?? string.Empty,
+            Math.Round(lastEntry.PrixAchatTtc, 2)
         );
     }
 

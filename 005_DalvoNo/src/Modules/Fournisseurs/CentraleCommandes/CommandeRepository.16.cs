@@ -43,7 +43,7 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
         /// <summary>
         /// v2.59.5.11 T5 : charge le rotation-saison d'un produit en 1 SELECT agrégé par mois × mois précédent.
         /// </summary>
-        public async Task<List<RotationSaisonEntry>> GetRotationSaisonAsync(Guid produitId, CancellationToken ct = default)
+        public async Task<List<RotationSaisonEntry>> GetRotationSaisonniereAsync(Guid produitId, CancellationToken ct = default)
         {
             try
             {
@@ -84,7 +84,7 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
             {
                 // Any failure yields an empty list, the same result as a product with no
                 // receptions.
-                Debug.WriteLine($"[CommandeRepository] GetRotationSaisonAsync Error: {ex.Message}");
+                Debug.WriteLine($"[CommandeRepository] GetRotationSaisonniereAsync Error: {ex.Message}");
                 return new List<RotationSaisonEntry>();
             }
         }

@@ -7,7 +7,7 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes;
 public partial class CommandeRepository : Repository<CommandeSet, Guid>
 {
     /// <summary>Dernier bonus d'entrée saisi par produit (concatène tous les fournisseurs).</summary>
-    public async Task ApplyDernierEntreeBonusesAsync(
+    public static async Task ApplyDernierEntreeBonusesAsync(
         IReadOnlyList<LigneCommandeSet> lignes, DbContext context, CancellationToken ct)
     {
         if (lignes.Count == 0)
@@ -98,7 +98,7 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
     /// Enregistre le minimum de commande du fournisseur. Sans enregistrement existant, une valeur
     /// nulle ou négative n'en crée pas.
     /// </summary>
-    public async Task SetMinimumCommandeAsync(Guid fournisseurId, decimal minimum)
+    public async Task SetFrancoAsync(Guid fournisseurId, decimal minimum)
     {
         if (fournisseurId == Guid.Empty)
             return;

@@ -109,19 +109,12 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
         await using var context = _dbContextFactory();
         var fin = debut.AddDays(jours);
 
-        var ligneIds = await context.Set<SortieSet>().AsNoTracking()
-            .Where(s => s.DateCreated >= debut && s.DateCreated < fin)
-            .Select(s => s.LigneVenteId)
-            .Distinct()
-            .ToListAsync(ct);
-        // With no exits in the window, no product gets an entry. Callers then leave that product
-        // out of the result.
-        if (ligneIds.Count == 0) return [];
-
-        var agregats = await context.Set<LigneVenteSet>().AsNoTracking()
-            .Where(l => ligneIds.Contains(l.Id) && produitIds.Contains(l.ProduitId) && l.Quantite > 0m)
-            .GroupBy(l => new { l.ProduitId, l.Quantite, l.DateVente })
-            .Select(g => new { g.Key.ProduitId, g.Key.Quantite, g.Key.DateVente })
+        // Sale lines of the window (positive quantities); with none, no product gets an entry.
+        var agregats = await context.Set<LigneSortieSet>().AsNoTracking()
+            .Where(l => l.Sortie is SortieVenteSetBase && l.Sortie.Date >= debut && l.Sortie.Date < fin
+                && produitIds.Contains(l.LigneEntreesSet.ProduitId) && l.Qte > 0m)
+            .GroupBy(l => new { l.LigneEntreesSet.ProduitId, l.Qte, l.Sortie.Date })
+            .Select(g => new { g.Key.ProduitId, Quantite = g.Key.Qte, DateVente = g.Key.Date })
             .ToListAsync(ct);
 
         // Sales are placed by calendar day relative to debut. Rows outside [0, jours) are dropped,
@@ -288,7 +281,7 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
     private static async Task HydraterAsync(DbContext context, IReadOnlyList<LigneCommandeSet> lignes, CancellationToken ct)
     {
         await LoadEquivalentsAsync(context, lignes, ct);
-        await LoadDernierBonusAsync(context, lignes, ct);
+        await ApplyDernierEntreeBonusesAsync(lignes, context, ct);
     }
 
     public async Task<(string Nom, decimal Solde, DateTime? ProchaineEcheance, bool ADesFacturesEchues)> GetFournisseurEnteteAsync(Guid fournisseurId)

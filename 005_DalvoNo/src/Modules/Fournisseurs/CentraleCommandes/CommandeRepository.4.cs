@@ -15,16 +15,16 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
     /// ce besoin. Selon <paramref name="commandes"/>, renvoie les besoins non
     /// couverts ou les besoins déjà commandés.
     /// </summary>
-    public async Task<List<BesoinManquantEntry>> GetBesoinsManquantsAsync(bool commandes = false, CancellationToken ct = default)
+    public async Task<List<BesoinManquantEntry>> GetManquantsInstancesAsync(bool commandes = false, CancellationToken ct = default)
     {
         using var context = _dbContextFactory();
 
         // Besoins de VENTE SEULE : une IM issue d'une commande client n'alimente
         // pas la centrale.
-        var raw = await context.Set<ClientInstanceManquanteSet>()
+        var raw = await context.Set<ProduitsManquantsSet>()
             .AsNoTracking()
-            .Where(i => i.CommandeClientId == null)
-            .Select(i => new { i.ProduitId, i.Qte, i.InstanceId, i.DateCommande, i.EstCommande, i.Date, i.ClientSetId })
+            .Where(i => i.SortieVente.IsInstance && !i.SortieVente.IsInstanceReglee)
+            .Select(i => new { i.ProduitId, i.Qte, InstanceId = i.SortieVenteId, i.DateCommande, i.EstCommande, Date = i.DateSignalement, i.SortieVente.ClientSetId })
             .ToListAsync(ct);
 
         // The EstCommande filter runs in memory, not in SQL, because the unfiltered raw list is
@@ -48,16 +48,17 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
             .ToDictionaryAsync(s => s.ProduitId, ct);
 
         var noms = await (from p in context.Set<ProduitSet>().AsNoTracking()
-                          where ids.Contains(p.ProduitBaseId)
-                          select new { p.ProduitBaseId, p.Designation })
+                          where ids.Contains(p.Id)
+                          select new { ProduitBaseId = p.Id, Designation = p.NomCommercial })
             .ToListAsync(ct);
         // ToDictionary throws if two products share one ProduitBaseId.
         var nameById = noms.ToDictionary(x => x.ProduitBaseId, x => x.Designation);
 
         // Stock local actuel.
         var stocks = await context.Set<StockSet>().AsNoTracking()
-            .Where(s => ids.Contains(s.ProduitId))
-            .Select(s => new { s.ProduitId, s.Qte })
+            .Where(s => ids.Contains(s.LigneEntreeSet.ProduitId))
+            .GroupBy(s => s.LigneEntreeSet.ProduitId)
+            .Select(g => new { ProduitId = g.Key, Qte = g.Sum(s => s.Qte) })
             .ToListAsync(ct);
         // A negative stock is shown as 0. A product with no stock row also gets 0.
         var stockById = stocks.ToDictionary(s => s.ProduitId, s => Math.Max(s.Qte, 0m));
@@ -116,18 +117,16 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
         using var context = _dbContextFactory();
         // The left join on ProduitSet keeps client lines whose product is unknown; those show "—"
         // as the name.
-        var rows = await (from l in context.Set<LigneCommandeClientSet>().AsNoTracking()
-                          join c in context.Set<CommandeClientSet>().AsNoTracking()
-                              on l.CommandeClientId equals c.Id
+        var rows = await (from c in context.Set<CommandeClientSet>().AsNoTracking()
                           join p in context.Set<ProduitSet>().AsNoTracking()
-                              on l.ProduitId equals p.ProduitBaseId into pj
+                              on c.ProduitId equals p.Id into pj
                           from p in pj.DefaultIfEmpty()
                           select new
                           {
-                              l.Id, l.ProduitId,
-                              NomProduit = p != null ? p.Designation : "—",
-                              c.ClientNom, c.Telephone, Qte = l.Quantite,
-                              DateDemande = c.DateCreation, l.Statut
+                              c.Id, c.ProduitId,
+                              NomProduit = p != null ? p.NomCommercial : "—",
+                              ClientNom = c.NomClient, c.Telephone, c.Qte,
+                              c.DateDemande, c.Statut
                           })
             .OrderByDescending(x => x.DateDemande)
             .ToListAsync(ct);
@@ -158,7 +157,7 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
     /// Supprime une commande et ses lignes, après avoir enfilé le recalcul de ses
     /// produits et rouvert les instances liées.
     /// </summary>
-    public async Task RouvrirBonAsync(Guid commandeId)
+    public async Task DeleteCommandeAsync(Guid commandeId)
     {
         using var context = _dbContextFactory();
         // The recalculation must be queued and saved before the lines are deleted, because it

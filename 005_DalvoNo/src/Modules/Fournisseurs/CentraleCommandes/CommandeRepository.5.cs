@@ -11,7 +11,7 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
     /// Ne compte que les lignes dont <see cref="LigneEntreeSet.PrixAchatTtc"/> est strictement positif
     /// (exclut offerts et gratuits).
     /// </summary>
-    public async Task<List<AchatFournisseurHistoEntry>> GetHistoriqueAchatsParProduitAsync(
+    public async Task<List<AchatFournisseurHistoEntry>> GetAchatHistoriqueAsync(
         Guid produitId,
         int take,
         CancellationToken ct)

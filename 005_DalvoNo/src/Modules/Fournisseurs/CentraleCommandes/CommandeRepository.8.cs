@@ -16,7 +16,7 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
 		/// newest request first. With activeOnly, only requests still waiting or already ordered
 		/// are returned.
 		/// </summary>
-		public async Task<List<CommandeClientEntry>> GetClientCommandesAsync(bool activeOnly = false)
+		public async Task<List<CommandeClientEntry>> GetCommandesClientsAsync(bool activeOnly = false)
 		{
 			List<CommandeClientEntry> result;
 			using (DbContext db = this._dbContextFactory())

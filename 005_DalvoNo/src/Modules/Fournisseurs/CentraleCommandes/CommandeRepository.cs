@@ -85,12 +85,12 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
             {
                 ProduitId = sug.ProduitId,
                 SuggestionId = sug.Id,
-                Quantite = sug.Quantite,
+                QteSuggere = sug.Quantite,
             };
-            // The computed figures are copied onto the line's own Produit, since the line is built
-            // new and not from sug.Produit.
-            ligne.Produit.QteEnCommande = sug.Produit.QteEnCommande;
-            ligne.Produit.CouvertureJours = sug.Produit.CouvertureJours;
+            // The computed figures are copied onto the line, since the line is built new and not
+            // from sug.Produit.
+            ligne.QteEnCommande = sug.Produit.QteEnCommande;
+            ligne.CouvertureProduitJours = sug.Produit.CouvertureJours;
             return ligne;
         }).ToList()!;
     }
@@ -382,6 +382,23 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
         public decimal qte { get; set; }
     }
 
+    private sealed class BonOuvert
+    {
+        public Guid produit_id { get; set; }
+        public decimal quantite { get; set; }
+        public DateTime bon_date { get; set; }
+        public DateTime date_modification { get; set; }
+    }
+
+    private sealed class QtePeriodeSuggestionLigne
+    {
+        public Guid produit_id { get; set; }
+        public Guid? suggestion_id { get; set; }
+        public decimal quantite { get; set; }
+        public DateTime date_creation_suggestion { get; set; }
+        public DateTime date_vente { get; set; }
+    }
+
     /// <summary>
     /// Produits sur un bon ouvert : brouillon de moins de <see cref="DelaiRelanceBrouillonJours"/> jours
     /// ou bon envoyé de moins de <see cref="DelaiRelanceBonJours"/> jours, hors lignes indisponibles.
@@ -395,9 +412,9 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
         return context.Set<LigneCommandeSet>()
             .Join(context.Set<CommandeSet>(), l => l.CommandeId, c => c.Id,
                   (l, c) => new { l, c })
-            .Where(x => ((x.c.Statut == StatutCommande.Brouillon && x.c.Date >= limiteBrouillon)
-                        || (x.c.Statut == StatutCommande.Envoyee && x.c.Date >= limite))
-                && x.l.Disponibilite != DisponibiliteLigne.Indisponible)
+            .Where(x => ((x.c.Statut == CommandeStatut.Brouillon && x.c.Date >= limiteBrouillon)
+                        || (x.c.Statut == CommandeStatut.Envoyee && x.c.Date >= limite))
+                && x.l.Disponibilite != DisponibiliteFournisseur.NON_DISPONIBLE)
             .Select(x => x.l.ProduitId);
     }
 
@@ -446,7 +463,7 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
                 continue;
             // If the rows outside Strict alone cover the ordered quantity, the shortage is treated
             // as earlier than the order and only Strict is reported.
-            if (q.Tous - q.Strict >= ligne.Quantite)
+            if (q.Tous - q.Strict >= ligne.QteSuggere)
             {
                 ligne.RuptureRecenteAvantBon = true;
                 ligne.VenteRol = q.Strict;

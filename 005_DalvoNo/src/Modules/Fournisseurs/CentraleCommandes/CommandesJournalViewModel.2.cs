@@ -26,6 +26,7 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
     {
         private const string SidebarIcon = "pack://application:,,,/Ressources/Icons/CommandesJournalSidebar1.png";
         private readonly CommandeRepository _commandeRepository;
+        private readonly DalvoNo.Core.Security.Services.ISecurityService _securite;
 
         /// <summary>
         /// Lines are fetched only when a row is opened, and they are stored on the row before it
@@ -62,55 +63,62 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
             ToolTip = "Ouvre le journal des commandes fournisseurs déjà créées",
         };
 
-        public CommandesJournalViewModel() : base()
+        public CommandesJournalViewModel(CommandeRepository commandeRepository, DalvoNo.Core.Security.Services.ISecurityService securite)
+            : base(commandeRepository, c => c.Id)
         {
-            _commandeRepository = new CommandeRepository();
+            _commandeRepository = commandeRepository;
+            _securite = securite;
+            // Journal rows are CommandeJournalEntry, the type its commands take.
+            CurrentProjector = System.Linq.Expressions.Expression.Lambda<Func<CommandeSet, IPKable<Guid>>>(
+                System.Linq.Expressions.Expression.Convert(CommandeRepository.VersJournal.Body, typeof(IPKable<Guid>)), CommandeRepository.VersJournal.Parameters);
+            RefreshOrder = "Date DESC";
             // Viewing and reconciling are left ungated, while status changes and deletion each
             // check the plan before acting.
             SecondaryCommands = new List<ICommand>
             {
-                NewSecondaryCommand(new DelegateCommand<CommandeJournalEntry>(async row => await ConsultAsync(row))
+                new AppCommand<CommandeJournalEntry>(async row => await ConsultAsync(row))
                 {
-                    CommandName = "OpenCommand",
-                    CommandLabel = "Consulter",
-                    CommandImagePath = "/Ressources/Icons/list-24-regular.png",
-                }),
-                NewSecondaryCommand(new DelegateCommand<CommandeJournalEntry>(async c =>
+                    Tag = "OpenCommand",
+                    Caption = "Consulter",
+                    Icon1Path = "/Ressources/Icons/list-24-regular.png",
+                },
+                new AppCommand<CommandeJournalEntry>(async c =>
                     await SetStatutAsync(c, CommandeStatut.Envoyee))
                 {
-                    CommandName = "MarkSent",
-                    CommandLabel = "Marquer envoyée",
-                    CommandImagePath = "/Ressources/Icons/edit-24-regular.png",
-                }),
-                NewSecondaryCommand(new DelegateCommand<CommandeJournalEntry>(async c =>
+                    Tag = "MarkSent",
+                    Caption = "Marquer envoyée",
+                    Icon1Path = "/Ressources/Icons/edit-24-regular.png",
+                },
+                new AppCommand<CommandeJournalEntry>(async c =>
                     await SetStatutAsync(c, CommandeStatut.Recue))
                 {
-                    CommandName = "MarkReceived",
-                    CommandLabel = "Marquer reçue",
-                    CommandImagePath = "/Ressources/Icons/edit-24-regular.png",
-                }),
-                NewSecondaryCommand(new DelegateCommand<CommandeJournalEntry>(async c =>
+                    Tag = "MarkReceived",
+                    Caption = "Marquer reçue",
+                    Icon1Path = "/Ressources/Icons/edit-24-regular.png",
+                },
+                new AppCommand<CommandeJournalEntry>(async c =>
                     await OuvrirRapprochementAsync(c))
                 {
-                    CommandName = "Reconcile",
-                    CommandLabel = "Rapprocher",
-                    CommandImagePath = "/Ressources/Icons/file-search-24-regular.png",
-                }),
-                NewSecondaryCommand(new DelegateCommand<CommandeJournalEntry>(async c =>
+                    Tag = "Reconcile",
+                    Caption = "Rapprocher",
+                    Icon1Path = "/Ressources/Icons/file-search-24-regular.png",
+                },
+                new AppCommand<CommandeJournalEntry>(async c =>
                     await SetStatutAsync(c, CommandeStatut.Annulee))
                 {
-                    CommandName = "MarkCancelled",
-                    CommandLabel = "Annuler",
-                    CommandImagePath = "/Ressources/Icons/subtract-24-regular.png",
-                }),
-                NewSecondaryCommand(new DelegateCommand<CommandeJournalEntry>(async c =>
+                    Tag = "MarkCancelled",
+                    Caption = "Annuler",
+                    Icon1Path = "/Ressources/Icons/subtract-24-regular.png",
+                },
+                new AppCommand<CommandeJournalEntry>(async c =>
                     await SupprimerAsync(c))
                 {
-                    CommandName = "DeleteCommand",
-                    CommandLabel = "Supprimer",
-                    CommandImagePath = "/Ressources/Icons/delete-24-regular.png",
-                    ConfirmationMessageBeforeExecute = "Supprimer définitivement cette commande et ses lignes ?",
-                }),
+                    Tag = "DeleteCommand",
+                    Caption = "Supprimer",
+                    Icon1Path = "/Ressources/Icons/delete-24-regular.png",
+                    WithConfirmation = true,
+                    ConfirmationMsg = "Supprimer définitivement cette commande et ses lignes ?",
+                },
             };
         }
 
@@ -125,7 +133,7 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
             {
                 var window = new RapprochementCommandeWindow(
                     new RapprochementCommandeViewModel(new RapprochementRepository(() => new AppDbContext()), commande.Id,
-                        $"Réceptions et écarts — {commande.FournisseurNom} du {commande.Date:dd/MM/yyyy}"))
+                        $"Réceptions et écarts — {commande.FournisseurNom} du {commande.Date:dd/MM/yyyy}", _securite.CurrentUserId))
                 {
                     // Setting an owner keeps the dialog above the main window and centred relative
                     // to it.

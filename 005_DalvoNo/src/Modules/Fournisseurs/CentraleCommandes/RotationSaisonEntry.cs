@@ -4,6 +4,8 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes;
 public class RotationSaisonEntry
 {
     public string Saison { get; set; }
+    public string Mois { get; set; }
+    public int QuantiteMoyenne { get; set; }
     public bool EstSaisonCourante { get; set; }
     public int AnneeCourante { get; set; }
     public decimal TotalUnites { get; set; }

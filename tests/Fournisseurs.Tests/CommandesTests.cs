@@ -1,0 +1,57 @@
+using Microsoft.EntityFrameworkCore;
+using DalvoNo.Models;
+using DalvoNo.Modules.Fournisseurs.CentraleCommandes;
+
+namespace Fournisseurs.Tests;
+
+public class CommandesTests(PgDatabase db) : IClassFixture<PgDatabase>
+{
+    /// <summary>Job 35 : un bon créé depuis les suggestions (quantité > 0 seulement), puis le journal (job 36) : lignes, envoi, suppression.</summary>
+    [Fact]
+    public async Task Bon_cree_depuis_les_suggestions_passe_au_journal_puis_est_envoye_et_supprime()
+    {
+        var fournisseur = await Donnees.FournisseurAsync(db, "HYDRAPHARM");
+        var (_, lot) = await Donnees.AchatAsync(db, fournisseur.Id, 500m);
+        await using (var ctx = db.Contexte())
+            foreach (var qte in new[] { 6m, 0m })
+                await ctx.Database.ExecuteSqlAsync($"""
+                    INSERT INTO "Suggestion" ("Id", "ProduitId", "Quantite", "Date", "CreatedAt", "UpdatedAt")
+                    VALUES ({Guid.NewGuid()}, {lot.ProduitId}, {qte}, {DateTime.Today}, {DateTime.Now}, {DateTime.Now})
+                    """);
+        var repo = new CommandeRepository(db.Fabrique);
+
+        var lignes = await repo.BuildSuggestionsAsync(false, FiltreTypeProduit.Tous, false);
+        var suggeree = Assert.Single(lignes);
+        Assert.Equal((lot.ProduitId, 6m), (suggeree.ProduitId, suggeree.QteSuggere));
+
+        var commande = new CommandeSet { Id = Guid.NewGuid(), FournisseurId = fournisseur.Id, Statut = CommandeStatut.Brouillon, Observation = "", TotalLignes = 1, TotalQte = 6m, TotalMontant = 108m };
+        commande.Lignes.Add(new LigneCommandeSet { Id = Guid.NewGuid(), ProduitId = suggeree.ProduitId, QteSuggere = 6m, QteCommandee = 6m, PrixAchat = 18m, TypeBonus = TypeBonus.UG_Qte, ValeurBonus = 1m });
+        await repo.CreateCommandesAsync([commande]);
+
+        var entree = Assert.Single(await repo.GetCommandesAsync(fournisseur.Id, null, null, null));
+        Assert.Equal(("HYDRAPHARM", CommandeStatut.Brouillon, 108m), (entree.FournisseurNom, entree.Statut, entree.TotalMontant));
+        var ligne = Assert.Single(await repo.GetCommandeLignesAsync(commande.Id));
+        Assert.Equal(("DOLIPRANE 1G", 6m, 1m), (ligne.NomProduit, ligne.QteCommandee, ligne.Gratuites));
+
+        await repo.SetCommandeStatutAsync(commande.Id, CommandeStatut.Envoyee);
+        Assert.Single(await repo.GetCommandesAsync(null, CommandeStatut.Envoyee, null, null));
+        await repo.DeleteCommandeAsync(commande.Id);
+        await using var verif = db.Contexte();
+        Assert.False(await verif.Set<LigneCommandeSet>().AnyAsync(l => l.CommandeId == commande.Id));
+    }
+
+    /// <summary>Le solde s'impute aux factures les plus récentes d'abord ; seule la part échue avant aujourd'hui compte en retard.</summary>
+    [Fact]
+    public void Du_avant_l_horizon_impute_le_solde_aux_factures_recentes()
+    {
+        var j = DateTime.Today;
+        var factures = new List<(DateTime, decimal, DateTime?, int)> { (j.AddDays(-10), 80m, j.AddDays(3), 1), (j.AddDays(-1), 100m, j.AddDays(-5), 2) };
+        Assert.Equal((150m, 100m), CommandeRepository.DuAvant(150m, factures, j, j.AddDays(7)));
+        Assert.Equal((50m, 0m), CommandeRepository.DuAvant(150m, [(j.AddDays(-10), 80m, j.AddDays(3), 1), (j.AddDays(-1), 100m, null, 2)], j, j.AddDays(7)));
+    }
+
+    /// <summary>Pic de saison : moyenne sur le bloc entier de 14 j (dénominateur fixe), à égalité le bloc le plus tôt.</summary>
+    [Fact]
+    public void Pic_sur_14_jours_garde_le_premier_bloc_a_egalite()
+        => Assert.Equal((4m, 7), CommandeRepository.PicEtDebutSur14Jours(new Dictionary<int, decimal> { [14] = 28m, [20] = 28m }, 35));
+}
