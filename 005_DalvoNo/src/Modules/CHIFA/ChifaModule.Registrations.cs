@@ -38,6 +38,7 @@ namespace DalvoNo.Modules.CHIFA
 
             // Vente intégrée (job 13) : détail de la suggestion de marge.
             containerRegistry.RegisterDialog<SuggestionDetails.SuggestionChifaDialogView, SuggestionDetails.SuggestionChifaDialogViewModel>();
+            containerRegistry.RegisterDialog<Majoration.ProduitsTueursDialogView, Majoration.ProduitsTueursDialogViewModel>();
 
             // Rapprochement CNAS (job 19).
             containerRegistry.RegisterForNavigation<ChifaReconciliationView, ChifaReconciliationViewModel>();

@@ -13,6 +13,7 @@ namespace DalvoNo.Modules.Fournisseurs.Prestataires.Fournisseurs.DalvoNo.Modules
         {
             containerRegistry.RegisterForNavigation<global::DalvoNo.Modules.Fournisseurs.Prestataires.FournisseursView, FournisseursViewModel>();
             containerRegistry.RegisterDialog<FusionnerFournisseursView, FusionnerFournisseursViewModel>();
+            containerRegistry.RegisterForNavigation<ReclamationsView, ReclamationsViewModel>();
             }
     }
 }
