@@ -105,6 +105,7 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
                     FournisseurId = groupe.Key,
                     Date = DateTime.Now,
                     Statut = CommandeStatut.Brouillon,
+                    Observation = string.Empty,
                     TotalLignes = aCommander.Count,
                     TotalQte = aCommander.Sum(l => l.QteCommandee),
                     TotalMontant = Math.Round(aCommander.Sum(l => l.MontantLigne), 2)
