@@ -47,4 +47,9 @@ public class EntreeFournisseurSet : EntreeSet
     /// <summary>Not stored: supplier name as read on an imported invoice.</summary>
     [NotMapped]
     public string? NomFournisseur { get => nomFournisseur ?? fournisseur?.Nom; set => SetProperty(ref nomFournisseur, value); }
+
+    private bool isSelected;
+    /// <summary>Not stored: ticked in the journal to change the due date of several invoices.</summary>
+    [NotMapped]
+    public bool IsSelected { get => isSelected; set => SetProperty(ref isSelected, value); }
 }

@@ -260,6 +260,20 @@ namespace DalvoNo.Core.DataAccess
             return result;
         }
 
+        /// <summary>Id + libellé de chaque entité : les valeurs des propriétés cherchées (type réel de l'entité) mises bout à bout.</summary>
+        public async Task<IEnumerable<ForeignKeyEntity<TKey>>> GetAllBasicAsync(Func<IQueryable<T>, IQueryable<T>>? query = null, params string[] searchPropNames)
+        {
+            using var context = _dbContextFactory();
+            var source = context.Set<T>().AsNoTracking();
+            var entities = await (query?.Invoke(source) ?? source).ToListAsync();
+            return entities.Select(e => new ForeignKeyEntity<TKey>
+            {
+                Id = e.Id,
+                Value = string.Join(" ", searchPropNames.Select(n => e.GetType().GetProperty(n)?.GetValue(e)?.ToString())
+                    .Where(v => !string.IsNullOrWhiteSpace(v)))
+            }).ToList();
+        }
+
         public async Task<IPKable<TKey>?> GetProjectedByIdAsync(Expression<Func<T, IPKable<TKey>>> selector, TKey id)
         {
             using var context = _dbContextFactory();

@@ -23,11 +23,22 @@ public abstract class PropertyUpdater<T> where T : class
 
     private static readonly ConcurrentDictionary<(Type, string), PropertyInfo?> _proprietes = new();
 
+    /// <summary>Vrai pendant que <see cref="Update"/> écrit des propriétés dérivées.</summary>
+    public bool IsUpdating { get; private set; }
+
     public void Update(T entity, string? propertyName)
     {
         if (entity is null || string.IsNullOrEmpty(propertyName)) return;
         if (!DependencyGraph.TryGetValue(propertyName, out var dependantes)) return;
 
+        var avant = IsUpdating;
+        IsUpdating = true;
+        try { Ecrire(entity, dependantes); }
+        finally { IsUpdating = avant; }
+    }
+
+    private void Ecrire(T entity, List<string> dependantes)
+    {
         foreach (var nom in dependantes)
         {
             if (!Functions.TryGetValue(nom, out var formule)) continue;
