@@ -104,7 +104,7 @@ namespace DalvoNo.Modules.Stock.AchatsClient
             // to an existing entry skips this check.
             if (PosteContext.IsRattache
                 && Entity != null && Entity.Id == 0 // nouvelle entrée
-                && !Sessions.SessionViewModel.EnsureOpen())
+                && !Tresorie.JournalCaisses.Sessions.SessionViewModel.EnsureOpen())
             {
                 return;
             }
@@ -112,9 +112,9 @@ namespace DalvoNo.Modules.Stock.AchatsClient
             {
                 await base.ValiderIPKableAction(unchangedProps!);
             }
-            catch (Exception ex) when (Sessions.SessionCloseeGuard.EstRefusSessionCloturee(ex, out _))
+            catch (Exception ex) when (Tresorie.JournalCaisses.Sessions.SessionCloseeGuard.EstRefusSessionCloturee(ex, out _))
             {
-                Sessions.SessionCloseeGuard.Avertir(ex);
+                Tresorie.JournalCaisses.Sessions.SessionCloseeGuard.Avertir(ex);
             }
         }
     }

@@ -36,6 +36,23 @@ public sealed class EtiquetteLotInfos
         return sb.ToString();
     }
 
+    /// <summary>Bandes imprimées sous l'expiration : le N° de lot, puis la pièce d'entrée (type, numéro, date,
+    /// fournisseur abrégé).</summary>
+    public IReadOnlyList<string> Bandes(ChampsEtiquette champs)
+    {
+        var bandes = new List<string>();
+        if (champs.HasFlag(ChampsEtiquette.NumeroLot) && !string.IsNullOrWhiteSpace(Lot)) bandes.Add("Lot: " + Lot);
+        var piece = string.Join(" ", new[]
+        {
+            champs.HasFlag(ChampsEtiquette.TypePiece) ? TypePiece?.ToString() : null,
+            champs.HasFlag(ChampsEtiquette.NumeroPiece) ? NumeroPiece : null,
+            champs.HasFlag(ChampsEtiquette.DatePiece) ? DatePiece?.ToString("dd/MM/yy") : null,
+            champs.HasFlag(ChampsEtiquette.Fournisseur) ? Abreger(Fournisseur) : null,
+        }.Where(s => !string.IsNullOrWhiteSpace(s)));
+        if (piece.Length > 0) bandes.Add(piece);
+        return bandes;
+    }
+
     /// <summary>Nom du fournisseur réduit à ses 5 premières lettres alphanumériques.</summary>
     public static string? Abreger(string? nom)
     {

@@ -359,7 +359,7 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
             LigneEntreeRepository ligneEntreeRepository,
             Func<Microsoft.EntityFrameworkCore.DbContext> dbContextFactory
             )
-            : base(dialogService, ligneEntreeRepository, new GeneralUiEventAggregatorFactory(), LigneEntreeUpdater.Instance)
+            : base(ligneEntreeRepository, l => l.Id)
         {
             _dialogService = dialogService;
             PreviewBarecodeCommand = new AppCommand<LigneEntreeSet>(PrviewBarecodeCommand);
@@ -367,11 +367,11 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
             PreviewVracBarecodeCommand = new AppCommand<LigneEntreeSet>(le => PrintOuApercuVrac(le, true));
             PrintVracBarecodeCommand = new AppCommand<LigneEntreeSet>(le => PrintOuApercuVrac(le, false));
             TransfererVersEntreeCommand = new AppCommand<LigneEntreeSet>(async l => await TransfererVersEntreeAsync(l));
-            OnValiderNouveau += async (s, e) => await AfterValiderNouveauHandlerAsync(s, e);
-            OnUpdate += AfterUpdateHandler;
+            AfterValiderNouveau += async (s, e) => await AfterValiderNouveauHandlerAsync(s, e);
+            AfterUpdate += AfterUpdateHandler;
             RefreshCommand.Execute();
 
-            SupprimerCommand = new AppCommand<DalvoNo.Core.Abstractions.IPKable<int>?>(async l => await SupprimerAvecGardeAsync(l));
+            DeleteCommand = new AppCommand<DalvoNo.Core.Abstractions.IPKable<int>?>(async l => await SupprimerAvecGardeAsync(l));
             _produitsRepository = produitsRepository;
             PrintPreviewService = printPreviewService;
 
@@ -381,7 +381,7 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
                 new ObservableCollection<ForeignKeyEntity<Guid>>(),
                 async () => await _produitsRepository.GetAllBasicAsync(
                     iQueriable => iQueriable.OrderBy(p => p.NomCommercial),
-                    searchPropNames: new[] { nameof(ProduitSet.NomCommercial), nameof(ProduitSet.NomGenerique), nameof(ProduitSet.CodeBarre), nameof(ProduitSet.RefFabricant), nameof(ProduitSet.CodeCnam) }
+                    searchPropNames: new[] { nameof(ProduitSet.NomCommercial), nameof(SPMedicament.Generic), nameof(ProduitSet.CodeBarre), nameof(SPMedicament.CodeCNAS) }
                 )
             );
             _produitsLoader.PropertyChanged += (s, e) =>
@@ -500,7 +500,7 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
                     {
                         oldLigne.PropertyChanged -= OnLigneEntreePropertyChangedAsync;
                         // maj totaux NET/marge sur entet
-                        _repository.DeleteAsync(oldLigne).Await(); // delete in repo due to the recalculations
+                        await _repository.DeleteAsync(oldLigne); // delete in repo due to the recalculations
                         ScheduleTotalsRecompute(oldLigne.EntreeId);
                     }
                     break;
@@ -684,7 +684,7 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
         private void PrintBarcodeAction(LigneEntreeSet ligneEntreeSet)
         {
             if (!CodeBarreAttribue(ligneEntreeSet)) return;
-            PrintPreviewService.SendToPrinter(ligneEntreeSet, printerLibelle: "Pharmacie");
+            PrintPreviewService.SendToPrinter(ligneEntreeSet, "Pharmacie");
         }
 
         /// <summary>Le code-barre est attribué à l'enregistrement de la ligne.</summary>
@@ -720,7 +720,7 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
                 Expiration = ligneEntreeSet.Expiration,
             };
             if (apercu) PrintPreviewService.Show(ticket, "Étiquette vrac");
-            else PrintPreviewService.SendToPrinter(ticket, printerLibelle: "Pharmacie");
+            else PrintPreviewService.SendToPrinter(ticket, "Pharmacie");
         }
 
         private async Task EntityChangedHandler(object? s, PropertyChangedEventArgs e)
@@ -732,7 +732,7 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
         private void PrviewBarecodeCommand(LigneEntreeSet ligneEntreeSet)
         {
             if (!CodeBarreAttribue(ligneEntreeSet)) return;
-            PrintPreviewService.Show(ligneEntreeSet);
+            PrintPreviewService.Show(ligneEntreeSet, "Document");
         }
 
         /// <summary>
@@ -799,7 +799,7 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
                 var cols = new (char pos, string[] props)[]
                 {
                     (row.OrdreQte, new[] { nameof(LigneEntreeSet.Qte) }),
-                    (row.OrdreShpOrTva, new[] { nameof(LigneEntreeSet.ShpTva)}),
+                    (row.OrdreShpOrTva, new[] { "ShpTva"}),
                     (row.OrdreLot, new[] { nameof(LigneEntreeSet.Lot) }),
                     (row.OrdrePpa, new[] { nameof(LigneEntreeSet.Ppa) }),
                     (row.OrdreExp, new[] { nameof(LigneEntreeSet.Expiration) }),

@@ -37,7 +37,7 @@ namespace DalvoNo.Modules.Stock.ProduitsCasses
 
             // The box lives inside the LigneSortieView template and may not exist yet;
             // FocusSearchBox looks it up again if this returns null.
-            _searchTextBox = Utils.VisualTreeHelpers.FindVisualChildByName<TextBox>(LigneSortieViewControl, "SearchTextBox");
+            _searchTextBox = VisualTreeHelpers.FindVisualChildByName<TextBox>(LigneSortieViewControl, "SearchTextBox");
 
             LigneSortieViewControl.IsVisibleChanged -= OnSearchHostVisibleChanged;
             LigneSortieViewControl.IsVisibleChanged += OnSearchHostVisibleChanged;
@@ -67,7 +67,7 @@ namespace DalvoNo.Modules.Stock.ProduitsCasses
             {
                 if (_searchTextBox is null)
                 {
-                    _searchTextBox = Utils.VisualTreeHelpers.FindVisualChildByName<TextBox>(LigneSortieViewControl, "SearchTextBox");
+                    _searchTextBox = VisualTreeHelpers.FindVisualChildByName<TextBox>(LigneSortieViewControl, "SearchTextBox");
                 }
 
                 // Focus on an invisible element does not take, so the call is skipped until the

@@ -31,8 +31,9 @@ namespace DalvoNo.Modules.Stock.ProduitsPerimes
             Repository<Models.LigneSortieSet> ligneSortieRepository,
             LigneSortieViewModel<Models.LigneSortieSet> ligneSortieViewModel,
             LigneEntreeRepository ligneEntreeRepository,
-            ICriticalActionGate criticalActionGate)
-            : base(repository, ligneSortieRepository, ligneSortieViewModel)
+            ICriticalActionGate criticalActionGate,
+            DalvoNo.Core.Abstractions.IForeignKeyCacheService foreignKeyCacheService)
+            : base(repository, ligneSortieRepository, ligneSortieViewModel, foreignKeyCacheService)
         {
             _ligneEntreeRepository = ligneEntreeRepository;
 

@@ -135,7 +135,7 @@ public class RemiseFinanciereJournalViewModel : EntityViewModel<EntreeFournisseu
     /// remise must implement IPKable&lt;int&gt;, because its Id is read through that cast. Entries
     /// in a closed period are never opened for editing.
     /// </summary>
-    private static async Task ModifierActionAsync(IPKable? remise)
+    private static async Task ModifierActionAsync(IPKable<int>? remise)
     {
         if (remise == null) return;
         if (await ActionsClotureEntree.RefuserSiClotureeAsync(((IPKable<int>)remise).Id)) return;
