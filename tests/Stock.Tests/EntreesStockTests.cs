@@ -19,7 +19,7 @@ public class EntreesStockTests(PgDatabase db) : IClassFixture<PgDatabase>
         await using (var ctx = db.Contexte()) { ctx.Add(facture); await ctx.EnregistrerAsync(); }
         var repo = new LigneEntreeRepository(db.Fabrique);
 
-        var ligne = await repo.ValiderNouveauAsync(new LigneEntreeSet { EntreeId = facture.Id, ProduitId = lot.ProduitId, Lot = "R1", Qte = 12m, PrixVente = 300m, Observation = "" });
+        var ligne = await repo.ValiderNouveauAsync(new LigneEntreeSet { EntreeId = facture.Id, ProduitId = lot.ProduitId, Lot = "R1", Qte = 12m, PrixVente = 300m, Observation = "", Reclamation = "", CodeBarre = "" });
 
         await using (var ctx = db.Contexte())
         {
