@@ -994,7 +994,8 @@ namespace DalvoNo.Migrations
                     SoldeGlobal = table.Column<decimal>(type: "numeric(18,2)", precision: 18, scale: 2, nullable: false),
                     SeuilDifference = table.Column<decimal>(type: "numeric(18,2)", precision: 18, scale: 2, nullable: false),
                     CreatedAt = table.Column<DateTime>(type: "timestamp without time zone", nullable: false, defaultValueSql: "now()"),
-                    PortalPharmacieId = table.Column<Guid>(type: "uuid", nullable: true)
+                    PortalPharmacieId = table.Column<Guid>(type: "uuid", nullable: true),
+                    CodeSelvaZo = table.Column<string>(type: "text", nullable: true)
                 },
                 constraints: table =>
                 {

@@ -163,6 +163,9 @@ public class PharmaciePartenaireSet : BindableBase, IPKable<int>, IActivable
         set => SetProperty(ref _portalPharmacieId, value);
     }
 
+    /// <summary>Code SelvaZo de l'officine partenaire, pour l'apparier au portail quand elle n'y est pas encore liée.</summary>
+    public string? CodeSelvaZo { get; set; }
+
     private ICollection<EntreesEchangeRecuSet> _entreesEchangeRecuSets;
     public ICollection<EntreesEchangeRecuSet> EntreesEchangeRecuSets
     {
