@@ -53,7 +53,7 @@ public class InventairesJournalViewModel : EntityJournal<InventairesSet>, IViewM
         if (_stockRepository != null)
             await ((InventaireRepository)_repository).DeleteAvecRestitutionAsync(s => s.Id == SelectedEntity.Id);
         else
-            await _repository.DeleteAsync(s => s.Id == SelectedEntity.Id);
+            await _repository.DeleteAsync(SelectedEntity);
 
         // 2. "Comptes" = INITIALES - BOITES + UNITES. Si un inventaire est attaché à chaque
         //    entrée, IsInventoried reste vrai une fois l'inventaire supprimé et le stock

@@ -24,80 +24,53 @@ public class LignesInventaireRepository(Func<DbContext> dbContextFactory) : Repo
 
         // The stock line is locked before the sum is read, so two counts on the same lot cannot
         // both start from the same stock.
-        StockRepository.VerrouillerLigneStock(dbContext, ligneStockDto.StockId);
+        await dbContext.Database.ExecuteSqlRawAsync("SELECT pg_advisory_xact_lock(hashtext('StockSync'))");
 
         var ligneEntree = dbContext.Set<LigneEntreeSet>()
-            .FirstOrDefault(l => l.Id == ligneStockDto.LigneEntreeId)
+            .FirstOrDefault(l => l.Id == ligneStockDto.Id)
             ?? throw new InvalidOperationException("Lot introuvable.");
 
-        if (ligneEntree.ProduitId != ligneStockDto.ProduitSet.Id)
+        if (ligneEntree.ProduitId != ligneStockDto.ProduitId)
             throw new InvalidOperationException(
-                $"Le lot n°{ligneEntree.Id} n'appartient pas au produit « {ligneStockDto.ProduitSet.NomCommercial} ».");
+                $"Le lot n°{ligneEntree.Id} n'appartient pas au produit « {ligneStockDto.NomCommercial} ».");
 
-        // Stock is entries (sens 0) minus exits for this depot and lot; with no rows it is 0.
+        // Stock is the sum of the signed movements for this depot and lot; with no rows it is 0.
         // Example: in 10, out 3 gives 7; a count of 5 gives an écart of -2.
         decimal stockAvant = dbContext.Set<StockTransaction>()
-            .Where(s => s.DepotSetId == depotSetId && s.LigneEntreeId == ligneStockDto.LigneEntreeId)
-            .GroupBy(s => new { s.DepotSetId, s.LigneEntreeId })
-            .Select(g => g.Sum(s => s.SensTransaction == 0 ? s.Qte : -s.Qte) as decimal?)
-            .FirstOrDefault() ?? 0m;
+            .Where(s => s.DepotSetId == depotSetId && s.LigneEntreeId == ligneEntree.Id)
+            .Sum(s => s.Qte);
 
         decimal ecart = qteCompte - stockAvant;
 
-        const byte OperationInventaire = 13;
-        var mouvement = (await dbContext.Set<StockTransaction>().AddAsync(new StockTransaction
-        {
-            DepotSetId = depotSetId,
-            ProduitId = ligneEntree.ProduitId,
-            LigneEntreeId = ligneEntree.Id,
-            Qte = Math.Abs(ecart),
-            SensTransaction = ecart >= 0 ? (byte)0 : (byte)1,
-            DernierAcha = ligneEntree.UnitePrixAchatPublic,
-            DernierAchatHt = ligneEntree.UnitePrixAchatHt,
-            PourcentageTva = ligneEntree.PourcentageTva,
-            PourcentageMarge = ligneEntree.PourcentageMarge,
-            DatePeremption = ligneEntree.Expiration,
-            TypeBonMatricule = (byte?)null,
-            OperationId = OperationInventaire,
-            ItemId = 0,
-            NumLot = ligneEntree.Lot,
-            UserId = App.CurrentUser?.Id ?? 0,
-            StationId = App.CurrentStation?.Id ?? 0,
-        })).Entity;
-        // Saved first so the movement has its Id before the journal line refers to it.
-        await dbContext.SaveChangesAsync();
+        if (ecart != 0)
+            await dbContext.Set<StockTransaction>().AddAsync(new StockTransaction
+            {
+                DepotSetId = depotSetId,
+                LigneEntreeId = ligneEntree.Id,
+                Qte = ecart,
+                LastModified = DateTime.Now,
+                StockTransactionType = StockTransactionType.AJUSTEMENT_INVENTAIRE,
+            });
 
-        mouvement = dbContext.Set<StockTransaction>().First(s => s.Id == mouvement.Id);
         var ligneInventaireSet = new LigneInventaireSet
         {
             InventairesSetId = inventaireId,
-            StransactionId = mouvement.Id,
+            DepotSetId = depotSetId,
+            LigneEntreeSetId = ligneEntree.Id,
             QteAvant = stockAvant,
+            QteApres = qteCompte,
             QteDiff = qteCompte - stockAvant,
+            TotalDiff = (qteCompte - stockAvant) * ligneEntree.Net,
+            DateComptage = DateTime.Now,
         };
 
         await dbContext.Set<LigneInventaireSet>().AddAsync(ligneInventaireSet);
-        // Saved so the line has its Id before the database function is called with it.
         await dbContext.SaveChangesAsync();
+        await dbContext.Set<StockSet>().Where(s => s.DepotSetId == depotSetId && s.LigneEntreeSetId == ligneEntree.Id)
+            .ExecuteUpdateAsync(u => u.SetProperty(s => s.IsInventoried, true));
 
-        decimal totalDiff = await dbContext.Database
-            .SqlQuery<decimal>($"SELECT ecart_valeur_achat('STOCK', {ligneInventaireSet.Id}) AS \"Value\"")
-            .FirstAsync();
-
-        var inventaireSet = dbContext.Set<InventairesSet>()
-            .Include(i => i.LignesInventairesSet)
-            .First(i => i.Id == inventaireId);
-        // TotalDiff is replaced by the database result, while QteDiff is added to.
-        inventaireSet.TotalDiff = totalDiff;
-        inventaireSet.QteDiff += ligneInventaireSet.QteDiff;
-
-        await dbContext.SaveChangesAsync();
+        decimal totalDiff = await RecalculerTotalDiffAsync(dbContext, inventaireId);
         await transaction.CommitAsync();
-
-        // Caches and listeners are notified only after the commit.
-        Recent<Entities.StockEntity>.SetRecentStale();
-        Recent<LigneStockDto>.SetRecentStale();
-        ChangeNotificationService.NotifyChange("achats.mouvements");
 
         return new ResultatComptageLot(stockAvant, qteCompte, ligneInventaireSet.QteDiff, totalDiff);
     }
@@ -123,69 +96,54 @@ public class LignesInventaireRepository(Func<DbContext> dbContextFactory) : Repo
         if (ligneInventaireSet.QteDiff == 0)
             throw new InvalidOperationException("Ce mouvement n'apporte aucun écart : il n'a rien à annuler.");
 
-        StockRepository.VerrouillerLigneStock(dbContext, ligneInventaireSet.LigneEntreeSet.LigneStockSet.Id);
+        await dbContext.Database.ExecuteSqlRawAsync("SELECT pg_advisory_xact_lock(hashtext('StockSync'))");
 
-        // Same stock formula as the count, summed without grouping.
+        // Same stock formula as the count.
         decimal stockAvant = dbContext.Set<StockTransaction>()
-            .Where(s => s.DepotSetId == ligneInventaireSet.DepotSetId && s.LigneEntreeId == ligneInventaireSet.LigneEntreeId)
-            .Sum(s => s.SensTransaction == 0 ? s.Qte : -s.Qte);
+            .Where(s => s.DepotSetId == ligneInventaireSet.DepotSetId && s.LigneEntreeId == ligneInventaireSet.LigneEntreeSetId)
+            .Sum(s => s.Qte);
 
         // l'annulation restitue exactement ce que l'ajustement avait retiré
-        const byte OperationInventaire = 13;
-        var mouvementAnnulation = (await dbContext.Set<StockTransaction>().AddAsync(new StockTransaction
+        await dbContext.Set<StockTransaction>().AddAsync(new StockTransaction
         {
             DepotSetId = ligneInventaireSet.DepotSetId,
-            ProduitId = ligneInventaireSet.ProduitId,
-            LigneEntreeId = ligneInventaireSet.LigneEntreeId,
-            Qte = Math.Abs(ligneInventaireSet.QteDiff),
-            // un compte trop haut avait ajouté : l'annulation retire ; l'inverse s'applique
-            SensTransaction = ligneInventaireSet.QteDiff >= 0 ? (byte)1 : (byte)0,
-            DernierAcha = ligneInventaireSet.LigneEntreeSet.UnitePrixAchatPublic,
-            DernierAchatHt = ligneInventaireSet.LigneEntreeSet.UnitePrixAchatHt,
-            PourcentageTva = ligneInventaireSet.LigneEntreeSet.PourcentageTva,
-            PourcentageMarge = ligneInventaireSet.LigneEntreeSet.PourcentageMarge,
-            DatePeremption = ligneInventaireSet.LigneEntreeSet.Expiration,
-            TypeBonMatricule = (byte?)null,
-            OperationId = OperationInventaire,
-            ItemId = 0,
-            NumLot = ligneInventaireSet.LigneEntreeSet.Lot,
-            UserId = App.CurrentUser?.Id ?? 0,
-            StationId = App.CurrentStation?.Id ?? 0,
-        })).Entity;
-        await dbContext.SaveChangesAsync();
+            LigneEntreeId = ligneInventaireSet.LigneEntreeSetId,
+            Qte = -ligneInventaireSet.QteDiff,
+            LastModified = DateTime.Now,
+            StockTransactionType = StockTransactionType.AJUSTEMENT_INVENTAIRE,
+        });
 
-        // The reversal is its own journal line with the opposite QteDiff, so the inventory QteDiff
-        // returns to its earlier value. Example: an adjustment of -2 gets a reversal of +2.
-        // OrgineId 2 marks this line.
+        // The reversal is its own journal line with the opposite QteDiff. Example: an adjustment
+        // of -2 gets a reversal of +2.
         var ligneAnnulation = new LigneInventaireSet
         {
-            StransactionId = mouvementAnnulation.Id,
             InventairesSetId = ligneInventaireSet.InventairesSetId,
+            DepotSetId = ligneInventaireSet.DepotSetId,
+            LigneEntreeSetId = ligneInventaireSet.LigneEntreeSetId,
             QteAvant = stockAvant,
+            QteApres = stockAvant - ligneInventaireSet.QteDiff,
             QteDiff = -(ligneInventaireSet.QteDiff),
-            OrgineId = 2
+            TotalDiff = -ligneInventaireSet.TotalDiff,
+            DateComptage = DateTime.Now,
         };
 
         await dbContext.Set<LigneInventaireSet>().AddAsync(ligneAnnulation);
 
         await dbContext.SaveChangesAsync();
 
-        decimal totalDiff = await dbContext.Database
-            .SqlQuery<decimal>($"SELECT ecart_valeur_achat('STOCK', {ligneAnnulation.Id}) AS \"Value\"")
-            .FirstAsync();
-
-        var inventaireSet = dbContext.Set<InventairesSet>()
-            .Include(i => i.LignesInventairesSet)
-            .First(i => i.Id == ligneInventaireSet.InventairesSetId);
-        inventaireSet.QteDiff += ligneAnnulation.QteDiff;
-        inventaireSet.TotalDiff = totalDiff;
-
-        await dbContext.SaveChangesAsync();
+        decimal totalDiff = await RecalculerTotalDiffAsync(dbContext, ligneInventaireSet.InventairesSetId);
         await transaction.CommitAsync();
+        return totalDiff;
+    }
 
-        Recent<Entities.StockEntity>.SetRecentStale();
-        Recent<LigneStockDto>.SetRecentStale();
-        ChangeNotificationService.NotifyChange("achats.mouvements");
+    /// <summary>Valeur d'achat des écarts de l'inventaire : somme des lignes, portée sur l'inventaire.</summary>
+    private static async Task<decimal> RecalculerTotalDiffAsync(DbContext dbContext, int inventaireId)
+    {
+        decimal totalDiff = await dbContext.Set<LigneInventaireSet>()
+            .Where(l => l.InventairesSetId == inventaireId).SumAsync(l => l.TotalDiff);
+        var inventaireSet = dbContext.Set<InventairesSet>().First(i => i.Id == inventaireId);
+        inventaireSet.TotalDiff = totalDiff;
+        await dbContext.SaveChangesAsync();
         return totalDiff;
     }
 }

@@ -18,7 +18,7 @@ public class LignesInventaireViewModel : DalvoNo.Core.Base.EntityViewModel<Ligne
     public LignesInventaireViewModel(
         LignesInventaireRepository lignesRepository,
         IDialogService dialogService,
-        LigneEntreesViewModel ligneEntreesViewModel) : base(lignesRepository)
+        LigneEntreesViewModel ligneEntreesViewModel) : base(lignesRepository, l => l.Id)
     {
         _lignesRepository = lignesRepository;
         _dialogService = dialogService;

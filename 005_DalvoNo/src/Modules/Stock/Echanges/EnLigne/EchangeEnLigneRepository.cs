@@ -119,9 +119,6 @@ public class EchangeEnLigneRepository : Repository<EchangeOutboxSet>
         if (transfertPortailId.HasValue)
             sortie.TransfertPortailId = transfertPortailId;
         await context.SaveChangesAsync();
-        // This clears the repository's shared context, not the local one just used, so tracked
-        // state there does not outlive the write.
-        _context.ChangeTracker.Clear();
     }
 
     /// <summary>Journalise une opération en attente de push (distant injoignable / 4xx irrésolvable).</summary>
@@ -184,7 +181,7 @@ public class EchangeEnLigneRepository : Repository<EchangeOutboxSet>
                 && p.PartenaireCodeSelvaZo is { Length: > 0 } code
                 && codesPortail.Contains(code);
         }
-        return partenariats.Cast<PartenariatPortailInfo>().ToList();
+        return partenariats.Select(p => new PartenariatPortailInfo(p, null, null)).ToList();
     }
 
     /// <summary>Lie un partenaire local (par Id) au compte portail correspondant.</summary>
@@ -196,7 +193,6 @@ public class EchangeEnLigneRepository : Repository<EchangeOutboxSet>
             ?? throw new InvalidOperationException($"Partenaire n°{partenaireId} introuvable.");
         partenaire.PortalPharmacieId = portalPharmacieId;
         await context.SaveChangesAsync();
-        _context.ChangeTracker.Clear();
     }
 
     /// <summary>Crée une nouvelle fiche partenaire locale depuis un partenariat accepté, déjà liée.</summary>
@@ -315,7 +311,7 @@ public class EchangeEnLigneRepository : Repository<EchangeOutboxSet>
                 Tva = l.Tva,
                 Shp = l.Shp,
                 PrixVente = l.PrixVente,
-                TypeBonus = Enum.TryParse(l.TypeBonus, out TypeBonus tb) ? tb : TypeBonus.Aucun,
+                TypeBonus = Enum.TryParse(l.TypeBonus, out TypeBonus tb) ? tb : default,
                 ValeurBonus = l.ValeurBonus
             });
         }
@@ -384,7 +380,6 @@ public class EchangeEnLigneRepository : Repository<EchangeOutboxSet>
             if (entreeSetId.HasValue) entrant.EntreeSetId = entreeSetId;
             if (motifRefus is not null) entrant.MotifRefus = motifRefus;
             await context.SaveChangesAsync();
-            _context.ChangeTracker.Clear();
         }
         else if (entreeSetId.HasValue || motifRefus is not null)
         {

@@ -180,7 +180,7 @@ public class EchangesEntrantsViewModel : BindableBase, IViewModelHeader
                 // The operation for the partner is queued before the local status changes. If
                 // queuing throws, the proposal stays Nouveau and can still be decided.
                 await _repository.DeposerOperationAsync(TypeOperationEchange.AcceptationEntrante,
-                    entrantId: affichage.Entrant.Id, utilisateurId: _securityService.CurrentUserId);
+                    transfertPortailId: affichage.Entrant.Id, employeSetId: _securityService.CurrentUserId);
                 await _repository.MarquerEntrantAsync(affichage.Entrant.Id, StatutEchangeEntrant.AcceptationEnCours);
 
                 // Reloading rebuilds every row. The decided proposal then shows its new status and
@@ -212,9 +212,9 @@ public class EchangesEntrantsViewModel : BindableBase, IViewModelHeader
                 // The reason may be null. The same value goes into the queued operation and into
                 // the local record.
                 await _repository.DeposerOperationAsync(TypeOperationEchange.RefusEntrant,
-                    entrantId: affichage.Entrant.Id, motif: affichage.MotifSaisi, utilisateurId: _securityService.CurrentUserId);
+                    transfertPortailId: affichage.Entrant.Id, motifRefus: affichage.MotifSaisi, employeSetId: _securityService.CurrentUserId);
                 await _repository.MarquerEntrantAsync(affichage.Entrant.Id,
-                    StatutEchangeEntrant.Refuse, motifLocal: affichage.MotifSaisi);
+                    StatutEchangeEntrant.Refuse, motifRefus: affichage.MotifSaisi);
                 await ChargerAsync();
             });
 

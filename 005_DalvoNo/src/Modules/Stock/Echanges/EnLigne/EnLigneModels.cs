@@ -83,6 +83,9 @@ public partial record PartenariatPortailInfo(
     int? PartenaireLocalId,
     string? PartenaireLocalNom)
 {
+    /// <summary>Une pharmacie partenaire locale est déjà liée à ce partenariat.</summary>
+    public bool EstLie => Partenariat.EstDejaLie;
+
     /// <summary>Partenariat actif mais pas encore raccroché à un fournisseur du carnet : l'utilisateur doit lier.</summary>
     public bool EstALier => Partenariat.Statut == "Accepte" && !EstLie;
 

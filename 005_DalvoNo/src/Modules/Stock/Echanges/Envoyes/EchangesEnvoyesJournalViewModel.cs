@@ -1,6 +1,7 @@
 using Prism.Commands;
 using Prism.Services.Dialogs;
 using DalvoNo.Core.Abstractions;
+using DalvoNo.Core.Base;
 using DalvoNo.Core.DataAccess;
 using DalvoNo.Core.ForeignKeys;
 using DalvoNo.Modules.Core.MessageBoxViews;
@@ -139,7 +140,7 @@ public class EchangesEnvoyesJournalViewModel : EntityJournal<SortieEchangeEnvoye
         if (entite == null) return;
 
         // Lecture du statut du transfert avant confirmation.
-        Tuple<bool, StatutTransfertPortail?> transfert =
+        var transfert =
             await _enLigneRepository.LireStatutTransfertAsync(entite.Id);
         // A non-null reason means deletion is refused and the reason is shown as is.
         string? blocage = SuppressionEchange.MotifBlocageEnvoi(transfert.Item2);

@@ -1,4 +1,5 @@
 using Prism.Commands;
+using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.ForeignKeys;
 using DalvoNo.Modules.Fournisseurs.Prestataires.Pharmacies;
 using DalvoNo.Modules.Sorties;
@@ -28,8 +29,9 @@ public class EchangesEnvoyesViewModel : SortieEntityViewModel<SortieEchangeEnvoy
         Repository<SortieEchangeEnvoyeSet> repository,
         LigneSortieViewModel<LigneSortieSet> ligneSortieViewModel,
         Repository<LigneSortieSet> ligneSortieRepository,
-        PharmaciesPartenairesRepository pharmaciesPartenairesRepository)
-        : base(repository, ligneSortieRepository, ligneSortieViewModel)
+        PharmaciesPartenairesRepository pharmaciesPartenairesRepository,
+        IForeignKeyCacheService foreignKeyCacheService)
+        : base(repository, ligneSortieRepository, ligneSortieViewModel, foreignKeyCacheService)
     {
         _pharmaciePartenaireRepository = pharmaciesPartenairesRepository;
 

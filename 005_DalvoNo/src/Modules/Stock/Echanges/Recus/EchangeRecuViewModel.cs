@@ -24,11 +24,14 @@ public partial class EchangeRecuViewModel : EntreeMasterDetailViewModel<EntreesE
     /// Editing is allowed only while the entry is not locked by a linked portal transfer.
     /// </summary>
     public bool PeutModifier => !EstVerrouille;
+
+    /// <summary>L'entrée vient d'un transfert portail accepté.</summary>
+    public bool EstVerrouille => Entity?.TransfertPortailId is not null;
     /// <summary>
     /// Null when nothing blocks editing; the text is derived from the displayed entity's portal
     /// transfer.
     /// </summary>
-    public string? MessageVerrou => SuppressionEchange.MotifBlocageReception(Entity?.TransfertPortailId);
+    public string? MessageVerrou => SuppressionEchange.MotifBlocageReception(Entity?.TransfertPortailId, suppression: false);
 
     /// <summary>
     /// Hides the base member so the detail area is also disabled while the entry is locked.

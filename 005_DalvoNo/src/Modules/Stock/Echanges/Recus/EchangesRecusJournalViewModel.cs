@@ -87,7 +87,7 @@ public class EchangesRecusJournalViewModel : EntityJournal<EntreesEchangeRecuSet
         if (await ActionsClotureEntree.RefuserSiClotureeAsync(((IPKable<int>)entree).Id)) return;
         // The lock is re-read from the database rather than taken from the row, so a transfer
         // linked after loading is still caught.
-        var message = SuppressionEchange.MotifBlocageReception(await _enLigneRepository.LireTransfertEntreeAsync(((IPKable<int>)entree).Id));
+        var message = SuppressionEchange.MotifBlocageReception(await _enLigneRepository.LireTransfertEntreeAsync(((IPKable<int>)entree).Id), suppression: false);
         if (message != null)
         {
             _dialogService.ShowWarning(message, "Modification impossible");
@@ -101,7 +101,7 @@ public class EchangesRecusJournalViewModel : EntityJournal<EntreesEchangeRecuSet
         if (entree is null) return;
         if (await ActionsClotureEntree.RefuserSiClotureeAsync(entree.Id)) return;
         var message = SuppressionEchange.MotifBlocageReception(
-            await _enLigneRepository.LireTransfertEntreeAsync(entree.Id), supprimer: true);
+            await _enLigneRepository.LireTransfertEntreeAsync(entree.Id), suppression: true);
         if (message != null)
         {
             _dialogService.ShowWarning(message, "Suppression impossible");

@@ -23,6 +23,7 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Windows;
+using System.IO;
 
 namespace DalvoNo.Modules.Stock.EntreesFournisseurs.Import;
 

@@ -115,9 +115,23 @@ internal static class ImageDownscaler
     /// </summary>
     private static BitmapSource ApplyExifOrientation(BitmapFrame frame)
     {
+        Transform? transform = Transformation(frame);
+
+        // Orientation 1 or any unknown value keeps the frame untouched.
+        if (transform is null) return frame;
+
+        TransformedBitmap tb = new(frame, transform);
+        // Frozen so the transformed bitmap can be used across threads.
+        tb.Freeze();
+        return tb;
+    }
+
+    /// <summary>La transformation qui redresse le cadre d'après son orientation EXIF ; null si aucune.</summary>
+    internal static Transform? Transformation(BitmapFrame frame)
+    {
         int orientation = ReadExifOrientation(frame);
         // For 5 and 7 the rotation is listed first in the group and the mirror second.
-        Transform? transform = orientation switch
+        return orientation switch
         {
             2 => new ScaleTransform(-1, 1),
             3 => new RotateTransform(180),
@@ -128,14 +142,6 @@ internal static class ImageDownscaler
             8 => new RotateTransform(270),
             _ => null, // 1 ou inconnu → aucune transformation
         };
-
-        // Orientation 1 or any unknown value keeps the frame untouched.
-        if (transform is null) return frame;
-
-        TransformedBitmap tb = new(frame, transform);
-        // Frozen so the transformed bitmap can be used across threads.
-        tb.Freeze();
-        return tb;
     }
 
     private static TransformGroup Group(Transform a, Transform b)

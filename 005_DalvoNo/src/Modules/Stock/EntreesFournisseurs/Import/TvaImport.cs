@@ -21,7 +21,7 @@ public static class TvaImport
 
         // The parapharmacy rate is forced only for purchases. Other entry types fall back to the
         // read rate.
-        if (produit?.EstParapharmacie == true && type == TypeEntree.Achat)
+        if (produit?.EstParapharmacie == true && type == TypeEntree.Facture)
             return TauxParapharmacie;
 
         return Lue(lue);

@@ -126,7 +126,7 @@ public class ZoomImageViewModel : BindableBase, IDialogAware
             // Only the first frame is used.
             var frame = decoder.Frames[0];
 
-            var transform = DalvoNo.Modules.Core.Converters.ExifOrientation.GetTransform(frame);
+            var transform = ImageDownscaler.Transformation(frame);
             // No transform needed means the same array is returned without re-encoding.
             if (transform is null) return bytes;
 

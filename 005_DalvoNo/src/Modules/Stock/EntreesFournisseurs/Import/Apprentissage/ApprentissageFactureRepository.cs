@@ -242,7 +242,7 @@ public class ApprentissageFactureRepository
         try
         {
             var indices = await ctx.ApprentissagesFacture
-                .Where(a => fournisseurs.Contains(a.FournisseurId) && a.Nature == nameof(NatureObservation.Indice))
+                .Where(a => fournisseurs.Contains(a.FournisseurId) && a.Nature == ApprentissageFacture.NatureIndice)
                 .Select(a => new { a.Id, a.FournisseurId, a.Cle, a.DerniereFois })
                 .ToListAsync();
 
