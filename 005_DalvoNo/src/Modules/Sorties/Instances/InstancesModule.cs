@@ -10,7 +10,7 @@ using DalvoNo.Modules.Stock;
 
 namespace DalvoNo.Modules.Sorties.Instances
 {
-    public class InstancesModule : IModule
+    public partial class InstancesModule : IModule
     {
         public void OnInitialized(IContainerProvider containerProvider)
         {
@@ -32,12 +32,14 @@ namespace DalvoNo.Modules.Sorties.Instances
                 EntreeJournalViewName        = "InstancesJournalView",
                 EntreeViewName               = "InstancesView",
             });
-            containerRegistry.RegisterForNavigation<InstancesJournalView, InstancesJournalViewModel>();
             containerRegistry.RegisterForNavigation<InstancesView, InstancesViewModel>();
             containerRegistry.RegisterDialog<Solde.SolderInstanceDialogView, Solde.SolderInstanceDialogViewModel>();
             containerRegistry.RegisterDialog<Transfert.TransfertLigneInstanceDialogView, Transfert.TransfertLigneInstanceDialogViewModel>();
-            containerRegistry.RegisterDialog<VoiceNotes.VoiceNoteDialogView, VoiceNotes.VoiceNoteDialogViewModel>();
+            RegisterJournalEtNotesVocales(containerRegistry);
         }
+
+        /// <summary>InstancesModule.Pending.cs (pending: see README).</summary>
+        partial void RegisterJournalEtNotesVocales(IContainerRegistry containerRegistry);
     }
 
     public partial class InstancesView : TabItem

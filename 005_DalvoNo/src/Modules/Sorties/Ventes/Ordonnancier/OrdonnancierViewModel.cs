@@ -117,8 +117,24 @@ namespace DalvoNo.Modules.Sorties.Ventes.Ordonnancier
             OrdonnancierService ordonnancierService,
             OrdonnancierPhotoRepository photoRepository,
             IDialogService dialogService,
-            Repository<ClientSet> clientRepository)
+            Repository<ClientSet> clientRepository,
+            Repository<SortieVenteSetBase> repository) : base(repository, s => s.Id)
         {
+            RefreshPredicate = s => s.ContainsPsychotrope;
+            Projector = s => new OrdonnancierVenteEntity
+            {
+                Id = s.Id,
+                ClientSetId = s.ClientSetId,
+                Date = s.Date,
+                CreatedAt = s.CreatedAt,
+                NomPatient = s.ClientSet != null ? s.ClientSet.Nom : string.Empty,
+                PrenomPatient = s.ClientSet != null ? s.ClientSet.Prenom : string.Empty,
+                Employe = s.EmployeSet != null ? s.EmployeSet.Nom + " " + s.EmployeSet.Prenom : "Admin",
+                IsAnnule = s.IsAnnuleOrdonnancier,
+                HasPiecesJustificatives = s.HasPiecesJustificatives,
+                Statut = BuildStatut(s.IsAnnuleOrdonnancier, s.ListePsychotropeType),
+                Vente = s,
+            };
             _ordonnancierService = ordonnancierService;
             _photoRepository = photoRepository;
             _dialogService = dialogService;
@@ -262,6 +278,13 @@ namespace DalvoNo.Modules.Sorties.Ventes.Ordonnancier
             });
         }
 
+        private AppCommand AddCommand(string action, string caption, Func<Task> execute, Func<bool> canExecute)
+        {
+            var command = new AppCommand(async () => await execute(), canExecute) { Caption = caption, Resource = "Ordonnancier", Action = action };
+            SecondaryCommands = [.. SecondaryCommands ?? [], command];
+            return command;
+        }
+
         private async Task OnConfigurerNumeroOrdreAsync()
         {
             if (ProchainNumeroOrdre < 1) return;
@@ -385,7 +408,7 @@ namespace DalvoNo.Modules.Sorties.Ventes.Ordonnancier
                     // then left as they were.
                     if (photoCounts.TryGetValue(entry.Id, out var counts))
                     {
-                        entry.NbPhotosOrdonnance = counts.Ordonnances;
+                        entry.NbPhotosOrdonnance = counts.Ordonnance;
                         entry.NbPhotosCNI = counts.Cni;
                     }
                 }
@@ -434,7 +457,7 @@ namespace DalvoNo.Modules.Sorties.Ventes.Ordonnancier
 
             if (photoCounts.TryGetValue(entry.Id, out var counts))
             {
-                updated.NbPhotosOrdonnance = counts.Ordonnances;
+                updated.NbPhotosOrdonnance = counts.Ordonnance;
                 updated.NbPhotosCNI = counts.Cni;
             }
 
@@ -465,8 +488,8 @@ namespace DalvoNo.Modules.Sorties.Ventes.Ordonnancier
                 return "Annulé";
             return liste switch
             {
-                ListePsychotrope.Liste1 => "Psychotrope L1",
-                ListePsychotrope.Liste2 => "Psychotrope L2",
+                ListePsychotrope.ListeI => "Psychotrope L1",
+                ListePsychotrope.ListeII => "Psychotrope L2",
                 _ => "Psychotrope"
             };
         }
@@ -810,8 +833,8 @@ namespace DalvoNo.Modules.Sorties.Ventes.Ordonnancier
                     var patient = (r.NomPatient + " " + r.PrenomPatient).Trim();
                     var liste = r.ListePsychotropeType switch
                     {
-                        ListePsychotrope.Liste1 => "Liste I",
-                        ListePsychotrope.Liste2 => "Liste II",
+                        ListePsychotrope.ListeI => "Liste I",
+                        ListePsychotrope.ListeII => "Liste II",
                         _ => string.Empty
                     };
 

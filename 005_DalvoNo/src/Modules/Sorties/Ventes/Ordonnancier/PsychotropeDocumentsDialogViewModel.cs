@@ -87,10 +87,9 @@ public class PsychotropeDocumentsDialogViewModel : BindableBase, IDialogAware
         _photoRepository = photoRepository;
 
         var cameraService = new PhoneCameraService(
-            listenPort: 8093,
-            documentType: "Ordonnancier",
-            instruction: "Vérifiez vos photos, puis envoyez-les au PC.",
-            imageWidth: 0, imageHeight: 0, deliverAllImages: false);
+            port: 8093,
+            pageTitle: "Ordonnancier",
+            pageInstructions: "Vérifiez vos photos, puis envoyez-les au PC.");
 
         _controller = new CaptureController(cameraService);
         _captureViewModel = new CaptureViewModel(_controller);

@@ -87,15 +87,15 @@ public class OrdonnancierService
                 await using var ctx = _dbContextFactory();
 
                 var allLignesRaw = await ctx.Set<LigneSortieSet>()
-                    .Where(ls => ls.SortieVenteSet!.Id == sortie.Id)
+                    .Where(ls => ls.SortieId == sortie.Id)
                     .OrderBy(ls => ls.Id)
                     .Select(ls => new
                     {
                         LigneId         = ls.Id,
                         ExistingNum     = ls.NumeroOrdreOrdonnancier,
-                        NomProduit      = ls.ProduitSetArchive != null ? ls.ProduitSetArchive.DesignationProduitAr : null,
-                        DCI             = ls.ProduitSetArchive != null ? ls.ProduitSetArchive.PrincipeActifPrinc    : null,
-                        ListePsycho     = ls.ProduitSetArchive != null ? ls.ProduitSetArchive.ListePsychotropeArchived : null
+                        NomProduit      = ls.LigneEntreesSet.Produit.NomCommercial,
+                        DCI             = ((SPMedicament)ls.LigneEntreesSet.Produit).DCI.Nom,
+                        ListePsycho     = ((SPMedicament)ls.LigneEntreesSet.Produit).DCI.ListePsychotrope
                     })
                     .ToListAsync();
 
@@ -117,6 +117,12 @@ public class OrdonnancierService
 
                 if (hasPsychotrope)
                 {
+                    // The sale carries the flags that the missing-documents count and the register read.
+                    sortie.ContainsPsychotrope  = true;
+                    sortie.ListePsychotropeType = psyLignes.Min(p => p.ListePsychotrope);
+                    await ctx.Set<SortieVenteSetBase>().Where(s => s.Id == sortie.Id).ExecuteUpdateAsync(u => u
+                        .SetProperty(s => s.ContainsPsychotrope, true)
+                        .SetProperty(s => s.ListePsychotropeType, sortie.ListePsychotropeType));
                     int max = await ctx.Set<LigneSortieSet>()
                         .Where(l => l.NumeroOrdreOrdonnancier > 0)
                         .MaxAsync(l => (int?)l.NumeroOrdreOrdonnancier) ?? 0;
@@ -195,10 +201,7 @@ public class OrdonnancierService
                             var repo = _photoRepository;
                             // Photos are saved before the transaction below, so they stay stored
                             // even if that transaction fails.
-                            repo.SaveForSortieAsync(sortie.Id, TypePhotoOrdonnancier.Ordonnance,
-                                pendingPhotos.Where(p => p.type == TypePhotoOrdonnancier.Ordonnance).Select(p => p.donnees).ToList()).GetAwaiter().GetResult();
-                            repo.SaveForSortieAsync(sortie.Id, TypePhotoOrdonnancier.CNI,
-                                pendingPhotos.Where(p => p.type == TypePhotoOrdonnancier.CNI).Select(p => p.donnees).ToList()).GetAwaiter().GetResult();
+                            repo.SavePhotosAsync(sortie.Id, pendingPhotos).GetAwaiter().GetResult();
 
                             using var tx2 = ctx.Database.BeginTransaction();
                             foreach (var p in psyLignes)
@@ -290,25 +293,24 @@ public class OrdonnancierService
         var sortieIds = sorties.Select(s => s.Id);
 
         return await ctx.Set<LigneSortieSet>()
-            .Where(l => l.ProduitSetArchive != null &&
-                        l.ProduitSetArchive.ListePsychotropeArchived != null &&
-                        l.SortieVenteSet != null &&
-                        sortieIds.Contains(l.SortieVenteSetId))
+            .Where(l => ((SPMedicament)l.LigneEntreesSet.Produit).DCI.ListePsychotrope != null &&
+                        sortieIds.Contains(l.SortieId))
             .OrderBy(l => l.Id)
-            .Select(l => new OrdonnancierLigneDto(
-                l.Id,
-                l.SortieVenteSetId,
-                l.SortieVenteSet!.DateVente,
-                l.SortieVenteSet.ClientSet != null
-                    ? l.SortieVenteSet.ClientSet.NomCli : null,
-                l.SortieVenteSet.ClientSet != null
-                    ? l.SortieVenteSet.ClientSet.PrenomCli : null,
-                l.NumeroOrdreOrdonnancier,
-                l.ProduitSetArchive!.DesignationProduitAr,
-                l.ProduitSetArchive.PrincipeActifPrinc,
-                l.QteLigne,
-                l.SortieVenteSet.IsAnnuleOrdonnancier,
-                l.SortieVenteSet.HasPiecesJustificatives))
+            .Select(l => new OrdonnancierLigneDto
+            {
+                LigneId                 = l.Id,
+                SortieId                = l.SortieId,
+                Date                    = l.Sortie.Date,
+                NomPatient              = ((SortieVenteSetBase)l.Sortie).ClientSet.Nom,
+                PrenomPatient           = ((SortieVenteSetBase)l.Sortie).ClientSet.Prenom,
+                NumeroOrdre             = l.NumeroOrdreOrdonnancier,
+                NomProduit              = l.LigneEntreesSet.Produit.NomCommercial,
+                DCI                     = ((SPMedicament)l.LigneEntreesSet.Produit).DCI.Nom,
+                Quantite                = l.Qte,
+                IsAnnule                = ((SortieVenteSetBase)l.Sortie).IsAnnuleOrdonnancier,
+                HasPiecesJustificatives = ((SortieVenteSetBase)l.Sortie).HasPiecesJustificatives,
+                ListePsychotropeType    = ((SPMedicament)l.LigneEntreesSet.Produit).DCI.ListePsychotrope,
+            })
             .ToListAsync();
     }
 
@@ -320,18 +322,17 @@ public class OrdonnancierService
     {
         using var ctx = _dbContextFactory();
         var rows = await ctx.Set<LigneSortieSet>()
-            .Where(l => sortieIds.Contains(l.SortieVenteSetId)
-                     && l.ProduitSetArchive != null
-                     && l.ProduitSetArchive.ListePsychotropeArchived.HasValue)
+            .Where(l => sortieIds.Contains(l.SortieId)
+                     && ((SPMedicament)l.LigneEntreesSet.Produit).DCI.ListePsychotrope.HasValue)
             .OrderBy(l => l.NumeroOrdreOrdonnancier)
             .Select(l => new OrdonnancierJournalEntity
             {
                 Id                = l.Id,
-                SortieId          = l.SortieVenteSetId,
+                SortieId          = l.SortieId,
                 NumeroOrdre       = l.NumeroOrdreOrdonnancier,
-                NomProduit        = l.ProduitSetArchive!.DesignationProduitAr,
-                DCI               = l.ProduitSetArchive.PrincipeActifPrinc,
-                Quantite          = l.QteLigne,
+                NomProduit        = l.LigneEntreesSet.Produit.NomCommercial,
+                DCI               = ((SPMedicament)l.LigneEntreesSet.Produit).DCI.Nom,
+                Quantite          = l.Qte,
             })
             .ToListAsync();
 
@@ -393,7 +394,7 @@ public class OrdonnancierService
                 if (counts.TryGetValue(v.Id, out var c))
                 {
                     v.NbPhotosOrdonnance = c.Ordonnance;
-                    v.NbPhotosCNI        = c.CNI;
+                    v.NbPhotosCNI        = c.Cni;
                 }
         }
 
