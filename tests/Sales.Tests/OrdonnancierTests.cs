@@ -1,6 +1,7 @@
 using DalvoNo.Core.DataAccess;
 using DalvoNo.Models;
 using DalvoNo.Models.SyncMirror;
+using DalvoNo.Modules.Produits.Lots;
 using DalvoNo.Modules.Sorties.Instances;
 using DalvoNo.Modules.Sorties.Ventes.Ordonnancier;
 using DalvoNo.Modules.Sorties.Ventes.Ordonnancier.Services;
@@ -23,7 +24,7 @@ public class OrdonnancierTests(BaseDeVentes b)
             ? new SPMedicament
             {
                 Id = id, NomCommercial = "Rivotril 2mg", Description = "", CodeBarre = "RV-" + id.ToString("N")[..8], Actif = true,
-                DCI = new DCI { Id = Random.Shared.Next(100000, 999999), Code = "CLO", Nom = "Clonazépam", ListePsychotrope = ListePsychotrope.ListeI },
+                DCI = new DCI { Id = Random.Shared.Next(100000, 999999), Code = "CLO", Nom = "Clonazépam", EstPsychotrope = true, ListePsychotrope = ListePsychotrope.ListeI },
                 FormeId = (await db.Set<Forme>().FirstOrDefaultAsync())?.Id ?? db.Add(new Forme { Id = 1, Nom = "Comprimé" }).Entity.Id,
             }
             : new ParapharmacieSet { Id = id, NomCommercial = "Crème", Description = "", CodeBarre = "CR-" + id.ToString("N")[..8], Actif = true };
@@ -70,6 +71,14 @@ public class OrdonnancierTests(BaseDeVentes b)
         await _service.UpdateVenteAsync(vente);
         Assert.Equal(manquantsAvant, await _service.GetMissingDocumentsCountAsync());
         Assert.Equal("Annulé", Assert.Single(await _service.GetVentesAsync(s => s.Id == vente.Id)).Statut);
+    }
+
+    [Fact]
+    public async Task Le_lot_scanne_d_un_psychotrope_arrive_marque_a_la_caisse()
+    {
+        var lot = await LotAsync(true);
+        using var db = b.Fabrique();
+        Assert.True((await db.Set<StockSet>().Where(s => s.LigneEntreeSetId == lot).Select(StockRepository.StockSetToLigneStockDtoSelector).SingleAsync()).EstPsychotrope);
     }
 
     [Fact]

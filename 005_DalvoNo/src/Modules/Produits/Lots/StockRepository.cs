@@ -32,7 +32,8 @@ public class StockRepository : Repository<StockSet>
         NbrUnitesParConditionnement =
             l.LigneEntreeSet.Produit is SPMedicament ? (l.LigneEntreeSet.Produit as SPMedicament).NbrUnitesParConditionnement :
             l.LigneEntreeSet.Produit is ParapharmacieSet ? (l.LigneEntreeSet.Produit as ParapharmacieSet).NbrUnitesParConditionnement : 0,
-        PrixAchat = l.LigneEntreeSet.Net
+        PrixAchat = l.LigneEntreeSet.Net,
+        EstPsychotrope = l.LigneEntreeSet.Produit is SPMedicament && (l.LigneEntreeSet.Produit as SPMedicament).DCI.EstPsychotrope
     };
 
     public StockRepository(Func<DbContext> dbContextFactory) : base(dbContextFactory)
