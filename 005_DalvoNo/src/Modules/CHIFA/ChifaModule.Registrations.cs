@@ -30,6 +30,7 @@ namespace DalvoNo.Modules.CHIFA
             // Patients chroniques (job 18).
             containerRegistry.RegisterForNavigation<ClientsChroniquesView, ClientsChroniquesViewModel>();
             containerRegistry.RegisterForNavigation<ProjectionsChroniquesView, ProjectionsChroniquesViewModel>();
+            containerRegistry.RegisterForNavigation<Projections.NonRevenus.ChroniquesNonRevenusView, Projections.NonRevenus.ChroniquesNonRevenusViewModel>();
 
             // Importation (job 15) : versement du client.
             containerRegistry.RegisterDialog<VersementImportDialogView, VersementImportDialogViewModel>();

@@ -63,15 +63,15 @@ public class LigneSortieChifaViewModel : LigneSortieViewModel<LigneSortieChifaSe
         {
             Id = ligneSortie.Id, Qte = ligneSortie.Qte, PrixVente = ligneSortie.PrixVente, SortieId = ligneSortie.SortieId, LigneEntreesId = ligneSortie.LigneEntreesId, PrixAchat = ligneSortie.PrixAchat,
             Produit = ligneSortie.LigneEntreesSet.Produit.NomCommercial, Lot = ligneSortie.LigneEntreesSet.Lot, Expiration = ligneSortie.LigneEntreesSet.Expiration, CodeBarre = ligneSortie.LigneEntreesSet.CodeBarre,
-            CodeCNAS = ligneSortie.LigneEntreesSet.Produit is SPMedicament med ? med.CodeCNAS : "",
-            DciId = ligneSortie.LigneEntreesSet.Produit is SPMedicament medDci ? medDci.DCIId : 0,
+            CodeCNAS = ligneSortie.LigneEntreesSet.Produit is SPMedicament ? ((SPMedicament)ligneSortie.LigneEntreesSet.Produit).CodeCNAS : "",
+            DciId = ligneSortie.LigneEntreesSet.Produit is SPMedicament ? ((SPMedicament)ligneSortie.LigneEntreesSet.Produit).DCIId : 0,
             ProduitId = ligneSortie.LigneEntreesSet.ProduitId,
             IsRembourse = ligneSortie.IsRembourse, IsSubstitue = ligneSortie.IsSubstitue, NumEnrPrescrit = ligneSortie.NumEnrPrescrit,
             IsControleMedical = ligneSortie.IsControleMedical,
-            Origine = ligneSortie.LigneEntreesSet.Entree is EntreeFournisseurSet fournSet 
-                        ? fournSet.Fournisseur.Nom 
-                        : ligneSortie.LigneEntreesSet.Entree is EntreesEchangeRecuSet echangeSet 
-                        ? echangeSet.PharmaciePartenaireSet.Nom 
+            Origine = ligneSortie.LigneEntreesSet.Entree is EntreeFournisseurSet 
+                        ? ((EntreeFournisseurSet)ligneSortie.LigneEntreesSet.Entree).Fournisseur.Nom 
+                        : ligneSortie.LigneEntreesSet.Entree is EntreesEchangeRecuSet 
+                        ? ((EntreesEchangeRecuSet)ligneSortie.LigneEntreesSet.Entree).PharmaciePartenaireSet.Nom 
                         : "",
             NbrUnite = ligneSortie.NbrUnite, Forme = ligneSortie.Forme, NbrFrequencePrise = ligneSortie.NbrFrequencePrise, FrequencePrise = ligneSortie.FrequencePrise,
 

@@ -52,9 +52,11 @@ public sealed class AvisControleMedicalRepository
             .ToListAsync(ct);
         // Lines are read for all requested invoices in one query, then matched to each invoice by
         // NumFact in memory. An invoice with no lines gets an empty list.
-        var toutesLignes = await chifa.LigneFactureCms.AsNoTracking()
-            .Where(l => numFacts.Contains(l.NumFact))
-            .Select(l => new { l.NumFact, l.NumEnr, l.Qte, l.QteAccord, l.QteRej, l.Mont, l.NomCom, l.Dosage, l.Unite, l.Forme, Conditionnement = l.CodeCdt })
+        var toutesLignes = await (from l in chifa.DetailFactCms.AsNoTracking()
+            where numFacts.Contains(l.NumFact)
+            join m in chifa.Medicaments on l.NumEnr equals m.NumEnr into ms
+            from m in ms.DefaultIfEmpty()
+            select new { l.NumFact, l.NumEnr, l.Qte, l.QteAccord, l.QteRej, l.Mont, m.NomCom, m.Dosage, m.Unite, Forme = m.Forme.Libelle, m.Conditionnement })
             .ToListAsync(ct);
 
         // ---- bénéficiaires des assurés concernés, pour nommer le malade

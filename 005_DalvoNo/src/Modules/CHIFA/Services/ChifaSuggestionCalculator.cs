@@ -121,17 +121,17 @@ namespace DalvoNo.Modules.CHIFA.Services
                 && optimal.Optimal.Simulation.Lignes.Any(l => l.IsRembourse && !l.IsInfTR);
 
             return new SuggestionChifa(
-                majorationMax: maxMajoration,
-                beneficeActuel: beneficeActuel,
-                beneficeCible: beneficeCible,
-                gain: Math.Round(gain, 2),
-                contientSubstitution: changements.Any(c => c.EstSubstitution),
-                interdictionInfTr: interdictionInfTr,
-                hydratationIncomplete: hydratationIncomplete,
-                changements: changements,
-                majorationActuelle: majorationActuelle,
-                majorationCible: maxMajoration.Optimal.Simulation.MontantMajoration,
-                optionMajorationMax: optionMajorationMax);
+                maxMajoration,
+                beneficeActuel,
+                beneficeCible,
+                Math.Round(gain, 2),
+                changements.Any(c => c.EstSubstitution),
+                interdictionInfTr,
+                hydratationIncomplete,
+                changements,
+                majorationActuelle,
+                maxMajoration.Optimal.Simulation.MontantMajoration,
+                optionMajorationMax);
         }
 
         /// <summary>
@@ -177,19 +177,19 @@ namespace DalvoNo.Modules.CHIFA.Services
                 var deltaMajoration = essai is null ? 0m : essai.Optimal.Simulation.MontantMajoration - majorationActuelle;
 
                 changements.Add(new ChangementLigne(
-                    ligneEntreeActuelleId: ligneActuelle.Id,
-                    ligneEntreeProposeeId: ligneCible.LotChoisi.Id,
-                    produitActuelId: ligneActuelle.ProduitId,
-                    produitProposeId: ligneCible.LotChoisi.ProduitId,
-                    designationActuelle: ligneActuelle.Produit?.NomCommercial ?? string.Empty,
-                    designationProposee: ligneCible.LotChoisi.Produit?.NomCommercial ?? string.Empty,
-                    numeroLot: ligneCible.LotChoisi.Lot,
-                    codeBarre: ligneCible.LotChoisi.CodeBarre,
-                    prixVente: ligneCible.LotChoisi.PrixVente,
-                    qte: ligneCible.Qte,
-                    deltaBeneficeDa: Math.Round(deltaBenefice, 2),
-                    estSubstitution: ligneCible.LotChoisi.ProduitId != ligneActuelle.ProduitId,
-                    deltaMajorationDa: Math.Round(deltaMajoration, 2)));
+                    ligneActuelle.Id,
+                    ligneCible.LotChoisi.Id,
+                    ligneActuelle.ProduitId,
+                    ligneCible.LotChoisi.ProduitId,
+                    ligneActuelle.Produit?.NomCommercial ?? string.Empty,
+                    ligneCible.LotChoisi.Produit?.NomCommercial ?? string.Empty,
+                    ligneCible.LotChoisi.Lot,
+                    ligneCible.LotChoisi.CodeBarre,
+                    ligneCible.LotChoisi.PrixVente,
+                    ligneCible.Qte,
+                    Math.Round(deltaBenefice, 2),
+                    ligneCible.LotChoisi.ProduitId != ligneActuelle.ProduitId,
+                    Math.Round(deltaMajoration, 2)));
             }
 
             return changements;
@@ -231,12 +231,12 @@ namespace DalvoNo.Modules.CHIFA.Services
                 return null;
 
             return new OptionMajorationMax(
-                majorationCibleDa: sim.MontantMajoration,
-                beneficeCibleDa: sim.BeneficeTotal,
-                deltaMajorationDa: Math.Round(gFacial, 2),
-                deltaBeneficeDa: Math.Round(sim.BeneficeTotal - optimal.Optimal.Simulation.BeneficeTotal, 2),
-                contientSubstitution: changements.Any(c => c.EstSubstitution),
-                changements: changements);
+                sim.MontantMajoration,
+                sim.BeneficeTotal,
+                Math.Round(gFacial, 2),
+                Math.Round(sim.BeneficeTotal - optimal.Optimal.Simulation.BeneficeTotal, 2),
+                changements.Any(c => c.EstSubstitution),
+                changements);
         }
 
         /// <summary>

@@ -32,9 +32,9 @@ public class ChroniquesNonRevenusRepository
         // This context is disposed before officine data are read; LireOfficineAsync opens its own.
         using (var chifa = _chifa())
         {
-            var q = chifa.Set<Delivrance>().AsNoTracking()
+            var q = Delivrances(chifa)
                 .Join(
-                    chifa.Set<Assure>().AsNoTracking(),
+                    chifa.Medicaments.AsNoTracking(),
                     d => d.NumEnr,
                     a => a.NumEnr,
                     (l, a) => new
@@ -57,7 +57,7 @@ public class ChroniquesNonRevenusRepository
                 .Distinct()
                 .ToList();
 
-            var fichesListe = await chifa.Set<Delivrance>().AsNoTracking()
+            var fichesListe = await Delivrances(chifa)
                 .Where(l => codes.Contains(l.NumEnr))
                 .Select(l => new
                 {
@@ -115,7 +115,7 @@ public class ChroniquesNonRevenusRepository
 
             // Grouped in the database on the raw, untrimmed keys; rows without a billing date are
             // excluded, so Dernier is never null here.
-            var derniers = await chifa.Set<Delivrance>().AsNoTracking()
+            var derniers = await Delivrances(chifa)
                 .Where(l => l.DateFact != null)
                 .GroupBy(l => new { l.NumAssure, l.RangAd })
                 .Select(g => new
@@ -135,7 +135,7 @@ public class ChroniquesNonRevenusRepository
 
         // Only the patients selected here are enriched and returned; officine data are read for
         // their insured numbers alone.
-        var patients = PatientsHorsPassage.Determiner(delivrances, aujourdhui, seuilJours);
+        var patients = ChroniquesNonRevenus.Calculer(delivrances, passages, aujourdhui, seuilJours);
 
         var s = await LireOfficineAsync(
             patients.Select(p => p.NumAssure).Distinct().ToList(), passages, ct);
@@ -188,21 +188,21 @@ public class ChroniquesNonRevenusRepository
         List<string> nss, Dictionary<(string NumAssure, string RangAd), DateTime> passages, CancellationToken ct)
     {
         var donnees = new DonneesOfficine();
-        using var chifa = _chifa();
+        using var locale = _locale();
 
-        var clients = await chifa.Set<Client>().AsNoTracking()
-            .Where(c => nss.Contains(c.NumAssure))
+        var clients = await locale.Set<ClientSet>().AsNoTracking()
+            .Where(c => nss.Contains(c.NSS))
             .Select(c => new
             {
                 c.Id,
-                c.NumAssure,
-                c.RangAd,
+                NumAssure = c.NSS,
+                RangAd = c.Rang,
                 c.Nom,
                 c.Prenom,
                 c.DateNaissance,
                 c.Adresse,
                 c.Telephone,
-                c.Credit,
+                Credit = c.Solde,
                 c.Actif
             })
             .ToListAsync(ct);
@@ -239,16 +239,16 @@ public class ChroniquesNonRevenusRepository
             if (!donnees.Telephones.TryGetValue(numAssure, out var tels))
                 donnees.Telephones[numAssure] = tels = [];
             tels.Add(new AvisControleMedicalRepository.FicheTelephone(
-                c.RangAd?.Trim() ?? string.Empty, c.Telephone!.Trim()));
+                numAssure, c.RangAd?.Trim() ?? string.Empty, $"{c.Nom} {c.Prenom}".Trim(), c.Telephone!.Trim(), c.Id));
         }
 
         var ids = clientIds.Values.Distinct().ToList();
         // Skips the instance query when no client was found.
         if (ids.Count > 0)
         {
-            var instancesBrutes = await chifa.Set<ControleInsulinesTraitement>().AsNoTracking()
-                .Where(i => ids.Contains(i.IdClient))
-                .Select(i => i.IdClient)
+            var instancesBrutes = await locale.Set<SortieVenteChifaSet>().AsNoTracking()
+                .Where(i => i.IsInstance && !i.IsInstanceReglee && ids.Contains(i.ClientSetId!.Value))
+                .Select(i => i.ClientSetId!.Value)
                 .ToListAsync(ct);
 
             // Reverse map from client Id to key, so each pending instance is attached to the
@@ -261,7 +261,6 @@ public class ChroniquesNonRevenusRepository
             }
         }
 
-        using var locale = _locale();
         // Ordered by creation time so each patient's contact list below is chronological.
         var contactsLocaux = await locale
             .Set<SuiviChroniqueSet>().AsNoTracking()
@@ -326,6 +325,36 @@ public class ChroniquesNonRevenusRepository
         }
         catch (OperationCanceledException) { throw; }
         catch { return []; }
+    }
+
+    /// <summary>Lignes des factures CHIFA avec la facture et le médicament délivré.</summary>
+    private static IQueryable<Delivrance> Delivrances(ChifaOfficineContext chifa) =>
+        chifa.DetailFacts.AsNoTracking().Select(d => new Delivrance
+        {
+            NumEnr = d.NumEnr, NumAssure = d.NumFactNavigation.NumAssure, RangAd = d.NumFactNavigation.RangAd,
+            DateFact = d.NumFactNavigation.DateFact, DureeTrait = d.DureeTrait, Qte = d.Qte, Mont = d.Mont,
+            Prescripteur = d.NumFactNavigation.Prescripteur, CodeSp = d.NumFactNavigation.CodeSp,
+            NomDci = d.MedicamentNavigation.NomDci, NomCom = d.MedicamentNavigation.NomCom, Dosage = d.MedicamentNavigation.Dosage,
+            Unite = d.MedicamentNavigation.Unite, Forme = d.MedicamentNavigation.Forme.Libelle, Conditionnement = d.MedicamentNavigation.Conditionnement
+        });
+
+    private sealed class Delivrance
+    {
+        public string NumEnr { get; init; } = "";
+        public string NumAssure { get; init; } = "";
+        public string? RangAd { get; init; }
+        public DateTime? DateFact { get; init; }
+        public decimal? DureeTrait { get; init; }
+        public decimal Qte { get; init; }
+        public decimal Mont { get; init; }
+        public string? Prescripteur { get; init; }
+        public string? CodeSp { get; init; }
+        public string? NomDci { get; init; }
+        public string? NomCom { get; init; }
+        public string? Dosage { get; init; }
+        public string? Unite { get; init; }
+        public string? Forme { get; init; }
+        public string? Conditionnement { get; init; }
     }
 
     private sealed record FicheOfficine(int Id, string Nom, string DateNaissance, string Adresse, decimal Credit);
