@@ -491,4 +491,7 @@ public class LigneSortieChifaSet : LigneSortieSet
         // nested pass through this method.
         _chifaUpdater.Update(this, args.PropertyName);
     }
+
+    /// <summary>Copie de la ligne (mêmes valeurs et références) pour la reporter sur une autre sortie.</summary>
+    public LigneSortieChifaSet Clone() => (LigneSortieChifaSet)MemberwiseClone();
 }
