@@ -30,6 +30,25 @@ public sealed class ChifaBase : IAsyncDisposable
         return b;
     }
 
+    private string? _officine;
+
+    /// <summary>Base de l'officine (AppDbContext) créée à la demande par les migrations du programme.</summary>
+    public Func<DbContext> Officine()
+    {
+        if (_officine == null)
+        {
+            _officine = new NpgsqlConnectionStringBuilder(Connexion) { Database = _nom + "_off" }.ConnectionString;
+            using var c = new NpgsqlConnection(_serveur);
+            c.Open();
+            using var cmd = new NpgsqlCommand($"CREATE DATABASE \"{_nom}_off\"", c);
+            cmd.ExecuteNonQuery();
+            using var db = new DalvoNo.Models.AppDbContext(_officine);
+            db.Database.Migrate();
+        }
+        var cs = _officine;
+        return () => new DalvoNo.Models.AppDbContext(cs);
+    }
+
     public ChifaOfficineContext Contexte() =>
         new(new DbContextOptionsBuilder<ChifaOfficineContext>().UseNpgsql(Connexion).Options);
 
@@ -47,7 +66,10 @@ public sealed class ChifaBase : IAsyncDisposable
         NpgsqlConnection.ClearAllPools();
         await using var c = new NpgsqlConnection(_serveur);
         await c.OpenAsync();
-        await using var cmd = new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{_nom}\" WITH (FORCE)", c);
-        await cmd.ExecuteNonQueryAsync();
+        foreach (var n in new[] { _nom, _nom + "_off" })
+        {
+            await using var cmd = new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{n}\" WITH (FORCE)", c);
+            await cmd.ExecuteNonQueryAsync();
+        }
     }
 }

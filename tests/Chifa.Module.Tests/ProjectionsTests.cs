@@ -1,6 +1,8 @@
 using DalvoNo.Modules.CHIFA.Importation.NonImportees;
 using DalvoNo.Modules.CHIFA.Models;
 using DalvoNo.Modules.CHIFA.Projections;
+using DalvoNo.Modules.CHIFA.Projections.NonRevenus;
+using DalvoNo.Models;
 
 namespace ChifaModule.Tests;
 
@@ -41,5 +43,25 @@ public class ProjectionsTests
         var bilan = await repo.LireAsync(30, new DateTime(2024, 3, 10));
 
         Assert.Equal((EtatBilanNonImportees.BaseChifaInjoignable, 0), (bilan.Etat, bilan.Nombre));
+    }
+
+    [Fact]
+    public async Task Un_chronique_non_revenu_apres_le_seuil_est_liste_avec_sa_fiche_de_l_officine()
+    {
+        await using var b = await ChifaBase.CreerAsync();
+        // 30 jours délivrés le 1er janvier : couverture finie le 31 janvier, 75 jours de retard au 15 avril.
+        await HistoriqueTests.RemplirAsync(b, new DateTime(2024, 1, 1), dureeTrait: 30m);
+        var officine = b.Officine();
+        using (var db = officine())
+        {
+            db.Add(new ClientSet { Nom = "Benali", Prenom = "Karim", NSS = "800315001234", Rang = "00", Telephone = "0550", Actif = true });
+            await db.SaveChangesAsync();
+        }
+
+        var repo = new ChroniquesNonRevenusRepository(b.Contexte, officine);
+        var p = Assert.Single(await repo.GetAsync(new DateTime(2024, 4, 15), 60));
+
+        Assert.Equal(("Benali Karim", "0550", 75), (p.Nom, p.Telephone, p.JoursRetard));
+        Assert.Empty(await repo.GetAsync(new DateTime(2024, 3, 15), 60));
     }
 }

@@ -33,6 +33,7 @@ namespace DalvoNo.Modules.CHIFA
             containerRegistry.RegisterForNavigation<Projections.NonRevenus.ChroniquesNonRevenusView, Projections.NonRevenus.ChroniquesNonRevenusViewModel>();
 
             // Importation (job 15) : versement du client.
+            containerRegistry.RegisterForNavigation<ChifaImportationView, ChifaImportationViewModel>();
             containerRegistry.RegisterDialog<VersementImportDialogView, VersementImportDialogViewModel>();
             // Surveillance des factures signées non importées : une instance partagée (pastille, écran d'import).
             containerRegistry.RegisterSingleton<Importation.NonImportees.FacturesNonImporteesService>();
