@@ -17,6 +17,10 @@ public static class MessageAlerteChiffrement
         return lignes;
     }
 
+    /// <summary>Premier signe et nombre de signes, sur une ligne.</summary>
+    public static string Resume(IncidentDetection incident) =>
+        $"{incident.Signes.FirstOrDefault()} ({incident.Signes.Count + incident.SignesSupplementaires} signe(s))";
+
     /// <summary>Une alerte par incident.</summary>
     public static string CleAlerte(IncidentDetection incident) => "chiffrement:" + incident.Poste + ":" + incident.Id;
 }

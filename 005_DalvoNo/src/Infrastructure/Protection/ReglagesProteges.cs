@@ -20,4 +20,27 @@ public static class ReglagesProteges
         try { return File.Exists(chemin) ? JsonSerializer.Deserialize<BackupSettings>(File.ReadAllText(chemin)) : null; }
         catch (Exception e) when (e is JsonException or IOException or UnauthorizedAccessException) { return null; }
     }
+
+    /// <summary>Dernier constat de l'auto-protection du worker de sauvegarde.</summary>
+    public sealed class EtatAutoProtection
+    {
+        public DateTime Le { get; set; }
+        public bool Protege { get; set; }
+        public string? Exe { get; set; }
+        public string? Message { get; set; }
+    }
+
+    /// <summary>État de l'auto-protection ; <c>null</c> si absent ou illisible.</summary>
+    public static EtatAutoProtection? LireEtat() => Lire<EtatAutoProtection>("etat.json");
+
+    /// <summary>Vrai si la copie protégée existe et diffère des réglages de l'utilisateur : un processus élevé doit la reprendre.</summary>
+    public static bool EnAttente(BackupSettings reglages) =>
+        LireReglages() is { } protege && JsonSerializer.Serialize(protege) != JsonSerializer.Serialize(reglages);
+
+    private static T? Lire<T>(string nom) where T : class
+    {
+        var chemin = Path.Combine(Dossier, nom);
+        try { return File.Exists(chemin) ? JsonSerializer.Deserialize<T>(File.ReadAllText(chemin)) : null; }
+        catch (Exception e) when (e is JsonException or IOException or UnauthorizedAccessException) { return null; }
+    }
 }

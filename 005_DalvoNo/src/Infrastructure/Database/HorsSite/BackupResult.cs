@@ -8,4 +8,5 @@ public class BackupResult
     public string Database { get; set; } = "";
     public bool Success { get; set; }
     public string FilePath { get; set; } = "";
+    public string Message { get; set; } = "";
 }
