@@ -145,19 +145,19 @@ public sealed class AssistantDataService
 
                 // This only composes the query; it runs twice, once for the totals per product and
                 // once for the lots. Only lots with stock left are included.
-                var stocks = ctx.Stocks.AsNoTracking()
-                    .Where(s => s.QteActuelle > 0
-                              && (s.Produit.Nom.ToLower().Contains(terme)
-                                  || (s.CodeBarreLot != null && s.CodeBarreLot.Contains(terme))));
+                var stocks = ctx.Stock.AsNoTracking()
+                    .Where(s => s.Qte > 0
+                              && (s.LigneEntreeSet.Produit.NomCommercial.ToLower().Contains(terme)
+                                  || (s.LigneEntreeSet.CodeBarre != null && s.LigneEntreeSet.CodeBarre.Contains(terme))));
 
                 // Grouping is by product name, so distinct products sharing the same name are
                 // summed together.
                 var produits = await stocks
-                    .GroupBy(s => s.Produit.Nom)
+                    .GroupBy(s => s.LigneEntreeSet.Produit.NomCommercial)
                     .Select(g => new
                     {
                         Produit = g.Key,
-                        Total = g.Sum(s => s.QteActuelle),
+                        Total = g.Sum(s => s.Qte),
                         Lots = g.Count(),
                     })
                     .ToListAsync();
@@ -179,16 +179,16 @@ public sealed class AssistantDataService
                 // lots, soonest expiry first; PostgreSQL sorts null expiries last in ascending
                 // order.
                 var lots = await stocks
-                    .Where(s => s.Produit.Nom == principal)
-                    .OrderBy(s => s.DateExpiration)
+                    .Where(s => s.LigneEntreeSet.Produit.NomCommercial == principal)
+                    .OrderBy(s => s.LigneEntreeSet.Expiration)
                     .Take(20)
                     .Select(s => new
                     {
-                        Qte = s.QteActuelle,
-                        Lot = s.Lot,
-                        Expiration = s.DateExpiration,
-                        PrixVente = s.PrixVenteUnitaire,
-                        Depot = s.Depot.Nom,
+                        Qte = s.Qte,
+                        Lot = s.LigneEntreeSet.Lot,
+                        Expiration = s.LigneEntreeSet.Expiration,
+                        PrixVente = s.LigneEntreeSet.PrixVente,
+                        Depot = s.DepotSet.Designation,
                     })
                     .ToListAsync();
 
@@ -215,10 +215,10 @@ public sealed class AssistantDataService
                 var limite = DateTime.Today.AddDays(jours);
                 // The filter keeps lots already expired as well as those expiring before the
                 // limit. Lots without an expiry date never appear.
-                var lots = ctx.Stocks.AsNoTracking()
-                    .Where(s => s.QteActuelle > 0
-                             && s.DateExpiration != null
-                             && s.DateExpiration < limite);
+                var lots = ctx.Stock.AsNoTracking()
+                    .Where(s => s.Qte > 0
+                             && s.LigneEntreeSet.Expiration != null
+                             && s.LigneEntreeSet.Expiration < limite);
 
                 // Grouping on a constant yields a single row of aggregates. When no lot matches,
                 // there is no group at all, and the result is null.
@@ -226,9 +226,9 @@ public sealed class AssistantDataService
                     .GroupBy(_ => 1)
                     .Select(g => new
                     {
-                        Perimes = g.Count(s => s.DateExpiration < DateTime.Today),
-                        Proches = g.Count(s => s.DateExpiration >= DateTime.Today),
-                        Valeur = g.Sum(s => s.QteActuelle * s.PrixAchatUnitaire),
+                        Perimes = g.Count(s => s.LigneEntreeSet.Expiration < DateTime.Today),
+                        Proches = g.Count(s => s.LigneEntreeSet.Expiration >= DateTime.Today),
+                        Valeur = g.Sum(s => s.Qte * s.LigneEntreeSet.Net),
                     })
                     .FirstOrDefaultAsync();
 
@@ -238,13 +238,13 @@ public sealed class AssistantDataService
                 // These are the 20 lots expiring soonest, expired ones first; the counts above
                 // still cover every matching lot.
                 var rows = await lots
-                    .OrderBy(s => s.DateExpiration).Take(20)
+                    .OrderBy(s => s.LigneEntreeSet.Expiration).Take(20)
                     .Select(s => new
                     {
-                        Produit = s.Produit.Nom,
-                        Qte = s.QteActuelle,
-                        Lot = s.Lot,
-                        Expiration = s.DateExpiration,
+                        Produit = s.LigneEntreeSet.Produit.NomCommercial,
+                        Qte = s.Qte,
+                        Lot = s.LigneEntreeSet.Lot,
+                        Expiration = s.LigneEntreeSet.Expiration,
                     }).ToListAsync();
 
                 var faits = new List<string>
@@ -274,15 +274,15 @@ public sealed class AssistantDataService
             {
                 // This uses the same constant grouping: one aggregate row, or null when no lot has
                 // stock.
-                var ligne = await ctx.Stocks.AsNoTracking()
-                    .Where(s => s.QteActuelle > 0)
+                var ligne = await ctx.Stock.AsNoTracking()
+                    .Where(s => s.Qte > 0)
                     .GroupBy(_ => 1)
                     .Select(g => new
                     {
                         Lots = g.Count(),
-                        Quantite = g.Sum(s => s.QteActuelle),
-                        Achat = g.Sum(s => s.QteActuelle * s.PrixAchatUnitaire),
-                        Vente = g.Sum(s => s.QteActuelle * s.PrixVenteUnitaire),
+                        Quantite = g.Sum(s => s.Qte),
+                        Achat = g.Sum(s => s.Qte * s.LigneEntreeSet.Net),
+                        Vente = g.Sum(s => s.Qte * s.LigneEntreeSet.PrixVente),
                     })
                     .FirstOrDefaultAsync();
 
@@ -319,7 +319,7 @@ public sealed class AssistantDataService
 
                 // The upper bound is exclusive at midnight after "au", so sales at any time on the
                 // last day count. When du equals au, the window is exactly one day.
-                var libre = await ctx.Set<DalvoNo.Models.SortieVenteSet>().AsNoTracking()
+                var libre = await ctx.Set<DalvoNo.Models.SortieVenteLibreSet>().AsNoTracking()
                     .Where(v => v.Date >= du && v.Date < au.AddDays(1))
                     .GroupBy(_ => 1)
                     .Select(g => new { Nb = g.Count(), Total = g.Sum(v => v.TotalNet) })
@@ -367,14 +367,14 @@ public sealed class AssistantDataService
 
                 // Products are ranked by quantity sold, not by amount, and n caps the number of
                 // rows.
-                var rows = await ctx.Set<DalvoNo.Models.LigneVenteSet>().AsNoTracking()
-                    .Where(l => l.SortieVente.Date >= du && l.SortieVente.Date < au.AddDays(1))
-                    .GroupBy(l => l.Produit.Nom)
+                var rows = await ctx.Set<DalvoNo.Models.LigneSortieSet>().AsNoTracking()
+                    .Where(l => (l.Sortie is DalvoNo.Models.SortieVenteLibreSet || l.Sortie is DalvoNo.Models.SortieVenteChifaSet) && l.Sortie.Date >= du && l.Sortie.Date < au.AddDays(1))
+                    .GroupBy(l => l.LigneEntreesSet.Produit.NomCommercial)
                     .Select(g => new
                     {
                         Produit = g.Key,
                         Qte = g.Sum(l => l.Qte),
-                        Montant = g.Sum(l => l.Montant),
+                        Montant = g.Sum(l => l.TotalVente),
                     })
                     .OrderByDescending(x => x.Qte)
                     .Take(n)
@@ -404,15 +404,15 @@ public sealed class AssistantDataService
                 var au = Date(p, "au") ?? DateTime.Today;
                 if (au < du) au = du;
 
-                var libre = await ctx.Set<DalvoNo.Models.SortieVenteSet>().AsNoTracking()
+                var libre = await ctx.Set<DalvoNo.Models.SortieVenteLibreSet>().AsNoTracking()
                     .Where(v => v.Date >= du && v.Date < au.AddDays(1))
                     .GroupBy(_ => 1)
-                    .Select(g => new { Vente = g.Sum(v => v.TotalNet), Achat = g.Sum(v => v.TotalAchat) })
+                    .Select(g => new { Vente = g.Sum(v => v.TotalNet), Achat = g.Sum(v => v.TotalNet - v.TotalMarge) })
                     .FirstOrDefaultAsync();
                 var chifa = await ctx.Set<DalvoNo.Models.SortieVenteChifaSet>().AsNoTracking()
                     .Where(v => v.Date >= du && v.Date < au.AddDays(1))
                     .GroupBy(_ => 1)
-                    .Select(g => new { Vente = g.Sum(v => v.TotalNet), Achat = g.Sum(v => v.TotalAchat) })
+                    .Select(g => new { Vente = g.Sum(v => v.TotalNet), Achat = g.Sum(v => v.TotalNet - v.TotalMarge) })
                     .FirstOrDefaultAsync();
 
                 if (libre is null && chifa is null)
@@ -620,7 +620,7 @@ public sealed class AssistantDataService
             Executer = async (ctx, _) =>
             {
                 var instances = ctx.Set<DalvoNo.Models.SortieVenteChifaSet>().AsNoTracking()
-                    .Where(i => i.EstInstance);
+                    .Where(i => i.IsInstance && !i.IsInstanceReglee);
                 var resume = await instances
                     .GroupBy(_ => 1)
                     .Select(g => new { Nb = g.Count(), Total = g.Sum(i => i.TotalNet) })

@@ -3,12 +3,22 @@ using Prism.Ioc;
 using Prism.Modularity;
 using DalvoNo.AI.Services;
 using DalvoNo.Core;
+using DalvoNo.Modules.Configurations.Parametres.Services;
 using DalvoNo.Modules.Configurations.Securite;
 
 namespace DalvoNo.Modules.Configurations.Parametres;
 
 public class ParametresModule : IModule
 {
+    public void RegisterTypes(IContainerRegistry containerRegistry)
+    {
+        containerRegistry.RegisterSingleton<IParametresService, Services.ParametresService>();
+        containerRegistry.RegisterForNavigation<ParametresView, ParametresViewModel>();
+        containerRegistry.RegisterDialog<RestoreConfirmationView, RestoreConfirmationViewModel>();
+        containerRegistry.RegisterForNavigation<BilanSecuriteView, BilanSecuriteViewModel>();
+        containerRegistry.RegisterSingleton<BilanSecuriteUploader>();
+    }
+
     public void OnInitialized(IContainerProvider containerProvider)
     {
         // Bilans d'intrusion : démarrage de l'uploader. Sans effet s'il n'est pas enregistré.

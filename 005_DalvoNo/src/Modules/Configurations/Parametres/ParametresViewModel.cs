@@ -27,7 +27,7 @@ using System.Windows.Input;
 namespace DalvoNo.Modules.Configurations.Parametres
 {
     [SecureResource("Parametres")]
-    public class ParametresViewModel : BindableBase, IViewModelHeader, IDropTarget
+    public partial class ParametresViewModel : BindableBase, IViewModelHeader, IDropTarget
     {
         private readonly IParametresService _parametresService;
         private readonly IChifaParametresService _chifaService;
@@ -39,7 +39,7 @@ namespace DalvoNo.Modules.Configurations.Parametres
         private readonly ICriticalActionGate _criticalActionGate;
 
         private ParametreSet _parametre;
-        public EntityViewModelState EntityViewModelState => EntityViewModelState.Editing;
+        public EntityViewModelState EntityViewModelState => EntityViewModelState.Update;
         public string IconParentCommand => "pack://application:,,,/Ressources/Icons/ParametresSidebar1.png";
         public string Title => "Paramètres";
         public ICommand PrimaryCommand { get; }

@@ -1,5 +1,4 @@
 using DalvoNo.Core.Base;
-using DalvoNo.Core.Config.Models;
 using DalvoNo.Core.Security.Attributes;
 using DalvoNo.Modules.Principal;
 using Prism.Commands;
