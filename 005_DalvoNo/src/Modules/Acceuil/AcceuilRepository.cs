@@ -81,9 +81,9 @@ public class AcceuilRepository
     public async Task<int> CountRejetsAcorrigerAsync(CancellationToken ct = default)
     {
         await using var ctx = _factory();
-        return await ctx.EntreeFournisseurs
+        return await ctx.Set<SortieVenteChifaSet>()
             .AsNoTracking()
-            .Where(x => x.Status.Nom == "rejeter")
+            .Where(x => (x.IsRejected || x.LigneSortieSets.OfType<LigneSortieChifaSet>().Any(l => l.IsRejected)) && !x.IsRejectionFixed)
             .CountAsync(ct);
     }
 
