@@ -14,6 +14,7 @@ using DalvoNo.Licensing.Services;
 using DalvoNo.Models;
 using DalvoNo.Officine.Agent.Handlers;
 using DalvoNo.Officine.Agent.Services;
+using DalvoNo.Officine.Agent.Workers;
 using Microsoft.Extensions.Configuration.Json;
 using Microsoft.Extensions.Hosting.WindowsServices;
 

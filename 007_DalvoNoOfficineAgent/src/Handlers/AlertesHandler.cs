@@ -68,9 +68,9 @@ public class AlertesHandler : IAgentHandler
         // Captured into a local so the query compares against one fixed date, strict less-than: a
         // due date of today is not yet overdue.
         DateTime today = DateTime.Today;
-        // A client with a zero or credit balance, or no due date, is never counted.
+        // A client with a zero or credit balance is never counted.
         return await db.Set<ClientSet>().AsNoTracking()
-            .CountAsync(c => c.Solde > 0m && c.Echeance.HasValue && c.Echeance.Value < today, ct);
+            .CountAsync(c => c.Solde > 0m && c.Echeance < today, ct);
     }
 
     /// <summary>Factures CHIFA instance : en (re)instance, non réglées et échéance dépassée.</summary>

@@ -11,27 +11,29 @@ internal static class CentraleMappage
 {
     /// <summary>
     /// A zero or negative bonus value sends no bonus type to the mobile, whatever the type, so for
-    /// example Euro with 0 becomes null.
+    /// example Ristourne with 0 becomes null.
     /// </summary>
     public static TypeBonusMobile? VersBonus(TypeBonus type, decimal valeur)
         => valeur <= 0 ? null
-            : type switch { TypeBonus.Euro => TypeBonusMobile.Euro, TypeBonus.Pourcent => TypeBonusMobile.Pourcent, _ => TypeBonusMobile.Aucun };
+            : type switch { TypeBonus.Remise_Pourcent => TypeBonusMobile.Pourcent, TypeBonus.UG_Pourcent => TypeBonusMobile.UG_Pourcent,
+                TypeBonus.UG_Qte or TypeBonus.UG => TypeBonusMobile.UG_Qte, TypeBonus.Ristourne => TypeBonusMobile.Ristourne, _ => TypeBonusMobile.Aucun };
 
     /// <summary>
-    /// A null or unknown mobile type maps to Aucun, so the null sent for a zero bonus returns as
-    /// Aucun, not as the original type.
+    /// A null or unknown mobile type maps to Remise_Pourcent, so the null sent for a zero bonus returns as
+    /// Remise_Pourcent, not as the original type.
     /// </summary>
     public static TypeBonus VersBonusPoste(TypeBonusMobile? type)
-        => type switch { TypeBonusMobile.Euro => TypeBonus.Euro, TypeBonusMobile.Pourcent => TypeBonus.Pourcent, _ => TypeBonus.Aucun };
+        => type switch { TypeBonusMobile.UG_Pourcent => TypeBonus.UG_Pourcent, TypeBonusMobile.UG_Qte => TypeBonus.UG_Qte,
+            TypeBonusMobile.Ristourne => TypeBonus.Ristourne, _ => TypeBonus.Remise_Pourcent };
 
     /// <summary>
-    /// Any supplier value other than Rupture or NonConnu is shown on the mobile as Disponible.
+    /// Any supplier value other than RUPTURE, NON_DISPONIBLE or INCONNU is shown on the mobile as Disponible.
     /// </summary>
     public static DisponibiliteMobile VersDispoMobile(DisponibiliteFournisseur d)
-        => d switch { DisponibiliteFournisseur.Rupture => DisponibiliteMobile.Rupture, DisponibiliteFournisseur.NonConnu => DisponibiliteMobile.NonConnu, _ => DisponibiliteMobile.Disponible };
+        => d switch { DisponibiliteFournisseur.RUPTURE or DisponibiliteFournisseur.NON_DISPONIBLE => DisponibiliteMobile.Rupture, DisponibiliteFournisseur.INCONNU => DisponibiliteMobile.NonConnu, _ => DisponibiliteMobile.Disponible };
 
     public static DisponibiliteFournisseur VersDispoPoste(DisponibiliteMobile d)
-        => d switch { DisponibiliteMobile.Rupture => DisponibiliteFournisseur.Rupture, DisponibiliteMobile.NonConnu => DisponibiliteFournisseur.NonConnu, _ => DisponibiliteFournisseur.Disponible };
+        => d switch { DisponibiliteMobile.Rupture => DisponibiliteFournisseur.NON_DISPONIBLE, DisponibiliteMobile.NonConnu => DisponibiliteFournisseur.INCONNU, _ => DisponibiliteFournisseur.DISPONIBLE };
 
     /// <summary>
     /// An unrecognised mobile status falls back to Brouillon rather than failing.

@@ -30,17 +30,17 @@ public class ChifaFactureCmDetailHandler : IAgentHandler
 
         await using var db = _chifaDb.Creer();
         var f = await db.Set<Modules.CHIFA.Models.FactureCm>().AsNoTracking()
-            .Where(f => f.NumEnr == req.NumEnr)
+            .Where(f => f.NumFact == req.NumFact)
             .Select(ChifaProjections.ProjectionFactureCm).FirstOrDefaultAsync(ct);
-        // An unknown NumEnr yields null rather than an exception, and the lines query is skipped.
+        // An unknown NumFact yields null rather than an exception, and the lines query is skipped.
         if (f is null) return null;
 
-        // Lines are fetched by the same NumEnr as the header, ordered by product for a stable
+        // Lines are fetched by the same NumFact as the header, ordered by product for a stable
         // listing.
-        var lignes = await db.Set<Modules.CHIFA.Models.FactureCmDetail>().AsNoTracking()
-            .Where(d => d.NumEnr == req.NumEnr)
-            .OrderBy(d => d.ProduitCm)
-            .Select(d => new { d.NumEnr, Produit = d.ProduitCm, d.Qte, d.QteAccord,
+        var lignes = await db.Set<Modules.CHIFA.Models.DetailFactCm>().AsNoTracking()
+            .Where(d => d.NumFact == req.NumFact)
+            .OrderBy(d => d.NumEnr)
+            .Select(d => new { d.NumEnr, Produit = db.Set<Modules.CHIFA.Models.Medicament>().Where(m => m.NumEnr == d.NumEnr).Select(m => m.NomCom).FirstOrDefault() ?? d.NumEnr, d.Qte, d.QteAccord,
                                d.QteRej, d.Ppa, d.Mont, d.DecisionCm })
             .ToListAsync(ct);
 

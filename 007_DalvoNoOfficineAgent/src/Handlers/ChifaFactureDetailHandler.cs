@@ -36,11 +36,8 @@ public class ChifaFactureDetailHandler : IAgentHandler
 
         await using var db = _chifaDb.Creer();
 
-        var (typeTable, noms) = await ChifaProjections.RecupererNomsColonnesAsync(db, req.TypeTable, ct);
-        string sqlFacture = ChifaProjections.ConstruireSqlFactureParNum(typeTable, noms);
-        var facture = await db.Factures
-            .FromSqlRaw(sqlFacture, req.NumFact)
-            .FirstOrDefaultAsync(ct);
+        var facture = await db.Factures.AsNoTracking().Where(f => f.NumFact == req.NumFact)
+            .Select(ChifaProjections.ProjectionFacture).FirstOrDefaultAsync(ct);
         // An unknown invoice yields null without opening the local store.
         if (facture is null)
             return null;
@@ -48,18 +45,12 @@ public class ChifaFactureDetailHandler : IAgentHandler
         IReadOnlyList<ChifaLigneFactureDto>? lignes = null;
         if (req.AvecLignes)
         {
-            string? typeLignes = typeTable == TypeTableChifa.Factures ? "Locking" : null;
-            // A single parameter is expected here, filled with the requested invoice number.
-            string sqlLignes = ChifaProjections.ConstruireSqlLignesPour(typeLignes, 1);
-            var lignesEf = await db.Lignes.FromSqlRaw(sqlLignes, req.NumFact).ToListAsync(ct);
-            lignes = lignesEf.Select(l => new ChifaLigneFactureDto(
-                l.NumEnr, l.Produit, l.NumLot, l.Qte, l.Ppa,
-                l.Mont, l.MontAs ?? 0m, l.Remboursable, l.Posologie,
-                ChifaProjections.DureeEnJours(l.DureeTrait))).ToList();
+            lignes = (await db.DetailFacts.AsNoTracking().Where(l => l.NumFact == req.NumFact)
+                .Select(ChifaProjections.ProjectionLigne).ToListAsync(ct)).Select(l => l.Ligne).ToList();
         }
 
         // Téléphone mémorisé du bénéficiaire : requête séparée sur la base locale.
-        var tel = await TelephonesBeneficiaires.RechercherAsync(() => _dbFactory(), new[] { (facture.NumAssure, facture.RangAd) });
+        var tel = await TelephonesBeneficiaires.ResoudreAsync(() => _dbFactory(), new[] { (facture.NumAssure, facture.RangAd) }, ct);
 
         // Both phone fields come from the same key; when the beneficiary is not found, both stay
         // null.

@@ -37,58 +37,36 @@ public class ChifaFacturesListHandler : IAgentHandler
 
         await using var db = _chifaDb.Creer();
 
-        // Source factures : Factures s'il y a des lignes, sinon FacturesOld.
-        var (typeTable, noms) = await ChifaProjections.RecupererNomsColonnesAsync(db, req.TypeTable, ct);
-        string sql = ChifaProjections.ConstruireSqlFacturesPeriode(typeTable, noms);
-        // Date bounds apply only when the table carries a date column; otherwise DateTime.MinValue
-        // and MaxValue are passed so that the filter lets every row through.
-        bool bornerParDate = typeTable == TypeTableChifa.Factures || noms.ColDate is not null || noms.ColDateModif is not null;
-        var factures = await db.Factures
-            .FromSqlRaw(sql,
-                bornerParDate ? req.Du : DateTime.MinValue,
-                bornerParDate ? req.Au : DateTime.MaxValue,
-                (object?)(req.Beneficiaire?.NormaliserCode()) ?? DBNull.Value)
-            .ToListAsync(ct);
+        var q = db.Factures.AsNoTracking();
+        if (req.Du is { } du) { var d = du.ToDateTime(TimeOnly.MinValue); q = q.Where(f => f.DateFact >= d); }
+        if (req.Au is { } au) { var a = au.ToDateTime(TimeOnly.MaxValue); q = q.Where(f => f.DateFact <= a); }
+        if (!string.IsNullOrWhiteSpace(req.Beneficiaire)) { var nss = req.Beneficiaire.Trim(); q = q.Where(f => f.NumAssure == nss); }
+        var factures = await q.OrderByDescending(f => f.DateFact).Select(ChifaProjections.ProjectionFacture).ToListAsync(ct);
 
         IReadOnlyDictionary<string, List<ChifaLigneFactureDto>>? lignesParFacture = null;
         if (req.AvecLignes && factures.Count > 0)
         {
-            // Duplicate invoice numbers are removed, so the number of SQL parameters matches
-            // numsFactures.Count.
             var numsFactures = factures.Select(f => f.NumFact).Distinct().ToList();
-            // The Factures source reads its lines from the "Locking" line type; other sources pass
-            // null.
-            string? typeLignes = typeTable == TypeTableChifa.Factures ? "Locking" : null;
-            string sqlLignes = ChifaProjections.ConstruireSqlLignesPour(typeLignes, numsFactures.Count);
-            var lignes = await db.Lignes
-                .FromSqlRaw(sqlLignes, numsFactures.Cast<object>().ToArray())
-                .ToListAsync(ct);
-            lignesParFacture = lignes
-                .GroupBy(l => l.NumFact)
-                .ToDictionary(
-                    g => g.Key,
-                    g => g.Select(l => new ChifaLigneFactureDto(
-                            l.NumEnr, l.Produit, l.NumLot, l.Qte, l.Ppa,
-                            l.Mont, l.MontAs ?? 0m, l.Remboursable, l.Posologie,
-                            ChifaProjections.DureeEnJours(l.DureeTrait)))
-                        .ToList());
+            var lignes = await db.DetailFacts.AsNoTracking().Where(l => numsFactures.Contains(l.NumFact))
+                .Select(ChifaProjections.ProjectionLigne).ToListAsync(ct);
+            lignesParFacture = lignes.GroupBy(l => l.NumFact).ToDictionary(g => g.Key, g => g.Select(l => l.Ligne).ToList());
         }
 
         // Téléphones mémorisés des bénéficiaires : requête séparée sur la base locale.
-        var telephones = await TelephonesBeneficiaires.RechercherAsync(() => _dbFactory(), factures
-            .Select(x => (x.NumAssure, x.RangAd)).Distinct());
+        var telephones = await TelephonesBeneficiaires.ResoudreAsync(() => _dbFactory(), factures
+            .Select(x => (x.NumAssure, x.RangAd)).Distinct(), ct);
 
         var items = factures.Select(x =>
         {
-            telephones.TryGetValue(TelephonesBeneficiaires.Cle(x.NumAssure, x.RangAd), out var tel);
+            var trouve = telephones.TryGetValue(TelephonesBeneficiaires.Cle(x.NumAssure, x.RangAd), out var tel);
             var dto = ChifaProjections.VersDto(x) with
             {
                 Lignes = req.AvecLignes && lignesParFacture is not null
-                    ? lignesParFacture.GetValueOrDefault(x.NumFact) ?? new List<ChifaLigneFactureDto>()
-                    : null
+                    ? lignesParFacture.GetValueOrDefault(x.NumFact ?? "") ?? new List<ChifaLigneFactureDto>()
+                    : null,
+                Telephone = trouve ? tel.Numero : null,
+                TelephoneFamille = trouve && tel.DeLaFamille
             };
-            dto.Telephone = tel?.Numero;
-            dto.TelephoneFamille = tel?.DeLaFamille;
             return dto;
         }).ToList();
         return items;

@@ -89,6 +89,14 @@ internal static class ChifaProjections
             m.Conditionnement, m.TarifRef, m.Taux, m.Remboursable,
             m.Laboratoire, m.Pays, m.CodeMedic);
 
+    public record LigneRow(string NumFact, ChifaLigneFactureDto Ligne);
+
+    /// <summary>Ligne d'une facture, avec le nom commercial du médicament.</summary>
+    public static readonly Expression<Func<DetailFact, LigneRow>>
+        ProjectionLigne = l => new LigneRow(l.NumFact, new ChifaLigneFactureDto(
+            l.NumEnr, l.MedicamentNavigation != null ? l.MedicamentNavigation.NomCom : l.NumEnr, l.NumLot, l.Qte, l.Ppa,
+            l.Mont, l.MontAs ?? 0m, l.Remboursable, l.Posologie, DureeEnJours(l.DureeTrait)));
+
     /// <summary>Duree stockee en numeric, arrondie au jour entier le plus proche.</summary>
     public static int? DureeEnJours(decimal? duree)
         => duree is { } x ? (int)decimal.Round(x, MidpointRounding.AwayFromZero) : null;

@@ -58,14 +58,14 @@ internal static class Rapprochements {
     /// One-to-one translation from the domain discrepancy enum to the mobile wire enum.
     /// </summary>
     private static EcartRapprochementMobile VersMobile(EcartRapprochement e) => e switch {
-        EcartRapprochement.Aucun => EcartRapprochementMobile.Aucun,
+        EcartRapprochement.NonLivre => EcartRapprochementMobile.NonLivre,
         EcartRapprochement.Manquant => EcartRapprochementMobile.Manquant,
-        EcartRapprochement.Surplus => EcartRapprochementMobile.Surplus,
-        EcartRapprochement.RestantEnAttente => EcartRapprochementMobile.RestantEnAttente,
-        EcartRapprochement.Remplacement => EcartRapprochementMobile.Remplacement,
-        EcartRapprochement.FactureSansCommande => EcartRapprochementMobile.FactureSansCommande,
-        EcartRapprochement.PrixAbsent => EcartRapprochementMobile.PrixAbsent,
-        EcartRapprochement.PrixDifferent => EcartRapprochementMobile.PrixDifferent,
+        EcartRapprochement.Excedent => EcartRapprochementMobile.Excedent,
+        EcartRapprochement.HorsCommande => EcartRapprochementMobile.HorsCommande,
+        EcartRapprochement.PrixPlusEleve => EcartRapprochementMobile.PrixPlusEleve,
+        EcartRapprochement.PrixPlusBas => EcartRapprochementMobile.PrixPlusBas,
+        EcartRapprochement.UgManquante => EcartRapprochementMobile.UgManquante,
+        EcartRapprochement.RemiseManquante => EcartRapprochementMobile.RemiseManquante,
         _ => throw new ArgumentOutOfRangeException(nameof(e), e, null)
     };
 }

@@ -52,12 +52,12 @@ public class DashboardHandler : IAgentHandler
         var tMarge = repo.GetMargeAsync(kDu, kAu, granularite, ct);
         var tCanal = repo.GetRepartitionCanalAsync(kDu, kAu, ct);
         var tCategorie = repo.GetRepartitionCategorieAsync(kDu, kAu, ct);
-        var tLeaderboard = repo.GetLeaderboardAsync(kDu, kAu, Mesure.MarginExclTva, ct);
+        var tLeaderboard = repo.GetLeaderboardAsync(kDu, kAu, Mesure.Marge, ct);
         var tFraicheur = LireFraicheurAsync(dbFactory, ct);
         var tInstances = CompterInstancesOuvertesAsync(dbFactory, ct);
         // Top fournisseurs de la période.
         var tFournisseurs = repo.GetRepartitionFournisseurAsync(
-            kDu, kAu, limite: 10, ct);
+            kDu, kAu, top: 10, ct);
         // Instances en attente de CA sur la période.
         var tEnAttente = repo.GetInstancesEnAttenteAsync(kDu, kAu, ct);
         // Unités vendues par GU.
@@ -121,11 +121,11 @@ public class DashboardHandler : IAgentHandler
     /// </summary>
     private static Granularite Mapper(GranulariteMobile g) => g switch
     {
-        GranulariteMobile.Heure => Granularite.Heure,
+        GranulariteMobile.Trimestre => Granularite.Trimestre,
         GranulariteMobile.Jour => Granularite.Jour,
         GranulariteMobile.Semaine => Granularite.Semaine,
         GranulariteMobile.Mois => Granularite.Mois,
         GranulariteMobile.Annee => Granularite.Annee,
-        _ => Granularite.Heure,
+        _ => Granularite.Jour,
     };
 }

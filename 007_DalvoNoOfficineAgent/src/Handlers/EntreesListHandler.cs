@@ -1,13 +1,9 @@
 using DalvoNo.Models;
 using DalvoNo.Modules.Stock;
-using DalvoNo.Modules.Stock.Catalogue.Dtos;
 using DalvoNo.Modules.Stock.EntreesFournisseurs;
-using DalvoNo.Modules.Stock.EntreesFournisseurs.Dtos;
 using DalvoNo.Officine.Agent.Recherche;
 using DalvoNo.Portal.Contracts;
 using DalvoNo.Portal.Contracts.Agent;
-using DalvoNo.Portal.Contracts.Catalogue;
-using DalvoNo.Portal.Contracts.Common;
 using DalvoNo.Portal.Contracts.Mobile;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;

@@ -83,8 +83,8 @@ namespace DalvoNo.Officine.Agent.Handlers
                     "Cet inventaire est clôturé — comptage impossible.");
             }
 
-            LigneStockDto? lot = await LireLotAsync(demande.LigneEntreeId, depotId, ct);
-            lot ??= throw new ErreurMetierException("lot_absent_du_depot", "Ce lot est introuvable dans cette officine.");
+            LigneStockDto lot = await LireLotAsync(demande.LigneEntreeId, depotId, ct)
+                ?? throw new ErreurMetierException("lot_absent_du_depot", "Ce lot est introuvable dans cette officine.");
             // Read before validating, so the warning tells the mobile the lot was inventoried
             // earlier, not by this very request.
             bool dejaCompte = await DejaCompteAsync(demande.InventaireId, lot.Id, depotId, ct);

@@ -64,7 +64,6 @@ public class NotificationReglesListHandler : IAgentHandler
 
         // Une règle non enregistrée prend les valeurs par défaut du catalogue.
         var regles = CatalogueRegles.Tout
-            .Where(d => !CatalogueRegles.EstLAlerteUrssafNonRecue(d.Type))
             .Select(d =>
             {
                 // Saved rows are searched before the legacy alert rows appended after them, so a

@@ -60,7 +60,7 @@ public class RetoursListHandler : IAgentHandler
                 Lot = l.Lot, Expiration = l.Expiration, Qte = l.Qte, PrixVente = l.PrixVente,
                 Origine = l.Origine,
                 CreePar = l.Sortie.CreatedByEmploye != null
-                    ? (l.Sortie.CreatedByEmploye.Client.Nom + " " + l.Sortie.CreatedByEmploye.Client.Prenom) : "Admin",
+                    ? (l.Sortie.CreatedByEmploye.Nom + " " + l.Sortie.CreatedByEmploye.Prenom) : "Admin",
             }).ToListAsync(ct);
 
         // Projection is finished in memory, turning a missing product name into "N/A" and the

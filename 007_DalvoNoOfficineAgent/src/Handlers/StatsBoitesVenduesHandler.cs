@@ -105,7 +105,7 @@ public class StatsBoitesVenduesHandler : IAgentHandler
         {
             ModeComparaison.PeriodePrecedente when periodeComp is { } p =>
                 $"la période précédente ({p.Du:dd/MM/yyyy} – {p.Au:dd/MM/yyyy})",
-            ModeComparaison.AnPrecedent when periodeComp is { } p =>
+            ModeComparaison.AnneePrecedente when periodeComp is { } p =>
                 $"la même période l'an dernier ({p.Du:dd/MM/yyyy} – {p.Au:dd/MM/yyyy})",
             _ => null,
         };
@@ -184,7 +184,7 @@ public class StatsBoitesVenduesHandler : IAgentHandler
 
     /// <summary>Mode de recherche produit du contrat (nom ou DCI par défaut).</summary>
     private static ModeRecherche LireModeRecherche(string? s) =>
-        Enum.TryParse<ModeRecherche>(s, true, out var m) && Enum.IsDefined(m) ? m : ModeRecherche.Tout;
+        Enum.TryParse<ModeRecherche>(s, true, out var m) && Enum.IsDefined(m) ? m : ModeRecherche.NomOuDci;
 
     /// <summary>Mode de comparaison du contrat (période précédente par défaut).</summary>
     private static ModeComparaison LireComparaison(string? s) =>
@@ -197,8 +197,8 @@ public class StatsBoitesVenduesHandler : IAgentHandler
     /// <summary>Libellé français du mode de recherche produit.</summary>
     private static string LibelleModeRecherche(ModeRecherche m) => m switch
     {
-        ModeRecherche.Produit => "Nom commercial",
-        ModeRecherche.Matiere => "DCI",
+        ModeRecherche.Nom => "Nom commercial",
+        ModeRecherche.Dci => "DCI",
         _ => "Nom ou DCI",
     };
 

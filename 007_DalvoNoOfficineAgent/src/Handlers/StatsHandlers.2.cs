@@ -115,7 +115,7 @@ public class StatsGrandLivreHandler : IAgentHandler
         var auUtcExclusive = StatsHandlerOutils.HeureMurale(au.AddDays(1));
         // On failure the balance and its totals are both empty, so the returned debit and credit
         // totals are the fallback values.
-        var (lignes, totaux) = await StatsHandlerOutils.Sur(() => repo.GetBalanceAsync(duKey, auKey, duUtc, auUtcExclusive, ct),
+        var (lignes, totaux) = await StatsHandlerOutils.Sur(() => repo.GetBalanceAsync(duKey, auKey, duUtc, auUtcExclusive),
                                             (new List<LigneBalance>(), new BalanceTotaux()));
         var synthese = StatsSyntheseMapper.Construire(() => GrandLivreSynthese.Construire(lignes, totaux, du, au));
         return new GrandLivreStatsDto(

@@ -75,7 +75,7 @@ public class StatsTableauBordHandler : IAgentHandler
         var canauxT = StatsAgentCommun.Sur(() => repo.GetRepartitionCanalAsync(du, au, ct), new List<RepartitionCanal>());
         var catsT = StatsAgentCommun.Sur(() => repo.GetRepartitionCategorieAsync(du, au, ct), new List<RepartitionCategorie>());
         var leaderT = StatsAgentCommun.Sur(() => repo.GetLeaderboardAsync(du, au, Mesure.CA, ct), new List<LeaderboardLigne>());
-        var fournT = StatsAgentCommun.Sur(() => repo.GetRepartitionFournisseurAsync(du, au, 10, ct), new List<Modules.Statistiques.Shared.VenteFournisseurRow>());
+        var fournT = StatsAgentCommun.Sur(() => repo.GetRepartitionFournisseurAsync(du, au, 10, ct), new List<Modules.Statistiques.VenteFournisseurRow>());
         var instT = StatsAgentCommun.Sur(() => repo.GetInstancesEnAttenteAsync(du, au, ct), new Modules.Statistiques.Shared.InstancesEnAttenteCa());
         var ugT = UgVenduesMapper.LireAsync(() => repo.GetUgVenduesAsync(du, au, ct));
 
@@ -97,7 +97,7 @@ public class StatsTableauBordHandler : IAgentHandler
         var synthese = StatsSyntheseMapper.Construire(() =>
             Modules.Statistiques.Dashboard.StatistiquesDashboardSynthese.Construire(
                 kpis, ca, marge, canaux, cats, leader,
-                duLocal, auLocal, DateTime.Today, formuleAnnuelleCompleteBi: true));
+                duLocal, auLocal, DateTime.Today, voirMarges: true));
 
         return new StatsTableauBordDto(
             DateOnly.FromDateTime(duLocal),

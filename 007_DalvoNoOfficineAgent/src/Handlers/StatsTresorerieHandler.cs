@@ -1,28 +1,14 @@
-using Prism.Ioc;
-using DalvoNo.Core.Models;
 using DalvoNo.Models;
-using DalvoNo.Modules.CHIFA.Facturation;
 using DalvoNo.Modules.CHIFA.Models;
 using DalvoNo.Modules.CHIFA.Projections;
-using DalvoNo.Modules.CHIFA.RapportsPaiement;
-using DalvoNo.Modules.Facturation;
-using DalvoNo.Modules.Securite;
-using DalvoNo.Modules.Securite.Services;
 using DalvoNo.Modules.Statistiques;
-using DalvoNo.Modules.Statistiques.CCAM;
-using DalvoNo.Modules.Statistiques.ChiffreAffaires;
 using DalvoNo.Modules.Statistiques.ClientsFournisseurs;
 using DalvoNo.Modules.Statistiques.Dashboard;
-using DalvoNo.Modules.Statistiques.Marge;
-using DalvoNo.Modules.Statistiques.Mouvements;
-using DalvoNo.Modules.Statistiques.Profil;
-using DalvoNo.Modules.Statistiques.Rentabilite;
 using DalvoNo.Modules.Statistiques.Synthese;
 using DalvoNo.Modules.Statistiques.Tresorerie;
 using DalvoNo.Portal.Contracts;
 using DalvoNo.Portal.Contracts.Agent;
 using DalvoNo.Portal.Contracts.Mobile;
-using DalvoNo.Services;
 using System.Text.Json;
 using df = DalvoNo.Officine.Agent.Handlers.StatsHandlerOutils;
 

@@ -91,7 +91,7 @@ public class StatsVentesHandler : IAgentHandler
         // The summary gets DateTime.Today again rather than a shared value, so a request
         // straddling midnight may see a different day than the period default.
         var synth = StatsSyntheseMapper.Construire(() => ChiffreAffaireSynthese.Construire(
-            produits: produitsT.Result.Rows, totalProduits: produitsT.Result.TotalCa, mois: moisT.Result,
+            produits: produitsT.Result.Rows, totalCa: produitsT.Result.TotalCa, mois: moisT.Result,
             jours: joursT.Result, heures: heuresT.Result, fournisseurs: fournT.Result.Rows,
             du, au, aujourdhui: DateTime.Today));
 

@@ -49,9 +49,9 @@ public class TachesMiennesHandler : IAgentHandler
             prenom = await db.Set<EmployeSet>().AsNoTracking().Where(x => x.Id == e)
                              .Select(x => x.Prenom).FirstOrDefaultAsync(ct);
         }
-        // The briefing is built with the server's local time and titulaire set to true for every
+        // The briefing is built with the server's local time and suggererDebut set to true for every
         // caller, employee or not.
-        var briefing = CompteRenduTaches.Briefing(prenom, taches, DateTime.Now, titulaire: true);
+        var briefing = CompteRenduTaches.Briefing(prenom, taches, DateTime.Now, suggererDebut: true);
         return new MesTachesDto(briefing, taches.Select(TachesDistance.Dto).ToList());
     }
 }

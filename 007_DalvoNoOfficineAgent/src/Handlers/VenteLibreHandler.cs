@@ -18,7 +18,7 @@ using DalvoNo.Officine.Agent.Services;
 using DalvoNo.Portal.Contracts;
 using DalvoNo.Portal.Contracts.Agent;
 using DalvoNo.Portal.Contracts.Mobile;
-using TypePhotoOrdo = DalvoNo.Infrastructure.Media.TypePhotoOrdonnancier;
+using TypePhotoOrdo = DalvoNo.Models.TypePhotoOrdonnancier;
 
 namespace DalvoNo.Officine.Agent.Handlers;
 
@@ -349,7 +349,7 @@ public class VenteLibreHandler(Func<AppDbContext> dbFactory, Idempotence idempot
             // A photo that is not valid base64 throws here and is caught below, so no photo is
             // stored for this sale while the sale stands.
             var depot = (photos ?? []).Select(p => (
-                type: p.Type == TypePhotoOrdonnancierMobile.Client ? TypePhotoOrdo.Client : TypePhotoOrdo.Ordonnance,
+                type: p.Type == TypePhotoOrdonnancierMobile.Client ? TypePhotoOrdo.CNI : TypePhotoOrdo.Ordonnance,
                 bytes: Convert.FromBase64String(p.JpegBase64))).ToList();
             var service = new OrdonnancierService(new OrdonnancierPhotoRepository(), () => dbFactory());
             // An empty photo list is passed as null.
@@ -615,7 +615,7 @@ public class VenteLibreHandler(Func<AppDbContext> dbFactory, Idempotence idempot
 
         // The sale counts as not yet paid, so only the unpaid part of the net (net less payment)
         // weighs on the balance.
-        var contribution = SeuilCreditClient.ContributionAuSolde(sortie.TotalNet, sortie.Versement, dejaEncaissee: false);
+        var contribution = SeuilCreditClient.ContributionAuSolde(sortie.TotalNet, sortie.Versement, instanceEnAttente: false);
         var depassement = SeuilCreditClient.EvaluerVente(situation, contribution);
         if (depassement is not null)
         {
