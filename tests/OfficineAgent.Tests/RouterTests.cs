@@ -16,7 +16,8 @@ public class RouterTests : IClassFixture<PgDatabase>
     {
         _db = db;
         _router = new MethodRouter(
-            [new PingHandler(db.Contexte), new CaisseOperationAnnulerHandler(db.Contexte)],
+            [new PingHandler(db.Contexte), new CaisseOperationAnnulerHandler(db.Contexte), new SessionsOuvertesHandler(db.Contexte),
+             new LotsSortiesListHandler(db.Contexte), new DashboardHandler(db.Contexte)],
             NullLogger<MethodRouter>.Instance);
     }
 
@@ -65,5 +66,26 @@ public class RouterTests : IClassFixture<PgDatabase>
         await using var verif = _db.Contexte();
         var contrepassation = await verif.Set<OperationCaisseSet>().AsNoTracking().SingleAsync(o => o.OperationAnnuleeId == operationId);
         Assert.Equal((-30m, TypeOperationCaisse.Sortie), (contrepassation.Montant, contrepassation.TypeOperationCaisse));
+    }
+
+    [Fact]
+    public async Task Les_sessions_ouvertes_les_lots_sortis_et_le_tableau_de_bord_repondent()
+    {
+        await using (var ctx = _db.Contexte())
+        {
+            var poste = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC", NomCaisse = "Comptoir 2", DescriptionCaisse = "", IsCaisse = true };
+            ctx.Add(poste);
+            await ctx.SaveChangesAsync();
+            ctx.AddRange(new SessionSet { PosteSetId = poste.Id, DateOuverture = DateTime.Now.AddHours(-2) },
+                new SessionSet { PosteSetId = poste.Id, DateOuverture = DateTime.Now.AddDays(-1), DateCloture = DateTime.Now.AddHours(-20) });
+            await ctx.SaveChangesAsync();
+        }
+        var ouvertes = await Envoyer("sessions.ouvertes", "{}");
+        Assert.Equal("Ok", ouvertes.Status);
+        Assert.Single(System.Text.Json.JsonDocument.Parse(ouvertes.PayloadJson!).RootElement.EnumerateArray(),
+            s => s.GetProperty("poste").GetString() == "Comptoir 2");
+
+        Assert.Equal("Ok", (await Envoyer("lotsSorties.list", "{\"page\":1}")).Status);
+        Assert.Equal("Ok", (await Envoyer("dashboard.get", "{}")).Status);
     }
 }
