@@ -95,7 +95,8 @@ public class BesoinMarquerCommandeHandler : IAgentHandler
             // cleared when the scope is disposed.
             using var _ = AmbianceEmploye.Definir(requete.EmployeId.HasValue ? (int)requete.EmployeId.Value : null);
             var repo = new CommandeRepository(() => _dbFactory());
-            return await repo.MarquerManquantsCommandesAsync(demande.ProduitId, demande.Commande);
+            await repo.MarquerManquantsCommandesAsync(demande.ProduitId, demande.Commande);
+            return demande;
         }, ct);
     }
 }

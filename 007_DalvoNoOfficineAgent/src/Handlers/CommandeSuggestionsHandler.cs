@@ -26,8 +26,8 @@ public class CommandeSuggestionsHandler(Func<AppDbContext> dbFactory) : IAgentHa
         // products.
         var filtre = demande.Type switch
         {
-            TypeProduitCommande.ComptoirOnly => FiltreTypeProduit.ComptoirUniquement,
-            TypeProduitCommande.OfficinalOnly => FiltreTypeProduit.OfficinalUniquement,
+            TypeProduitCommande.ComptoirOnly => FiltreTypeProduit.Parapharmacie,
+            TypeProduitCommande.OfficinalOnly => FiltreTypeProduit.Medicaments,
             _ => FiltreTypeProduit.Tous,
         };
 
