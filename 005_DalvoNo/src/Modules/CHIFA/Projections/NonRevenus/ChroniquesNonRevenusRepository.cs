@@ -140,8 +140,13 @@ public class ChroniquesNonRevenusRepository
         var s = await LireOfficineAsync(
             patients.Select(p => p.NumAssure).Distinct().ToList(), passages, ct);
 
+        using var chifaNoms = _chifa();
+        var noms = await LireNomsAsync(chifaNoms, patients, ct);
+        var specialites = await LireSpecialitesAsync(chifaNoms, ct);
         foreach (var p in patients)
         {
+            if (noms.TryGetValue((p.NumAssure, p.Rang), out var nom)) p.Nom = nom;
+            if (p.CodeSpecialite != null && specialites.TryGetValue(p.CodeSpecialite, out var sp)) p.Specialite = sp;
             s.Appliquer(p, aujourdhui);
         }
 
