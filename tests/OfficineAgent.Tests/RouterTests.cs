@@ -17,7 +17,8 @@ public class RouterTests : IClassFixture<PgDatabase>
         _db = db;
         _router = new MethodRouter(
             [new PingHandler(db.Contexte), new CaisseOperationAnnulerHandler(db.Contexte), new SessionsOuvertesHandler(db.Contexte),
-             new LotsSortiesListHandler(db.Contexte), new DashboardHandler(db.Contexte)],
+             new LotsSortiesListHandler(db.Contexte), new DashboardHandler(db.Contexte),
+             new CommandeCreerHandler(db.Contexte, new Idempotence(db.Contexte, NullLogger<Idempotence>.Instance))],
             NullLogger<MethodRouter>.Instance);
     }
 
@@ -87,5 +88,33 @@ public class RouterTests : IClassFixture<PgDatabase>
 
         Assert.Equal("Ok", (await Envoyer("lotsSorties.list", "{\"page\":1}")).Status);
         Assert.Equal("Ok", (await Envoyer("dashboard.get", "{}")).Status);
+    }
+
+    [Fact]
+    public async Task Une_commande_creee_depuis_le_mobile_n_est_enregistree_qu_une_fois_avec_son_bonus()
+    {
+        var fournisseur = new FournisseurSet { Id = Guid.NewGuid(), Nom = "GROSSISTE", Actif = true };
+        var produit = new ProduitSet { Id = Guid.NewGuid(), NomCommercial = "DOLIPRANE 1G", Description = "", CodeBarre = Guid.NewGuid().ToString("N")[..13], Actif = true };
+        await using (var ctx = _db.Contexte())
+        {
+            ctx.AddRange(fournisseur, produit);
+            foreach (var p in ctx.ChangeTracker.Entries().SelectMany(e => e.Properties)
+                         .Where(p => p.Metadata.ClrType == typeof(string) && !p.Metadata.IsNullable && p.CurrentValue == null))
+                p.CurrentValue = "";
+            await ctx.SaveChangesAsync();
+        }
+        var payload = "{\"fournisseurId\":\"" + fournisseur.Id + "\",\"lignes\":[{\"produitId\":\"" + produit.Id
+            + "\",\"qte\":10,\"prixAchat\":120,\"typeBonus\":\"UG_Qte\",\"valeurBonus\":2}]}";
+        Task<AgentResponse> Creer() => _router.RouterAsync(
+            new AgentRequest(Guid.NewGuid(), "commande.creer", 1, payload, -1, null, "op-commande-1"), CancellationToken.None);
+
+        var premiere = await Creer();
+        var rejeu = await Creer();
+        Assert.Equal(("Ok", "Ok"), (premiere.Status, rejeu.Status));
+        Assert.Equal(premiere.PayloadJson, rejeu.PayloadJson);
+
+        await using var verif = _db.Contexte();
+        var ligne = await verif.Set<LigneCommandeSet>().AsNoTracking().SingleAsync(l => l.ProduitId == produit.Id);
+        Assert.Equal((10m, TypeBonus.UG_Qte, 2m), (ligne.QteCommandee, ligne.TypeBonus, ligne.ValeurBonus));
     }
 }

@@ -143,7 +143,7 @@ public class CommandeCreerHandler : IAgentHandler
             FournisseurId = demande.FournisseurId,
             Date = DateTime.Now,
             Statut = CommandeStatut.Brouillon,
-            Observation = demande.Observation,
+            Observation = demande.Observation ?? "",
             TotalLignes = lignes.Count,
             TotalQte = lignes.Sum(l => l.QteCommandee),
             TotalMontant = lignes.Sum(l => l.QteCommandee * l.PrixAchat)
