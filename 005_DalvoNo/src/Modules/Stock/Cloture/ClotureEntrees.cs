@@ -25,10 +25,9 @@ public static class ClotureEntrees
     private static async Task<int> ChangerAsync(Func<DbContext> dbFactory, IEnumerable<int> ids, DateTime? cloture, CancellationToken ct)
     {
         await using var db = dbFactory();
-        var entrees = await db.Set<EntreeSet>().Where(e => ids.Contains(e.Id) && (e.DateCloture == null) == (cloture != null)).ToListAsync(ct);
-        foreach (var e in entrees) e.DateCloture = cloture;
-        await db.SaveChangesAsync(ct);
-        return entrees.Count;
+        // SaveChanges never writes DateCloture (see AppDbContext), so the column is set directly.
+        return await db.Set<EntreeSet>().Where(e => ids.Contains(e.Id) && (e.DateCloture == null) == (cloture != null))
+            .ExecuteUpdateAsync(s => s.SetProperty(e => e.DateCloture, cloture), ct);
     }
 
     /// <summary>
