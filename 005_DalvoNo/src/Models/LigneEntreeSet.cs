@@ -37,7 +37,7 @@ public class LigneEntreeSet : BindableBase, IPKable, IPrintableBarcodeTicket, IA
 
     #region Article
 
-    private string codeBarre;
+    private string codeBarre = string.Empty;
 
     /// <summary>
     /// Code-barres saisi ou importé pour identifier le produit.
@@ -594,7 +594,7 @@ public class LigneEntreeSet : BindableBase, IPKable, IPrintableBarcodeTicket, IA
 
     #region Observations & réclamations
 
-    private string observation;
+    private string observation = string.Empty;
 
     /// <summary>
     /// Observation ou commentaire libre sur la ligne d'entrée.
@@ -606,7 +606,7 @@ public class LigneEntreeSet : BindableBase, IPKable, IPrintableBarcodeTicket, IA
         set { SetProperty(ref observation, value); }
     }
 
-    private string reclamation;
+    private string reclamation = string.Empty;
 
     /// <summary>
     /// Texte de réclamation associé au produit ou à sa quantité.
