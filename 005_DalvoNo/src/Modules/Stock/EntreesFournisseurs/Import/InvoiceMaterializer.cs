@@ -105,7 +105,7 @@ public static class InvoiceMaterializer
             DepotSetId = depotId,
             CreatedAt = now,
             LastModifiedAt = now,
-            Observation = observationBonus
+            Observation = observationBonus ?? string.Empty
         };
 
         // When no product is resolved, ProduitId stays unset and the extracted name is kept for
