@@ -93,4 +93,25 @@ public class ServicesTests : IClassFixture<PgDatabase>
         Assert.Equal(3, lignes.Count);
         Assert.Contains("reste à crédit : 15", LigneCaisseRapport.Ligne(ventes).Replace('\u00a0', ' ').Replace('\u202f', ' '));
     }
+
+    [Fact]
+    public async Task Le_synchroniseur_d_echanges_propose_un_transfert_entrant_du_portail()
+    {
+        var transfert = Guid.NewGuid();
+        var portail = new PortailFactice
+        {
+            Repondre = (requete, _) => requete.RequestUri!.AbsolutePath == "/api/agent/v1/echanges/sync"
+                ? (HttpStatusCode.OK, "{\"partenariats\":[],\"transfertsSortants\":[],\"nouveauCurseur\":\"2026-12-01T10:00:00\",\"transfertsEntrants\":[{\"entete\":{\"id\":\""
+                    + transfert + "\",\"expediteurPharmacieId\":\"" + Guid.NewGuid() + "\",\"expediteurNom\":\"Pharmacie Voisine\",\"destinatairePharmacieId\":\""
+                    + Guid.Empty + "\",\"destinataireNom\":\"Officine\",\"sortieLocaleId\":7,\"reference\":\"ECH-7\",\"dateDocument\":\"2026-12-01T09:00:00\",\"statut\":\"EnAttente\",\"totalNet\":540,\"nbLignes\":1,\"motifRefus\":\"\",\"creeLeUtc\":\"2026-12-01T09:00:00\"},\"lignes\":[]}]}")
+                : (HttpStatusCode.NotFound, "{}"),
+        };
+        var synchro = new EchangeSynchroniseur(_db.Contexte, portail.Auth, portail, portail.Options, NullLogger<EchangeSynchroniseur>.Instance);
+
+        Assert.Equal(1, await synchro.PasseAsync(CancellationToken.None));
+        Assert.Equal(0, await synchro.PasseAsync(CancellationToken.None));
+        await using var verif = _db.Contexte();
+        var entrant = await verif.EchangeEntrants.AsNoTracking().SingleAsync(e => e.Id == transfert);
+        Assert.Equal(("ECH-7", 540m, StatutEchangeEntrant.Nouveau), (entrant.Reference, entrant.TotalNet, entrant.StatutLocal));
+    }
 }

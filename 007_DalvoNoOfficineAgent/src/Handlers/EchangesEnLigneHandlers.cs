@@ -87,8 +87,7 @@ public class EchangeEnLigneAccepterHandler : IAgentHandler
 
         // The permission check runs before the idempotent block, so a replayed request is still
         // refused if the employee has lost the right.
-        await GardePermission.ExigerAsync(_dbFactory, requete.EmployeId, "Echanges", "Create", ct,
-            semeLaPermission: false);
+        await GardePermission.ExigerAsync(_dbFactory, requete.EmployeId, "Echanges", "Create", ct);
         var voitTotaux = await GardePermission.VoitTotauxEntreesAsync(_dbFactory, requete.EmployeId, ct);
         // Idempotent : un double-clic rejoue la même opération, sans second
         // passage.
@@ -135,8 +134,7 @@ public class EchangeEnLigneRefuserHandler : IAgentHandler
                           requete.PayloadJson ?? "", WireJson.Options)
                       ?? throw new ArgumentException("Charge utile absente pour echangeEnLigne.refuser.");
         // Refusing requires the Update action, while accepting requires Create.
-        await GardePermission.ExigerAsync(_dbFactory, requete.EmployeId, "Echanges", "Update", ct,
-            semeLaPermission: false);
+        await GardePermission.ExigerAsync(_dbFactory, requete.EmployeId, "Echanges", "Update", ct);
         var voitTotaux = await GardePermission.VoitTotauxEntreesAsync(_dbFactory, requete.EmployeId, ct);
         return await _idempotence.ExecuterUneFoisAsync(requete.OperationId, Methode, (int?)requete.EmployeId, async () =>
         {

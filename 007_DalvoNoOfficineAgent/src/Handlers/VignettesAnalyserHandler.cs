@@ -112,7 +112,7 @@ public class VignettesAnalyserHandler : IAgentHandler
             var prix = VignettePriceReconciler.Reconcile(l.Ppa, l.Shp, l.PrixVente);
             var statut = m.Status switch
             {
-                MatchStatus.Certain => "reconnu",
+                MatchStatus.Matched => "reconnu",
                 MatchStatus.Ambiguous => "ambigu",
                 _ => "inconnu"
             };
