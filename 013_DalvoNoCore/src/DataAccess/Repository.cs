@@ -37,7 +37,7 @@ namespace DalvoNo.Core.DataAccess
             context.Database.CommitTransaction();
         }
 
-        public async Task<T> AddAsync(T entity, DbContext? dbcontext = null, params string[] unchangedProps)
+        public virtual async Task<T> AddAsync(T entity, DbContext? dbcontext = null, params string[] unchangedProps)
         {
             ArgumentNullException.ThrowIfNull(entity, nameof(entity));
 

@@ -1688,7 +1688,7 @@ namespace DalvoNo.Modules.CHIFA
             OuvrirProduitsTueursCommand = new AppCommand(OuvrirProduitsTueurs);
             ParametresTueursActivityChanger.SauvegardeEnregistree += OnParametresTueursSaved;
             AppliquerSuggestionLigneCommand = new AppCommand<LigneSortieChifaSet>(async l => await AppliquerSuggestionLigneAsync(l));
-            LigneSortieViewModel.AnnoterCandidatsTravailFond = AnnoterCandidatsSuggestionAsync;
+            LigneSortieViewModel.MultiLevelSearchViewModel.AnnotateurLots = AnnoterCandidatsSuggestionAsync;
 
             EnvoyerVersChifaCommand = new AppCommand(async () =>
                 await ((LigneSortieChifaViewModel)LigneSortieViewModel).EnvoyerVersChifaAsync(

@@ -25,6 +25,23 @@ namespace DalvoNo.Modules.Sorties
         {
         }
 
+        /// <summary>Levé après chaque enregistrement d'une vente, une fois son Id persisté.</summary>
+        public event EventHandler? ApresValidationPrelevements;
+
+        public override async Task<SortieVenteChifaSet> AddAsync(SortieVenteChifaSet entity, DbContext? dbcontext = null, params string[] unchangedProps)
+        {
+            var vente = await base.AddAsync(entity, dbcontext, unchangedProps);
+            ApresValidationPrelevements?.Invoke(this, EventArgs.Empty);
+            return vente;
+        }
+
+        public override async Task<int> UpdateAsync(SortieVenteChifaSet entity, DbContext? dbcontext = null, params string[] unchangedProps)
+        {
+            var n = await base.UpdateAsync(entity, dbcontext, unchangedProps);
+            ApresValidationPrelevements?.Invoke(this, EventArgs.Empty);
+            return n;
+        }
+
         /// <summary>Expose la factory de <c>DbContext</c> pour les requêtes transverses.</summary>
         public Func<DbContext> DbContextFactory => _dbContextFactory;
 
@@ -470,6 +487,31 @@ namespace DalvoNo.Modules.Sorties
                 await trans.RollbackAsync();
                 throw;
             }
+        }
+
+        /// <summary>Date une vente CHIFA au jour de sa facture et note la réparation dans l'observation.</summary>
+        public async Task DecalerDateVenteEtClotureManuelleAsync(int sortieId, DateTime date, string note, CancellationToken ct = default)
+        {
+            using var context = _dbContextFactory.Invoke();
+            var vente = await context.Set<SortieVenteChifaSet>().FirstAsync(s => s.Id == sortieId, ct);
+            vente.Date = date;
+            vente.Observation = string.IsNullOrWhiteSpace(vente.Observation) ? note : vente.Observation.TrimEnd() + Environment.NewLine + note;
+            await context.SaveChangesAsync(ct);
+        }
+
+        /// <summary>Numérote une instance restée en attente pour <paramref name="motif"/> ; faux si elle ne l'est plus.</summary>
+        public async Task<bool> MettreAJourNumFactureAsync(int sortieId, string numFact, string motif, CancellationToken ct = default)
+        {
+            using var context = _dbContextFactory.Invoke();
+            var vente = await context.Set<SortieVenteChifaSet>().FirstOrDefaultAsync(s => s.Id == sortieId, ct);
+            if (vente == null || !vente.IsInstance || vente.IsInstanceReglee || vente.MotifsInstance != motif)
+                return false;
+            vente.NumeroFacture = numFact;
+            vente.DateSignature ??= vente.Date;
+            vente.IsInstance = false;
+            vente.MotifsInstance = null;
+            await context.SaveChangesAsync(ct);
+            return true;
         }
 
         /// <summary>

@@ -114,14 +114,11 @@ public sealed class VentesChifaSignatureEchoueeService : IVentesChifaSignatureEc
         var limite = DateTime.Today.AddDays(-45);
         // Only sales carrying exactly the Motif text are picked up; a sale held for any other
         // reason is never touched here.
-        var ventes = await ctx.Sorties.AsNoTracking()
-            .Where(s => s.TypeSortie == TypeSortie.VENTE
-                && s.Date >= limite
-                && s.StatutVente == StatutVente.EN_INSTANCE
-                && s.MotifInstance == Motif
-                && s.TiersPayant != null
-                && s.TiersPayant.ModeApplication == ModeApplicationTiersPayant.CHIFA_SIGNATURE_ELECTRONIQUE)
-            .Select(s => new VenteCachee(s.Id, s.Date, s.NSS, s.Rang, s.SignatureCree ?? s.Date))
+        var ventes = await ctx.SortieVenteChifaSets.AsNoTracking()
+            .Where(s => s.Date >= limite
+                && s.IsInstance && !s.IsInstanceReglee
+                && s.MotifsInstance == Motif)
+            .Select(s => new VenteCachee(s.Id, s.Date, s.ClientSet!.NSS, s.ClientSet.Rang, s.DateSignature ?? s.Date))
             .ToListAsync(ct);
 
         if (ventes.Count == 0)
@@ -135,9 +132,9 @@ public sealed class VentesChifaSignatureEchoueeService : IVentesChifaSignatureEc
         var fin = ventes.Max(v => v.DateSignature).Date.AddDays(1);
 
         // Les numéros déjà utilisés par DalvoNo sont écartés des candidates.
-        var numeros = await ctx.Sorties.AsNoTracking()
-            .Where(s => s.NumFacture != null && s.NumFacture != "")
-            .Select(s => s.NumFacture!)
+        var numeros = await ctx.SortieVenteChifaSets.AsNoTracking()
+            .Where(s => s.NumeroFacture != null && s.NumeroFacture != "")
+            .Select(s => s.NumeroFacture)
             .ToListAsync(ct);
         // Stored numbers are trimmed and compared ignoring case, so a number differing only by
         // spaces or case still counts as used.

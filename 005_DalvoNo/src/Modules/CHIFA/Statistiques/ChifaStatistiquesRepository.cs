@@ -23,9 +23,8 @@ public class ChifaStatistiquesRepository
 
     /// <summary>Factures de la période non rejetées.</summary>
     private static IQueryable<Facture> Factures(ChifaOfficineContext ctx, DateTime du, DateTime au) =>
-        ctx.Set<Facture>().AsNoTracking()
-           .Where(f => f.DateFact >= du && f.DateFact < au
-                       && f.Etat != ChifaCodes.FactureRejetee);
+        ctx.Factures.AsNoTracking()
+           .Where(f => f.DateFact >= du && f.DateFact < au && f.Etat != 'R');
 
     /// <summary>Indicateurs globaux de la période.</summary>
     public async Task<ChifaStatsSummary> GetSummaryAsync(DateTime du, DateTime au, CancellationToken ct = default)
@@ -38,81 +37,56 @@ public class ChifaStatistiquesRepository
             .GroupBy(f => 1)
             .Select(g => new
             {
-                Brut  = g.Sum(f => (decimal?)f.AptsM()) ?? 0m,
-                Renv  = g.Sum(f => (decimal?)f.RenvAssureM()) ?? 0m,
-                Cnas  = g.Sum(f => (decimal?)f.PriseEnChargeCnasM()) ?? 0m,
-                Cm    = g.Sum(f => (decimal?)f.MontCm) ?? 0m,
-                Vire  = g.Sum(f => (decimal?)f.NttM()) ?? 0m,
+                Total = g.Sum(f => f.MontFact) ?? 0m,
+                Cnas  = g.Sum(f => f.MontOff) ?? 0m,
+                Off   = g.Sum(f => f.MontAs) ?? 0m,
+                Mut   = g.Sum(f => f.MontMut) ?? 0m,
+                Maj   = g.Sum(f => f.MontMaj) ?? 0m,
                 Nb    = g.Count()
             })
             .FirstOrDefaultAsync(ct)
             .ConfigureAwait(false);
 
-        // Dossiers vs activités (la page Factures regroupe par dossier :
-        // NumEnr unique quand NumSer est vide).
-        var dossiers = await Factures(ctx, du, au)
-            .GroupBy(f => f.NumSer == null || f.NumSer == ""
-                ? "E:" + f.NumEnr
-                : (f.NumSer ?? "") + "|" + f.NumEnr)
+        var benefs = await Factures(ctx, du, au)
+            .Select(f => new { f.NumAssure, f.RangAd }).Distinct()
             .CountAsync(ct).ConfigureAwait(false);
 
-        // Montants : uniquement le bordereau actif de chaque facture.
-        var bordereaux = await ctx.Set<Bordereau>().AsNoTracking()
-            .Where(b => b.DateFact >= du && b.DateFact < au && b.Etat != ChifaCodes.BordereauEtatDetruit)
-            .Select(b => new { b.NumSer, b.NumEnr })
-            .ToListAsync(ct).ConfigureAwait(false);
+        var lignes = await ctx.DetailFacts.AsNoTracking()
+            .Where(l => Factures(ctx, du, au).Any(f => f.NumFact == l.NumFact))
+            .GroupBy(l => 1)
+            .Select(g => new { Nb = g.Count(), Qte = g.Sum(l => l.Qte) })
+            .FirstOrDefaultAsync(ct).ConfigureAwait(false);
 
-        // Both stay zero unless at least one active batch falls in the period.
-        decimal montAssure = 0m, montOrg = 0m;
-        // With no active batch in the period, the amounts query is skipped and both organisation
-        // and insured totals stay at zero.
-        if (bordereaux.Count > 0)
-        {
-            // Pairs are keyed as NumSer + "|" + NumEnr so that the server-side filter below can
-            // match the same concatenation on FactureMontants. Distinct keeps each batch key only
-            // once in the IN list.
-            var pairs = bordereaux.Select(b => b.NumSer + "|" + b.NumEnr).Distinct().ToArray();
-            var mont = await ctx.Set<FactureMontants>().AsNoTracking()
-                .Where(m => pairs.Contains(m.NumSer + "|" + m.NumEnr))
-                .GroupBy(m => 1)
-                .Select(g => new
-                {
-                    A = g.Sum(m => (decimal?)m.MontLabo ?? 0)
-                      + g.Sum(m => (decimal?)m.MontClinique ?? 0)
-                      + g.Sum(m => (decimal?)m.MontRadio ?? 0)
-                      + g.Sum(m => (decimal?)m.MontHospiC ?? 0)
-                      + g.Sum(m => (decimal?)m.MontSoinInf ?? 0)
-                      + g.Sum(m => (decimal?)m.MontHonoK ?? 0)
-                      + g.Sum(m => (decimal?)m.MontSejH ?? 0),
-                    O = g.Sum(m => (decimal?)m.MontLaboOrg ?? 0)
-                      + g.Sum(m => (decimal?)m.MontCliniqueOrg ?? 0)
-                      + g.Sum(m => (decimal?)m.MontRadioOrg ?? 0)
-                      + g.Sum(m => (decimal?)m.MontHospiCOrg ?? 0)
-                      + g.Sum(m => (decimal?)m.MontSoinInfOrg ?? 0)
-                      + g.Sum(m => (decimal?)m.MontHonoKOrg ?? 0)
-                      + g.Sum(m => (decimal?)m.MontSejHOrg ?? 0)
-                })
-                .FirstOrDefaultAsync(ct).ConfigureAwait(false);
-            // A null result from the single-group query leaves both totals at zero.
-            if (mont != null) { montAssure = mont.A; montOrg = mont.O; }
-        }
+        // Bordereaux virés dont la clôture tombe dans la période.
+        var vires = ctx.Bordereaus.AsNoTracking()
+            .Where(b => b.Etat == 'V' && b.DateCloture >= du && b.DateCloture < au);
+        var vire = await vires.SumAsync(b => b.MontVir, ct).ConfigureAwait(false) ?? 0m;
+        var nbBord = await vires.CountAsync(ct).ConfigureAwait(false);
+
+        // Réglé : part CNAS + majoration des factures de la période dont le bordereau est viré.
+        var recouvre = await Factures(ctx, du, au)
+            .Where(f => f.NumBordNavigation != null && f.NumBordNavigation.Etat == 'V')
+            .SumAsync(f => (f.MontOff ?? 0m) + (f.MontMaj ?? 0m), ct).ConfigureAwait(false);
 
         return new ChifaStatsSummary
         {
-            Brut = agg?.Brut ?? 0m,
-            Renv = agg?.Renv ?? 0m,
-            Cnas = agg?.Cnas ?? 0m,
-            Cm = agg?.Cm ?? 0m,
-            MontantVire = agg?.Vire ?? 0m,
-            MontantOrg = montOrg,
+            TotalFacture = agg?.Total ?? 0m,
+            PartCnas = agg?.Cnas ?? 0m,
+            PartOfficine = agg?.Off ?? 0m,
+            PartMutuelle = agg?.Mut ?? 0m,
+            MontantMajoration = agg?.Maj ?? 0m,
             NbFactures = agg?.Nb ?? 0,
-            NbDossiers = dossiers,
-            NbBordereaux = bordereaux.Count,
-            MontantGlobal = (montAssure + montOrg) > 0 ? montAssure + montOrg : (agg?.Brut ?? 0m)
+            NbBeneficiaires = benefs,
+            NbLignes = lignes?.Nb ?? 0,
+            QteDispensee = lignes?.Qte ?? 0m,
+            MontantVire = vire,
+            NbBordereaux = nbBord,
+            DuCaisse = (agg?.Cnas ?? 0m) + (agg?.Maj ?? 0m),
+            Recouvre = recouvre
         };
     }
 
-    /// <summary>Évolution mensuelle : nombre et montant virés max(net,0).</summary>
+    /// <summary>Évolution mensuelle : nombre, total et part CNAS.</summary>
     public async Task<List<MoisStat>> GetMensuelAsync(DateTime du, DateTime au, CancellationToken ct = default)
     {
         await using var ctx = _factory();
@@ -121,26 +95,22 @@ public class ChifaStatistiquesRepository
         // ordered by year, then month.
         var rows = await Factures(ctx, du, au)
             .GroupBy(f => new { f.DateFact!.Value.Year, f.DateFact.Value.Month })
-            .Select(g => new
+            .Select(g => new MoisStat
             {
-                g.Key.Year,
-                g.Key.Month,
+                Annee = g.Key.Year,
+                Mois = g.Key.Month,
                 Nb = g.Count(),
-                Montant = g.Sum(f => (decimal?)f.NttM()) ?? 0m
+                Total = g.Sum(f => f.MontFact) ?? 0m,
+                Cnas = g.Sum(f => f.MontOff) ?? 0m
             })
-            .OrderBy(g => g.Year).ThenBy(g => g.Month)
+            .OrderBy(g => g.Annee).ThenBy(g => g.Mois)
             .ToListAsync(ct)
             .ConfigureAwait(false);
-
-        // The label uses a two-digit year, so 2024 gives "24" and 2005 gives "05". A month whose
-        // net total is negative is shown as 0.
-        return rows.Select(r => new MoisStat(
-                $"{StatsLabels.MoisCourt(r.Month)} {r.Year % 100:00}", r.Nb, Math.Max(0m, r.Montant)))
-            .ToList();
+        return rows;
     }
 
     /// <summary>
-    /// Analyse des centres de facturation : répartition des activités par centre
+    /// Analyse des centres de facturation : répartition des factures par centre
     /// sur la période (totaux + Cnas) et nom du centre.
     /// </summary>
     public async Task<List<CentreStat>> GetCentresAsync(DateTime du, DateTime au,
@@ -154,8 +124,8 @@ public class ChifaStatistiquesRepository
             .Select(g => new
             {
                 Code = g.Key,
-                Total = g.Sum(f => (decimal?)f.AptsM()) ?? 0m,
-                Cnas = g.Sum(f => (decimal?)f.PriseEnChargeCnasM()) ?? 0m,
+                Total = g.Sum(f => f.MontFact) ?? 0m,
+                Cnas = g.Sum(f => f.MontOff) ?? 0m,
                 Nb = g.Count()
             })
             .OrderByDescending(g => g.Total)
@@ -163,19 +133,10 @@ public class ChifaStatistiquesRepository
             .ToListAsync(ct)
             .ConfigureAwait(false);
 
-        // Null or empty centre codes are left out of the name lookup, so those rows keep a null
-        // name.
-        var codes = rows.Select(r => r.Code).Where(c => !string.IsNullOrEmpty(c)).ToList();
-        var nameMap = new Dictionary<string, string?>();
-        if (codes.Count > 0)
-        {
-            var centres = await ctx.Set<Centre>().AsNoTracking()
-                .Where(c => c.Code != null && codes.Contains(c.Code))
-                .Select(c => new { c.Code, c.Nom })
-                .ToListAsync(ct).ConfigureAwait(false);
-            // If two centres share a code, the one read last supplies the name.
-            foreach (var c in centres) nameMap[c.Code!] = c.Nom;
-        }
+        var codes = rows.Select(r => r.Code).ToList();
+        var nameMap = await ctx.Centres.AsNoTracking()
+            .Where(c => codes.Contains(c.CodeCentre))
+            .ToDictionaryAsync(c => c.CodeCentre, c => c.Nom, ct).ConfigureAwait(false);
 
         return rows.Select(r => new CentreStat
         {
@@ -196,45 +157,42 @@ public class ChifaStatistiquesRepository
     {
         await using var ctx = _factory();
 
-        var rows = await (from m in ctx.Set<FactureMedicament>().AsNoTracking()
-                          join f in Factures(ctx, du, au)
-                              on new { m.NumSer, m.NumEnr } equals new { f.NumSer, f.NumEnr }
-                          where m.CodTar != null
-                          select m)
-            .GroupBy(m => m.CodTar!)
+        var rows = await (from l in ctx.DetailFacts.AsNoTracking()
+                          join f in Factures(ctx, du, au) on l.NumFact equals f.NumFact
+                          select l)
+            .GroupBy(l => l.NumEnr)
             .Select(g => new
             {
-                // The medicine total sums NTar as stored, and Nb sums the dispensed quantities,
-                // not the number of lines. The lines are ranked by that total.
                 Code = g.Key,
-                Total = g.Sum(x => x.NTar ?? 0),
-                Nb = g.Sum(x => x.QteRem ?? 0)
+                Montant = g.Sum(x => x.Mont),
+                Qte = g.Sum(x => x.Qte),
+                Nb = g.Count()
             })
-            .OrderByDescending(g => g.Total)
+            .OrderByDescending(g => g.Montant)
             .Take(take)
             .ToListAsync(ct)
             .ConfigureAwait(false);
 
-        // Nom CHIFA complet (produit + forme + conditionnement) des codes retenus.
+        // Nom CHIFA complet (produit + dosage + forme + conditionnement) des codes retenus.
         var codes = rows.Select(r => r.Code).ToList();
-        var medMeta = await ctx.Set<ChifaMedicament>().AsNoTracking()
-            .Where(m => m.Code != null && codes.Contains(m.Code))
-            .Select(m => new { m.Code, m.Produit, m.Forme, m.Conditionnement })
-            .ToListAsync(ct).ConfigureAwait(false);
-        // Codes are matched without regard to case. When several catalogue rows share a code, the
-        // first one read supplies the name and form.
-        var metaMap = medMeta.GroupBy(m => m.Code!, StringComparer.OrdinalIgnoreCase)
-            .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+        var metaMap = await ctx.Medicaments.AsNoTracking()
+            .Where(m => codes.Contains(m.NumEnr))
+            .Select(m => new { m.NumEnr, m.NomCom, m.NomDci, m.Dosage, Forme = m.Forme.Libelle, m.Conditionnement })
+            .ToDictionaryAsync(m => m.NumEnr, ct).ConfigureAwait(false);
 
-        return rows.Select(r =>
+        return rows.Select((r, i) =>
         {
-            // A code that is missing from the catalogue leaves meta null, which leaves Nom and
-            // Forme null.
+            // A code that is missing from the catalogue leaves Nom and Dci null.
             metaMap.TryGetValue(r.Code, out var meta);
-            return new MedicamentStat(r.Code, r.Total, r.Nb, null)
+            return new MedicamentStat
             {
-                Nom = meta == null ? null : NomComplet(meta.Produit, null, meta.Forme, meta.Conditionnement),
-                Forme = meta?.Forme
+                Rang = i + 1,
+                NumEnr = r.Code,
+                Nom = meta == null ? null : NomComplet(meta.NomCom, meta.Dosage, meta.Forme, meta.Conditionnement),
+                Dci = meta?.NomDci,
+                Montant = r.Montant,
+                Qte = r.Qte,
+                NbLignes = r.Nb
             };
         }).ToList();
     }
@@ -245,21 +203,20 @@ public class ChifaStatistiquesRepository
             .Where(s => !string.IsNullOrWhiteSpace(s))
             .Select(s => s!.Trim()));
 
-    /// <summary>Taux de remboursement de l'assureur (tableau TtxRbsF du web).</summary>
+    /// <summary>Taux de remboursement des factures.</summary>
     public async Task<List<TauxStat>> GetTauxAsync(DateTime du, DateTime au,
         CancellationToken ct = default)
     {
         await using var ctx = _factory();
 
         var rows = await Factures(ctx, du, au)
-            .GroupBy(f => f.TxRbt)
+            .GroupBy(f => f.Taux)
             .Select(g => new
             {
                 Code = g.Key,
-                Total = g.Sum(f => (decimal?)f.AptsM()) ?? 0m,
+                Total = g.Sum(f => f.MontFact) ?? 0m,
                 Nb = g.Count()
             })
-            .OrderByDescending(g => g.Total)
             .ToListAsync(ct)
             .ConfigureAwait(false);
 
@@ -273,78 +230,87 @@ public class ChifaStatistiquesRepository
     }
 
     /// <summary>
-    /// Répartition des lignes beneficiaires (tableau BenRecF du web) par type :
-    /// totaux de prestations (QteRem × NTar) et nombre de lignes distinctes.
+    /// Répartition par type de bénéficiaire (rang d'ayant droit) : bénéficiaires
+    /// distincts, factures et montant.
     /// </summary>
     public async Task<List<TypeBenefStat>> GetTypesBeneficiairesAsync(DateTime du, DateTime au,
         CancellationToken ct = default)
     {
         await using var ctx = _factory();
 
-        // (cat, type) jointure client factures × beneficiaire.
-        var rows = await (from b in ctx.Set<Beneficiaire>().AsNoTracking()
-                           join f in Factures(ctx, du, au)
-                               on new { b.NumSer, b.NumEnr } equals new { f.NumSer, f.NumEnr }
-                           select new { b.Cat, b.Type, b.QteRem, b.NTar, b.CodSoi })
-            .GroupBy(b => new { b.Cat, b.Type })
-            .Select(g => new
-            {
-                g.Key.Cat,
-                g.Key.Type,
-                Total = g.Sum(b => (decimal?)(b.QteRem ?? 0) * (b.NTar ?? 0)) ?? 0m,
-                Nb = g.Count()
-            })
-            .OrderBy(g => g.Cat).ThenBy(g => g.Type)
-            .ToListAsync(ct)
-            .ConfigureAwait(false);
+        var rows = await Factures(ctx, du, au)
+            .Select(f => new { f.NumAssure, f.RangAd, f.MontFact })
+            .ToListAsync(ct).ConfigureAwait(false);
 
-        // Ordre natif de la page BenRecF (checkbox « Par type » sans
-        // « Type exclu » — le radio de page n'a PAS de filtre de période) :
-        // Cat → Type dans l'ordre de l'énumération (NULL Type EN TÊTE de chaque catégorie).
-        var catOrder = await ctx.Set<Beneficiaire>().AsNoTracking()
-            .Select(b => b.Cat).Distinct().ToListAsync(ct).ConfigureAwait(false);
-        string[] typeOrder = ["CSR", "CO1", "CO2", "CSC", "C&R", "PSM"];
-
-        // IndexOf returns -1 for a category that is not in catOrder, so such rows sort before
-        // every known category; catOrder is read over the whole table, not just the period, as the
-        // comment above says.
-        int catIdx(string? c) => catOrder.IndexOf(c);
-        // A null Type, or any type outside typeOrder, also gets -1 and sorts first within its
-        // category. For example, null, then "CSR" at 0, then "PSM" at 5.
-        return rows.OrderBy(b => catIdx(b.Cat))
-                   .ThenBy(b => Array.IndexOf(typeOrder, b.Type))
-            .Select(r => new TypeBenefStat
+        string[] ordre = ["Assuré", "Conjoint", "Enfant", "Parent", "Autre"];
+        return rows.GroupBy(r => StatsLabels.RangCategory(r.RangAd))
+            .OrderBy(g => Array.IndexOf(ordre, g.Key))
+            .Select(g => new TypeBenefStat
             {
-                Categorie = StatsLabels.CategorieLabel(r.Cat),
-                Type = r.Type ?? "",
-                Groupe = StatsLabels.TypeGroupe(r.Type),
-                Total = r.Total,
-                Nb = r.Nb
+                Type = g.Key,
+                Badge = StatsLabels.TypeBenefBadge(g.Key),
+                Nb = g.Select(r => (r.NumAssure, r.RangAd)).Distinct().Count(),
+                NbFactures = g.Count(),
+                Montant = g.Sum(r => r.MontFact ?? 0m)
             })
             .ToList();
     }
 
+    /// <summary>Contrôle médical : factures CM de la période et quantités accordées / rejetées.</summary>
+    public async Task<CmStat> GetControleMedicalAsync(DateTime du, DateTime au, CancellationToken ct = default)
+    {
+        await using var ctx = _factory();
+
+        var factures = ctx.FactureCms.AsNoTracking().Where(f => f.DateFact >= du && f.DateFact < au);
+        var lignes = await ctx.DetailFactCms.AsNoTracking()
+            .Where(l => factures.Any(f => f.NumFact == l.NumFact))
+            .Select(l => new { l.Qte, l.QteAccord, l.QteRej })
+            .ToListAsync(ct).ConfigureAwait(false);
+
+        return new CmStat
+        {
+            NbFactures = await factures.CountAsync(ct).ConfigureAwait(false),
+            Montant = await factures.SumAsync(f => f.MontFact, ct).ConfigureAwait(false) ?? 0m,
+            QteTotal = lignes.Sum(l => l.Qte),
+            QteAccord = lignes.Sum(l => l.QteAccord ?? 0m),
+            QteRej = lignes.Sum(l => l.QteRej ?? 0m),
+            NbLignesRejetees = lignes.Count(l => l.QteRej > 0)
+        };
+    }
+
+    /// <summary>Motifs de rejet du contrôle médical les plus fréquents.</summary>
+    public async Task<List<MotifRejetStat>> GetMotifsRejetAsync(DateTime du, DateTime au,
+        int take = 8, CancellationToken ct = default)
+    {
+        await using var ctx = _factory();
+
+        return await ctx.FactureCms.AsNoTracking()
+            .Where(f => f.DateFact >= du && f.DateFact < au && f.MotifCm != null && f.MotifCm != "")
+            .GroupBy(f => f.MotifCm)
+            .Select(g => new MotifRejetStat { Motif = g.Key, Nb = g.Count() })
+            .OrderByDescending(m => m.Nb)
+            .Take(take)
+            .ToListAsync(ct).ConfigureAwait(false);
+    }
+
     /// <summary>
-    /// Répartition des bordereaux par état — requête STB0095 du web :
-    /// compte + montant net viré (BrdApt, somme brute sinon), tous états.
+    /// Répartition des bordereaux ouverts sur la période par état :
+    /// compte + montant viré, tous états.
     /// </summary>
     public async Task<List<BordereauEtatStat>> GetBordereauxAsync(DateTime du, DateTime au,
         CancellationToken ct = default)
     {
         await using var ctx = _factory();
 
-        // Unlike the summary, this query counts batches in every state, destroyed ones included.
-        // The amount taken is BrdApt, then BrdBrt, then 0.
-        var rows = await ctx.Set<Bordereau>().AsNoTracking()
-            .Where(b => b.DateFact >= du && b.DateFact < au)
+        var rows = await ctx.Bordereaus.AsNoTracking()
+            .Where(b => b.DateOuverture >= du && b.DateOuverture < au)
             .GroupBy(b => b.Etat)
             .Select(g => new
             {
                 Etat = g.Key,
                 Nb = g.Count(),
-                Vire = g.Sum(b => (decimal?)(b.BrdApt != null ? b.BrdApt : (b.BrdBrt != null ? b.BrdBrt : 0))) ?? 0m
+                Vire = g.Sum(b => b.MontVir) ?? 0m
             })
-            .OrderByDescending(g => g.Nb)
             .ToListAsync(ct).ConfigureAwait(false);
 
         return rows.Select(b => new BordereauEtatStat
@@ -356,71 +322,69 @@ public class ChifaStatistiquesRepository
         }).OrderByDescending(b => b.Nb).ToList();
     }
 
-    /// <summary>Top prescripteurs par CRE du medecin (CreMed).</summary>
+    /// <summary>Top prescripteurs (médecin sur la feuille de soins).</summary>
     public async Task<List<PrescripteurStat>> GetTopPrescripteursAsync(DateTime du, DateTime au,
         int take = 15, CancellationToken ct = default)
     {
         await using var ctx = _factory();
 
-        // Invoices with no CreMed are left out before grouping, so they never use up one of the
-        // take slots.
+        // Invoices with no prescriber are left out before grouping, so they never use up one of
+        // the take slots.
         var rows = await Factures(ctx, du, au)
-            .Where(f => f.CreMed != null && f.CreMed != "")
-            .GroupBy(f => f.CreMed)
+            .Where(f => f.Prescripteur != null && f.Prescripteur != "")
+            .GroupBy(f => f.Prescripteur)
             .Select(g => new
             {
-                Cre = g.Key,
+                Nom = g.Key,
                 Nb = g.Count(),
-                Montant = g.Sum(f => (decimal?)f.NttM()) ?? 0m
+                Montant = g.Sum(f => f.MontFact) ?? 0m
             })
             .OrderByDescending(g => g.Montant)
             .Take(take)
             .ToListAsync(ct)
             .ConfigureAwait(false);
 
-        // Only the CRE code is known here, so the display name is built from it.
-        return rows.Select(r => new PrescripteurStat
+        return rows.Select((r, i) => new PrescripteurStat
         {
-            Cre = r.Cre ?? "",
-            Nom = $"CRE {r.Cre}",
+            Rang = i + 1,
+            Nom = r.Nom,
             Nb = r.Nb,
             Montant = r.Montant
         }).ToList();
     }
 
-    /// <summary>Top clients (assurés) agrégés par NumAssure avec nom repris des factures.</summary>
+    /// <summary>Top clients (assurés) agrégés par NumAssure avec nom repris des bénéficiaires.</summary>
     public async Task<List<ClientStat>> GetTopClientsAsync(DateTime du, DateTime au,
         int take = 15, CancellationToken ct = default)
     {
         await using var ctx = _factory();
 
-        var factures = Factures(ctx, du, au);
-
         // Invoices with a null or empty insured number are dropped before ranking.
-        var rows = await factures
+        var rows = await Factures(ctx, du, au)
             .Where(f => f.NumAssure != null && f.NumAssure != "")
             .GroupBy(f => f.NumAssure)
             .Select(g => new
             {
                 Num = g.Key,
+                NbBenef = g.Select(f => f.RangAd).Distinct().Count(),
                 Nb = g.Count(),
-                Montant = g.Sum(f => (decimal?)f.NttM()) ?? 0m
+                Montant = g.Sum(f => f.MontFact) ?? 0m
             })
             .OrderByDescending(g => g.Montant)
             .Take(take)
             .ToListAsync(ct)
             .ConfigureAwait(false);
 
-        var nums = rows.Where(r => r.Num != null).Select(r => r.Num!).ToList();
+        var nums = rows.Select(r => r.Num).ToList();
         var noms = new Dictionary<string, string>();
         if (nums.Count > 0)
         {
             // Nom de l'assuré lui-même (rang vide ou nul), sinon premier bénéficiaire.
-            var ownNames = await factures
-                .Where(f => f.NumAssure != null && nums.Contains(f.NumAssure))
-                .Select(f => new { f.NumAssure, f.Nom, f.Prenom, f.RangAd })
+            var ownNames = await ctx.Beneficiaires.AsNoTracking()
+                .Where(b => nums.Contains(b.NumAssure))
+                .Select(b => new { b.NumAssure, b.Nom, b.Prenom, b.RangAd })
                 .ToListAsync(ct).ConfigureAwait(false);
-            foreach (var g in ownNames.Where(x => x.NumAssure != null).GroupBy(x => x.NumAssure!))
+            foreach (var g in ownNames.GroupBy(x => x.NumAssure))
             {
                 // A rank that is null, blank or made only of zeros ("", "0", "00") marks the
                 // insured person; "01" trims to "1" and counts as a beneficiary. If no row has
@@ -433,11 +397,13 @@ public class ChifaStatistiquesRepository
 
         // When no name is found, or the name built from it is empty, the label falls back to
         // "Assuré " followed by the number.
-        return rows.Select(r => new ClientStat
+        return rows.Select((r, i) => new ClientStat
         {
-            NumAssure = r.Num ?? "",
-            Nom = noms.TryGetValue(r.Num!, out var n) && !string.IsNullOrEmpty(n)
+            Rang = i + 1,
+            NumAssure = r.Num,
+            Nom = noms.TryGetValue(r.Num, out var n) && !string.IsNullOrEmpty(n)
                   ? n : $"Assuré {r.Num}",
+            NbBeneficiaires = r.NbBenef,
             Nb = r.Nb,
             Montant = r.Montant
         }).ToList();
