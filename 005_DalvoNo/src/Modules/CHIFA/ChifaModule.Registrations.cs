@@ -44,6 +44,10 @@ namespace DalvoNo.Modules.CHIFA
 
             // Rapprochement CNAS (job 19).
             containerRegistry.RegisterForNavigation<ChifaReconciliationView, ChifaReconciliationViewModel>();
+
+            // Statistiques (job 20) et réparation des ventes à signature échouée.
+            containerRegistry.RegisterForNavigation<Statistiques.ChifaStatistiquesView, Statistiques.ChifaStatistiquesViewModel>();
+            containerRegistry.RegisterSingleton<IVentesChifaSignatureEchoueeService, VentesChifaSignatureEchoueeService>();
         }
     }
 }
