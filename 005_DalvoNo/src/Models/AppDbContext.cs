@@ -293,8 +293,8 @@ namespace DalvoNo.Models
             // (pas d'exigence Kind=Utc sur les colonnes timestamptz).
             AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
 
-            // Chaîne Postgres : env var > default localhost:5433.
-            var connStr = Environment.GetEnvironmentVariable("DALVONO_PG_CONN");
+            // Chaîne Postgres : chaîne du constructeur > env var > default localhost:5433.
+            var connStr = _connectionString ?? Environment.GetEnvironmentVariable("DALVONO_PG_CONN");
             // A blank or whitespace-only variable is treated as unset and falls back to the local
             // default.
             if (string.IsNullOrWhiteSpace(connStr))
