@@ -1102,7 +1102,7 @@ namespace DalvoNo.Migrations
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
                     Nom = table.Column<string>(type: "text", nullable: false),
                     EstParDefaut = table.Column<bool>(type: "boolean", nullable: false),
-                    Code = table.Column<string>(type: "text", nullable: false),
+                    Code = table.Column<string>(type: "text", nullable: true),
                     Description = table.Column<string>(type: "text", nullable: false)
                 },
                 constraints: table =>

@@ -30,7 +30,7 @@ public class RolesTests : IClassFixture<PgDatabase>
         int[] droits;
         await using (var ctx = _db.Contexte())
         {
-            var role = new RoleSet { Nom = "Préparateur " + Guid.NewGuid().ToString("N")[..6] };
+            var role = new RoleSet { Nom = "Préparateur " + Guid.NewGuid().ToString("N")[..6], Description = "" };
             ctx.Add(role);
             var catalogue = Enumerable.Range(0, 3).Select(i => new PermissionCatalogSet { Resource = "Clients", Action = "A" + i + Guid.NewGuid().ToString("N")[..4] }).ToList();
             ctx.AddRange(catalogue);
@@ -42,6 +42,9 @@ public class RolesTests : IClassFixture<PgDatabase>
         await roles.AppliquerMatriceAsync(roleId, [droits[0], droits[1]]);
         Assert.Equal(new HashSet<int> { droits[0], droits[1] }, await roles.PermissionsAccordeesAsync(roleId));
         Assert.True(roles.NomDejaPris((await _db.Contexte().Set<RoleSet>().FindAsync(roleId))!.Nom, 0));
+        var (copie, copiees) = await roles.ClonerAsync(roleId);
+        Assert.Equal(2, copiees);
+        Assert.Null(copie.Code);
 
         var employe = await EmployeAsync(false);
         await roles.AppliquerExceptionsAsync(employe.Id, new Dictionary<int, bool> { [droits[1]] = false, [droits[2]] = true });
