@@ -1,4 +1,5 @@
 using System.ServiceProcess;
+using DalvoNo.Infrastructure.Installation;
 
 namespace DalvoNo.Infrastructure.Agent;
 
@@ -18,6 +19,10 @@ public static class AgentServiceManager
         return ServiceController.GetServices()
             .FirstOrDefault(s => string.Equals(s.ServiceName, NomService, StringComparison.OrdinalIgnoreCase));
     }
+
+    public static string? GetInstalledExePath() => ServiceWindows.ImageExe(NomService);
+
+    public static Task<string?> RepointerAsync(string exe) => ServiceWindows.RepointerAsync(NomService, exe);
 
     public static Task<bool> IsInstalledAsync() => Task.Run(() =>
     {

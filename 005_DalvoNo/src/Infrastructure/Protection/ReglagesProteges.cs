@@ -37,6 +37,41 @@ public static class ReglagesProteges
     public static bool EnAttente(BackupSettings reglages) =>
         LireReglages() is { } protege && JsonSerializer.Serialize(protege) != JsonSerializer.Serialize(reglages);
 
+    public sealed class ConfigServices
+    {
+        public string? Source { get; set; }
+        public bool ProtegerPostgres { get; set; }
+        public bool ProtegerServices { get; set; }
+    }
+
+    public sealed class EtatService
+    {
+        public bool Protege { get; set; }
+        public string? Exe { get; set; }
+    }
+
+    /// <summary>Dernier constat de la protection des services.</summary>
+    public sealed class EtatServices
+    {
+        public DateTime Le { get; set; }
+        public EtatService? Agent { get; set; }
+        public EtatService? Statistiques { get; set; }
+        public EtatService? Postgres { get; set; }
+        public string? Message { get; set; }
+        public string? MessagePostgres { get; set; }
+    }
+
+    public static ConfigServices? LireServices() => Lire<ConfigServices>("services.json");
+    public static void EcrireServices(ConfigServices config) => Ecrire("services.json", config);
+    public static EtatServices? LireEtatServices() => Lire<EtatServices>("etat-services.json");
+    public static void EcrireEtatServices(EtatServices etat) => Ecrire("etat-services.json", etat);
+
+    private static void Ecrire<T>(string nom, T valeur)
+    {
+        Directory.CreateDirectory(Dossier);
+        File.WriteAllText(Path.Combine(Dossier, nom), JsonSerializer.Serialize(valeur));
+    }
+
     private static T? Lire<T>(string nom) where T : class
     {
         var chemin = Path.Combine(Dossier, nom);

@@ -29,6 +29,8 @@ public class LigneItemDraft
     /// <summary>Identifiant du produit deviné par l'extraction (GUID en texte).</summary>
     public string ProduitId { get; set; } = string.Empty;
     public string NomCommercial { get; set; } = string.Empty;
+    public string? Dosage { get; set; }
+    public string? Conditionnement { get; set; }
     public decimal Qte { get; set; }
     public decimal QteUg { get; set; }
     public int TypeBonus { get; set; }

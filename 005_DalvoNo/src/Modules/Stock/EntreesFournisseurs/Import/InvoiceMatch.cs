@@ -50,9 +50,9 @@ public class LigneMatchResponse
 }
 
 /// <summary>Montants lus sur la ligne avant toute correction.</summary>
-public sealed record ValeursLues(decimal PrixHt, decimal Ppa, decimal Shp)
+public sealed record ValeursLues(decimal Qte, string Lot, DateTime? Expiration, decimal PrixHt, decimal Ppa, decimal Shp)
 {
-    public static ValeursLues De(LigneEntreeSet ligne) => new(ligne.PrixHt, ligne.Ppa, ligne.Shp);
+    public static ValeursLues De(LigneEntreeSet ligne) => new(ligne.Qte, ligne.Lot, ligne.Expiration, ligne.PrixHt, ligne.Ppa, ligne.Shp);
 
     public decimal Valeur(string champ) => champ switch
     {
@@ -69,7 +69,6 @@ public sealed record LigneValidee(string AiNomCommercial, bool ProduitChoisiALaM
 /// <summary>Une ligne d'entrée issue de l'import et ce que l'IA en a lu, pour la revue.</summary>
 public class LigneReview : BindableBase
 {
-    private readonly Guid _produitPropose;
     private string? _noteApprentissage;
     private string? _motifShp;
 
@@ -84,7 +83,7 @@ public class LigneReview : BindableBase
         Lecture = lecture;
         Brouillon = brouillon;
         ParApprentissage = parApprentissage;
-        _produitPropose = line.ProduitId;
+        ProduitPropose = line.ProduitId;
     }
 
     public LigneEntreeSet Line { get; }
@@ -97,7 +96,10 @@ public class LigneReview : BindableBase
     public bool ParApprentissage { get; }
 
     /// <summary>Le produit de la ligne n'est plus celui que le rapprochement avait proposé.</summary>
-    public bool ProduitChoisiALaMain => Line.ProduitId != Guid.Empty && Line.ProduitId != _produitPropose;
+    public bool ProduitChoisiALaMain => Line.ProduitId != Guid.Empty && Line.ProduitId != ProduitPropose;
+
+    /// <summary>Produit proposé par le rapprochement.</summary>
+    public Guid ProduitPropose { get; }
 
     public ValeursLues? ValeursLues { get; set; }
 
