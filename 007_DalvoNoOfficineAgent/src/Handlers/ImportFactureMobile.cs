@@ -42,7 +42,7 @@ namespace DalvoNo.Officine.Agent.Handlers
         };
 
         /// <summary>Type de pièce : « BL » pour un bon de livraison, « Facture » sinon.</summary>
-        public static string TypePiece(TypeEntree t) => t == TypeEntree.BonLivraison ? "BL" : "Facture";
+        public static string TypePiece(TypeEntree t) => t == TypeEntree.BL ? "BL" : "Facture";
 
         /// <summary>Analyse prête à retourner à l'application mobile.</summary>
         public static FactureAnalyseDto Projeter(
@@ -115,7 +115,7 @@ namespace DalvoNo.Officine.Agent.Handlers
             if (d.IsUncertain)
                 attention.Add("Lecture incertaine" + (string.IsNullOrWhiteSpace(d.UncertaintyReason) ? "." : " : "
                     + d.UncertaintyReason));
-            if (!string.IsNullOrWhiteSpace(r.AlerteShp)) attention.Add("SHP à vérifier : " + r.AlerteShp);
+            if (!string.IsNullOrWhiteSpace(r.MotifShp)) attention.Add("SHP à vérifier : " + r.MotifShp);
             // Each non-blank line of the learning note becomes a separate warning.
             if (!string.IsNullOrWhiteSpace(r.NoteApprentissage))
                 attention.AddRange(r.NoteApprentissage.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
@@ -182,7 +182,7 @@ namespace DalvoNo.Officine.Agent.Handlers
             // adds 0. From saved lines only Gratuit bonuses count.
             decimal gratuit = portees != null
                 ? portees.Sum(l => l.QteUg > 0 ? l.QteUg : 0m)
-                : enregistrees.Where(l => l.TypeBonus == TypeBonusModel.Gratuit).Sum(l => l.ValeurBonus);
+                : enregistrees.Where(l => l.TypeBonus == TypeBonusModel.UG_Qte).Sum(l => l.ValeurBonus);
             // Read lines give the paid quantity as the plain sum of their Qte. Saved lines count
             // free units inside Qte, so the free total is subtracted: saved Qte 12 with a Gratuit
             // bonus of 2 gives 10 paying units.
