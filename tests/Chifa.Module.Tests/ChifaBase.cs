@@ -14,6 +14,9 @@ public sealed class ChifaBase : IAsyncDisposable
     private readonly string _nom = "chifa_test_" + Guid.NewGuid().ToString("N");
     public string Connexion { get; }
 
+    // As the program sets it (AppDbContext) before any base is opened: read by Npgsql once, at its first use.
+    static ChifaBase() => AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
+
     private ChifaBase(string serveur)
     {
         _serveur = serveur;

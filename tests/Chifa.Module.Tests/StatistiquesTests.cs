@@ -9,8 +9,6 @@ public class StatistiquesTests
     [Fact]
     public async Task La_synthese_totalise_les_factures_non_rejetees_et_le_vire_de_la_periode()
     {
-        // As the program sets it (AppDbContext) before the CHIFA base is read: timestamptz columns of the bordereaux.
-        AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
         await using var b = await ChifaBase.CreerAsync();
         await using (var ctx = b.Contexte())
         {
