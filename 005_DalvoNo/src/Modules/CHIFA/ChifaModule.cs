@@ -16,6 +16,7 @@ using Prism.Modularity;
 using System.Net.Http.Headers;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using System.Windows;
 
 
 namespace DalvoNo.Modules.CHIFA
@@ -63,6 +64,22 @@ namespace DalvoNo.Modules.CHIFA
 
                 return;
             });
+
+            // Vente intégrée : hooks CHIFA Officine posés sur le thread de l'interface ; à chaque
+            // vente ouverte, les deux fenêtres sont accueillies dans ses panneaux.
+            DalvoNo.Modules.Core.Services.DeferredStartup.Enqueue("Vente CHIFA intégrée", () => Application.Current.Dispatcher.Invoke(() =>
+            {
+                var vm = containerProvider.Resolve<ChifaIntegreViewModel>();
+                Window? produits = null, principale = null;
+                ChifaContext.HookWindowsInCHIFA_OFFICINE();
+                ChifaCRUD.NewVenteChifaRecordAmorced += (_, _) => Application.Current.Dispatcher.InvokeAsync(() =>
+                {
+                    // Filles du panneau CHIFA, elles sont détruites avec lui : refaites pour le suivant.
+                    if (principale == null || PresentationSource.FromVisual(principale) == null)
+                        (produits, principale) = (new ChifaMedicamentsMultilevelSearchView { DataContext = vm }, new ChifaIntegreView { DataContext = vm });
+                    ChifaContext.StartGarreDex(produits!, principale);
+                });
+            }));
         }
         /// <summary>
         /// async void: an exception escaping here would not be observed by the caller. The update
