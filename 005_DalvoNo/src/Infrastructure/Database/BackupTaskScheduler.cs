@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using DalvoNo.Infrastructure.Protection;
+using DalvoNo.Models;
 
 namespace DalvoNo.Infrastructure.Database;
 
@@ -15,5 +17,23 @@ public static class BackupTaskScheduler
         })!;
         await p.WaitForExitAsync(ct);
         return p.ExitCode == 0;
+    }
+
+    /// <summary>
+    /// Pointe la tâche (créée au besoin) sur <paramref name="exe"/>, chaque jour à l'heure des réglages
+    /// protégés ; <c>null</c> si réussi, sinon l'erreur.
+    /// </summary>
+    public static async Task<string?> RepointAsync(string exe)
+    {
+        var heure = (ReglagesProteges.LireReglages() ?? new BackupSettings()).ScheduledHour;
+        using var p = Process.Start(new ProcessStartInfo("schtasks",
+            ["/Create", "/F", "/TN", NomTache, "/TR", $"\"{exe}\"", "/SC", "DAILY", "/ST", $"{heure:00}:00", "/RU", "SYSTEM", "/RL", "HIGHEST"])
+        {
+            UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true,
+        })!;
+        var erreur = p.StandardError.ReadToEndAsync();
+        await p.StandardOutput.ReadToEndAsync().ConfigureAwait(false);
+        await p.WaitForExitAsync().ConfigureAwait(false);
+        return p.ExitCode == 0 ? null : $"schtasks {p.ExitCode} : {(await erreur.ConfigureAwait(false)).Trim()}";
     }
 }

@@ -61,6 +61,20 @@ public static class ReglagesProteges
         public string? MessagePostgres { get; set; }
     }
 
+    /// <summary>Installation du worker de sauvegarde : source enregistrée et serveur PostgreSQL qu'il sauvegarde.</summary>
+    public sealed class ConfigWorker
+    {
+        public string? Source { get; set; }
+        public string? PgBin { get; set; }
+        public string? PgData { get; set; }
+        public int? PgPort { get; set; }
+    }
+
+    public static ConfigWorker? LireWorker() => Lire<ConfigWorker>("worker.json");
+    public static void EcrireConfig(ConfigWorker config) => Ecrire("worker.json", config);
+    public static void EcrireReglages(BackupSettings reglages) => Ecrire("reglages.json", reglages);
+    public static void EcrireEtat(EtatAutoProtection etat) => Ecrire("etat.json", etat);
+
     public static ConfigServices? LireServices() => Lire<ConfigServices>("services.json");
     public static void EcrireServices(ConfigServices config) => Ecrire("services.json", config);
     public static EtatServices? LireEtatServices() => Lire<EtatServices>("etat-services.json");
