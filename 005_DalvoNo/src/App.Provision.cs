@@ -1,6 +1,7 @@
 using DalvoNo.Infrastructure.Protection;
 using DalvoNo.Models;
 using DalvoNo.Modules.Support;
+using DalvoNo.Setup;
 
 namespace DalvoNo;
 
