@@ -26,7 +26,7 @@ public static class AutoProtectionWorker
     /// <summary>
     /// Installe le worker depuis son dossier courant (ou, s'il est déjà protégé, depuis la source
     /// enregistrée) dans l'emplacement protégé, puis repointe la tâche.
-    /// <paramref name="reglagesUtilisateur"/>, lu après l'installation, remplace les réglages protégés.
+    /// <paramref name="reglagesUtilisateur"/> n'est lu que si aucun réglage protégé n'existe encore.
     /// </summary>
     public static async Task<Issue> ExecuterAsync(
         string exeCourant, ReglagesProteges.ConfigWorker? config, Func<BackupSettings?> reglagesUtilisateur)
@@ -111,8 +111,8 @@ public static class AutoProtectionWorker
                 Source = sourceEnregistree,
             });
 
-            // Les réglages utilisateur, confirmés par l'élévation, deviennent ceux de la tâche.
-            if (reglagesUtilisateur?.Invoke() is { } reglages)
+            // Les réglages utilisateur ne sont recopiés que s'ils manquent.
+            if (ReglagesProteges.LireReglages() == null && reglagesUtilisateur?.Invoke() is { } reglages)
                 ReglagesProteges.EcrireReglages(reglages);
 
             var erreur = await Repointer(installation.Exe).ConfigureAwait(false);
