@@ -1,5 +1,7 @@
 using Microsoft.EntityFrameworkCore;
+using DalvoNo.Core.Searching;
 using DalvoNo.Models;
+using DalvoNo.Modules.Fournisseurs.Financials;
 using DalvoNo.Modules.Fournisseurs.CentraleCommandes.Services;
 using DalvoNo.Modules.Fournisseurs.Prestataires.Fournisseurs;
 using DalvoNo.Modules.Fournisseurs.Prestataires.Pharmacies;
@@ -42,6 +44,35 @@ public class FournisseursTests(PgDatabase db) : IClassFixture<PgDatabase>
         await Assert.ThrowsAsync<InvalidOperationException>(() => repo.MergeFournisseursAsync(principal.Id, [copie.Id, Guid.NewGuid()]));
         await using var verif = db.Contexte();
         Assert.True(await verif.Set<FournisseurSet>().AnyAsync(f => f.Id == copie.Id));
+    }
+
+    /// <summary>Issue 15, job 2 : paiements fournisseurs cherchés par le critère fixe « fournisseur » de l'écran.</summary>
+    [Fact]
+    public async Task Les_paiements_cherches_par_fournisseur_viennent_du_plus_recent_avec_leur_fournisseur()
+    {
+        var f = await Donnees.FournisseurAsync(db, "SAIDAL");
+        var autre = await Donnees.FournisseurAsync(db, "BIOPURE");
+        await using (var ctx = db.Contexte())
+        {
+            ctx.AddRange(
+                new PaiementFournisseurSet { FournisseurId = f.Id, DatePaiement = DateTime.Today.AddDays(-3), Montant = 100m },
+                new PaiementFournisseurSet { FournisseurId = f.Id, DatePaiement = DateTime.Today, Montant = 250m },
+                new PaiementFournisseurSet { FournisseurId = autre.Id, DatePaiement = DateTime.Today, Montant = 999m });
+            await ctx.EnregistrerAsync();
+        }
+        var recherche = new SearchViewModel<PaiementFournisseurSet>(db.Fabrique, new PaiementFournisseurSetFixedCriterionDefinitionFactory());
+        var genere = new TaskCompletionSource();
+        recherche.LinqPredicateGenerated += (_, _) => genere.TrySetResult();
+        var critere = recherche.SearchCriteria.Single(c => c.SelectedProperty!.FullPath == "Fournisseur.Nom");
+        critere.SearchValue = "SAIDAL";
+        critere.SearchThisCriterionCommand.Execute(null);
+        await genere.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        var repo = new PaiementsFournisseursRepository(db.Fabrique);
+        var page = await repo.GetPageAsync(recherche.GeneratedLinqPredicate!, 0, 10);
+        Assert.Equal([250m, 100m], page.Select(p => p.Montant));
+        Assert.Equal("SAIDAL", page[0].Fournisseur!.Nom);
+        Assert.Equal(2, await repo.GetCountAsync(recherche.GeneratedLinqPredicate!));
     }
 
     /// <summary>Job 37 : fusion des pharmacies partenaires, le lien portail passe au principal.</summary>

@@ -13,6 +13,7 @@ public partial class FournisseurFinancialsModule
     {
         containerRegistry.RegisterForNavigation<FournisseurFinancialsView, FournisseurFinancialsViewModel>();
         containerRegistry.RegisterForNavigation<SoldesFournisseursView, SoldesFournisseursViewModel>();
+        containerRegistry.RegisterForNavigation<PaiementsFournisseursView, PaiementsFournisseursViewModel>();
         containerRegistry.RegisterForNavigation<CreancesView, CreancesViewModel>();
         containerRegistry.RegisterDialog<PaiementFournisseurCaptureDialogView, PaiementFournisseurCaptureDialogViewModel>();
     }

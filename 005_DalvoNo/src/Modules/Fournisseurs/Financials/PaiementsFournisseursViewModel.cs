@@ -7,6 +7,7 @@ using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.DataAccess;
 using DalvoNo.Core.ForeignKeys;
+using DalvoNo.Core.Searching;
 using DalvoNo.Models;
 using DalvoNo.Ressources.UserControls;
 using System;
@@ -113,6 +114,8 @@ namespace DalvoNo.Modules.Fournisseurs.Financials
             }
         }
 
+        public ModePaiement[] ModesPaiement { get; } = Enum.GetValues<ModePaiement>();
+
         public IEnumerable<ForeignKeyEntity> PaiementSources
         {
             get
@@ -128,7 +131,8 @@ namespace DalvoNo.Modules.Fournisseurs.Financials
             IDialogService dialogService,
             PaiementFournisseurPhotoRepository photoRepository,
             Func<AppDbContext> dbFactory)
-            : base(paiementsRepo, p => p.Id, foreignKeyCacheService: foreignKeyCacheService)
+            : base(paiementsRepo, p => p.Id, foreignKeyCacheService: foreignKeyCacheService,
+                searchViewModel: new SearchViewModel<PaiementFournisseurSet>(dbFactory, new PaiementFournisseurSetFixedCriterionDefinitionFactory()))
         {
             _paiementsRepo = paiementsRepo;
             _dialogService = dialogService;
