@@ -1,6 +1,7 @@
 using DalvoNo.Models;
 using DalvoNo.Modules.Sorties;
 using DalvoNo.Modules.Sorties.Historique;
+using DalvoNo.Modules.Sorties.Instances;
 using Microsoft.EntityFrameworkCore;
 
 namespace Sales.Tests;
@@ -81,6 +82,28 @@ public class VentesChifaTests(BaseDeVentes b)
         Assert.Equal(cible.Id, (await db.Set<LigneSortieChifaSet>().SingleAsync(x => x.Id == l[1].Id)).SortieId);
         Assert.Equal(300m, totaux[source.Id]);
         Assert.Equal(300m, totaux[cible.Id]);
+    }
+
+    [Fact]
+    public async Task Le_journal_previsionnel_ne_liste_que_les_instances_a_signer_a_ce_jour()
+    {
+        var (aSigner, _) = await VenteAsync("6666", true, 2m, 1m);
+        var (plusTard, _) = await VenteAsync("6666", true, 1m);
+        var (soldee, _) = await VenteAsync("6666", true, 1m);
+        using (var db = b.Fabrique())
+        {
+            var v = await db.Set<SortieVenteChifaSet>().Where(s => s.ClientSet.NSS == "6666").ToDictionaryAsync(s => s.Id);
+            v[aSigner.Id].DatePrevueSignature = v[soldee.Id].DatePrevueSignature = DateTime.Today;
+            v[plusTard.Id].DatePrevueSignature = DateTime.Today.AddDays(1);
+            v[soldee.Id].IsInstanceReglee = true;
+            await db.SaveChangesAsync();
+        }
+
+        var lignes = await _repo.GetOffsetPaginatedIPKablesAsync(InstancesJournalViewModel.Projection,
+            InstancesJournalViewModel.PredicatSignatureArrivee(), "", 0, 0);
+
+        var i = Assert.IsType<SortieInstanceJournalEntity>(Assert.Single(lignes, l => new[] { aSigner.Id, plusTard.Id, soldee.Id }.Contains(l.Id)));
+        Assert.Equal((aSigner.Id, 2, 3m, "Benali Amine"), (i.Id, i.NbProduits, i.NbBoites, i.Client));
     }
 
     [Fact]

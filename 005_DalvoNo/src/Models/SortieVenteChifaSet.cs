@@ -130,6 +130,9 @@ namespace DalvoNo.Models {
             set => SetProperty(ref isRejectionFixed, value);
         }
 
+        /// <summary>Rejetée tant qu'une de ses lignes l'est.</summary>
+        public void AppliquerAnomalies() => IsRejected = LigneSortieSets.OfType<LigneSortieChifaSet>().Any(l => l.IsRejected);
+
         /// <summary>
         /// A negative total marks a return. OnPropertyChanged re-raises this whenever TotalSortie
         /// changes so bindings follow.

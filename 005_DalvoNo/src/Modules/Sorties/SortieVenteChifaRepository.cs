@@ -77,6 +77,13 @@ namespace DalvoNo.Modules.Sorties
         public sealed record LigneSoldeSelection(int LigneId, decimal QteASolder);
 
         /// <summary>
+        /// Lignes figées : instance soldée, ou reliquat d'un solde partiel non servi intégralement,
+        /// quelle que soit sa date de signature prévue.
+        /// </summary>
+        public static bool LignesVerrouillees(bool reglee, bool partielle, bool integrale, DateTime? datePrevueSignature)
+            => reglee || (partielle && !integrale);
+
+        /// <summary>
         /// Crée un reliquat d'instance : copie du reste de l'instance, avec les sélections partielles appliquées.
         /// Tout ou rien (une transaction).
         /// </summary>

@@ -27,7 +27,7 @@ namespace DalvoNo.Modules.Sorties.Instances
     // Journal des instances — journal des sorties (Stock.EntityJournal<SortieVenteChifaSet>) limité aux instances :
     // dépliage des lignes, solde partiel (visa RequireIdentity), filtre prévisionnel sur la date de signature
     // et transfert de ligne par glisser-déposer (contrat ILigneTransferTarget → drop = Accept).
-    public class InstancesJournalViewModel : DalvoNo.Modules.Stock.EntityJournal<SortieVenteChifaSet>, ILigneTransferTarget
+    public partial class InstancesJournalViewModel : DalvoNo.Modules.Stock.EntityJournal<SortieVenteChifaSet>, ILigneTransferTarget
     {
         private readonly Repository<LigneSortieChifaSet> _ligneSortieRepository;
         private readonly Repository<ProduitsManquantsSet> _produitsManquantsRepository;
@@ -232,7 +232,8 @@ namespace DalvoNo.Modules.Sorties.Instances
             VoiceNoteRepository voiceNoteRepository,
             VoiceNotePlaybackController playback,
             ICriticalActionGate gate,
-            IDialogService dialogService)
+            IDialogService dialogService,
+            TicketCaisseService ticketCaisseService)
             : base(sortieVenteChifaRepository, e => e.Id, null)
         {
             _ligneSortieRepository = ligneSortieRepository;
@@ -268,14 +269,14 @@ namespace DalvoNo.Modules.Sorties.Instances
             AppCommands.Add(new AppCommand(SolderInstanceCommand, "Solder l'instance", "pack://application:,,,/Ressources/Icons/Sold.png") { CommandParameter = SelectedEntity });
             // « Thermique » : ouvre l'écran Thermique (module Produits — liste frigidaire) sur l'instance, pour y décider frigidaire du panier.
             AppCommands.Add(new AppCommand(
-                new DelegateCommand<object>(_ => _ = NavigateToInstanceThermique((SortieInstanceJournalEntity?)SelectedEntity)),
+                new DelegateCommand<object>(_ => _ = NavigateToInstanceThermique((SortieInstanceJournalEntity?)SelectedItem)),
                 "Thermique", "pack://application:,,,/Ressources/Icons/Frigidaire.png") { CommandParameter = SelectedEntity });
             // « Importer un PDF / importer des données » — ajout de dossiers à l'instance sélectionnée.
             AppCommands.Add(new AppCommand(
-                new DelegateCommand<object>(_ => _ = App.ImporterPdfInstanceAsync((SortieInstanceJournalEntity?)SelectedEntity)),
+                new DelegateCommand<object>(_ => _ = App.ImporterPdfInstanceAsync((SortieInstanceJournalEntity?)SelectedItem)),
                 "PDF", App.IconeUri("FlyerChifa.png")) { CommandParameter = SelectedEntity });
             AppCommands.Add(new AppCommand(
-                new DelegateCommand<object>(_ => _ = App.ImporterDonneesInstanceAsync((SortieInstanceJournalEntity?)SelectedEntity)),
+                new DelegateCommand<object>(_ => _ = App.ImporterDonneesInstanceAsync((SortieInstanceJournalEntity?)SelectedItem)),
                 "Données", App.IconeUri("Produit.png")) { CommandParameter = SelectedEntity });
             // PDF / Mailler le dossier / Ticket : relayés vers la vue de création
             // (InstancesViewModel expose les mêmes commandes).
@@ -285,7 +286,6 @@ namespace DalvoNo.Modules.Sorties.Instances
             AppCommands.Add(new AppCommand(
                 new DelegateCommand<object>(_ => _ = App.MaillerDossierCourantAsync()),
                 "Mailler", "pack://application:,,,/Ressources/Icons/Valider.png"));
-            var ticketCaisseService = new TicketCaisseService();
             AppCommands.Add(new AppCommand(
                 new DelegateCommand<IPKable>(async e =>
                 {
@@ -312,9 +312,9 @@ namespace DalvoNo.Modules.Sorties.Instances
             });
 
             PersistTabState(); PersistTabState(); // second pass : couche « Afficher les » hydratée par EntityJournal.OnNavigatedTo (peut s'achever après l'état sauvegardé)
-            PlayVoiceNoteCommand = new DelegateCommand<VoiceNoteListItem>(async n => { if (n is not null) await _playback.PlayAsync(n); });
+            PlayVoiceNoteCommand = new DelegateCommand<VoiceNoteListItem>(n => { if (n is not null) _playback.PlayOrPause(n); });
             StopVoiceNoteCommand = new DelegateCommand<VoiceNoteListItem>(n => _playback.Stop());
-            VitesseVoiceNoteCommand = new DelegateCommand<VoiceNoteListItem>(n => _playback.CycleVitesse(n));
+            VitesseVoiceNoteCommand = new DelegateCommand<VoiceNoteListItem>(n => _playback.CyclerVitesse(n));
 
             // Vue source disponible aux deux chemins : grille dédiée (SetGrid) ET grille partagée « Modules » de l'entête (HMode).
             InstancesParClientViewSource = new CollectionViewSource();
@@ -330,14 +330,14 @@ namespace DalvoNo.Modules.Sorties.Instances
             // status, sign tag.
             GroupDescriptions.Clear();
             SortDescriptions.Clear();
-            GroupDescriptions.Add(new PropertyGroupDescription(nameof(SortieVenteChifaSet.Client)));
+            GroupDescriptions.Add(new PropertyGroupDescription(nameof(SortieInstanceJournalEntity.Client)));
             // The value is turned into a label, so the group header reads PÉRIODIQUE or JOURNEE
             // rather than a raw boolean.
-            GroupDescriptions.Add(new PropertyGroupDescription("IsInstanceJournee",
+            GroupDescriptions.Add(new PropertyGroupDescription(nameof(SortieInstanceJournalEntity.IsInstanceJournee),
                 new ActionPropertyConverter<object, bool, string>((value, _) => InstancesViewModel.IsInstancePeriodic(value) ? "PÉRIODIQUE" : "JOURNEE")));
-            GroupDescriptions.Add(new PropertyGroupDescription(nameof(SortieVenteChifaSet.EntiteSociete)));
-            GroupDescriptions.Add(new PropertyGroupDescription(nameof(SortieVenteChifaSet.Status)));
-            GroupDescriptions.Add(new PropertyGroupDescription(nameof(SortieVenteChifaSet.SignTag)));
+            GroupDescriptions.Add(new PropertyGroupDescription(nameof(SortieInstanceJournalEntity.EntiteSociete)));
+            GroupDescriptions.Add(new PropertyGroupDescription(nameof(SortieInstanceJournalEntity.Status)));
+            GroupDescriptions.Add(new PropertyGroupDescription(nameof(SortieInstanceJournalEntity.SignTag)));
             // Même narration du statut instance qu'à la saisie (info.SignTag).
             InstancesViewModel.BrancherNarrationStatutInstance(this);
             InstancesViewModel.AppliquerTri(SortDescriptions);

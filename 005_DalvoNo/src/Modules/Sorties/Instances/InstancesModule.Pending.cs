@@ -7,7 +7,8 @@ namespace DalvoNo.Modules.Sorties.Instances
         partial void RegisterJournalEtNotesVocales(IContainerRegistry containerRegistry)
         {
             containerRegistry.RegisterForNavigation<InstancesJournalView, InstancesJournalViewModel>();
-            containerRegistry.RegisterDialog<VoiceNotes.VoiceNoteDialogView, VoiceNotes.VoiceNoteDialogViewModel>();
+            // En attente : VoiceNoteDialogViewModel dépend de la capture vocale de 009 (hors build).
+            // containerRegistry.RegisterDialog<VoiceNotes.VoiceNoteDialogView, VoiceNotes.VoiceNoteDialogViewModel>();
         }
     }
 }

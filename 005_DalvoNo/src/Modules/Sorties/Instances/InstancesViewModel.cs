@@ -538,6 +538,26 @@ namespace DalvoNo.Modules.Sorties.Instances
         }
         #endregion
 
+        /// <summary>Libellé de groupe : une instance qui n'est pas de la journée est périodique.</summary>
+        internal static bool IsInstancePeriodic(object value) => value is false;
+
+        /// <summary>Tri du journal : les plus urgentes d'abord, puis les plus anciennes.</summary>
+        internal static void AppliquerTri(SortDescriptionCollection tri)
+        {
+            tri.Add(new SortDescription(nameof(SortieInstanceJournalEntity.Urgence), ListSortDirection.Descending));
+            tri.Add(new SortDescription(nameof(SortieInstanceJournalEntity.DateSaisie), ListSortDirection.Ascending));
+        }
+
+        /// <summary>Le journal dit le statut de l'instance choisie (état puis signature prévue).</summary>
+        internal static void BrancherNarrationStatutInstance(InstancesJournalViewModel journal)
+            => journal.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName == nameof(InstancesJournalViewModel.SelectedItem))
+                    journal.NarrationStatut = journal.SelectedItem is SortieInstanceJournalEntity i
+                        ? string.Join(" · ", new[] { i.Status, i.SignTag }.Where(t => !string.IsNullOrEmpty(t)))
+                        : null;
+            };
+
         private static async Task AppCommandAction() => 
         await Application.Current.Dispatcher.InvokeAsync(() =>
             PrincipalViewModel.RegionManager.RequestNavigate("TabRegion", "InstancesJournalView"));

@@ -14,7 +14,7 @@ namespace DalvoNo.Modules.Sorties.Instances;
 /// Journal row for one pending dispensing; most values are set by the loading projection, and the
 /// display texts below are derived from them on each read.
 /// </summary>
-internal class SortieInstanceJournalEntity:BindableBase, IPKable<int>
+internal class SortieInstanceJournalEntity:BindableBase, IPKable
 {
     /// <summary>Identifiant réel de la sortie — tout l'aval (<see cref="VoiceNotes"/>, édition) travaille sur lui.</summary>
     public int Id { get; internal set; }
@@ -208,6 +208,22 @@ internal class SortieInstanceJournalEntity:BindableBase, IPKable<int>
     public bool HasRature { get; set; }
     public bool IsControleMedical { get; set; }
     public string? NSS { get; internal set; }
+    /// <summary>Centre payeur de l'assuré (CNAS, CASNOS…).</summary>
+    public string? EntiteSociete { get; internal set; }
+    public bool IsInstanceReglee { get; internal set; }
+    /// <summary>Reliquat d'une instance soldée en partie.</summary>
+    public bool IsPartial { get; internal set; }
+    /// <summary>Journée : signature prévue le jour de la saisie (ou non prévue) ; sinon périodique.</summary>
+    public bool IsInstanceJournee => DatePrevueSignature is not { } d || d.Date <= DateSaisie.Date;
+    public string Status => EtatInstance.Etat(Faits, DateTime.Today).Texte;
+    public string? SignTag => EtatInstance.Signature(Faits, DateTime.Today)?.Texte;
+    /// <summary>Classe de style de la ligne (EntreeVerrouillee…).</summary>
+    public string? Classe
+    {
+        get => classe;
+        set => SetProperty(ref classe, value);
+    }
+    private string? classe;
 
     /// <summary>
     /// Fixed culture, so amounts and dates format the same way whatever the machine locale is.
