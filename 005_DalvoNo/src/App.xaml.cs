@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Reflection;
 using System.Windows;
+using System.Windows.Threading;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -178,9 +179,21 @@ public partial class App : PrismApplication
         base.OnInitialized();
         StartupTrace.Mark("fenêtre principale");
 
-        // Identification (PIN en mode multi-utilisateur ; l'annuler ferme le programme).
+        // Verrouillage de session (inactivité, horaires) : la saisie dans la fenêtre principale compte
+        // comme activité ; verrouillée, le PIN est redemandé.
         var securite = Container.Resolve<ISecurityService>();
-        _ = Container.Resolve<IIdentityVerificationService>().SetAuthorizedUserIdAsync(securite, exitIfNotAuthenticated: true);
+        var identite = Container.Resolve<IIdentityVerificationService>();
+        var verrouillage = Container.Resolve<IVerrouillageSessionSurveillance>();
+        MainWindow.PreviewKeyDown += (_, _) => verrouillage.SignalerActivite(DateTime.Now);
+        MainWindow.PreviewMouseDown += (_, _) => verrouillage.SignalerActivite(DateTime.Now);
+        new DispatcherTimer(TimeSpan.FromSeconds(30), DispatcherPriority.Background, (_, _) =>
+        {
+            if (verrouillage.DoitVerrouiller(DateTime.Now))
+                _ = identite.SetAuthorizedUserIdAsync(securite, exitIfNotAuthenticated: true);
+        }, Dispatcher);
+
+        // Identification (PIN en mode multi-utilisateur ; l'annuler ferme le programme).
+        _ = identite.SetAuthorizedUserIdAsync(securite, exitIfNotAuthenticated: true);
 
         // Synchronisation du catalogue : hôte générique (bibliothèque Sync) rattaché au coordinateur.
         DeferredStartup.Enqueue("Synchronisation", () =>

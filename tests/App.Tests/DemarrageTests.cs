@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
+using Prism.Ioc;
 using Prism.Unity;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.ForeignKeys;
@@ -7,6 +8,7 @@ using DalvoNo.Core.Searching;
 using DalvoNo.Core.Security.Services;
 using DalvoNo.Models;
 using DalvoNo.Modules.Configurations.Depots;
+using DalvoNo.Modules.Core.Services;
 using DalvoNo.Modules.Fabricants;
 using DalvoNo.Modules.Sync;
 using DalvoNo.Setup;
@@ -72,6 +74,12 @@ public class DemarrageTests
             Assert.Empty(await db.Database.GetPendingMigrationsAsync());
             var depot = Assert.Single(await db.Set<DepotSet>().ToListAsync());
             Assert.Equal((DepotInitialSeeder.DepotParDefaut, true), (depot.Designation, depot.IsPrincipale));
+            // Catalogue des droits : rôles par défaut une fois chacun, l'administrateur a tous les droits.
+            var roles = await db.Set<RoleSet>().OrderBy(r => r.Code).ToListAsync();
+            Assert.Equal(["admin", "vendeur"], roles.Select(r => r.Code));
+            Assert.Contains(await db.Set<PermissionCatalogSet>().ToListAsync(), p => (p.Resource, p.Action) == ("JournalVentes", "OuvrirTiroir"));
+            Assert.Equal(await db.Set<PermissionCatalogSet>().CountAsync(),
+                await db.Set<RolePermissionSet>().CountAsync(rp => rp.RoleId == roles[0].Id && rp.Granted));
         }
         finally
         {
@@ -95,6 +103,25 @@ public class DemarrageTests
         Assert.Same(conteneur.Resolve(typeof(SyncCoordinator)), conteneur.Resolve(typeof(ISyncCoordinator)));
         Assert.IsType<FabricantsFixedCriterionDefinitionFactory>(
             conteneur.Resolve(typeof(FixedCriterionDefinitionsFactory<DalvoNo.Models.SyncMirror.Fabricant>)));
+    }
+
+    [Fact]
+    public void La_securite_resolue_refuse_un_ecran_hors_formule_meme_sans_multi_utilisateur()
+    {
+        var conteneur = new UnityContainerExtension();
+        InscriptionsDemarrage.Enregistrer(conteneur, new ApplicationSettings());
+        // As EmployesModule.RegisterTypes does (it also names views, which need WPF).
+        conteneur.RegisterSingleton<ISecurityRoleProvider, DalvoNo.Modules.Employes.Services.EmployeRoleProvider>();
+        var lire = FormuleOfficine.LireValeur;
+        FormuleOfficine.LireValeur = cle => cle == "employes" ? "non" : null;
+        try
+        {
+            var securite = (ISecurityService)conteneur.Resolve(typeof(ISecurityService));
+            Assert.False(securite.CanExecute("Employes", "Read"));
+            Assert.False(securite.CanExecute("Conges:Create"));
+            Assert.True(securite.CanExecute("Clients", "Read"));
+        }
+        finally { FormuleOfficine.LireValeur = lire; }
     }
 
     private static void Executer(string sql)

@@ -18,10 +18,9 @@ public static class IContainerRegisteryExtentions
     /// <param name="containerRegistery"></param> le conteneur global à Prism
     public static void AddUserAuthenticationServices(this IContainerRegistry containerRegistery)
     {
-        // One shared security service for the whole application, resolving permissions through
-        // catalog, role and employee permission types.
-        containerRegistery.RegisterSingleton<ISecurityService,
-            SecurityService<PermissionCatalogSet, RolePermissionSet, EmployeePermission>>();
+        // One shared security service for the whole application: the licence formula's refusal
+        // around the role and employee permissions (SecurityService).
+        containerRegistery.RegisterSingleton<ISecurityService, DalvoNo.Modules.Core.Services.LicenceSecurityService>();
 
         containerRegistery.RegisterSingleton<IApplicationSettings, ApplicationSettings>();
         // Resolving SaveChangesInterceptor yields the audit interceptor, so a context asking for

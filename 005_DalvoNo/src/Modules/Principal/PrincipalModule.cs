@@ -3,6 +3,7 @@ using Prism.Modularity;
 using Prism.Regions;
 using DalvoNo.Core.Security;
 using DalvoNo.Core.Security.Services;
+using DalvoNo.Modules.Configurations.Postes;
 
 namespace DalvoNo.Modules.Principal
 {
@@ -20,6 +21,8 @@ namespace DalvoNo.Modules.Principal
             // Security has to be set up before the main view model is resolved and before any
             // navigation.
             SecurityBootstrapper.InitializePrism8(containerProvider);
+            // Poste de ce PC (numéro de série du disque), lu par les VMs de caisse et de vente.
+            PosteContext.EnsureLoaded(containerProvider.Resolve<PostesRepository>());
             var pvm = containerProvider.Resolve<PrincipalViewModel>();
             var monitor = containerProvider.Resolve<RegionSecurityMonitor>();
             // When security closes a tab, it goes through the main close command so its usual

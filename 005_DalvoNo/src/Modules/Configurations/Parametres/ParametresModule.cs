@@ -17,10 +17,14 @@ public class ParametresModule : IModule
         containerRegistry.RegisterDialog<RestoreConfirmationView, RestoreConfirmationViewModel>();
         containerRegistry.RegisterForNavigation<BilanSecuriteView, BilanSecuriteViewModel>();
         containerRegistry.RegisterSingleton<BilanSecuriteUploader>();
+        containerRegistry.RegisterSingleton<Modules.Support.IssueReportUploader>();
     }
 
     public void OnInitialized(IContainerProvider containerProvider)
     {
+        // Paramètres de l'officine en cache dès le démarrage (verrous, PIN, quantités en sortie).
+        _ = containerProvider.Resolve<IParametresService>().LoadAsync();
+
         // Bilans d'intrusion : démarrage de l'uploader. Sans effet s'il n'est pas enregistré.
         try
         {
@@ -28,6 +32,10 @@ public class ParametresModule : IModule
             // the module from starting.
             containerProvider.Resolve<BilanSecuriteUploader>().Start();
         }
+        catch { /* best-effort */ }
+
+        // Signalements d'incidents : vidage du spool (CrashReporter, SignalerProbleme) vers le portail.
+        try { containerProvider.Resolve<Modules.Support.IssueReportUploader>().Start(); }
         catch { /* best-effort */ }
 
         // Jeton machine : synchronisé pour CE PC à chaque démarrage, en arrière-plan.
