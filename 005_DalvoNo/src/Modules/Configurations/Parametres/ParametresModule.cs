@@ -17,6 +17,8 @@ public class ParametresModule : IModule
         containerRegistry.RegisterDialog<RestoreConfirmationView, RestoreConfirmationViewModel>();
         containerRegistry.RegisterForNavigation<BilanSecuriteView, BilanSecuriteViewModel>();
         containerRegistry.RegisterSingleton<BilanSecuriteUploader>();
+        containerRegistry.RegisterSingleton<Modules.Core.Notifications.NotificationsOfficineService>();
+        containerRegistry.RegisterForNavigation<Notifications.NotificationsConfigView, Notifications.NotificationsConfigViewModel>();
     }
 
     public void OnInitialized(IContainerProvider containerProvider)
