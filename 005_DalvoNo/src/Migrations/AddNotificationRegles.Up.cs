@@ -82,7 +82,7 @@ namespace DalvoNo.Migrations
                     CreeLe = table.Column<DateTime>(type: "timestamp without time zone", nullable: false, defaultValueSql: "now()"),
                     EnvoyeLe = table.Column<DateTime>(type: "timestamp without time zone", nullable: true),
                     Succes = table.Column<bool>(type: "boolean", nullable: true),
-                    Reponse = table.Column<string>(type: "character varying(300)", maxLength: 300, nullable: false),
+                    Reponse = table.Column<string>(type: "character varying(300)", maxLength: 300, nullable: true),
                     Tentatives = table.Column<int>(type: "integer", nullable: false)
                 },
                 constraints: table =>

@@ -2545,7 +2545,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("Reponse")
-                        .IsRequired()
                         .HasMaxLength(300)
                         .HasColumnType("character varying(300)");
 

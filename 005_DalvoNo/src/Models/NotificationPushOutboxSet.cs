@@ -19,6 +19,6 @@ public class NotificationPushOutboxSet
     public DateTime CreeLe { get; set; }
     public DateTime? EnvoyeLe { get; set; }
     public bool? Succes { get; set; }
-    public string Reponse { get; set; }
+    public string? Reponse { get; set; }
     public int Tentatives { get; set; }
 }
