@@ -18,6 +18,8 @@ public class ParametresModule : IModule
         containerRegistry.RegisterForNavigation<BilanSecuriteView, BilanSecuriteViewModel>();
         containerRegistry.RegisterSingleton<BilanSecuriteUploader>();
         containerRegistry.RegisterSingleton<Modules.Support.IssueReportUploader>();
+        containerRegistry.RegisterSingleton<Modules.Core.Notifications.NotificationsOfficineService>();
+        containerRegistry.RegisterForNavigation<Notifications.NotificationsConfigView, Notifications.NotificationsConfigViewModel>();
     }
 
     public void OnInitialized(IContainerProvider containerProvider)
