@@ -191,5 +191,8 @@ namespace DalvoNo.Models
         /// Opérations qui annulent celle-ci (normalement 0 ou 1). Navigation lazy (proxies).
         /// </summary>
         public virtual ICollection<OperationCaisseSet> Annulations { get; set; } = new List<OperationCaisseSet>();
+
+        /// <summary>Ni annulation ni déjà annulée (d'après les annulations chargées), montant non nul : le journal propose « Annuler ».</summary>
+        public bool EstAnnulable => OperationAnnuleeId == null && Annulations.Count == 0 && (Montant != 0 || MontantTPE != 0);
     }
 }

@@ -10,7 +10,7 @@ namespace DalvoNo.Models
     /// Transfert Inter-Dépôt : trace un transfert physique de produits
     /// d'un dépôt source vers un dépôt destination.
     /// </summary>
-    public class TransfertInterdepotSet : BindableBase, IPKable<int>, IEmployeTracable
+    public class TransfertInterdepotSet : BindableBase, IPKable, IEmployeTracable
     {
         /// <summary>
         /// Every setter goes through SetProperty, so WPF bindings are notified of each change.

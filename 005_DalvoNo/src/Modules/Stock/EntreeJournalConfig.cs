@@ -1,3 +1,7 @@
+using System.Windows;
+using DalvoNo.Core.Base;
+using DalvoNo.Modules.Principal;
+
 namespace DalvoNo.Modules.Stock;
 
 /// <summary>
@@ -17,4 +21,13 @@ public class EntreeJournalConfig<T>
     public string EntreeJournalViewName { get; set; } = string.Empty;
     /// <summary>Vue de saisie d'une entrée ; vide quand le journal ne crée ni ne modifie rien.</summary>
     public string EntreeViewName { get; set; } = string.Empty;
+
+    /// <summary>Entrée de la barre latérale : ouvre <see cref="EntreeJournalViewName"/> dans les onglets.</summary>
+    public AppCommand CommandeBarreLaterale() => new(() => Application.Current.Dispatcher.InvokeAsync(() =>
+        PrincipalViewModel.RegionManager.RequestNavigate("TabRegion", EntreeJournalViewName)))
+    {
+        Caption = AppCommandTitle,
+        Icon1Path = AppCommandIcon1Path,
+        Icon2Path = AppCommandIcon2Path,
+    };
 }

@@ -12,7 +12,7 @@ public partial class StockModule
 {
     /// <summary>
     /// The lots tab, and the two dialogs it opens on a lot (adjust the quantity, edit the entry line);
-    /// also the transfer between depots, which has no module of its own.
+    /// also the transfers between depots (journal and entry screen), which have no module of their own.
     /// </summary>
     public void RegisterTypes(IContainerRegistry containerRegistry)
     {
@@ -21,5 +21,7 @@ public partial class StockModule
         containerRegistry.RegisterDialog<AjusterQteLotView, AjusterQteLotViewModel>();
         containerRegistry.RegisterDialog<ModifierLigneEntreeView, ModifierLigneEntreeViewModel>();
         containerRegistry.RegisterForNavigation<TransfertInterdepotView, TransfertInterdepotViewModel>();
+        containerRegistry.Register<FixedCriterionDefinitionsFactory<TransfertInterdepotSet>, TransfertInterdepotFixedCriterionDefinitionsFactory>();
+        containerRegistry.RegisterForNavigation<TransfertInterdepotJournalView, TransfertInterdepotJournalViewModel>();
     }
 }

@@ -7,7 +7,7 @@ namespace DalvoNo.Modules.Stock.AchatsClient
     /// Ligne du journal des achats clients (projection plate, sans FK ni
     /// collection de détail).
     /// </summary>
-    public class AchatClientJournalEntry : IPKable<int>
+    public class AchatClientJournalEntry : IPKable
     {
         public int Id { get; set; }
         public int? ClientSetId { get; set; }

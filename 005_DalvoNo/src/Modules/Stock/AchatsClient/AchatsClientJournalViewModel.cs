@@ -16,6 +16,8 @@ namespace DalvoNo.Modules.Stock.AchatsClient;
 [SecureResource("AchatsClientJournal")]
 public class AchatsClientJournalViewModel : EntityJournal<EntreesAchatClientSet>
 {
+    public static AppCommand AppCommand { get; set; } = AchatsClientModule.CreerConfigJournal().CommandeBarreLaterale();
+
     public DelegateCommand<AchatClientJournalEntry> DisplayEntity { get; }
 
     public AchatsClientJournalViewModel(Repository<EntreesAchatClientSet> repository,

@@ -5,7 +5,7 @@ namespace DalvoNo.Modules.Stock.Regularisation;
 /// <summary>
 /// Flattened journal row for an adjustment entry, keyed by Id through IPKable.
 /// </summary>
-public class RegularisationJournalEntry : IPKable<int>
+public class RegularisationJournalEntry : IPKable
 {
     public int Id { get; set; }
     public DateTime DateEntree { get; set; }

@@ -18,6 +18,8 @@ namespace DalvoNo.Modules.Stock.Regularisation;
 [SecureResource("RegularisationJournal")]
 public class RegularisationJournalViewModel : EntityJournal<EntreeRegularisationSet>
 {
+    public static AppCommand AppCommand { get; set; } = RegularisationModule.CreerConfigJournal().CommandeBarreLaterale();
+
     public DelegateCommand<RegularisationJournalEntry> DisplayEntity { get; }
 
     public RegularisationJournalViewModel(Repository<EntreeRegularisationSet> repository,

@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace DalvoNo.Modules.Stock.TransfertsInterdepots;
+
+public partial class TransfertInterdepotJournalView : TabItem
+{
+    public TransfertInterdepotJournalView() => InitializeComponent();
+}
