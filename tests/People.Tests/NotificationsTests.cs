@@ -1,6 +1,9 @@
 using Microsoft.EntityFrameworkCore;
 using DalvoNo.Models;
 using DalvoNo.Modules.Core.Notifications;
+using DalvoNo.Modules.Core.Notifications.Entrees;
+using DalvoNo.Modules.Configurations.Parametres.Services;
+using DalvoNo.Setup;
 
 namespace People.Tests;
 
@@ -45,5 +48,54 @@ public class NotificationsTests(PgDatabase db) : IClassFixture<PgDatabase>
             Assert.All(envois, o => Assert.Equal("MouvementProduit", o.TypeEvenement));
         }
         finally { Environment.SetEnvironmentVariable("DALVONO_PG_CONN", serveur); }
+    }
+
+    [Fact]
+    public async Task Une_entree_modifiee_part_sur_telegram_apres_le_delai_seulement_si_la_regle_est_active()
+    {
+        var entree = new EntreeRegularisationSet { Motif = "Casse", DateEntree = DateTime.Today };
+        await using (var ctx = db.Contexte())
+        {
+            ctx.AlertesMouvementsEntrees.Add(new AlerteMouvementsEntreesSet { Actif = true, TypesSuivis = "Regularisation" });
+            ctx.Add(entree);
+            await ctx.SaveChangesAsync();
+        }
+        var serveur = Environment.GetEnvironmentVariable("DALVONO_PG_CONN");
+        Environment.SetEnvironmentVariable("DALVONO_PG_CONN", db.ConnectionString);
+        var parametres = ParametresCache.Current;
+        ParametresCache.Set(new ParametreSet { TelegramChatIdPharmacien = "4242" });
+        InscriptionsDemarrage.Enregistrer(new Prism.Unity.UnityContainerExtension(), new ApplicationSettings());
+        JournalMouvementsEntrees.Delai = TimeSpan.FromMilliseconds(300);
+        JournalMouvementsEntrees.Invalider();
+        try
+        {
+            async Task<List<string>> ModifierPuisLireAsync(string motif)
+            {
+                await using (var ctx = db.Contexte())
+                {
+                    (await ctx.Set<EntreeRegularisationSet>().SingleAsync(e => e.Id == entree.Id)).Motif = motif;
+                    await ctx.SaveChangesAsync();
+                }
+                await Task.Delay(1500);
+                await using var lecture = db.Contexte();
+                return await lecture.NotificationTelegramOutbox.OrderBy(o => o.Id).Select(o => o.Texte).ToListAsync();
+            }
+
+            var textes = await ModifierPuisLireAsync("Périmés");
+            Assert.StartsWith($"✏️ Régularisation de stock modifiée — réf. {entree.Id}\n", Assert.Single(textes));
+            Assert.Contains("Motif : Casse → Périmés", textes[0]);
+
+            await using (var ctx = db.Contexte())
+                await ctx.AlertesMouvementsEntrees.ExecuteUpdateAsync(s => s.SetProperty(a => a.Actif, false));
+            JournalMouvementsEntrees.Invalider();
+            Assert.Single(await ModifierPuisLireAsync("Vol"));
+        }
+        finally
+        {
+            AppDbContext.Observateur = null;
+            ParametresCache.Set(parametres);
+            JournalMouvementsEntrees.Delai = TimeSpan.FromSeconds(90);
+            Environment.SetEnvironmentVariable("DALVONO_PG_CONN", serveur);
+        }
     }
 }
