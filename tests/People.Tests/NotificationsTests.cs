@@ -69,26 +69,31 @@ public class NotificationsTests(PgDatabase db) : IClassFixture<PgDatabase>
         JournalMouvementsEntrees.Invalider();
         try
         {
-            async Task<List<string>> ModifierPuisLireAsync(string motif)
+            // Reads the outbox every 500 ms until it holds `attendus` rows or `essais` reads are done.
+            async Task<List<string>> ModifierPuisLireAsync(string motif, int attendus, int essais)
             {
                 await using (var ctx = db.Contexte())
                 {
                     (await ctx.Set<EntreeRegularisationSet>().SingleAsync(e => e.Id == entree.Id)).Motif = motif;
                     await ctx.SaveChangesAsync();
                 }
-                await Task.Delay(1500);
-                await using var lecture = db.Contexte();
-                return await lecture.NotificationTelegramOutbox.OrderBy(o => o.Id).Select(o => o.Texte).ToListAsync();
+                for (var essai = 1; ; essai++)
+                {
+                    await Task.Delay(500);
+                    await using var lecture = db.Contexte();
+                    var textes = await lecture.NotificationTelegramOutbox.OrderBy(o => o.Id).Select(o => o.Texte).ToListAsync();
+                    if (textes.Count >= attendus || essai >= essais) return textes;
+                }
             }
 
-            var textes = await ModifierPuisLireAsync("Périmés");
+            var textes = await ModifierPuisLireAsync("Périmés", 1, 30);
             Assert.StartsWith($"✏️ Régularisation de stock modifiée — réf. {entree.Id}\n", Assert.Single(textes));
             Assert.Contains("Motif : Casse → Périmés", textes[0]);
 
             await using (var ctx = db.Contexte())
                 await ctx.AlertesMouvementsEntrees.ExecuteUpdateAsync(s => s.SetProperty(a => a.Actif, false));
             JournalMouvementsEntrees.Invalider();
-            Assert.Single(await ModifierPuisLireAsync("Vol"));
+            Assert.Single(await ModifierPuisLireAsync("Vol", 2, 4));
         }
         finally
         {
