@@ -695,7 +695,7 @@ public partial class ClientsViewModel : EntityViewModel<ClientSet>, INavigationA
     }
 
     /// <summary>Commande de la barre latérale ouvrant la liste des clients.</summary>
-    public static ICommand AppCommand { get; set; } =
+    public static AppCommand AppCommand { get; set; } =
         new AppCommand(async () => await AppCommandAction())
         {
             Caption = "Liste des clients",

@@ -480,7 +480,7 @@ namespace DalvoNo.Modules.Employes
         /// <summary>
         /// Commande de la barre latérale : ouvre la liste des employés.
         /// </summary>
-        public static ICommand AppCommand { get; set; } = new AppCommand(
+        public static AppCommand AppCommand { get; set; } = new AppCommand(
             async () => await AppCommandAction())
         {
             Caption = "Liste des employés",

@@ -38,7 +38,7 @@ namespace DalvoNo.Modules.IngredientsPreparation
         public string Title => "Ingrédients préparation";
         public ICommand? PrimaryCommand { get; set; } = null;
         public IEnumerable<ICommand>? SecondaryCommands { get; set; }
-        public static ICommand AppCommand { get; set; } = new AppCommand(async () => await AppCommandAction())
+        public static AppCommand AppCommand { get; set; } = new AppCommand(async () => await AppCommandAction())
         {
             Caption = "Ingrédients préparation",
             Icon1Path = "pack://application:,,,/Ressources/Icons/IngredientsSidebar1.png",

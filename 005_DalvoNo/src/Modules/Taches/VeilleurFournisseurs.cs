@@ -52,7 +52,7 @@ public sealed class VeilleurFournisseurs : IVeilleurTaches
                     + "règlement) montre chaque facture en retard et leur reste dû. Cocher la facture "
                     + "TRAVERSE le lot saisi le prochain jour de règlement : date d'échéance repoussée"
                     + " de sa durée, la facture quitte le compte à rebours.\n" + string.Join("\n", exemples),
-                ObjetType = "Ecran", ObjetId = "EcheancierFournisseursView",
+                ObjetType = "Ecran", ObjetId = "CreancesView",
                 Compteur = LigneCommandeSet.Arrondi(du), Unite = "DA", Depuis = maintenant,
                 Priorite = plusVieux > 0 ? 1 : 2,
             });

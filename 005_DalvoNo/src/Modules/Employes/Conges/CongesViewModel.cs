@@ -173,7 +173,7 @@ namespace DalvoNo.Modules.Employes.Conges
 
         #region AppCommand
 
-        public static ICommand AppCommand { get; set; } = new AppCommand(async () => await AppCommandAction())
+        public static AppCommand AppCommand { get; set; } = new AppCommand(async () => await AppCommandAction())
         {
             Caption = "Congés",
             Icon1Path = "pack://application:,,,/Ressources/Icons/CongesSidebar1.png",

@@ -112,7 +112,7 @@ namespace DalvoNo.Modules.Employes.EmploiDuTemps
         /// Static, so a single sidebar entry is shared by every instance. Resource and Action pair
         /// with the SecureResource name on this class.
         /// </summary>
-        public static ICommand AppCommand { get; set; } = new AppCommand(async () => await AppCommandAction())
+        public static AppCommand AppCommand { get; set; } = new AppCommand(async () => await AppCommandAction())
         {
             Caption = "Emploi du Temps",
             Icon1Path = "pack://application:,,,/Ressources/Icons/EmploiDuTempsSidebar1.png",

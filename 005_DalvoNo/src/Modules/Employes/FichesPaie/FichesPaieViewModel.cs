@@ -24,7 +24,7 @@ public partial class FichesPaieViewModel : EntityViewModel<FichePaieSet>, Prism.
     public string IconParentCommand => ((AppCommand)AppCommand).Icon1Path;
     public string Title => "Fiches de Paie";
 
-    public static ICommand AppCommand { get; set; } = new AppCommand(async () => await AppCommandAction())
+    public static AppCommand AppCommand { get; set; } = new AppCommand(async () => await AppCommandAction())
     {
         Caption = "Fiches de Paie",
         Icon1Path = "pack://application:,,,/Ressources/Icons/FichesPaieSidebar1.png",

@@ -506,7 +506,7 @@ public partial class RolePermissionViewModel : ManyToManyEntityViewModel<RoleSet
 
     public IEnumerable<ICommand> SecondaryCommands { get; set; }
 
-    public static ICommand AppCommand { get; set; } = new AppCommand(async () => await AppCommandAction())
+    public static AppCommand AppCommand { get; set; } = new AppCommand(async () => await AppCommandAction())
     {
         Caption = "Gestion des rôles",
         Icon1Path = "pack://application:,,,/Ressources/Icons/RolePermissionSidebar1.png",

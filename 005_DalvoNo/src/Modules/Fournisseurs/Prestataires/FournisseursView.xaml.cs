@@ -10,9 +10,6 @@ public partial class FournisseursView : TabItem
     public FournisseursView() => InitializeComponent();
 }
 
-/// <summary>
-/// The sidebar command for this view model has a caption and icons but an action that does nothing.
-/// </summary>
 public class PrestatairesViewModel
 {
     public PrestatairesViewModel()
@@ -27,7 +24,6 @@ public class PrestatairesViewModel
         ToolTip = "Ouvre la gestion des prestataires de services"
     };
 
-    private static void AppCommandAction()
-    {
-    }
+    private static void AppCommandAction() => System.Windows.Application.Current.Dispatcher.InvokeAsync(()
+        => DalvoNo.Modules.Principal.PrincipalViewModel.RegionManager.RequestNavigate("TabRegion", nameof(FournisseursView)));
 }

@@ -26,10 +26,8 @@ public class SoldesViewModel
 
     #region AppCommand
 
-    /// <summary>
-    /// The action is empty, so this command does nothing when invoked.
-    /// </summary>
-    private static void AppCommandAction() { }
+    private static void AppCommandAction() => System.Windows.Application.Current.Dispatcher.InvokeAsync(()
+        => PrincipalViewModel.RegionManager.RequestNavigate("TabRegion", nameof(Financials.FournisseurFinancialsView)));
 
     #endregion AppCommand
 }

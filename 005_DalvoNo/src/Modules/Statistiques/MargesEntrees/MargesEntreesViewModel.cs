@@ -108,6 +108,13 @@ public class MargesEntreesViewModel : BindableBase, INavigationAware
             Application.Current.Dispatcher.Invoke(() =>
                 PrincipalViewModel.RegionManager!.RequestNavigate("TabRegion", "EntreeFournisseurView", p));
         });
+        OuvrirDetailsCommand = new DelegateCommand(() =>
+        {
+            var p = new NavigationParameters { { "Du", Du ?? T0 }, { "Au", Au ?? T0 } };
+            if (EntreeFiltree is not null) p.Add("Id", EntreeFiltree.EntreeId);
+            Application.Current.Dispatcher.Invoke(() =>
+                PrincipalViewModel.RegionManager!.RequestNavigate("TabRegion", nameof(Details.DetailsMargesView), p));
+        });
         // Defaults are the first option of each list. Categories[0] is Parapharmacie and
         // Statuts[0] is all anomalies. ReinitialiserFiltres restores these same values.
         _categorieSelectionnee = Categories[0];
@@ -158,6 +165,7 @@ public class MargesEntreesViewModel : BindableBase, INavigationAware
     public DelegateCommand<MargeFournisseurRow> FiltrerFournisseurCommand { get; }
     public DelegateCommand<MargeEntreeRow> FiltrerEntreeCommand { get; }
     public DelegateCommand<LigneMargeEntree> OuvrirEntreeCommand { get; }
+    public DelegateCommand OuvrirDetailsCommand { get; }
 
     #endregion
     #region Filtres

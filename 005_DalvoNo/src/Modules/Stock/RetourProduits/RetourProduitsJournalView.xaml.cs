@@ -79,7 +79,13 @@ namespace DalvoNo.Modules.Stock.RetourProduits
                     // Prism cannot resolve it.
                     PrincipalViewModel.RegionManager!.RequestNavigate("TabRegion", nameof(RetourProduitsJournalView));
                 });
-            });
+            })
+        {
+            Caption = "Retours produits",
+            Icon1Path = "pack://application:,,,/Ressources/Icons/RetourSidebar1.png",
+            Icon2Path = "pack://application:,,,/Ressources/Icons/RetourSidebar2.png",
+            ToolTip = "Ouvre le journal des retours de produits"
+        };
 
         public string IconParentCommand => "pack://application:,,,/Ressources/Icons/RetourSidebar1.png";
 

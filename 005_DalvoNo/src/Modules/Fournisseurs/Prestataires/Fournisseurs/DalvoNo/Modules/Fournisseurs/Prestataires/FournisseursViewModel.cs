@@ -61,7 +61,7 @@ public class FournisseursViewModel : BindableBase, IViewModelHeader, INavigation
 	/// <summary>
 	/// Shared sidebar entry; it is static, so one instance serves every window.
 	/// </summary>
-	public static ICommand AppCommand { get; set; }
+	public static AppCommand AppCommand { get; set; }
 	= new AppCommand(async () => await AppCommandAction())
 	{
 		Caption = "Fournisseurs",
