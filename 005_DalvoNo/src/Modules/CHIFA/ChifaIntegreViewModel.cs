@@ -102,6 +102,7 @@ namespace DalvoNo.Modules.CHIFA
 
         // Bandeau : produits les plus consommés par l'assuré ou la carte
         public ChifaHistoriqueConsommationViewModel HistoriqueConsommation { get; }
+        public AppCommand OuvrirHistoriqueConsommationCommand { get; }
 
         public bool IsFacturesChifaVisible
         {
@@ -1686,6 +1687,7 @@ namespace DalvoNo.Modules.CHIFA
             IgnorerSuggestionCommand = new AppCommand(() => { SuggestionIgnoree = true; SuggestionCourante = null; });
             OuvrirDetailsSuggestionCommand = new AppCommand(async () => await OuvrirDetailsSuggestionAsync());
             OuvrirProduitsTueursCommand = new AppCommand(OuvrirProduitsTueurs);
+            OuvrirHistoriqueConsommationCommand = new AppCommand(() => new ChifaHistoriqueConsommationView { DataContext = HistoriqueConsommation }.Show());
             ParametresTueursActivityChanger.SauvegardeEnregistree += OnParametresTueursSaved;
             AppliquerSuggestionLigneCommand = new AppCommand<LigneSortieChifaSet>(async l => await AppliquerSuggestionLigneAsync(l));
             LigneSortieViewModel.MultiLevelSearchViewModel.AnnotateurLots = AnnoterCandidatsSuggestionAsync;
