@@ -1,6 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
 using System.Windows.Input;
+using System.Windows.Media;
 
 namespace DalvoNo.Modules.Core.Printing
 {
@@ -9,6 +11,9 @@ namespace DalvoNo.Modules.Core.Printing
         public PreparationLabelWindow()
         {
             InitializeComponent();
+            // The service sets the PreparationLabelData DataContext after construction; the label
+            // is built from it then.
+            DataContextChanged += (_, _) => BuildDocument();
             // Fit-to-width is applied once the viewer is loaded. Before that, the command has no
             // layout to act on.
             documentViewer.Loaded += (_, _) =>
@@ -24,6 +29,36 @@ namespace DalvoNo.Modules.Core.Printing
         }
 
         private static double CmToPixels(double cm) => cm * 37.79527559055118;
+
+        /// <summary>
+        /// Renders PreparationLabelTemplate over the data on a single FixedPage 7 cm wide, as high
+        /// as its content, as TicketCaisseWindow does with the till ticket.
+        /// </summary>
+        private void BuildDocument()
+        {
+            double largeur = CmToPixels(7), marge = CmToPixels(0.3);
+            var presenter = new ContentControl
+            {
+                Content = DataContext,
+                ContentTemplate = (DataTemplate)FindResource("PreparationLabelTemplate"),
+                Width = largeur - 2 * marge
+            };
+            presenter.Measure(new System.Windows.Size(presenter.Width, double.PositiveInfinity));
+            double hauteur = System.Math.Ceiling(presenter.DesiredSize.Height) + 2 * marge;
+
+            var page = new FixedPage { Width = largeur, Height = hauteur, Background = Brushes.White };
+            FixedPage.SetLeft(presenter, marge);
+            FixedPage.SetTop(presenter, marge);
+            page.Children.Add(presenter);
+            page.Measure(new System.Windows.Size(largeur, hauteur));
+            page.Arrange(new Rect(0, 0, largeur, hauteur));
+            page.UpdateLayout();
+
+            var document = new FixedDocument();
+            document.DocumentPaginator.PageSize = new System.Windows.Size(largeur, hauteur);
+            document.Pages.Add(new PageContent { Child = page });
+            documentViewer.Document = document;
+        }
 
         private void ExecutePrintHandler(object sender, ExecutedRoutedEventArgs e)
         {
