@@ -114,7 +114,7 @@ public class TicketCaisseService
 
         var client = await ChargerClientAsync(sortie.ClientSetId);
         var lignes = (await _ligneLibreRepository.GetOffsetPaginatedIPKablesAsync(
-            LigneLibreProjector, ls => ls.SortieId == sortieId))
+            LigneLibreProjector, ls => ls.SortieId == sortieId, "", 0))
             .OfType<LigneSortieLibreSet>()
             .ToList();
         // A null result is treated as no service lines, so the ticket still prints.
@@ -289,7 +289,7 @@ public class TicketCaisseService
         // Missing products are loaded only for the pending-claim slip. They are listed separately
         // from the products served and have no amount.
         var manquants = (await _produitsManquantsRepository.GetOffsetPaginatedIPKablesAsync(
-            ProduitManquantProjector, p => p.SortieVenteId == sortieId))
+            ProduitManquantProjector, p => p.SortieVenteId == sortieId, "", 0))
             .OfType<ProduitsManquantsSet>();
 
         data.ProduitsManquants.AddRange(manquants.Select(p => new TicketCaisseLigne
@@ -310,7 +310,7 @@ public class TicketCaisseService
     private async Task<List<LigneSortieChifaSet>> ChargerLignesChifaAsync(int sortieId)
     {
         return (await _ligneChifaRepository.GetOffsetPaginatedIPKablesAsync(
-            LigneChifaProjector, ls => ls.SortieId == sortieId))
+            LigneChifaProjector, ls => ls.SortieId == sortieId, "", 0))
             .OfType<LigneSortieChifaSet>()
             .ToList();
     }
