@@ -229,14 +229,14 @@ namespace DalvoNo.Core.DataAccess
             return context.Set<T>().AsNoTracking().Count(searchPredicate);
         }
 
-        public async Task<List<T>> GetOffsetPaginatedResultsAsync(Expression<Func<T, bool>> searchPredicate, string searchOrderBy = "", int pageSize = 30, int pageNumber = 1, params string[] includs)
+        public async Task<List<T>> GetOffsetPaginatedResultsAsync(Expression<Func<T, bool>> searchPredicate, string searchOrderBy = "", int pageSize = 30, int pageNumber = 0, params string[] includs)
         {
             using var context = _dbContextFactory();
             var result = await CreateQuery(context, searchPredicate, searchOrderBy, pageSize, pageNumber, includs).ToListAsync();
             return result;
         }
 
-        public async Task<List<IPKable<TKey>>> GetOffsetPaginatedIPKablesAsync(Expression<Func<T, IPKable<TKey>>> selector, Expression<Func<T, bool>> searchPredicate, string searchOrderBy = "", int pageSize = 30, int pageNumber = 1, List<object>? parameters = null, bool asNoTracking = false, params string[] includs)
+        public async Task<List<IPKable<TKey>>> GetOffsetPaginatedIPKablesAsync(Expression<Func<T, IPKable<TKey>>> selector, Expression<Func<T, bool>> searchPredicate, string searchOrderBy = "", int pageSize = 30, int pageNumber = 0, List<object>? parameters = null, bool asNoTracking = false, params string[] includs)
         {
             using var context = _dbContextFactory();
             var query = CreateQuery(context, searchPredicate, searchOrderBy, pageSize, pageNumber, includs);
@@ -246,7 +246,7 @@ namespace DalvoNo.Core.DataAccess
             return result;
         }
 
-        public async Task<List<T>> GetKeysetPaginatedResultsAsync(Expression<Func<T, bool>> searchPredicate, int pageSize = 30, int pageNumber = 1)
+        public async Task<List<T>> GetKeysetPaginatedResultsAsync(Expression<Func<T, bool>> searchPredicate, int pageSize = 30, int pageNumber = 0)
         {
             using var context = _dbContextFactory();
             var result = await CreateQuery(context, searchPredicate, null, pageSize, pageNumber).ToListAsync();
@@ -289,7 +289,7 @@ namespace DalvoNo.Core.DataAccess
         /// detached from a context that is disposed before the caller sees them. Includes are
         /// applied first, then the filter, then the text sort.
         /// </summary>
-        private IQueryable<T> CreateQuery(DbContext context, Expression<Func<T, bool>>? predicate = null, string? orderBy = null, int pageSize = 0, int pageNumber = 1, params string[] includes)
+        private IQueryable<T> CreateQuery(DbContext context, Expression<Func<T, bool>>? predicate = null, string? orderBy = null, int pageSize = 0, int pageNumber = 0, params string[] includes)
         {
             var result = context.Set<T>().AsNoTracking();
             if (includes != null)
