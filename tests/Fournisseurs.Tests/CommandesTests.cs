@@ -30,7 +30,10 @@ public class CommandesTests(PgDatabase db) : IClassFixture<PgDatabase>
 
         var entree = Assert.Single(await repo.GetCommandesAsync(fournisseur.Id, null, null, null));
         Assert.Equal(("HYDRAPHARM", CommandeStatut.Brouillon, 108m), (entree.FournisseurNom, entree.Statut, entree.TotalMontant));
-        var ligne = Assert.Single(await repo.GetCommandeLignesAsync(commande.Id));
+        var journal = new CommandesJournalViewModel(repo, null!);
+        journal.DisplayEntity.Execute(entree); // consulting the order, as a double click on its row does
+        for (int i = 0; i < 100 && journal.DisplayedEntity is null; i++) await Task.Delay(50);
+        var ligne = Assert.Single(Assert.IsType<CommandeJournalEntry>(journal.DisplayedEntity).Lignes);
         Assert.Equal(("DOLIPRANE 1G", 6m, 1m), (ligne.NomProduit, ligne.QteCommandee, ligne.Gratuites));
 
         await repo.SetCommandeStatutAsync(commande.Id, CommandeStatut.Envoyee);

@@ -1,5 +1,8 @@
+using DalvoNo.Core.DataAccess;
 using DalvoNo.Models;
+using DalvoNo.Models.SyncMirror;
 using DalvoNo.Modules.Produits;
+using DalvoNo.Modules.Produits.Parapharmacie.Categories;
 using DalvoNo.Modules.Produits.Marges;
 
 namespace Produits.Tests;
@@ -32,5 +35,15 @@ public class ParapharmacieTests(PgDatabase pg)
         Assert.Equal(0.25m, await marges.GetMinimumAsync(id));
         await marges.DefinirMinimumAsync(id, 0m);
         Assert.Empty(await marges.GetMinimumsAsync([id]));
+    }
+
+    /// <summary>The categories tab lists the first page of categories (page index 0).</summary>
+    [Fact]
+    public async Task L_onglet_des_categories_liste_les_premieres_categories()
+    {
+        var repo = new Repository<Categorie>(pg.Fabrique);
+        await repo.AddAsync(new Categorie { Nom = "Solaires", Description = "" });
+        var lignes = await new CategoryViewModel(repo).LireAsync();
+        Assert.Contains(lignes, l => l.Nom == "Solaires");
     }
 }

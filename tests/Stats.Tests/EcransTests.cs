@@ -79,6 +79,19 @@ public class EcransTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task SyntheseDeLAssortiment()
+    {
+        var repo = new St.Assortiment.AssortimentRepository(_db.Factory);
+        var (kpis, lignes) = await repo.GetAbcAsync(Du, Au);
+        var s = St.Assortiment.AssortimentSynthese.Construire(kpis, lignes,
+            await repo.GetMatriceRotationMargeAsync(Du, Au), await repo.GetTopProduitsAsync(Du, Au, 20));
+        Assert.Equal((0d, 0d, 100d), (kpis.PartCaA, kpis.PartCaB, kpis.PartCaC)); // the one product is class C
+        Assert.Contains(new KeyValuePair<string, string>("Références vendues", "1"), s.Donnees);
+        Assert.Equal(["DarkGoldenrod", "Green", "Gray"], s.Constats.Select(c => c.Couleur)); // dominant product, no loss, concentration
+        Assert.Equal("Gray", Assert.Single(s.Recommandations).Couleur);
+    }
+
+    [Fact]
     public async Task ComptabiliteEtBalance()
     {
         var (tva, _) = await new St.Comptabilite.ComptabiliteRepository(_db.Factory).GetDeclarationTvaAsync(Du, Au);

@@ -72,6 +72,7 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
             CurrentProjector = System.Linq.Expressions.Expression.Lambda<Func<CommandeSet, IPKable<Guid>>>(
                 System.Linq.Expressions.Expression.Convert(CommandeRepository.VersJournal.Body, typeof(IPKable<Guid>)), CommandeRepository.VersJournal.Parameters);
             RefreshOrder = "Date DESC";
+            DisplayEntity = new DelegateCommand<CommandeJournalEntry>(async row => await ConsultAsync(row));
             // Viewing and reconciling are left ungated, while status changes and deletion each
             // check the plan before acting.
             SecondaryCommands = new List<ICommand>

@@ -58,7 +58,7 @@ public class AssortimentRepository
             // CA 50, 30, 15, 5 out of 100 gives 50, 80, 95, 100, so A, A, B, C.
             string classe = cumulPct <= 80 ? "A" : cumulPct <= 95 ? "B" : "C";
             if (classe == "A") { kpis.NbA++; kpis.CaA += p.CA; }
-            else if (classe == "B") kpis.NbB++;
+            else if (classe == "B") { kpis.NbB++; kpis.CaB += p.CA; }
             else kpis.NbC++;
             // A product missing from the product dimension gets a default tuple, so the name shows
             // "—" and the category is empty.

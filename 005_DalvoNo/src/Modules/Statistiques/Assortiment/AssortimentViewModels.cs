@@ -8,6 +8,7 @@ public class AbcKpis
     public int NbB { get; set; }
     public int NbC { get; set; }
     public decimal CaA { get; set; }
+    public decimal CaB { get; set; }
     public decimal CaTotal { get; set; }
     /// <summary>
     /// The total counts only the three classes, so any product with another class is left out of
@@ -23,6 +24,9 @@ public class AbcKpis
     /// % rather than dividing by zero.
     /// </summary>
     public double PartCaA => CaTotal > 0 ? (double)(CaA / CaTotal) * 100.0 : 0;
+    public double PartCaB => CaTotal > 0 ? (double)(CaB / CaTotal) * 100.0 : 0;
+    /// <summary>Class C takes the rest of the CA once A and B are counted.</summary>
+    public double PartCaC => CaTotal > 0 ? 100.0 - PartCaA - PartCaB : 0;
     public string ResumeA => $"{NbA:N0} réf. ({PartProduitsA:0.#} %) = {PartCaA:0.#} % du CA";
     public string NbAStr => $"{NbA:N0}";
     public string NbBStr => $"{NbB:N0}";

@@ -5,7 +5,11 @@ namespace DalvoNo.Modules.Statistiques.Synthese;
 /// <summary>
 /// Actions suggérées.
 /// </summary>
-public sealed record Recommandation(bool Prioritaire, string Texte);
+public sealed record Recommandation(bool Prioritaire, string Texte)
+{
+    /// <summary>Colour of the item's dot: red when it comes first.</summary>
+    public string Couleur => Prioritaire ? "Crimson" : "Gray";
+}
 
 /// <summary>
 /// Instantané déterministe → ce qui s'affiche tout de suite, hors ligne.

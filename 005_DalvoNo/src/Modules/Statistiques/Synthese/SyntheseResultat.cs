@@ -13,4 +13,8 @@ public enum NiveauConstat
 }
 
 /// <summary>Une observation factuelle appuyée sur des chiffres du module. Immuable.</summary>
-public sealed record Constat(NiveauConstat Niveau, string Texte);
+public sealed record Constat(NiveauConstat Niveau, string Texte)
+{
+    /// <summary>Colour of the item's dot, after its level.</summary>
+    public string Couleur => Niveau switch { NiveauConstat.Alerte => "Crimson", NiveauConstat.Attention => "DarkGoldenrod", NiveauConstat.Positif => "Green", _ => "Gray" };
+}

@@ -59,6 +59,8 @@ public sealed class SyntheseViewModel : BindableBase
 
     public IReadOnlyList<Constat> Constats { get => _constats; private set => SetProperty(ref _constats, value); }
     public IReadOnlyList<Recommandation> Recommandations { get => _recommandations; private set => SetProperty(ref _recommandations, value); }
+    /// <summary>The figures the findings rest on, as published.</summary>
+    public IReadOnlyList<KeyValuePair<string, string>> Donnees => _resultat.Donnees;
     public bool HasContenu { get => _hasContenu; private set => SetProperty(ref _hasContenu, value); }
     public bool HasRecommandations { get => _hasRecommandations; private set => SetProperty(ref _hasRecommandations, value); }
     public bool IsReplie { get => _isReplie; set => SetProperty(ref _isReplie, value); }
@@ -85,6 +87,7 @@ public sealed class SyntheseViewModel : BindableBase
 
             Constats = _resultat.Constats;
             Recommandations = _resultat.Recommandations;
+            RaisePropertyChanged(nameof(Donnees));
             HasRecommandations = _resultat.Recommandations.Count > 0;
             HasContenu = !_resultat.EstVide;
 

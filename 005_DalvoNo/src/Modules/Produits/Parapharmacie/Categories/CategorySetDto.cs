@@ -57,16 +57,19 @@ public class CategoryViewModel : BindableBase, IViewModelHeader
         LoadAsync();
     }
 
-    private async Task LoadAsync()
+    private async Task LoadAsync() => Afficher(await LireAsync());
+
+    /// <summary>The rows the tab lists (no WPF type is touched here).</summary>
+    public async Task<List<CategorieRow>> LireAsync()
     {
-        // Only non-deleted categories are fetched, capped at 500 rows, with each category's
+        // Only non-deleted categories are fetched, the first 500 rows (page 0), with each category's
         // attribute links and their definitions loaded in the same query so the join below needs
         // no further round trips.
         var all = await _repo.GetOffsetPaginatedResultsAsync(
             c => !c.IsDeleted,
             "OrdreCategorieNom",
             500,
-            1,
+            0,
             "CategorieAttributs", "CategorieAttributs.AttributDefinition");
 
         // The server order is applied again here, with the name breaking ties between equal
@@ -82,7 +85,11 @@ public class CategoryViewModel : BindableBase, IViewModelHeader
                .Select(ca => ca.AttributDefinition.Label))
             })
             .ToList();
+        return rows;
+    }
 
+    private void Afficher(List<CategorieRow> rows)
+    {
         // The collection is bound to the view, so it is replaced on the UI thread after the await.
         Application.Current.Dispatcher.Invoke(() =>
         {
