@@ -124,4 +124,24 @@ public class FournisseursTests(PgDatabase db) : IClassFixture<PgDatabase>
         Assert.False(await verif.StatsRecomputeQueue.AnyAsync());
         Assert.Equal([StatsPhase.Draining, StatsPhase.Idle], phases);
     }
+
+    /// <summary>Issue 29 : l'onglet Actifs charge (page de RefreshCommand) les seuls actifs ; un fournisseur ouvert et validé est relu changé.</summary>
+    [Fact]
+    public async Task La_liste_des_fournisseurs_actifs_se_charge_et_un_fournisseur_ouvert_s_enregistre_modifie()
+    {
+        var actif = await Donnees.FournisseurAsync(db, "CPHARM");
+        var ancien = await Donnees.FournisseurAsync(db, "ANCIEN");
+        await using (var ctx = db.Contexte()) { ctx.Attach(ancien).Entity.Actif = false; await ctx.EnregistrerAsync(); }
+        var repo = new FournisseursRepository(db.Fabrique);
+        var vm = new FournisseursListViewModel(repo, null!, null!);
+        vm.ConfigureFilter(FournisseurStatut.Actifs);
+
+        var page = await repo.GetOffsetPaginatedIPKablesAsync(vm.CurrentProjector, vm.RefreshPredicate.AndAlso(vm.BaseFilter), vm.RefreshOrder, vm.PageSize, 0, null, false, vm.Includs);
+        Assert.Contains(page, f => f.Id == actif.Id);
+        Assert.DoesNotContain(page, f => f.Id == ancien.Id);
+        var ouvert = (await repo.GetFirstOrDefaultAsync(f => f.Id.Equals(actif.Id)))!;
+        ouvert.Telephone = "021 00 00 00";
+        await repo.UpdateAsync(ouvert);
+        Assert.Equal("021 00 00 00", (await repo.GetByIdAsync(actif.Id))!.Telephone);
+    }
 }

@@ -69,13 +69,13 @@ public class PharmaciesPartenairesViewModel : EntityViewModel<PharmaciePartenair
 	public DelegateCommand<PartenariatPortailInfo> LierSelectionCommand { get; }
 
 	/// <summary>
-	/// Opens the merge dialog, preselecting the displayed pharmacy as principal when it is already
+	/// Opens the merge dialog, preselecting the selected pharmacy as principal when it is already
 	/// saved (Id other than 0).
 	/// </summary>
 	private async Task FusionnerPharmaciesAction()
 	{
 		var parameters = new DialogParameters();
-		if (DisplayedEntity is PharmaciePartenaireSet { Id: not 0 } pre)
+		if (SelectedProjectedEntity is PharmaciePartenaireSet { Id: not 0 } pre)
 			parameters.Add("principalId", pre.Id);
 		_dialogService.ShowDialog("FusionnerPharmaciesView", parameters, result =>
 		{
@@ -198,7 +198,7 @@ public class PharmaciesPartenairesViewModel : EntityViewModel<PharmaciePartenair
 	{
 		if (info is null || info.EstLie) return;
 		if (!EchangesEnLigneAutorises()) return;
-		var selection = SelectedEntity;
+		var selection = SelectedProjectedEntity as PharmaciePartenaireSet;
 		if (selection is null)
 		{
 			_dialogService.ShowWarning(
@@ -259,5 +259,6 @@ public class PharmaciesPartenairesViewModel : EntityViewModel<PharmaciePartenair
 
 	public void OnNavigatedTo(NavigationContext navigationContext)
 	{
+		RefreshCommand.Execute();
 	}
 }

@@ -76,9 +76,9 @@ public class FournisseursListViewModel(FournisseursRepository fournisseursReposi
     async Task FusionnerFournisseursAction()
     {
         var parameters = new Prism.Services.Dialogs.DialogParameters();
-        // The current supplier is proposed as principal only when it has already been saved; an
+        // The selected supplier is proposed as principal only when it has already been saved; an
         // unsaved one still has Guid.Empty.
-        if (DisplayedEntity is FournisseurSet principal && principal.Id != Guid.Empty)
+        if (SelectedProjectedEntity is FournisseurSet principal && principal.Id != Guid.Empty)
             parameters.Add("principalId", principal.Id);
 
         _dialogService.ShowDialog("FusionnerFournisseursView", parameters, result =>
