@@ -538,6 +538,7 @@ namespace DalvoNo.Modules.Employes
 
         public void OnNavigatedTo(NavigationContext navigationContext)
         {
+            RefreshCommand.Execute();
         }
 
         public override void Dispose()

@@ -13,7 +13,7 @@ using DalvoNo.Modules.Principal;
 namespace DalvoNo.Modules.Configurations.ComptesBancaires
 {
     [SecureResource("Comptes")]
-    public class ComptesViewModel : EntityViewModel<CompteSet>, IViewModelHeader
+    public class ComptesViewModel : EntityViewModel<CompteSet>, IViewModelHeader, Prism.Regions.INavigationAware
     {
         public static AppCommand AppCommand { get; set; } = new AppCommand(AppCommandAction)
         {
@@ -54,5 +54,10 @@ namespace DalvoNo.Modules.Configurations.ComptesBancaires
                 PrincipalViewModel.RegionManager.RequestNavigate("TabRegion", "ComptesView");
             });
         }
+
+        // La liste se charge à chaque ouverture de l'écran.
+        public bool IsNavigationTarget(Prism.Regions.NavigationContext navigationContext) => true;
+        public void OnNavigatedFrom(Prism.Regions.NavigationContext navigationContext) { }
+        public void OnNavigatedTo(Prism.Regions.NavigationContext navigationContext) => RefreshCommand.Execute();
     }
 }

@@ -20,7 +20,7 @@ using FluentValidation.Results;
 namespace DalvoNo.Modules.Configurations.Depots
 {
     [SecureResource("Depots")]
-    public partial class DepotsViewModel : EntityViewModel<DepotSet>, IViewModelHeader
+    public partial class DepotsViewModel : EntityViewModel<DepotSet>, IViewModelHeader, Prism.Regions.INavigationAware
     {
         private readonly Repository<DepotSet> _depotRepository;
         private readonly IDialogService _dialogService;
@@ -136,5 +136,10 @@ namespace DalvoNo.Modules.Configurations.Depots
                 PrincipalViewModel.RegionManager.RequestNavigate("TabRegion", "DepotsView");
             });
         }
+
+        // La liste se charge à chaque ouverture de l'écran.
+        public bool IsNavigationTarget(Prism.Regions.NavigationContext navigationContext) => true;
+        public void OnNavigatedFrom(Prism.Regions.NavigationContext navigationContext) { }
+        public void OnNavigatedTo(Prism.Regions.NavigationContext navigationContext) => RefreshCommand.Execute();
     }
 }

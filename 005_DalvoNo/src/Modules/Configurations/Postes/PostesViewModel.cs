@@ -19,7 +19,7 @@ using System.Windows.Input;
 namespace DalvoNo.Modules.Configurations.Postes
 {
     [SecureResource("Postes")]
-    public class PostesViewModel : EntityViewModel<PosteSet>, IViewModelHeader
+    public class PostesViewModel : EntityViewModel<PosteSet>, IViewModelHeader, Prism.Regions.INavigationAware
     {
         #region Propriété
 
@@ -300,6 +300,11 @@ namespace DalvoNo.Modules.Configurations.Postes
                 PrincipalViewModel.RegionManager.RequestNavigate("TabRegion", nameof(PostesView));
             });
         }
+
+        // La liste se charge à chaque ouverture de l'écran.
+        public bool IsNavigationTarget(Prism.Regions.NavigationContext navigationContext) => true;
+        public void OnNavigatedFrom(Prism.Regions.NavigationContext navigationContext) { }
+        public void OnNavigatedTo(Prism.Regions.NavigationContext navigationContext) => RefreshCommand.Execute();
         #endregion
     }
 }

@@ -21,6 +21,18 @@ namespace DalvoNo.Modules.Employes.Conges
             // Un congé enregistré s'ajoute aux jours pris de l'employé.
             AfterValiderNouveau += OnCongeSaved;
 
+            // Une ligne par enregistrement, le nom de l'employé joint (« Nom Prénom »).
+            CurrentProjector = c => new CongeSet
+            {
+                Id = c.Id,
+                EmployeSetId = c.EmployeSetId,
+                EmployeNomComplet = System.String.Format("{0} {1}", c.EmployeSet.Nom, c.EmployeSet.Prenom),
+                Type = c.Type,
+                DateDebut = c.DateDebut,
+                DateFin = c.DateFin,
+                Motif = c.Motif
+            };
+
             PrimaryCommand = NouveauCommand;
             SecondaryCommands = [RefreshCommand];
             DisplayEntity = new Prism.Commands.DelegateCommand<CongeSet>(ConsultEntity);

@@ -73,16 +73,7 @@ namespace DalvoNo.Modules.Employes.Conges
 
             // Same projection pattern as the schedule screen. It leaves out the days-taken
             // balance, and LoadEmployeCongesPrisAsync fills that in.
-            DisplayedEntity = (CongeSet)await _repository.GetProjectedByIdAsync(c => new CongeSet
-            {
-                Id = c.Id,
-                EmployeSetId = c.EmployeSetId,
-                EmployeNomComplet = System.String.Format("{0} {1}", c.EmployeSet.Nom, c.EmployeSet.Prenom),
-                Type = c.Type,
-                DateDebut = c.DateDebut,
-                DateFin = c.DateFin,
-                Motif = c.Motif
-            }, record.Id);
+            DisplayedEntity = (CongeSet)await _repository.GetProjectedByIdAsync(CurrentProjector, record.Id);
         }
 
         private static async Task AppCommandAction()
@@ -161,7 +152,7 @@ namespace DalvoNo.Modules.Employes.Conges
 
         public bool IsNavigationTarget(Prism.Regions.NavigationContext navigationContext) => true;
         public void OnNavigatedFrom(Prism.Regions.NavigationContext navigationContext) { }
-        public void OnNavigatedTo(Prism.Regions.NavigationContext navigationContext) { }
+        public void OnNavigatedTo(Prism.Regions.NavigationContext navigationContext) => RefreshCommand.Execute();
 
         public override void Dispose()
         {

@@ -48,17 +48,7 @@ namespace DalvoNo.Modules.Employes.EmploiDuTemps
             // Projects only the shown columns plus "Nom Prenom" in one query, so the employee does
             // not have to be loaded separately. The full name is built in that order, for example
             // "Martin Claire".
-            DisplayedEntity = (JourTravailSet)await _repository.GetProjectedByIdAsync(j => new JourTravailSet
-            {
-                Id = j.Id,
-                EmployeSetId = j.EmployeSetId,
-                EmployeNomComplet = System.String.Format("{0} {1}", j.EmployeSet.Nom, j.EmployeSet.Prenom),
-                Jour = j.Jour,
-                Shift1Debut = j.Shift1Debut,
-                Shift1Fin = j.Shift1Fin,
-                Shift2Debut = j.Shift2Debut,
-                Shift2Fin = j.Shift2Fin
-            }, record.Id);
+            DisplayedEntity = (JourTravailSet)await _repository.GetProjectedByIdAsync(CurrentProjector, record.Id);
         }
 
         private static async Task AppCommandAction()
@@ -96,7 +86,7 @@ namespace DalvoNo.Modules.Employes.EmploiDuTemps
 
         public bool IsNavigationTarget(Prism.Regions.NavigationContext navigationContext) => true;
         public void OnNavigatedFrom(Prism.Regions.NavigationContext navigationContext) { }
-        public void OnNavigatedTo(Prism.Regions.NavigationContext navigationContext) { }
+        public void OnNavigatedTo(Prism.Regions.NavigationContext navigationContext) => RefreshCommand.Execute();
 
         public override void Dispose()
         {

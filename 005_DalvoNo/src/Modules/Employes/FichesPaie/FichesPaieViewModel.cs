@@ -72,31 +72,9 @@ public partial class FichesPaieViewModel : EntityViewModel<FichePaieSet>, Prism.
         // A null selection leaves the displayed payslip unchanged.
         if (record is null)
             return;
-        // The projection builds a detached FichePaieSet with the employee's full name joined as
+        // The row projection builds a detached FichePaieSet with the employee's full name joined as
         // "Nom Prenom", e.g. "Benali Karim", without loading the whole employee entity.
-        DisplayedEntity = (FichePaieSet)await _repository.GetProjectedByIdAsync(f =>
-            new FichePaieSet
-            {
-                Id = f.Id,
-                EmployeSetId = f.EmployeSetId,
-                EmployeNomComplet = string.Format("{0} {1}", f.EmployeSet.Nom, f.EmployeSet.Prenom),
-                Mois = f.Mois,
-                Annee = f.Annee,
-                SalaireDeBase = f.SalaireDeBase,
-                NbrHeuresSup50 = f.NbrHeuresSup50,
-                NbrHeuresSup75 = f.NbrHeuresSup75,
-                HeuresSup = f.HeuresSup,
-                PrimeRisque = f.PrimeRisque,
-                PrimeCaisse = f.PrimeCaisse,
-                RetenueAbsence = f.RetenueAbsence,
-                SalaireBrut = f.SalaireBrut,
-                RetenueSS = f.RetenueSS,
-                Irg = f.Irg,
-                PrimePanier = f.PrimePanier,
-                PrimeTransport = f.PrimeTransport,
-                Avance = f.Avance,
-                SalaireNet = f.SalaireNet
-            }, record.Id);
+        DisplayedEntity = (FichePaieSet)await _repository.GetProjectedByIdAsync(CurrentProjector, record.Id);
     }
 
     private static async Task AppCommandAction()
@@ -122,7 +100,7 @@ public partial class FichesPaieViewModel : EntityViewModel<FichePaieSet>, Prism.
     /// </summary>
     public bool IsNavigationTarget(Prism.Regions.NavigationContext navigationContext) => true;
     public void OnNavigatedFrom(Prism.Regions.NavigationContext navigationContext) { }
-    public void OnNavigatedTo(Prism.Regions.NavigationContext navigationContext) { }
+    public void OnNavigatedTo(Prism.Regions.NavigationContext navigationContext) => RefreshCommand.Execute();
     /// <summary>
     /// Returns zero when no payslip is loaded or it has no employee.
     /// </summary>

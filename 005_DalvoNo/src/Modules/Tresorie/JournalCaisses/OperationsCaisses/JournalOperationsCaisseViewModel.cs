@@ -10,7 +10,7 @@ using DalvoNo.Modules.Principal;
 namespace DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses;
 
 [SecureResource("JournalOperationsCaisse")]
-public class JournalOperationsCaisseViewModel : BindableBase, IViewModelHeader
+public class JournalOperationsCaisseViewModel : BindableBase, IViewModelHeader, Prism.Regions.INavigationAware
 {
 	private IEnumerable<ICommand> _secondaryCommands;
 	/// <summary>
@@ -57,4 +57,9 @@ public class JournalOperationsCaisseViewModel : BindableBase, IViewModelHeader
 		// "Opérations de caisse".
 		OperationsCaisseViewModel.TitreSection = null;
 	}
+
+	// La liste se charge à chaque ouverture de l'écran.
+	public bool IsNavigationTarget(Prism.Regions.NavigationContext navigationContext) => true;
+	public void OnNavigatedFrom(Prism.Regions.NavigationContext navigationContext) { }
+	public void OnNavigatedTo(Prism.Regions.NavigationContext navigationContext) => OperationsCaisseViewModel.RefreshCommand.Execute();
 }
