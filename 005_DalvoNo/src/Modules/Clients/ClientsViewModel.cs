@@ -384,6 +384,13 @@ public partial class ClientsViewModel : EntityViewModel<ClientSet>, INavigationA
     }
 
     /// <summary>
+    /// Le téléphone d'un client déjà enregistré est tenu par la ClientPhoneBox de la fiche, qui
+    /// l'enregistre seule : Valider ne le réécrit pas.
+    /// </summary>
+    protected override Task ValiderIPKableAction(string[]? unchangedProps = null)
+        => base.ValiderIPKableAction(Entity?.Id > 0 ? [nameof(ClientSet.Telephone)] : unchangedProps);
+
+    /// <summary>
     /// Validation d'un nouveau client, avec contrôle anti-doublon.
     /// </summary>
     protected override async Task<ClientSet?> ValiderNouveau(ClientSet entity, string[] unchangedProps)
@@ -722,6 +729,6 @@ public partial class ClientsViewModel : EntityViewModel<ClientSet>, INavigationA
     /// </summary>
     public bool IsNavigationTarget(NavigationContext navigationContext) => true;
     public void OnNavigatedFrom(NavigationContext navigationContext) { }
-    public void OnNavigatedTo(NavigationContext navigationContext) { }
+    public void OnNavigatedTo(NavigationContext navigationContext) => RefreshCommand.Execute();
     #endregion
 }
