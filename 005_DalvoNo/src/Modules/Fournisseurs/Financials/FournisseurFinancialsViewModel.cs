@@ -18,6 +18,7 @@ public class FournisseurFinancialsViewModel : BindableBase, IViewModelHeader, IN
     #region Fields
 
     private readonly SoldesFournisseursViewModel _soldesVM;
+    private readonly PaiementsFournisseursViewModel _paiementsVM;
 
     #endregion Fields
 
@@ -51,15 +52,19 @@ public class FournisseurFinancialsViewModel : BindableBase, IViewModelHeader, IN
         PaiementsFournisseursViewModel paiementsVM)
     {
         _soldesVM = soldesVM;
+        _paiementsVM = paiementsVM;
         ViewModels.Add(soldesVM);
         ViewModels.Add(paiementsVM);
     }
 
     /// <summary>
-    /// Balances are refreshed on every navigation here, but payments are not.
+    /// Balances and payments are refreshed on every navigation here.
     /// </summary>
     public void OnNavigatedTo(NavigationContext navigationContext)
-        => _soldesVM.RefreshCommand.Execute();
+    {
+        _soldesVM.RefreshCommand.Execute();
+        _paiementsVM.RefreshCommand.Execute();
+    }
 
     /// <summary>
     /// Returning true reuses the existing instance, so the balances refresh above runs again each

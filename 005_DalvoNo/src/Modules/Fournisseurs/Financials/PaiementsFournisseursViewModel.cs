@@ -139,6 +139,8 @@ namespace DalvoNo.Modules.Fournisseurs.Financials
             _photoRepository = photoRepository;
             _dbFactory = dbFactory;
             JournalTotaux = [];
+            // Actualiser sans recherche : tous les paiements (le repository filtre par un prédicat).
+            RefreshPredicate = p => true;
 
             // The supplier list, sorted by name, is loaded on first read.
             _fournisseursLoader = new CollectionLazyLoader<
