@@ -154,6 +154,7 @@ public partial class App : PrismApplication
         InscriptionsDemarrage.Enregistrer(containerRegistry, _reglages);
         containerRegistry.RegisterDialogWindow<MessageBoxView>("MessageBoxView");
         containerRegistry.RegisterDialog<SimpleMessageBoxView, SimpleMessageBoxViewModel>("SimpleMessageBoxView");
+        containerRegistry.RegisterDialog<SignalerProblemeView, SignalerProblemeViewModel>();
         containerRegistry.RegisterSingleton<IErrorHandler, ErrorHandler>();
         containerRegistry.RegisterSingleton<PrincipalViewModel>();
     }

@@ -34,8 +34,7 @@ namespace DalvoNo.Modules.Clients
             containerRegistry.Register<SeuilCreditRepository>();
             containerRegistry.Register<ClientNotesRepository>();
             // Une seule fenêtre de notes pour l'application.
-            // En attente : ClientNotesService dépend de la capture vocale de 009 (hors build).
-            // containerRegistry.RegisterSingleton<ClientNotesService>();
+            containerRegistry.RegisterSingleton<ClientNotesService>();
             containerRegistry.RegisterSingleton<IClientPhoneService, ClientPhoneService>();
         }
     }

@@ -233,9 +233,8 @@ public class SignalerProblemeViewModel : BindableBase, IDialogAware
         try
         {
             var service = new PhoneCameraService(PhotoPort,
-                title: "Signalement — photos",
-                instruction: "Vérifiez vos photos, puis envoyez-les au PC.",
-                maxFrameWidth: 0, maxFrameHeight: 0, allowLiveStream: false);
+                pageTitle: "Signalement — photos",
+                pageInstructions: "Vérifiez vos photos, puis envoyez-les au PC.");
             _photoController = new CaptureController(service);
             _photoVm = new CaptureViewModel(_photoController);
             // Attachments and thumbnails are bound to the view, so additions go through the UI

@@ -57,25 +57,32 @@ public sealed class PhoneCameraService : IDisposable
         LocalIp = GetLocalIpv4();
         ServerUrl = $"https://{LocalIp}:{_port}/";
 
-        if (File.Exists(CertPath))
-        {
-            _certificate = new X509Certificate2(CertPath, CertPassword,
-                X509KeyStorageFlags.UserKeySet |
-                X509KeyStorageFlags.Exportable |
-                X509KeyStorageFlags.PersistKeySet);
-        }
-        else
-        {
-            _certificate = CreateSelfSignedCertificateWithSan(LocalIp);
-            byte[] pfxData = _certificate.Export(X509ContentType.Pfx, CertPassword);
-            File.WriteAllBytes(CertPath, pfxData);
-        }
+        _certificate = LoadCertificate(LocalIp);
 
         _cancellation = new CancellationTokenSource();
         _listener = new TcpListener(IPAddress.Any, _port);
         _listener.Start();
         _ = AcceptLoopAsync(_cancellation.Token);
         Status($"Serveur démarré sur {ServerUrl}");
+    }
+
+    /// <summary>
+    /// The workstation's certificate (zpos_phone_ssl.pfx), created self-signed on first use; the voice
+    /// capture (VoiceCaptureService) serves its page with the same one.
+    /// </summary>
+    internal static X509Certificate2 LoadCertificate(string localIp)
+    {
+        if (File.Exists(CertPath))
+        {
+            return new X509Certificate2(CertPath, CertPassword,
+                X509KeyStorageFlags.UserKeySet |
+                X509KeyStorageFlags.Exportable |
+                X509KeyStorageFlags.PersistKeySet);
+        }
+        var certificate = CreateSelfSignedCertificateWithSan(localIp);
+        byte[] pfxData = certificate.Export(X509ContentType.Pfx, CertPassword);
+        File.WriteAllBytes(CertPath, pfxData);
+        return certificate;
     }
 
     public void Stop()
@@ -182,7 +189,7 @@ public sealed class PhoneCameraService : IDisposable
     // ─────────────────────────────────────────────────────────────────────────
     // Lire les en-têtes HTTP jusqu'à CRLFCRLF
     // ─────────────────────────────────────────────────────────────────────────
-    private static async Task<byte[]?> ReadHttpHeadersAsync(
+    internal static async Task<byte[]?> ReadHttpHeadersAsync(
         SslStream ssl, CancellationToken ct)
     {
         var buf = new List<byte>(2048);
@@ -279,7 +286,7 @@ public sealed class PhoneCameraService : IDisposable
 
     private void Status(string message) => StatusChanged?.Invoke(this, message);
 
-    private static string GetLocalIpv4()
+    internal static string GetLocalIpv4()
     {
         using Socket socket = new(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.IP);
         try
@@ -301,7 +308,7 @@ public sealed class PhoneCameraService : IDisposable
         await ssl.FlushAsync();
     }
 
-    private static async Task SendSimpleResponseAsync(
+    internal static async Task SendSimpleResponseAsync(
         SslStream ssl, int statusCode, string detail, string message)
     {
         byte[] body = System.Text.Encoding.UTF8.GetBytes(message);

@@ -7,8 +7,7 @@ namespace DalvoNo.Modules.Sorties.Instances
         partial void RegisterJournalEtNotesVocales(IContainerRegistry containerRegistry)
         {
             containerRegistry.RegisterForNavigation<InstancesJournalView, InstancesJournalViewModel>();
-            // En attente : VoiceNoteDialogViewModel dépend de la capture vocale de 009 (hors build).
-            // containerRegistry.RegisterDialog<VoiceNotes.VoiceNoteDialogView, VoiceNotes.VoiceNoteDialogViewModel>();
+            containerRegistry.RegisterDialog<VoiceNotes.VoiceNoteDialogView, VoiceNotes.VoiceNoteDialogViewModel>();
         }
     }
 }
