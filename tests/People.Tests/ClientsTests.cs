@@ -22,7 +22,8 @@ public class ClientsTests : IClassFixture<PgDatabase>
 
         var notes = new ClientNotesRepository(_db.Fabrique);
         var note = await notes.AjouterNoteAsync(client.Id, "Allergique à la pénicilline", "Amine");
-        Assert.Equal((1, 0), await notes.CompterAsync(client.Id));
+        // The count the notes badge of the client form shows, through the service it resolves.
+        Assert.Equal((1, 0), await new ClientNotesService(notes).CompterAsync(client.Id));
         await notes.SupprimerNoteAsync(note.Id);
         Assert.Empty(await notes.GetNotesAsync(client.Id));
     }
