@@ -230,8 +230,9 @@ rec.onclick = async () => {
     render(); return;
   }
   try {
-    const stream = await navigator.mediaDevices.getUserMedia({ audio: true });
+    // The audio context is made before the first await, while the tap still counts as a gesture.
     const ctx = new (window.AudioContext || window.webkitAudioContext)();
+    const stream = await navigator.mediaDevices.getUserMedia({ audio: true });
     const src = ctx.createMediaStreamSource(stream);
     const proc = ctx.createScriptProcessor(4096, 1, 1);
     const chunks = [];
