@@ -33,7 +33,8 @@ namespace DalvoNo.Modules.Stock.EntreesFournisseurs
             var query = context.Set<EntreeFournisseurSet>()
                                .AsNoTracking()
                                .Include(ef => ef.Fournisseur)
-                               .Include(ef => ef.LigneEntrees)
+                               .Include(ef => ef.EmployeSet)
+                               .Include(ef => ef.LigneEntrees).ThenInclude(l => l.Produit)
                                .Where(ef => ef.IsReclamationRegle != true);
 
             if (predicate != null)

@@ -61,6 +61,7 @@ namespace DalvoNo.Modules.Stock.RetourProduits
                 CreeParAffichage = l.Sortie.CreatedByEmploye == null ? "Admin" : (l.Sortie.CreatedByEmploye.Nom + " " + l.Sortie.CreatedByEmploye.Prenom).Trim(),
             };
             SecondaryCommands = new ICommand[] { RefreshCommand };
+            RefreshPredicate = RetourPredicate;
             if (SearchViewModel != null)
                 SearchViewModel.InjectedAndPredicate = RetourPredicate;
         }
