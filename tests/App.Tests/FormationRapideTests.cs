@@ -11,7 +11,7 @@ public class FormationRapideTests
     [Fact]
     public void Les_lecons_se_suivent_et_l_etat_enregistre_se_relit()
     {
-        var dossier = Directory.CreateTempSubdirectory("dalvono-formation-");
+        var (dossier, chemin) = (Directory.CreateTempSubdirectory("dalvono-formation-"), SettingsService.CheminFichier);
         try
         {
             SettingsService.CheminFichier = Path.Combine(dossier.FullName, "connection.json");
@@ -33,6 +33,7 @@ public class FormationRapideTests
         }
         finally
         {
+            SettingsService.CheminFichier = chemin;
             dossier.Delete(recursive: true);
         }
     }
