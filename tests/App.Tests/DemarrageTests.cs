@@ -1,15 +1,19 @@
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
 using Prism.Ioc;
+using Prism.Services.Dialogs;
 using Prism.Unity;
+using DalvoNo.Core.Base;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.ForeignKeys;
 using DalvoNo.Core.Searching;
 using DalvoNo.Core.Security.Services;
 using DalvoNo.Models;
 using DalvoNo.Modules.Configurations.Depots;
+using DalvoNo.Modules.Core.Exceptions;
 using DalvoNo.Modules.Core.Services;
 using DalvoNo.Modules.Fabricants;
+using DalvoNo.Modules.Stock.EntreesFournisseurs;
 using DalvoNo.Modules.Sync;
 using DalvoNo.Setup;
 
@@ -103,6 +107,26 @@ public class DemarrageTests
         Assert.Same(conteneur.Resolve(typeof(SyncCoordinator)), conteneur.Resolve(typeof(ISyncCoordinator)));
         Assert.IsType<FabricantsFixedCriterionDefinitionFactory>(
             conteneur.Resolve(typeof(FixedCriterionDefinitionsFactory<DalvoNo.Models.SyncMirror.Fabricant>)));
+    }
+
+    [Fact]
+    public void Le_journal_des_entrees_fournisseurs_se_resout_et_offre_l_import_de_facture()
+    {
+        var conteneur = new UnityContainerExtension();
+        InscriptionsDemarrage.Enregistrer(conteneur, new ApplicationSettings());
+        // As PrismApplication (its IDialogService is WPF: a silent one stands in) and App.RegisterTypes do.
+        conteneur.RegisterInstance<IDialogService>(new SansDialogue());
+        conteneur.RegisterSingleton<IErrorHandler, ErrorHandler>();
+        var journal = (EntreeFournisseurJournalViewModel)conteneur.Resolve(typeof(EntreeFournisseurJournalViewModel));
+        Assert.Contains(journal.SecondaryCommands.OfType<AppCommand>(), c => c.Caption == "Importer une facture");
+    }
+
+    private sealed class SansDialogue : IDialogService
+    {
+        public void Show(string name, IDialogParameters parameters, Action<IDialogResult> callback) { }
+        public void Show(string name, IDialogParameters parameters, Action<IDialogResult> callback, string windowName) { }
+        public void ShowDialog(string name, IDialogParameters parameters, Action<IDialogResult> callback) { }
+        public void ShowDialog(string name, IDialogParameters parameters, Action<IDialogResult> callback, string windowName) { }
     }
 
     [Fact]
