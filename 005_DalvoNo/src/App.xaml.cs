@@ -214,6 +214,8 @@ public partial class App : PrismApplication
             DalvoNo.Modules.Sorties.LignesSorties.DciInteractionsCache.AbonnerRechargementApresSync(
                 host.Services.GetRequiredService<Sync.Library.Interfaces.ISyncProgressReporter>());
             host.RunAsync();
+            // Fusions de produits décidées sur le serveur : tirées puis appliquées (SyncCoordinator).
+            TacheDetachee.Lancer(() => Container.Resolve<SyncCoordinator>().SyncNowAsync(typeof(ProduitMergeSet)), "fusions de produits");
         });
 
         LicenceRefreshService.Demarrer();

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using DalvoNo.Core.Abstractions;
+using DalvoNo.Models;
 using Sync.Library.Interfaces;
 using Sync.Library.Services;
 
@@ -8,11 +9,13 @@ namespace DalvoNo.Modules.Sync;
 public class SyncCoordinator : ISyncCoordinator
 {
     private readonly IForeignKeyCacheService? _foreignKeyCache;
+    private readonly ProduitMergeApplier _fusions;
     private IServiceProvider? _hostProvider;
 
-    public SyncCoordinator(IForeignKeyCacheService? foreignKeyCache)
+    public SyncCoordinator(IForeignKeyCacheService? foreignKeyCache, ProduitMergeApplier fusions)
     {
         _foreignKeyCache = foreignKeyCache;
+        _fusions = fusions;
     }
 
     public void Attach(IServiceProvider hostProvider) => _hostProvider = hostProvider;
@@ -40,6 +43,10 @@ public class SyncCoordinator : ISyncCoordinator
         // Invalide les caches des tables synchronisées avec succès.
         foreach (var key in results.Where(kv => kv.Value.Success).Select(kv => kv.Key))
             _foreignKeyCache?.Invalidate(key);
+
+        // Fusions de produits tirées : chacune s'applique (lots du doublon rattachés au produit gardé).
+        if (results.TryGetValue(typeof(ProduitMergeSet), out var fusions) && fusions.Success)
+            await _fusions.ApplyPendingAsync();
 
         // Keeps only the success flag per type; any other detail in the sync results is dropped
         // here.
