@@ -125,7 +125,13 @@ namespace DalvoNo.Core.Base
 
         public string[] Includs { get; set; }
 
-        public T SelectedEntity { get; set; }
+        private T selectedEntity;
+        /// <summary>La ligne choisie (entité) ; notifiée, car l'en-tête du shell la passe à ses commandes.</summary>
+        public T SelectedEntity
+        {
+            get { return selectedEntity; }
+            set { SetProperty(ref selectedEntity, value); }
+        }
 
         public object DisplayedEntity
         {
@@ -140,7 +146,13 @@ namespace DalvoNo.Core.Base
         }
 
         public ObservableCollection<IPKable<TKey>> ProjectedEntities { get; set; }
-        public IPKable<TKey> SelectedProjectedEntity { get; set; }
+        private IPKable<TKey> selectedProjectedEntity;
+        /// <summary>La ligne choisie (projection) ; notifiée, comme <see cref="SelectedEntity"/>.</summary>
+        public IPKable<TKey> SelectedProjectedEntity
+        {
+            get { return selectedProjectedEntity; }
+            set { SetProperty(ref selectedProjectedEntity, value); }
+        }
 
         public Microsoft.EntityFrameworkCore.DbContext DbContext { get; set; }
 
