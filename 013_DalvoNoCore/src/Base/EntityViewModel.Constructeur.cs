@@ -38,11 +38,12 @@ namespace DalvoNo.Core.Base
             if (SearchViewModel != null)
                 SearchViewModel.LinqPredicateGenerated += OnSearchLinqPredicateGenerated;
 
-            NouveauCommand = new AppCommand(NouveauAction);
-            UpdateCommand = new AppCommand<IPKable<TKey>>(UpdateCommandAction);
-            ValiderCommand = new AppCommand(ValiderAction);
-            AnnulerCommand = new AppCommand(AnnulerCommandAction);
-            DeleteCommand = new AppCommand<IPKable<TKey>>(DeleteCommandAction);
+            // Libellés par défaut, montrés par l'en-tête du shell (un écran peut les changer).
+            NouveauCommand = new AppCommand(NouveauAction) { Caption = "Nouveau" };
+            UpdateCommand = new AppCommand<IPKable<TKey>>(UpdateCommandAction) { Caption = "Modifier" };
+            ValiderCommand = new AppCommand(ValiderAction) { Caption = "Valider" };
+            AnnulerCommand = new AppCommand(AnnulerCommandAction) { Caption = "Annuler" };
+            DeleteCommand = new AppCommand<IPKable<TKey>>(DeleteCommandAction) { Caption = "Supprimer" };
             DisplayEntity = new DelegateCommand<object>(entite => DisplayedEntity = entite);
             UndisplayEntity = new DelegateCommand(UndisplayEntityAction);
             RefreshCommand = new DelegateCommand(RefreshAction, CanRefresh).ObservesProperty(() => IsLoading);
