@@ -1,7 +1,11 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using DalvoNo.Core.Abstractions;
+using DalvoNo.Infrastructure;
 using DalvoNo.Models;
+using DalvoNo.Models.SyncMirror;
 using Sync.Library.Interfaces;
+using Sync.Library.Models;
 using Sync.Library.Services;
 
 namespace DalvoNo.Modules.Sync;
@@ -18,7 +22,31 @@ public class SyncCoordinator : ISyncCoordinator
         _fusions = fusions;
     }
 
-    public void Attach(IServiceProvider hostProvider) => _hostProvider = hostProvider;
+    // Types du catalogue, référencés avant référençants : le moteur ne tire pas les parents d'une ligne, il la reporte.
+    private static readonly Type[] TypesCatalogue =
+    [
+        typeof(Fabricant), typeof(Forme), typeof(Categorie), typeof(AttributDefinition), typeof(CategorieAttribut),
+        typeof(Substance), typeof(ParapharmacieSubstance), typeof(DCI), typeof(DCIInteraction), typeof(NomMarque),
+        typeof(ProduitSet), typeof(SPMedicament), typeof(ParapharmacieSet), typeof(IngredientPreparationSet),
+        typeof(ParapharmacieAttributValeur), typeof(ProduitImage), typeof(FournisseurSet), typeof(ProduitMergeSet),
+    ];
+
+    /// <summary>
+    /// Rattache le coordinateur à l'hôte de synchronisation, dont le service périodique tire alors le catalogue ;
+    /// les fusions qu'un cycle périodique tire s'appliquent comme après SyncNowAsync.
+    /// </summary>
+    public void Attach(IServiceProvider hostProvider)
+    {
+        _hostProvider = hostProvider;
+        var periodique = hostProvider.GetServices<IHostedService>().OfType<SyncBackgroundService>().Single();
+        foreach (var type in TypesCatalogue)
+            typeof(SyncBackgroundService).GetMethod(nameof(SyncBackgroundService.RegisterEntityType))!.MakeGenericMethod(type).Invoke(periodique, null);
+        hostProvider.GetRequiredService<ISyncProgressReporter>().ProgressChanged += (_, p) =>
+        {
+            if (!p.IsManual && p.Phase == SyncPhase.EntityCompleted && p.Success && p.EntityType == nameof(ProduitMergeSet))
+                TacheDetachee.Lancer(_fusions.ApplyPendingAsync, "fusions de produits");
+        };
+    }
 
     public bool IsReady => _hostProvider != null;
 
