@@ -1,6 +1,7 @@
 using System.Reflection;
 using Microsoft.EntityFrameworkCore;
 using DalvoNo.Core.DataAccess;
+using DalvoNo.Core.UI.Grid;
 using DalvoNo.Models;
 using DalvoNo.Modules.Configurations.Officine;
 
@@ -32,6 +33,7 @@ public class OfficineTests : IClassFixture<PgDatabase>
         Assert.Equal(0, vm.Officine.Id);
         vm.Officine.NomOfficine = "Pharmacie du Centre";
         await EnregistrerAsync(vm);
+        Assert.Equal("Pharmacie du Centre", GridReportBranding.Officine); // printed on the sheets and grid PDF reports
         vm.Officine.Telephone = "021 00 00 00";
         await EnregistrerAsync(vm);
 

@@ -4,6 +4,7 @@ using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.DataAccess;
 using DalvoNo.Core.Security.Attributes;
+using DalvoNo.Core.UI.Grid;
 using DalvoNo.Models;
 using DalvoNo.Modules.CHIFA.Models;
 using System.Windows;
@@ -68,6 +69,7 @@ namespace DalvoNo.Modules.Configurations.Officine
             {
                 await _repository.UpdateAsync(Officine);
             }
+            GridReportBranding.Officine = Officine.NomOfficine;
         }
 
         private async Task RefreshAction()

@@ -3,6 +3,9 @@ using Prism.Ioc;
 using Prism.Modularity;
 using DalvoNo.AI.Services;
 using DalvoNo.Core;
+using DalvoNo.Core.DataAccess;
+using DalvoNo.Core.UI.Grid;
+using DalvoNo.Models;
 using DalvoNo.Modules.Configurations.Parametres.Services;
 using DalvoNo.Modules.Configurations.Securite;
 
@@ -26,6 +29,9 @@ public class ParametresModule : IModule
     {
         // Paramètres de l'officine en cache dès le démarrage (verrous, PIN, quantités en sortie).
         _ = containerProvider.Resolve<IParametresService>().LoadAsync();
+        // Nom de l'officine, imprimé sur les fiches réglementaires et les états PDF des grilles.
+        var officines = containerProvider.Resolve<Repository<OfficineSet>>();
+        _ = Task.Run(async () => GridReportBranding.Officine = (await officines.GetFirstOrDefaultAsync(o => true))?.NomOfficine);
 
         // Bilans d'intrusion : démarrage de l'uploader. Sans effet s'il n'est pas enregistré.
         try
