@@ -67,6 +67,13 @@ namespace DalvoNo.Modules.Stock.Avoirs
                 _searchVm.LinqPredicateGenerated += async (_, _) => await RafraichirTotauxAsync();
         }
 
+        public override void OnNavigatedTo(Prism.Regions.NavigationContext navigationContext)
+        {
+            base.OnNavigatedTo(navigationContext);
+            // La barre de totaux suit la liste dès l'ouverture, pas seulement après une recherche.
+            _ = RafraichirTotauxAsync();
+        }
+
         // L'avoir du journal est chargé sans ses lignes : on recharge la fiche complète
         // avant de l'afficher.
         private async Task ConsultEntityActionAsync(EntreeAvoirSet entity)

@@ -34,7 +34,23 @@ namespace DalvoNo.Modules.Stock.Avoirs
         /// </summary>
         public event EventHandler TotalsUpdated;
 
-        public EntreeAvoirSet EntreeAvoirSet { get => entreeAvoirSet; set => entreeAvoirSet = value; }
+        /// <summary>
+        /// L'avoir parent : quand il est posé, les lignes sont filtrées sur lui (et rechargées) et
+        /// les lots renvoyables de son fournisseur sont chargés.
+        /// </summary>
+        public EntreeAvoirSet EntreeAvoirSet
+        {
+            get => entreeAvoirSet;
+            set
+            {
+                entreeAvoirSet = value;
+                if (value == null) return;
+                var avoirId = value.Id;
+                RefreshPredicate = l => l.EntreeAvoirSetId == avoirId;
+                RefreshCommand.Execute();
+                _ = ChargerLotsAsync(value.FournisseurId);
+            }
+        }
 
         public IEnumerable<ForeignKeyEntity> LigneEntreeSets
         {
@@ -59,24 +75,33 @@ namespace DalvoNo.Modules.Stock.Avoirs
             // catch itself would go unobserved here.
             RemoveLigneCommand = new DelegateCommand<LigneAvoirSet>(async la => await RemoveLigneAsync(la));
 
-            // Loading runs in the background, so LigneEntreeSets stays null until the query
-            // finishes. EntreeAvoirSet has to be resolved by then for FournisseurId to be read.
-            Task.Run(async () =>
+            // Produit et lot de chaque ligne, montrés par la grille.
+            Includs = new[] { "LigneEntreeSet.Produit" };
+        }
+
+        /// <summary>
+        /// Lots renvoyables du fournisseur de l'avoir ; la liste reste vide tant que la requête
+        /// n'a pas abouti.
+        /// </summary>
+        private async Task ChargerLotsAsync(Guid fournisseurId)
+        {
+            try
             {
-                try
-                {
-                    LigneEntreeSets = await _ligneEntreeRepository
-                        .GetLotsAvoirEligiblesAsync(EntreeAvoirSet.FournisseurId);
-                }
-                catch (Exception ex)
-                {
-                    // Task.Run executes off the UI thread, so the message box is marshalled back
-                    // through the dispatcher.
-                    Application.Current.Dispatcher.Invoke(() =>
-                        MessageBox.Show("Impossible de charger les lots éligibles : " + ex.Message,
-                                        "Avoir", MessageBoxButton.OK, MessageBoxImage.Error));
-                }
-            });
+                LigneEntreeSets = await _ligneEntreeRepository.GetLotsAvoirEligiblesAsync(fournisseurId);
+            }
+            catch (Exception ex)
+            {
+                AfficherErreurLots(ex);
+            }
+        }
+
+        private static void AfficherErreurLots(Exception ex)
+        {
+            // The load may finish off the UI thread, so the message box is marshalled back through
+            // the dispatcher.
+            Application.Current.Dispatcher.Invoke(() =>
+                MessageBox.Show("Impossible de charger les lots éligibles : " + ex.Message,
+                                "Avoir", MessageBoxButton.OK, MessageBoxImage.Error));
         }
 
         protected override async Task ValiderIPKableAction(string[] unchangedProps = null)

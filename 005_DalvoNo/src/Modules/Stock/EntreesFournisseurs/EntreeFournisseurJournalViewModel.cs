@@ -129,6 +129,10 @@ public partial class EntreeFournisseurJournalViewModel : EntityJournal<EntreeFou
             EntreeFournisseurJournalViewModel_EntityModelCreated(this, EventArgs.Empty);
             SearchViewModel.LinqPredicateGenerated += EntreeFournisseurJournalViewModel_EntityModelCreated;
         }
+        // The journal's own list (Actualiser, opening) hides financial discounts too, and its rows
+        // carry their supplier, which NomFournisseur reads.
+        BaseFilter = _excludeRemisesFinancieres;
+        Includs = new[] { nameof(EntreeFournisseurSet.Fournisseur) };
         PropertyChanged += OnEntityViewModelStateChanged;
         TacheDetachee.Lancer(RefreshReclamationFlagsAsync, "pastilles réclamation (chargement)");
     }

@@ -18,11 +18,28 @@ public class LignesInventaireViewModel : DalvoNo.Core.Base.EntityViewModel<Ligne
     public LignesInventaireViewModel(
         LignesInventaireRepository lignesRepository,
         IDialogService dialogService,
-        LigneEntreesViewModel ligneEntreesViewModel) : base(lignesRepository, l => l.Id)
+        LigneEntreesViewModel ligneEntreesViewModel,
+        SearchViewModel<LigneInventaireSet> searchViewModel) : base(lignesRepository, l => l.Id, searchViewModel: searchViewModel)
     {
         _lignesRepository = lignesRepository;
         _dialogService = dialogService;
         AnnulerAjustementCommand = new DelegateCommand<LigneInventaireJournalEntity>(AnnulerAjustement);
+        // Les écarts se lisent aplatis : produit, lot et dépôt de chaque ligne.
+        CurrentProjector = l => new LigneInventaireJournalEntity
+        {
+            Id = l.Id,
+            InventaireSetId = l.InventairesSetId,
+            Depot = l.DepotSet.Designation,
+            NomCommercial = l.LigneEntreeSet.Produit.NomCommercial,
+            Prix = l.LigneEntreeSet.Net,
+            Lot = l.LigneEntreeSet.Lot,
+            Expiration = l.LigneEntreeSet.Expiration,
+            CodeBarre = l.LigneEntreeSet.CodeBarre,
+            QteAvant = l.QteAvant,
+            QteApres = l.QteApres,
+            QteDiff = l.QteDiff,
+            TotalDiff = l.TotalDiff,
+        };
     }
 
     private Task DemanderAnnulationAsync(LigneInventaireJournalEntity ligne)

@@ -93,6 +93,8 @@ public class JournalAchatsViewModel : EntityJournal<EntreeSet>, INavigationAware
         DisplayEntity = new DelegateCommand<JournalAchatRow>(ConsulterLigne);
         OuvrirPieceCommand = new DelegateCommand<JournalAchatRow>(OuvrirPiece);
         OuvrirEnTeteDiscordantCommand = new DelegateCommand<EnTeteDiscordant>(OuvrirEnTeteDiscordant);
+        // L'ouverture et « Actualiser » ne listent, eux aussi, que les achats.
+        RefreshPredicate = AchatPredicate;
         if (SearchViewModel != null)
         {
             AssurerPredicatAchats(this, EventArgs.Empty);

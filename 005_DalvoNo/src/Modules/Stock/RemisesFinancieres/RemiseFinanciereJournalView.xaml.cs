@@ -54,6 +54,8 @@ public class RemiseFinanciereJournalViewModel : EntityViewModel<EntreeFournisseu
     {
         DisplayEntity = new DelegateCommand<EntreeFournisseurSet>(DisplayEntityAsync);
         Includs = new[] { nameof(EntreeFournisseurSet.Fournisseur) };
+        // « Actualiser » ne liste, lui aussi, que les remises financières.
+        RefreshPredicate = _onlyRemisesFinancieres;
         PrimaryCommand = new AppCommand(async () =>
             await Application.Current.Dispatcher.InvokeAsync(() =>
                 PrincipalViewModel.RegionManager!.RequestNavigate("TabRegion", nameof(RemiseFinanciereView))))

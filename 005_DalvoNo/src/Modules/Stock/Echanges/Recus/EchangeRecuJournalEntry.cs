@@ -7,7 +7,7 @@ namespace DalvoNo.Modules.Stock.Echanges.Recus;
 /// Journal row for a received exchange; it carries no lines, so the full record has to be loaded
 /// before it is shown.
 /// </summary>
-public class EchangeRecuJournalEntry : IPKable<int>
+public class EchangeRecuJournalEntry : IPKable
 {
     public int Id { get; set; }
     public DateTime DateEntree { get; set; }

@@ -33,9 +33,9 @@ public class EntreesInventairesViewModel : Core.EntityDetailViewModel<EntreeInve
             else
                 NouveauCommand.Execute();
 
-            // The line search is limited to entries of this inventory; the cast requires Entree to
+            // The line list is limited to entries of this inventory; the cast requires Entree to
             // be an EntreeInventaireSet.
-            this.LigneEntreesViewModel.SearchViewModel.InjectedAndPredicate =
+            this.LigneEntreesViewModel.RefreshPredicate =
                 l => ((EntreeInventaireSet)l.Entree).InventairesSetId == value!.Id;
         }
     }
