@@ -63,7 +63,7 @@ namespace DalvoNo.Modules.Stock.Avoirs
         public LigneAvoirViewModel(
             Repository<LigneAvoirSet> repository,
             IForeignKeyCacheService foreignKeyCacheService)
-            : base(repository, null)
+            : base(repository, l => l.Id)
         {
             BeforeValiderNouveau += BeforeValiderNouveauHandler;
             AfterValider += AfterValiderHandler;
