@@ -60,6 +60,8 @@ namespace DalvoNo.Modules.Stock.Avoirs
             _dbFactory = dbFactory;
             _searchVm = searchViewModel;
             JournalTotaux = new ObservableCollection<JournalTotal>();
+            // Les lignes du journal portent leur fournisseur (colonne « Fournisseur »).
+            Includs = new[] { nameof(EntreeAvoirSet.Fournisseur) };
             DisplayEntity = new DelegateCommand<EntreeAvoirSet>(async e => await ConsultEntityActionAsync(e));
             SecondaryCommands = SecondaryCommands
                 .Concat(ActionsClotureEntree.Creer(() => { RefreshCommand.Execute(); return Task.CompletedTask; }, "l'avoir")).ToList();
