@@ -18,7 +18,7 @@ public class SignatureEchoueeTests
         ventes.ApresValidationPrelevements += (_, _) => apresValidation++;
         var vente = await ventes.AddAsync(new SortieVenteChifaSet
         {
-            SessionSet = new SessionSet { PosteSet = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC", NomCaisse = "C1", DescriptionCaisse = "", IsCaisse = true }, DateOuverture = DateTime.Now },
+            SessionSet = new SessionSet { PosteSet = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC", NomCaisse = "C1", IsCaisse = true }, DateOuverture = DateTime.Now },
             Date = DateTime.Now, IsInstance = true, NumeroFacture = "", MotifsInstance = VentesChifaSignatureEchoueeService.Motif,
             ClientSet = new ClientSet { Nom = "Benali", Prenom = "Amine", NSS = "800315001234", Rang = "00" }
         });

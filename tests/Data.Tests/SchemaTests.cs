@@ -13,6 +13,7 @@ public class SchemaTests
     {
         using var db = new AppDbContext();
         Assert.Empty(db.Database.GetPendingMigrations());
+        Assert.False(db.Database.HasPendingModelChanges());
         var echecs = new List<string>();
         var set = typeof(DbContext).GetMethod(nameof(DbContext.Set), Type.EmptyTypes)!;
         foreach (var type in db.Model.GetEntityTypes().Where(t => t.BaseType == null && !t.IsOwned() && !t.HasSharedClrType))

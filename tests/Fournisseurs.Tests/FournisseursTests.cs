@@ -20,7 +20,7 @@ public class FournisseursTests(PgDatabase db) : IClassFixture<PgDatabase>
         await using (var ctx = db.Contexte())
         {
             ctx.Add(new PaiementFournisseurSet { FournisseurId = copie.Id, DatePaiement = DateTime.Today, DateEncaissement = DateTime.Today, Montant = 300m });
-            await ctx.EnregistrerAsync();
+            await ctx.SaveChangesAsync();
         }
 
         var r = await new FournisseursRepository(db.Fabrique).MergeFournisseursAsync(principal.Id, [copie.Id, principal.Id]);
@@ -58,7 +58,7 @@ public class FournisseursTests(PgDatabase db) : IClassFixture<PgDatabase>
                 new PaiementFournisseurSet { FournisseurId = f.Id, DatePaiement = DateTime.Today.AddDays(-3), Montant = 100m },
                 new PaiementFournisseurSet { FournisseurId = f.Id, DatePaiement = DateTime.Today, Montant = 250m },
                 new PaiementFournisseurSet { FournisseurId = autre.Id, DatePaiement = DateTime.Today, Montant = 999m });
-            await ctx.EnregistrerAsync();
+            await ctx.SaveChangesAsync();
         }
         var recherche = new SearchViewModel<PaiementFournisseurSet>(db.Fabrique, new PaiementFournisseurSetFixedCriterionDefinitionFactory());
         var genere = new TaskCompletionSource();
@@ -85,9 +85,9 @@ public class FournisseursTests(PgDatabase db) : IClassFixture<PgDatabase>
         await using (var ctx = db.Contexte())
         {
             ctx.AddRange(principal, copie);
-            await ctx.EnregistrerAsync();
+            await ctx.SaveChangesAsync();
             ctx.Add(new EntreesEchangeRecuSet { PharmaciePartenaireId = copie.Id, DateEntree = DateTime.Today });
-            await ctx.EnregistrerAsync();
+            await ctx.SaveChangesAsync();
         }
 
         var r = await new PharmaciesPartenairesRepository(db.Fabrique).MergePharmaciesPartenairesAsync(principal.Id, [copie.Id]);
@@ -109,7 +109,7 @@ public class FournisseursTests(PgDatabase db) : IClassFixture<PgDatabase>
         {
             ctx.Add(new StockTransaction { LigneEntreeId = lot.Id, DepotSetId = lot.DepotSetId, Qte = -3m, StockTransactionType = StockTransactionType.VENTE_LIBRE, LastModified = DateTime.Now });
             ctx.Add(new StatsRecomputeQueue { ProduitId = lot.ProduitId, EnqueuedAt = DateTime.Now });
-            await ctx.EnregistrerAsync();
+            await ctx.SaveChangesAsync();
         }
         var reporter = new StatsProgressReporter();
         var phases = new List<StatsPhase>();
@@ -131,7 +131,7 @@ public class FournisseursTests(PgDatabase db) : IClassFixture<PgDatabase>
     {
         var actif = await Donnees.FournisseurAsync(db, "CPHARM");
         var ancien = await Donnees.FournisseurAsync(db, "ANCIEN");
-        await using (var ctx = db.Contexte()) { ctx.Attach(ancien).Entity.Actif = false; await ctx.EnregistrerAsync(); }
+        await using (var ctx = db.Contexte()) { ctx.Attach(ancien).Entity.Actif = false; await ctx.SaveChangesAsync(); }
         var repo = new FournisseursRepository(db.Fabrique);
         var vm = new FournisseursListViewModel(repo, null!, null!);
         vm.ConfigureFilter(FournisseurStatut.Actifs);

@@ -47,21 +47,12 @@ public sealed class PgDatabase : IAsyncLifetime
 /// <summary>Minimal data to act on: suppliers, a product, a received lot.</summary>
 internal static class Donnees
 {
-    /// <summary>Saves, giving an empty text to every required text column left null.</summary>
-    public static Task<int> EnregistrerAsync(this DbContext ctx)
-    {
-        foreach (var entree in ctx.ChangeTracker.Entries().Where(e => e.State == EntityState.Added))
-            foreach (var p in entree.Properties.Where(p => p.Metadata.ClrType == typeof(string) && !p.Metadata.IsNullable && p.CurrentValue == null))
-                p.CurrentValue = "";
-        return ctx.SaveChangesAsync();
-    }
-
     public static async Task<FournisseurSet> FournisseurAsync(PgDatabase db, string nom, decimal soldeInitial = 0m)
     {
         await using var ctx = db.Contexte();
         var f = new FournisseurSet { Id = Guid.NewGuid(), Nom = nom, Actif = true, SoldeInitial = soldeInitial };
         ctx.Add(f);
-        await ctx.EnregistrerAsync();
+        await ctx.SaveChangesAsync();
         return f;
     }
 
@@ -74,10 +65,10 @@ internal static class Donnees
         var entree = new EntreeFournisseurSet { FournisseurId = fournisseurId, DateEntree = DateTime.Today, TotalNetFacture = montant };
         ctx.AddRange(produit, entree);
         if (depot.Id == 0) ctx.Add(depot);
-        await ctx.EnregistrerAsync();
+        await ctx.SaveChangesAsync();
         var lot = new LigneEntreeSet { EntreeId = entree.Id, ProduitId = produit.Id, DepotSetId = depot.Id, Lot = "L1", Expiration = DateTime.Today.AddYears(1), Qte = qte, PrixVente = 250m, PrixAchatTtc = 180m, CodeBarre = produit.CodeBarre, Observation = "" };
         ctx.Add(lot);
-        await ctx.EnregistrerAsync();
+        await ctx.SaveChangesAsync();
         return (entree, lot);
     }
 }

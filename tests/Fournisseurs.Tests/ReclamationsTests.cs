@@ -17,7 +17,7 @@ public class ReclamationsTests(PgDatabase db) : IClassFixture<PgDatabase>
         {
             var employe = new EmployeSet { Nom = "MANSOURI", Prenom = "Lina", Rang = "" };
             ctx.Add(employe);
-            await ctx.EnregistrerAsync();
+            await ctx.SaveChangesAsync();
             await ctx.Set<EntreeFournisseurSet>().Where(e => e.Id == facture.Id)
                 .ExecuteUpdateAsync(s => s.SetProperty(e => e.Reclamation, "Colis abîmé").SetProperty(e => e.EmployeSetId, employe.Id));
         }

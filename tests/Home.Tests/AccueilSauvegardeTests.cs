@@ -51,25 +51,17 @@ public sealed class CollectionAccueil : ICollectionFixture<BaseAccueil>;
 [Collection(BaseAccueil.Nom)]
 public class AccueilSauvegardeTests(BaseAccueil b)
 {
-    private static async Task EnregistrerAsync(DbContext db)
-    {
-        foreach (var e in db.ChangeTracker.Entries().Where(e => e.State == EntityState.Added))
-            foreach (var p in e.Properties.Where(p => p.Metadata.ClrType == typeof(string) && !p.Metadata.IsNullable && p.CurrentValue == null))
-                p.CurrentValue = "";
-        await db.SaveChangesAsync();
-    }
-
     private static async Task VentesChifaAsync()
     {
         using var db = new AppDbContext();
-        var session = new SessionSet { PosteSet = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC", NomCaisse = "C1", DescriptionCaisse = "", IsCaisse = true }, DateOuverture = DateTime.Now };
+        var session = new SessionSet { PosteSet = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC", NomCaisse = "C1", IsCaisse = true }, DateOuverture = DateTime.Now };
         SortieVenteChifaSet Vente(bool rejetee, bool corrigee, bool instance) => new()
         {
             SessionSet = session, Date = DateTime.Now, NumeroFacture = "F-" + Random.Shared.Next(100000),
             IsRejected = rejetee, IsRejectionFixed = corrigee, IsInstance = instance, TotalNet = 500m,
         };
         db.AddRange(Vente(true, false, false), Vente(true, true, false), Vente(false, false, true), Vente(false, false, false));
-        await EnregistrerAsync(db);
+        await db.SaveChangesAsync();
     }
 
     [Fact]

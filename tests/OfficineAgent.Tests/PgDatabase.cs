@@ -6,7 +6,7 @@ using DalvoNo.Models;
 namespace OfficineAgent.Tests;
 
 /// <summary>
-/// A throw-away PostgreSQL database per test class, built from the program's model, on
+/// A throw-away PostgreSQL database per test class, built by the program's migrations, on
 /// the server named by DALVONO_PG_CONN; one media database for the whole run (its connection is
 /// process-wide: DALVONO_PG_MEDIA_CONN).
 /// </summary>
@@ -27,9 +27,7 @@ public sealed class PgDatabase : IAsyncLifetime
         _nom = "agent_" + Guid.NewGuid().ToString("N")[..12];
         ConnectionString = Sur(_nom);
         await using var db = Contexte();
-        // Interim: the schema straight from the model (EnsureCreated) until the program's
-        // migration chain runs on an empty database; then Database.MigrateAsync().
-        await db.Database.EnsureCreatedAsync();
+        await db.Database.MigrateAsync();
     }
 
     private static string Sur(string base_) => new NpgsqlConnectionStringBuilder(Serveur) { Database = base_ }.ConnectionString;

@@ -44,7 +44,7 @@ public class RouterTests : IClassFixture<PgDatabase>
         int operationId;
         await using (var ctx = _db.Contexte())
         {
-            var poste = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC", NomCaisse = "Caisse", DescriptionCaisse = "", IsCaisse = true };
+            var poste = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC", NomCaisse = "Caisse", IsCaisse = true };
             ctx.Add(poste);
             await ctx.SaveChangesAsync();
             var session = new SessionSet { PosteSetId = poste.Id, DateOuverture = DateTime.Now.AddHours(-1) };
@@ -74,7 +74,7 @@ public class RouterTests : IClassFixture<PgDatabase>
     {
         await using (var ctx = _db.Contexte())
         {
-            var poste = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC", NomCaisse = "Comptoir 2", DescriptionCaisse = "", IsCaisse = true };
+            var poste = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC", NomCaisse = "Comptoir 2", IsCaisse = true };
             ctx.Add(poste);
             await ctx.SaveChangesAsync();
             ctx.AddRange(new SessionSet { PosteSetId = poste.Id, DateOuverture = DateTime.Now.AddHours(-2) },
@@ -98,9 +98,6 @@ public class RouterTests : IClassFixture<PgDatabase>
         await using (var ctx = _db.Contexte())
         {
             ctx.AddRange(fournisseur, produit);
-            foreach (var p in ctx.ChangeTracker.Entries().SelectMany(e => e.Properties)
-                         .Where(p => p.Metadata.ClrType == typeof(string) && !p.Metadata.IsNullable && p.CurrentValue == null))
-                p.CurrentValue = "";
             await ctx.SaveChangesAsync();
         }
         var payload = "{\"fournisseurId\":\"" + fournisseur.Id + "\",\"lignes\":[{\"produitId\":\"" + produit.Id

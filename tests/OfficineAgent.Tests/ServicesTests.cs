@@ -55,7 +55,7 @@ public class ServicesTests : IClassFixture<PgDatabase>
         var jour = new DateTime(2026, 3, 10);
         await using (var ctx = _db.Contexte())
         {
-            var poste = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC", NomCaisse = "Caisse", DescriptionCaisse = "", IsCaisse = true };
+            var poste = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC", NomCaisse = "Caisse", IsCaisse = true };
             ctx.Add(poste);
             await ctx.SaveChangesAsync();
             var session = new SessionSet { PosteSetId = poste.Id, DateOuverture = jour.AddHours(8) };

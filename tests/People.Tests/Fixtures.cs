@@ -16,7 +16,7 @@ internal static class Donnees
     public static async Task<SessionSet> SessionOuverteAsync(PgDatabase db, decimal fond = 0m)
     {
         await using var ctx = db.Contexte();
-        var poste = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC", NomCaisse = "Caisse", DescriptionCaisse = "", IsCaisse = true };
+        var poste = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC", NomCaisse = "Caisse", IsCaisse = true };
         ctx.Add(poste);
         await ctx.SaveChangesAsync();
         var session = new SessionSet { PosteSetId = poste.Id, DateOuverture = DateTime.Now, FondCaisse = fond };

@@ -43,7 +43,7 @@ public class ListesTests(PgDatabase db) : IClassFixture<PgDatabase>
             new ClientSet { Nom = "SAIDI", Prenom = "Lina", Actif = true }, c => c.Adresse = "Rue 5")).Adresse);
         var postes = new PostesRepository(db.Fabrique);
         Assert.Equal("Caisse 2", (await ChargerModifierAsync(new PostesViewModel(postes, null!, null!), postes,
-            new PosteSet { NomPC = "PC-1", NumeroSerie = "SN-1", NomCaisse = "C1", DescriptionCaisse = "" }, p => p.NomCaisse = "Caisse 2")).NomCaisse);
+            new PosteSet { NomPC = "PC-1", NumeroSerie = "SN-1", NomCaisse = "C1" }, p => p.NomCaisse = "Caisse 2")).NomCaisse);
         var depots = new Repository<DepotSet>(db.Fabrique);
         Assert.False((await ChargerModifierAsync(new DepotsViewModel(depots, null!), depots,
             new DepotSet { Designation = "Réserve", Actif = true }, d => d.Actif = false)).Actif);

@@ -13,7 +13,7 @@ public class PostesTests : IClassFixture<PgDatabase>
     private async Task<PosteSet> PosteAsync(string nom, string sn, int? caisseId = null)
     {
         await using var ctx = _db.Contexte();
-        var p = new PosteSet { NomPC = nom, NumeroSerie = sn, NomCaisse = nom, DescriptionCaisse = "", PosteCaisseId = caisseId };
+        var p = new PosteSet { NomPC = nom, NumeroSerie = sn, NomCaisse = nom, PosteCaisseId = caisseId };
         ctx.Add(p);
         await ctx.SaveChangesAsync();
         return p;

@@ -13,7 +13,7 @@ public class SessionsTests : IClassFixture<PgDatabase>
     private async Task<SessionSet> OuvrirAsync(decimal fond, DateTime ouverture)
     {
         await using var ctx = _db.Contexte();
-        var poste = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC", NomCaisse = "Caisse 1", DescriptionCaisse = "", IsCaisse = true };
+        var poste = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC", NomCaisse = "Caisse 1", IsCaisse = true };
         ctx.Add(poste);
         await ctx.SaveChangesAsync();
         var session = new SessionSet { PosteSetId = poste.Id, DateOuverture = ouverture, FondCaisse = fond };

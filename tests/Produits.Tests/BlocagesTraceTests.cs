@@ -26,24 +26,16 @@ public class BlocagesTraceTests(PgDatabase pg)
         var produit = new ProduitSet { Id = Guid.NewGuid(), NomCommercial = "DOLIPRANE 1G", Description = "", CodeBarre = Guid.NewGuid().ToString("N")[..13], Actif = true, QteStock = 8m };
         var entree = new EntreeRegularisationSet { DateEntree = DateTime.Today, Motif = "Reprise" };
         ctx.AddRange(depot, produit, entree);
-        await EnregistrerAsync(ctx);
+        await ctx.SaveChangesAsync();
         var lot = new LigneEntreeSet { EntreeId = entree.Id, ProduitId = produit.Id, DepotSetId = depot.Id, Lot = "L1", Qte = 10m, QteStock = 8m, CodeBarre = "LOT-" + produit.CodeBarre, Observation = "" };
         ctx.Add(lot);
-        await EnregistrerAsync(ctx);
+        await ctx.SaveChangesAsync();
         ctx.AddRange(
             new StockTransaction { LigneEntreeId = lot.Id, DepotSetId = depot.Id, Qte = 10m, LastModified = DateTime.Today, StockTransactionType = StockTransactionType.REGULARISATION },
             new StockTransaction { LigneEntreeId = lot.Id, DepotSetId = depot.Id, Qte = -2m, LastModified = DateTime.Today.AddHours(1), StockTransactionType = StockTransactionType.ADJUSTMENT_STOCK },
             new AjustementStockSet { LigneEntreeSetId = lot.Id, DepotSetId = depot.Id, Date = DateTime.Today.AddHours(1), QteAvant = 10m, QteApres = 8m, QteDiff = -2m, Motif = "Casse" });
-        await EnregistrerAsync(ctx);
+        await ctx.SaveChangesAsync();
         return lot;
-    }
-
-    private static Task<int> EnregistrerAsync(DbContext ctx)
-    {
-        foreach (var e in ctx.ChangeTracker.Entries().Where(e => e.State == EntityState.Added))
-            foreach (var p in e.Properties.Where(p => p.Metadata.ClrType == typeof(string) && !p.Metadata.IsNullable && p.CurrentValue == null))
-                p.CurrentValue = "";
-        return ctx.SaveChangesAsync();
     }
 
     [Fact]
@@ -91,11 +83,11 @@ public class BlocagesTraceTests(PgDatabase pg)
             var a = new DCI { Id = 9001, Code = "A1", Nom = "Warfarine" };
             var b = new DCI { Id = 9002, Code = "B1", Nom = "Aspirine" };
             ctx.AddRange(a, b);
-            await EnregistrerAsync(ctx);
+            await ctx.SaveChangesAsync();
             ctx.AddRange(
                 new DCIInteraction { Id = 9101, DCIAId = a.Id, DCIBId = b.Id, Severity = InteractionSeverity.PRECAUTION_EMPLOI },
                 new DCIInteraction { Id = 9102, DCIAId = b.Id, DCIBId = a.Id, Severity = InteractionSeverity.CONTRE_INDICATION });
-            await EnregistrerAsync(ctx);
+            await ctx.SaveChangesAsync();
         }
         var conteneur = new UnityContainerExtension();
         InscriptionsDemarrage.Enregistrer(conteneur, new ApplicationSettings());

@@ -9,7 +9,7 @@ internal static class Donnees
     public static async Task<int> VenteLibreAsync(Func<DbContext> fabrique, decimal totalNet = 500m)
     {
         using var db = fabrique();
-        var poste = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC test", NomCaisse = "Caisse 1", DescriptionCaisse = "", IsCaisse = true };
+        var poste = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC test", NomCaisse = "Caisse 1", IsCaisse = true };
         var session = new SessionSet { PosteSet = poste, DateOuverture = DateTime.Now };
         var vente = new SortieVenteLibreSet { SessionSet = session, Date = DateTime.Now, TotalSortie = totalNet, TotalNet = totalNet };
         db.Add(vente);

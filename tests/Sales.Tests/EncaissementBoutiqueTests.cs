@@ -9,15 +9,6 @@ namespace Sales.Tests;
 [Collection(CollectionVentes.Nom)]
 public class EncaissementBoutiqueTests(BaseDeVentes b)
 {
-    private static async Task EnregistrerAsync(DbContext db)
-    {
-        // Required text columns the test does not care about get an empty text.
-        foreach (var e in db.ChangeTracker.Entries().Where(e => e.State == EntityState.Added))
-            foreach (var p in e.Properties.Where(p => p.Metadata.ClrType == typeof(string) && !p.Metadata.IsNullable && p.CurrentValue == null))
-                p.CurrentValue = "";
-        await db.SaveChangesAsync();
-    }
-
     [Fact]
     public async Task Les_lots_les_moins_chers_sortent_d_abord_et_le_manque_comme_le_prix_change_sont_signales()
     {
@@ -28,7 +19,7 @@ public class EncaissementBoutiqueTests(BaseDeVentes b)
             var produit = new ParapharmacieSet { Id = produitId, NomCommercial = "Crème", Description = "", CodeBarre = "CR-" + Random.Shared.Next(100000), Actif = true };
             var entree = new EntreeRegularisationSet { DateEntree = DateTime.Today, Motif = "Reprise de stock" };
             db.AddRange(depot, produit, entree);
-            await EnregistrerAsync(db);
+            await db.SaveChangesAsync();
             DepotsCache.Set([depot]);
             db.AddRange(
                 new LigneEntreeSet { EntreeId = entree.Id, ProduitId = produitId, DepotSetId = depot.Id, Lot = "CHER", Expiration = DateTime.Today.AddYears(1), Qte = 1, PrixVente = 150m, Net = 90m, CodeBarre = produit.CodeBarre + "-1", Observation = "" },
@@ -38,7 +29,7 @@ public class EncaissementBoutiqueTests(BaseDeVentes b)
                     Id = commandeId, Numero = "BC-" + Random.Shared.Next(100000), NomClient = "Client web", Telephone = "0550000000", MontantIndicatif = 600m,
                     LignesJson = "[{\"produitId\":\"" + produitId + "\",\"libelleSnapshot\":\"Crème\",\"prixSnapshot\":150,\"qte\":4}]",
                 });
-            await EnregistrerAsync(db);
+            await db.SaveChangesAsync();
         }
 
         var prep = await new BoutiqueEncaissementService(b.Fabrique).PreparerAsync(commandeId);

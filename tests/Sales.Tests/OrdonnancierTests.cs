@@ -31,21 +31,18 @@ public class OrdonnancierTests(BaseDeVentes b)
         var lot = new LigneEntreeSet { Entree = new EntreeRegularisationSet { DateEntree = DateTime.Today, Motif = "Reprise" }, DepotSet = new DepotSet { Designation = "Officine", Actif = true },
             ProduitId = id, Lot = "L1", Expiration = DateTime.Today.AddYears(1), Qte = 10, PrixVente = 800m, CodeBarre = produit.CodeBarre, Observation = "" };
         db.AddRange(produit, lot);
-        foreach (var e in db.ChangeTracker.Entries().Where(e => e.State == EntityState.Added))
-            foreach (var p in e.Properties.Where(p => p.Metadata.ClrType == typeof(string) && !p.Metadata.IsNullable && p.CurrentValue == null))
-                p.CurrentValue = "";
         await db.SaveChangesAsync();
         return lot.Id;
     }
 
-    private static SessionSet Session() => new() { PosteSet = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC", NomCaisse = "C1", DescriptionCaisse = "", IsCaisse = true }, DateOuverture = DateTime.Now };
+    private static SessionSet Session() => new() { PosteSet = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC", NomCaisse = "C1", IsCaisse = true }, DateOuverture = DateTime.Now };
 
     /// <summary>Saved through the repository VenteLibreViewModel saves with.</summary>
     private async Task<SortieVenteLibreSet> VenteComptoirAsync(params int[] lots)
     {
         var vente = new SortieVenteLibreSet { SessionSet = Session(), Date = DateTime.Now, TotalSortie = 800m * lots.Length, TotalNet = 800m * lots.Length, Versement = 800m * lots.Length };
         foreach (var lot in lots)
-            vente.LigneSortieSets.Add(new LigneSortieLibreSet { LigneEntreesId = lot, Lot = "L1", Qte = 1, PrixVente = 800m, TotalVente = 800m, Origine = "" });
+            vente.LigneSortieSets.Add(new LigneSortieLibreSet { LigneEntreesId = lot, Lot = "L1", Qte = 1, PrixVente = 800m, TotalVente = 800m });
         return await new Repository<SortieVenteLibreSet>(b.Fabrique).AddAsync(vente);
     }
 
@@ -106,7 +103,7 @@ public class OrdonnancierTests(BaseDeVentes b)
         var lot = await LotAsync(true);
         var instance = new SortieVenteChifaSet { SessionSet = Session(), Date = DateTime.Now, IsInstance = true, NumeroFacture = "",
             ClientSet = new ClientSet { Nom = "Benali", Prenom = "Amine", NSS = "9" + Random.Shared.Next(100000), Rang = "00" } };
-        instance.LigneSortieSets.Add(new LigneSortieChifaSet { LigneEntreesId = lot, Lot = "L1", Qte = 2, PrixVente = 800m, TotalVente = 1600m, CodeCNAS = "C1", Origine = "" });
+        instance.LigneSortieSets.Add(new LigneSortieChifaSet { LigneEntreesId = lot, Lot = "L1", Qte = 2, PrixVente = 800m, TotalVente = 1600m, CodeCNAS = "C1" });
         await new Repository<SortieVenteChifaSet>(b.Fabrique).AddAsync(instance);
 
         using (var db = b.Fabrique())

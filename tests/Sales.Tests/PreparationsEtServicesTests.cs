@@ -21,7 +21,7 @@ public class PreparationsEtServicesTests(BaseDeVentes b)
         var lot = new LigneEntreeSet { Entree = new EntreeRegularisationSet { DateEntree = DateTime.Today, Motif = "Reprise" }, DepotSet = new DepotSet { Designation = "Officine", Actif = true },
             ProduitId = produit.Id, Lot = "V1", Expiration = DateTime.Today.AddYears(1), Qte = 10, PrixVente = 100m, Net = 60m, CodeBarre = produit.CodeBarre, Observation = "" };
         var service = new ServicePharmacieSet { Nom = "Injection", Description = "", Prix = 150m };
-        var session = new SessionSet { PosteSet = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC", NomCaisse = "C1", DescriptionCaisse = "", IsCaisse = true }, DateOuverture = DateTime.Now };
+        var session = new SessionSet { PosteSet = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC", NomCaisse = "C1", IsCaisse = true }, DateOuverture = DateTime.Now };
         db.AddRange(produit, lot, service, session);
         await db.SaveChangesAsync();
         return (lot.Id, service, session.Id);
@@ -32,7 +32,7 @@ public class PreparationsEtServicesTests(BaseDeVentes b)
     {
         var (lot, service, session) = await PrerequisAsync();
         var prep = new Preparation { SessionSetId = session, Date = DateTime.Now, Expiration = DateTime.Today.AddMonths(1), CodeBarre = "", Posologie = "Matin et soir", TotalSortie = 200m, TotalNet = 350m };
-        prep.LigneSortieSets.Add(new LigneSortieSet { LigneEntreesId = lot, Lot = "V1", Qte = 2, PrixVente = 100m, TotalVente = 200m, Origine = "" });
+        prep.LigneSortieSets.Add(new LigneSortieSet { LigneEntreesId = lot, Lot = "V1", Qte = 2, PrixVente = 100m, TotalVente = 200m });
         prep.LigneServices.Add(new LigneServicePreparationSet { ServicePharmacieSetId = service.Id, Nom = service.Nom, PrixUnitaire = service.Prix, Quantite = 1 });
         var depot = new Repository<Preparation>(b.Fabrique);
 
@@ -54,7 +54,7 @@ public class PreparationsEtServicesTests(BaseDeVentes b)
         var (lot, service, session) = await PrerequisAsync();
         var vente = new SortieVenteLibreSet { SessionSetId = session, Date = DateTime.Now, TotalSortie = 100m, TotalNet = 100m + 2 * service.Prix };
         (vente.Versement, vente.MontantTPE) = VenteLibreViewModel.DeriverEncaissement(true, vente.TotalNet, 0m, 0m);
-        vente.LigneSortieSets.Add(new LigneSortieLibreSet { LigneEntreesId = lot, Lot = "V1", Qte = 1, PrixVente = 100m, TotalVente = 100m, Origine = "" });
+        vente.LigneSortieSets.Add(new LigneSortieLibreSet { LigneEntreesId = lot, Lot = "V1", Qte = 1, PrixVente = 100m, TotalVente = 100m });
         vente.LigneServices!.Add(new LigneServiceVenteLibreSet { ServicePharmacieSetId = service.Id, Nom = service.Nom, PrixUnitaire = service.Prix, Quantite = 2 });
 
         await new Repository<SortieVenteLibreSet>(b.Fabrique).AddAsync(vente);

@@ -16,19 +16,16 @@ public class TicketCaisseTests(BaseDeVentes b)
         using (var db = b.Fabrique())
         {
             var id = Guid.NewGuid();
-            var session = new SessionSet { PosteSet = new PosteSet { NumeroSerie = id.ToString("N"), NomPC = "PC", NomCaisse = "C1", DescriptionCaisse = "", IsCaisse = true }, DateOuverture = DateTime.Now };
+            var session = new SessionSet { PosteSet = new PosteSet { NumeroSerie = id.ToString("N"), NomPC = "PC", NomCaisse = "C1", IsCaisse = true }, DateOuverture = DateTime.Now };
             var lot = new LigneEntreeSet { Entree = new EntreeRegularisationSet { DateEntree = DateTime.Today, Motif = "Reprise" }, DepotSet = new DepotSet { Designation = "Officine", Actif = true },
                 ProduitId = id, Lot = "L1", Expiration = DateTime.Today.AddYears(1), Qte = 10, PrixVente = 150m, CodeBarre = "CR-" + id.ToString("N")[..8], Observation = "" };
             var vente = new SortieVenteLibreSet { SessionSet = session, Date = DateTime.Now, TotalSortie = 550m, TotalNet = 550m, Versement = 400m, MontantTPE = 100m,
                 ClientSet = new ClientSet { Nom = "BENALI", Prenom = "Karim", Actif = true } };
-            vente.LigneSortieSets.Add(new LigneSortieLibreSet { LigneEntreesSet = lot, Lot = "L1", Qte = 2, PrixVente = 150m, TotalVente = 300m, Origine = "" });
+            vente.LigneSortieSets.Add(new LigneSortieLibreSet { LigneEntreesSet = lot, Lot = "L1", Qte = 2, PrixVente = 150m, TotalVente = 300m });
             db.AddRange(new ParapharmacieSet { Id = id, NomCommercial = "Crème", Description = "", CodeBarre = lot.CodeBarre, Actif = true },
                 new OfficineSet { NomOfficine = "Pharmacie du Centre", Adresse = "1 rue Didouche" },
                 new LigneServiceVenteLibreSet { SortieVenteLibre = vente, ServicePharmacie = new ServicePharmacieSet { Nom = "Tension", Description = "", Prix = 50m }, Nom = "Prise de tension", PrixUnitaire = 50m },
                 new LignePreparationVenteSet { SortieVenteLibre = vente, Montant = 200m, Preparation = new Preparation { SessionSet = session, Date = DateTime.Now, CodeBarre = "PR-1", Expiration = DateTime.Today.AddMonths(1) } });
-            foreach (var e in db.ChangeTracker.Entries().Where(e => e.State == EntityState.Added))
-                foreach (var p in e.Properties.Where(p => p.Metadata.ClrType == typeof(string) && !p.Metadata.IsNullable && p.CurrentValue == null))
-                    p.CurrentValue = "";
             await db.SaveChangesAsync();
             venteId = vente.Id;
         }

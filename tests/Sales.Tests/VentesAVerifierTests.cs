@@ -39,14 +39,11 @@ public class VentesAVerifierTests(BaseDeVentes b)
         using (var db = b.Fabrique())
         {
             db.AddRange(produit, proche, loin);
-            foreach (var e in db.ChangeTracker.Entries().Where(e => e.State == Microsoft.EntityFrameworkCore.EntityState.Added))
-                foreach (var p in e.Properties.Where(p => p.Metadata.ClrType == typeof(string) && !p.Metadata.IsNullable && p.CurrentValue == null))
-                    p.CurrentValue = "";
             await db.SaveChangesAsync();
         }
-        var vente = new SortieVenteLibreSet { SessionSet = new SessionSet { PosteSet = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC", NomCaisse = "C1", DescriptionCaisse = "", IsCaisse = true }, DateOuverture = DateTime.Now }, Date = DateTime.Now, TotalSortie = 900m, TotalNet = 900m };
-        vente.LigneSortieSets.Add(new LigneSortieLibreSet { LigneEntreesId = proche.Id, Lot = "P1", Qte = 2, PrixVente = 300m, TotalVente = 600m, Origine = "", SaisieManuelle = true });
-        vente.LigneSortieSets.Add(new LigneSortieLibreSet { LigneEntreesId = loin.Id, Lot = "P2", Qte = 1, PrixVente = 300m, TotalVente = 300m, Origine = "" });
+        var vente = new SortieVenteLibreSet { SessionSet = new SessionSet { PosteSet = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC", NomCaisse = "C1", IsCaisse = true }, DateOuverture = DateTime.Now }, Date = DateTime.Now, TotalSortie = 900m, TotalNet = 900m };
+        vente.LigneSortieSets.Add(new LigneSortieLibreSet { LigneEntreesId = proche.Id, Lot = "P1", Qte = 2, PrixVente = 300m, TotalVente = 600m, SaisieManuelle = true });
+        vente.LigneSortieSets.Add(new LigneSortieLibreSet { LigneEntreesId = loin.Id, Lot = "P2", Qte = 1, PrixVente = 300m, TotalVente = 300m });
         await new Repository<SortieVenteLibreSet>(b.Fabrique).AddAsync(vente);
     }
 

@@ -18,26 +18,17 @@ public class VentesChifaTests(BaseDeVentes b)
         var produit = new ParapharmacieSet { Id = Guid.NewGuid(), NomCommercial = "Amoxicilline", Description = "", CodeBarre = "AM-" + Random.Shared.Next(1000000), Actif = true };
         var entree = new EntreeRegularisationSet { DateEntree = DateTime.Today, Motif = "Reprise" };
         var lot = new LigneEntreeSet { Entree = entree, DepotSet = new DepotSet { Designation = "Officine", Actif = true }, ProduitId = produit.Id, Lot = "L1", Expiration = DateTime.Today.AddYears(1), Qte = 10, PrixVente = 100m, Net = 60m, CodeBarre = produit.CodeBarre, Observation = "" };
-        var session = new SessionSet { PosteSet = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC", NomCaisse = "C1", DescriptionCaisse = "", IsCaisse = true }, DateOuverture = DateTime.Now };
+        var session = new SessionSet { PosteSet = new PosteSet { NumeroSerie = Guid.NewGuid().ToString("N"), NomPC = "PC", NomCaisse = "C1", IsCaisse = true }, DateOuverture = DateTime.Now };
         var vente = new SortieVenteChifaSet
         {
             SessionSet = session, Date = DateTime.Now, IsInstance = instance, NumeroFacture = instance ? "" : "F-" + Random.Shared.Next(100000),
             ClientSet = new ClientSet { Nom = "Benali", Prenom = "Amine", NSS = nss, Rang = "00" },
         };
-        var lignes = qtes.Select(q => new LigneSortieChifaSet { LigneEntreesSet = lot, Qte = q, PrixVente = 100m, TotalVente = 100m * q, CodeCNAS = "C" + q, Origine = "" }).ToList();
+        var lignes = qtes.Select(q => new LigneSortieChifaSet { LigneEntreesSet = lot, Qte = q, PrixVente = 100m, TotalVente = 100m * q, CodeCNAS = "C" + q }).ToList();
         foreach (var l in lignes) vente.LigneSortieSets.Add(l);
         db.AddRange(produit, vente);
-        await EnregistrerAsync(db);
-        return (vente, lignes);
-    }
-
-    private static async Task EnregistrerAsync(DbContext db)
-    {
-        // Required text columns the test does not care about get an empty text.
-        foreach (var e in db.ChangeTracker.Entries().Where(e => e.State == EntityState.Added))
-            foreach (var p in e.Properties.Where(p => p.Metadata.ClrType == typeof(string) && !p.Metadata.IsNullable && p.CurrentValue == null))
-                p.CurrentValue = "";
         await db.SaveChangesAsync();
+        return (vente, lignes);
     }
 
     [Fact]
@@ -137,7 +128,7 @@ public class VentesChifaTests(BaseDeVentes b)
             db.AddRange(
                 new SortieEvenementSet { SortieId = vente.Id, Date = DateTime.Now.AddHours(1), Type = "Facture", Avant = "A-1", Apres = "A-2", Nature = nameof(SortieVenteChifaSet) },
                 new SortieEvenementSet { SortieId = vente.Id, Date = DateTime.Now.AddHours(3), Type = "Suppression", Nature = nameof(SortieVenteChifaSet) });
-            await EnregistrerAsync(db);
+            await db.SaveChangesAsync();
         }
         var depot = new SortieEvenementsRepository();
 

@@ -58,9 +58,9 @@ public class AgregationTests : IAsyncLifetime
         ctx.AddRange(entree, lot);
         await ctx.SaveChangesAsync();
 
-        var session = new SessionSet { PosteSet = new PosteSet { NomPC = "POSTE1", NumeroSerie = "1", NomCaisse = "Caisse 1", DescriptionCaisse = "" }, EmployeSetIdOuverture = employe.Id, DateOuverture = new DateTime(2026, 3, 5, 8, 0, 0) };
+        var session = new SessionSet { PosteSet = new PosteSet { NomPC = "POSTE1", NumeroSerie = "1", NomCaisse = "Caisse 1" }, EmployeSetIdOuverture = employe.Id, DateOuverture = new DateTime(2026, 3, 5, 8, 0, 0) };
         var vente = new SortieVenteLibreSet { Date = new DateTime(2026, 3, 5, 10, 30, 0), SessionSet = session, EmployeSetId = employe.Id, TotalSortie = 300m, TotalNet = 300m };
-        vente.LigneSortieSets.Add(new LigneSortieSet { LigneEntreesId = lot.Id, Lot = "L1", Origine = "", Qte = 2, PrixVente = 150m, TotalVente = 300m, PrixAchat = 100m, Marge = 100m });
+        vente.LigneSortieSets.Add(new LigneSortieSet { LigneEntreesId = lot.Id, Lot = "L1", Qte = 2, PrixVente = 150m, TotalVente = 300m, PrixAchat = 100m, Marge = 100m });
         ctx.Add(vente);
         await ctx.SaveChangesAsync();
 
@@ -147,7 +147,7 @@ public class AgregationTests : IAsyncLifetime
             var lot = await ctx.LigneEntrees.FirstAsync();
             var session = await ctx.Set<SessionSet>().FirstAsync();
             var instance = new SortieVenteChifaSet { Date = new DateTime(2026, 3, 6, 9, 0, 0), SessionSetId = session.Id, IsInstance = true };
-            instance.LigneSortieSets.Add(new LigneSortieChifaSet { LigneEntreesId = lot.Id, Lot = "L1", Origine = "", Qte = 1, PrixVente = 150m, TotalVente = 150m, PrixAchat = 100m });
+            instance.LigneSortieSets.Add(new LigneSortieChifaSet { LigneEntreesId = lot.Id, Lot = "L1", Qte = 1, PrixVente = 150m, TotalVente = 150m, PrixAchat = 100m });
             ctx.Add(instance);
             await ctx.SaveChangesAsync();
             instanceId = instance.Id;

@@ -15,7 +15,7 @@ public class ComptageInventaireTests(PgDatabase db) : IClassFixture<PgDatabase>
         {
             ctx.Add(new StockTransaction { DepotSetId = principal.Id, LigneEntreeId = lot.Id, Qte = 10m, LastModified = DateTime.Now, StockTransactionType = StockTransactionType.REGULARISATION });
             await ctx.Set<LigneEntreeSet>().Where(l => l.Id == lot.Id).ExecuteUpdateAsync(u => u.SetProperty(l => l.Net, 100m));
-            await ctx.EnregistrerAsync();
+            await ctx.SaveChangesAsync();
         }
         var inventaires = new InventaireRepository(db.Fabrique);
         var inventaire = await inventaires.AddAsync(new InventairesSet { DateOuverture = DateTime.Now });

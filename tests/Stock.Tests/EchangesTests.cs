@@ -15,7 +15,7 @@ public class EchangesTests(PgDatabase db) : IClassFixture<PgDatabase>
         await using var ctx = db.Contexte();
         var produit = await ctx.Set<ProduitSet>().SingleAsync(p => p.Id == lot.ProduitId);
         ctx.Add(new PharmaciePartenaireSet { Nom = "Pharmacie du Centre", Actif = true, PortalPharmacieId = partenaireLie ? expediteur : null });
-        await ctx.EnregistrerAsync();
+        await ctx.SaveChangesAsync();
         var lignes = new[] { new EchangeLigneTransfert(Guid.NewGuid(), produit.CodeBarre, produit.NomCommercial, "LX9", DateTime.Today.AddYears(2),
             4m, 100m, 119m, 150m, 0.19m, 0m, 180m, "", 0m, 400m) };
         var entrant = new EchangeEntrantSet { Id = Guid.NewGuid(), ExpediteurPharmacieId = expediteur, ExpediteurNom = "Pharmacie du Centre", Reference = "ECH-7",

@@ -16,7 +16,7 @@ public class EntreesFournisseursTests(PgDatabase db) : IClassFixture<PgDatabase>
             .Select(i => new EntreeFournisseurSet { FournisseurId = fournisseur.Id, Numero = $"F-{i}", DateEntree = new DateTime(2026, 3, i), TypeEntree = TypeEntree.Facture })
             .ToList();
         ctx.AddRange(entrees);
-        await ctx.EnregistrerAsync();
+        await ctx.SaveChangesAsync();
         return entrees.Select(e => e.Id).ToArray();
     }
 

@@ -16,7 +16,7 @@ public class EntreesStockTests(PgDatabase db) : IClassFixture<PgDatabase>
     {
         var (_, _, lot) = await Donnees.LotAsync(db);
         var facture = new EntreeFournisseurSet { Fournisseur = new FournisseurSet { Id = Guid.NewGuid(), Nom = "GROSSISTE", Actif = true }, Numero = "F-9", DateEntree = DateTime.Today, TypeEntree = TypeEntree.Facture };
-        await using (var ctx = db.Contexte()) { ctx.Add(facture); await ctx.EnregistrerAsync(); }
+        await using (var ctx = db.Contexte()) { ctx.Add(facture); await ctx.SaveChangesAsync(); }
         var repo = new LigneEntreeRepository(db.Fabrique);
 
         var ligne = await repo.ValiderNouveauAsync(new LigneEntreeSet { EntreeId = facture.Id, ProduitId = lot.ProduitId, Lot = "R1", Qte = 12m, PrixVente = 300m, Observation = "", Reclamation = "", CodeBarre = "" });
@@ -47,7 +47,7 @@ public class EntreesStockTests(PgDatabase db) : IClassFixture<PgDatabase>
             new EntreeFournisseurSet { Fournisseur = fournisseur, Numero = "J-2", DateEntree = Jour, TotalNet = 500m },
             new EntreeFournisseurSet { Fournisseur = fournisseur, Numero = "J-R", DateEntree = Jour, TotalNet = -80m, IsRemiseFinanciere = true },
             new EntreeAvoirSet { Fournisseur = fournisseur, Numero = "J-A", DateEntree = Jour, TotalNet = -50m });
-        await ctx.EnregistrerAsync();
+        await ctx.SaveChangesAsync();
         var repo = new JournalAchatsRepository(null!, null!);
 
         var (entree, avoir, remise) = await repo.CalculerTotauxAsync(e => e.DateEntree == Jour, ctx);

@@ -14,7 +14,7 @@ public class InventairesTests(PgDatabase db) : IClassFixture<PgDatabase>
         await using (var ctx = db.Contexte())
         {
             ctx.Add(new StockSet { LigneEntreeSetId = lot.Id, DepotSetId = principal.Id, Qte = 10m, IsInventoried = true, LastModifiedStock = DateTime.Now });
-            await ctx.EnregistrerAsync();
+            await ctx.SaveChangesAsync();
         }
         var repo = new InventaireRepository(db.Fabrique);
         var inventaire = await repo.AddAsync(new InventairesSet { DateOuverture = DateTime.Now });

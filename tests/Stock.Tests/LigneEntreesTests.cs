@@ -15,14 +15,14 @@ public class LigneEntreesTests(PgDatabase db) : IClassFixture<PgDatabase>
         var facture = new EntreeFournisseurSet { Fournisseur = fournisseur, Numero = "F-1", DateEntree = DateTime.Today, TypeEntree = TypeEntree.Facture };
         var avoir = new EntreeAvoirSet { Fournisseur = fournisseur, Numero = "A-1", DateEntree = DateTime.Today };
         ctx.AddRange(fournisseur, facture, avoir);
-        await ctx.EnregistrerAsync();
+        await ctx.SaveChangesAsync();
         var produitId = ctx.Set<ProduitSet>().First().Id;
         var lot = new LigneEntreeSet { EntreeId = facture.Id, ProduitId = produitId, DepotSetId = principal.Id, Lot = "LF", Qte = 10m, PrixVente = 100m, CodeBarre = "F" + Guid.NewGuid().ToString("N")[..8], Observation = "" };
         ctx.Add(lot);
-        await ctx.EnregistrerAsync();
+        await ctx.SaveChangesAsync();
         ctx.AddRange(new LigneAvoirSet { EntreeAvoirSetId = avoir.Id, LigneEntreeSetId = lot.Id, Qte = 3m },
             new StockSet { LigneEntreeSetId = lot.Id, DepotSetId = principal.Id, Qte = 6m, LastModifiedStock = DateTime.Now });
-        await ctx.EnregistrerAsync();
+        await ctx.SaveChangesAsync();
         var repo = new LigneEntreeRepository(db.Fabrique);
 
         var eligibles = await repo.GetLotsAvoirEligiblesAsync(fournisseur.Id);
@@ -40,7 +40,7 @@ public class LigneEntreesTests(PgDatabase db) : IClassFixture<PgDatabase>
         {
             ctx.AddRange(new LigneEntreeSet { EntreeId = lot.EntreeId, ProduitId = lot.ProduitId, DepotSetId = lot.DepotSetId, Lot = "HIER", Expiration = DateTime.Today.AddDays(-1), Qte = 2m, QteStock = 2m, CodeBarre = "P1" + Guid.NewGuid().ToString("N")[..8], Observation = "" },
                 new LigneEntreeSet { EntreeId = lot.EntreeId, ProduitId = lot.ProduitId, DepotSetId = lot.DepotSetId, Lot = "AUJ", Expiration = DateTime.Today, Qte = 1m, CodeBarre = "P2" + Guid.NewGuid().ToString("N")[..8], Observation = "" });
-            await ctx.EnregistrerAsync();
+            await ctx.SaveChangesAsync();
         }
 
         var perimes = await new LigneEntreeRepository(db.Fabrique).GetLotsPerimesAsync();

@@ -12,7 +12,7 @@ public class LotsTests(PgDatabase db) : IClassFixture<PgDatabase>
         var (principal, _, lot) = await Donnees.LotAsync(db, qte);
         await using var ctx = db.Contexte();
         ctx.Add(new StockSet { LigneEntreeSetId = lot.Id, DepotSetId = principal.Id, Qte = qte, LastModifiedStock = DateTime.Now });
-        await ctx.EnregistrerAsync();
+        await ctx.SaveChangesAsync();
         return (lot.Id, principal.Id);
     }
 

@@ -49,15 +49,6 @@ public sealed class PgDatabase : IAsyncLifetime
 /// <summary>Minimal stock to act on: two depots, a product and one received lot.</summary>
 internal static class Donnees
 {
-    /// <summary>Saves, giving an empty text to every required text column left null.</summary>
-    public static Task<int> EnregistrerAsync(this DbContext ctx)
-    {
-        foreach (var entree in ctx.ChangeTracker.Entries().Where(e => e.State == EntityState.Added))
-            foreach (var p in entree.Properties.Where(p => p.Metadata.ClrType == typeof(string) && !p.Metadata.IsNullable && p.CurrentValue == null))
-                p.CurrentValue = "";
-        return ctx.SaveChangesAsync();
-    }
-
     public static async Task<(DepotSet principal, DepotSet annexe, LigneEntreeSet lot)> LotAsync(PgDatabase db, decimal qte = 10m)
     {
         await using var ctx = db.Contexte();
@@ -66,10 +57,10 @@ internal static class Donnees
         var produit = new ProduitSet { Id = Guid.NewGuid(), NomCommercial = "DOLIPRANE 1G", Description = "", CodeBarre = Guid.NewGuid().ToString("N")[..13], Actif = true, NbrUnitesParConditionnement = 8 };
         var entree = new EntreeRegularisationSet { DateEntree = DateTime.Today, Motif = "Reprise de stock" };
         ctx.AddRange(principal, annexe, produit, entree);
-        await ctx.EnregistrerAsync();
+        await ctx.SaveChangesAsync();
         var lot = new LigneEntreeSet { EntreeId = entree.Id, ProduitId = produit.Id, DepotSetId = principal.Id, Lot = "L1", Expiration = DateTime.Today.AddYears(1), Qte = qte, PrixVente = 250m, CodeBarre = produit.CodeBarre, Observation = "" };
         ctx.Add(lot);
-        await ctx.EnregistrerAsync();
+        await ctx.SaveChangesAsync();
         return (principal, annexe, lot);
     }
 }

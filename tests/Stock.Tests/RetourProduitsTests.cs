@@ -26,7 +26,7 @@ public class RetourProduitsTests(PgDatabase db) : IClassFixture<PgDatabase>
             vente.LigneSortieSets.Add(new LigneSortieLibreSet { LigneEntreesId = lot.Id, Lot = "L1", Qte = 2, PrixVente = 250m, TotalVente = 500m });
             vente.LigneSortieSets.Add(new LigneSortieLibreSet { LigneEntreesId = lot.Id, Lot = "L1", Qte = -1, PrixVente = 250m, TotalVente = -250m });
             ctx.Add(vente);
-            await ctx.EnregistrerAsync();
+            await ctx.SaveChangesAsync();
         }
         var repo = new Repository<LigneSortieSet>(db.Fabrique);
         var vm = new Journal(repo, db);

@@ -52,7 +52,7 @@ namespace DalvoNo.Migrations
                     NotificationRegleSetId = table.Column<int>(type: "integer", nullable: false),
                     TypeCible = table.Column<string>(type: "character varying(20)", maxLength: 20, nullable: false),
                     CleCible = table.Column<string>(type: "character varying(60)", maxLength: 60, nullable: false),
-                    Libelle = table.Column<string>(type: "character varying(200)", maxLength: 200, nullable: false)
+                    Libelle = table.Column<string>(type: "character varying(200)", maxLength: 200, nullable: true)
                 },
                 constraints: table =>
                 {
@@ -78,7 +78,7 @@ namespace DalvoNo.Migrations
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
                     TypeEvenement = table.Column<string>(type: "character varying(60)", maxLength: 60, nullable: false),
                     CleUnicite = table.Column<string>(type: "character varying(120)", maxLength: 120, nullable: false),
-                    DonneesJson = table.Column<string>(type: "text", nullable: false),
+                    DonneesJson = table.Column<string>(type: "text", nullable: true),
                     CreeLe = table.Column<DateTime>(type: "timestamp without time zone", nullable: false, defaultValueSql: "now()"),
                     EnvoyeLe = table.Column<DateTime>(type: "timestamp without time zone", nullable: true),
                     Succes = table.Column<bool>(type: "boolean", nullable: true),

@@ -49,7 +49,7 @@ namespace DalvoNo.Migrations
                     SubstanceId = table.Column<int>(type: "integer", nullable: false),
                     Dosage = table.Column<decimal>(type: "numeric(18,4)", precision: 18, scale: 4, nullable: true),
                     UniteDosage = table.Column<string>(type: "character varying(10)", maxLength: 10, nullable: true),
-                    Source = table.Column<string>(type: "character varying(10)", maxLength: 10, nullable: false),
+                    Source = table.Column<string>(type: "character varying(10)", maxLength: 10, nullable: true),
                     Ordre = table.Column<int>(type: "integer", nullable: false),
                     Confiance = table.Column<decimal>(type: "numeric(5,4)", precision: 5, scale: 4, nullable: true),
                     LastModified = table.Column<DateTime>(type: "timestamp without time zone", nullable: false),

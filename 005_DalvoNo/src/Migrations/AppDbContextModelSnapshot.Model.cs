@@ -148,7 +148,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("Motif")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<decimal>("QteApres")
@@ -262,7 +261,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("boolean");
 
                     b.Property<string>("TypesSuivis")
-                        .IsRequired()
                         .HasMaxLength(200)
                         .HasColumnType("character varying(200)");
 
@@ -356,18 +354,15 @@ namespace DalvoNo.Migrations
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
 
                     b.Property<string>("Description")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("Nom")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<int>("Type")
                         .HasColumnType("integer");
 
                     b.Property<string>("ValeursPossibles")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.HasKey("Id");
@@ -509,11 +504,9 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("Description")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("Nom")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.HasKey("Id");
@@ -542,7 +535,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("timestamp");
 
                     b.Property<string>("Texte")
-                        .IsRequired()
                         .HasMaxLength(1000)
                         .HasColumnType("character varying(1000)");
 
@@ -577,7 +569,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("character varying(50)");
 
                     b.Property<string>("Observation")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.HasKey("Id");
@@ -662,18 +653,15 @@ namespace DalvoNo.Migrations
                         .HasColumnType("character varying(64)");
 
                     b.Property<string>("Nom")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("Observations")
                         .HasColumnType("text");
 
                     b.Property<string>("Prenom")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("Rang")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<decimal>("SeuilCredit")
@@ -854,7 +842,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("Commentaire")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<DateTime>("CreatedAt")
@@ -873,7 +860,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("NomClient")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<Guid>("ProduitId")
@@ -889,7 +875,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("character varying(20)");
 
                     b.Property<string>("Telephone")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.HasKey("Id");
@@ -946,7 +931,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("uuid");
 
                     b.Property<string>("Observation")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("Statut")
@@ -988,15 +972,12 @@ namespace DalvoNo.Migrations
                         .HasColumnType("boolean");
 
                     b.Property<string>("Description")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("Designation")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("RIB")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.HasKey("Id");
@@ -1039,7 +1020,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("Motif")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<int>("Type")
@@ -1089,7 +1069,6 @@ namespace DalvoNo.Migrations
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
 
                     b.Property<string>("Nom")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<int>("WilayaId")
@@ -1114,7 +1093,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("boolean");
 
                     b.Property<string>("Designation")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<bool>("IsPrincipale")
@@ -1676,11 +1654,9 @@ namespace DalvoNo.Migrations
                         .HasColumnType("boolean");
 
                     b.Property<string>("Adresse")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("ArticleImposition")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<bool>("CodeProduits")
@@ -1693,15 +1669,12 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("Email")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("Fax")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("FormatDate")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<int>("FormuleDeVente")
@@ -1723,15 +1696,12 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("Nom")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("NumeroCompteBancaire")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("NumeroIdentificationFiscal")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<char>("OrdreExp")
@@ -1756,7 +1726,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("character(1)");
 
                     b.Property<string>("RegistreDeCommerce")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<decimal>("Solde")
@@ -1768,7 +1737,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("numeric(18,2)");
 
                     b.Property<string>("Telephone")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<decimal>("TotalAchats")
@@ -2006,7 +1974,6 @@ namespace DalvoNo.Migrations
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
 
                     b.Property<string>("CodeBarre")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<DateTime>("CreatedAt")
@@ -2039,7 +2006,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("Lot")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<decimal>("MargeReelle")
@@ -2063,7 +2029,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("numeric(18,2)");
 
                     b.Property<string>("Observation")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<decimal>("Ppa")
@@ -2106,7 +2071,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("numeric(18,6)");
 
                     b.Property<string>("Reclamation")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<decimal>("Remise")
@@ -2280,7 +2244,6 @@ namespace DalvoNo.Migrations
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
 
                     b.Property<string>("Nom")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<int>("PreparationId")
@@ -2314,7 +2277,6 @@ namespace DalvoNo.Migrations
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
 
                     b.Property<string>("Nom")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<decimal>("PrixUnitaire")
@@ -2362,7 +2324,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("Lot")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<decimal>("Marge")
@@ -2376,7 +2337,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("Origine")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<decimal>("PrixAchat")
@@ -2538,7 +2498,6 @@ namespace DalvoNo.Migrations
                         .HasDefaultValueSql("now()");
 
                     b.Property<string>("DonneesJson")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<DateTime?>("EnvoyeLe")
@@ -2584,7 +2543,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("character varying(60)");
 
                     b.Property<string>("Libelle")
-                        .IsRequired()
                         .HasMaxLength(200)
                         .HasColumnType("character varying(200)");
 
@@ -2702,7 +2660,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("Ligne")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("Type")
@@ -2763,7 +2720,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("Texte")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.HasKey("Id");
@@ -2941,7 +2897,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("Motif")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<int>("SessionSetId")
@@ -3147,7 +3102,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("uuid");
 
                     b.Property<string>("Valeur")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.HasKey("Id");
@@ -3209,11 +3163,9 @@ namespace DalvoNo.Migrations
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
 
                     b.Property<string>("Action")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("Resource")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.HasKey("Id");
@@ -3230,14 +3182,15 @@ namespace DalvoNo.Migrations
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
 
                     b.Property<string>("AI")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<bool>("Actif")
                         .HasColumnType("boolean");
 
                     b.Property<string>("Adresse")
-                        .IsRequired()
+                        .HasColumnType("text");
+
+                    b.Property<string>("CodeSelvaZo")
                         .HasColumnType("text");
 
                     b.Property<DateTime>("CreatedAt")
@@ -3246,30 +3199,24 @@ namespace DalvoNo.Migrations
                         .HasDefaultValueSql("now()");
 
                     b.Property<string>("Email")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("NIF")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("NIS")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("Nom")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<Guid?>("PortalPharmacieId")
                         .HasColumnType("uuid");
 
                     b.Property<string>("RC")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("RIB")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<decimal>("SeuilDifference")
@@ -3285,11 +3232,9 @@ namespace DalvoNo.Migrations
                         .HasColumnType("numeric(18,2)");
 
                     b.Property<string>("Telephone1")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("Telephone2")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<decimal>("TotalEchangeEnvoyes")
@@ -3325,7 +3270,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("DescriptionCaisse")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<decimal>("FondCaisse")
@@ -3348,15 +3292,12 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("NomCaisse")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("NomPC")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("NumeroSerie")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<int?>("PosteCaisseId")
@@ -3453,7 +3394,6 @@ namespace DalvoNo.Migrations
                         .HasDefaultValue(true);
 
                     b.Property<string>("CodeBarre")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<int>("CodeCourt")
@@ -3467,7 +3407,6 @@ namespace DalvoNo.Migrations
                         .HasDefaultValue(0);
 
                     b.Property<string>("Description")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<bool>("IsDeleted")
@@ -3483,7 +3422,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("NomCommercial")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<bool>("QteModifiableManuellement")
@@ -3593,7 +3531,6 @@ namespace DalvoNo.Migrations
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
 
                     b.Property<string>("Commentaire")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<DateTime?>("DateCommande")
@@ -3747,14 +3684,12 @@ namespace DalvoNo.Migrations
                         .HasColumnType("text");
 
                     b.Property<string>("Description")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<bool>("EstParDefaut")
                         .HasColumnType("boolean");
 
                     b.Property<string>("Nom")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.HasKey("Id");
@@ -3771,11 +3706,9 @@ namespace DalvoNo.Migrations
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
 
                     b.Property<string>("Description")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("Nom")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<decimal>("Prix")
@@ -3947,18 +3880,15 @@ namespace DalvoNo.Migrations
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<long>("Id"));
 
                     b.Property<string>("Apres")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<int?>("AutreSortieId")
                         .HasColumnType("integer");
 
                     b.Property<string>("Avant")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("Champ")
-                        .IsRequired()
                         .HasMaxLength(60)
                         .HasColumnType("character varying(60)");
 
@@ -3966,7 +3896,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("Detail")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<int?>("EmployeId")
@@ -3979,17 +3908,14 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("Lot")
-                        .IsRequired()
                         .HasMaxLength(100)
                         .HasColumnType("character varying(100)");
 
                     b.Property<string>("Nature")
-                        .IsRequired()
                         .HasMaxLength(60)
                         .HasColumnType("character varying(60)");
 
                     b.Property<string>("Produit")
-                        .IsRequired()
                         .HasMaxLength(300)
                         .HasColumnType("character varying(300)");
 
@@ -4947,7 +4873,6 @@ namespace DalvoNo.Migrations
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
 
                     b.Property<string>("Auteur")
-                        .IsRequired()
                         .HasMaxLength(100)
                         .HasColumnType("character varying(100)");
 
@@ -4958,22 +4883,18 @@ namespace DalvoNo.Migrations
                         .HasColumnType("timestamp");
 
                     b.Property<string>("Issue")
-                        .IsRequired()
                         .HasMaxLength(30)
                         .HasColumnType("character varying(30)");
 
                     b.Property<string>("Note")
-                        .IsRequired()
                         .HasMaxLength(500)
                         .HasColumnType("character varying(500)");
 
                     b.Property<string>("NumAssure")
-                        .IsRequired()
                         .HasMaxLength(12)
                         .HasColumnType("character varying(12)");
 
                     b.Property<string>("RangAd")
-                        .IsRequired()
                         .HasMaxLength(2)
                         .HasColumnType("character varying(2)");
 
@@ -5124,7 +5045,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("character varying(50)");
 
                     b.Property<string>("Contraindications")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<DateTime?>("DateEnrichissement")
@@ -5145,11 +5065,9 @@ namespace DalvoNo.Migrations
                         .HasColumnType("character varying(50)");
 
                     b.Property<string>("EffetsIndesirablesFrequents")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("EffetsIndesirablesGraves")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<bool>("EnrichissementValide")
@@ -5167,7 +5085,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("character varying(50)");
 
                     b.Property<string>("IndicationsTherapeutiques")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("InsuffisanceHepatique")
@@ -5186,7 +5103,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("character varying(50)");
 
                     b.Property<string>("InteractionsAlimentaires")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<bool>("IsDeleted")
@@ -5224,18 +5140,15 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("Posologie")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("PrecautionsEmploi")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("SourceEnrichissement")
                         .HasColumnType("text");
 
                     b.Property<string>("Sources")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("SujetAge")
@@ -5244,7 +5157,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("character varying(50)");
 
                     b.Property<string>("Surveillance")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<int?>("TempConservationMax")
@@ -5270,7 +5182,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("Alternative")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("ConduiteATenir")
@@ -5278,7 +5189,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("text");
 
                     b.Property<string>("ConsequenceClinique")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("Contexte")
@@ -5293,7 +5203,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("DelaiRespectMin")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("Description")
@@ -5310,7 +5219,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("Mecanisme")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<int>("Severity")
@@ -5351,7 +5259,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("character varying(300)");
 
                     b.Property<string>("Pays")
-                        .IsRequired()
                         .HasMaxLength(100)
                         .HasColumnType("character varying(100)");
 
@@ -5383,7 +5290,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("character varying(200)");
 
                     b.Property<string>("NomNormalise")
-                        .IsRequired()
                         .HasMaxLength(200)
                         .HasColumnType("character varying(200)");
 
@@ -5401,7 +5307,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("Description")
-                        .IsRequired()
                         .HasMaxLength(2000)
                         .HasColumnType("character varying(2000)");
 
@@ -5506,7 +5411,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("uuid");
 
                     b.Property<string>("Source")
-                        .IsRequired()
                         .HasMaxLength(10)
                         .HasColumnType("character varying(10)");
 
@@ -5761,7 +5665,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("Destinataires")
-                        .IsRequired()
                         .HasMaxLength(400)
                         .HasColumnType("character varying(400)");
 
@@ -5947,7 +5850,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("boolean");
 
                     b.Property<string>("Observations")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.HasKey("Id");
@@ -5990,7 +5892,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("Nom")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.HasKey("Id");
@@ -6078,7 +5979,7 @@ namespace DalvoNo.Migrations
                     b.Property<int>("ClientSetId")
                         .HasColumnType("integer");
 
-                    b.Property<int>("IdNavigationId")
+                    b.Property<int?>("IdNavigationId")
                         .HasColumnType("integer");
 
                     b.Property<int>("SessionSetId")
@@ -6336,7 +6237,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("FormuleChimique")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<int>("UniteMesure")
@@ -6387,15 +6287,12 @@ namespace DalvoNo.Migrations
                     b.HasBaseType("DalvoNo.Models.ProduitSet");
 
                     b.Property<string>("ChangeHistory")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("CodeCNAS")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("Conditionnement")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<int>("DCIId")
@@ -6408,7 +6305,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("Dosage")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<int?>("DureeStabiliteMois")
@@ -6424,7 +6320,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("Generic")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<bool>("IsLocal")
@@ -6437,18 +6332,15 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("NumeroEnregistrement")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("Pays")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<bool>("Remboursable")
                         .HasColumnType("boolean");
 
                     b.Property<string>("SourceSheet")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<decimal?>("TarifRef")
@@ -6538,7 +6430,6 @@ namespace DalvoNo.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("MotifAnnulation")
-                        .IsRequired()
                         .HasMaxLength(300)
                         .HasColumnType("character varying(300)");
 
@@ -6552,7 +6443,6 @@ namespace DalvoNo.Migrations
                     b.HasBaseType("DalvoNo.Models.SortieVenteSetBase");
 
                     b.Property<string>("CodeBarre")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<DateTime?>("DateEncaissee")
@@ -6654,15 +6544,12 @@ namespace DalvoNo.Migrations
                         .HasColumnName("MontantTPE");
 
                     b.Property<string>("MotifRejet")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("MotifsInstance")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("NumeroFacture")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<int?>("ReliquatDeSortieId")
@@ -7696,9 +7583,7 @@ namespace DalvoNo.Migrations
 
                     b.HasOne("DalvoNo.Models.EntreeSet", "IdNavigation")
                         .WithMany()
-                        .HasForeignKey("IdNavigationId")
-                        .OnDelete(DeleteBehavior.Cascade)
-                        .IsRequired();
+                        .HasForeignKey("IdNavigationId");
 
                     b.HasOne("DalvoNo.Models.SessionSet", "SessionSet")
                         .WithMany("Entrees")

@@ -181,7 +181,7 @@ namespace DalvoNo.Migrations
                 {
                     Id = table.Column<int>(type: "integer", nullable: false),
                     Actif = table.Column<bool>(type: "boolean", nullable: false),
-                    TypesSuivis = table.Column<string>(type: "character varying(200)", maxLength: 200, nullable: false),
+                    TypesSuivis = table.Column<string>(type: "character varying(200)", maxLength: 200, nullable: true),
                     ParTelegram = table.Column<bool>(type: "boolean", nullable: false),
                     ModifieLe = table.Column<DateTime>(type: "timestamp without time zone", nullable: false)
                 },
@@ -266,10 +266,10 @@ namespace DalvoNo.Migrations
                 {
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
-                    Nom = table.Column<string>(type: "text", nullable: false),
-                    Description = table.Column<string>(type: "text", nullable: false),
+                    Nom = table.Column<string>(type: "text", nullable: true),
+                    Description = table.Column<string>(type: "text", nullable: true),
                     Type = table.Column<int>(type: "integer", nullable: false),
-                    ValeursPossibles = table.Column<string>(type: "text", nullable: false)
+                    ValeursPossibles = table.Column<string>(type: "text", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -335,9 +335,9 @@ namespace DalvoNo.Migrations
                 {
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
-                    Designation = table.Column<string>(type: "text", nullable: false),
-                    RIB = table.Column<string>(type: "text", nullable: false),
-                    Description = table.Column<string>(type: "text", nullable: false),
+                    Designation = table.Column<string>(type: "text", nullable: true),
+                    RIB = table.Column<string>(type: "text", nullable: true),
+                    Description = table.Column<string>(type: "text", nullable: true),
                     Actif = table.Column<bool>(type: "boolean", nullable: false)
                 },
                 constraints: table =>
@@ -365,8 +365,8 @@ namespace DalvoNo.Migrations
                     Id = table.Column<int>(type: "integer", nullable: false),
                     Code = table.Column<string>(type: "character varying(10)", maxLength: 10, nullable: false),
                     Nom = table.Column<string>(type: "character varying(300)", maxLength: 300, nullable: false),
-                    Posologie = table.Column<string>(type: "text", nullable: false),
-                    InteractionsAlimentaires = table.Column<string>(type: "text", nullable: false),
+                    Posologie = table.Column<string>(type: "text", nullable: true),
+                    InteractionsAlimentaires = table.Column<string>(type: "text", nullable: true),
                     ModeAdministration = table.Column<string>(type: "character varying(50)", maxLength: 50, nullable: false),
                     NecessiteOrdonnance = table.Column<bool>(type: "boolean", nullable: false),
                     DureeTraitementTypique = table.Column<string>(type: "character varying(50)", maxLength: 50, nullable: false),
@@ -386,13 +386,13 @@ namespace DalvoNo.Migrations
                     EstStupefiant = table.Column<bool>(type: "boolean", nullable: false),
                     EstPsychotrope = table.Column<bool>(type: "boolean", nullable: false),
                     ListePsychotrope = table.Column<string>(type: "character varying(20)", maxLength: 20, nullable: true),
-                    IndicationsTherapeutiques = table.Column<string>(type: "text", nullable: false),
-                    Contraindications = table.Column<string>(type: "text", nullable: false),
-                    PrecautionsEmploi = table.Column<string>(type: "text", nullable: false),
-                    EffetsIndesirablesFrequents = table.Column<string>(type: "text", nullable: false),
-                    EffetsIndesirablesGraves = table.Column<string>(type: "text", nullable: false),
-                    Surveillance = table.Column<string>(type: "text", nullable: false),
-                    Sources = table.Column<string>(type: "text", nullable: false),
+                    IndicationsTherapeutiques = table.Column<string>(type: "text", nullable: true),
+                    Contraindications = table.Column<string>(type: "text", nullable: true),
+                    PrecautionsEmploi = table.Column<string>(type: "text", nullable: true),
+                    EffetsIndesirablesFrequents = table.Column<string>(type: "text", nullable: true),
+                    EffetsIndesirablesGraves = table.Column<string>(type: "text", nullable: true),
+                    Surveillance = table.Column<string>(type: "text", nullable: true),
+                    Sources = table.Column<string>(type: "text", nullable: true),
                     SourceEnrichissement = table.Column<string>(type: "text", nullable: true),
                     DateEnrichissement = table.Column<DateTime>(type: "timestamp without time zone", nullable: true),
                     EnrichissementValide = table.Column<bool>(type: "boolean", nullable: false),
@@ -430,7 +430,7 @@ namespace DalvoNo.Migrations
                 {
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
-                    Designation = table.Column<string>(type: "text", nullable: false),
+                    Designation = table.Column<string>(type: "text", nullable: true),
                     Actif = table.Column<bool>(type: "boolean", nullable: false),
                     IsPrincipale = table.Column<bool>(type: "boolean", nullable: false)
                 },
@@ -629,7 +629,7 @@ namespace DalvoNo.Migrations
                 {
                     Id = table.Column<int>(type: "integer", nullable: false),
                     Nom = table.Column<string>(type: "character varying(300)", maxLength: 300, nullable: false),
-                    Pays = table.Column<string>(type: "character varying(100)", maxLength: 100, nullable: false),
+                    Pays = table.Column<string>(type: "character varying(100)", maxLength: 100, nullable: true),
                     LastModified = table.Column<DateTime>(type: "timestamp without time zone", nullable: false),
                     IsDeleted = table.Column<bool>(type: "boolean", nullable: false),
                     Version = table.Column<long>(type: "bigint", nullable: false),
@@ -710,7 +710,7 @@ namespace DalvoNo.Migrations
                 {
                     Id = table.Column<int>(type: "integer", nullable: false),
                     Nom = table.Column<string>(type: "character varying(200)", maxLength: 200, nullable: false),
-                    NomNormalise = table.Column<string>(type: "character varying(200)", maxLength: 200, nullable: false),
+                    NomNormalise = table.Column<string>(type: "character varying(200)", maxLength: 200, nullable: true),
                     LastModified = table.Column<DateTime>(type: "timestamp without time zone", nullable: false),
                     IsDeleted = table.Column<bool>(type: "boolean", nullable: false),
                     Version = table.Column<long>(type: "bigint", nullable: false),
@@ -726,17 +726,17 @@ namespace DalvoNo.Migrations
                 columns: table => new
                 {
                     Id = table.Column<Guid>(type: "uuid", nullable: false),
-                    Nom = table.Column<string>(type: "text", nullable: false),
-                    Adresse = table.Column<string>(type: "text", nullable: false),
-                    Email = table.Column<string>(type: "text", nullable: false),
-                    Telephone = table.Column<string>(type: "text", nullable: false),
-                    Fax = table.Column<string>(type: "text", nullable: false),
+                    Nom = table.Column<string>(type: "text", nullable: true),
+                    Adresse = table.Column<string>(type: "text", nullable: true),
+                    Email = table.Column<string>(type: "text", nullable: true),
+                    Telephone = table.Column<string>(type: "text", nullable: true),
+                    Fax = table.Column<string>(type: "text", nullable: true),
                     Type = table.Column<int>(type: "integer", nullable: false),
                     FormuleDeVente = table.Column<int>(type: "integer", nullable: false),
-                    RegistreDeCommerce = table.Column<string>(type: "text", nullable: false),
-                    ArticleImposition = table.Column<string>(type: "text", nullable: false),
-                    NumeroIdentificationFiscal = table.Column<string>(type: "text", nullable: false),
-                    NumeroCompteBancaire = table.Column<string>(type: "text", nullable: false),
+                    RegistreDeCommerce = table.Column<string>(type: "text", nullable: true),
+                    ArticleImposition = table.Column<string>(type: "text", nullable: true),
+                    NumeroIdentificationFiscal = table.Column<string>(type: "text", nullable: true),
+                    NumeroCompteBancaire = table.Column<string>(type: "text", nullable: true),
                     DelaiEcheanceJours = table.Column<int>(type: "integer", nullable: false),
                     Actif = table.Column<bool>(type: "boolean", nullable: false),
                     CodeProduits = table.Column<bool>(type: "boolean", nullable: false),
@@ -749,7 +749,7 @@ namespace DalvoNo.Migrations
                     OrdreExp = table.Column<char>(type: "character(1)", nullable: false),
                     OrdrePrixHt = table.Column<char>(type: "character(1)", nullable: false),
                     OrdreUg = table.Column<char>(type: "character(1)", nullable: false),
-                    FormatDate = table.Column<string>(type: "text", nullable: false),
+                    FormatDate = table.Column<string>(type: "text", nullable: true),
                     TotalAchats = table.Column<decimal>(type: "numeric(18,2)", precision: 18, scale: 2, nullable: false),
                     TotalPayements = table.Column<decimal>(type: "numeric(18,2)", precision: 18, scale: 2, nullable: false),
                     SoldeInitial = table.Column<decimal>(type: "numeric(18,2)", precision: 18, scale: 2, nullable: false),
@@ -821,7 +821,7 @@ namespace DalvoNo.Migrations
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
                     Type = table.Column<string>(type: "character varying(60)", maxLength: 60, nullable: false),
                     ChatIdCible = table.Column<string>(type: "character varying(64)", maxLength: 64, nullable: false),
-                    Ligne = table.Column<string>(type: "text", nullable: false),
+                    Ligne = table.Column<string>(type: "text", nullable: true),
                     CreeLe = table.Column<DateTime>(type: "timestamp without time zone", nullable: false, defaultValueSql: "now()"),
                     EnvoyeLe = table.Column<DateTime>(type: "timestamp without time zone", nullable: true)
                 },
@@ -837,7 +837,7 @@ namespace DalvoNo.Migrations
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
                     ChatIdCible = table.Column<string>(type: "character varying(64)", maxLength: 64, nullable: false),
-                    Texte = table.Column<string>(type: "text", nullable: false),
+                    Texte = table.Column<string>(type: "text", nullable: true),
                     EstTest = table.Column<bool>(type: "boolean", nullable: false),
                     CreeLe = table.Column<DateTime>(type: "timestamp without time zone", nullable: false, defaultValueSql: "now()"),
                     EnvoyeLe = table.Column<DateTime>(type: "timestamp without time zone", nullable: true),
@@ -938,10 +938,10 @@ namespace DalvoNo.Migrations
                 {
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
-                    NumeroSerie = table.Column<string>(type: "text", nullable: false),
-                    NomPC = table.Column<string>(type: "text", nullable: false),
-                    NomCaisse = table.Column<string>(type: "text", nullable: false),
-                    DescriptionCaisse = table.Column<string>(type: "text", nullable: false),
+                    NumeroSerie = table.Column<string>(type: "text", nullable: true),
+                    NomPC = table.Column<string>(type: "text", nullable: true),
+                    NomCaisse = table.Column<string>(type: "text", nullable: true),
+                    DescriptionCaisse = table.Column<string>(type: "text", nullable: true),
                     FondCaisse = table.Column<decimal>(type: "numeric(18,2)", precision: 18, scale: 2, nullable: false),
                     IsCaisse = table.Column<bool>(type: "boolean", nullable: false),
                     IsFondCaisseFix = table.Column<bool>(type: "boolean", nullable: false),
@@ -963,8 +963,8 @@ namespace DalvoNo.Migrations
                 {
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
-                    Resource = table.Column<string>(type: "text", nullable: false),
-                    Action = table.Column<string>(type: "text", nullable: false)
+                    Resource = table.Column<string>(type: "text", nullable: true),
+                    Action = table.Column<string>(type: "text", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -977,16 +977,16 @@ namespace DalvoNo.Migrations
                 {
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
-                    Nom = table.Column<string>(type: "text", nullable: false),
-                    Telephone1 = table.Column<string>(type: "text", nullable: false),
-                    Telephone2 = table.Column<string>(type: "text", nullable: false),
-                    Adresse = table.Column<string>(type: "text", nullable: false),
-                    Email = table.Column<string>(type: "text", nullable: false),
-                    RC = table.Column<string>(type: "text", nullable: false),
-                    AI = table.Column<string>(type: "text", nullable: false),
-                    NIF = table.Column<string>(type: "text", nullable: false),
-                    NIS = table.Column<string>(type: "text", nullable: false),
-                    RIB = table.Column<string>(type: "text", nullable: false),
+                    Nom = table.Column<string>(type: "text", nullable: true),
+                    Telephone1 = table.Column<string>(type: "text", nullable: true),
+                    Telephone2 = table.Column<string>(type: "text", nullable: true),
+                    Adresse = table.Column<string>(type: "text", nullable: true),
+                    Email = table.Column<string>(type: "text", nullable: true),
+                    RC = table.Column<string>(type: "text", nullable: true),
+                    AI = table.Column<string>(type: "text", nullable: true),
+                    NIF = table.Column<string>(type: "text", nullable: true),
+                    NIS = table.Column<string>(type: "text", nullable: true),
+                    RIB = table.Column<string>(type: "text", nullable: true),
                     Actif = table.Column<bool>(type: "boolean", nullable: false),
                     SoldeInitial = table.Column<decimal>(type: "numeric(18,2)", precision: 18, scale: 2, nullable: false),
                     TotalEchangeRecus = table.Column<decimal>(type: "numeric(18,2)", precision: 18, scale: 2, nullable: false),
@@ -1055,11 +1055,11 @@ namespace DalvoNo.Migrations
                 columns: table => new
                 {
                     Id = table.Column<Guid>(type: "uuid", nullable: false),
-                    NomCommercial = table.Column<string>(type: "text", nullable: false),
-                    Description = table.Column<string>(type: "text", nullable: false),
+                    NomCommercial = table.Column<string>(type: "text", nullable: true),
+                    Description = table.Column<string>(type: "text", nullable: true),
                     QteStock = table.Column<decimal>(type: "numeric(18,6)", precision: 18, scale: 6, nullable: false),
                     Actif = table.Column<bool>(type: "boolean", nullable: false, defaultValue: true),
-                    CodeBarre = table.Column<string>(type: "text", nullable: false),
+                    CodeBarre = table.Column<string>(type: "text", nullable: true),
                     SequenceCB = table.Column<int>(type: "integer", nullable: false),
                     DernierSequenceLot = table.Column<int>(type: "integer", nullable: false, defaultValue: 0),
                     LastModified = table.Column<DateTime>(type: "timestamp without time zone", nullable: false),
@@ -1100,10 +1100,10 @@ namespace DalvoNo.Migrations
                 {
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
-                    Nom = table.Column<string>(type: "text", nullable: false),
+                    Nom = table.Column<string>(type: "text", nullable: true),
                     EstParDefaut = table.Column<bool>(type: "boolean", nullable: false),
                     Code = table.Column<string>(type: "text", nullable: true),
-                    Description = table.Column<string>(type: "text", nullable: false)
+                    Description = table.Column<string>(type: "text", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -1130,8 +1130,8 @@ namespace DalvoNo.Migrations
                 {
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
-                    Nom = table.Column<string>(type: "text", nullable: false),
-                    Description = table.Column<string>(type: "text", nullable: false),
+                    Nom = table.Column<string>(type: "text", nullable: true),
+                    Description = table.Column<string>(type: "text", nullable: true),
                     Prix = table.Column<decimal>(type: "numeric(18,2)", precision: 18, scale: 2, nullable: false)
                 },
                 constraints: table =>
@@ -1159,13 +1159,13 @@ namespace DalvoNo.Migrations
                 {
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
-                    NumAssure = table.Column<string>(type: "character varying(12)", maxLength: 12, nullable: false),
-                    RangAd = table.Column<string>(type: "character varying(2)", maxLength: 2, nullable: false),
+                    NumAssure = table.Column<string>(type: "character varying(12)", maxLength: 12, nullable: true),
+                    RangAd = table.Column<string>(type: "character varying(2)", maxLength: 2, nullable: true),
                     FinTraitement = table.Column<DateTime>(type: "timestamp", nullable: false),
-                    Note = table.Column<string>(type: "character varying(500)", maxLength: 500, nullable: false),
+                    Note = table.Column<string>(type: "character varying(500)", maxLength: 500, nullable: true),
                     CreeLe = table.Column<DateTime>(type: "timestamp", nullable: false),
-                    Auteur = table.Column<string>(type: "character varying(100)", maxLength: 100, nullable: false),
-                    Issue = table.Column<string>(type: "character varying(30)", maxLength: 30, nullable: false)
+                    Auteur = table.Column<string>(type: "character varying(100)", maxLength: 100, nullable: true),
+                    Issue = table.Column<string>(type: "character varying(30)", maxLength: 30, nullable: true)
                 },
                 constraints: table =>
                 {
@@ -1194,7 +1194,7 @@ namespace DalvoNo.Migrations
                 columns: table => new
                 {
                     Id = table.Column<int>(type: "integer", nullable: false),
-                    Nom = table.Column<string>(type: "text", nullable: false)
+                    Nom = table.Column<string>(type: "text", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -1207,8 +1207,8 @@ namespace DalvoNo.Migrations
                 {
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
-                    Nom = table.Column<string>(type: "text", nullable: false),
-                    Description = table.Column<string>(type: "text", nullable: false),
+                    Nom = table.Column<string>(type: "text", nullable: true),
+                    Description = table.Column<string>(type: "text", nullable: true),
                     AttributSetId = table.Column<int>(type: "integer", nullable: true)
                 },
                 constraints: table =>
@@ -1245,11 +1245,11 @@ namespace DalvoNo.Migrations
                     DCIBId = table.Column<int>(type: "integer", nullable: false),
                     Severity = table.Column<int>(type: "integer", nullable: false),
                     Description = table.Column<string>(type: "text", nullable: false),
-                    Mecanisme = table.Column<string>(type: "text", nullable: false),
-                    ConsequenceClinique = table.Column<string>(type: "text", nullable: false),
+                    Mecanisme = table.Column<string>(type: "text", nullable: true),
+                    ConsequenceClinique = table.Column<string>(type: "text", nullable: true),
                     ConduiteATenir = table.Column<string>(type: "text", nullable: false),
-                    Alternative = table.Column<string>(type: "text", nullable: false),
-                    DelaiRespectMin = table.Column<string>(type: "text", nullable: false),
+                    Alternative = table.Column<string>(type: "text", nullable: true),
+                    DelaiRespectMin = table.Column<string>(type: "text", nullable: true),
                     Contexte = table.Column<string>(type: "character varying(50)", maxLength: 50, nullable: false),
                     SourceEnrichissement = table.Column<string>(type: "text", nullable: true),
                     LastModified = table.Column<DateTime>(type: "timestamp without time zone", nullable: false),
@@ -1269,7 +1269,7 @@ namespace DalvoNo.Migrations
                     Id = table.Column<int>(type: "integer", nullable: false),
                     Nom = table.Column<string>(type: "character varying(300)", maxLength: 300, nullable: false),
                     FabricantId = table.Column<int>(type: "integer", nullable: true),
-                    Description = table.Column<string>(type: "character varying(2000)", maxLength: 2000, nullable: false),
+                    Description = table.Column<string>(type: "character varying(2000)", maxLength: 2000, nullable: true),
                     EstPrinceps = table.Column<bool>(type: "boolean", nullable: false),
                     LastModified = table.Column<DateTime>(type: "timestamp without time zone", nullable: false),
                     IsDeleted = table.Column<bool>(type: "boolean", nullable: false),
@@ -1286,7 +1286,7 @@ namespace DalvoNo.Migrations
                 columns: table => new
                 {
                     Id = table.Column<Guid>(type: "uuid", nullable: false),
-                    FormuleChimique = table.Column<string>(type: "text", nullable: false),
+                    FormuleChimique = table.Column<string>(type: "text", nullable: true),
                     FabricantId = table.Column<int>(type: "integer", nullable: true),
                     FormePhysique = table.Column<int>(type: "integer", nullable: false),
                     UniteMesure = table.Column<int>(type: "integer", nullable: false)
@@ -1374,7 +1374,7 @@ namespace DalvoNo.Migrations
                 {
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
-                    Nom = table.Column<string>(type: "text", nullable: false),
+                    Nom = table.Column<string>(type: "text", nullable: true),
                     WilayaId = table.Column<int>(type: "integer", nullable: false)
                 },
                 constraints: table =>
@@ -1403,14 +1403,14 @@ namespace DalvoNo.Migrations
                 columns: table => new
                 {
                     Id = table.Column<Guid>(type: "uuid", nullable: false),
-                    Dosage = table.Column<string>(type: "text", nullable: false),
+                    Dosage = table.Column<string>(type: "text", nullable: true),
                     DCIId = table.Column<int>(type: "integer", nullable: false),
                     FormeId = table.Column<int>(type: "integer", nullable: false),
                     FabricantId = table.Column<int>(type: "integer", nullable: true),
                     NomMarqueId = table.Column<int>(type: "integer", nullable: true),
-                    Conditionnement = table.Column<string>(type: "text", nullable: false),
-                    CodeCNAS = table.Column<string>(type: "text", nullable: false),
-                    NumeroEnregistrement = table.Column<string>(type: "text", nullable: false),
+                    Conditionnement = table.Column<string>(type: "text", nullable: true),
+                    CodeCNAS = table.Column<string>(type: "text", nullable: true),
+                    NumeroEnregistrement = table.Column<string>(type: "text", nullable: true),
                     DateEnregistrementInitial = table.Column<DateTime>(type: "timestamp without time zone", nullable: true),
                     DateEnregistrementFinal = table.Column<DateTime>(type: "timestamp without time zone", nullable: true),
                     DureeStabiliteMois = table.Column<int>(type: "integer", nullable: true),
@@ -1418,12 +1418,12 @@ namespace DalvoNo.Migrations
                     TauxRemboursement = table.Column<decimal>(type: "numeric(5,2)", precision: 5, scale: 2, nullable: true),
                     Remboursable = table.Column<bool>(type: "boolean", nullable: false),
                     EstGenerique = table.Column<bool>(type: "boolean", nullable: false),
-                    SourceSheet = table.Column<string>(type: "text", nullable: false),
-                    Pays = table.Column<string>(type: "text", nullable: false),
+                    SourceSheet = table.Column<string>(type: "text", nullable: true),
+                    Pays = table.Column<string>(type: "text", nullable: true),
                     IsLocal = table.Column<bool>(type: "boolean", nullable: false),
                     IsMedicament = table.Column<bool>(type: "boolean", nullable: false),
-                    Generic = table.Column<string>(type: "text", nullable: false),
-                    ChangeHistory = table.Column<string>(type: "text", nullable: false),
+                    Generic = table.Column<string>(type: "text", nullable: true),
+                    ChangeHistory = table.Column<string>(type: "text", nullable: true),
                     NbrUnitesParConditionnement = table.Column<int>(type: "integer", nullable: false, defaultValue: 0)
                 },
                 constraints: table =>
@@ -1457,8 +1457,8 @@ namespace DalvoNo.Migrations
                 {
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
-                    Nom = table.Column<string>(type: "text", nullable: false),
-                    Prenom = table.Column<string>(type: "text", nullable: false),
+                    Nom = table.Column<string>(type: "text", nullable: true),
+                    Prenom = table.Column<string>(type: "text", nullable: true),
                     Sex = table.Column<int>(type: "integer", nullable: false),
                     DateNaissance = table.Column<string>(type: "text", nullable: true),
                     Adresse = table.Column<string>(type: "text", nullable: true),
@@ -1479,7 +1479,7 @@ namespace DalvoNo.Migrations
                     NinHash = table.Column<string>(type: "character varying(64)", maxLength: 64, nullable: true),
                     DateEmissionCin = table.Column<DateTime>(type: "timestamp without time zone", nullable: true),
                     DateExpirationCin = table.Column<DateTime>(type: "timestamp without time zone", nullable: true),
-                    Rang = table.Column<string>(type: "text", nullable: false),
+                    Rang = table.Column<string>(type: "text", nullable: true),
                     TP = table.Column<decimal>(type: "numeric(18,2)", precision: 18, scale: 2, nullable: false),
                     CentrePayeur = table.Column<string>(type: "text", nullable: true),
                     IsCarteChifaIndividuelle = table.Column<bool>(type: "boolean", nullable: true),
@@ -1510,7 +1510,7 @@ namespace DalvoNo.Migrations
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
                     ProduitId = table.Column<Guid>(type: "uuid", nullable: false),
                     CategorieAttributSetId = table.Column<int>(type: "integer", nullable: false),
-                    Valeur = table.Column<string>(type: "text", nullable: false)
+                    Valeur = table.Column<string>(type: "text", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -1526,7 +1526,7 @@ namespace DalvoNo.Migrations
                     ClientSetId = table.Column<int>(type: "integer", nullable: false),
                     CreeLe = table.Column<DateTime>(type: "timestamp", nullable: false),
                     Auteur = table.Column<string>(type: "character varying(100)", maxLength: 100, nullable: true),
-                    Texte = table.Column<string>(type: "character varying(1000)", maxLength: 1000, nullable: false)
+                    Texte = table.Column<string>(type: "character varying(1000)", maxLength: 1000, nullable: true)
                 },
                 constraints: table =>
                 {
@@ -1543,7 +1543,7 @@ namespace DalvoNo.Migrations
                     ClientLieSetId = table.Column<int>(type: "integer", nullable: false),
                     LienParente = table.Column<string>(type: "character varying(50)", maxLength: 50, nullable: false),
                     DateCreation = table.Column<DateTime>(type: "timestamp", nullable: false),
-                    Observation = table.Column<string>(type: "text", nullable: false)
+                    Observation = table.Column<string>(type: "text", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -1575,7 +1575,7 @@ namespace DalvoNo.Migrations
                     TotalLignes = table.Column<int>(type: "integer", nullable: false),
                     TotalQte = table.Column<decimal>(type: "numeric(18,4)", precision: 18, scale: 4, nullable: false),
                     TotalMontant = table.Column<decimal>(type: "numeric(18,2)", precision: 18, scale: 2, nullable: false),
-                    Observation = table.Column<string>(type: "text", nullable: false),
+                    Observation = table.Column<string>(type: "text", nullable: true),
                     EntreeFournisseurId = table.Column<Guid>(type: "uuid", nullable: true)
                 },
                 constraints: table =>
@@ -1609,11 +1609,11 @@ namespace DalvoNo.Migrations
                     ProduitId = table.Column<Guid>(type: "uuid", nullable: false),
                     Qte = table.Column<decimal>(type: "numeric(18,4)", precision: 18, scale: 4, nullable: false),
                     ClientSetId = table.Column<int>(type: "integer", nullable: true),
-                    NomClient = table.Column<string>(type: "text", nullable: false),
-                    Telephone = table.Column<string>(type: "text", nullable: false),
+                    NomClient = table.Column<string>(type: "text", nullable: true),
+                    Telephone = table.Column<string>(type: "text", nullable: true),
                     DateDemande = table.Column<DateTime>(type: "timestamp without time zone", nullable: false),
                     Statut = table.Column<string>(type: "character varying(20)", maxLength: 20, nullable: false),
-                    Commentaire = table.Column<string>(type: "text", nullable: false)
+                    Commentaire = table.Column<string>(type: "text", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -1630,7 +1630,7 @@ namespace DalvoNo.Migrations
                     Type = table.Column<int>(type: "integer", nullable: false),
                     DateDebut = table.Column<DateTime>(type: "timestamp without time zone", nullable: false),
                     DateFin = table.Column<DateTime>(type: "timestamp without time zone", nullable: false),
-                    Motif = table.Column<string>(type: "text", nullable: false)
+                    Motif = table.Column<string>(type: "text", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -1755,7 +1755,7 @@ namespace DalvoNo.Migrations
                     Date = table.Column<DateTime>(type: "timestamp without time zone", nullable: false),
                     DepotSourceId = table.Column<int>(type: "integer", nullable: false),
                     DepotDestinationId = table.Column<int>(type: "integer", nullable: false),
-                    Observations = table.Column<string>(type: "text", nullable: false),
+                    Observations = table.Column<string>(type: "text", nullable: true),
                     IsAnnule = table.Column<bool>(type: "boolean", nullable: false),
                     DateAnnulation = table.Column<DateTime>(type: "timestamp without time zone", nullable: true)
                 },
@@ -1850,7 +1850,7 @@ namespace DalvoNo.Migrations
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
                     SessionSetId = table.Column<int>(type: "integer", nullable: false),
-                    Motif = table.Column<string>(type: "text", nullable: false),
+                    Motif = table.Column<string>(type: "text", nullable: true),
                     EmployeSetId = table.Column<int>(type: "integer", nullable: true),
                     CreatedAt = table.Column<DateTime>(type: "timestamp without time zone", nullable: false),
                     CreatedBy = table.Column<int>(type: "integer", nullable: true),
@@ -1952,12 +1952,12 @@ namespace DalvoNo.Migrations
                 {
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
-                    CodeBarre = table.Column<string>(type: "text", nullable: false),
+                    CodeBarre = table.Column<string>(type: "text", nullable: true),
                     ProduitId = table.Column<Guid>(type: "uuid", nullable: false),
                     Qte = table.Column<decimal>(type: "numeric(18,6)", precision: 18, scale: 6, nullable: false),
                     QteSortie = table.Column<decimal>(type: "numeric(18,6)", precision: 18, scale: 6, nullable: false),
                     QteStock = table.Column<decimal>(type: "numeric(18,6)", precision: 18, scale: 6, nullable: false),
-                    Lot = table.Column<string>(type: "text", nullable: false),
+                    Lot = table.Column<string>(type: "text", nullable: true),
                     Expiration = table.Column<DateTime>(type: "timestamp without time zone", nullable: true),
                     PrixHt = table.Column<decimal>(type: "numeric(18,2)", precision: 18, scale: 2, nullable: false),
                     PrixAchatTtc = table.Column<decimal>(type: "numeric(18,2)", precision: 18, scale: 2, nullable: false),
@@ -1989,8 +1989,8 @@ namespace DalvoNo.Migrations
                     TotalMargeTheorique = table.Column<decimal>(type: "numeric(18,2)", precision: 18, scale: 2, nullable: false),
                     EntreeId = table.Column<int>(type: "integer", nullable: false),
                     DepotSetId = table.Column<int>(type: "integer", nullable: false),
-                    Observation = table.Column<string>(type: "text", nullable: false),
-                    Reclamation = table.Column<string>(type: "text", nullable: false),
+                    Observation = table.Column<string>(type: "text", nullable: true),
+                    Reclamation = table.Column<string>(type: "text", nullable: true),
                     IsReclamationRegle = table.Column<bool>(type: "boolean", nullable: false),
                     QteReclamation = table.Column<decimal>(type: "numeric(18,2)", precision: 18, scale: 2, nullable: true),
                     DateCreation = table.Column<DateTime>(type: "timestamp without time zone", nullable: false),
@@ -2064,7 +2064,7 @@ namespace DalvoNo.Migrations
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
                     PreparationId = table.Column<int>(type: "integer", nullable: false),
                     ServicePharmacieSetId = table.Column<int>(type: "integer", nullable: false),
-                    Nom = table.Column<string>(type: "text", nullable: false),
+                    Nom = table.Column<string>(type: "text", nullable: true),
                     PrixUnitaire = table.Column<decimal>(type: "numeric(18,2)", precision: 18, scale: 2, nullable: false),
                     Quantite = table.Column<int>(type: "integer", nullable: false)
                 },
@@ -2081,7 +2081,7 @@ namespace DalvoNo.Migrations
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
                     SortieVenteLibreSetId = table.Column<int>(type: "integer", nullable: false),
                     ServicePharmacieSetId = table.Column<int>(type: "integer", nullable: false),
-                    Nom = table.Column<string>(type: "text", nullable: false),
+                    Nom = table.Column<string>(type: "text", nullable: true),
                     PrixUnitaire = table.Column<decimal>(type: "numeric(18,2)", precision: 18, scale: 2, nullable: false),
                     Quantite = table.Column<int>(type: "integer", nullable: false)
                 },
@@ -2122,7 +2122,7 @@ namespace DalvoNo.Migrations
                     ProduitId = table.Column<Guid>(type: "uuid", nullable: false),
                     Qte = table.Column<int>(type: "integer", nullable: false),
                     DateSignalement = table.Column<DateTime>(type: "timestamp without time zone", nullable: false),
-                    Commentaire = table.Column<string>(type: "text", nullable: false),
+                    Commentaire = table.Column<string>(type: "text", nullable: true),
                     SortieVenteId = table.Column<int>(type: "integer", nullable: false)
                 },
                 constraints: table =>
@@ -2145,7 +2145,7 @@ namespace DalvoNo.Migrations
                     QteApres = table.Column<decimal>(type: "numeric(18,6)", precision: 18, scale: 6, nullable: false),
                     QteDiff = table.Column<decimal>(type: "numeric(18,6)", precision: 18, scale: 6, nullable: false),
                     TotalDiff = table.Column<decimal>(type: "numeric(18,2)", precision: 18, scale: 2, nullable: false),
-                    Motif = table.Column<string>(type: "text", nullable: false)
+                    Motif = table.Column<string>(type: "text", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -2236,9 +2236,9 @@ namespace DalvoNo.Migrations
                     PrixVrac = table.Column<decimal>(type: "numeric(18,2)", precision: 18, scale: 2, nullable: false),
                     PrixAchat = table.Column<decimal>(type: "numeric(18,2)", precision: 18, scale: 2, nullable: false),
                     NumeroOrdreOrdonnancier = table.Column<int>(type: "integer", nullable: false),
-                    Lot = table.Column<string>(type: "text", nullable: false),
+                    Lot = table.Column<string>(type: "text", nullable: true),
                     Expiration = table.Column<DateTime>(type: "timestamp without time zone", nullable: true),
-                    Origine = table.Column<string>(type: "text", nullable: false),
+                    Origine = table.Column<string>(type: "text", nullable: true),
                     Discriminator = table.Column<string>(type: "character varying(21)", maxLength: 21, nullable: false),
                     QteRemboursee = table.Column<decimal>(type: "numeric(18,2)", precision: 18, scale: 2, nullable: true),
                     QteRembourseeOriginale = table.Column<decimal>(type: "numeric(18,2)", precision: 18, scale: 2, nullable: true),
@@ -2792,8 +2792,7 @@ namespace DalvoNo.Migrations
                 table: "EntreeSet",
                 column: "IdNavigationId",
                 principalTable: "EntreeSet",
-                principalColumn: "Id",
-                onDelete: ReferentialAction.Cascade);
+                principalColumn: "Id");
 
             migrationBuilder.AddForeignKey(
                 name: "FK_EntreeSet_Fournisseurs_Avoir_FournisseurId",

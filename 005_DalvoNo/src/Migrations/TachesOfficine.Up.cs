@@ -82,7 +82,7 @@ namespace DalvoNo.Migrations
                 columns: table => new
                 {
                     Type = table.Column<string>(type: "character varying(50)", maxLength: 50, nullable: false),
-                    Destinataires = table.Column<string>(type: "character varying(400)", maxLength: 400, nullable: false),
+                    Destinataires = table.Column<string>(type: "character varying(400)", maxLength: 400, nullable: true),
                     Seuil = table.Column<int>(type: "integer", nullable: false),
                     Actif = table.Column<bool>(type: "boolean", nullable: false),
                     DelaiRelanceMinutes = table.Column<int>(type: "integer", nullable: false),
