@@ -40,14 +40,14 @@ public class AvoirLignesTests(PgDatabase db) : IClassFixture<PgDatabase>
         await using (var ctx = db.Contexte())
         {
             ctx.AddRange(fournisseur, facture, avoir, autreAvoir);
-            await ctx.EnregistrerAsync();
+            await ctx.SaveChangesAsync();
             lot = new LigneEntreeSet { EntreeId = facture.Id, ProduitId = ctx.Set<ProduitSet>().First().Id, DepotSetId = principal.Id, Lot = "LA", Qte = 10m, PrixVente = 100m, CodeBarre = "A" + Guid.NewGuid().ToString("N")[..8], Observation = "" };
             ctx.Add(lot);
-            await ctx.EnregistrerAsync();
+            await ctx.SaveChangesAsync();
             ctx.AddRange(new LigneAvoirSet { EntreeAvoirSetId = avoir.Id, LigneEntreeSetId = lot.Id, Qte = 2m, TotalNet = 200m },
                 new LigneAvoirSet { EntreeAvoirSetId = autreAvoir.Id, LigneEntreeSetId = lot.Id, Qte = 1m, TotalNet = 100m },
                 new StockSet { LigneEntreeSetId = lot.Id, DepotSetId = principal.Id, Qte = 7m, LastModifiedStock = DateTime.Now });
-            await ctx.EnregistrerAsync();
+            await ctx.SaveChangesAsync();
         }
         // The lines view model reads its lot repository from the container, as the program registers it.
         var conteneur = new UnityContainerExtension();

@@ -30,7 +30,7 @@ public class InventaireEcartsTests(PgDatabase db) : IClassFixture<PgDatabase>
         await using (var ctx = db.Contexte())
         {
             ctx.Add(new StockTransaction { DepotSetId = principal.Id, LigneEntreeId = lot.Id, Qte = 10m, LastModified = DateTime.Now, StockTransactionType = StockTransactionType.REGULARISATION });
-            await ctx.EnregistrerAsync();
+            await ctx.SaveChangesAsync();
         }
         var inventaires = new InventaireRepository(db.Fabrique);
         var inventaire = (await inventaires.AddAsync(new InventairesSet { DateOuverture = DateTime.Now }))!;

@@ -33,7 +33,7 @@ public class RemisesFinancieresTests(PgDatabase db) : IClassFixture<PgDatabase>
         await using (var ctx = db.Contexte())
         {
             ctx.AddRange(fournisseur, new EntreeFournisseurSet { Fournisseur = fournisseur, Numero = "F-R1", DateEntree = jour, TotalNet = 1000m });
-            await ctx.EnregistrerAsync();
+            await ctx.SaveChangesAsync();
         }
         var repo = new RemiseFinanciereRepository(db.Fabrique);
         var saisie = new Saisie(repo);
