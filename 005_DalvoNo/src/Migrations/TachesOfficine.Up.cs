@@ -215,6 +215,11 @@ namespace DalvoNo.Migrations
                 {
                     table.PrimaryKey("PK_PresencesEmployes", x => x.EmployeSetId);
                 });
+
+            // The waiting CHIFA instances that the task detector reads (Detecteurs); Down drops it.
+            migrationBuilder.Sql(
+                "CREATE INDEX IF NOT EXISTS \"IX_Sorties_InstancesEnAttente\" ON \"Sorties\" (\"Date\") " +
+                "WHERE \"Discriminator\" = 'SortieVenteChifaSet' AND \"IsInstance\" AND NOT \"IsInstanceReglee\";");
         }
     }
 }
