@@ -48,6 +48,9 @@ public class ReglesBaseTests
         return lot;
     }
 
+    /// <summary>A supplier, as the suppliers' screen leaves it (prerequisite only).</summary>
+    private static Guid Fournisseur(string nom) => (Guid)Lignes.Inserer("Fournisseurs", ("Id", Guid.NewGuid()), ("Nom", nom), ("Actif", true));
+
     private static async Task<SortieVenteLibreSet> VenteAsync(int sessionId, LigneEntreeSet lot, decimal qte, int? client = null, decimal versementSaisi = 0m)
     {
         var vente = new SortieVenteLibreSet { SessionSetId = sessionId, ClientSetId = client, Date = DateTime.Now, TotalSortie = 100m * qte, TotalNet = 100m * qte };
@@ -160,11 +163,11 @@ public class ReglesBaseTests
     [Fact]
     public async Task Une_deuxieme_facture_du_meme_fournisseur_au_meme_numero_est_refusee()
     {
-        var fournisseur = await new Repository<FournisseurSet>(Fabrique).AddAsync(new FournisseurSet { Id = Guid.NewGuid(), Nom = "GROSSISTE EST", Actif = true });
+        var fournisseur = Fournisseur("GROSSISTE EST");
         var depot = new Repository<EntreeFournisseurSet>(Fabrique);
-        var premiere = await depot.AddAsync(new EntreeFournisseurSet { FournisseurId = fournisseur.Id, Numero = "FA-2026-9", DateEntree = new DateTime(2026, 12, 1) });
+        var premiere = await depot.AddAsync(new EntreeFournisseurSet { FournisseurId = fournisseur, Numero = "FA-2026-9", DateEntree = new DateTime(2026, 12, 1) });
 
-        var seconde = new EntreeFournisseurSet { FournisseurId = fournisseur.Id, Numero = " fa-2026-9 ", DateEntree = DateTime.Today };
+        var seconde = new EntreeFournisseurSet { FournisseurId = fournisseur, Numero = " fa-2026-9 ", DateEntree = DateTime.Today };
         var attendu = $"La facture n° fa-2026-9 de « GROSSISTE EST » est déjà enregistrée (entrée n° {premiere.Id} du 01/12/2026).";
         Assert.Equal(attendu, await FactureEnDouble.RefusAsync(seconde));
         var ex = await Assert.ThrowsAsync<DbUpdateException>(() => depot.AddAsync(seconde));
@@ -172,7 +175,7 @@ public class ReglesBaseTests
         Assert.Equal(attendu, message);
 
         // A financial discount carries the invoice's number without being a second invoice.
-        await depot.AddAsync(new EntreeFournisseurSet { FournisseurId = fournisseur.Id, Numero = "FA-2026-9", DateEntree = DateTime.Today, IsRemiseFinanciere = true });
+        await depot.AddAsync(new EntreeFournisseurSet { FournisseurId = fournisseur, Numero = "FA-2026-9", DateEntree = DateTime.Today, IsRemiseFinanciere = true });
     }
 
     [Fact]
@@ -194,8 +197,8 @@ public class ReglesBaseTests
     public async Task Une_ligne_d_avoir_fournisseur_sort_du_stock_du_lot_et_le_rend_a_sa_suppression()
     {
         var lot = await LotAsync(10m);
-        var fournisseur = await new Repository<FournisseurSet>(Fabrique).AddAsync(new FournisseurSet { Id = Guid.NewGuid(), Nom = "GROSSISTE OUEST", Actif = true });
-        var avoir = await new AvoirRepository(Fabrique).AddAsync(new EntreeAvoirSet { FournisseurId = fournisseur.Id, Numero = "AV-1", DateEntree = DateTime.Today, TotalNet = 180m });
+        var fournisseur = Fournisseur("GROSSISTE OUEST");
+        var avoir = await new AvoirRepository(Fabrique).AddAsync(new EntreeAvoirSet { FournisseurId = fournisseur, Numero = "AV-1", DateEntree = DateTime.Today, TotalNet = 180m });
         var lignes = new Repository<LigneAvoirSet>(Fabrique);
 
         var ligne = await lignes.AddAsync(new LigneAvoirSet { EntreeAvoirSetId = avoir.Id, LigneEntreeSetId = lot.Id, Qte = 3m, TotalNet = 180m });
