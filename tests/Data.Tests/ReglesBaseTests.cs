@@ -4,6 +4,7 @@ using DalvoNo.Models.Statistiques;
 using DalvoNo.Modules.Core;
 using DalvoNo.Modules.Produits;
 using DalvoNo.Modules.Produits.Blocages;
+using DalvoNo.Modules.Sorties;
 using DalvoNo.Modules.Sorties.Historique;
 using DalvoNo.Modules.Sorties.Ventes.VenteLibre;
 using DalvoNo.Modules.Stock.Avoirs;
@@ -117,6 +118,12 @@ public class ReglesBaseTests
         Assert.Equal("Vente CHIFA enregistrée — facture n° F-17", groupe.Titre);
         Assert.Equal("SAIDI Lina", groupe.Auteur);
         Assert.Contains(groupe.Details, d => d.Texte == "DOLIPRANE 1G : quantité 1 → 2");
+
+        // Deleting the sale (its lines go with it) leaves its deletion in the journal.
+        await new SortieVenteChifaRepository(Fabrique).SupprimerVenteChifaAsync(vente.Id);
+        using var db = new AppDbContext();
+        Assert.Equal(["LigneRetiree", "Suppression"], db.SortieEvenements.AsNoTracking()
+            .Where(e => e.SortieId == vente.Id && (e.Type == "Suppression" || e.Type == "LigneRetiree")).Select(e => e.Type).OrderBy(t => t).ToList());
     }
 
     [Fact]
