@@ -209,8 +209,8 @@ namespace DalvoNo.Modules.Produits
                     "Confirmer la fusion",
                     async confirm =>
                     {
-                        // The merge runs only after an explicit Yes on this confirmation.
-                        if (confirm.Result != ButtonResult.Yes) return;
+                        // The merge runs only after an explicit "Oui" (OK) on this confirmation.
+                        if (confirm.Result != ButtonResult.OK) return;
                         await ExecuteMergeAsync(winnerId, winnerName, loserIds);
                     });
             }, nameof(MessageBoxView));
@@ -235,7 +235,7 @@ namespace DalvoNo.Modules.Produits
                 "Dans les deux cas, la fusion sera effectuée.",
                 "Codes-barres des lots",
                 async choix => await DoMergeAsync(winnerId, winnerName, loserIds,
-                    regenererCodesBarres: choix.Result == ButtonResult.Yes));
+                    regenererCodesBarres: choix.Result == ButtonResult.OK));
         }
 
         private async Task DoMergeAsync(Guid winnerId, string winnerName, List<Guid> loserIds,

@@ -331,7 +331,7 @@ namespace DalvoNo.Modules.Stock.TransfertsInterdepots
                 "Confirmation",
                 async result =>
                 {
-                    if (result.Result != ButtonResult.Yes) return;
+                    if (result.Result != ButtonResult.OK) return;
                     await _repository.AnnulerTransfert(Transfert.Id);
 
                     // Recharger pour tout afficher en lecture seule
