@@ -58,6 +58,7 @@ namespace DalvoNo.Modules.Employes
             _roles = roles;
             InitializeStaticDataAsync();
             AfterValider += EmployeViewModel_AfterValider;
+            AfterValider += OnEmployeValide;
             AfterCancel += EmployeViewModel_AfterCancel;
             RevenirAuRoleCommand = new DelegateCommand(RevenirAuRole);
         }

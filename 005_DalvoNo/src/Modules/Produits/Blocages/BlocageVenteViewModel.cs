@@ -185,8 +185,8 @@ namespace DalvoNo.Modules.Produits.Blocages
 
         private void Lever()
         {
-            // Abort, not OK, is the caller's signal to remove the block; only the level is needed.
-            RequestClose?.Invoke(new DialogResult(ButtonResult.Abort, new DialogParameters
+            // Yes, not OK, is the caller's signal to remove the block; only the level is needed.
+            RequestClose?.Invoke(new DialogResult(ButtonResult.Yes, new DialogParameters
             {
                 { "SurLot", SurLot }
             }));
