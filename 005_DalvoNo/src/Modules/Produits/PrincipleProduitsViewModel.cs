@@ -448,9 +448,8 @@ namespace DalvoNo.Modules.Produits
                         {
                             var par = await db.Set<ParapharmacieSet>().AsNoTracking()
                                 .Include(p => p.Fabricant)
-                                .Include(p => p.ParapharmacieCategorieAttributs)
-                                .ThenInclude(pca => pca.CategorieAttributSet)
-                                .ThenInclude(ca => ca.AttributSet)
+                                .Include(p => p.AttributValeurs)
+                                .ThenInclude(av => av.AttributDefinition)
                                 .FirstOrDefaultAsync(p => p.Id == dto.Id);
                             if (par != null)
                             {

@@ -33,7 +33,8 @@ namespace DalvoNo.Modules.Produits.Parapharmacie.Parapharmacies
             SearchViewModel<ParapharmacieSet> searchViewModel, Repository<CategorieSet> categorieRepository,
             Repository<Fabricant> fabricantRepository, IDialogService dialogService, Func<DbContext> dbContextFactory,
             ProduitsRepository produitsRepository, IVitrinePublicationService vitrine)
-            : base(actions, subscriptions, repository, [], [], searchViewModel)
+            : base(actions, subscriptions, repository, [],
+                [$"{nameof(ParapharmacieCategorieAttributSet.CategorieAttributSet)}.{nameof(CategorieAttributSet.AttributSet)}"], searchViewModel)
         {
             _categorieRepository = categorieRepository;
             _fabricantRepository = fabricantRepository;
@@ -57,6 +58,9 @@ namespace DalvoNo.Modules.Produits.Parapharmacie.Parapharmacies
                 Actif = p.Actif, NbUnites = p.NbrUnitesParConditionnement
             };
             ProjectedEntities.CollectionChanged += OnProjectedEntitiesChanged;
+            // The product key is a Guid that the database does not generate: a new product gets
+            // its own before it is saved, as IngredientPreparationViewModel does.
+            BeforeValiderNouveau += (_, _) => Entity.Id = Guid.NewGuid();
             AfterNouveau += (_, _) => ResetCategorie();
             AfterCancel += (_, _) => ResetCategorie();
             _ = LoadFabricantsAsync();
