@@ -18,6 +18,7 @@ public class SessionSet : BindableBase, IPKable, IPKable<int>
     private int id;
     private int posteSetId;
     private int employeSetIdOuverture;
+    private int? employeSetId;
     /// <summary>
     /// This stays null until the session is closed. The opening employee is always set.
     /// </summary>
@@ -50,6 +51,11 @@ public class SessionSet : BindableBase, IPKable, IPKable<int>
     public int EmployeSetIdOuverture { get => employeSetIdOuverture; set => SetProperty(ref employeSetIdOuverture, value); }
 
     public int? EmployeSetIdCloture { get => employeSetIdCloture; set => SetProperty(ref employeSetIdCloture, value); }
+
+    /// <summary>
+    /// Clé de <see cref="EmployeSet"/> : l'employé qui ouvre la session, null pour l'administrateur (0).
+    /// </summary>
+    public int? EmployeSetId { get => employeSetId; set => SetProperty(ref employeSetId, value); }
 
     [SearchUI("Date ouverture")]
     public DateTime DateOuverture { get => dateOuverture; set => SetProperty(ref dateOuverture, value); }

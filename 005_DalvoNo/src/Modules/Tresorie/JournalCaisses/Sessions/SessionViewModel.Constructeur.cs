@@ -45,6 +45,8 @@ namespace DalvoNo.Modules.Tresorie.JournalCaisses.Sessions
                 Action = "Fermer"
             };
             AfterNouveau += OnNouveauCommandExecuted;
+            // La session enregistrée devient la session affichée et la session courante.
+            AfterValiderNouveau += OnEntitySelectedInGrid;
             Current = this;
 
             if (PosteContext.IsRattache)

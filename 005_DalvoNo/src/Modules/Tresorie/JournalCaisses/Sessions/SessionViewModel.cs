@@ -250,11 +250,11 @@ namespace DalvoNo.Modules.Tresorie.JournalCaisses.Sessions
                 Entity.Observations = observations;
                 // With no current user id, 0 is stored, which NomEmploye later shows as "Admin".
                 Entity.EmployeSetIdOuverture = _securityService.CurrentUserId.GetValueOrDefault();
+                // The journal names the opener through EmployeSet; the administrator (0) has none.
+                Entity.EmployeSetId = Entity.EmployeSetIdOuverture > 0 ? Entity.EmployeSetIdOuverture : null;
+                // The save runs asynchronously: once stored, AfterValiderNouveau
+                // (OnEntitySelectedInGrid) makes the session displayed and current.
                 ValiderCommand.Execute();
-
-                // Taken from DisplayedEntity after validation, so it stays null if the save did
-                // not produce a displayed session.
-                PrincipalViewModel.SessionCaisse = DisplayedEntity as SessionSet;
                 OuvrirTiroir();
             }, "MessageBoxView");
         }
@@ -311,7 +311,10 @@ namespace DalvoNo.Modules.Tresorie.JournalCaisses.Sessions
         {
             // Une sélection vide ne remplace pas la session affichée.
             if (s is SessionSet dpm)
+            {
                 DisplayedEntity = dpm;
+                PrincipalViewModel.SessionCaisse = dpm;
+            }
         }
     }
 }
