@@ -58,8 +58,12 @@ public class JournalOperationsCaisseViewModel : BindableBase, IViewModelHeader, 
 		OperationsCaisseViewModel.TitreSection = null;
 	}
 
-	// La liste se charge à chaque ouverture de l'écran.
+	// La liste et ses totaux se chargent à chaque ouverture de l'écran.
 	public bool IsNavigationTarget(Prism.Regions.NavigationContext navigationContext) => true;
 	public void OnNavigatedFrom(Prism.Regions.NavigationContext navigationContext) { }
-	public void OnNavigatedTo(Prism.Regions.NavigationContext navigationContext) => OperationsCaisseViewModel.RefreshCommand.Execute();
+	public void OnNavigatedTo(Prism.Regions.NavigationContext navigationContext)
+	{
+		OperationsCaisseViewModel.RefreshCommand.Execute();
+		_ = OperationsCaisseViewModel.RafraichirTotauxAsync();
+	}
 }

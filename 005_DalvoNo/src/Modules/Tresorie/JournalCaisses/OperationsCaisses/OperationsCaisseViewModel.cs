@@ -32,7 +32,7 @@ namespace DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses
 
         public ObservableCollection<JournalTotal> JournalTotaux { get; }
 
-        private async Task RafraichirTotauxAsync()
+        internal async Task RafraichirTotauxAsync()
         {
             // The two totals are summed with the search filter currently applied, so they follow
             // the visible list.
