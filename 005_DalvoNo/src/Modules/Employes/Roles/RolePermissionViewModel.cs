@@ -33,7 +33,7 @@ namespace DalvoNo.Modules.Employes.Roles;
 /// </summary>
 [SecureResource("RolePermission")]
 public partial class RolePermissionViewModel : ManyToManyEntityViewModel<RoleSet, PermissionCatalogSet, RolePermissionSet>,
-    IViewModelHeader
+    IViewModelHeader, Prism.Regions.INavigationAware
 {
     private readonly Repository<PermissionCatalogSet> _catalogRepo;
     private readonly IDialogService _dialogService;
@@ -517,6 +517,11 @@ public partial class RolePermissionViewModel : ManyToManyEntityViewModel<RoleSet
     };
 
     public string IconParentCommand => ((AppCommand)AppCommand).Icon1Path;
+
+    // La liste des rôles se charge à chaque ouverture de l'écran.
+    public bool IsNavigationTarget(Prism.Regions.NavigationContext navigationContext) => true;
+    public void OnNavigatedFrom(Prism.Regions.NavigationContext navigationContext) { }
+    public void OnNavigatedTo(Prism.Regions.NavigationContext navigationContext) => RefreshCommand.Execute();
 
     private static async Task AppCommandAction()
     {
