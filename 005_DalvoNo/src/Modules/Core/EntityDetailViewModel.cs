@@ -27,7 +27,7 @@ namespace DalvoNo.Modules.Core
 
         /// <summary>Saisie d'une entrée et de ses lignes : les lignes suivent l'entête et en recalculent les totaux.</summary>
         public EntityDetailViewModel(Repository<T> repository, LigneEntreesViewModel ligneEntreesViewModel)
-            : base(repository, e => e.Id)
+            : base(repository, e => e.Id, keepEntityForModification: true)
         {
             _pin = new EntreePinSession();
             _enregistrementAuto = new EnregistrementAutomatique(EchecEnregistrement.Avertir);
@@ -151,7 +151,7 @@ namespace DalvoNo.Modules.Core
         /// <summary>Saisie d'une entrée et de ses lignes, enregistrée au fil de l'eau une fois l'entête créé.</summary>
         public EntreeMasterDetailViewModel(Repository<T> repository, LigneEntreesViewModel ligneEntreesViewModel,
             IForeignKeyCacheService foreignKeyCacheService = null, SearchViewModel<T> searchViewModel = null)
-            : base(repository, e => e.Id, foreignKeyCacheService: foreignKeyCacheService, searchViewModel: searchViewModel)
+            : base(repository, e => e.Id, keepEntityForModification: true, foreignKeyCacheService: foreignKeyCacheService, searchViewModel: searchViewModel)
         {
             _pin = new EntreePinSession();
             _enregistrementAuto = new EnregistrementAutomatique(EchecEnregistrement.Avertir);

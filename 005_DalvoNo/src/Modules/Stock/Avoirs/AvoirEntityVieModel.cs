@@ -51,7 +51,7 @@ namespace DalvoNo.Modules.Stock.Avoirs
         private readonly EntreePinSession _pin = new EntreePinSession();
 
         public AvoirEntityVieModel(Repository<EntreeAvoirSet> repository, LigneAvoirViewModel ligneAvoirViewModel, FournisseursRepository fournisseursRepository)
-            : base(repository, e => e.Id)
+            : base(repository, e => e.Id, keepEntityForModification: true)
         {
             LigneAvoirViewModel = ligneAvoirViewModel;
             _fournisseursRepository= fournisseursRepository;

@@ -369,6 +369,9 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
             TransfererVersEntreeCommand = new AppCommand<LigneEntreeSet>(async l => await TransfererVersEntreeAsync(l));
             AfterValiderNouveau += async (s, e) => await AfterValiderNouveauHandlerAsync(s, e);
             AfterUpdate += AfterUpdateHandler;
+            // Only the lines of the header shown (EntreeSet) are listed: none before a header is
+            // saved, so a new entry never lists the lines of other entries.
+            RefreshPredicate = l => l.EntreeId == (EntreeSet == null ? 0 : EntreeSet.Id);
             RefreshCommand.Execute();
 
             DeleteCommand = new AppCommand<DalvoNo.Core.Abstractions.IPKable<int>?>(async l => await SupprimerAvecGardeAsync(l));

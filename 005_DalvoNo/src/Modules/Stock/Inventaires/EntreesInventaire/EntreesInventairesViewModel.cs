@@ -33,9 +33,10 @@ public class EntreesInventairesViewModel : Core.EntityDetailViewModel<EntreeInve
             else
                 NouveauCommand.Execute();
 
-            // The line search is limited to entries of this inventory; the cast requires Entree to
-            // be an EntreeInventaireSet.
-            this.LigneEntreesViewModel.SearchViewModel.InjectedAndPredicate =
+            // The line search, where the lines view model has one, is limited to entries of this
+            // inventory; the cast requires Entree to be an EntreeInventaireSet. The lines list itself
+            // follows the entry through RefreshPredicate.
+            this.LigneEntreesViewModel.SearchViewModel?.InjectedAndPredicate =
                 l => ((EntreeInventaireSet)l.Entree).InventairesSetId == value!.Id;
         }
     }
