@@ -60,7 +60,7 @@ namespace DalvoNo.Modules.Sorties.FacturesVentes
             FactureVenteRepository factureRepo,
             DalvoNo.Core.DataAccess.Repository<OfficineSet> officineRepo,
             IDialogService dialogService,
-            IFactureVentePrintService printService) : base(factureRepo, f => f.Id)
+            IFactureVentePrintService printService) : base(factureRepo, f => f.Id, keepEntityForModification: true)
         {
             _factureRepo = factureRepo;
             _officineRepo = officineRepo;
@@ -99,7 +99,7 @@ namespace DalvoNo.Modules.Sorties.FacturesVentes
 
             PrintCommand = new DelegateCommand(
                 async () => await PrintAsync(),
-                () => Entity?.Id > 0 && !IsReadOnly);
+                () => Entity?.Id > 0 && !IsReadOnly).ObservesProperty(() => Entity).ObservesProperty(() => CanPrint);
         }
 
         protected override async Task<FactureVenteSet> ValiderNouveau(FactureVenteSet entity, string[]? unchangedProps) => await _factureRepo.ValiderNouveauAsync(entity);
