@@ -42,7 +42,7 @@ public class EntreeMaitreDetailTests(PgDatabase db) : IClassFixture<PgDatabase>
         Assert.Empty(await PageAsync());
 
         var fournisseur = new FournisseurSet { Id = Guid.NewGuid(), Nom = "GROSSISTE", Actif = true };
-        await using (var ctx = db.Contexte()) { ctx.Add(fournisseur); await ctx.EnregistrerAsync(); }
+        await using (var ctx = db.Contexte()) { ctx.Add(fournisseur); await ctx.SaveChangesAsync(); }
         reception.Entity.FournisseurId = fournisseur.Id;
         reception.Entity.Numero = "F-36";
         await reception.EnregistrerNouveauAsync();
