@@ -251,6 +251,7 @@ public class SortieEntityViewModel<T, R> : EntityViewModel<T>, INavigationAware,
             // otherwise the refresh would read the previous invoice's lines.
             Entity = await _repository.GetByIdAsync(id);
             LigneSortieViewModel.SortieSet = Entity;
+            LigneSortieViewModel.RefreshPredicate = l => l.SortieId == id;
             LigneSortieViewModel.RefreshCommand.Execute();
             RaisePropertyChanged(nameof(IsDetailEnabled));
         }

@@ -311,8 +311,11 @@ namespace DalvoNo.Modules.Sorties.Preparations
             TotalsUpdateRequestedHandler(this, EventArgs.Empty);
 
             // Setting SortieSet last points the lot editor at the preparation once services and
-            // totals are in place.
+            // totals are in place; its lots are then loaded, and each one loaded recomputes the
+            // totals.
             LigneSortieViewModel.SortieSet = prep;
+            LigneSortieViewModel.RefreshPredicate = l => l.SortieId == prep.Id;
+            LigneSortieViewModel.RefreshCommand.Execute();
         }
 
         /// <summary>

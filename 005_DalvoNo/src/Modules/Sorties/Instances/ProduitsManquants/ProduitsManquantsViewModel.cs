@@ -30,7 +30,17 @@ namespace DalvoNo.Modules.Sorties.Instances.ProduitsManquants
         public SortieVenteChifaSet SortieVente
         {
             get => sortieVente;
-            set => SetProperty(ref sortieVente, value);
+            set
+            {
+                // An opened instance lists the missing products saved for it; a new one (Id 0)
+                // starts with none.
+                if (SetProperty(ref sortieVente, value))
+                {
+                    var sortieVenteId = value?.Id ?? 0;
+                    RefreshPredicate = p => p.SortieVenteId == sortieVenteId;
+                    RefreshCommand.Execute();
+                }
+            }
         }
 
         /// <summary>
@@ -197,7 +207,7 @@ namespace DalvoNo.Modules.Sorties.Instances.ProduitsManquants
                 {
                     // Without a saved sale, the entity itself is kept in the grid with no database
                     // write.
-                    Entity.NomCommercial = Produits.FirstOrDefault(f => f.Value == Entity.NomCommercial)?.Value;
+                    Entity.NomCommercial = Produits.FirstOrDefault(f => f.Id == Entity.ProduitId)?.Value;
                     ProjectedEntities.Add(Entity);
                 }
             }

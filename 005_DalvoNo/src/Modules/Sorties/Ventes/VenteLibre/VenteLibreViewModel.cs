@@ -410,6 +410,7 @@ public class VenteLibreViewModel : SortieEntityViewModel<SortieVenteLibreSet, Li
         PendingPhotosOrdonnance.Clear();
         PendingPhotosCNI.Clear();
 
+        LigneSortieViewModel.ProjectedEntities.Clear();
         NouveauAction();
         RaiseCanClearVenteChanged();
     }
@@ -686,6 +687,7 @@ public class VenteLibreViewModel : SortieEntityViewModel<SortieVenteLibreSet, Li
 
         PendingPhotosOrdonnance.Clear();
         PendingPhotosCNI.Clear();
+        LigneSortieViewModel.ProjectedEntities.Clear();
         NouveauAction();
         RaiseCanClearVenteChanged();
 
