@@ -185,7 +185,7 @@ namespace DalvoNo.Modules.CHIFA
                 // source keeps its own until signing.
                 decimal qte = ligne.QteSelectionVente;
                 var affichee = SortieVenteChifaRepository.ClonerLigne(ligne, 0, qte);
-                affichee.Produit = ligne.Produit;
+                affichee.Produit = ligne.Produit ?? ligne.LigneEntreesSet?.Produit?.NomCommercial;
                 // Trace de l'instance d'origine du lot intégré à la vente
                 affichee.ProvenanceLigneInstanceId = ligne.Id;
                 affichee.ProvenanceInstanceId = instance.Id;
@@ -1717,6 +1717,12 @@ namespace DalvoNo.Modules.CHIFA
                 if (ProjectedEntities.Count > 0)
                     InstancesDeployees = true;
             };
+            // The client's open instances come with their lines (and their products' names), from
+            // which lots are taken.
+            Includs = [nameof(SortieVenteChifaSet.LigneSortieSets),
+                $"{nameof(SortieVenteChifaSet.LigneSortieSets)}.{nameof(LigneSortieSet.LigneEntreesSet)}.{nameof(LigneEntreeSet.Produit)}"];
+            // A quantity ticked or changed on an instance line updates the selection summary.
+            LigneSortieChifaSet.SelectionVenteChangee += PublierEtatSelectionInstances;
 
             OnVenteChifaClotruee += OnVenteChifaClotrueeHandler;
             AfterNouveau += AfterNouveauHandler;

@@ -125,12 +125,14 @@ public class ChifaImportationViewModel : SortieEntityViewModel<SortieVenteChifaS
         NonImportees = nonImportees;
         InstancesView = CollectionViewFactory.Create(ProjectedEntities, InstancesFilter);
         RefreshPredicate = l => false;
+        // The client's instances come with their lines, which PrepareInstanceAction copies.
+        Includs = [nameof(SortieVenteChifaSet.LigneSortieSets)];
 
         RafraichirNonImporteesCommand = new DelegateCommand(RafraichirNonImportees);
         BeginImportationCommand = new DelegateCommand<FactureImportation>(ExecuterBeginImportation);
         AnnulerImportationCommand = new DelegateCommand(AnnulerImportationAction);
         OuvrirMedicamentsCommand = new DelegateCommand<LigneEditeurImport>(OuvrirMedicaments);
-        ImporterCommand = new AppCommand(ExecuterImporter);
+        ImporterCommand = new AppCommand(ExecuterImporter, () => CanImporterFactureChifa() && !AImportBloque);
         PrepareInstanceCommand = new AppCommand<SortieVenteChifaSet>(PrepareInstanceAction);
         AnnulerInstanceCommand = new AppCommand(ExecuterAnnulerInstance);
 
@@ -650,6 +652,7 @@ public class ChifaImportationViewModel : SortieEntityViewModel<SortieVenteChifaS
         RaisePropertyChanged(nameof(AAvertissementImport));
         RaisePropertyChanged(nameof(RaisonImportBloque));
         RaisePropertyChanged(nameof(AImportBloque));
+        ImporterCommand?.RaiseCanExecuteChanged();
     }
 
     #endregion Analyse des factures à importer
@@ -892,6 +895,8 @@ public class ChifaImportationViewModel : SortieEntityViewModel<SortieVenteChifaS
         var parameters = navigationContext?.Parameters;
         if (parameters == null)
         {
+            // Opened from the sidebar: the invoice list is loaded in the current mode.
+            AppliquerFiltreNonImportees(forcer: true);
             return;
         }
 
@@ -902,6 +907,13 @@ public class ChifaImportationViewModel : SortieEntityViewModel<SortieVenteChifaS
         {
             // On affiche seulement les factures à importer.
             SeulementAImporter = true;
+        }
+
+        // In « Toutes » (or when « Non importées » is refused) the list is loaded here; switching
+        // to « Non importées » has loaded it already.
+        if (!SeulementAImporter)
+        {
+            AppliquerFiltreNonImportees(forcer: true);
         }
 
         if (parameters.TryGetValue("NumFact", out string numFact)

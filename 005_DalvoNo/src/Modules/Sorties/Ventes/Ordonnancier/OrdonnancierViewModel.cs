@@ -82,7 +82,11 @@ namespace DalvoNo.Modules.Sorties.Ventes.Ordonnancier
         public int ProchainNumeroOrdre
         {
             get => _prochainNumeroOrdre;
-            set => SetProperty(ref _prochainNumeroOrdre, value);
+            set
+            {
+                if (SetProperty(ref _prochainNumeroOrdre, value))
+                    ConfigurerNumeroOrdreCommand?.RaiseCanExecuteChanged();
+            }
         }
 
         public AppCommand AnnulerEntreeCommand { get; }
@@ -276,6 +280,14 @@ namespace DalvoNo.Modules.Sorties.Ventes.Ordonnancier
                 else
                     _ = OpenCaptureDialogAsync(TypePhotoOrdonnancier.CNI, "Carte nationale d'identité");
             });
+
+            // The exports follow the rows loaded, and the register's sales are loaded on opening.
+            ProjectedEntities.CollectionChanged += (_, _) =>
+            {
+                ExportPdfCommand.RaiseCanExecuteChanged();
+                ExportExcelCommand.RaiseCanExecuteChanged();
+            };
+            RefreshCommand.Execute();
         }
 
         private AppCommand AddCommand(string action, string caption, Func<Task> execute, Func<bool> canExecute)
