@@ -58,8 +58,13 @@ public class BordereauJournalEntry : BindableBase, IPKable<long>
         set => SetProperty(ref rejetAnalyse, value);
     }
 
+    private List<FactureReconEntry> facturesRecon;
     /// <summary>Détail du BST : factures CHIFA + leurs médicaments joints.</summary>
-    public List<FactureReconEntry> FacturesRecon { get; set; }
+    public List<FactureReconEntry> FacturesRecon
+    {
+        get => facturesRecon;
+        set => SetProperty(ref facturesRecon, value);
+    }
 }
 
 /// <summary>Ligne médicament d'une facture, rapprochée du relevé de rejet.</summary>
