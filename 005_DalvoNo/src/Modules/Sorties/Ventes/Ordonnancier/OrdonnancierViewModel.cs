@@ -125,7 +125,9 @@ namespace DalvoNo.Modules.Sorties.Ventes.Ordonnancier
             Repository<SortieVenteSetBase> repository) : base(repository, s => s.Id)
         {
             RefreshPredicate = s => s.ContainsPsychotrope;
-            Projector = s => new OrdonnancierVenteEntity
+            // RefreshCommand pins CurrentProjector as the page's projector, so the register's rows
+            // are projected here.
+            CurrentProjector = s => new OrdonnancierVenteEntity
             {
                 Id = s.Id,
                 ClientSetId = s.ClientSetId,
