@@ -30,11 +30,15 @@ public class OrdonnancierChargementTests(BaseDeVentes b)
     public async Task L_ordonnancier_ouvert_liste_ses_ventes_de_psychotropes_et_active_ses_exports()
     {
         var service = new OrdonnancierService(new OrdonnancierPhotoRepository(), b.Fabrique);
-        var code = Guid.NewGuid().ToString("N")[..8];
-        var forme = await new Repository<Forme>(b.Fabrique).AddAsync(new Forme { Id = Random.Shared.Next(100000, 999999), Nom = "Comprimé " + code });
+        var code = Guid.NewGuid().ToString("N")[..6];
+        // The form is a synced reference, which comes with its normalised name.
+        var forme = await new Repository<Forme>(b.Fabrique).AddAsync(new Forme { Id = Random.Shared.Next(100000, 999999), Nom = "Comprimé " + code, NomNormalise = "COMPRIME " + code });
         var psychotrope = await VenteAsync(new SPMedicament
         {
             Id = Guid.NewGuid(), NomCommercial = "Lexomil " + code, Description = "", CodeBarre = "LX-" + code, Actif = true,
+            // A catalogue medicine as the sync brings it.
+            Dosage = "6 mg", Conditionnement = "B/30", CodeCNAS = "CN" + code, NumeroEnregistrement = "NE" + code, SourceSheet = "Nomenclature",
+            Pays = "France", Generic = "Princeps", ChangeHistory = "",
             DCI = new DCI { Id = Random.Shared.Next(100000, 999999), Code = "BRO" + code, Nom = "Bromazépam", EstPsychotrope = true, ListePsychotrope = ListePsychotrope.ListeI },
             FormeId = forme.Id,
         });
@@ -52,14 +56,15 @@ public class OrdonnancierChargementTests(BaseDeVentes b)
         Assert.Equal("Psychotrope L1", ligne.Statut);
         Assert.DoesNotContain(page, l => l.Id == ordinaire.Id);
 
-        var relances = 0;
-        vm.ExportPdfCommand.CanExecuteChanged += (_, _) => relances++;
-        vm.ConfigurerNumeroOrdreCommand.CanExecuteChanged += (_, _) => relances++;
+        // The page reaches the grid's rows, and a number is typed: each command is asked again.
+        var (exports, numero) = (0, 0);
+        vm.ExportPdfCommand.CanExecuteChanged += (_, _) => exports++;
+        vm.ConfigurerNumeroOrdreCommand.CanExecuteChanged += (_, _) => numero++;
         Assert.False(vm.ExportPdfCommand.CanExecute());
         foreach (var l in page)
             vm.ProjectedEntities.Add(l);
         vm.ProchainNumeroOrdre = 12;
-        Assert.True(relances >= 2);
+        Assert.True(exports > 0 && numero > 0);
         Assert.True(vm.ExportPdfCommand.CanExecute());
         Assert.True(vm.ConfigurerNumeroOrdreCommand.CanExecute());
     }
