@@ -240,6 +240,8 @@ namespace DalvoNo.Modules.Sorties.Preparations
 
             ResetServiceState();
             NouveauAction();
+            // The next preparation starts with an empty basket, not with this one's lots.
+            LigneSortieViewModel.ProjectedEntities.Clear();
         }
 
         private async void AfterValiderHandler(object? sender, EventArgs e)
@@ -271,6 +273,7 @@ namespace DalvoNo.Modules.Sorties.Preparations
             LigneSortieViewModel.SortieSet = null;
             ResetServiceState();
             NouveauAction();
+            LigneSortieViewModel.ProjectedEntities.Clear();
             RefreshCommand.Execute();
         }
 

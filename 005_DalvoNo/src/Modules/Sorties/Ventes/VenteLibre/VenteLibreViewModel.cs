@@ -410,8 +410,8 @@ public class VenteLibreViewModel : SortieEntityViewModel<SortieVenteLibreSet, Li
         PendingPhotosOrdonnance.Clear();
         PendingPhotosCNI.Clear();
 
-        LigneSortieViewModel.ProjectedEntities.Clear();
         NouveauAction();
+        LigneSortieViewModel.ProjectedEntities.Clear();
         RaiseCanClearVenteChanged();
     }
 
@@ -687,8 +687,10 @@ public class VenteLibreViewModel : SortieEntityViewModel<SortieVenteLibreSet, Li
 
         PendingPhotosOrdonnance.Clear();
         PendingPhotosCNI.Clear();
-        LigneSortieViewModel.ProjectedEntities.Clear();
         NouveauAction();
+        // The new sale starts with an empty basket, emptied once the new Entity is in place so the
+        // totals recomputed on the way are the new sale's, not the saved one's.
+        LigneSortieViewModel.ProjectedEntities.Clear();
         RaiseCanClearVenteChanged();
 
         // This runs after the screen reset so the cashier is not blocked. It works on the saved
