@@ -240,6 +240,8 @@ namespace DalvoNo.Modules.Sorties.Preparations
 
             ResetServiceState();
             NouveauAction();
+            // The next preparation starts with an empty basket, not with this one's lots.
+            LigneSortieViewModel.ProjectedEntities.Clear();
         }
 
         private async void AfterValiderHandler(object? sender, EventArgs e)
@@ -271,6 +273,7 @@ namespace DalvoNo.Modules.Sorties.Preparations
             LigneSortieViewModel.SortieSet = null;
             ResetServiceState();
             NouveauAction();
+            LigneSortieViewModel.ProjectedEntities.Clear();
             RefreshCommand.Execute();
         }
 
@@ -311,8 +314,11 @@ namespace DalvoNo.Modules.Sorties.Preparations
             TotalsUpdateRequestedHandler(this, EventArgs.Empty);
 
             // Setting SortieSet last points the lot editor at the preparation once services and
-            // totals are in place.
+            // totals are in place; its lots are then loaded, and each one loaded recomputes the
+            // totals.
             LigneSortieViewModel.SortieSet = prep;
+            LigneSortieViewModel.RefreshPredicate = l => l.SortieId == prep.Id;
+            LigneSortieViewModel.RefreshCommand.Execute();
         }
 
         /// <summary>

@@ -82,7 +82,11 @@ namespace DalvoNo.Modules.Sorties.Ventes.Ordonnancier
         public int ProchainNumeroOrdre
         {
             get => _prochainNumeroOrdre;
-            set => SetProperty(ref _prochainNumeroOrdre, value);
+            set
+            {
+                if (SetProperty(ref _prochainNumeroOrdre, value))
+                    ConfigurerNumeroOrdreCommand?.RaiseCanExecuteChanged();
+            }
         }
 
         public AppCommand AnnulerEntreeCommand { get; }
@@ -121,7 +125,9 @@ namespace DalvoNo.Modules.Sorties.Ventes.Ordonnancier
             Repository<SortieVenteSetBase> repository) : base(repository, s => s.Id)
         {
             RefreshPredicate = s => s.ContainsPsychotrope;
-            Projector = s => new OrdonnancierVenteEntity
+            // RefreshCommand pins CurrentProjector as the page's projector, so the register's rows
+            // are projected here.
+            CurrentProjector = s => new OrdonnancierVenteEntity
             {
                 Id = s.Id,
                 ClientSetId = s.ClientSetId,
@@ -276,6 +282,14 @@ namespace DalvoNo.Modules.Sorties.Ventes.Ordonnancier
                 else
                     _ = OpenCaptureDialogAsync(TypePhotoOrdonnancier.CNI, "Carte nationale d'identité");
             });
+
+            // The exports follow the rows loaded, and the register's sales are loaded on opening.
+            ProjectedEntities.CollectionChanged += (_, _) =>
+            {
+                ExportPdfCommand.RaiseCanExecuteChanged();
+                ExportExcelCommand.RaiseCanExecuteChanged();
+            };
+            RefreshCommand.Execute();
         }
 
         private AppCommand AddCommand(string action, string caption, Func<Task> execute, Func<bool> canExecute)

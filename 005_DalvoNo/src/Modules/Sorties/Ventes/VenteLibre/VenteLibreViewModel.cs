@@ -411,6 +411,7 @@ public class VenteLibreViewModel : SortieEntityViewModel<SortieVenteLibreSet, Li
         PendingPhotosCNI.Clear();
 
         NouveauAction();
+        LigneSortieViewModel.ProjectedEntities.Clear();
         RaiseCanClearVenteChanged();
     }
 
@@ -687,6 +688,9 @@ public class VenteLibreViewModel : SortieEntityViewModel<SortieVenteLibreSet, Li
         PendingPhotosOrdonnance.Clear();
         PendingPhotosCNI.Clear();
         NouveauAction();
+        // The new sale starts with an empty basket, emptied once the new Entity is in place so the
+        // totals recomputed on the way are the new sale's, not the saved one's.
+        LigneSortieViewModel.ProjectedEntities.Clear();
         RaiseCanClearVenteChanged();
 
         // This runs after the screen reset so the cashier is not blocked. It works on the saved
