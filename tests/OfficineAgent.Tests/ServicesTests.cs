@@ -62,7 +62,9 @@ public class ServicesTests : IClassFixture<PgDatabase>
             var veille = new SessionSet { PosteSetId = poste.Id, DateOuverture = jour.AddDays(-1).AddHours(8) };
             ctx.AddRange(session, veille);
             await ctx.SaveChangesAsync();
-            var vente = new SortieVenteLibreSet { SessionSet = session, Date = jour.AddHours(9), TotalSortie = 100m, TotalNet = 100m };
+            // A client's sale paid 60 of 100: the database books its receipt and the credit on the client's account.
+            var client = new ClientSet { Nom = "CLIENT" };
+            var vente = new SortieVenteLibreSet { SessionSet = session, ClientSet = client, Date = jour.AddHours(9), TotalSortie = 100m, TotalNet = 100m, Versement = 60m };
             ctx.Add(vente);
             await ctx.SaveChangesAsync();
 
@@ -70,7 +72,6 @@ public class ServicesTests : IClassFixture<PgDatabase>
                 new() { SessionSetId = s.Id, MotifOperationCaisse = motif, TypeOperationCaisse = type, Montant = montant, SortieId = sortie, Date = s.DateOuverture };
             var annulee = Op(session, MotifOperationCaisse.Depenses, 500m, TypeOperationCaisse.Sortie);
             ctx.AddRange(
-                Op(session, MotifOperationCaisse.VenteLibre, 60m, sortie: vente.Id),              // 40 left on credit
                 Op(session, MotifOperationCaisse.SolderCreditClient, 25m, sortie: vente.Id),      // part of that credit paid
                 Op(session, MotifOperationCaisse.Depenses, 15m, TypeOperationCaisse.Sortie),
                 annulee,
