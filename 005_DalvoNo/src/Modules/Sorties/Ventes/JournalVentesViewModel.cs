@@ -41,6 +41,8 @@ public class JournalVentesViewModel : EntityViewModel<SortieVenteLibreSet>,
     private readonly FactureVenteRepository _factureRepo;
     private readonly Func<AppDbContext> _dbFactory;
     private readonly DalvoNo.Core.Searching.SearchViewModel<SortieVenteLibreSet> _searchVm;
+    /// <summary>La recherche du journal, que la vue montre (le journal la garde pour sa projection).</summary>
+    public new DalvoNo.Core.Searching.SearchViewModel<SortieVenteLibreSet> SearchViewModel => _searchVm;
     private readonly DalvoNo.Core.Security.Services.ISecurityService _security;
     public ObservableCollection<JournalTotal> JournalTotaux { get; }
     private async Task RafraichirTotauxAsync()
