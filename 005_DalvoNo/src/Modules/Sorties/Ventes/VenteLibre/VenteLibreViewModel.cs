@@ -364,7 +364,7 @@ public class VenteLibreViewModel : SortieEntityViewModel<SortieVenteLibreSet, Li
     /// </summary>
     private bool HasUnsavedModifications() =>
         (Entity?.ClientSetId != null) ||
-        (Versement != 0m) ||
+        ((Entity?.Versement ?? 0m) != 0m) ||
         ((Entity?.TotalRemise ?? 0m) != 0m) ||
         LigneSortieViewModel.ProjectedEntities.Count > 0 ||
         ServiceLines.Count > 0 ||
