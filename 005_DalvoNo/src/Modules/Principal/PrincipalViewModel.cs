@@ -4,6 +4,8 @@ using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;
 using DalvoNo.Models;
+using DalvoNo.Core.Security.Services;
+using DalvoNo.Modules.Acceuil;
 
 using DalvoNo.Modules.Fournisseurs.CentraleCommandes;
 using DalvoNo.Modules.Statistiques;
@@ -57,9 +59,12 @@ public partial class PrincipalViewModel : BindableBase
     /// <summary>Levé chaque fois que la page d'accueil est montrée.</summary>
     public static event EventHandler? AccueilAffiche;
 
-    public PrincipalViewModel(IRegionManager regionManager, AnalyticsStatusViewModel analyticsStatus, CentraleStatusViewModel centraleStatus)
+    private readonly ISecurityService _security;
+
+    public PrincipalViewModel(IRegionManager regionManager, AnalyticsStatusViewModel analyticsStatus, CentraleStatusViewModel centraleStatus, ISecurityService security)
     {
         RegionManager = regionManager;
+        _security = security;
         Current = this;
         AnalyticsStatus = analyticsStatus;
         CentraleStatus = centraleStatus;
@@ -141,6 +146,8 @@ public partial class PrincipalViewModel : BindableBase
         if (item?.Command is null || !item.Command.CanExecute()) return;
         Recherche = string.Empty;
         AccueilVisible = false;
+        // Compte l'ouverture pour les « Vues fréquentes » de l'Accueil (même employé que son Top).
+        VuesFrequentesStore.Default.Enregistrer(_security.CurrentUserId ?? 0, item.Key);
         item.Command.Execute();
     }
 
