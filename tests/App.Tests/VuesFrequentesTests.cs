@@ -13,7 +13,7 @@ namespace App.Tests;
 public class VuesFrequentesTests
 {
     [Fact]
-    public void Un_ecran_ouvert_depuis_la_barre_laterale_compte_dans_les_vues_frequentes()
+    public async Task Un_ecran_ouvert_depuis_la_barre_laterale_compte_dans_les_vues_frequentes()
     {
         var securite = new SecurityService<PermissionCatalogSet, RolePermissionSet, EmployeePermission>(
             () => new AppDbContext(), new EmployeRoleProvider(), new ApplicationSettings());
@@ -24,9 +24,10 @@ public class VuesFrequentesTests
             new CentraleStatusViewModel(new StatsProgressReporter()), securite);
         var entree = PrincipalViewModel.CommandCatalog.Single(i => i.Key == "DB");
 
-        // AppCommand.Execute is compiled against WPF (its confirmation MessageBox), which is not here:
-        // what is read is what Ouvrir recorded before running it.
-        Record.Exception(() => principal.OuvrirCommand.Execute(entree));
+        // AppCommand.Execute (async void) is compiled against WPF (its confirmation MessageBox), which is
+        // not here: what is read is what Ouvrir recorded before running it. It runs off xunit's
+        // synchronization context, which would wait for that async void forever.
+        await Task.Run(() => Record.Exception(() => principal.OuvrirCommand.Execute(entree)));
 
         var top = VuesFrequentesStore.Default.Top(securite.CurrentUserId!.Value, 5);
         var (cle, usage) = Assert.Single(top);
