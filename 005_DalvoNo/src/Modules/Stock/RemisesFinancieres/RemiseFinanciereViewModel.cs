@@ -94,7 +94,7 @@ public class RemiseFinanciereViewModel : EntityViewModel<EntreeFournisseurSet>, 
                 });
             }
         },
-        () => IsDetailEnabled);
+        () => IsDetailEnabled).ObservesProperty(() => IsDetailEnabled);
     }
 
     /// <summary>

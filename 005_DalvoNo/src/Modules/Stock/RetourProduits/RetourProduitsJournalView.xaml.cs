@@ -57,6 +57,7 @@ namespace DalvoNo.Modules.Stock.RetourProduits
                 CodeBarre = l.LigneEntreesSet.CodeBarre,
                 Expiration = l.LigneEntreesSet.Expiration,
                 Lot = l.LigneEntreesSet.Lot,
+                Origine = l.Origine,
                 CreatedAt = l.Sortie.CreatedAt,
                 CreeParAffichage = l.Sortie.CreatedByEmploye == null ? "Admin" : (l.Sortie.CreatedByEmploye.Nom + " " + l.Sortie.CreatedByEmploye.Prenom).Trim(),
             };
