@@ -57,7 +57,11 @@ namespace DalvoNo.Modules.Stock.RetourProduits
                 CodeBarre = l.LigneEntreesSet.CodeBarre,
                 Expiration = l.LigneEntreesSet.Expiration,
                 Lot = l.LigneEntreesSet.Lot,
-                Origine = l.Origine,
+                Origine = l.LigneEntreesSet.Entree is EntreeFournisseurSet
+                    ? ((EntreeFournisseurSet)l.LigneEntreesSet.Entree).Fournisseur.Nom
+                    : l.LigneEntreesSet.Entree is EntreesEchangeRecuSet
+                    ? ((EntreesEchangeRecuSet)l.LigneEntreesSet.Entree).PharmaciePartenaireSet.Nom
+                    : "",
                 CreatedAt = l.Sortie.CreatedAt,
                 CreeParAffichage = l.Sortie.CreatedByEmploye == null ? "Admin" : (l.Sortie.CreatedByEmploye.Nom + " " + l.Sortie.CreatedByEmploye.Prenom).Trim(),
             };
