@@ -343,7 +343,8 @@ namespace DalvoNo.Modules.Produits
             // the guard at the start of LoadMoreMouvementsAsync.
             LoadMoreCommand = new DelegateCommand(
                 async () => await LoadMoreMouvementsAsync(),
-                () => HasMoreHistory && !IsHistoryLoading && !IsLoadingMore);
+                () => HasMoreHistory && !IsHistoryLoading && !IsLoadingMore)
+                .ObservesProperty(() => HasMoreHistory).ObservesProperty(() => IsHistoryLoading).ObservesProperty(() => IsLoadingMore);
 
             // Unified list: one row per product, typed after its TPT table (médicament,
             // parapharmacie or ingrédient) as OnDisplayEntityAsync expects.
