@@ -32,8 +32,9 @@ public class SortieEntityViewModel<T, R> : EntityViewModel<T>, INavigationAware,
     public LigneSortieViewModel<R> LigneSortieViewModel { get; }
 
     public SortieEntityViewModel(Repository<T> repository, Repository<R> ligneSortieRepository,
-        LigneSortieViewModel<R> ligneSortieViewModel, IForeignKeyCacheService foreignKeyCacheService)
-        : base(repository, s => s.Id, foreignKeyCacheService: foreignKeyCacheService)
+        LigneSortieViewModel<R> ligneSortieViewModel, IForeignKeyCacheService foreignKeyCacheService,
+        bool keepEntityForModification = false)
+        : base(repository, s => s.Id, keepEntityForModification: keepEntityForModification, foreignKeyCacheService: foreignKeyCacheService)
     {
         _ligneSortieRepository = ligneSortieRepository;
         LigneSortieViewModel = ligneSortieViewModel;

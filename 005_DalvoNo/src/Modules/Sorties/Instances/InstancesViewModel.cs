@@ -135,7 +135,7 @@ namespace DalvoNo.Modules.Sorties.Instances
             IDialogService dialogService,
             PharmacistNotifier pharmacistNotifier,
             TicketCaisseService ticketCaisseService,
-            ICriticalActionGate criticalActionGate) : base(sortieRepository, ligneSortieRepository, ligneSortieViewModel, foreignKeyCacheService)
+            ICriticalActionGate criticalActionGate) : base(sortieRepository, ligneSortieRepository, ligneSortieViewModel, foreignKeyCacheService, keepEntityForModification: true)
         {
             // Only clients with a non-empty NSS are listed, ordered by last name, shown as
             // NSS[rank] followed by the name.

@@ -217,6 +217,14 @@ namespace DalvoNo.Modules.Sorties.LignesSorties
                 RetourMultiLevelSearchViewModel.TL2SelectedItemEvent += OnTL2RetourSelectedItemEventHandler;
             eventAggregator?.GetEvent<Configurations.Parametres.ParametresSavedEvent>().Subscribe(OnParametresSaved);
 
+            // Sale defaults: any picked lot is taken, an expired one is refused and interactions
+            // are checked. The stock screens (expired, damaged, exchanges) switch them off.
+            OperationPredicate = _ => true;
+            BloquerVentePerime = true;
+            VerifierInteractions = true;
+            // Loads the interaction cache as a settings save does (nothing else loads it).
+            OnParametresSaved();
+
             RemoveLigneSortieCommand = new AppCommand<T>(async l => await RemoveLigneSortieActionAsync(l));
             ToggleVracCommand = new AppCommand<T>(ToggleVrac);
             RemoveAllCommand = new AppCommand(RemoveAllAction);

@@ -102,7 +102,8 @@ public class VenteLibreViewModel : SortieEntityViewModel<SortieVenteLibreSet, Li
         ICriticalActionGate criticalActionGate,
         TicketCaisseService ticketCaisseService,
         CommandeBoutiqueEnLigneRepository commandeBoutiqueRepository)
-        : base(repository, ligneSortieRepository, ligneSortieViewModel, foreignKeyCacheService)
+        // The sale stays after its save: AfterValiderNouveauHandler reads it, then starts the next one.
+        : base(repository, ligneSortieRepository, ligneSortieViewModel, foreignKeyCacheService, keepEntityForModification: true)
     {
         _serviceRepository = serviceRepository;
         _ligneServiceRepository = ligneServiceRepository;
