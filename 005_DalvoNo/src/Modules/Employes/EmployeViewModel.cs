@@ -60,6 +60,7 @@ namespace DalvoNo.Modules.Employes
             AfterValider += EmployeViewModel_AfterValider;
             AfterValider += OnEmployeValide;
             AfterCancel += EmployeViewModel_AfterCancel;
+            AfterNouveau += EmployeViewModel_AfterNouveau;
             RevenirAuRoleCommand = new DelegateCommand(RevenirAuRole);
         }
 
@@ -436,6 +437,14 @@ namespace DalvoNo.Modules.Employes
         private void EmployeViewModel_AfterValider(object? sender, EventArgs e)
         {
             IsSecurityOverlayVisible = false;
+        }
+
+        /// <summary>Nouvelle fiche : pas de rôle ni d'exception, le combo et les cases repartent à vide.</summary>
+        private void EmployeViewModel_AfterNouveau(object? sender, EventArgs e)
+        {
+            OublierExceptions();
+            RaisePropertyChanged(nameof(RoleSelectionneId));
+            ReconstruireGroupes(_filtre);
         }
 
         private void EmployeViewModel_AfterCancel(object? sender, EventArgs e)

@@ -22,6 +22,7 @@ namespace DalvoNo.Modules.Employes.Conges
         public string Title => "Congés";
         public ICommand PrimaryCommand { get; set; }
         public IEnumerable<ICommand> SecondaryCommands { get; set; }
+        public IEnumerable<TypeConge> TypesConge { get; } = Enum.GetValues<TypeConge>();
         public IEnumerable<ForeignKeyEntity> Employes
         {
             get

@@ -451,6 +451,15 @@ namespace DalvoNo.Modules.Fournisseurs.Financials
             });
         }
 
+        /// <summary>The payment's mode or date changed: a cash payment's cashing date follows.</summary>
+        public override async Task EntityPropertyChangedHandler(object sender, PropertyChangedEventArgs e)
+        {
+            await base.EntityPropertyChangedHandler(sender, e);
+            if (ReferenceEquals(sender, Entity)
+                && e.PropertyName is nameof(PaiementFournisseurSet.ModePaiement) or nameof(PaiementFournisseurSet.DatePaiement))
+                OnModePaiementChanged(sender, e);
+        }
+
         private void OnModePaiementChanged(object? s, EventArgs e)
         {
             // A cash payment is cashed the day it is paid, so its cash date follows the payment
