@@ -1,10 +1,11 @@
 using DalvoNo.Models;
 using DalvoNo.Modules.Stock.EntreesFournisseurs;
-using Microsoft.EntityFrameworkCore;
+using DalvoNo.Modules.Stock.Fiche;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Fournisseurs.Tests;
 
-/// <summary>Claims on receipts: the claimed invoices with their claimed lines, then settled.</summary>
+/// <summary>Claims on receipts: a line's claim recorded from the receipts journal's fiche, listed with its invoice, then settled.</summary>
 public class ReclamationsTests(PgDatabase db) : IClassFixture<PgDatabase>
 {
     [Fact]
@@ -13,21 +14,27 @@ public class ReclamationsTests(PgDatabase db) : IClassFixture<PgDatabase>
         var f = await Donnees.FournisseurAsync(db, "GROSSISTE R");
         var (facture, lot) = await Donnees.AchatAsync(db, f.Id, 1800m);
         await Donnees.AchatAsync(db, f.Id, 500m);
-        await using (var ctx = db.Contexte())
-        {
-            var employe = new EmployeSet { Nom = "MANSOURI", Prenom = "Lina", Rang = "" };
-            ctx.Add(employe);
-            await ctx.SaveChangesAsync();
-            await ctx.Set<EntreeFournisseurSet>().Where(e => e.Id == facture.Id)
-                .ExecuteUpdateAsync(s => s.SetProperty(e => e.Reclamation, "Colis abîmé").SetProperty(e => e.EmployeSetId, employe.Id));
-        }
         var repo = new EntreeFournisseurRepository(db.Fabrique);
-        await repo.UpdateLigneReclamationAsync(lot.Id, "2 boîtes manquantes", 2m, false);
 
-        var reclamee = Assert.Single(await repo.GetReclamationsAsync());
-        Assert.Equal((facture.Id, "Colis abîmé", "GROSSISTE R", "MANSOURI"), (reclamee.Id, reclamee.Reclamation, reclamee.Fournisseur.Nom, reclamee.EmployeSet?.Nom));
+        // The journal's fiche lists the receipt's lines; the claim is typed on the picked line and
+        // "Enregistrer la réclamation" runs SaveLigneReclamationCommand with that line.
+        var journal = new EntreeFournisseurJournalViewModel(repo, null!, NullLogger<EntreeFournisseurJournalViewModel>.Instance, null!, null!, null!);
+        var ligneFiche = Assert.Single((await new FicheEntreeRepository(db.Contexte).ChargerAsync(facture.Id))!.Lignes).Ligne;
+        ligneFiche.Reclamation = "2 boîtes manquantes";
+        ligneFiche.QteReclamation = 2m;
+        journal.SaveLigneReclamationCommand.Execute(ligneFiche);
+        // The command's step is not awaited by the command (async void).
+        var reclamations = await repo.GetReclamationsAsync();
+        for (var i = 0; i < 50 && reclamations.Count == 0; i++)
+        {
+            await Task.Delay(100);
+            reclamations = await repo.GetReclamationsAsync();
+        }
+
+        var reclamee = Assert.Single(reclamations);
+        Assert.Equal((facture.Id, "GROSSISTE R"), (reclamee.Id, reclamee.Fournisseur.Nom));
         var ligne = Assert.Single(reclamee.LigneEntrees);
-        Assert.Equal(("2 boîtes manquantes", 2m, "DOLIPRANE 1G"), (ligne.Reclamation, ligne.QteReclamation, ligne.Produit?.NomCommercial));
+        Assert.Equal((lot.Id, "2 boîtes manquantes", 2m, "DOLIPRANE 1G"), (ligne.Id, ligne.Reclamation, ligne.QteReclamation, ligne.Produit?.NomCommercial));
 
         await repo.SetLigneReclamationRegleeAsync(lot.Id, true);
         Assert.True(Assert.Single(Assert.Single(await repo.GetReclamationsAsync()).LigneEntrees).IsReclamationRegle);
