@@ -381,9 +381,9 @@ namespace DalvoNo.Core.Base
 
                         await _repository.UpdateAsync(Entity, DbContext, unchangedProps);
 
-                        // Même projection que le chargement de la page.
+                        // Même projection (et mêmes inclusions) que le chargement de la page.
                         var projected = await _repository.GetProjectedByIdAsync(
-                            CurrentProjector, id);
+                            CurrentProjector, id, Includs);
 
                         Application.Current.Dispatcher.Invoke(() =>
                         {
@@ -410,7 +410,7 @@ namespace DalvoNo.Core.Base
                         {
                             var added = v;
                             var projected = await _repository.GetProjectedByIdAsync(
-                                CurrentProjector, added.Id);
+                                CurrentProjector, added.Id, Includs);
 
                             Application.Current.Dispatcher.Invoke(() =>
                             {
@@ -432,11 +432,15 @@ namespace DalvoNo.Core.Base
             RaiseRequestingInputEvent();
         }
 
+        // Numéro du dernier chargement lancé : seul celui-là remplit la grille.
+        private int dernierChargement;
+
         protected virtual async Task LoadPagePKables<TResult>(Expression<Func<T, TResult>> selector, int pageIndex, Expression<Func<T, bool>> predicate, List<object> parameters = null, string searchOrder = "", params string[] includs) where TResult : IPKable<TKey>
         {
-            // Re-entry guard: a second page load while one is running is dropped, not queued, so a
-            // PageIndex change during loading leaves the grid on the earlier page.
-            if (IsLoading) return;
+            // A page load started while another runs replaces it: the earlier one's page is
+            // discarded when it arrives, so the grid shows the latest query (a header's lines
+            // after the constructor's load, for instance).
+            var chargement = ++dernierChargement;
             IsLoading = true;
             try
             {
@@ -449,6 +453,7 @@ namespace DalvoNo.Core.Base
                 // as is.
                 var newEntities = await _repository.GetOffsetPaginatedIPKablesAsync(typedSelector, predicate, searchOrder ?? RefreshOrder, PageSize,
                     pageIndex, parameters, false, includs);
+                if (chargement != dernierChargement) return;
 
                 // ProjectedEntities is bound to the grid, so it is only touched on the UI thread;
                 // Clear raises Reset, which unhooks every tracked item except the edited entity.
@@ -469,8 +474,8 @@ namespace DalvoNo.Core.Base
             {
                 // Reset in finally so a failing query does not leave IsLoading stuck, which would
                 // disable RefreshCommand and RefreshEntityCommand through their can-execute
-                // checks.
-                IsLoading = false;
+                // checks. A replaced load leaves it to the one that replaced it.
+                if (chargement == dernierChargement) IsLoading = false;
             }
         }
 

@@ -274,12 +274,13 @@ namespace DalvoNo.Core.DataAccess
             }).ToList();
         }
 
-        public async Task<IPKable<TKey>?> GetProjectedByIdAsync(Expression<Func<T, IPKable<TKey>>> selector, TKey id)
+        public async Task<IPKable<TKey>?> GetProjectedByIdAsync(Expression<Func<T, IPKable<TKey>>> selector, TKey id, params string[] includs)
         {
             using var context = _dbContextFactory();
             // Id is compared through Equals on the generic key, which EF Core translates into a
-            // key comparison. The projection keeps the query to the selected columns.
-            var result = await context.Set<T>().AsNoTracking().Where(e => e.Id!.Equals(id)).Select(selector).FirstOrDefaultAsync();
+            // key comparison. The projection keeps the query to the selected columns; the includes
+            // are those of the page load, so the row reads the same.
+            var result = await CreateQuery(context, includes: includs).Where(e => e.Id!.Equals(id)).Select(selector).FirstOrDefaultAsync();
 
             return result;
         }

@@ -51,6 +51,7 @@ namespace DalvoNo.Modules.Lots
             ProduitId = s.LigneEntreeSet.ProduitId,
             DepotSetId = s.DepotSetId,
             EntreeId = s.LigneEntreeSet.EntreeId,
+            InventaireId = (s.LigneEntreeSet.Entree as EntreeInventaireSet).InventairesSetId,
             DateEntree = s.LigneEntreeSet.Entree.DateEntree,
             CodeBarre = s.LigneEntreeSet.CodeBarre,
             EntreeType = s.LigneEntreeSet.Entree is EntreeFournisseurSet ? "Fournisseur" :
@@ -513,7 +514,8 @@ namespace DalvoNo.Modules.Lots
                 };
                 // Entry types without a mapped view open nothing and show no message.
                 if (viewName == null) return;
-                var p = new NavigationParameters { { "Id", dto.EntreeId } };
+                // InventaireView reads an inventory's id; the other views read the entry's.
+                var p = new NavigationParameters { { "Id", viewName == "InventaireView" ? dto.InventaireId ?? 0 : dto.EntreeId } };
                 // Navigation goes through the UI dispatcher because the command may be invoked off
                 // the UI thread.
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>

@@ -57,8 +57,6 @@ namespace DalvoNo.Modules.Stock.EntreesFournisseurs
             };
 
             AfterValiderNouveau += (s, e) => LigneEntreesViewModel.FocusDesignation();
-            // La désignation des lignes (NomCommercial, non stocké) se lit sur leur produit.
-            LigneEntreesViewModel.Includs = new[] { nameof(LigneEntreeSet.Produit) };
         }
 
         /// <summary>

@@ -372,6 +372,8 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
             // Only the lines of the header shown (EntreeSet) are listed: none before a header is
             // saved, so a new entry never lists the lines of other entries.
             RefreshPredicate = l => l.EntreeId == (EntreeSet == null ? 0 : EntreeSet.Id);
+            // La désignation des lignes (NomCommercial, non stocké) se lit sur leur produit.
+            Includs = new[] { nameof(LigneEntreeSet.Produit) };
             RefreshCommand.Execute();
 
             DeleteCommand = new AppCommand<DalvoNo.Core.Abstractions.IPKable<int>?>(async l => await SupprimerAvecGardeAsync(l));

@@ -188,6 +188,8 @@ public class LigneStockDto : BindableBase, IPKable<int>, IDisposable, IPrintable
 
     public string? CodeBarre { get => _codeBarre; set => SetProperty(ref _codeBarre, value); }
     public int EntreeId { get => _entreeId; set => SetProperty(ref _entreeId, value); }
+    /// <summary>L'inventaire de l'entrée d'inventaire du lot (InventaireView s'ouvre sur lui).</summary>
+    public int? InventaireId { get; set; }
     public DateTime DateEntree { get => _dateEntree; set => SetProperty(ref _dateEntree, value); }
     public string? Observation { get => _observation; set => SetProperty(ref _observation, value); }
     public string? EntreeObservation { get => _entreeObservation; set => SetProperty(ref _entreeObservation, value); }

@@ -23,7 +23,7 @@ public class EntreesInventairesViewModel : Core.EntityDetailViewModel<EntreeInve
             this.inventairesSet = value;
             
             // Before a new entry is validated, this fills in its InventairesSetId if it is still
-            // 0.
+            // unset.
             this.BeforeValiderNouveau += this.BeforeValiderNouvelleEntreeInventaireSetHandler;
             // The inventory's existing entry is reused; otherwise a new one is started. The value
             // must not be null.
@@ -73,7 +73,7 @@ public class EntreesInventairesViewModel : Core.EntityDetailViewModel<EntreeInve
 
     private void BeforeValiderNouvelleEntreeInventaireSetHandler(object? sender, EventArgs e)
     {
-        if (Entity.InventairesSetId == 0)
+        if (Entity.InventairesSetId is null or 0)
             Entity.InventairesSetId = InventairesSet?.Id ?? 0;
     }
 }
