@@ -21,6 +21,7 @@ public sealed record LotSource
     public decimal QteRecue { get; init; }
     public int DepotId { get; init; }
     public int EntreeId { get; init; }
+    public int? InventaireId { get; init; }
     public NatureEntree NatureEntree { get; init; }
 
     public DateTime DateEntree { get; init; }

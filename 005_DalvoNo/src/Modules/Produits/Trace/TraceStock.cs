@@ -149,7 +149,7 @@ namespace DalvoNo.Modules.Produits.Trace
                     PrixVente = lot?.PrixVente, PrixAchat = lot?.Net,
                     Etat = lot?.DateCloture is null ? null : "Entrée clôturée",
                     Detail = Joindre(lot?.Observation, lot?.ObservationEntree),
-                    Ouvrir = vue is not null && lot is not null && lot.EntreeId > 0 ? new PieceCible(vue, lot.EntreeId) : null,
+                    Ouvrir = vue is not null && (vue == VueInventaire ? lot.InventaireId : lot.EntreeId) is int piece && piece > 0 ? new PieceCible(vue, piece) : null,
                 };
             }
 

@@ -157,7 +157,7 @@ public class TraceStockRepository
             {
                 Id = l.Id, ProduitId = l.ProduitId, Produit = produit.Nom, CodeBarre = l.CodeBarre ?? "",
                 NumeroLot = l.Lot ?? "", Expiration = l.Expiration, QteRecue = l.Qte, DepotId = l.DepotSetId,
-                EntreeId = l.EntreeId,
+                EntreeId = l.EntreeId, InventaireId = l.Entree is EntreeInventaireSet ? ((EntreeInventaireSet)l.Entree).InventairesSetId : null,
                 NatureEntree = l.Entree is EntreeInventaireSet ? NatureEntree.Inventaire
                              : l.Entree is EntreeRegularisationSet ? NatureEntree.Regularisation
                              : l.Entree is EntreesEchangeRecuSet ? NatureEntree.EchangeRecu : NatureEntree.Fournisseur,
