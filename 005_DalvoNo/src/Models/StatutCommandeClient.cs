@@ -5,8 +5,9 @@ namespace DalvoNo.Models;
 /// </summary>
 public enum StatutCommandeClient
 {
-    Demandee,
     EnAttente,
+    // Other name of EnAttente, the initial status as the agent spells it; stored under EnAttente.
+    Demandee = EnAttente,
     Commande,
     Disponible,
     RecupereeClient,

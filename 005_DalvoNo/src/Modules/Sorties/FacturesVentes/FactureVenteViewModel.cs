@@ -86,8 +86,8 @@ namespace DalvoNo.Modules.Sorties.FacturesVentes
                 // Date and cashier are set just before saving, so the invoice carries the save
                 // time rather than the time the form was opened.
                 Entity.DateFacture = DateTime.Now;
-                var caisseId = PrincipalViewModel.SessionCaisse.EmployeSetIdOuverture;
-                // A cashier id of zero or less means no open session and is stored as no employee.
+                var caisseId = PrincipalViewModel.SessionCaisse?.EmployeSetIdOuverture ?? 0;
+                // No open session (or a cashier id of zero or less) is stored as no employee.
                 Entity.EmployeId = caisseId > 0 ? caisseId : null;
             };
 

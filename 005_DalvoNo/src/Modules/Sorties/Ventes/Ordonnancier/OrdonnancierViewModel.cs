@@ -131,6 +131,8 @@ namespace DalvoNo.Modules.Sorties.Ventes.Ordonnancier
             {
                 Id = s.Id,
                 ClientSetId = s.ClientSetId,
+                // The smallest register number of the sale's lines, as RefreshSingleEntryAsync shows it.
+                NumeroOrdre = s.LigneSortieSets.Where(l => l.NumeroOrdreOrdonnancier > 0).Min(l => (int?)l.NumeroOrdreOrdonnancier) ?? 0,
                 Date = s.Date,
                 CreatedAt = s.CreatedAt,
                 NomPatient = s.ClientSet != null ? s.ClientSet.Nom : string.Empty,

@@ -1,0 +1,43 @@
+using System.Text.Json;
+using Microsoft.Extensions.Logging.Abstractions;
+using DalvoNo.Models;
+using DalvoNo.Officine.Agent.Handlers;
+using DalvoNo.Officine.Agent.Services;
+using DalvoNo.Portal.Contracts;
+using DalvoNo.Portal.Contracts.Agent;
+using DalvoNo.Portal.Contracts.Mobile;
+
+namespace OfficineAgent.Tests;
+
+/// <summary>
+/// Issue 44, item 8: a customer order recorded from the mobile app (commandeClient.creer) is listed among the
+/// active orders (commandesClients.list), as one entered at the desktop is.
+/// </summary>
+public class CommandeClientMobileTests(PgDatabase db) : IClassFixture<PgDatabase>
+{
+    private readonly MethodRouter _router = new(
+        [new CommandeClientCreerHandler(db.Contexte), new CommandesClientsListHandler(db.Contexte)],
+        NullLogger<MethodRouter>.Instance);
+
+    private Task<AgentResponse> Envoyer(string methode, string payload) =>
+        _router.RouterAsync(new AgentRequest(Guid.NewGuid(), methode, 1, payload, -1), CancellationToken.None);
+
+    [Fact]
+    public async Task Une_commande_client_creee_depuis_le_mobile_figure_dans_la_liste_des_commandes()
+    {
+        var produit = new ProduitSet { Id = Guid.NewGuid(), NomCommercial = "DOLIPRANE 1G", CodeBarre = Guid.NewGuid().ToString("N")[..13], Actif = true };
+        await using (var ctx = db.Contexte())
+        {
+            ctx.Add(produit);
+            await ctx.SaveChangesAsync();
+        }
+
+        var creee = await Envoyer("commandeClient.creer", "{\"ProduitId\":\"" + produit.Id + "\",\"Qte\":2,\"NomClient\":\"Mme Saidi\"}");
+        var id = JsonSerializer.Deserialize<CommandeClientCreeeDto>(creee.PayloadJson!, WireJson.Options)!.Id;
+        var liste = await Envoyer("commandesClients.list", "{}");
+
+        Assert.Equal("Ok", liste.Status);
+        var commande = Assert.Single(JsonSerializer.Deserialize<List<CommandeClientDto>>(liste.PayloadJson!, WireJson.Options)!, c => c.Id == id);
+        Assert.Equal((produit.Id, "Mme Saidi", 2m, StatutCommandeClientMobile.EnAttente), (commande.ProduitId, commande.Client, commande.Qte, commande.Statut));
+    }
+}
