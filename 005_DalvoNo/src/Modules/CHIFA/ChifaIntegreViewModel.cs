@@ -1665,7 +1665,8 @@ namespace DalvoNo.Modules.CHIFA
         #endregion
         
         public ChifaIntegreViewModel(SortieVenteChifaRepository sortieVenteChifaRepository, LigneSortieChifaSetRepository ligneSortieRepository, LigneSortieChifaViewModel ligneSortieViewModel, IForeignKeyCacheService foreignKeyCacheService, ClientsRepository clientsRepository, IDialogService dialogService, Repository<OperationCaisseSet> operationCaisseRepository, OperationsCaisseViewModel operationsCaisseViewModel)
-            : base(sortieVenteChifaRepository, ligneSortieRepository, ligneSortieViewModel, foreignKeyCacheService)
+            // The signed sale stays on screen: the card balance and the payment steps read it.
+            : base(sortieVenteChifaRepository, ligneSortieRepository, ligneSortieViewModel, foreignKeyCacheService, keepEntityForModification: true)
         {
             _dialogService = dialogService;
             _clientsRepository = clientsRepository;
