@@ -131,8 +131,8 @@ public class ManyToManyEntityViewModel<T1, TKey, T2, TJoin> : EntityViewModel<T1
 /// <summary>Écran plusieurs-à-plusieurs d'une entité à clé entière.</summary>
 public class ManyToManyEntityViewModel<T1, T2, TJoin>(IEnumerable<IManagementAction<T1>> actions,
     IEnumerable<IEventSubscription> subscriptions, Repository<T1> repository,
-    string[] includes, string[] includesJointure)
-    : ManyToManyEntityViewModel<T1, int, T2, TJoin>(actions, subscriptions, repository, includes, includesJointure)
+    string[] includes, string[] includesJointure, Searching.SearchViewModel<T1>? searchViewModel = null)
+    : ManyToManyEntityViewModel<T1, int, T2, TJoin>(actions, subscriptions, repository, includes, includesJointure, searchViewModel)
     where T1 : BindableBase, IPKable<int>, new()
     where T2 : class
     where TJoin : class;

@@ -16,6 +16,9 @@ namespace DalvoNo.Core.DataAccess
             _dbContextFactory = dbContextFactory ?? throw new ArgumentNullException(nameof(dbContextFactory));
         }
 
+        /// <summary>La fabrique de contextes du repository (la recherche d'une liste lit le même modèle).</summary>
+        public Func<DbContext> DbContextFactory => _dbContextFactory;
+
         /// <summary>
         /// Returns a new context with an open transaction. The caller passes it to AddAsync or
         /// UpdateAsync, commits it with CommitTransaction, and disposes it.

@@ -5,6 +5,7 @@ using DalvoNo.Core.Base;
 using DalvoNo.Core.DataAccess;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.ForeignKeys;
+using DalvoNo.Core.Searching;
 using DalvoNo.Models;
 using DalvoNo.Modules.Clients.Relations;
 using DalvoNo.Modules.Employes.Services;
@@ -22,7 +23,8 @@ public partial class ClientsViewModel
                             ICriticalActionGate criticalActionGate,
                             Func<DbContext> dbContextFactory,
                             IForeignKeyCacheService foreignKeyCacheService)
-        : base(clientsRepository, c => c.Id, foreignKeyCacheService: foreignKeyCacheService)
+        : base(clientsRepository, c => c.Id, foreignKeyCacheService: foreignKeyCacheService,
+            searchViewModel: new SearchViewModel<ClientSet>(dbContextFactory, new ClientsFixedCriterionDefinitionFactory()))
     {
         _clientsRepository = clientsRepository;
         _operationsRepository = operationsRepository;

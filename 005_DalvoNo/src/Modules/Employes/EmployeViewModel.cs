@@ -51,7 +51,8 @@ namespace DalvoNo.Modules.Employes
             Repository<PermissionCatalogSet> catalogRepo,
             Repository<RoleSet> roleRepo,
             Roles.RolesService roles)
-            : base(actions, subscriptions, repository, [], [])
+            : base(actions, subscriptions, repository, [], [],
+                new DalvoNo.Core.Searching.SearchViewModel<EmployeSet>(repository.DbContextFactory, new EmployesFixedCriterionDefinitionFactory()))
         {
             _catalogRepo = catalogRepo;
             _roleRepo = roleRepo;

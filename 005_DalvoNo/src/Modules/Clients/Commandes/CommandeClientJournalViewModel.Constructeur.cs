@@ -1,6 +1,7 @@
 using Prism.Commands;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.DataAccess;
+using DalvoNo.Core.Searching;
 using DalvoNo.Models;
 using DalvoNo.Modules.Fournisseurs.CentraleCommandes;
 
@@ -9,7 +10,8 @@ namespace DalvoNo.Modules.Clients.Commandes;
 public partial class CommandeClientJournalViewModel
 {
     public CommandeClientJournalViewModel(Repository<CommandeClientSet> repository, CommandeRepository commandeRepository)
-        : base(repository, c => c.Id)
+        : base(repository, c => c.Id,
+            searchViewModel: new SearchViewModel<CommandeClientSet>(repository.DbContextFactory, new CommandeClientSetFixedCriterionDefinitionFactory()))
     {
         _commandeRepository = commandeRepository;
 

@@ -64,7 +64,8 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
         };
 
         public CommandesJournalViewModel(CommandeRepository commandeRepository, DalvoNo.Core.Security.Services.ISecurityService securite)
-            : base(commandeRepository, c => c.Id)
+            : base(commandeRepository, c => c.Id,
+                searchViewModel: new SearchViewModel<CommandeSet>(commandeRepository.DbContextFactory, new CommandeSetFixedCriterionDefinitionFactory()))
         {
             _commandeRepository = commandeRepository;
             _securite = securite;

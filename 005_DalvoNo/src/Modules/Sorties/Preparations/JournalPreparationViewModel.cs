@@ -4,6 +4,7 @@ using Prism.Regions;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.DataAccess;
+using DalvoNo.Core.Searching;
 using DalvoNo.Core.Security.Attributes;
 using DalvoNo.Core.Security.Services;
 using DalvoNo.Models;
@@ -37,7 +38,8 @@ public class JournalPreparationViewModel : EntityViewModel<Preparation>, IViewMo
         Repository<LigneServicePreparationSet> ligneServiceRepository,
         IPreparationLabelService labelService,
         Repository<OfficineSet> officineRepository)
-        : base(repository, p => p.Id)
+        : base(repository, p => p.Id,
+            searchViewModel: new SearchViewModel<Preparation>(repository.DbContextFactory, new PreparationFixedCriterionDefinitionsFactory()))
     {
         _ligneSortieViewModel = ligneSortieViewModel;
         _ligneServiceRepository = ligneServiceRepository;

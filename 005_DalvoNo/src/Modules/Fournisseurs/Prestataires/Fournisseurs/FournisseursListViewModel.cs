@@ -1,6 +1,7 @@
 using GongSolutions.Wpf.DragDrop;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Base;
+using DalvoNo.Core.Searching;
 using DalvoNo.Models;
 using System;
 using System.Collections.Generic;
@@ -21,7 +22,8 @@ namespace DalvoNo.Modules.Fournisseurs.Prestataires.Fournisseurs;
 public class FournisseursListViewModel(FournisseursRepository fournisseursRepository,
                                        Prism.Services.Dialogs.IDialogService dialogService,
                                        ICriticalActionGate gate)
-                                       : EntityViewModel<FournisseurSet, Guid>(fournisseursRepository, f => f.Id), IViewModelHeader
+                                       : EntityViewModel<FournisseurSet, Guid>(fournisseursRepository, f => f.Id,
+                                           searchViewModel: new SearchViewModel<FournisseurSet>(fournisseursRepository.DbContextFactory, new FournisseurSetFixedCriterionDefinitionFactory())), IViewModelHeader
 {
     private readonly FournisseursRepository _fournisseursRepository = fournisseursRepository;
     private readonly Prism.Services.Dialogs.IDialogService _dialogService = dialogService;

@@ -14,6 +14,7 @@ using System.Windows.Media;
 using DalvoNo.Core.Abstractions;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.DataAccess;
+using DalvoNo.Core.Searching;
 using DalvoNo.Core.Security.Attributes;
 using DalvoNo.Infrastructure.Media;
 using DalvoNo.Models;
@@ -122,9 +123,12 @@ namespace DalvoNo.Modules.Sorties.Ventes.Ordonnancier
             OrdonnancierPhotoRepository photoRepository,
             IDialogService dialogService,
             Repository<ClientSet> clientRepository,
-            Repository<SortieVenteSetBase> repository) : base(repository, s => s.Id)
+            Repository<SortieVenteSetBase> repository) : base(repository, s => s.Id,
+                searchViewModel: new SearchViewModel<SortieVenteSetBase>(repository.DbContextFactory, new OrdonnancierFixedCriterionDefinitionsFactory()))
         {
             RefreshPredicate = s => s.ContainsPsychotrope;
+            // Une recherche reste dans le registre : ses ventes de psychotropes seules.
+            SearchViewModel.InjectedAndPredicate = RefreshPredicate;
             // RefreshCommand pins CurrentProjector as the page's projector, so the register's rows
             // are projected here.
             CurrentProjector = s => new OrdonnancierVenteEntity
