@@ -1,6 +1,7 @@
 using System;
 using Microsoft.EntityFrameworkCore;
 using DalvoNo.Models;
+using DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses;
 
 namespace DalvoNo.Modules.Statistiques.GrandLivre;
 
@@ -39,7 +40,7 @@ public class GrandLivreRepository
             new() { Compte = "600", Libelle = "Achats de marchandises", Debit = await achats.SumAsync(f => f.EstAvoir ? -Math.Abs(f.TotalHt) : f.TotalHt) },
             new() { Compte = "44566", Libelle = "TVA déductible", Debit = await achats.SumAsync(f => f.EstAvoir ? -Math.Abs(f.TotalTva) : f.TotalTva) },
             new() { Compte = "53", Libelle = "Caisse", Debit = await entrees.SumAsync(o => o.Montant - o.MontantTPE),
-                    Credit = await ops.Where(o => o.TypeOperationCaisse == TypeOperationCaisse.Sortie).SumAsync(o => o.Montant) },
+                    Credit = await ops.Where(OperationCaisseCash.MouvementsDeCaisse).Where(o => o.TypeOperationCaisse == TypeOperationCaisse.Sortie).SumAsync(o => o.Montant) },
             new() { Compte = "512", Libelle = "Banque (TPE)", Debit = await entrees.SumAsync(o => o.MontantTPE) },
             new() { Compte = "411", Libelle = "Clients", EstSoldeTiers = true, Debit = await ctx.Clients.Where(c => c.Solde > 0).SumAsync(c => c.Solde) },
             new() { Compte = "401", Libelle = "Fournisseurs", EstSoldeTiers = true, Credit = await ctx.Fournisseurs.Where(f => f.Solde > 0).SumAsync(f => f.Solde) },

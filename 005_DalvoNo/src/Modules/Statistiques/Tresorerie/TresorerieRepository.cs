@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using DalvoNo.Models;
+using DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses;
 
 namespace DalvoNo.Modules.Statistiques.Tresorerie;
 
@@ -13,17 +14,17 @@ public class TresorerieRepository
         _factory = dbContextFactory ?? throw new ArgumentNullException(nameof(dbContextFactory));
     }
 
-    /// <summary>KPI sur la période [duUtc, auUtcExclusive[ : encaissements, part TPE, sorties et écarts de caisse.</summary>
+    /// <summary>KPI sur la période [duUtc, auUtcExclusive[ : encaissements, part TPE, sorties, crédit accordé et écarts de caisse.</summary>
     public async Task<TresorerieKpis> GetKpisAsync(DateTime duUtc, DateTime auUtcExclusive, CancellationToken ct = default)
     {
         // Each call creates its own context, which is disposed when the method returns.
         using var ctx = _factory();
 
-        // 1) Opérations de caisse de la période : type, total et part réglée par TPE.
+        // 1) Opérations de caisse de la période : type, client, total et part réglée par TPE.
         var ops = await ctx.Set<OperationCaisseSet>()
             .AsNoTracking()
             .Where(o => o.Date >= duUtc && o.Date < auUtcExclusive)
-            .Select(o => new { o.TypeOperationCaisse, Total = o.Montant, Tpe = o.MontantTPE })
+            .Select(o => new { o.TypeOperationCaisse, o.ClientSetId, Total = o.Montant, Tpe = o.MontantTPE })
             .ToListAsync(ct);
 
         // Totals are computed in memory from the single query above, so each filter runs over the
@@ -34,8 +35,12 @@ public class TresorerieRepository
         var encTpe = ops
             .Where(o => o.TypeOperationCaisse == TypeOperationCaisse.Entree)
             .Sum(o => o.Tpe);
+        // A type-1 operation with a client is credit given, not cash out (OperationCaisseCash).
         var sorties = ops
-            .Where(o => o.TypeOperationCaisse == TypeOperationCaisse.Sortie)
+            .Where(o => o.TypeOperationCaisse == TypeOperationCaisse.Sortie && OperationCaisseCash.EstMouvementDeCaisse(o.ClientSetId, o.TypeOperationCaisse))
+            .Sum(o => o.Total);
+        var credit = ops
+            .Where(o => !OperationCaisseCash.EstMouvementDeCaisse(o.ClientSetId, o.TypeOperationCaisse))
             .Sum(o => o.Total);
 
         // 2) Écarts de caisse : une différence par session clôturée sur la période
@@ -59,6 +64,7 @@ public class TresorerieRepository
             Encaissements = encEntrees,
             EncaissementsTpe = encTpe,
             Decaissements = sorties,
+            CreditAccorde = credit,
             Manquants = manquants,
             Excedents = excedents,
             EcartTotal = ecartNet

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using DalvoNo.Core.DataAccess;
 using DalvoNo.Models;
+using DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses;
 
 namespace DalvoNo.Modules.Tresorie.JournalCaisses.Sessions;
 
@@ -17,7 +18,7 @@ public partial class SessionRepository
     {
         await using var context = _dbContextFactory();
         var operations = await context.Set<OperationCaisseSet>()
-            .Where(o => o.SessionSetId == sessionId)
+            .Where(OperationCaisseCash.PourSession(sessionId))
             .Select(o => new
             {
                 Type = o.TypeOperationCaisse,
