@@ -97,6 +97,8 @@ namespace DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses
 
         private void AfterValiderHandler(object sender, EventArgs e)
         {
+            // Alert of the "Opération de caisse" rule, sent once the operation is saved.
+            NotifierRegles.PourOperationCaisseAsync(Entity);
             // The drawer opens only when part of the amount was paid in cash. Example: montant 100
             // with MontantTPE 100 does not open it. Balance adjustments never open it, and neither
             // does an attached till.
