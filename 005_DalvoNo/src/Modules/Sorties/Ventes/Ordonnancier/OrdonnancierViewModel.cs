@@ -129,6 +129,8 @@ namespace DalvoNo.Modules.Sorties.Ventes.Ordonnancier
             RefreshPredicate = s => s.ContainsPsychotrope;
             // Une recherche reste dans le registre : ses ventes de psychotropes seules.
             SearchViewModel.InjectedAndPredicate = RefreshPredicate;
+            // La réinitialisation de la recherche l'efface : il est remis pour la recherche suivante.
+            SearchViewModel.LinqPredicateGenerated += (_, _) => SearchViewModel.InjectedAndPredicate ??= RefreshPredicate;
             // RefreshCommand pins CurrentProjector as the page's projector, so the register's rows
             // are projected here.
             CurrentProjector = s => new OrdonnancierVenteEntity
