@@ -379,6 +379,10 @@ namespace DalvoNo.Modules.Sorties.Instances
 
         private async void AfterValiderNouveauChifaHandler(object? sender, EventArgs e)
         {
+            // The saved instance stays on screen with its new Id (set on the same object): its title,
+            // voice notes and the Ticket / voice-note buttons (which observe Entity) are refreshed.
+            RaisePropertyChanged(nameof(Entity));
+
             // On construit la liste des photos en attente avec leur type
             List<(TypePhotoOrdonnancier Type, byte[] Bytes)> pendingPhotos =
             [
