@@ -145,6 +145,25 @@ public class ReglesBaseRetouchesTests
     }
 
     [Fact]
+    public async Task Une_vente_passee_a_un_autre_client_apres_l_annulation_de_son_encaissement_laisse_le_premier_quitte()
+    {
+        var session = await SessionAsync();
+        var lot = await LotAsync(10m);
+        var clients = new ClientsRepository(Fabrique);
+        var premier = await clients.AddAsync(new ClientSet { Nom = "SAIDI", Prenom = "Lina" });
+        var second = await clients.AddAsync(new ClientSet { Nom = "SAIDI", Prenom = "Nadia" });
+        var vente = await VenteAsync(session.Id, lot, 4m, premier.Id, versementSaisi: 100m);   // 400, of which 100 paid
+        Assert.True(await Annulation().AnnulerAsync(Recu(vente.Id)));
+
+        vente.ClientSetId = second.Id;
+        await new Repository<SortieVenteLibreSet>(Fabrique).UpdateAsync(vente);
+
+        using var db = new AppDbContext();
+        Assert.Equal(0m, db.Clients.AsNoTracking().Single(c => c.Id == premier.Id).Solde);
+        Assert.Equal(300m, db.Clients.AsNoTracking().Single(c => c.Id == second.Id).Solde);
+    }
+
+    [Fact]
     public async Task L_historique_d_une_vente_au_comptoir_rattachee_a_un_client_dit_comptoir()
     {
         var session = await SessionAsync();

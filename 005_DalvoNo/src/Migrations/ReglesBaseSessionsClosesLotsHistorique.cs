@@ -84,12 +84,13 @@ BEGIN
 
     v_motif := CASE NEW."Discriminator" WHEN 'SortieVenteChifaSet' THEN 1 ELSE 0 END;
 
-    -- A sale that changes (a client merge, from one client to another, does not) gets back the
-    -- operations of its own that were cancelled: each is recreated below and its cancellation
-    -- goes with it (AnnulationOperationCaisse).
+    -- A sale that changes (a client merge, dalvono.fusion, from one client to another, does not)
+    -- gets back the operations of its own that were cancelled: each is recreated below and its
+    -- cancellation goes with it (AnnulationOperationCaisse).
     IF TG_OP = 'UPDATE'
-       AND (NEW."TotalNet", NEW."Versement", NEW."MontantTPE", NEW."ClientSetId" IS NULL, NEW."SessionSetId", NEW."IsInstance", NEW."IsInstanceReglee")
-           IS DISTINCT FROM (OLD."TotalNet", OLD."Versement", OLD."MontantTPE", OLD."ClientSetId" IS NULL, OLD."SessionSetId", OLD."IsInstance", OLD."IsInstanceReglee") THEN
+       AND ((NEW."TotalNet", NEW."Versement", NEW."MontantTPE", NEW."ClientSetId" IS NULL, NEW."SessionSetId", NEW."IsInstance", NEW."IsInstanceReglee")
+           IS DISTINCT FROM (OLD."TotalNet", OLD."Versement", OLD."MontantTPE", OLD."ClientSetId" IS NULL, OLD."SessionSetId", OLD."IsInstance", OLD."IsInstanceReglee")
+            OR (NEW."ClientSetId" IS DISTINCT FROM OLD."ClientSetId" AND COALESCE(current_setting('dalvono.fusion', true), '') <> 'on')) THEN
         DELETE FROM "OperationCaisseSet" o
          WHERE o."SortieId" = NEW."Id" AND o."MotifOperationCaisse" = v_motif AND o."OperationAnnuleeId" IS NULL
            AND ((o."TypeOperationCaisse" = 0 AND v_motif = 0) OR (o."TypeOperationCaisse" = 1 AND o."ClientSetId" IS NOT NULL))

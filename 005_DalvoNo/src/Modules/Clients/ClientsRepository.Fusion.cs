@@ -23,6 +23,8 @@ public partial class ClientsRepository
 
         await using var context = _dbContextFactory();
         await using var transaction = await context.Database.BeginTransactionAsync();
+        // A merge, not an edit: the sales keep their cancelled till operations (fn_sortie_operations).
+        await context.Database.ExecuteSqlRawAsync("SELECT set_config('dalvono.fusion', 'on', true)");
 
         var principal = await context.Set<ClientSet>().SingleOrDefaultAsync(c => c.Id == principalId)
             ?? throw new InvalidOperationException("Client principal introuvable.");
