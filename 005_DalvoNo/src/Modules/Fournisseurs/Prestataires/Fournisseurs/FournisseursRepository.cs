@@ -79,7 +79,6 @@ public partial class FournisseursRepository
             activeFournisseurs = value;
         }
     }
-    public Func<DbContext> DbContextFactory => _dbContextFactory;
 
     public FournisseursRepository(Func<DbContext> dbContextFactory)
         : base(dbContextFactory)
