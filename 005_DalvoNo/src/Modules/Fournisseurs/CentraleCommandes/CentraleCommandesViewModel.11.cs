@@ -197,11 +197,22 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
             message += "\n\nLes bons sont enregistrés en brouillon dans le Journal des commandes " +
                        "(impression, envoi, réception).\n\nOuvrir le Journal des commandes maintenant ?";
 
-            // Dispatcher again, since this code follows awaits.
+            // Dispatcher again, since this code follows awaits. The sent lines leave the list; a
+            // quota line stays with its remainder, set without announcing it as a new quota.
             Application.Current.Dispatcher.Invoke(() =>
             {
+                foreach (var l in candidates.Except(quotas))
+                {
+                    l.PropertyChanged -= OnLignePropertyChanged;
+                    Lignes.Remove(l);
+                }
+                _applicationConditions = true;
+                foreach (var l in quotas) l.QteCommandee = l.QteSuggere - l.QteCommandee - l.UgAttendues;
+                _applicationConditions = false;
+                ReconstruireLignesAppel();
+                RecomputeTotals();
                 if (MessageBox.Show(message, "Centrale des commandes", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
-                    PrincipalViewModel.RegionManager?.RequestNavigate("TabRegion", nameof(CentraleCommandesView));
+                    PrincipalViewModel.RegionManager?.RequestNavigate("TabRegion", nameof(CommandesJournalView));
             });
             }
             finally

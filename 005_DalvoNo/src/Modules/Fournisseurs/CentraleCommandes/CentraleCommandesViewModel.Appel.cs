@@ -60,6 +60,7 @@ public partial class CentraleCommandesViewModel
             if (!SetProperty(ref _selectedFournisseurId, value)) return;
             EntrerModeAppelCommand.RaiseCanExecuteChanged();
             ValiderCommand.RaiseCanExecuteChanged();
+            AjouterProduitAppelCommand.RaiseCanExecuteChanged();
             RaisePropertyChanged(nameof(RaisonValidationImpossible));
             RaisePropertyChanged(nameof(NomFournisseurChoisi));
             RaisePropertyChanged(nameof(LibelleValider));
