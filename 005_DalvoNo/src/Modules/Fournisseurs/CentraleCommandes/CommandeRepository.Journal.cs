@@ -51,7 +51,7 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
         if (await db.Set<ProduitStats>().AsNoTracking().FirstOrDefaultAsync(s => s.ProduitId == produitId) is { } st)
         {
             ligne.Velocite = st.Velocite;
-            ligne.PrixAchat = st.DernierPrixAchat;
+            ligne.PrixAchat = ligne.PrixDernierAchat = st.DernierPrixAchat;
             ligne.QteSuggere = horizonJours is int h
                 ? ReapproCalculator.SuggestionDirecte(st.Velocite, h, ligne.QteStock, 0m, 0m, false)
                 : st.QteSuggere;

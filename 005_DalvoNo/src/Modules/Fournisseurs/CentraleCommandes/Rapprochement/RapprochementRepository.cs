@@ -89,9 +89,9 @@ public class RapprochementRepository
             });
         }
 
-        // Première réception liée : la commande passe à Reçue ; une commande
-        // déjà plus avancée ne change pas.
-        if (commande.Statut is CommandeStatut.Saisie or CommandeStatut.EnCours)
+        // Première réception liée : la commande (brouillon ou envoyée) passe à Reçue ;
+        // une commande déjà plus avancée ne change pas.
+        if (commande.Statut is CommandeStatut.Brouillon or CommandeStatut.Envoyee)
             commande.Statut = CommandeStatut.Recue;
 
         // The link must be committed first, because the recount reloads the order through a new
@@ -128,6 +128,7 @@ public class RapprochementRepository
             throw new RapprochementException("commande_annulee", "Une commande annulée ne se rapproche pas.");
 
         var lignes = await db.LignesCommande
+            .Include(l => l.Produit)
             .Where(l => l.CommandeId == commandeId)
             .ToListAsync(ct);
 
