@@ -10,7 +10,7 @@ namespace DalvoNo.Models
     {
         /// <summary>Vrai si le type est saisi en pourcentage (et non en boîtes).</summary>
         public static bool EnPourcentage(TypeBonus type)
-            => type == TypeBonus.UG || type == TypeBonus.UG_Pourcent || type == TypeBonus.Remise_Pourcent || type == TypeBonus.Ristourne;
+            => type == TypeBonus.UG_Pourcent || type == TypeBonus.Remise_Pourcent || type == TypeBonus.Ristourne;
 
         /// <summary>Valeur stockée → valeur affichée dans le champ.</summary>
         public static decimal VersSaisie(TypeBonus type, decimal valeur)

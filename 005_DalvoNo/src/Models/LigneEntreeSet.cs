@@ -299,7 +299,7 @@ public class LigneEntreeSet : BindableBase, IPKable, IPrintableBarcodeTicket, IA
     /// Liste des modes de bonus exposable à l'UI (pour ItemsSource de ComboBox).
     /// </summary>
     [NotMapped]
-    public static IEnumerable<TypeBonus> TypesBonus => Enum.GetValues(typeof(TypeBonus)).OfType<TypeBonus>();
+    public static IEnumerable<TypeBonus> TypesBonus => Enum.GetValues(typeof(TypeBonus)).OfType<TypeBonus>().Distinct();
 
     private TypeBonus typeBonus;
 

@@ -145,7 +145,8 @@ public class LigneSortieSet : BindableBase, IPKable<int>, IPeremptionInfo
     [NotMapped]
     public static IEnumerable<TypeBonus> TypesBonus => Enum
         .GetValues(typeof(TypeBonus))
-        .OfType<TypeBonus>();
+        .OfType<TypeBonus>()
+        .Distinct();
 
     public virtual LigneEntreeSet LigneEntreesSet
     {

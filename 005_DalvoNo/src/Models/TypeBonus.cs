@@ -10,5 +10,6 @@ public enum TypeBonus
     UG_Pourcent = 1,
     UG_Qte = 2,
     Ristourne,
-    UG,
+    // Other name of UG_Qte (free boxes), as the agent's CentraleMappage reads it; stored under UG_Qte.
+    UG = UG_Qte,
 }

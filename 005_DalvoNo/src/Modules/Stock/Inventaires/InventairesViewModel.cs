@@ -364,7 +364,7 @@ namespace DalvoNo.Modules.Stock.Inventaires
                 // Affichage immédiat sans attendre le rafraîchissement datasource (qui peut ne pas refléter la ligne si
                 // le lot n'était pas dans la page courante, ou si un filtre la masque).
                 var forme = StockViewModel.ProjectedEntities.OfType<LigneStockDto>()
-                    .FirstOrDefault(s => s.Id == LigneStockDto.Id && s.DepotSetId == DepotSetId);
+                    .FirstOrDefault(s => s.LigneEntreeId == LigneStockDto.Id && s.DepotSetId == DepotSetId);
                 if (forme is not null)
                 {
                     forme.Qte = QteCompte;
