@@ -34,6 +34,15 @@ public class AcceuilRepository
     }
 
     /// <summary>
+    /// La session telle qu'elle est en base : ses montants théoriques ne bougent que par les règles de la base.
+    /// </summary>
+    public SessionSet? GetSession(int id)
+    {
+        using var ctx = _factory();
+        return ctx.Set<SessionSet>().AsNoTracking().FirstOrDefault(s => s.Id == id);
+    }
+
+    /// <summary>
     /// Produits ayant une rupture (qte_stock_snapshot &lt;= 0) ET ayant eu au moins 1 vente dans les 30 derniers jours.
     /// </summary>
     public async Task<int> CountRupturesAsync(CancellationToken ct = default)

@@ -363,8 +363,13 @@ namespace DalvoNo.Modules.Acceuil
                 // stored.
                 var od = session.DateOuverture.Kind == System.DateTimeKind.Utc ? session.DateOuverture.ToLocalTime() : session.DateOuverture;
                 SessionDepuis = od.ToString("HH:mm", Fr);
-                EspecesCaisse = session.MontantTheorique;
-                TpeCaisse = session.MontantTheoriqueTPE;
+                // The object kept since the opening is never read again, while the database rules
+                // add each payment to its theoretical amounts: they come from the session's row.
+                // A failed read keeps the kept object's figures.
+                var enBase = session;
+                try { enBase = _repo.GetSession(session.Id) ?? session; } catch { }
+                EspecesCaisse = enBase.MontantTheorique;
+                TpeCaisse = enBase.MontantTheoriqueTPE;
             }
             else
             {
