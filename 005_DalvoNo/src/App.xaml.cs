@@ -6,7 +6,9 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Sync.Library.Extensions;
+using DalvoNo.Core.ForeignKeys;
 using DalvoNo.Core.Security.Services;
+using DalvoNo.Core.UI.Input;
 using DalvoNo.Modules.Core.Behaviors;
 using DalvoNo.Modules.Employes.Services;
 using DalvoNo.Modules.Sync;
@@ -135,6 +137,8 @@ public partial class App : PrismApplication
         _reglages = SettingsService.Load();
         ThemeManager.Apply(Enum.TryParse<AppTheme>(_reglages.Theme, out var theme) ? theme : AppTheme.Light, _reglages.ThemeAccent);
         UiScale.SetUserZoom(_reglages.UiZoom);
+        // Listes de choix : le bouton ⟳ de SpAutoCompleteBox relit la liste inscrite par ForeignKeyLoaderFactory.
+        SpAutoCompleteBox.RefreshCommandResolver = LookupRefreshRegistry.Resolve;
 
         base.OnStartup(e);
     }

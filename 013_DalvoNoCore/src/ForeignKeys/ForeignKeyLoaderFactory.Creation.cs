@@ -61,6 +61,9 @@ namespace DalvoNo.Core.ForeignKeys
 			where TCollection : class, ICollection<TItem>
 		{
 			chargeur.RefreshCommand = new AsyncRelayCommand(() => RefreshCachedCollectionAsync(cacheService, cacheType, chargeur));
+			// La liste affichée (la même collection, remplie sur place) retrouve sa commande par le
+			// registre, que le bouton ⟳ de SpAutoCompleteBox consulte.
+			LookupRefreshRegistry.Register(chargeur.Collection, chargeur.RefreshCommand);
 			return chargeur;
 		}
 	}
