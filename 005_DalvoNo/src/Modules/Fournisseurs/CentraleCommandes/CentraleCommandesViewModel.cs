@@ -277,6 +277,10 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
                 }
             };
 
+            // The shown lists are copies of the loaders, so their refresh button runs the loader's RefreshCommand.
+            LookupRefreshRegistry.Register(_produitsAppel, _produitsLoader.RefreshCommand);
+            LookupRefreshRegistry.Register(_fournisseursFiltre, _fournisseursLoader.RefreshCommand);
+
             ValiderCommand = new Prism.Commands.DelegateCommand(async () => await ValiderCommandeAsync(), CanValider);
             RepartirAuMoinsCherCommand = new Prism.Commands.DelegateCommand(async () => await RepartirAuMoinsCherAsync());
             ToutChezLeGrossisteCommand = new Prism.Commands.DelegateCommand(ToutChezLeGrossiste);
