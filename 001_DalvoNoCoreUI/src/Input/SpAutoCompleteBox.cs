@@ -255,12 +255,14 @@ public class SpAutoCompleteBox : Control
         ToggleDropDownCommand = new UiCommand(_ => ToggleDropDown(), _ => IsEnabled && !IsReadOnly);
         Validation.AddErrorHandler(this, OnValidationError);
         // Stops pending filtering and releases the source subscription so an unloaded control does
-        // not react to collection changes.
+        // not react to collection changes; Loaded (a tab shown again) subscribes again and
+        // re-resolves the selection against what the source received meanwhile.
         Unloaded += (_, _) =>
         {
             _filterDebounce.Stop();
             UnsubscribeSource();
         };
+        Loaded += (_, _) => { if (_subscribedSource == null && ItemsSource is INotifyCollectionChanged) HandleItemsSourceChanged(null, ItemsSource); };
     }
 
     public ICommand ToggleDropDownCommand { get; }
