@@ -198,7 +198,8 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
                        "(impression, envoi, réception).\n\nOuvrir le Journal des commandes maintenant ?";
 
             // Dispatcher again, since this code follows awaits. The sent lines leave the list; a
-            // quota line stays with its remainder, set without announcing it as a new quota.
+            // quota line stays with its remainder as its quantity and its need, set without
+            // announcing it as a new quota, so a second send does not count the sent part again.
             Application.Current.Dispatcher.Invoke(() =>
             {
                 foreach (var l in candidates.Except(quotas))
@@ -207,7 +208,7 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
                     Lignes.Remove(l);
                 }
                 _applicationConditions = true;
-                foreach (var l in quotas) l.QteCommandee = l.QteSuggere - l.QteCommandee - l.UgAttendues;
+                foreach (var l in quotas) l.QteSuggere = l.QteCommandee = l.QteSuggere - l.QteCommandee - l.UgAttendues;
                 _applicationConditions = false;
                 ReconstruireLignesAppel();
                 RecomputeTotals();

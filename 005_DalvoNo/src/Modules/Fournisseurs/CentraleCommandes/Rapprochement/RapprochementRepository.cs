@@ -89,9 +89,9 @@ public class RapprochementRepository
             });
         }
 
-        // Première réception liée : la commande (brouillon ou envoyée) passe à Reçue ;
-        // une commande déjà plus avancée ne change pas.
-        if (commande.Statut is CommandeStatut.Brouillon or CommandeStatut.Envoyee)
+        // Première réception liée : la commande (brouillon, envoyée, ou transmise par le portail)
+        // passe à Reçue ; une commande déjà plus avancée ne change pas.
+        if (commande.Statut is CommandeStatut.Brouillon or CommandeStatut.Envoyee or CommandeStatut.Transmise)
             commande.Statut = CommandeStatut.Recue;
 
         // The link must be committed first, because the recount reloads the order through a new
