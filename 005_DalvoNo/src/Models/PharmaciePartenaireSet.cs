@@ -108,8 +108,8 @@ public class PharmaciePartenaireSet : BindableBase, IPKable<int>, IActivable
     }
 
     /// <summary>
-    /// Stored totals; nothing here recomputes them from the exchange collections, so whoever writes
-    /// exchanges must keep them up to date.
+    /// Stored totals, kept by the database from the received and sent exchanges' TotalNet
+    /// (migration SoldesFournisseursPharmaciesPartenaires).
     /// </summary>
     private decimal _totalEchangeRecus;
     public decimal TotalEchangeRecus
@@ -126,7 +126,7 @@ public class PharmaciePartenaireSet : BindableBase, IPKable<int>, IActivable
     }
 
     /// <summary>
-    /// Stored like the totals above, not derived inside this class.
+    /// Stored like the totals above: SoldeInitial + TotalEchangeRecus − TotalEchangeEnvoyes.
     /// </summary>
     private decimal _soldeGlobal;
     public decimal SoldeGlobal
