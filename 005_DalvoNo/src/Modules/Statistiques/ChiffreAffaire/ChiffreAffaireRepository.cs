@@ -198,7 +198,7 @@ public class ChiffreAffaireRepository
 
         // Entrées : lots achetés sur la période
         var achats = await fq.GroupBy(f => new { f.FournisseurId, Annee = f.DateKey / 10000, Mois = f.DateKey / 100 % 100 })
-            .Select(g => new { g.Key.FournisseurId, g.Key.Annee, g.Key.Mois, Total = g.Sum(f => f.TotalNet) })
+            .Select(g => new { g.Key.FournisseurId, g.Key.Annee, g.Key.Mois, Total = g.Sum(f => f.EstAvoir ? -Math.Abs(f.TotalNet) : f.TotalNet) })
             .ToListAsync(ct);
         // Supplier names are fetched only for suppliers with purchases in the period. A supplier
         // seen only in sales falls back to its id.

@@ -84,9 +84,9 @@ namespace DalvoNo.Modules.Statistiques.RepartitionAchats
                 .Select(g => new
                 {
                     Categorie = g.Key,
-                    Net = g.Sum(x => x.TotalNet - x.TotalTva),
-                    Tva = g.Sum(x => x.TotalTva),
-                    Qte = g.Sum(x => x.Qte),
+                    Net = g.Sum(x => x.EstAvoir ? -Math.Abs(x.TotalNet - x.TotalTva) : x.TotalNet - x.TotalTva),
+                    Tva = g.Sum(x => x.EstAvoir ? -Math.Abs(x.TotalTva) : x.TotalTva),
+                    Qte = g.Sum(x => x.EstAvoir ? -Math.Abs(x.Qte) : x.Qte),
                 })
                 .ToListAsync(ct);
 
@@ -117,8 +117,8 @@ namespace DalvoNo.Modules.Statistiques.RepartitionAchats
                 .Select(g => new
                 {
                     FournisseurId = g.Key,
-                    Net = g.Sum(e => e.TotalNet),
-                    Qte = g.Sum(e => e.Qte),
+                    Net = g.Sum(e => e.EstAvoir ? -Math.Abs(e.TotalNet) : e.TotalNet),
+                    Qte = g.Sum(e => e.EstAvoir ? -Math.Abs(e.Qte) : e.Qte),
                 })
                 .ToListAsync(ct);
 
@@ -161,7 +161,7 @@ namespace DalvoNo.Modules.Statistiques.RepartitionAchats
                 {
                     g.Key.Annee,
                     g.Key.Mois,
-                    Net = g.Sum(e => e.TotalNet),
+                    Net = g.Sum(e => e.EstAvoir ? -Math.Abs(e.TotalNet) : e.TotalNet),
                 })
                 .ToListAsync(ct);
 
