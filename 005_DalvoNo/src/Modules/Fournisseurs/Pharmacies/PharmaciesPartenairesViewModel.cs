@@ -183,6 +183,7 @@ public class PharmaciesPartenairesViewModel : EntityViewModel<PharmaciePartenair
 		if (info is null || info.EstLie) return;
 		if (!EchangesEnLigneAutorises()) return;
 		var creee = await _enLigneRepository.CreerEtLierPartenaireAsync(info.Partenariat);
+		_pharmaciesRepository.Pharmacies = null;
 		_dialogService.ShowSuccess(
 			$"« {creee.Nom} » créée et liée — les échanges en ligne avec cette officine sont prêts.",
 			"Partenaires en ligne");

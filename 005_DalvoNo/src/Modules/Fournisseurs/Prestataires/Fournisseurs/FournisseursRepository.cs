@@ -15,8 +15,8 @@ public partial class FournisseursRepository
 {
     /// <summary>
     /// These two static caches are shared by every repository instance and live for the whole
-    /// process. A null value means "reload on next read", and the merge resets both after a
-    /// successful commit.
+    /// process. A null value means "reload on next read"; saving a supplier and the merge (after
+    /// a successful commit) reset both.
     /// </summary>
     static IEnumerable<ForeignKeyEntity<Guid>>? fournisseurs;
 
@@ -83,6 +83,21 @@ public partial class FournisseursRepository
     public FournisseursRepository(Func<DbContext> dbContextFactory)
         : base(dbContextFactory)
     {
+    }
+
+    // Un fournisseur enregistré (créé, renommé, activé ou désactivé) se relit dans les listes.
+    public override async Task<FournisseurSet> AddAsync(FournisseurSet entity, DbContext? dbcontext = null, params string[] unchangedProps)
+    {
+        var ajoute = await base.AddAsync(entity, dbcontext, unchangedProps);
+        Fournisseurs = ActiveFournisseurs = null;
+        return ajoute;
+    }
+
+    public override async Task<int> UpdateAsync(FournisseurSet entity, DbContext? dbcontext = null, params string[] unchangedProps)
+    {
+        var n = await base.UpdateAsync(entity, dbcontext, unchangedProps);
+        Fournisseurs = ActiveFournisseurs = null;
+        return n;
     }
 
     public async Task<List<FournisseurLite>> GetFournisseurLitesAsync()

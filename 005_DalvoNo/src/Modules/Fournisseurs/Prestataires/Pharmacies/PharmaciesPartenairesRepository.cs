@@ -9,7 +9,7 @@ public class PharmaciesPartenairesRepository : Repository<PharmaciePartenaireSet
 {
     /// <summary>
     /// The cache is static, so the first load is shared by every repository instance until the
-    /// setter replaces it.
+    /// setter replaces it; saving a pharmacy and the merge reset it.
     /// </summary>
     private static IEnumerable<ForeignKeyEntity>? pharmacies;
     public IEnumerable<ForeignKeyEntity>? Pharmacies
@@ -33,6 +33,21 @@ public class PharmaciesPartenairesRepository : Repository<PharmaciePartenaireSet
     }
 
     public PharmaciesPartenairesRepository(Func<DbContext> dbContextFactory) : base(dbContextFactory) { }
+
+    // Une pharmacie enregistrée (créée ou modifiée) se relit dans les listes.
+    public override async Task<PharmaciePartenaireSet> AddAsync(PharmaciePartenaireSet entity, DbContext? dbcontext = null, params string[] unchangedProps)
+    {
+        var ajoutee = await base.AddAsync(entity, dbcontext, unchangedProps);
+        Pharmacies = null;
+        return ajoutee;
+    }
+
+    public override async Task<int> UpdateAsync(PharmaciePartenaireSet entity, DbContext? dbcontext = null, params string[] unchangedProps)
+    {
+        var n = await base.UpdateAsync(entity, dbcontext, unchangedProps);
+        Pharmacies = null;
+        return n;
+    }
 
     // ── Fusion de pharmacies partenaires ──
 
