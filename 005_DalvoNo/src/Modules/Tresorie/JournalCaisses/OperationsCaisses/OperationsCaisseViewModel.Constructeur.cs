@@ -28,6 +28,8 @@ namespace DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses
             ChoixSaisie = new ObservableCollection<ChoixSaisieCaisse>();
             OperationsAnnulables = new ObservableCollection<OperationAnnulable>();
 
+            // EstAnnulable lit les annulations de chaque ligne : la liste les charge.
+            Includs = new[] { nameof(OperationCaisseSet.Annulations) };
             BeforeValiderNouveau += BeforeValiderNouveauHandler;
             AfterValider += AfterValiderHandler;
             // Les totaux suivent la liste filtrée.
