@@ -1794,6 +1794,7 @@ namespace DalvoNo.Modules.CHIFA
 
             Entity.SessionSetId = PrincipalViewModel.SessionCaisse?.Id ?? 0;
             Entity.NumeroFacture = _chifaContext?.NumeroFacture;
+            Entity.DateSignature ??= DateTime.Now;
             _vendeursFactures.Appliquer(Entity, _chifaContext?.NumeroFacture);
             // A sale that is itself an instance counts as settled once signed; a loaded instance
             // being settled is marked settled too.

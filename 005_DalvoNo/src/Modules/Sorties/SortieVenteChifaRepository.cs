@@ -601,6 +601,8 @@ namespace DalvoNo.Modules.Sorties
 
                 // Aggregates of the incoming sale are computed in memory before it is added.
                 sortieVenteChifaSet.RecalculerAggregatsLignes(ligneSortieChifaSets.ToList());
+                // La facture importée est déjà signée dans CHIFA.
+                sortieVenteChifaSet.DateSignature ??= sortieVenteChifaSet.Date;
 
                 if (instance is not null)
                 {
@@ -638,6 +640,7 @@ namespace DalvoNo.Modules.Sorties
                         instanceCharge!.Taux = sortieVenteChifaSet.Taux;
                         instanceCharge!.IsInstanceReglee = true;
                         instanceCharge!.NumeroFacture = sortieVenteChifaSet.NumeroFacture;
+                        instanceCharge!.DateSignature ??= sortieVenteChifaSet.DateSignature;
                         context.Update(instanceCharge);
 
                         sortieId = instance.Id;

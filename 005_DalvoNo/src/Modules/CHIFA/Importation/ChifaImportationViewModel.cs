@@ -16,6 +16,7 @@ using DalvoNo.Modules.Employes.Services;
 using DalvoNo.Modules.Principal;
 using DalvoNo.Modules.Sorties;
 using DalvoNo.Modules.Sorties.Instances;
+using DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -35,6 +36,7 @@ public class ChifaImportationViewModel : SortieEntityViewModel<SortieVenteChifaS
     private readonly ICriticalActionGate _gate;
     private readonly SortieVenteChifaRepository _sortieVenteChifaRepository;
     private readonly AnalyseImportRepository _analyseRepo;
+    private readonly OperationsCaisseViewModel _operationsCaisseViewModel;
     private CancellationTokenSource? _analyseCts;
     private string? _signatureFiltre;
 
@@ -113,7 +115,8 @@ public class ChifaImportationViewModel : SortieEntityViewModel<SortieVenteChifaS
     public ChifaImportationViewModel(SortieVenteChifaRepository repository, LigneSortieChifaSetRepository ligneSortieRepository,
         LigneSortieChifaImportationViewModel ligneSortieViewModel, IForeignKeyCacheService foreignKeyCacheService,
         IDialogService dialogService, ClientsRepository clientsRepository, ICriticalActionGate gate,
-        AnalyseImportRepository analyseRepo, FactureChifaViewModel factureChifaViewModel, FacturesNonImporteesService nonImportees)
+        AnalyseImportRepository analyseRepo, FactureChifaViewModel factureChifaViewModel, FacturesNonImporteesService nonImportees,
+        OperationsCaisseViewModel operationsCaisseViewModel)
         : base(repository, ligneSortieRepository, ligneSortieViewModel, foreignKeyCacheService)
     {
         _dialogService = dialogService;
@@ -121,6 +124,7 @@ public class ChifaImportationViewModel : SortieEntityViewModel<SortieVenteChifaS
         _gate = gate;
         _sortieVenteChifaRepository = repository;
         _analyseRepo = analyseRepo;
+        _operationsCaisseViewModel = operationsCaisseViewModel;
         FactureChifaViewModel = factureChifaViewModel;
         NonImportees = nonImportees;
         InstancesView = CollectionViewFactory.Create(ProjectedEntities, InstancesFilter);
@@ -182,6 +186,9 @@ public class ChifaImportationViewModel : SortieEntityViewModel<SortieVenteChifaS
         await sortieVenteChifaRepository.ValiderSortieVenteChifaImporteAsync(Entity,
                                                                            [.. LigneSortieViewModel.ProjectedEntities.OfType<LigneSortieChifaSet>()],
                                                                            InstanceEnCours);
+        // Le trigger de vente ne passe aucun encaissement pour une vente CHIFA : le versement saisi
+        // s'encaisse sur la carte comme le « Verser » de la vente intégrée.
+        await _operationsCaisseViewModel.VerserCarteAsync(Entity.ClientSetId!.Value, FactureImportation!.NumAssure.Trim(), Entity.Versement);
 
         AnnulerImportationCommand.Execute();
 
