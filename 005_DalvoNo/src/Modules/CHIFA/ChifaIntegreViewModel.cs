@@ -239,7 +239,14 @@ namespace DalvoNo.Modules.CHIFA
             PublierEtatSelectionInstances();
         }
 
-        private async void ApresValidationPrelevementsHandler(object? sender, EventArgs e)
+        // The move started by the last validation; the signing awaits it before reading totals and
+        // balances.
+        private Task? _prelevementApresValidation;
+
+        private void ApresValidationPrelevementsHandler(object? sender, EventArgs e)
+            => _prelevementApresValidation = PreleverApresValidationAsync();
+
+        private async Task PreleverApresValidationAsync()
         {
             var demandes = _demandesPrelevementEnCours;
             _demandesPrelevementEnCours = null;
@@ -1644,6 +1651,9 @@ namespace DalvoNo.Modules.CHIFA
         private void OnVenteChifaClotrueeHandler(object? sender, EventArgs e)
         {
             NouveauCommand.Execute();
+            // The new sale starts with an empty grid, emptied once the new Entity is in place so the
+            // totals recomputed on the way are the new sale's, not the closed one's.
+            LigneSortieViewModel.ProjectedEntities.Clear();
             // A new sale after closing starts with no client, which also empties the instance
             // grid.
             Entity.ClientSetId = null;
@@ -1802,9 +1812,10 @@ namespace DalvoNo.Modules.CHIFA
                 InstanceEnCours.IsInstanceReglee = true;
 
             // Lots taken from instances must leave the grid before ValiderIPKableAction saves the
-            // sale. They are recorded as requests and attached to their instances afterwards by
-            // ApresValidationPrelevementsHandler. The totals are then rebuilt from the list
-            // captured before removal, so the signed amounts still include those lots.
+            // sale. They are recorded as requests and moved onto the saved sale afterwards by
+            // ApresValidationPrelevementsHandler. The sale's totals follow the grid (each change of
+            // the sale recomputes them from it), so it is first saved without those lots; the move,
+            // awaited below, adds them and corrects its totals in the database.
             if (_prelevements.Count > 0)
             {
                 // Les lots prélevés sont rattachés aux instances après la validation :
@@ -1828,6 +1839,10 @@ namespace DalvoNo.Modules.CHIFA
             // Validation saves the sale; the NSS, the household balances and SoldeCarte below are
             // computed from the saved sortie.
             await ValiderIPKableAction(null);
+            if (_prelevementApresValidation != null)
+                await _prelevementApresValidation;
+            // The base list added the saved sale to the held instances; they are reloaded.
+            RafraichirInstancesDuClient();
 
             var sortie = (SortieVenteChifaSet)LigneSortieViewModel.SortieSet;
             var nss = CurrentChifaClient?.NSS;
@@ -1886,7 +1901,11 @@ namespace DalvoNo.Modules.CHIFA
             // The insurer's temporary list is emptied before the instance is loaded, so lines from
             // the previous sale do not mix with it.
             await ChifaCRUD.ViderLaListeTempChifaAsync(_chifaContext);
-            UpdateCommand.Execute(sortieVenteChifa);
+            // Awaited, so the invoice number and rate go on the loaded instance.
+            await UpdateAction(sortieVenteChifa);
+            // Its lines are shown as when a sale is opened (OnNavigatedTo).
+            LigneSortieViewModel.RefreshPredicate = l => l.SortieId == sortieVenteChifa.Id;
+            LigneSortieViewModel.RefreshCommand.Execute();
             Entity.NumeroFacture = _chifaContext.NumeroFacture;
             Entity.Taux = _chifaContext.TauxBenef;
             InstanceEnCours = sortieVenteChifa;
