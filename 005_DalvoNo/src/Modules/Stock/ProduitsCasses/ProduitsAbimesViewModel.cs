@@ -38,7 +38,8 @@ namespace DalvoNo.Modules.Stock.ProduitsCasses
             LigneSortieViewModel<LigneSortieSet> ligneSortieViewModel,
             IForeignKeyCacheService foreignKeyCacheService,
             ICriticalActionGate criticalActionGate)
-            : base(repository, ligneSortieRepository, ligneSortieViewModel, foreignKeyCacheService)
+            // The write-off stays after its save: the handler below starts the next one.
+            : base(repository, ligneSortieRepository, ligneSortieViewModel, foreignKeyCacheService, keepEntityForModification: true)
         {
             // Damaged goods are written off, not sold, so returns, the expired-sale block and
             // interaction checks are turned off for the lines.
@@ -52,6 +53,8 @@ namespace DalvoNo.Modules.Stock.ProduitsCasses
             // A new write-off is always stamped with the time of validation, not the time the form
             // was opened.
             BeforeValiderNouveau += (_, _) => Entity.Date = DateTime.Now;
+            // The next write-off starts empty, its lines emptied once the new Entity is in place.
+            AfterValiderNouveau += (_, _) => { NouveauAction(); LigneSortieViewModel.ProjectedEntities.Clear(); };
 
             // Only active employees are offered, shown as "Nom Prenom" and sorted by last name.
             fkLoader = ForeignKeyLoaderFactory.CreateActiveFromSource<EmployeSet>(

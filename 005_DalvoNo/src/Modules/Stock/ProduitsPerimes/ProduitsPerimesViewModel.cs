@@ -33,7 +33,8 @@ namespace DalvoNo.Modules.Stock.ProduitsPerimes
             LigneEntreeRepository ligneEntreeRepository,
             ICriticalActionGate criticalActionGate,
             DalvoNo.Core.Abstractions.IForeignKeyCacheService foreignKeyCacheService)
-            : base(repository, ligneSortieRepository, ligneSortieViewModel, foreignKeyCacheService)
+            // The removal stays after its save: the handler below starts the next one.
+            : base(repository, ligneSortieRepository, ligneSortieViewModel, foreignKeyCacheService, keepEntityForModification: true)
         {
             _ligneEntreeRepository = ligneEntreeRepository;
 
@@ -50,6 +51,8 @@ namespace DalvoNo.Modules.Stock.ProduitsPerimes
 
             // The removal date is stamped at validation, not when the screen opened.
             BeforeValiderNouveau += (_, _) => Entity.Date = DateTime.Now;
+            // The next removal starts empty, its lines emptied once the new Entity is in place.
+            AfterValiderNouveau += (_, _) => { NouveauAction(); LigneSortieViewModel.ProjectedEntities.Clear(); };
 
             ChargerLotsPerimesCommand = new AppCommand(async () =>
             {
