@@ -101,8 +101,9 @@ public class JournalProduitsPerimesViewModel : EntityViewModel<SortieProduitsPer
     public JournalProduitsPerimesViewModel(
         ProduitsPerimesRepository repository,
         LigneSortieViewModel<LigneSortieSet> ligneSortieViewModel,
-        IDialogService dialogService)
-        : base(repository, e => e.Id)
+        IDialogService dialogService,
+        DalvoNo.Core.Searching.SearchViewModel<SortieProduitsPerimesSet> searchViewModel)
+        : base(repository, e => e.Id, searchViewModel: searchViewModel)
     {
         _ligneSortieViewModel = ligneSortieViewModel;
         _dialogService = dialogService;
