@@ -639,11 +639,7 @@ public class VenteLibreViewModel : SortieEntityViewModel<SortieVenteLibreSet, Li
         // Each preparation is marked paid before the list is cleared, so the reload of pending
         // preparations no longer offers it.
         foreach (var prep in PreparationLines.ToList())
-        {
-            prep.EstEncaissee = true;
-            prep.DateEncaissee = DateTime.Now;
-            await _preparationRepository.UpdateAsync(prep);
-        }
+            await MarquerEncaisseeAsync(_preparationRepository, prep);
         PreparationLines.Clear();
         PreparationLinesTotal = 0m;
         LoadPendingPreparationsAsync();
@@ -698,6 +694,21 @@ public class VenteLibreViewModel : SortieEntityViewModel<SortieVenteLibreSet, Li
         // sale and the captured photos, not on the current Entity.
         await _ordonnancierService.DetectAndUpdateAsync(savedSortie, pendingPhotos);
         LoadMissingDocumentsCountAsync();
+    }
+
+    /// <summary>
+    /// Marks a cashed preparation paid. Only EstEncaissee and DateEncaissee are written: the graph
+    /// the pending list loaded (client, lots, products) predates the sale, whose balance and stock
+    /// the database rules have moved since.
+    /// </summary>
+    public static async Task MarquerEncaisseeAsync(Repository<Preparation> depot, Preparation prep)
+    {
+        prep.EstEncaissee = true;
+        prep.DateEncaissee = DateTime.Now;
+        var dateEncaissee = prep.DateEncaissee;
+        await depot.UpdateRangeAsync(
+            s => s.SetProperty(p => p.EstEncaissee, true).SetProperty(p => p.DateEncaissee, dateEncaissee),
+            p => p.Id == prep.Id);
     }
 
     private void CreerInstanceAction()
