@@ -5982,7 +5982,7 @@ namespace DalvoNo.Migrations
                     b.Property<int?>("IdNavigationId")
                         .HasColumnType("integer");
 
-                    b.Property<int>("SessionSetId")
+                    b.Property<int?>("SessionSetId")
                         .HasColumnType("integer");
 
                     b.HasIndex("ClientSetId");
@@ -7588,8 +7588,7 @@ namespace DalvoNo.Migrations
                     b.HasOne("DalvoNo.Models.SessionSet", "SessionSet")
                         .WithMany("Entrees")
                         .HasForeignKey("SessionSetId")
-                        .OnDelete(DeleteBehavior.Restrict)
-                        .IsRequired();
+                        .OnDelete(DeleteBehavior.Restrict);
 
                     b.Navigation("CLientSet");
 

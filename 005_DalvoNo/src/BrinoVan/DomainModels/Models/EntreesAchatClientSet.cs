@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace BrinoVan.DomainModels.Models;
 
 /// <summary>
-/// Purchase entry tied to one client and one cash session.
+/// Purchase entry tied to one client and, when one was open, one cash session.
 /// </summary>
 public class EntreesAchatClientSet : EntreeSet
 {
@@ -13,8 +13,8 @@ public class EntreesAchatClientSet : EntreeSet
     private EntreeSet _idNavigation;
     public virtual EntreeSet IdNavigation { get => _idNavigation; set => SetProperty(ref _idNavigation, value); }
 
-    private int sessionSetId;
-    public int SessionSetId { get => sessionSetId; set => SetProperty(ref sessionSetId, value); }
+    private int? sessionSetId;
+    public int? SessionSetId { get => sessionSetId; set => SetProperty(ref sessionSetId, value); }
 
     private SessionSet sessionSet;
     public SessionSet SessionSet { get => sessionSet; set => SetProperty(ref sessionSet, value); }

@@ -80,8 +80,9 @@ namespace DalvoNo.Modules.Stock.AchatsClient
 
             BeforeValiderNouveau += (s, e) =>
             {
-                // Each new purchase is stamped with the cash session open when it is saved.
-                Entity.SessionSetId = PrincipalViewModel.SessionCaisse.Id;
+                // Each new purchase is stamped with the cash session open when it is saved, or
+                // none when no session is open.
+                Entity.SessionSetId = PrincipalViewModel.SessionCaisse?.Id;
             };
 
             // Combo « Client » : clients actifs, triés par nom.

@@ -369,6 +369,13 @@ namespace DalvoNo.Modules.Produits.Parapharmacie.Parapharmacies
                 return;
             }
 
+            // ══ Vitrine : prix en ligne saisi dans la grille ══
+            if (e.PropertyName == nameof(ParapharmacieSetDto.PrixEnLigne))
+            {
+                if (!_suppressVitrinePersist) _ = PersistVitrineAsync(dto);
+                return;
+            }
+
             // ══ Marge minimum : persistance de la saisie directe ══
             if (e.PropertyName == nameof(ParapharmacieSetDto.MargeMinimumPourcent))
             {

@@ -177,14 +177,19 @@ namespace DalvoNo.Modules.Sorties.Instances.ProduitsManquants
             {
                 // The database is updated only when the screen is attached to a saved sale;
                 // otherwise only the grid row changes.
-                if (SortieVente != null && SortieVente.Id > 0)
-                {
-                    Entity.SortieVenteId = SortieVente.Id;
-                    await _repository.UpdateAsync(Entity);
-                }
                 // The row is replaced at the same index, keeping its position in the list.
                 int index = ProjectedEntities.IndexOf((IPKable<int>)pk);
-                ProjectedEntities[index] = CurrentProjector.Compile().Invoke(Entity);
+                if (SortieVente != null && SortieVente.Id > 0)
+                {
+                    // The row already saved for this product takes the new quantity; the form's
+                    // Entity (Id 0) would be inserted as a second row.
+                    var existant = await _repository.GetByIdAsync(((IPKable<int>)pk).Id);
+                    existant.Qte = Entity.Qte;
+                    await _repository.UpdateAsync(existant);
+                    ProjectedEntities[index] = await _repository.GetProjectedByIdAsync(CurrentProjector, existant.Id);
+                }
+                else
+                    ProjectedEntities[index] = CurrentProjector.Compile().Invoke(Entity);
             }
             else
             {
