@@ -177,8 +177,8 @@ public partial class App : PrismApplication
 
     protected override void OnInitialized()
     {
-        Container.Resolve<IEventAggregator>().GetEvent<EmployeChangedPubSubEvent>()
-            .Subscribe(args => CurrentUser = args.Employe);
+        EmployeChangedPubSubEvent.AbonnerSession(Container.Resolve<IEventAggregator>(), Container.Resolve<ISecurityService>(),
+            employe => CurrentUser = employe);
         InstanceUnique.EcouterActivation(this);
         var reglages = _reglages;
         base.OnInitialized();

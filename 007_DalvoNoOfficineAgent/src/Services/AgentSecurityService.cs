@@ -76,4 +76,9 @@ public class AgentSecurityService : ISecurityService
     /// No-op: permissions are always recalculated per call rather than loaded.
     /// </summary>
     public void LoadPermissions(IEnumerable<PermissionEntry> entries) { }
+
+    /// <summary>
+    /// No-op, as the setter of CurrentUserId: the employee comes only from AmbianceEmploye.Definir.
+    /// </summary>
+    public Task SetUserAsync(int userId, string userName) => Task.CompletedTask;
 }

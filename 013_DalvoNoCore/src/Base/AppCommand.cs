@@ -132,11 +132,12 @@ namespace DalvoNo.Core.Base
                 // Execution continues after this await, so the body resumes on the calling context
                 // once the authorised user is known.
                 var authorizedUserId = await SecurityGateway.GetAuthorizedUserIdAsync();
-                // A missing id means no user was authorised; the command silently does nothing.
-                if (!authorizedUserId.HasValue) return;
+                // -1 is a cancelled PIN; null is the admin or solo session (no PIN asked), which
+                // runs without the permission check.
+                if (authorizedUserId < 0) return;
                 // Permission is checked for the authorised user, not the session user, against
                 // Resource and Action; both may be null.
-                if (!await SecurityGateway.CanExecuteAsAsync(authorizedUserId, Resource, Action))
+                if (authorizedUserId.HasValue && !await SecurityGateway.CanExecuteAsAsync(authorizedUserId, Resource, Action))
                 {
                     return;
                 }
@@ -144,8 +145,8 @@ namespace DalvoNo.Core.Base
                 if (_secureAction != null)
                 {
                     // The parameter is cast to T here; a value of another type throws inside this
-                    // async void method.
-                    _secureAction((T)parameter!, authorizedUserId.Value);
+                    // async void method. The admin or solo session passes 0, as without a PIN.
+                    _secureAction((T)parameter!, authorizedUserId ?? 0);
                 }
                 else
                 {
@@ -279,30 +280,39 @@ namespace DalvoNo.Core.Base
 
             if (RequirePin)
             {
-                var authorizedUserId = await SecurityGateway.GetAuthorizedUserIdAsync();
-                // A negative id is also rejected here, unlike in the generic command, so such ids
-                // never reach the permission check.
-                if (!authorizedUserId.HasValue || authorizedUserId < 0) return;
-                if (!await SecurityGateway.CanExecuteAsAsync(authorizedUserId, Resource, Action))
-                {
-                    return;
-                }
-
-                if (_secureAction != null)
-                {
-                    // Passes the authorised id, known to be non-negative here.
-                    _secureAction(authorizedUserId);
-                }
-                else
-                {
-                    base.Execute(parameter);
-                }
+                await ExecuteWithPinAsync(parameter);
             }
             else
             {
                 base.Execute(parameter);
             }
 
+        }
+
+        /// <summary>
+        /// The PIN branch of Execute, once the licence gate and the confirmation have let it
+        /// through.
+        /// </summary>
+        public async Task ExecuteWithPinAsync(object? parameter)
+        {
+            var authorizedUserId = await SecurityGateway.GetAuthorizedUserIdAsync();
+            // -1 is a cancelled PIN. Null is the admin or solo session (no PIN asked), which every
+            // permission lets through, so it runs without the check.
+            if (authorizedUserId < 0) return;
+            if (authorizedUserId.HasValue && !await SecurityGateway.CanExecuteAsAsync(authorizedUserId, Resource, Action))
+            {
+                return;
+            }
+
+            if (_secureAction != null)
+            {
+                // Passes the authorised id, null for the admin or solo session.
+                _secureAction(authorizedUserId);
+            }
+            else
+            {
+                base.Execute(parameter);
+            }
         }
     }
 }

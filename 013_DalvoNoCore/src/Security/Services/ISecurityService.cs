@@ -38,5 +38,11 @@ namespace DalvoNo.Core.Security.Services
         /// Replaces the current permissions with the given entries.
         /// </summary>
         void LoadPermissions(IEnumerable<PermissionEntry> entries);
+
+        /// <summary>
+        /// Makes the given user the current one (not an admin session): his id, his name and his
+        /// permissions, loaded as CanExecuteAsAsync loads them.
+        /// </summary>
+        Task SetUserAsync(int userId, string userName);
     }
 }

@@ -183,6 +183,18 @@ public sealed class SecurityService<TCatalog, TRolePermission, TUserPermission>
             RaiseChanged();
     }
 
+    public async Task SetUserAsync(int userId, string userName)
+    {
+        // Read afresh at each log-in, so a role changed since is seen.
+        _permissionCache.TryRemove(userId, out _);
+        var perms = await GetOrLoadPermissionsAsync(userId);
+        CurrentUserId = userId;
+        CurrentUser = userName;
+        _permissions = perms;
+        // Set last: it raises SecurityChanged once the new user and permissions are in place.
+        IsAdminSession = false;
+    }
+
     private async Task<PermissionSet> GetOrLoadPermissionsAsync(int userId)
     {
         // 1. Try to read the cache direectly

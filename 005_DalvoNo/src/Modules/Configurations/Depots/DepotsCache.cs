@@ -7,8 +7,8 @@ namespace DalvoNo.Modules.Configurations.Depots;
 /// <summary>
 /// Cache de l'identifiant du dépôt principal.
 /// <para>
-/// Le cache est alimenté par <see cref="DepotsViewModel"/> après chaque
-/// élection de dépôt principal.
+/// Le cache est alimenté au démarrage (<see cref="DalvoNo.Setup.Demarrage.PreparerBaseAsync"/>), puis par
+/// <see cref="DepotsViewModel"/> après chaque élection de dépôt principal.
 /// </para>
 /// </summary>
 public static class DepotsCache

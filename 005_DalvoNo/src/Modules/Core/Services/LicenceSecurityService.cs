@@ -77,4 +77,6 @@ public sealed class LicenceSecurityService : ISecurityService
     public event EventHandler? SecurityChanged;
 
     public void LoadPermissions(IEnumerable<PermissionEntry> entries) => inner.LoadPermissions(entries);
+
+    public Task SetUserAsync(int userId, string userName) => inner.SetUserAsync(userId, userName);
 }
