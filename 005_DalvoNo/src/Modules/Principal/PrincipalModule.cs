@@ -1,8 +1,10 @@
+using Prism.Events;
 using Prism.Ioc;
 using Prism.Modularity;
 using Prism.Regions;
 using DalvoNo.Core.Security;
 using DalvoNo.Core.Security.Services;
+using DalvoNo.Modules.Configurations.Parametres;
 using DalvoNo.Modules.Configurations.Postes;
 
 namespace DalvoNo.Modules.Principal
@@ -24,6 +26,8 @@ namespace DalvoNo.Modules.Principal
             // Poste de ce PC (numéro de série du disque), lu par les VMs de caisse et de vente.
             PosteContext.EnsureLoaded(containerProvider.Resolve<PostesRepository>());
             var pvm = containerProvider.Resolve<PrincipalViewModel>();
+            // Les actions rapides choisies dans « Paramètres » paraissent dès l'enregistrement.
+            containerProvider.Resolve<IEventAggregator>().GetEvent<ParametresSavedEvent>().Subscribe(pvm.ChargerActionsRapides);
             var monitor = containerProvider.Resolve<RegionSecurityMonitor>();
             // When security closes a tab, it goes through the main close command so its usual
             // handling runs; if that command refuses, the view is removed directly.

@@ -1,7 +1,9 @@
+using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Reflection;
 using System.Text;
 using DalvoNo.Core.Base;
+using DalvoNo.Setup;
 
 namespace DalvoNo.Modules.Principal;
 
@@ -31,6 +33,23 @@ public partial class PrincipalViewModel
         "JournalVentes", "Instances", "EntreeFournisseurJournal", "PrincipleProduits",
         "ClientsCredit", "JournalCaisses",
     ];
+
+    /// <summary>Actions rapides du bandeau : celles choisies dans « Paramètres » (<c>QuickActionKeys</c>), les actions par défaut tant qu'aucune ne l'est.</summary>
+    public ObservableCollection<CommandSearchItem> ActionsRapides { get; } = new();
+
+    /// <summary>Relit les actions rapides des réglages : au démarrage et à chaque enregistrement des paramètres.</summary>
+    public void ChargerActionsRapides()
+    {
+        // Même lecture que ParametresViewModel.LoadQuickActions : clés jointes par « || », clés inconnues ignorées.
+        string[] cles = (SettingsService.Load().QuickActionKeys ?? string.Empty)
+            .Split("||", StringSplitOptions.RemoveEmptyEntries);
+        if (cles.Length == 0)
+            cles = DefaultQuickActionKeys;
+        ActionsRapides.Clear();
+        foreach (var cle in cles)
+            if (CommandCatalog.FirstOrDefault(c => c.Key == cle) is { } item)
+                ActionsRapides.Add(item);
+    }
 
     private static readonly Lazy<IReadOnlyList<CommandSearchItem>> _catalogue = new(ConstruireCatalogue);
 

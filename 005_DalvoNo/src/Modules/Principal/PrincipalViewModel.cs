@@ -75,6 +75,7 @@ public partial class PrincipalViewModel : BindableBase
         AfficherAccueilCommand = new DelegateCommand(AfficherAccueil);
         RetourOngletsCommand = new DelegateCommand(() => AccueilVisible = !OngletsVides());
         OuvrirCommand = new DelegateCommand<CommandSearchItem>(Ouvrir);
+        ChargerActionsRapides();
     }
 
     /// <summary>Sections de la barre latérale et leurs écrans.</summary>
