@@ -81,12 +81,12 @@ public class FournisseursTests(PgDatabase db) : IClassFixture<PgDatabase>
     {
         var lien = Guid.NewGuid();
         var principal = new PharmaciePartenaireSet { Nom = "Pharmacie du Centre", Actif = true, SoldeInitial = 10m, SoldeGlobal = 10m };
-        var copie = new PharmaciePartenaireSet { Nom = "Pharm. du Centre", Actif = true, SoldeInitial = 5m, SoldeGlobal = 45m, TotalEchangeRecus = 40m, PortalPharmacieId = lien };
+        var copie = new PharmaciePartenaireSet { Nom = "Pharm. du Centre", Actif = true, SoldeInitial = 5m, PortalPharmacieId = lien };
         await using (var ctx = db.Contexte())
         {
             ctx.AddRange(principal, copie);
             await ctx.SaveChangesAsync();
-            ctx.Add(new EntreesEchangeRecuSet { PharmaciePartenaireId = copie.Id, DateEntree = DateTime.Today });
+            ctx.Add(new EntreesEchangeRecuSet { PharmaciePartenaireId = copie.Id, DateEntree = DateTime.Today, TotalNet = 40m });
             await ctx.SaveChangesAsync();
         }
 
