@@ -1851,8 +1851,10 @@ namespace DalvoNo.Modules.CHIFA
                 nss = _chifaContext?.NumeroAssurance;
 
             // The amount due at the till comes from the balances of every client record sharing
-            // the NSS, together with this invoice's net total.
-            SoldeCarte = SoldeCarteChifa.Calculer(await SoldesDuFoyerAsync(nss, sortie.ClientSetId), sortie.TotalNet);
+            // the NSS, together with this invoice's net total, read back from the database: the
+            // in-memory one follows the grid, without the lots moved from instances.
+            var totalNet = (await _sortieVenteChifaRepository.GetByIdAsync(sortie.Id))?.TotalNet ?? sortie.TotalNet;
+            SoldeCarte = SoldeCarteChifa.Calculer(await SoldesDuFoyerAsync(nss, sortie.ClientSetId), totalNet);
             Entity.Versement = SoldeCarte;
             IsFactureSignee = true;
         }

@@ -586,13 +586,12 @@ namespace DalvoNo.Modules.Sorties
             }
         }
 
-        public async Task ValiderSortieVenteChifaImporteAsync(SortieVenteChifaSet sortieVenteChifaSet, IEnumerable<LigneSortieChifaSet> ligneSortieChifaSets, SortieVenteChifaSet? instance)
+        public async Task<bool> ValiderSortieVenteChifaImporteAsync(SortieVenteChifaSet sortieVenteChifaSet, IEnumerable<LigneSortieChifaSet> ligneSortieChifaSets, SortieVenteChifaSet? instance)
         {
             using var context = _dbContextFactory.Invoke();
 
             // This transaction is disposed only through the context, and errors are shown in a
-            // MessageBox and not rethrown. Callers therefore cannot tell from the method whether
-            // the save succeeded.
+            // MessageBox and not rethrown; the method returns whether the save succeeded.
             var trans = await context.Database.BeginTransactionAsync();
 
             try
@@ -683,7 +682,7 @@ namespace DalvoNo.Modules.Sorties
 
                 await context.SaveChangesAsync();
                 await trans.CommitAsync();
-
+                return true;
             }
             catch (Exception ex)
             {
@@ -691,6 +690,7 @@ namespace DalvoNo.Modules.Sorties
                 MessageBox.Show(msg);
 
                 await trans.RollbackAsync();
+                return false;
             }
 
         }

@@ -183,12 +183,13 @@ public class ChifaImportationViewModel : SortieEntityViewModel<SortieVenteChifaS
         // The number is read before cancelling the import, because the cancel clears the current
         // entity.
         var numeroImporte = Entity.NumeroFacture;
-        await sortieVenteChifaRepository.ValiderSortieVenteChifaImporteAsync(Entity,
+        var enregistree = await sortieVenteChifaRepository.ValiderSortieVenteChifaImporteAsync(Entity,
                                                                            [.. LigneSortieViewModel.ProjectedEntities.OfType<LigneSortieChifaSet>()],
                                                                            InstanceEnCours);
         // Le trigger de vente ne passe aucun encaissement pour une vente CHIFA : le versement saisi
-        // s'encaisse sur la carte comme le « Verser » de la vente intégrée.
-        await _operationsCaisseViewModel.VerserCarteAsync(Entity.ClientSetId!.Value, FactureImportation!.NumAssure.Trim(), Entity.Versement);
+        // s'encaisse sur la carte comme le « Verser » de la vente intégrée, une fois la vente enregistrée.
+        if (enregistree)
+            await _operationsCaisseViewModel.VerserCarteAsync(Entity.ClientSetId!.Value, FactureImportation!.NumAssure.Trim(), Entity.Versement);
 
         AnnulerImportationCommand.Execute();
 
@@ -766,7 +767,7 @@ public class ChifaImportationViewModel : SortieEntityViewModel<SortieVenteChifaS
             {
                 var nouveauClient = new ClientSet
                 {
-                    NSS = importation.NumAssure,
+                    NSS = importation.NumAssure.Trim(),
                     Rang = importation.RangAd,
                     CentrePayeur = importation.CodeCentreAs,
                     Actif = true,
