@@ -171,8 +171,10 @@ namespace DalvoNo.Modules.Sorties.Instances.ProduitsManquants
                 return;
             }
             // Lines are matched by product, so entering the same product again replaces the
-            // existing row instead of adding a duplicate.
-            var existingIlk = ProjectedEntities.FirstOrDefault(e => e is ProduitsManquantsEntitiesProjection ilkp && ilkp.ProduitId == Entity.ProduitId);
+            // existing row instead of adding a duplicate; on a saved sale this includes the rows
+            // saved with it in this tab, still held as entities.
+            var existingIlk = ProjectedEntities.FirstOrDefault(e => e is ProduitsManquantsEntitiesProjection ilkp && ilkp.ProduitId == Entity.ProduitId
+                || SortieVente?.Id > 0 && e is ProduitsManquantsSet enregistre && enregistre.ProduitId == Entity.ProduitId);
             if (existingIlk is IPKable pk)
             {
                 // The database is updated only when the screen is attached to a saved sale;
