@@ -132,12 +132,12 @@ namespace DalvoNo.Core.Base
                 // Execution continues after this await, so the body resumes on the calling context
                 // once the authorised user is known.
                 var authorizedUserId = await SecurityGateway.GetAuthorizedUserIdAsync();
-                // -1 is a cancelled PIN; null is the admin or solo session (no PIN asked), which
-                // runs without the permission check.
+                // -1 is a cancelled PIN; null is the admin or solo session (no PIN asked), checked
+                // as the admin PIN's 0: its rights pass, the licence's formula still applies.
                 if (authorizedUserId < 0) return;
                 // Permission is checked for the authorised user, not the session user, against
                 // Resource and Action; both may be null.
-                if (authorizedUserId.HasValue && !await SecurityGateway.CanExecuteAsAsync(authorizedUserId, Resource, Action))
+                if (!await SecurityGateway.CanExecuteAsAsync(authorizedUserId ?? 0, Resource, Action))
                 {
                     return;
                 }
@@ -296,10 +296,10 @@ namespace DalvoNo.Core.Base
         public async Task ExecuteWithPinAsync(object? parameter)
         {
             var authorizedUserId = await SecurityGateway.GetAuthorizedUserIdAsync();
-            // -1 is a cancelled PIN. Null is the admin or solo session (no PIN asked), which every
-            // permission lets through, so it runs without the check.
+            // -1 is a cancelled PIN. Null is the admin or solo session (no PIN asked), checked as
+            // the admin PIN's 0: its rights pass, the licence's formula still applies.
             if (authorizedUserId < 0) return;
-            if (authorizedUserId.HasValue && !await SecurityGateway.CanExecuteAsAsync(authorizedUserId, Resource, Action))
+            if (!await SecurityGateway.CanExecuteAsAsync(authorizedUserId ?? 0, Resource, Action))
             {
                 return;
             }
