@@ -5,6 +5,7 @@ using DalvoNo.Modules.Assistant.Corpus;
 using DalvoNo.Modules.Assistant.Data;
 using DalvoNo.Modules.Assistant.Services;
 using DalvoNo.Modules.Core.AI;
+using DalvoNo.Modules.Core.Services;
 using DalvoNo.Modules.Employes.Services;
 using DalvoNo.Modules.Stock.LigneEntrees;
 
@@ -17,14 +18,18 @@ namespace Home.Tests;
 [Collection(BaseAccueil.Nom)]
 public class AssistantStockTests(BaseAccueil b)
 {
-    /// <summary>GeminiProxyAIService's reading of the proxy's text, the text being the stand-in's answer.</summary>
+    /// <summary>
+    /// GeminiProxyAIService's reading of the proxy's text, the text being the stand-in's answer (the class itself
+    /// reads its proxy token through DPAPI, which is Windows-only).
+    /// </summary>
     private sealed class IaStandIn : IAIService
     {
         public Task<string> AnalyzeInvoiceAsync(string prompt, List<byte[]> imagesBytes, string? operation = null)
             => Task.FromResult(ReponseJsonIA.Nettoyer(AiProxy.Reponses.Repondre(prompt, imagesBytes.Count)));
 
         public Task<AiAnalysisResult<T>> AnalyzeInvoiceAsync<T>(string prompt, List<byte[]> imagesBytes, string? operation = null)
-            => Task.FromResult(ReponseJsonIA.Lire<T>(AiProxy.Reponses.Repondre(prompt, imagesBytes.Count)));
+            => Task.FromResult(AiProxy.Reponses.Repondre(prompt, imagesBytes.Count) is var texte && string.IsNullOrWhiteSpace(texte)
+                ? new AiAnalysisResult<T>(default, string.Empty, "Réponse vide du proxy IA.") : ReponseJsonIA.Lire<T>(texte));
     }
 
     [Fact]
@@ -35,17 +40,17 @@ public class AssistantStockTests(BaseAccueil b)
         await new Repository<DepotSet>(fabrique).AddAsync(new DepotSet { Designation = "Pharmacie", Actif = true, IsPrincipale = true });
         var produit = await new Repository<ProduitSet, Guid>(fabrique).AddAsync(new ProduitSet
         {
-            Id = Guid.NewGuid(), NomCommercial = "DOLIPRANE 500 MG CPR", Description = "", CodeBarre = Guid.NewGuid().ToString("N")[..13], Actif = true,
+            Id = Guid.NewGuid(), NomCommercial = "DOLIPRANE 500 MG CPR", CodeBarre = Guid.NewGuid().ToString("N")[..13], Actif = true,
         });
         var entree = await new Repository<EntreeRegularisationSet>(fabrique).AddAsync(new EntreeRegularisationSet { DateEntree = DateTime.Today, Motif = "Reprise de stock" });
         await new LigneEntreeRepository(fabrique).ValiderNouveauAsync(new LigneEntreeSet
         {
             EntreeId = entree.Id, ProduitId = produit.Id, Lot = "L500", Expiration = DateTime.Today.AddYears(1), Qte = 12m, PrixVente = 250m,
-            Observation = "", Reclamation = "", CodeBarre = "",
         });
 
-        var securite = new SecurityService<PermissionCatalogSet, RolePermissionSet, EmployeePermission>(
-            fabrique, new EmployeRoleProvider(), new ApplicationSettings { IsMultiUserMode = false });
+        // As the container gives ISecurityService: the licence's façade over the security service.
+        var securite = new LicenceSecurityService(new SecurityService<PermissionCatalogSet, RolePermissionSet, EmployeePermission>(
+            fabrique, new EmployeRoleProvider(), new ApplicationSettings { IsMultiUserMode = false }));
         var corpus = new CorpusStore();
         var conversation = new AssistantConversation(corpus, new IaStandIn(), new AssistantExecutor(corpus, securite),
             new AssistantDataService(fabrique, securite), securite, fabrique);
