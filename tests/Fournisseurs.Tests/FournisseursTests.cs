@@ -86,7 +86,7 @@ public class FournisseursTests(PgDatabase db) : IClassFixture<PgDatabase>
         {
             ctx.AddRange(principal, copie);
             await ctx.SaveChangesAsync();
-            ctx.Add(new EntreesEchangeRecuSet { PharmaciePartenaireId = copie.Id, DateEntree = DateTime.Today });
+            ctx.Add(new EntreesEchangeRecuSet { PharmaciePartenaireId = copie.Id, DateEntree = DateTime.Today, TotalNet = 40m });
             await ctx.SaveChangesAsync();
         }
 

@@ -76,18 +76,9 @@ public partial class FournisseursRepository
 
             await context.SaveChangesAsync();
 
-            // 3) Recalcul des dénormalisés du principal (que SaveChanges ne réécrit pas).
-            decimal achats = await context.Set<EntreeFournisseurSet>()
-                .Where(e => e.FournisseurId == principalId)
-                .SumAsync(e => (decimal?)e.TotalNetFacture) ?? 0m;
-            decimal payes = await context.Set<PaiementFournisseurSet>()
-                .Where(p => p.FournisseurId == principalId)
-                .SumAsync(p => (decimal?)p.Montant) ?? 0m;
-            // Example: initial 200, purchases 1000, payments 600 gives a balance of 600.
-            decimal solde = principal.SoldeInitial + achats - payes;
-            await context.Set<FournisseurSet>().Where(f => f.Id == principalId)
-                .ExecuteUpdateAsync(s => s.SetProperty(x => x.TotalAchats, achats)
-                    .SetProperty(x => x.TotalPayements, payes).SetProperty(x => x.Solde, solde));
+            // 3) Recalcul des dénormalisés du principal (que SaveChanges ne réécrit pas), par la règle de
+            //    la base : achats moins avoirs et remises financières, paiements (fn_recalculer_fournisseur).
+            await context.Database.ExecuteSqlAsync($"SELECT fn_recalculer_fournisseur({principalId})");
 
             // 4) Suppression des copies.
             foreach (FournisseurSet copy in copies)
