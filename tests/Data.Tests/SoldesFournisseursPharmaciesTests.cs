@@ -1,6 +1,7 @@
 using DalvoNo.Core.DataAccess;
 using DalvoNo.Models;
 using DalvoNo.Modules.Fournisseurs.Financials;
+using DalvoNo.Modules.Fournisseurs.Prestataires.Fournisseurs;
 using DalvoNo.Modules.Fournisseurs.Prestataires.Pharmacies;
 using DalvoNo.Modules.Stock.Avoirs;
 using DalvoNo.Modules.Stock.RemisesFinancieres;
@@ -29,7 +30,7 @@ public class SoldesFournisseursPharmaciesTests
     [Fact]
     public async Task Un_avoir_et_une_remise_financiere_reduisent_la_dette_du_fournisseur()
     {
-        var fournisseur = (Guid)Lignes.Inserer("Fournisseurs", ("Id", Guid.NewGuid()), ("Nom", "BIOPHARM"), ("Actif", true));
+        var fournisseur = (await new FournisseursRepository(Fabrique).AddAsync(new FournisseurSet { Id = Guid.NewGuid(), Nom = "BIOPHARM", Actif = true })).Id;
         await new Repository<EntreeFournisseurSet>(Fabrique).AddAsync(new EntreeFournisseurSet { FournisseurId = fournisseur, Numero = "FA-54", DateEntree = DateTime.Today, TotalNetFacture = 1190m });
         await new PaiementsFournisseursRepository(Fabrique).AddAsync(new PaiementFournisseurSet { FournisseurId = fournisseur, ModePaiement = ModePaiement.Cash, DatePaiement = DateTime.Today, DateEncaissement = DateTime.Today, Montant = 1000m });
 

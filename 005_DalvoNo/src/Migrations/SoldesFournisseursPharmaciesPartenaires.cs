@@ -124,7 +124,7 @@ SELECT fn_recalculer_fournisseur(f."Id") FROM "Fournisseurs" f;
 SELECT fn_recalculer_pharmacie_partenaire(ph."Id") FROM "PharmaciePartenaireSet" ph;
 """;
 
-        /// <summary>fn_recalculer_fournisseur as TriggersStockSoldesCaisse wrote it.</summary>
+        /// <summary>fn_recalculer_fournisseur as TriggersStockSoldesCaisse wrote it, and the suppliers recomputed by it.</summary>
         public const string SqlDown = """
 DROP TRIGGER IF EXISTS "trg_PharmaciePartenaire_SoldeInitial" ON "PharmaciePartenaireSet";
 DROP TRIGGER IF EXISTS "trg_Sorties_EchangesEnvoyes" ON "Sorties";
@@ -149,6 +149,8 @@ BEGIN
               FROM "PaiementFournisseurSets" pf WHERE pf."FournisseurId" = p_fournisseur) p
      WHERE f."Id" = p_fournisseur;
 END $$;
+
+SELECT fn_recalculer_fournisseur(f."Id") FROM "Fournisseurs" f;
 """;
 
         protected override void Up(MigrationBuilder migrationBuilder)
