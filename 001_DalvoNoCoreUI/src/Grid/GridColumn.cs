@@ -173,11 +173,11 @@ public abstract class GridColumn : DependencyObject
             return;
         }
 
-        // Unparsable text falls back to null or the type's default, so a failed edit can clear a
-        // non-nullable value to zero.
-        var value = ConvertText(text, _valueType, culture);
+        // Unparsable text falls back to null when the property accepts it; otherwise the edit is
+        // refused and the existing value kept.
         try
         {
+            var value = ConvertText(text, _valueType, culture);
             _setter(record, value);
         }
         catch
@@ -217,7 +217,12 @@ public abstract class GridColumn : DependencyObject
         }
         catch
         {
-            return canBeNull ? null : Activator.CreateInstance(nullable);
+            if (!canBeNull)
+            {
+                throw;
+            }
+
+            return null;
         }
     }
 

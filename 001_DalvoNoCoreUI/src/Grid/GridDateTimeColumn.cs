@@ -91,12 +91,12 @@ public class GridDateTimeColumn : GridColumn
         }
 
         // The exact pattern is tried first, then a free parse in the same culture; if both fail
-        // the value is cleared to null or the default.
+        // the value is cleared to null, or the edit is refused when the property takes no null.
         if (DateTime.TryParseExact(text, Pattern, culture, DateTimeStyles.None, out var exact))
         {
             return Valeur(exact);
         }
 
-        return DateTime.TryParse(text, culture, DateTimeStyles.None, out var libre) ? Valeur(libre) : Vide();
+        return DateTime.TryParse(text, culture, DateTimeStyles.None, out var libre) ? Valeur(libre) : nullable ? (object)null : throw new FormatException(text);
     }
 }
