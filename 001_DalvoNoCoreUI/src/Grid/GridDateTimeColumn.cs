@@ -81,9 +81,10 @@ public class GridDateTimeColumn : GridColumn
         // A DateOnly property is detected so the parsed value is converted to DateOnly before
         // assignment.
         var jourSeul = (Nullable.GetUnderlyingType(targetType ?? typeof(object)) ?? targetType) == typeof(DateOnly);
+        var avecDecalage = (Nullable.GetUnderlyingType(targetType ?? typeof(object)) ?? targetType) == typeof(DateTimeOffset);
 
-        object Vide() => nullable ? (object)null : jourSeul ? default(DateOnly) : default(DateTime);
-        object Valeur(DateTime d) => jourSeul ? DateOnly.FromDateTime(d) : d;
+        object Vide() => nullable ? (object)null : jourSeul ? (object)default(DateOnly) : avecDecalage ? (object)default(DateTimeOffset) : default(DateTime);
+        object Valeur(DateTime d) => jourSeul ? (object)DateOnly.FromDateTime(d) : avecDecalage ? (object)new DateTimeOffset(d) : d;
 
         if (string.IsNullOrWhiteSpace(text))
         {
