@@ -527,16 +527,18 @@ namespace DalvoNo.Core.UI.Grid
                             _activeCells[key] = presenter;
                         }
 
-                        // Clip en haut (ligne partiellement cachée sous l'en-tête) et à gauche
-                        // (sous les colonnes figées). Le rectangle est relatif à la cellule.
+                        // Clip en haut (ligne partiellement cachée sous l'en-tête), en bas (sous le
+                        // bandeau de totaux) et à gauche (sous les colonnes figées). Le rectangle est
+                        // relatif à la cellule.
                         double topInCell = Math.Max(0, top - cellY);
-                        if (topInCell > 0 || clipLeft > 0)
+                        double bottomInCell = Math.Min(rowHeight, top + contentHeight - cellY);
+                        if (topInCell > 0 || clipLeft > 0 || bottomInCell < rowHeight)
                         {
                             presenter.Clip = new RectangleGeometry(new Rect(
                                 clipLeft,
                                 topInCell,
                                 Math.Max(0, cellWidth - clipLeft),
-                                Math.Max(0, rowHeight - topInCell)));
+                                Math.Max(0, bottomInCell - topInCell)));
                         }
                         else
                         {
