@@ -95,6 +95,8 @@ namespace DalvoNo.Core.UI.Grid
             Columns.CollectionChanged += (_, __) =>
             {
                 BuildGroupMenu();
+                ResolveSort();
+                ResolveGroup();
                 RefreshSurface();
             };
             GroupCommand = new RelayCommand(OnGroupCommand);
