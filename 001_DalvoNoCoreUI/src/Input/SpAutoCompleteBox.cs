@@ -173,7 +173,13 @@ public class SpAutoCompleteBox : Control
 
     public static readonly DependencyProperty IsReadOnlyProperty =
         DependencyProperty.Register(nameof(IsReadOnly), typeof(bool), typeof(SpAutoCompleteBox),
-            new PropertyMetadata(false));
+            new PropertyMetadata(false, (d, _) =>
+            {
+                var b = (SpAutoCompleteBox)d;
+                if (b._textBox != null) b._textBox.IsReadOnly = b.IsReadOnly;
+                b.UpdateStateProperties();
+                b.UpdateRefreshState();
+            }));
 
     public static readonly DependencyProperty MoveFocusOnEnterProperty =
         DependencyProperty.Register(nameof(MoveFocusOnEnter), typeof(bool), typeof(SpAutoCompleteBox),
@@ -1072,8 +1078,8 @@ public class SpAutoCompleteBox : Control
     }
 
     /// <summary>
-    /// Resolves the clicked row from the element under the mouse, falling back to the current list
-    /// selection. ItemFromContainer can return UnsetValue for a container it does not own, which is
+    /// Resolves the clicked row from the element under the mouse. A release outside any row commits
+    /// nothing. ItemFromContainer can return UnsetValue for a container it does not own, which is
     /// why that value is excluded.
     /// </summary>
     private void OnItemsControlMouseUp(object sender, MouseButtonEventArgs e)
@@ -1082,7 +1088,7 @@ public class SpAutoCompleteBox : Control
         var clickedContainer = ItemsControl.ContainerFromElement(_itemsControl, e.OriginalSource as DependencyObject) as ListBoxItem;
         var target = clickedContainer != null
             ? _itemsControl.ItemContainerGenerator.ItemFromContainer(clickedContainer)
-            : _itemsControl.SelectedItem;
+            : null;
         if (target != null && target != DependencyProperty.UnsetValue)
         {
             CommitSelection(target);
