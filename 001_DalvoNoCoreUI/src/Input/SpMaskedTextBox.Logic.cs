@@ -636,9 +636,9 @@ namespace DalvoNo.Core.UI.Input
                 return false;
             }
 
-            // The culture parse is tried first and accepts groups, for example "1,234.5" in an
-            // en-US culture.
-            if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value))
+            // The culture parse is tried first without group marks, so a separator is never
+            // merged as grouping; grouped text such as "1,234.5" goes to the fallback below.
+            if (decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value))
             {
                 // Parsed in the current culture.
                 return true;
@@ -1447,11 +1447,12 @@ namespace DalvoNo.Core.UI.Input
             }
             else
             {
-                // In numeric mode this changed Text is parsed through OnNumericTextChanged only if
-                // the write is not guarded; here it is guarded.
-                SetGuarded(TextProperty, Text.Remove(start, SelectionLength));
+                // Not guarded, so OnTextChanged syncs Value or NumberValue and raises ValueChanged.
+                SetCurrentValue(TextProperty, Text.Remove(start, SelectionLength));
                 // Caret at the cut point.
                 CaretIndex = start;
+                // ValueChanged was already raised by OnTextChanged.
+                return;
             }
 
             // Raised after the cut.
