@@ -64,13 +64,14 @@ namespace DalvoNo.ChifaWorker
 
                 Task.Run(() => BoucleCommandes());
 
-                // Blocks the main thread indefinitely; the worker runs through the pipe tasks and
+                // Blocks the main thread until the exit event is set; the worker runs through the pipe tasks and
                 // card callbacks.
-                new ManualResetEventSlim(false).Wait();
+                _exitEvent.Wait();
             }
             catch (Exception ex)
             {
-                Console.WriteLine("worker_error.log", $"FATAL ERROR: {ex}");
+                Console.WriteLine($"FATAL ERROR: {ex}");
+                Trace($"FATAL ERROR: {ex}");
             }
         }
 
