@@ -12,17 +12,18 @@ using System.Xml;
         {
             try
             {
-                XmlTextReader reader = new XmlTextReader(chemin_fichier_xml);
-                reader.XmlResolver = null;
-                while (reader.Read())
+                using (XmlTextReader reader = new XmlTextReader(chemin_fichier_xml))
                 {
-                    if (reader.NodeType == XmlNodeType.Element)
-                        if (reader.Name.Equals(element))
-                        {
-                            return reader.ReadString();
-                        }
+                    reader.XmlResolver = null;
+                    while (reader.Read())
+                    {
+                        if (reader.NodeType == XmlNodeType.Element)
+                            if (reader.Name.Equals(element))
+                            {
+                                return reader.ReadString();
+                            }
+                    }
                 }
-                reader.Close();
             }
             catch
             {   
