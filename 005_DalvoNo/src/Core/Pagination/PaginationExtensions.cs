@@ -150,11 +150,22 @@ public static class PaginationExtensions
             var constantVal = Expression.Constant(currentProp.PropertySelector.Compile().DynamicInvoke(lastItem), currentVal.Type);
 
             // x.Prop > val (ou <)
-            var compareTo = currentVal.Type.GetMethod("CompareTo", [currentVal.Type])!;
-            var compareCall = Expression.Call(currentVal, compareTo, constantVal);
-            Expression condition = currentProp.IsAscending 
-                ? Expression.GreaterThan(compareCall, Expression.Constant(0)) 
-                : Expression.LessThan(compareCall, Expression.Constant(0));
+            Expression condition;
+            if (Nullable.GetUnderlyingType(currentVal.Type) != null)
+            {
+                // Nullable value types have no CompareTo; lifted operators are used instead.
+                condition = currentProp.IsAscending
+                    ? Expression.GreaterThan(currentVal, constantVal)
+                    : Expression.LessThan(currentVal, constantVal);
+            }
+            else
+            {
+                var compareTo = currentVal.Type.GetMethod("CompareTo", [currentVal.Type])!;
+                var compareCall = Expression.Call(currentVal, compareTo, constantVal);
+                condition = currentProp.IsAscending 
+                    ? Expression.GreaterThan(compareCall, Expression.Constant(0)) 
+                    : Expression.LessThan(compareCall, Expression.Constant(0));
+            }
 
             // Composite AND avec les précédents pour l'égalité
             for (int j = 0; j < i; j++)
