@@ -450,7 +450,7 @@ public sealed class FenetreSignes
     public VerdictDetection Ajouter(SigneFichier signe, bool juger = true)
     {
         if (signe == null)
-            return juger ? DetecteurChiffrement.Evaluer(_signes, _regles, DateTime.MaxValue) : VerdictDetection.Rien;
+            return juger ? DetecteurChiffrement.Evaluer(_signes, _regles, _signes.Count == 0 ? DateTime.MaxValue : _signes.Max(s => s.Instant)) : VerdictDetection.Rien;
         var depuis = signe.Instant - _duree;
         // Age is measured from the new sign's instant, not the clock. Bait signs never age out, so
         // a touched bait keeps the verdict an attack until Vider is called.
