@@ -101,6 +101,12 @@ public sealed class DetectionChiffrementService : IDisposable
             Appats = new HashSet<string>(_appats.Select(a => a.Chemin), StringComparer.OrdinalIgnoreCase),
         };
 
+        if (_surveillance != null)
+        {
+            _surveillance.AttaqueDetectee -= SurAttaque;
+            _surveillance.Dispose();
+        }
+
         // Racines drops nested folders so one watcher covers each tree; the full list is still
         // passed for reporting.
         _surveillance = new SurveillanceFichiers(DossiersDetection.Racines(racines), _regles, _horloge, racines);
