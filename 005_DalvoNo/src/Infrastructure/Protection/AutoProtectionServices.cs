@@ -183,7 +183,7 @@ public static class AutoProtectionServices
             // Ménage des anciens emplacements.
             var dossierCourant = processusEstAgent ? Path.GetDirectoryName(Environment.ProcessPath ?? "") : null;
             InstallationProtegee.Purger(
-                profil, [dossierCourant, Path.GetDirectoryName(cible)]);
+                profil, [dossierCourant, Path.GetDirectoryName(cible), Path.GetDirectoryName(imageStats)]);
 
             // Les statistiques d'abord, puis l'agent.
             if (statsRepointees)
