@@ -3,8 +3,6 @@
 namespace DalvoNo.Migrations
 {
     /// <inheritdoc />
-    [global::Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(global::DalvoNo.Models.AppDbContext))]
-    [global::Microsoft.EntityFrameworkCore.Migrations.Migration("20260704175921_AddBonusToLigneSortie")]
     public partial class AddBonusToLigneSortie : global::Microsoft.EntityFrameworkCore.Migrations.Migration
     {
         /// <inheritdoc />
