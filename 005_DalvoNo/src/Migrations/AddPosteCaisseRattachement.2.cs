@@ -7,8 +7,6 @@ using DalvoNo.Models;
 namespace DalvoNo.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(AppDbContext))]
-    [Migration("20260810080640_AddPosteCaisseRattachement")]
     public partial class AddPosteCaisseRattachement : Migration
     {
         /// <inheritdoc />
