@@ -13,8 +13,6 @@ namespace DalvoNo.Migrations
     /// sont automatiquement marquées comme « lue du produit » (comportement
     /// historique). Pas de changement sur les lignes déjà saisies.
     /// </summary>
-    [DbContext(typeof(AppDbContext))]
-    [Migration("20260801132800_AddSaisieManuelleToLigneSortie")]
     public partial class AddSaisieManuelleToLigneSortie : Migration
     {
         /// <inheritdoc />
