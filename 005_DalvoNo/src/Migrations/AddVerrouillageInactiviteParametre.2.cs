@@ -8,8 +8,6 @@ using DalvoNo.Models;
 namespace DalvoNo.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(AppDbContext))]
-    [Migration("20260811195309_AddVerrouillageInactiviteParametre")]
     public partial class AddVerrouillageInactiviteParametre : Migration
     {
         /// <inheritdoc />
