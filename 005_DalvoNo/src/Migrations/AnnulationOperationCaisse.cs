@@ -7,8 +7,6 @@ using DalvoNo.Models;
 namespace DalvoNo.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(AppDbContext))]
-    [Migration("20260917093742_AnnulationOperationCaisse")]
     public partial class AnnulationOperationCaisse : Migration
     {
         /// <inheritdoc />
