@@ -7,8 +7,6 @@ using DalvoNo.Models;
 namespace DalvoNo.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(AppDbContext))]
-    [Migration("20260907190513_RecalculerFaitsVentesHeureMurale")]
     public partial class RecalculerFaitsVentesHeureMurale : Migration
     {
         /// <inheritdoc />
