@@ -7,8 +7,6 @@ using DalvoNo.Models;
 
 namespace DalvoNo.Migrations
 {
-    [DbContext(typeof(AppDbContext))]
-    [Migration("20260816225428_ReparerCoutFigeVentesEchangeRecu")]
     public partial class ReparerCoutFigeVentesEchangeRecu : Migration
     {
     }
