@@ -4,8 +4,6 @@ using DalvoNo.Models;
 
 namespace DalvoNo.Migrations;
 
-[DbContext(typeof(AppDbContext))]
-[Migration("20260829183000_ReparerQteVracVenteUnite")]
 public partial class ReparerQteVracVenteUnite : Migration
 {
     /// <summary>
