@@ -9,8 +9,6 @@ using DalvoNo.Models;
 namespace DalvoNo.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(AppDbContext))]
-    [Migration("20261107180554_SuiviChroniques")]
     public partial class SuiviChroniques : Migration
     {
         /// <inheritdoc />
