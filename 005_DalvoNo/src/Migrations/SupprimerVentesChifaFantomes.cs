@@ -13,7 +13,7 @@ namespace DalvoNo.Migrations;
 /// </summary>
 [DbContext(typeof(AppDbContext))]
 [Migration("20260910090000_SupprimerVentesChifaFantomes")]
-public class SupprimerVentesChifaFantomes : Migration
+public partial class SupprimerVentesChifaFantomes : Migration
 {
     /// <summary>
     /// Public so migration tests run the same text. Only zero-total chifa templates qualify; a null
