@@ -354,6 +354,9 @@ public class EntreeSet : BindableBase, IPKable, IPKable<int>, IEmployeTracable, 
         TotalShp = Math.Round(details.Sum(e => LigneEntreeUpdater.Formules["TotalShp"](e)), 2);
         TotalVente = Math.Round(details.Sum(e => LigneEntreeUpdater.Formules["TotalVente"](e)), 2);
         TotalMargeReelle = Math.Round(details.Sum(e => LigneEntreeUpdater.Formules["TotalMargeReelle"](e)), 2);
+        // No line formula exists for TotalMarge; as in the credit-note variant it is the real margin.
+        TotalMarge = TotalMargeReelle;
+        TotalMargeTheorique = Math.Round(details.Sum(e => LigneEntreeUpdater.Formules["TotalMargeTheorique"](e)), 2);
     }
 
     /// <summary>
