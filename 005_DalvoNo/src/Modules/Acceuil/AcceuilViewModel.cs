@@ -234,7 +234,14 @@ namespace DalvoNo.Modules.Acceuil
                 // The aggregates are refreshed before any query reads them, so today's figures
                 // include the latest sales. This call is not wrapped in SafeAsync: if it throws,
                 // the load stops and the finally block still clears IsLoading.
-                await snapshotTask;
+                try
+                {
+                    await snapshotTask;
+                }
+                catch (Exception)
+                {
+                    return;
+                }
 
                 int uid = _security.CurrentUserId ?? 0;
                 // Passing today as both bounds restricts the KPIs to the current day.
