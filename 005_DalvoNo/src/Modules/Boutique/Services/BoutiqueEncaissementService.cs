@@ -64,8 +64,8 @@ public class BoutiqueEncaissementService : IBoutiqueEncaissementService
 
         // Today's date without time, so lots that expire today are still servable.
         var aujourdhui = DateTime.Today;
-        // Duplicate product ids collapse here. Repeated lines for the same product each walk the
-        // same lot quantities, since the lot quantities are not decremented between lines.
+        // Duplicate product ids collapse here. Repeated lines for the same product share the same
+        // lots, and quantities already served by an earlier line are deducted before serving.
         var ids = demandees.Select(l => l.ProduitId).Distinct().ToList();
 
         var stocksBruts = await dbContext.Set<StockSet>()
@@ -102,6 +102,7 @@ public class BoutiqueEncaissementService : IBoutiqueEncaissementService
         var problemes = new List<ProblemeEncaissement>();
         decimal totalAnnonce = 0m;
         decimal totalEncaisse = 0m;
+        var consomme = new Dictionary<int, decimal>();
 
         foreach (var demandee in demandees)
         {
@@ -132,11 +133,13 @@ public class BoutiqueEncaissementService : IBoutiqueEncaissementService
                 // Once the request is covered, the remaining lots are left untouched.
                 if (restant <= 0m) break;
 
-                decimal srvQte = Math.Min(restant, lot.Qte);
+                decimal dejaServi = consomme.GetValueOrDefault(lot.LigneEntreeSetId);
+                decimal srvQte = Math.Min(restant, lot.Qte - dejaServi);
                 // A zero or negative requested quantity serves nothing and raises no shortage.
                 if (srvQte <= 0m) continue;
 
                 encaiss.Add(ConstruireLigne(lot, srvQte));
+                consomme[lot.LigneEntreeSetId] = dejaServi + srvQte;
                 // The running total is not rounded, while TotalVente on each line is rounded to 2
                 // decimals. The sum of the lines can therefore differ slightly from totalEncaisse.
                 totalEncaisse += lot.PrixVente * srvQte;
