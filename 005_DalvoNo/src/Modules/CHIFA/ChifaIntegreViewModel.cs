@@ -1273,6 +1273,10 @@ namespace DalvoNo.Modules.CHIFA
                     SuggestionCourante = suggestion;
             }
             catch (OperationCanceledException) { }
+            catch
+            {
+                // Accessoire : jamais en travers de la vente.
+            }
         }
 
         /// <summary>
