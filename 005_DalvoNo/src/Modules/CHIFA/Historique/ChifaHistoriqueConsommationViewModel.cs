@@ -236,6 +236,12 @@ public class ChifaHistoriqueConsommationViewModel : BindableBase
         // The source and key are read once: a reset between the click and the await leaves
         // _cleCourante null and nothing is queried.
         var cts = _cts;
+        // A source whose 20-second timeout has already elapsed is replaced by a fresh one.
+        if (cts != null && _cleCourante != null && cts.IsCancellationRequested)
+        {
+            cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+            _cts = cts;
+        }
         if (cts != null && _cleCourante != null)
             await InterrogerCnasAsync(_cleCourante, _nssCourant!, _rangCourant!, cts);
     }
@@ -683,6 +689,7 @@ public class ChifaHistoriqueConsommationViewModel : BindableBase
 
         if (erreurBase != null)
         {
+            _cleCourante = null;
             Message = erreurBase;
             return;
         }
@@ -723,7 +730,13 @@ public class ChifaHistoriqueConsommationViewModel : BindableBase
         }
         catch
         {
-            return; // le volet latéral reste en l'état
+            // Le volet latéral de l'affichage courant est vidé : jamais celui d'un autre assuré.
+            if (_cts == cts)
+            {
+                TraitementChronique = new ObservableCollection<TraitementChroniqueEntry>();
+                Bandelettes = new ObservableCollection<BandeletteEntry>();
+            }
+            return;
         }
 
         // The captured source is compared by reference with the current one, so a profile read
