@@ -304,9 +304,10 @@ public partial class HistoriqueConsommationRepository
             {
                 // When the code is absent, s stays at its default, so Produit and
                 // DerniereDelivrance are null and NbDelivrances is 0.
-                servis.TryGetValue(t.CodeDCI, out var s);
-                equivalents.TryGetValue(t.CodeDCI, out var eq);
-                references.TryGetValue(t.CodeDCI, out var reference);
+                var code = t.CodeDCI!.Trim();
+                servis.TryGetValue(code, out var s);
+                equivalents.TryGetValue(code, out var eq);
+                references.TryGetValue(code, out var reference);
                 return new TraitementChroniqueEntry
                 {
                     PresentationReference = reference,
@@ -314,7 +315,7 @@ public partial class HistoriqueConsommationRepository
                     NbEquivalents = eq?.Total ?? 0,
                     NbEquivalentsEnStock = eq?.EnStock ?? 0,
                     CodeDci = t.CodeDCI,
-                    Dci = noms.TryGetValue(t.CodeDCI, out var n) && !string.IsNullOrWhiteSpace(n) ? n : t.CodeDCI,
+                    Dci = noms.TryGetValue(code, out var n) && !string.IsNullOrWhiteSpace(n) ? n : t.CodeDCI,
                     Produit = s.Item1,
                     QteCarte = t.Qte,
                     DureeCarte = int.TryParse(t.Duree, out var dur) ? dur : 0,
