@@ -627,8 +627,9 @@ public class LigneSortieChifaViewModel : LigneSortieViewModel<LigneSortieChifaSe
             {
                 LigneSortieRembourseViewSource.View.Refresh();
                 LigneSortieNonRembourseViewSource.View.Refresh();
-                // ConfigureAwait(false): code after this point may run off the UI thread.
-                await RefreshChifa(_chifaContext, entity).ConfigureAwait(false);
+                // Posted to the channel so the refresh cannot interleave with a queued collection
+                // reaction; not awaited, so a change raised from the channel cannot wait on itself.
+                _ = ExecuterDansCanalAsync(() => RefreshChifa(_chifaContext, entity));
             }
         }
     }
