@@ -32,7 +32,7 @@ namespace DalvoNo.Modules.CHIFA
             if (hwndChifa != nint.Zero && IsWindow(hwndChifa))
             {
                 // 1. Owner en premier
-                nint hwndLibre = new System.Windows.Interop.WindowInteropHelper(this) { Owner = hwndChifa }.Handle;
+                nint hwndLibre = new System.Windows.Interop.WindowInteropHelper(this) { Owner = hwndChifa }.EnsureHandle();
 
                 // 2. SetParent ensuite (rendu dans l'espace visuel CHIFA)
                 User32.SetParent(hwndLibre, hwndChifa);
