@@ -102,7 +102,7 @@ public class ChifaReconciliationViewModel : BindableBase, INavigationAware
         CetteAnneeCommand    = new DelegateCommand(async () => await SetRangeAsync(new DateTime(DateTime.Today.Year, 1, 1), DateTime.Today));
         AnneePrecedenteCommand = new DelegateCommand(async () => await SetRangeAsync(new DateTime(DateTime.Today.Year - 1, 1, 1), new DateTime(DateTime.Today.Year - 1, 12, 31)));
         // AddMonths(-11) with the current month makes twelve calendar months, today included.
-        DouzeMoisCommand     = new DelegateCommand(async () => await SetRangeAsync(DateTime.Today.AddMonths(-11).Date, DateTime.Today));
+        DouzeMoisCommand     = new DelegateCommand(async () => await SetRangeAsync(new DateTime(DateTime.Today.AddMonths(-11).Year, DateTime.Today.AddMonths(-11).Month, 1), DateTime.Today));
         ShowFacturesCommand  = new DelegateCommand(() => ViewMode = "factures");
         ShowBordereauxCommand = new DelegateCommand(() => ViewMode = "bordereaux");
     }
@@ -149,10 +149,12 @@ public class ChifaReconciliationViewModel : BindableBase, INavigationAware
         await LoadAsync();
     }
 
+    private bool _reloadPending;
+
     private async Task LoadAsync()
     {
-        // Guards against overlapping loads; a second call while one runs is dropped, not queued.
-        if (IsLoading) return;
+        // Guards against overlapping loads; a second call while one runs is queued once and run after it.
+        if (IsLoading) { _reloadPending = true; return; }
         IsLoading = true;
 
         try
@@ -163,10 +165,14 @@ public class ChifaReconciliationViewModel : BindableBase, INavigationAware
             var au = (Au ?? DateTime.Today).Date.AddDays(1);
 
             ReconciliationResult res;
-            // Any repository failure yields an empty result, so the screen shows the empty state
-            // instead of an error.
+            // Any repository failure is reported to the user and yields an empty result.
             try { res = await _repo.GetReconciliationAsync(du, au, SigneesUniquement); }
-            catch { res = new ReconciliationResult(); }
+            catch (Exception ex)
+            {
+                res = new ReconciliationResult();
+                Application.Current.Dispatcher.Invoke(() =>
+                    MessageBox.Show(ex.Message, "Rapprochement CNAS", MessageBoxButton.OK, MessageBoxImage.Error));
+            }
 
             // Result and IsEmpty are set on the UI thread because the await above may resume
             // elsewhere.
@@ -180,6 +186,11 @@ public class ChifaReconciliationViewModel : BindableBase, INavigationAware
         finally
         {
             IsLoading = false;
+            if (_reloadPending)
+            {
+                _reloadPending = false;
+                _ = LoadAsync();
+            }
         }
     }
 

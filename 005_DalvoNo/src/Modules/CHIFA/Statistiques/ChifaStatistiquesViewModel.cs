@@ -91,9 +91,9 @@ public class ChifaStatistiquesViewModel : BindableBase, INavigationAware
         CeMoisCommand = new DelegateCommand(async () => await SetRangeAsync(new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1), DateTime.Today));
         CetteAnneeCommand = new DelegateCommand(async () => await SetRangeAsync(new DateTime(DateTime.Today.Year, 1, 1), DateTime.Today));
         AnneePrecedenteCommand = new DelegateCommand(async () => await SetRangeAsync(new DateTime(DateTime.Today.Year - 1, 1, 1), new DateTime(DateTime.Today.Year - 1, 12, 31)));
-        // AddMonths(-11) plus the current month gives twelve calendar months on the axis, e.g.
-        // from 15/04 of last year to 15/03 today.
-        DouzeMoisCommand = new DelegateCommand(async () => await SetRangeAsync(DateTime.Today.AddMonths(-11).Date, DateTime.Today));
+        // The first of the month eleven months back plus the current month gives twelve whole
+        // calendar months on the axis, e.g. from 01/04 of last year to 15/03 today.
+        DouzeMoisCommand = new DelegateCommand(async () => await SetRangeAsync(new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-11), DateTime.Today));
     }
 
     private async Task SetRangeAsync(DateTime du, DateTime au)
