@@ -195,7 +195,8 @@ public static class ChifaSecretStore
     private static void SecuriserDossier()
     {
         var di = new DirectoryInfo(_dossier);
-        if (!di.Exists)
+        bool existait = di.Exists;
+        if (!existait)
         {
             di.Create();
         }
@@ -205,7 +206,8 @@ public static class ChifaSecretStore
         // below apply.
         acl.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
 
-        // Seuls SYSTEM, les administrateurs et l'utilisateur courant gardent l'accès au dossier.
+        // SYSTEM, les administrateurs et l'utilisateur courant ont le contrôle total ; les utilisateurs
+        // de la machine lisent et modifient la copie partagée.
         var leSystem = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
         var lesAdmins = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
         // User can be null for some identities; the null check in the loop skips it.
@@ -227,7 +229,21 @@ public static class ChifaSecretStore
                 AccessControlType.Allow));
         }
 
-        di.SetAccessControl(acl);
+        acl.AddAccessRule(new FileSystemAccessRule(
+            new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
+            FileSystemRights.Modify,
+            InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+            PropagationFlags.None,
+            AccessControlType.Allow));
+
+        try
+        {
+            di.SetAccessControl(acl);
+        }
+        catch (UnauthorizedAccessException) when (existait)
+        {
+            // An existing folder keeps its current ACL when this account may not change it.
+        }
     }
 
     // ---------------------------------------------------------------
