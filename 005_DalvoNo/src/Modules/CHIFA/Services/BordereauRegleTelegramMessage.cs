@@ -207,7 +207,7 @@ public static class BordereauRegleTelegramMessage
         // caller that no rejection list was written.
         if (rejetees.Count == 0)
         {
-            if (analyse.NbPaye > 0)
+            if (analyse.NbPaye > 0 && analyse.NbEnAttente == 0)
                 sb.Append("\n✅ Aucun rejet : toutes les ordonnances ont été payées.\n");
             return false;
         }
