@@ -15,6 +15,7 @@ public class ChifaSuggestionService
     private LotsPourSuggestionChifa? _cacheLots;
     private Dictionary<int, decimal> _qteStockInitiale = new();
     private bool _cacheHydratationIncomplete;
+    private Task _calculEnCours = Task.CompletedTask;
 
     public ChifaSuggestionService(LigneEntreeRepository ligneEntreeRepository, ChifaMedicamentRepository chifaMedicamentRepository)
     {
@@ -77,6 +78,8 @@ public class ChifaSuggestionService
             else
             {
                 // Cache valide : on restaure la QteStock de chaque lot à son état d'origine avant chaque recalcul.
+                // Un calcul précédent encore en cours sur ces lots est attendu avant la restauration.
+                while (!_calculEnCours.IsCompleted) { try { await _calculEnCours; } catch { } }
                 foreach (var lot in _cacheLots.LotsParProduit.Values.SelectMany(v => v).DistinctBy(l => l.Id))
                 {
                     // Lots reloaded on a cache miss hold the stock quantities as loaded; a lot
@@ -95,8 +98,10 @@ public class ChifaSuggestionService
 
             var lotsSnapshot = _cacheLots;
             var hydratationIncomplete = _cacheHydratationIncomplete;
-            var toutes = await Task.Run(() =>
+            var calcul = Task.Run(() =>
                 ChifaSuggestionCalculator.Calculer(lignesSnapshot, lotsSnapshot!, tauxBenef, hydratationIncomplete, proposerMajorationMaximale), ct);
+            _calculEnCours = calcul;
+            var toutes = await calcul;
             return toutes;
         }
         catch (OperationCanceledException) { throw; }
