@@ -112,6 +112,7 @@ public class ClientsChroniquesViewModel : BindableBase, INavigationAware
     public DateTime? MoisReference { get => _moisReference; set { if (SetProperty(ref _moisReference, value)) _ = LoadAsync(); } }
 
     private bool _isLoading;
+    private bool _reloadPending;
     public bool IsLoading { get => _isLoading; set => SetProperty(ref _isLoading, value); }
 
     private bool _isEmpty;
@@ -124,8 +125,8 @@ public class ClientsChroniquesViewModel : BindableBase, INavigationAware
 
     private async Task LoadAsync()
     {
-        // Overlapping loads are dropped while one is in progress.
-        if (IsLoading) return;
+        // A load asked while one is in progress runs once that one ends.
+        if (IsLoading) { _reloadPending = true; return; }
         IsLoading = true;
 
         try
@@ -160,6 +161,7 @@ public class ClientsChroniquesViewModel : BindableBase, INavigationAware
         finally
         {
             IsLoading = false;
+            if (_reloadPending) { _reloadPending = false; await LoadAsync(); }
         }
     }
 

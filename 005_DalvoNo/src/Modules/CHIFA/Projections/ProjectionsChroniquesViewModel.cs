@@ -69,6 +69,7 @@ public class ProjectionsChroniquesViewModel : BindableBase, INavigationAware
     }
 
     private bool _isLoading;
+    private bool _reloadPending;
     public bool IsLoading { get => _isLoading; set => SetProperty(ref _isLoading, value); }
 
     private bool _isEmpty;
@@ -83,9 +84,9 @@ public class ProjectionsChroniquesViewModel : BindableBase, INavigationAware
     // --- Implémentation ---
     private async Task LoadAsync()
     {
-        // Re-entry guard. Setting MoisReference while a load is running is dropped, and the result
-        // stays on the earlier month until Refresh.
-        if (IsLoading) return;
+        // Re-entry guard. Setting MoisReference while a load is running marks a reload that runs
+        // once the current load ends.
+        if (IsLoading) { _reloadPending = true; return; }
         IsLoading = true;
 
         try
@@ -130,6 +131,7 @@ public class ProjectionsChroniquesViewModel : BindableBase, INavigationAware
         finally
         {
             IsLoading = false;
+            if (_reloadPending) { _reloadPending = false; await LoadAsync(); }
         }
     }
 

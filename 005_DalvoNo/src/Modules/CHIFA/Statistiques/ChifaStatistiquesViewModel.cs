@@ -32,6 +32,7 @@ public class ChifaStatistiquesViewModel : BindableBase, INavigationAware
     public SyntheseViewModel Synthese { get; } = new("Statistiques CHIFA");
 
     private bool _isLoading;
+    private bool _reloadPending;
     public bool IsLoading { get => _isLoading; set => SetProperty(ref _isLoading, value); }
 
     private bool _isEmpty;
@@ -108,9 +109,9 @@ public class ChifaStatistiquesViewModel : BindableBase, INavigationAware
     // ===================== Chargement =====================
     private async Task LoadAsync()
     {
-        // Re-entry guard: a second call while a load is running returns at once, so quick-range
-        // buttons pressed during a load change Du/Au without reloading.
-        if (IsLoading) return;
+        // Re-entry guard: a second call while a load is running marks a reload that runs once the
+        // current load ends, so quick-range buttons pressed during a load still reload the new Du/Au.
+        if (IsLoading) { _reloadPending = true; return; }
         IsLoading = true;
         try
         {
@@ -201,7 +202,11 @@ public class ChifaStatistiquesViewModel : BindableBase, INavigationAware
                 cm, motifs, bordereaux, prescripteurs,
                 du, auInclusive, DateTime.Today), PeriodeLabel);
         }
-        finally { IsLoading = false; }
+        finally
+        {
+            IsLoading = false;
+            if (_reloadPending) { _reloadPending = false; await LoadAsync(); }
+        }
     }
 
     /// <summary>
