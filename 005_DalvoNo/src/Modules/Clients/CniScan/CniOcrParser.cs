@@ -170,11 +170,11 @@ public static class CniOcrParser
         else
         {
             // 2) MRZ with document-type prefix
-            var mIdNpi = Regex.Match(rawText, @"^(?:ID|DL|OL|DI|D1|0L)[A-Z]{2,3}([A-Z0-9]+)", RegexOptions.Multiline);
+            var mIdNpi = Regex.Match(rawText, @"^(?:ID|DL|OL|DI|D1|0L)[A-Z]{2,3}([A-Z0-9<]{9})", RegexOptions.Multiline);
             if (mIdNpi.Success)
             {
-                // The greedy group stops at the first '<', so TrimEnd only matters if no filler
-                // follows the number.
+                // The group takes the nine-character number field, so TrimEnd removes the '<'
+                // filler of a shorter number.
                 result.NPI = mIdNpi.Groups[1].Value.TrimEnd('<');
             }
             else
@@ -185,7 +185,7 @@ public static class CniOcrParser
                     string candidate = mBare.Groups[1].Value;
                     // Rejects 18-digit NINs, 4-digit years and date-shaped tokens so they are not
                     // taken as the card number.
-                    if (!RxNin.IsMatch(candidate) && !Regex.IsMatch(candidate, @"^\d{4}$") && !IsDateLike(candidate))
+                    if (!RxNin.IsMatch(candidate) && !Regex.IsMatch(candidate, @"^\d{4}$") && !IsDateLike(candidate) && candidate.Any(char.IsDigit))
                     {
                         result.NPI = candidate;
                         break;
@@ -201,7 +201,7 @@ public static class CniOcrParser
             if (int.TryParse(dIso.Groups[1].Value, out int yr) && yr >= 2000)
             {
                 string d = IsoToDate(dIso.Value);
-                if (!string.IsNullOrEmpty(d))
+                if (!string.IsNullOrEmpty(d) && d != result.DateNaissance)
                 {
                     // The first ISO date up to this year is kept as emission; any later future
                     // date overwrites expiry, so the last one wins.
