@@ -188,8 +188,11 @@ namespace DalvoNo.Modules.Clients.CniScan
 
                     if (result == null)
                     {
-                        await Application.Current.Dispatcher.InvokeAsync(
-                            () => ErrorMessage = "Le moteur OCR n'a pas répondu. Réessayez.");
+                        await Application.Current.Dispatcher.InvokeAsync(() =>
+                        {
+                            ErrorMessage = "Le moteur OCR n'a pas répondu. Réessayez.";
+                            if (IsPreloadedMode) HasResult = ++_preloadedScanned >= _preloadedImages.Count;
+                        });
                         return;
                     }
 
@@ -238,8 +241,11 @@ namespace DalvoNo.Modules.Clients.CniScan
                 }
                 catch (Exception ex)
                 {
-                    await Application.Current.Dispatcher.InvokeAsync(
-                        () => ErrorMessage = "Erreur OCR : " + ex.Message);
+                    await Application.Current.Dispatcher.InvokeAsync(() =>
+                    {
+                        ErrorMessage = "Erreur OCR : " + ex.Message;
+                        if (IsPreloadedMode) HasResult = ++_preloadedScanned >= _preloadedImages.Count;
+                    });
                 }
             }
             finally
