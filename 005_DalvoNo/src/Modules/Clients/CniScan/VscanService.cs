@@ -58,6 +58,11 @@ namespace DalvoNo.Modules.Clients.CniScan
                     if (line.Contains("VSCAN_READY", StringComparison.Ordinal))
                     {
                         _ready = true;
+                        var err = _process.StandardError;
+                        _ = Task.Run(async () =>
+                        {
+                            try { while (await err.ReadLineAsync() != null) { } } catch { }
+                        });
                         return true;
                     }
                 }
