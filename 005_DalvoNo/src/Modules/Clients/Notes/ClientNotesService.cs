@@ -89,7 +89,18 @@ public class ClientNotesService
                 _fenetre = null;
             };
 
-            await _viewModel.ChargerAsync(clientId);
+            try
+            {
+                await _viewModel.ChargerAsync(clientId);
+            }
+            catch
+            {
+                // Fenêtre jamais montrée : on l'oublie pour que le prochain appel la reconstruise.
+                _viewModel?.Dispose();
+                _viewModel = null;
+                _fenetre = null;
+                throw;
+            }
 
             // Loading awaits the database; the window can be closed meanwhile, and Closed then
             // clears the field, so nothing may be shown or touched after that.
