@@ -460,6 +460,10 @@ public class RelationsFamilialesViewModel : BindableBase, IDialogAware
             IsBusy = true;
             await RechargerAsync();
         }
+        catch (Exception ex)
+        {
+            _dialogService.ShowError($"Les relations n'ont pas pu être chargées : {ex.Message}", "Relation familiale");
+        }
         finally
         {
             IsBusy = false;
