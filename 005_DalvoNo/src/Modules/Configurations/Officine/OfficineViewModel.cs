@@ -169,12 +169,22 @@ namespace DalvoNo.Modules.Configurations.Officine
         }
 
         /// <summary>
-        /// These async void wrappers serve command bindings. Only the import catches its own
-        /// exceptions.
+        /// These async void wrappers serve command bindings; each reports its own failure.
         /// </summary>
         private async void ExecuteSave()
         {
-            await SaveAction();
+            try
+            {
+                await SaveAction();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(
+                    $"Échec de l'enregistrement de l'officine :\n{ex.Message}",
+                    "Officine",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+            }
         }
 
         private async void ExecuteImporterDepuisChifa()
@@ -184,7 +194,18 @@ namespace DalvoNo.Modules.Configurations.Officine
 
         private async void ExecuteRefresh()
         {
-            await RefreshAction();
+            try
+            {
+                await RefreshAction();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(
+                    $"Échec du rechargement de l'officine :\n{ex.Message}",
+                    "Officine",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+            }
         }
     }
 }
