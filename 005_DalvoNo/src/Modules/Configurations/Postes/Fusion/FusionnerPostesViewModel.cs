@@ -346,7 +346,7 @@ public class FusionnerPostesViewModel : BindableBase, IDialogAware
 
     /// <summary>
     /// async void because IDialogAware fixes the signature; an exception thrown by the repository
-    /// escapes the finally and reaches the dispatcher unhandled.
+    /// is caught here and shown to the user.
     /// </summary>
     public async void OnDialogOpened(IDialogParameters parameters)
     {
@@ -376,6 +376,11 @@ public class FusionnerPostesViewModel : BindableBase, IDialogAware
             // PostesListe is bound to the view, so it is filled on the UI thread after the await.
             await System.Windows.Application.Current.Dispatcher
                 .InvokeAsync(Remplir);
+        }
+        catch (Exception ex)
+        {
+            System.Windows.MessageBox.Show($"Impossible de charger les postes : {ex.Message}", Title,
+                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
         }
         finally
         {
