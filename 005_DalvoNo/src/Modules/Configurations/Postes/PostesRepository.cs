@@ -121,7 +121,7 @@ public class PostesRepository : Repository<PosteSet>
                 $"{Noms(new[] { doublons.First(c => c.Id == cible).NomPC })} est le poste en cours d’utilisation : il ne peut pas être supprimé.");
 
         // ExecuteUpdate and ExecuteDelete run directly in SQL and share this explicit transaction,
-        // so all three statements commit or roll back together.
+        // so all the statements commit or roll back together.
         await using IDbContextTransaction transaction = await ctx.Database.BeginTransactionAsync();
         try
         {
@@ -136,6 +136,11 @@ public class PostesRepository : Repository<PosteSet>
             var rattachements = await ctx.Set<PosteSet>()
                 .Where(p => p.Id != principal.Id && p.PosteCaisseId != null && copies.Contains(p.PosteCaisseId.Value))
                 .ExecuteUpdateAsync(s => s.SetProperty(p => p.PosteCaisseId, principalId));
+
+            // The kept workstation's own link to one of the duplicates is cleared instead.
+            await ctx.Set<PosteSet>()
+                .Where(p => p.Id == principal.Id && p.PosteCaisseId != null && copies.Contains(p.PosteCaisseId.Value))
+                .ExecuteUpdateAsync(s => s.SetProperty(p => p.PosteCaisseId, (int?)null));
 
             // Duplicates linked to one another were already pointed at the kept one above, so none
             // still references a row being deleted.
