@@ -203,7 +203,9 @@ public static class PeriodeRapide
         if (paire is null) return;
         var (bornesDeb, bornesFin) = paire.Value;
 
-        FixerDate(bornesDeb, debut.Value);
+        // A strict GreaterThan needs the last moment of the day before, so the first day counts
+        // whole whether the dates carry a time or not.
+        FixerDate(bornesDeb, Operateur(bornesDeb) == "GreaterThan" ? debut.Value.AddTicks(-1) : debut.Value);
         // The chip bounds are inclusive. A strict LessThan therefore needs the next day: for
         // "Hier", the end becomes today at midnight.
         FixerDate(bornesFin, Operateur(bornesFin) == "LessThan" ? fin!.Value.AddDays(1) : fin!.Value);
