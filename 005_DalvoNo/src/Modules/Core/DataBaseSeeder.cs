@@ -17,8 +17,10 @@ public class DataBaseSeeder(Func<DbContext> dbContextFactory, Func<CHIFA.Models.
 
     public void SeedDataBase()
     {
+        var depotsReady = new TaskCompletionSource<bool>();
         // Each seeding step runs as its own fire-and-forget task with its own context, so the
-        // steps run concurrently in no fixed order and exceptions are not observed by the caller.
+        // steps run concurrently in no fixed order (except that the opening stock waits for the
+        // depot step) and exceptions are not observed by the caller.
         Task.Run(() =>
         {
             using DbContext ctx = _dbContextFactory.Invoke();
@@ -53,8 +55,8 @@ public class DataBaseSeeder(Func<DbContext> dbContextFactory, Func<CHIFA.Models.
         {
             using DbContext ctx = _dbContextFactory.Invoke() ;
             using CHIFA.Models.ChifaOfficineContext ctx1 = _dbChifOffContextFactory.Invoke();
-            // Medicines are copied only into an empty table, but the opening stock below is added
-            // on every run.
+            // Medicines are copied only into an empty table, and the opening stock below is added
+            // only in that same run.
             if (!ctx.Set<SPMedicament>().Any())
             {
                 var medicaments =  ctx1.Set<CHIFA.Models.Medicament>().Select(m => new SPMedicament { 
@@ -64,6 +66,7 @@ public class DataBaseSeeder(Func<DbContext> dbContextFactory, Func<CHIFA.Models.
                 ctx.AddRange(medicaments);
                 ctx.SaveChanges();
             }
+            else return;
  
             // Distinct on the (NumEnr, Ppa) pair, so one medicine with two prices yields two stock
             // lines.
@@ -75,7 +78,7 @@ public class DataBaseSeeder(Func<DbContext> dbContextFactory, Func<CHIFA.Models.
                 var medic = ctx.Set<SPMedicament>().FirstOrDefault(l => l.CodeCNAS == item.NumEnr);
                 if (medic == null) continue;
                 // Every line is 30 units, expiring six months from now, in depot 1; depots are
-                // seeded by a concurrent task, so depot 1 may not exist yet when this saves.
+                // seeded by a concurrent task, which is waited for before this saves.
                 entreeRegularisationSet.LigneEntrees.Add(
                     new LigneEntreeSet { 
                         ProduitId = medic.Id,
@@ -86,6 +89,7 @@ public class DataBaseSeeder(Func<DbContext> dbContextFactory, Func<CHIFA.Models.
                     }
                 );
             }
+            depotsReady.Task.Wait();
             ctx.Set<EntreeRegularisationSet>().Add(entreeRegularisationSet);
             ctx.SaveChanges();
         });
@@ -128,7 +132,7 @@ public class DataBaseSeeder(Func<DbContext> dbContextFactory, Func<CHIFA.Models.
                 await context.SaveChangesAsync();
             }
 
-        });
+        }).ContinueWith(t => depotsReady.TrySetResult(true));
         Task.Run(async () =>
         {
             using DbContext context = _dbContextFactory.Invoke();
