@@ -57,16 +57,23 @@ public class PrintPreviewService : IPrintPreviewService
                 DataContext = printableBarcodeTicket,
                 NomOfficine = NomOfficine()
             };
-            printWindow.AppliquerChampsEnPlus(printableBarcodeTicket.CodeBarre);
-
-            var documentSource =
-                printWindow.documentViewer.Document as System.Windows.Documents.IDocumentPaginatorSource;
-
-            if (documentSource != null)
+            try
             {
-                // The barcode printer comes from the resolver, so the printerName argument is not
-                // used for routing.
-                ImprimerEtiquettes(PrinterResolver.BarcodePrinter(), documentSource.DocumentPaginator, nbExemplaires);
+                printWindow.AppliquerChampsEnPlus(printableBarcodeTicket.CodeBarre);
+
+                var documentSource =
+                    printWindow.documentViewer.Document as System.Windows.Documents.IDocumentPaginatorSource;
+
+                if (documentSource != null)
+                {
+                    // The barcode printer comes from the resolver, so the printerName argument is not
+                    // used for routing.
+                    ImprimerEtiquettes(PrinterResolver.BarcodePrinter(), documentSource.DocumentPaginator, nbExemplaires);
+                }
+            }
+            finally
+            {
+                printWindow.Close();
             }
         }
         catch (Exception ex)
