@@ -63,6 +63,7 @@ namespace DalvoNo.Modules.Employes
             AfterCancel += EmployeViewModel_AfterCancel;
             AfterNouveau += EmployeViewModel_AfterNouveau;
             RevenirAuRoleCommand = new DelegateCommand(RevenirAuRole);
+            SecurityCommand = new AppCommand<EmployeSet>(OnEmployeSecurityCommand);
         }
 
         public string IconParentCommand => "pack://application:,,,/Ressources/Icons/ListEmployesSidebar1.png";
