@@ -43,6 +43,7 @@ public sealed partial class PermissionCatalogSeeder
             .SelectMany(r => Actions.Select(a => (Resource: r, Action: a)))
             .Concat(DataResources.Select(r => (Resource: r, Action: "Read")))
             .Concat(CustomPermissionActions.All())
+            .Distinct<(string Resource, string Action)>(TupleComparerOrdinalIgnoreCase)
             .Where(p => !existing.Contains((p.Resource, p.Action)))
             .Select(p => new PermissionCatalogSet { Resource = p.Resource, Action = p.Action })
             .ToList();
@@ -259,7 +260,7 @@ public sealed partial class PermissionCatalogSeeder
 
     /// <summary>
     /// These data resources are also screens, so their Read right is produced by both the screen
-    /// actions and the DataResources list. The duplicate is collapsed when the keys are compared
+    /// actions and the DataResources list. The duplicate is collapsed before the keys are compared
     /// against the stored entries.
     /// </summary>
     private static readonly string[] DonneesDejaVisibles =
