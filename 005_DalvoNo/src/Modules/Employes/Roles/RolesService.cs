@@ -273,7 +273,7 @@ public sealed class RolesService
 
     /// <summary>
     /// Applique les exceptions d'un employé en une transaction : retire ses
-    /// <c>EmployeePermission</c> qui ne sont plus demandées, garde telles quelles les autres et
+    /// <c>EmployeePermission</c> qui ne sont plus demandées, met à jour la valeur <c>Granted</c> des autres et
     /// ajoute les nouvelles avec la valeur <c>Granted</c> demandée.
     /// </summary>
     public async Task AppliquerExceptionsAsync(int employeId, IReadOnlyDictionary<int, bool> souhaitees)
@@ -285,10 +285,12 @@ public sealed class RolesService
             .Where(p => p.UserId == employeId)
             .ToListAsync();
         // This holds every existing permission id. Any of these that are still requested are
-        // neither re-added nor changed.
+        // not re-added; their Granted value is updated in place.
         var gardees = existantes.Select(p => p.PermissionId).ToHashSet();
         db.Set<EmployeePermission>().RemoveRange(
             existantes.Where(p => !souhaitees.ContainsKey(p.PermissionId)));
+        foreach (var p in existantes.Where(p => souhaitees.ContainsKey(p.PermissionId)))
+            p.Granted = souhaitees[p.PermissionId];
         // Only permissions with no existing row for this employee are inserted, each with its
         // requested Granted value.
         db.Set<EmployeePermission>().AddRange(souhaitees
