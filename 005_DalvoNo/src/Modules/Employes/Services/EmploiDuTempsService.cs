@@ -111,8 +111,8 @@ namespace DalvoNo.Modules.Employes.Services
             }
             else
             {
-                // A shift that crosses midnight also counts its morning part on the same day.
-                return time >= start.Value || time <= end.Value;
+                // A shift that crosses midnight counts only its evening part on its own day.
+                return time >= start.Value;
             }
         }
 
