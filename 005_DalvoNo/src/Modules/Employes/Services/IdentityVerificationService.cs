@@ -53,13 +53,13 @@ namespace DalvoNo.Modules.Employes.Services
             {
                 return null;
             }
-            var tcs = new TaskCompletionSource<int>();
+            var tcs = new TaskCompletionSource<int?>();
             _dialogService.ShowDialog("PinView", null, async r =>
             {
                 if (r.Result == ButtonResult.OK)
                 {
-                    // After an admin PIN, AuthorizedUserId is null; GetValue<int> can then give 0.
-                    int AuthentifiedEmployeId = r.Parameters.GetValue<int>("AuthorizedUserId");
+                    // After an admin PIN, AuthorizedUserId is null.
+                    int? AuthentifiedEmployeId = r.Parameters.GetValue<int?>("AuthorizedUserId");
                     tcs.SetResult(AuthentifiedEmployeId);
                 }
                 else
@@ -69,7 +69,7 @@ namespace DalvoNo.Modules.Employes.Services
                 }
             }, "MessageBoxView");
 
-            int authorizedUserId = await tcs.Task;
+            int? authorizedUserId = await tcs.Task;
             return authorizedUserId;
         }
 
