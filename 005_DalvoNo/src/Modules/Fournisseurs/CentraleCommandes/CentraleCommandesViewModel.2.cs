@@ -289,9 +289,9 @@ public partial class CentraleCommandesViewModel : BindableBase, INavigationAware
             return montant;
         }
 
-        // The sentinel -1 makes "netOffre < net" false for every positive offer when the grossiste
-        // has no tarif, so the amount then stays 0 even if an offer exists, unlike MeilleureOffre.
-        var net = c.Tarif > 0 ? c.NetA(q) : -1m;
+        // A zero net means the grossiste has no tarif, so the first positive offer sets the amount,
+        // as in MeilleureOffre.
+        var net = c.Tarif > 0 ? c.NetA(q) : 0m;
         foreach (var o in offres.Where(o => o.FournisseurId == fournisseurId && o.EstValable(DateTime.Today) && q >= o.PalierMin))
         {
             var baseOffre = o.PrixTarif is > 0m ? o.PrixTarif.Value : c.Tarif; // même règle que pour le net
@@ -303,7 +303,7 @@ public partial class CentraleCommandesViewModel : BindableBase, INavigationAware
             var bonus = o.TypeBonus == TypeBonus.UG_Qte ? LigneCommandeSet.GratuitesOffre(q, o.ValeurBonus, o.BoitesPayees) : o.ValeurBonus;
             var netOffre = LigneCommandeSet.Arrondi(
                 LigneCommandeSet.NetParBoite(baseOffre, o.TypeBonus, bonus, q) * (1m - o.RemiseSupplementaire) * c.FacteurRemisePiece);
-            if (netOffre > 0 && netOffre < net)
+            if (netOffre > 0 && (net <= 0 || netOffre < net))
             {
                 net = netOffre;
                 // The billed amount uses the offer's base price before unit bonuses: free boxes
