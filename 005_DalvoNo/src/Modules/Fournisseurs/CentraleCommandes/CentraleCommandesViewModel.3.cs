@@ -458,7 +458,7 @@ public partial class CentraleCommandesViewModel : BindableBase, INavigationAware
         if (horsLigne)
         {
             _nouvelleOffreValeur = 0m;
-            _nouvelleOffreType = TypeBonus.Ristourne;
+            NouvelleOffreType = TypeBonus.Ristourne;
         }
         if (l == null || fid == Guid.Empty || _nouvelleOffreValeur == null
             || (_nouvelleOffreValeur <= 0m && !horsLigne)
