@@ -164,7 +164,9 @@ public partial class CentraleCommandesViewModel : BindableBase, INavigationAware
                 }
                 // The order total is computed with the same offer rules as the ranking, not from
                 // the amount shown on the line.
-                var total = grp.Sum(l => MontantFactureAvecOffres(tous[l.ProduitId].First(x => x.Id == grp.Key).C, promos.GetValueOrDefault(l.ProduitId), grp.Key, QteJugee(l)));
+                var total = grp.Sum(l => tous.TryGetValue(l.ProduitId, out var offresG) && offresG.FirstOrDefault(x => x.Id == grp.Key).C is { } cg
+                    ? MontantFactureAvecOffres(cg, promos.GetValueOrDefault(l.ProduitId), grp.Key, QteJugee(l))
+                    : l.MontantLigne);
                 if (total >= seuil)
                 {
                     continue;
@@ -181,8 +183,10 @@ public partial class CentraleCommandesViewModel : BindableBase, INavigationAware
                 foreach (var l in grp)
                 {
                     var q = QteJugee(l);
-                    var coteActuelle = MontantFactureAvecOffres(tous[l.ProduitId].First(x => x.Id == grp.Key).C, promos.GetValueOrDefault(l.ProduitId), grp.Key, q);
-                    var alt = tous[l.ProduitId]
+                    var coteActuelle = tous.TryGetValue(l.ProduitId, out var offresL) && offresL.FirstOrDefault(x => x.Id == grp.Key).C is { } ca
+                        ? MontantFactureAvecOffres(ca, promos.GetValueOrDefault(l.ProduitId), grp.Key, q)
+                        : l.MontantLigne;
+                    var alt = (tous.GetValueOrDefault(l.ProduitId) ?? new())
                         .Where(x => tiennent.Contains(x.Id) && actifs.Contains(x.Id) && !l.FournisseursEnRupture.Contains(x.Id))
                         .Select(x => (F: x.Id, C: x.C, Net: NetAvecOffres(x.C, promos.GetValueOrDefault(l.ProduitId), x.Id, q)))
                         .Where(x => x.Net > 0)
@@ -194,7 +198,7 @@ public partial class CentraleCommandesViewModel : BindableBase, INavigationAware
                     decimal coteCible;
                     if (alt.F == Guid.Empty)
                     {
-                        var dc = tous[l.ProduitId].FirstOrDefault(x => x.Id == defaut).C;
+                        var dc = (tous.GetValueOrDefault(l.ProduitId) ?? new()).FirstOrDefault(x => x.Id == defaut).C;
                         // When the default has no conditions for the product the cost is taken as
                         // unchanged, so no extra cost is added.
                         coteCible = dc != null ? MontantFactureAvecOffres(dc, promos.GetValueOrDefault(l.ProduitId), defaut, q) : coteActuelle;
