@@ -357,11 +357,12 @@ public partial class CentraleCommandesViewModel : BindableBase, INavigationAware
             decimal vente;
             int picDans;
             bool parMolecule;
+            var picPropreDans = _picDans.TryGetValue(l.ProduitId, out var pp) ? pp : 0;
             // Saison d'une molécule : la sienne ; si le circuit de ses
             // équivalents en marque une plus forte, elle sert.
             if (_anticiperSaison && _deduireEquivalents && !l.NonSubstituable && l.Equivalents != null)
             {
-                var saison = SaisonRetenue(l.Velocite, l.VelociteAnDernier, l.PicDansJours,
+                var saison = SaisonRetenue(l.Velocite, l.VelociteAnDernier, picPropreDans,
                     l.Equivalents.Where(e => e.ProduitId != l.ProduitId)
                         .Select(e => (e.Rotation,
                             _anDernier.TryGetValue(e.ProduitId, out var v) ? v : 0m,
@@ -373,7 +374,7 @@ public partial class CentraleCommandesViewModel : BindableBase, INavigationAware
             else
             {
                 vente = l.VelociteAnDernier;
-                picDans = l.PicDansJours;
+                picDans = picPropreDans;
                 parMolecule = false;
             }
             l.SaisonParMolecule = parMolecule;
