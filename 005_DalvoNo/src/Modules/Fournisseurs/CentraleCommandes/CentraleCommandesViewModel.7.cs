@@ -390,6 +390,7 @@ public partial class CentraleCommandesViewModel : BindableBase, INavigationAware
             });
         }
         catch (OperationCanceledException) { }
+        catch (Exception) { /* jamais bloquant */ }
     }
 
     private async void LoadRotationSaisonniere(LigneCommandeSet? ligne)
@@ -419,6 +420,7 @@ public partial class CentraleCommandesViewModel : BindableBase, INavigationAware
             });
         }
         catch (OperationCanceledException) { }
+        catch (Exception) { /* jamais bloquant */ }
     }
 
     private Task LoadSuggestionsAsync() => PopulateLignesAsync(BesoinsSeulement);
