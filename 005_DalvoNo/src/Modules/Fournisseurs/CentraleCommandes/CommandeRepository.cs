@@ -114,7 +114,7 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
         // BonDate quand DateModification vaut la valeur par défaut).
         return (await context.Database.SqlQuery<BonOuvert>($"""
             WITH bons AS MATERIALIZED (
-                 SELECT c."Id", c."Date", c."DateModification", c."FournisseurId",
+                 SELECT c."Id", c."Date", c."DateModification", c."FournisseurId", c."RefCommande",
                         GREATEST(c."DateModification", c."Date")::date AS vu
                    FROM "Commande" c
                   WHERE c."Statut" = 1 AND c."Type" = 'C'),
@@ -216,7 +216,7 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
             SELECT l."ProduitId", l."Quantite", l.bon, l."DateModification"
               FROM lignes l
               LEFT JOIN expire e ON e."ProduitId" = l."ProduitId"
-             WHERE l.bon = l."Id"
+             WHERE COALESCE(e.expiree, 0) = 0
                   OR l.vu + {DelaiRelanceBonJours} >= CURRENT_DATE
             """).ToListAsync())
             .GroupBy(x => x.produit_id)
