@@ -145,16 +145,20 @@ public class RapprochementCommandeViewModel : BindableBase
         if (entree is null) return;
 
         await ExecuterAsync(() => _repository.LierAsync(_commandeId, entree.EntreeId, _employeId));
-        // The report is reloaded even after a failed link, which clears the error message that was
-        // just set.
+        // The report is reloaded even after a failed link; the error message that was just set is
+        // restored after the reload.
+        string? erreur = Message;
         await ChargerAsync();
+        Message ??= erreur;
     }
 
     /// <summary>Retire une réception de la commande, puis relit le rapport.</summary>
     public async Task DelierAsync(EntreeRapprochable entree)
     {
         await ExecuterAsync(() => _repository.DelierAsync(_commandeId, entree.EntreeId));
+        string? erreur = Message;
         await ChargerAsync();
+        Message ??= erreur;
     }
 
     /// <summary>Reporte UG et remise négociées sur les lignes reçues, puis relit le rapport.</summary>
