@@ -127,6 +127,7 @@ public class CreancesViewModel : BindableBase, IViewModelHeader
     private bool _sortDescending;
 
     private bool _loading;
+    private bool _reloadPending;
     public bool IsLoading
     {
         get => _loading;
@@ -170,10 +171,11 @@ public class CreancesViewModel : BindableBase, IViewModelHeader
 
     private async Task LoadAsync()
     {
-        // Calls made while a load is running return at once. They are not queued, so they must not
-        // be relied on to apply later.
+        // Calls made while a load is running return at once. They are remembered, and one more load
+        // runs when the current one ends.
         if (IsLoading)
         {
+            _reloadPending = true;
             return;
         }
 
@@ -229,6 +231,11 @@ public class CreancesViewModel : BindableBase, IViewModelHeader
             // This resets IsLoading even after an error. Otherwise refresh would stay disabled and
             // every later load would be ignored.
             IsLoading = false;
+            if (_reloadPending)
+            {
+                _reloadPending = false;
+                _ = LoadAsync();
+            }
         }
     }
 
