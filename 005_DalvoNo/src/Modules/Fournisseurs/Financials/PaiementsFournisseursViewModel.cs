@@ -67,6 +67,7 @@ namespace DalvoNo.Modules.Fournisseurs.Financials
             ObservableCollection<ForeignKeyEntity>,
             ForeignKeyEntity>
             _compteLoader;
+        private bool _reloadRequested;
 
         /// <summary>
         /// async void because it is fired from event handlers; it does nothing until the supplier
@@ -360,9 +361,9 @@ namespace DalvoNo.Modules.Fournisseurs.Financials
             string searchOrderby,
             params string[] includs)
         {
-            // Drops a request while a load runs, so overlapping searches cannot interleave their
-            // rows into the grid.
-            if (IsLoading) return;
+            // A request made while a load runs is remembered and replayed once that load ends, so
+            // overlapping searches cannot interleave their rows into the grid.
+            if (IsLoading) { _reloadRequested = true; return; }
             IsLoading = true;
             ProjectedEntities?.Clear();
 
@@ -387,7 +388,12 @@ namespace DalvoNo.Modules.Fournisseurs.Financials
 
             }
             catch (Exception ex) { MessageBox.Show(ex.Message); }
-            finally { IsLoading = false; }
+            finally
+            {
+                IsLoading = false;
+                // The replay reads the latest Predicate and PageIndex, which the dropped request set.
+                if (_reloadRequested) { _reloadRequested = false; PageIndex = PageIndex; }
+            }
         }
 
         private void OnSelectedPaiementChanged(PaiementFournisseurSet? paiement)

@@ -21,6 +21,7 @@ public class SoldesFournisseursViewModel : EntityViewModel<FournisseurSoldeEntry
         private readonly FournisseursRepository _fournisseurRepository;
         private readonly PaiementsFournisseursRepository _paiementsRepository;
         private readonly Prism.Services.Dialogs.IDialogService _dialogService;
+        private bool _reloadRequested;
 
         public string IconParentCommand => FournisseurFinancialsViewModel.AppCommand.Icon1Path;
         public string Title => "Soldes Fournisseurs";
@@ -123,9 +124,13 @@ public class SoldesFournisseursViewModel : EntityViewModel<FournisseurSoldeEntry
 
     protected override async Task LoadPagePKables<TResult>(Expression<Func<FournisseurSoldeEntry, TResult>> selector, int pageIndex, Expression<Func<FournisseurSoldeEntry, bool>> predicate, List<object> parameters, string searchOrderby, params string[] includs)
     {
-        // A load that is already running makes any other call return at once, so rapid refreshes
-        // cannot fill the list twice.
-        if (IsLoading) return;
+        // A call made while a load is running is remembered and replayed once that load ends, so
+        // rapid refreshes cannot fill the list twice.
+        if (IsLoading)
+        {
+            _reloadRequested = true;
+            return;
+        }
         IsLoading = true;
         ProjectedEntities?.Clear();
         try
@@ -157,6 +162,11 @@ public class SoldesFournisseursViewModel : EntityViewModel<FournisseurSoldeEntry
         {
             // The flag is reset in finally, so a failed query does not block later loads.
             IsLoading = false;
+            if (_reloadRequested)
+            {
+                _reloadRequested = false;
+                RefreshCommand.Execute();
+            }
         }
     }
 }
