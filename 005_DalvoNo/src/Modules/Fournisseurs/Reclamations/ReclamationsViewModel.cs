@@ -52,6 +52,7 @@ public class ReclamationsViewModel : BindableBase, IViewModelHeader
                 // The field is reset rather than the property, so the filter is applied once, not
                 // twice.
                 _pageIndex = 0;
+                RaisePropertyChanged(nameof(PageIndex));
                 ApplyFilter();
             }
         }
@@ -111,10 +112,10 @@ public class ReclamationsViewModel : BindableBase, IViewModelHeader
             new ReclamationsFixedCriterionDefinitionFactory());
         // A new search predicate resets to the first page; the field is set directly so
         // PageIndex's setter does not run ApplyFilter on stale entries before the reload.
-        SearchViewModel.LinqPredicateGenerated += (_, _) => { _pageIndex = 0; LoadAsync(); };
+        SearchViewModel.LinqPredicateGenerated += (_, _) => { _pageIndex = 0; RaisePropertyChanged(nameof(PageIndex)); LoadAsync(); };
 
         RefreshCommand = new AppCommand(
-            async () => { _pageIndex = 0; await LoadAsync(); },
+            async () => { _pageIndex = 0; RaisePropertyChanged(nameof(PageIndex)); await LoadAsync(); },
             () => !IsLoading)
         {
             Icon1Path = "pack://application:,,,/Ressources/Icons/iconReset.png",
