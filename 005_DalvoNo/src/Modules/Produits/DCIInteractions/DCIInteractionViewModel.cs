@@ -84,6 +84,8 @@ public class DCIInteractionViewModel : EntityViewModel<DCIInteraction>, INavigat
             foreach (var dci in dcis.OrderBy(x => x.Nom))
                 DCIs.Add(dci);
             HydrateDciNames();
+            // The DTO does not notify its changes; the bound view is refreshed so rows show the names.
+            System.Windows.Data.CollectionViewSource.GetDefaultView(ProjectedEntities)?.Refresh();
         });
     }
 
