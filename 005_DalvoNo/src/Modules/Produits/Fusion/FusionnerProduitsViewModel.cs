@@ -331,12 +331,20 @@ public class FusionnerProduitsViewModel : BindableBase, IDialogAware
     public void OnDialogClosed() { }
 
     /// <summary>
-    /// async void is required by the IDialogAware signature; exceptions from loading are not caught
-    /// here.
+    /// async void is required by the IDialogAware signature; exceptions from loading are caught
+    /// and reported here.
     /// </summary>
     public async void OnDialogOpened(IDialogParameters parameters)
     {
-        await ChargerAsync(parameters);
+        try
+        {
+            await ChargerAsync(parameters);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Impossible de charger les produits : " + ex.Message, Title,
+                MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     public async Task ChargerAsync(IDialogParameters? parameters)
