@@ -53,8 +53,10 @@ public class CategoryViewModel : BindableBase, IViewModelHeader
         SecondaryCommands = [RefreshCommand];
 
         // The load is started without awaiting it, so the constructor returns before the list is
-        // filled.
-        LoadAsync();
+        // filled; a failed load is reported to the user.
+        _ = LoadAsync().ContinueWith(t => { Application.Current.Dispatcher.Invoke(() =>
+                MessageBox.Show(t.Exception?.GetBaseException().Message, Title, MessageBoxButton.OK, MessageBoxImage.Error)); },
+            TaskContinuationOptions.OnlyOnFaulted);
     }
 
     private async Task LoadAsync() => Afficher(await LireAsync());
