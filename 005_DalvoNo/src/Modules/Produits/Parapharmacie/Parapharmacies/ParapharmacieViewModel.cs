@@ -447,7 +447,7 @@ namespace DalvoNo.Modules.Produits.Parapharmacie.Parapharmacies
                 if (EnLigneSeulement)
                 {
                     // Vue filtrée « en ligne » : le retrait doit sortir immédiatement de la liste.
-                    RefreshCommand.Execute();
+                    await ApplyEnLigneFiltreAsync(true);
                 }
                 else
                 {
@@ -534,6 +534,7 @@ namespace DalvoNo.Modules.Produits.Parapharmacie.Parapharmacies
 
         private async Task LoadAttributsForCategorieAsync(int? categorieId)
         {
+            var version = ++_categorieLoadVersion;
             // Marquer pour suppression les T2 déjà persistés
             var toRemove = T2s.Where(j => j.Id > 0).ToList();
             foreach (var j in toRemove)
@@ -553,7 +554,7 @@ namespace DalvoNo.Modules.Produits.Parapharmacie.Parapharmacies
                 0,
                 nameof(CategorieSet.CategorieAttributs),
                 $"{nameof(CategorieSet.CategorieAttributs)}.{nameof(CategorieAttributSet.AttributSet)}")).FirstOrDefault();
-            if (cat?.CategorieAttributs is null) return;
+            if (version != _categorieLoadVersion || cat?.CategorieAttributs is null) return;
             foreach (var ca in cat.CategorieAttributs.OrderBy(ca => ca.Order))
             {
                 AttributsForCategory.Add(ca);
@@ -578,6 +579,7 @@ namespace DalvoNo.Modules.Produits.Parapharmacie.Parapharmacies
                     AttributsForCategory.Add(j.CategorieAttributSet);
         }
         private bool _suppressCategorieReload;
+        private int _categorieLoadVersion;
 
         private void ResetCategorie()
         {
