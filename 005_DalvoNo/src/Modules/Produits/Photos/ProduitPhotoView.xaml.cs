@@ -43,6 +43,12 @@ public partial class ProduitPhotoView : UserControl
         // Stays collapsed until a photo is actually decoded.
         Visibility = Visibility.Collapsed;
         Unloaded += (_, _) => Annuler();
+        Loaded += (_, _) =>
+        {
+            // Restarts a load that was cancelled while the control was unloaded.
+            if (_annulation is null && ProduitId != Guid.Empty && Attente.Visibility == Visibility.Visible)
+                Charger(ProduitId);
+        };
     }
 
     private static void OnProduitIdChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) =>
