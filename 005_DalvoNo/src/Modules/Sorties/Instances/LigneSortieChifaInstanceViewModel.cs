@@ -322,6 +322,7 @@ public class LigneSortieChifaInstanceViewModel : LigneSortieViewModel<LigneSorti
         }
 
         var aPersister = new List<LigneSortieChifaSet>();
+        var stampees = false;
 
         // Le taux ne s'applique qu'aux lignes qui ne l'ont pas déjà reçu.
         void stampeLesLignes(List<LigneSortieChifaSet> lignes)
@@ -330,7 +331,13 @@ public class LigneSortieChifaInstanceViewModel : LigneSortieViewModel<LigneSorti
             {
                 // Only lines with an Id are collected for an explicit update. New lines get their
                 // rate saved through ValiderNouveau instead.
-                if (StamperSiConnu(ligne) && ligne.Id > 0)
+                if (!StamperSiConnu(ligne))
+                {
+                    continue;
+                }
+
+                stampees = true;
+                if (ligne.Id > 0)
                 {
                     lignes.Add(ligne);
                 }
@@ -365,8 +372,8 @@ public class LigneSortieChifaInstanceViewModel : LigneSortieViewModel<LigneSorti
             await _repository.UpdateAsync(ligne);
         }
 
-        // If no saved line changed, the displayed total is left as is.
-        if (aPersister.Count == 0)
+        // If no line was stamped, the displayed total is left as is.
+        if (!stampees)
         {
             return;
         }
