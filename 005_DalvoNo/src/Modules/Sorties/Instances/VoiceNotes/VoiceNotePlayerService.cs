@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Media.Imaging;
 using QRCoder;
@@ -20,6 +21,7 @@ public sealed class VoiceNotePlayerService : IDisposable
     private volatile List<VoiceNoteListItem> _notes = new List<VoiceNoteListItem>();
     private int _instanceId;
     private string _clientName = string.Empty;
+    private string _token = string.Empty;
     public string ServerUrl { get; private set; }
     public BitmapImage QrCode { get; private set; }
 
@@ -57,7 +59,8 @@ public sealed class VoiceNotePlayerService : IDisposable
         }
 
         var ip = GetLocalIp();
-        ServerUrl = $"http://{ip}:{Port}/";
+        _token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+        ServerUrl = $"http://{ip}:{Port}/{_token}/";
         QrCode = BuildQrBitmap(ServerUrl);
         _cts = new System.Threading.CancellationTokenSource();
         _started = true;
@@ -123,6 +126,15 @@ public sealed class VoiceNotePlayerService : IDisposable
             {
                 path = path.Substring(0, qIdx);
             }
+
+            var prefix = "/" + _token;
+            if (!path.StartsWith(prefix + "/", StringComparison.Ordinal))
+            {
+                await Send404Async(stream).ConfigureAwait(false);
+                return;
+            }
+
+            path = path.Substring(prefix.Length);
 
             if (path == "/" || path == "/index.html")
             {
@@ -232,7 +244,7 @@ public sealed class VoiceNotePlayerService : IDisposable
     <span class=""note-dur"">{WebUtility.HtmlEncode(n.DurationText)}</span>
     <span class=""note-time"">{WebUtility.HtmlEncode(n.TimeText)}</span>
   </div>
-  <audio controls preload=""metadata""><source src=""/audio/{i}"" type=""audio/wav""></audio>
+  <audio controls preload=""metadata""><source src=""audio/{i}"" type=""audio/wav""></audio>
 </div>");
         }
 
