@@ -62,8 +62,8 @@ public static class TraitementChifa
         }
         // Example: lots (30, 2) and (10, 1) give 70 units; with a dose of 1.5 taken twice a day,
         // 70 / 3 = 23.33.
-        double totalU = liste.Sum(l => (double)l.Contenance * l.Unites);
+        decimal totalU = liste.Sum(l => l.Contenance * l.Unites);
         // A partial day is rounded up, so 23.33 becomes 24 days.
-        return (int)Math.Ceiling(totalU / (dose * prisesParJour));
+        return (int)Math.Ceiling(totalU / ((decimal)dose * prisesParJour));
     }
 }
