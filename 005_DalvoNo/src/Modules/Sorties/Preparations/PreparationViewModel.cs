@@ -337,8 +337,8 @@ namespace DalvoNo.Modules.Sorties.Preparations
         {
             if (preparation is null) return;
             // Lots are fetched only when the collection is empty; an already loaded collection is
-            // left as is, and a null one also passes this check.
-            if (preparation.LigneSortieSets?.Count != 0) return;
+            // left as is, and a null one is treated as empty.
+            if ((preparation.LigneSortieSets?.Count ?? 0) != 0) return;
 
             preparation.LigneSortieSets = [
                 .. (await _ligneSortieRepository.GetOffsetPaginatedIPKablesAsync(
