@@ -24,6 +24,8 @@ namespace DalvoNo.Modules.Sorties.Ventes.CommandesClients {
         /// </summary>
         private int? _clientSetId;
 
+        private bool _isSaving;
+
         public string Title { get; } = "Commande client";
 
         public IEnumerable<ForeignKeyEntity<Guid>> Produits {
@@ -77,33 +79,40 @@ namespace DalvoNo.Modules.Sorties.Ventes.CommandesClients {
         /// <summary>
         /// Saving needs a real product (not Guid.Empty) and a strictly positive quantity.
         /// </summary>
-        private bool CanEnregistrer() => ProduitId.HasValue && ProduitId.Value != Guid.Empty && Qte > 0;
+        private bool CanEnregistrer() => !_isSaving && ProduitId.HasValue && ProduitId.Value != Guid.Empty && Qte > 0;
 
         private async Task EnregistrerAsync() {
             // Checked again because the command can run after the inputs change.
             if (!CanEnregistrer()) return;
 
-            // Blank optional text is stored as null and other text trimmed; every new order starts
-            // as awaiting.
-            var entity = new CommandeClientSet {
-                ProduitId = ProduitId!.Value,
-                Qte = Qte,
-                ClientSetId = _clientSetId,
-                NomClient = string.IsNullOrWhiteSpace(NomClient) ? null : NomClient.Trim(),
-                Telephone = string.IsNullOrWhiteSpace(Telephone) ? null : Telephone.Trim(),
-                Commentaire = string.IsNullOrWhiteSpace(Commentaire) ? null : Commentaire.Trim(),
-                DateDemande = DateTime.Now,
-                Statut = StatutCommandeClient.EnAttente
-            };
-            await _repository.AddAsync(entity);
+            _isSaving = true;
+            EnregistrerCommand.RaiseCanExecuteChanged();
+            try {
+                // Blank optional text is stored as null and other text trimmed; every new order starts
+                // as awaiting.
+                var entity = new CommandeClientSet {
+                    ProduitId = ProduitId!.Value,
+                    Qte = Qte,
+                    ClientSetId = _clientSetId,
+                    NomClient = string.IsNullOrWhiteSpace(NomClient) ? null : NomClient.Trim(),
+                    Telephone = string.IsNullOrWhiteSpace(Telephone) ? null : Telephone.Trim(),
+                    Commentaire = string.IsNullOrWhiteSpace(Commentaire) ? null : Commentaire.Trim(),
+                    DateDemande = DateTime.Now,
+                    Statut = StatutCommandeClient.EnAttente
+                };
+                await _repository.AddAsync(entity);
 
-            // The product name for the alert comes from the loaded list, falling back to a dash
-            // when it is absent.
-            var nomProduit = System.Linq.Enumerable.FirstOrDefault(Produits, p => p.Id == entity.ProduitId)?.Value ?? "—";
-            // Pharmacists are alerted only after the order has been saved.
-            await _pharmacistNotifier.NotifyCommandeClientAsync(entity, nomProduit);
+                // The product name for the alert comes from the loaded list, falling back to a dash
+                // when it is absent.
+                var nomProduit = System.Linq.Enumerable.FirstOrDefault(Produits, p => p.Id == entity.ProduitId)?.Value ?? "—";
+                // Pharmacists are alerted only after the order has been saved.
+                await _pharmacistNotifier.NotifyCommandeClientAsync(entity, nomProduit);
 
-            RequestClose?.Invoke(new DialogResult(ButtonResult.OK));
+                RequestClose?.Invoke(new DialogResult(ButtonResult.OK));
+            } finally {
+                _isSaving = false;
+                EnregistrerCommand.RaiseCanExecuteChanged();
+            }
         }
 
         public event Action<IDialogResult>? RequestClose;
