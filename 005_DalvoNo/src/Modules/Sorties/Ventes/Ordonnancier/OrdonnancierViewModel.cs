@@ -602,9 +602,16 @@ namespace DalvoNo.Modules.Sorties.Ventes.Ordonnancier
         {
             // Order matters. The photos are saved, then the lists are reloaded, then the sync
             // reads those reloaded lists to set the supporting-documents flag.
-            await _photoRepository.SavePhotosAsync(sortieId, photos);
-            await LoadEntryPhotosAsync(sortieId);
-            await SyncPiecesJustificativesAsync(sortieId);
+            try
+            {
+                await _photoRepository.SavePhotosAsync(sortieId, photos);
+                await LoadEntryPhotosAsync(sortieId);
+                await SyncPiecesJustificativesAsync(sortieId);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"Erreur d'enregistrement : {ex.Message}", "Erreur", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private async Task OnAnnulerEntreeAsync()
