@@ -119,7 +119,21 @@ public class PsychotropeDocumentsDialogViewModel : BindableBase, IDialogAware
         SetTypeCNICommand = new DelegateCommand(() => ActiveType = TypePhotoOrdonnancier.CNI);
         // Disabled while saving so a second click cannot save the same new photos twice.
         TerminerCommand = new DelegateCommand(
-            async () => await TerminerAsync(),
+            async () =>
+            {
+                try
+                {
+                    await TerminerAsync();
+                }
+                catch (System.Exception ex)
+                {
+                    System.Windows.MessageBox.Show(
+                        "L'enregistrement des pièces justificatives a échoué : " + ex.Message,
+                        "Erreur",
+                        System.Windows.MessageBoxButton.OK,
+                        System.Windows.MessageBoxImage.Error);
+                }
+            },
             () => !IsSaving).ObservesProperty(() => IsSaving);
 
         // Closing with Cancel leaves any photos captured in this session unsaved.
