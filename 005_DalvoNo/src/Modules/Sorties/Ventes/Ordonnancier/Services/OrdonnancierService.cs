@@ -184,7 +184,9 @@ public class OrdonnancierService
                                     if (!EstConflitTransitoire(ex) || attempts == 4) throw;
                                     // After a conflict, reseed from the database so the next try
                                     // starts past numbers other writers have taken.
-                                    int newSeed = NextNumeroSeedAsync(ctx).GetAwaiter().GetResult();
+                                    int newSeed = (ctx.Set<LigneSortieSet>()
+                                        .Where(ls => ls.NumeroOrdreOrdonnancier > 0)
+                                        .Max(ls => (int?)ls.NumeroOrdreOrdonnancier) ?? 0) + 1;
                                     _nextNumero = Math.Max(_nextNumero, newSeed);
                                     baseNum = Math.Max(_nextNumero, max + 1);
                                 }
