@@ -402,14 +402,16 @@ namespace DalvoNo.Modules.Sorties.Ventes.VenteChifa
         }
 
         /// <summary>
-        /// ToDictionary throws on a duplicate ProduitId, so a prescription with the same product on
-        /// two lines fails here.
+        /// When the same ProduitId appears on several lines, the first request for that product is
+        /// used for every one of them.
         /// </summary>
         private static List<JustificationLigne> BuildJustifications(
             SimulationResult sim,
             IReadOnlyList<LigneOrdonnanceRequest> demandes)
         {
-            var demandesParProduit = demandes.ToDictionary(d => d.ProduitId);
+            var demandesParProduit = demandes
+                .GroupBy(d => d.ProduitId)
+                .ToDictionary(g => g.Key, g => g.First());
             return sim.Lignes.Select(ligne =>
             {
                 var lot     = ligne.LotChoisi;
