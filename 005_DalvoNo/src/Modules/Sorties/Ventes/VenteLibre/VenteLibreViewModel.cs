@@ -408,6 +408,7 @@ public class VenteLibreViewModel : SortieEntityViewModel<SortieVenteLibreSet, Li
 
         Versement = 0m;
         _pendingMontantTpe = 0m;
+        _commandeBoutiqueEnCours = null;
         PendingPhotosOrdonnance.Clear();
         PendingPhotosCNI.Clear();
 
