@@ -61,6 +61,7 @@ public class AnalyseViewModel : BindableBase, INavigationAware
 
     private bool _isLoading;
     public bool IsLoading { get => _isLoading; set => SetProperty(ref _isLoading, value); }
+    private bool _rechargeDemandee;
 
     public DelegateCommand RefreshCommand { get; }
     public DelegateCommand EffacerFiltresCommand { get; }
@@ -162,7 +163,7 @@ public class AnalyseViewModel : BindableBase, INavigationAware
         // Guards against overlapping loads from presets, the refresh button and navigation firing
         // together; the refresh command is also disabled through ObservesProperty while this flag
         // is set.
-        if (IsLoading) return;
+        if (IsLoading) { _rechargeDemandee = true; return; }
         IsLoading = true;
         try
         {
@@ -232,6 +233,7 @@ public class AnalyseViewModel : BindableBase, INavigationAware
                 PeriodeLabel);
         }
         finally { IsLoading = false; }
+        if (_rechargeDemandee) { _rechargeDemandee = false; await LoadAsync(); }
     }
 
     private async Task ChargerFournisseursAsync()

@@ -137,6 +137,7 @@ public class AnalyseAchatsViewModel : BindableBase, INavigationAware
         get => _isLoading;
         set => SetProperty(ref _isLoading, value);
     }
+    private bool _rechargeDemandee;
 
     public DelegateCommand RefreshCommand { get; }
     public DelegateCommand EffacerFiltresCommand { get; }
@@ -200,9 +201,9 @@ public class AnalyseAchatsViewModel : BindableBase, INavigationAware
 
     private async Task LoadAsync()
     {
-        // A second call during a load returns at once; the quick range buttons have no CanExecute
-        // guard, so only this check keeps loads from overlapping.
-        if (IsLoading) return;
+        // A second call during a load returns at once and a reload follows when it ends; the quick
+        // range buttons have no CanExecute guard, so only this check keeps loads from overlapping.
+        if (IsLoading) { _rechargeDemandee = true; return; }
         IsLoading = true;
         try
         {
@@ -263,6 +264,7 @@ public class AnalyseAchatsViewModel : BindableBase, INavigationAware
         {
             IsLoading = false;
         }
+        if (_rechargeDemandee) { _rechargeDemandee = false; await LoadAsync(); }
     }
 
     private async Task ChargerFournisseursAsync()

@@ -70,6 +70,7 @@ public class AssortimentViewModel : BindableBase, INavigationAware
     public DateTime? Au { get => _au; set { if (SetProperty(ref _au, value)) RaisePropertyChanged(nameof(PeriodeLabel)); } }
     public string PeriodeLabel => $"{Du:dd/MM/yyyy} – {Au:dd/MM/yyyy}";
     public bool IsLoading { get => _isLoading; set => SetProperty(ref _isLoading, value); }
+    private bool _rechargeDemandee;
     public DelegateCommand RefreshCommand { get; }
     public DelegateCommand CetteAnneeCommand { get; }
     public DelegateCommand AnneePrecedenteCommand { get; }
@@ -92,7 +93,7 @@ public class AssortimentViewModel : BindableBase, INavigationAware
     private async Task LoadAsync()
     {
         // Skips overlapping loads from repeated clicks or navigation.
-        if (IsLoading) return;
+        if (IsLoading) { _rechargeDemandee = true; return; }
         IsLoading = true;
         try
         {
@@ -128,6 +129,7 @@ public class AssortimentViewModel : BindableBase, INavigationAware
             Synthese.Publier(() => AssortimentSynthese.Construire(kpis, lignes, mat, top, voirMarges), PeriodeLabel);
         }
         finally { IsLoading = false; }
+        if (_rechargeDemandee) { _rechargeDemandee = false; await LoadAsync(); }
     }
 
     /// <summary>

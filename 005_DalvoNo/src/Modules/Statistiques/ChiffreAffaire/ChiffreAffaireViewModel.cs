@@ -44,6 +44,7 @@ public class ChiffreAffaireViewModel : BindableBase, INavigationAware
     // ── Etat ─────────────────────────────────────────────────────────────
     private bool _isLoading;
     public bool IsLoading { get => _isLoading; set => SetProperty(ref _isLoading, value); }
+    private bool _rechargeDemandee;
 
     // ── Commandes ────────────────────────────────────────────────────────
     public DelegateCommand RefreshCommand { get; }
@@ -132,9 +133,9 @@ public class ChiffreAffaireViewModel : BindableBase, INavigationAware
     // ── Chargement ───────────────────────────────────────────────────────
     private async Task LoadAsync()
     {
-        // Re-entry guard: a second call while loading returns at once without reloading, so a
-        // shortcut clicked mid-load only changes the dates.
-        if (IsLoading) return;
+        // Re-entry guard: a second call while loading returns at once, and a reload follows when
+        // the running one ends, so a shortcut clicked mid-load still loads its dates.
+        if (IsLoading) { _rechargeDemandee = true; return; }
         IsLoading = true;
         try
         {
@@ -210,6 +211,7 @@ public class ChiffreAffaireViewModel : BindableBase, INavigationAware
             // Always reset, even on exception, otherwise RefreshCommand would stay disabled.
             IsLoading = false;
         }
+        if (_rechargeDemandee) { _rechargeDemandee = false; await LoadAsync(); }
     }
 
     /// <summary>
