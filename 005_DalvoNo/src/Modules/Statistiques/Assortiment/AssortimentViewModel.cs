@@ -51,9 +51,9 @@ public class AssortimentViewModel : BindableBase, INavigationAware
         RefreshCommand = new DelegateCommand(async () => await LoadAsync(), () => !IsLoading).ObservesProperty(() => IsLoading);
         CetteAnneeCommand = new DelegateCommand(async () => await SetRangeAsync(new DateTime(DateTime.Today.Year, 1, 1), DateTime.Today));
         AnneePrecedenteCommand = new DelegateCommand(async () => await SetRangeAsync(new DateTime(DateTime.Today.Year - 1, 1, 1), new DateTime(DateTime.Today.Year - 1, 12, 31)));
-        // Starts on the same day of the month eleven months back, so the current month plus the
-        // eleven before it are covered.
-        DouzeMoisCommand = new DelegateCommand(async () => { var d = DateTime.Today; await SetRangeAsync(d.AddMonths(-11).Date, DateTime.Today); });
+        // Starts on the first of the month eleven months back, so the current month plus the
+        // eleven before it are covered whole.
+        DouzeMoisCommand = new DelegateCommand(async () => { var d = DateTime.Today; await SetRangeAsync(new DateTime(d.Year, d.Month, 1).AddMonths(-11), DateTime.Today); });
         ExporterAbcCommand = new DelegateCommand(ExporterAbc);
     }
     public DelegateCommand ExporterAbcCommand { get; }
@@ -63,7 +63,7 @@ public class AssortimentViewModel : BindableBase, INavigationAware
         var path = ReportExporter.ChoisirFichier($"abc-assortiment-{Du:yyyyMMdd}-{Au:yyyyMMdd}.csv"); if (path is null) return;
         // Numbers use the current culture, so the decimal separator follows the machine's regional
         // settings.
-        ReportExporter.ExportCsv(path, new[] { "Produit", "Classe", "CA", "Marge", "Part %", "Cumul %" }, Abc, a => new[] { a.Produit, a.Classe, a.CA.ToString("0.00", System.Globalization.CultureInfo.CurrentCulture), a.Marge.ToString("0.00", System.Globalization.CultureInfo.CurrentCulture), a.Part.ToString("0.#", System.Globalization.CultureInfo.CurrentCulture), a.CumulPct.ToString("0.#", System.Globalization.CultureInfo.CurrentCulture) }, $"Analyse ABC du {Du:dd/MM/yyyy} au {Au:dd/MM/yyyy}");
+        ReportExporter.ExportCsv(path, new[] { "Produit", "Classe", "CA", "Marge", "Part %", "Cumul %" }, _abcComplet, a => new[] { a.Produit, a.Classe, a.CA.ToString("0.00", System.Globalization.CultureInfo.CurrentCulture), a.Marge.ToString("0.00", System.Globalization.CultureInfo.CurrentCulture), a.Part.ToString("0.#", System.Globalization.CultureInfo.CurrentCulture), a.CumulPct.ToString("0.#", System.Globalization.CultureInfo.CurrentCulture) }, $"Analyse ABC du {Du:dd/MM/yyyy} au {Au:dd/MM/yyyy}");
     }
 
     public DateTime? Du { get => _du; set { if (SetProperty(ref _du, value)) RaisePropertyChanged(nameof(PeriodeLabel)); } }
@@ -78,6 +78,7 @@ public class AssortimentViewModel : BindableBase, INavigationAware
     private AbcKpis _kpis = new();
     public AbcKpis Kpis { get => _kpis; set => SetProperty(ref _kpis, value); }
     private List<ProduitAbc> _abc = new();
+    private List<ProduitAbc> _abcComplet = new();
     public List<ProduitAbc> Abc { get => _abc; set => SetProperty(ref _abc, value); }
     private List<QuadrantStat> _matrice = new();
     public List<QuadrantStat> Matrice { get => _matrice; set => SetProperty(ref _matrice, value); }
@@ -120,7 +121,7 @@ public class AssortimentViewModel : BindableBase, INavigationAware
             var abc = lignes.Take(50).ToList();
 
             // The bound properties are assigned on the UI thread.
-            Application.Current.Dispatcher.Invoke(() => { Kpis = kpis; Abc = abc; Matrice = mat; Top = top; });
+            Application.Current.Dispatcher.Invoke(() => { Kpis = kpis; _abcComplet = lignes; Abc = abc; Matrice = mat; Top = top; });
 
             bool voirMarges;
             // Any failure while resolving or checking the permission hides the margins.
