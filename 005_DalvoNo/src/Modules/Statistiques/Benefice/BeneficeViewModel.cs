@@ -26,6 +26,7 @@ public class BeneficeViewModel : BindableBase, INavigationAware
     private List<BeneficeMois> _lignes = new();
     private BeneficeMois _total = new() { IsTotal = true, Mois = "TOTAL" };
     private bool _isLoading;
+    private bool _reloadPending;
 
     public BeneficeViewModel(BeneficeRepository repository, IAnalyticsOnDemandRefresher refresher)
     {
@@ -66,8 +67,8 @@ public class BeneficeViewModel : BindableBase, INavigationAware
     private async Task LoadAsync()
     {
         // Annee's setter, the command and navigation can all start a load. A second call while one
-        // is running returns at once without reloading.
-        if (IsLoading) return; // garde anti-réentrance
+        // is running returns at once and a reload follows when the running one ends.
+        if (IsLoading) { _reloadPending = true; return; } // garde anti-réentrance
         IsLoading = true;
         try
         {
@@ -132,7 +133,11 @@ public class BeneficeViewModel : BindableBase, INavigationAware
             var annee = Annee;
             Synthese.Publier(() => BeneficeSynthese.Construire(mois, total, annee, System.DateTime.Today), PeriodeLabel);
         }
-        finally { IsLoading = false; }
+        finally
+        {
+            IsLoading = false;
+            if (_reloadPending) { _reloadPending = false; _ = LoadAsync(); }
+        }
     }
 
     public async void OnNavigatedTo(NavigationContext navigationContext)
