@@ -156,7 +156,13 @@ namespace DalvoNo.Modules.Statistiques.BoitesVendues
             using var ctx = _factory();
             // Long timeout: a wide period can cover a very large number of fact rows.
             ctx.Database.SetCommandTimeout(300);
-            var lignes = await Perimetre(ctx, f)
+            // With a line filter, every line of the tickets holding a retained line is read, so
+            // Calculer has the whole ticket CA for the prorata and applies the filter itself.
+            var tickets = Perimetre(ctx, f).Select(y => y.SortieId);
+            var source = f.FiltreLigne
+                ? PerimetreVente(ctx, f).Where(x => tickets.Contains(x.SortieId))
+                : Perimetre(ctx, f);
+            var lignes = await source
                 .Select(x => new LigneFait
                 {
                     SortieId = x.SortieId,
