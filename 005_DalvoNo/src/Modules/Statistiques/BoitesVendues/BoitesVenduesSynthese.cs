@@ -178,6 +178,10 @@ public static class BoitesVenduesSynthese
                         {
                             b.Positif($"Activité en hausse : {Fmt.Evolution(vb)} de boîtes et {Fmt.Evolution(vbe)} de bénéfice par rapport à {libelleComparaison}.");
                         }
+                        else if (vb >= VariationNotable)
+                        {
+                            b.Info($"Plus de boîtes vendues : {Fmt.Evolution(vb)} par rapport à {libelleComparaison}, pour {Fmt.Evolution(vbe)} de bénéfice.");
+                        }
                         else if (vb <= -VariationNotable)
                         {
                             b.Attention($"Moins de boîtes vendues : {Fmt.Evolution(vb)} par rapport à {libelleComparaison} ({Boites(comparaison.Boites)} → {Boites(totaux.Boites)}).")
