@@ -84,7 +84,7 @@ public class ClientsFournisseursRepository
         // Depuis entrée_fournisseur.echeance (source canonique) : une échéance = la plus ancienne
         // entrée échue du fournisseur ; sinon (non échu) la plus proche à venir.
         var rows = await db.Set<EntreeFournisseurSet>().AsNoTracking()
-            .Where(e => e.Echeance.HasValue)
+            .Where(e => e.Echeance.HasValue && e.Fournisseur!.Solde > 0)
             .GroupBy(e => new { e.FournisseurId, e.Fournisseur!.Nom, e.Fournisseur.Solde })
             .Select(g => new
             {
