@@ -74,7 +74,13 @@ public class ClientsFournisseursViewModel : Prism.Mvvm.BindableBase, INavigation
         try
         {
             // Jamais de données de dettes affichées depuis une copie qui ne reflète plus la base.
-            await _refresher.RefreshNowAsync();
+            try { await _refresher.RefreshNowAsync(); }
+            catch (Exception ex)
+            {
+                System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                    System.Windows.MessageBox.Show(ex.Message, "Clients & Fournisseurs"));
+                return;
+            }
 
             // The four queries run in parallel. Each failure is swallowed and replaced by an empty
             // value, so one failing query does not block the others.
