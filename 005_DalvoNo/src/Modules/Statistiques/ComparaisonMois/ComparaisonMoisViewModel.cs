@@ -69,6 +69,7 @@ namespace DalvoNo.Modules.Statistiques.ComparaisonMois
             $"{ComparaisonMoisRepository.MoisFr[Math.Clamp(MoisSelectionne, 1, 12) - 1]} — {NbAnnees} dernières années";
 
         private bool _isLoading = false;
+        private bool _rechargementDemande;
         public bool IsLoading
         {
             get => _isLoading;
@@ -183,10 +184,13 @@ namespace DalvoNo.Modules.Statistiques.ComparaisonMois
 
         private async Task LoadAsync()
         {
-            // A reload requested while another is running is ignored, so a selection change made
-            // during loading is not reflected until the next refresh.
-            if (IsLoading) return;
+            // A reload requested while another is running is deferred and started once the
+            // current one has finished, so a selection change made during loading is reflected.
+            if (IsLoading) { _rechargementDemande = true; return; }
             IsLoading = true;
+            int mois = MoisSelectionne;
+            int nbAnnees = NbAnnees;
+            string titre = TitreComparaison;
             try
             {
                 await _refresher.RefreshNowAsync();
@@ -194,11 +198,11 @@ namespace DalvoNo.Modules.Statistiques.ComparaisonMois
                 int anneeMax = DateTime.Today.Year;
                 // Never goes below the floor year, even when the requested depth would reach
                 // further back.
-                int anneeMin = Math.Max(_plancherAnnee, anneeMax - NbAnnees + 1);
+                int anneeMin = Math.Max(_plancherAnnee, anneeMax - nbAnnees + 1);
                 List<ComparaisonAnnee> data;
                 // A failed read gives an empty list; the screen then shows "no data" instead of an
                 // error.
-                try { data = await _repo.GetComparaisonAsync(MoisSelectionne, anneeMin, anneeMax); }
+                try { data = await _repo.GetComparaisonAsync(mois, anneeMin, anneeMax); }
                 catch { data = new List<ComparaisonAnnee>(); }
 
                 // Bar widths are proportional to the largest revenue, which spans 420 units; all
@@ -207,20 +211,20 @@ namespace DalvoNo.Modules.Statistiques.ComparaisonMois
                 foreach (var l in data)
                     l.CaBarWidth = maxCa > 0 ? (double)l.CA / maxCa * 420 : 0;
 
-                var synthese = ComparaisonMoisRepository.Synthetiser(data, MoisSelectionne);
+                var synthese = ComparaisonMoisRepository.Synthetiser(data, mois);
 
                 List<ComparaisonFournisseur> fournisseurs;
-                try { fournisseurs = await _repo.GetFournisseursAsync(MoisSelectionne, data.Select(l => l.Annee).ToList(), 12); }
+                try { fournisseurs = await _repo.GetFournisseursAsync(mois, data.Select(l => l.Annee).ToList(), 12); }
                 catch { fournisseurs = new(); }
 
                 var colonnes = data.Select(l => l.Libelle).ToList();
 
                 InstancesEnAttenteCa instances;
-                try { instances = await _repo.GetInstancesEnAttenteAsync(MoisSelectionne, Enumerable.Range(anneeMin, anneeMax - anneeMin + 1).ToList()); }
+                try { instances = await _repo.GetInstancesEnAttenteAsync(mois, Enumerable.Range(anneeMin, anneeMax - anneeMin + 1).ToList()); }
                 catch { instances = new(); }
 
                 UgVendues ug;
-                try { ug = await _repo.GetUgVenduesAsync(MoisSelectionne, Enumerable.Range(anneeMin, anneeMax - anneeMin + 1).ToList()); }
+                try { ug = await _repo.GetUgVenduesAsync(mois, Enumerable.Range(anneeMin, anneeMax - anneeMin + 1).ToList()); }
                 catch { ug = new(); }
 
                 // Bound properties are replaced on the UI thread because the awaits above may
@@ -243,8 +247,8 @@ namespace DalvoNo.Modules.Statistiques.ComparaisonMois
                 catch { voirMarges = false; }
                 // The month is copied so that the deferred construction uses the month that was
                 // actually loaded.
-                int moisSynthese = MoisSelectionne;
-                Conclusions.Publier(() => ComparaisonMoisSynthese.Construire(data, synthese, moisSynthese, DateTime.Today, voirMarges), TitreComparaison);
+                int moisSynthese = mois;
+                Conclusions.Publier(() => ComparaisonMoisSynthese.Construire(data, synthese, moisSynthese, DateTime.Today, voirMarges), titre);
             }
             finally
             {
@@ -252,6 +256,11 @@ namespace DalvoNo.Modules.Statistiques.ComparaisonMois
                 // AucuneDonnee depends on IsLoading, which SetProperty does not notify for this
                 // property.
                 System.Windows.Application.Current.Dispatcher.Invoke(() => RaisePropertyChanged(nameof(AucuneDonnee)));
+                if (_rechargementDemande)
+                {
+                    _rechargementDemande = false;
+                    _ = LoadAsync();
+                }
             }
         }
 
