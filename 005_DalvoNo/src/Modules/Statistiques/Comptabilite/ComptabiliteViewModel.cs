@@ -27,6 +27,7 @@ public class ComptabiliteViewModel : BindableBase, INavigationAware
     private DateTime? _du;
     private DateTime? _au;
     private bool _isLoading;
+    private bool _rechargerApres;
 
     /// <summary>
     /// Fiche synthèse de l'onglet. Voir <see cref="DalvoNo.Modules.Statistiques.Synthese.SyntheseViewModel"/>.
@@ -92,9 +93,10 @@ public class ComptabiliteViewModel : BindableBase, INavigationAware
     private async Task LoadAsync()
     {
         // Re-entry guard: CeMois, MoisPrecedent, CetteAnnee and OnNavigatedTo do not check
-        // IsLoading, so a second call while a load runs returns here and the in-flight load keeps
-        // the range it already read.
-        if (IsLoading) return;
+        // IsLoading, so a second call while a load runs is recorded here and the load is run again
+        // with the current range once the in-flight one ends.
+        if (IsLoading) { _rechargerApres = true; return; }
+        _rechargerApres = false;
         IsLoading = true;
         try
         {
@@ -116,11 +118,10 @@ public class ComptabiliteViewModel : BindableBase, INavigationAware
             var duUtc = DateTime.SpecifyKind(du, DateTimeKind.Unspecified);
             var auUtcExclusive = DateTime.SpecifyKind(au.AddDays(1), DateTimeKind.Unspecified);
 
-            // Each query falls back to an empty result on any exception, so one failing query
-            // leaves the other two tabs filled instead of failing the whole load.
-            var tvaT = SafeAsync(() => _repo.GetDeclarationTvaAsync(duKey, auKey), (new DeclarationTva(), new List<BandeTva>()));
-            var journalT = SafeAsync(() => _repo.GetJournalAchatsAsync(duKey, auKey), new List<JournalAchatLigne>());
-            var timbresT = SafeAsync(() => _repo.GetRegistreTimbresAsync(duUtc, auUtcExclusive), new RegistreTimbre());
+            // The three queries run in parallel; a failure in any of them fails the whole load.
+            var tvaT = _repo.GetDeclarationTvaAsync(duKey, auKey);
+            var journalT = _repo.GetJournalAchatsAsync(duKey, auKey);
+            var timbresT = _repo.GetRegistreTimbresAsync(duUtc, auUtcExclusive);
             await Task.WhenAll(tvaT, journalT, timbresT);
 
             var (entete, bandes) = tvaT.Result;
@@ -141,10 +142,21 @@ public class ComptabiliteViewModel : BindableBase, INavigationAware
             // exactly what was just assigned; today is passed in for the period computations.
             Synthese.Publier(() => ComptabiliteSynthese.Construire(entete, bandes, timbres, journal, du, au, DateTime.Today), PeriodeLabel);
         }
+        catch (Exception ex)
+        {
+            System.Windows.Application.Current.Dispatcher.Invoke(() =>
+            {
+                Tva = new DeclarationTva();
+                Bandes = new List<BandeTva>();
+                Journal = new List<JournalAchatLigne>();
+                Timbres = new RegistreTimbre();
+                System.Windows.MessageBox.Show($"Chargement de la comptabilité impossible : {ex.Message}",
+                    "Comptabilité (G50)", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+            });
+        }
         finally { IsLoading = false; }
+        if (_rechargerApres) await LoadAsync();
     }
-
-    private static async Task<T> SafeAsync<T>(Func<Task<T>> f, T fallback) { try { return await f(); } catch { return fallback; } }
 
     // ── Exports CSV ───────────────
     private void ExporterJournal()
