@@ -142,6 +142,11 @@ public class StatistiquesDashboardViewModel : BindableBase, INavigationAware
             // than failing.
             var du = StatistiquesRepository.DateKey((Du ?? DateTime.Today).Date);
             var au = StatistiquesRepository.DateKey((Au ?? DateTime.Today).Date);
+            // Captured as plain dates now so the synthesis builder keeps this load's range even if
+            // the filters change later.
+            var duSynthese = (Du ?? DateTime.Today).Date;
+            var auSynthese = (Au ?? DateTime.Today).Date;
+            var periodeLabel = PeriodeLabel;
 
             var kpisT = SafeAsync(() => _repo.GetKpisAsync(du, au), new DashboardKpis());
             var caT = SafeAsync(() => _repo.GetCAAsync(du, au, Granularite.Mois), new SerieResultat());
@@ -195,17 +200,13 @@ public class StatistiquesDashboardViewModel : BindableBase, INavigationAware
                 voirMarges = sc.CanExecute("Marges", "Read");
             }
             catch { voirMarges = false; }
-            // Captured as plain dates now so the synthesis builder keeps this load's range even if
-            // the filters change later.
-            var duSynthese = (Du ?? DateTime.Today).Date;
-            var auSynthese = (Au ?? DateTime.Today).Date;
-            // Le builder prend l'état courant (filtres Du/Au) → la synthèse
-            // est republiée à chaque rafraîchissement.
+            // Le builder prend les bornes et le libellé figés au début du chargement → la
+            // synthèse est republiée à chaque rafraîchissement.
             Synthese.Publier(
                 () => StatistiquesDashboardSynthese.Construire(
                     kpis, ca, marge, canaux, cats, leader,
                     duSynthese, auSynthese, DateTime.Today, voirMarges),
-                PeriodeLabel);
+                periodeLabel);
         }
         finally
         {
