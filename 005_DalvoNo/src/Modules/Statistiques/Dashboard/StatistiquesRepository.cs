@@ -255,7 +255,7 @@ public class StatistiquesRepository
     {
         using var ctx = _factory();
         // Null employees fold into key 0, giving one row for all unassigned sales. The rows are
-        // returned in query order, not ranked.
+        // ranked by the chosen measure further down.
         var rows = await ctx.FaitVentes.AsNoTracking()
             .Where(f => f.DateKey >= du && f.DateKey <= au)
             .GroupBy(f => f.EmployeId ?? 0)
@@ -297,7 +297,7 @@ public class StatistiquesRepository
             Unites = r.Unites,
             NbVentes = ticketsParEmploye.TryGetValue(r.EmployeId, out var n) ? n : 0,
             NbLignes = r.NbLignes,
-        }).ToList();
+        }).OrderByDescending(l => mesure == Mesure.Marge ? l.Marge : l.CA).ToList();
 
         // Bars are relative to the maximum of the chosen metric.
         FillBarAndPct(lignes, l => (double)(mesure == Mesure.Marge ? l.Marge : l.CA), (l, w) => l.BarWidth = w, (l, p) => { });
