@@ -22,6 +22,7 @@ public class StatsDetailsViewModel : BindableBase, INavigationAware
     private readonly IAnalyticsOnDemandRefresher _refresher;
     private DateTime? _du;
     private DateTime? _au;
+    private bool _reloadPending;
 
     // Synthese : publiee par LoadAsync.
     public SyntheseViewModel Synthese { get; } = new("CA détaillé");
@@ -102,13 +103,20 @@ public class StatsDetailsViewModel : BindableBase, INavigationAware
         // Guards against overlapping loads, since a shortcut command and navigation can both start
         // one while the previous load is still awaiting; RefreshCommand is also disabled through
         // IsLoading.
-        if (IsLoading) return;
+        if (IsLoading) { _reloadPending = true; return; }
         IsLoading = true;
 
         try
         {
             // Force un refresh immediat des donnees analytiques avant chaque chargement.
-            await _refresher.RefreshNowAsync();
+            try
+            {
+                await _refresher.RefreshNowAsync();
+            }
+            catch
+            {
+                // A failed analytics refresh leaves the existing data in place and the load continues.
+            }
 
             // Cap BI : la date de debut glissante ne remonte pas au-dela de la plage fixe.
             Du = FormuleOfficine.ClampDuBi(Du);
@@ -176,16 +184,21 @@ public class StatsDetailsViewModel : BindableBase, INavigationAware
         }
         finally
         {
-            // Reset in finally so a throw from the refresher or the date clamp cannot leave every
-            // command blocked and the screen stuck loading.
+            // Reset in finally so a throw from the date clamp cannot leave every command blocked
+            // and the screen stuck loading.
             IsLoading = false;
+            if (_reloadPending)
+            {
+                _reloadPending = false;
+                await LoadAsync();
+            }
         }
     }
 
 
     /// <summary>
-    /// async void is required by INavigationAware; LoadAsync catches its query failures, but a
-    /// throw from the refresher would escape here.
+    /// async void is required by INavigationAware; LoadAsync catches its query and refresher
+    /// failures.
     /// </summary>
     public async void OnNavigatedTo(NavigationContext navigationContext)
     {
