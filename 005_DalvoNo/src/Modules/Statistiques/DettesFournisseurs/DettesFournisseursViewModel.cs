@@ -61,10 +61,15 @@ public class DettesFournisseursViewModel : BindableBase, INavigationAware
         try
         {
             List<DetteFournisseurRow> rows;
-            // Any repository failure is swallowed and shown as an empty list, so the screen
-            // displays zeros rather than an error.
+            // A repository failure is reported to the user and the figures already shown are kept.
             try { rows = await _repo.GetDettesAsync(); }
-            catch { rows = new List<DetteFournisseurRow>(); }
+            catch (Exception ex)
+            {
+                Application.Current.Dispatcher.Invoke(() =>
+                    MessageBox.Show($"Impossible de charger les dettes fournisseurs : {ex.Message}",
+                        "Dettes fournisseurs", MessageBoxButton.OK, MessageBoxImage.Error));
+                return;
+            }
 
             decimal total = 0m;
             foreach (var r in rows) total += r.Dette;
