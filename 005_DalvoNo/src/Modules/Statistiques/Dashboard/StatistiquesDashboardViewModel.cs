@@ -63,10 +63,10 @@ public class StatistiquesDashboardViewModel : BindableBase, INavigationAware
         AnneePrecedenteCommand = new DelegateCommand(async () =>
             await SetRangeAsync(new DateTime(DateTime.Today.Year - 1, 1, 1),
                 new DateTime(DateTime.Today.Year - 1, 12, 31)));
-        // AddMonths(-11) plus today spans twelve calendar months counting the current one, e.g.
-        // from 15/03 to 15/02 of the next year.
+        // AddMonths(-11) from the first of the current month spans twelve calendar months
+        // counting the current one, e.g. from 01/03 to 15/02 of the next year.
         DouzeMoisCommand = new DelegateCommand(async () =>
-            await SetRangeAsync(DateTime.Today.AddMonths(-11).Date, DateTime.Today));
+            await SetRangeAsync(new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-11), DateTime.Today));
     }
 
     public Synthese.SyntheseViewModel Synthese { get; } = new("Statistiques");

@@ -34,6 +34,7 @@ public class FichePerfEmployeViewModel : BindableBase, INavigationAware
     private readonly Func<Models.AppDbContext> _ctxFactory;
     private readonly IAnalyticsOnDemandRefresher _refresher;
     private bool _employesLoaded;
+    private bool _reloadPending;
 
     public SyntheseViewModel Synthese { get; } = new("Perf. employés");
     public ObservableCollection<EmployeItem> Employes { get; } = new();
@@ -88,9 +89,9 @@ public class FichePerfEmployeViewModel : BindableBase, INavigationAware
         CeMoisCommand = new DelegateCommand(async () => await SetRangeAsync(new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1), DateTime.Today));
         CetteAnneeCommand = new DelegateCommand(async () => await SetRangeAsync(new DateTime(DateTime.Today.Year, 1, 1), DateTime.Today));
         AnneePrecedenteCommand = new DelegateCommand(async () => await SetRangeAsync(new DateTime(DateTime.Today.Year - 1, 1, 1), new DateTime(DateTime.Today.Year - 1, 12, 31)));
-        // AddMonths(-11) plus the current month gives twelve calendar months, e.g. 15 March to 15
-        // March of the next year minus eleven months is 15 April to 15 March.
-        DouzeMoisCommand = new DelegateCommand(async () => { var d = DateTime.Today; d = d.AddMonths(-11); await SetRangeAsync(d.Date, DateTime.Today); });
+        // AddMonths(-11) from the first of the current month gives twelve calendar months, e.g.
+        // 15 March of the next year gives 1 April to 15 March.
+        DouzeMoisCommand = new DelegateCommand(async () => { var d = DateTime.Today; d = new DateTime(d.Year, d.Month, 1).AddMonths(-11); await SetRangeAsync(d.Date, DateTime.Today); });
     }
 
     private async Task EnsureEmployesAsync()
@@ -134,9 +135,9 @@ public class FichePerfEmployeViewModel : BindableBase, INavigationAware
 
     private async Task LoadAsync()
     {
-        // Re-entry guard: a selection change or period button during a load is ignored, not
-        // queued, so the screen can show a period or employee that was not loaded.
-        if (IsLoading) return;
+        // Re-entry guard: a selection change or period button during a load is queued and
+        // loaded once the current load ends.
+        if (IsLoading) { _reloadPending = true; return; }
         IsLoading = true;
         try
         {
@@ -200,6 +201,7 @@ public class FichePerfEmployeViewModel : BindableBase, INavigationAware
         finally
         {
             IsLoading = false;
+            if (_reloadPending) { _reloadPending = false; _ = LoadAsync(); }
         }
     }
 
