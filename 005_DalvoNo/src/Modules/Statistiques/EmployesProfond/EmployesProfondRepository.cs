@@ -52,7 +52,7 @@ public class EmployesProfondRepository
             {
                 Heure = g.Key,
                 CA = g.Sum(x => x.MontantNet),
-                NbVentes = g.Count(),
+                NbVentes = g.Select(x => x.SortieId).Distinct().Count(),
             }).ToList();
         var max = grouped.Count > 0 ? (double)grouped.Max(h => h.CA) : 0;
         // The busiest group gets a height of 80. The others are scaled linearly, and every group
