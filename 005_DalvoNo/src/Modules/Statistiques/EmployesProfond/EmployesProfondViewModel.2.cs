@@ -68,7 +68,7 @@ namespace DalvoNo.Modules.Statistiques.EmployesProfond
                 .ObservesProperty(() => IsLoading);
             CeMoisCommand = new DelegateCommand(async () => await SetRangeAsync(new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1), DateTime.Today));
             CetteAnneeCommand = new DelegateCommand(async () => await SetRangeAsync(new DateTime(DateTime.Today.Year, 1, 1), DateTime.Today));
-            DouzeMoisCommand = new DelegateCommand(async () => await SetRangeAsync(DateTime.Today.AddMonths(-11).Date, DateTime.Today));
+            DouzeMoisCommand = new DelegateCommand(async () => await SetRangeAsync(new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-11), DateTime.Today));
         }
 
         public DateTime? Du
@@ -116,7 +116,8 @@ namespace DalvoNo.Modules.Statistiques.EmployesProfond
                 // The refresh runs before the dates are read so the five queries below see
                 // up-to-date data. An exception here skips the queries but still clears IsLoading
                 // in the finally block.
-                await _refresher.RefreshNowAsync();
+                try { await _refresher.RefreshNowAsync(); }
+                catch { return; }
                 // Du is clamped before the keys are built, and written back to the property so
                 // PeriodeLabel shows the range actually queried.
                 Du = DalvoNo.Modules.Core.Services.FormuleOfficine.ClampDuBi(Du);
