@@ -81,6 +81,7 @@ public class StatistiquesDashboardViewModel : BindableBase, INavigationAware
 
     // ---------- État ----------
     private bool _isLoading;
+    private bool _reloadPending;
     public bool IsLoading { get => _isLoading; set => SetProperty(ref _isLoading, value); }
 
     private bool _isEmpty;
@@ -128,9 +129,9 @@ public class StatistiquesDashboardViewModel : BindableBase, INavigationAware
 
     private async Task LoadAsync()
     {
-        // Re-entrancy guard: a preset clicked while a load is running changes Du/Au but starts no
-        // second load, so the figures shown can lag behind the new range until the next refresh.
-        if (IsLoading) return;
+        // Re-entrancy guard: a preset clicked while a load is running changes Du/Au, and the load
+        // is run again with the new range once the current one ends.
+        if (IsLoading) { _reloadPending = true; return; }
         IsLoading = true;
         try
         {
@@ -214,6 +215,7 @@ public class StatistiquesDashboardViewModel : BindableBase, INavigationAware
             // re-enables RefreshCommand, which observes IsLoading.
             IsLoading = false;
         }
+        if (_reloadPending) { _reloadPending = false; await LoadAsync(); }
     }
 
     /// <summary>

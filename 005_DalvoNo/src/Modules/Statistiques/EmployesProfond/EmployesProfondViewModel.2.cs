@@ -55,6 +55,7 @@ namespace DalvoNo.Modules.Statistiques.EmployesProfond
         private List<EmployeBarre> _benefice = new();
         private List<ProchePeremptionEmploye> _prochePeremption = new();
         private bool _isLoading;
+        private bool _reloadPending;
 
         public EmployesProfondViewModel(EmployesProfondRepository repository, IAnalyticsOnDemandRefresher refresher)
         {
@@ -104,12 +105,12 @@ namespace DalvoNo.Modules.Statistiques.EmployesProfond
         }
 
         /// <summary>
-        /// Loads all five views for the current Du/Au range. Re-entry is refused while a load is
-        /// running, so a second click or range change during a load is dropped rather than queued.
+        /// Loads all five views for the current Du/Au range. A second click or range change during
+        /// a load is queued and loaded once the current load ends.
         /// </summary>
         private async Task LoadAsync()
         {
-            if (IsLoading) return;
+            if (IsLoading) { _reloadPending = true; return; }
             IsLoading = true;
             try
             {
@@ -155,7 +156,11 @@ namespace DalvoNo.Modules.Statistiques.EmployesProfond
                 // the tables shown.
                 Synthese.Publier(() => EmployesProfondSynthese.Construire(mat, hor, cs, benef, proche, margesVisibles), PeriodeLabel);
             }
-            finally { IsLoading = false; }
+            finally
+            {
+                IsLoading = false;
+                if (_reloadPending) { _reloadPending = false; await LoadAsync(); }
+            }
         }
 
         /// <summary>

@@ -69,7 +69,9 @@ public class GrandLivreViewModel : BindableBase, INavigationAware
     public BalanceTotaux Totaux { get => _totaux; set => SetProperty(ref _totaux, value); }
 
 
-    private async Task SetRangeAsync(DateTime du, DateTime au) { Du = du; Au = au; await LoadAsync(); }
+    private bool _reloadPending;
+
+    private async Task SetRangeAsync(DateTime du, DateTime au) { Du = du; Au = au; _reloadPending |= IsLoading; await LoadAsync(); }
 
     private async Task LoadAsync()
     {
@@ -112,6 +114,7 @@ public class GrandLivreViewModel : BindableBase, INavigationAware
             // Always cleared, even after an exception, or the refresh command would stay disabled.
             IsLoading = false;
         }
+        if (_reloadPending) { _reloadPending = false; await LoadAsync(); }
     }
 
     public async void OnNavigatedTo(NavigationContext navigationContext)
