@@ -71,6 +71,8 @@ namespace DalvoNo.Modules.Statistiques.RepartitionAchats
         private bool _isLoading;
         public bool IsLoading { get => _isLoading; set => SetProperty(ref _isLoading, value); }
 
+        private bool _reloadPending;
+
         public DelegateCommand RefreshCommand { get; }
         public DelegateCommand AujourdHuiCommand { get; }
         public DelegateCommand HierCommand { get; }
@@ -105,9 +107,9 @@ namespace DalvoNo.Modules.Statistiques.RepartitionAchats
 
         private async Task LoadAsync()
         {
-            // A load already in progress makes this call a no-op, so a shortcut clicked during a
-            // load sets the dates but does not reload them.
-            if (IsLoading) return;
+            // A load already in progress defers this call: a shortcut clicked during a load sets
+            // the dates and one more load runs once the current one ends.
+            if (IsLoading) { _reloadPending = true; return; }
             IsLoading = true;
             try
             {
@@ -168,6 +170,11 @@ namespace DalvoNo.Modules.Statistiques.RepartitionAchats
                     RepartitionAchatsSynthese.Construire(types, fourn, mois, duDate, auDate, DateTime.Today, totalJournal), PeriodeLabel);
             }
             finally { IsLoading = false; }
+            if (_reloadPending)
+            {
+                _reloadPending = false;
+                await LoadAsync();
+            }
         }
 
         /// <summary>
