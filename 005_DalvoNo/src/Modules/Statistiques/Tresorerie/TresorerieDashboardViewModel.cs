@@ -26,6 +26,7 @@ namespace DalvoNo.Modules.Statistiques.Tresorerie
         private DateTime? _du;
         private DateTime? _au;
         private bool _isLoading;
+        private bool _reloadPending;
         private TresorerieKpis _kpis = new();
         private List<EcartSession> _ecartsSession = new();
         private List<EcartEmploye> _ecartsEmploye = new();
@@ -156,10 +157,12 @@ namespace DalvoNo.Modules.Statistiques.Tresorerie
 
         private async Task LoadAsync()
         {
-            // A request arriving during a load is ignored, so the preset commands may change Du/Au
-            // without refreshing.
+            // A request arriving during a load is deferred and replayed once the current load ends.
             if (IsLoading)
+            {
+                _reloadPending = true;
                 return;
+            }
             IsLoading = true;
             try
             {
@@ -176,6 +179,7 @@ namespace DalvoNo.Modules.Statistiques.Tresorerie
                 // Upper bound is exclusive: Au = 30/04 queries up to 01/05 00:00, so the whole
                 // last day is included.
                 var auUtc = DateTime.SpecifyKind(auLocal.AddDays(1), DateTimeKind.Unspecified);
+                var periode = PeriodeLabel;
 
                 var kpisTask = SafeAsync(() => _repo.GetKpisAsync(duUtc, auUtc), new TresorerieKpis());
                 var sessTask = SafeAsync(() => _repo.GetEcartsSessionAsync(duUtc, auUtc), new List<EcartSession>());
@@ -202,13 +206,18 @@ namespace DalvoNo.Modules.Statistiques.Tresorerie
                 // what was assigned.
                 Synthese.Publier(
                     () => TresorerieSynthese.Construire(kpis, sess, emp),
-                    PeriodeLabel);
+                    periode);
             }
             finally
             {
                 // Always cleared so that a failure never leaves RefreshCommand permanently
                 // disabled.
                 IsLoading = false;
+                if (_reloadPending)
+                {
+                    _reloadPending = false;
+                    await LoadAsync();
+                }
             }
         }
 
