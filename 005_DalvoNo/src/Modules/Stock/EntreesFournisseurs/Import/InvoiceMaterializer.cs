@@ -139,7 +139,7 @@ public static class InvoiceMaterializer
 
         // Format jj/MM/aaaa d'abord (sinon « 05/03/2024 » serait lu en mois/jour),
         // puis repli sur le format invariant (ISO).
-        if (DateTime.TryParseExact(s, "dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var fr))
+        if (DateTime.TryParseExact(s, new[] { "dd/MM/yyyy", "d/M/yyyy" }, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var fr))
             return fr;
         // The fallback accepts any invariant-culture form, including month/day order, when
         // dd/MM/yyyy does not match.
