@@ -35,8 +35,12 @@ public static class ShpReconciler
             return i switch { 0 => 0m, 1 => 0.15m, _ => 0.25m };
         }
 
+        // Une virgule perdue donne « 15 » ou « 25 » : lu en centimes, c'est une valeur du barème.
+        if (AllowedValues.Contains(raw / 100m))
+            return raw / 100m;
+
         // Only values below 0 or from 3 up reach this point. Negatives snap to 0, and anything
-        // from 3 up snaps to 0.25, the largest scale value.
+        // else from 3 up snaps to 0.25, the largest scale value.
         decimal best = AllowedValues[0];
         decimal bestDelta = Math.Abs(raw - best);
         foreach (decimal candidate in AllowedValues[1..])
