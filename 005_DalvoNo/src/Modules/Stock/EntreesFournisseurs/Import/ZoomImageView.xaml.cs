@@ -154,8 +154,8 @@ public partial class ZoomImageView : UserControl
         // Odd quarter-turns swap width and height. Math.Abs covers negative angles: -90 gives 1
         // and 270 gives 3, and both swap.
         bool rotated = ((int)Math.Abs(ImageRotate.Angle) / 90) % 2 == 1;
-        double bmpW = rotated ? bmp.PixelHeight : bmp.PixelWidth;
-        double bmpH = rotated ? bmp.PixelWidth : bmp.PixelHeight;
+        double bmpW = rotated ? bmp.Height : bmp.Width;
+        double bmpH = rotated ? bmp.Width : bmp.Height;
 
         // Fit uses the tighter axis. For example, 920 × 620 against 2000 × 1000 gives min(0.46,
         // 0.62) = 46 %. SetScale still clamps the result to 10–800 %.
@@ -340,7 +340,7 @@ public partial class ZoomImageView : UserControl
         {
             var tv = ZoomedImage.TransformToVisual(CropCanvas);
             imgOrigin = tv.Transform(new Point(0, 0));
-            imgFar = tv.Transform(new Point(src.PixelWidth, src.PixelHeight));
+            imgFar = tv.Transform(new Point(src.Width, src.Height));
         }
         catch
         {
