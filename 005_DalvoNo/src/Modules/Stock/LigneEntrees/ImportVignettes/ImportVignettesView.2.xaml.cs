@@ -38,6 +38,7 @@ namespace DalvoNo.Modules.Stock.LigneEntrees.ImportVignettes
         private readonly IAIService _aiService;
         private int _entreeId;
         private List<ProduitLite>? _produitsCache;
+        private readonly HashSet<LigneReview> _reviewsEnregistrees = new();
 
         public BitmapImage? QrCode => _captureViewModel?.QrCode;
         public ObservableCollection<PhotoVignette> Images { get; }
@@ -354,7 +355,10 @@ namespace DalvoNo.Modules.Stock.LigneEntrees.ImportVignettes
                 // saved, the dialog stays open, and the error is shown.
                 foreach (var review in LigneReviews)
                 {
+                    if (_reviewsEnregistrees.Contains(review))
+                        continue;
                     var created = await _ligneEntreeRepository.ValiderNouveauAsync(review.Line);
+                    _reviewsEnregistrees.Add(review);
                     // The inventory marking runs only when the save returned a row with a positive
                     // id.
                     if (created?.Id > 0)
