@@ -28,6 +28,7 @@ namespace DalvoNo.Modules.Stock.TransfertsInterdepots
         private readonly Repository<DepotSet> _depotRepository;
         private readonly IDialogService _dialogService;
         private readonly ICriticalActionGate _gate;
+        private bool _isValidating;
 
         public LigneEntreeMultiLevelSearchViewModel MultiLevelSearchViewModel { get; }
 
@@ -269,7 +270,7 @@ namespace DalvoNo.Modules.Stock.TransfertsInterdepots
         /// </summary>
         private async Task ValiderAsync()
         {
-            if (Transfert == null) return;
+            if (Transfert == null || IsReadOnly || _isValidating) return;
 
             if (Transfert.DepotSourceId == 0 || Transfert.DepotDestinationId == 0)
             {
@@ -295,18 +296,26 @@ namespace DalvoNo.Modules.Stock.TransfertsInterdepots
                 return;
             }
 
-            // 1. Créer ou récupérer le transfert
-            if (Transfert.Id == 0)
+            _isValidating = true;
+            try
             {
-                var created = await _repository.AddAsync(Transfert);
-                if (created == null) return;
-                // Replacing Transfert with the created entity provides the Id that
-                // SaveLignesAndTransactions stores on every row.
-                Transfert = created;
-            }
+                // 1. Créer ou récupérer le transfert
+                if (Transfert.Id == 0)
+                {
+                    var created = await _repository.AddAsync(Transfert);
+                    if (created == null) return;
+                    // Replacing Transfert with the created entity provides the Id that
+                    // SaveLignesAndTransactions stores on every row.
+                    Transfert = created;
+                }
 
-            // 2. Sauvegarder les lignes + transactions atomiquement
-            await _repository.SaveLignesAndTransactions(Transfert, Lignes);
+                // 2. Sauvegarder les lignes + transactions atomiquement
+                await _repository.SaveLignesAndTransactions(Transfert, Lignes);
+            }
+            finally
+            {
+                _isValidating = false;
+            }
 
             IsReadOnly = true;
             _dialogService.ShowSuccess("Transfert validé avec succès.");
