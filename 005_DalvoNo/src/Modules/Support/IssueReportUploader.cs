@@ -190,11 +190,12 @@ public sealed class IssueReportUploader
                 };
 
                 var part = new ByteArrayContent(data);
-                if (!string.IsNullOrWhiteSpace(attachment.ContentType))
+                if (!string.IsNullOrWhiteSpace(attachment.ContentType)
+                    && MediaTypeHeaderValue.TryParse(attachment.ContentType, out var mediaType))
                 {
-                    // An invalid declared type makes the constructor throw, which is caught below
-                    // and treated as a transient failure, so that bundle is retried.
-                    part.Headers.ContentType = new MediaTypeHeaderValue(attachment.ContentType);
+                    // A declared type that cannot be parsed is ignored and the part is sent
+                    // without a content type.
+                    part.Headers.ContentType = mediaType;
                 }
 
                 content.Add(part, fieldName, attachment.FileName);
