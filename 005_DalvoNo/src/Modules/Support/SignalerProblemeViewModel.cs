@@ -230,6 +230,8 @@ public class SignalerProblemeViewModel : BindableBase, IDialogAware
     {
         // The same command toggles: when a capture is running, it stops it and clears the QR code.
         if (IsPhotoCaptureActive) { StopPhotoCapture(); return; }
+        // A start already in progress owns the port: further clicks are ignored until it ends.
+        if (_photoController is not null) return;
         try
         {
             var service = new PhoneCameraService(PhotoPort,
@@ -249,7 +251,7 @@ public class SignalerProblemeViewModel : BindableBase, IDialogAware
             // Shown as active only once StartAsync has returned and the QR code is available.
             IsPhotoCaptureActive = true;
         }
-        catch (Exception ex) { Status = "Capture photo indisponible : " + ex.Message; }
+        catch (Exception ex) { StopPhotoCapture(); Status = "Capture photo indisponible : " + ex.Message; }
     }
 
     private void StopPhotoCapture()
@@ -268,6 +270,7 @@ public class SignalerProblemeViewModel : BindableBase, IDialogAware
     private async System.Threading.Tasks.Task ToggleVoiceCaptureAsync()
     {
         if (IsVoiceCaptureActive) { StopVoiceCapture(); return; }
+        if (_voiceController is not null) return;
         try
         {
             var service = new VoiceCaptureService(VoicePort,
@@ -284,7 +287,7 @@ public class SignalerProblemeViewModel : BindableBase, IDialogAware
             VoiceQr = _voiceVm.QrCode;
             IsVoiceCaptureActive = true;
         }
-        catch (Exception ex) { Status = "Note vocale indisponible : " + ex.Message; }
+        catch (Exception ex) { StopVoiceCapture(); Status = "Note vocale indisponible : " + ex.Message; }
     }
 
     private void StopVoiceCapture()
