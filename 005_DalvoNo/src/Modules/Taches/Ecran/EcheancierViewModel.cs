@@ -138,7 +138,11 @@ public sealed class EcheancierViewModel : BindableBase
         // on each evaluation but is not observed, so a change of rights alone does not refresh the
         // button.
         EnregistrerCommand = new DelegateCommand(async () => await EnregistrerAsync(), () => NbModifiees > 0 && PeutModifier).ObservesProperty(() => NbModifiees);
-        AnnulerCommand = new DelegateCommand(async () => await ChargerAsync(), () => NbModifiees > 0).ObservesProperty(() => NbModifiees);
+        AnnulerCommand = new DelegateCommand(async () =>
+        {
+            try { await ChargerAsync(); }
+            catch (Exception ex) { _signaler(MesTachesViewModel.MessageErreur(ex, "Chargement impossible"), true); }
+        }, () => NbModifiees > 0).ObservesProperty(() => NbModifiees);
         FaitCommand = new DelegateCommand<ObligationLigne>(async l => await MarquerFaitAsync(l), l => l != null && l.EstEcheance && PeutModifier);
         SupprimerCommand = new DelegateCommand<ObligationLigne>(async l => await SupprimerAsync(l), l => l != null && l.PeutSupprimer && PeutModifier);
         AjouterCommand = new DelegateCommand(async () => await AjouterAsync(), () => PeutModifier);
@@ -278,9 +282,9 @@ public sealed class EcheancierViewModel : BindableBase
     private async Task MarquerFaitAsync(ObligationLigne? l)
     {
         if (l == null) return;
-        // Marking done works on the stored state, so a row with unsaved edits must be saved first,
+        // Marking done works on the stored state, so unsaved edits on any row must be saved first,
         // otherwise those edits would be lost by the reload.
-        if (l.Modifiee) { _signaler("Enregistrez d'abord les modifications de cette ligne.", true); return; }
+        if (NbModifiees > 0) { _signaler("Enregistrez d'abord les modifications en cours.", true); return; }
         var cadence = EcheancesReglementaires.LibellePeriodicite(l.Courante().PeriodiciteMois).ToLowerInvariant();
         // Periodicity 0 means a one-off obligation: it has no next date and goes back to "date à
         // renseigner".
@@ -300,6 +304,7 @@ public sealed class EcheancierViewModel : BindableBase
     private async Task SupprimerAsync(ObligationLigne? l)
     {
         if (l == null) return;
+        if (NbModifiees > 0) { _signaler("Enregistrez d'abord les modifications en cours.", true); return; }
         // The default button is No, so pressing Enter does not remove the row.
         if (MessageBox.Show($"Retirer « {l.Libelle} » de l'échéancier ?", "Tâches de l'officine", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes) return;
         try { await _echeancier.SupprimerAsync(l.Id); _signaler("Obligation retirée.", false); await ChargerAsync(); }
@@ -313,6 +318,7 @@ public sealed class EcheancierViewModel : BindableBase
         if (modele == null && string.IsNullOrWhiteSpace(NvLibelle)) { NvErreur = "Donnez un intitulé à l'obligation."; return; }
         // Models made per employee need an employee, which the ! on NvEmploye below relies on.
         if (modele?.ParEmploye == true && NvEmploye == null) { NvErreur = "Choisissez l'employé concerné."; return; }
+        if (NbModifiees > 0) { NvErreur = "Enregistrez d'abord les modifications en cours."; return; }
         try
         {
             var e = modele == null
