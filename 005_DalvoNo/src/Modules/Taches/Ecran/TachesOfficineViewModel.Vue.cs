@@ -295,6 +295,7 @@ public partial class TachesOfficineViewModel
         if (d == null) return;
         foreach (var p in d.Pieces)
         {
+            if (Detail != d) return;
             var apercu = new PieceApercu(p);
             PiecesAffichees.Add(apercu);
             if (apercu.EstPhoto)
