@@ -227,6 +227,10 @@ public partial class MoteurTaches
             // GetBaseException keeps the innermost message, such as the database error wrapped in
             // a DbUpdateException, which is usually the informative one.
             rapport.Erreurs.Add($"{nom} : {ex.GetBaseException().Message}");
+            // Les changements refusés ne sont pas rejoués par les enregistrements suivants.
+            if (ex is DbUpdateException { Entries.Count: > 0 } echec)
+                foreach (var e in echec.Entries[0].Context.ChangeTracker.Entries().ToList())
+                    e.State = e.State == EntityState.Added ? EntityState.Detached : EntityState.Unchanged;
         }
     }
 
