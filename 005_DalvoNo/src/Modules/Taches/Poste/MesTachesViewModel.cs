@@ -325,6 +325,9 @@ namespace DalvoNo.Modules.Taches.Poste
                 }
             }
 
+            // The previous tip is not left on screen while the Assistant is asked, nor after it
+            // gives nothing.
+            if (_employeId == employeId) Conseil = null;
             try
             {
                 string prompt = AssistantTaches.PromptConseil(prenom ?? "", taches);
@@ -426,6 +429,7 @@ namespace DalvoNo.Modules.Taches.Poste
                 if (_cochee == value) return;
                 _cochee = value;
                 RaisePropertyChanged();
+                RaisePropertyChanged(nameof(LibelleCase));
                 // Not awaited, so the checkbox value is already changed before the callback
                 // finishes, and any failure is left to the callback. Setting the same value does
                 // nothing.
