@@ -159,8 +159,11 @@ public static class SortiesFiche
             // Interface id passed to GetForWindow. The returned pointer is wrapped as a
             // DataTransferManager, so the two must match.
             Guid iid = new(0xa5caee9b, 0x8708, 0x49d1, 0x8d, 0x36, 0x67, 0xd2, 0x5a, 0x8d, 0xa0, 0x0c);
-            WinRT.MarshalInterface<Windows.ApplicationModel.DataTransfer.DataTransferManager>.FromAbi(interop.GetForWindow(hwnd, ref iid)).DataRequested += async (s, e) =>
+            var transfert = WinRT.MarshalInterface<Windows.ApplicationModel.DataTransfer.DataTransferManager>.FromAbi(interop.GetForWindow(hwnd, ref iid));
+            Windows.Foundation.TypedEventHandler<Windows.ApplicationModel.DataTransfer.DataTransferManager, Windows.ApplicationModel.DataTransfer.DataRequestedEventArgs>? gestionnaire = null;
+            gestionnaire = async (s, e) =>
             {
+                transfert.DataRequested -= gestionnaire;
                 // The handler awaits, so the deferral keeps the request open. The finally block
                 // completes it even if the file lookup fails.
                 var deferral = e.Request.GetDeferral();
@@ -173,6 +176,7 @@ public static class SortiesFiche
                 }
                 finally { deferral.Complete(); }
             };
+            transfert.DataRequested += gestionnaire;
             interop.ShowShareUIForWindow(hwnd);
             return true;
         }
