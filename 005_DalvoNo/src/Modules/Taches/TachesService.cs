@@ -127,6 +127,10 @@ public class TachesService
         var moi = par.EmployeId!.Value;  // chaque appelant passe un ActeurTache.Employe
         var maintenant = DateTime.Now;
 
+        var t = await Charger(db, id);
+        if (t.Statut is not (StatutsTache.AFaire or StatutsTache.EnCours))
+            throw new TacheRefuseeException("Seule une tâche à faire ou en cours peut être prise.");
+
         // Les autres tâches en cours de l'employé repassent à faire.
         await db.Taches
             .Where(x => x.Statut == StatutsTache.EnCours && x.PriseParEmployeId == moi && x.Id != id)
@@ -136,9 +140,8 @@ public class TachesService
                 .SetProperty(x => x.ModifieLe, maintenant));
 
         // ExecuteUpdateAsync runs straight away in the database, outside SaveChangesAsync. The
-        // employee's other tasks are already back to "to do" even if loading this task then
+        // employee's other tasks are already back to "to do" even if saving this task then
         // throws.
-        var t = await Charger(db, id);
         t.Statut = StatutsTache.EnCours;
         // An existing assignee is kept. Only an unassigned task is given to the person taking it.
         t.EmployeSetId ??= moi;
