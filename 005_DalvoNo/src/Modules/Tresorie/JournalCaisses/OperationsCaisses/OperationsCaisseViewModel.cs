@@ -27,6 +27,7 @@ namespace DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses
         private readonly SearchViewModel<OperationCaisseSet> _searchVm;
         private readonly AnnulationOperationCaisseService? _annulation;
         private readonly ICriticalActionGate? _gate;
+        private bool verserSansControleDoublon;
         public const string RessourceAnnulation = "JournalOperationsCaisse";
         public const string ActionAnnulation = "Annuler";
 
@@ -138,7 +139,7 @@ namespace DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses
                 throw new ArgumentException("Le montant doit être supérieur à zéro.", nameof(montant));
             // This check runs before NouveauCommand, so a refused duplicate leaves the form
             // exactly as it was.
-            if (await EstUnDoublonImmediatAsync(montant, clientId, motifOperationCaisse))
+            if (!verserSansControleDoublon && await EstUnDoublonImmediatAsync(montant, clientId, motifOperationCaisse))
                 return; // le même versement vient de passer : on recompte une fois, pas deux
 
             NouveauCommand.Execute();
@@ -346,8 +347,16 @@ namespace DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses
                 // Any card share not yet used goes with the leftover, bounded by the leftover
                 // itself.
                 var tpeExcedent = Math.Min(tpeReste, reste);
-                await VerserAsync(reste, beneficiaire,
-                    MotifOperationCaisse.VersementSurCreditClient, observation, tpeExcedent);
+                verserSansControleDoublon = true;
+                try
+                {
+                    await VerserAsync(reste, beneficiaire,
+                        MotifOperationCaisse.VersementSurCreditClient, observation, tpeExcedent);
+                }
+                finally
+                {
+                    verserSansControleDoublon = false;
+                }
             }
         }
 
