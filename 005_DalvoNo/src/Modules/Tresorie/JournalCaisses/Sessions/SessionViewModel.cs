@@ -159,7 +159,15 @@ namespace DalvoNo.Modules.Tresorie.JournalCaisses.Sessions
 
                 // The screen state and the event change only once the closing is saved; if saving
                 // throws, the session stays displayed.
-                await _sessionRepository.ClotureSession(currentSession, montantCompte, _securityService.CurrentUserId, observations);
+                try
+                {
+                    await _sessionRepository.ClotureSession(currentSession, montantCompte, _securityService.CurrentUserId, observations);
+                }
+                catch (Exception ex)
+                {
+                    _dialogService.ShowError($"La clôture de la session a échoué : {ex.Message}", "Erreur", null);
+                    return;
+                }
                 DisplayedEntity = null;
                 PrincipalViewModel.SessionCaisse = null;
                 RaiseSessionClosedEvent();
