@@ -62,7 +62,7 @@ public static class Constantes
     /// </summary>
     public const int BN_CLICKED = 0;
     public const int CB_FINDSTRINGEXACT = 344;
-    public const int CB_FINDSTRING = 12;
+    public const int CB_FINDSTRING = 332;
     public const int CB_SETCURSEL = 334;
     public const int CB_GETCURSEL = 327;
     /// <summary>
