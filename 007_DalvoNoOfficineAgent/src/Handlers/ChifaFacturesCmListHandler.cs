@@ -58,7 +58,7 @@ public class ChifaFacturesCmListHandler : IAgentHandler
         // The count runs on the fully filtered query before paging, so the total covers every
         // matching invoice, not just this page.
         int total = await q.CountAsync(ct);
-        var lignes = await q.OrderByDescending(f => f.DateFact)
+        var lignes = await q.OrderByDescending(f => f.DateFact).ThenByDescending(f => f.NumFact)
             .Skip((page - 1) * taille).Take(taille)
             .Select(ChifaProjections.ProjectionFactureCm)
             .ToListAsync(ct);

@@ -46,8 +46,8 @@ public class ChifaMedicamentsListHandler : IAgentHandler
 
         // Total is counted after all filters and before paging.
         int total = await q.CountAsync(ct);
-        // Rows are ordered by commercial name so successive pages do not overlap.
-        var lignes = await q.OrderBy(m => m.NomCom)
+        // Rows are ordered by commercial name, then NumEnr, so successive pages do not overlap.
+        var lignes = await q.OrderBy(m => m.NomCom).ThenBy(m => m.NumEnr)
             .Skip((page - 1) * taille).Take(taille)
             .Select(ChifaProjections.ProjectionMedicament)
             .ToListAsync(ct);

@@ -44,7 +44,7 @@ public class ProduitsListHandler : IAgentHandler
         int total = await q.CountAsync(ct);
         // Ordering by name makes Skip/Take stable across pages; page 3 with size 50 skips 100 rows
         // and takes 50.
-        var items = await q.OrderBy(p => p.NomCommercial).Skip((page - 1) * taille).Take(taille)
+        var items = await q.OrderBy(p => p.NomCommercial).ThenBy(p => p.Id).Skip((page - 1) * taille).Take(taille)
             .Select(p => new
             {
                 p.Id,

@@ -57,7 +57,7 @@ public class SoldesEchangesListHandler : IAgentHandler
         var total = await baseQ.CountAsync(ct);
         // Ordering by Nom gives Skip/Take a stable page sequence; without it the provider may
         // return rows in any order and pages could overlap or skip rows.
-        var items = await baseQ.OrderBy(p => p.Nom)
+        var items = await baseQ.OrderBy(p => p.Nom).ThenBy(p => p.Id)
             .Skip((page - 1) * taille)
             .Take(taille)
             .Select(p => new PharmaciePartenaireSoldeDto(p.Id, p.Nom, p.Telephone1, p.SoldeGlobal))

@@ -38,7 +38,7 @@ public class SoldesFournisseursListHandler(Func<AppDbContext> dbFactory) : IAgen
         // filter, not just the returned page.
         int total = await q.CountAsync(ct);
         List<FournisseurSoldeJournalDto> lignes = await q
-            .OrderBy(f => f.Nom)
+            .OrderBy(f => f.Nom).ThenBy(f => f.Id)
             .Skip((page - 1) * taille)
             .Take(taille)
             .Select(f => new FournisseurSoldeJournalDto(f.Id, f.Nom, f.TotalAchats, f.TotalPayements, f.Solde))
