@@ -32,7 +32,7 @@ public class ChifaStatsHandler : IAgentHandler
         // An empty or "null" payload yields a request with no dates, so both bounds fall back to
         // their defaults.
         var q = JsonSerializer.Deserialize<ChifaStatsRequest>(
-                    requete.PayloadJson ?? "", WireJson.Options)
+                    string.IsNullOrEmpty(requete.PayloadJson) ? "null" : requete.PayloadJson, WireJson.Options)
                 ?? new ChifaStatsRequest(null, null);
 
         var aujourdhui = DateTime.Today;
