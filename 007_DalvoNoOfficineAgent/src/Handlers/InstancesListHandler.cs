@@ -19,7 +19,8 @@ public class InstancesListHandler : IAgentHandler
         var voit = await GardePermission.VoitTotauxSortiesAsync(fabriqueDb, requete.EmployeId, ct);
         // A null or empty payload falls back to a default request; the permission check above runs
         // before it regardless.
-        var req = System.Text.Json.JsonSerializer.Deserialize<InstancesListRequest>(requete.PayloadJson ?? "", DalvoNo.Portal.Contracts.WireJson.Options)
+        var req = (string.IsNullOrEmpty(requete.PayloadJson) ? null
+                  : System.Text.Json.JsonSerializer.Deserialize<InstancesListRequest>(requete.PayloadJson, DalvoNo.Portal.Contracts.WireJson.Options))
                   ?? new InstancesListRequest();
         // Page size is kept between 1 and 200; for example a request for 0 gives 1 and one for 500
         // gives 200.
