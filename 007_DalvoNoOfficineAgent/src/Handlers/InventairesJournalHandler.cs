@@ -24,7 +24,8 @@ public class InventairesJournalHandler : IAgentHandler
     public async Task<object?> ExecuterAsync(AgentRequest requete, CancellationToken ct)
     {
         var voitTotaux = await GardePermission.VoitTotauxEntreesAsync(_dbFactory, requete.EmployeId, ct);
-        var req = System.Text.Json.JsonSerializer.Deserialize<PeriodeJournalRequest>(requete.PayloadJson ?? "", WireJson.Options)
+        var req = (string.IsNullOrWhiteSpace(requete.PayloadJson) ? null
+                   : System.Text.Json.JsonSerializer.Deserialize<PeriodeJournalRequest>(requete.PayloadJson, WireJson.Options))
                   ?? new PeriodeJournalRequest(null, null, null, 1, 50, null, false);
         // Same bounds as the other journals: 0 becomes 1, anything above 200 becomes 200.
         var taille = Math.Clamp(req.TaillePage, 1, 200);
