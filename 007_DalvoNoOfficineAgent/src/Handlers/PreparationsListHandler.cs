@@ -23,7 +23,7 @@ public class PreparationsListHandler : IAgentHandler
     {
         var peutMontants = await GardePermission.VoitTotauxSortiesAsync(_dbFactory, requete.EmployeId, ct);
         // An empty or null payload yields default filters instead of failing.
-        var f = JsonSerializer.Deserialize<PeriodeJournalRequest>(requete.PayloadJson ?? "", WireJson.Options)
+        var f = (string.IsNullOrWhiteSpace(requete.PayloadJson) ? null : JsonSerializer.Deserialize<PeriodeJournalRequest>(requete.PayloadJson, WireJson.Options))
              ?? new PeriodeJournalRequest();
         // The page size is kept between 1 and 200; zero or negative requests become 1.
         var taille = Math.Clamp(f.TaillePage, 1, 200);
