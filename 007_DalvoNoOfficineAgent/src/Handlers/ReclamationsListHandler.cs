@@ -25,7 +25,9 @@ public class ReclamationsListHandler : IAgentHandler
     {
         // An empty or missing payload falls back to the unsettled filter, page 1, 50 per page,
         // with no dates or search text.
-        var req = JsonSerializer.Deserialize<ReclamationsListRequest>(requete.PayloadJson ?? "", WireJson.Options)
+        var req = (string.IsNullOrWhiteSpace(requete.PayloadJson)
+                      ? null
+                      : JsonSerializer.Deserialize<ReclamationsListRequest>(requete.PayloadJson, WireJson.Options))
                   ?? new ReclamationsListRequest(FiltreReclamations.NonReglees, null, null, null, 1, 50, null);
 
         // Page size is held between 1 and 200; page numbers below 1 become 1.
