@@ -28,7 +28,8 @@ public class RegularisationsListHandler : IAgentHandler
         // Read before the payload so the totals mask is decided even for a request whose filters
         // match nothing.
         var voitTotaux = await GardePermission.VoitTotauxEntreesAsync(_dbFactory, requete.EmployeId, ct);
-        var req = System.Text.Json.JsonSerializer.Deserialize<PeriodeJournalRequest>(requete.PayloadJson ?? "", WireJson.Options)
+        var req = (string.IsNullOrWhiteSpace(requete.PayloadJson) ? null
+                  : System.Text.Json.JsonSerializer.Deserialize<PeriodeJournalRequest>(requete.PayloadJson, WireJson.Options))
                   ?? new PeriodeJournalRequest(null, null, null, 1, 50, null, false);
         // Page size is bounded to 1..200: 0 becomes 1, 500 becomes 200.
         var taille = Math.Clamp(req.TaillePage, 1, 200);
