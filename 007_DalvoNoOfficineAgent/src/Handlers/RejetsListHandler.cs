@@ -19,7 +19,9 @@ public class RejetsListHandler(Func<AppDbContext> dbFactory) : IAgentHandler
     {
         bool voitTotaux = await GardePermission.VoitTotauxSortiesAsync(dbFactory, requete.EmployeId, ct);
 
-        var demande = JsonSerializer.Deserialize<RejetsListRequest>(requete.PayloadJson ?? "", WireJson.Options)
+        var demande = (string.IsNullOrWhiteSpace(requete.PayloadJson)
+                          ? null
+                          : JsonSerializer.Deserialize<RejetsListRequest>(requete.PayloadJson, WireJson.Options))
                       ?? new RejetsListRequest();
         // Page size is clamped to 1–200 and the page to at least 1. A request sent with no payload
         // falls back to a default request and goes through the same clamps.
