@@ -17,7 +17,7 @@ public class RetoursListHandler : IAgentHandler
     {
         // An empty or "null" payload falls back to a request with no filters, so the call lists
         // every return.
-        var f = System.Text.Json.JsonSerializer.Deserialize<PeriodeJournalRequest>(requete.PayloadJson ?? "", DalvoNo.Portal.Contracts.WireJson.Options)
+        var f = (string.IsNullOrWhiteSpace(requete.PayloadJson) ? null : System.Text.Json.JsonSerializer.Deserialize<PeriodeJournalRequest>(requete.PayloadJson, DalvoNo.Portal.Contracts.WireJson.Options))
                 ?? new PeriodeJournalRequest(null, null);
         // Page size is forced into 1..200 and page to at least 1, so a zero, negative or oversized
         // request still yields a bounded query.
