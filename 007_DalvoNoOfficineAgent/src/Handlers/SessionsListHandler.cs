@@ -17,7 +17,9 @@ public class SessionsListHandler(Func<AppDbContext> dbFactory) : IAgentHandler
     {
         // A missing payload or JSON null falls back to default request values, as in the supplier
         // journal.
-        var d = System.Text.Json.JsonSerializer.Deserialize<PeriodeJournalRequest>(requete.PayloadJson ?? "", WireJson.Options)
+        var d = (string.IsNullOrWhiteSpace(requete.PayloadJson)
+                    ? null
+                    : System.Text.Json.JsonSerializer.Deserialize<PeriodeJournalRequest>(requete.PayloadJson, WireJson.Options))
                 ?? new PeriodeJournalRequest();
         int taille = Math.Clamp(d.TaillePage, 1, 200);
         int page   = Math.Max(1, d.Page);
