@@ -29,7 +29,9 @@ public class SoldesEchangesListHandler : IAgentHandler
     public async Task<object?> ExecuterAsync(AgentRequest requete, CancellationToken ct)
     {
         // An empty or null payload falls back to page 1 of 50 with no search.
-        var req = JsonSerializer.Deserialize<SimpleJournalRequest>(requete.PayloadJson ?? "", WireJson.Options)
+        var req = (string.IsNullOrWhiteSpace(requete.PayloadJson)
+                      ? null
+                      : JsonSerializer.Deserialize<SimpleJournalRequest>(requete.PayloadJson, WireJson.Options))
                   ?? new SimpleJournalRequest(null, 1, 50, null);
 
         // Page size is held to 1..200; e.g. 500 becomes 200 and 0 becomes 1, so
