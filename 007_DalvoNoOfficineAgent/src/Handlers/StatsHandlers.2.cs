@@ -45,8 +45,10 @@ internal static class StatsHandlerOutils
     /// <summary>Désérialisation tolérante : un payload absent donne la période
     /// par défaut.</summary>
     public static StatsPeriodeRequest Lire(AgentRequest requete)
-        => JsonSerializer.Deserialize<StatsPeriodeRequest>(requete.PayloadJson ?? "", WireJson.Options)
-           ?? new StatsPeriodeRequest(null, null);
+        => string.IsNullOrWhiteSpace(requete.PayloadJson)
+           ? new StatsPeriodeRequest(null, null)
+           : JsonSerializer.Deserialize<StatsPeriodeRequest>(requete.PayloadJson, WireJson.Options)
+             ?? new StatsPeriodeRequest(null, null);
 }
 
 /// <summary>Comptabilité : déclaration de TVA, journal d'achats et registre des
