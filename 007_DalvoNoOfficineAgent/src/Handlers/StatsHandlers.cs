@@ -32,7 +32,9 @@ public class StatsBeneficeHandler : IAgentHandler
     {
         // An empty or absent payload deserializes to a request with a null year, which then uses
         // the default below.
-        var req = JsonSerializer.Deserialize<BeneficeStatsRequest>(requete.PayloadJson ?? "", WireJson.Options) ?? new BeneficeStatsRequest(null);
+        var req = string.IsNullOrWhiteSpace(requete.PayloadJson)
+            ? new BeneficeStatsRequest(null)
+            : JsonSerializer.Deserialize<BeneficeStatsRequest>(requete.PayloadJson, WireJson.Options) ?? new BeneficeStatsRequest(null);
         // A missing or null year falls back to the current calendar year.
         var annee = req.Annee ?? DateTime.Today.Year;
         // The profit repository also draws on the CHIFA database, opening a context through the
@@ -71,7 +73,9 @@ public class StatsAchatsHandler : IAgentHandler
     public async Task<object> ExecuterAsync(AgentRequest requete, CancellationToken ct)
     {
         // Null bounds are passed on; Periode decides the actual [du, au] range.
-        var req = JsonSerializer.Deserialize<StatsPeriodeRequest>(requete.PayloadJson ?? "", WireJson.Options) ?? new StatsPeriodeRequest(null, null);
+        var req = string.IsNullOrWhiteSpace(requete.PayloadJson)
+            ? new StatsPeriodeRequest(null, null)
+            : JsonSerializer.Deserialize<StatsPeriodeRequest>(requete.PayloadJson, WireJson.Options) ?? new StatsPeriodeRequest(null, null);
         var (du, au) = StatsAgentHandlers.Periode(req);
         // The per-type, per-supplier and per-month queries take date keys, while the journal total
         // takes the raw dates.
