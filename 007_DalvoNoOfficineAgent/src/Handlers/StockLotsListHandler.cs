@@ -26,7 +26,9 @@ public class StockLotsListHandler : IAgentHandler
     public async Task<object?> ExecuterAsync(AgentRequest requete, CancellationToken ct)
     {
         // An empty or "null" payload yields the defaults: no search, page 1, 50 rows.
-        var req = JsonSerializer.Deserialize<SimpleJournalRequest>(requete.PayloadJson ?? "", WireJson.Options)
+        var req = (string.IsNullOrWhiteSpace(requete.PayloadJson)
+                      ? null
+                      : JsonSerializer.Deserialize<SimpleJournalRequest>(requete.PayloadJson, WireJson.Options))
                   ?? new SimpleJournalRequest(null, 1, 50, null);
         // Page size is held between 1 and 200, and pages below 1 become page 1, so Skip never gets
         // a negative offset.
