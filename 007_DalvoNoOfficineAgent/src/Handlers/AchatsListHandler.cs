@@ -20,7 +20,7 @@ public class AchatsListHandler : IAgentHandler
         var voitTotaux = await GardePermission.VoitTotauxEntreesAsync(_dbFactory, requete.EmployeId, ct);
         // A JSON null payload falls back to a default request.
         var g = System.Text.Json.JsonSerializer.Deserialize<AchatsListRequest>(
-                    requete.PayloadJson ?? "", WireJson.Options)
+                    string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, WireJson.Options)
                 ?? new AchatsListRequest();
         // Page size is bounded to 1..200: 0 becomes 1 and 500 becomes 200. A page below 1 is
         // treated as page 1.

@@ -14,7 +14,7 @@ public class ClientMouvementsListHandler : IAgentHandler
 
     public async Task<object?> ExecuterAsync(AgentRequest requete, CancellationToken ct)
     {
-        var req = System.Text.Json.JsonSerializer.Deserialize<ClientMouvementsRequest>(requete.PayloadJson ?? "", WireJson.Options)
+        var req = System.Text.Json.JsonSerializer.Deserialize<ClientMouvementsRequest>(string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, WireJson.Options)
                   ?? new ClientMouvementsRequest(0);
         var taille = Math.Clamp(req.TaillePage, 1, 200);
         var page = Math.Max(1, req.Page);

@@ -24,7 +24,7 @@ public class CreancesListHandler : IAgentHandler
     public async Task<object?> ExecuterAsync(AgentRequest requete, CancellationToken ct)
     {
         // A JSON null payload falls back to all debts, page 1, 50 rows.
-        var req = System.Text.Json.JsonSerializer.Deserialize<CreancesListRequest>(requete.PayloadJson ?? "", WireJson.Options)
+        var req = System.Text.Json.JsonSerializer.Deserialize<CreancesListRequest>(string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, WireJson.Options)
             ?? new CreancesListRequest(FiltreCreances.Tous, null, 1, 50, null);
 
         // Page size is kept between 1 and 200, so 500 becomes 200 and 0 becomes 1.

@@ -21,7 +21,7 @@ public class EchangesRecusListHandler(Func<AppDbContext> dbFactory) : IAgentHand
         var voirTotaux = await GardePermission.VoitTotauxEntreesAsync(dbFactory, requete.EmployeId, ct);
 
         // A JSON null payload falls back to a request with no dates.
-        var req = JsonSerializer.Deserialize<PeriodeJournalRequest>(requete.PayloadJson ?? "", WireJson.Options)
+        var req = JsonSerializer.Deserialize<PeriodeJournalRequest>(string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, WireJson.Options)
                   ?? new PeriodeJournalRequest(null, null);
         // Page size is clamped to 1..200: a request for 500 gets 200, and one for 0 gets 1.
         int taille = Math.Clamp(req.TaillePage, 1, 200);

@@ -18,7 +18,7 @@ internal static class JournauxPertes
         where T : SortieSet<LigneSortieSet>
     {
         var voitTotaux = await GardePermission.VoitTotauxSortiesAsync(dbFactory, requete.EmployeId, ct);
-        var f = System.Text.Json.JsonSerializer.Deserialize<PeriodeJournalRequest>(requete.PayloadJson ?? "", WireJson.Options)
+        var f = System.Text.Json.JsonSerializer.Deserialize<PeriodeJournalRequest>(string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, WireJson.Options)
                 ?? new PeriodeJournalRequest();
         // The page size is held to 1..200 and the page is at least 1. For example, a size of 0
         // becomes 1 and 500 becomes 200.

@@ -20,7 +20,7 @@ public class LotsSortiesListHandler : IAgentHandler
     public async Task<object?> ExecuterAsync(AgentRequest requete, CancellationToken ct)
     {
         var voitTotaux = await GardePermission.VoitTotauxSortiesAsync(dbFactory, requete.EmployeId, ct);
-        var f = System.Text.Json.JsonSerializer.Deserialize<PeriodeJournalRequest>(requete.PayloadJson ?? "", WireJson.Options)
+        var f = System.Text.Json.JsonSerializer.Deserialize<PeriodeJournalRequest>(string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, WireJson.Options)
                 ?? new PeriodeJournalRequest();
         var taille = Math.Clamp(f.TaillePage, 1, 200);
         var page = Math.Max(1, f.Page);

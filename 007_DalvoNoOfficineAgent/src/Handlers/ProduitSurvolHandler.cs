@@ -49,7 +49,7 @@ namespace DalvoNo.Officine.Agent.Handlers
 
         public Task<object?> ExecuterAsync(AgentRequest requete, CancellationToken ct)
         {
-            var demande = JsonSerializer.Deserialize<SchemaRechercheRequest>(requete.PayloadJson ?? "", WireJson.Options)
+            var demande = JsonSerializer.Deserialize<SchemaRechercheRequest>(string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, WireJson.Options)
                           ?? new SchemaRechercheRequest("");
             if (!DalvoNo.Officine.Agent.Recherche.RechercheRegistry.TryGet(demande.Ressource, out var entree))
                 return Task.FromResult<object?>(new SchemaRecherche(demande.Ressource ?? "", Array.Empty<ChampRecherche>()));

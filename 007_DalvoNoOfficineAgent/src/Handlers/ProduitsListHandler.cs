@@ -20,7 +20,7 @@ public class ProduitsListHandler : IAgentHandler
         // An empty or "null" payload falls back to page 1 of size 50 with no search and no
         // criteria.
         var req = System.Text.Json.JsonSerializer.Deserialize<SimpleJournalRequest>(
-                      requete.PayloadJson ?? "", WireJson.Options)
+                      string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, WireJson.Options)
                   ?? new SimpleJournalRequest(null, 1, 50, null);
         // The page size is kept between 1 and 200, so a request for 0 gives 1 and a request for
         // 1000 gives 200.

@@ -25,7 +25,7 @@ public class StatsAnalyseHandler : IAgentHandler
 
     public async Task<object?> ExecuterAsync(AgentRequest requete, CancellationToken ct)
     {
-        var req = JsonSerializer.Deserialize<AnalyseCubeRequest>(requete.PayloadJson ?? "", WireJson.Options)
+        var req = JsonSerializer.Deserialize<AnalyseCubeRequest>(string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, WireJson.Options)
             ?? new AnalyseCubeRequest(null, null, null, null, null, null, null, null, null, null, null);
         // The period helper takes the raw Du and Au values and returns whole dates, which are then
         // turned into the inclusive date keys of the cube filter.

@@ -58,9 +58,8 @@ public class StatsVentesHandler : IAgentHandler
     public async Task<object> ExecuterAsync(AgentRequest requete, CancellationToken ct)
     {
         // A null or empty payload, or the JSON literal null, falls back to a request with both
-        // bounds absent, which then takes the month-to-date default. An empty string makes the
-        // deserializer throw rather than return null.
-        var req = JsonSerializer.Deserialize<StatsPeriodeRequest>(requete.PayloadJson ?? "",
+        // bounds absent, which then takes the month-to-date default.
+        var req = JsonSerializer.Deserialize<StatsPeriodeRequest>(string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson,
                       DalvoNo.Portal.Contracts.WireJson.Options)
                   ?? new StatsPeriodeRequest(null, null);
 
