@@ -23,9 +23,9 @@ public class VentesListHandler(Func<AppDbContext> dbFactory) : IAgentHandler
         // Permission is read before the query so totals can be masked on the returned page; the
         // rows themselves are never filtered by it.
         var voitTotaux = await GardePermission.VoitTotauxSortiesAsync(dbFactory, requete.EmployeId, ct);
-        // An empty or missing payload is deserialized from "" and falls back to defaults: page 1,
+        // An empty or missing payload is not deserialized and falls back to defaults: page 1,
         // 50 rows, no lines. Malformed JSON throws instead of falling back.
-        var req = System.Text.Json.JsonSerializer.Deserialize<VentesListRequest>(requete.PayloadJson ?? "", WireJson.Options)
+        var req = (string.IsNullOrWhiteSpace(requete.PayloadJson) ? null : System.Text.Json.JsonSerializer.Deserialize<VentesListRequest>(requete.PayloadJson, WireJson.Options))
                   ?? new VentesListRequest(null, null, null, null, 1, 50, null, false);
         // Page size is forced into 1..200 and page to at least 1, so a zero or negative request
         // never yields an empty Take or a negative Skip; e.g. TaillePage 500 gives 200.
