@@ -53,7 +53,7 @@ public class AgentKeyStore
     {
         // Creates the folder first, since WriteAllBytes fails if it is missing; an existing file
         // is overwritten.
-        Directory.CreateDirectory(Path.GetDirectoryName(options.CheminCle)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(options.CheminCle))!);
         byte[] clair = Encoding.UTF8.GetBytes(agentKey);
         byte[] cache = OperatingSystem.IsWindows()
             ? ProtectedData.Protect(clair, Entropie, DataProtectionScope.LocalMachine)

@@ -93,7 +93,7 @@ public class EtatWatchersStore
         this.logger = logger;
         // The state file sits in the same directory as the key file; if that path has no directory
         // part, the current directory is used.
-        chemin = Path.Combine(Path.GetDirectoryName(options.Value.CheminCle) ?? ".", "watchers.json");
+        chemin = Path.Combine(Path.GetDirectoryName(options.Value.CheminCle) is { Length: > 0 } dossier ? dossier : ".", "watchers.json");
     }
 
     public EtatWatchers Lire()
