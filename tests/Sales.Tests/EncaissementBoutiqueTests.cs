@@ -41,4 +41,34 @@ public class EncaissementBoutiqueTests(BaseDeVentes b)
         Assert.Contains(prep.Problemes, p => p.Raison.StartsWith("Stock insuffisant : 3"));
         Assert.Contains(prep.Problemes, p => p.Raison.Contains("prix du lot 120"));
     }
+
+    [Fact]
+    public async Task Deux_lignes_du_meme_produit_ne_servent_pas_deux_fois_les_memes_unites()
+    {
+        Guid produitId = Guid.NewGuid(), commandeId = Guid.NewGuid();
+        using (var db = b.Fabrique())
+        {
+            var depot = new DepotSet { Designation = "Officine", Actif = true, IsPrincipale = true };
+            var produit = new ParapharmacieSet { Id = produitId, NomCommercial = "Savon", Description = "", CodeBarre = "SA-" + Random.Shared.Next(100000), Actif = true };
+            var entree = new EntreeRegularisationSet { DateEntree = DateTime.Today, Motif = "Reprise de stock" };
+            db.AddRange(depot, produit, entree);
+            await db.SaveChangesAsync();
+            DepotsCache.Set([depot]);
+            var ligne = "{\"produitId\":\"" + produitId + "\",\"libelleSnapshot\":\"Savon\",\"prixSnapshot\":100,\"qte\":2}";
+            db.AddRange(
+                new LigneEntreeSet { EntreeId = entree.Id, ProduitId = produitId, DepotSetId = depot.Id, Lot = "L1", Expiration = DateTime.Today.AddYears(1), Qte = 3, PrixVente = 100m, Net = 60m, CodeBarre = produit.CodeBarre + "-1", Observation = "" },
+                new CommandeBoutiqueEntranteSet
+                {
+                    Id = commandeId, Numero = "BC-" + Random.Shared.Next(100000), NomClient = "Client web", Telephone = "0550000000", MontantIndicatif = 400m,
+                    LignesJson = "[" + ligne + "," + ligne + "]",
+                });
+            await db.SaveChangesAsync();
+        }
+
+        var prep = await new BoutiqueEncaissementService(b.Fabrique).PreparerAsync(commandeId);
+
+        Assert.Equal([2m, 1m], prep.Lignes.Select(l => l.Qte));
+        Assert.Equal(300m, prep.MontantPrepare);
+        Assert.Contains(prep.Problemes, p => p.Raison.StartsWith("Stock insuffisant : 1"));
+    }
 }
