@@ -26,6 +26,17 @@ public class ClientsRulesTests
     }
 
     [Fact]
+    public void Cni_card_number_and_emission_date_are_read_apart_from_check_digit_and_birth_date()
+    {
+        var verso = CniOcrParser.Parse("IDDZA1234567894<<<<<<<<<<<<<<<\n0504129M3105318DZA<<<<<<<<<<<0\nBENALI<<KARIM<<<<<<<<<<<<<<<<<");
+        Assert.Equal("123456789", verso.NPI);
+
+        var recto = CniOcrParser.Parse("CARTE NATIONALE D'IDENTITE\n2005.04.12@m\n2021.06.01\n2031.05.31");
+        Assert.Equal("12/04/2005", recto.DateNaissance);
+        Assert.Equal("01/06/2021", recto.DateEmission);
+    }
+
+    [Fact]
     public void Unreadable_scan_gives_an_unknown_document()
     {
         Assert.Equal(CniDocumentType.Unknown, CniOcrParser.Parse("   ").DocumentType);
