@@ -51,6 +51,21 @@ public class PostesTests : IClassFixture<PgDatabase>
     }
 
     [Fact]
+    public async Task Merging_a_copy_that_the_kept_station_is_attached_to_unlinks_the_kept_station()
+    {
+        var sn = Guid.NewGuid().ToString("N");
+        var copie = await PosteAsync("PC-D (2)", sn);
+        var garde = await PosteAsync("PC-D", sn, copie.Id);
+        var repo = new PostesRepository(_db.Fabrique);
+
+        await repo.MergePostesAsync(garde.Id, new[] { copie.Id });
+
+        await using var ctx = _db.Contexte();
+        Assert.Null((await ctx.Set<PosteSet>().SingleAsync(p => p.Id == garde.Id)).PosteCaisseId);
+        Assert.False(await ctx.Set<PosteSet>().AnyAsync(p => p.Id == copie.Id));
+    }
+
+    [Fact]
     public async Task A_copy_with_an_open_session_or_the_current_station_is_not_merged()
     {
         var sn = Guid.NewGuid().ToString("N");
