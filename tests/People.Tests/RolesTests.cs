@@ -49,5 +49,9 @@ public class RolesTests : IClassFixture<PgDatabase>
         var employe = await EmployeAsync(false);
         await roles.AppliquerExceptionsAsync(employe.Id, new Dictionary<int, bool> { [droits[1]] = false, [droits[2]] = true });
         Assert.Equal(new Dictionary<int, bool> { [droits[1]] = false, [droits[2]] = true }, await roles.ExceptionsAsync(employe.Id));
+
+        // A right taken back is stored as taken back, not left granted.
+        await roles.AppliquerExceptionsAsync(employe.Id, new Dictionary<int, bool> { [droits[1]] = false, [droits[2]] = false });
+        Assert.Equal(new Dictionary<int, bool> { [droits[1]] = false, [droits[2]] = false }, await roles.ExceptionsAsync(employe.Id));
     }
 }
