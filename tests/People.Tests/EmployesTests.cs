@@ -36,6 +36,11 @@ public class EmployesTests : IClassFixture<PgDatabase>
         Assert.False(await service.EstDansSesHorairesAsync(employe.Id, lundi.AddHours(13)));
         Assert.True(await service.EstDansSesHorairesAsync(sansHoraires.Id, lundi.AddHours(23)));
 
+        // A Monday night shift covers Tuesday's early morning, not Monday's.
+        var nuit = new[] { new JourTravailSet { Jour = DayOfWeek.Monday, Shift1Debut = new(22, 0, 0), Shift1Fin = new(6, 0, 0) } };
+        Assert.False(EmploiDuTempsEvaluateur.EstDansSesHoraires(nuit, lundi.AddHours(3)));
+        Assert.True(EmploiDuTempsEvaluateur.EstDansSesHoraires(nuit, lundi.AddDays(1).AddHours(3)));
+
         ParametresCache.Set(new ParametreSet { VerrouillageInactiviteMinutes = 0 });
         var surveillance = new VerrouillageSessionSurveillance(new EventAggregator(), service);
         await surveillance.ActualiserAsync(employe);
