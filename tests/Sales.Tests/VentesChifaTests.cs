@@ -140,4 +140,23 @@ public class VentesChifaTests(BaseDeVentes b)
         Assert.Equal(tout.Count - 1, apercu.NbMomentsMasques);
         Assert.Equal("Benali Amine", apercu.Client);
     }
+
+    [Fact]
+    public void Une_ordonnance_qui_repete_un_produit_garde_ses_deux_lignes()
+    {
+        var produit = new SPMedicament { Id = Guid.NewGuid(), NomCommercial = "Doliprane", Remboursable = true };
+        var lot = new LigneEntreeSet { Id = 1, ProduitId = produit.Id, Produit = produit, QteStock = 10m, PrixVente = 100m, MargeReelle = 20m };
+
+        var choix = new DalvoNo.Modules.Sorties.Ventes.VenteChifa.ChifaLotSelectorService().EssayerChoisirMeilleursLots(
+            [new(produit.Id, 1m), new(produit.Id, 2m)], new Dictionary<Guid, List<LigneEntreeSet>> { [produit.Id] = [lot] }, 0.8m);
+
+        Assert.Equal(2, choix!.Optimal.Justifications.Count);
+    }
+
+    [Fact]
+    public void Une_duree_de_traitement_exacte_ne_prend_pas_un_jour_de_plus()
+    {
+        // 90 units at 0.3 three times a day last exactly 100 days.
+        Assert.Equal(100, DalvoNo.Modules.Sorties.LignesSorties.TraitementChifa.DureeAdaptee([(90m, 1)], 0.3, 3));
+    }
 }
