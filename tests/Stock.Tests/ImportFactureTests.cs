@@ -63,4 +63,17 @@ public class ImportFactureTests(PgDatabase db) : IClassFixture<PgDatabase>
         Assert.Equal(Hydra.Id, suivante.Fournisseur?.Id);
         Assert.Equal(Doli1000.Id, suivante.Produits[0].Id);
     }
+
+    [Fact]
+    public async Task Une_date_sans_zero_se_lit_jour_mois_et_une_shp_sans_virgule_reste_au_bareme()
+    {
+        var lu = Facture("Doliprane 1000 mg cpr");
+        lu.LigneEntrees[0].Expiration = "5/3/2027";
+        lu.LigneEntrees[0].Shp = 15m;
+
+        var r = await AnalyseFactureImport.ApparierAsync(lu, Fournisseurs, Produits, null, StandIn);
+        var ligne = Assert.Single(InvoiceMaterializer.Build(r.Facture, 1).LigneEntrees);
+
+        Assert.Equal(((DateTime?)new DateTime(2027, 3, 31), 0.15m), (ligne.Expiration, ligne.Shp));
+    }
 }
