@@ -51,3 +51,28 @@ public class TachesTests : IClassFixture<PgDatabase>
         Assert.Equal((1, 0), (ligne.Ouvertes, ligne.NonVues));
     }
 }
+
+/// <summary>Taking a task: one waiting for the owner's validation is not put back in progress.</summary>
+public class PrendreTacheTests(PgDatabase db) : IClassFixture<PgDatabase>
+{
+    [Fact]
+    public async Task A_task_waiting_for_validation_is_not_taken_back_in_progress()
+    {
+        var sami = new EmployeSet { Nom = "TEST", Prenom = "Sami", Actif = true };
+        await using (var ctx = db.Contexte())
+        {
+            ctx.Add(sami);
+            await ctx.SaveChangesAsync();
+        }
+        var service = new TachesService(db.Contexte);
+        var id = await service.CreerAsync(new NouvelleTache { Titre = "Compter la caisse", ValidationAdmin = true,
+            Destinataire = DestinataireTache.Employe(sami.Id) }, ActeurTache.Titulaire);
+        var moi = ActeurTache.Employe(sami.Id, "Sami");
+        await service.PrendreAsync(id, moi);
+        await service.DeclarerFaiteAsync(id, "Caisse comptée", moi);
+
+        await Assert.ThrowsAsync<TacheRefuseeException>(() => service.PrendreAsync(id, moi));
+        await using var lecture = db.Contexte();
+        Assert.Equal(StatutsTache.AValider, (await lecture.Taches.SingleAsync(t => t.Id == id)).Statut);
+    }
+}
