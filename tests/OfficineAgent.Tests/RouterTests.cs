@@ -17,7 +17,7 @@ public class RouterTests : IClassFixture<PgDatabase>
         _db = db;
         _router = new MethodRouter(
             [new PingHandler(db.Contexte), new CaisseOperationAnnulerHandler(db.Contexte), new SessionsOuvertesHandler(db.Contexte),
-             new LotsSortiesListHandler(db.Contexte), new DashboardHandler(db.Contexte),
+             new LotsSortiesListHandler(db.Contexte), new DashboardHandler(db.Contexte), new SessionsListHandler(db.Contexte),
              new CommandeCreerHandler(db.Contexte, new Idempotence(db.Contexte, NullLogger<Idempotence>.Instance))],
             NullLogger<MethodRouter>.Instance);
     }
@@ -88,6 +88,14 @@ public class RouterTests : IClassFixture<PgDatabase>
 
         Assert.Equal("Ok", (await Envoyer("lotsSorties.list", "{\"page\":1}")).Status);
         Assert.Equal("Ok", (await Envoyer("dashboard.get", "{}")).Status);
+    }
+
+    [Fact]
+    public async Task Un_journal_demande_sans_charge_utile_rend_sa_premiere_page()
+    {
+        var sessions = await Envoyer("sessionsCaisse.list", "");
+        Assert.Equal("Ok", sessions.Status);
+        Assert.Equal(1, System.Text.Json.JsonDocument.Parse(sessions.PayloadJson!).RootElement.GetProperty("page").GetInt32());
     }
 
     [Fact]
