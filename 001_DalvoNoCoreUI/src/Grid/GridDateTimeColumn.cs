@@ -81,9 +81,10 @@ public class GridDateTimeColumn : GridColumn
         // A DateOnly property is detected so the parsed value is converted to DateOnly before
         // assignment.
         var jourSeul = (Nullable.GetUnderlyingType(targetType ?? typeof(object)) ?? targetType) == typeof(DateOnly);
+        var avecDecalage = (Nullable.GetUnderlyingType(targetType ?? typeof(object)) ?? targetType) == typeof(DateTimeOffset);
 
-        object Vide() => nullable ? (object)null : jourSeul ? default(DateOnly) : default(DateTime);
-        object Valeur(DateTime d) => jourSeul ? DateOnly.FromDateTime(d) : d;
+        object Vide() => nullable ? (object)null : jourSeul ? (object)default(DateOnly) : avecDecalage ? (object)default(DateTimeOffset) : default(DateTime);
+        object Valeur(DateTime d) => jourSeul ? (object)DateOnly.FromDateTime(d) : avecDecalage ? (object)new DateTimeOffset(d) : d;
 
         if (string.IsNullOrWhiteSpace(text))
         {
@@ -91,12 +92,12 @@ public class GridDateTimeColumn : GridColumn
         }
 
         // The exact pattern is tried first, then a free parse in the same culture; if both fail
-        // the value is cleared to null or the default.
+        // the value is cleared to null, or the edit is refused when the property takes no null.
         if (DateTime.TryParseExact(text, Pattern, culture, DateTimeStyles.None, out var exact))
         {
             return Valeur(exact);
         }
 
-        return DateTime.TryParse(text, culture, DateTimeStyles.None, out var libre) ? Valeur(libre) : Vide();
+        return DateTime.TryParse(text, culture, DateTimeStyles.None, out var libre) ? Valeur(libre) : nullable ? (object)null : throw new FormatException(text);
     }
 }

@@ -20,7 +20,7 @@ public class ProduitsListHandler : IAgentHandler
         // An empty or "null" payload falls back to page 1 of size 50 with no search and no
         // criteria.
         var req = System.Text.Json.JsonSerializer.Deserialize<SimpleJournalRequest>(
-                      requete.PayloadJson ?? "", WireJson.Options)
+                      string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, WireJson.Options)
                   ?? new SimpleJournalRequest(null, 1, 50, null);
         // The page size is kept between 1 and 200, so a request for 0 gives 1 and a request for
         // 1000 gives 200.
@@ -44,7 +44,7 @@ public class ProduitsListHandler : IAgentHandler
         int total = await q.CountAsync(ct);
         // Ordering by name makes Skip/Take stable across pages; page 3 with size 50 skips 100 rows
         // and takes 50.
-        var items = await q.OrderBy(p => p.NomCommercial).Skip((page - 1) * taille).Take(taille)
+        var items = await q.OrderBy(p => p.NomCommercial).ThenBy(p => p.Id).Skip((page - 1) * taille).Take(taille)
             .Select(p => new
             {
                 p.Id,

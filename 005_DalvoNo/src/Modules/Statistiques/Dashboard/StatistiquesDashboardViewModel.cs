@@ -63,10 +63,10 @@ public class StatistiquesDashboardViewModel : BindableBase, INavigationAware
         AnneePrecedenteCommand = new DelegateCommand(async () =>
             await SetRangeAsync(new DateTime(DateTime.Today.Year - 1, 1, 1),
                 new DateTime(DateTime.Today.Year - 1, 12, 31)));
-        // AddMonths(-11) plus today spans twelve calendar months counting the current one, e.g.
-        // from 15/03 to 15/02 of the next year.
+        // AddMonths(-11) from the first of the current month spans twelve calendar months
+        // counting the current one, e.g. from 01/03 to 15/02 of the next year.
         DouzeMoisCommand = new DelegateCommand(async () =>
-            await SetRangeAsync(DateTime.Today.AddMonths(-11).Date, DateTime.Today));
+            await SetRangeAsync(new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-11), DateTime.Today));
     }
 
     public Synthese.SyntheseViewModel Synthese { get; } = new("Statistiques");
@@ -81,6 +81,7 @@ public class StatistiquesDashboardViewModel : BindableBase, INavigationAware
 
     // ---------- État ----------
     private bool _isLoading;
+    private bool _reloadPending;
     public bool IsLoading { get => _isLoading; set => SetProperty(ref _isLoading, value); }
 
     private bool _isEmpty;
@@ -128,9 +129,9 @@ public class StatistiquesDashboardViewModel : BindableBase, INavigationAware
 
     private async Task LoadAsync()
     {
-        // Re-entrancy guard: a preset clicked while a load is running changes Du/Au but starts no
-        // second load, so the figures shown can lag behind the new range until the next refresh.
-        if (IsLoading) return;
+        // Re-entrancy guard: a preset clicked while a load is running changes Du/Au, and the load
+        // is run again with the new range once the current one ends.
+        if (IsLoading) { _reloadPending = true; return; }
         IsLoading = true;
         try
         {
@@ -142,6 +143,11 @@ public class StatistiquesDashboardViewModel : BindableBase, INavigationAware
             // than failing.
             var du = StatistiquesRepository.DateKey((Du ?? DateTime.Today).Date);
             var au = StatistiquesRepository.DateKey((Au ?? DateTime.Today).Date);
+            // Captured as plain dates now so the synthesis builder keeps this load's range even if
+            // the filters change later.
+            var duSynthese = (Du ?? DateTime.Today).Date;
+            var auSynthese = (Au ?? DateTime.Today).Date;
+            var periodeLabel = PeriodeLabel;
 
             var kpisT = SafeAsync(() => _repo.GetKpisAsync(du, au), new DashboardKpis());
             var caT = SafeAsync(() => _repo.GetCAAsync(du, au, Granularite.Mois), new SerieResultat());
@@ -195,17 +201,13 @@ public class StatistiquesDashboardViewModel : BindableBase, INavigationAware
                 voirMarges = sc.CanExecute("Marges", "Read");
             }
             catch { voirMarges = false; }
-            // Captured as plain dates now so the synthesis builder keeps this load's range even if
-            // the filters change later.
-            var duSynthese = (Du ?? DateTime.Today).Date;
-            var auSynthese = (Au ?? DateTime.Today).Date;
-            // Le builder prend l'état courant (filtres Du/Au) → la synthèse
-            // est republiée à chaque rafraîchissement.
+            // Le builder prend les bornes et le libellé figés au début du chargement → la
+            // synthèse est republiée à chaque rafraîchissement.
             Synthese.Publier(
                 () => StatistiquesDashboardSynthese.Construire(
                     kpis, ca, marge, canaux, cats, leader,
                     duSynthese, auSynthese, DateTime.Today, voirMarges),
-                PeriodeLabel);
+                periodeLabel);
         }
         finally
         {
@@ -213,6 +215,7 @@ public class StatistiquesDashboardViewModel : BindableBase, INavigationAware
             // re-enables RefreshCommand, which observes IsLoading.
             IsLoading = false;
         }
+        if (_reloadPending) { _reloadPending = false; await LoadAsync(); }
     }
 
     /// <summary>

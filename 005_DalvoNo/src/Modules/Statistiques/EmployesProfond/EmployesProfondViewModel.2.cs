@@ -55,6 +55,7 @@ namespace DalvoNo.Modules.Statistiques.EmployesProfond
         private List<EmployeBarre> _benefice = new();
         private List<ProchePeremptionEmploye> _prochePeremption = new();
         private bool _isLoading;
+        private bool _reloadPending;
 
         public EmployesProfondViewModel(EmployesProfondRepository repository, IAnalyticsOnDemandRefresher refresher)
         {
@@ -68,7 +69,7 @@ namespace DalvoNo.Modules.Statistiques.EmployesProfond
                 .ObservesProperty(() => IsLoading);
             CeMoisCommand = new DelegateCommand(async () => await SetRangeAsync(new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1), DateTime.Today));
             CetteAnneeCommand = new DelegateCommand(async () => await SetRangeAsync(new DateTime(DateTime.Today.Year, 1, 1), DateTime.Today));
-            DouzeMoisCommand = new DelegateCommand(async () => await SetRangeAsync(DateTime.Today.AddMonths(-11).Date, DateTime.Today));
+            DouzeMoisCommand = new DelegateCommand(async () => await SetRangeAsync(new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-11), DateTime.Today));
         }
 
         public DateTime? Du
@@ -104,19 +105,20 @@ namespace DalvoNo.Modules.Statistiques.EmployesProfond
         }
 
         /// <summary>
-        /// Loads all five views for the current Du/Au range. Re-entry is refused while a load is
-        /// running, so a second click or range change during a load is dropped rather than queued.
+        /// Loads all five views for the current Du/Au range. A second click or range change during
+        /// a load is queued and loaded once the current load ends.
         /// </summary>
         private async Task LoadAsync()
         {
-            if (IsLoading) return;
+            if (IsLoading) { _reloadPending = true; return; }
             IsLoading = true;
             try
             {
                 // The refresh runs before the dates are read so the five queries below see
                 // up-to-date data. An exception here skips the queries but still clears IsLoading
                 // in the finally block.
-                await _refresher.RefreshNowAsync();
+                try { await _refresher.RefreshNowAsync(); }
+                catch { return; }
                 // Du is clamped before the keys are built, and written back to the property so
                 // PeriodeLabel shows the range actually queried.
                 Du = DalvoNo.Modules.Core.Services.FormuleOfficine.ClampDuBi(Du);
@@ -154,7 +156,11 @@ namespace DalvoNo.Modules.Statistiques.EmployesProfond
                 // the tables shown.
                 Synthese.Publier(() => EmployesProfondSynthese.Construire(mat, hor, cs, benef, proche, margesVisibles), PeriodeLabel);
             }
-            finally { IsLoading = false; }
+            finally
+            {
+                IsLoading = false;
+                if (_reloadPending) { _reloadPending = false; await LoadAsync(); }
+            }
         }
 
         /// <summary>
