@@ -66,10 +66,10 @@ public class Idempotence
         Func<Task<T>> operation, CancellationToken ct)
     {
         // Déjà exécutée ? Le résultat est rejoué, l'opération n'est pas relancée.
-        var memorise = await LireResultatAsync<T>(operationId, ct);
+        var (trouve, memorise) = await LireResultatAsync<T>(operationId, ct);
         // A stored result that deserializes to null is treated as absent and the operation runs
         // again.
-        if (memorise is not null)
+        if (trouve && memorise is not null)
         {
             _logger.LogInformation("Opération {OperationId} déjà exécutée — résultat rejoué.", operationId);
             return memorise;
@@ -97,10 +97,10 @@ public class Idempotence
             // Un appel concurrent a écrit juste avant — rare : le résultat mémorisé
             // est rejoué.
             _logger.LogWarning("Course détectée sur l'opération {OperationId} — résultat mémorisé conservé.", operationId);
-            var existant = await LireResultatAsync<T>(operationId, ct);
+            var (relu, existant) = await LireResultatAsync<T>(operationId, ct);
             // If the stored result cannot be read back, the result just computed is returned
             // instead.
-            return existant ?? resultat;
+            return relu && existant is not null ? existant : resultat;
         }
         return resultat;
     }
@@ -137,7 +137,7 @@ public class Idempotence
         }
     }
 
-    private async Task<T?> LireResultatAsync<T>(string operationId, CancellationToken ct)
+    private async Task<(bool Trouve, T? Resultat)> LireResultatAsync<T>(string operationId, CancellationToken ct)
     {
         using var db = _dbFactory();
         var json = await db.MobileOperationLogs.AsNoTracking()
@@ -145,9 +145,10 @@ public class Idempotence
             .Select(o => o.ResultatJson)
             .FirstOrDefaultAsync(ct);
 
-        // With no log, default is returned, which the caller treats as "not yet executed".
-        if (string.IsNullOrEmpty(json)) return default; // aucun log ou résultat vide
-        try { return JsonSerializer.Deserialize<T>(json, WireJson.Options); }
+        // With no log, Trouve is false (even for a value-type T, whose default is never null),
+        // which the caller treats as "not yet executed".
+        if (string.IsNullOrEmpty(json)) return (false, default); // aucun log ou résultat vide
+        try { return (true, JsonSerializer.Deserialize<T>(json, WireJson.Options)); }
         catch (JsonException)
         {
             _logger.LogError("Résultat mémorisé illisible pour l'opération {OperationId}.", operationId);
