@@ -79,10 +79,19 @@ public class PortalAuthClient
         if (EstSousSilence(cle))
             return null; // refus déjà avéré : pas de nouvel essai ni de journal à chaque passe.
 
-        var reponse = await _http.PostAsJsonAsync(
-            options.AuthUri,
-            new AgentAuthRequest(options.MachineId, cle, AgentVersion.Actuelle),
-            ct);
+        HttpResponseMessage reponse;
+        try
+        {
+            reponse = await _http.PostAsJsonAsync(
+                options.AuthUri,
+                new AgentAuthRequest(options.MachineId, cle, AgentVersion.Actuelle),
+                ct);
+        }
+        catch (HttpRequestException ex)
+        {
+            _logger.LogError(ex, "Portail injoignable pour l'authentification agent.");
+            return null;
+        }
 
         // Success clears any silence, so a later refusal is logged again as new.
         if (reponse.IsSuccessStatusCode)
