@@ -94,7 +94,7 @@ public class SyncEngine : ISyncEngine
 
                 foreach (var change in response.Changes)
                 {
-                    if (change.Entity is null)
+                    if (change.Entity is null && change.ChangeType != ChangeType.Deleted)
                     {
                         _logger.LogWarning("Received null entity for {EntityId}", change.EntityId);
                         continue;
@@ -232,9 +232,9 @@ public class SyncEngine : ISyncEngine
     {
         for (var courant = ex; courant is not null; courant = courant.InnerException)
         {
-            // Matches on type name alone, so any SqlException in the chain counts here, whatever
-            // its error number.
-            if (courant.GetType().Name == "SqlException")
+            // A SqlException counts only when its error number is 547 (constraint conflict, SQL Server).
+            if (courant.GetType().Name == "SqlException"
+                && courant.GetType().GetProperty("Number")?.GetValue(courant) is int numero && numero == 547)
                 return true;
 
             if (courant is System.Data.Common.DbException dbException && dbException.SqlState == PgFkViolationState)
