@@ -82,6 +82,15 @@ public class MessagingTests
     });
 
     [Fact]
+    public Task Une_photo_sans_texte_non_envoyee_reste_en_file() => WithDatabase(async factory =>
+    {
+        await new MessagingManager(new FournisseurTest(), factory, new Reglages())
+            .SendSecureAsync(new MessageRequest { TargetId = "4242", FilePath = "qr.png" });
+        using var db = factory();
+        Assert.Equal("qr.png", db.Set<OutgoingMessage>().Single().FilePath);
+    });
+
+    [Fact]
     public Task EfOffsetStore_garde_le_dernier_update() => WithDatabase(factory =>
     {
         Assert.Equal(0, new EfOffsetStore(factory).GetLastUpdateId());

@@ -136,7 +136,7 @@ namespace DalvoNo.Messaging.Core
             var queuedMessage = new OutgoingMessage
             {
                 TargetId = request.TargetId,
-                Content = request.Text,
+                Content = request.Text ?? string.Empty,
                 FilePath = request.FilePath,
                 CreatedAt = DateTime.Now,
                 RetryCount = 0
