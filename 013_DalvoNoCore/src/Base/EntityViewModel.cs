@@ -538,8 +538,8 @@ namespace DalvoNo.Core.Base
 
         protected async Task AnnulerAction()
         {
-            // Runs on a worker thread, so PropertyChanged for Entity is raised off the UI thread.
-            await Task.Run(() => Entity = null);
+            // Runs on the caller's thread, so PropertyChanged for Entity is raised on the UI thread.
+            Entity = null;
             AfterCancel?.Invoke(this, EventArgs.Empty);
             EntityViewModelState = EntityViewModelState.None;
             RaiseRequestingInputEvent();
@@ -575,20 +575,26 @@ namespace DalvoNo.Core.Base
         private async void RefreshEntityAction(IPKable<TKey> entity)
         {
             IsLoading = true;
-            if (ProjectedEntities != null && ProjectedEntities.Count > 0)
+            try
             {
-                // The row is matched by key, not by reference, so a refresh works even after the
-                // row instance was replaced.
-                var existing = ProjectedEntities.FirstOrDefault(e => e.Id.Equals(entity.Id));
-                if (existing != null)
+                if (ProjectedEntities != null && ProjectedEntities.Count > 0)
                 {
-                    var index = ProjectedEntities.IndexOf(existing);
-                    var refreshed = await _repository.GetProjectedByIdAsync(CurrentProjector, entity.Id);
-                    if (refreshed != null)
-                        ProjectedEntities[index] = refreshed;
+                    // The row is matched by key, not by reference, so a refresh works even after the
+                    // row instance was replaced.
+                    var existing = ProjectedEntities.FirstOrDefault(e => e.Id.Equals(entity.Id));
+                    if (existing != null)
+                    {
+                        var index = ProjectedEntities.IndexOf(existing);
+                        var refreshed = await _repository.GetProjectedByIdAsync(CurrentProjector, entity.Id);
+                        if (refreshed != null)
+                            ProjectedEntities[index] = refreshed;
+                    }
                 }
             }
-            IsLoading = false;
+            finally
+            {
+                IsLoading = false;
+            }
         }
 
         private bool CanRefreshEntity(IPKable<TKey> t) => !IsLoading;
@@ -613,7 +619,7 @@ namespace DalvoNo.Core.Base
 
         private async void AnnulerCommandAction()
         {
-            await Task.Run(async () => await AnnulerAction());
+            await AnnulerAction();
         }
 
         private async void UpdateCommandAction(IPKable<TKey> p)
