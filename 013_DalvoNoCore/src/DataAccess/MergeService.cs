@@ -92,11 +92,10 @@ public class MergeService : IMergeService
                                GROUP BY {rel.OtherColumn}
                                HAVING COUNT(*) > 1
                            )
-                    AND    {rel.Column} NOT IN (
-                               SELECT MIN({rel.Column}) FROM {rel.Table}
-                               WHERE  {rel.Column} IN ({victimsInClause})
-                               GROUP BY {rel.OtherColumn}
-                               HAVING COUNT(*) > 1
+                    AND    {rel.Column} > (
+                               SELECT MIN(l2.{rel.Column}) FROM {rel.Table} l2
+                               WHERE  l2.{rel.Column} IN ({victimsInClause})
+                               AND    l2.{rel.OtherColumn} = {rel.Table}.{rel.OtherColumn}
                            );
                     """);
 
