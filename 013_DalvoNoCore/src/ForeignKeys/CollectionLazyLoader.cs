@@ -92,10 +92,11 @@ namespace DalvoNo.Core.ForeignKeys
                     observable.Add(item);
                 return;
             }
-            // When the target is not an ObservableCollection, the field is replaced by the loaded
-            // sequence cast to TCollection, so the instance passed to the constructor is left
-            // unfilled and the cast throws if the factory returns a different type.
-            _collection = (TCollection)items;
+            // When the target is not an ObservableCollection, the instance passed to the
+            // constructor is filled in place through ICollection<TItem>.
+            coll.Clear();
+            foreach (var item in items)
+                coll.Add(item);
         }
 
         #endregion
