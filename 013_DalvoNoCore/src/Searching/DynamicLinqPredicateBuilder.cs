@@ -109,7 +109,7 @@ public static class DynamicLinqPredicateBuilder
         {
             // A cast that already starts from the root must not be prefixed with the root a second
             // time.
-            if (path.ToString().StartsWith(ModelPropertyScanner.DerivedTypeCastFunctionName + rootParameterName + ModelPropertyScanner.DerivedTypePathSeparatorEnd))
+            if (path.ToString().StartsWith(ModelPropertyScanner.DerivedTypeCastFunctionName + "(" + rootParameterName))
             {
                 memberPath = path.ToString();
             }
