@@ -203,6 +203,13 @@ internal static class ExpressionBuilder
                     constantValue = Enum.Parse(underlyingValueType, constantStringValue, true);
                     return Expression.Constant(constantValue, constantValueType);
                 }
+                
+                if (sourceSearchValueType != underlyingValueType)
+                {
+                    // Numeric values are mapped onto the enum's underlying value.
+                    constantValue = Enum.ToObject(underlyingValueType, constantSourceValue);
+                    return Expression.Constant(constantValue, constantValueType);
+                }
             }
             
             // Convert the constantValue into the "real" type, if possible
@@ -213,7 +220,15 @@ internal static class ExpressionBuilder
                     // Conversion uses invariant culture so "1.5" parses the same on every machine;
                     // failures keep the original value, which then makes Expression.Constant throw
                     // on the type mismatch.
-                    constantValue = Convert.ChangeType(constantSourceValue, underlyingValueType, CultureInfo.InvariantCulture);
+                    constantValue = (constantSourceValue as string) switch
+                    {
+                        { } stringValue when underlyingValueType == typeof(Guid) => Guid.Parse(stringValue),
+                        { } stringValue when underlyingValueType == typeof(DateTimeOffset) => DateTimeOffset.Parse(stringValue, CultureInfo.InvariantCulture),
+                        { } stringValue when underlyingValueType == typeof(TimeSpan) => TimeSpan.Parse(stringValue, CultureInfo.InvariantCulture),
+                        { } stringValue when underlyingValueType == typeof(DateOnly) => DateOnly.Parse(stringValue, CultureInfo.InvariantCulture),
+                        { } stringValue when underlyingValueType == typeof(TimeOnly) => TimeOnly.Parse(stringValue, CultureInfo.InvariantCulture),
+                        _ => Convert.ChangeType(constantSourceValue, underlyingValueType, CultureInfo.InvariantCulture)
+                    };
                 }
                 catch (InvalidCastException)
                 {

@@ -775,6 +775,11 @@ namespace DalvoNo.Core.Searching
                     return timeOnlyResult;
                 }
 
+                if (actualType == typeof(TimeSpan) && TimeSpan.TryParse(input, CultureInfo.InvariantCulture, out TimeSpan timeSpanResult))
+                {
+                    return timeSpanResult;
+                }
+
                 // Fallback for simple types (int, long, double, char, etc.) using ChangeType
                 return Convert.ChangeType(input, actualType, CultureInfo.InvariantCulture);
             }
