@@ -22,6 +22,8 @@ public class RechercheAvanceeTests
         public Client Client { get; set; } = new();
     }
 
+    public class Tournee { public List<Vente> Ventes { get; set; } = []; }
+
     private static readonly Vente[] Ventes =
     [
         new() { Id = 1, Numero = "V-100", Jour = new(2026, 1, 5), Etat = Etat.Reglee, Client = new() { Nom = "Benali" } },
@@ -78,4 +80,8 @@ public class RechercheAvanceeTests
         Assert.True(etat.ValeurFigee);
         Assert.Equal([new ChoixEnum("Ouverte", "Ouverte"), new ChoixEnum("Reglee", "Réglée")], etat.Choix!);
     }
+
+    [Fact]
+    public void ConstruireSchema_garde_un_champ_pris_dans_une_collection()
+        => Assert.Equal("Ventes.Numero", Assert.Single(RechercheAvancee.ConstruireSchema("tournees", typeof(Tournee), [new("Ventes.Numero")]).Champs).Chemin);
 }

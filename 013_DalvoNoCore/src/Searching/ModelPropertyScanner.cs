@@ -326,7 +326,7 @@ namespace DalvoNo.Core.Searching
                 {
                     // The method is invoked as static with no arguments. An exception it throws is
                     // logged and yields null suggestions instead of stopping the scan.
-                    try { node.UISuggestedValues = (IEnumerable<object>?)methodInfo.Invoke(null, null); }
+                    try { node.UISuggestedValues = ((IEnumerable?)methodInfo.Invoke(null, null))?.Cast<object>().ToList(); }
                     catch (Exception ex) { Console.WriteLine($"Error invoking provider method {methodInfo.Name}: {ex.Message}"); node.UISuggestedValues = null; }
                 }
                 else if (methodInfo == null)
@@ -388,7 +388,7 @@ namespace DalvoNo.Core.Searching
                     }
                     lastProp = currentTypeProp;
                     attr = currentTypeProp.GetCustomAttribute<SearchUIAttribute>();
-                    prev = currentTypeProp.PropertyType; // Current type for the next segment
+                    prev = GetCollectionElementType(currentTypeProp.PropertyType) ?? currentTypeProp.PropertyType; // Current type for the next segment
                 }
 
                 // --- Handle the Derived Type Jump ---
