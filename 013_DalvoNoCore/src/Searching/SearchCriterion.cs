@@ -135,6 +135,7 @@ namespace DalvoNo.Core.Searching
                     RaisePropertyChanged(nameof(NumericSearchValue));
                     RaisePropertyChanged(nameof(DateSearchValue));
                     ValidateSearchValueAsync();
+                    ((DelegateCommandBase)SearchThisCriterionCommand).RaiseCanExecuteChanged();
                 }
             }
         }
