@@ -19,7 +19,14 @@ namespace DalvoNo.Core.Searching
 
             GeneratedLinqPredicate = BuildOptionalyAndedPredicate(expression);
             LinqPredicateGenerated?.Invoke(this, EventArgs.Empty);
-            await LoadSearchResults(GeneratedLinqPredicate);
+            try
+            {
+                await LoadSearchResults(GeneratedLinqPredicate);
+            }
+            catch (Exception ex)
+            {
+                ShowSearchFailed(ex);
+            }
         }
     }
 }

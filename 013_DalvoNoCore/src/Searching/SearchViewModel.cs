@@ -384,8 +384,8 @@ namespace DalvoNo.Core.Searching
         }
 
         /// <summary>
-        /// Runs from an async void command handler, so an exception thrown by the query is not
-        /// observed by any caller.
+        /// Runs from an async void command handler, which catches and reports an exception thrown
+        /// by the query.
         /// </summary>
         private async Task BuildGeneratedLinqPredicateAsync()
         {
@@ -807,7 +807,28 @@ namespace DalvoNo.Core.Searching
 
         private async void ExecuteSearchAllCriteria()
         {
-            await BuildGeneratedLinqPredicateAsync();
+            try
+            {
+                await BuildGeneratedLinqPredicateAsync();
+            }
+            catch (Exception ex)
+            {
+                ShowSearchFailed(ex);
+            }
+        }
+
+        /// <summary>
+        /// A method of its own, so OnSelectedPropertyChanged does not mention MessageBox: the tests
+        /// run that single-criterion search where WPF cannot be loaded.
+        /// </summary>
+        private static void ShowSearchFailed(Exception ex)
+        {
+            _ = MessageBox.Show(
+                $"The search could not be completed.\n\nError: {ex.Message}",
+                "Search Failed",
+                MessageBoxButton.OK,
+                MessageBoxImage.Error
+            );
         }
 
         private void SearchCriteria_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
