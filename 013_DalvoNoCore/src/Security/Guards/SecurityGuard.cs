@@ -40,8 +40,8 @@ public static class SecurityGuard
     /// </summary>
     private static (string? resource, string? action) ReadSecurityFromObject(object? obj)
     {
-        // A null source yields no pair, which callers treat as "not secured" and leave the element
-        // untouched.
+        // A null source yields no pair, which callers treat as "not secured": only an earlier
+        // denial's state is removed.
         if (obj is null)
             return (null, null);
 
@@ -285,8 +285,12 @@ public static class SecurityGuard
 
         (string? resource, string? action) = ReadSecurityFromObject(lvi.DataContext);
 
-        // Items whose data has no usable Resource/Action keep whatever state they last had.
-        if (resource is null || action is null) return;
+        // Items whose data has no usable Resource/Action lose any state an earlier denial applied.
+        if (resource is null || action is null)
+        {
+            ApplyPolicy(lvi, true, GetPolicy(lvi));
+            return;
+        }
 
         bool granted = _securityService.CanExecute(resource, action);
         ApplyPolicy(lvi, granted, GetPolicy(lvi));
@@ -361,8 +365,12 @@ public static class SecurityGuard
                 (resource, action) = ReadSecurityFromObject(element.DataContext);
             }
 
-            // No pair found at any level means the element is left exactly as it is.
-            if (resource is null || action is null) return;
+            // No pair found at any level means only an earlier denial's state is removed.
+            if (resource is null || action is null)
+            {
+                ApplyPolicy(element, true, GetPolicy(element));
+                return;
+            }
         }
 
         bool granted = _securityService.CanExecute(resource, action);
@@ -377,17 +385,30 @@ public static class SecurityGuard
         _ => null
     };
 
+    // Holds the property (Visibility or IsEnabled) that a denial set, so a grant clears only that one.
+    private static readonly DependencyProperty DeniedPropertyProperty =
+        DependencyProperty.RegisterAttached(
+            "DeniedProperty",
+            typeof(DependencyProperty),
+            typeof(SecurityGuard),
+            new PropertyMetadata(null));
+
     private static void ApplyPolicy(FrameworkElement element, bool granted, SecurityPolicy policy)
     {
         if (granted)
         {
             // Clearing rather than setting Visible restores styled or bound values that the denial
             // overwrote.
-            element.ClearValue(UIElement.VisibilityProperty);
-            element.ClearValue(UIElement.IsEnabledProperty);
+            if (element.GetValue(DeniedPropertyProperty) is DependencyProperty denied)
+            {
+                element.ClearValue(denied);
+                element.ClearValue(DeniedPropertyProperty);
+            }
         }
         else
         {
+            element.SetValue(DeniedPropertyProperty,
+                policy == SecurityPolicy.Disable ? UIElement.IsEnabledProperty : UIElement.VisibilityProperty);
             switch (policy)
             {
                 case SecurityPolicy.Disable:
