@@ -65,6 +65,11 @@ public class SecurityServiceTests
         Assert.False(await securite.CanExecuteAsAsync(9, "ventes", "create"));
         Assert.False(await securite.CanExecuteAsAsync(7, "ventes", ""));
 
+        // An admin session passes the admin's 0 (AppCommand), not an employee's refused action.
+        securite.IsAdminSession = true;
+        Assert.True(await securite.CanExecuteAsAsync(0, "caisse", "close"));
+        Assert.False(await securite.CanExecuteAsAsync(7, "caisse", "close"));
+
         // Single-user mode checks nothing.
         reglages.IsMultiUserMode = false;
         Assert.True(await securite.CanExecuteAsAsync(9, "ventes", "delete"));

@@ -108,7 +108,7 @@ public sealed class SecurityService<TCatalog, TRolePermission, TUserPermission>
         // In single-user mode always "Admin".
         // In multi-user mode the caller sets this after login.
         get => _applicationSettings.IsMultiUserMode ? currentUser : "Admin";
-        set => SetProperty(ref currentUser, value);
+        set { if (SetProperty(ref currentUser, value)) OnPropertyChanged(nameof(CurrentUser)); }
     }
     #endregion
 
@@ -149,9 +149,9 @@ public sealed class SecurityService<TCatalog, TRolePermission, TUserPermission>
     public async Task<bool> CanExecuteAsAsync(int userId, string resource, string action)
     {
 
-        // The bypass depends on the current session, not on userId, so an admin session returns
-        // true for any user being checked.
-        if (IsBypassed)
+        // Single-user mode bypasses here, and an admin session only for the admin's 0 (AppCommand);
+        // any other user's own permissions are checked.
+        if (!_applicationSettings.IsMultiUserMode || (_isAdminSession && userId == 0))
             return true;
 
         if (string.IsNullOrEmpty(resource) || string.IsNullOrEmpty(action))
