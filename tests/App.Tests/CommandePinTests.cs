@@ -10,7 +10,7 @@ using DalvoNo.Setup;
 
 namespace App.Tests;
 
-/// <summary>Issue 57 (3): a command that asks for the PIN ("Postes" → Valider) runs in single-user mode.</summary>
+/// <summary>A command that asks for the PIN ("Postes" → Valider) runs in single-user mode.</summary>
 public class CommandePinTests
 {
     [Fact]

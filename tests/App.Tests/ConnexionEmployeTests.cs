@@ -12,7 +12,7 @@ using DalvoNo.Setup;
 namespace App.Tests;
 
 /// <summary>
-/// Issue 57 (1): an employee who logs in with his PIN gets his role's rights. The connection variables are
+/// An employee who logs in with his PIN gets his role's rights. The connection variables are
 /// process-wide, so this runs with the start's tests.
 /// </summary>
 [Collection("demarrage")]

@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 namespace ChifaModule.Tests;
 
 /// <summary>
-/// Job 14 (lecture de carte) : le client des pipes de l'agent, face à un serveur de test qui écrit
+/// Lecture de carte : le client des pipes de l'agent, face à un serveur de test qui écrit
 /// les lignes JSON telles que ChifaWorker (002, Program.cs) les sérialise.
 /// </summary>
 [Collection("pipes")]

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace ChifaModule.Tests;
 
-/// <summary>Job 16 (exploration de la base CHIFA) : le dépôt des bénéficiaires sur PostgreSQL.</summary>
+/// <summary>Exploration de la base CHIFA : le dépôt des bénéficiaires sur PostgreSQL.</summary>
 public class ExplorationTests
 {
     [Fact]

@@ -3,7 +3,7 @@ using DalvoNo.Modules.CHIFA.Models;
 
 namespace ChifaModule.Tests;
 
-/// <summary>Job 17 (historique de consommation d'un assuré) : la base de l'officine, la puce et la CNAS.</summary>
+/// <summary>Historique de consommation d'un assuré : la base de l'officine, la puce et la CNAS.</summary>
 public class HistoriqueTests
 {
     /// <summary>Une facture de l'assuré avec un médicament du catalogue, sur la base CHIFA de test.</summary>

@@ -4,7 +4,7 @@ using DalvoNo.Modules.CHIFA.Importation.NonImportees;
 
 namespace ChifaModule.Tests;
 
-/// <summary>Job 15 (import des factures CHIFA) : les faits d'une facture affichée, puis son classement.</summary>
+/// <summary>Import des factures CHIFA : les faits d'une facture affichée, puis son classement.</summary>
 public class ImportationTests
 {
     private static FactureImportation Facture(string num) => new()

@@ -6,7 +6,7 @@ using DalvoNo.Models;
 
 namespace ChifaModule.Tests;
 
-/// <summary>Job 18 (patients chroniques) et job 15 (factures signées non importées).</summary>
+/// <summary>Patients chroniques et factures signées non importées.</summary>
 public class ProjectionsTests
 {
     [Fact]

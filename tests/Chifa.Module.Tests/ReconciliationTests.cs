@@ -3,7 +3,7 @@ using DalvoNo.Modules.CHIFA.Reconciliation;
 
 namespace ChifaModule.Tests;
 
-/// <summary>Job 19 (rapprochement CNAS) : le dépôt sur une base CHIFA PostgreSQL.</summary>
+/// <summary>Rapprochement CNAS : le dépôt sur une base CHIFA PostgreSQL.</summary>
 public class ReconciliationTests
 {
     [Fact]

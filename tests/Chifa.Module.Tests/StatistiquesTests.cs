@@ -3,7 +3,7 @@ using DalvoNo.Modules.CHIFA.Statistiques;
 
 namespace ChifaModule.Tests;
 
-/// <summary>Job 20 (statistiques CHIFA) : les agrégats du dépôt sur une base CHIFA PostgreSQL.</summary>
+/// <summary>Statistiques CHIFA : les agrégats du dépôt sur une base CHIFA PostgreSQL.</summary>
 public class StatistiquesTests
 {
     [Fact]

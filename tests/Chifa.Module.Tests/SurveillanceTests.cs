@@ -2,7 +2,7 @@ using DalvoNo.Modules.CHIFA.Surveillance;
 
 namespace ChifaModule.Tests;
 
-/// <summary>Job 14 (carte surveillée) : la comparaison des NSS sur laquelle repose l'alerte.</summary>
+/// <summary>Carte surveillée : la comparaison des NSS sur laquelle repose l'alerte.</summary>
 public class SurveillanceTests
 {
     [Fact]

@@ -2,7 +2,7 @@ using DalvoNo.Modules.CHIFA;
 
 namespace ChifaModule.Tests;
 
-/// <summary>Job 13 (vente CHIFA intégrée) : les factures CHIFA qui nourrissent la prédiction des produits tueurs.</summary>
+/// <summary>Vente CHIFA intégrée : les factures CHIFA qui nourrissent la prédiction des produits tueurs.</summary>
 public class VenteIntegreeTests
 {
     [Fact]

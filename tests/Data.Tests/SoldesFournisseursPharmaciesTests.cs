@@ -10,7 +10,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Data.Tests;
 
 /// <summary>
-/// Issue 54, items 1 and 2 (SoldesFournisseursPharmaciesPartenaires): a supplier's credit note and
+/// SoldesFournisseursPharmaciesPartenaires: a supplier's credit note and
 /// financial discount lower what it is owed, and a partner pharmacy's exchanges make its totals and
 /// balance, saved through the repositories and steps the screens use.
 /// </summary>

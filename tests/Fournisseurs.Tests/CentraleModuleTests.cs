@@ -9,7 +9,7 @@ using DalvoNo.Setup;
 
 namespace Fournisseurs.Tests;
 
-/// <summary>Job 35 from the program's start: the module's registrations, its deferred host, its first pass.
+/// <summary>The CentraleModule from the program's start: the module's registrations, its deferred host, its first pass.
 /// AppDbContext reads DALVONO_PG_CONN, pointed here at this class's database.</summary>
 public class CentraleModuleTests(PgDatabase db) : IClassFixture<PgDatabase>
 {

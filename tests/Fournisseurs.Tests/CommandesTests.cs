@@ -6,7 +6,7 @@ namespace Fournisseurs.Tests;
 
 public class CommandesTests(PgDatabase db) : IClassFixture<PgDatabase>
 {
-    /// <summary>Job 35 : un bon créé depuis les suggestions (quantité > 0 seulement), puis le journal (job 36) : lignes, envoi, suppression.</summary>
+    /// <summary>Un bon créé depuis les suggestions (quantité > 0 seulement), puis le journal : lignes, envoi, suppression.</summary>
     [Fact]
     public async Task Bon_cree_depuis_les_suggestions_passe_au_journal_puis_est_envoye_et_supprime()
     {

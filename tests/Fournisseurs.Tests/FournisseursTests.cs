@@ -10,7 +10,7 @@ namespace Fournisseurs.Tests;
 
 public class FournisseursTests(PgDatabase db) : IClassFixture<PgDatabase>
 {
-    /// <summary>Job 32 : fusion des fournisseurs en double.</summary>
+    /// <summary>Fusion des fournisseurs en double.</summary>
     [Fact]
     public async Task Fusion_rattache_achats_et_paiements_au_principal_et_recalcule_son_solde()
     {
@@ -46,7 +46,7 @@ public class FournisseursTests(PgDatabase db) : IClassFixture<PgDatabase>
         Assert.True(await verif.Set<FournisseurSet>().AnyAsync(f => f.Id == copie.Id));
     }
 
-    /// <summary>Issue 15, job 2 : paiements fournisseurs cherchés par le critère fixe « fournisseur » de l'écran.</summary>
+    /// <summary>Paiements fournisseurs cherchés par le critère fixe « fournisseur » de l'écran.</summary>
     [Fact]
     public async Task Les_paiements_cherches_par_fournisseur_viennent_du_plus_recent_avec_leur_fournisseur()
     {
@@ -75,7 +75,7 @@ public class FournisseursTests(PgDatabase db) : IClassFixture<PgDatabase>
         Assert.Equal(2, await repo.GetCountAsync(recherche.GeneratedLinqPredicate!));
     }
 
-    /// <summary>Job 37 : fusion des pharmacies partenaires, le lien portail passe au principal.</summary>
+    /// <summary>Fusion des pharmacies partenaires, le lien portail passe au principal.</summary>
     [Fact]
     public async Task Fusion_de_pharmacies_rattache_les_echanges_et_reprend_le_lien_portail()
     {
@@ -99,7 +99,7 @@ public class FournisseursTests(PgDatabase db) : IClassFixture<PgDatabase>
         Assert.False(await verif.Set<PharmaciePartenaireSet>().AnyAsync(x => x.Id == copie.Id));
     }
 
-    /// <summary>Job 35 : l'agrégation de fond de la centrale (hôte du CentraleModule) recalcule un produit en file.</summary>
+    /// <summary>L'agrégation de fond de la centrale (hôte du CentraleModule) recalcule un produit en file.</summary>
     [Fact]
     public async Task L_agregation_de_la_centrale_recalcule_les_produits_en_file_et_vide_la_file()
     {
@@ -125,7 +125,7 @@ public class FournisseursTests(PgDatabase db) : IClassFixture<PgDatabase>
         Assert.Equal([StatsPhase.Draining, StatsPhase.Idle], phases);
     }
 
-    /// <summary>Issue 29 : l'onglet Actifs charge (page de RefreshCommand) les seuls actifs ; un fournisseur ouvert et validé est relu changé.</summary>
+    /// <summary>L'onglet Actifs charge (page de RefreshCommand) les seuls actifs ; un fournisseur ouvert et validé est relu changé.</summary>
     [Fact]
     public async Task La_liste_des_fournisseurs_actifs_se_charge_et_un_fournisseur_ouvert_s_enregistre_modifie()
     {

@@ -5,7 +5,7 @@ using DalvoNo.Modules.Stock.Avoirs;
 
 namespace Fournisseurs.Tests;
 
-/// <summary>Issue 54 (1) : la fusion garde les avoirs de la copie en déduction des achats du principal.</summary>
+/// <summary>La fusion garde les avoirs de la copie en déduction des achats du principal.</summary>
 public class FusionAvoirsTests(PgDatabase db) : IClassFixture<PgDatabase>
 {
     [Fact]

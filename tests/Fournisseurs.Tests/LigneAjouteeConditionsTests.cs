@@ -6,7 +6,7 @@ namespace Fournisseurs.Tests;
 
 public class LigneAjouteeConditionsTests(PgDatabase db) : IClassFixture<PgDatabase>
 {
-    /// <summary>Issue 50 (3) : un produit ajouté à la main (« Ajouter ») chez un grossiste qui n'a pas de conditions
+    /// <summary>Un produit ajouté à la main (« Ajouter ») chez un grossiste qui n'a pas de conditions
     /// pour lui garde son dernier prix d'achat une fois les conditions appliquées : la ligne et son montant.</summary>
     [Fact]
     public async Task Une_ligne_ajoutee_sans_conditions_garde_le_dernier_prix_d_achat()

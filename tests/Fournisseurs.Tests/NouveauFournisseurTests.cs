@@ -6,7 +6,7 @@ using DalvoNo.Modules.Fournisseurs.Prestataires.Fournisseurs;
 namespace Fournisseurs.Tests;
 
 /// <summary>
-/// Issue 34: a new supplier saved from the suppliers list with only the fields its form shows (the others, Fax,
+/// A new supplier saved from the suppliers list with only the fields its form shows (the others, Fax,
 /// RegistreDeCommerce, ArticleImposition, NumeroIdentificationFiscal, NumeroCompteBancaire, stay null) is read back.
 /// Valider's insert branch (BeforeValiderNouveau, then ValiderNouveau → Repository.AddAsync) is run as the view model
 /// runs it; the command itself and the grid hand-over run on WPF.

@@ -7,7 +7,7 @@ namespace Fournisseurs.Tests;
 
 public class RapprochementReceptionTests(PgDatabase db) : IClassFixture<PgDatabase>
 {
-    /// <summary>Issue 50 (2) : un bon enregistré comme « Valider les bons » l'enregistre (brouillon), puis envoyé depuis
+    /// <summary>Un bon enregistré comme « Valider les bons » l'enregistre (brouillon), puis envoyé depuis
     /// le journal, passe à Reçue quand sa réception lui est liée (« Lier ») ; une commande déjà reçue ne change pas.</summary>
     [Fact]
     public async Task Un_bon_brouillon_ou_envoye_passe_a_recue_quand_sa_reception_est_liee()

@@ -15,7 +15,7 @@ using DalvoNo.Modules.Tresorie.JournalCaisses.Sessions;
 namespace Home.Tests;
 
 /// <summary>
-/// Issue 51 (4), the home page's "Espèces / TPE en caisse": the till's session is taken up by SessionViewModel
+/// The home page's "Espèces / TPE en caisse": the till's session is taken up by SessionViewModel
 /// (as at start, on this PC's workstation), two counter sales are validated on it (cash, then card, with the
 /// payment the counter sale derives), and the home page shows what the database rules have added to the session.
 /// </summary>

@@ -12,7 +12,7 @@ using DalvoNo.Modules.Stock.LigneEntrees;
 namespace Home.Tests;
 
 /// <summary>
-/// Issue 57 (6): the Assistant, on the AI stand-in (stubs/AiProxy), asks in its first pass for the catalogue
+/// The Assistant, on the AI stand-in (stubs/AiProxy), asks in its first pass for the catalogue
 /// query that fits a stock question, and answers in its second pass with the stock the database holds.
 /// </summary>
 [Collection(BaseAccueil.Nom)]

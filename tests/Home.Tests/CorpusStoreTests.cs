@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Home.Tests;
 
-/// <summary>Job 74 (assistant) : le corpus livré dans docs/assistant répond aux questions « comment faire ».</summary>
+/// <summary>Assistant : le corpus livré dans docs/assistant répond aux questions « comment faire ».</summary>
 public class CorpusStoreTests
 {
     [Fact]

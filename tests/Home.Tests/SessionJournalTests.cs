@@ -7,7 +7,7 @@ using DalvoNo.Modules.Tresorie.JournalCaisses.Sessions;
 namespace Home.Tests;
 
 /// <summary>
-/// Issue 41, the session journal: a session opened by an employee (as the till's opening stores it), with a card
+/// The session journal: a session opened by an employee (as the till's opening stores it), with a card
 /// payment, then closed, is read back by the journal's own projection (its page goes to the grid on the WPF
 /// dispatcher, so the page is read here by the same repository call) with the opener, the duration and the TPE
 /// share that the migrated database's triggers keep on the session.

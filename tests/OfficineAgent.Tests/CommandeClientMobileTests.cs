@@ -10,7 +10,7 @@ using DalvoNo.Portal.Contracts.Mobile;
 namespace OfficineAgent.Tests;
 
 /// <summary>
-/// Issue 44, item 8: a customer order recorded from the mobile app (commandeClient.creer) is listed among the
+/// A customer order recorded from the mobile app (commandeClient.creer) is listed among the
 /// active orders (commandesClients.list), as one entered at the desktop is.
 /// </summary>
 public class CommandeClientMobileTests(PgDatabase db) : IClassFixture<PgDatabase>

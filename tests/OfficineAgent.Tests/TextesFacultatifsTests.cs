@@ -9,7 +9,7 @@ using DalvoNo.Portal.Contracts.Agent;
 namespace OfficineAgent.Tests;
 
 /// <summary>
-/// Issue 34: what the agent's handlers leave blank is saved as null. A counter sale line carries no origin and no lot
+/// What the agent's handlers leave blank is saved as null. A counter sale line carries no origin and no lot
 /// text; a customer order may come without a phone or a comment.
 /// </summary>
 public class TextesFacultatifsTests : IClassFixture<PgDatabase>

@@ -6,7 +6,7 @@ using DalvoNo.Modules.Clients.Services;
 
 namespace People.Tests;
 
-/// <summary>Job 46 (fiche client) : fusion des doublons.</summary>
+/// <summary>Fiche client : fusion des doublons.</summary>
 public class ClientsFusionTests : IClassFixture<PgDatabase>
 {
     private readonly PgDatabase _db;

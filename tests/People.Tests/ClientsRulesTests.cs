@@ -4,7 +4,7 @@ using DalvoNo.Modules.Clients.Credit;
 
 namespace People.Tests;
 
-/// <summary>Job 46 (fiche client) : lecture de la CNI et clé anti-doublon.</summary>
+/// <summary>Fiche client : lecture de la CNI et clé anti-doublon.</summary>
 public class ClientsRulesTests
 {
     [Fact]
@@ -43,7 +43,7 @@ public class ClientsRulesTests
         Assert.Equal(CniSide.Unknown, CniOcrParser.DetectSide(""));
     }
 
-    /// <summary>Job 47 (crédit client) : le seuil se franchit strictement, un versement le fait respecter.</summary>
+    /// <summary>Crédit client : le seuil se franchit strictement, un versement le fait respecter.</summary>
     [Fact]
     public void Credit_ceiling_is_overrun_only_above_the_limit_and_tells_what_to_pay()
     {

@@ -5,7 +5,7 @@ using DalvoNo.Modules.Clients.Services;
 
 namespace People.Tests;
 
-/// <summary>Jobs 46 (fiche client : téléphone) et 49 (notes du client).</summary>
+/// <summary>Fiche client (téléphone) et notes du client.</summary>
 public class ClientsTests : IClassFixture<PgDatabase>
 {
     private readonly PgDatabase _db;

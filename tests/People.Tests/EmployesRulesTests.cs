@@ -2,7 +2,7 @@ using DalvoNo.Modules.Employes.Roles;
 
 namespace People.Tests;
 
-/// <summary>Job 51 (permissions individuelles) : seul l'écart au rôle est retenu.</summary>
+/// <summary>Permissions individuelles : seul l'écart au rôle est retenu.</summary>
 public class EmployesRulesTests
 {
     [Fact]

@@ -6,7 +6,7 @@ using DalvoNo.Modules.Employes.Services;
 namespace People.Tests;
 
 /// <summary>
-/// Job 50 (PIN hors horaires, verrouillage de session).
+/// PIN hors horaires, verrouillage de session.
 /// </summary>
 public class EmployesTests : IClassFixture<PgDatabase>
 {

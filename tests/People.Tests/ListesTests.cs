@@ -15,7 +15,7 @@ using DalvoNo.Modules.Employes.FichesPaie;
 namespace People.Tests;
 
 /// <summary>
-/// Issue 29 : les listes. La page que RefreshCommand charge (projection, filtre, tri et taille de page
+/// Les listes. La page que RefreshCommand charge (projection, filtre, tri et taille de page
 /// du view model) contient la ligne enregistrée ; ouverte comme UpdateCommand (relue par sa clé) puis
 /// validée (UpdateAsync), elle est relue changée. Les étapes sur le dispatcher WPF ne tournent pas ici.
 /// </summary>

@@ -5,7 +5,7 @@ using DalvoNo.Modules.Taches.Reglementation;
 
 namespace People.Tests;
 
-/// <summary>Jobs 65–66 (échéancier, moteur) : une échéance due devient une tâche ; faite, elle est reportée.</summary>
+/// <summary>Échéancier, moteur : une échéance due devient une tâche ; faite, elle est reportée.</summary>
 public class MoteurTachesTests : IClassFixture<PgDatabase>
 {
     private readonly PgDatabase _db;

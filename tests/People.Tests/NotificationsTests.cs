@@ -11,7 +11,7 @@ namespace People.Tests;
 [CollectionDefinition("notifications", DisableParallelization = true)]
 public class NotificationsSeules;
 
-/// <summary>Job 10 (notification rules): only a targeted product is told, on the rule's channel, and a
+/// <summary>Notification rules: only a targeted product is told, on the rule's channel, and a
 /// rule changed in the base is read again once the service's cache is invalidated.</summary>
 [Collection("notifications")]
 public class NotificationsTests(PgDatabase db) : IClassFixture<PgDatabase>

@@ -5,7 +5,7 @@ using DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses;
 
 namespace People.Tests;
 
-/// <summary>Job 55 (opérations de caisse) : annulation par contrepassation.</summary>
+/// <summary>Opérations de caisse : annulation par contrepassation.</summary>
 public class OperationsCaisseTests : IClassFixture<PgDatabase>
 {
     private readonly PgDatabase _db;

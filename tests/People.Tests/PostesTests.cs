@@ -4,7 +4,7 @@ using DalvoNo.Modules.Configurations.Postes;
 
 namespace People.Tests;
 
-/// <summary>Job 70 (postes et caisses) : fusion des doublons d'un même appareil.</summary>
+/// <summary>Postes et caisses : fusion des doublons d'un même appareil.</summary>
 public class PostesTests : IClassFixture<PgDatabase>
 {
     private readonly PgDatabase _db;

@@ -4,7 +4,7 @@ using DalvoNo.Modules.Clients;
 
 namespace People.Tests;
 
-/// <summary>Issue 47 : la liste des clients se cherche par son panneau de critères (ClientsFixedCriterionDefinitionFactory).</summary>
+/// <summary>La liste des clients se cherche par son panneau de critères (ClientsFixedCriterionDefinitionFactory).</summary>
 public class RechercheClientsTests(PgDatabase db) : IClassFixture<PgDatabase>
 {
     // The list hands its page to the grid on the WPF dispatcher (EntityViewModel.LoadPagePKables): here the

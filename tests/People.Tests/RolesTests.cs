@@ -4,7 +4,7 @@ using DalvoNo.Modules.Employes.Roles;
 namespace People.Tests;
 
 /// <summary>
-/// Jobs 51-52 (droits de l'employé et matrice des rôles).
+/// Droits de l'employé et matrice des rôles.
 /// </summary>
 public class RolesTests : IClassFixture<PgDatabase>
 {

@@ -4,7 +4,7 @@ using DalvoNo.Modules.Tresorie.JournalCaisses.Sessions;
 
 namespace People.Tests;
 
-/// <summary>Job 54 (sessions de caisse) : clôture à l'aveugle, re-clôture, réouverture.</summary>
+/// <summary>Sessions de caisse : clôture à l'aveugle, re-clôture, réouverture.</summary>
 public class SessionsTests : IClassFixture<PgDatabase>
 {
     private readonly PgDatabase _db;

@@ -4,7 +4,7 @@ using DalvoNo.Modules.Taches;
 
 namespace People.Tests;
 
-/// <summary>Jobs 63–64 (tableau des tâches, mes tâches) : créer, lire pour l'employé, marquer vu, suivre.</summary>
+/// <summary>Tableau des tâches, mes tâches : créer, lire pour l'employé, marquer vu, suivre.</summary>
 public class TachesTests : IClassFixture<PgDatabase>
 {
     private readonly PgDatabase _db;

@@ -3,7 +3,7 @@ using DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses;
 
 namespace People.Tests;
 
-/// <summary>Job 55 (opérations de caisse) : libellé d'une opération selon son sens et son motif.</summary>
+/// <summary>Opérations de caisse : libellé d'une opération selon son sens et son motif.</summary>
 public class TresorieRulesTests
 {
     [Fact]

@@ -12,7 +12,7 @@ using DalvoNo.Setup;
 namespace Produits.Tests;
 
 /// <summary>
-/// Jobs 6 and 7: sale blocks on a lot, the stock trace of its product, and the drug-interaction
+/// Sale blocks on a lot, the stock trace of its product, and the drug-interaction
 /// cache as its module starts it.
 /// </summary>
 [Collection("pg")]

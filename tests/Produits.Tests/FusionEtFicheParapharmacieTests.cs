@@ -7,7 +7,7 @@ using DalvoNo.Modules.Produits;
 namespace Produits.Tests;
 
 /// <summary>
-/// Issue 39. Merging products: the merge that the catalogue runs once « Oui » (OK) confirms it, with
+/// Merging products: the merge that the catalogue runs once « Oui » (OK) confirms it, with
 /// the barcode question answered « Oui ». A new parapharmacy product: saved as the sheet saves it
 /// (its base ManyToManyEntityViewModel, with the join read as ParapharmacieViewModel reads it), with
 /// a value entered for its category's attribute. The screens' constructors read Application.Current,

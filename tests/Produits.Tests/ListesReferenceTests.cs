@@ -6,7 +6,7 @@ using DalvoNo.Modules.NomMarques;
 namespace Produits.Tests;
 
 /// <summary>
-/// Job 8: the reference lists (here brand names and their manufacturer) are written and listed
+/// The reference lists (here brand names and their manufacturer) are written and listed
 /// through their repositories, as their screens do, on the migrated database.
 /// </summary>
 [Collection("pg")]

@@ -8,7 +8,7 @@ using DalvoNo.Modules.Produits.Marges;
 namespace Produits.Tests;
 
 /// <summary>
-/// Job 3: a parapharmacy product is published on the shop window in bulk and given a minimum
+/// A parapharmacy product is published on the shop window in bulk and given a minimum
 /// margin, through the repositories its grid uses.
 /// </summary>
 [Collection("pg")]

@@ -5,7 +5,7 @@ using SyncServer;
 namespace Produits.Tests;
 
 /// <summary>
-/// Job 4: parapharmacy photos sent to the taxonomy service provision a catalogue product
+/// Parapharmacy photos sent to the taxonomy service provision a catalogue product
 /// (TaxonomyProvisionClient against the sync-server stand-in).
 /// </summary>
 public class TaxonomyProvisionTests : IAsyncLifetime

@@ -4,7 +4,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Sales.Tests;
 
-/// <summary>Job 12: online-shop requests moved through their statuses and linked to the sale that cashes them.</summary>
+/// <summary>Online-shop requests moved through their statuses and linked to the sale that cashes them.</summary>
 [Collection(CollectionVentes.Nom)]
 public class CommandesEnLigneTests(BaseDeVentes b)
 {

@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Sales.Tests;
 
-/// <summary>Job 12: cashing an online-shop request serves the principal depot's lots.</summary>
+/// <summary>Cashing an online-shop request serves the principal depot's lots.</summary>
 [Collection(CollectionVentes.Nom)]
 public class EncaissementBoutiqueTests(BaseDeVentes b)
 {

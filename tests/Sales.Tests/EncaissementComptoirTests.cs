@@ -3,7 +3,7 @@ using Prism.Services.Dialogs;
 
 namespace Sales.Tests;
 
-/// <summary>Job 3: the till dialogs of the counter sale (change to give back, card payment).</summary>
+/// <summary>The till dialogs of the counter sale (change to give back, card payment).</summary>
 public class EncaissementComptoirTests
 {
     [Fact]

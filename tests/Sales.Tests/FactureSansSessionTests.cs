@@ -7,7 +7,7 @@ using DalvoNo.Modules.Sorties.FacturesVentes;
 namespace Sales.Tests;
 
 /// <summary>
-/// Issue 44, item 4: a counter sale is invoiced from the sales journal while no till session is open. The
+/// A counter sale is invoiced from the sales journal while no till session is open. The
 /// new invoice is built as OnNavigatedTo builds it for the sale, and Valider's insert branch (BeforeValiderNouveau,
 /// then ValiderNouveau) is run as the view model runs it; the commands themselves and the grid hand-over run on WPF.
 /// </summary>

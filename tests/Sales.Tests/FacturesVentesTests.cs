@@ -3,7 +3,7 @@ using DalvoNo.Modules.Sorties.FacturesVentes;
 
 namespace Sales.Tests;
 
-/// <summary>Job 6: a private invoice made from a counter sale, numbered per year.</summary>
+/// <summary>A private invoice made from a counter sale, numbered per year.</summary>
 [Collection(CollectionVentes.Nom)]
 public class FacturesVentesTests(BaseDeVentes b)
 {

@@ -5,7 +5,7 @@ using DalvoNo.Modules.Sorties.Instances.VoiceNotes;
 
 namespace Sales.Tests;
 
-/// <summary>Job 4: voice notes recorded on an instance, kept in the media database.</summary>
+/// <summary>Voice notes recorded on an instance, kept in the media database.</summary>
 [Collection(CollectionVentes.Nom)]
 public class NotesVocalesTests(BaseDeVentes _)
 {

@@ -7,7 +7,7 @@ using DalvoNo.Modules.Sorties.Ventes.Ordonnancier.Services;
 namespace Sales.Tests;
 
 /// <summary>
-/// Issue 37, job 6: the ordonnancier screen loads the register's sales when it opens (the page its
+/// The ordonnancier screen loads the register's sales when it opens (the page its
 /// refresh asks for is read here with the view model's own projector and filter, as the grid's load
 /// reads it), and its exports and "N° d'ordre" re-check whether they may run.
 /// </summary>

@@ -7,7 +7,7 @@ using DalvoNo.Modules.Sorties.Ventes.Ordonnancier.Services;
 namespace Sales.Tests;
 
 /// <summary>
-/// Issue 44, item 5: the ordonnancier's "N°" column shows each sale's register number (the smallest of its lines),
+/// The ordonnancier's "N°" column shows each sale's register number (the smallest of its lines),
 /// read with the view model's own projector and filter as the grid's load reads them.
 /// </summary>
 [Collection(CollectionVentes.Nom)]

@@ -9,7 +9,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Sales.Tests;
 
-/// <summary>Jobs 3, 4 and 7: counter sales and instances saved as their screens save them, then numbered in the controlled-drug register.</summary>
+/// <summary>Counter sales and instances saved as their screens save them, then numbered in the controlled-drug register.</summary>
 [Collection(CollectionVentes.Nom)]
 public class OrdonnancierTests(BaseDeVentes b)
 {

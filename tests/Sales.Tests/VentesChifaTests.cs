@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Sales.Tests;
 
-/// <summary>Jobs 3 and 4: CHIFA sales with their CNAS rejections, instances settled in part, and a sale's history.</summary>
+/// <summary>CHIFA sales with their CNAS rejections, instances settled in part, and a sale's history.</summary>
 [Collection(CollectionVentes.Nom)]
 public class VentesChifaTests(BaseDeVentes b)
 {

@@ -10,7 +10,7 @@ using DalvoNo.Modules.Stock.LigneEntrees;
 namespace Stats.Tests;
 
 /// <summary>
-/// Issue 54 (3): a receipt of 1 190 DA from BIOPHARM and a credit note of 160 DA returning one of
+/// A receipt of 1 190 DA from BIOPHARM and a credit note of 160 DA returning one of
 /// its lots, saved by the repositories their screens use, then projected by the analytics worker's
 /// start (AchatsAggregator.BootstrapIfEmptyAsync): the purchases by supplier show 1 030 DA.
 /// </summary>

@@ -7,7 +7,7 @@ using DalvoNo.Modules.Statistiques.Shared;
 namespace Stats.Tests;
 
 /// <summary>
-/// Pipeline de pré-agrégation (#18) : une vente et un achat enregistrés, puis vidage des files,
+/// Pipeline de pré-agrégation : une vente et un achat enregistrés, puis vidage des files,
 /// passage complet et lot en échec.
 /// </summary>
 public class AgregationTests : IAsyncLifetime

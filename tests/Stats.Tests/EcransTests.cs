@@ -7,7 +7,7 @@ using St = DalvoNo.Modules.Statistiques;
 namespace Stats.Tests;
 
 /// <summary>
-/// Les écrans de statistiques (#17) lus par leurs dépôts sur la vente (2 × 150 DA, coût 100) et
+/// Les écrans de statistiques lus par leurs dépôts sur la vente (2 × 150 DA, coût 100) et
 /// l'achat (10 boîtes, net 1000 DA) enregistrés puis agrégés ; le lot garde 8 boîtes en stock.
 /// </summary>
 public class EcransTests : IAsyncLifetime

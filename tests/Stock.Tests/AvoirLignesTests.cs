@@ -10,7 +10,7 @@ using DalvoNo.Modules.Stock.LigneEntrees;
 namespace Stock.Tests;
 
 /// <summary>
-/// Issue 38, supplier credit notes: once the credit note is handed to its lines (as
+/// Supplier credit notes: once the credit note is handed to its lines (as
 /// AvoirEntityVieModel does on opening and after each save), the supplier's returnable lots load
 /// and the lines listed are that credit note's own, with their product and lot.
 /// </summary>

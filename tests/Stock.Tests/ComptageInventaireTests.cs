@@ -5,7 +5,7 @@ using DalvoNo.Modules.Stock.LigneEntrees;
 
 namespace Stock.Tests;
 
-/// <summary>Job 8: counting a lot adjusts its stock by the gap, the journal line carries it, and a reversal gives it back.</summary>
+/// <summary>Counting a lot adjusts its stock by the gap, the journal line carries it, and a reversal gives it back.</summary>
 public class ComptageInventaireTests(PgDatabase db) : IClassFixture<PgDatabase>
 {
     private async Task<(LignesInventaireRepository lignes, InventaireRepository inventaires, int inventaireId, DepotSet depot, LigneEntreeSet lot)> InventaireAsync()

@@ -5,7 +5,7 @@ using DalvoNo.Modules.Stock.Echanges.EnLigne;
 
 namespace Stock.Tests;
 
-/// <summary>Job 10: an exchange received from a partner pharmacy through the portal becomes a received-exchange entry with its lots.</summary>
+/// <summary>An exchange received from a partner pharmacy through the portal becomes a received-exchange entry with its lots.</summary>
 public class EchangesTests(PgDatabase db) : IClassFixture<PgDatabase>
 {
     private async Task<(EchangeEnLigneRepository repo, EchangeEntrantSet entrant, ProduitSet produit)> EntrantAsync(bool partenaireLie = true)

@@ -9,7 +9,7 @@ using DalvoNo.Modules.Stock.LigneEntrees;
 
 namespace Stock.Tests;
 
-/// <summary>Issue 36: the lines list of a new receipt shows only that receipt's lines, before and after its
+/// <summary>The lines list of a new receipt shows only that receipt's lines, before and after its
 /// header is saved. Nouveau and Valider are AppCommands (their Execute mentions WPF) and the save hands the row to
 /// the grid on the WPF dispatcher, so the test enters at the steps they run: NouveauAction, then ValiderNouveau.</summary>
 public class EntreeMaitreDetailTests(PgDatabase db) : IClassFixture<PgDatabase>

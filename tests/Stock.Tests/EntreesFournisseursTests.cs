@@ -4,7 +4,7 @@ using DalvoNo.Modules.Stock.EntreesFournisseurs;
 
 namespace Stock.Tests;
 
-/// <summary>Job 1: supplier receipts — the due date set on receipts ticked in the journal.</summary>
+/// <summary>Supplier receipts — the due date set on receipts ticked in the journal.</summary>
 public class EntreesFournisseursTests(PgDatabase db) : IClassFixture<PgDatabase>
 {
     private async Task<int[]> EntreesAsync(int nombre)

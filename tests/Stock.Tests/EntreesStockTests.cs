@@ -7,7 +7,7 @@ using DalvoNo.Modules.Stock.LigneEntrees;
 
 namespace Stock.Tests;
 
-/// <summary>Jobs 1, 3 and 7: a receipt line enters stock and its receipt closes; the purchases journal
+/// <summary>A receipt line enters stock and its receipt closes; the purchases journal
 /// totals; which prices and bonus the other entries take.</summary>
 public class EntreesStockTests(PgDatabase db) : IClassFixture<PgDatabase>
 {

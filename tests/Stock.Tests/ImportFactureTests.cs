@@ -6,7 +6,7 @@ using DalvoNo.Modules.Stock.EntreesFournisseurs.Import.Apprentissage;
 namespace Stock.Tests;
 
 /// <summary>
-/// Job 2: a supplier invoice read by the AI is matched to the catalogue (pass 2 answered by the AI stand-in,
+/// A supplier invoice read by the AI is matched to the catalogue (pass 2 answered by the AI stand-in,
 /// stubs/AiProxy) and becomes a receipt; a product chosen by hand is learnt for the next invoice.
 /// </summary>
 public class ImportFactureTests(PgDatabase db) : IClassFixture<PgDatabase>

@@ -8,7 +8,7 @@ using DalvoNo.Modules.Stock.LigneEntrees;
 namespace Stock.Tests;
 
 /// <summary>
-/// Issue 38, inventory: the differences of an opened inventory are listed through
+/// Inventory: the differences of an opened inventory are listed through
 /// LignesInventaireViewModel (built as the container builds it, with its search) as the flat
 /// LigneInventaireJournalEntity rows the "Écarts" grid shows: product, lot and depot filled.
 /// InventairesViewModel itself can't be built off WPF (its product search holds a

@@ -4,7 +4,7 @@ using DalvoNo.Modules.Stock.Inventaires;
 
 namespace Stock.Tests;
 
-/// <summary>Job 8: inventory — closing an inventory, and the "counted" flag of the lots.</summary>
+/// <summary>Inventory — closing an inventory, and the "counted" flag of the lots.</summary>
 public class InventairesTests(PgDatabase db) : IClassFixture<PgDatabase>
 {
     [Fact]

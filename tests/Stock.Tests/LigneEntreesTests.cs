@@ -3,7 +3,7 @@ using DalvoNo.Modules.Stock.LigneEntrees;
 
 namespace Stock.Tests;
 
-/// <summary>Jobs 4 and 6: lots a supplier credit note may take back, and the expired lots to remove.</summary>
+/// <summary>Lots a supplier credit note may take back, and the expired lots to remove.</summary>
 public class LigneEntreesTests(PgDatabase db) : IClassFixture<PgDatabase>
 {
     [Fact]

@@ -7,7 +7,7 @@ using DalvoNo.Modules.Stock.LigneEntrees;
 
 namespace Stock.Tests;
 
-/// <summary>Issue 45 (6): a reopened regularisation lists its lines with their product's name. The lines list hands
+/// <summary>A reopened regularisation lists its lines with their product's name. The lines list hands
 /// its page to the grid on the WPF dispatcher (EntityViewModel.LoadPagePKables): here the page is read by the same
 /// repository call, with the query and includes the view model set.</summary>
 public class LignesEntreeDesignationTests(PgDatabase db) : IClassFixture<PgDatabase>

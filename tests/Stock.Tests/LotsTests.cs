@@ -4,7 +4,7 @@ using DalvoNo.Modules.Produits.Lots;
 
 namespace Stock.Tests;
 
-/// <summary>Job 11: lots — adjusting the quantity of a lot, and writing off stock that is not there.</summary>
+/// <summary>Lots — adjusting the quantity of a lot, and writing off stock that is not there.</summary>
 public class LotsTests(PgDatabase db) : IClassFixture<PgDatabase>
 {
     private async Task<(int lot, int depot)> LotEnStockAsync(decimal qte)

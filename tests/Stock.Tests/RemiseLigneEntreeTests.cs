@@ -3,7 +3,7 @@ using DalvoNo.Modules.Stock.LigneEntrees;
 
 namespace Stock.Tests;
 
-/// <summary>Issue 45 (4): a receipt line's percentage discount, typed in the bonus box as the receipt screen offers it.</summary>
+/// <summary>A receipt line's percentage discount, typed in the bonus box as the receipt screen offers it.</summary>
 public class RemiseLigneEntreeTests
 {
     [Fact]

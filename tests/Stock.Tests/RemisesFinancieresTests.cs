@@ -8,7 +8,7 @@ using DalvoNo.Modules.Stock.RemisesFinancieres;
 namespace Stock.Tests;
 
 /// <summary>
-/// Issue 38, financial discounts: the amount typed in the entry sheet (its box is bound to
+/// Financial discounts: the amount typed in the entry sheet (its box is bound to
 /// TotalTtc) is saved as the TotalNet that the discounts journal and the purchases journal read,
 /// and the journal's own list ("Actualiser") shows discounts only.
 /// </summary>

@@ -3,7 +3,7 @@ using DalvoNo.Modules.Stock.LigneEntrees;
 
 namespace Stock.Tests;
 
-/// <summary>Issue 45 (4): a receipt line's rebate (Ristourne), picked in the bonus type box and typed in % as
+/// <summary>A receipt line's rebate (Ristourne), picked in the bonus type box and typed in % as
 /// BonusDomaine asks (« 5 pour 5 % »).</summary>
 public class RistourneLigneEntreeTests
 {

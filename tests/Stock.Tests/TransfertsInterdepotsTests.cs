@@ -4,7 +4,7 @@ using DalvoNo.Modules.Stock.TransfertsInterdepots;
 
 namespace Stock.Tests;
 
-/// <summary>Job 9: transfers between depots.</summary>
+/// <summary>Transfers between depots.</summary>
 public class TransfertsInterdepotsTests(PgDatabase db) : IClassFixture<PgDatabase>
 {
     private async Task<(TransfertInterdepotRepository repo, TransfertInterdepotSet transfert, LigneEntreeSet lot)> TransfertAsync()

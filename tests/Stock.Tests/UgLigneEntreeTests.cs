@@ -3,7 +3,7 @@ using DalvoNo.Modules.Stock.LigneEntrees;
 
 namespace Stock.Tests;
 
-/// <summary>Issue 51 (1): a receipt line typed « UG 2 » in the bonus type box counts two free boxes, as UG_Qte does.</summary>
+/// <summary>A receipt line typed « UG 2 » in the bonus type box counts two free boxes, as UG_Qte does.</summary>
 public class UgLigneEntreeTests
 {
     // Typed field by field as on the receipt screen; each change goes through LigneEntreeUpdater.
