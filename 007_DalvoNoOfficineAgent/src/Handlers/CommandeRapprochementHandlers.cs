@@ -7,7 +7,7 @@ using DalvoNo.Portal.Contracts.Mobile;
 namespace DalvoNo.Officine.Agent.Handlers;
 
 /// <summary>
-/// Méthodes agent du rapprochement commande (JM.20). Lecture ; action ; idempotence par OperationId
+/// Méthodes agent du rapprochement commande. Lecture ; action ; idempotence par OperationId
 /// pour les écritures. Le bonus reporté selon la matrice ; les totaux commande
 /// et facture selon la garde Prix des entrées.
 /// </summary>
@@ -41,7 +41,7 @@ internal static class Rapprochements {
         r.Resultat.MontantCommande, r.Resultat.MontantFacture);
 
     /// <summary>
-    /// Variante garde Prix (JM.23) : sans la garde Prix, les montants de l'état de rapprochement
+    /// Variante garde Prix : sans la garde Prix, les montants de l'état de rapprochement
     /// sont retirés. Le rapprochement de la quantité, lui, reste servi tel quel.
     /// </summary>
     public static RapprochementCommandeDto VersDto(RapportRapprochement r, bool voitTotaux) {
@@ -93,7 +93,7 @@ public class CommandeEntreesCandidatesHandler : IAgentHandler {
     public async Task<object> ExecuterAsync(AgentRequest requete, CancellationToken ct) {
         var demande = Rapprochements.Lire<CommandeRapprochementRequest>(requete);
         bool voitTotaux = await GardePermission.VoitTotauxEntreesAsync(_dbFactory, requete.EmployeId, ct);
-        // Les totaux des entrees ne sont servis qu'a qui voit les Prix (JM.23). Les entrees
+        // Les totaux des entrees ne sont servis qu'a qui voit les Prix. Les entrees
         // candidates partent sans leurs totaux sinon.
         return await Rapprochements.TraduireAsync(async () => (await new RapprochementRepository(_dbFactory)
                 .EntreesCandidatesAsync(demande.CommandeId, ct))
@@ -111,7 +111,7 @@ public class CommandeEntreeLierHandler : IAgentHandler {
 
     public async Task<object> ExecuterAsync(AgentRequest requete, CancellationToken ct) {
         var demande = Rapprochements.Lire<CommandeEntreeLienRequest>(requete);
-        // « Poser les documents sur la commande » — Sc.20, l'action INTERFACE « Recevoir ».
+        // « Poser les documents sur la commande » — l'action INTERFACE « Recevoir ».
         await GardePermission.ExigerAsync(_dbFactory, requete.EmployeId, "CommandesJournal", "Recevoir", ct);
         // The totals flag is read once, outside the idempotent block, and is applied to the state
         // reloaded right after the link.
@@ -138,7 +138,7 @@ public class CommandeEntreeDelierHandler : IAgentHandler {
 
     public async Task<object> ExecuterAsync(AgentRequest requete, CancellationToken ct) {
         var demande = Rapprochements.Lire<CommandeEntreeLienRequest>(requete);
-        // « Poser les documents sur la commande » — Sc.20, l'action INTERFACE « Recevoir ».
+        // « Poser les documents sur la commande » — l'action INTERFACE « Recevoir ».
         await GardePermission.ExigerAsync(_dbFactory, requete.EmployeId, "CommandesJournal", "Recevoir", ct);
         bool voitTotaux = await GardePermission.VoitTotauxEntreesAsync(_dbFactory, requete.EmployeId, ct);
         return await _idempotence.ExecuterUneFoisAsync(requete.OperationId, Methode, (int?)requete.EmployeId, () =>

@@ -3,7 +3,7 @@ namespace DalvoNo.Officine.Agent.Handlers;
 /// <summary>
 /// Exception metier (code d'erreur SuperRemote stable attendu par le satellite),
 /// mappee en <c>IPC_ErreurResponse</c> par RequestDispatcher. Definie dans
-/// pharma-agent (chantier 949, phase 5) pour que les handlers metier du
+/// pharma-agent pour que les handlers metier du
 /// module Officine soient extraits ici sans dependre du Portal (leur ancien
 /// domicile).
 /// </summary>

@@ -6,22 +6,22 @@ using Microsoft.EntityFrameworkCore;
 namespace DalvoNo.Officine.Agent.Handlers;
 
 /// <summary>
-/// Application cote agent des permissions reseau (GRD-40).
+/// Application cote agent des permissions reseau.
 ///
 /// L'agent ouvre sa propre connexion PostgreSQL sans la session Windows de
 /// l'application serveur : il ne peut donc pas passer par <c>PermissionGuard</c>
-/// (serveur, ADL-34) qui utilise cette identite. La grille des permissions est
-/// chargee depuis la base commune (schema app_data, invariant #20) par
+/// (serveur) qui utilise cette identite. La grille des permissions est
+/// chargee depuis la base commune (schema app_data) par
 /// <see cref="AgentSecurityService"/>, puis appliquee ici avec la <b>meme</b>
 /// regle que <see cref="DalvoNo.Core.Security.PermissionService.IsGranted"/>.
 ///
 /// <para><b>Replis au meme sens que le serveur</b> :
 /// <list type="bullet">
 /// <item>administrateur (-1) : tout ;</item>
-/// <item>sans PIN employe configure : le poste ne demande pas de connexion
-/// (ADL-35), donc tout est permis ;</item>
+/// <item>sans PIN employe configure : le poste ne demande pas de connexion,
+/// donc tout est permis ;</item>
 /// <item>aucune grille chargeable (base absente ou erreur) : refus — un poste
-/// relie n'a pas a fonctionner hors ligne (invariant #20).</item>
+/// relie n'a pas a fonctionner hors ligne.</item>
 /// </list>
 /// </para>
 /// </summary>

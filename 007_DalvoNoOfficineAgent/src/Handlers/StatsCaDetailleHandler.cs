@@ -8,11 +8,11 @@ namespace DalvoNo.Officine.Agent.Handlers;
 
 /// <summary>
 /// Détail CA (5 groupes + fournisseurs + stock) — mirroir mobile de
-/// <c>/api/stats/ca-detail</c> (#411). On réutilise le repository EXISTANT
+/// <c>/api/stats/ca-detail</c>. On réutilise le repository EXISTANT
 /// <see cref="StatsDetailsRepository"/> (2 connexions : pgsql + CHIFA) —
-/// empreinte identique au web (3 connexions simultanées par appel, accepté par
-/// la décision #411). La synthèse (3 recettes) est injectée en plus, comme le
-/// fait le web depuis #413, mais en <b>source agrégée</b> : la topbar téléphone
+/// empreinte identique au web (3 connexions simultanées par appel, accepté).
+/// La synthèse (3 recettes) est injectée en plus, comme le
+/// fait le web, mais en <b>source agrégée</b> : la topbar téléphone
 /// n'affiche pas encore le CA.
 /// </summary>
 public class StatsCaDetailleHandler : IAgentHandler

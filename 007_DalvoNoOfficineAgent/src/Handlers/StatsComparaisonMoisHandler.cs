@@ -8,9 +8,9 @@ namespace DalvoNo.Officine.Agent.Handlers;
 
 /// <summary>
 /// Comparaison d'un mois calendaire sur N années — mirroir mobile de
-/// <c>GET /api/stats/comparaison-mois</c> (#411). Repository EXISTANT (1
+/// <c>GET /api/stats/comparaison-mois</c>. Repository EXISTANT (1
 /// connexion) ; source synthèse <b>agrégée</b> (topbar téléphone non encore
-/// branchée — #413, différé).
+/// branchée — différé).
 /// </summary>
 public class StatsComparaisonMoisHandler : IAgentHandler
 {

@@ -11,14 +11,14 @@ namespace DalvoNo.Officine.Agent.Handlers;
 
 /// <summary>
 /// <para xml:space="preserve">Le module Tâches livrées au portail (§6.3), et le rempart des rôles d'abord. La logique partagée vit
-/// dans Modules.Taches (pièce O-53) -- ces fichiers ne font que la consommer et la protéger. Les
+/// dans Modules.Taches -- ces fichiers ne font que la consommer et la protéger. Les
 /// erreurs métier remontent avec un code stable, sous « ressultat » ; les fautes du portail tombent en
 /// 400 par lui-même.</para>
 /// </summary>
 internal static class TachesDistance
 {
     /// <summary>Rôles (JSON, §6.3) : Taches:Read / Create / Update / Delete / ValidateAdmin. Tenues par le
-    /// titulaire (pièce 56) ; livrées ici aussi tant que le § 6.3 n'en dit rien d'autre (O-48).</summary>
+    /// titulaire ; livrées ici aussi tant que le § 6.3 n'en dit rien d'autre.</summary>
     public const string Ressource = "Taches";
 
     public const string MessageHorsFormule =
@@ -44,7 +44,7 @@ internal static class TachesDistance
     /// <summary>
     /// <para xml:space="preserve">Qui agit. Le portail ne livre que son employé (§6.3) : il peut marquer le
     /// carnet « lue » et barrer ses propres tâches ; le « tout le monde » (lu à l'ouvert du poste) reste aux
-    /// postes. L'employé est celui du jeton (O-76) -- jamais un paramètre, jamais un JSON.</para>
+    /// postes. L'employé est celui du jeton -- jamais un paramètre, jamais un JSON.</para>
     /// </summary>
     public static async Task<ActeurTache> ActeurAsync(
         Func<AppDbContext> dbFactory, long? employeId, CancellationToken ct)
@@ -81,7 +81,7 @@ internal static class TachesDistance
     }
 
     /// <summary>Le refus du module (droit, acteur) reste une demande refusée ; la tâche disparue aussi, mais
-    /// sous son propre code -- le poste le distingue (O-51).</summary>
+    /// sous son propre code -- le poste le distingue.</summary>
     public static async Task<T> TraduireAsync<T>(Func<Task<T>> action)
     {
         try { return await action(); }
@@ -124,8 +124,8 @@ internal static class TachesDistance
             d.Historique.Select(Dto).ToList());
     }
 
-    /// <summary>Consulter une tâche = l'avoir lue (pièce 57) -- exigé sur le serveur, pas volontaire côté
-    /// poste : l'accusé de lecture n'est pas un brouillon (Fonctionnel § 3.3, A-44).</summary>
+    /// <summary>Consulter une tâche = l'avoir lue -- exigé sur le serveur, pas volontaire côté
+    /// poste : l'accusé de lecture n'est pas un brouillon (Fonctionnel § 3.3).</summary>
     public static async Task ExigerLectureAsync(
         Func<AppDbContext> dbFactory, AgentRequest requete, ActeurTache acteur, Guid id, CancellationToken ct)
     {

@@ -19,7 +19,7 @@ public class PortalAuthClient
     private readonly AgentOptions options;
 
     /// <summary>
-    /// Garde anti-abandon (audit V3 : une clé transitoire attribuée tournait depuis le 31/07 dans
+    /// Garde anti-abandon (une clé transitoire attribuée tournait depuis le 31/07 dans
     /// une boucle de refus toutes les ~30 s jusqu'au 28/08, parfois en double instance). Une clé
     /// qui VIENT d'échouer (401/403 — déjà révoquée ou d'officine abandonnée — ou rafale 429 du
     /// portail) n'est plus retentée pendant une durée-borne, sauf action de sa part (recharge /
