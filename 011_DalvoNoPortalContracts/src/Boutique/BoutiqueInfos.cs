@@ -1,6 +1,6 @@
 namespace DalvoNo.Portal.Contracts.Boutique;
 
-// Infos propres de la boutique en ligne (D-037) — vitrine N°46 + commande N°47.
+// Infos propres de la boutique en ligne — vitrine + commande.
 
 /// <summary>Disponibilité en vitrine — calcul <b>live</b> côté serveur.</summary>
 public enum DisponibiliteVitrine

@@ -1,9 +1,9 @@
 namespace DalvoNo.Portal.Contracts.Echanges;
 
-// Contrats propres des échanges en ligne (partenariat + transmission d'articles) — D-032.
+// Contrats propres des échanges en ligne (partenariat + transmission d'articles).
 
 /// <summary>
-/// Cycle d'un partenariat entre officines — la valeur <b>numérique</b> est le wire (D-039) :
+/// Cycle d'un partenariat entre officines — la valeur <b>numérique</b> est le wire :
 /// 0/1/2/3 posés par le backend. Machine d'états : invitation → EnAttente ; Accepte / Refuse
 /// est la réponse ; Revoque peut venir de l'un ou l'autre côté, à tout moment.
 /// </summary>

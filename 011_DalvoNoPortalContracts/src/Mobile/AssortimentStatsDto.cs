@@ -20,7 +20,7 @@ public record AssortimentStatsDto(
     /// CP, densité par rayon, BCJ, R/H top90). Null si NbJours=0 (période sans
     /// données) — fallback côté UI sur le bandeau KPI global uniquement.
     SyntheseStatDto? Synthese = null,
-    /// B.6 (2026-08-01) : CA du segment B (50-80% cumul CA), en dt.
+    /// CA du segment B (50-80% cumul CA), en dt.
     decimal? CaB = null,
-    /// B.6 : CA du segment C (>80% cumul CA), en dt.
+    /// CA du segment C (>80% cumul CA), en dt.
     decimal? CaC = null);

@@ -1,7 +1,7 @@
 namespace DalvoNo.Portal.Contracts.Mobile;
 
 /// <summary>
-/// Une ligne du registre credit (phase G) : solde client et solde carte.
+/// Une ligne du registre credit : solde client et solde carte.
 /// </summary>
 public record ClientCreditJournalDto(
     int Id,

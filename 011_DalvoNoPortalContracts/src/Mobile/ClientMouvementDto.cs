@@ -1,7 +1,7 @@
 namespace DalvoNo.Portal.Contracts.Mobile;
 
 /// <summary>
-/// Un mouvement du detail credit (phase G).
+/// Un mouvement du detail credit.
 /// </summary>
 public record ClientMouvementDto(
     DateTime Date,

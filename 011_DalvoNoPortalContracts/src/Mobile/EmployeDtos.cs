@@ -1,7 +1,7 @@
 namespace DalvoNo.Portal.Contracts.Mobile;
 
 /// <summary>
-/// Une ligne de la liste des employés du magasin. Volet MOB.2.2.3.
+/// Une ligne de la liste des employés du magasin.
 /// </summary>
 /// <param name="Id">Identifiant Employes.</param>
 /// <param name="Nom">Nom de famille.</param>
@@ -11,7 +11,7 @@ namespace DalvoNo.Portal.Contracts.Mobile;
 /// <param name="DateEmbauche">Date d'embauche (nullable distante).</param>
 /// <param name="SalaireDeBase">Salaire horaire courant.</param>
 /// <param name="Actif">Salarié en activité (false = parti/inactif).</param>
-/// <param name="RoleId">Rôle affecté au compte Windows lié (sémantique FK, volet RO.2).</param>
+/// <param name="RoleId">Rôle affecté au compte Windows lié (sémantique FK).</param>
 /// <param name="RoleNom">Nom du rôle (PRE / ASS_PRE / etc.).</param>
 /// <param name="PinDefini">Un PIN a été défini pour cet employé.</param>
 /// <param name="NbExceptions">Nombre d'exceptions de permission ACCORDEE sur CE magasin.</param>

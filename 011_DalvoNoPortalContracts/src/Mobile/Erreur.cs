@@ -38,7 +38,7 @@ public static class MobileErreurRaisons
     /// <summary>HTTP 401 — réponse unifiée PIN inconnu + employé inactif (pas d'oracle d'énumération).</summary>
     public const string PinInvalide = "pin_invalide";
 
-    // ---------- vente [MOB-06a] ----------
+    // ---------- vente ----------
 
     /// <summary>HTTP 401 — la case « Vente mobile avec l'agent (PIN) » est décochée.</summary>
     public const string VenteMobileDesactivee = "vente_mobile_desactivee";
@@ -46,10 +46,10 @@ public static class MobileErreurRaisons
     /// <summary>HTTP 403 — abonnement sans l'option VENTE_MOBILE_WIFI.</summary>
     public const string PlanInsuffisant = "plan_insuffisant";
 
-    /// <summary>HTTP 409 — caisse de la session clôturée depuis (CVEN-01, 08/03/2026).</summary>
+    /// <summary>HTTP 409 — caisse de la session clôturée depuis (08/03/2026).</summary>
     public const string CaisseCloturee = "caisse_cloturee";
 
-    // ---------- réception [MOB-06c1b] ----------
+    // ---------- réception ----------
 
     /// <summary>HTTP 409 — commande liée déjà réceptionnée/annulée pendant la saisie (course).</summary>
     public const string CommandeDejaTraitee = "commande_deja_traitee";
@@ -63,7 +63,7 @@ public static class MobileErreurRaisons
     /// <summary>HTTP 404 — entrée supprimée pendant l'annulation (course) ; ou référencée depuis (08/03/2026).</summary>
     public const string EntreeIntrouvable = "entree_introuvable";
 
-    // ---------- réassort [MOB-06b3] ----------
+    // ---------- réassort ----------
 
     /// <summary>HTTP 404 — commande supprimée pendant l'annulation (course) ; ou référencée depuis (08/03/2026).</summary>
     public const string CommandeIntrouvable = "commande_introuvable";
@@ -71,7 +71,7 @@ public static class MobileErreurRaisons
     /// <summary>HTTP 409 — transfert déjà reçu/annulé côté portail pendant la course (×19 ; §6.4).</summary>
     public const string TransfertDejaTraite = "transfert_deja_traite";
 
-    // ---------- coffre-fort central [MOB-06d1] ----------
+    // ---------- coffre-fort central ----------
 
     /// <summary>HTTP 403 — destination « coffre-fort central » mais le dépôt central n'est
     /// pas partenaire (<c>tb_Depot.EstCentralPartenaire = 0</c>). ×30bis : la
@@ -79,7 +79,7 @@ public static class MobileErreurRaisons
     /// Set — on s'arrête avant.</summary>
     public const string PartenariatRequis = "partenariat_requis";
 
-    // ---------- réapprovisionnement coffre-fort [MOB-06d2] ----------
+    // ---------- réapprovisionnement coffre-fort ----------
 
     /// <summary>HTTP 409 — un des produits de la demande n'est pas lié au
     /// partenaire central (la liaison par forme est déduite de
@@ -89,7 +89,7 @@ public static class MobileErreurRaisons
     /// <summary>HTTP 409 — un ou plusieurs produits de la demande sont inconnus.</summary>
     public const string ProduitsInconnus = "produits_inconnus";
 
-    // ---------- comptes/RH [RH-01a] ----------
+    // ---------- comptes/RH ----------
 
     public const string EmployeIntrouvable = "employe_introuvable";
     public const string RoleIntrouvable = "role_introuvable";
@@ -99,15 +99,15 @@ public static class MobileErreurRaisons
     /// Message volontairement générique (pas d'oracle d'énumération).</summary>
     public const string PinDejaUtilise = "pin_deja_utilise";
 
-    /// <summary>HTTP 409 — un rôle actif porte déjà ce nom exact (×6, IX #794).</summary>
+    /// <summary>HTTP 409 — un rôle actif porte déjà ce nom exact (×6).</summary>
     public const string RoleNomDuplique = "role_nom_duplique";
 
     /// <summary>HTTP 409 — tentative de désactivation/suppression du rôle
-    /// « Superviseur » par défaut (×6, IX #794 — la règle de comptage VIG-01
+    /// « Superviseur » par défaut (×6 — la règle de comptage
     /// compte sur ce nom exact).</summary>
     public const string RoleParDefaut = "role_par_defaut";
 
-    // ---------- Complétude + Absences [RH-01e] ----------
+    // ---------- Complétude + Absences ----------
 
     /// <summary>HTTP 404 — produit de référence absent / inactif (manquants,
     /// import CSV).</summary>
@@ -119,8 +119,7 @@ public static class MobileErreurRaisons
     /// <summary>HTTP 404 — congé introuvable dans l'officine.</summary>
     public const string CongeIntrouvable = "conge_introuvable";
 
-    /// <summary>HTTP 409 — plage de congé invalide (<c>DateFin &lt; DateDebut</c>),
-    /// IX #518 post-intégration.</summary>
+    /// <summary>HTTP 409 — plage de congé invalide (<c>DateFin &lt; DateDebut</c>).</summary>
     public const string CongeDatesInvalides = "conge_dates_invalides";
 
     /// <summary>HTTP 404 — fiche de paie introuvable dans l'officine.</summary>
@@ -137,13 +136,13 @@ public static class MobileErreurRaisons
     public const string JourTravailIntrouvable = "jour_travail_introuvable";
 
     /// <summary>HTTP 409 — une journée existe déjà pour ce couple
-    /// employé/année/jour (×13, VERIF-01 #29c).</summary>
+    /// employé/année/jour (×13).</summary>
     public const string JourTravailDuplique = "jour_travail_duplique";
 
-    /// <summary>HTTP 409 — nom du service vide (×7, IX #774).</summary>
+    /// <summary>HTTP 409 — nom du service vide (×7).</summary>
     public const string ServiceIncomplet = "service_incomplet";
 
-    // ---------- Notes rapides [MOB-06d3] ----------
+    // ---------- Notes rapides ----------
 
     /// <summary>HTTP 404 — note absente, hors de son officine, ou déjà
     /// traitée ailleurs.</summary>
@@ -162,7 +161,7 @@ public static class MobileErreurRaisons
     /// <summary>HTTP 415 — format d'image non supporté.</summary>
     public const string FormatNonSupporte = "format_non_supporte";
 
-    // ---------- Officine — après-sommaire [MOB-06f] ----------
+    // ---------- Officine — après-sommaire ----------
 
     /// <summary>HTTP 404 — client inconnu dans l'officine.</summary>
     public const string ClientIntrouvable = "client_introuvable";
@@ -171,7 +170,7 @@ public static class MobileErreurRaisons
     public const string TacheIntrouvable = "tache_introuvable";
     public const string EntreeCloturee = "entree_cloturee";
 
-    // ---------- Blocage temporaire de vente [MOB-06f] (IX #493-494, V3.6.2a) ----------
+    // ---------- Blocage temporaire de vente ----------
 
     /// <summary>HTTP 403 — la vente est bloquée.</summary>
     public const string VenteBloquee = "vente_bloquee";
@@ -189,14 +188,14 @@ public static class MobileErreurRaisons
     public const string LotIntrouvable = "lot_introuvable";
 
     /// <summary>HTTP 409 — numéro de facture déjà saisi chez ce fournisseur
-    /// (#28, catch unique porté dans <c>SpCreateEntree</c> côté API).</summary>
+    /// (catch unique porté dans <c>SpCreateEntree</c> côté API).</summary>
     public const string FactureEnDouble = "facture_en_double";
 
     /// <summary>HTTP 422 — fournisseur comptable sans fiche dans l'officine
-    /// cible (#176, peu probable — le picker relit <c>PullFournisseurs</c>).</summary>
+    /// cible (peu probable — le picker relit <c>PullFournisseurs</c>).</summary>
     public const string FournisseurRequis = "fournisseur_requis";
 
-    /// <summary>HTTP 422 — produit absent, inactif, ou (#29b) sans <c>IdForme</c>
+    /// <summary>HTTP 422 — produit absent, inactif, ou sans <c>IdForme</c>
     /// résolu alors que le client le demandait. Distinct de
     /// <see cref="FournisseurRequis"/> — cause comptable différente.</summary>
     public const string ProduitInactif = "produit_inactif";

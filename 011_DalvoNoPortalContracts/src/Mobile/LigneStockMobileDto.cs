@@ -1,7 +1,7 @@
 namespace DalvoNo.Portal.Contracts.Mobile;
 
 /// <summary>
-/// Une ligne de stock en mode « sélection » (EAN-01).
+/// Une ligne de stock en mode « sélection ».
 /// L'id est celui d'une <c>tb_DLigneEntree</c> locale : l'agent s'en sert
 /// pour choisir le lot à sortir, puis renvoie cet id au vrai contrôleur de
 /// vente (<c>selectedRowId</c>).

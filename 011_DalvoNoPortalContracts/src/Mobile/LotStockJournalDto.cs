@@ -1,7 +1,7 @@
 namespace DalvoNo.Portal.Contracts.Mobile;
 
 /// <summary>
-/// Journal des stocks (phase F) : lignee de stock + entree rollupee.
+/// Journal des stocks : lignee de stock + entree rollupee.
 /// </summary>
 public record LotStockJournalDto(
     long StockId,

@@ -1,8 +1,8 @@
 namespace DalvoNo.Portal.Contracts.Mobile;
 
 /// <summary>
-/// Cibles d'application des vignettes (FR-13a, FR-13c) : inventaire (D-003) ou
-/// régularisation (D-004). D-005 : les deux accessibles par la même requête.
+/// Cibles d'application des vignettes : inventaire ou
+/// régularisation. Les deux accessibles par la même requête.
 /// </summary>
 public static class CiblesVignettes
 {

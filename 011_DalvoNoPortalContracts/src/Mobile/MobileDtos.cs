@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace DalvoNo.Portal.Contracts.Mobile;
 
-/// Mission 4. Ligne de facture extraite par OCR : un article tel qu'il
+/// Ligne de facture extraite par OCR : un article tel qu'il
 /// est imprimé sur la facture (nom, conditionnement, QTE, LOT, peremption),
 /// à confirmer par le mobiliste avant l'import du bordereau.
 public record LigneFactureExtraiteDto(
@@ -17,12 +17,12 @@ public record LigneFactureExtraiteDto(
     decimal Ppa,
     bool Incertaine,
     string? MotifIncertitude,
-    // Mission 6 PR #71 : colonnes optionnelles de l'en-tête facture.
+    // Colonnes optionnelles de l'en-tête facture.
     decimal QteUg = 0m,
     decimal Shp = 0m,
     decimal Tva = 0m);
 
-/// Mission 4. État du quota d'ingestion IA du mobile (lecture de bordereaux).
+/// État du quota d'ingestion IA du mobile (lecture de bordereaux).
 public record QuotaIaMobileDto(int Quota, int Utilise)
 {
     /// <summary>
@@ -33,7 +33,7 @@ public record QuotaIaMobileDto(int Quota, int Utilise)
 }
 
 // ============================================================================
-// Provisionnement terrain : capture photo (Mission 6)
+// Provisionnement terrain : capture photo
 // ============================================================================
 
 /// <summary>
@@ -42,7 +42,7 @@ public record QuotaIaMobileDto(int Quota, int Utilise)
 /// le produit existe déjà (<see cref="CatalogueProductId"/> / <see cref="NomCommercial"/>).
 /// <c>rejected</c> : la photo n'est pas exploitable (recadrer) — rien créé.
 /// </summary>
-/// <param name="Synchronise">Mission 8 axe 3 : la fiche vient d'un catalogue partenaire exact (barre GS1 lue / libellé fournisseur reconnu)</param>
+/// <param name="Synchronise">La fiche vient d'un catalogue partenaire exact (barre GS1 lue / libellé fournisseur reconnu)</param>
 public record ProduitIdentifieDto(
     string Verdict,
     Guid? CatalogueProductId,

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace DalvoNo.Portal.Contracts.Mobile;
 
 /// <summary>
-/// apk mobile — Sprint 9.11 part 15 : 1 règle de notification à enregistrer.
+/// apk mobile : 1 règle de notification à enregistrer.
 /// Compose côté mobile depuis les sections NotificationSettingsViewModel.
 /// </summary>
 /// <param name="Type">Type de règle (Trx, Stock, StockDormant, RapportVente, RapportStock, AlerteSystemeCritique).</param>

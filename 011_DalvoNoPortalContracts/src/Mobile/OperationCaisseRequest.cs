@@ -2,7 +2,7 @@ namespace DalvoNo.Portal.Contracts.Mobile;
 
 /// <summary>
 /// Corps de <c>POST /api/mobile/caisse/{sessionId}/operations</c>
-/// (Lot 5 — géré seulement Versement et Entrée exceptionnelle mobile).
+/// (géré seulement Versement et Entrée exceptionnelle mobile).
 /// Sortie de caisse depuis mobile : hors scope (contrôle d'écart fin de session),
 /// saisir depuis le portail.
 /// <paramref name="SessionSetId"/> doit correspondre au SessionSSM des SessionSet

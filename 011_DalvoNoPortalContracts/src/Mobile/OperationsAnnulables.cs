@@ -10,8 +10,8 @@ namespace DalvoNo.Portal.Contracts.Mobile;
 public record OperationsAnnulablesRequest(int SessionSetId);
 
 /// <summary>
-/// Lot 6 — une <c>OperationCaisse</c> réelle, annulable depuis l'app caisse
-/// mobile (Versement ou Entrée exceptionnelle créés via le Lot 5). Lecture
+/// Une <c>OperationCaisse</c> réelle, annulable depuis l'app caisse
+/// mobile (Versement ou Entrée exceptionnelle créés depuis le mobile). Lecture
 /// seule : authentification PIN intermédiaire + annulation dans sa 2ᵉ phase.
 /// </summary>
 public record OperationAnnulableDto(

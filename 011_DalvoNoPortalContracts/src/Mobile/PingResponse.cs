@@ -2,7 +2,7 @@ namespace DalvoNo.Portal.Contracts.Mobile;
 
 /// <summary>
 /// <c>GET /api/mobile/ping</c> — vérification allégée de connexion agent → backend,
-/// devenue la sonde de l'horloge d'officine (RES-03). L'horloge de l'officine est
+/// devenue la sonde de l'horloge d'officine. L'horloge de l'officine est
 /// lue depuis <c>tb_Officine.HeureCouche</c>, avec le fuseau de l'officine
 /// (<c>TimeZoneInfo.Local</c>) — pas depuis le registre du poste.
 /// </summary>
@@ -14,7 +14,7 @@ public record PingResponse(
     /// stock/caisse portent déjà. C'est l'horloge qui fait foi. Le <c>Kind</c> porté
     /// est ce que rend le registre SQL Server (Unspecified) ; l'Agent l'interprète
     /// comme heure locale de l'officine (= <c>TimeZoneInfo.Local</c> Windows côté API,
-    /// armé par PT-02 dans Program.cs).
+    /// armé dans Program.cs).
     /// </summary>
     DateTime OfficineHeureUtc,
     string BaseDonnees);

@@ -1,6 +1,6 @@
 namespace DalvoNo.Portal.Contracts.Notifications;
 
-// Contrats propres des notifications push (FCM) — D-031.
+// Contrats propres des notifications push (FCM).
 
 /// <summary>Plateforme du jeton FCM — la valeur <b>numérique</b> est le wire (table <c>fcm_device</c>).</summary>
 public enum PlateformeMobile
@@ -29,7 +29,7 @@ public enum TypeNotification
     InstanceCreee = 5,
     EchangePropose = 6,
     EchangeDecide = 7,
-    /// <summary>V.160 (D-039) : règle de seuil franchi (stock bas / rupture).</summary>
+    /// <summary>Règle de seuil franchi (stock bas / rupture).</summary>
     StockSeuilAtteint = 8,
     /// <summary>
     /// These types have no comment, unlike the neighbours; their targets are not described here.
@@ -37,19 +37,19 @@ public enum TypeNotification
     MouvementProduit = 9,
     CarteChifaLue = 10,
     VenteSaisieManuelle = 11,
-    /// <summary>V.160 : rapport périodique récurrent (Quotidien/Hebdo/Mensuel/Annuel).</summary>
+    /// <summary>Rapport périodique récurrent (Quotidien/Hebdo/Mensuel/Annuel).</summary>
     RapportPeriodique = 12,
-    /// <summary>V.177 : invitation à un partenariat (cible = code lieu de l'invité).</summary>
+    /// <summary>Invitation à un partenariat (cible = code lieu de l'invité).</summary>
     PartenariatInvite = 13,
-    /// <summary>V.177 : réponse à un partenariat (cible = code lieu du demandeur).</summary>
+    /// <summary>Réponse à un partenariat (cible = code lieu du demandeur).</summary>
     PartenariatDecide = 14,
-    /// <summary>V.177 : alimentation/retrait de caisse (KPI temps réel).</summary>
+    /// <summary>Alimentation/retrait de caisse (KPI temps réel).</summary>
     OperationCaisse = 15,
-    /// <summary>V.177 : commande boutique en ligne reçue (alerte officine pro).</summary>
+    /// <summary>Commande boutique en ligne reçue (alerte officine pro).</summary>
     CommandeBoutiqueRecue = 16,
-    /// <summary>V.177 : avis du BackOffice (cible = id_crm).</summary>
+    /// <summary>Avis du BackOffice (cible = id_crm).</summary>
     AvisControleMedical = 17,
-    /// <summary>V.198 : facture chifa non importée depuis 2+ jours dans le compte relai.</summary>
+    /// <summary>Facture chifa non importée depuis 2+ jours dans le compte relai.</summary>
     FactureChifaNonImportee = 18
 }
 

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace DalvoNo.Portal.Contracts.Mobile.Admin;
 
 /// <summary>
-/// Rapport analytique de la plateforme (US-S22.6) : KPIs, segmentation,
+/// Rapport analytique de la plateforme : KPIs, segmentation,
 /// top pages/écrans et officines sur une période.
 /// </summary>
 public record AdminAnalyticsDto(

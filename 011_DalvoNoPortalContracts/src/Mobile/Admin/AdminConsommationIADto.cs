@@ -1,6 +1,6 @@
 namespace DalvoNo.Portal.Contracts.Mobile.Admin;
 
-/// <summary>Quota.IA-03 + §10.6 — Consommation d'UNE opération de l'IHM Réglages pour la période courante, avec ses plafonds et un indicateur de dépassement (Jour/Mois/An).</summary>
+/// <summary>Consommation d'UNE opération de l'IHM Réglages pour la période courante, avec ses plafonds et un indicateur de dépassement (Jour/Mois/An).</summary>
 public record AdminConsommationIADto(
     string Operation, string OperationLibelle, int Jour, int Mois, int An,
     int? PlafondJour, int? PlafondMois, int? PlafondAn,

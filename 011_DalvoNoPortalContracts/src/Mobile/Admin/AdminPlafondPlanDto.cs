@@ -1,4 +1,4 @@
 namespace DalvoNo.Portal.Contracts.Mobile.Admin;
 
-/// <summary>Quota.IA-04/Quota.IA-05 — Une ligne du plafond d'un plan d'abonnement (opération + seuils Jour/Mois/An, null = illimité).</summary>
+/// <summary>Une ligne du plafond d'un plan d'abonnement (opération + seuils Jour/Mois/An, null = illimité).</summary>
 public record AdminPlafondPlanDto(int PlanId, string Plan, string Operation, string OperationLibelle, int? Jour, int? Mois, int? An);

@@ -1,6 +1,6 @@
 namespace DalvoNo.Portal.Contracts.Mobile.Admin;
 
-/// <summary>Quota.IA-01/Quota.IA-02 — Vue administrateur : une officine, son total IA de l'année, son état de dépassement et sa consommation par opération.</summary>
+/// <summary>Vue administrateur : une officine, son total IA de l'année, son état de dépassement et sa consommation par opération.</summary>
 public record AdminQuotasOfficineDto(
     Guid PharmacieId,
     string Nom,
