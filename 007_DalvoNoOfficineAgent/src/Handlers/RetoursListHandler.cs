@@ -49,9 +49,9 @@ public class RetoursListHandler : IAgentHandler
         // not just this page.
         var total = await q.CountAsync(ct);
         // Offset from the 1-based page, for example page 3 of size 50 skips 100 rows.
-        var ddeb = (page - 1) * taille;
+        var saut = (page - 1) * taille;
         var l = await q.OrderByDescending(x => x.Sortie.CreatedAt)
-            .Skip(ddeb).Take(taille)
+            .Skip(saut).Take(taille)
             .Select(l => new
             {
                 Id = l.Id, Date = l.Sortie.CreatedAt,

@@ -19,7 +19,7 @@ public class VentesManuellesListHandler : IAgentHandler
 
     public async Task<object?> ExecuterAsync(AgentRequest requete, CancellationToken ct)
     {
-        var verrOpt = await GardePermission.VoitTotauxSortiesAsync(_dbFactory, requete.EmployeId, ct);
+        var voitTotaux = await GardePermission.VoitTotauxSortiesAsync(_dbFactory, requete.EmployeId, ct);
 
         // An empty or "null" payload falls back to page 1 of 50 with no filter.
         var p = JsonSerializer.Deserialize<PeriodeJournalRequest>(string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, WireJson.Options)
@@ -86,6 +86,6 @@ public class VentesManuellesListHandler : IAgentHandler
             total, page, taillePage, DateTime.UtcNow);
 
         // Unit and line totals go out only when the permission check at the start allowed them.
-        return MasqueTotaux.Selon(page2, verrOpt, MasqueTotaux.SansTotaux);
+        return MasqueTotaux.Selon(page2, voitTotaux, MasqueTotaux.SansTotaux);
     }
 }

@@ -29,12 +29,12 @@ public class VignettesCiblesHandler : IAgentHandler
         // targets, including none.
         if (await GardePermission.AccordeAsync(_dbFactory, requete.EmployeId, "Inventaires", "Valider", ct))
         {
-            var outverts = await db.Set<InventairesSet>().AsNoTracking()
+            var ouverts = await db.Set<InventairesSet>().AsNoTracking()
                 .Where(i => i.DateCloture == null)
                 .OrderByDescending(i => i.DateOuverture)
                 .Select(i => new { i.Id, i.DateOuverture })
                 .ToListAsync(ct);
-            foreach (var inv in outverts)
+            foreach (var inv in ouverts)
             {
                 // Only the first count entry of each open stock count is read; a count with no
                 // entry still appears, with a null entry id and zero lines.
