@@ -38,7 +38,7 @@ public class CaisseOperationAjouterHandler : IAgentHandler
     {
         // An empty or "null" payload deserializes to null and is rejected here before any
         // permission or database access.
-        var payload2 = JsonSerializer.Deserialize<OperationCaisseRequest>(requete.PayloadJson ?? "", WireJson.Options)
+        var payload = JsonSerializer.Deserialize<OperationCaisseRequest>(requete.PayloadJson ?? "", WireJson.Options)
             ?? throw new ArgumentException("Charge utile absente pour caisse.operationAjouter.");
 
         // Contrôle d'habilitation au niveau donnée : ouvrir le tiroir-caisse exige la permission dédiée.
@@ -47,13 +47,11 @@ public class CaisseOperationAjouterHandler : IAgentHandler
 
         // Zero and negative amounts are both refused; the direction comes from Sens, never from
         // the sign.
-        if (payload2.Montant <= 0m)
+        if (payload.Montant <= 0m)
             throw new ArgumentException("Le montant doit être strictement positif.");
 
         // UserSet du Métier : le même id — Id (long) côté agent vers int? côté Métier.
         using var amb = AmbianceEmploye.Definir(requete.EmployeId.HasValue ? (int)requete.EmployeId.Value : null);
-
-        var payload = payload2;
 
         var isPaiement = payload.Sens == SensOperationCaisse.Paiement;
 
@@ -92,7 +90,7 @@ public class CaisseOperationAjouterHandler : IAgentHandler
         NotifierRegles.PourOperationCaisseAsync(_notifications, entite);
 
         // Tiroir-caisse : on ne l'actionne que si la session est portée par ce poste.
-        bool tiroirOuvert = await OuvrirTiroirSiCEstLeNotreAsync(payload2.SessionSetId, ct);
+        bool tiroirOuvert = await OuvrirTiroirSiCEstLeNotreAsync(payload.SessionSetId, ct);
 
         return new OperationCaisseResultatDto(entite.Id, tiroirOuvert);
     }
