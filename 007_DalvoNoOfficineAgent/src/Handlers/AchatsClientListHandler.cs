@@ -31,7 +31,7 @@ public class AchatsClientListHandler : IAgentHandler
         var periode = JsonSerializer.Deserialize<Journal.PeriodeJournalRequest>(string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, Portal.Contracts.WireJson.Options)
                       ?? new Journal.PeriodeJournalRequest(null, null, null, 1, 50, null, false);
         // Page size is held to 1..200, so a request for 500 returns 200 rows and 0 returns 1.
-        int taille = Math.Clamp(periode.TaillePage, 1, 200);
+        int taille = Math.Clamp(periode.TaillePage, 1, JournalConventions.TaillePageMax);
         // Pages start at 1, which keeps the Skip offset non-negative.
         int page = Math.Max(1, periode.Page);
 

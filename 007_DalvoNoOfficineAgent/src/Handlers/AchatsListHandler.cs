@@ -24,7 +24,7 @@ public class AchatsListHandler : IAgentHandler
                 ?? new AchatsListRequest();
         // Page size is bounded to 1..200: 0 becomes 1 and 500 becomes 200. A page below 1 is
         // treated as page 1.
-        var taille = Math.Clamp(g.TaillePage, 1, 200);
+        var taille = Math.Clamp(g.TaillePage, 1, JournalConventions.TaillePageMax);
         var page = Math.Max(1, g.Page);
 
         using var db = _dbFactory();

@@ -29,7 +29,7 @@ public sealed class ChifaBeneficiairesListHandler : IAgentHandler
         var r = JsonSerializer.Deserialize<SimpleJournalRequest>(string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, WireJson.Options)
                 ?? new SimpleJournalRequest(null, 1, 50, null);
         // Page size is bounded to 1–200, so a requested 500 becomes 200 and 0 becomes 1.
-        var taille = Math.Clamp(r.TaillePage, 1, 200);
+        var taille = Math.Clamp(r.TaillePage, 1, JournalConventions.TaillePageMax);
         var page = Math.Max(1, r.Page);
 
         using var ctx = _chifaDb.Creer();

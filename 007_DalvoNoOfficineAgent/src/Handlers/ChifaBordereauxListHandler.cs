@@ -28,7 +28,7 @@ public class ChifaBordereauxListHandler : IAgentHandler
                   ?? new SimpleJournalRequest(null, 1, 50, null);
         // Page size is held to 1..200 so a request cannot pull an unbounded page; 0 becomes 1, 500
         // becomes 200.
-        int taille = Math.Clamp(req.TaillePage, 1, 200);
+        int taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);
         int page = Math.Max(1, req.Page);
 
         using var ctx = _chifaDb.Creer();

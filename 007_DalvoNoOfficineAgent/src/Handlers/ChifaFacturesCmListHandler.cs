@@ -35,7 +35,7 @@ public class ChifaFacturesCmListHandler : IAgentHandler
                   ?? new PeriodeJournalRequest(null, null, null, 1, 50, null, false);
         // Page size is held to 1–200 and page to at least 1, so Skip never goes negative; page 3
         // of 50 skips 100 rows.
-        int taille = Math.Clamp(req.TaillePage, 1, 200);
+        int taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);
         int page = Math.Max(1, req.Page);
 
         await using var db = _chifaDb.Creer();

@@ -24,7 +24,7 @@ public class ChifaMedicamentsListHandler : IAgentHandler
         var req = JsonSerializer.Deserialize<SimpleJournalRequest>(string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, WireJson.Options)
                   ?? new SimpleJournalRequest(null, 1, 50, null);
         // Page size is held to 1–200 and page to at least 1; page 2 of 50 skips 50 rows.
-        int taille = Math.Clamp(req.TaillePage, 1, 200);
+        int taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);
         int page = Math.Max(1, req.Page);
 
         await using var db = _chifaDb.Creer();

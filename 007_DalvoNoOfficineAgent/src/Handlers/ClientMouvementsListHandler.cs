@@ -16,7 +16,7 @@ public class ClientMouvementsListHandler : IAgentHandler
     {
         var req = System.Text.Json.JsonSerializer.Deserialize<ClientMouvementsRequest>(string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, WireJson.Options)
                   ?? new ClientMouvementsRequest(0);
-        var taille = Math.Clamp(req.TaillePage, 1, 200);
+        var taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);
         var page = Math.Max(1, req.Page);
 
         using var db = _dbFactory();

@@ -30,7 +30,7 @@ public class ClientsListHandler : IAgentHandler
 
         // Page size is kept within 1 to 200, so a request for 0 gets 1 row and a request for 1000
         // gets 200.
-        var taillePage = Math.Clamp(demande.TaillePage, 1, 200);
+        var taillePage = Math.Clamp(demande.TaillePage, 1, JournalConventions.TaillePageMax);
         // Numéro de page à partir de 1 — quelle que soit la saisie
         var page = Math.Max(1, demande.Page);
 

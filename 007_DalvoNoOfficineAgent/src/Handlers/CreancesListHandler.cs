@@ -28,7 +28,7 @@ public class CreancesListHandler : IAgentHandler
             ?? new CreancesListRequest(FiltreCreances.Tous, null, 1, 50, null);
 
         // Page size is kept between 1 and 200, so 500 becomes 200 and 0 becomes 1.
-        var taille = Math.Clamp(req.TaillePage, 1, 200);
+        var taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);
         var page = Math.Max(1, req.Page);
         // Today is read once, so the overdue filter and the overdue flag agree even if the request
         // runs across midnight.

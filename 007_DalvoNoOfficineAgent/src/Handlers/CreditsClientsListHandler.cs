@@ -21,7 +21,7 @@ public class CreditsClientsListHandler : IAgentHandler
                   ?? new SimpleJournalRequest();
         // Page size is kept between 1 and 200, so a zero or negative size still returns one row
         // and a size of 1000 returns 200.
-        var taille = Math.Clamp(req.TaillePage, 1, 200);
+        var taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);
         var page = Math.Max(1, req.Page);
 
         using var db = _dbFactory();

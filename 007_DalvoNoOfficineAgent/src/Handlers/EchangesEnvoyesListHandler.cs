@@ -30,7 +30,7 @@ public class EchangesEnvoyesListHandler : IAgentHandler
                   ?? new PeriodeJournalRequest(null, null, null, 1, 50, null, false);
         // Page size is held to 1..200; a request for 500 gets 200 and 0 gets 1. Page numbers below
         // 1 become 1.
-        int taille = Math.Clamp(req.TaillePage, 1, 200);
+        int taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);
         int page = Math.Max(1, req.Page);
 
         using var db = _dbFactory();

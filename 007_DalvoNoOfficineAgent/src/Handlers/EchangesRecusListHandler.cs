@@ -24,7 +24,7 @@ public class EchangesRecusListHandler(Func<AppDbContext> dbFactory) : IAgentHand
         var req = JsonSerializer.Deserialize<PeriodeJournalRequest>(string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, WireJson.Options)
                   ?? new PeriodeJournalRequest(null, null);
         // Page size is clamped to 1..200: a request for 500 gets 200, and one for 0 gets 1.
-        int taille = Math.Clamp(req.TaillePage, 1, 200);
+        int taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);
         int page = Math.Max(1, req.Page);
 
         using var ctx = dbFactory();

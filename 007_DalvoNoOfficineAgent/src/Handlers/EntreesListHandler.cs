@@ -37,7 +37,7 @@ public class EntreesListHandler : IAgentHandler
         // filters.
         EntreesListRequest demande = (string.IsNullOrWhiteSpace(requete.PayloadJson) ? null : System.Text.Json.JsonSerializer.Deserialize<EntreesListRequest>(requete.PayloadJson, WireJson.Options))
             ?? new EntreesListRequest(null, null, null, 1, 50, null);
-        int taille = Math.Clamp(demande.TaillePage, 1, 200);
+        int taille = Math.Clamp(demande.TaillePage, 1, JournalConventions.TaillePageMax);
         int page = Math.Max(1, demande.Page);
 
         // Line-level claim ids are loaded up front through a separate context, then merged with

@@ -33,7 +33,7 @@ public class FacturesVenteListHandler : IAgentHandler
             ?? new PeriodeJournalRequest();
         // Page size is held between 1 and 200 and the page is at least 1, so a zero, negative or
         // oversized request still returns a bounded page.
-        var taille = Math.Clamp(periode.TaillePage, 1, 200);
+        var taille = Math.Clamp(periode.TaillePage, 1, JournalConventions.TaillePageMax);
         var page = Math.Max(1, periode.Page);
         using var db = _dbFactory();
         var q = db.Set<FactureVenteSet>().AsNoTracking();

@@ -24,7 +24,7 @@ public class InstancesListHandler : IAgentHandler
                   ?? new InstancesListRequest();
         // Page size is kept between 1 and 200; for example a request for 0 gives 1 and one for 500
         // gives 200.
-        var taille = Math.Clamp(req.TaillePage, 1, 200);
+        var taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);
         // Pages start at 1, so a page of 0 or less reads the first page and the Skip below never
         // goes negative.
         var page = Math.Max(1, req.Page);

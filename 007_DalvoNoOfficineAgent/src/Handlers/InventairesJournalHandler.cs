@@ -28,7 +28,7 @@ public class InventairesJournalHandler : IAgentHandler
                    : System.Text.Json.JsonSerializer.Deserialize<PeriodeJournalRequest>(requete.PayloadJson, WireJson.Options))
                   ?? new PeriodeJournalRequest(null, null, null, 1, 50, null, false);
         // Same bounds as the other journals: 0 becomes 1, anything above 200 becomes 200.
-        var taille = Math.Clamp(req.TaillePage, 1, 200);
+        var taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);
         // A page below 1 is served as page 1 rather than producing a negative Skip.
         var page = Math.Max(1, req.Page);
 

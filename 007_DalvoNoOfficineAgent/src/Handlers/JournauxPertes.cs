@@ -22,7 +22,7 @@ internal static class JournauxPertes
                 ?? new PeriodeJournalRequest();
         // The page size is held to 1..200 and the page is at least 1. For example, a size of 0
         // becomes 1 and 500 becomes 200.
-        int taille = Math.Clamp(f.TaillePage, 1, 200), page = Math.Max(1, f.Page);
+        int taille = Math.Clamp(f.TaillePage, 1, JournalConventions.TaillePageMax), page = Math.Max(1, f.Page);
 
         using var db = dbFactory();
         IQueryable<T> q = db.Set<T>().AsNoTracking();

@@ -22,7 +22,7 @@ public class LotsSortiesListHandler : IAgentHandler
         var voitTotaux = await GardePermission.VoitTotauxSortiesAsync(dbFactory, requete.EmployeId, ct);
         var f = System.Text.Json.JsonSerializer.Deserialize<PeriodeJournalRequest>(string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, WireJson.Options)
                 ?? new PeriodeJournalRequest();
-        var taille = Math.Clamp(f.TaillePage, 1, 200);
+        var taille = Math.Clamp(f.TaillePage, 1, JournalConventions.TaillePageMax);
         var page = Math.Max(1, f.Page);
         using var db = dbFactory();
         var q = RechercheAvancee.Appliquer(db.Set<LigneSortieSet>().AsNoTracking(), RechercheRegistry.Definitions("lots-sorties"), f.CriteresJson);

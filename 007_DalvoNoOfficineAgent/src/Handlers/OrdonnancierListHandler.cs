@@ -30,7 +30,7 @@ public class OrdonnancierListHandler : IAgentHandler
 
         // Page size is held to 1..200, so 0 becomes 1 and 500 becomes 200; page numbers below 1
         // become 1.
-        var taille = Math.Clamp(f.TaillePage, 1, 200);
+        var taille = Math.Clamp(f.TaillePage, 1, JournalConventions.TaillePageMax);
         var page = Math.Max(1, f.Page);
 
         using var db = _dbFactory();

@@ -33,7 +33,7 @@ public class PeremptionListHandler : IAgentHandler
             ?? new SimpleJournalRequest(null, 1, 50, null);
         // Page size is held to 1..200 and page to at least 1, so the Skip below is never negative;
         // page 3 of 50 skips 100 lots.
-        int taillePage = Math.Clamp(req.TaillePage, 1, 200);
+        int taillePage = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);
         int page = Math.Max(1, req.Page);
 
         using AppDbContext db = _dbFactory();

@@ -26,7 +26,7 @@ public class PreparationsListHandler : IAgentHandler
         var f = (string.IsNullOrWhiteSpace(requete.PayloadJson) ? null : JsonSerializer.Deserialize<PeriodeJournalRequest>(requete.PayloadJson, WireJson.Options))
              ?? new PeriodeJournalRequest();
         // The page size is kept between 1 and 200; zero or negative requests become 1.
-        var taille = Math.Clamp(f.TaillePage, 1, 200);
+        var taille = Math.Clamp(f.TaillePage, 1, JournalConventions.TaillePageMax);
         var page = Math.Max(1, f.Page);
 
         using var db = _dbFactory();

@@ -24,7 +24,7 @@ public class ProduitsListHandler : IAgentHandler
                   ?? new SimpleJournalRequest(null, 1, 50, null);
         // The page size is kept between 1 and 200, so a request for 0 gives 1 and a request for
         // 1000 gives 200.
-        int taille = Math.Clamp(req.TaillePage, 1, 200);
+        int taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);
         int page = Math.Max(1, req.Page);
 
         using var db = _dbFactory();

@@ -31,7 +31,7 @@ public class ReclamationsListHandler : IAgentHandler
                   ?? new ReclamationsListRequest(FiltreReclamations.NonReglees, null, null, null, 1, 50, null);
 
         // Page size is held between 1 and 200; page numbers below 1 become 1.
-        int taille = Math.Clamp(req.TaillePage, 1, 200);
+        int taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);
         int page = Math.Max(1, req.Page);
 
         var repo = new EntreeFournisseurRepository(() => _dbFactory());

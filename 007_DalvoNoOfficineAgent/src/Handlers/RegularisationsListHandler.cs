@@ -32,7 +32,7 @@ public class RegularisationsListHandler : IAgentHandler
                   : System.Text.Json.JsonSerializer.Deserialize<PeriodeJournalRequest>(requete.PayloadJson, WireJson.Options))
                   ?? new PeriodeJournalRequest(null, null, null, 1, 50, null, false);
         // Page size is bounded to 1..200: 0 becomes 1, 500 becomes 200.
-        var taille = Math.Clamp(req.TaillePage, 1, 200);
+        var taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);
         var page = Math.Max(1, req.Page);
 
         using var db = _dbFactory();

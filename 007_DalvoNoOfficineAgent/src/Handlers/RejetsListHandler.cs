@@ -25,7 +25,7 @@ public class RejetsListHandler(Func<AppDbContext> dbFactory) : IAgentHandler
                       ?? new RejetsListRequest();
         // Page size is clamped to 1–200 and the page to at least 1. A request sent with no payload
         // falls back to a default request and goes through the same clamps.
-        int taillePage = Math.Clamp(demande.TaillePage, 1, 200);
+        int taillePage = Math.Clamp(demande.TaillePage, 1, JournalConventions.TaillePageMax);
         int page = Math.Max(1, demande.Page);
 
         using var db = dbFactory();

@@ -21,7 +21,7 @@ public class RetoursListHandler : IAgentHandler
                 ?? new PeriodeJournalRequest(null, null);
         // Page size is forced into 1..200 and page to at least 1, so a zero, negative or oversized
         // request still yields a bounded query.
-        var taille = Math.Clamp(f.TaillePage, 1, 200);
+        var taille = Math.Clamp(f.TaillePage, 1, JournalConventions.TaillePageMax);
         var page = Math.Max(1, f.Page);
         using var db = dbFactory();
 

@@ -21,7 +21,7 @@ public class SessionsListHandler(Func<AppDbContext> dbFactory) : IAgentHandler
                     ? null
                     : System.Text.Json.JsonSerializer.Deserialize<PeriodeJournalRequest>(requete.PayloadJson, WireJson.Options))
                 ?? new PeriodeJournalRequest();
-        int taille = Math.Clamp(d.TaillePage, 1, 200);
+        int taille = Math.Clamp(d.TaillePage, 1, JournalConventions.TaillePageMax);
         int page   = Math.Max(1, d.Page);
 
         using var ctx = dbFactory();

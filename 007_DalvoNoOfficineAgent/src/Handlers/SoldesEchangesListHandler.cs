@@ -36,7 +36,7 @@ public class SoldesEchangesListHandler : IAgentHandler
 
         // Page size is held to 1..200; e.g. 500 becomes 200 and 0 becomes 1, so
         // Skip((page-1)*taille) never multiplies by zero or a huge size.
-        var taille = Math.Clamp(req.TaillePage, 1, 200);
+        var taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);
         var page = Math.Max(1, req.Page);
 
         await using var db = _dbFactory();

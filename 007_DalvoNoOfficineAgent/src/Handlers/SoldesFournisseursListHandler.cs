@@ -21,7 +21,7 @@ public class SoldesFournisseursListHandler(Func<AppDbContext> dbFactory) : IAgen
                 ?? new SimpleJournalRequest();
         // Page size is held to 1..200, so a size of 0 or 5000 becomes 1 or 200; page 0 or below
         // becomes 1.
-        int taille = Math.Clamp(d.TaillePage, 1, 200);
+        int taille = Math.Clamp(d.TaillePage, 1, JournalConventions.TaillePageMax);
         int page   = Math.Max(1, d.Page);
 
         using var ctx = dbFactory();

@@ -32,7 +32,7 @@ public class StockLotsListHandler : IAgentHandler
                   ?? new SimpleJournalRequest(null, 1, 50, null);
         // Page size is held between 1 and 200, and pages below 1 become page 1, so Skip never gets
         // a negative offset.
-        int taille = Math.Clamp(req.TaillePage, 1, 200);
+        int taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);
         int page = Math.Max(1, req.Page);
 
         using var db = _dbFactory();

@@ -28,7 +28,7 @@ public class TransfertsListHandler : IAgentHandler
                      ?? new PeriodeJournalRequest(null, null, null, 1, 50, null, false);
         // The page size is bounded to 1–200 so that a zero, negative or huge value cannot empty
         // the page or pull the whole table; for example, 500 becomes 200.
-        var taille     = Math.Clamp(filtre.TaillePage, 1, 200);
+        var taille     = Math.Clamp(filtre.TaillePage, 1, JournalConventions.TaillePageMax);
         var pageCourante = Math.Max(1, filtre.Page);
 
         using var db = _dbFactory();

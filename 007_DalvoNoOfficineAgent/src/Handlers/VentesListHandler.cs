@@ -29,7 +29,7 @@ public class VentesListHandler(Func<AppDbContext> dbFactory) : IAgentHandler
                   ?? new VentesListRequest(null, null, null, null, 1, 50, null, false);
         // Page size is forced into 1..200 and page to at least 1, so a zero or negative request
         // never yields an empty Take or a negative Skip; e.g. TaillePage 500 gives 200.
-        var taille = Math.Clamp(req.TaillePage, 1, 200);
+        var taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);
         var page = Math.Max(1, req.Page);
 
         using var db = dbFactory();

@@ -26,7 +26,7 @@ public class VentesManuellesListHandler : IAgentHandler
                 ?? new PeriodeJournalRequest(null, null, null, 1, 50, null, false);
         // Page size is held to 1..200 and page to at least 1, so a zero or negative value from the
         // caller can never give a negative Skip or an empty Take.
-        var taillePage = Math.Clamp(p.TaillePage, 1, 200);
+        var taillePage = Math.Clamp(p.TaillePage, 1, JournalConventions.TaillePageMax);
         var page = Math.Max(1, p.Page);
 
         using var db = _dbFactory();
