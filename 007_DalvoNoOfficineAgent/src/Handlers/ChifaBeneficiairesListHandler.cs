@@ -27,7 +27,7 @@ public sealed class ChifaBeneficiairesListHandler : IAgentHandler
         // The default page (1, size 50) applies only when the payload deserializes to null. A
         // malformed payload raises a JsonException instead.
         var r = JsonSerializer.Deserialize<SimpleJournalRequest>(string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, WireJson.Options)
-                ?? new SimpleJournalRequest(null, 1, 50, null);
+                ?? new SimpleJournalRequest(null, 1, JournalConventions.TaillePageDefaut, null);
         // Page size is bounded to 1–200, so a requested 500 becomes 200 and 0 becomes 1.
         var taille = Math.Clamp(r.TaillePage, 1, JournalConventions.TaillePageMax);
         var page = Math.Max(1, r.Page);

@@ -25,7 +25,7 @@ public class ChifaBordereauxListHandler : IAgentHandler
         // A missing payload deserializes from an empty string; a null result falls back to page 1
         // of 50 with no filters.
         var req = JsonSerializer.Deserialize<SimpleJournalRequest>(requete.PayloadJson ?? "", WireJson.Options)
-                  ?? new SimpleJournalRequest(null, 1, 50, null);
+                  ?? new SimpleJournalRequest(null, 1, JournalConventions.TaillePageDefaut, null);
         // Page size is held to 1..200 so a request cannot pull an unbounded page; 0 becomes 1, 500
         // becomes 200.
         int taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);

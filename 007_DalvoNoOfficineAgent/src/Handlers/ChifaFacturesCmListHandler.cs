@@ -32,7 +32,7 @@ public class ChifaFacturesCmListHandler : IAgentHandler
         // A null payload becomes an empty string, which the deserializer rejects; a literal JSON
         // null instead yields page 1 of 50 with no filters.
         var req = JsonSerializer.Deserialize<PeriodeJournalRequest>(requete.PayloadJson ?? "", WireJson.Options)
-                  ?? new PeriodeJournalRequest(null, null, null, 1, 50, null, false);
+                  ?? new PeriodeJournalRequest(null, null, null, 1, JournalConventions.TaillePageDefaut, null, false);
         // Page size is held to 1–200 and page to at least 1, so Skip never goes negative; page 3
         // of 50 skips 100 rows.
         int taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);

@@ -22,7 +22,7 @@ public class ChifaMedicamentsListHandler : IAgentHandler
     {
         // A literal JSON null payload falls back to page 1 of 50 with no search or criteria.
         var req = JsonSerializer.Deserialize<SimpleJournalRequest>(string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, WireJson.Options)
-                  ?? new SimpleJournalRequest(null, 1, 50, null);
+                  ?? new SimpleJournalRequest(null, 1, JournalConventions.TaillePageDefaut, null);
         // Page size is held to 1–200 and page to at least 1; page 2 of 50 skips 50 rows.
         int taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);
         int page = Math.Max(1, req.Page);

@@ -26,7 +26,7 @@ public class ClientsListHandler : IAgentHandler
         // A missing payload becomes an empty string, which makes the deserializer throw; a literal
         // JSON null yields the default request of page 1, 50 rows, no search.
         var demande = JsonSerializer.Deserialize<ClientsListRequest>(
-            requete.PayloadJson ?? "", WireJson.Options) ?? new ClientsListRequest(null, 1, 50, null);
+            requete.PayloadJson ?? "", WireJson.Options) ?? new ClientsListRequest(null, 1, JournalConventions.TaillePageDefaut, null);
 
         // Page size is kept within 1 to 200, so a request for 0 gets 1 row and a request for 1000
         // gets 200.

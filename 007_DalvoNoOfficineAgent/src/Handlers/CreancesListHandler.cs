@@ -25,7 +25,7 @@ public class CreancesListHandler : IAgentHandler
     {
         // A JSON null payload falls back to all debts, page 1, 50 rows.
         var req = System.Text.Json.JsonSerializer.Deserialize<CreancesListRequest>(string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, WireJson.Options)
-            ?? new CreancesListRequest(FiltreCreances.Tous, null, 1, 50, null);
+            ?? new CreancesListRequest(FiltreCreances.Tous, null, 1, JournalConventions.TaillePageDefaut, null);
 
         // Page size is kept between 1 and 200, so 500 becomes 200 and 0 becomes 1.
         var taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);

@@ -27,7 +27,7 @@ public class EchangesEnvoyesListHandler : IAgentHandler
         bool montreTous = await GardePermission.VoitTotauxSortiesAsync(_dbFactory, requete.EmployeId, ct);
 
         var req = JsonSerializer.Deserialize<PeriodeJournalRequest>(string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, WireJson.Options)
-                  ?? new PeriodeJournalRequest(null, null, null, 1, 50, null, false);
+                  ?? new PeriodeJournalRequest(null, null, null, 1, JournalConventions.TaillePageDefaut, null, false);
         // Page size is held to 1..200; a request for 500 gets 200 and 0 gets 1. Page numbers below
         // 1 become 1.
         int taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);

@@ -36,7 +36,7 @@ public class EntreesListHandler : IAgentHandler
         // An empty or null payload deserialises to null and falls back to page 1 of 50 with no
         // filters.
         EntreesListRequest demande = (string.IsNullOrWhiteSpace(requete.PayloadJson) ? null : System.Text.Json.JsonSerializer.Deserialize<EntreesListRequest>(requete.PayloadJson, WireJson.Options))
-            ?? new EntreesListRequest(null, null, null, 1, 50, null);
+            ?? new EntreesListRequest(null, null, null, 1, JournalConventions.TaillePageDefaut, null);
         int taille = Math.Clamp(demande.TaillePage, 1, JournalConventions.TaillePageMax);
         int page = Math.Max(1, demande.Page);
 

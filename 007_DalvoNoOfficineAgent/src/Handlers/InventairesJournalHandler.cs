@@ -26,7 +26,7 @@ public class InventairesJournalHandler : IAgentHandler
         var voitTotaux = await GardePermission.VoitTotauxEntreesAsync(_dbFactory, requete.EmployeId, ct);
         var req = (string.IsNullOrWhiteSpace(requete.PayloadJson) ? null
                    : System.Text.Json.JsonSerializer.Deserialize<PeriodeJournalRequest>(requete.PayloadJson, WireJson.Options))
-                  ?? new PeriodeJournalRequest(null, null, null, 1, 50, null, false);
+                  ?? new PeriodeJournalRequest(null, null, null, 1, JournalConventions.TaillePageDefaut, null, false);
         // Same bounds as the other journals: 0 becomes 1, anything above 200 becomes 200.
         var taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);
         // A page below 1 is served as page 1 rather than producing a negative Skip.

@@ -26,7 +26,7 @@ public class OrdonnancierListHandler : IAgentHandler
     {
         // An empty or "null" payload falls back to page 1 of 50 with no filters.
         var f = JsonSerializer.Deserialize<PeriodeJournalRequest>(string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, Options)
-                ?? new PeriodeJournalRequest(null, null, null, 1, 50, null, false);
+                ?? new PeriodeJournalRequest(null, null, null, 1, JournalConventions.TaillePageDefaut, null, false);
 
         // Page size is held to 1..200, so 0 becomes 1 and 500 becomes 200; page numbers below 1
         // become 1.

@@ -30,7 +30,7 @@ public class PeremptionListHandler : IAgentHandler
         // A null payload becomes an empty string, which the deserializer rejects, so callers must
         // always send a body; a JSON null gives page 1 of 50.
         SimpleJournalRequest req = JsonSerializer.Deserialize<SimpleJournalRequest>(requete.PayloadJson ?? "", WireJson.Options)
-            ?? new SimpleJournalRequest(null, 1, 50, null);
+            ?? new SimpleJournalRequest(null, 1, JournalConventions.TaillePageDefaut, null);
         // Page size is held to 1..200 and page to at least 1, so the Skip below is never negative;
         // page 3 of 50 skips 100 lots.
         int taillePage = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);

@@ -21,7 +21,7 @@ public class ProduitsListHandler : IAgentHandler
         // criteria.
         var req = System.Text.Json.JsonSerializer.Deserialize<SimpleJournalRequest>(
                       string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, WireJson.Options)
-                  ?? new SimpleJournalRequest(null, 1, 50, null);
+                  ?? new SimpleJournalRequest(null, 1, JournalConventions.TaillePageDefaut, null);
         // The page size is kept between 1 and 200, so a request for 0 gives 1 and a request for
         // 1000 gives 200.
         int taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);

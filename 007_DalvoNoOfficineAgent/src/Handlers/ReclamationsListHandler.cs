@@ -28,7 +28,7 @@ public class ReclamationsListHandler : IAgentHandler
         var req = (string.IsNullOrWhiteSpace(requete.PayloadJson)
                       ? null
                       : JsonSerializer.Deserialize<ReclamationsListRequest>(requete.PayloadJson, WireJson.Options))
-                  ?? new ReclamationsListRequest(FiltreReclamations.NonReglees, null, null, null, 1, 50, null);
+                  ?? new ReclamationsListRequest(FiltreReclamations.NonReglees, null, null, null, 1, JournalConventions.TaillePageDefaut, null);
 
         // Page size is held between 1 and 200; page numbers below 1 become 1.
         int taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);

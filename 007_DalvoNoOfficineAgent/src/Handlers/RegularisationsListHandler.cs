@@ -30,7 +30,7 @@ public class RegularisationsListHandler : IAgentHandler
         var voitTotaux = await GardePermission.VoitTotauxEntreesAsync(_dbFactory, requete.EmployeId, ct);
         var req = (string.IsNullOrWhiteSpace(requete.PayloadJson) ? null
                   : System.Text.Json.JsonSerializer.Deserialize<PeriodeJournalRequest>(requete.PayloadJson, WireJson.Options))
-                  ?? new PeriodeJournalRequest(null, null, null, 1, 50, null, false);
+                  ?? new PeriodeJournalRequest(null, null, null, 1, JournalConventions.TaillePageDefaut, null, false);
         // Page size is bounded to 1..200: 0 becomes 1, 500 becomes 200.
         var taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);
         var page = Math.Max(1, req.Page);

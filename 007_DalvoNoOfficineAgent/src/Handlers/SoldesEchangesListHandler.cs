@@ -32,7 +32,7 @@ public class SoldesEchangesListHandler : IAgentHandler
         var req = (string.IsNullOrWhiteSpace(requete.PayloadJson)
                       ? null
                       : JsonSerializer.Deserialize<SimpleJournalRequest>(requete.PayloadJson, WireJson.Options))
-                  ?? new SimpleJournalRequest(null, 1, 50, null);
+                  ?? new SimpleJournalRequest(null, 1, JournalConventions.TaillePageDefaut, null);
 
         // Page size is held to 1..200; e.g. 500 becomes 200 and 0 becomes 1, so
         // Skip((page-1)*taille) never multiplies by zero or a huge size.

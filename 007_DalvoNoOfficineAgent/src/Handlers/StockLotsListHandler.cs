@@ -29,7 +29,7 @@ public class StockLotsListHandler : IAgentHandler
         var req = (string.IsNullOrWhiteSpace(requete.PayloadJson)
                       ? null
                       : JsonSerializer.Deserialize<SimpleJournalRequest>(requete.PayloadJson, WireJson.Options))
-                  ?? new SimpleJournalRequest(null, 1, 50, null);
+                  ?? new SimpleJournalRequest(null, 1, JournalConventions.TaillePageDefaut, null);
         // Page size is held between 1 and 200, and pages below 1 become page 1, so Skip never gets
         // a negative offset.
         int taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);

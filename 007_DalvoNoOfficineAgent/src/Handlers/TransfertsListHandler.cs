@@ -25,7 +25,7 @@ public class TransfertsListHandler : IAgentHandler
         // An empty or "null" payload falls back to page 1 of 50 with no filters.
         var filtre = JsonSerializer.Deserialize<PeriodeJournalRequest>(
                          string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, WireJson.Options)
-                     ?? new PeriodeJournalRequest(null, null, null, 1, 50, null, false);
+                     ?? new PeriodeJournalRequest(null, null, null, 1, JournalConventions.TaillePageDefaut, null, false);
         // The page size is bounded to 1–200 so that a zero, negative or huge value cannot empty
         // the page or pull the whole table; for example, 500 becomes 200.
         var taille     = Math.Clamp(filtre.TaillePage, 1, JournalConventions.TaillePageMax);

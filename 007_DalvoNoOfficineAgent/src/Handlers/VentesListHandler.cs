@@ -26,7 +26,7 @@ public class VentesListHandler(Func<AppDbContext> dbFactory) : IAgentHandler
         // An empty or missing payload is not deserialized and falls back to defaults: page 1,
         // 50 rows, no lines. Malformed JSON throws instead of falling back.
         var req = (string.IsNullOrWhiteSpace(requete.PayloadJson) ? null : System.Text.Json.JsonSerializer.Deserialize<VentesListRequest>(requete.PayloadJson, WireJson.Options))
-                  ?? new VentesListRequest(null, null, null, null, 1, 50, null, false);
+                  ?? new VentesListRequest(null, null, null, null, 1, JournalConventions.TaillePageDefaut, null, false);
         // Page size is forced into 1..200 and page to at least 1, so a zero or negative request
         // never yields an empty Take or a negative Skip; e.g. TaillePage 500 gives 200.
         var taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);

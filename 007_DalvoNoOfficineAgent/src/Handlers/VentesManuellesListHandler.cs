@@ -23,7 +23,7 @@ public class VentesManuellesListHandler : IAgentHandler
 
         // An empty or "null" payload falls back to page 1 of 50 with no filter.
         var p = JsonSerializer.Deserialize<PeriodeJournalRequest>(string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, WireJson.Options)
-                ?? new PeriodeJournalRequest(null, null, null, 1, 50, null, false);
+                ?? new PeriodeJournalRequest(null, null, null, 1, JournalConventions.TaillePageDefaut, null, false);
         // Page size is held to 1..200 and page to at least 1, so a zero or negative value from the
         // caller can never give a negative Skip or an empty Take.
         var taillePage = Math.Clamp(p.TaillePage, 1, JournalConventions.TaillePageMax);
