@@ -12,7 +12,7 @@ public record AchatsListRequest(
     DateOnly? Au = null,
     string? Recherche = null,
     int Page = 1,
-    int TaillePage = 50,
+    int TaillePage = JournalConventions.TaillePageDefaut,
     string? CriteresJson = null);
 
 /// <summary>

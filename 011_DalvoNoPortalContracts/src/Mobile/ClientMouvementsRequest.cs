@@ -3,4 +3,4 @@ namespace DalvoNo.Portal.Contracts.Mobile;
 /// <summary>
 /// Detail d'un client credit, avec pagination facultative.
 /// </summary>
-public record ClientMouvementsRequest(int ClientId, int Page = 1, int TaillePage = 50);
+public record ClientMouvementsRequest(int ClientId, int Page = 1, int TaillePage = JournalConventions.TaillePageDefaut);

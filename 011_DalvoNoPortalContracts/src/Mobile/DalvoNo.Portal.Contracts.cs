@@ -6,7 +6,7 @@ public record CreancesListRequest(
     FiltreCreances Filtre = FiltreCreances.Toutes,
     string? Recherche = null,
     int Page = 1,
-    int TaillePage = 50,
+    int TaillePage = JournalConventions.TaillePageDefaut,
     string? CriteresJson = null);
 
 /// <summary>

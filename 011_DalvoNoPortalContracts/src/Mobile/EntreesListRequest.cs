@@ -8,5 +8,5 @@ public record EntreesListRequest(
     DateOnly? Au         = null,
     string? Recherche    = null,
     int Page             = 1,
-    int TaillePage       = 50,
+    int TaillePage       = JournalConventions.TaillePageDefaut,
     string? CriteresJson = null);

@@ -9,7 +9,7 @@ public record InstancesListRequest(
      DateOnly? Au = null,
      string? Recherche = null,
      int Page = 1,
-     int TaillePage = 50,
+     int TaillePage = JournalConventions.TaillePageDefaut,
      string? CriteresJson = null,
      bool SeulementEchues = false,
      bool AvecLignes = false);

@@ -13,6 +13,6 @@ public record ReclamationsListRequest(
     DateOnly? Au = null,
     string? Recherche = null,
     int Page = 1,
-    int TaillePage = 50,
+    int TaillePage = JournalConventions.TaillePageDefaut,
     // Filtres avances serialises en JSON.
     string? CriteresJson = null);

@@ -10,6 +10,6 @@ public record RejetsListRequest(
     DateOnly? Au         = null,
     string? Recherche    = null,
     int Page             = 1,
-    int TaillePage       = 50,
+    int TaillePage       = JournalConventions.TaillePageDefaut,
     string? CriteresJson = null,
     bool AvecLignes      = false);

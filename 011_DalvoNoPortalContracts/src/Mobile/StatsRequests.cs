@@ -8,7 +8,7 @@ public record PeriodeJournalRequest(
     DateOnly? Au = null,
     string? Recherche = null,
     int Page = 1,
-    int TaillePage = 50,
+    int TaillePage = JournalConventions.TaillePageDefaut,
     string? CriteresJson = null,
     bool AvecLignes = false,
     TypeTableChifa? TypeTable = null,
@@ -21,7 +21,7 @@ public record PeriodeJournalRequest(
 public record SimpleJournalRequest(
     string? Recherche = null,
     int Page = 1,
-    int TaillePage = 50,
+    int TaillePage = JournalConventions.TaillePageDefaut,
     string? CriteresJson = null);
 
 /// <summary>
@@ -30,5 +30,5 @@ public record SimpleJournalRequest(
 public record ClientsListRequest(
     string? Recherche = null,
     int Page = 1,
-    int TaillePage = 50,
+    int TaillePage = JournalConventions.TaillePageDefaut,
     string? CriteresJson = null);

@@ -15,6 +15,6 @@ public record VentesListRequest(
     CanalVente? Canal = null,
     string? Recherche = null,
     int Page = 1,
-    int TaillePage = 50,
+    int TaillePage = JournalConventions.TaillePageDefaut,
     string? CriteresJson = null,
     bool AvecLignes = false);
