@@ -21,7 +21,7 @@ public class RetoursListHandler : IAgentHandler
                 ?? new PeriodeJournalRequest(null, null);
         // Page size is forced into 1..200 and page to at least 1, so a zero, negative or oversized
         // request still yields a bounded query.
-        var taille = Math.Clamp(f.TaillePage, 1, 200);
+        var taille = Math.Clamp(f.TaillePage, 1, JournalConventions.TaillePageMax);
         var page = Math.Max(1, f.Page);
         using var db = dbFactory();
 
@@ -49,9 +49,9 @@ public class RetoursListHandler : IAgentHandler
         // not just this page.
         var total = await q.CountAsync(ct);
         // Offset from the 1-based page, for example page 3 of size 50 skips 100 rows.
-        var ddeb = (page - 1) * taille;
+        var saut = (page - 1) * taille;
         var l = await q.OrderByDescending(x => x.Sortie.CreatedAt)
-            .Skip(ddeb).Take(taille)
+            .Skip(saut).Take(taille)
             .Select(l => new
             {
                 Id = l.Id, Date = l.Sortie.CreatedAt,

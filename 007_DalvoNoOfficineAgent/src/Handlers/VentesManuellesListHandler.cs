@@ -19,14 +19,14 @@ public class VentesManuellesListHandler : IAgentHandler
 
     public async Task<object?> ExecuterAsync(AgentRequest requete, CancellationToken ct)
     {
-        var verrOpt = await GardePermission.VoitTotauxSortiesAsync(_dbFactory, requete.EmployeId, ct);
+        var voitTotaux = await GardePermission.VoitTotauxSortiesAsync(_dbFactory, requete.EmployeId, ct);
 
         // An empty or "null" payload falls back to page 1 of 50 with no filter.
         var p = JsonSerializer.Deserialize<PeriodeJournalRequest>(string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, WireJson.Options)
-                ?? new PeriodeJournalRequest(null, null, null, 1, 50, null, false);
+                ?? new PeriodeJournalRequest(null, null, null, 1, JournalConventions.TaillePageDefaut, null, false);
         // Page size is held to 1..200 and page to at least 1, so a zero or negative value from the
         // caller can never give a negative Skip or an empty Take.
-        var taillePage = Math.Clamp(p.TaillePage, 1, 200);
+        var taillePage = Math.Clamp(p.TaillePage, 1, JournalConventions.TaillePageMax);
         var page = Math.Max(1, p.Page);
 
         using var db = _dbFactory();
@@ -86,6 +86,6 @@ public class VentesManuellesListHandler : IAgentHandler
             total, page, taillePage, DateTime.UtcNow);
 
         // Unit and line totals go out only when the permission check at the start allowed them.
-        return MasqueTotaux.Selon(page2, verrOpt, MasqueTotaux.SansTotaux);
+        return MasqueTotaux.Selon(page2, voitTotaux, MasqueTotaux.SansTotaux);
     }
 }

@@ -1,54 +1,21 @@
-namespace DalvoNo.Portal.Contracts.Mobile
-{
-    /// <summary>
-    /// Summary of claim totals. DuCaisse and Recouvre default to null so callers may omit them;
-    /// null means the figure was not supplied, which differs from zero.
-    /// </summary>
-    public record ChifaStatsSummaryDto(
-        decimal TotalFacture,
-        decimal PartCnas,
-        decimal PartOfficine,
-        decimal PartMutuelle,
-        decimal MontantMajoration,
-        int NbFactures,
-        int NbBeneficiaires,
-        int NbLignes,
-        decimal QteDispensee,
-        decimal MontantVire,
-        int NbBordereaux,
-        decimal? DuCaisse = null,
-        decimal? Recouvre = null
-    );
+namespace DalvoNo.Portal.Contracts.Mobile;
 
-    /// <summary>
-    /// One row per calendar month, keyed by Annee and Mois together.
-    /// </summary>
-    public record ChifaMoisStatDto(
-        int Annee,
-        int Mois,
-        decimal Total,
-        decimal Cnas,
-        int Nb
-    );
-
-    public record ChifaCentreStatDto(
-        string Code,
-        string Nom,
-        decimal Total,
-        decimal Cnas,
-        int Nb
-    );
-
-    /// <summary>
-    /// Rang gives the medicine's position in the ranked list.
-    /// </summary>
-    public record ChifaMedicamentStatDto(
-        int Rang,
-        string NumEnr,
-        string Nom,
-        string Dci,
-        decimal Montant,
-        decimal Qte,
-        int NbLignes
-    );
-}
+/// <summary>
+/// Statistics for the Du to Au date range. Synthese defaults to null, so callers may omit it, and
+/// consumers must handle its absence. Every other member is required and set positionally.
+/// </summary>
+public record ChifaStatsDto(
+    DateOnly                         Du,
+    DateOnly                         Au,
+    ChifaStatsSummaryDto             Summary,
+    IReadOnlyList<ChifaMoisStatDto>          Mensuel,
+    IReadOnlyList<ChifaCentreStatDto>        Centres,
+    IReadOnlyList<ChifaMedicamentStatDto>    TopMedicaments,
+    IReadOnlyList<ChifaTauxStatDto>          Taux,
+    IReadOnlyList<ChifaTypeBenefStatDto>     TypesBeneficiaires,
+    ChifaCmStatDto                           Cm,
+    IReadOnlyList<ChifaMotifRejetStatDto>    MotifsRejet,
+    IReadOnlyList<ChifaBordereauEtatStatDto> Bordereaux,
+    IReadOnlyList<ChifaPrescripteurStatDto>  TopPrescripteurs,
+    IReadOnlyList<ChifaClientStatDto>        TopClients,
+    SyntheseStatDto?                          Synthese = null);
