@@ -255,7 +255,7 @@ namespace DalvoNo.Modules.Produits
         }
 
         /// <summary>
-        /// Charge les ProduitLite pour matcher l'import OCR V2. Filtre IsDeleted côté repo :
+        /// Charge les ProduitLite pour matcher l'import OCR. Filtre IsDeleted côté repo :
         /// les soft-deletes ne doivent pas réapparaître en match. IsMedicament et IsParapharmacie
         /// sont déduits des médicaments et parapharmacies non supprimés.
         /// </summary>

@@ -7,7 +7,7 @@ namespace DalvoNo.Modules.Produits.Trace;
 public sealed class MouvementTrace : ITraceable
 {
     /// <summary>Cible canonique de la trace : la ligne de lot —
-    /// la source de vérité des quantités. GUID vide : pas de navigation chantier.</summary>
+    /// la source de vérité des quantités. GUID vide : pas de navigation.</summary>
     public CibleTrace CibleTrace => new(LotId, Guid.Empty);
 
     public int Id { get; init; }

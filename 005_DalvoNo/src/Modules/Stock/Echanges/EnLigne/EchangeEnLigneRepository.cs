@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 namespace DalvoNo.Modules.Stock.Echanges.EnLigne;
 
 /// <summary>
-/// Accès données du canal portail (ADR-018) : détection des transferts (EF Core), décisions locales.
+/// Accès données du canal portail : détection des transferts (EF Core), décisions locales.
 /// N'effectue PAS les appels HTTP — ceux-ci passent par le proxy PHP.
 /// </summary>
 public class EchangeEnLigneRepository : Repository<EchangeOutboxSet>
@@ -82,7 +82,7 @@ public class EchangeEnLigneRepository : Repository<EchangeOutboxSet>
             lignes);
     }
 
-    /// <summary>FV3 — lit le statut de transfert du portail d'une sortie (pour l'affichage UI).</summary>
+    /// <summary>Lit le statut de transfert du portail d'une sortie (pour l'affichage UI).</summary>
     public async Task<(Guid? TransfertId, StatutTransfertPortail? Statut)> LireStatutTransfertAsync(int sortieId)
     {
         using DbContext context = _dbContextFactory();
@@ -141,7 +141,7 @@ public class EchangeEnLigneRepository : Repository<EchangeOutboxSet>
     }
 
     /// <summary>
-    /// Partenariats acceptés hébergés localement (FV3) — base du « Lier ».
+    /// Partenariats acceptés hébergés localement — base du « Lier ».
     /// Apparie sur (PortalPharmacieId sinon CodeSelvaZo, officine locale) : le côté hébergeant
     /// ne connaît pas toujours l'id portail du bénéficiaire (reverse-lookup CodeSelvaZo).
     /// </summary>
@@ -250,7 +250,7 @@ public class EchangeEnLigneRepository : Repository<EchangeOutboxSet>
         if (lignes.Count == 0)
             throw new EchangeEnLigneException("transfert_deja_traite", "Transfert sans ligne — rien à intégrer.");
 
-        // Résolution stricte par Id (contrat, §0.2) — aucun matching par nom (clause critique).
+        // Résolution stricte par Id (contrat) — aucun matching par nom (clause critique).
         List<Guid> idsVoulus = lignes.Select(l => l.ProduitId).ToList();
         List<Guid> idsConnus = await context.Set<ProduitSet>().AsNoTracking()
             .Where(p => idsVoulus.Contains(p.Id))
@@ -329,7 +329,7 @@ public class EchangeEnLigneRepository : Repository<EchangeOutboxSet>
         }
         catch (DbUpdateException)
         {
-            // Course double catch-up .NET + proxy (anti-pattern §0.2 point 3) : exception aux
+            // Course double catch-up .NET + proxy (anti-pattern) : exception aux
             // index uniques PG 23505 — rejeu perdant idempotent traité comme déjà fait.
             await tx.RollbackAsync();
             return await context.Set<EntreesEchangeRecuSet>()

@@ -2,10 +2,10 @@ namespace DalvoNo.Modules.Stock.EntreesFournisseurs.Import;
 
 /// <summary>
 /// <para>
-/// Découpage des lignes de la facture AVANT <c>POST match-products</c> (SPEC 16.3, 16.9).
+/// Découpage des lignes de la facture AVANT <c>POST match-products</c>.
 /// </para>
 /// <para>
-/// <b>Comment (SPEC 16.3).</b> Lots de ≈ <see cref="TailleLot"/>
+/// <b>Comment.</b> Lots de ≈ <see cref="TailleLot"/>
 /// lignes AU PLUS, en nombre ÉQUILIBRÉ donc ordonné : 20→20 ; 21→11+10 — JAMAIS 20+1 ;
 /// 40→20+20 ; 72→18+18+18+18. STATELESS : chaque lot porte la facture ENTIÈRE
 /// (en-tête et totaux) sur un sous-ensemble numéroté 0..n-1 ; les totaux restent les bons.
@@ -32,7 +32,7 @@ public static class InvoiceMatchBatches
 
     /// <summary>
     /// Ce qu'il reste à demander au serveur, en lots équilibrés :
-    /// indices non encore résolus (symétrie BCR 16.10), en-tête réécrit à l'indice local.
+    /// indices non encore résolus, en-tête réécrit à l'indice local.
     /// </summary>
     public static List<Lot> Planifier(InvoiceParseResult facture, IReadOnlySet<int> dejaResolues,
                                       bool fournisseurConnu, int tailleMax = TailleLot)
@@ -47,7 +47,7 @@ public static class InvoiceMatchBatches
         var n = facture.LigneEntrees.Count;
         var reste = Enumerable.Range(0, n).Where(i => !dejaResolues.Contains(i)).ToList();
 
-        // Tout et pas trop de lignes : l'invocation d'origine, un objet à part (BCR 16.9).
+        // Tout et pas trop de lignes : l'invocation d'origine, un objet à part.
         if (reste.Count == n && n <= tailleMax)
         {
             // The original invoice object goes out as is, with no rewritten header, when nothing
@@ -56,11 +56,11 @@ public static class InvoiceMatchBatches
         }
         if (reste.Count == 0)
         {
-            // Rien à matcher : le lot de fournisseur seul (c) complète l'en-tête à lui seul.
+            // Rien à matcher : le lot de fournisseur seul complète l'en-tête à lui seul.
             return fournisseurConnu ? [] : [new Lot(reste, EnTeteAvec(facture, []))];
         }
 
-        // Nombre équilibré ET ordonné (SPEC 16.3) — JAMAIS 20+1.
+        // Nombre équilibré ET ordonné — JAMAIS 20+1.
         var nLots = (reste.Count + tailleMax - 1) / tailleMax;
         // Ceiling division spreads lines evenly: 21 lines with max 20 give nLots = 2 and taille =
         // 11, so lots of 11 and 10. For 72 lines, nLots = 4 and taille = 18.
@@ -80,8 +80,8 @@ public static class InvoiceMatchBatches
 
     private static InvoiceParseResult EnTeteAvec(InvoiceParseResult f, List<LigneItemDraft> lignes) => new()
     {
-        // Validation et éléments d'en-tête IDENTIQUES au lot (a) : BCR BC-13 exige un même
-        // ParsingStatus/rapport sur tous les lots d'une facture reconnue (16.9), et les
+        // Validation et éléments d'en-tête IDENTIQUES à la facture d'origine : un même
+        // ParsingStatus/rapport est exigé sur tous les lots d'une facture reconnue, et les
         // champs sont inchangés.
         Validation = f.Validation, FournisseurId = f.FournisseurId, Fournisseur = f.Fournisseur,
         Numero = f.Numero, DateEntree = f.DateEntree, TypeEntree = f.TypeEntree,
