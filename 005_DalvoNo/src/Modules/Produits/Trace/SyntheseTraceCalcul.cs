@@ -67,9 +67,9 @@ public static class SyntheseTraceCalcul
         var lotsPerimes = lotsStock.Where(l => l.Expiration is { } e && e.Date < jour).ToList();
 
         // Lots with no expiry date are left out of both expired and upcoming-expiry counts.
-        var senses = lotsStock.Where(l => l.Expiration is { } e && e.Date >= jour)
+        var lotsNonPerimes = lotsStock.Where(l => l.Expiration is { } e && e.Date >= jour)
                               .OrderBy(l => l.Expiration).ToList();
-        var prochaineP = senses.FirstOrDefault()?.Expiration;
+        var prochaineP = lotsNonPerimes.FirstOrDefault()?.Expiration;
 
         // -------- Tableaux --------
         var clients = ventes.Concat(mouvements.Where(m => m.Famille == FamilleMouvement.RetourClient))
@@ -117,7 +117,7 @@ public static class SyntheseTraceCalcul
 
         // Prix de vente : lot en stock non périmé le plus proche de sa péremption (sans date en dernier),
         // à défaut le dernier lot entré.
-        var veryProche = lotsStock.Where(l => l.Expiration is not { } e || e.Date >= jour)
+        var lotPrixVente = lotsStock.Where(l => l.Expiration is not { } e || e.Date >= jour)
                                   .OrderBy(l => l.Expiration ?? DateTime.MaxValue)
                                   .FirstOrDefault() ?? dernier;
 
@@ -149,14 +149,14 @@ public static class SyntheseTraceCalcul
             QtePerimeeEnStock = lotsPerimes.Sum(l => l.StockActuel),
             ProchainePeremption = prochaineP,
             JoursProchainePeremption = prochaineP is { } pp ? (int?)(pp.Date - jour).TotalDays : null,
-            QteProchePeremption = senses.Where(l => l.Expiration is { } pe && (pe.Date - jour).TotalDays <= 90)
+            QteProchePeremption = lotsNonPerimes.Where(l => l.Expiration is { } pe && (pe.Date - jour).TotalDays <= 90)
                                         .Sum(l => l.StockActuel),
             NbClients = clients.Count,
             NbPassages = ventes.Select(m => m.Piece).Distinct().Count(),
             NbFournisseurs = fournisseurs.Count,
             DernierCout = dernier is { } dc && dc.Net > 0 ? dc.Net : null,
             CoutMoyenPondere = coutMoyen,
-            PrixVenteActuel = veryProche is { } pv && pv.PrixVente > 0 ? pv.PrixVente : null,
+            PrixVenteActuel = lotPrixVente is { } pv && pv.PrixVente > 0 ? pv.PrixVente : null,
             ValeurStock = valeur,
             DelaiMoyenEcoulementJours = joursEcoules.Count > 0
                 ? (int?)Math.Round(joursEcoules.Average()) : null,

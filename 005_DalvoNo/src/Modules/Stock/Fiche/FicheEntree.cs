@@ -137,10 +137,10 @@ public sealed class FicheEntree : IPKable, IPKable<int>
                     (EstAvoir ? $"{Qte(NbBoites)} boîte{(NbBoites > 1 ? "s" : "")} rendue{(NbBoites > 1 ? "s" : "")}" : $"{Qte(NbBoites)} boîte{(NbBoites > 1 ? "s" : "")}");
             var reclamees = Lignes.Count(l => l.EnReclamation);
             var perimees = Lignes.Count(l => l.PerimeEnStock);
-            var procheses = Lignes.Count(l => l.ProcheEnStock);
+            var proches = Lignes.Count(l => l.ProcheEnStock);
             if (reclamees > 0) t += $" · {reclamees} en réclamation";
             if (perimees > 0) t += $" · {perimees} périmé{(perimees > 1 ? "s" : "")} en stock";
-            if (procheses > 0) t += $" · {procheses} expire{(procheses > 1 ? "nt" : "")} sous 6 mois";
+            if (proches > 0) t += $" · {proches} expire{(proches > 1 ? "nt" : "")} sous 6 mois";
             // Only lines with an empty Signal count as clean; a line with any signal suppresses
             // "aucune anomalie" even if it is not one of the three counts above.
             if (Lignes.All(l => string.IsNullOrWhiteSpace(l.Signal))) t += " · aucune anomalie";
