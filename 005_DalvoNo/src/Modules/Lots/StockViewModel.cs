@@ -540,7 +540,7 @@ namespace DalvoNo.Modules.Lots
 
             this.PrintPreviewService = printPreviewService;
 
-            PreviewBarecodeCommand = new AppCommand<LigneStockDto>(PrviewBarecodeCommand)
+            PreviewBarecodeCommand = new AppCommand<LigneStockDto>(PreviewBarcodeAction)
             {
                 Caption = "Aperçu code-barres",
                 Icon1Path = "pack://application:,,,/Ressources/Icons/IconBarcodeLarge.png",
@@ -807,7 +807,7 @@ namespace DalvoNo.Modules.Lots
             PrintPreviewService.SendToPrinter(ligneStockDto, "Pharmacie");
         }
 
-        private void PrviewBarecodeCommand(LigneStockDto ligneStockDto)
+        private void PreviewBarcodeAction(LigneStockDto ligneStockDto)
         {
             PrintPreviewService.Show(ligneStockDto, "Document");
         }

@@ -362,7 +362,7 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
             : base(ligneEntreeRepository, l => l.Id)
         {
             _dialogService = dialogService;
-            PreviewBarecodeCommand = new AppCommand<LigneEntreeSet>(PrviewBarecodeCommand);
+            PreviewBarecodeCommand = new AppCommand<LigneEntreeSet>(PreviewBarcodeAction);
             PrintBarecodeCommand = new AppCommand<LigneEntreeSet>(PrintBarcodeAction);
             PreviewVracBarecodeCommand = new AppCommand<LigneEntreeSet>(le => PrintOuApercuVrac(le, true));
             PrintVracBarecodeCommand = new AppCommand<LigneEntreeSet>(le => PrintOuApercuVrac(le, false));
@@ -734,7 +734,7 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
                 await EntityPropertyChangedHandler(Entity, new(nameof(LigneEntreeSet.ProduitId)));
         }
 
-        private void PrviewBarecodeCommand(LigneEntreeSet ligneEntreeSet)
+        private void PreviewBarcodeAction(LigneEntreeSet ligneEntreeSet)
         {
             if (!CodeBarreAttribue(ligneEntreeSet)) return;
             PrintPreviewService.Show(ligneEntreeSet, "Document");

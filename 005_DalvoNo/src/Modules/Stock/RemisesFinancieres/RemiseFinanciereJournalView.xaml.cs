@@ -66,7 +66,7 @@ public class RemiseFinanciereJournalViewModel : EntityViewModel<EntreeFournisseu
         SecondaryCommands = new ICommand[]
         {
             UpdateCommand,
-            new AppCommand<IPKable<int>>(SuprrimerAsync) { Caption = "Supprimer" },
+            new AppCommand<IPKable<int>>(SupprimerAsync) { Caption = "Supprimer" },
             RefreshCommand,
         };
         if (SearchViewModel != null)
@@ -103,7 +103,7 @@ public class RemiseFinanciereJournalViewModel : EntityViewModel<EntreeFournisseu
     /// Null entries and entries in a closed period are refused before the delete command runs.
     /// Because this is async void, exceptions are not passed back to any caller.
     /// </summary>
-    private async void SuprrimerAsync(IPKable<int>? e)
+    private async void SupprimerAsync(IPKable<int>? e)
     {
         if (e is null ||
             await ActionsClotureEntree.RefuserSiClotureeAsync(e.Id)) return;
