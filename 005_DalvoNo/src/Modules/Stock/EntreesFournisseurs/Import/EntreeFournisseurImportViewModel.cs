@@ -329,10 +329,10 @@ public class EntreeFournisseurImportViewModel : EntityViewModel<EntreeFournisseu
             if (IsImporting) return;
             // At most 20 pages per analysis, counting photos already present. With 18 photos,
             // place is 2. A 5-page PDF then adds its first 2 pages and reports the other 3.
-            int place = 20 - Images.Count;
+            int place = FichiersFacture.MaxPages - Images.Count;
             if (place <= 0)
             {
-                Notify($"Une analyse lit au plus {20} pages : retirez des photos avant d'en ajouter.");
+                Notify($"Une analyse lit au plus {FichiersFacture.MaxPages} pages : retirez des photos avant d'en ajouter.");
                 return;
             }
             var ofd = new OpenFileDialog
@@ -355,7 +355,7 @@ public class EntreeFournisseurImportViewModel : EntityViewModel<EntreeFournisseu
             }
             foreach (byte[] page in pages.Take(place)) Images.Add(page);
             if (pages.Count > place)
-                Notify($"{pages.Count} pages lues, {place} ajoutée(s) : une analyse lit au plus {20} pages. Analysez ces pages, puis importez le reste séparément.");
+                Notify($"{pages.Count} pages lues, {place} ajoutée(s) : une analyse lit au plus {FichiersFacture.MaxPages} pages. Analysez ces pages, puis importez le reste séparément.");
         });
 
     public IEnumerable<TypeEntree> TypesEntree => new[] { TypeEntree.Facture, TypeEntree.BL };
@@ -726,14 +726,14 @@ public class EntreeFournisseurImportViewModel : EntityViewModel<EntreeFournisseu
         {
             // Phone photos follow the same 20-page cap as files. room is clamped at 0, so a full
             // list adds nothing and only shows the message.
-            var room = Math.Max(0, 20 - Images.Count);
+            var room = Math.Max(0, FichiersFacture.MaxPages - Images.Count);
             int recues = e.Images.Count;
             foreach (var image in e.Images.Take(room))
                 Images.Add(image);
             if (recues > room)
                 Notify(room == 0
-                    ? $"Une analyse lit au plus {20} pages : retirez des photos avant d'en ajouter."
-                    : $"{recues} photos reçues, {room} ajoutée(s) : une analyse lit au plus {20} pages. Analysez ces pages, puis scannez le reste séparément.");
+                    ? $"Une analyse lit au plus {FichiersFacture.MaxPages} pages : retirez des photos avant d'en ajouter."
+                    : $"{recues} photos reçues, {room} ajoutée(s) : une analyse lit au plus {FichiersFacture.MaxPages} pages. Analysez ces pages, puis scannez le reste séparément.");
         };
     }
 

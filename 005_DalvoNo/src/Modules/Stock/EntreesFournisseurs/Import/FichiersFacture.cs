@@ -88,7 +88,7 @@ internal static class FichiersFacture
     /// <remarks>
     /// La valeur par défaut est le même côté long que <see cref="ImageDownscaler.MaxLongSidePx"/>.
     /// </remarks>
-    internal static double EchellePage(double largeur, double hauteur, int cotePx = 3072)
+    internal static double EchellePage(double largeur, double hauteur, int cotePx = ImageDownscaler.MaxLongSidePx)
     {
         double plusGrand = Math.Max(largeur, hauteur);
         // A long side of 612 points gives 3072 / 612 ≈ 5.02; a tiny page is capped at 6 and a huge
