@@ -207,8 +207,7 @@ namespace DalvoNo.Modules.Stock.EntreesFournisseurs
             // This returns the number of rows EF Core saved, so receipts whose due date already
             // had the same value are not counted, and ids that do not exist are skipped without
             // error.
-            var count = await context.SaveChangesAsync();
-            return count;
+            return await context.SaveChangesAsync();
         }
 
         /// <summary>
