@@ -258,7 +258,7 @@ public class EchangeEnLigneRepository : Repository<EchangeOutboxSet>
             .ToListAsync();
 
         // Résolution secondaire par code-barres pour les Ids inconnus (divergence d'Id entre les deux
-        // bases, fréquente r3 1.5). L'Id local est résolu mais PAS retraduit en push aval (réceptions
+        // bases, fréquente). L'Id local est résolu mais PAS retraduit en push aval (réceptions
         // en chaîne : l'Id d'origine sert de clé à la sortie de rétrocession).
         Dictionary<Guid, Guid> parCodeBarre = new();
         // This fallback runs only for ids missing from the local catalogue and issues one query
