@@ -118,7 +118,7 @@ namespace GarreDex.Core
                     // once and turned into a barcode request.
                     if (!ChifaCRUD.IsModifierInvokedByApp)
                     {
-                        ControlFenetre.SendClickSurBoutton((nint)HwndBTNAnnuler.Hwnd);
+                        ControlFenetre.SendClickSurBoutton(HwndBTNAnnuler.Hwnd);
                         ChifaCRUD.RaiseCodeBarreInputRequestedEvent();
                     }
                     return;
@@ -570,7 +570,7 @@ HwndBTNSupprimer = {HwndBTNSupprimer.GetText()}
                 // tracked, not only those to CHIFA.
                 dernierForegroundPid = pidOwner;
                 // On ne reagit QUE quand l'avant-plan change vers la fenetre principale Chifa.
-                if (hwnd != (nint)chifaMainWindowHwnd)
+                if (hwnd != chifaMainWindowHwnd)
                 {
                     return;
                 }
