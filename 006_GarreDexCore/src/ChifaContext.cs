@@ -1108,12 +1108,12 @@ HwndBTNSupprimer = {HwndBTNSupprimer.GetText()}
         {
             try
             {
-                var gehProc = Process.GetProcessesByName("CHIFA_OFFICINE").FirstOrDefault();
-                if (gehProc == null || gehProc.MainWindowHandle == IntPtr.Zero)
+                var chifaProcess = Process.GetProcessesByName("CHIFA_OFFICINE").FirstOrDefault();
+                if (chifaProcess == null || chifaProcess.MainWindowHandle == IntPtr.Zero)
                 {
                     return IntPtr.Zero;
                 }
-                foreach (nint c in User32.GetChildWindows(gehProc.MainWindowHandle))
+                foreach (nint c in User32.GetChildWindows(chifaProcess.MainWindowHandle))
                 {
                     if (!User32.IsWindowVisible(c))
                     {

@@ -344,9 +344,9 @@ public class SpAutoCompleteBox : Control
     /// </summary>
     private void UpdateRefreshState()
     {
-        var explicitC = RefreshCommand;
-        var fromResolver = explicitC == null ? RefreshCommandResolver?.Invoke(ItemsSource) : null;
-        var effective = explicitC ?? fromResolver;
+        var explicitCommand = RefreshCommand;
+        var fromResolver = explicitCommand == null ? RefreshCommandResolver?.Invoke(ItemsSource) : null;
+        var effective = explicitCommand ?? fromResolver;
         _effectiveRefresh = effective;
         SetValue(ShowRefreshKey, effective != null && !IsReadOnly);
     }

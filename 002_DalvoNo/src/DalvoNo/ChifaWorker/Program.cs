@@ -341,11 +341,11 @@ namespace DalvoNo.ChifaWorker
                 lock (_verrouCarte) { _nssCourant = assure.CS_ASSURE_NUMERO; _historiquePuce = null; }
 
                 // Statuts 0109, 0120, 0406, 0408, 0110, 0117, 0502 => Priority to insured
-                string piorits = "0108,0109,0115,0403,0106,0107,0110,0116,0117,0120,0401,0402,0405,0406,0407,0408,0114,0502";
+                string priorityStatuses = "0108,0109,0115,0403,0106,0107,0110,0116,0117,0120,0401,0402,0405,0406,0407,0408,0114,0502";
                 string strkey = assure.CS_ASSURANCE_STATUT + assure.CS_ASSURANCE_POSITION;
                 // Substring test on status+position, e.g. "01" + "09" = "0109" matches; a key
                 // spanning a comma cannot match because codes are 4 digits.
-                bool isPriorits = piorits.Contains(strkey);
+                bool isPriority = priorityStatuses.Contains(strkey);
 
                 switch (assure.CS_ADMIN_TYPE)
                 {
@@ -362,7 +362,7 @@ namespace DalvoNo.ChifaWorker
                             CentreAffiliation = assure.CS_ASSURANCE_CENTREAFFI,
                             DateFinDroit = assure.CS_DROITS_DATEFIN,
                             TauxCouverture = assure.CS_DROITS_TAUX == "1" ? 0.8 : (assure.CS_DROITS_TAUX == "2" ? 1 : 0),
-                            IsPriority = isPriorits,
+                            IsPriority = isPriority,
                             CardSN = numSerieCarte,
                             Traitements = listeTraitement.Select(t => new {
                                 Code = t.CS_ALD,
@@ -397,7 +397,7 @@ namespace DalvoNo.ChifaWorker
                             CentreAffiliation = assure.CS_ASSURANCE_CENTREAFFI,
                             DateFinDroit = assure.CS_DROITS_DATEFIN,
                             TauxCouverture = assure.CS_DROITS_TAUX == "1" ? 0.8 : (assure.CS_DROITS_TAUX == "2" ? 1 : 0),
-                            IsPriority = isPriorits,
+                            IsPriority = isPriority,
                             CardSN = numSerieCarte,
                             Traitements = listeTraitement.Select(t => new {
                                 Code = t.CS_ALD,
