@@ -235,8 +235,7 @@ namespace DalvoNo.Core.DataAccess
         public async Task<List<T>> GetOffsetPaginatedResultsAsync(Expression<Func<T, bool>> searchPredicate, string searchOrderBy = "", int pageSize = 30, int pageNumber = 0, params string[] includs)
         {
             using var context = _dbContextFactory();
-            var result = await CreateQuery(context, searchPredicate, searchOrderBy, pageSize, pageNumber, includs).ToListAsync();
-            return result;
+            return await CreateQuery(context, searchPredicate, searchOrderBy, pageSize, pageNumber, includs).ToListAsync();
         }
 
         public async Task<List<IPKable<TKey>>> GetOffsetPaginatedIPKablesAsync(Expression<Func<T, IPKable<TKey>>> selector, Expression<Func<T, bool>> searchPredicate, string searchOrderBy = "", int pageSize = 30, int pageNumber = 0, List<object>? parameters = null, bool asNoTracking = false, params string[] includs)
@@ -245,22 +244,19 @@ namespace DalvoNo.Core.DataAccess
             var query = CreateQuery(context, searchPredicate, searchOrderBy, pageSize, pageNumber, includs);
             if (!asNoTracking)
                 query = query.AsNoTrackingWithIdentityResolution();
-            var result = await query.Select(selector).ToListAsync();
-            return result;
+            return await query.Select(selector).ToListAsync();
         }
 
         public async Task<List<T>> GetKeysetPaginatedResultsAsync(Expression<Func<T, bool>> searchPredicate, int pageSize = 30, int pageNumber = 0)
         {
             using var context = _dbContextFactory();
-            var result = await CreateQuery(context, searchPredicate, null, pageSize, pageNumber).ToListAsync();
-            return result;
+            return await CreateQuery(context, searchPredicate, null, pageSize, pageNumber).ToListAsync();
         }
 
         public async Task<IEnumerable<ForeignKeyEntity>> GetForeignKeyEntitiesAsync(Expression<Func<T, ForeignKeyEntity>> foreignKeyEntitySelector, Expression<Func<T, bool>>? predicate = null)
         {
             using var context = _dbContextFactory();
-            var result = await CreateQuery(context, predicate).Select(foreignKeyEntitySelector).ToListAsync();
-            return result;
+            return await CreateQuery(context, predicate).Select(foreignKeyEntitySelector).ToListAsync();
         }
 
         /// <summary>Id + libellé de chaque entité : les valeurs des propriétés cherchées (type réel de l'entité) mises bout à bout.</summary>
