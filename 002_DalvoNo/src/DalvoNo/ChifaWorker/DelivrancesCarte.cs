@@ -42,7 +42,7 @@ namespace DalvoNo.ChifaWorker
             try
             {
                 // ─── DPF (V2) : délivrances ──────────────────────────────
-                for (int index = 1; index <= 4; index++)
+                for (int index = 1; index <= PuceV2Decoder.NbFichiers; index++)
                 {
                     if (chrono.Elapsed > Budget)
                     {
@@ -69,7 +69,7 @@ namespace DalvoNo.ChifaWorker
                     Dictionary<int, DelivranceCarteBrute> prescriptions = PuceV2Decoder.DecoderPrescriptions(LireFichier(session, "PRESCMEDIC-" + index), index);
                     resultat.Delivrances.AddRange(PuceV2Decoder.Apparier(delivrances, prescriptions));
                     // Only a file that yields 100 or more entries leads to reading the next index.
-                    if (delivrances.Count < 100)
+                    if (delivrances.Count < PuceV2Decoder.NbEnregistrements)
                     {
                         break;
                     }
