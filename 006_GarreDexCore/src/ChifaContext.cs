@@ -207,7 +207,7 @@ namespace GarreDex.Core
         public static event EventHandler OnFactureSigned = delegate { };
 
         // Hook détectant l'apparition/disparition des dialogues modaux Win32.
-        private static nint hookPtr1;
+        private static nint hookPtrDialogs;
         /// <summary>
         /// Notifie les changements d'état du panneau "Détails Facture :" (Enabled ou non).
         /// Enabled=true → l'utilisateur vient d'ouvrir un dossier.
@@ -248,7 +248,7 @@ namespace GarreDex.Core
         private static nint btnMenuVenteChifaHwnd;
         // Hooks démarrés par HookWindowsInCHIFA_OFFICINE.
         private static nint hookPtrFocus;
-        private static nint hookPtr;
+        private static nint hookPtrWindows;
         private static nint hookPtrForeground;
 
         private const int OBJID_WINDOW = 0x00000000;
@@ -1050,10 +1050,10 @@ HwndBTNSupprimer = {HwndBTNSupprimer.GetText()}
         /// </summary>
         public static void HookDialogsInCHIFA_OFFICINE()
         {
-            if (hookPtr1 != IntPtr.Zero)
+            if (hookPtrDialogs != IntPtr.Zero)
             {
-                User32.UnhookWinEvent(hookPtr1);
-                hookPtr1 = IntPtr.Zero;
+                User32.UnhookWinEvent(hookPtrDialogs);
+                hookPtrDialogs = IntPtr.Zero;
             }
             
             Process[] processes = Process.GetProcessesByName("CHIFA_OFFICINE");
@@ -1061,7 +1061,7 @@ HwndBTNSupprimer = {HwndBTNSupprimer.GetText()}
             // from every process.
             uint targetPid = (uint)(processes.FirstOrDefault()?.Id ?? 0);
             // EVENT_OBJECT_CREATE (0x8000) .. EVENT_OBJECT_STATECHANGE (0x800A), hors contexte.
-            hookPtr1 = User32.SetWinEventHook(0x8000, 0x800A, IntPtr.Zero,
+            hookPtrDialogs = User32.SetWinEventHook(0x8000, 0x800A, IntPtr.Zero,
                     _dialogsHookCallback, targetPid, 0, 0);
         }
         /// <summary>
@@ -1070,14 +1070,14 @@ HwndBTNSupprimer = {HwndBTNSupprimer.GetText()}
         /// </summary>
         public static void HookWindowsInCHIFA_OFFICINE()
         {
-            if (hookPtr != IntPtr.Zero)
+            if (hookPtrWindows != IntPtr.Zero)
             {
-                User32.UnhookWinEvent(hookPtr);
-                hookPtr = IntPtr.Zero;
+                User32.UnhookWinEvent(hookPtrWindows);
+                hookPtrWindows = IntPtr.Zero;
             }
             
             // EVENT_OBJECT_CREATE (0x8000) .. EVENT_OBJECT_STATECHANGE (0x800A), hors contexte.
-            hookPtr = User32.SetWinEventHook(0x8000, 0x800A, IntPtr.Zero, _windowsHookCallback, 0, 0, 0);
+            hookPtrWindows = User32.SetWinEventHook(0x8000, 0x800A, IntPtr.Zero, _windowsHookCallback, 0, 0, 0);
             if (hookPtrForeground != IntPtr.Zero)
             {
                 User32.UnhookWinEvent(hookPtrForeground);
