@@ -606,7 +606,7 @@ HwndBTNSupprimer = {HwndBTNSupprimer.GetText()}
                     return;
                 }
                 // Matchage direct sur le hwnd du control medicament.
-                HWndControl? media = ChifaContext.HwndNomMedicament ?? null;
+                HWndControl? media = ChifaContext.HwndNomMedicament;
                 if (!(media != null && media.Hwnd != IntPtr.Zero && hwnd == media.Hwnd))
                 {
                     // Sinon verifie classname + nom du controle WinForms
