@@ -118,7 +118,7 @@ namespace GarreDex.Core
                     // once and turned into a barcode request.
                     if (!ChifaCRUD.IsModifierInvokedByApp)
                     {
-                        ControlFenetre.SendClickSurBoutton((nint)HwndBTNAnnuler.Hwnd);
+                        ControlFenetre.SendClickSurBoutton(HwndBTNAnnuler.Hwnd);
                         ChifaCRUD.RaiseCodeBarreInputRequestedEvent();
                     }
                     return;
@@ -207,7 +207,7 @@ namespace GarreDex.Core
         public static event EventHandler OnFactureSigned = delegate { };
 
         // Hook détectant l'apparition/disparition des dialogues modaux Win32.
-        private static nint hookPtr1;
+        private static nint hookPtrDialogs;
         /// <summary>
         /// Notifie les changements d'état du panneau "Détails Facture :" (Enabled ou non).
         /// Enabled=true → l'utilisateur vient d'ouvrir un dossier.
@@ -248,7 +248,7 @@ namespace GarreDex.Core
         private static nint btnMenuVenteChifaHwnd;
         // Hooks démarrés par HookWindowsInCHIFA_OFFICINE.
         private static nint hookPtrFocus;
-        private static nint hookPtr;
+        private static nint hookPtrWindows;
         private static nint hookPtrForeground;
 
         private const int OBJID_WINDOW = 0x00000000;
@@ -570,7 +570,7 @@ HwndBTNSupprimer = {HwndBTNSupprimer.GetText()}
                 // tracked, not only those to CHIFA.
                 dernierForegroundPid = pidOwner;
                 // On ne reagit QUE quand l'avant-plan change vers la fenetre principale Chifa.
-                if (hwnd != (nint)chifaMainWindowHwnd)
+                if (hwnd != chifaMainWindowHwnd)
                 {
                     return;
                 }
@@ -606,7 +606,7 @@ HwndBTNSupprimer = {HwndBTNSupprimer.GetText()}
                     return;
                 }
                 // Matchage direct sur le hwnd du control medicament.
-                HWndControl? media = ChifaContext.HwndNomMedicament ?? null;
+                HWndControl? media = ChifaContext.HwndNomMedicament;
                 if (!(media != null && media.Hwnd != IntPtr.Zero && hwnd == media.Hwnd))
                 {
                     // Sinon verifie classname + nom du controle WinForms
@@ -1050,10 +1050,10 @@ HwndBTNSupprimer = {HwndBTNSupprimer.GetText()}
         /// </summary>
         public static void HookDialogsInCHIFA_OFFICINE()
         {
-            if (hookPtr1 != IntPtr.Zero)
+            if (hookPtrDialogs != IntPtr.Zero)
             {
-                User32.UnhookWinEvent(hookPtr1);
-                hookPtr1 = IntPtr.Zero;
+                User32.UnhookWinEvent(hookPtrDialogs);
+                hookPtrDialogs = IntPtr.Zero;
             }
             
             Process[] processes = Process.GetProcessesByName("CHIFA_OFFICINE");
@@ -1061,7 +1061,7 @@ HwndBTNSupprimer = {HwndBTNSupprimer.GetText()}
             // from every process.
             uint targetPid = (uint)(processes.FirstOrDefault()?.Id ?? 0);
             // EVENT_OBJECT_CREATE (0x8000) .. EVENT_OBJECT_STATECHANGE (0x800A), hors contexte.
-            hookPtr1 = User32.SetWinEventHook(0x8000, 0x800A, IntPtr.Zero,
+            hookPtrDialogs = User32.SetWinEventHook(0x8000, 0x800A, IntPtr.Zero,
                     _dialogsHookCallback, targetPid, 0, 0);
         }
         /// <summary>
@@ -1070,14 +1070,14 @@ HwndBTNSupprimer = {HwndBTNSupprimer.GetText()}
         /// </summary>
         public static void HookWindowsInCHIFA_OFFICINE()
         {
-            if (hookPtr != IntPtr.Zero)
+            if (hookPtrWindows != IntPtr.Zero)
             {
-                User32.UnhookWinEvent(hookPtr);
-                hookPtr = IntPtr.Zero;
+                User32.UnhookWinEvent(hookPtrWindows);
+                hookPtrWindows = IntPtr.Zero;
             }
             
             // EVENT_OBJECT_CREATE (0x8000) .. EVENT_OBJECT_STATECHANGE (0x800A), hors contexte.
-            hookPtr = User32.SetWinEventHook(0x8000, 0x800A, IntPtr.Zero, _windowsHookCallback, 0, 0, 0);
+            hookPtrWindows = User32.SetWinEventHook(0x8000, 0x800A, IntPtr.Zero, _windowsHookCallback, 0, 0, 0);
             if (hookPtrForeground != IntPtr.Zero)
             {
                 User32.UnhookWinEvent(hookPtrForeground);
@@ -1108,12 +1108,12 @@ HwndBTNSupprimer = {HwndBTNSupprimer.GetText()}
         {
             try
             {
-                var gehProc = Process.GetProcessesByName("CHIFA_OFFICINE").FirstOrDefault();
-                if (gehProc == null || gehProc.MainWindowHandle == IntPtr.Zero)
+                var chifaProcess = Process.GetProcessesByName("CHIFA_OFFICINE").FirstOrDefault();
+                if (chifaProcess == null || chifaProcess.MainWindowHandle == IntPtr.Zero)
                 {
                     return IntPtr.Zero;
                 }
-                foreach (nint c in User32.GetChildWindows(gehProc.MainWindowHandle))
+                foreach (nint c in User32.GetChildWindows(chifaProcess.MainWindowHandle))
                 {
                     if (!User32.IsWindowVisible(c))
                     {
