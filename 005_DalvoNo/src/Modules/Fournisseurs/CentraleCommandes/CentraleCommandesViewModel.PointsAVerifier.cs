@@ -105,7 +105,7 @@ public partial class CentraleCommandesViewModel : BindableBase, INavigationAware
             && Lignes.Any(l => l.QteCommandee > 0)
             && Lignes.Where(l => l.QteCommandee > 0).All(l => CibleDe(l) != Guid.Empty);
 
-    // ----- v3 : points à vérifier -----
+    // ----- points à vérifier -----
 
     /// <summary>Nombre de points à vérifier, listés par F3 avant la création des bons.</summary>
     public string? PointsAVerifierInfo

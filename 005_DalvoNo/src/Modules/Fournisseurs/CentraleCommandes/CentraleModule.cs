@@ -33,7 +33,7 @@ public partial class CentraleModule : IModule
             })
             .Build();
 
-        // ⚠️ INC-103 : RunAsync NON attendu sur le thread UI.
+        // ⚠️ RunAsync NON attendu sur le thread UI.
         _ = Task.Run(async () => await host.RunAsync());
         });
     }

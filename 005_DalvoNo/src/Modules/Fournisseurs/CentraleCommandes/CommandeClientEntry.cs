@@ -4,8 +4,8 @@ using Prism.Mvvm;
 
 namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes;
 
-/// <summary>V12 Phase 3-C — Une ligne commande client.
-/// V22 — statut modifiable (passage En attente → Commandé quand on
+/// <summary>Une ligne commande client.
+/// Statut modifiable (passage En attente → Commandé quand on
 /// appelle le grossiste).</summary>
 public class CommandeClientEntry : BindableBase
 {

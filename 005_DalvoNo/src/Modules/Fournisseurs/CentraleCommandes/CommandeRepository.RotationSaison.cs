@@ -12,7 +12,7 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
     {
         /// <summary>
         /// Charge les promos non expirées (DateFin nulle ou >= aujourd'hui) pour plusieurs produits en lot.
-        /// Optimisation v2.59.5.12 — remplace N×SELECT par 1 requête en lot.
+        /// Optimisation : remplace N×SELECT par 1 requête en lot.
         /// </summary>
         private async Task<Dictionary<Guid, List<PromotionGrossisteSet>>> ChargerPromosActivesParProduitAsync(
             IReadOnlyCollection<Guid> produitIds, CancellationToken ct)
@@ -41,7 +41,7 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
         }
 
         /// <summary>
-        /// v2.59.5.11 T5 : charge le rotation-saison d'un produit en 1 SELECT agrégé par mois × mois précédent.
+        /// Charge le rotation-saison d'un produit en 1 SELECT agrégé par mois × mois précédent.
         /// </summary>
         public async Task<List<RotationSaisonEntry>> GetRotationSaisonniereAsync(Guid produitId, CancellationToken ct = default)
         {
@@ -95,7 +95,7 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
         private record RotationRaw(string MONTH_KEY, decimal QTE_MOY);
 
         /// <summary>
-        /// v2.59.5.11 T3 helper : résout les CodeDci pour une liste de LigneCommandeSet en batch.
+        /// Résout les CodeDci pour une liste de LigneCommandeSet en batch.
         /// </summary>
         public async Task ResolveDciCodesForLignesAsync(IReadOnlyList<LigneCommandeSet> lignes, DbContext context, CancellationToken ct = default)
         {

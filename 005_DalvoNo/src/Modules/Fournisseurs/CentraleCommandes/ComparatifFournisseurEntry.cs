@@ -6,12 +6,12 @@ using DalvoNo.Models;
 namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes;
 
 /// <summary>
-/// V12 Phase 3-C — Une ligne du comparatif fournisseurs (« A · comparatif »,
+/// Une ligne du comparatif fournisseurs (« A · comparatif »,
 /// onglet et tooltip).
 /// </summary>
 public class ComparatifFournisseurEntry
 {
-    /// <summary>V12 Phase 3-C (V2h) — Id fournisseur.</summary>
+    /// <summary>Id fournisseur.</summary>
     public Guid? FournisseurId { get; init; }
     public string Fournisseur { get; set; }
     public DateTime DernierAchat { get; init; }
@@ -20,17 +20,17 @@ public class ComparatifFournisseurEntry
     public decimal DerniereValeurBonus { get; init; }
     public decimal DernierNet { get; set; }
     /// <summary>
-    /// V12 Phase 3-C item 10 — libellé de l'offre spéciale qui produit <see cref="DernierNet"/>.
+    /// Libellé de l'offre spéciale qui produit <see cref="DernierNet"/>.
     /// Null = net calculé depuis un achat passé.
     /// </summary>
     public string? OffreLibelle { get; set; }
-    /// <summary>V12 Phase 3-C (V2h) — meilleur net historique (achat le moins cher).</summary>
+    /// <summary>Meilleur net historique (achat le moins cher).</summary>
     public decimal MeilleurNet { get; set; }
-    /// <summary>V12 Phase 3-C (V2h) — nombre d'achats enregistrés chez ce fournisseur.</summary>
+    /// <summary>Nombre d'achats enregistrés chez ce fournisseur.</summary>
     public int NbAchats { get; init; }
-    /// <summary>V12 Phase 3-C (V2h) — mis en évidence dans le comparatif (net le plus bas).</summary>
+    /// <summary>Mis en évidence dans le comparatif (net le plus bas).</summary>
     public bool EstLeMoinsCher { get; set; }
-    /// <summary>V12 Phase 3-C (V2h) — ligne du fournisseur actuellement choisi.</summary>
+    /// <summary>Ligne du fournisseur actuellement choisi.</summary>
     public bool EstFournisseurChoisi { get; set; }
 
     public string DernierAchatStr => DernierAchat.ToString("dd/MM/yyyy");
@@ -144,7 +144,7 @@ public class ComparatifFournisseurEntry
     }
 
     /// <summary>
-    /// Variante V04-PATCH-7.1 — fusionne les offres spéciales en cours dans le
+    /// Variante : fusionne les offres spéciales en cours dans le
     /// comparatif, marque le moins cher net réel après barèmes et gère la rupture.
     /// </summary>
     public static List<ComparatifFournisseurEntry> Construire(
@@ -209,7 +209,7 @@ public class ComparatifFournisseurEntry
                                   * facteurPiece;  // même facteur que l’achat de référence
                 var netOffre = LigneCommandeSet.Arrondi(netOffreRaw);
                 if (netOffre <= 0) continue;
-                // V12 Phase 3-C item 10 — quand l’offre produit un meilleur net,
+                // Quand l’offre produit un meilleur net,
                 // elle devient la source affichée de la ligne.
                 if (e.DernierNet <= 0 || netOffre < e.DernierNet)
                 {

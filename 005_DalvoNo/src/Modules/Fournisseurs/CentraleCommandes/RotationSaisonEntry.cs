@@ -1,6 +1,6 @@
 namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes;
 
-/// <summary>V12 Phase 3-C — Une ligne saison (onglet « Saisons sensibles »).</summary>
+/// <summary>Une ligne saison (onglet « Saisons sensibles »).</summary>
 public class RotationSaisonEntry
 {
     public string Saison { get; set; }
@@ -12,7 +12,7 @@ public class RotationSaisonEntry
     public decimal MoyenneMois { get; set; }
     public double BarLargeur { get; set; }
 
-    /// <summary>V12 Phase 3-C item V44 — année de comparaison (N-1).</summary>
+    /// <summary>Année de comparaison (N-1).</summary>
     public int AnneePrecedente { get; set; }
     public decimal TotalPrecedent { get; set; }
     public decimal MoyenneMoisPrecedente { get; set; }
