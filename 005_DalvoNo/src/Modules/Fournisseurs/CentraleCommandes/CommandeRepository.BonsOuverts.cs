@@ -11,7 +11,7 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
         /// with the entry lines received for the same products since the date of the
         /// oldest such bon. The result is built by BonsOuvertsNonLivres.
         /// </summary>
-        public async Task<Dictionary<Guid, (decimal Price, DateTime SourceDate)>> GetLatestEntryPricesAsync(DbContext context)
+        public async Task<Dictionary<Guid, (decimal Quantite, DateTime BonDate)>> GetBonsOuvertsNonLivresAsync(DbContext context)
         {
             // 1) Open (unreceived) bons and their lines that are still available.
             var raw = await (

@@ -574,37 +574,37 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
     /// <summary>
     /// Calcule le «&#160;restant dû à l'horizon&#160;» pour une commande.
     /// </summary>
-    public static (decimal Reste, decimal EcartMois) DuAvant(decimal solde,
-        IReadOnlyList<(DateTime Dt, decimal Mont, DateTime? Dd, int Rg)>? factures,
+    public static (decimal Du, decimal Echu) DuAvant(decimal solde,
+        IReadOnlyList<(DateTime Date, decimal Montant, DateTime? Echeance, int Ordre)>? factures,
         DateTime aujourdhui, DateTime limite)
     {
         // A zero or negative balance, or no invoice list, yields (0, 0) before any invoice is
         // read.
         if (solde <= 0 || factures == null)
             return (0, 0);
-        decimal dimension = solde, unit = 0, reste = 0;
-        // Invoices are consumed newest first (Dt, then Rg descending), so the balance is charged
+        decimal resteSolde = solde, du = 0, echu = 0;
+        // Invoices are consumed newest first (Date, then Ordre descending), so the balance is charged
         // to the most recent ones and older invoices count as already paid.
-        foreach ((DateTime Dt, decimal Mont, DateTime? Dd, int Rg) f in factures.OrderByDescending(f => f.Dt).ThenByDescending(f => f.Rg))
+        foreach ((DateTime Date, decimal Montant, DateTime? Echeance, int Ordre) f in factures.OrderByDescending(f => f.Date).ThenByDescending(f => f.Ordre))
         {
-            if (dimension <= 0) break;
+            if (resteSolde <= 0) break;
             // Each invoice absorbs at most its own amount and never more than what is left of the
             // balance.
-            decimal unitConsommation = Math.Min(dimension, f.Mont);
-            dimension -= unitConsommation;
+            decimal part = Math.Min(resteSolde, f.Montant);
+            resteSolde -= part;
             // An invoice with no due date still consumes balance but is never counted as due
             // before the horizon.
-            if (f.Dd is DateTime echeance && echeance.Date <= limite.Date)
+            if (f.Echeance is DateTime echeance && echeance.Date <= limite.Date)
             {
-                unit += unitConsommation;
+                du += part;
                 // Only the part due strictly before today goes into the second figure; the part
                 // due today or later up to the limit goes only into the first.
                 if (echeance.Date < aujourdhui.Date)
-                    reste += unitConsommation;
+                    echu += part;
             }
         }
         // Returns (amount due by the limit, amount already overdue); both are at most the balance.
-        return (unit, reste);
+        return (du, echu);
     }
 
     /// <summary>
