@@ -199,7 +199,7 @@ public partial class CentraleCommandesViewModel : BindableBase, INavigationAware
     {
         // Suffix naming how many items follow the first one shown. A count of 1 gives nothing, and
         // a count of 3 gives " +2".
-        static string Plus(int db) => db <= 1 ? "" : $" +{db - 1}";
+        static string Plus(int nombre) => nombre <= 1 ? "" : $" +{nombre - 1}";
         var ci = CultureInfo.CurrentCulture;
         var points = new List<PointVerif>();
 
@@ -218,24 +218,24 @@ public partial class CentraleCommandesViewModel : BindableBase, INavigationAware
                     $"• {l.NomProduit} : {(l.QteCommandee + l.UgAttendues).ToString("0.##", ci)} reçue(s) pour {l.QteInstances.ToString("0.##", ci)} attendue(s)"))));
         }
         // 2) ATTENDU ET EN RUPTURE chez ce grossiste : à commander ailleurs.
-        var rg = candidates.Where(l => l.QteInstances > 0
+        var enRupture = candidates.Where(l => l.QteInstances > 0
                 && l.Disponibilite == DisponibiliteFournisseur.NON_DISPONIBLE).ToList();
-        if (rg.Count > 0)
+        if (enRupture.Count > 0)
         {
             points.Add(new PointVerif(0,
-                $"Client qui attend, en rupture : {PremierMot(rg[0].NomProduit)}{Plus(rg.Count)}",
-                $"Attendu(s) par des instances mais en RUPTURE chez ce grossiste — à commander ailleurs :\n" + string.Join("\n", rg.Select(l =>
+                $"Client qui attend, en rupture : {PremierMot(enRupture[0].NomProduit)}{Plus(enRupture.Count)}",
+                $"Attendu(s) par des instances mais en RUPTURE chez ce grossiste — à commander ailleurs :\n" + string.Join("\n", enRupture.Select(l =>
                     $"• {l.NomProduit} : {l.QteInstances.ToString("0.##", ci)} boîte(s) attendue(s)"))));
         }
         // 3) QUOTA SANS LA QUANTITÉ ACCORDÉE — sinon la ligne part à la
         // quantité suggérée.
-        var qsnr = candidates.Where(l => l.Disponibilite == DisponibiliteFournisseur.DISPONIBLE_QUOTA
+        var quotasSansQuantite = candidates.Where(l => l.Disponibilite == DisponibiliteFournisseur.DISPONIBLE_QUOTA
             && !l.QteSaisie).ToList();
-        if (qsnr.Count > 0)
+        if (quotasSansQuantite.Count > 0)
         {
             points.Add(new PointVerif(1,
-                $"Quota sans quantité accordée : {PremierMot(qsnr[0].NomProduit)}{Plus(qsnr.Count)}",
-                $"Quota noté sans la quantité ACCORDÉE (tapez-la dans « À commander ») — la ligne partirait à la quantité suggérée :\n" + string.Join("\n", qsnr.Select(l =>
+                $"Quota sans quantité accordée : {PremierMot(quotasSansQuantite[0].NomProduit)}{Plus(quotasSansQuantite.Count)}",
+                $"Quota noté sans la quantité ACCORDÉE (tapez-la dans « À commander ») — la ligne partirait à la quantité suggérée :\n" + string.Join("\n", quotasSansQuantite.Select(l =>
                     $"• {l.NomProduit} : {l.QteCommandee.ToString("0.##", ci)} au bon"))));
         }
         // 4) QUANTITÉ SUSPECTE
@@ -295,18 +295,18 @@ public partial class CentraleCommandesViewModel : BindableBase, INavigationAware
         // déjà dépassé, un point supplémentaire signale que compléter au
         // franco creuserait le dépassement.
         var parGrossiste = candidates.GroupBy(CibleDe)
-            .Select(g => (salle: g.Key, total: g.Where(EstRetenue).Sum(l => l.MontantLigne))).ToList();
+            .Select(g => (grossiste: g.Key, total: g.Where(EstRetenue).Sum(l => l.MontantLigne))).ToList();
         var sousFranco = parGrossiste.Where(x =>
-            _francos.TryGetValue(x.salle, out var f) && f > 0 && x.total > 0 && x.total < f).ToList();
+            _francos.TryGetValue(x.grossiste, out var f) && f > 0 && x.total > 0 && x.total < f).ToList();
         // In just-in-time mode (flux tendu), missing the franco is accepted, and the conflict
         // point below is not raised either.
         if (sousFranco.Count > 0 && !EstFluxTendu)
         {
             var f0 = sousFranco[0];
             points.Add(new PointVerif(4,
-                $"Franco {NomDe(f0.salle)} : manque {(_francos[f0.salle] - f0.total).ToString("N2", ci)}{Plus(sousFranco.Count)}",
+                $"Franco {NomDe(f0.grossiste)} : manque {(_francos[f0.grossiste] - f0.total).ToString("N2", ci)}{Plus(sousFranco.Count)}",
                 $"Sous le franco du grossiste :\n" + string.Join("\n", sousFranco.Select(x =>
-                    $"• {NomDe(x.salle)} : {x.total.ToString("N2", ci)} DA — il manque {(_francos[x.salle] - x.total).ToString("N2", ci)} DA"))));
+                    $"• {NomDe(x.grossiste)} : {x.total.ToString("N2", ci)} DA — il manque {(_francos[x.grossiste] - x.total).ToString("N2", ci)} DA"))));
             // Raised only when a basket is below the franco and the day's budget is already
             // exceeded, since topping up would widen the overrun.
             if (depassementBudget > 0)
