@@ -67,16 +67,16 @@ public class ComparatifFournisseurEntry
         var qtePayee = CommandeRepository.QtePayeeDe(d.TypeBonus, d.ValeurBonus, d.Qte);
         var valeur = d.ValeurBonus;
         var netTarif = LigneCommandeSet.NetParBoite(d.PrixTarif, d.TypeBonus, valeur, qtePayee);
-        // kV1 is the paid price over the list net, or 1 when the paid price is not lower; e.g.
+        // rapport is the paid price over the list net, or 1 when the paid price is not lower; e.g.
         // paid 8.00 on a list net of 10.00 gives 0.8, applied to the recomputed net.
-        var kV1 = netTarif > 0 && d.PrixAchat < netTarif ? d.PrixAchat / netTarif : 1m;
+        var rapport = netTarif > 0 && d.PrixAchat < netTarif ? d.PrixAchat / netTarif : 1m;
         // Free units scale with the requested quantity only for UG_Qte with a paid quantity above
         // zero; a percentage discount is reused unchanged.
         var valeurA = d.TypeBonus == TypeBonus.UG_Qte && qtePayee > 0
             ? LigneCommandeSet.GratuitesOffre(q, d.ValeurBonus, qtePayee)
             : d.ValeurBonus;                                               // remise : direct
         return LigneCommandeSet.Arrondi(
-            LigneCommandeSet.NetParBoite(d.PrixTarif, d.TypeBonus, valeurA, q) * kV1);
+            LigneCommandeSet.NetParBoite(d.PrixTarif, d.TypeBonus, valeurA, q) * rapport);
     }
 
     /// <summary>
@@ -88,11 +88,11 @@ public class ComparatifFournisseurEntry
     {
         if (d.PrixTarif <= 0) return 1m;
         var qtePayee = CommandeRepository.QtePayeeDe(d.TypeBonus, d.ValeurBonus, d.Qte);
-        var netV1 = LigneCommandeSet.NetParBoite(d.PrixTarif, d.TypeBonus, d.ValeurBonus, qtePayee);
+        var netTarif = LigneCommandeSet.NetParBoite(d.PrixTarif, d.TypeBonus, d.ValeurBonus, qtePayee);
         // The ratio is clamped to 0.5..1, so an offer net is never cut by more than half; e.g.
         // paid 4.00 on a list net of 10.00 gives 0.5, not 0.4.
-        return netV1 > 0 && d.PrixAchat < netV1
-            ? Math.Clamp(d.PrixAchat / netV1, 0.5m, 1m)
+        return netTarif > 0 && d.PrixAchat < netTarif
+            ? Math.Clamp(d.PrixAchat / netTarif, 0.5m, 1m)
             : 1m;
     }
 
