@@ -208,9 +208,7 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
         var resultat = new Dictionary<Guid, (decimal Besoin, int DebutJours)>();
         foreach (var (produitId, pic) in picsAnDernier)
         {
-            var volume = pic.Pic;
-            var debutJours = pic.DebutJours;
-            resultat[produitId] = (volume, debutJours);
+            resultat[produitId] = (pic.Pic, pic.DebutJours);
         }
         return resultat;
     }

@@ -65,8 +65,7 @@ public class ComparatifFournisseurEntry
         // Without a list price there is no net to rescale, so the paid price is returned as is.
         if (d.PrixTarif <= 0) return d.PrixAchat;
         var qtePayee = CommandeRepository.QtePayeeDe(d.TypeBonus, d.ValeurBonus, d.Qte);
-        var valeur = d.ValeurBonus;
-        var netTarif = LigneCommandeSet.NetParBoite(d.PrixTarif, d.TypeBonus, valeur, qtePayee);
+        var netTarif = LigneCommandeSet.NetParBoite(d.PrixTarif, d.TypeBonus, d.ValeurBonus, qtePayee);
         // rapport is the paid price over the list net, or 1 when the paid price is not lower; e.g.
         // paid 8.00 on a list net of 10.00 gives 0.8, applied to the recomputed net.
         var rapport = netTarif > 0 && d.PrixAchat < netTarif ? d.PrixAchat / netTarif : 1m;
