@@ -76,7 +76,7 @@ public partial class CentraleCommandesViewModel : BindableBase, INavigationAware
         var economie = 0m;
         var deplacees = 0;
 
-        ((System.Windows.Threading.DispatcherObject)Application.Current).Dispatcher.Invoke(() =>
+        Application.Current.Dispatcher.Invoke(() =>
         {
             foreach (var l in lignes)
             {
@@ -264,7 +264,7 @@ public partial class CentraleCommandesViewModel : BindableBase, INavigationAware
         // the UI thread.
         await AppliquerConditionsFournisseurAsync(lignes);
 
-        ((System.Windows.Threading.DispatcherObject)Application.Current).Dispatcher.Invoke(() =>
+        Application.Current.Dispatcher.Invoke(() =>
         {
             RecalculerSuggestions(lignes.Where(l => !l.QteSaisie).ToList());
             RecomputeTotals();

@@ -22,10 +22,9 @@ namespace DalvoNo.Modules.Fournisseurs.Prestataires.Fournisseurs.DalvoNo.Modules
 public class FournisseursViewModel : BindableBase, IViewModelHeader, INavigationAware, IDisposable
 {
 	/// <summary>
-	/// Casts the static ICommand back to AppCommand to read its sidebar icon; this fails if
-	/// AppCommand is replaced by another ICommand type.
+	/// Reads the sidebar icon of the static AppCommand.
 	/// </summary>
-	public string IconParentCommand => ((AppCommand)AppCommand).Icon1Path;
+	public string IconParentCommand => AppCommand.Icon1Path;
 
 	public string Title => "Fournisseurs";
 
