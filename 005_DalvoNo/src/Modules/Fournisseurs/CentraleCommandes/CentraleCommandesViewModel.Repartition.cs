@@ -106,25 +106,25 @@ public partial class CentraleCommandesViewModel : BindableBase, INavigationAware
                 // de plus de 2 %.
                 var meilleur = classement[0];
                 // When the default is not in the ranking this yields a default tuple with Net 0,
-                // which is why every later use of defaut2 tests Net > 0.
-                var defaut2 = classement.FirstOrDefault(o => o.Id == defaut);
+                // which is why every later use of choixDefaut tests Net > 0.
+                var choixDefaut = classement.FirstOrDefault(o => o.Id == defaut);
                 // The default keeps the line unless the best net is more than 2 % below it:
                 // default 100.00 DA, best 98.50 DA gives 98.50 > 98.00, so the default stays; best
                 // 97.90 DA moves the line.
-                if (defaut2.Net > 0 && meilleur.Id != defaut && meilleur.Net > defaut2.Net * 0.98m)
+                if (choixDefaut.Net > 0 && meilleur.Id != defaut && meilleur.Net > choixDefaut.Net * 0.98m)
                 {
-                    meilleur = defaut2;
+                    meilleur = choixDefaut;
                 }
 
                 // Savings are only counted when the default has a known net to compare against; a
                 // line moved because the default has no price adds nothing.
-                if (meilleur.Id != defaut && defaut2.Net > 0)
+                if (meilleur.Id != defaut && choixDefaut.Net > 0)
                 {
                     var c = offres.First(o => o.Id == meilleur.Id).C;
                     // The saving is counted on the units actually received, ordered quantity plus
                     // the free units of the chosen supplier's best offer.
-                    var q2 = q + MeilleureOffre(c, promos.GetValueOrDefault(l.ProduitId), meilleur.Id, q).Item2;
-                    economie += (defaut2.Net - meilleur.Net) * q2;
+                    var qteRecue = q + MeilleureOffre(c, promos.GetValueOrDefault(l.ProduitId), meilleur.Id, q).Item2;
+                    economie += (choixDefaut.Net - meilleur.Net) * qteRecue;
                 }
 
                 if (meilleur.Id != defaut)
@@ -137,8 +137,8 @@ public partial class CentraleCommandesViewModel : BindableBase, INavigationAware
 
                 l.RaisonCible = meilleur.Id == defaut
                     ? null
-                    : defaut2.Net > 0
-                        ? $"{(1m - meilleur.Net / defaut2.Net) * 100:0.#} % moins cher que {NomDe(defaut)} au net (UG et remises comprises) : {meilleur.Net:0.00} DA contre {defaut2.Net:0.00} DA la boîte"
+                    : choixDefaut.Net > 0
+                        ? $"{(1m - meilleur.Net / choixDefaut.Net) * 100:0.#} % moins cher que {NomDe(defaut)} au net (UG et remises comprises) : {meilleur.Net:0.00} DA contre {choixDefaut.Net:0.00} DA la boîte"
                         : l.FournisseursEnRupture.Contains(defaut)
                             ? $"en rupture chez {NomDe(defaut)} : {NomDe(meilleur.Id)} est le grossiste connu le moins cher ({meilleur.Net:0.00} DA la boîte)"
                             : $"jamais acheté chez {NomDe(defaut)} : {NomDe(meilleur.Id)} est le grossiste connu le moins cher ({meilleur.Net:0.00} DA la boîte)";
