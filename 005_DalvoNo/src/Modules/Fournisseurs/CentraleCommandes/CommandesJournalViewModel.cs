@@ -1,105 +1,194 @@
-using System.Windows.Controls;
+using Microsoft.Win32;
 using Prism.Commands;
-using Prism.Mvvm;
 using DalvoNo.Core.Abstractions;
+using DalvoNo.Core.Base;
+using DalvoNo.Core.Security.Attributes;
+using DalvoNo.Core.Searching;
+using DalvoNo.Modules.Fournisseurs.CentraleCommandes.Rapprochement;
+using DalvoNo.Modules.Core.Services;
+using DalvoNo.Modules.Principal;
 using DalvoNo.Models;
-using DalvoNo.Modules.Fournisseurs.CentraleCommandes.Services;
+using NAudio.Wave;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Documents;
+using System.Windows.Input;
 
-namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes;
-/// <summary>
-/// Entrée du journal des commandes fournisseurs (tous statuts).
-/// Les lignes portent les badges disponibilité et les prix tarif/achat.
-/// </summary>
-public class CommandeJournalEntry : BindableBase, IPKable<Guid>
+namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
 {
-    private CommandeStatut _statut;
-
     /// <summary>
-    /// These properties raise no change notification, so they must be filled before the entry is
-    /// bound.
+    /// Access to this journal is governed by the "CommandesJournal" resource key, separately from
+    /// the plan check applied to actions.
     /// </summary>
-    public Guid   Id              { get; set; }
-    public DateTime Date          { get; set; }
-    public Guid   FournisseurId   { get; set; }
-    public string FournisseurNom  { get; set; } = null!;
-    public string? Employe        { get; set; }
-    public int    TotalLignes     { get; set; }
-    public decimal TotalQte       { get; set; }
-    public decimal TotalMontant   { get; set; }
-    public string? Observation    { get; set; }
-    public CommandeStatut Statut
+    [SecureResource("CommandesJournal")]
+    public class CommandesJournalViewModel : EntityViewModel<CommandeSet, Guid>, IViewModelHeader
     {
-        get => _statut;
-        // StatutLabel is computed from Statut, so it gets its own notification. That notification
-        // is raised only when the value actually changed.
-        set { if (SetProperty(ref _statut, value)) RaisePropertyChanged(nameof(StatutLabel)); }
+        private const string SidebarIcon = "pack://application:,,,/Ressources/Icons/CommandesJournalSidebar1.png";
+        private readonly CommandeRepository _commandeRepository;
+        private readonly DalvoNo.Core.Security.Services.ISecurityService _securite;
+
+        /// <summary>
+        /// Lines are fetched only when a row is opened, and they are stored on the row before it
+        /// becomes DisplayedEntity so the detail view binds to filled lines.
+        /// </summary>
+        private async Task ConsultAsync(CommandeJournalEntry row)
+        {
+            if (row == null) return;
+            row.Lignes = await _commandeRepository.GetCommandeLignesAsync(row.Id);
+            DisplayedEntity = row;
+        }
+
+        public DelegateCommand<CommandeJournalEntry> DisplayEntity { get; }
+
+        /// <summary>
+        /// Navigation is marshalled onto the dispatcher because RequestNavigate touches the UI
+        /// region and the sidebar command may fire from another thread.
+        /// </summary>
+        static async Task AppCommandAction()
+        {
+            await Application.Current.Dispatcher.InvokeAsync(() =>
+            {
+                PrincipalViewModel.RegionManager.RequestNavigate("TabRegion", nameof(CommandesJournalView));
+            });
+        }
+        /// <summary>
+        /// Static, so the sidebar can open the journal before any view model instance exists.
+        /// </summary>
+        public static AppCommand AppCommand { get; set; } = new AppCommand(async () => await AppCommandAction())
+        {
+            Caption = "Journal commandes",
+            Icon1Path = "pack://application:,,,/Ressources/Icons/CommandesJournalSidebar1.png",
+            Icon2Path = "pack://application:,,,/Ressources/Icons/CommandesJournalSidebar2.png",
+            ToolTip = "Ouvre le journal des commandes fournisseurs déjà créées",
+        };
+
+        public CommandesJournalViewModel(CommandeRepository commandeRepository, DalvoNo.Core.Security.Services.ISecurityService securite)
+            : base(commandeRepository, c => c.Id,
+                searchViewModel: new SearchViewModel<CommandeSet>(commandeRepository.DbContextFactory, new CommandeSetFixedCriterionDefinitionFactory()))
+        {
+            _commandeRepository = commandeRepository;
+            _securite = securite;
+            // Journal rows are CommandeJournalEntry, the type its commands take.
+            CurrentProjector = System.Linq.Expressions.Expression.Lambda<Func<CommandeSet, IPKable<Guid>>>(
+                System.Linq.Expressions.Expression.Convert(CommandeRepository.VersJournal.Body, typeof(IPKable<Guid>)), CommandeRepository.VersJournal.Parameters);
+            RefreshOrder = "Date DESC";
+            DisplayEntity = new DelegateCommand<CommandeJournalEntry>(async row => await ConsultAsync(row));
+            // Viewing and reconciling are left ungated, while status changes and deletion each
+            // check the plan before acting.
+            SecondaryCommands = new List<ICommand>
+            {
+                new AppCommand<CommandeJournalEntry>(async row => await ConsultAsync(row))
+                {
+                    Tag = "OpenCommand",
+                    Caption = "Consulter",
+                    Icon1Path = "/Ressources/Icons/list-24-regular.png",
+                },
+                new AppCommand<CommandeJournalEntry>(async c =>
+                    await SetStatutAsync(c, CommandeStatut.Envoyee))
+                {
+                    Tag = "MarkSent",
+                    Caption = "Marquer envoyée",
+                    Icon1Path = "/Ressources/Icons/edit-24-regular.png",
+                },
+                new AppCommand<CommandeJournalEntry>(async c =>
+                    await SetStatutAsync(c, CommandeStatut.Recue))
+                {
+                    Tag = "MarkReceived",
+                    Caption = "Marquer reçue",
+                    Icon1Path = "/Ressources/Icons/edit-24-regular.png",
+                },
+                new AppCommand<CommandeJournalEntry>(async c =>
+                    await OuvrirRapprochementAsync(c))
+                {
+                    Tag = "Reconcile",
+                    Caption = "Rapprocher",
+                    Icon1Path = "/Ressources/Icons/file-search-24-regular.png",
+                },
+                new AppCommand<CommandeJournalEntry>(async c =>
+                    await SetStatutAsync(c, CommandeStatut.Annulee))
+                {
+                    Tag = "MarkCancelled",
+                    Caption = "Annuler",
+                    Icon1Path = "/Ressources/Icons/subtract-24-regular.png",
+                },
+                new AppCommand<CommandeJournalEntry>(async c =>
+                    await SupprimerAsync(c))
+                {
+                    Tag = "DeleteCommand",
+                    Caption = "Supprimer",
+                    Icon1Path = "/Ressources/Icons/delete-24-regular.png",
+                    WithConfirmation = true,
+                    ConfirmationMsg = "Supprimer définitivement cette commande et ses lignes ?",
+                },
+            };
+        }
+
+        /// <summary>
+        /// The dialog is modal, so the refresh runs only after it closes and then picks up any
+        /// reconciliation changes.
+        /// </summary>
+        private Task OuvrirRapprochementAsync(CommandeJournalEntry? commande)
+        {
+            if (commande == null) return Task.CompletedTask;
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                var window = new RapprochementCommandeWindow(
+                    new RapprochementCommandeViewModel(new RapprochementRepository(() => new AppDbContext()), commande.Id,
+                        $"Réceptions et écarts — {commande.FournisseurNom} du {commande.Date:dd/MM/yyyy}", _securite.CurrentUserId))
+                {
+                    // Setting an owner keeps the dialog above the main window and centred relative
+                    // to it.
+                    Owner = Application.Current.MainWindow
+                };
+                window.ShowDialog();
+                RefreshCommand.Execute();
+            });
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// The plan check comes before any write, so entry-level plans never reach the repository.
+        /// The row is updated in memory after the store succeeds, then the grid reloads.
+        /// </summary>
+        private async Task SetStatutAsync(CommandeJournalEntry? commande, CommandeStatut statut)
+        {
+            if (commande == null) return;
+            // Garde-fou officine : formule Découverte (consultation seule)
+            if (!FormuleOfficine.CentraleActionsPermises())
+            {
+                MessageBox.Show("Votre formule inclut la Centrale des commandes en découverte (consultation seule).\nPassez à une formule supérieure pour valider et suivre vos commandes.", "Centrale des commandes", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+            await _commandeRepository.SetCommandeStatutAsync(commande.Id, statut);
+            // The row and the grid are bound to the UI, so after the await they are changed on the
+            // dispatcher.
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                commande.Statut = statut;
+                RefreshCommand.Execute();
+            });
+        }
+
+        /// <summary>
+        /// The same plan check as for status changes applies. The confirmation message is handled
+        /// by the command before this runs.
+        /// </summary>
+        private async Task SupprimerAsync(CommandeJournalEntry? commande)
+        {
+            if (commande == null) return;
+            if (!FormuleOfficine.CentraleActionsPermises())
+            {
+                MessageBox.Show("Votre formule inclut la Centrale des commandes en découverte (consultation seule).\nPassez à une formule supérieure pour valider et suivre vos commandes.", "Centrale des commandes", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+            await _commandeRepository.DeleteCommandeAsync(commande.Id);
+            Application.Current.Dispatcher.Invoke(() => RefreshCommand.Execute());
+        }
+
+        public string IconParentCommand => SidebarIcon;
+        public string Title => "Journal des commandes";
+        public ICommand PrimaryCommand => null;
+        public IEnumerable<ICommand> SecondaryCommands { get; }
     }
-
-    /// <summary>
-    /// Statuses not listed here fall back to the enum name instead of failing.
-    /// </summary>
-    public string StatutLabel => Statut switch
-    {
-        CommandeStatut.Brouillon => "Brouillon",
-        CommandeStatut.Envoyee   => "Envoyée",
-        CommandeStatut.Recue     => "Reçue",
-        CommandeStatut.Annulee   => "Annulée",
-        _                        => Statut.ToString(),
-    };
-
-    public string DateStr => Date.ToString("dd/MM/yyyy HH:mm");
-
-    /// <summary>
-    /// Starts as an empty list, so an entry without lines never exposes null.
-    /// </summary>
-    public List<LigneCommandeJournalEntry> Lignes { get; set; } = [];
-}
-
-// ── Ligne avec infos bordereau ────────────────────────────────────────────────
-public class LigneCommandeJournalEntry
-{
-    public string   NomProduit     { get; set; } = null!;
-    public decimal  QteCommandee   { get; set; }
-    public decimal  Gratuites      { get; set; }
-    public decimal  PrixTarif      { get; set; }
-    public decimal  PrixAchat      { get; set; }
-    public decimal  MontantLigne   { get; set; }
-    public TypeBonus TypeBonus     { get; set; }
-    public decimal  ValeurBonus    { get; set; }
-
-    // ── Bordereau ──
-    public DisponibiliteFournisseur Disponibilite { get; set; }
-    public DateTime? Expiration      { get; set; }
-    public bool HasBonus             => ValeurBonus > 0;
-    /// <summary>
-    /// The label appears only when ValeurBonus is above 0. Zero or a negative value shows "—"
-    /// whatever TypeBonus is.
-    /// </summary>
-    public string BonusLabel         => ValeurBonus > 0
-        ? TypeBonusLabel(TypeBonus) + " " + BonusUnite.Afficher(TypeBonus, ValeurBonus)
-        : "—";
-    /// <summary>
-    /// Unlisted availability values display the raw enum name.
-    /// </summary>
-    public string DisponibiliteLabel => Disponibilite switch
-    {
-        DisponibiliteFournisseur.DISPONIBLE        => "Disponible",
-        DisponibiliteFournisseur.NON_DISPONIBLE    => "Rupture",
-        DisponibiliteFournisseur.DISPONIBLE_QUOTA  => "Quota",
-        _                                          => Disponibilite.ToString(),
-    };
-    /// <summary>
-    /// An entry without an expiry date shows "—".
-    /// </summary>
-    public string ExpirationStr      => Expiration?.ToString("dd/MM/yyyy") ?? "—";
-
-    private static string TypeBonusLabel(TypeBonus t) => t switch
-    {
-        TypeBonus.Ristourne  => "Ristourne",
-        TypeBonus.UG_Pourcent => "UG %",
-        TypeBonus.UG_Qte      => "UG Qté",
-        _                    => t.ToString()
-    };
 }

@@ -6,12 +6,12 @@ using DalvoNo.Models;
 namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes;
 
 /// <summary>
-/// V12 Phase 3-C — Une ligne du comparatif fournisseurs (« A · comparatif »,
+/// Une ligne du comparatif fournisseurs (« A · comparatif »,
 /// onglet et tooltip).
 /// </summary>
 public class ComparatifFournisseurEntry
 {
-    /// <summary>V12 Phase 3-C (V2h) — Id fournisseur.</summary>
+    /// <summary>Id fournisseur.</summary>
     public Guid? FournisseurId { get; init; }
     public string Fournisseur { get; set; }
     public DateTime DernierAchat { get; init; }
@@ -20,17 +20,17 @@ public class ComparatifFournisseurEntry
     public decimal DerniereValeurBonus { get; init; }
     public decimal DernierNet { get; set; }
     /// <summary>
-    /// V12 Phase 3-C item 10 — libellé de l'offre spéciale qui produit <see cref="DernierNet"/>.
+    /// Libellé de l'offre spéciale qui produit <see cref="DernierNet"/>.
     /// Null = net calculé depuis un achat passé.
     /// </summary>
     public string? OffreLibelle { get; set; }
-    /// <summary>V12 Phase 3-C (V2h) — meilleur net historique (achat le moins cher).</summary>
+    /// <summary>Meilleur net historique (achat le moins cher).</summary>
     public decimal MeilleurNet { get; set; }
-    /// <summary>V12 Phase 3-C (V2h) — nombre d'achats enregistrés chez ce fournisseur.</summary>
+    /// <summary>Nombre d'achats enregistrés chez ce fournisseur.</summary>
     public int NbAchats { get; init; }
-    /// <summary>V12 Phase 3-C (V2h) — mis en évidence dans le comparatif (net le plus bas).</summary>
+    /// <summary>Mis en évidence dans le comparatif (net le plus bas).</summary>
     public bool EstLeMoinsCher { get; set; }
-    /// <summary>V12 Phase 3-C (V2h) — ligne du fournisseur actuellement choisi.</summary>
+    /// <summary>Ligne du fournisseur actuellement choisi.</summary>
     public bool EstFournisseurChoisi { get; set; }
 
     public string DernierAchatStr => DernierAchat.ToString("dd/MM/yyyy");
@@ -65,18 +65,17 @@ public class ComparatifFournisseurEntry
         // Without a list price there is no net to rescale, so the paid price is returned as is.
         if (d.PrixTarif <= 0) return d.PrixAchat;
         var qtePayee = CommandeRepository.QtePayeeDe(d.TypeBonus, d.ValeurBonus, d.Qte);
-        var valeur = d.ValeurBonus;
-        var netTarif = LigneCommandeSet.NetParBoite(d.PrixTarif, d.TypeBonus, valeur, qtePayee);
-        // kV1 is the paid price over the list net, or 1 when the paid price is not lower; e.g.
+        var netTarif = LigneCommandeSet.NetParBoite(d.PrixTarif, d.TypeBonus, d.ValeurBonus, qtePayee);
+        // rapport is the paid price over the list net, or 1 when the paid price is not lower; e.g.
         // paid 8.00 on a list net of 10.00 gives 0.8, applied to the recomputed net.
-        var kV1 = netTarif > 0 && d.PrixAchat < netTarif ? d.PrixAchat / netTarif : 1m;
+        var rapport = netTarif > 0 && d.PrixAchat < netTarif ? d.PrixAchat / netTarif : 1m;
         // Free units scale with the requested quantity only for UG_Qte with a paid quantity above
         // zero; a percentage discount is reused unchanged.
         var valeurA = d.TypeBonus == TypeBonus.UG_Qte && qtePayee > 0
             ? LigneCommandeSet.GratuitesOffre(q, d.ValeurBonus, qtePayee)
             : d.ValeurBonus;                                               // remise : direct
         return LigneCommandeSet.Arrondi(
-            LigneCommandeSet.NetParBoite(d.PrixTarif, d.TypeBonus, valeurA, q) * kV1);
+            LigneCommandeSet.NetParBoite(d.PrixTarif, d.TypeBonus, valeurA, q) * rapport);
     }
 
     /// <summary>
@@ -88,11 +87,11 @@ public class ComparatifFournisseurEntry
     {
         if (d.PrixTarif <= 0) return 1m;
         var qtePayee = CommandeRepository.QtePayeeDe(d.TypeBonus, d.ValeurBonus, d.Qte);
-        var netV1 = LigneCommandeSet.NetParBoite(d.PrixTarif, d.TypeBonus, d.ValeurBonus, qtePayee);
+        var netTarif = LigneCommandeSet.NetParBoite(d.PrixTarif, d.TypeBonus, d.ValeurBonus, qtePayee);
         // The ratio is clamped to 0.5..1, so an offer net is never cut by more than half; e.g.
         // paid 4.00 on a list net of 10.00 gives 0.5, not 0.4.
-        return netV1 > 0 && d.PrixAchat < netV1
-            ? Math.Clamp(d.PrixAchat / netV1, 0.5m, 1m)
+        return netTarif > 0 && d.PrixAchat < netTarif
+            ? Math.Clamp(d.PrixAchat / netTarif, 0.5m, 1m)
             : 1m;
     }
 
@@ -144,7 +143,7 @@ public class ComparatifFournisseurEntry
     }
 
     /// <summary>
-    /// Variante V04-PATCH-7.1 — fusionne les offres spéciales en cours dans le
+    /// Variante : fusionne les offres spéciales en cours dans le
     /// comparatif, marque le moins cher net réel après barèmes et gère la rupture.
     /// </summary>
     public static List<ComparatifFournisseurEntry> Construire(
@@ -209,7 +208,7 @@ public class ComparatifFournisseurEntry
                                   * facteurPiece;  // même facteur que l’achat de référence
                 var netOffre = LigneCommandeSet.Arrondi(netOffreRaw);
                 if (netOffre <= 0) continue;
-                // V12 Phase 3-C item 10 — quand l’offre produit un meilleur net,
+                // Quand l’offre produit un meilleur net,
                 // elle devient la source affichée de la ligne.
                 if (e.DernierNet <= 0 || netOffre < e.DernierNet)
                 {
