@@ -158,10 +158,10 @@ internal class SortieInstanceJournalEntity:BindableBase, IPKable
         return $"  ·  {(groupes.Count == 1 ? "1 moment" : $"{groupes.Count} moments")} · dernier : {dernier.Titre} le {dernier.Date.ToString("dd/MM/yyyy", Fr)}";
     }
 
-    /// <summary>Libellé « Produits remis le … » du bandeau cyan — date de saisie du jour (#63).</summary>
+    /// <summary>Libellé « Produits remis le … » du bandeau cyan — date de saisie du jour.</summary>
     public string RemisLeTexte => "PRODUITS REMIS LE " + DateSaisie.ToString("dd/MM/yyyy", Fr);
 
-    /// <summary>Les mêmes pastilles que dans le tableau — calculées une seule fois par le domaine (#62).</summary>
+    /// <summary>Les mêmes pastilles que dans le tableau — calculées une seule fois par le domaine.</summary>
     public IReadOnlyList<PastilleFiche> Pastilles => EtatInstance.Pastilles(Faits, DateTime.Today);
 
     /// <summary>La sortie a des produits manquants.</summary>
@@ -176,7 +176,7 @@ internal class SortieInstanceJournalEntity:BindableBase, IPKable
             : "Aucun produit enregistré";
     /// <summary>Facture sur une ligne — total, part patient et versé, sans jargon.</summary>
     public string MontantsTexte => $"Total {Total.ToString("N2", Fr)} DA · à la charge du patient {PartPatient.ToString("N2", Fr)} DA · versé {Versement.ToString("N2", Fr)} DA";
-    /// <summary>Qui a saisi, qui a modifié (#66).</summary>
+    /// <summary>Qui a saisi, qui a modifié.</summary>
     public string AuditTexte
     {
         // The modification part appears only when EstModifiee is true, and that already guarantees

@@ -42,7 +42,7 @@ public class VoiceNoteListItem : BindableBase
     public string PositionText { get => _positionText; private set => SetProperty(ref _positionText, value); }
 
     private double _vitesse = 1.0;
-    /// <summary>Vitesse de lecture courante (#67) — cyclée par le bouton, reprise au démarrage.</summary>
+    /// <summary>Vitesse de lecture courante — cyclée par le bouton, reprise au démarrage.</summary>
     public double Vitesse
     {
         get => _vitesse;
