@@ -3,19 +3,19 @@ using System;
 namespace DalvoNo.Modules.CHIFA.Majoration;
 
 /// <summary>
-/// Alternative détectée pour un produit tueur (§4.2 D1.12). Préférée fortement ;
-/// hors balayage libre — le balayage libre est réservé au devis (§4.5.6).
+/// Alternative détectée pour un produit tueur. Préférée fortement ;
+/// hors balayage libre — le balayage libre est réservé au devis.
 /// </summary>
 /// <param name="ProduitId">Identifiant du produit (MOD). <c>MemeProduit=true</c> → identique<br/>produit tueur (pool MUT), qu'on option pour maximiser la marge.</param>
 /// <param name="Nom">Nom commercial.</param>
-/// <param name="MemeProduit">Vrai si on option le produit identique (condition 9 du §4.2).</param>
-/// <param name="IsLocal">Vrai si produit local distribué (§4.2.8) — ciblage<br/>même divisions + MUT sinon, élargissement honnête, libellé explicite.</param>
+/// <param name="MemeProduit">Vrai si on option le produit identique.</param>
+/// <param name="IsLocal">Vrai si produit local distribué — ciblage<br/>même divisions + MUT sinon, élargissement honnête, libellé explicite.</param>
 /// <param name="TarifRef">Montant remboursement CNAS au moment de l'affichage<br/>(<c>LIB_PRODUIT_REF_TARIFAIRE</c>).</param>
-/// <param name="PrixMin">Sous-bornes après optimisation (paliers 2.2=F.4.Alt<br/>déjà appliqués par le provider).</param>
-/// <param name="PrixMax">Décimaux — § affichage §5.6.b.</param>
+/// <param name="PrixMin">Sous-bornes après optimisation (paliers<br/>déjà appliqués par le provider).</param>
+/// <param name="PrixMax">Décimaux.</param>
 /// <param name="Qte">Quantité.</param>
 /// <param name="NbLots">Nombre de lots pour l'affichage du gain annuel
-/// (F.2 ×NbLots).</param>
+/// (×NbLots).</param>
 public sealed record AlternativeMajoration(
     Guid ProduitId,
     string Nom,

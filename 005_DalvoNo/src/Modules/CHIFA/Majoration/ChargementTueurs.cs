@@ -1,7 +1,7 @@
 namespace DalvoNo.Modules.CHIFA.Majoration;
 
 /// <summary>
-/// Résultat de chargement de la vue P2. <paramref name="Echec"/> non nul : le stock ou le
+/// Résultat de chargement de la vue. <paramref name="Echec"/> non nul : le stock ou le
 /// référentiel CHIFA n'a pas pu être lu — <paramref name="Tueurs"/> est alors vide.
 /// <paramref name="Fiches"/> : les fiches CHIFA lues pour les codes en stock.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace DalvoNo.Modules.CHIFA.Majoration;
 
 /// <summary>
-/// Vue P2 : produits en stock dont des lots sont facturés au-dessus du tarif de référence CHIFA,
+/// Vue : produits en stock dont des lots sont facturés au-dessus du tarif de référence CHIFA,
 /// ou sans tarif de référence.
 ///
 /// Critère : <c>prix_facture &lt;= tarifrefer_</c> (inférieur ou égal), comparaison arrondie à deux décimales.
@@ -75,7 +75,7 @@ public static class ProduitsTueursMajoration
             // Lots above the reference or without one. For a 100.00 tariff, 100.004 rounds to
             // 100.00 and stays out, while 100.006 rounds to 100.01 and counts.
             var tueurs2 = g.Where(x => x.Tueur).Select(x => x.Lot).ToList();
-            if (tueurs2.Count == 0) continue; // produit déjà bien tarifé : hors vue P2
+            if (tueurs2.Count == 0) continue; // produit déjà bien tarifé : hors vue
 
             var fiche = g.First().Fiche;
             var alternatifs = new List<AlternativeMajoration>();

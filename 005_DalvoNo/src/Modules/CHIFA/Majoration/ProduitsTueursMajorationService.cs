@@ -3,7 +3,7 @@ using DalvoNo.Modules.Stock.LigneEntrees;
 namespace DalvoNo.Modules.CHIFA.Majoration;
 
 /// <summary>
-/// Charge le stock et le référentiel CHIFA, puis calcule la vue P2.
+/// Charge le stock et le référentiel CHIFA, puis calcule la vue.
 /// </summary>
 public class ProduitsTueursMajorationService
 {
