@@ -27,7 +27,7 @@ namespace DalvoNo.Modules.CHIFA.Importation
     /// </summary>
     public VersementImportDialogViewModel()
     {
-      this.ValiderCommand = (AppCommand)((DelegateCommand)new AppCommand(this.Valider, this.CanValider))
+      this.ValiderCommand = (AppCommand)new AppCommand(this.Valider, this.CanValider)
         .ObservesProperty(() => this.Versement);
 
       // The string argument is ignored; any close request reports Cancel, so the caller receives

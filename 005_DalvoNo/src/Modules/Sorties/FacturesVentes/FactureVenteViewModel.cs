@@ -149,7 +149,7 @@ namespace DalvoNo.Modules.Sorties.FacturesVentes
                     // it from the field.
                     var officine = (await _officineRepo.GetAllAsync()).FirstOrDefault();
                     _plafondTimbre = officine?.PlafondTimbre ?? 0;
-                    ((DelegateCommand)NouveauCommand).Execute();
+                    NouveauCommand.Execute();
                     // NouveauCommand replaces Entity, so the sale link and payment terms are set
                     // only after it has run.
                     Entity.SortieVenteLibreId = sortieId;

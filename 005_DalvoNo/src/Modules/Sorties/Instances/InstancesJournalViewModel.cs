@@ -168,7 +168,7 @@ namespace DalvoNo.Modules.Sorties.Instances
 
         private async Task UpdateInstanceActionAsync(IPKable sortieVente)
         {
-            var p = new NavigationParameters { { "Id", ((IPKable<int>)sortieVente).Id } };
+            var p = new NavigationParameters { { "Id", sortieVente.Id } };
             await Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 PrincipalViewModel.RegionManager.RequestNavigate("TabRegion", "InstancesView", p);
@@ -290,7 +290,7 @@ namespace DalvoNo.Modules.Sorties.Instances
                 new DelegateCommand<IPKable>(async e =>
                 {
                     if (e is not null)
-                        await ticketCaisseService.ImprimerInstanceAsync(((IPKable<int>)e).Id);
+                        await ticketCaisseService.ImprimerInstanceAsync(e.Id);
                 }),
                 "Ticket", "pack://application:,,,/Ressources/Icons/Print16.png"));
 

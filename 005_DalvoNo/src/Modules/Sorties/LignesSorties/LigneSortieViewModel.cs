@@ -338,7 +338,7 @@ namespace DalvoNo.Modules.Sorties.LignesSorties
                         if (ligneEntree is IPKable currentLigneEntreIPKable
                          && currentLigneEntreIPKable is BindableBase currentLigneEntreBindableBase)
                         {
-                            var lg = _repository.GetById(((IPKable<int>)currentLigneEntreIPKable).Id);
+                            var lg = _repository.GetById(currentLigneEntreIPKable.Id);
                             if (lg != null && SaveIfSortieIdIsDefined) _ = _repository.DeleteAsync(lg);
                         }
                     break;

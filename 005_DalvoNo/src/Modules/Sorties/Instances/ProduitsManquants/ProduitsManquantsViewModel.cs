@@ -143,15 +143,15 @@ namespace DalvoNo.Modules.Sorties.Instances.ProduitsManquants
             {
                 // Rows with Id zero or below exist only in the grid, so they are removed without
                 // any database call.
-                if (((IPKable<int>)p).Id > 0)
+                if (p.Id > 0)
                 {
-                    var entity = await _repository.GetByIdAsync(((IPKable<int>)p).Id);
+                    var entity = await _repository.GetByIdAsync(p.Id);
                     if (entity != null)
                     {
                         await _repository.DeleteAsync(entity);
                     }
                 }
-                ProjectedEntities.Remove((IPKable<int>)p);
+                ProjectedEntities.Remove(p);
             }
             else
             {
@@ -180,12 +180,12 @@ namespace DalvoNo.Modules.Sorties.Instances.ProduitsManquants
                 // The database is updated only when the screen is attached to a saved sale;
                 // otherwise only the grid row changes.
                 // The row is replaced at the same index, keeping its position in the list.
-                int index = ProjectedEntities.IndexOf((IPKable<int>)pk);
+                int index = ProjectedEntities.IndexOf(pk);
                 if (SortieVente != null && SortieVente.Id > 0)
                 {
                     // The row already saved for this product takes the new quantity; the form's
                     // Entity (Id 0) would be inserted as a second row.
-                    var existant = await _repository.GetByIdAsync(((IPKable<int>)pk).Id);
+                    var existant = await _repository.GetByIdAsync(pk.Id);
                     existant.Qte = Entity.Qte;
                     await _repository.UpdateAsync(existant);
                     ProjectedEntities[index] = await _repository.GetProjectedByIdAsync(CurrentProjector, existant.Id);
