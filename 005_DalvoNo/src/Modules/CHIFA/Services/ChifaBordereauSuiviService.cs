@@ -207,8 +207,7 @@ public sealed class ChifaBordereauSuiviService
                 return host == "41.111.149.250";
             },
         };
-        var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
-        return client;
+        return new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
     }
 
     private static string Court(string? s) => string.IsNullOrEmpty(s) ? s! : (s.Length > 140 ? s[..140] + "…" : s);

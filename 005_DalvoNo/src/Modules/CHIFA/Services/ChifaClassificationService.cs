@@ -101,8 +101,7 @@ public class ChifaSuggestionService
             var calcul = Task.Run(() =>
                 ChifaSuggestionCalculator.Calculer(lignesSnapshot, lotsSnapshot!, tauxBenef, hydratationIncomplete, proposerMajorationMaximale), ct);
             _calculEnCours = calcul;
-            var toutes = await calcul;
-            return toutes;
+            return await calcul;
         }
         catch (OperationCanceledException) { throw; }
         catch { return null; }

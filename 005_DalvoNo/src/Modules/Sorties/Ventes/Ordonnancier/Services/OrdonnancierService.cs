@@ -200,10 +200,9 @@ public class OrdonnancierService
                                 .Where(l => ligneIds.Contains(l.Id))
                                 .ToDictionary(l => l.Id);
 
-                            var repo = _photoRepository;
                             // Photos are saved before the transaction below, so they stay stored
                             // even if that transaction fails.
-                            repo.SavePhotosAsync(sortie.Id, pendingPhotos).GetAwaiter().GetResult();
+                            _photoRepository.SavePhotosAsync(sortie.Id, pendingPhotos).GetAwaiter().GetResult();
 
                             using var tx2 = ctx.Database.BeginTransaction();
                             foreach (var p in psyLignes)
