@@ -52,7 +52,7 @@ public static class ProduitsTueursMajoration
 
         // Keeps, per product, only the lots at or under the reference. Products with none of those
         // never appear as alternatives.
-        var tueurs = parProduit
+        var bienTarifes = parProduit
             .Select(g => new
             {
                 ProduitId = g.Key,
@@ -65,7 +65,7 @@ public static class ProduitsTueursMajoration
 
         // Index des familles sur les fiches CHIFA portées par ces produits : c'est la seule source des
         // alternatives.
-        var parFamille = tueurs
+        var parFamille = bienTarifes
             .Where(p => CleEquivalence(p.Fiche) is not null)
             .ToLookup(p => CleEquivalence(p.Fiche)!);
 
@@ -74,14 +74,14 @@ public static class ProduitsTueursMajoration
         {
             // Lots above the reference or without one. For a 100.00 tariff, 100.004 rounds to
             // 100.00 and stays out, while 100.006 rounds to 100.01 and counts.
-            var tueurs2 = g.Where(x => x.Tueur).Select(x => x.Lot).ToList();
-            if (tueurs2.Count == 0) continue; // produit déjà bien tarifé : hors vue
+            var lotsTueurs = g.Where(x => x.Tueur).Select(x => x.Lot).ToList();
+            if (lotsTueurs.Count == 0) continue; // produit déjà bien tarifé : hors vue
 
             var fiche = g.First().Fiche;
             var alternatifs = new List<AlternativeMajoration>();
 
             // The product's own well-priced lots come first, marked as the same product.
-            var meme = tueurs.FirstOrDefault(p => p.ProduitId == g.Key);
+            var meme = bienTarifes.FirstOrDefault(p => p.ProduitId == g.Key);
             if (meme?.Lots is { Count: > 0 } lotsMeme)
                 alternatifs.Add(Alternative(meme.ProduitId, meme.Nom, meme.Fiche, lotsMeme, memeProduit: true));
 
@@ -106,10 +106,10 @@ public static class ProduitsTueursMajoration
                 GrapheCoPrescription.Noeud(fiche.NomDci, fiche.CodeCnas),
                 fiche.TarifRef > 0 ? RaisonTueur.SousTarifRef : RaisonTueur.ReferenceInconnue,
                 fiche.TarifRef,
-                tueurs2.Min(l => l.PrixVente),
-                tueurs2.Max(l => l.PrixVente),
-                tueurs2.Sum(l => l.Qte),
-                tueurs2.Count,
+                lotsTueurs.Min(l => l.PrixVente),
+                lotsTueurs.Max(l => l.PrixVente),
+                lotsTueurs.Sum(l => l.Qte),
+                lotsTueurs.Count,
                 fiche.IsLocal,
                 panier.Contains(fiche.CodeCnas),
                 alternatifs));
