@@ -23,24 +23,24 @@ public class InstancesFixedCriterionDefinitionsFactory : FixedCriterionDefinitio
         List<FixedCriterionDefinition> fixedCriterionDefinitions = _venteLibreFixedCriterionDefinitions.GetFixedCriterionDefinitions();
         // Capacity is the base count plus the four appended criteria; with 6 base criteria the
         // list holds 10.
-        int num = 4 + fixedCriterionDefinitions.Count;
-        List<FixedCriterionDefinition> list = new List<FixedCriterionDefinition>(num);
-        // SetCount makes every slot addressable through the span, so each slot up to num must be
+        int count = 4 + fixedCriterionDefinitions.Count;
+        List<FixedCriterionDefinition> list = new List<FixedCriterionDefinition>(count);
+        // SetCount makes every slot addressable through the span, so each slot up to count must be
         // written before the list is returned.
-        CollectionsMarshal.SetCount(list, num);
+        CollectionsMarshal.SetCount(list, count);
         Span<FixedCriterionDefinition> span = CollectionsMarshal.AsSpan(list);
-        int num2 = 0;
-        Span<FixedCriterionDefinition> span2 = CollectionsMarshal.AsSpan(fixedCriterionDefinitions);
-        span2.CopyTo(span.Slice(num2, span2.Length));
-        num2 += span2.Length;
-        span[num2] = new FixedCriterionDefinition("ClientSet.NSS");
-        num2++;
-        span[num2] = new FixedCriterionDefinition("HasRature");
-        num2++;
-        span[num2] = new FixedCriterionDefinition("IsControleMedical");
-        num2++;
-        // This fills the last slot, index num - 1, so num2 needs no further increment.
-        span[num2] = new FixedCriterionDefinition("IsManqueCachetHopital");
+        int index = 0;
+        Span<FixedCriterionDefinition> baseSpan = CollectionsMarshal.AsSpan(fixedCriterionDefinitions);
+        baseSpan.CopyTo(span.Slice(index, baseSpan.Length));
+        index += baseSpan.Length;
+        span[index] = new FixedCriterionDefinition("ClientSet.NSS");
+        index++;
+        span[index] = new FixedCriterionDefinition("HasRature");
+        index++;
+        span[index] = new FixedCriterionDefinition("IsControleMedical");
+        index++;
+        // This fills the last slot, index count - 1, so index needs no further increment.
+        span[index] = new FixedCriterionDefinition("IsManqueCachetHopital");
         return list;
     }
 }
