@@ -341,7 +341,7 @@ public sealed class GrapheCoPrescription
         var complement = new Dictionary<string, double>();          // ∏ (1 − p), produit des complémentaires
         var meilleur = new Dictionary<string, (double H, string Source)>(); // plus forte source directe/patient
         if (profil is not null)
-            foreach (var (noeud, p) in profil) EmpilerInversemore(noeud, p, null);
+            foreach (var (noeud, p) in profil) CumulerSource(noeud, p, null);
         foreach (var source in panier)
         {
             // Only source nodes with an invoice count are used. The neighbour count h is divided
@@ -350,7 +350,7 @@ public sealed class GrapheCoPrescription
             if (!_factureParNoeud.TryGetValue(source, out var pI) || pI == 0) continue;
             if (!_voisins.TryGetValue(source, out var voisins)) continue;
             foreach (var (noeud, h) in voisins)
-                EmpilerInversemore(noeud, h / (pI + 1.0), source);
+                CumulerSource(noeud, h / (pI + 1.0), source);
         }
         return complement
             .Select(kv => new PredictionMolecule(kv.Key, 1.0 - kv.Value, meilleur[kv.Key].Source,
@@ -360,7 +360,7 @@ public sealed class GrapheCoPrescription
             .ToList();
 
         // ne relaie pas une molécule déjà au panier
-        void EmpilerInversemore(string noeud, double p, string source)
+        void CumulerSource(string noeud, double p, string source)
         {
             // Nodes already in the basket and non-positive strengths are dropped before they touch
             // either dictionary.
