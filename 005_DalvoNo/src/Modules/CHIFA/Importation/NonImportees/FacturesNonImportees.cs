@@ -146,12 +146,12 @@ public static class FacturesNonImportees
                 => bilan.Factures.Count == 0
                     ? "Toutes les factures CHIFA de la période sont importées."
                     : "Rien en attente — la facture signée à l'instant est en cours d'enregistrement.",
-            _ => BilanLibellePopretics(bilan)
+            _ => BilanLibelleAImporter(bilan)
         };
 
         // The age appears only when the oldest invoice is at least one day old; on the same day
         // the clause is left out.
-        static string BilanLibellePopretics(BilanNonImportees b)
+        static string BilanLibelleAImporter(BilanNonImportees b)
         {
             var nombre = b.Nombre == 1 ? "1 facture CHIFA à importer" : $"{b.Nombre} factures CHIFA à importer";
             var anciennete = b.PlusAncienne is { AgeJours: > 0 } plus ? $" · la plus ancienne {plus.AgeLibelle}" : string.Empty;
