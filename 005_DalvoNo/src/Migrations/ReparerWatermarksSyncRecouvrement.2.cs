@@ -1,8 +1,0 @@
-using Microsoft.EntityFrameworkCore.Migrations;
-
-namespace DalvoNo.Migrations
-{
-    public partial class ReparerWatermarksSyncRecouvrement : Migration
-    {
-    }
-}
