@@ -14,7 +14,7 @@ namespace DalvoNo.Migrations
     public partial class InitialPostgres
     {
         /// <summary>
-        /// The initial schema, run first by Up (InitialPostgres.3.cs, which then adds the keys of
+        /// The initial schema, run first by Up (InitialPostgres.Up.cs, which then adds the keys of
         /// SecurityPermissions and ClientTraitementSets): the schema the model describes, less what
         /// the later migrations add, so that the whole chain applies on an empty database. It also
         /// holds what the later migrations whose body is missing from the sources had added.
