@@ -11,7 +11,7 @@ namespace DalvoNo.Models
     public partial class AppDbContext : DbContext
     {
         /// <summary>
-        /// Called from OnModelCreating (AppDbContext.2.cs): the stock trigger, the date dimension,
+        /// Called from OnModelCreating (AppDbContext.OnModelCreating.cs): the stock trigger, the date dimension,
         /// the regulatory deadlines and the mirrored catalogue tables.
         /// </summary>
         private void ConfigureSyncMirrorEntities(ModelBuilder modelBuilder)
