@@ -122,7 +122,7 @@ namespace DalvoNo.Models
             e.Property(x => x.Id).ValueGeneratedNever();
         }
 
-        #region Phase 3 — Fusion produits
+        #region Fusion produits
         private static void ConfigureProduitMerge(
             Microsoft.EntityFrameworkCore.Metadata.Builders.EntityTypeBuilder<ProduitMergeSet> e)
         {
@@ -146,7 +146,7 @@ namespace DalvoNo.Models
         }
         #endregion
 
-        #region Phase 4 — Catalogue
+        #region Catalogue
 
         private static void ConfigureAttributDefinition(
             Microsoft.EntityFrameworkCore.Metadata.Builders.EntityTypeBuilder<SyncMirror.AttributDefinition> e)

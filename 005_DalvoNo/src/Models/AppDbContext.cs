@@ -95,7 +95,7 @@ namespace DalvoNo.Models
         public DbSet<Statistiques.AggPerfEmploye> AggPerfEmployes { get; set; }
         public DbSet<Statistiques.AnalyticsRecomputeQueue> AnalyticsRecomputeQueue { get; set; }
 
-        // Phase 3b : tables achats analytics.
+        // Tables achats analytics.
         public DbSet<Statistiques.DimProduit> DimProduits { get; set; }
         public DbSet<Statistiques.DimFournisseur> DimFournisseurs { get; set; }
         public DbSet<Statistiques.DimParametreFiscal> DimParametresFiscaux { get; set; }
