@@ -5,7 +5,7 @@ namespace DalvoNo.Models;
 public class SuiviChroniqueSet {
 
 	/// <summary>
-	/// Must match the MaxLength on Note below. Change both together.
+	/// The MaxLength of Note below.
 	/// </summary>
 	public const int NoteMax = 500;
 
@@ -18,7 +18,7 @@ public class SuiviChroniqueSet {
 	/// End date of the chronic treatment that this follow-up note tracks.
 	/// </summary>
 	public DateTime FinTraitement { get; set; }
-	[MaxLength(500)]
+	[MaxLength(NoteMax)]
 	public string Note { get; set; }
 	public DateTime CreeLe { get; set; }
 	[MaxLength(100)]

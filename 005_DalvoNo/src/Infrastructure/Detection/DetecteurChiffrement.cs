@@ -353,7 +353,7 @@ public static class DetecteurChiffrement
         var reste = extension.TrimStart('.');
         // The length is measured without the dot. ".abcd" (4) to ".abcdefghij" (10) qualify, while
         // ".abc" does not.
-        if (reste.Length < 4 || reste.Length > ExtensionAleatoireMax)
+        if (reste.Length < ExtensionAleatoireMin || reste.Length > ExtensionAleatoireMax)
             return false;
         foreach (var c in reste)
             if (!(char.IsLetterOrDigit(c) || c == '_' || c == '-'))
