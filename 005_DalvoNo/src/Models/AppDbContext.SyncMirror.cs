@@ -11,7 +11,7 @@ namespace DalvoNo.Models
     public partial class AppDbContext : DbContext
     {
         /// <summary>
-        /// Called from OnModelCreating (AppDbContext.2.cs): the stock trigger, the date dimension,
+        /// Called from OnModelCreating (AppDbContext.OnModelCreating.cs): the stock trigger, the date dimension,
         /// the regulatory deadlines and the mirrored catalogue tables.
         /// </summary>
         private void ConfigureSyncMirrorEntities(ModelBuilder modelBuilder)
@@ -122,7 +122,7 @@ namespace DalvoNo.Models
             e.Property(x => x.Id).ValueGeneratedNever();
         }
 
-        #region Phase 3 — Fusion produits
+        #region Fusion produits
         private static void ConfigureProduitMerge(
             Microsoft.EntityFrameworkCore.Metadata.Builders.EntityTypeBuilder<ProduitMergeSet> e)
         {
@@ -146,7 +146,7 @@ namespace DalvoNo.Models
         }
         #endregion
 
-        #region Phase 4 — Catalogue
+        #region Catalogue
 
         private static void ConfigureAttributDefinition(
             Microsoft.EntityFrameworkCore.Metadata.Builders.EntityTypeBuilder<SyncMirror.AttributDefinition> e)
