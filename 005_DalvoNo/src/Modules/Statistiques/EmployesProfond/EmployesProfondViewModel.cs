@@ -1,122 +1,188 @@
-using Microsoft.EntityFrameworkCore;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 using Prism.Commands;
-using Prism.Navigation;
-using DalvoNo.Modules.Statistiques.Services;
-using DalvoNo.Modules.Statistiques.Synthese;
+using Prism.Ioc;
 using Prism.Mvvm;
 using Prism.Regions;
 using DalvoNo.Core.Base;
 using DalvoNo.Core.Security.Attributes;
-using Prism.Ioc;
-using DalvoNo.Core.Security.Services;
-using System;
-using System.Collections.Generic;
-using System.Windows;
-using DalvoNo.Models;
+using DalvoNo.Modules.Principal;
+using DalvoNo.Modules.Statistiques.Services;
+using DalvoNo.Modules.Statistiques.Synthese;
 
-namespace DalvoNo.Modules.Statistiques.EmployesProfond;
-
-public class MatriceEmploye
+namespace DalvoNo.Modules.Statistiques.EmployesProfond
 {
-    public string Employe { get; set; } = "";
-    public decimal CaMedicament { get; set; }
-    public decimal CaParapharmacie { get; set; }
-    public decimal CaIngredient { get; set; }
-    public decimal CaTotal => CaMedicament + CaParapharmacie + CaIngredient;
     /// <summary>
-    /// Parapharmacy share of total revenue in percent; zero when total is zero to avoid dividing by
-    /// zero. Example: 300 of 1200 gives 25.
+    /// Analyse profonde de l'équipe : qui fait quoi (matrice), à quelle
+    /// heure l'officine marche le mieux (productivité horaire) et qui
+    /// vend le plus par bon (cross-sell).
+    ///
+    /// Volontairement une seule <c>[SecureResource("StatistiquesEmployes")]</c> :
+    /// le module Statistiques entier est réservé au gérant, donc ces trois
+    /// onglets ne sont jamais visibles à un comptoiriste.
     /// </summary>
-    public double PartParapharmacie => CaTotal > 0 ? (double)(CaParapharmacie / CaTotal) * 100 : 0;
+    [SecureResource("StatistiquesEmployes")]
+    public class EmployesProfondViewModel : BindableBase, INavigationAware
+    {
+        private readonly EmployesProfondRepository _repo;
+        private readonly IAnalyticsOnDemandRefresher _refresher;
 
-    public string CaMedicamentStr => $"{CaMedicament:N0}";
-    public string CaParapharmacieStr => $"{CaParapharmacie:N0}";
-    public string CaIngredientStr => $"{CaIngredient:N0}";
-    public string CaTotalStr => $"{CaTotal:N0}";
-    public string PartParaStr => $"{PartParapharmacie:0.#} %";
-}
+        public SyntheseViewModel Synthese { get; } = new SyntheseViewModel("Analyse équipe");
 
-public class HeureStat
-{
-    public int Heure { get; set; }
-    public decimal CA { get; set; }
-    public int NbVentes { get; set; }
-    public double BarWidth { get; set; }
+        // === App command ===
+        public static AppCommand AppCommand { get; set; } = new AppCommand(async () => { await AppCommandAction(); })
+        {
+            Caption = "Analyse équipe",
+            Icon1Path = "pack://application:,,,/Ressources/Icons/EmployesProfondSidebar1.png",
+            Icon2Path = "pack://application:,,,/Ressources/Icons/EmployesProfondSidebar2.png",
+            ToolTip = "Ouvre la matrice employé × catégorie, la productivité horaire et le cross-sell"
+        };
 
-    public string HeureStr => $"{Heure:00}h";
-    public string CaStr => $"{CA:N0}";
-    public string NbVentesStr => $"{NbVentes:N0}";
-}
+        private static async Task AppCommandAction()
+        {
+            await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
+            {
+                PrincipalViewModel.RegionManager.RequestNavigate("TabRegion", "EmployesProfondView");
+            });
+        }
 
-public class EmployeBarre
-{
-    public int EmployeId { get; set; }
-    public string Employe { get; set; } = "";
-    public decimal Valeur { get; set; }
-    public decimal ValeurSecondaire { get; set; }
-    public double BarWidth { get; set; }
+        private DateTime? _du;
+        private DateTime? _au;
+        private List<MatriceEmploye> _matrice = new();
+        private List<HeureStat> _horaire = new();
+        private List<CrossSellEmploye> _crossSell = new();
+        private List<EmployeBarre> _benefice = new();
+        private List<ProchePeremptionEmploye> _prochePeremption = new();
+        private bool _isLoading;
+        private bool _reloadPending;
 
-    /// <summary>
-    /// Valeur as a percent of ValeurSecondaire; zero when the denominator is zero or negative.
-    /// </summary>
-    public double Taux => ValeurSecondaire > 0 ? (double)(Valeur / ValeurSecondaire) * 100 : 0;
+        public EmployesProfondViewModel(EmployesProfondRepository repository, IAnalyticsOnDemandRefresher refresher)
+        {
+            _repo = repository;
+            _refresher = refresher;
+            var today = DateTime.Today;
+            _du = new DateTime(today.Year, 1, 1);
+            _au = today;
 
-    public string ValeurStr => $"{Valeur:N0}";
-    public string ValeurSecondaireStr => $"{ValeurSecondaire:N0}";
-    public string TauxStr => $"{Taux:0.#} %";
-}
+            RefreshCommand = new DelegateCommand(async () => await LoadAsync(), () => !IsLoading)
+                .ObservesProperty(() => IsLoading);
+            CeMoisCommand = new DelegateCommand(async () => await SetRangeAsync(new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1), DateTime.Today));
+            CetteAnneeCommand = new DelegateCommand(async () => await SetRangeAsync(new DateTime(DateTime.Today.Year, 1, 1), DateTime.Today));
+            DouzeMoisCommand = new DelegateCommand(async () => await SetRangeAsync(new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-11), DateTime.Today));
+        }
 
-public class ProchePeremptionEmploye
-{
-    public int EmployeId { get; set; }
-    public string Employe { get; set; } = "";
-    public decimal CaTotal { get; set; }
-    public int NbLignes { get; set; }
-    public List<ProchePeremptionLigne> Produits { get; set; } = new();
-    public double BarWidth { get; set; }
+        public DateTime? Du
+        {
+            get => _du;
+            set { if (SetProperty(ref _du, value)) RaisePropertyChanged(nameof(PeriodeLabel)); }
+        }
+        public DateTime? Au
+        {
+            get => _au;
+            set { if (SetProperty(ref _au, value)) RaisePropertyChanged(nameof(PeriodeLabel)); }
+        }
 
-    public string CaTotalStr => $"{CaTotal:N0} DA";
-    public string NbLignesStr => $"{NbLignes:N0} ligne(s)";
-    public string EnteteStr => $"{Employe} — {CaTotalStr} · {NbLignesStr}";
-}
+        public string PeriodeLabel => $"{Du:dd/MM/yyyy} – {Au:dd/MM/yyyy}";
 
-public class ProchePeremptionLigne
-{
-    public string Produit { get; set; } = "";
-    public string? Lot { get; set; }
-    public DateTime Expiration { get; set; }
-    public DateTime DateVente { get; set; }
-    public int JoursAvantPeremption { get; set; }
-    public decimal Quantite { get; set; }
-    public decimal CA { get; set; }
+        public bool IsLoading { get => _isLoading; set => SetProperty(ref _isLoading, value); }
 
-    public string ExpirationStr => Expiration.ToString("dd/MM/yyyy");
-    public string DateVenteStr => DateVente.ToString("dd/MM/yyyy");
-    /// <summary>
-    /// Non-negative days show as J-n; negative means the item was already expired at sale, e.g. -3
-    /// shows "périmé (-3 j)".
-    /// </summary>
-    public string JoursStr => JoursAvantPeremption >= 0 ? $"J-{JoursAvantPeremption}" : $"périmé ({JoursAvantPeremption} j)";
-    public string QuantiteStr => $"{Quantite:0.##}";
-    public string CaStr => $"{CA:N0}";
-    /// <summary>
-    /// True when the sale happened after the expiry date, matching the "périmé" label.
-    /// </summary>
-    public bool EtaitPerime => JoursAvantPeremption < 0;
-}
+        public DelegateCommand RefreshCommand { get; }
+        public DelegateCommand CeMoisCommand { get; }
+        public DelegateCommand CetteAnneeCommand { get; }
+        public DelegateCommand DouzeMoisCommand { get; }
 
-public class CrossSellEmploye
-{
-    public string Employe { get; set; } = "";
-    public int NbVentes { get; set; }
-    public int NbMixtes { get; set; }
-    /// <summary>
-    /// Share of sales that are mixed, in percent; e.g. 12 mixed of 48 sales gives 25. Zero sales
-    /// give zero, not a division error.
-    /// </summary>
-    public double TauxCrossSell => NbVentes > 0 ? (double)NbMixtes / NbVentes * 100 : 0;
+        public List<MatriceEmploye> Matrice { get => _matrice; set => SetProperty(ref _matrice, value); }
+        public List<HeureStat> Horaire { get => _horaire; set => SetProperty(ref _horaire, value); }
+        public List<CrossSellEmploye> CrossSell { get => _crossSell; set => SetProperty(ref _crossSell, value); }
+        public List<EmployeBarre> Benefice { get => _benefice; set => SetProperty(ref _benefice, value); }
+        public List<ProchePeremptionEmploye> ProchePeremption { get => _prochePeremption; set => SetProperty(ref _prochePeremption, value); }
 
-    public string NbVentesStr => $"{NbVentes:N0}";
-    public string NbMixtesStr => $"{NbMixtes:N0}";
-    public string TauxStr => $"{TauxCrossSell:0.#} %";
+        private async Task SetRangeAsync(DateTime du, DateTime au)
+        {
+            Du = du; Au = au;
+            await LoadAsync();
+        }
+
+        /// <summary>
+        /// Loads all five views for the current Du/Au range. A second click or range change during
+        /// a load is queued and loaded once the current load ends.
+        /// </summary>
+        private async Task LoadAsync()
+        {
+            if (IsLoading) { _reloadPending = true; return; }
+            IsLoading = true;
+            try
+            {
+                // The refresh runs before the dates are read so the five queries below see
+                // up-to-date data. An exception here skips the queries but still clears IsLoading
+                // in the finally block.
+                try { await _refresher.RefreshNowAsync(); }
+                catch { return; }
+                // Du is clamped before the keys are built, and written back to the property so
+                // PeriodeLabel shows the range actually queried.
+                Du = DalvoNo.Modules.Core.Services.FormuleOfficine.ClampDuBi(Du);
+                // A null bound falls back to today, so an empty picker gives a one-day range
+                // ending today rather than an error.
+                var du = EmployesProfondRepository.DateKey((Du ?? DateTime.Today).Date);
+                var au = EmployesProfondRepository.DateKey((Au ?? DateTime.Today).Date);
+
+                // The five queries start together and each swallows its own failure into an empty
+                // list, so one broken query leaves only its own tab empty.
+                var matT = SafeAsync(() => _repo.GetMatriceAsync(du, au), new List<MatriceEmploye>());
+                var horT = SafeAsync(() => _repo.GetProductiviteHoraireAsync(du, au), new List<HeureStat>());
+                var csT = SafeAsync(() => _repo.GetCrossSellAsync(du, au), new List<CrossSellEmploye>());
+                var benefT = SafeAsync(() => _repo.GetBeneficeParEmployeAsync(du, au), new List<EmployeBarre>());
+                var procheT = SafeAsync(() => _repo.GetProchePeremptionDetailAsync(du, au), new List<ProchePeremptionEmploye>());
+                await Task.WhenAll(matT, horT, csT, benefT, procheT);
+
+                // Reading Result is non-blocking here because WhenAll has already completed every
+                // task.
+                var mat = matT.Result; var hor = horT.Result; var cs = csT.Result; var benef = benefT.Result; var proche = procheT.Result;
+                // The bound lists are assigned on the UI thread, because code after the awaits can
+                // resume off the dispatcher.
+                System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                {
+                    Matrice = mat; Horaire = hor; CrossSell = cs; Benefice = benef; ProchePeremption = proche;
+                });
+
+                // Synthèse en langage clair (section "Synthèse" de l'onglet).
+                bool margesVisibles;
+                // Margin visibility is read per load; any failure while resolving or asking the
+                // security service hides margins rather than exposing them.
+                try { margesVisibles = Prism.Ioc.ContainerLocator.Container.Resolve<DalvoNo.Core.Security.Services.ISecurityService>().CanExecute("Marges", "Read"); }
+                catch { margesVisibles = false; }
+                // The summary is built from the same lists just bound, so its text always matches
+                // the tables shown.
+                Synthese.Publier(() => EmployesProfondSynthese.Construire(mat, hor, cs, benef, proche, margesVisibles), PeriodeLabel);
+            }
+            finally
+            {
+                IsLoading = false;
+                if (_reloadPending) { _reloadPending = false; await LoadAsync(); }
+            }
+        }
+
+        /// <summary>
+        /// Swallows every exception, including cancellation, and returns the fallback, so the
+        /// caller never sees why a section is empty.
+        /// </summary>
+        private static async Task<T> SafeAsync<T>(Func<Task<T>> f, T fallback)
+        {
+            try { return await f(); } catch { return fallback; }
+        }
+
+        // La matrice ne concerne que des ventes, donc pas de table de dirty-check
+        // dédiée : on charge au premier affichage uniquement.
+        public async void OnNavigatedTo(NavigationContext navigationContext)
+        {
+            // A load that returned an empty matrix leaves Count at 0, so each return to the tab
+            // queries again until some sales exist.
+            if (Matrice == null || Matrice.Count == 0)
+                await LoadAsync();
+        }
+
+        public bool IsNavigationTarget(NavigationContext navigationContext) => true;
+        public void OnNavigatedFrom(NavigationContext navigationContext) { }
+    }
 }
