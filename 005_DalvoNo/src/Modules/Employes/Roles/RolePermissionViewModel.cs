@@ -45,7 +45,7 @@ public partial class RolePermissionViewModel : ManyToManyEntityViewModel<RoleSet
     /// <summary>Droits « résumés » de chaque rôle (nb. employés, nb. permissions) pour la liste de gauche.</summary>
     private Dictionary<int, ResumeRole> _resumes = new();
 
-    /// <summary>Matrice rôle × écran × action de chaque rôle, pour filtrer la liste par le droit (idée #20).</summary>
+    /// <summary>Matrice rôle × écran × action de chaque rôle, pour filtrer la liste par le droit.</summary>
     private Dictionary<int, HashSet<int>> _matrices = new();
 
     private bool _poseEnCours;                                          // évite la boucle des changements projetés
@@ -53,18 +53,18 @@ public partial class RolePermissionViewModel : ManyToManyEntityViewModel<RoleSet
     /// <summary>L'administrateur a TOUJOURS tous ses droits (ce n'est pas modifiable).</summary>
     public bool EstRoleAdmin => RolesSysteme.EstAdmin(Entity?.Code);
 
-    /// <summary>Le vendeur porte les droits d’origine de l’application (idée #15).</summary>
+    /// <summary>Le vendeur porte les droits d’origine de l’application.</summary>
     public bool EstRoleVendeur => RolesSysteme.EstVendeur(Entity?.Code);
 
     /// <summary>La matrice de l'administrateur se lit mais ne se modifie pas.</summary>
     public bool MatriceModifiable => !EstRoleAdmin;
 
-    /// <summary>Bouton « Cloner » de la grille maître (idée #16).</summary>
+    /// <summary>Bouton « Cloner » de la grille maître.</summary>
     public AppCommand<IPKable<int>> ClonerCommand { get; }
 
     private bool _accordeesSeulement;                                   // filtre « droits accordés seulement »
     private string _synthese;                                           // « N droit(s) accordé(s) »
-    private string _filtre;                                             // terme saisi (idée #20)
+    private string _filtre;                                             // terme saisi
     private string _filtreMatrice;                                      // terme appliqué à la matrice
 
     /// <summary>Synthèse du rôle affiché (« 12 droit(s) accordé(s) »).</summary>
@@ -91,12 +91,12 @@ public partial class RolePermissionViewModel : ManyToManyEntityViewModel<RoleSet
     /// </summary>
     public ObservableCollection<RolePermissionGroupUI> GroupedPermissions { get; }
 
-    #region Tout cocher / Tout décocher (un geste, plusieurs droits — idée #14)
+    #region Tout cocher / Tout décocher (un geste, plusieurs droits)
 
     /// <summary>Coche (ou décoche) tous les droits visibles selon le filtre éventuel.</summary>
     public ICommand ToutCocherCommand { get; }
     public ICommand ToutDecocherCommand { get; }
-    public ICommand RetablirOrigineCommand { get; } // Idée #15 (vendeur uniquement)
+    public ICommand RetablirOrigineCommand { get; } // vendeur uniquement
 
     private async Task RetablirOrigineAsync()
     {
@@ -183,7 +183,7 @@ public partial class RolePermissionViewModel : ManyToManyEntityViewModel<RoleSet
         }
     }
 
-    /// <summary>Clone the selected role (with its whole permission matrix) as a new, editable role (idée #16).</summary>
+    /// <summary>Clone the selected role (with its whole permission matrix) as a new, editable role.</summary>
     private async Task ClonerRoleAsync(IPKable<int> cible)
     {
         if (cible == null) return;
@@ -247,7 +247,7 @@ public partial class RolePermissionViewModel : ManyToManyEntityViewModel<RoleSet
         _ = ChargerMatriceAsync(Entity.Id);
     }
 
-    /// <summary>Charge en arrière-plan la matrice du rôle choisi et la pose dès qu'elle est prête (T4 — perf).</summary>
+    /// <summary>Charge en arrière-plan la matrice du rôle choisi et la pose dès qu'elle est prête.</summary>
     private async Task ChargerMatriceAsync(int roleId)
     {
         try
@@ -327,7 +327,7 @@ public partial class RolePermissionViewModel : ManyToManyEntityViewModel<RoleSet
         if (!MatriceModifiable)
         {
             // L'administrateur garde toutes ses permissions : la case ne bouge pas (sinon une
-            // perte de droit pouvait s'enregistrer et faire disparaître la matrice — T17).
+            // perte de droit pouvait s'enregistrer et faire disparaître la matrice).
             _suppress = true;
             ui.Granted = _accordees.Contains(ui.PermissionId);
             _suppress = false;
@@ -363,7 +363,7 @@ public partial class RolePermissionViewModel : ManyToManyEntityViewModel<RoleSet
     private HashSet<int> Visibles()
         => _catalogue.Where(c => RolesService.EstVisible(c.Resource, c.Action)).Select(c => c.Id).ToHashSet();
 
-    /// <summary>« 12 droit(s) accordé(s) » pour le rôle affiché (idée #13 — pas seulement dans la grille maître).</summary>
+    /// <summary>« 12 droit(s) accordé(s) » pour le rôle affiché (pas seulement dans la grille maître).</summary>
     private void RafraichirSynthese()
     {
         foreach (var g in GroupedPermissions) g.RafraichirCompteur();

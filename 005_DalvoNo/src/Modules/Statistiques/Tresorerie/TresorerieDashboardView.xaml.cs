@@ -4,7 +4,7 @@ using System.Windows.Controls;
 namespace DalvoNo.Modules.Statistiques.Tresorerie
 {
     /// <summary>
-    /// Tableau de bord "Trésorerie & caisse" (episode 6) : flux de caisse,
+    /// Tableau de bord "Trésorerie & caisse" : flux de caisse,
     /// écarts de session par clôture et agrégés par employé, sur la fenêtre du
     /// filtre global. Navigation : RequestNavigate("TabRegion", "TresorerieDashboardView").
     /// </summary>

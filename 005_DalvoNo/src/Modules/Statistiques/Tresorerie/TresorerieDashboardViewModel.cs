@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 namespace DalvoNo.Modules.Statistiques.Tresorerie
 {
     /// <summary>
-    /// Tableau de bord "Trésorerie & caisse" (V4 episode 6, PRD §7.2) :
+    /// Tableau de bord "Trésorerie & caisse" :
     /// encaissements/décaissements ventilés espèces/TPE, crédit accordé, écarts
     /// de session — par clôture ET agrégés par employé, sur la fenêtre du filtre
     /// global.

@@ -42,8 +42,8 @@ namespace DalvoNo.Modules.Statistiques.Tresorerie
     }
 
     /// <summary>
-    /// Une clôture de caisse (ecart CashCloseSession → closer,
-    /// labo/v4-analytics-extraction-v0.md §4). Theorique = Opening +
+    /// Une clôture de caisse (ecart CashCloseSession → closer).
+    /// Theorique = Opening +
     /// SalesCash − Withdrawals.
     /// </summary>
     public class EcartSession
@@ -64,7 +64,7 @@ namespace DalvoNo.Modules.Statistiques.Tresorerie
         public decimal Reel { get; set; }
         /// <summary>Écart signé (Réel − Théorique). Négatif = manque.</summary>
         public decimal Ecart { get; set; }
-        /// <summary>True si la session a été fermée sans comptage (pas d'écart mesuré, PRD §7.2 point 3.2).</summary>
+        /// <summary>True si la session a été fermée sans comptage (pas d'écart mesuré).</summary>
         public bool SansComptage { get; set; }
 
         public string FondStr => $"{Fond:N2}";
@@ -81,7 +81,7 @@ namespace DalvoNo.Modules.Statistiques.Tresorerie
 
     /// <summary>
     /// Écart cumulé par employé sur la fenêtre (GroupBy CashCloseSession → closer,
-    /// seule vraie source d'écart par employé, labo/v4-analytics-extraction-v0.md §2.1).
+    /// seule vraie source d'écart par employé).
     /// </summary>
     public class EcartEmploye
     {
