@@ -5,7 +5,7 @@ using DalvoNo.Modules.Clients;
 namespace DalvoNo.Modules.Clients.Notes;
 
 /// <summary>
-/// Service applicatif des notes client (UC19) : une seule fenêtre, créée à la demande et
+/// Service applicatif des notes client : une seule fenêtre, créée à la demande et
 /// réutilisée d'un client à l'autre.
 ///
 /// Un appel venu de la téléphonie affiche la fenêtre sans prendre le focus, en bas à droite :

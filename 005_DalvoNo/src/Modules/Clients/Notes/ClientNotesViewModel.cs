@@ -36,7 +36,7 @@ public class ClientNoteItem
 }
 
 /// <summary>
-/// Notes client (UC19) : notes écrites et notes vocales, enregistrées avec le micro du poste
+/// Notes client : notes écrites et notes vocales, enregistrées avec le micro du poste
 /// ou reçues depuis un téléphone.
 /// </summary>
 public class ClientNotesViewModel : BindableBase, IDisposable
