@@ -130,8 +130,7 @@ namespace DalvoNo.Modules.DCIs
         {
             if (dto is null) return;
 
-            var dci = await _repository.GetFirstOrDefaultAsync(d => d.Id == dto.Id);
-            DisplayedEntity = dci;
+            DisplayedEntity = await _repository.GetFirstOrDefaultAsync(d => d.Id == dto.Id);
 
             // Initialiser le paging sur les médicaments liés à cette DCI
             await InitMedicamentsPagingAsync(dto.Id);

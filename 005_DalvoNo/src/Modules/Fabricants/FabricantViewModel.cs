@@ -47,8 +47,7 @@ namespace DalvoNo.Modules.Fabricants
         async Task ConsultEntityAction(FabricantDto? dto)
         {
             if(dto is null) return;
-            var fabricant = await _repository.GetFirstOrDefaultAsync(f => f.Id == dto.Id);
-            DisplayedEntity = fabricant;
+            DisplayedEntity = await _repository.GetFirstOrDefaultAsync(f => f.Id == dto.Id);
         }
 
         /// <summary>

@@ -45,8 +45,7 @@ namespace DalvoNo.Modules.Formes
         async Task ConsultEntityAction(FormeDto? dto)
         {
             if(dto is null) return;
-            var forme = await _repository.GetFirstOrDefaultAsync(f => f.Id == dto.Id);
-            DisplayedEntity = forme;
+            DisplayedEntity = await _repository.GetFirstOrDefaultAsync(f => f.Id == dto.Id);
         }
 
         /// <summary>

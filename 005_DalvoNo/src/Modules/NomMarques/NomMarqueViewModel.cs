@@ -42,13 +42,12 @@ public class NomMarqueViewModel : EntityViewModel<NomMarque>, INavigationAware, 
     private async Task LoadFabricantsAsync()
     {
         List<Fabricant> list = await _fabricantRepository.GetAllAsync();
-        List<Fabricant> list2 = list;
         // The collection is bound to the view, so it is rebuilt on the UI thread after the
         // repository call, sorted by name.
         System.Windows.Application.Current.Dispatcher.Invoke(delegate
         {
             Fabricants.Clear();
-            foreach (Fabricant item in from x in list2
+            foreach (Fabricant item in from x in list
                                        orderby x.Nom
                                        select x)
             {

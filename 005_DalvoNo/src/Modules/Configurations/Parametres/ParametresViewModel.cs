@@ -615,8 +615,7 @@ namespace DalvoNo.Modules.Configurations.Parametres
             // refresh does not reload it.
             if (ProduitsDisponibles == null)
             {
-                var lookupProduits = await _lookups.GetLookupListAsync<ProduitSet, Guid>(p => p.NomCommercial);
-                ProduitsDisponibles = lookupProduits;
+                ProduitsDisponibles = await _lookups.GetLookupListAsync<ProduitSet, Guid>(p => p.NomCommercial);
             }
             RaisePropertyChanged(nameof(ListeDesigneeVide));
         }

@@ -59,8 +59,7 @@ namespace DalvoNo.Modules.Employes.Services
                 if (r.Result == ButtonResult.OK)
                 {
                     // After an admin PIN, AuthorizedUserId is null.
-                    int? AuthentifiedEmployeId = r.Parameters.GetValue<int?>("AuthorizedUserId");
-                    tcs.SetResult(AuthentifiedEmployeId);
+                    tcs.SetResult(r.Parameters.GetValue<int?>("AuthorizedUserId"));
                 }
                 else
                 {
@@ -69,8 +68,7 @@ namespace DalvoNo.Modules.Employes.Services
                 }
             }, "MessageBoxView");
 
-            int? authorizedUserId = await tcs.Task;
-            return authorizedUserId;
+            return await tcs.Task;
         }
 
     }

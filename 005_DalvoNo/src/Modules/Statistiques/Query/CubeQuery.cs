@@ -225,8 +225,7 @@ public class CubeQuery
         {
             // Time labels sort by their smallest calendar rank, not alphabetically, so months and
             // weeks appear in chronological order.
-            var parCle = lignes.GroupBy(l => Cle(dim, l, f.Granularite, noms)).OrderBy(g => g.Min(l => RangTemps(l, f.Granularite))).Select(g => g.Key).ToList();
-            return parCle;
+            return lignes.GroupBy(l => Cle(dim, l, f.Granularite, noms)).OrderBy(g => g.Min(l => RangTemps(l, f.Granularite))).Select(g => g.Key).ToList();
         }
         // Other dimensions sort by descending value of the measure, with ties broken by label in
         // the current culture so the order is stable.
