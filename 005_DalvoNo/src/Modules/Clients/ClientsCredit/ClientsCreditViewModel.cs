@@ -276,8 +276,8 @@ public partial class ClientsCreditViewModel : EntityViewModel<ClientSet>, IViewM
             // The dialog receives a fresh projection, so it checks against the current balance
             // rather than the possibly stale row.
             var c = await _repository.GetProjectedByIdAsync(CurrentProjector, client.Id);
-            var param1 = new DialogParameters() { { nameof(VerserSurCreditViewModel.Client), c } };
-            _dialogService.ShowDialog(nameof(VerserSurCreditView), param1, async (r) =>
+            var parametres = new DialogParameters() { { nameof(VerserSurCreditViewModel.Client), c } };
+            _dialogService.ShowDialog(nameof(VerserSurCreditView), parametres, async (r) =>
             {
                 if (r.Result == ButtonResult.OK)
                 {

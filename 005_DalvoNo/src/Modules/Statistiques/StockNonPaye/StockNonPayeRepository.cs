@@ -50,29 +50,29 @@ public class StockNonPayeRepository
         var result = new List<StockNonPayeRow>();
         foreach (var f in rows)
         {
-            decimal valeurAchat2 = stockMap.TryGetValue(f.Id, out var s) ? s.ValeurAchat : 0m;
-            decimal qteStock2 = stockMap.TryGetValue(f.Id, out var s2) ? s2.Qte : 0m;
+            decimal valeurAchat = stockMap.TryGetValue(f.Id, out var s) ? s.ValeurAchat : 0m;
+            decimal qteStock = stockMap.TryGetValue(f.Id, out var s2) ? s2.Qte : 0m;
 
             // Debt is the amount owed; the part covered by stock is capped at stock value and the
             // rest is debt beyond stock. E.g. debt 800, stock 500: unpaid 500, paid 0, beyond
             // stock 300, 100 %.
             decimal dette = Math.Max(f.Solde, 0m);
-            decimal nonPaye = Math.Min(dette, valeurAchat2);
-            decimal paye = valeurAchat2 - nonPaye;
+            decimal nonPaye = Math.Min(dette, valeurAchat);
+            decimal paye = valeurAchat - nonPaye;
             decimal horsStock = dette - nonPaye;
             // Zero stock value gives 0 % rather than dividing by zero.
-            decimal pct = valeurAchat2 > 0m ? (nonPaye / valeurAchat2) * 100m : 0m;
+            decimal pct = valeurAchat > 0m ? (nonPaye / valeurAchat) * 100m : 0m;
 
             result.Add(new StockNonPayeRow
             {
                 Fournisseur = string.IsNullOrWhiteSpace(f.Nom) ? "(sans nom)" : f.Nom,
-                ValeurStockAchat = valeurAchat2,
+                ValeurStockAchat = valeurAchat,
                 Dette = dette,
                 StockNonPaye = nonPaye,
                 StockPaye = paye,
                 DetteHorsStock = horsStock,
                 PctNonPaye = pct,
-                QteStock = qteStock2
+                QteStock = qteStock
             });
         }
         // Largest unpaid stock first; ties go to the larger stock value.
