@@ -69,7 +69,7 @@ public static class AssortimentSynthese
 
         // 1) Concentration ABC
         string concentration = $"{Fmt.Pluriel(kpis.NbA, "référence")} ({Fmt.Pct(kpis.PartProduitsA)} de l'assortiment vendu) font {Fmt.Pct(kpis.PartCaA)} du CA.";
-        if (kpis.NbA > 0 && kpis.PartProduitsA < 10)
+        if (kpis.NbA > 0 && kpis.PartProduitsA < ConcentrationForte)
             b.Attention("CA très concentré : " + concentration).Recommander("Ne jamais laisser les références de classe A en rupture : les surveiller chaque jour dans « Stock & Péremption » (ruptures).");
         else
             b.Info(concentration);

@@ -99,10 +99,9 @@ public static class BoitesVenduesSynthese
         var sommeCaClients = clients.Sum(c => c.CA);
 
         // The check is skipped when a detail list is empty, because an empty list sums to 0 and
-        // would always look inconsistent. The literal 0.01m is the same 1 % threshold as
-        // ToleranceCoherence.
-        var incoherenceFournisseurs = fournisseurs.Count > 0 && Ecart(totaux.CA, sommeCaFournisseurs) > 0.01m;
-        var incoherenceClients = clients.Count > 0 && Ecart(totaux.CA, sommeCaClients) > 0.01m;
+        // would always look inconsistent.
+        var incoherenceFournisseurs = fournisseurs.Count > 0 && Ecart(totaux.CA, sommeCaFournisseurs) > (decimal)ToleranceCoherence;
+        var incoherenceClients = clients.Count > 0 && Ecart(totaux.CA, sommeCaClients) > (decimal)ToleranceCoherence;
 
         if (incoherenceFournisseurs || incoherenceClients)
         {

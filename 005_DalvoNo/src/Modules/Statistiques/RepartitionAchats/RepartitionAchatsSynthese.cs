@@ -202,9 +202,7 @@ namespace DalvoNo.Modules.Statistiques.RepartitionAchats
                 // The spike is excluded by reference, so another month with the same amount still
                 // counts in the average.
                 decimal moyenneAutres = lignes.Where(m => !ReferenceEquals(m, pic)).ToList().Average(m => m.Net);
-                // The factor is written as 1.5m here instead of reading FacteurPic; changing the
-                // constant does not change this test.
-                if (moyenneAutres > 0 && pic.Net > moyenneAutres * 1.5m)
+                if (moyenneAutres > 0 && pic.Net > moyenneAutres * (decimal)FacteurPic)
                 {
                     b.Attention($"Pic d'achats en {pic.Mois} : {Fmt.Da(pic.Net)}, contre {Fmt.Da(moyenneAutres)} en moyenne les autres mois.")
                         .Recommander("Vérifier que la marchandise achetée en " + pic.Mois
@@ -230,7 +228,7 @@ namespace DalvoNo.Modules.Statistiques.RepartitionAchats
                                 .Recommander("Comparer cette hausse à l'évolution des ventes dans « Comparaison mensuelle » : "
                                     + "des achats qui montent plus vite que les ventes gonflent le stock et la dette fournisseurs.", false);
                         }
-                        else if (variation is double v2 && v2 <= -20)
+                        else if (variation is double v2 && v2 <= -VariationTendance)
                         {
                             b.Info("Les achats reculent de " + Fmt.Pct(-v2) + " sur les 3 derniers mois complets par rapport aux 3 précédents.");
                         }
