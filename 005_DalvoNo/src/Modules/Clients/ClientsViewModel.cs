@@ -124,7 +124,7 @@ public partial class ClientsViewModel : EntityViewModel<ClientSet>, INavigationA
     #endregion
 
     #region Header implementation
-    public string IconParentCommand => ((AppCommand)AppCommand).Icon1Path;
+    public string IconParentCommand => AppCommand.Icon1Path;
     public string Title => "Clients";
     public ICommand? PrimaryCommand { get; set; }
     public IEnumerable<ICommand>? SecondaryCommands { get; set; }

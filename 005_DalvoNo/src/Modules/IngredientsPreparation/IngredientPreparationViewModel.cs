@@ -34,7 +34,7 @@ namespace DalvoNo.Modules.IngredientsPreparation
         public IEnumerable<UniteMesure> UnitesMesure { get; } = Enum.GetValues<UniteMesure>();
         public ObservableCollection<ForeignKeyEntity> Fabricants { get; } = [];
 
-        public string IconParentCommand => ((AppCommand)AppCommand).Icon1Path;
+        public string IconParentCommand => AppCommand.Icon1Path;
         public string Title => "Ingrédients préparation";
         public ICommand? PrimaryCommand { get; set; } = null;
         public IEnumerable<ICommand>? SecondaryCommands { get; set; }

@@ -18,7 +18,7 @@ namespace DalvoNo.Modules.Employes.Conges
     {
         private readonly Repository<EmployeSet> _employeRepository;
 
-        public string IconParentCommand => ((DalvoNo.Core.Base.AppCommand)AppCommand).Icon1Path;
+        public string IconParentCommand => AppCommand.Icon1Path;
         public string Title => "Congés";
         public ICommand PrimaryCommand { get; set; }
         public IEnumerable<ICommand> SecondaryCommands { get; set; }

@@ -19,7 +19,7 @@ namespace DalvoNo.Modules.Employes.EmploiDuTemps
         /// Reads the sidebar icon from the static AppCommand, so the header and the sidebar entry
         /// always share the same image.
         /// </summary>
-        public string IconParentCommand => ((DalvoNo.Core.Base.AppCommand)AppCommand).Icon1Path;
+        public string IconParentCommand => AppCommand.Icon1Path;
         public string Title => "Emploi du Temps";
         public ICommand PrimaryCommand { get; set; }
         public IEnumerable<ICommand> SecondaryCommands { get; set; }

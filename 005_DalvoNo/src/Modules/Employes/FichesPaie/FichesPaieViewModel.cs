@@ -21,7 +21,7 @@ namespace DalvoNo.Modules.Employes.FichesPaie;
 [SecureResource(nameof(FichesPaie))]
 public partial class FichesPaieViewModel : EntityViewModel<FichePaieSet>, Prism.Regions.INavigationAware, IViewModelHeader, IDisposable
 {
-    public string IconParentCommand => ((AppCommand)AppCommand).Icon1Path;
+    public string IconParentCommand => AppCommand.Icon1Path;
     public string Title => "Fiches de Paie";
 
     public static AppCommand AppCommand { get; set; } = new AppCommand(async () => await AppCommandAction())

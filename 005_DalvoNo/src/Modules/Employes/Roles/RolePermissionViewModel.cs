@@ -516,7 +516,7 @@ public partial class RolePermissionViewModel : ManyToManyEntityViewModel<RoleSet
         Action = "View"
     };
 
-    public string IconParentCommand => ((AppCommand)AppCommand).Icon1Path;
+    public string IconParentCommand => AppCommand.Icon1Path;
 
     // La liste des rôles se charge à chaque ouverture de l'écran.
     public bool IsNavigationTarget(Prism.Regions.NavigationContext navigationContext) => true;

@@ -409,7 +409,7 @@ namespace DalvoNo.Modules.Tresorie.JournalCaisses.OperationsCaisses
                 // The Cancel command can only run once an operation is selected, so its state is
                 // refreshed on each change.
                 if (SetProperty(ref operationAAnnuler, value))
-                    ((DelegateCommandBase)AnnulerOperationCommand)?.RaiseCanExecuteChanged();
+                    AnnulerOperationCommand?.RaiseCanExecuteChanged();
             }
         }
 
