@@ -195,13 +195,13 @@ public partial class ClientsRepository(Func<DbContext> dbContextFactory) : Repos
              select t.Last()).ToList();
 
         //UPDATE DELETE OLD
-        var transation = await context.Database.BeginTransactionAsync();
+        var transaction = await context.Database.BeginTransactionAsync();
         // ExecuteDeleteAsync runs at once inside the transaction, before SaveChanges adds the new
         // rows. Together they replace the whole set for this customer as one unit.
         await context.Set<ClientTraitementSet>().Where(c => c.ClientSetId == clientId).ExecuteDeleteAsync();
         await context.Set<ClientTraitementSet>().AddRangeAsync(uniqueTraitements);
         await context.SaveChangesAsync();
-        await transation.CommitAsync();
+        await transaction.CommitAsync();
     }
 
     public async Task UpdateClientFromChifa(ClientFromChifa clientFromChifa)

@@ -374,7 +374,7 @@ public partial class MoteurTaches
             .ToDictionary(g => g.Key, g => g.First().Code!);
 
         // Les occurrences déjà créées ne sont pas refaites.
-        HashSet<string> tues = (await db.Taches.AsNoTracking()
+        HashSet<string> existantes = (await db.Taches.AsNoTracking()
                 .Where(t => t.Cle != null && cles.Contains(t.Cle)).Select(t => t.Cle!)
                 .ToListAsync(ct)).ToHashSet(StringComparer.Ordinal);
 
@@ -385,7 +385,7 @@ public partial class MoteurTaches
             string cle = RecurrencesTaches.Cle(modele.Id, maintenant.Date);
             // The set is not updated inside the loop. A duplicate among the due routines would
             // need two models with the same id, which the key rules out.
-            if (tues.Contains(cle)) continue;
+            if (existantes.Contains(cle)) continue;
             var nt = new NouvelleTache
             {
                 Type = "Routine",

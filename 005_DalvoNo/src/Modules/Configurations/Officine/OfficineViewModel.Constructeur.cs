@@ -23,7 +23,7 @@ namespace DalvoNo.Modules.Configurations.Officine
                 },
             };
             // L'enregistrement unique est chargé (ou créé vide) dès l'ouverture.
-            _ = Intialize();
+            _ = Initialize();
         }
     }
 }

@@ -47,7 +47,7 @@ namespace DalvoNo.Modules.Configurations.Officine
             set => SetProperty(ref officine, value);
         }
 
-        private async Task Intialize()
+        private async Task Initialize()
         {
             // Only one row is expected, so the first one found is the one edited.
             var currentOfficine = await _repository.GetFirstOrDefaultAsync(t => true);

@@ -644,10 +644,10 @@ namespace DalvoNo.Modules.Configurations.Securite
             // The warning needs both counts. If either one is null, the check falls through to Ok,
             // so missing bait files are reported only when both numbers were read. For example, 5
             // expected and 3 in place gives "2 fichier(s)-appât sur 5".
-            if (e.DetectionAppatsAttendus is int atendus && e.DetectionAppatsEnPlace is int enPlace
-                && enPlace < atendus)
+            if (e.DetectionAppatsAttendus is int attendus && e.DetectionAppatsEnPlace is int enPlace
+                && enPlace < attendus)
                 return Attention("detection-rancongiciel", FamilleAntivirus, "Détection de chiffrement",
-                    $"Surveillance active, mais {atendus - enPlace} fichier(s)-appât sur {atendus} manque(nt) : un dossier refuse l'écriture, ou quelqu'un les supprime.",
+                    $"Surveillance active, mais {attendus - enPlace} fichier(s)-appât sur {attendus} manque(nt) : un dossier refuse l'écriture, ou quelqu'un les supprime.",
                     "Ils sont reposés automatiquement toutes les 5 min ; s'ils manquent encore, consulter detection.log dans %ProgramData%\\DalvoNo-Protege\\detection.");
 
             var portee = e.DetectionDossiersSurveilles is int d && d > 0 ? $" sur {d} dossier(s)" : "";

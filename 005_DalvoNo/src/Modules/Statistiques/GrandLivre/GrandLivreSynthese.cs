@@ -32,9 +32,9 @@ public static class GrandLivreSynthese
         lignes ??= Array.Empty<LigneBalance>();
         totaux ??= new BalanceTotaux();
         // Only the first row with that account number counts, and an absent account reads as 0.
-        LigneBalance? commpte(string numero) => lignes.FirstOrDefault(l => l.Compte == numero);
-        decimal Credit(string numero) => commpte(numero)?.Credit ?? 0m;
-        decimal Debit(string numero) => commpte(numero)?.Debit ?? 0m;
+        LigneBalance? compte(string numero) => lignes.FirstOrDefault(l => l.Compte == numero);
+        decimal Credit(string numero) => compte(numero)?.Credit ?? 0m;
+        decimal Debit(string numero) => compte(numero)?.Debit ?? 0m;
 
         // ---- Ventes : c'est le 700 qui fait foi ----
         decimal ventesHT = Credit("700");

@@ -171,15 +171,15 @@ public sealed class EcheancierViewModel : BindableBase
         }
         var echeances = await _echeancier.ListerAsync();
         // La routine de rappel fait foi pour l'activation.
-        var cadances = await _echeancier.RoutinesAsync(echeances.Where(l => l.RecurrenteId != null).Select(l => l.RecurrenteId!.Value));
+        var cadences = await _echeancier.RoutinesAsync(echeances.Where(l => l.RecurrenteId != null).Select(l => l.RecurrenteId!.Value));
         foreach (var e in echeances)
-            if (e.RecurrenteId is int rid && cadances.TryGetValue(rid, out var r)) e.Actif = r.Actif;
+            if (e.RecurrenteId is int rid && cadences.TryGetValue(rid, out var r)) e.Actif = r.Actif;
         // Deadlines tied to an employee not in _employes are dropped from the list, which also
         // keeps the _employes[eid] lookup below from throwing; rows with no employee are always
         // kept.
         _toutes = echeances.Where(l => l.EmployeSetId == null || _employes.ContainsKey(l.EmployeSetId.Value)).Select(l =>
         {
-            var r = l.RecurrenteId is int id && cadances.TryGetValue(id, out var cad) ? cad : null;
+            var r = l.RecurrenteId is int id && cadences.TryGetValue(id, out var cad) ? cad : null;
             return new ObligationLigne(l, l.EmployeSetId is int eid ? _employes[eid] : null,
                 r == null ? null : RecurrencesTaches.Decrire(r), Periodicites, _destinataires, CompterModifiees);
         }).ToList();

@@ -94,10 +94,10 @@ namespace DalvoNo.Modules.Tresorie.JournalCaisses.Sessions
             // operations refresh. It is awaited only after the refresh finishes.
             await Task.Run(_operationsCaisseViewModel.RefreshCommand.Execute);
 
-            var (Especes, Sorties, Computationnels) = await totauxTask;
+            var (Especes, Sorties, Tpe) = await totauxTask;
             session.TotalEntrees = Especes;
             session.TotalSorties = Sorties;
-            session.TotalTpe = Computationnels;
+            session.TotalTpe = Tpe;
 
             session.OperationsCaisseViewModel = _operationsCaisseViewModel;
 
