@@ -674,8 +674,7 @@ namespace DalvoNo.Modules.Configurations.Parametres
             Parametre = await _parametresService.LoadAsync();
             await ChargerProduitsQteManuelleAsync();
 
-            OfficineSet? officineTmp = await _officineRepository.GetFirstOrDefaultAsync(o => true);
-            Officine = officineTmp ?? new OfficineSet();
+            Officine = await _officineRepository.GetFirstOrDefaultAsync(o => true) ?? new OfficineSet();
 
             HasEmployes = await _employeRepository.AnyAsync(_ => true);
             if (!HasEmployes)
@@ -765,8 +764,7 @@ namespace DalvoNo.Modules.Configurations.Parametres
             Parametre = await _parametresService.LoadAsync();
             await ChargerProduitsQteManuelleAsync();
             QteManuelleStatus = null;
-            OfficineSet? officineLoaded = await _officineRepository.GetFirstOrDefaultAsync(o => true);
-            Officine = officineLoaded ?? new OfficineSet();
+            Officine = await _officineRepository.GetFirstOrDefaultAsync(o => true) ?? new OfficineSet();
             Settings = SettingsService.Load();
             BackupSettings = BackupSettingsService.Load();
             // The baseline is captured here for the schedule-change check in SaveAction.
