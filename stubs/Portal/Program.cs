@@ -1,5 +1,5 @@
 // Stand-in for the DalvoNo portal, which can't be had here. It does the portal's side for the
-// officine agent (007_DalvoNoOfficineAgent), with one pharmacist account and everything in memory:
+// officine agent (DalvoNo.Officine.Agent), with one pharmacist account and everything in memory:
 //   POST /api/auth/login                LoginRequest -> LoginResponse (user token), 401 on bad credentials
 //   POST /api/agent/v1/register         Bearer user token, AgentRegisterRequest -> AgentRegisterResponse (new AgentKey)
 //   POST /api/agent/v1/auth             AgentAuthRequest -> AgentAuthResponse (agent token), 401 on unknown machine/key
