@@ -1,0 +1,13 @@
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+using DalvoNo.Models;
+
+#nullable disable
+
+namespace DalvoNo.Migrations
+{
+    public partial class RecalculerOrigineLotsHorsFournisseur : Migration
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace DalvoNo.Migrations
+{
+    public partial class ReparerWatermarksSyncRecouvrement : Migration
+    {
+    }
+}
