@@ -483,7 +483,7 @@ namespace DalvoNo.Models
                     .HasDatabaseName("IX_Sorties_TransfertPortailId");
 
                 entity.Property(s => s.OperationId)
-                    .HasMaxLength(64);
+                    .HasMaxLength(CleOperationVente.LongueurMax);
 
                 // Empêche EF Core d'inclure cette colonne dans les UPDATE.
                 entity.Property(s => s.OperationId)
