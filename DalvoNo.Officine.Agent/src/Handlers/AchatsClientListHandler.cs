@@ -29,7 +29,7 @@ public class AchatsClientListHandler : IAgentHandler
         bool voitTotaux = await GardePermission.VoitTotauxEntreesAsync(_dbFactory, requete.EmployeId, ct);
         // A JSON null payload falls back to page 1 of 50 with no dates, search or criteria.
         var periode = JsonSerializer.Deserialize<Journal.PeriodeJournalRequest>(string.IsNullOrWhiteSpace(requete.PayloadJson) ? "null" : requete.PayloadJson, Portal.Contracts.WireJson.Options)
-                      ?? new Journal.PeriodeJournalRequest(null, null, null, 1, 50, null, false);
+                      ?? new Journal.PeriodeJournalRequest(null, null, null, 1, JournalConventions.TaillePageDefaut, null, false);
         // Page size is held to 1..200, so a request for 500 returns 200 rows and 0 returns 1.
         int taille = Math.Clamp(periode.TaillePage, 1, JournalConventions.TaillePageMax);
         // Pages start at 1, which keeps the Skip offset non-negative.
