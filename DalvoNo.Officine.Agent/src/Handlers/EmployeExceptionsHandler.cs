@@ -8,7 +8,7 @@ using DalvoNo.Portal.Contracts.Mobile;
 namespace DalvoNo.Officine.Agent.Handlers;
 
 /// <summary>
-/// <c>employe.exceptions</c> — Section 172 §H : modifie UNIQUEMENT les ATTRIBUTIONS PROPRES
+/// <c>employe.exceptions</c> : modifie UNIQUEMENT les ATTRIBUTIONS PROPRES
 /// d'une fiche employe, indépendamment de son rôle de sécurité. Les attributions accordées
 /// absentes de la requête sont retirées et retombent sous l'empire du rôle de sécurité.
 /// Ne modifie JAMAIS le rôle lui-même (cf. <c>employe.role</c> pour cela).

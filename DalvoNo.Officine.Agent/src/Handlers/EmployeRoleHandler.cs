@@ -8,7 +8,7 @@ using DalvoNo.Portal.Contracts.Mobile;
 namespace DalvoNo.Officine.Agent.Handlers;
 
 /// <summary>
-/// <c>employe.role</c> — Section 172 §H : place une fiche employe dans un rôle de sécurité
+/// <c>employe.role</c> : place une fiche employe dans un rôle de sécurité
 /// existant (Gérant, Pharmacien, Caissier…), ou l'en retire. Réservé aux porteurs de
 /// « Gérer la sécurité ». Ne touche JAMAIS aux attributions propres de la fiche
 /// (cf. <c>employe.exceptions</c> pour cela).

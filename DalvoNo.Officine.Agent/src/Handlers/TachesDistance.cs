@@ -10,22 +10,22 @@ using DalvoNo.Portal.Contracts.Mobile;
 namespace DalvoNo.Officine.Agent.Handlers;
 
 /// <summary>
-/// <para xml:space="preserve">Le module Tâches livrées au portail (§6.3), et le rempart des rôles d'abord. La logique partagée vit
+/// <para xml:space="preserve">Le module Tâches livrées au portail, et le rempart des rôles d'abord. La logique partagée vit
 /// dans Modules.Taches -- ces fichiers ne font que la consommer et la protéger. Les
 /// erreurs métier remontent avec un code stable, sous « ressultat » ; les fautes du portail tombent en
 /// 400 par lui-même.</para>
 /// </summary>
 internal static class TachesDistance
 {
-    /// <summary>Rôles (JSON, §6.3) : Taches:Read / Create / Update / Delete / ValidateAdmin. Tenues par le
-    /// titulaire ; livrées ici aussi tant que le § 6.3 n'en dit rien d'autre.</summary>
+    /// <summary>Rôles (JSON) : Taches:Read / Create / Update / Delete / ValidateAdmin. Tenues par le
+    /// titulaire ; livrées ici aussi tant que la spécification n'en dit rien d'autre.</summary>
     public const string Ressource = "Taches";
 
     public const string MessageHorsFormule =
         "La formule de l'officine ne comprend pas la gestion des employés : " +
         "les tâches de l'officine ne sont pas disponibles.";
 
-    /// <summary>L'activation des tâches (réglage de l'officine, § 3.3) se refuse comme tout au module : envoyé
+    /// <summary>L'activation des tâches (réglage de l'officine) se refuse comme tout au module : envoyé
     /// brut, l'écran affiche « HTTP 400 » -- message périmé et sombre (retour terrain, pilote 55). Le réglage
     /// est propre à l'officine, pas à la formule.</summary>
     public const string MessageDesactivees =
@@ -42,7 +42,7 @@ internal static class TachesDistance
            ?? throw new ArgumentException($"Charge utile absente pour {methode}.");
 
     /// <summary>
-    /// <para xml:space="preserve">Qui agit. Le portail ne livre que son employé (§6.3) : il peut marquer le
+    /// <para xml:space="preserve">Qui agit. Le portail ne livre que son employé : il peut marquer le
     /// carnet « lue » et barrer ses propres tâches ; le « tout le monde » (lu à l'ouvert du poste) reste aux
     /// postes. L'employé est celui du jeton -- jamais un paramètre, jamais un JSON.</para>
     /// </summary>
@@ -96,7 +96,7 @@ internal static class TachesDistance
     }
 
     // -----------------------------------------------------------------------------------------
-    // Dos -- calqués sur le § 6.3.
+    // Dos -- calqués sur la spécification.
     // -----------------------------------------------------------------------------------------
 
     public static TacheDto Dto(TacheLigne t) => new(
@@ -125,7 +125,7 @@ internal static class TachesDistance
     }
 
     /// <summary>Consulter une tâche = l'avoir lue -- exigé sur le serveur, pas volontaire côté
-    /// poste : l'accusé de lecture n'est pas un brouillon (Fonctionnel § 3.3).</summary>
+    /// poste : l'accusé de lecture n'est pas un brouillon.</summary>
     public static async Task ExigerLectureAsync(
         Func<AppDbContext> dbFactory, AgentRequest requete, ActeurTache acteur, Guid id, CancellationToken ct)
     {

@@ -7,7 +7,7 @@ using DalvoNo.Portal.Contracts.Mobile;
 namespace DalvoNo.Officine.Agent.Handlers;
 
 /// <summary>
-/// <para xml:space="preserve">« taches.miennes » (§6.3) -- PORTAIL SEULEMENT. Marque aussi les tâches « lue »,
+/// <para xml:space="preserve">« taches.miennes » -- PORTAIL SEULEMENT. Marque aussi les tâches « lue »,
 /// pour qu'elles partent du carnet du poste.</para>
 /// </summary>
 public class TachesMiennesHandler : IAgentHandler

@@ -60,7 +60,7 @@ public class PortalAuthClient
     /// Obtient un jeton agent auprès du portail.
     /// Retourne <c>null</c> si l'agent n'est pas enrôlé, si le portail le refuse
     /// (clé révoquée ou officine abandonnée) ou s'il est injoignable : le démon attend
-    /// alors sans rien consommer — EUC_ARCH_Agent_Rapports_v1.md §12.3.
+    /// alors sans rien consommer.
     /// </summary>
     public async Task<AgentAuthResponse?> AuthentifierAsync(CancellationToken ct)
     {
@@ -136,7 +136,7 @@ public class PortalAuthClient
     /// <summary>
     /// Enregistre le refus (motif, durée-borne) ; renvoie vrai s'il est NOUVEAU — appelant journalise —
     /// et faux sinon — appelant reste silencieux : une boucle à 1 h d'intervalle sans silence donne
-    /// 41 000 lignes / 30 Mo par an pour un même poste (EUC_ARCH_Agent_Rapports_v1.md §12.3).
+    /// 41 000 lignes / 30 Mo par an pour un même poste.
     /// </summary>
     private static bool EntrerEnSilence(string cle, string motif, TimeSpan duree)
     {
@@ -181,8 +181,8 @@ public class PortalAuthClient
     }
 
     /// <summary>
-    /// Config d'officine « embarquée » : secrets fournisseur de la file imprimante
-    /// (portc.md §4.6), mot de passe de sauvegarde des backups DPI (eme2.md §4.6).
+    /// Config d'officine « embarquée » : secrets fournisseur de la file imprimante,
+    /// mot de passe de sauvegarde des backups DPI.
     /// Best-effort — <c>null</c> en cas d'échec : les secrets locaux restent inchangés, la passe suivante réessaiera.
     /// </summary>
     public async Task<AgentConfigResponse?> RecupererConfigAsync(string jetonAgent, CancellationToken ct)

@@ -68,7 +68,7 @@ public static class MobileErreurRaisons
     /// <summary>HTTP 404 — commande supprimée pendant l'annulation (course) ; ou référencée depuis (08/03/2026).</summary>
     public const string CommandeIntrouvable = "commande_introuvable";
 
-    /// <summary>HTTP 409 — transfert déjà reçu/annulé côté portail pendant la course (×19 ; §6.4).</summary>
+    /// <summary>HTTP 409 — transfert déjà reçu/annulé côté portail pendant la course (×19).</summary>
     public const string TransfertDejaTraite = "transfert_deja_traite";
 
     // ---------- coffre-fort central ----------
