@@ -26,7 +26,7 @@ internal static class TachesDistance
         "les tâches de l'officine ne sont pas disponibles.";
 
     /// <summary>L'activation des tâches (réglage de l'officine) se refuse comme tout au module : envoyé
-    /// brut, l'écran affiche « HTTP 400 » -- message périmé et sombre (retour terrain, pilote 55). Le réglage
+    /// brut, l'écran affiche « HTTP 400 » -- message périmé et sombre (retour terrain). Le réglage
     /// est propre à l'officine, pas à la formule.</summary>
     public const string MessageDesactivees =
         "Les tâches de l'officine sont désactivées volontairement (réglage), ce n'est pas une panne. " +
@@ -65,7 +65,7 @@ internal static class TachesDistance
 
     /// <summary>
     /// <para xml:space="preserve">Le module est vivant (réglage de l'officine) : à l'arrêt, on le dit -- le
-    /// consommateur retire son entrée au lieu d'afficher une panne (retour terrain, pilote 55).</para>
+    /// consommateur retire son entrée au lieu d'afficher une panne (retour terrain).</para>
     /// <para xml:space="preserve">L'ordre des gardes fait foi : la formule d'abord (« délit de complaisance »),
     /// l'activation ensuite -- le premier message de cette garde appartient à la spécification, on ne le touche
     /// pas ; le second vaut pour qui a payé le module mais l'a désactivé volontairement.</para>

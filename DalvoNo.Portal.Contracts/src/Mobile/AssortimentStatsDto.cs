@@ -16,7 +16,7 @@ public record AssortimentStatsDto(
     IReadOnlyList<ProduitAbcDto> Abc,
     IReadOnlyList<ProduitPerfDto> TopProduits,
     IReadOnlyList<QuadrantStatDto> Matrice,
-    /// Synthèse I-1 (2026-07-02) : indicateurs assortiment (taux référencement,
+    /// Synthèse : indicateurs assortiment (taux référencement,
     /// CP, densité par rayon, BCJ, R/H top90). Null si NbJours=0 (période sans
     /// données) — fallback côté UI sur le bandeau KPI global uniquement.
     SyntheseStatDto? Synthese = null,

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace DalvoNo.Portal.Contracts.Mobile
 {
-    // ---------------- Import vignettes (U21d) ----------------
+    // ---------------- Import vignettes ----------------
 
     public record VignettesImporterRequest(string TypeCible, int? EntreeId, int? InventaireId, IReadOnlyList<LigneVignetteAImporterDto> Lignes);
 

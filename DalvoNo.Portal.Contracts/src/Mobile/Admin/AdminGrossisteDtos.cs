@@ -1,7 +1,7 @@
 namespace DalvoNo.Portal.Contracts.Mobile.Admin;
 
 /// <summary>Un grossiste tel que l'admin le voit : l'annuaire enrichi des proxys d'engagement
-/// (décision n°3 — le grossiste n'a pas de compte, l'admin opère au téléphone contre sa liste).</summary>
+/// (le grossiste n'a pas de compte, l'admin opère au téléphone contre sa liste).</summary>
 public record AdminGrossisteResumeDto(
     int Id,
     string Nom,
