@@ -91,13 +91,13 @@ public class EchangesEnvoyesListHandler : IAgentHandler
                 .ToDictionary(g => g.Key, g => g.Select(JournauxVentes.VersLigneDto).ToList());
         }
 
-        var page2 = new PageJournal<EchangeEnvoyeJournalDto>(
+        var pageDto = new PageJournal<EchangeEnvoyeJournalDto>(
             entetes.Select(x => new EchangeEnvoyeJournalDto(
                 x.Id, x.Date, x.Partenaire, x.Employe, x.TotalSortie, x.NbLignes,
                 req.AvecLignes ? (parEchange?.GetValueOrDefault(x.Id) ?? new List<VenteLigneDto>()) : null)).ToList(),
             total, page, taille, DateTime.UtcNow);
 
         // Masking runs last, after the page is fully built.
-        return MasqueTotaux.Selon(page2, montreTous, MasqueTotaux.SansTotaux);
+        return MasqueTotaux.Selon(pageDto, montreTous, MasqueTotaux.SansTotaux);
     }
 }

@@ -125,9 +125,9 @@ public class InstancesListHandler : IAgentHandler
             req.AvecLignes ? (lignesParInstance?.GetValueOrDefault(x.Id) ?? new List<VenteLigneDto>())
                            : null,
             notesParInstance.GetValueOrDefault(x.Id))).ToList();
-        var page2 = new PageJournal<InstanceJournalDto>(items, total, page, taille, DateTime.UtcNow);
+        var pageDto = new PageJournal<InstanceJournalDto>(items, total, page, taille, DateTime.UtcNow);
         // When the employee lacks the totals permission, the page is returned with its totals
         // masked.
-        return MasqueTotaux.Selon(page2, voit, MasqueTotaux.SansTotaux);
+        return MasqueTotaux.Selon(pageDto, voit, MasqueTotaux.SansTotaux);
     }
 }

@@ -129,9 +129,9 @@ public class VentesListHandler(Func<AppDbContext> dbFactory) : IAgentHandler
 
         // Totals are masked on the finished page, after counting and paging, so hiding them never
         // changes which rows or totals count appear.
-        var page0 = new PageJournal<VenteJournalDto>(items, total, page, taille, DateTime.UtcNow);
+        var pageDto = new PageJournal<VenteJournalDto>(items, total, page, taille, DateTime.UtcNow);
         // Totaux des ventes (TotalNet / Versement / TPE) : masqués sans la permission — miroir des
         // totaux du journal des ventes (même gabarit que caisse.solde / stock.surface).
-        return MasqueTotaux.Selon(page0, voitTotaux, MasqueTotaux.SansTotaux);
+        return MasqueTotaux.Selon(pageDto, voitTotaux, MasqueTotaux.SansTotaux);
     }
 }

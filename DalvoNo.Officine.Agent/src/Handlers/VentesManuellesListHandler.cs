@@ -78,7 +78,7 @@ public class VentesManuellesListHandler : IAgentHandler
                 l.TotalVente,
             }).ToListAsync(ct);
 
-        var page2 = new PageJournal<VenteManuelleJournalDto>(
+        var pageDto = new PageJournal<VenteManuelleJournalDto>(
             items.Select(x => new VenteManuelleJournalDto(
                 x.Id, x.Date, x.Canal, x.Client, x.Employe,
                 string.IsNullOrWhiteSpace(x.Produit) ? "—" : x.Produit!,
@@ -86,6 +86,6 @@ public class VentesManuellesListHandler : IAgentHandler
             total, page, taillePage, DateTime.UtcNow);
 
         // Unit and line totals go out only when the permission check at the start allowed them.
-        return MasqueTotaux.Selon(page2, voitTotaux, MasqueTotaux.SansTotaux);
+        return MasqueTotaux.Selon(pageDto, voitTotaux, MasqueTotaux.SansTotaux);
     }
 }
