@@ -65,12 +65,12 @@ public sealed partial class PermissionCatalogSeeder
         (RoleSet admin, _) = await EnsureRoleParDefautAsync(
             db, "admin", DefaultAdminRole,
             "Accès complet à l'application. Ses droits ne se règlent pas.");
-        (RoleSet vendeur, bool vientderetre) = await EnsureRoleParDefautAsync(
+        (RoleSet vendeur, bool vientDEtreCree) = await EnsureRoleParDefautAsync(
             db, "vendeur", DefaultVendeurRole,
             "Le comptoir : vendre, encaisser, réceptionner. À ajuster ou à cloner.");
         // Seller rights are granted only when the role was just created. An existing or adopted
         // seller role keeps the rights it has, even if they were trimmed by hand.
-        if (vientderetre)
+        if (vientDEtreCree)
         {
             await AccorderAsync(db, vendeur.Id, catalogue, DroitsVendeur);
         }
@@ -149,7 +149,7 @@ public sealed partial class PermissionCatalogSeeder
         }
     }
 
-    private static async Task<(RoleSet Role, bool EnsureRole)> EnsureRoleParDefautAsync(
+    private static async Task<(RoleSet Role, bool Cree)> EnsureRoleParDefautAsync(
         DbContext db, string code, string nom, string description)
     {
         // The lookup order is the role with this code, then a codeless role flagged as default
