@@ -44,25 +44,25 @@ public class VeilleurPeremptions : VeilleurGroupe
         // Total covers both expired and near lots; the early return below skips the other queries
         // when nothing is due.
         var total = await a_controler.CountAsync(ct);
-        var latelle = new LotsAPeremption { Limite = limite };
-        if (total == 0) { return latelle; }
+        var lotsAPeremption = new LotsAPeremption { Limite = limite };
+        if (total == 0) { return lotsAPeremption; }
 
         // Expired means strictly before today, so a lot expiring today counts as near, not
         // expired.
         var perimes = await a_controler.CountAsync(x => x.Expiration < aujourdhui, ct);
 
-        latelle.Perimes = perimes;
-        latelle.Proches = total - perimes;
+        lotsAPeremption.Perimes = perimes;
+        lotsAPeremption.Proches = total - perimes;
         // Each list holds at most 10 examples, soonest expiry first, while the counts keep the
         // full totals.
-        latelle.ExemplesPerimes = (await a_controler.Where(x => x.Expiration < aujourdhui)
+        lotsAPeremption.ExemplesPerimes = (await a_controler.Where(x => x.Expiration < aujourdhui)
                 .OrderBy(x => x.Expiration).Take(10).ToListAsync(ct))
             .Select(x => ExempleLot(x.Nom, x.Lot, x.Expiration, x.Qte)).ToList();
-        latelle.ExemplesProches = (await a_controler
+        lotsAPeremption.ExemplesProches = (await a_controler
                 .Where(x => x.Expiration >= aujourdhui)
                 .OrderBy(x => x.Expiration).Take(10).ToListAsync(ct))
             .Select(x => ExempleLot(x.Nom, x.Lot, x.Expiration, x.Qte)).ToList();
-        return latelle;
+        return lotsAPeremption;
     }
 
     /// <summary>Une ligne d'exemple : « Doliprane — lot L2086, exp. 10/2026 (2,5 boîtes) ».</summary>
@@ -79,24 +79,24 @@ public class VeilleurPeremptions : VeilleurGroupe
     protected override async Task<(int, List<string>)> CompterAsync(AppDbContext db,
         TacheRoutageSet routage, DateTime maintenant, CancellationToken ct)
     {
-        var latelle = await LireLotsAsync(db, routage, maintenant, ct);
-        _perimes = latelle.Perimes;
-        _proches = latelle.Proches;
+        var lotsAPeremption = await LireLotsAsync(db, routage, maintenant, ct);
+        _perimes = lotsAPeremption.Perimes;
+        _proches = lotsAPeremption.Proches;
 
         var sections = new List<string>();
-        if (latelle.ExemplesPerimes.Count > 0)
+        if (lotsAPeremption.ExemplesPerimes.Count > 0)
         {
-            sections.Add("PÉRIMÉS — à retirer aujourd'hui :" + Liste(latelle.ExemplesPerimes, latelle.Perimes));
+            sections.Add("PÉRIMÉS — à retirer aujourd'hui :" + Liste(lotsAPeremption.ExemplesPerimes, lotsAPeremption.Perimes));
         }
 
-        if (latelle.ExemplesProches.Count > 0)
+        if (lotsAPeremption.ExemplesProches.Count > 0)
         {
-            sections.Add($"Expirent avant le {latelle.Limite:dd/MM/yyyy} :" +
-                         Liste(latelle.ExemplesProches, latelle.Proches));
+            sections.Add($"Expirent avant le {lotsAPeremption.Limite:dd/MM/yyyy} :" +
+                         Liste(lotsAPeremption.ExemplesProches, lotsAPeremption.Proches));
         }
 
         // The count is expired plus near, which equals the total read from the database.
-        return (latelle.Perimes + latelle.Proches, sections);
+        return (lotsAPeremption.Perimes + lotsAPeremption.Proches, sections);
     }
 
     protected override string Exemples(List<string> sections, int total) =>
