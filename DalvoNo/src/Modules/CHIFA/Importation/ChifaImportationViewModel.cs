@@ -506,7 +506,7 @@ public class ChifaImportationViewModel : SortieEntityViewModel<SortieVenteChifaS
             return false;
         }
 
-        var thereticLigneCounts = lignesReelles
+        var theoreticLigneCounts = lignesReelles
             .GroupBy(l => (Code: l.CodeCNAS, Prix: Math.Round(l.PrixVente, 2)))
             .ToDictionary(g => g.Key, g => g.Sum(l => l.Qte));
         var facturedLigneCounts = FactureImportation.DetailFacts
@@ -515,14 +515,14 @@ public class ChifaImportationViewModel : SortieEntityViewModel<SortieVenteChifaS
 
         // Both sides are compared as multisets of (code, rounded price) to total quantity.
         // Differing key counts mean an extra or missing product.
-        if (thereticLigneCounts.Count != facturedLigneCounts.Count)
+        if (theoreticLigneCounts.Count != facturedLigneCounts.Count)
         {
             return false;
         }
 
         foreach (var entry in facturedLigneCounts)
         {
-            if (!thereticLigneCounts.TryGetValue(entry.Key, out var qty) || qty != entry.Value)
+            if (!theoreticLigneCounts.TryGetValue(entry.Key, out var qty) || qty != entry.Value)
             {
                 return false;
             }

@@ -421,11 +421,11 @@ namespace DalvoNo.Modules.Sorties.LignesSorties
             // PropertyChanged, which comes back here.
             if (_isSyncingPosologie || source is null) return;
 
-            bool postologieComptoir = AdapteDureeSelonPosologie;
+            bool posologieComptoir = AdapteDureeSelonPosologie;
             // Duration is derived only in counter-dosage mode and for a trigger property. When
             // dureeAdapteeSurQuantite is false, Qte and box-size changes are ignored and only
             // NbrUnite or NbrFrequencePrise recompute it.
-            bool deriverDuree = postologieComptoir
+            bool deriverDuree = posologieComptoir
                 && DureeAdapteeTriggerNames.Contains(propertyName)
                 && (dureeAdapteeSurQuantite
                     || propertyName == nameof(LigneSortieChifaSet.NbrUnite)
@@ -449,11 +449,11 @@ namespace DalvoNo.Modules.Sorties.LignesSorties
                     ligne.Forme = source.Forme;
                     ligne.NbrFrequencePrise = source.NbrFrequencePrise;
                     ligne.FrequencePrise = source.FrequencePrise;
-                    if (!postologieComptoir) ligne.Duree = source.Duree; // posologie déclarée : même durée ; durée adaptée : chacune garde la sienne
+                    if (!posologieComptoir) ligne.Duree = source.Duree; // posologie déclarée : même durée ; durée adaptée : chacune garde la sienne
                 }
                 // In counter-dosage mode durations are recomputed after the copy, because each
                 // line's share depends on the new unit count and frequency.
-                if (postologieComptoir) RecalculerDureeAdapteeGroupe(source);
+                if (posologieComptoir) RecalculerDureeAdapteeGroupe(source);
             }
             finally
             {
