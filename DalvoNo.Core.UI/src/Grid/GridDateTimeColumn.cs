@@ -83,8 +83,8 @@ public class GridDateTimeColumn : GridColumn
         var jourSeul = (Nullable.GetUnderlyingType(targetType ?? typeof(object)) ?? targetType) == typeof(DateOnly);
         var avecDecalage = (Nullable.GetUnderlyingType(targetType ?? typeof(object)) ?? targetType) == typeof(DateTimeOffset);
 
-        object Vide() => nullable ? (object)null : jourSeul ? (object)default(DateOnly) : avecDecalage ? (object)default(DateTimeOffset) : default(DateTime);
-        object Valeur(DateTime d) => jourSeul ? (object)DateOnly.FromDateTime(d) : avecDecalage ? (object)new DateTimeOffset(d) : d;
+        object Vide() => nullable ? null : jourSeul ? default(DateOnly) : avecDecalage ? (object)default(DateTimeOffset) : default(DateTime);
+        object Valeur(DateTime d) => jourSeul ? DateOnly.FromDateTime(d) : avecDecalage ? (object)new DateTimeOffset(d) : d;
 
         if (string.IsNullOrWhiteSpace(text))
         {
@@ -98,6 +98,6 @@ public class GridDateTimeColumn : GridColumn
             return Valeur(exact);
         }
 
-        return DateTime.TryParse(text, culture, DateTimeStyles.None, out var libre) ? Valeur(libre) : nullable ? (object)null : throw new FormatException(text);
+        return DateTime.TryParse(text, culture, DateTimeStyles.None, out var libre) ? Valeur(libre) : nullable ? null : throw new FormatException(text);
     }
 }

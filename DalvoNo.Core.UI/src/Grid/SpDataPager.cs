@@ -308,7 +308,7 @@ namespace DalvoNo.Core.UI.Grid
                 // A PageSize outside the offered sizes leaves the combo with no selection rather
                 // than a wrong value.
                 _pageSizeCombo.SelectedItem = Array.IndexOf(TaillesProposees, PageSize) >= 0
-                    ? (object)PageSize
+                    ? PageSize
                     : null;
                 _pageSizeCombo.SelectionChanged += OnPageSizeSelected;
             }

@@ -472,7 +472,7 @@ namespace DalvoNo.Core.UI.Input
         {
             // A partial entry such as "-" or "12." may not parse, and NumberValue then goes null
             // for that moment.
-            decimal? parsed = TryParseNumber(Text, out decimal value) ? (decimal?)value : null;
+            decimal? parsed = TryParseNumber(Text, out decimal value) ? value : null;
             if (parsed != NumberValue)
             {
                 // live-update the bound value while typing,
@@ -494,7 +494,7 @@ namespace DalvoNo.Core.UI.Input
         {
             // Clamped only here, so typing "1" on the way to "150" is never forced up to Min.
             decimal? committed = TryParseNumber(Text, out decimal value)
-                ? (decimal?)Clamp(value)
+                ? Clamp(value)
                 : null;
 
             // With a bound set, empty text does not commit null; the old number, or 0, is clamped
@@ -1618,7 +1618,7 @@ namespace DalvoNo.Core.UI.Input
                 if (SelectAllOnFocus)
                 {
                     // Runs after the mouse handling.
-                    Dispatcher.BeginInvoke((Action)SelectAll);
+                    Dispatcher.BeginInvoke(SelectAll);
                 }
 
                 // Mask handling is skipped.
@@ -1638,7 +1638,7 @@ namespace DalvoNo.Core.UI.Input
             if (SelectAllOnFocus)
             {
                 // Selects all after the click.
-                Dispatcher.BeginInvoke((Action)SelectAll);
+                Dispatcher.BeginInvoke(SelectAll);
             }
             else if (_engine.IsEmpty)
             {
