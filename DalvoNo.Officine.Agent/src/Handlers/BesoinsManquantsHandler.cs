@@ -89,7 +89,7 @@ public class BesoinMarquerCommandeHandler : IAgentHandler
         // The update runs once per OperationId; a retry with the same id goes through
         // ExecuterUneFoisAsync instead of marking the lines again.
         return await _idempotence.ExecuterUneFoisAsync(requete.OperationId, Methode,
-            requete.EmployeId.HasValue ? (int)requete.EmployeId.Value : (int?)null, async () =>
+            requete.EmployeId.HasValue ? (int)requete.EmployeId.Value : null, async () =>
         {
             // The employee is set as ambient context only for the duration of the update and is
             // cleared when the scope is disposed.

@@ -37,7 +37,7 @@ public class CaisseOperationAnnulerHandler : IAgentHandler
         // The ambient employee is set before both contexts are opened, so it covers the read and
         // the insert of the reversing entry.
         using var ambiance = AmbianceEmploye.Definir(
-            requete.EmployeId is null ? (int?)null : (int)requete.EmployeId.Value);
+            requete.EmployeId is null ? null : (int)requete.EmployeId.Value);
 
         OperationCaisseSet? operation;
         bool sessionOuverte;

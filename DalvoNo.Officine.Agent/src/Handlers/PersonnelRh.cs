@@ -96,7 +96,7 @@ internal static class PersonnelRh
         }
         // Times of day are ignored through .Date; an end date before the start date gives zero or
         // a negative count.
-        return (decimal)((fin.Date - debut.Date).Days + 1);
+        return (fin.Date - debut.Date).Days + 1;
     }
 
     /// <summary>Applique un delta de jours annuels sur <c>Conges_Pris</c> (≥ 0).</summary>

@@ -78,7 +78,7 @@ public class PreparationsListHandler : IAgentHandler
         var entites = lignes
             .Select(x => new PreparationJournalDto(
                 x.Id, x.Date, x.Patient, x.Employe,
-                x.Expiration == default ? (DateOnly?)null : DateOnly.FromDateTime(x.Expiration),
+                x.Expiration == default ? null : DateOnly.FromDateTime(x.Expiration),
                 x.FormeGaleniqueFinale.ToString(), x.TotalNet, x.CodeBarre, x.EstEncaissee))
             .ToList();
 

@@ -76,7 +76,7 @@ public class ReclamationsListHandler : IAgentHandler
                     string? nomProduit = ligne.Produit?.NomCommercial;
                     lignesReclamations.Add(new ReclamationDto(
                         entree.Id,
-                        (long)ligne.Id,
+                        ligne.Id,
                         PorteeReclamation.Ligne,
                         entree.DateEntree,
                         entree.Numero,

@@ -60,7 +60,7 @@ public class StatsEmployesHandler : IAgentHandler
             procheT.Result.Select(e => new ProchePeremptionEmployeDto(
                 e.Employe, e.CaTotal, e.NbLignes,
                 e.Produits.Take(60).Select(l => new ProchePeremptionLigneDto(
-                    l.Produit, l.Lot, l.Expiration == default ? (DateOnly?)null : DateOnly.FromDateTime(l.Expiration),
+                    l.Produit, l.Lot, l.Expiration == default ? null : DateOnly.FromDateTime(l.Expiration),
                     DateOnly.FromDateTime(l.DateVente), l.JoursAvantPeremption, l.Quantite, l.CA)).ToList())).ToList());
     }
 }

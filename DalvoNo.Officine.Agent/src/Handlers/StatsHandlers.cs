@@ -88,7 +88,7 @@ public class StatsAchatsHandler : IAgentHandler
         var moisT = StatsAgentHandlers.Sur(() => repo.GetParMoisAsync(duKey, auKey, ct), []);
         // The journal total falls back to null rather than zero, so the summary can tell a failed
         // or absent total from a real zero.
-        var journalT = StatsAgentHandlers.Sur<decimal?>(async () => await repo.GetTotalJournalAsync(du, au, ct), (decimal?)null);
+        var journalT = StatsAgentHandlers.Sur<decimal?>(async () => await repo.GetTotalJournalAsync(du, au, ct), null);
         // The four queries run concurrently and each is wrapped by Sur, so one failing query
         // yields its empty fallback instead of faulting WhenAll; reading .Result afterwards never
         // blocks.

@@ -123,7 +123,7 @@ public class VentesListHandler(Func<AppDbContext> dbFactory) : IAgentHandler
                 x.NbLignes,
                 x.EstInstance,
                 x.EstRejetee,
-                (IReadOnlyList<VenteLigneDto>?)(req.AvecLignes ? aff : null),
+                req.AvecLignes ? aff : null,
                 req.AvecLignes ? (interactionsParVente.GetValueOrDefault(x.Id) ?? System.Array.Empty<InteractionVenteDto>()) : null);
         }).ToList();
 
