@@ -45,7 +45,7 @@ namespace DalvoNo.Models
             set => SetProperty(ref sex, value);
         }
 
-        [SearchUI((string?)null)]
+        [SearchUI(null)]
         public string? DateNaissance
         {
             get => dateNaissance;

@@ -221,7 +221,7 @@ namespace DalvoNo.Models
         /// Jours pour écouler le stock + la commande au rythme actuel.
         private decimal? JoursPourEcouler => velocite > 0
             ? (qteStock + qteCommandee) / velocite
-            : (decimal?)null;
+            : null;
 
         /// <summary>
         /// Risque que le stock périme avant écoulement. Horizon utile = jours

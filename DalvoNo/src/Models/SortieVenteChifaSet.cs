@@ -182,7 +182,7 @@ namespace DalvoNo.Models {
             SommePartCaisseLignes = PartCaisseGroupee(lignes);
 
             SommePartCaisseMedicaments = PartCaisseGroupee(
-                ((IEnumerable<LigneSortieChifaSet>)lignes).Where(l => l.IsMedic));
+                lignes.Where(l => l.IsMedic));
 
             TotalSortie = lignes.Sum(l => l.TotalVente);
             // The insured person's share is what remains after the insurer's share.

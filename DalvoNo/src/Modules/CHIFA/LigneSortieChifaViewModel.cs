@@ -1156,7 +1156,7 @@ public class LigneSortieChifaViewModel : LigneSortieViewModel<LigneSortieChifaSe
         // Posologie avant refonte : on ne repousse vers Chifa que
         // les lignes dont la posologie a réellement bougé.
         var posologieAvant = LignesDuTraitement(ligneSortie)
-            .ToDictionary(l => (object)l, Posologie, ReferenceEqualityComparer.Instance);
+            .ToDictionary(l => l, Posologie, ReferenceEqualityComparer.Instance);
 
         // La posologie suit le traitement : si une ligne du même traitement
         // (CNAS + PU) a déjà une posologie, on la reprend plutôt que le défaut.

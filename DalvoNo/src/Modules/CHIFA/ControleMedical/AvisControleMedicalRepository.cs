@@ -91,7 +91,7 @@ public sealed class AvisControleMedicalRepository
                     HistoriqueConsommationRepository.ComposerDesignation(l.NomCom, l.Dosage, l.Unite, l.Forme, l.Conditionnement),
                     l.Qte, l.QteAccord, l.QteRej,
                     l.Mont)).ToList(),
-                (string?)null, (string?)null);
+                null, null);
         }).ToList();
     }
 

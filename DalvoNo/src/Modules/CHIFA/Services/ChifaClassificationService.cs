@@ -146,7 +146,7 @@ public class ChifaSuggestionService
             if (ct.IsCancellationRequested) return;
             // Candidates without a computed impact are reset to null so a value from an earlier
             // call does not remain.
-            foreach (var c in candidats) c.ImpactChifaDa = impacts.TryGetValue(c.Id, out var v) ? v : (decimal?)null;
+            foreach (var c in candidats) c.ImpactChifaDa = impacts.TryGetValue(c.Id, out var v) ? v : null;
         }
         catch (OperationCanceledException) { }
         catch { }

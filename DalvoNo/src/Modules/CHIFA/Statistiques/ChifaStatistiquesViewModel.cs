@@ -168,9 +168,9 @@ public class ChifaStatistiquesViewModel : BindableBase, INavigationAware
             ScaleAndPct(taux, t => (double)t.Total, (t, w) => t.BarWidth = w, (t, p) => t.Pct = p, (double)summary.TotalFacture);
             ScaleAndPct(types, t => (double)t.Montant, (t, w) => t.BarWidth = w, (t, p) => t.Pct = p, (double)summary.TotalFacture);
             Scale(meds, x => (double)x.Montant, (x, w) => x.BarWidth = w);
-            Scale(motifs, x => (double)x.Nb, (x, w) => x.BarWidth = w);
-            Scale(bordereaux, x => (double)x.Nb, (x, w) => x.BarWidth = w);
-            Scale(prescripteurs, x => (double)x.Nb, (x, w) => x.BarWidth = w);
+            Scale(motifs, x => x.Nb, (x, w) => x.BarWidth = w);
+            Scale(bordereaux, x => x.Nb, (x, w) => x.BarWidth = w);
+            Scale(prescripteurs, x => x.Nb, (x, w) => x.BarWidth = w);
             Scale(clients, x => (double)x.Montant, (x, w) => x.BarWidth = w);
             // Barres du CM (largeur max 220 px, taux 0–100).
             cm.BarAccord = cm.TauxAccord / 100.0 * 220.0;
