@@ -66,11 +66,11 @@ public sealed class SyntheseTrace
 
     /// <summary>Marge unitaire (prix vente actuel − dernier coût). <c>null</c> si l'un des deux prix manque ou si le dernier coût n'est pas positif.</summary>
     public decimal? MargeUnitaire =>
-        PrixVenteActuel is { } pv && DernierCout is { } cb and > 0m ? pv - cb : (decimal?)null;
+        PrixVenteActuel is { } pv && DernierCout is { } cb and > 0m ? pv - cb : null;
 
     /// <summary>Marge relative (<c>MargeUnitaire / DernierCout</c>). <c>null</c> si la marge est indéfinie.</summary>
     public double? MargePourcent =>
-        MargeUnitaire is { } m && DernierCout is { } cb and > 0m ? (double)(m / cb) : (double?)null;
+        MargeUnitaire is { } m && DernierCout is { } cb and > 0m ? (double)(m / cb) : null;
 
     /// <summary>
     /// Nullable like the cost fields, so a missing valuation is not mistaken for a stock worth

@@ -138,7 +138,7 @@ namespace DalvoNo.Modules.Produits.Trace
                     NatureEntree.Regularisation => (FamilleMouvement.Regularisation, "Régularisation", VueRegularisation),
                     NatureEntree.AchatClient => (FamilleMouvement.AchatClient, "Achat à un client", VueAchatsClient),
                     NatureEntree.EchangeRecu => (FamilleMouvement.EchangeRecu, "Échange reçu", VueEchangeRecu),
-                    _ => (FamilleMouvement.Reception, "Entrée", (string?)null),
+                    _ => (FamilleMouvement.Reception, "Entrée", null),
                 };
                 return new MouvementTrace
                 {
@@ -186,15 +186,15 @@ namespace DalvoNo.Modules.Produits.Trace
             var ajustement = t.Qte > 0 && s.Qte < 0; // sortie rectifiée
             var (famille, nature, etat, ouvrir) = s.Nature switch
             {
-                NatureSortie.VenteChifa when s.IsInstance && !s.IsInstanceReglee => (ajustement ? FamilleMouvement.RetourClient : FamilleMouvement.Instance, ajustement ? "Retour (instance CHIFA)" : "Instance CHIFA", (string?)"Instance non réglée", new PieceCible(VueInstances, s.SortieId)),
-                NatureSortie.VenteChifa => (ajustement ? FamilleMouvement.RetourClient : FamilleMouvement.VenteChifa, ajustement ? "Retour CHIFA" : "Vente CHIFA", s.IsInstance ? (string?)"Instance réglée" : null, s.IsInstance ? new PieceCible(VueInstances, s.SortieId) : (PieceCible?)null),
-                NatureSortie.Preparation => (ajustement ? FamilleMouvement.RetourClient : FamilleMouvement.Preparation, ajustement ? "Retour (préparation)" : "Préparation", null, (PieceCible?)null),
-                NatureSortie.VenteLibre => (ajustement ? FamilleMouvement.RetourClient : FamilleMouvement.VenteLibre, ajustement ? "Retour client" : "Vente libre", null, (PieceCible?)null),
-                NatureSortie.EchangeEnvoye => (FamilleMouvement.EchangeEnvoye, ajustement ? "Échange envoyé (correction)" : "Échange envoyé", null, (PieceCible?)null),
-                NatureSortie.Perimes => (FamilleMouvement.Perime, ajustement ? "Périmés (correction)" : "Sortie des périmés", null, (PieceCible?)null),
-                NatureSortie.Abimes => (FamilleMouvement.Abime, ajustement ? "Abîmés (correction)" : "Sortie des abîmés", null, (PieceCible?)null),
-                NatureSortie.Inventaire => (FamilleMouvement.InventaireSortie, "Démarque d'inventaire", null, s.InventaireId is int id && id > 0 ? new PieceCible(VueInventaire, id) : (PieceCible?)null),
-                _ => (FamilleMouvement.Autre, "Sortie", (string?)null, (PieceCible?)null),
+                NatureSortie.VenteChifa when s.IsInstance && !s.IsInstanceReglee => (ajustement ? FamilleMouvement.RetourClient : FamilleMouvement.Instance, ajustement ? "Retour (instance CHIFA)" : "Instance CHIFA", "Instance non réglée", new PieceCible(VueInstances, s.SortieId)),
+                NatureSortie.VenteChifa => (ajustement ? FamilleMouvement.RetourClient : FamilleMouvement.VenteChifa, ajustement ? "Retour CHIFA" : "Vente CHIFA", s.IsInstance ? "Instance réglée" : null, s.IsInstance ? new PieceCible(VueInstances, s.SortieId) : null),
+                NatureSortie.Preparation => (ajustement ? FamilleMouvement.RetourClient : FamilleMouvement.Preparation, ajustement ? "Retour (préparation)" : "Préparation", null, null),
+                NatureSortie.VenteLibre => (ajustement ? FamilleMouvement.RetourClient : FamilleMouvement.VenteLibre, ajustement ? "Retour client" : "Vente libre", null, null),
+                NatureSortie.EchangeEnvoye => (FamilleMouvement.EchangeEnvoye, ajustement ? "Échange envoyé (correction)" : "Échange envoyé", null, null),
+                NatureSortie.Perimes => (FamilleMouvement.Perime, ajustement ? "Périmés (correction)" : "Sortie des périmés", null, null),
+                NatureSortie.Abimes => (FamilleMouvement.Abime, ajustement ? "Abîmés (correction)" : "Sortie des abîmés", null, null),
+                NatureSortie.Inventaire => (FamilleMouvement.InventaireSortie, "Démarque d'inventaire", null, s.InventaireId is int id && id > 0 ? new PieceCible(VueInventaire, id) : null),
+                _ => (FamilleMouvement.Autre, "Sortie", null, null),
             };
             string? tiers = s.Client;
             // For exchanges sent out, the counterpart is the partner rather than the client.

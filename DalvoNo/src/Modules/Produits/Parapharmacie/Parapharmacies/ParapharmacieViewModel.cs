@@ -598,11 +598,11 @@ namespace DalvoNo.Modules.Produits.Parapharmacie.Parapharmacies
         private void OpenPhotoSubmission()
         {
             var parameters = new DialogParameters();
-            parameters.Add("onProductSaved", (Action)(() =>
+            parameters.Add("onProductSaved", () =>
             {
                 // Le contexte est déjà commité → refresh direct
                 Application.Current.Dispatcher.Invoke(() => RefreshCommand.Execute());
-            }));
+            });
 
             _dialogService.ShowDialog("PhotoSubmissionView", parameters, _ => { }, "MessageBoxView");
         }

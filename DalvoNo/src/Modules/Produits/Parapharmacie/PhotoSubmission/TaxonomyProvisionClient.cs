@@ -183,7 +183,7 @@ public sealed class TaxonomyProvisionClient
 
         // committedProductId
         if (root.TryGetProperty("committedProductId", out var idEl) && idEl.ValueKind == JsonValueKind.String)
-            result.CommittedProductId = Guid.TryParse(idEl.GetString(), out var g) ? g : (Guid?)null;
+            result.CommittedProductId = Guid.TryParse(idEl.GetString(), out var g) ? g : null;
 
         // Format compact (signals, bypass decomposition) : chaque slot est un envelope
         // plat avec `id` + `verdict` + `commitReason`, sans le `decomposeJson` imbriqué
@@ -191,12 +191,12 @@ public sealed class TaxonomyProvisionClient
         // `committedProductId`, alors on traduit ici plutôt que de changer le contrat serveur.
         if (result.CommittedProductId is null
             && root.TryGetProperty("id", out var compactIdEl) && compactIdEl.ValueKind == JsonValueKind.String)
-            result.CommittedProductId = Guid.TryParse(compactIdEl.GetString(), out var compactG) ? compactG : (Guid?)null;
+            result.CommittedProductId = Guid.TryParse(compactIdEl.GetString(), out var compactG) ? compactG : null;
         // Third fallback for the id: only used when neither committedProductId nor id gave a valid
         // Guid. A string that is not a Guid leaves the id null.
         if (result.CommittedProductId is null
             && root.TryGetProperty("productId", out var productIdEl) && productIdEl.ValueKind == JsonValueKind.String)
-            result.CommittedProductId = Guid.TryParse(productIdEl.GetString(), out var productG) ? productG : (Guid?)null;
+            result.CommittedProductId = Guid.TryParse(productIdEl.GetString(), out var productG) ? productG : null;
 
         // verdict — two formats:
         //   string:  "verdict": "approved"           (deduplication stage)
