@@ -16,5 +16,5 @@ public class FractionToPercentConverter : IValueConverter
     /// 7.5 becomes 0.075. Input that is not a decimal writes back 0.
     /// </summary>
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        => value is decimal d ? d / 100m : (object)0m;
+        => value is decimal d ? d / 100m : 0m;
 }
