@@ -226,7 +226,7 @@ namespace DalvoNo.Modules.Core
                 // recalculation from the lines; other fields are just saved.
                 if (e.PropertyName == "IsRemiseGlobal" || e.PropertyName == "TotalRemiseGlobal" || e.PropertyName == "IsRistourneDeduite")
                 {
-                    await LigneEntreesViewModel.RaiseUpdateTotalsOnEntity((EntreeSet)Entity);
+                    await LigneEntreesViewModel.RaiseUpdateTotalsOnEntity(Entity);
                 }
             }, (sender as T)?.Id ?? Entity?.Id ?? 0);
         }

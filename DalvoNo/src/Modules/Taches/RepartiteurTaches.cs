@@ -64,7 +64,7 @@ public static class RepartiteurTaches
             return new AffectationTache(DestinataireTache.Employe(pref), pref);
 
         // An empty routing acts as a single "Equipe" step, so liste[0] below always exists.
-        var liste = routage.Count > 0 ? (IReadOnlyList<DestinataireTache>)routage : new[] { DestinataireTache.Equipe };
+        var liste = routage.Count > 0 ? routage : new[] { DestinataireTache.Equipe };
 
         foreach (var d in liste)
         {

@@ -627,7 +627,7 @@ namespace DalvoNo.Modules.Configurations.Notifications
 
                     // The period is kept only for the report and the threshold only for the stock
                     // rule. Other rules get null. HeureEnvoi is written for every rule.
-                    enBaseRegle.Periodicite = vm.EstRapport ? vm.Periodicite : (PeriodiciteRapport?)null;
+                    enBaseRegle.Periodicite = vm.EstRapport ? vm.Periodicite : null;
                     enBaseRegle.HeureEnvoi = vm.HeureEnvoi;
                     enBaseRegle.SeuilPersonnalise = vm.EstSeuil ? vm.SeuilPersonnalise : null;
 

@@ -71,7 +71,7 @@ namespace DalvoNo.Modules.Core.Printing
 
             if (dialog.ShowDialog() == true)
             {
-                var src = documentViewer.Document as System.Windows.Documents.IDocumentPaginatorSource;
+                var src = documentViewer.Document;
                 if (src != null)
                     dialog.PrintDocument(src.DocumentPaginator, "Étiquette préparation");
             }

@@ -62,7 +62,7 @@ public class PrintPreviewService : IPrintPreviewService
                 printWindow.AppliquerChampsEnPlus(printableBarcodeTicket.CodeBarre);
 
                 var documentSource =
-                    printWindow.documentViewer.Document as System.Windows.Documents.IDocumentPaginatorSource;
+                    printWindow.documentViewer.Document;
 
                 if (documentSource != null)
                 {

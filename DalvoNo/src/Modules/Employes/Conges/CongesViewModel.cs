@@ -107,7 +107,7 @@ namespace DalvoNo.Modules.Employes.Conges
 
                 // Adds to the stored balance, so saving the same leave twice counts its days
                 // twice. For example, 12.5 taken plus a 3-day leave gives 15.5.
-                employe.CongesPris += (decimal)conge.NombreDeJours;
+                employe.CongesPris += conge.NombreDeJours;
                 // Any failure here is swallowed, so the leave can be saved while the balance stays
                 // unchanged.
                 await _employeRepository.UpdateAsync(employe);

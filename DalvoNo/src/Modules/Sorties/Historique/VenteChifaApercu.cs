@@ -84,7 +84,7 @@ public sealed class ApercuVenteChifa
 
             // Signature date first; a pending instance counts up to now; a settled one without a
             // date has no end.
-            var fin = DateSignature ?? (EnAttente ? DateTime.Now : (DateTime?)null);
+            var fin = DateSignature ?? (EnAttente ? DateTime.Now : null);
             if (fin is not { } f) return "instance réglée";
             // Whole calendar days, times ignored: entered 10/03 23:50 and signed 11/03 00:10 gives
             // 1 day.

@@ -128,7 +128,7 @@ namespace DalvoNo.Modules.Statistiques.RepartitionAchats
                 var typesT = SafeAsync(() => _repo.GetParTypeAsync(duKey, auKey), new List<AchatTypeRow>());
                 var fournT = SafeAsync(() => _repo.GetParFournisseurAsync(duKey, auKey), new List<AchatFournisseurRow>());
                 var moisT = SafeAsync(() => _repo.GetParMoisAsync(duKey, auKey), new List<AchatMoisRow>());
-                var journalT = SafeAsync(async () => (decimal?)await _repo.GetTotalJournalAsync((Du ?? DateTime.Today).Date, (Au ?? DateTime.Today).Date), (decimal?)null);
+                var journalT = SafeAsync(async () => (decimal?)await _repo.GetTotalJournalAsync((Du ?? DateTime.Today).Date, (Au ?? DateTime.Today).Date), null);
                 await Task.WhenAll(typesT, fournT, moisT, journalT);
 
                 var types = typesT.Result;

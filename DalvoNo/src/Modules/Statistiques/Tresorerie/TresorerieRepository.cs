@@ -105,7 +105,7 @@ public class TresorerieRepository
         return sessions.Select(s => new EcartSession
         {
             Date = ToLocal(s.DateCloture).ToString("dd/MM/yyyy HH:mm"),
-            Employe = NomEmploye(noms, s.Employe != 0 ? s.Employe : (int?)null),
+            Employe = NomEmploye(noms, s.Employe != 0 ? s.Employe : null),
             Poste = s.PosteSetId,
             Fond = s.FondCaisse,
             Theorique = s.MontantTheorique,

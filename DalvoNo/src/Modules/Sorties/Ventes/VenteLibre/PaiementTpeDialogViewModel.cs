@@ -26,7 +26,7 @@ public static class PaiementTpeDialog
             parameters,
             result => tcs.SetResult(result.Result == ButtonResult.OK
                 ? result.Parameters.GetValue<decimal>("montantTPE")
-                : (decimal?)null),
+                : null),
             "MessageBoxView");
 
         return tcs.Task;
