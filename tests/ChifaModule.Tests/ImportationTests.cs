@@ -22,7 +22,7 @@ public class ImportationTests
         var faits = AnalyseImportRepository.Faits(Facture("F0042"), contexte, BilanNonImportees.Vide, "30 jours", new DateTime(2024, 3, 11));
         var analyse = AnalyseImport.Analyser(faits);
 
-        Assert.Equal((EtatFactureImport.Importee, (int?)7), (analyse.Etat, analyse.VenteId));
+        Assert.Equal((EtatFactureImport.Importee, 7), (analyse.Etat, analyse.VenteId));
         Assert.Equal(StatutLigneImport.Importee, Assert.Single(analyse.Lignes).Statut);
     }
 

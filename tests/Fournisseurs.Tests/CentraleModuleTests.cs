@@ -22,9 +22,9 @@ public class CentraleModuleTests(PgDatabase db) : IClassFixture<PgDatabase>
         var conteneur = new UnityContainerExtension();
         InscriptionsDemarrage.Enregistrer(conteneur, new ApplicationSettings());
         // As EmployesModule.RegisterTypes does (it also names views, which need WPF).
-        ((IContainerRegistry)conteneur).RegisterSingleton<DalvoNo.Core.Security.Services.ISecurityRoleProvider, DalvoNo.Modules.Employes.Services.EmployeRoleProvider>();
+        conteneur.RegisterSingleton<DalvoNo.Core.Security.Services.ISecurityRoleProvider, DalvoNo.Modules.Employes.Services.EmployeRoleProvider>();
         // As CentraleModule.RegisterTypes does (it also names the order journal view, which needs WPF).
-        ((IContainerRegistry)conteneur).RegisterSingleton<IStatsProgressReporter, StatsProgressReporter>();
+        conteneur.RegisterSingleton<IStatsProgressReporter, StatsProgressReporter>();
         var module = new CentraleModule();
 
         string? erreur = null;

@@ -38,6 +38,6 @@ public class FactureSansSessionTests(BaseDeVentes b)
         var facture = await new Facture(b).FacturerAsync(vente);
 
         var relue = (await new FactureVenteRepository(b.Fabrique).GetBySortieAsync(vente))!;
-        Assert.Equal((facture.Id, vente, (int?)null), (relue.Id, relue.SortieVenteLibreId, relue.EmployeId));
+        Assert.Equal((facture.Id, vente, null), (relue.Id, relue.SortieVenteLibreId, relue.EmployeId));
     }
 }
