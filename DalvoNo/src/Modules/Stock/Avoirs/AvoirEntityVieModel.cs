@@ -140,13 +140,13 @@ namespace DalvoNo.Modules.Stock.Avoirs
             {
                 var a = await _repository.GetByIdAsync(id);
                 if (DalvoNo.Modules.Stock.Cloture.ActionsClotureEntree.RefuserEdition(a))
-                    ((DelegateCommand)NouveauCommand).Execute(); // édition interdite (avoir clôturé)
+                    NouveauCommand.Execute(); // édition interdite (avoir clôturé)
                 else
                 { Entity = a; RaisePropertyChanged(nameof(IsDetailEnabled)); }
             }
             else
             {
-                ((DelegateCommand)NouveauCommand).Execute();
+                NouveauCommand.Execute();
             }
             // Runs on every path, so the lines view model always follows whatever Entity ended up
             // set.

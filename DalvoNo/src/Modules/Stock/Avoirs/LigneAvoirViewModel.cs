@@ -169,7 +169,7 @@ namespace DalvoNo.Modules.Stock.Avoirs
 
             // When saving leaves no current entity, a blank line is opened so entry can go on.
             if (Entity == null)
-                ((DelegateCommand)NouveauCommand).Execute();
+                NouveauCommand.Execute();
         }
 
         /// <summary>

@@ -295,7 +295,7 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
                 {
                     // La ligne en cours d'édition est partie ailleurs : on repart sur une nouvelle ligne.
                     if (Entity is not null && lignesDeplacees.Contains(Entity.Id))
-                        ((DelegateCommand)NouveauCommand).Execute();
+                        NouveauCommand.Execute();
                     RefreshCommand.Execute();
                     await RaiseUpdateTotalsOnEntity(EntreeSet!);
                 });

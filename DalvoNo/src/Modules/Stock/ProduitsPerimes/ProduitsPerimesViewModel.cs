@@ -62,7 +62,7 @@ namespace DalvoNo.Modules.Stock.ProduitsPerimes
                 ToolTip = "Charge automatiquement tous les lots périmés en stock dans la sortie"
             };
 
-            ((DelegateCommand)NouveauCommand).Execute();
+            NouveauCommand.Execute();
         }
 
         /// <summary>

@@ -120,7 +120,7 @@ public class RemiseFinanciereViewModel : EntityViewModel<EntreeFournisseurSet>, 
             var entity = await _repository.GetByIdAsync(id);
             if (ActionsClotureEntree.RefuserEdition(entity))
             {
-                ((DelegateCommand)NouveauCommand).Execute();
+                NouveauCommand.Execute();
                 return;
             }
             Entity = entity;
@@ -128,7 +128,7 @@ public class RemiseFinanciereViewModel : EntityViewModel<EntreeFournisseurSet>, 
         }
         else
         {
-            ((DelegateCommand)NouveauCommand).Execute();
+            NouveauCommand.Execute();
         }
     }
 

@@ -752,7 +752,7 @@ public class EntreeFournisseurImportViewModel : EntityViewModel<EntreeFournisseu
     {
         await CapturePhoneGuard.StartSafeAsync(_captureViewModel);
         RaisePropertyChanged(nameof(QrCode));
-        ((DelegateCommand)NouveauCommand).Execute();
+        NouveauCommand.Execute();
 
         // Précharge le catalogue en arrière-plan.
         DalvoNo.Infrastructure.TacheDetachee.Lancer(async () => { await EnsureCatalogsLoadedAsync(); },
