@@ -46,7 +46,7 @@ public static class ActionsClotureEntree
 
     /// <summary>Variante pour les vues dont la ligne EST une entrée : son identifiant.</summary>
     public static ICommand[] Creer(Func<Task>? apres, string libelle = "l'entrée") =>
-        Creer(e => Task.FromResult<IReadOnlyList<int>>(e is null ? [] : [((IPKable<int>)e).Id]), apres, libelle);
+        Creer(e => Task.FromResult<IReadOnlyList<int>>(e is null ? [] : [e.Id]), apres, libelle);
 
     private static async Task BasculerAsync(IPKable? ligne,
         Func<IPKable?, Task<IReadOnlyList<int>>> entrees, Func<Task>? apres, string libelle, bool cloturer)

@@ -134,15 +134,14 @@ public class RemiseFinanciereJournalViewModel : EntityViewModel<EntreeFournisseu
     }
 
     /// <summary>
-    /// remise must implement IPKable&lt;int&gt;, because its Id is read through that cast. Entries
-    /// in a closed period are never opened for editing.
+    /// Entries in a closed period are never opened for editing.
     /// </summary>
     private static async Task ModifierActionAsync(IPKable<int>? remise)
     {
         if (remise == null) return;
-        if (await ActionsClotureEntree.RefuserSiClotureeAsync(((IPKable<int>)remise).Id)) return;
+        if (await ActionsClotureEntree.RefuserSiClotureeAsync(remise.Id)) return;
         // The edit tab receives the entry key under the parameter name "Id".
-        var p = new NavigationParameters { { "Id", ((IPKable<int>)remise).Id } };
+        var p = new NavigationParameters { { "Id", remise.Id } };
         await Application.Current.Dispatcher.InvokeAsync(
         () => PrincipalViewModel.RegionManager!.RequestNavigate("TabRegion", nameof(RemiseFinanciereView), p));
     }

@@ -84,10 +84,10 @@ public class EchangesRecusJournalViewModel : EntityJournal<EntreesEchangeRecuSet
         if (entree is null) return;
         // A closed entry is refused first; RefuserSiClotureeAsync returning true means the action
         // stops there.
-        if (await ActionsClotureEntree.RefuserSiClotureeAsync(((IPKable<int>)entree).Id)) return;
+        if (await ActionsClotureEntree.RefuserSiClotureeAsync(entree.Id)) return;
         // The lock is re-read from the database rather than taken from the row, so a transfer
         // linked after loading is still caught.
-        var message = SuppressionEchange.MotifBlocageReception(await _enLigneRepository.LireTransfertEntreeAsync(((IPKable<int>)entree).Id), suppression: false);
+        var message = SuppressionEchange.MotifBlocageReception(await _enLigneRepository.LireTransfertEntreeAsync(entree.Id), suppression: false);
         if (message != null)
         {
             _dialogService.ShowWarning(message, "Modification impossible");

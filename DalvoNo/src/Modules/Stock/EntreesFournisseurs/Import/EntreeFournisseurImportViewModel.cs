@@ -806,7 +806,7 @@ public class EntreeFournisseurImportViewModel : EntityViewModel<EntreeFournisseu
         // The margin notification is started and not awaited, so the dialog can close without
         // waiting for it.
         if (nouvelle?.LigneEntrees is { Count: > 0 } lignesNouvelle)
-            DalvoNo.Modules.Core.Notifications.NotifierRegles.PourMargesEntreeAsync((IEnumerable<int>)lignesNouvelle.Select(l => l.Id).ToList());
+            DalvoNo.Modules.Core.Notifications.NotifierRegles.PourMargesEntreeAsync(lignesNouvelle.Select(l => l.Id).ToList());
 
         return nouvelle;
     }
@@ -841,7 +841,7 @@ public class EntreeFournisseurImportViewModel : EntityViewModel<EntreeFournisseu
     {
         // With no depots loaded, the selected id is returned unchecked. Otherwise a list of ids 3,
         // 5 with selection 9 and the main depot absent gives 3.
-        var depots = Depots?.Select(d => ((ForeignKeyEntity<int>)d).Id).ToList() ?? new List<int>();
+        var depots = Depots?.Select(d => d.Id).ToList() ?? new List<int>();
         if (depots.Count == 0) return SelectedDepotId;
         if (depots.Contains(SelectedDepotId)) return SelectedDepotId;
         if (depots.Contains(DalvoNo.Modules.Configurations.Depots.DepotsCache.PrincipalId)) return DalvoNo.Modules.Configurations.Depots.DepotsCache.PrincipalId;
