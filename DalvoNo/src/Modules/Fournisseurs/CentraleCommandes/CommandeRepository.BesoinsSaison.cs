@@ -94,10 +94,10 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
     {
         // DebutJours here is relative to the anchor, so a block starting before the anchor always
         // counts as early.
-        var candidatHeg = candidat.DebutJours <= DelaiConstitutionSaisonJours;
-        var actuelHeg = actuel.DebutJours <= DelaiConstitutionSaisonJours;
-        if (candidatHeg != actuelHeg)
-            return candidatHeg;                       // Un seul démarre tôt → celui-là
+        var candidatDemarreTot = candidat.DebutJours <= DelaiConstitutionSaisonJours;
+        var actuelDemarreTot = actuel.DebutJours <= DelaiConstitutionSaisonJours;
+        if (candidatDemarreTot != actuelDemarreTot)
+            return candidatDemarreTot;                // Un seul démarre tôt → celui-là
         return candidat.Volume > actuel.Volume;       // Même position → le plus fort volume
     }
 
