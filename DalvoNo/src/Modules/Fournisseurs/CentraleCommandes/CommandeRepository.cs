@@ -563,12 +563,12 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
     /// <summary>
     /// Montant à payer sous <paramref name="jours"/> jours, d'après l'échéancier.
     /// </summary>
-    public async Task<(decimal Reste, decimal EcartMois, int Total)> GetAPayerSousAsync(int jours, CancellationToken ct = default)
+    public async Task<(decimal Montant, decimal Echu, int NbGrossistes)> GetAPayerSousAsync(int jours, CancellationToken ct = default)
     {
-        (int Jours, decimal Reste, decimal EcartMois, int Total) echeance = (await GetEcheancierAsync(new[] { jours }, ct))[0];
+        (int Jours, decimal Montant, decimal Echu, int NbGrossistes) echeance = (await GetEcheancierAsync(new[] { jours }, ct))[0];
         // Takes the first entry of the schedule, which corresponds to the single horizon
         // requested.
-        return (echeance.Reste, echeance.EcartMois, echeance.Total);
+        return (echeance.Montant, echeance.Echu, echeance.NbGrossistes);
     }
 
     /// <summary>
