@@ -483,7 +483,7 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
                 if (BudgetJour is not decimal b) return null;
                 var c = CultureInfo.CurrentCulture;
                 var total    = TotalJournee;
-                var recorde  = _dejaCommandeAujourdhui > 0
+                var dejaCommande = _dejaCommandeAujourdhui > 0
                     ? $" (dont {_dejaCommandeAujourdhui.ToString("N0", c)} déjà commandés aujourd'hui)" : "";
                 // Uses only the entry with a 7-day horizon; the weekly total adds the amount due
                 // within 7 days to the day's total.
@@ -496,8 +496,8 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
                 // A total exactly equal to the budget counts as within budget, matching
                 // BudgetDepasse, which uses a strict comparison.
                 return total <= b
-                    ? $"Budget du jour {b.ToString("N0", c)} · reste {(b - total).ToString("N2", c)} DA{recorde}{aSemaine}"
-                    : $"Budget du jour {b.ToString("N0", c)} · DÉPASSÉ de {(total - b).ToString("N2", c)} DA{recorde}{aSemaine}";
+                    ? $"Budget du jour {b.ToString("N0", c)} · reste {(b - total).ToString("N2", c)} DA{dejaCommande}{aSemaine}"
+                    : $"Budget du jour {b.ToString("N0", c)} · DÉPASSÉ de {(total - b).ToString("N2", c)} DA{dejaCommande}{aSemaine}";
             }
         }
     }

@@ -34,14 +34,14 @@ public static class ExtractionParPaquets
         int egal = nbPages / nbPaquets; // jamais 0 : nbPaquets ne dépasse pas nbPages
         // Spread the remainder so batch sizes differ by at most one: 11 pages over 3 batches give
         // egal 3, remainder 2, so 4, 4, 3.
-        int resteur = nbPages % nbPaquets;
+        int reste = nbPages % nbPaquets;
         List<Paquet> paquets = new(nbPaquets);
         int debut = 0;
         for (int i = 0; i < nbPaquets; i++)
         {
             // Le reste va aux premiers paquets : sept pages donnent un paquet de quatre puis
             // un de trois.
-            int nombre = egal + (i < resteur ? 1 : 0);
+            int nombre = egal + (i < reste ? 1 : 0);
             paquets.Add(new Paquet(debut, nombre));
             // Batches are contiguous and cover every page exactly once, so the last one ends at
             // nbPages − 1.
