@@ -48,7 +48,7 @@ namespace DalvoNo.Modules.Lots
         public IPrintPreviewService PrintPreviewService { get; }
 
         /// <summary>
-        /// Origine #3 : ouvre l'entrée d'origine du lot dans un onglet, pour contrôle
+        /// Origine : ouvre l'entrée d'origine du lot dans un onglet, pour contrôle
         /// ou correction. Désactivée pour un ajustement d'inventaire ponctuel (pas de
         /// document parent distinct).
         /// </summary>
@@ -63,7 +63,7 @@ namespace DalvoNo.Modules.Lots
         public AppCommand<LigneStockDto> PreviewVracBarecodeCommand { get; }
         public AppCommand<LigneStockDto> PrintVracBarecodeCommand { get; }
 
-        /// <summary>R7 — ajuster la quantité d'un lot (recaler le stock d'un article).</summary>
+        /// <summary>Ajuster la quantité d'un lot (recaler le stock d'un article).</summary>
         public AppCommand<LigneStockDto> AjusterQteCommand { get; }
 
         /// <summary>
@@ -72,7 +72,7 @@ namespace DalvoNo.Modules.Lots
         /// </summary>
         public AppCommand AjusterStockCommand { get; }
 
-        /// <summary>R8 — Faux stock : retire une quantité d'un lot qui n'existe pas physiquement
+        /// <summary>Faux stock : retire une quantité d'un lot qui n'existe pas physiquement
         /// (ajustement de nature <see cref="TypeAjustementStock.FauxStock"/>).</summary>
         public AppCommand<LigneStockDto> FauxStockCommand { get; }
 
@@ -263,7 +263,7 @@ namespace DalvoNo.Modules.Lots
             }, nameof(MessageBoxView));
         }
 
-        // R7 contrôle d'accès : l'ajustement (et plus encore le faux stock) recalent le
+        // Contrôle d'accès : l'ajustement (et plus encore le faux stock) recalent le
         // stock réel — actions soumises à la matrice des droits.
         private async Task OuvrirAjustementAsync(LigneStockDto? dto, TypeAjustementStock type)
         {
@@ -381,7 +381,7 @@ namespace DalvoNo.Modules.Lots
             }, nameof(MessageBoxView));
         }
 
-        // ----- R2 — marge négative sur lot ------
+        // ----- Marge négative sur lot ------
 
         /// <summary>
         /// Bascule "Marge négative seulement" : restreint la grille aux lots vendus à perte
@@ -409,7 +409,7 @@ namespace DalvoNo.Modules.Lots
             private set => SetProperty(ref _nbLotsMargeNegative, value);
         }
 
-        // ----- C4 — BL sans facture ---------------
+        // ----- BL sans facture ---------------
 
         /// <summary>
         /// Bascule "BL sans facture seulement" : restreint la grille aux lots dont la ligne
@@ -510,7 +510,7 @@ namespace DalvoNo.Modules.Lots
 
             this.PrintPreviewService = printPreviewService;
 
-            PreviewBarecodeCommand = new AppCommand<LigneStockDto>(PrviewBarecodeCommand)
+            PreviewBarecodeCommand = new AppCommand<LigneStockDto>(PreviewBarcodeAction)
             {
                 Caption = "Aperçu code-barres",
                 Icon1Path = "pack://application:,,,/Ressources/Icons/IconBarcodeLarge.png",
@@ -777,7 +777,7 @@ namespace DalvoNo.Modules.Lots
             PrintPreviewService.SendToPrinter(ligneStockDto, "Pharmacie");
         }
 
-        private void PrviewBarecodeCommand(LigneStockDto ligneStockDto)
+        private void PreviewBarcodeAction(LigneStockDto ligneStockDto)
         {
             PrintPreviewService.Show(ligneStockDto, "Document");
         }
