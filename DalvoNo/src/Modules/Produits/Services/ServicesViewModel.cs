@@ -70,8 +70,7 @@ public class ServicesViewModel : EntityViewModel<ServicePharmacieSet>, INavigati
     {
         if (dto is null) return;
         // The DTO only carries display fields, so the entity is reloaded by Id before being shown.
-        var entite = await _repository.GetFirstOrDefaultAsync(s => s.Id == dto.Id);
-        DisplayedEntity = entite;
+        DisplayedEntity = await _repository.GetFirstOrDefaultAsync(s => s.Id == dto.Id);
     }
 
     /// <summary>

@@ -107,8 +107,7 @@ public class JournalAchatsViewModel : EntityJournal<EntreeSet>, INavigationAware
         // A null row leaves the displayed entity unchanged.
         if (row is null) return;
 
-        var fiche = await new FicheEntreeRepository().ChargerAsync(row.Id);
-        DisplayedEntity = fiche;
+        DisplayedEntity = await new FicheEntreeRepository().ChargerAsync(row.Id);
     }
 
     private async void ConsulterLigne(JournalAchatRow row)
