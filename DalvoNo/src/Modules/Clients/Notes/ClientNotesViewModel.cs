@@ -100,7 +100,7 @@ public class ClientNotesViewModel : BindableBase, IDisposable
 
     private bool PeutAjouter => !string.IsNullOrWhiteSpace(NouvelleNote) && ClientId > 0;
 
-    public int TexteMax => 1000;
+    public int TexteMax => ClientNoteSet.TexteMax;
 
     public string? Erreur
     {
