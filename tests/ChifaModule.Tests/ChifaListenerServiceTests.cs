@@ -6,7 +6,7 @@ namespace ChifaModule.Tests;
 
 /// <summary>
 /// Lecture de carte : le client des pipes de l'agent, face à un serveur de test qui écrit
-/// les lignes JSON telles que ChifaWorker (002, Program.cs) les sérialise.
+/// les lignes JSON telles que ChifaWorker (Program.cs) les sérialise.
 /// </summary>
 [Collection("pipes")]
 public class ChifaListenerServiceTests

@@ -1,6 +1,6 @@
 namespace DalvoNo.Portal.Contracts.Boutique;
 
-// Repeats DisponibiliteVitrine of Boutique/BoutiqueInfos.cs, which is kept (EnStock/DernieresPieces/Epuise, as 005 DisponibiliteVitrineLocale).
+// Repeats DisponibiliteVitrine of Boutique/BoutiqueInfos.cs, which is kept (EnStock/DernieresPieces/Epuise, as DalvoNo's DisponibiliteVitrineLocale).
 #if DOUBLON_HORS_BUILD
 /// <summary>
 /// Explicit values keep each member's integer fixed even if members are reordered.

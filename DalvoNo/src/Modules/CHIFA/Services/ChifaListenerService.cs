@@ -8,7 +8,7 @@ using DalvoNo.Models;
 namespace DalvoNo.Modules.CHIFA.Services;
 
 /// <summary>
-/// Client des pipes de l'agent de lecture de carte (ChifaWorker, 002) : démarre l'agent, lit ses
+/// Client des pipes de l'agent de lecture de carte (ChifaWorker) : démarre l'agent, lit ses
 /// lignes JSON sur « ChifaPipe_Monitor » et les rend en événements carte ; les commandes
 /// (« LIRE_HISTORIQUE_PUCE ») partent sur « ChifaPipe_Commandes », une ligne par connexion.
 /// Les clés de l'agent (NSS, RangAD, DonneesAssure…) sont reportées sur <see cref="ClientFromChifa"/>.
