@@ -18,7 +18,9 @@ public class RouterTests : IClassFixture<PgDatabase>
         _router = new MethodRouter(
             [new PingHandler(db.Contexte), new CaisseOperationAnnulerHandler(db.Contexte), new SessionsOuvertesHandler(db.Contexte),
              new LotsSortiesListHandler(db.Contexte), new DashboardHandler(db.Contexte), new SessionsListHandler(db.Contexte),
-             new CommandeCreerHandler(db.Contexte, new Idempotence(db.Contexte, NullLogger<Idempotence>.Instance))],
+             new CommandeCreerHandler(db.Contexte, new Idempotence(db.Contexte, NullLogger<Idempotence>.Instance)),
+             new CreditsClientsListHandler(db.Contexte), new FournisseurEnteteHandler(db.Contexte),
+             new SessionDetailHandler(db.Contexte), new CreancesListHandler(db.Contexte)],
             NullLogger<MethodRouter>.Instance);
     }
 
@@ -67,6 +69,18 @@ public class RouterTests : IClassFixture<PgDatabase>
         await using var verif = _db.Contexte();
         var contrepassation = await verif.Set<OperationCaisseSet>().AsNoTracking().SingleAsync(o => o.OperationAnnuleeId == operationId);
         Assert.Equal((-30m, TypeOperationCaisse.Sortie), (contrepassation.Montant, contrepassation.TypeOperationCaisse));
+    }
+
+    [Theory]
+    [InlineData("creditsClients.list", "{}")]
+    [InlineData("commande.fournisseurEntete", "{\"fournisseurId\":\"00000000-0000-0000-0000-000000000001\"}")]
+    [InlineData("sessionCaisse.detail", "{\"sessionId\":1}")]
+    [InlineData("creances.list", "{}")]
+    public async Task Les_lectures_de_credits_fournisseurs_et_caisse_exigent_le_droit_de_l_ecran(string methode, string payload)
+    {
+        var refus = await Envoyer(methode, payload, employe: 424242);
+        Assert.Equal(("Denied", "permission_refusee"), (refus.Status, refus.ErrorCode));
+        Assert.Equal("Ok", (await Envoyer(methode, payload)).Status);
     }
 
     [Fact]

@@ -34,6 +34,7 @@ public class CreancesListHandler : IAgentHandler
         // runs across midnight.
         var aujourdhui = DateTime.Today;
 
+        await GardePermission.ExigerAsync(_dbFactory, requete.EmployeId, "Creances", "Read", ct);
         using var db = _dbFactory();
         var requet = db.Set<EntreeFournisseurSet>().AsNoTracking()
             .Where(e => e.Echeance.HasValue);

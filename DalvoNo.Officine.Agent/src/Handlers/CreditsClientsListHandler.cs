@@ -24,6 +24,7 @@ public class CreditsClientsListHandler : IAgentHandler
         var taille = Math.Clamp(req.TaillePage, 1, JournalConventions.TaillePageMax);
         var page = Math.Max(1, req.Page);
 
+        await GardePermission.ExigerAsync(_dbFactory, requete.EmployeId, "ClientsCredit", "Read", ct);
         using var db = _dbFactory();
         // Only customers with a nonzero balance are listed, whether they owe money or hold a
         // credit.

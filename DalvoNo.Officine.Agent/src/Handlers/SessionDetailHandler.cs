@@ -21,6 +21,7 @@ public class SessionDetailHandler : IAgentHandler
         var req = JsonSerializer.Deserialize<SessionDetailRequest>(requete.PayloadJson ?? "", WireJson.Options)
             ?? throw new ArgumentException("Charge utile absente pour sessionCaisse.detail.");
 
+        await GardePermission.ExigerAsync(_dbFactory, requete.EmployeId, "JournalCaisses", "Read", ct);
         using var db = _dbFactory();
 
         // Closing amount and difference are only exposed once the session has a closing date; an
