@@ -44,4 +44,23 @@ public class ImportationTests
         Assert.Equal(StatutLigneImport.PrixDifferent, Assert.Single(analyse.Lignes).Statut);
         Assert.Contains("1 ligne sans lot au prix CHIFA", analyse.AFaire);
     }
+
+    [Fact]
+    public void L_editeur_bloque_les_lignes_sans_fiche_ou_sans_lot_au_prix_facture()
+    {
+        var faits = new FaitsFactureImport
+        {
+            NumFact = "F0044", DateFact = new DateTime(2024, 3, 10), Rapprochement = StatutImportFacture.AImporter, RapprochementEtabli = true,
+            Maintenant = new DateTime(2024, 3, 11),
+            Lignes = [new LigneFactureFait("N0001", "GLUCOPHAGE 850", 2m, 250m, null, null, null, true), new LigneFactureFait("N0009", "INCONNU 10", 1m, 100m, null, null, null, true)],
+            Catalogue = new Dictionary<string, string> { ["N0001"] = "GLUCOPHAGE 850" },
+            Stock = new Dictionary<string, IReadOnlyList<LotDisponible>> { ["N0001"] = [new LotDisponible(1, "GLUCOPHAGE 850", "L1", "613", null, 240m, 10m)] },
+        };
+
+        var editeur = AnalyseImport.Analyser(faits).LignesJugees.Select(l => new LigneEditeurImport(l, 0m)).ToList();
+
+        Assert.Equal([EtatLigneEditeur.Bloquee, EtatLigneEditeur.Bloquee], editeur.Select(l => l.Etat));
+        Assert.Equal([false, true], editeur.Select(l => l.EstProduitInconnu));
+        Assert.StartsWith("⛔ À régler avant tout scan", LigneEditeurImport.RaisonBlocage(editeur));
+    }
 }

@@ -71,9 +71,9 @@ public sealed class LigneImportAnalysee
     /// Any of these three statuses blocks the whole invoice through NbBloquees.
     /// </summary>
     public bool EstBloquee =>
-        Statut is StatutLigneImport.Absente
-            or StatutLigneImport.AProposerParPharmacien
-            or StatutLigneImport.PasEncoreRapproche;
+        Statut is StatutLigneImport.ProduitInconnu
+            or StatutLigneImport.PrixDifferent
+            or StatutLigneImport.StockInsuffisant;
 
     /// <summary>Les lots proposés — pas encore choisis.</summary>
     public IReadOnlyList<LotDisponible> LotsProposes { get; init; } = [];
