@@ -782,7 +782,7 @@ public class ChifaImportationViewModel : SortieEntityViewModel<SortieVenteChifaS
 
             Entity.ClientSetId = client.Id;
             Entity.Taux = importation.Taux == '1' ? 0.8M : importation.Taux == '2' ? 1M : 0;
-            Entity.NumeroFacture = importation.NumFact;
+            Entity.NumeroFacture = importation.NumFact.Trim();
 
             FactureImportation = importation;
 
