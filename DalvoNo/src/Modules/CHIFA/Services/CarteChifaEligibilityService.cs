@@ -9,7 +9,7 @@ namespace DalvoNo.Modules.CHIFA.Services;
 public static class CarteChifaEligibilityService
 {
     /// <summary>Seuil d'ordonnances sur la fenêtre glissante.</summary>
-    public const int SeuilOrdonnances = 2;
+    public const int SeuilOrdonnances = 3;
 
     /// <summary>Fenêtre glissante en mois pour compter les ordonnances.</summary>
     public const int FenetreMois = 3;
