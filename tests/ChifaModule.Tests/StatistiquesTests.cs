@@ -35,4 +35,28 @@ public class StatistiquesTests
         Assert.Equal(("ALGER (16001)", 2), (centre.Display, centre.Nb));
         Assert.Equal(["Assuré", "Enfant"], types.Select(t => t.Type));
     }
+
+    [Fact]
+    public async Task Les_factures_sans_centre_forment_un_centre_sans_nom()
+    {
+        await using var b = await ChifaBase.CreerAsync();
+        await using (var ctx = b.Contexte())
+        {
+            ctx.Centres.Add(ChifaBase.Complet(new Centre { CodeCentre = "16001", Nom = "ALGER" }));
+            ctx.Beneficiaires.Add(ChifaBase.Complet(new Beneficiaire { NumAssure = "800315001234", RangAd = "00" }));
+            ctx.Bordereaus.Add(ChifaBase.Complet(new Bordereau { IdBord = 1, NumBord = "B1", CodeCentre = "16001", Etat = 'O', DateOuverture = new DateTime(2024, 3, 1) }));
+            Facture F(string num, string? centre, decimal total)
+            {
+                var f = ChifaBase.Complet(new Facture { NumFact = num, NumBord = "B1", NumAssure = "800315001234", RangAd = "00", DateFact = new DateTime(2024, 3, 10), MontFact = total, Etat = 'F' });
+                f.CodeCentre = centre!;
+                return f;
+            }
+            ctx.Factures.AddRange(F("F1", null, 300m), F("F2", "16001", 200m));
+            await ctx.SaveChangesAsync();
+        }
+
+        var centres = await new ChifaStatistiquesRepository(b.Contexte).GetCentresAsync(new DateTime(2024, 3, 1), new DateTime(2024, 4, 1));
+
+        Assert.Equal([(null, null, 300m), ("16001", "ALGER", 200m)], centres.Select(c => (c.Code, c.Nom, c.Total)));
+    }
 }

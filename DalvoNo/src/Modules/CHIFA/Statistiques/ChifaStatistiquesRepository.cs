@@ -141,7 +141,7 @@ public class ChifaStatistiquesRepository
         return rows.Select(r => new CentreStat
         {
             Code = r.Code,
-            Nom = nameMap.TryGetValue(r.Code, out var n) ? n : null,
+            Nom = r.Code != null && nameMap.TryGetValue(r.Code, out var n) ? n : null,
             Total = r.Total,
             Cnas = r.Cnas,
             Nb = r.Nb
