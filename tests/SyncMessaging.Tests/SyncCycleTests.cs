@@ -127,6 +127,33 @@ public class SyncCycleTests
     }
 
     [Fact]
+    public async Task La_table_des_metadonnees_est_creee_dans_une_base_existante()
+    {
+        var conn = PgDatabase.NewConnectionString();
+        await using (var setup = new CatalogueContext(conn))
+        {
+            await setup.Database.EnsureCreatedAsync();
+            await setup.Database.ExecuteSqlRawAsync("DROP TABLE \"SyncMetadata\"");
+        }
+        try
+        {
+            await using (var db = new CatalogueContext(conn))
+                await db.EnsureSyncMetadataAsync();
+            await using (var db = new CatalogueContext(conn))
+            {
+                db.Set<SyncMetadata>().Add(new SyncMetadata { Id = Guid.NewGuid(), EntityType = "Fabricant", ClientId = "poste-1" });
+                await db.SaveChangesAsync();
+                Assert.Equal(1, await db.Set<SyncMetadata>().CountAsync());
+            }
+        }
+        finally
+        {
+            await using var db = new CatalogueContext(conn);
+            await db.Database.EnsureDeletedAsync();
+        }
+    }
+
+    [Fact]
     public void Le_classeur_trie_les_erreurs()
     {
         var reseau = NetworkInterface.GetIsNetworkAvailable();

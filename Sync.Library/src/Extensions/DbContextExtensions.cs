@@ -1,4 +1,9 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Migrations.Operations;
+using Microsoft.EntityFrameworkCore.Storage;
 using Sync.Library.Models;
 
 namespace Sync.Library.Extensions
@@ -15,12 +20,19 @@ namespace Sync.Library.Extensions
         public static async Task EnsureSyncMetadataAsync(this DbContext context)
         {
             // EnsureCreatedAsync creates the whole database schema only when the database does not
-            // exist. It adds nothing to an existing database, so a SyncMetadata table added later
-            // is not created this way.
+            // exist. It adds nothing to an existing database, so there the SyncMetadata table and
+            // its indexes are created from the model.
             try
             {
                 // Every exception is swallowed, so callers never learn that creation failed.
-                await context.Database.EnsureCreatedAsync();
+                if (await context.Database.EnsureCreatedAsync()) return;
+                var model = context.GetService<IDesignTimeModel>().Model;
+                var table = model.FindEntityType(typeof(SyncMetadata))!.GetTableName();
+                var operations = context.GetService<IMigrationsModelDiffer>().GetDifferences(null, model.GetRelationalModel())
+                    .Where(o => o is CreateTableOperation t && t.Name == table || o is CreateIndexOperation i && i.Table == table)
+                    .ToList();
+                await context.GetService<IMigrationCommandExecutor>().ExecuteNonQueryAsync(
+                    context.GetService<IMigrationsSqlGenerator>().Generate(operations, model), context.GetService<IRelationalConnection>());
             }
             catch
             {
