@@ -139,19 +139,29 @@ public partial class ClientPhoneBox : UserControl
             : $"Confirmer le nouveau numéro de téléphone : {display} ?";
         DialogService.ShowConfirmation(message, "Modifier le téléphone", async r =>
         {
-            if (r.Result == ButtonResult.OK)
+            try
             {
-                // The committed value changes only after the save has finished; if the save
-                // throws, the flag stays set.
-                await Service.SavePhoneAsync(clientId, newPhone);
-                _committedPhone = newPhone;
+                if (r.Result == ButtonResult.OK)
+                {
+                    // The committed value changes only after the save has finished; if the save
+                    // throws, it keeps the last stored value and the error is shown.
+                    await Service.SavePhoneAsync(clientId, newPhone);
+                    _committedPhone = newPhone;
+                }
+                else
+                {
+                    // Refus — retour à la dernière valeur confirmée, sans autre trace.
+                    SetValueSilently(_committedPhone);
+                }
             }
-            else
+            catch (Exception ex)
             {
-                // Refus — retour à la dernière valeur confirmée, sans autre trace.
-                SetValueSilently(_committedPhone);
+                DialogService.ShowError($"Le numéro de téléphone n'a pas été enregistré : {ex.Message}", "Modifier le téléphone");
             }
-            _isConfirming = false;
+            finally
+            {
+                _isConfirming = false;
+            }
         });
     }
 
