@@ -64,6 +64,8 @@ namespace DalvoNo.Modules.Produits
         // Même cycle de vie que _historyCts : annulé + recréé à chaque nouveau
         // produit affiché, indépendant du CancellationToken Prism du ViewModel.
         private CancellationTokenSource _clientsCts = new();
+        // Same life cycle for the product's details: a newer click cancels the one still loading.
+        private CancellationTokenSource _detailCts = new();
         /// <summary>
         /// Maximum number of buyers requested for the clients list.
         /// </summary>
@@ -373,6 +375,10 @@ namespace DalvoNo.Modules.Produits
             // mouvements et clients du produit précédent restent affichés
             // pendant qu'on charge le suivant.
             if (dto == null) return;
+            _detailCts.Cancel();
+            _detailCts.Dispose();
+            _detailCts = new CancellationTokenSource();
+            var ct = _detailCts.Token;
             var appDispatcher = Application.Current.Dispatcher;
             // Clear the previous product's lists before the query. Otherwise they remain visible
             // while the next product is loading.
@@ -504,6 +510,8 @@ namespace DalvoNo.Modules.Produits
                     }
                 }
 
+                // A newer click owns the panel: this product's details and lists are dropped.
+                if (ct.IsCancellationRequested) return;
                 appDispatcher.Invoke(() =>
                 {
                     DisplayedProduit = details;
@@ -524,8 +532,9 @@ namespace DalvoNo.Modules.Produits
             }
             finally
             {
-                // Runs even when a query throws, so the loading indicator never stays on.
-                IsDetailLoading = false;
+                // Runs even when a query throws, so the loading indicator never stays on. After a
+                // cancel the flag belongs to the newer call, as for the lists.
+                if (!ct.IsCancellationRequested) IsDetailLoading = false;
             }
         }
 
@@ -648,7 +657,7 @@ namespace DalvoNo.Modules.Produits
         }
 
         /// <summary>
-        /// Cancel both in-flight loads before disposing their sources. Otherwise pending queries
+        /// Cancel the in-flight loads before disposing their sources. Otherwise pending queries
         /// could still write to collections of a disposed view model.
         /// </summary>
         public override void Dispose()
@@ -657,6 +666,8 @@ namespace DalvoNo.Modules.Produits
             _historyCts.Dispose();
             _clientsCts.Cancel();
             _clientsCts.Dispose();
+            _detailCts.Cancel();
+            _detailCts.Dispose();
             base.Dispose();
         }
 

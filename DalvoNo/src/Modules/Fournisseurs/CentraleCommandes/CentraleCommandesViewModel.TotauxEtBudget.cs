@@ -123,10 +123,10 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
         }
         internal string? ComposerAlerteInstances()
         {
-            // Lines with instances whose availability is still INCONNU are left out; any other
-            // state except NON_DISPONIBLE is labelled "quota".
+            // Lines with instances whose availability is still INCONNU, or fully DISPONIBLE, are
+            // left out; any other state except NON_DISPONIBLE is labelled "quota".
             var bloquees = Lignes.Where(x => x.QteInstances > 0
-                                          && x.Disponibilite != DisponibiliteFournisseur.INCONNU).ToList();
+                                          && x.Disponibilite is not (DisponibiliteFournisseur.INCONNU or DisponibiliteFournisseur.DISPONIBLE)).ToList();
             if (bloquees.Count == 0) return null;
             return "⚠ Attendu(s) par des instances CHIFA, à commander chez un autre grossiste : "
                  + string.Join(" · ", bloquees.Select(x =>
