@@ -62,6 +62,21 @@ public class ComptageInventaireTests(PgDatabase db) : IClassFixture<PgDatabase>
     }
 
     [Fact]
+    public async Task Un_ajustement_annule_quitte_le_detail_et_ne_s_annule_pas_deux_fois()
+    {
+        var (lignes, _, inventaireId, depot, lot) = await InventaireAsync();
+        await lignes.ValiderComptageLotAsync(inventaireId, depot.Id, new LigneStockDto { Id = lot.Id, ProduitId = lot.ProduitId }, 12m);
+        await using var ctx = db.Contexte();
+        var comptage = await ctx.Set<LigneInventaireSet>().SingleAsync(l => l.InventairesSetId == inventaireId);
+
+        await lignes.AnnulerAjustementAsync(comptage.Id);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => lignes.AnnulerAjustementAsync(comptage.Id));
+        Assert.Equal(10m, await StockAsync(depot, lot));
+        Assert.Empty(await ctx.Set<LigneInventaireSet>().Where(l => l.InventairesSetId == inventaireId).ToListAsync());
+    }
+
+    [Fact]
     public async Task Un_lot_d_un_autre_produit_est_refuse_sans_mouvement()
     {
         var (lignes, _, inventaireId, depot, lot) = await InventaireAsync();

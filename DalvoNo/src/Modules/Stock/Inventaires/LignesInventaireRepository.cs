@@ -78,7 +78,7 @@ public class LignesInventaireRepository(Func<DbContext> dbContextFactory) : Repo
     /// <summary>
     /// Annule un ajustement d'inventaire par un mouvement inverse. L'inventaire n'est
     /// pas rouvert. Le mouvement d'origine et son annulation sont des lignes séparées du
-    /// journal des transactions.
+    /// journal des transactions ; la ligne annulée quitte le détail de l'inventaire.
     /// </summary>
     public async Task<decimal> AnnulerAjustementAsync(int ligneInventaireId)
     {
@@ -98,11 +98,6 @@ public class LignesInventaireRepository(Func<DbContext> dbContextFactory) : Repo
 
         await dbContext.Database.ExecuteSqlRawAsync("SELECT pg_advisory_xact_lock(hashtext('StockSync'))");
 
-        // Same stock formula as the count.
-        decimal stockAvant = dbContext.Set<StockTransaction>()
-            .Where(s => s.DepotSetId == ligneInventaireSet.DepotSetId && s.LigneEntreeId == ligneInventaireSet.LigneEntreeSetId)
-            .Sum(s => s.Qte);
-
         // l'annulation restitue exactement ce que l'ajustement avait retiré
         await dbContext.Set<StockTransaction>().AddAsync(new StockTransaction
         {
@@ -113,21 +108,9 @@ public class LignesInventaireRepository(Func<DbContext> dbContextFactory) : Repo
             StockTransactionType = StockTransactionType.AJUSTEMENT_INVENTAIRE,
         });
 
-        // The reversal is its own journal line with the opposite QteDiff. Example: an adjustment
-        // of -2 gets a reversal of +2.
-        var ligneAnnulation = new LigneInventaireSet
-        {
-            InventairesSetId = ligneInventaireSet.InventairesSetId,
-            DepotSetId = ligneInventaireSet.DepotSetId,
-            LigneEntreeSetId = ligneInventaireSet.LigneEntreeSetId,
-            QteAvant = stockAvant,
-            QteApres = stockAvant - ligneInventaireSet.QteDiff,
-            QteDiff = -(ligneInventaireSet.QteDiff),
-            TotalDiff = -ligneInventaireSet.TotalDiff,
-            DateComptage = DateTime.Now,
-        };
-
-        await dbContext.Set<LigneInventaireSet>().AddAsync(ligneAnnulation);
+        // The cancelled line leaves the inventory's detail, so it can be cancelled only once; the
+        // lot's movements keep both the adjustment and its reversal.
+        dbContext.Set<LigneInventaireSet>().Remove(ligneInventaireSet);
 
         await dbContext.SaveChangesAsync();
 
