@@ -64,13 +64,14 @@ public class LigneStockMultiLevelSearchViewModel : LotSearchViewModelBase
             valueExpression: p => p.NomCommercial);
 
         // Loading is not awaited; level one is filled only when IsLoaded changes, so the list
-        // stays empty until then.
-        _ = fkLoaderGuid.EnsureLoadedAsync();
+        // stays empty until then. The handler is subscribed first, because a list already cached
+        // finishes loading before EnsureLoadedAsync returns.
         fkLoaderGuid.PropertyChanged += (s, e) =>
         {
             if (e.PropertyName == nameof(fkLoaderGuid.IsLoaded))
                 Level1Items = fkLoaderGuid.Collection;
         };
+        _ = fkLoaderGuid.EnsureLoadedAsync();
     }
 
 

@@ -33,13 +33,14 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
            null);
 
             // Not awaited: the product list fills Level1Items when IsLoaded changes, which may
-            // come after construction.
-            fkLoaderGuid.EnsureLoadedAsync();
+            // come after construction. The handler is subscribed first, because a list already
+            // cached finishes loading before EnsureLoadedAsync returns.
             fkLoaderGuid.PropertyChanged += (s, e) =>
             {
                 if (e.PropertyName == nameof(fkLoaderGuid.IsLoaded))
                     Level1Items = fkLoaderGuid.Collection;
             };
+            fkLoaderGuid.EnsureLoadedAsync();
         }
 
         protected override async Task<IEnumerable<LigneStockDto>?> GetTL2FromInput(string input)

@@ -19,9 +19,9 @@ public class LigneEntreeRetourMultiLevelSearchViewModel : MultiLevelSearchViewMo
             p => p.NomCommercial
         );
 
-        // Loading is started without awaiting; Level1Items is filled only by the handler below
-        // when IsLoaded changes.
-        _ = fkLoaderGuid.EnsureLoadedAsync();
+        // Loading is started without awaiting; Level1Items is filled only by this handler when
+        // IsLoaded changes. It is subscribed first, because a list already cached finishes
+        // loading before EnsureLoadedAsync returns.
         fkLoaderGuid.PropertyChanged += (s, e) =>
         {
             if (e.PropertyName == nameof(fkLoaderGuid.IsLoaded))
@@ -30,6 +30,7 @@ public class LigneEntreeRetourMultiLevelSearchViewModel : MultiLevelSearchViewMo
             }
 
         };
+        _ = fkLoaderGuid.EnsureLoadedAsync();
     }
 
     protected override async Task<IEnumerable<LigneStockDto>?> GetTL2FromInput(string? input)
