@@ -1,9 +1,10 @@
+using Microsoft.EntityFrameworkCore;
 using DalvoNo.Models;
 using DalvoNo.Modules.Stock.LigneEntrees;
 
 namespace Stock.Tests;
 
-/// <summary>Lots a supplier credit note may take back, and the expired lots to remove.</summary>
+/// <summary>Lots a supplier credit note may take back, the expired lots to remove, and the counted flag.</summary>
 public class LigneEntreesTests(PgDatabase db) : IClassFixture<PgDatabase>
 {
     [Fact]
@@ -47,5 +48,21 @@ public class LigneEntreesTests(PgDatabase db) : IClassFixture<PgDatabase>
 
         var perime = Assert.Single(perimes);
         Assert.Equal(("HIER", 2m, "DOLIPRANE 1G"), (perime.Lot, perime.Qte, perime.NomCommercial));
+    }
+
+    [Fact]
+    public async Task Un_lot_porte_par_un_inventaire_ouvert_est_marque_compte()
+    {
+        var (principal, _, lot) = await Donnees.LotAsync(db);
+        await using var ctx = db.Contexte();
+        var inventaire = new InventairesSet { DateOuverture = DateTime.Now };
+        ctx.AddRange(inventaire, new StockSet { LigneEntreeSetId = lot.Id, DepotSetId = principal.Id, Qte = 10m, LastModifiedStock = DateTime.Now });
+        await ctx.SaveChangesAsync();
+        ctx.Add(new LigneInventaireSet { InventairesSetId = inventaire.Id, DepotSetId = principal.Id, LigneEntreeSetId = lot.Id, QteAvant = 10m, QteApres = 10m, DateComptage = DateTime.Now });
+        await ctx.SaveChangesAsync();
+
+        await new LigneEntreeRepository(db.Fabrique).MarquerCompteSiInventaireOuvertAsync(lot.Id);
+
+        Assert.True(await ctx.Set<StockSet>().AsNoTracking().Where(s => s.LigneEntreeSetId == lot.Id).Select(s => s.IsInventoried).SingleAsync());
     }
 }

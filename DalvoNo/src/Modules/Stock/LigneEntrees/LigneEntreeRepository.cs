@@ -183,10 +183,9 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
 
             const string sqlCheckInventaire = @"
                 SELECT EXISTS (
-                    SELECT 1 FROM ""Inventaires"" i
-                    INNER JOIN ""InventaireGroupes"" g ON g.""InventaireId"" = i.""Id""
-                    INNER JOIN ""InventaireLignes"" l ON l.""GroupeId"" = g.""Id""
-                    WHERE l.""LigneEntreeId"" = @p0 AND i.""IsClosed"" = false
+                    SELECT 1 FROM ""InventaireSets"" i
+                    INNER JOIN ""LigneInventaireSets"" l ON l.""InventairesSetId"" = i.""Id""
+                    WHERE l.""LigneEntreeSetId"" = @p0 AND i.""DateCloture"" IS NULL
                 ) AS ""Value""";
 
             bool dansInventaire = await context.Database
@@ -200,7 +199,7 @@ namespace DalvoNo.Modules.Stock.LigneEntrees
                     .FirstOrDefaultAsync();
 
                 await context.Database.ExecuteSqlInterpolatedAsync(
-                    $"UPDATE \"Stocks\" SET \"ModifieApresInventaire\" = true WHERE \"LigneEntreeSetId\" = {ligneEntreeId} AND \"DepotSetId\" = {depotId}");
+                    $"UPDATE \"Stock\" SET \"IsInventoried\" = true WHERE \"LigneEntreeSetId\" = {ligneEntreeId} AND \"DepotSetId\" = {depotId}");
             }
         }
 
