@@ -23,7 +23,7 @@ public class FournisseurEnteteHandler : IAgentHandler
     {
         var demande = System.Text.Json.JsonSerializer.Deserialize<FournisseurEnteteRequest>(requete.PayloadJson ?? "", WireJson.Options)
             ?? throw new ArgumentException("Charge utile absente pour commande.fournisseurEntete.");
-        await GardePermission.ExigerAsync(_dbFactory, requete.EmployeId, "Fournisseurs", "Read", ct);
+        await GardePermission.ExigerAsync(_dbFactory, requete.EmployeId, "CentraleCommandes", "Read", ct);
 
         // The fourth element of the header tuple is discarded.
         var (pseudoCommande, bonusPct, relevePrixAt, _) =
