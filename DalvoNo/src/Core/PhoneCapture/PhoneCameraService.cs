@@ -492,7 +492,7 @@ async function export4by3(image, loaded) {
   canvas.width = CAPTURE_W; canvas.height = CAPTURE_H;
   const ctx = canvas.getContext('2d');
   const iw = image.naturalWidth, ih = image.naturalHeight;
-  if (iw > ih) {
+  if (ih > iw) {
     const scale = Math.min(CAPTURE_H / iw, CAPTURE_W / ih);
     const w = iw * scale, h = ih * scale;
     ctx.save();
@@ -530,7 +530,7 @@ document.getElementById('scan').onclick = () => {
         video.playsInline = true;
         video.autoplay = true;
         video.muted = true;
-        video.onloadedmetadata = () => {
+        video.onloadeddata = () => {
           const dataUrl = canvasFromVideo(video);
           stream.getTracks().forEach(t => t.stop());
           flashScreen();
