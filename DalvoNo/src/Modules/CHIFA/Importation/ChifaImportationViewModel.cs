@@ -317,7 +317,7 @@ public class ChifaImportationViewModel : SortieEntityViewModel<SortieVenteChifaS
         {
             var lignesCorrespondantes = sortieVenteChifa.LigneSortieSets.OfType<LigneSortieChifaSet>()
                                                       .Where(i => i.CodeCNAS == itemFacture.NumEnr
-                                                               && i.PrixVente == itemFacture.Ppa).ToList();
+                                                               && Math.Round(i.PrixVente, 2) == Math.Round(itemFacture.Ppa, 2)).ToList();
             // This is the quantity the invoice line still needs. Each matched batch line below
             // consumes it until it reaches zero.
             var reste = (int)itemFacture.Qte;
