@@ -20,7 +20,7 @@ public class CommandesTests(PgDatabase db) : IClassFixture<PgDatabase>
                     """);
         var repo = new CommandeRepository(db.Fabrique);
 
-        var lignes = await repo.BuildSuggestionsAsync(false, FiltreTypeProduit.Tous, false);
+        var lignes = await repo.BuildSuggestionsAsync(true, FiltreTypeProduit.Tous, false);
         var suggeree = Assert.Single(lignes);
         Assert.Equal((lot.ProduitId, 6m), (suggeree.ProduitId, suggeree.QteSuggere));
 
@@ -41,6 +41,45 @@ public class CommandesTests(PgDatabase db) : IClassFixture<PgDatabase>
         await repo.DeleteCommandeAsync(commande.Id);
         await using var verif = db.Contexte();
         Assert.False(await verif.Set<LigneCommandeSet>().AnyAsync(l => l.CommandeId == commande.Id));
+    }
+
+    /// <summary>Hors « besoins seulement », les suggestions de la famille choisie (même à 0) et les articles épinglés,
+    /// toutes à la couverture choisie ; un produit d'une autre famille reste de côté.</summary>
+    [Fact]
+    public async Task Les_suggestions_suivent_la_famille_les_epingles_et_la_couverture()
+    {
+        var fournisseur = await Donnees.FournisseurAsync(db, "CEPRO");
+        var (_, autre) = await Donnees.AchatAsync(db, fournisseur.Id, 500m);   // neither medicine nor parapharmacy
+        var (_, epingle) = await Donnees.AchatAsync(db, fournisseur.Id, 500m);
+        var creme = new ParapharmacieSet { Id = Guid.NewGuid(), NomCommercial = "Crème", Description = "", CodeBarre = "CR-" + Random.Shared.Next(1000000), Actif = true };
+        await using (var ctx = db.Contexte())
+        {
+            ctx.Add(creme);
+            await ctx.SaveChangesAsync();
+            foreach (var (produitId, qte) in new[] { (creme.Id, 4m), (creme.Id, 0m), (autre.ProduitId, 6m), (epingle.ProduitId, 0m) })
+                await ctx.Database.ExecuteSqlAsync($"""
+                    INSERT INTO "Suggestion" ("Id", "ProduitId", "Quantite", "Date", "CreatedAt", "UpdatedAt")
+                    VALUES ({Guid.NewGuid()}, {produitId}, {qte}, {DateTime.Today}, {DateTime.Now}, {DateTime.Now})
+                    """);
+        }
+
+        var lignes = await new CommandeRepository(db.Fabrique).BuildSuggestionsAsync(false, FiltreTypeProduit.Parapharmacie, false, 15, [epingle.ProduitId]);
+
+        Assert.Equal(new[] { (creme.Id, 0m, 15), (creme.Id, 4m, 15), (epingle.ProduitId, 0m, 15) }.OrderBy(x => x.Item1).ThenBy(x => x.Item2),
+                     lignes.Select(l => (l.ProduitId, l.QteSuggere, l.CouvertureViseeJours)).OrderBy(x => x.Item1).ThenBy(x => x.Item2));
+        await using var fin = db.Contexte();   // the class shares its database: the other test counts the positive suggestions
+        await fin.Database.ExecuteSqlAsync($"""DELETE FROM "Suggestion" WHERE "ProduitId" IN ({creme.Id}, {autre.ProduitId})""");
+    }
+
+    /// <summary>Un quota noté sans quantité n'est pas une note claire : la rupture notée avant chez ce grossiste reste.</summary>
+    [Fact]
+    public void Un_quota_sans_quantite_laisse_la_rupture_notee()
+    {
+        var fid = Guid.NewGuid();
+        var ligne = new LigneCommandeSet();
+        CentraleCommandesViewModel.MemoriserAnnonce(ligne, fid, DisponibiliteFournisseur.NON_DISPONIBLE, 0m, DateTime.Today);
+        CentraleCommandesViewModel.MemoriserAnnonce(ligne, fid, DisponibiliteFournisseur.DISPONIBLE_QUOTA, 0m, DateTime.Now);
+        Assert.Equal((true, false, DateTime.Today), (ligne.FournisseursEnRupture.Contains(fid), ligne.QuotasConnus.ContainsKey(fid), ligne.DatesAnnonces[fid]));
     }
 
     /// <summary>Le solde s'impute aux factures les plus récentes d'abord ; seule la part échue avant aujourd'hui compte en retard.</summary>

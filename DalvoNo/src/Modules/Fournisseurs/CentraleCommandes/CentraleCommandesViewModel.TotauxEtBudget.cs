@@ -175,8 +175,8 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
         {
             var dispo = l.Disponibilite;
             // A quota is recorded with the typed quantity only when the user actually entered one;
-            // otherwise 0 is passed, which MemoriserAnnonce stores as a quota of 0 for this
-            // supplier.
+            // otherwise 0 is passed, which MemoriserAnnonce takes as no clear note and leaves the
+            // supplier's notes as they were.
             var qte = dispo == DisponibiliteFournisseur.DISPONIBLE_QUOTA && l.QteSaisie
                 ? l.QteCommandee : 0m;
             l.AgeAnnonceJours = null;   // fraîche : le repli d'origine revient
@@ -251,6 +251,8 @@ namespace DalvoNo.Modules.Fournisseurs.CentraleCommandes
                                               DisponibiliteFournisseur dispo,
                                               decimal qte, DateTime quand)
         {
+            // A quota with no quantity is not a clear note: the previous state stays as it was.
+            if (dispo == DisponibiliteFournisseur.DISPONIBLE_QUOTA && qte <= 0) return;
             // All three per-supplier notes are cleared first so a new announcement fully replaces
             // the previous one; e.g. a rupture followed by a quota leaves only the quota.
             l.FournisseursEnRupture.Remove(fid);

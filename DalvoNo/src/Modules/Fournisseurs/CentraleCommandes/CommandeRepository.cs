@@ -59,11 +59,16 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
     {
         var context = _dbContextFactory.Invoke();
 
-        // Only suggestions with a positive quantity become proposals.
+        // Suggestions of the chosen family, only those with a positive quantity under
+        // besoinsSeulement; pinned products are kept whatever the filter.
+        Guid[] epingles = idsEnPlus?.ToArray() ?? [];
         List<Suggestion> suggestions = (await context.Database.SqlQuery<SuggestionSet>($"""
                SELECT "Id", "ProduitId", "UserId", "Quantite", "Date", "CreatedAt", "UpdatedAt"
                FROM "Suggestion"
-              WHERE "Quantite" > 0
+              WHERE (("Quantite" > 0 OR NOT {besoinsSeulement})
+                AND (NOT {type == FiltreTypeProduit.Medicaments} OR "ProduitId" IN (SELECT "Id" FROM "Medicaments"))
+                AND (NOT {type == FiltreTypeProduit.Parapharmacie} OR "ProduitId" IN (SELECT "Id" FROM "Parapharmacies")))
+                 OR "ProduitId" = ANY({epingles})
             """).ToListAsync()).Cast<Suggestion>().ToList();
 
         // Skipping the open-order query when hydrater is false keeps a simple count cheap; every
@@ -74,9 +79,8 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
         {
             // A product absent from open orders gets 0 through GetValueOrDefault.
             sug.Produit.QteEnCommande = qtesEnCommande.GetValueOrDefault(sug.ProduitId);
-            // Coverage is reset to 0 for every suggestion here; the couvertureJours argument is
-            // not read in this method.
-            sug.Produit.CouvertureJours = 0;
+            // The chosen coverage (0 when automatic) is the target of every line.
+            sug.Produit.CouvertureJours = couvertureJours ?? 0;
         }
 
         return suggestions.Select(sug =>
@@ -90,7 +94,7 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
             // The computed figures are copied onto the line, since the line is built new and not
             // from sug.Produit.
             ligne.QteEnCommande = sug.Produit.QteEnCommande;
-            ligne.CouvertureProduitJours = sug.Produit.CouvertureJours;
+            ligne.CouvertureViseeJours = sug.Produit.CouvertureJours;
             return ligne;
         }).ToList()!;
     }
