@@ -108,12 +108,13 @@ namespace DalvoNo.Modules.Employes.Conges
                 // Adds to the stored balance, so saving the same leave twice counts its days
                 // twice. For example, 12.5 taken plus a 3-day leave gives 15.5.
                 employe.CongesPris += conge.NombreDeJours;
-                // Any failure here is swallowed, so the leave can be saved while the balance stays
-                // unchanged.
+                // A failure here leaves the leave saved and the balance unchanged; the user is told.
                 await _employeRepository.UpdateAsync(employe);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show($"Le congé est enregistré, mais le solde de l'employé n'a pas été mis à jour : {ex.Message}",
+                    "Congés", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
 

@@ -179,9 +179,17 @@ public class EchangesEntrantsViewModel : BindableBase, IViewModelHeader
 
                 // The operation for the partner is queued before the local status changes. If
                 // queuing throws, the proposal stays Nouveau and can still be decided.
-                await _repository.DeposerOperationAsync(TypeOperationEchange.AcceptationEntrante,
-                    transfertPortailId: affichage.Entrant.Id, employeSetId: _securityService.CurrentUserId);
-                await _repository.MarquerEntrantAsync(affichage.Entrant.Id, StatutEchangeEntrant.AcceptationEnCours);
+                try
+                {
+                    await _repository.DeposerOperationAsync(TypeOperationEchange.AcceptationEntrante,
+                        transfertPortailId: affichage.Entrant.Id, employeSetId: _securityService.CurrentUserId);
+                    await _repository.MarquerEntrantAsync(affichage.Entrant.Id, StatutEchangeEntrant.AcceptationEnCours);
+                }
+                catch (Exception ex)
+                {
+                    _dialogService.ShowError($"L'acceptation n'a pas été enregistrée : {ex.Message}", "Accepter l'échange");
+                    return;
+                }
 
                 // Reloading rebuilds every row. The decided proposal then shows its new status and
                 // is no longer decidable.
@@ -211,10 +219,18 @@ public class EchangesEntrantsViewModel : BindableBase, IViewModelHeader
 
                 // The reason may be null. The same value goes into the queued operation and into
                 // the local record.
-                await _repository.DeposerOperationAsync(TypeOperationEchange.RefusEntrant,
-                    transfertPortailId: affichage.Entrant.Id, motifRefus: affichage.MotifSaisi, employeSetId: _securityService.CurrentUserId);
-                await _repository.MarquerEntrantAsync(affichage.Entrant.Id,
-                    StatutEchangeEntrant.Refuse, motifRefus: affichage.MotifSaisi);
+                try
+                {
+                    await _repository.DeposerOperationAsync(TypeOperationEchange.RefusEntrant,
+                        transfertPortailId: affichage.Entrant.Id, motifRefus: affichage.MotifSaisi, employeSetId: _securityService.CurrentUserId);
+                    await _repository.MarquerEntrantAsync(affichage.Entrant.Id,
+                        StatutEchangeEntrant.Refuse, motifRefus: affichage.MotifSaisi);
+                }
+                catch (Exception ex)
+                {
+                    _dialogService.ShowError($"Le refus n'a pas été enregistré : {ex.Message}", "Refuser l'échange");
+                    return;
+                }
                 await ChargerAsync();
             });
 
