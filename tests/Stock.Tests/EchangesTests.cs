@@ -47,4 +47,21 @@ public class EchangesTests(PgDatabase db) : IClassFixture<PgDatabase>
         var ex = await Assert.ThrowsAsync<EchangeEnLigneException>(() => repo.IntegrerTransfertAsync(entrant, null));
         Assert.Equal(EchangeEnLigneException.PartenaireNonLie, ex.Code);
     }
+
+    [Fact]
+    public async Task Un_echange_refuse_au_comptoir_n_est_plus_a_decider()
+    {
+        var (repo, entrant, _) = await EntrantAsync();
+        await using (var ctx = db.Contexte())
+        {
+            ctx.Add(entrant);
+            await ctx.SaveChangesAsync();
+        }
+
+        await repo.MarquerEntrantAsync(entrant.Id, StatutEchangeEntrant.Refuse, motifRefus: "Lot trop court");
+
+        await using var verif = db.Contexte();
+        var relu = await verif.Set<EchangeEntrantSet>().AsNoTracking().SingleAsync(e => e.Id == entrant.Id);
+        Assert.Equal((StatutEchangeEntrant.Refuse, "Lot trop court"), (relu.StatutLocal, relu.MotifRefus));
+    }
 }

@@ -375,6 +375,7 @@ public class EchangeEnLigneRepository : Repository<EchangeOutboxSet>
         if (entrant is not null)
         {
             entrant.Statut = statut;
+            entrant.StatutLocal = statut;
             // Null arguments keep the stored values, so later status changes do not erase the
             // linked entry or the reason.
             if (entreeSetId.HasValue) entrant.EntreeSetId = entreeSetId;
@@ -389,6 +390,7 @@ public class EchangeEnLigneRepository : Repository<EchangeOutboxSet>
             {
                 Id = transfertId,
                 Statut = statut,
+                StatutLocal = statut,
                 EntreeSetId = entreeSetId,
                 MotifRefus = motifRefus,
                 EcheanceAck = DateTime.Now
