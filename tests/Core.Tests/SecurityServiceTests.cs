@@ -1,6 +1,8 @@
+using DalvoNo.Core.Base;
 using DalvoNo.Core.Security.Entities;
 using DalvoNo.Core.Security.Services;
 using Microsoft.EntityFrameworkCore;
+using Npgsql;
 
 namespace Core.Tests;
 
@@ -74,4 +76,80 @@ public class SecurityServiceTests
         reglages.IsMultiUserMode = false;
         Assert.True(await securite.CanExecuteAsAsync(9, "ventes", "delete"));
     }
+
+    public sealed class Fiche { public int Id { get; set; } public string Nom { get; set; } = ""; }
+
+    /// <summary>Where the audit writer stores its logs.</summary>
+    private sealed class Journal(string nom) : DbContext
+    {
+        protected override void OnConfiguring(DbContextOptionsBuilder o) => o.UseInMemoryDatabase(nom);
+        protected override void OnModelCreating(ModelBuilder b) => b.Entity<AuditLog>();
+    }
+
+    /// <summary>An audited context on PostgreSQL, whose identity column gives the row ids.</summary>
+    private sealed class Officine(string cnx, AuditInterceptor audit) : DbContext
+    {
+        protected override void OnConfiguring(DbContextOptionsBuilder o) => o.UseNpgsql(cnx).AddInterceptors(audit);
+        protected override void OnModelCreating(ModelBuilder b) => b.Entity<Fiche>();
+    }
+
+    /// <summary>
+    /// Runs the body on a throw-away database of the server named by DALVONO_PG_CONN, audited as the
+    /// program audits; the body's last argument waits for the journal to hold what it asks for.
+    /// </summary>
+    private static async Task AvecAuditAsync(Func<Func<Officine>, Func<Func<List<AuditLog>, bool>, Task<List<AuditLog>>>, Task> corps)
+    {
+        var serveur = Environment.GetEnvironmentVariable("DALVONO_PG_CONN")
+            ?? "Host=localhost;Port=5432;Database=dalvono;Username=dalvono;Password=dalvono";
+        var cnx = new NpgsqlConnectionStringBuilder(serveur) { Database = "core_audit_" + Guid.NewGuid().ToString("N")[..12] }.ConnectionString;
+        var journal = Guid.NewGuid().ToString();
+        var securite = new SecurityService<Catalogue, DroitRole, DroitEmploye>(() => new Base(Guid.NewGuid().ToString()), new RoleDeLEmploye(), new Reglages());
+        var audit = new AuditInterceptor(securite, new AuditBackgroundService(() => new Journal(journal)));
+        await using (var db = new Officine(cnx, audit)) await db.Database.EnsureCreatedAsync();
+        try
+        {
+            await corps(() => new Officine(cnx, audit), async fini =>
+            {
+                for (var i = 0; ; i++)
+                {
+                    using var db = new Journal(journal);
+                    var logs = await db.Set<AuditLog>().OrderBy(l => l.Id).ToListAsync();
+                    if (fini(logs) || i == 100) return logs;
+                    await Task.Delay(100);
+                }
+            });
+        }
+        finally
+        {
+            await using var db = new Officine(cnx, audit);
+            await db.Database.EnsureDeletedAsync();
+        }
+    }
+
+    [Fact]
+    public Task The_audit_log_of_an_insert_names_the_id_the_database_gave_the_row() => AvecAuditAsync(async (officine, journal) =>
+    {
+        var fiche = new Fiche { Nom = "Doliprane 1g" };
+        await using (var db = officine()) { db.Add(fiche); await db.SaveChangesAsync(); }
+
+        var log = Assert.Single(await journal(l => l.Count > 0));
+        Assert.Equal("Added", log.Action);
+        Assert.Equal(fiche.Id.ToString(), log.ResourceId);
+    });
+
+    [Fact]
+    public Task A_save_that_fails_leaves_no_audit_log() => AvecAuditAsync(async (officine, journal) =>
+    {
+        // The card was deleted at another station meanwhile: the update meets a concurrency conflict.
+        await using (var db = officine())
+        {
+            db.Update(new Fiche { Id = 4242, Nom = "Efferalgan" });
+            await Assert.ThrowsAsync<DbUpdateConcurrencyException>(() => db.SaveChangesAsync());
+        }
+        await using (var db = officine()) { db.Add(new Fiche { Nom = "Doliprane 1g" }); await db.SaveChangesAsync(); }
+
+        // Logs are written in the order they are queued, so the failed update's would come first.
+        var logs = await journal(l => l.Any(x => x.Action == "Added"));
+        Assert.Equal("Added", Assert.Single(logs).Action);
+    });
 }

@@ -41,6 +41,29 @@ public class ListeClientsRafraichieTests(BaseDeVentes b)
         Assert.Contains(liste, c => c.Id == ancien.Id);
     }
 
+    [Fact]
+    public async Task Deux_listes_des_memes_clients_aux_filtres_differents_ne_partagent_pas_le_cache()
+    {
+        using var clients = new ClientsRepository(b.Fabrique);
+        var sansNss = await clients.AddAsync(new ClientSet { Nom = "HAMIDI", Prenom = "Lina" });
+        var assure = await clients.AddAsync(new ClientSet { Nom = "HAMIDI", Prenom = "Karim", NSS = "8" + Random.Shared.Next(100000), Rang = "00" });
+        var cache = new ForeignKeyCacheService(new MemoryCache(new MemoryCacheOptions()), b.Fabrique, new CacheSignalManager());
+
+        // Every customer, then only the insured ones, as the notification settings list them.
+        var tous = await cache.GetLookupListAsync<ClientSet>(c => c.Nom);
+        var assures = await cache.GetLookupListAsync<ClientSet>(c => c.Nom, q => q.Where(c => c.NSS != null && c.NSS != ""));
+        Assert.Contains(tous, c => c.Id == sansNss.Id);
+        Assert.Contains(assures, c => c.Id == assure.Id);
+        Assert.DoesNotContain(assures, c => c.Id == sansNss.Id);
+
+        // The same through the lists keyed by a type of the caller's choice.
+        var tousParCle = await cache.GetLookupListAsync<ClientSet, int>(c => c.Nom);
+        var assuresParCle = await cache.GetLookupListAsync<ClientSet, int>(c => c.Nom, q => q.Where(c => c.NSS != null && c.NSS != ""));
+        Assert.Contains(tousParCle, c => c.Id == sansNss.Id);
+        Assert.Contains(assuresParCle, c => c.Id == assure.Id);
+        Assert.DoesNotContain(assuresParCle, c => c.Id == sansNss.Id);
+    }
+
     /// <summary>Runs the command and waits until it can run again (its run has ended).</summary>
     private static async Task ExecuterAsync(ICommand commande)
     {

@@ -89,7 +89,7 @@ public class ForeignKeyCacheService : IForeignKeyCacheService
     
     /// <summary>
     /// Возвращает кешированный список сущностей, приведённых к ForeignKeyEntity.
-    /// Ключ кэша формируется из полного имени типа сущности и строкового представления выражения.
+    /// Ключ кэша формируется из полного имени типа сущности и строкового представления выражения и метода queryCustomizer.
     /// При истечении срока жизни кэша сущности загружаются из модифицированного IQueryable с проекцией, где для каждого элемента создаётся объект:
     /// <code>
     /// new ForeignKeyEntity
@@ -147,8 +147,10 @@ public class ForeignKeyCacheService : IForeignKeyCacheService
         MemoryCacheEntryOptions? cacheOptions)
         where TSourceEntity : class, IPKable<int>
     {
-        // Формируем ключ на основе типа, выражения и суффикса
-        string cacheKey = $"GetLookupList_{typeof(TSourceEntity).FullName}_{valuePropertySelector}{cacheKeySuffix}";
+        // Формируем ключ на основе типа, выражения, суффикса и метода queryCustomizer: lists shaped
+        // by different customizers are cached apart; one customizer called with different captured
+        // values shares one entry, as selectors do.
+        string cacheKey = $"GetLookupList_{typeof(TSourceEntity).FullName}_{valuePropertySelector}{cacheKeySuffix}_{queryCustomizer?.Method.DeclaringType}.{queryCustomizer?.Method.Name}";
         // Формируем значение ключа кэша (чтобы была возможность инвалидировать этот кэш отдельно/по сигналам об изменениях)
         var cachePropToken = GetCacheKey(typeof(TSourceEntity));
         // Используем кеш или добавляем значение с истечением срока действия
@@ -286,11 +288,12 @@ public class ForeignKeyCacheService : IForeignKeyCacheService
         MemoryCacheEntryOptions? cacheOptions)
         where TSourceEntity : class, IPKable<TKey>
     {
-        // The key combines the key type name, the entity's full name, the selector's printed text
-        // and the suffix. Including the key type means lists of the same entity with different
-        // TKey types are cached separately. Selectors that print to the same text share one entry,
-        // even if they capture different values.
-        string cacheKey = $"GetLookupList_{typeof(TKey).Name}_{typeof(TSourceEntity).FullName}_{valuePropertySelector}{cacheKeySuffix}"; // Формируем ключ
+        // The key combines the key type name, the entity's full name, the selector's printed text,
+        // the suffix and the queryCustomizer's method. Including the key type means lists of the
+        // same entity with different TKey types are cached separately, and the method keeps lists
+        // shaped by different customizers apart. Selectors that print to the same text, or one
+        // customizer, share one entry even if they capture different values.
+        string cacheKey = $"GetLookupList_{typeof(TKey).Name}_{typeof(TSourceEntity).FullName}_{valuePropertySelector}{cacheKeySuffix}_{queryCustomizer?.Method.DeclaringType}.{queryCustomizer?.Method.Name}"; // Формируем ключ
         // Формируем значение ключа кэша (чтобы была возможность инвалидировать этот кэш отдельно/по сигналам об изменениях)
         var cachePropToken = GetCacheKey(typeof(TSourceEntity));
         // Используем кеш или добавляем значение с истечением срока действия
@@ -414,8 +417,8 @@ public class ForeignKeyCacheService : IForeignKeyCacheService
         MemoryCacheEntryOptions? cacheOptions = null) 
         where TForeignKeyEntity : ForeignKeyEntity
     {
-        // Параметризованный кэш
-        string cacheKey = "GetByIdsAsync" + typeof(TForeignKeyEntity).FullName;
+        // Параметризованный кэш; the queryCustomizer's method keeps differently shaped lists apart
+        string cacheKey = "GetByIdsAsync" + typeof(TForeignKeyEntity).FullName + $"_{queryCustomizer?.Method.DeclaringType}.{queryCustomizer?.Method.Name}";
         // Ключ (для провеки выборки/ключей по переданному типу TForeignKeyEntity)
         string valueCacheKey = GetCacheKey(typeof(TForeignKeyEntity));
         // Используем кеш или добавляем значение с истечением срока действия

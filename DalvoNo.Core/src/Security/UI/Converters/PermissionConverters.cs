@@ -32,8 +32,9 @@ public sealed class PermissionToVisibilityConverter : IValueConverter
         if (_security is null || parameter is not string resource)
             return System.Windows.Visibility.Visible;
 
-        // Uses the resource-only overload; no action is checked.
-        bool allowed = _security.CanExecute(resource);
+        // The parameter is a resource name; access to it is its Read action, as the secured regions
+        // check it.
+        bool allowed = _security.CanExecute(resource, "Read");
         return allowed
             ? System.Windows.Visibility.Visible
             : (UseHidden ? System.Windows.Visibility.Hidden : System.Windows.Visibility.Collapsed);
@@ -66,7 +67,7 @@ public sealed class PermissionToBoolConverter : IValueConverter
         if (_security is null || parameter is not string resource)
             return false;
 
-        return _security.CanExecute(resource);
+        return _security.CanExecute(resource, "Read");
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
