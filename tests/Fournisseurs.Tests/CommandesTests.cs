@@ -43,32 +43,36 @@ public class CommandesTests(PgDatabase db) : IClassFixture<PgDatabase>
         Assert.False(await verif.Set<LigneCommandeSet>().AnyAsync(l => l.CommandeId == commande.Id));
     }
 
-    /// <summary>Hors « besoins seulement », les suggestions de la famille choisie (même à 0) et les articles épinglés,
-    /// toutes à la couverture choisie ; un produit d'une autre famille reste de côté.</summary>
+    /// <summary>Les suggestions de la famille choisie, à la couverture choisie : en « besoins seulement », celles à quantité
+    /// positive et les articles épinglés même à 0 ; hors « besoins seulement », toutes ; un produit d'une autre famille reste de côté.</summary>
     [Fact]
     public async Task Les_suggestions_suivent_la_famille_les_epingles_et_la_couverture()
     {
         var fournisseur = await Donnees.FournisseurAsync(db, "CEPRO");
         var (_, autre) = await Donnees.AchatAsync(db, fournisseur.Id, 500m);   // neither medicine nor parapharmacy
-        var (_, epingle) = await Donnees.AchatAsync(db, fournisseur.Id, 500m);
         var creme = new ParapharmacieSet { Id = Guid.NewGuid(), NomCommercial = "Crème", Description = "", CodeBarre = "CR-" + Random.Shared.Next(1000000), Actif = true };
+        var gel = new ParapharmacieSet { Id = Guid.NewGuid(), NomCommercial = "Gel", Description = "", CodeBarre = "GE-" + Random.Shared.Next(1000000), Actif = true };
         await using (var ctx = db.Contexte())
         {
-            ctx.Add(creme);
+            ctx.AddRange(creme, gel);
             await ctx.SaveChangesAsync();
-            foreach (var (produitId, qte) in new[] { (creme.Id, 4m), (creme.Id, 0m), (autre.ProduitId, 6m), (epingle.ProduitId, 0m) })
+            foreach (var (produitId, qte) in new[] { (creme.Id, 4m), (creme.Id, 0m), (autre.ProduitId, 6m), (gel.Id, 0m) })
                 await ctx.Database.ExecuteSqlAsync($"""
                     INSERT INTO "Suggestion" ("Id", "ProduitId", "Quantite", "Date", "CreatedAt", "UpdatedAt")
                     VALUES ({Guid.NewGuid()}, {produitId}, {qte}, {DateTime.Today}, {DateTime.Now}, {DateTime.Now})
                     """);
         }
+        var repo = new CommandeRepository(db.Fabrique);
 
-        var lignes = await new CommandeRepository(db.Fabrique).BuildSuggestionsAsync(false, FiltreTypeProduit.Parapharmacie, false, 15, [epingle.ProduitId]);
+        var besoins = await repo.BuildSuggestionsAsync(true, FiltreTypeProduit.Parapharmacie, false, 15, [gel.Id]);
+        var toutes = await repo.BuildSuggestionsAsync(false, FiltreTypeProduit.Parapharmacie, false, 15, [gel.Id]);
 
-        Assert.Equal(new[] { (creme.Id, 0m, 15), (creme.Id, 4m, 15), (epingle.ProduitId, 0m, 15) }.OrderBy(x => x.Item1).ThenBy(x => x.Item2),
-                     lignes.Select(l => (l.ProduitId, l.QteSuggere, l.CouvertureViseeJours)).OrderBy(x => x.Item1).ThenBy(x => x.Item2));
+        Assert.Equal(new[] { (creme.Id, 4m, 15), (gel.Id, 0m, 15) }.OrderBy(x => x.Item1),
+                     besoins.Select(l => (l.ProduitId, l.QteSuggere, l.CouvertureViseeJours)).OrderBy(x => x.Item1));
+        Assert.Equal(new[] { (creme.Id, 0m, 15), (creme.Id, 4m, 15), (gel.Id, 0m, 15) }.OrderBy(x => x.Item1).ThenBy(x => x.Item2),
+                     toutes.Select(l => (l.ProduitId, l.QteSuggere, l.CouvertureViseeJours)).OrderBy(x => x.Item1).ThenBy(x => x.Item2));
         await using var fin = db.Contexte();   // the class shares its database: the other test counts the positive suggestions
-        await fin.Database.ExecuteSqlAsync($"""DELETE FROM "Suggestion" WHERE "ProduitId" IN ({creme.Id}, {autre.ProduitId})""");
+        await fin.Database.ExecuteSqlAsync($"""DELETE FROM "Suggestion" WHERE "ProduitId" IN ({creme.Id}, {autre.ProduitId}, {gel.Id})""");
     }
 
     /// <summary>Un quota noté sans quantité n'est pas une note claire : la rupture notée avant chez ce grossiste reste.</summary>

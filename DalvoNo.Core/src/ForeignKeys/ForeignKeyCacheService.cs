@@ -147,9 +147,9 @@ public class ForeignKeyCacheService : IForeignKeyCacheService
         MemoryCacheEntryOptions? cacheOptions)
         where TSourceEntity : class, IPKable<int>
     {
-        // Формируем ключ на основе типа, выражения, суффикса и метода queryCustomizer: lists shaped
-        // by different customizers are cached apart; one customizer called with different captured
-        // values shares one entry, as selectors do.
+        // Формируем ключ на основе типа, выражения, суффикса и метода queryCustomizer: списки с разными
+        // queryCustomizer кешируются отдельно, а один queryCustomizer с разными захваченными
+        // значениями делит одну запись, как и селекторы.
         string cacheKey = $"GetLookupList_{typeof(TSourceEntity).FullName}_{valuePropertySelector}{cacheKeySuffix}_{queryCustomizer?.Method.DeclaringType}.{queryCustomizer?.Method.Name}";
         // Формируем значение ключа кэша (чтобы была возможность инвалидировать этот кэш отдельно/по сигналам об изменениях)
         var cachePropToken = GetCacheKey(typeof(TSourceEntity));
@@ -417,7 +417,7 @@ public class ForeignKeyCacheService : IForeignKeyCacheService
         MemoryCacheEntryOptions? cacheOptions = null) 
         where TForeignKeyEntity : ForeignKeyEntity
     {
-        // Параметризованный кэш; the queryCustomizer's method keeps differently shaped lists apart
+        // Параметризованный кэш; метод queryCustomizer разделяет по-разному отфильтрованные списки
         string cacheKey = "GetByIdsAsync" + typeof(TForeignKeyEntity).FullName + $"_{queryCustomizer?.Method.DeclaringType}.{queryCustomizer?.Method.Name}";
         // Ключ (для провеки выборки/ключей по переданному типу TForeignKeyEntity)
         string valueCacheKey = GetCacheKey(typeof(TForeignKeyEntity));

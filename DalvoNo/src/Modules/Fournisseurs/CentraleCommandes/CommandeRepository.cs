@@ -60,15 +60,14 @@ public partial class CommandeRepository : Repository<CommandeSet, Guid>
         var context = _dbContextFactory.Invoke();
 
         // Suggestions of the chosen family, only those with a positive quantity under
-        // besoinsSeulement; pinned products are kept whatever the filter.
+        // besoinsSeulement, which pinned products pass whatever their quantity.
         Guid[] epingles = idsEnPlus?.ToArray() ?? [];
         List<Suggestion> suggestions = (await context.Database.SqlQuery<SuggestionSet>($"""
                SELECT "Id", "ProduitId", "UserId", "Quantite", "Date", "CreatedAt", "UpdatedAt"
                FROM "Suggestion"
-              WHERE (("Quantite" > 0 OR NOT {besoinsSeulement})
+              WHERE ("Quantite" > 0 OR NOT {besoinsSeulement} OR "ProduitId" = ANY({epingles}))
                 AND (NOT {type == FiltreTypeProduit.Medicaments} OR "ProduitId" IN (SELECT "Id" FROM "Medicaments"))
-                AND (NOT {type == FiltreTypeProduit.Parapharmacie} OR "ProduitId" IN (SELECT "Id" FROM "Parapharmacies")))
-                 OR "ProduitId" = ANY({epingles})
+                AND (NOT {type == FiltreTypeProduit.Parapharmacie} OR "ProduitId" IN (SELECT "Id" FROM "Parapharmacies"))
             """).ToListAsync()).Cast<Suggestion>().ToList();
 
         // Skipping the open-order query when hydrater is false keeps a simple count cheap; every
