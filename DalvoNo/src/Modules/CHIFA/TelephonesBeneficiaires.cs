@@ -86,7 +86,7 @@ public static class TelephonesBeneficiaires
                 var exact = fiches.FirstOrDefault(
                     c => (c.Rang ?? "").Trim() == rang);
                 // An exact-rank match is the beneficiary's own number, so it is flagged
-                // EstCategorie false.
+                // DeLaFamille false.
                 if (exact is not null)
                 {
                     resultat[Cle(nss, rang)] = new TelephoneBeneficiaire(
@@ -95,7 +95,7 @@ public static class TelephonesBeneficiaires
                 }
 
                 // fiches is never empty, since every group has at least one record. With rank "03"
-                // asked and only "00" and "01" present, "00" is used and flagged EstCategorie
+                // asked and only "00" and "01" present, "00" is used and flagged DeLaFamille
                 // true.
                 var porteur = fiches.FirstOrDefault(c => (c.Rang ?? "").Trim() == "00")
                             ?? fiches[0];
